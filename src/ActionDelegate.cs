@@ -1,0 +1,1 @@
+internal delegate void ActionDelegate<T1, T2>(T1 arg1, T2 arg2);

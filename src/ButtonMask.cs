@@ -1,0 +1,27 @@
+using System;
+
+/// <summary>
+/// Lock and Hold values overlap bit for bit, so a mask cannot tell them apart.
+/// </summary>
+[Flags]
+internal enum ButtonMask
+{
+	Lock1 = 1,
+	Lock2 = 2,
+	Lock4 = 4,
+	Lock8 = 8,
+	Lock16 = 0x10,
+	Lock32 = 0x20,
+	Hold1 = 0x01,
+	Hold2 = 0x02,
+	Hold4 = 0x04,
+	Hold8 = 0x08,
+	Hold16 = 0x10,
+	Hold32 = 0x20,
+	Hold64 = 0x40,
+	Hold128 = 0x80,
+	Hold256 = 0x100,
+	Hold512 = 0x200,
+	Hold1024 = 0x400,
+	None = 0
+}

@@ -1,0 +1,4 @@
+/// <summary>
+/// Parameterless notification with no return value.
+/// </summary>
+internal delegate void Callback();

@@ -1,0 +1,4 @@
+/// <summary>
+/// Parameterless callback raised on completion.
+/// </summary>
+internal delegate void CompletionCallback();

@@ -1,0 +1,7 @@
+internal enum ConnectionMode
+{
+	Value0 = 0,
+	Value1 = 1,
+	Value2 = 2,
+	Value3 = 3
+}

@@ -1,0 +1,5 @@
+internal enum ControlPanelMode
+{
+    Configuration = 1,
+    Overlay = 2,
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// These values equal the members of the same names in DeviceKind.
+/// </summary>
+internal enum ControllerKind : int {
+	Joystick = 0,
+	Gamepad = 1,
+};

@@ -1,0 +1,61 @@
+internal struct StringPair {
+    public string First;
+    public string Second;
+
+    /// <summary>
+    /// Mirrors StringPair with nint fields in the same First-then-Second order.
+    /// </summary>
+    internal struct NativePair {
+        public nint First;
+        public nint Second;
+    }
+}
+
+internal static class HandleComparers {
+    /// <summary>
+    /// The comparer holds no state, so this single shared instance serves every caller.
+    /// </summary>
+    public static readonly System.Collections.Generic.IEqualityComparer<nint> HandleComparer = new HandleComparers.HandleEqualityComparer();
+
+    internal class HandleEqualityComparer : System.Collections.Generic.EqualityComparer<nint> {
+        public override bool Equals(nint x, nint y) {
+            return x == y;
+        }
+
+        public override int GetHashCode(nint obj) {
+            return obj.GetHashCode();
+        }
+    }
+}
+
+internal class DeviceState {
+    internal int ButtonCount;
+    public mIOEzUQvhXfGfahknuHNgZITXDVHA Category;
+    internal int AxisCount;
+    public int PovCount;
+    public int SliderCount;
+    public int ForceFeedbackCount;
+    public int ProductCode;
+    public int Revision;
+    public int Generation;
+    public int Priority;
+    public int Timestamp;
+
+    /// <summary>
+    /// Fields match DeviceState one-to-one in the same order; a field added to one should be added
+    /// to the other.
+    /// </summary>
+    internal struct DeviceStateData {
+        public int ButtonCount;
+        public mIOEzUQvhXfGfahknuHNgZITXDVHA Category;
+        public int AxisCount;
+        public int PovCount;
+        public int SliderCount;
+        public int ForceFeedbackCount;
+        public int ProductCode;
+        public int Revision;
+        public int Generation;
+        public int Priority;
+        public int Timestamp;
+    }
+}

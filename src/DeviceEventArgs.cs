@@ -1,0 +1,28 @@
+/// <summary>
+/// Carries the data for one connect or disconnect notification.
+/// </summary>
+internal struct DeviceConnectionEventArgs {
+    public bool Connected;
+    public DeviceSource Source;
+    public DeviceDescriptor Details;
+    public DeviceConnectionEventArgs(bool connected, DeviceSource source, DeviceDescriptor details) {
+        Connected = connected;
+        Source = source;
+        Details = details;
+    }
+}
+/// <summary>
+/// Header holds the accelerator key event type taken from the native arguments.
+/// </summary>
+internal struct StateEventArgs {
+    public AcceleratorKeyEventType Header;
+    public bool Connected;
+    public DeviceSource Device;
+    public DeviceDescriptor Details;
+    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, DeviceDescriptor details) {
+        Header = header;
+        Connected = connected;
+        Device = device;
+        Details = details;
+    }
+}

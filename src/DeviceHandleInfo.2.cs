@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// Pairs a device key with its native handle.
+/// </summary>
+internal struct DeviceHandleInfo
+{
+    public DeviceKey Key;
+
+    public IntPtr Handle;
+}

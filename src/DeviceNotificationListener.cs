@@ -1,0 +1,248 @@
+using System;
+using System.Runtime.InteropServices;
+
+internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDeviceManager {
+
+    public event System.Action<System.EventArgs> DeviceArrived;
+    public event System.Action<System.EventArgs> DeviceRemoved;
+    public event System.Action<NativeUWord, DisplayMode> DeviceNotification;
+    private System.Action<System.EventArgs> _deviceRemovePending;
+
+    /// <summary>
+    /// The handle of the hidden window that receives the device notification messages.
+    /// </summary>
+    private IntPtr _hWnd;
+    private HookListener _messageWindow;
+
+    private readonly bool _platformInitialized; // true when running inside the editor
+    /// <summary>
+    /// This window is static, so every listener shares one. A later instance subclasses the
+    /// existing window instead of creating a new one, and disposing any instance in the editor
+    /// branch destroys it for all of them.
+    /// </summary>
+    private static HiddenMessageWindow _nativeWindow; // used to create window and get a handle
+    private HookListener _hiddenMessageWindow; // hook used to listen for focus changes
+    
+    private bool _isDisposed;
+
+    /// <summary>
+    /// Gets the handle of the window that receives the device notification messages.
+    /// </summary>
+    public IntPtr NotificationHandle {
+        get { return _hWnd; }
+    }
+
+    #region Initialize
+
+    public DeviceNotificationListener() {
+        // Whether an editor platform is present decides if the focus hook is installed and which
+        // cleanup branch Dispose takes.
+        _platformInitialized = Rewired.ReInput.editorPlatform != Rewired.Platforms.EditorPlatform.None;
+        try {
+            Internal_Initilize();
+        } catch {
+            // If initialization fails partway, this releases whatever was already created before
+            // the exception is rethrown. Dispose checks each resource for null, so partial state
+            // is fine here.
+            OnDestroy();
+            throw; // rethrow
+        }
+    }
+
+    public void OnDestroy() {
+        Dispose();
+    }
+
+    private void Internal_Initilize() {
+        // Create native window for receiving device events
+        InitializeNativeWindow();
+
+        // Register the window for device notifications
+        RegisterNotifications();
+
+        if(_platformInitialized) {
+            // Create the hook
+            _hiddenMessageWindow = new HookListener();
+
+            // Listen for focus changes
+            _hiddenMessageWindow.InstallHook(new System.Action<NativeWord, NativeUWord, uint, IntPtr>(_OnHookMessage), true);
+        }
+    }
+
+    #endregion
+
+    #region Dispose
+
+    // Public implementation of Dispose pattern callable by consumers. 
+    public void Dispose() {
+        Dispose(true);
+        System.GC.SuppressFinalize(this);
+    }
+
+    ~DeviceNotificationListener() { // Destructor
+        Dispose(false);
+    }
+
+    // Protected implementation of Dispose pattern. 
+    protected void Dispose(bool disposing) {
+        // Both the finalizer and OnDestroy can reach this method, so a second call returns here
+        // without cleaning up again.
+        if(_isDisposed) return;
+
+        if(_platformInitialized) {
+            UnregisterNotifications();
+            // Clean up the hook
+            if(_hiddenMessageWindow != null) _hiddenMessageWindow.Dispose();
+            // Clean up the native window
+            if(_nativeWindow != null) {
+                _nativeWindow.Dispose();
+                _nativeWindow = null;
+            }
+        } else {
+            UnregisterNotifications();
+            if(_messageWindow != null) _messageWindow.Dispose();
+        }
+        _isDisposed = true;
+    }
+    #endregion
+
+    #region Native Window
+
+    private void InitializeNativeWindow() {
+        // Create new native window for receiving device messages
+        // This window doesn't do anything but receive certain windows messages
+        if(_nativeWindow == null) {
+            _nativeWindow = new HiddenMessageWindow("RewiredWDMWindow", true, new HiddenMessageWindow.WindowProc(_MessageHandler));
+            if(_nativeWindow.hWnd == IntPtr.Zero) throw new Exception("Error creating window.");
+        } else {
+            if(_nativeWindow.hWnd == IntPtr.Zero) throw new Exception("Message window has invalid handle.");
+            _nativeWindow.Subclass(new HiddenMessageWindow.WindowProc(_MessageHandler));
+        }
+
+        _hWnd = _nativeWindow.hWnd;
+    }
+    private IntPtr _MessageHandler(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam) {
+        // The handler takes lParam first and wParam second, which is the reverse of the window
+        // procedure's order.
+        _OnWMDeviceChange((NativeWord)lParam, (NativeUWord)wParam, msg, hWnd);
+        // Zero is returned for every message, including the ones that are not handled here.
+        return IntPtr.Zero;
+    }
+    #endregion
+
+    #region Message Handling
+       
+    private void _OnWMDeviceChange(NativeWord lParam, NativeUWord wParam, uint msg, IntPtr hWnd) {
+        if(msg == 0x0219) { // WM_DEVICECHANGE
+
+            int eventType = wParam.ToIntValue(); // get message data
+            // The subclassed window procedure can receive messages addressed to other window
+            // handles. Only messages for the handle stored at initialization raise events.
+            if(hWnd != _hWnd) return;
+
+            // Send event
+            switch(eventType) {
+                case 0x8000: { // DBT_DEVICEARRIVAL
+                    var handler = DeviceArrived;
+                    if(handler != null) handler(null);
+                    break;
+                }
+                // A pending removal goes only to the private delegate, not to any public event.
+                case 0x8003: { // DBT_DEVICEREMOVEPENDING
+                    var handler = _deviceRemovePending;
+                    if(handler != null) handler(null);
+                    break;
+                }
+                case 0x8004: { // DBT_DEVICEREMOVECOMPLETE
+                    var handler = DeviceRemoved;
+                    if(handler != null) handler(null);
+                    break;
+                }
+                default:
+                    // ignore other events
+                    break;
+            }
+        } else if(msg == 0x0008 || msg == 0x0007) { // WM_KILLFOCUS, WM_SETFOCUS
+            var handler = DeviceNotification;
+            // Both focus messages pass their message id through MapToPrimaryKind, so subscribers
+            // can tell a focus loss from a focus gain.
+            if(handler != null) handler(wParam, PathUtility.MapToPrimaryKind(msg));
+        }
+    }
+
+    /// <summary>
+    /// The hook forwards only focus loss. Focus gain arrives through the window handler.
+    /// </summary>
+    private void _OnHookMessage(NativeWord lParam, NativeUWord wParam, uint msg, IntPtr hWnd) {
+        if(msg == 0x0008) { // WM_KILLFOCUS
+            var handler = DeviceNotification;
+            if(handler != null) handler(wParam, PathUtility.MapToPrimaryKind(msg));
+        }
+    }
+    
+    private void RegisterNotifications() {
+        DeviceNotificationNative.RegisterNotifications(_hWnd);
+    }
+    private void UnregisterNotifications() {
+        DeviceNotificationNative.UnregisterNotifications();
+    }
+    #endregion
+
+    #region Native
+
+    /// <summary>
+    /// The notification handle is static, so one registration is shared across all listeners. Each
+    /// new registration overwrites the previous handle.
+    /// </summary>
+    private static class DeviceNotificationNative {
+
+        private static IntPtr _notificationHandle;
+        private static bool _isRegistered;
+
+        [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+        private static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
+
+        [DllImport("user32.dll", EntryPoint = "UnregisterDeviceNotification", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
+        private static extern bool UnregisterDeviceNotification(IntPtr handle);
+
+        public static void RegisterNotifications(IntPtr hWnd) {
+            DeviceBroadcastFilter filter = new DeviceBroadcastFilter();
+            filter.DeviceType = 5; // DBT_DEVTYP_DEVICEINTERFACE
+            filter.Reserved = 0;
+            filter.ClassGuid = _hidInterfaceClassGuid;
+            filter.Flags = 0;
+            // Size must be set from the marshaled layout of the whole struct, including the GUID,
+            // before the struct is copied into native memory.
+            filter.Size = Marshal.SizeOf(filter);
+            IntPtr buffer = Marshal.AllocHGlobal(filter.Size);
+            Marshal.StructureToPtr(filter, buffer, true);
+            // A flags value of 0 tells RegisterDeviceNotification that the recipient is a window
+            // handle, so notifications arrive as WM_DEVICECHANGE messages to hWnd.
+            _notificationHandle = RegisterDeviceNotification(hWnd, buffer, 0); // DEVICE_NOTIFY_WINDOW_HANDLE
+            _isRegistered = true;
+        }
+
+        public static void UnregisterNotifications() {
+            // Returns early when no registration handle was ever obtained.
+            if(_notificationHandle == IntPtr.Zero) return;
+            UnregisterDeviceNotification(_notificationHandle);
+            _isRegistered = false;
+        }
+
+        // HID device interface class
+        private static readonly Guid _hidInterfaceClassGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
+
+        /// <summary>
+        /// The field order must match the native filter header followed by the class GUID, because
+        /// the struct is marshaled as-is.
+        /// </summary>
+        private struct DeviceBroadcastFilter {
+            internal int Size;
+            internal int DeviceType;
+            internal int Reserved;
+            internal Guid ClassGuid;
+            internal short Flags;
+        }
+    }
+    #endregion
+}

@@ -1,0 +1,3 @@
+// Input manager for Windows platform
+
+internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager, IInputStateSink {}

@@ -1,0 +1,4 @@
+internal interface DisposableBase
+{
+    void Reset();
+}

@@ -1,0 +1,7 @@
+internal enum ElementType : byte
+{
+    Button = 0,
+    Axis = 1,
+    Hat = 2,
+    Ball = 3
+}

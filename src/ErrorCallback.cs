@@ -1,0 +1,4 @@
+/// <summary>
+/// Parameterless error notification.
+/// </summary>
+internal delegate void ErrorCallback();

@@ -1,0 +1,9 @@
+/// <summary>
+/// Whether an operation blocks until it completes.
+/// </summary>
+internal enum ExecutionMode : int
+{
+	Synchronous = 0,
+
+	Asynchronous = 1
+}

@@ -1,0 +1,5 @@
+internal enum FileOpenMode
+{
+    NonOverlapped = 0,
+    Overlapped = 1,
+}

@@ -1,0 +1,6 @@
+internal enum FilterMode
+{
+    Default = 0,
+    NoFiltering = 1,
+    CustomFiltering = 2
+}

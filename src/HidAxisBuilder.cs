@@ -1,0 +1,11 @@
+internal abstract class HidAxisBuilder {
+
+    /// <summary>
+    /// Items must all be added before Finish, which fixes them for reading.
+    /// </summary>
+    public abstract void AddAxis(HidItem item);
+
+    // Finish and optimize for reading
+    public abstract void Finish();
+
+}

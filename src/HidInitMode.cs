@@ -1,0 +1,6 @@
+internal enum HidInitMode
+{
+    Unknown = 0,
+    USB = 1,
+    Bluetooth = 2,
+}

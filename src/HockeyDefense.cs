@@ -1,0 +1,5 @@
+/// <summary>
+/// Every code here is Genre plus a small offset, and Genre is 26 × 16777216 (2^24). For example,
+/// AxisMove is 436207616 + 66050. Keep new codes inside this genre's 2^24 block.
+/// </summary>
+internal class HockeyDefense { public const int Genre = 436207616; public const int AxisMove = 436273666; public const int AxisLateral = 436240897; public const int ButtonDevice = 436225278; public const int ButtonMenu = 436208893; public const int ButtonTimeout = 436225032; public const int ButtonLeftLink = 436258020; public const int ButtonSubstitute = 436225033; public const int ButtonZoom = 436225030; public const int ButtonPause = 436225276; public const int ButtonRightLink = 436258028; public const int ButtonBlock = 436208644; public const int ButtonBurst = 436208643; public const int ButtonStrategy = 436225031; public const int ButtonBackLink = 436290792; public const int ButtonFake = 436208645; public const int ButtonSteal = 436208642; public const int ButtonForwardLink = 436290784; public const int ButtonPlayer = 436208641; public const int HatScroll = 436225537; public HockeyDefense() { } }

@@ -1,0 +1,5 @@
+/// <summary>
+/// Genre is 27 × 2^24. AxisMove again sits 66050 above Genre, matching the defense table, so the
+/// two hockey tables should keep the same offsets for shared roles.
+/// </summary>
+internal class HockeyGoalie { public const int Genre = 452984832; public const int AxisMove = 453050882; public const int AxisLateral = 453018113; public const int ButtonBlock = 452985860; public const int ButtonZoom = 453002245; public const int ButtonRightLink = 453035244; public const int ButtonStrategy = 453002246; public const int ButtonLeftLink = 453035236; public const int ButtonSteal = 452985859; public const int ButtonTimeout = 453002247; public const int ButtonPass = 452985857; public const int ButtonDevice = 453002494; public const int ButtonBackLink = 453068008; public const int ButtonPause = 453002492; public const int ButtonForwardLink = 453068000; public const int ButtonPoke = 452985858; public const int ButtonSubstitute = 453002248; public const int ButtonMenu = 452986109; public const int HatScroll = 453002753; public HockeyGoalie() { } }

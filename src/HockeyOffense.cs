@@ -1,0 +1,5 @@
+/// <summary>
+/// Genre is 25 × 2^24. ButtonShoot is Genre + 1025 and AxisMove is Genre + 66050. Menu (Genre +
+/// 1277) and Pause (Genre + 17660) use the same offsets as the other hockey tables.
+/// </summary>
+internal class HockeyOffense { public const int Genre = 419430400; public const int AxisLateral = 419463681; public const int AxisMove = 419496450; public const int ButtonPass = 419431426; public const int ButtonFake = 419431429; public const int ButtonLeftLink = 419480804; public const int ButtonTimeout = 419447816; public const int ButtonForwardLink = 419513568; public const int ButtonStrategy = 419447815; public const int ButtonMenu = 419431677; public const int ButtonSpecial = 419431428; public const int ButtonBackLink = 419513576; public const int ButtonShoot = 419431425; public const int ButtonZoom = 419447814; public const int ButtonSubstitute = 419447817; public const int ButtonRightLink = 419480812; public const int ButtonPause = 419448060; public const int ButtonDevice = 419448062; public const int ButtonBurst = 419431427; public const int HatScroll = 419448321; public HockeyOffense() { } }

@@ -1,0 +1,7 @@
+/// <summary>
+/// Setter only; implementers receive the value but expose no way to read it back.
+/// </summary>
+internal interface IAutoCenterTarget {
+
+    bool AutoCenter { set; }
+}

@@ -1,0 +1,4 @@
+internal interface IDevice : IDeviceIdentity, IDeviceTracked
+{
+    int DeviceId { get; }
+}

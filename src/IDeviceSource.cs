@@ -1,0 +1,7 @@
+internal interface IDeviceSource
+{
+	bool IsAvailable
+	{
+		get;
+	}
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Frees the resources the implementer holds.
+/// </summary>
+internal interface IReleasable {
+	void Release();
+}

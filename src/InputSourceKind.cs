@@ -1,0 +1,10 @@
+/// <summary>
+/// Joystick is zero and therefore the default kind.
+/// </summary>
+internal enum InputSourceKind
+{
+	Joystick,
+	Gamepad,
+	Mouse,
+	Keyboard
+}

@@ -1,0 +1,8 @@
+internal struct JoystickState
+{
+    public int Packet;
+    public int Flags;
+    public int Timestamp;
+    public ButtonBlock Buttons;
+    public InputEventModifier Povs;
+}

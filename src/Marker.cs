@@ -1,0 +1,4 @@
+internal enum Marker
+{
+	Value0 = 0
+}

@@ -1,0 +1,5 @@
+/// <summary>
+/// Genre is 28 × 2^24. ButtonJump is Genre + 1025. The Left/Right and Faster/Slower link pairs each
+/// differ by 8, for example LeftLink 469812452 and RightLink 469812460.
+/// </summary>
+internal class MountainBiking { public const int Genre = 469762048; public const int AxisPedal = 469828098; public const int AxisBrake = 470041091; public const int AxisTurn = 469795329; public const int ButtonSpecial1 = 469763075; public const int ButtonBrakeLink = 470041832; public const int ButtonPause = 469779708; public const int ButtonRightLink = 469812460; public const int ButtonSlowerLink = 469845224; public const int ButtonMenu = 469763325; public const int ButtonCamera = 469763074; public const int ButtonSpecial2 = 469763077; public const int ButtonZoom = 469779462; public const int ButtonJump = 469763073; public const int ButtonSelect = 469763076; public const int ButtonDevice = 469779710; public const int ButtonLeftLink = 469812452; public const int ButtonFasterLink = 469845216; public const int HatScroll = 469779969; public MountainBiking() { } }

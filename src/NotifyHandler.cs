@@ -1,0 +1,4 @@
+/// <summary>
+/// Parameterless callback used for simple notifications.
+/// </summary>
+internal delegate void NotifyHandler();

@@ -1,0 +1,8 @@
+internal enum Phase
+{
+	Value0 = 0,
+	Value1 = 1,
+	Value2 = 2,
+	Value3 = 3,
+	Value4 = 4
+}

@@ -1,0 +1,5 @@
+internal struct PointOffset
+{
+    public int XOffset;
+    public int YOffset;
+}

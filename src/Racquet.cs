@@ -1,0 +1,5 @@
+/// <summary>
+/// Genre is 32 × 2^24. ButtonSwing, Backswing, Smash, Special and Select run consecutively from
+/// Genre + 1025. Left/Right and Forward/Back links differ by 8.
+/// </summary>
+internal class Racquet { public const int Genre = 536870912; public const int AxisLateral = 536904193; public const int AxisMove = 536936962; public const int ButtonPause = 536888572; public const int ButtonMenu = 536872189; public const int ButtonRightLink = 536921324; public const int ButtonBackLink = 536954088; public const int ButtonSubstitute = 536888327; public const int ButtonLeftLink = 536921316; public const int ButtonSelect = 536871941; public const int ButtonDevice = 536888574; public const int ButtonTimeout = 536888326; public const int ButtonSmash = 536871939; public const int ButtonForwardLink = 536954080; public const int ButtonBackswing = 536871938; public const int ButtonSwing = 536871937; public const int ButtonSpecial = 536871940; public const int HatGlance = 536888833; public Racquet() { } }

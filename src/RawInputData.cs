@@ -1,0 +1,5 @@
+internal struct RawInputData
+{
+    public RawInputDescriptor Device;
+    public RawInputUnion Data;
+}

@@ -1,0 +1,29 @@
+using System;
+
+internal class RawInputEvent : InputEvent {
+    public HidDevice Device;
+    public uint Usage;
+    public IntPtr Handle;
+    public uint Size;
+    public AxisCalibration Element;
+    public int ValueMin;
+    public int ValueMax;
+    public int ValueIndex;
+    /// <summary>
+    /// Copies the snapshot and stamps it with the current Rewired real time and a fresh event id,
+    /// so each call creates a new event.
+    /// </summary>
+    public void CopyFrom ( ref RawInputSnapshot i )
+    {
+      Device = i.skudOYvgZGpcyRiwiFmwZfCxzHL;
+      Usage = i.pfFeWIfcEbeneMcNDwGMVueNireV;
+      Handle = i.eYRVgbbxiDUtTgNrQYvJWfyAmuI;
+      Size = i.BZoDZEwiJUPqmVCElbrUOokoURb;
+      Element = i.vtgZGlifXJowCLmMHIcgZAzmmhG;
+      ValueMin = i.AQEpGiGZcMRxhvdLtGHbHYkmMmYK;
+      ValueMax = i.GPubNIvMpgwXPGPYBUsNEIsQCvUC;
+      ValueIndex = i.unqkGTGRPGoOkXRyDRGUVLdOhqz;
+      Timestamp = Rewired.ReInput.realTime;
+      AssignEventId();
+    }
+}

@@ -1,0 +1,1 @@
+internal delegate void RefValueHandler<T>(object obj, ref T value);

@@ -1,0 +1,6 @@
+internal struct ResourcePair
+{
+	public NativeMessage Primary;
+
+	public RawInputUnion Secondary;
+}

@@ -1,0 +1,5 @@
+internal enum ScopeKind
+{
+    Local = 0,
+    System = 1,
+}

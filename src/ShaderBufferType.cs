@@ -1,0 +1,7 @@
+internal enum ShaderBufferType
+{
+    ConstantBuffer,
+    TextureBuffer,
+    InterfacePointers,
+    ResourceBindInformation,
+}

@@ -1,0 +1,5 @@
+internal enum ShareMode
+{
+    Shared,
+    Exclusive,
+}

@@ -1,0 +1,11 @@
+internal enum Stage
+{
+	Value1 = 1,
+	Value2 = 2,
+	Value3 = 3,
+	Value4 = 4,
+	Value5 = 5,
+	Value6 = 6,
+	Value7 = 7,
+	Value8 = 8
+}

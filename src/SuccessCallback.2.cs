@@ -1,0 +1,4 @@
+/// <summary>
+/// Reports whether an asynchronous operation succeeded.
+/// </summary>
+internal delegate void SuccessCallback(bool success);

@@ -1,0 +1,5 @@
+internal enum ToggleState
+{
+	Value0 = 0,
+	Value1 = 1
+}

@@ -1,0 +1,6 @@
+internal struct TripleComponent
+{
+    public int ComponentX;
+    public int ComponentY;
+    public int ComponentZ;
+}
