@@ -1,0 +1,21 @@
+// The host's part: starts the plug-in, runs update frames and prints what the host receives.
+using System;
+
+internal static class Program {
+
+    static int Main(string[] args) {
+        if (args.Length < 1) {
+            Console.Error.WriteLine("usage: Example <device-file> [frames]");
+            return 2;
+        }
+        int frames = args.Length > 1 ? int.Parse(args[1]) : 10;
+        StandIn.DeviceFile.Load(args[0]);
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            for (int frame = 1; frame <= frames; frame++) {
+                StandIn.DeviceFile.SetFrame(frame);
+                Console.WriteLine("== frame " + frame);
+            }
+        }
+        return 0;
+    }
+}

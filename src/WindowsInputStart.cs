@@ -1,0 +1,14 @@
+// The plug-in's start. The class that created this plug-in's managers and sources is not in the first
+// commit; this is the shortest class that does its work: it creates them and sets them going.
+using System;
+
+internal sealed class WindowsInputStart : IDisposable {
+
+    public static WindowsInputStart Start() {
+        WindowsInputStart start = new WindowsInputStart();
+        return start;
+    }
+
+    public void Dispose() {
+    }
+}

@@ -1,0 +1,132 @@
+// Stand-in for the devices: reads the plain-text device file (format in README.md) and keeps the frame
+// clock. The host stand-in advances the frame; the native stand-in (stubs/native) reads the same file.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace StandIn {
+
+    public sealed class DeviceLine {
+        public int Frame;
+        public string Verb;
+        public string Id;
+        public readonly List<string> Args = new List<string>();
+        public readonly Dictionary<string, string> Values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public string Get(string key, string fallback = null) {
+            string v;
+            return Values.TryGetValue(key, out v) ? v : fallback;
+        }
+
+        public long GetInt(string key, long fallback = 0) {
+            string v = Get(key);
+            return v == null ? fallback : DeviceFile.ParseInt(v);
+        }
+
+        public override string ToString() { return Frame + " " + Verb + " " + Id; }
+    }
+
+    public static class DeviceFile {
+        static readonly List<DeviceLine> lines = new List<DeviceLine>();
+        static int frame;
+
+        public static IReadOnlyList<DeviceLine> Lines { get { return lines; } }
+        public static int Frame { get { return frame; } }
+
+        [DllImport("standin")] static extern void StandIn_Load(string path);
+        [DllImport("standin")] static extern void StandIn_SetFrame(int frame);
+
+        public static event Action<int> FrameStarted;
+
+        // loads the file for both stand-ins and sets the clock to frame 0
+        public static void Load(string path) {
+            lines.Clear();
+            foreach (string raw in File.ReadAllLines(path)) {
+                DeviceLine line = Parse(raw);
+                if (line != null) lines.Add(line);
+            }
+            StandIn_Load(Path.GetFullPath(path));
+            SetFrame(0);
+        }
+
+        public static void SetFrame(int value) {
+            frame = value;
+            StandIn_SetFrame(value);
+            if (FrameStarted != null) FrameStarted(value);
+        }
+
+        public static void NextFrame() { SetFrame(frame + 1); }
+
+        internal static DeviceLine Parse(string raw) {
+            List<string> tokens = Tokenize(raw);
+            int f;
+            if (tokens.Count < 3 || !int.TryParse(tokens[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out f)) return null;
+            DeviceLine line = new DeviceLine { Frame = f, Verb = tokens[1], Id = tokens[2] };
+            for (int i = 3; i < tokens.Count; i++) {
+                int eq = tokens[i].IndexOf('=');
+                if (eq < 0) line.Args.Add(tokens[i]);
+                else line.Values[tokens[i].Substring(0, eq)] = tokens[i].Substring(eq + 1);
+            }
+            return line;
+        }
+
+        static List<string> Tokenize(string raw) {
+            List<string> tokens = new List<string>();
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in raw) {
+                if (c == '"') { quoted = !quoted; any = true; continue; }
+                if (!quoted && c == '#') break;
+                if (!quoted && char.IsWhiteSpace(c)) {
+                    if (any) tokens.Add(sb.ToString());
+                    sb.Clear(); any = false;
+                    continue;
+                }
+                sb.Append(c); any = true;
+            }
+            if (any) tokens.Add(sb.ToString());
+            return tokens;
+        }
+
+        public static long ParseInt(string v) {
+            bool neg = v.StartsWith("-");
+            string s = neg ? v.Substring(1) : v;
+            long n = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                ? long.Parse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+                : long.Parse(s, CultureInfo.InvariantCulture);
+            return neg ? -n : n;
+        }
+
+        // the device lines that have arrived and not been removed by the current frame, in file order
+        public static List<DeviceLine> Devices(string type = null) {
+            List<DeviceLine> present = new List<DeviceLine>();
+            foreach (DeviceLine l in lines) {
+                if (l.Frame > frame) continue;
+                if (l.Verb == "device") {
+                    present.RemoveAll(d => d.Id == l.Id);
+                    if (type == null || (l.Args.Count > 0 && l.Args[0] == type)) present.Add(l);
+                } else if (l.Verb == "remove") present.RemoveAll(d => d.Id == l.Id);
+            }
+            return present;
+        }
+
+        // the newest line of verb for id at or before the current frame
+        public static DeviceLine Latest(string verb, string id) {
+            DeviceLine found = null;
+            foreach (DeviceLine l in lines) if (l.Frame <= frame && l.Verb == verb && l.Id == id) found = l;
+            return found;
+        }
+
+        // the lines of verb (for id, or any id when null) at exactly the current frame
+        public static List<DeviceLine> AtFrame(string verb, string id = null) {
+            return lines.FindAll(l => l.Frame == frame && l.Verb == verb && (id == null || l.Id == id));
+        }
+
+        // counter that grows each time a device arrives or leaves, up to the current frame
+        public static int DeviceChanges {
+            get { return lines.FindAll(l => l.Frame <= frame && (l.Verb == "device" || l.Verb == "remove")).Count; }
+        }
+    }
+}
