@@ -11,9 +11,31 @@ internal static class Program {
         int frames = args.Length > 1 ? int.Parse(args[1]) : 10;
         StandIn.DeviceFile.Load(args[0]);
         using (WindowsInputStart start = WindowsInputStart.Start()) {
+
+            // part: directinput (before the frames)
+
+            // part: rawinput (before the frames)
+
+            // part: hid (before the frames)
+
+            // part: notify (before the frames)
+
+            // part: wgi (before the frames)
+
             for (int frame = 1; frame <= frames; frame++) {
                 StandIn.DeviceFile.SetFrame(frame);
                 Console.WriteLine("== frame " + frame);
+
+                // part: directinput (each frame)
+
+                // part: rawinput (each frame)
+
+                // part: hid (each frame)
+
+                // part: notify (each frame)
+
+                // part: wgi (each frame)
+
             }
         }
         return 0;

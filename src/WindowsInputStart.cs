@@ -4,11 +4,44 @@ using System;
 
 internal sealed class WindowsInputStart : IDisposable {
 
+    // part: directinput
+
+    // part: rawinput
+
+    // part: hid
+
+    // part: notify
+
+    // part: wgi
+
+
     public static WindowsInputStart Start() {
         WindowsInputStart start = new WindowsInputStart();
+
+        // part: directinput
+
+        // part: rawinput
+
+        // part: hid
+
+        // part: notify
+
+        // part: wgi
+
         return start;
     }
 
     public void Dispose() {
+
+        // part: directinput
+
+        // part: rawinput
+
+        // part: hid
+
+        // part: notify
+
+        // part: wgi
+
     }
 }
