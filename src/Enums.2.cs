@@ -1,13 +1,5 @@
 using System;
 
-internal enum TaskState : int
-{
-    Idle = 0,
-    Working = 1,
-    Success = 2,
-    Fail = 3,
-}
-
 /// <summary>
 /// Bit flags; the values may be combined.
 /// </summary>
@@ -17,18 +9,6 @@ internal enum ParseOptions : int
     None = 0,
     IncludeNonStandard = 1,
     ModidyIfNeeded = 16,
-}
-
-internal enum MinimumPrecision : int
-{
-    MinimumPrecisionDefault = 0,
-    MinimumPrecisionFloat16 = 1,
-    MinimumPrecisionFloat28 = 2,
-    MinimumPrecisionReserved = 3,
-    MinimumPrecisionSInt16 = 4,
-    MinimumPrecisionUInt16 = 5,
-    MinimumPrecisionAny16 = 240,
-    MinimumPrecisionAny10 = 241,
 }
 
 /// <summary>
@@ -93,12 +73,6 @@ internal enum ResourceDimension : int
     ExtendedBuffer = 11,
 }
 
-internal enum ExecutionMode : int
-{
-    Synchronous = 0,
-    Asynchronous = 1,
-}
-
 internal enum ConfigurationScope : int
 {
     Configuration = 1,
@@ -111,57 +85,10 @@ internal enum WindowOverlapMode : int
     Overlapped = 1,
 }
 
-/// <summary>
-/// The ButtonN names reuse the same bits as Left, Right and Middle, so Button1Down equals
-/// LeftButtonDown. Down and Up flags for one button can both be set in one value.
-/// </summary>
-[Flags]
-internal enum MouseButtonFlags : int
-{
-    LeftButtonDown = 1,
-    LeftButtonUp = 2,
-    RightButtonDown = 4,
-    RightButtonUp = 8,
-    MiddleButtonDown = 16,
-    MiddleButtonUp = 32,
-    Button1Down = 1,
-    Button1Up = 2,
-    Button2Down = 4,
-    Button2Up = 8,
-    Button3Down = 16,
-    Button3Up = 32,
-    Button4Down = 64,
-    Button4Up = 128,
-    Button5Down = 256,
-    Button5Up = 512,
-    /// <summary>
-    /// May be set together with the button flags.
-    /// </summary>
-    MouseWheel = 1024,
-    None = 0,
-}
-
 internal enum LocationScope : int
 {
     Local = 0,
     System = 1,
-}
-
-[Flags]
-internal enum DownloadFlags : int
-{
-    Solo = 1,
-    /// <summary>
-    /// The sign bit of the int, so the value is negative.
-    /// </summary>
-    NoDownload = -2147483648,
-    None = 0,
-}
-
-internal enum ShareMode : int
-{
-    Shared = 0,
-    Exclusive = 1,
 }
 
 /// <summary>
@@ -199,27 +126,6 @@ internal enum ConnectionType : int
     Unknown = 0,
     USB = 1,
     Bluetooth = 2,
-}
-
-[Flags]
-internal enum AcquireFlags : int
-{
-    /// <summary>
-    /// Exclusive and NonExclusive, and Foreground and Background, are separate bits, so a caller
-    /// has to set exactly one of each pair.
-    /// </summary>
-    Exclusive = 1,
-    NonExclusive = 2,
-    Foreground = 4,
-    Background = 8,
-    NoWinKey = 16,
-}
-
-internal enum FilterMode : int
-{
-    Default = 0,
-    NoFiltering = 1,
-    CustomFiltering = 2,
 }
 
 /// <summary>

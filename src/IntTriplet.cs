@@ -10,19 +10,3 @@ internal struct IntTriplet
 	public int Second;
 	public int Third;
 }
-
-internal enum SwitchState
-{
-	Off = 0,
-	On = 1
-}
-
-internal struct InputEventData
-{
-	public nint Handle;
-	public uint Flags;
-	public nint Context;
-	public nint Extra;
-	public uint Timestamp;
-	public Rewired.Libraries.SharpDX.Point Position;
-}

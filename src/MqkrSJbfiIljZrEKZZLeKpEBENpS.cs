@@ -35,15 +35,6 @@ internal enum Capabilities : int {
 	Bit18 = 262144,
 }
 
-/// <summary>
-/// Pack = 2 matches the ushort alignment, keeping the record at four bytes with no padding.
-/// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 2)]
-internal struct VersionPair {
-	public ushort Major;
-	public ushort Minor;
-}
-
 internal enum StatusCodes : int {
 	/// <summary>
 	/// Names give each value in hexadecimal, for example 0x9100 = 37120.

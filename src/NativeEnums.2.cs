@@ -1,13 +1,5 @@
 using System;
 
-#pragma warning disable 1591
-
-internal enum ConnectionMode : int
-{
-    Primary = 1,
-    Secondary = 2,
-}
-
 internal enum RunState : int
 {
     Unset = 0,
@@ -15,22 +7,6 @@ internal enum RunState : int
     Running = 2,
     Paused = 3,
     Stopped = 4,
-}
-
-/// <summary>
-/// Values are single bits, except ComboFlagA (256|512) and MaskAll (256|512|1024|2048).
-/// </summary>
-internal enum ExtendedFlags : int
-{
-    LowestFlag = 1,
-    SecondFlag = 2,
-    HighFlag = 32768,
-    ByteFlagA = 256,
-    ByteFlagB = 512,
-    ComboFlagA = 768,
-    WideFlagA = 1024,
-    MaskAll = 3840,
-    TopFlag = 65536,
 }
 
 internal enum InputDeviceKind : byte
@@ -51,19 +27,6 @@ internal enum HookState : int
 {
     Disabled = 0,
     Enabled = 1,
-}
-
-/// <summary>
-/// Combined is Plain | Shifted, so testing for it needs both bits set.
-/// </summary>
-[Flags]
-internal enum ModifierFlags : int
-{
-    None = 0,
-    Combined = 768,
-    Wide = 1024,
-    Plain = 256,
-    Shifted = 512,
 }
 
 /// <summary>

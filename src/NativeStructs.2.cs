@@ -1,8 +1,3 @@
-//Raw Input
-
-internal unsafe delegate void RawInputCallback(NativeRawKeyboardData* rawInput);
-
-internal delegate void CompletionCallback(bool success);
 
 internal delegate void ActionCallback();
 

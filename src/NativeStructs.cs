@@ -16,17 +16,3 @@ internal struct NativeBufferInfo {
     public uint Offset;
     public nint Context;
 }
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-internal struct NativeDeviceInfo {
-    public NativeDeviceHandle Device;
-    public int ReportCount;
-    public int ReportSize;
-    public int Flags;
-}
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-internal struct NativeInputEvent {
-    public int EventKind;
-    public int Sequence;
-    public int Value;
-    public nint Data;
-}

@@ -31,12 +31,6 @@ internal enum CooperativeFlags : int {
 	FlagBit16 = 65536,
 }
 
-internal enum AxisMode : int {
-	None = 0,
-	Relative = 1,
-	Absolute = 2,
-}
-
 internal enum SourceKind2 : int {
 	Default = 0,
 	Primary = 1,

@@ -13,8 +13,6 @@ internal enum AccessFlags2 : int {
 	None = 0,
 }
 
-internal delegate TResult ValueTransform<in T1, out TResult>(T1 arg);
-
 internal struct ReadWriteFlags {
 	public bool IsReadable;
 	public bool IsWritable;

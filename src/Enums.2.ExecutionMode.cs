@@ -1,0 +1,8 @@
+using System;
+
+
+internal enum ExecutionMode : int
+{
+    Synchronous = 0,
+    Asynchronous = 1,
+}

@@ -1,0 +1,8 @@
+using System;
+
+
+internal enum ShareMode : int
+{
+    Shared = 0,
+    Exclusive = 1,
+}

@@ -1,0 +1,10 @@
+using System;
+
+
+[Flags]
+internal enum OptionFlags : int
+{
+    Verbose = 1,
+    Quiet = 2,
+    Strict = 4,
+}

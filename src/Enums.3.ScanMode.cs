@@ -1,0 +1,9 @@
+using System;
+
+
+internal enum ScanMode : int
+{
+    Off = 0,
+    On = 1,
+    Auto = 2,
+}

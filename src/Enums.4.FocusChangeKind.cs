@@ -1,0 +1,9 @@
+using System;
+
+
+internal enum FocusChangeKind
+{
+    None = 0,
+    LostFocus = 1,
+    GainedFocus = 2
+}

@@ -1,0 +1,2 @@
+
+internal delegate void CompletionCallback(bool success);

@@ -1,0 +1,3 @@
+//Raw Input
+
+internal unsafe delegate void RawInputCallback(NativeRawKeyboardData* rawInput);

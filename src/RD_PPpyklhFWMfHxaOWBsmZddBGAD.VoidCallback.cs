@@ -1,0 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
+
+
+internal delegate void VoidCallback();

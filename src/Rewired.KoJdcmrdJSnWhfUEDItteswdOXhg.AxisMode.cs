@@ -1,0 +1,6 @@
+
+internal enum AxisMode : int {
+	None = 0,
+	Relative = 1,
+	Absolute = 2,
+}

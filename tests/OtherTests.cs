@@ -1,0 +1,27 @@
+using System.IO;
+using Xunit;
+
+public class OtherTests
+{
+    static string Data(string name) { return Path.Combine(System.AppContext.BaseDirectory, "data", name); }
+
+    [Fact]
+    public void XInputSetStateReachesThePadInItsSlotWhileItIsConnected()
+    {
+        StandIn.DeviceFile.Load(Data("other-xinput.txt"));
+        ProcessPhase saved = XInputOverrides.DllVersion;
+        try {
+            XInputOverrides.DllVersion = ProcessPhase.Dll1_4;
+            VersionPair vibration = new VersionPair { Major = 30000, Minor = 12000 };
+            Assert.Equal(0, XInputNative.SetState(0, vibration));
+            Assert.Equal(1167, XInputNative.SetState(1, vibration)); // ERROR_DEVICE_NOT_CONNECTED
+            StandIn.DeviceFile.SetFrame(3);
+            Assert.Equal(1167, XInputNative.SetState(0, vibration));
+            // no library selected: nothing is called and 0 comes back
+            XInputOverrides.DllVersion = ProcessPhase.None;
+            Assert.Equal(0, XInputNative.SetState(1, vibration));
+        } finally {
+            XInputOverrides.DllVersion = saved;
+        }
+    }
+}
