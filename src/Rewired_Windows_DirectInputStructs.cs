@@ -120,16 +120,6 @@ internal struct DisplayModeInfo
 
 	public int Sixth;
 }
-internal struct NativeQueryResult
-{
-	/// <summary>
-	/// When marshalled, each bool defaults to a four-byte Win32 BOOL, making this eight bytes
-	/// natively.
-	/// </summary>
-	public bool IsPressed;
-
-	public bool IsHeld;
-}
 internal struct DefaultObject
 {
 	public int Slot;
