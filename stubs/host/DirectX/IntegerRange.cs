@@ -1,0 +1,8 @@
+// Stand-in for the DirectX wrapper's integer range (Rewired.Libraries.SharpDX.DirectInput.IntegerRange).
+namespace Rewired.Libraries.SharpDX.DirectInput {
+    public struct IntegerRange {
+        public int Minimum;
+        public int Maximum;
+        public IntegerRange(int minimum, int maximum) { Minimum = minimum; Maximum = maximum; }
+    }
+}

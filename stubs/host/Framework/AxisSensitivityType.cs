@@ -1,0 +1,7 @@
+// Stand-in for the framework core's axis sensitivity kind (Rewired.AxisSensitivityType).
+namespace Rewired {
+    public enum AxisSensitivityType {
+        Multiplier = 0,
+        Power = 1,
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the framework core's disconnect notice (Rewired.ControllerDisconnectedEventArgs): a data holder.
+namespace Rewired {
+    public class ControllerDisconnectedEventArgs {
+        public readonly int joystickId;
+        public ControllerDisconnectedEventArgs(int joystickId) { this.joystickId = joystickId; }
+    }
+}

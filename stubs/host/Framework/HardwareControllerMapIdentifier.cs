@@ -1,0 +1,6 @@
+// Stand-in for the framework core's hardware map key (Rewired.HardwareControllerMapIdentifier): a data holder.
+namespace Rewired {
+    public struct HardwareControllerMapIdentifier {
+        public System.Guid guid;
+    }
+}

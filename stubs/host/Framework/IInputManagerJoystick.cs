@@ -1,0 +1,7 @@
+// Stand-in for the framework core's interface of a joystick a platform manager keeps (Rewired.Interfaces.IInputManagerJoystick).
+namespace Rewired.Interfaces {
+    public interface IInputManagerJoystick {
+        int rewiredId { get; set; }
+        int inputManagerId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the framework core's platform of a hardware map (Rewired.InputPlatform).
+namespace Rewired {
+    public enum InputPlatform {
+        Unknown = 0,
+        RawInput = 1,
+        DirectInput = 2,
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for the framework core's base of a platform input manager (Rewired.PlatformInputManager): the
+// members the host calls on a manager, and the delegates through which a manager reports devices to the
+// host. The host (example, tests) adds its handlers to the delegates.
+using System;
+
+namespace Rewired {
+    public abstract class PlatformInputManager {
+        public Action<BridgedController> _DeviceConnectedEvent;
+        public Action<ControllerDisconnectedEventArgs> _DeviceDisconnectedEvent;
+        public Action<UpdateControllerInfoEventArgs> _UpdateControllerInfoEvent;
+        public Action _SystemDeviceConnectedEvent;
+        public Action _SystemDeviceDisconnectedEvent;
+
+        public abstract int deviceCount { get; }
+        public abstract PlatformInputManager primaryInputManager { get; }
+        public abstract Rewired.Interfaces.IInputSource inputSource { get; }
+        public abstract InputSource inputSourceType { get; }
+        public abstract void Initialize();
+        public abstract void Update(UpdateLoopType updateLoop);
+        public abstract void OnDestroy();
+        public abstract Action<int, ControllerDataUpdater> GetInputDataUpdateDelegate();
+        public abstract void UpdateControllerData(int inputManagerId, ControllerDataUpdater data);
+        public abstract void SystemDeviceConnected();
+        public abstract void SystemDeviceDisconnected();
+        public abstract void SetUnityJoystickId(int joystickId, int unityJoystickId);
+        public abstract Rewired.Interfaces.IUnifiedMouseSource GetUnifiedMouseSource();
+        public abstract Rewired.Interfaces.IUnifiedKeyboardSource GetUnifiedKeyboardSource();
+    }
+}

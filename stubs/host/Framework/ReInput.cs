@@ -1,0 +1,24 @@
+// Stand-in for the framework core's static entry point (Rewired.ReInput): the settings, clock and events the
+// plug-in reads. The host (example, tests) sets the fields and raises the events. Time follows the device
+// file's frame clock (60 frames a second).
+namespace Rewired {
+    public static class ReInput {
+        public static Rewired.Platforms.EditorPlatform editorPlatform;
+        public static Rewired.Data.ConfigVars configVars = new Rewired.Data.ConfigVars();
+        public static Rewired.Data.ConfigVars configuration = configVars;
+        public static Rewired.Platforms.Platform currentPlatform = Rewired.Platforms.Platform.Windows;
+        // the update loop the host is running now
+        public static UpdateLoopType currentUpdateLoop = UpdateLoopType.Update;
+
+        public static uint absFrame { get { return (uint)StandIn.DeviceFile.Frame; } }
+        public static float realTime { get { return StandIn.DeviceFile.Frame / 60f; } }
+
+        public static event System.Action<UpdateLoopType> UpdateStartedEvent;
+
+        // the host calls this at the start of each update loop
+        public static void RaiseUpdateStarted(UpdateLoopType updateLoop) {
+            currentUpdateLoop = updateLoop;
+            if (UpdateStartedEvent != null) UpdateStartedEvent(updateLoop);
+        }
+    }
+}
