@@ -19,6 +19,7 @@ internal static class Program {
             // part: hid (before the frames)
 
             // part: notify (before the frames)
+            NotifyOutput.Listen(start.deviceNotificationListener);
 
             // part: wgi (before the frames)
 

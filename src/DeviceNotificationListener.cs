@@ -6,7 +6,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     public event System.Action<System.EventArgs> DeviceArrived;
     public event System.Action<System.EventArgs> DeviceRemoved;
     public event System.Action<NativeUWord, DisplayMode> DeviceNotification;
-    private System.Action<System.EventArgs> _deviceRemovePending;
+    public event System.Action<System.EventArgs> DeviceDisconnectPendingEvent;
 
     /// <summary>
     /// The handle of the hidden window that receives the device notification messages.
@@ -20,7 +20,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     /// existing window instead of creating a new one, and disposing any instance in the editor
     /// branch destroys it for all of them.
     /// </summary>
-    private static HiddenMessageWindow _nativeWindow; // used to create window and get a handle
+    private static MessageWindow _nativeWindow; // used to create window and get a handle
     private HookListener _hiddenMessageWindow; // hook used to listen for focus changes
     
     private bool _isDisposed;
@@ -112,14 +112,14 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         // Create new native window for receiving device messages
         // This window doesn't do anything but receive certain windows messages
         if(_nativeWindow == null) {
-            _nativeWindow = new HiddenMessageWindow("RewiredWDMWindow", true, new HiddenMessageWindow.WindowProc(_MessageHandler));
-            if(_nativeWindow.hWnd == IntPtr.Zero) throw new Exception("Error creating window.");
+            _nativeWindow = new MessageWindow("RewiredWDMWindow", true, new MessageWindow.WindowProcDelegate(_MessageHandler));
+            if(_nativeWindow.Handle == IntPtr.Zero) throw new Exception("Error creating window.");
         } else {
-            if(_nativeWindow.hWnd == IntPtr.Zero) throw new Exception("Message window has invalid handle.");
-            _nativeWindow.Subclass(new HiddenMessageWindow.WindowProc(_MessageHandler));
+            if(_nativeWindow.Handle == IntPtr.Zero) throw new Exception("Message window has invalid handle.");
+            _nativeWindow.SetCustomWndProc(new MessageWindow.WindowProcDelegate(_MessageHandler));
         }
 
-        _hWnd = _nativeWindow.hWnd;
+        _hWnd = _nativeWindow.Handle;
     }
     private IntPtr _MessageHandler(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam) {
         // The handler takes lParam first and wParam second, which is the reverse of the window
@@ -147,9 +147,8 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
                     if(handler != null) handler(null);
                     break;
                 }
-                // A pending removal goes only to the private delegate, not to any public event.
                 case 0x8003: { // DBT_DEVICEREMOVEPENDING
-                    var handler = _deviceRemovePending;
+                    var handler = DeviceDisconnectPendingEvent;
                     if(handler != null) handler(null);
                     break;
                 }

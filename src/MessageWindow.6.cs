@@ -125,7 +125,7 @@ class MessageWindow : IDisposable {
 
     private IntPtr CreateMessageOnlyWindow(string className, IntPtr instanceId) {
         // HWND_MESSAGE as parent makes the window message-only: never visible and not enumerated.
-        return CreateWindowEx(0u, className, string.Empty, 0u, 0, 0, 0, 0, KeyboardLayouts.HWND_MESSAGE, IntPtr.Zero, IntPtr.Zero, instanceId);
+        return CreateWindowEx(0u, className, string.Empty, 0u, 0, 0, 0, 0, WndProcHolder.HWND_MESSAGE, IntPtr.Zero, IntPtr.Zero, instanceId);
     }
 
     [MonoPInvokeCallback(typeof(WindowProcDelegate))]
@@ -145,7 +145,7 @@ class MessageWindow : IDisposable {
                 // it is not read here.
                 customUserData = (lParam == IntPtr.Zero) ? IntPtr.Zero : ((CreateStructInfo*)lParam.ToPointer())->lpCreateParams;
             } else {
-                IntPtr data = NativeKeyboard.GetWindowLongPtr(hWnd, GWL_USERDATA);
+                IntPtr data = UserWindowApi.GetWindowLong(hWnd, GWL_USERDATA);
                 // The id was widened to a pointer from a uint, so truncating back to 32 bits
                 // recovers it.
                 index = (uint)data.ToInt32();
@@ -158,7 +158,7 @@ class MessageWindow : IDisposable {
             if(customUserData != IntPtr.Zero) {
                 // Store the id before DefWindowProc runs so every later message for this window
                 // can find its owner.
-                NativeKeyboard.SetWindowLongPtr(hWnd, GWL_USERDATA, customUserData);
+                UserWindowApi.SetWindowLong(hWnd, GWL_USERDATA, customUserData);
             }
         }
 

@@ -46,19 +46,19 @@ internal static class UserWindowApi
 	public static extern int GetSystemMetrics(int index);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
-	public static extern bool GetCursorPos(out qrZkYJLAuSgvHWmAoGOnjEqKEQIB point);
+	public static extern bool GetCursorPos(out IntPoint point);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
 	public static extern IntPtr OpenInputDesktop(uint flags, bool inherit, uint desiredAccess);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
-	public static extern bool ClientToScreen(IntPtr hWnd, out qrZkYJLAuSgvHWmAoGOnjEqKEQIB point);
+	public static extern bool ClientToScreen(IntPtr hWnd, out IntPoint point);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
-	public static extern bool GetClientRect(IntPtr hWnd, out XrIkonBWSWSNTizovPOvVMvfdUd rect);
+	public static extern bool GetClientRect(IntPtr hWnd, out PackedRect rect);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
-	public static extern bool GetWindowRect(IntPtr hWnd, out XrIkonBWSWSNTizovPOvVMvfdUd rect);
+	public static extern bool GetWindowRect(IntPtr hWnd, out PackedRect rect);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
 	public static extern uint MapVirtualKeyW(uint code, uint mapType);

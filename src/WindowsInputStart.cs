@@ -11,6 +11,7 @@ internal sealed class WindowsInputStart : IDisposable {
     // part: hid
 
     // part: notify
+    internal DeviceNotificationListener deviceNotificationListener;
 
     // part: wgi
 
@@ -25,6 +26,8 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
+        InputThreadManager.Initialize();
+        start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
 
@@ -40,6 +43,8 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
+        deviceNotificationListener.OnDestroy();
+        InputThreadManager.Shutdown();
 
         // part: wgi
 

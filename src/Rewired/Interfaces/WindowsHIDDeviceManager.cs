@@ -7,8 +7,8 @@ namespace Rewired.Interfaces {
     /// where the manager is shut down.
     /// </summary>
     internal interface IDeviceManager {
-        event System.Action<System.EventArgs> DeviceConnectedEvent;
-        event System.Action<System.EventArgs> DeviceDisconnectedEvent;
+        event System.Action<System.EventArgs> DeviceArrived;
+        event System.Action<System.EventArgs> DeviceRemoved;
         event System.Action<System.EventArgs> DeviceDisconnectPendingEvent;
         void OnDestroy();
     }

@@ -37,6 +37,7 @@ namespace StandIn {
 
         [DllImport("standin")] static extern void StandIn_Load(string path);
         [DllImport("standin")] static extern void StandIn_SetFrame(int frame);
+        [DllImport("standin")] static extern void StandIn_DispatchMessages();
 
         public static event Action<int> FrameStarted;
 
@@ -54,6 +55,7 @@ namespace StandIn {
         public static void SetFrame(int value) {
             frame = value;
             StandIn_SetFrame(value);
+            StandIn_DispatchMessages(); // the window messages of this frame (device notices), before its update
             if (FrameStarted != null) FrameStarted(value);
         }
 
