@@ -179,10 +179,12 @@ int UnregisterDeviceNotification(intptr_t handle) {
     return 0;
 }
 
+/* a hook for one thread (threadId != 0) watches the thread that installs it: the callers pass their own
+   thread id, and on Linux .NET gives the managed thread id, not the system one */
 intptr_t SetWindowsHookEx(int id, HOOKPROC proc, void *module, uint32_t threadId) {
     for (int i = 0; i < MAX_SLOTS; i++) {
         if (hooks[i].used) continue;
-        hooks[i].used = 1; hooks[i].handle = (next_handle += 2); hooks[i].id = id; hooks[i].thread = threadId; hooks[i].proc = proc;
+        hooks[i].used = 1; hooks[i].handle = (next_handle += 2); hooks[i].id = id; hooks[i].thread = threadId ? syscall(SYS_gettid) : 0; hooks[i].proc = proc;
         return hooks[i].handle;
     }
     return 0;

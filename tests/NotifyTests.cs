@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using Rewired.Platforms;
+using StandIn;
+using Xunit;
+
+public class NotifyTests {
+
+    static List<string> Record(Rewired.Interfaces.IDeviceManager listener) {
+        List<string> notices = new List<string>();
+        listener.DeviceArrived += e => notices.Add(DeviceFile.Frame + " arrived");
+        listener.DeviceRemoved += e => notices.Add(DeviceFile.Frame + " removed");
+        listener.DeviceDisconnectPendingEvent += e => notices.Add(DeviceFile.Frame + " pending");
+        return notices;
+    }
+
+    static void RunFrames(int count) {
+        for (int i = 0; i < count; i++) DeviceFile.NextFrame();
+    }
+
+    [Fact]
+    public void StartClass_NoticesHidArrivalsAndRemovalsOnly() {
+        DeviceFile.Load("data/notify-start.txt");
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            List<string> notices = Record(start.deviceNotificationListener);
+            Assert.True(InputThreadManager.IsInputThreadRunning);
+            RunFrames(5);
+            Assert.Equal(new[] { "2 arrived", "4 removed" }, notices);
+        }
+        Assert.Null(InputThreadManager.InputThread);
+    }
+
+    // In a player the shared window outlives a disposed listener and the next one takes it over; in the
+    // editor disposing destroys it and the next listener makes a new one. A disposed listener hears nothing.
+    [Fact]
+    public void Listener_DisposeKeepsWindowInPlayerAndDestroysItInEditor() {
+        DeviceFile.Load("data/notify-listener.txt");
+        DeviceNotificationListener first = new DeviceNotificationListener();
+        List<string> firstNotices = Record(first);
+        first.Dispose();
+        DeviceNotificationListener second = new DeviceNotificationListener();
+        List<string> secondNotices = Record(second);
+        RunFrames(1);
+        Assert.Equal(first.NotificationHandle, second.NotificationHandle);
+        second.Dispose();
+        Rewired.ReInput.editorPlatform = EditorPlatform.Windows;
+        try {
+            DeviceNotificationListener third = new DeviceNotificationListener();
+            third.Dispose();
+            DeviceNotificationListener fourth = new DeviceNotificationListener();
+            List<string> fourthNotices = Record(fourth);
+            RunFrames(2);
+            fourth.Dispose();
+            Assert.NotEqual(third.NotificationHandle, fourth.NotificationHandle);
+            Assert.Empty(firstNotices);
+            Assert.Equal(new[] { "1 arrived" }, secondNotices);
+            Assert.Equal(new[] { "2 pending", "3 removed" }, fourthNotices);
+        } finally {
+            Rewired.ReInput.editorPlatform = EditorPlatform.None;
+        }
+    }
+
+    // Two message windows of one class name: the second registers the name with a number added, and each
+    // window's messages reach only its own handler (found through the window's user data).
+    [Fact]
+    public void MessageWindow_SameClassNameKeepsMessagesApart() {
+        DeviceFile.Load("data/notify-listener.txt");
+        List<uint> otherMessages = new List<uint>();
+        MessageWindow other = new MessageWindow("RewiredWDMWindow", true, (h, msg, w, l) => { otherMessages.Add(msg); return IntPtr.Zero; });
+        DeviceNotificationListener listener = new DeviceNotificationListener();
+        List<string> notices = Record(listener);
+        RunFrames(1);
+        listener.Dispose();
+        Assert.True(other.IsValid);
+        Assert.NotEqual(other.Handle, listener.NotificationHandle);
+        other.Dispose();
+        Assert.False(other.IsValid);
+        Assert.Equal(new[] { "1 arrived" }, notices);
+        Assert.DoesNotContain(0x0219u, otherMessages);
+    }
+
+    // The XInput thread runs only when XInput is used; the input thread follows refresh-rate changes on the
+    // Update loop only; Shutdown lets the threads be started again.
+    [Fact]
+    public void InputThreads_FollowTheConfiguration() {
+        Rewired.Data.ConfigVars config = Rewired.ReInput.configVars;
+        try {
+            config.joystickRefreshRate = 60;
+            InputThreadManager.Initialize();
+            Assert.Null(InputThreadManager.XInputThread);
+            Assert.Throws<Exception>(() => InputThreadManager.Initialize());
+            config.joystickRefreshRate = 120;
+            Rewired.ReInput.RaiseUpdateStarted(Rewired.UpdateLoopType.FixedUpdate);
+            Assert.Equal(60, InputThreadManager.InputThread.fixedTimeStepFPS);
+            Rewired.ReInput.RaiseUpdateStarted(Rewired.UpdateLoopType.Update);
+            Assert.Equal(120, InputThreadManager.InputThread.fixedTimeStepFPS);
+            InputThreadManager.Shutdown();
+            config.windowsStandalonePrimaryInputSource = WindowsStandalonePrimaryInputSource.XInput;
+            InputThreadManager.Initialize();
+            Assert.True(InputThreadManager.XInputThread.isRunning);
+        } finally {
+            InputThreadManager.Shutdown();
+            config.joystickRefreshRate = 60;
+            config.windowsStandalonePrimaryInputSource = WindowsStandalonePrimaryInputSource.Unity;
+        }
+    }
+}
