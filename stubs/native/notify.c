@@ -233,7 +233,9 @@ static void notify_device(int i, int event) {
     char path[512];
     const char *given = dev ? df_value(dev, "path") : NULL;
     if (given) snprintf(path, sizeof path, "%s", given);
-    else snprintf(path, sizeof path, "\\\\?\\HID#%s#{%s}", l->id, cls ? cls : "4d1e55b2-f16f-11cf-88cb-001111000030");
+    else snprintf(path, sizeof path, "\\\\?\\HID#%s#{%02x%02x%02x%02x-%02x%02x-%02x%02x-%02x%02x-%02x%02x%02x%02x%02x%02x}", l->id,
+                  guid[3], guid[2], guid[1], guid[0], guid[5], guid[4], guid[7], guid[6],
+                  guid[8], guid[9], guid[10], guid[11], guid[12], guid[13], guid[14], guid[15]);
     size_t n = strlen(path);
     DEV_BROADCAST_DEVICEINTERFACE_W *b = calloc(1, sizeof *b + (n + 1) * sizeof(WCHAR));
     b->dbcc_size = (uint32_t)(sizeof *b + n * sizeof(WCHAR));
