@@ -246,8 +246,8 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 			secondaryState = new HidReportState();
 			ResetState(secondaryState);
 			syncLock = new object();
-			if (InputHost.Instance != null) {
-				InputHost.Instance.ThreadUpdateEvent += OnThreadUpdate;
+			if (InputThreadManager.InputThread != null) {
+				InputThreadManager.InputThread.ThreadUpdateEvent += OnThreadUpdate;
 			}
 		}
 		public void ApplyUpdateLoop()

@@ -247,9 +247,9 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
             }
 
             // Without this null check, teardown would fail once the host instance is gone.
-            if (InputHost.Instance != null)
+            if (InputThreadManager.InputThread != null)
             {
-                InputHost.Instance.ThreadUpdateEvent -= OnThreadUpdate;
+                InputThreadManager.InputThread.ThreadUpdateEvent -= OnThreadUpdate;
             }
 
             disposed = true;
