@@ -2,14 +2,14 @@ using System;
 using System.Threading;
 
 /// <summary>
-/// Holds one value computed in the background. State moves Idle to Queued on TryStart, Queued to
-/// Completed on Compute, and Completed back to Idle on TryTake or Reset.
+/// Holds one value computed in the background. State moves Idle to Queued on Start, Queued to
+/// Completed on Compute, and Completed back to Idle on TryComplete or Reset.
 /// </summary>
-internal class BackgroundValue<T> {
+internal class Gate<T> {
 
 	public bool IsStarted {
 		get {
-			return this.state == BackgroundValue<T>.ValueState.Queued || this.state == BackgroundValue<T>.ValueState.Completed;
+			return this.state == Gate<T>.ValueState.Queued || this.state == Gate<T>.ValueState.Completed;
 		}
 	}
 
@@ -17,15 +17,15 @@ internal class BackgroundValue<T> {
 	/// Reads state without the lock. Returns true once per completed computation, and only then
 	/// resets to Idle so the same result is not taken twice.
 	/// </summary>
-	public bool TryTake() {
-		bool result = this.state == BackgroundValue<T>.ValueState.Completed;
+	public bool TryComplete() {
+		bool result = this.state == Gate<T>.ValueState.Completed;
 		if (result) {
-			this.state = BackgroundValue<T>.ValueState.Idle;
+			this.state = Gate<T>.ValueState.Idle;
 		}
 		return result;
 	}
 
-	public T Value {
+	public T Result {
 		get {
 			return this.currentValue;
 		}
@@ -35,29 +35,29 @@ internal class BackgroundValue<T> {
 	/// With useSharedThread, each instance adds one registration to the shared worker, and
 	/// disposing removes it. The worker is torn down when the count reaches zero.
 	/// </summary>
-	public BackgroundValue(bool useSharedThread, Func<T> resultDelegate) {
+	public Gate(bool useSharedThread, Func<T> resultDelegate) {
 		this.useSharedThread = useSharedThread;
         if (resultDelegate == null) throw new System.ArgumentNullException("resultDelegate");
 		this.resultDelegate = resultDelegate;
 		this.computeCallback = new WaitCallback(this.Compute);
 		this.syncRoot = new object();
-		this.state = BackgroundValue<T>.ValueState.Idle;
-		if (useSharedThread) BackgroundValue<T>.SharedWorkerThread.Register();
+		this.state = Gate<T>.ValueState.Idle;
+		if (useSharedThread) Gate<T>.SharedWorkerThread.Register();
 	}
 	
 	/// <summary>
 	/// Refuses while a computation is queued. A Completed or Idle value is cleared and requeued, so
 	/// an untaken result is dropped.
 	/// </summary>
-	public bool TryStart() {
+	public bool Start() {
 		bool result;
 		lock (syncRoot) {
-			if (state == BackgroundValue<T>.ValueState.Queued) return false;
+			if (state == Gate<T>.ValueState.Queued) return false;
 			currentValue = default(T);
 			state = ValueState.Queued;
 		}
 		if (useSharedThread) {
-			BackgroundValue<T>.SharedWorkerThread.Queue(computeCallback);
+			Gate<T>.SharedWorkerThread.Queue(computeCallback);
 		} else {
 			System.Threading.ThreadPool.QueueUserWorkItem(computeCallback, this);
 		}
@@ -67,7 +67,7 @@ internal class BackgroundValue<T> {
 	public void Reset() {
 		lock (syncRoot) {
 			currentValue = default(T);
-			state = BackgroundValue<T>.ValueState.Idle;
+			state = Gate<T>.ValueState.Idle;
 		}
 	}
 	
@@ -77,18 +77,18 @@ internal class BackgroundValue<T> {
 	/// </summary>
 	private void Compute(object userObject) {
 		lock (syncRoot) {
-			if (state != BackgroundValue<T>.ValueState.Queued) return;
+			if (state != Gate<T>.ValueState.Queued) return;
 			currentValue = resultDelegate.Invoke();
-			state = BackgroundValue<T>.ValueState.Completed;
+			state = Gate<T>.ValueState.Completed;
 		}
 	}
 
-	public void Dispose5() {
+	public void Dispose() {
 		Dispose4(true);
 		GC.SuppressFinalize(this);
 	}
 	
-	~BackgroundValue() {
+	~Gate() {
 		Dispose4(false);
 	}
 	
@@ -102,7 +102,7 @@ internal class BackgroundValue<T> {
 			this.Reset();
 		}
 		if (useSharedThread) {
-			BackgroundValue<T>.SharedWorkerThread.Unregister();
+			Gate<T>.SharedWorkerThread.Unregister();
 		}
 		this.disposed = true;
 	}
@@ -113,11 +113,11 @@ internal class BackgroundValue<T> {
 	/// </summary>
 	private static class SharedWorkerThread {
 		
-		private static BackgroundValue<T>.SharedWorkerThread.WorkerQueue instance;
+		private static Gate<T>.SharedWorkerThread.WorkerQueue instance;
 		private static int registrationCount;
-		private static BackgroundValue<T>.SharedWorkerThread.WorkerQueue Instance {
+		private static Gate<T>.SharedWorkerThread.WorkerQueue Instance {
 			get {
-				return instance ?? (instance = new BackgroundValue<T>.SharedWorkerThread.WorkerQueue());
+				return instance ?? (instance = new Gate<T>.SharedWorkerThread.WorkerQueue());
 			}
 		}
 	
@@ -134,28 +134,28 @@ internal class BackgroundValue<T> {
 		}
 	
 		public static void Register() {
-			BackgroundValue<T>.SharedWorkerThread.registrationCount++;
+			Gate<T>.SharedWorkerThread.registrationCount++;
 		}
 	
 		public static void Unregister() {
-			BackgroundValue<T>.SharedWorkerThread.registrationCount--;
+			Gate<T>.SharedWorkerThread.registrationCount--;
 			// The count is not locked, so Register and Unregister are expected on one thread.
-			if (BackgroundValue<T>.SharedWorkerThread.registrationCount < 0) Rewired.Logger.LogError("SharedThread: Too many calls to Unregister.", true);
-			if (BackgroundValue<T>.SharedWorkerThread.registrationCount == 0) {
-				BackgroundValue<T>.SharedWorkerThread.DisposeWorker();
+			if (Gate<T>.SharedWorkerThread.registrationCount < 0) Rewired.Logger.LogError("SharedThread: Too many calls to Unregister.", true);
+			if (Gate<T>.SharedWorkerThread.registrationCount == 0) {
+				Gate<T>.SharedWorkerThread.DisposeWorker();
 			}
 		}
 		
 		public static void Queue(WaitCallback waitCallback) {
-			BackgroundValue<T>.SharedWorkerThread.Instance.Enqueue(waitCallback);
+			Gate<T>.SharedWorkerThread.Instance.Enqueue(waitCallback);
 		}
 
 		private static void DisposeWorker() {
-			if (BackgroundValue<T>.SharedWorkerThread.instance != null) BackgroundValue<T>.SharedWorkerThread.instance.Dispose();
-			BackgroundValue<T>.SharedWorkerThread.instance = null;
+			if (Gate<T>.SharedWorkerThread.instance != null) Gate<T>.SharedWorkerThread.instance.Dispose();
+			Gate<T>.SharedWorkerThread.instance = null;
 			// Resetting the count here also covers domain unload, where registrations may still be
 			// outstanding.
-			BackgroundValue<T>.SharedWorkerThread.registrationCount = 0;
+			Gate<T>.SharedWorkerThread.registrationCount = 0;
 		}
 
 		private class WorkerQueue : System.IDisposable {
@@ -277,7 +277,7 @@ internal class BackgroundValue<T> {
 
 				public ManualResetEvent readyEvent;
 
-				public BackgroundValue<T>.SharedWorkerThread.WorkerQueue owner;
+				public Gate<T>.SharedWorkerThread.WorkerQueue owner;
 				
 				public void Run() {
 					readyEvent.Set();
@@ -293,7 +293,7 @@ internal class BackgroundValue<T> {
         Completed = 2
 	}
 
-	private BackgroundValue<T>.ValueState state;
+	private Gate<T>.ValueState state;
 	private T currentValue;
 	private System.Threading.WaitCallback computeCallback;
 	private object syncRoot;

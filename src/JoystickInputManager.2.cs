@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rewired.Libraries.SharpDX.DirectInput;
 
 internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoystickInputSource {
 
@@ -263,14 +264,14 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             ClearPendingRefresh();
         }
         // A result is read only once the running gate completes.
-        if(deviceListGate.IsRunning && deviceListGate.TryComplete()) {
+        if(deviceListGate.IsStarted && deviceListGate.TryComplete()) {
             ApplyBatchIfChanged(deviceListGate.Result);
         }
     }
 
     private void ClearPendingRefresh() {
         devicesChanged = false;
-        if(deviceListGate.IsRunning) return;
+        if(deviceListGate.IsStarted) return;
         deviceListGate.Start();
     }
 

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using Rewired;
 using Rewired.Interfaces;
-using Rewired.Data.Mapping.HardwareJoystickMap;
+using Rewired.Libraries.SharpDX.DirectInput;
+using static Rewired.Data.Mapping.HardwareJoystickMap;
 
 internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoystickInputSource {
 
@@ -133,7 +134,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             this.buttonValues = new bool[this.ButtonCount2];
             // Source data is fetched before the first Update so the initial state is filled rather
             // than left all zero.
-            this.SourceMap.GetSourceControllerData();
+            this.SourceMap.EnableRecording();
             Update();
         }
 

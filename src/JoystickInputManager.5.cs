@@ -9,6 +9,7 @@ using Rewired.Platforms;
 using Rewired.Utils;
 using Rewired.Utils.Classes.Utility;
 using System.IO;
+using Rewired.Libraries.SharpDX.DirectInput;
 
     internal partial class JoystickInputManager : PlatformInputManager, IJoystickInputSource {
         private partial class JoystickDevice : IInputManagerJoystick, IInputManagerJoystickPublic {

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Rewired;
 using Rewired.Utils;
 using Rewired.Utils.Classes.Utility;
-using Rewired.Utils.Interfaces;
 
 internal partial class JoystickInputManager : PlatformInputManager, IJoystickInputSource
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Rewired.Utils.Classes.Data;
+using Rewired.Libraries.SharpDX.DirectInput;
 
 internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoystickInputSource {
 
@@ -173,7 +174,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     private class DeviceStateTracker {
         private NativeInterop.NativeStateHeader stateHeader;
         private NativeInterop.NativeStateFactory stateFactory;
-        private NativeBuffer buffer;
+        private Rewired.Utils.Classes.Data.NativeBuffer buffer;
         private int lastValue;
 
         public DeviceStateTracker() {
@@ -188,7 +189,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             stateFactory = NativeInterop.NativeStateFactory.Create();
             // The buffer is sized from the factory, and the size is also written at offset 0,
             // ahead of the data.
-            buffer = new NativeBuffer((int)stateFactory.size);
+            buffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)stateFactory.size);
             buffer.Write(stateFactory.size, 0);
         }
 

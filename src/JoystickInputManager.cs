@@ -93,8 +93,8 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         }
 
 		[CustomObfuscation(rename = false)]
-        public override InputSource inputSourceType {
-            get { return InputSource.DirectInput; }
+        public override Rewired.InputSource inputSourceType {
+            get { return Rewired.InputSource.DirectInput; }
         }
 
 		[CustomObfuscation(rename = false)]
@@ -203,7 +203,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 if (pollTimer.Update()) changeFlag.Start();
                 return;
             }
-            if (!changeFlag.IsDone()) return;
+            if (!changeFlag.TryComplete()) return;
             // Both gates must be settled before the result is read. Otherwise a change could be
             // reported while a rebuild is still using the device list.
             if (pollTimer.running) return;
@@ -229,7 +229,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 if (device == null) continue;
                 try {
                     Guid deviceInstanceGuid = device.InstanceGuid;
-                    var deviceInstance = new DirectInputJoystick(directInput, deviceInstanceGuid);
+                    var deviceInstance = new RawJoystickSource(directInput, deviceInstanceGuid);
 
                     var deviceInstanceEx = deviceInstance.Properties;
                     bool useBufferedDataMode = false;
@@ -320,7 +320,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         // The cooperative level needs a window handle. When the handle is zero,
                         // the call may throw, and the catch below then drops this device for this
                         // pass.
-                        deviceInstance.SetCooperativeLevel(windowHandle, CooperativeLevel.Beta | CooperativeLevel.Delta); // Set cooperative level
+                        deviceInstance.SetCooperativeLevel(windowHandle, Rewired.Libraries.SharpDX.DirectInput.CooperativeLevel.Beta | Rewired.Libraries.SharpDX.DirectInput.CooperativeLevel.Delta); // Set cooperative level
 
                         deviceInstance.Acquire();
                     }

@@ -37,11 +37,6 @@ internal enum StateFlags
    None = 0,
 }
 
-internal interface IToggleable
-{
-   bool IsEnabled { set; }
-}
-
 internal enum ToggleState
 {
    Value1 = 1,

@@ -7,15 +7,15 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
 
 private class InputStateDelta {
 private float frameTime;
-private ButtonStateSnapshot currentState;
-public ButtonStateSnapshot CurrentState {
+private HidReportState currentState;
+public HidReportState CurrentState {
 get{
 return currentState;
 }
 }
-private ButtonStateSnapshot previousState;
-private ButtonStateSnapshot deltaState;
-public ButtonStateSnapshot Delta {
+private HidReportState previousState;
+private HidReportState deltaState;
+public HidReportState Delta {
 get{
 return deltaState;
 }
@@ -32,10 +32,10 @@ get{
 return elapsedTime;
 }
 }
-public InputStateDelta(ButtonStateSnapshot sourceState) {
+public InputStateDelta(HidReportState sourceState) {
 currentState = sourceState;
-previousState = new ButtonStateSnapshot();
-deltaState = new ButtonStateSnapshot();
+previousState = new HidReportState();
+deltaState = new HidReportState();
 }
 /// <summary>
 /// Call once per frame after the source snapshot is updated. Deltas are current minus previous, so
