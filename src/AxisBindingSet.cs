@@ -1,4 +1,3 @@
-using Rewired.Platforms;
 using System.Collections.Generic;
 
 /// <summary>
@@ -68,9 +67,9 @@ internal class AxisBindingSet : ControllerMapping
 		bool assigned = false;
 		// Only items with this field equal to 1 can take a fixed slot. All other items go to the
 		// unassigned list.
-		if (item.fKxnFirDfdSDEDtTJPdXNcvWIt == 1)
+		if (item.UsagePage == 1)
 		{
-			switch (item.uUNQuImrBIJRrVNrhBtTUfavEEeF)
+			switch (item.Usage)
 			{
 			// The first item for each code wins its slot. A later duplicate falls through to the
 			// unassigned list and keeps its add order there.

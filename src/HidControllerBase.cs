@@ -3,7 +3,6 @@ using Rewired.Utils;
 using System;
 using Rewired.Utils.Classes.Data;
 using System.Runtime.InteropServices;
-using Rewired.Utils.Interfaces;
 
 using Rewired.HID.Drivers;
 
@@ -132,14 +131,14 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
     /// </summary>
     public HidControllerBase(Device hidDevice) {
         Device = hidDevice;
-        RawDeviceType2 = GetDeviceType((ushort)hidDevice.Capabilities.UsagePage, (ushort)hidDevice.Capabilities.Usage);
+        RawDeviceType2 = GetDeviceType((ushort)hidDevice.Caps.UsagePage, (ushort)hidDevice.Caps.Usage);
         vendorId = hidDevice.Attributes.VendorId;
         productId = hidDevice.Attributes.ProductId;
         SerialNumber = hidDevice.ReadSerialNumber();
         // The same vendor and product always give the same GUID, so identical models share it,
         // while PathGuid differs per device path.
         ProductGuid = MiscTools.CreateHIDProductGuid(vendorId, productId);
-        PathGuid2 = MiscTools.CreateGuidHashSHA1(Device.Path);
+        PathGuid2 = MiscTools.CreateGuidHashSHA1(Device.DevicePath);
     }
     public virtual void Update(UpdateLoopType updateLoop) {
         if (HidDriver != null) {

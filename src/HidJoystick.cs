@@ -69,7 +69,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// <summary>Always returns 0.</summary>
     public int PovCount { get { return 0; } }
     /// <summary>Returns the input source of this joystick.</summary>
-    public InputSource Source { get { return (InputSource)5; } }
+    public Rewired.InputSource Source { get { return (Rewired.InputSource)5; } }
     /// <summary>Returns the element mapping of this joystick.</summary>
     public ControllerMapping Mapping { get { return this._mapping; } }
 
@@ -97,12 +97,12 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
         // Open device for reading
         this.Device.OpenDevice();
-        if(!this.Device.CHwPTrBJcQbCucigUlxIKItTkuMC) Logger.LogError("Failed to open HID device for reading. This device (" + this.ProductName + ") may not function.");
+        if(!this.Device.IsOpen) Logger.LogError("Failed to open HID device for reading. This device (" + this.ProductName + ") may not function.");
 
         // Mac OS X - set up callback
         if(this._sourceType == Level.Critical)
         {
-            this._macInputCallback = new nxiTpUPsIdxBsTKUSEFeOwAawPd(this.Device.rexnEFzMJtEHwsYhZvyLGSxlVdK, this.Device.iRkNYCmGRkVLRDdPaxlIuvtvcfa.DDLfhMCxcpQjfqykgqdFWFYXokA, this.ProductName, new nxiTpUPsIdxBsTKUSEFeOwAawPd.AQWZmNWopOsfvZHNFhsXvYuNSMT(this.OnMacInputReport));
+            this._macInputCallback = new nxiTpUPsIdxBsTKUSEFeOwAawPd(this.Device.DevicePath, this.Device.Caps.InputReportByteLength, this.ProductName, new nxiTpUPsIdxBsTKUSEFeOwAawPd.AQWZmNWopOsfvZHNFhsXvYuNSMT(this.OnMacInputReport));
         }
     }
 
@@ -144,11 +144,11 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             // On the Critical source type, reports come through the native callback rather than
             // the HID buffer. In that case the device is not reopened here, only rechecked.
             bool useHidBuffer = this._sourceType != Level.Critical;
-            if (!this.Device.CHwPTrBJcQbCucigUlxIKItTkuMC)
+            if (!this.Device.IsOpen)
             {
                 // Reopen device if needed for reading
                 if (useHidBuffer) this.Device.OpenDevice();
-                if (!this.Device.CHwPTrBJcQbCucigUlxIKItTkuMC) return;
+                if (!this.Device.IsOpen) return;
                 // The device is closed again in the finally block, only when it was reopened just
                 // for this report.
                 hidDeviceWasClosed = true;
@@ -156,7 +156,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
             // Preparsed data is fetched for each report and freed in the finally block. Any early
             // return after this point still frees it.
-            if(!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(this.Device.gqrRCxZHHxeRxNaNnPCQmxMCWiX, ref preparsedData)) return;
+            if(!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(this.Device.Handle, ref preparsedData)) return;
 
             byte reportId = 0;
             // With a zero length, no byte is read and report ID 0 is assumed.
@@ -221,7 +221,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// </summary>
     public override bool IsAttached()
     {
-        return this.Device.VAievPPfUwrVsliwHoUuWweUkyL;
+        return this.Device.IsConnected;
     }
 
     /// <summary>
@@ -251,7 +251,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // capabilities.
         this._buttonCount = 0; // reset the buttonCount
 
-        TBMHpMWQxDQfIlTANmyrgcMepqR[] hidButtonCaps = this.Device.YNRfUtyfMjFKqctLUhBwefnLFqer;
+        TBMHpMWQxDQfIlTANmyrgcMepqR[] hidButtonCaps = this.Device.ButtonCaps;
         List<ushort> buttonUsageList = new List<ushort>();
         List<byte> reportIdList = new List<byte>();
         List<ButtonCapWrapper> buttonCapList = new List<ButtonCapWrapper>();
@@ -309,7 +309,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
         // AXES AND HATS
 
-        HidReportItem[] hidValueCaps = this.Device.qXHmQIKSseIDhaUulAicPQQrKiC;
+        HidReportItem[] hidValueCaps = this.Device.ValueCaps;
         if (hidValueCaps != null)
         {
             List<ValueCapWrapper> valueCapList = new List<ValueCapWrapper>();
@@ -361,7 +361,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
                 }
                 else
                 {
-                    ushort usage = element.SingleData.eTDywWRcsSHIWQPhItzDMEmChfr;
+                    ushort usage = element.SingleData.Usage;
                     int reportCount = element.ReportCount;
                     SingleUsageEntry entry = new SingleUsageEntry(reportCount);
                     elementList.Add(entry);
@@ -482,14 +482,14 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // Clear the values of this report
         for(int i = 0; i < this._axisCount; i++)
         {
-            if (this._axesList[i].KXzhIPDPxfZohIoSczCKCduCFYi == reportId)
+            if (this._axesList[i].ReportId == reportId)
             {
                 this._axesList[i].Clear();
             }
         }
         for(int i = 0; i < this._hatCount; i++)
         {
-            if (this._hatList[i].KXzhIPDPxfZohIoSczCKCduCFYi == reportId)
+            if (this._hatList[i].ReportId == reportId)
             {
                 this._hatList[i].Clear();
             }
@@ -522,7 +522,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             }
             else
             {
-                this.ReadValue(valueChanges, o, l, reportLength, l2.SingleData.eTDywWRcsSHIWQPhItzDMEmChfr, preparsedData, reportData, -1);
+                this.ReadValue(valueChanges, o, l, reportLength, l2.SingleData.Usage, preparsedData, reportData, -1);
             }
         }
 
@@ -583,7 +583,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         }
         else
         {
-            dataIndex = rIe.SingleData.tQuvOGgxTRVEflgJRkHDuczjoNF;
+            dataIndex = rIe.SingleData.DataIndex;
         }
 
         // This is a linear search over the data items parsed from this report. The first match
@@ -716,14 +716,14 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     {
         ScaledAxisItem axis = this.GetItem(this._elements, controllerElementIndex, arrayIndex, reportIndex) as ScaledAxisItem;
         if(axis == null) return;
-        axis.AfiZixTcYhSPEQEtgSfHBoHbclhH = value;
+        axis.rawValue = value;
     }
 
     private void SetHatValue(int controllerElementIndex, ushort usagePage, ushort usage, int arrayIndex, int reportIndex, uint value)
     {
         HatSwitchItem hat = this.GetItem(this._elements, controllerElementIndex, arrayIndex, reportIndex) as HatSwitchItem;
         if(hat == null) return;
-        hat.AfiZixTcYhSPEQEtgSfHBoHbclhH = value;
+        hat.rawValue = value;
     }
 
     private void OnMacInputReport(IntPtr reportData, int reportLength, int reportCount, double timestamp)
@@ -774,7 +774,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     {
         // In a range, the data index is the range minimum plus the position within the range. For
         // example, DataIndexMin 4 with position 2 gives data index 6.
-        int dataIndex = isCombined ? element.RangeData.DataIndexMin + uniqueReportIndex : element.SingleData.tQuvOGgxTRVEflgJRkHDuczjoNF;
+        int dataIndex = isCombined ? element.RangeData.DataIndexMin + uniqueReportIndex : element.SingleData.DataIndex;
 
         // Axis
         if (CharacterClassifier.MatchesAny(element.UsagePage, usage))

@@ -102,9 +102,9 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return HidDriver.VibrationMotorCount;
         }
     }
-    public InputSource Source {
+    public Rewired.InputSource Source {
         get {
-            return (InputSource)49;
+            return (Rewired.InputSource)49;
         }
     }
     public HidOutputReportHandler OutputReportHandler {
@@ -163,7 +163,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
     public override void Unacquire() {
     }
     public override bool IsAttached() {
-        return Device.IsAttached;
+        return Device.IsConnected;
     }
     public void SetJoystickId(int id) {
         joystickId = id;
@@ -213,8 +213,8 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
         }
         for (int i = 0; i < hatCount; i++) {
             // Setting RawValue updates Value, which is then copied into hatValues for AxisValues.
-            hatItems[i].RawValue = (uint)HidDriver.hats[i].rawValue;
-            hatValues[i] = hatItems[i].Value;
+            hatItems[i].rawValue = (uint)HidDriver.hats[i].rawValue;
+            hatValues[i] = hatItems[i].tzpEIyRpCwzBwjtHGRMgheqaMCl;
         }
     }
     private void UpdateAxes() {
@@ -222,7 +222,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return;
         }
         for (int i = 0; i < axisCount; i++) {
-            axisItems[i].RawValue = (uint)HidDriver.axes[i].rawValue;
+            axisItems[i].rawValue = (uint)HidDriver.axes[i].rawValue;
         }
     }
     private ScaledAxisItem CreateAxisItem(HIDAxis axis) {

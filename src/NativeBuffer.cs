@@ -1,6 +1,6 @@
 using System;
 
-internal struct NativeBuffer
+internal struct NativeBufferDescriptor
 {
     /// <summary>
     /// UIntPtr keeps the address unsigned and pointer-sized in both 32-bit and 64-bit processes.

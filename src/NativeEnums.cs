@@ -68,15 +68,6 @@ internal struct KeyboardInputInfo
     public byte Extra;
 }
 
-/// <summary>
-/// Exclusive is zero and holds no bit, so only equality with zero detects it, never HasFlag.
-/// </summary>
-[Flags]
-internal enum DeviceShareMode : int {
-    Exclusive = 0,
-    ShareRead = 1,
-    ShareWrite = 2,
-}
 
 /// <summary>
 /// Byte offsets into the joystick state block. X, Y and Z are four-byte ints at 0, 4 and 8. Button0

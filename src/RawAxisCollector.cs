@@ -37,7 +37,7 @@ internal class RawAxisCollector : ControllerMapping
 		{
 			return 0;
 		}
-		return (int)this.axes[index].AfiZixTcYhSPEQEtgSfHBoHbclhH;
+		return (int)this.axes[index].rawValue;
 	}
 
 	public override void Finish()

@@ -2,28 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using Rewired.Utils.Platforms.Windows;
 
-internal interface IJoystickDevice : System.IDisposable, IControllerSource {
-    int InstanceId { get; }
-    Level Calibration { get; }
-    nint NativeHandle { get; }
-
-    bool[] ButtonStates { get; }
-    int[] AxisValues { get; }
-    int ButtonCount { get; }
-    int AxisCount { get; }
-    int HatCount { get; }
-
-    bool IsConnected { get; }
-    bool IsActive { get; }
-    int PovCount { get; }
-    ControllerMapping Mapping { get; }
-    Rewired.InputSource Source { get; }
-
-    void UpdateValue(nint handle, int index, int usage, int value, double timestamp);
-    void SetJoystickId(int joystickId);
-    void SetJoystickSourceHandle(nint sourceHandle);
-}
-
 /// <summary>
 /// Pack = 1 removes padding, so the four ints sit at byte offsets 0, 4, 8 and 12 and the struct is
 /// 16 bytes.

@@ -1,6 +1,4 @@
 using System;
-using Rewired.Libraries.SharpDX.RawInput;
-using Rewired.Libraries.SharpDX.Windows.Forms;
 
 internal class ScaledAxisItem : ReportItem
 {
@@ -19,7 +17,7 @@ internal class ScaledAxisItem : ReportItem
   public readonly uint UnitsExponent;
   public readonly int reportIndex;
   public uint rawValue;
-  public virtual int calibratedValue
+  public virtual int tzpEIyRpCwzBwjtHGRMgheqaMCl
   {
     get
     {
@@ -151,8 +149,8 @@ internal class ScaledAxisItem : ReportItem
   {
     // Sign-extension calibration only applies for bit sizes 1..31. Otherwise isCalibrationSet
     // stays false.
-    if (bitSize <= 0 || bitSize >= 32) return;
-    int range = 1 << bitSize;
+    if (BitSize <= 0 || BitSize >= 32) return;
+    int range = 1 << BitSize;
     int half = range >> 1;
     zeroValue = half - 1;
     zeroOffset = range * -1;
@@ -174,7 +172,7 @@ internal class HatSwitchItem : ReportItem
   private readonly int rangeDivisor;
 
   public uint rawValue;
-  public int calibratedValue
+  public int tzpEIyRpCwzBwjtHGRMgheqaMCl
   {
     get
     {
@@ -221,112 +219,5 @@ internal class HatSwitchItem : ReportItem
   public override void Clear()
   {
     rawValue = (uint)centerValue;
-  }
-}
-
-internal class ItemLookupState : InputRecord
-{
-  public int ItemIndex;
-  public int ItemUsage;
-  public IntPtr device;
-  public int ItemCount;
-  private ReportCollection.CollectionHandle collectionHandle;
-  private ReportCollection collection;
-
-  public IntPtr NativeHandle
-  {
-    get
-    {
-      if (collection == null) return IntPtr.Zero;
-      return collection.GetState(collectionHandle);
-    }
-  }
-
-  public bool StartDeviceEnumeration(ref RawDeviceInfo info, ReportCollection reportCollection)
-  {
-    ItemIndex = info.Flags;
-    ItemUsage = info.Status;
-    device = info.DeviceHandle;
-    ItemCount = info.AvailableCount;
-    int sz = info.AvailableCount;
-    // Descriptions longer than the collection's limit are rejected before any data is read.
-    if (sz > reportCollection.maxDeviceInterfaceStringCreationLength) return false;
-    collection = reportCollection;
-    if (!reportCollection.GetDataFromBuffer(info.NativeHandle, sz, out collectionHandle)) return false;
-    Preprocess();
-    return true;
-  }
-
-  public bool TrySetCollection(ReportCollection newCollection)
-  {
-    if (newCollection != null && collection != null)
-    {
-      ReportCollection previous = collection;
-      collection = newCollection;
-      IntPtr pointer;
-      // The stored data is copied from the previous collection into the new one. The handle is
-      // replaced by the new collection's handle.
-      if (previous.TryGetDataPointer(collectionHandle, out pointer) && newCollection.GetDataFromBuffer(pointer, collectionHandle.descriptionLength, out collectionHandle))
-      {
-        return true;
-      }
-    }
-    // On any failure, including a null collection, the state is fully cleared so that NativeHandle
-    // returns IntPtr.Zero.
-    collection = null;
-    collectionHandle = default(ReportCollection.CollectionHandle);
-    return false;
-  }
-
-  public void Reset()
-  {
-    collection = null;
-    collectionHandle = ReportCollection.CollectionHandle.Empty2;
-  }
-}
-
-internal class KeyboardRawEvent : InputRecord
-{
-  public IntPtr device;
-  public int ExtraInformation;
-  public Keys Key;
-  public int MakeCode;
-  public ScanCodeFlags ScanFlags;
-  public KeyState State;
-
-  public void QueueKeyboardInput(ref DeviceArrivalInfo info)
-  {
-    device = info.DeviceHandle;
-    ExtraInformation = info.ExtraInformation;
-    Key = info.Key;
-    MakeCode = info.MakeCode;
-    ScanFlags = info.ScanCodeFlags;
-    State = info.KeyState;
-    // Only this overload stamps the time. The pointer overload leaves timestamp unchanged.
-    timestamp = Rewired.ReInput.realTime;
-    Preprocess();
-  }
-
-  public unsafe void QueueKeyboardInput(RawInputPair* data)
-  {
-    device = (*data).Cursor.DeviceHandle;
-    ExtraInformation = (*data).Anchor.Keyboard.ExtraInformation;
-    Key = (Keys)(*data).Anchor.Keyboard.VKey;
-    MakeCode = (*data).Anchor.Keyboard.MakeCode;
-    ScanFlags = (*data).Anchor.Keyboard.Flags;
-    State = (*data).Anchor.Keyboard.Message;
-    Preprocess();
-  }
-
-  public override string ToString()
-  {
-    return
-        "device: " + device + "\n" +
-        "extraInformation: " + ExtraInformation + "\n" +
-        "key: " + Key + "\n" +
-        "makeCode: " + MakeCode + "\n" +
-        "scanCodeFlags: " + ScanFlags + "\n" +
-        "state: " + State + "\n" +
-        base.ToString();
   }
 }

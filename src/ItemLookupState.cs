@@ -1,0 +1,64 @@
+using System;
+using Rewired.Libraries.SharpDX.RawInput;
+using Rewired.Libraries.SharpDX.Windows.Forms;
+
+internal class ItemLookupState : InputRecord
+{
+  public int ItemIndex;
+  public int ItemUsage;
+  public IntPtr device;
+  public int ItemCount;
+  private ReportCollection.CollectionHandle collectionHandle;
+  private ReportCollection collection;
+
+  public IntPtr NativeHandle
+  {
+    get
+    {
+      if (collection == null) return IntPtr.Zero;
+      return collection.GetState(collectionHandle);
+    }
+  }
+
+  public bool StartDeviceEnumeration(ref RawDeviceInfo info, ReportCollection reportCollection)
+  {
+    ItemIndex = info.Flags;
+    ItemUsage = info.Status;
+    device = info.DeviceHandle;
+    ItemCount = info.AvailableCount;
+    int sz = info.AvailableCount;
+    // Descriptions longer than the collection's limit are rejected before any data is read.
+    if (sz > reportCollection.maxDeviceInterfaceStringCreationLength) return false;
+    collection = reportCollection;
+    if (!reportCollection.GetDataFromBuffer(info.NativeHandle, sz, out collectionHandle)) return false;
+    Preprocess();
+    return true;
+  }
+
+  public bool TrySetCollection(ReportCollection newCollection)
+  {
+    if (newCollection != null && collection != null)
+    {
+      ReportCollection previous = collection;
+      collection = newCollection;
+      IntPtr pointer;
+      // The stored data is copied from the previous collection into the new one. The handle is
+      // replaced by the new collection's handle.
+      if (previous.TryGetDataPointer(collectionHandle, out pointer) && newCollection.GetDataFromBuffer(pointer, collectionHandle.descriptionLength, out collectionHandle))
+      {
+        return true;
+      }
+    }
+    // On any failure, including a null collection, the state is fully cleared so that NativeHandle
+    // returns IntPtr.Zero.
+    collection = null;
+    collectionHandle = default(ReportCollection.CollectionHandle);
+    return false;
+  }
+
+  public void Reset()
+  {
+    collection = null;
+    collectionHandle = ReportCollection.CollectionHandle.Empty2;
+  }
+}

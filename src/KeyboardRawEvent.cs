@@ -1,0 +1,49 @@
+using System;
+using Rewired.Libraries.SharpDX.RawInput;
+using Rewired.Libraries.SharpDX.Windows.Forms;
+
+internal class KeyboardRawEvent : InputRecord
+{
+  public IntPtr device;
+  public int ExtraInformation;
+  public Keys Key;
+  public int MakeCode;
+  public ScanCodeFlags ScanFlags;
+  public KeyState State;
+
+  public void QueueKeyboardInput(ref DeviceArrivalInfo info)
+  {
+    device = info.DeviceHandle;
+    ExtraInformation = info.ExtraInformation;
+    Key = info.Key;
+    MakeCode = info.MakeCode;
+    ScanFlags = info.ScanCodeFlags;
+    State = info.KeyState;
+    // Only this overload stamps the time. The pointer overload leaves timestamp unchanged.
+    timestamp = Rewired.ReInput.realTime;
+    Preprocess();
+  }
+
+  public unsafe void QueueKeyboardInput(RawInputPair* data)
+  {
+    device = (*data).Cursor.DeviceHandle;
+    ExtraInformation = (*data).Anchor.Keyboard.ExtraInformation;
+    Key = (Keys)(*data).Anchor.Keyboard.VKey;
+    MakeCode = (*data).Anchor.Keyboard.MakeCode;
+    ScanFlags = (*data).Anchor.Keyboard.Flags;
+    State = (*data).Anchor.Keyboard.Message;
+    Preprocess();
+  }
+
+  public override string ToString()
+  {
+    return
+        "device: " + device + "\n" +
+        "extraInformation: " + ExtraInformation + "\n" +
+        "key: " + Key + "\n" +
+        "makeCode: " + MakeCode + "\n" +
+        "scanCodeFlags: " + ScanFlags + "\n" +
+        "state: " + State + "\n" +
+        base.ToString();
+  }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the framework core's driver axis (Rewired.HID.HIDAxis).
+namespace Rewired.HID {
+    public class HIDAxis {
+        public byte reportId;
+        public int rawValue;
+        public double timestamp;
+        public HIDElementInfo hidInfo = new HIDElementInfo();
+    }
+}

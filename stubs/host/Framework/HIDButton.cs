@@ -1,0 +1,7 @@
+// Stand-in for the framework core's driver button (Rewired.HID.HIDButton).
+namespace Rewired.HID {
+    public class HIDButton {
+        public bool rawValue;
+        public double timestamp;
+    }
+}

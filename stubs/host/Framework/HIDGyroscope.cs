@@ -1,0 +1,7 @@
+// Stand-in for the framework core's driver gyroscope (Rewired.HID.HIDGyroscope).
+namespace Rewired.HID {
+    public class HIDGyroscope {
+        public int updateCount;
+        public void Update(UpdateLoopType updateLoop) { updateCount++; }
+    }
+}

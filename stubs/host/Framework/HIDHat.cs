@@ -1,0 +1,9 @@
+// Stand-in for the framework core's driver hat switch (Rewired.HID.HIDHat).
+namespace Rewired.HID {
+    public class HIDHat {
+        public byte reportId;
+        public int rawValue;
+        public double timestamp;
+        public HIDElementInfo hidInfo = new HIDElementInfo();
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the framework core's HID output report (Rewired.HID.OutputReport): the report bytes,
+// byte 0 = report id.
+namespace Rewired.HID {
+    public class OutputReport {
+        public readonly byte[] data;
+        public OutputReport(byte[] data) { this.data = data; }
+        public byte reportId { get { return data != null && data.Length > 0 ? data[0] : (byte)0; } }
+    }
+}
