@@ -21,6 +21,16 @@ namespace Rewired {
 
         public ButtonLoopSet(Rewired.Config.UpdateLoopSetting setting, int count) : base(setting, () => new ButtonData(count)) { }
 
+        // takes over another set's values (the plug-in copies a device's state into its new reader)
+        public void Import(ButtonLoopSet other) {
+            foreach (System.Collections.Generic.KeyValuePair<UpdateLoopType, ButtonData> kv in other.sets) {
+                ButtonData d;
+                if (!sets.TryGetValue(kv.Key, out d)) continue;
+                System.Array.Copy(kv.Value.effectiveValue, d.effectiveValue, System.Math.Min(d.effectiveValue.Length, kv.Value.effectiveValue.Length));
+                System.Array.Copy(kv.Value.wasTrueThisFrame, d.wasTrueThisFrame, System.Math.Min(d.wasTrueThisFrame.Length, kv.Value.wasTrueThisFrame.Length));
+            }
+        }
+
         public void SetValue(int index, bool value, double timestamp) {
             foreach (ButtonData d in sets.Values) {
                 d.effectiveValue[index] = value;

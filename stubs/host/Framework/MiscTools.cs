@@ -19,5 +19,18 @@ namespace Rewired.Utils {
             Array.Copy(hash, b, 16);
             return new Guid(b);
         }
+
+        public static Guid CreateGuidHashSHA256(string text) {
+            byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(text ?? string.Empty));
+            byte[] b = new byte[16];
+            Array.Copy(hash, b, 16);
+            return new Guid(b);
+        }
+
+        public static void Swap<T>(ref T a, ref T b) {
+            T t = a;
+            a = b;
+            b = t;
+        }
     }
 }
