@@ -4,8 +4,8 @@
 internal struct DeviceConnectionEventArgs {
     public bool Connected;
     public DeviceSource Source;
-    public DeviceDescriptor Details;
-    public DeviceConnectionEventArgs(bool connected, DeviceSource source, DeviceDescriptor details) {
+    public KeyCode Details;
+    public DeviceConnectionEventArgs(bool connected, DeviceSource source, KeyCode details) {
         Connected = connected;
         Source = source;
         Details = details;
@@ -18,8 +18,8 @@ internal struct StateEventArgs {
     public AcceleratorKeyEventType Header;
     public bool Connected;
     public DeviceSource Device;
-    public DeviceDescriptor Details;
-    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, DeviceDescriptor details) {
+    public KeyCode Details;
+    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, KeyCode details) {
         Header = header;
         Connected = connected;
         Device = device;

@@ -27,7 +27,7 @@ internal sealed class DeviceIdentity : InputDeviceBase, System.IEquatable<Device
     /// <summary>
     /// Compares handles by value, and null or a different type gives false.
     /// </summary>
-    public override bool Equals3(object obj) {
+    public override bool Equals(object obj) {
         DeviceIdentity other = obj as DeviceIdentity;
         if (Equal(other, null)) {
             return false;

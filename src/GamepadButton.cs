@@ -2,7 +2,7 @@
 /// None is 0. Values 1 to 22 are Xbox-specific names and 23 to 68 are generic ones, so the same
 /// physical button can appear under two values. Treat these numbers as fixed.
 /// </summary>
-internal enum GamepadButton : int {
+internal enum ButtonLabel : int {
 	None = 0,
 	XboxBack = 1,
 	XboxStart = 2,

@@ -105,7 +105,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
             var joy = new HandleValue(NativeGamingInput.RawGameController_GetRawGameController(result, (uint)i));
             if (joy.HasValue) {
                 var device = new HidDevice3(joy);
-                if (device.IsValid) {
+                if (device.IsValid()) {
                     if (vendorId == device.VendorId && productId == device.ProductId) {
                         match = true;
                     }

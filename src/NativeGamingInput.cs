@@ -301,7 +301,7 @@ internal static class NativeGamingInput {
     static extern bool KeyEventArgs_GetHandled(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
-    static extern DeviceDescriptor KeyEventArgs_GetVirtualKey(IntPtr w);
+    static extern KeyCode KeyEventArgs_GetVirtualKey(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
     static extern IntPtr KeyEventArgs_GetKeyStatus(IntPtr w);
@@ -434,7 +434,7 @@ internal static class NativeGamingInput {
     static extern bool AcceleratorKeyEventArgs_GetHandled(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
-    static extern DeviceDescriptor AcceleratorKeyEventArgs_GetVirtualKey(IntPtr w);
+    static extern KeyCode AcceleratorKeyEventArgs_GetVirtualKey(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
     static extern IntPtr AcceleratorKeyEventArgs_GetKeyStatus(IntPtr w);

@@ -72,7 +72,6 @@ internal interface IInputSource : IDisposable
 /// <summary>
 /// Variance on these delegates applies only to reference types.
 /// </summary>
-internal delegate void ChangeEventHandler<T0, T1>(T0 sender, T1 args);
 internal delegate void VoidCallback();
 internal delegate void ReportHandler();
 /// <summary>

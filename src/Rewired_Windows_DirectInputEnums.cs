@@ -68,12 +68,6 @@ internal enum DetailLevel : byte
 	Medium = 2,
 	Full = 3
 }
-internal enum HatMode
-{
-	TwoWay,
-	FourWay,
-	EightWay
-}
 [Flags]
 internal enum DownloadFlags
 {

@@ -129,7 +129,7 @@ internal class SonyHidDevice : HidDeviceBase {
 			if (gamepadHandle.HasValue) {
 				HidDevice3 hidDevice = HidDevice3.FromDeviceInfo(new SonyHidDevice(gamepadHandle));
 				// Pads failing this check are skipped without matching.
-				if (hidDevice != null && hidDevice.VFnaGyyUHuaqnviorcTKtZeSTjUe) {
+				if (hidDevice != null && hidDevice.IsValid()) {
 					found = MatchesDevice(vendorId, productId, hidDevice);
 					hidDevice.Reset();
 				}
@@ -277,7 +277,7 @@ internal class SonyHidDevice : HidDeviceBase {
 	/// <summary>
 	/// Two devices are the same when they hold equal handles.
 	/// </summary>
-	public override bool hPuSfvHuLebPSLVGHwqFpQYTxOSI(object obj) {
+	public override bool Equals(object obj) {
 		SonyHidDevice other = obj as SonyHidDevice;
 		if (other == null) {
 			return false;
@@ -285,7 +285,7 @@ internal class SonyHidDevice : HidDeviceBase {
 		return DeviceHandle == other.DeviceHandle;
 	}
 
-	public override int mGHEROenjQfsZYKWfHABBWGWlbXx() {
+	public override int GetHashCode() {
 		return base.GetHashCode();
 	}
 

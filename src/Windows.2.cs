@@ -60,7 +60,7 @@ internal struct HandleValue : IEquatable<HandleValue> {
     }
 }
 
-internal class PointerHolder : IEquatable<PointerHolder> {
+internal class EventRegistration : IEquatable<EventRegistration> {
     private IntPtr _pointer;
 
     public IntPtr Pointer {
@@ -79,7 +79,7 @@ internal class PointerHolder : IEquatable<PointerHolder> {
     /// A holder never wraps zero, so IsValid stays true for as long as the pointer is not
     /// reassigned.
     /// </summary>
-    public PointerHolder(IntPtr srcPtr) {
+    public EventRegistration(IntPtr srcPtr) {
         if (srcPtr == IntPtr.Zero) {
             throw new ArgumentException("srcPtr cannot be IntPtr.Zero");
         }
@@ -90,7 +90,7 @@ internal class PointerHolder : IEquatable<PointerHolder> {
         if (other == null) {
             return false;
         }
-        var otherHolder = other as PointerHolder;
+        var otherHolder = other as EventRegistration;
         if (otherHolder == null) {
             return false;
         }
@@ -104,14 +104,14 @@ internal class PointerHolder : IEquatable<PointerHolder> {
         return _pointer.GetHashCode();
     }
 
-    public bool Equals(PointerHolder other) {
+    public bool Equals(EventRegistration other) {
         if (other == null) {
             return false;
         }
         return _pointer == other._pointer;
     }
 
-    public static bool operator ==(PointerHolder left, PointerHolder right) {
+    public static bool operator ==(EventRegistration left, EventRegistration right) {
         // Casting to object uses reference comparison, so the null checks do not call this
         // operator again. Two nulls are equal; one null is unequal.
         if (((object)left) == null && ((object)right) == null) {
@@ -123,7 +123,7 @@ internal class PointerHolder : IEquatable<PointerHolder> {
         return left.Equals(right);
     }
 
-    public static bool operator !=(PointerHolder left, PointerHolder right) {
+    public static bool operator !=(EventRegistration left, EventRegistration right) {
         if (((object)left) == null && ((object)right) == null) {
             return false;
         }

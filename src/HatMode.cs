@@ -1,0 +1,6 @@
+internal enum HatMode
+{
+	TwoWay,
+	FourWay,
+	EightWay
+}
