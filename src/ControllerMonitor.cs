@@ -106,8 +106,8 @@ internal class ControllerMonitor : IDisposable {
         this.processingChanges = new RingBuffer<PendingDeviceChange>(128);
 
         // Register for events
-        SonyHidDevice.DeviceArrived += OnDeviceArrived;
-        SonyHidDevice.DeviceRemoved += OnDeviceRemoved;
+        SonyHidDevice.DeviceConnected += OnDeviceArrived;
+        SonyHidDevice.DeviceDisconnected += OnDeviceRemoved;
         UpdateLoop.InputThread.ThreadUpdateEvent += OnInputThreadUpdate;
         UpdateLoop.OutputThread.ThreadUpdateEvent += OnOutputThreadUpdate;
 
@@ -244,7 +244,7 @@ internal class ControllerMonitor : IDisposable {
                 SonyHidDevice device = devices[i];
                 // Null handles are removed from the list, so the reorder loop below never sees
                 // them.
-                if(SonyHidDevice.AreEqual(device, null)) {
+                if(device == null) {
                     devices.RemoveAt(i);
                 } else {
                     int existingEntryIndex = IndexOfEntry(this.workingEntries, device);
@@ -303,11 +303,11 @@ internal class ControllerMonitor : IDisposable {
     }
 
     private static int IndexOfEntry(IList<ControllerEntry> entries, SonyHidDevice device) {
-        if(entries == null || SonyHidDevice.AreEqual(device, null)) {
+        if(entries == null || device == null) {
             return -1;
         }
         for(int i = 0; i < entries.Count; i++) {
-            if(entries[i] != null && SonyHidDevice.AreEqual(entries[i].Device, device)) {
+            if(entries[i] != null && entries[i].Device == device) {
                 return i;
             }
         }
@@ -315,11 +315,11 @@ internal class ControllerMonitor : IDisposable {
     }
 
     private static int IndexOfDevice(IList<SonyHidDevice> devices, SonyHidDevice device) {
-        if(devices == null || SonyHidDevice.AreEqual(device, null)) {
+        if(devices == null || device == null) {
             return -1;
         }
         for(int i = 0; i < devices.Count; i++) {
-            if(!SonyHidDevice.AreEqual(devices[i], null) && SonyHidDevice.AreEqual(devices[i], device)) {
+            if(!(devices[i] == null) && devices[i] == device) {
                 return i;
             }
         }
@@ -360,7 +360,7 @@ internal class ControllerMonitor : IDisposable {
             for(int count = this.workingEntries.Count, i = 0; i < count; i++) {
                 PendingDeviceUpdate pendingUpdate = this.pendingUpdatePool.Get();
                 pendingUpdate.Device = this.workingEntries[i].Device;
-                pendingUpdate.Identity = pendingUpdate.Device.GetState();
+                pendingUpdate.Identity = pendingUpdate.Device.GetCurrentReading();
                 pendingUpdate.Time = ReInput.realTime;
                 this.incomingUpdates.Enqueue(pendingUpdate);
             }
@@ -423,8 +423,8 @@ internal class ControllerMonitor : IDisposable {
             // Unregister events
             ReInput.ApplicationFocusChangedEvent -= OnApplicationFocusChanged;
             ReInput.ApplicationPauseChangedEvent -= OnApplicationPauseChanged;
-            SonyHidDevice.DeviceArrived -= OnDeviceArrived;
-            SonyHidDevice.DeviceRemoved -= OnDeviceRemoved;
+            SonyHidDevice.DeviceConnected -= OnDeviceArrived;
+            SonyHidDevice.DeviceDisconnected -= OnDeviceRemoved;
             UpdateLoop.InputThread.ThreadUpdateEvent -= OnInputThreadUpdate;
             UpdateLoop.OutputThread.ThreadUpdateEvent -= OnOutputThreadUpdate;
 
@@ -444,7 +444,7 @@ internal class ControllerMonitor : IDisposable {
             }
 
             try {
-                SonyHidDevice.Shutdown();
+                SonyHidDevice.Deinitialize();
             } catch { }
         }
 
