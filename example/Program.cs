@@ -21,6 +21,7 @@ internal static class Program {
             // part: notify (before the frames)
 
             // part: wgi (before the frames)
+            WgiOutput wgi = new WgiOutput(start, Console.Out);
 
             for (int frame = 1; frame <= frames; frame++) {
                 StandIn.DeviceFile.SetFrame(frame);
@@ -35,6 +36,8 @@ internal static class Program {
                 // part: notify (each frame)
 
                 // part: wgi (each frame)
+                wgi.Frame();
+                if (frame == 4) wgi.SetVibration(0, 0, 0.75f);
 
             }
         }

@@ -143,7 +143,7 @@ internal static class NativeGamingInput {
     public static extern NativeHandle RawGameController_GetRawGameController(IntPtr pRawGameControllers, UInt32 index);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
-    static extern UInt64 RawGameController_GetCurrentReading(IntPtr w, bool[] buttons, UInt32 buttonsSize, HidAxisOffset[] switches, UInt32 switchesSize, double[] axis, UInt32 axisSize);
+    static extern UInt64 RawGameController_GetCurrentReading(IntPtr w, [In, Out] bool[] buttons, UInt32 buttonsSize, HidAxisOffset[] switches, UInt32 switchesSize, double[] axis, UInt32 axisSize);
 
     /// <summary>
     /// Array lengths are taken from the arrays themselves, so each buffer's capacity is told to the

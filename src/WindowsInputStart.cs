@@ -13,6 +13,10 @@ internal sealed class WindowsInputStart : IDisposable {
     // part: notify
 
     // part: wgi
+    internal ControllerMonitor wgiMonitor;
+    internal GamepadManager wgiCoreWindowKeys;
+    internal StateMonitor wgiAcceleratorKeys;
+    private int wgiNextControllerId;
 
 
     public static WindowsInputStart Start() {
@@ -27,6 +31,10 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: notify
 
         // part: wgi
+        start.wgiMonitor = new ControllerMonitor(() => start.wgiNextControllerId++);
+        HidDevice3.Initialize();
+        start.wgiCoreWindowKeys = GamepadManager.Instance;
+        start.wgiAcceleratorKeys = StateMonitor.Instance;
 
         return start;
     }
@@ -42,6 +50,8 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: notify
 
         // part: wgi
+        if (wgiMonitor != null) wgiMonitor.Dispose();
+        HidDevice3.Shutdown();
 
     }
 }

@@ -182,7 +182,17 @@ STDCALL obj *RawGameController_GetRawGameControllers(void) { return list_devices
 STDCALL uint32_t RawGameController_GetRawGameControllerCount(obj *list) { return Gamepad_GetGamepadCount(list); }
 STDCALL obj *RawGameController_GetRawGameController(obj *list, uint32_t index) { return list_item(list, index); }
 
-static const df_line *raw_device(obj *o) { return o && o->kind == K_RAW ? present(o) : NULL; }
+/* the device line of an object's device, present or gone (a controller object keeps its properties) */
+static const df_line *known(obj *o) {
+    const df_line *found = NULL;
+    for (int i = 0; o && i < df_count(); i++) {
+        const df_line *l = df_get(i);
+        if (l->frame <= df_frame() && !strcmp(l->verb, "device") && !strcmp(l->id, o->id)) found = l;
+    }
+    return found;
+}
+
+static const df_line *raw_device(obj *o) { return o && o->kind == K_RAW ? known(o) : NULL; }
 
 /* the n-th number of a comma list, or fallback */
 static double list_value(const char *v, int n, double fallback) {
@@ -193,8 +203,7 @@ static double list_value(const char *v, int n, double fallback) {
 /* buttons: the indexes pressed; switches: one position (0 centre .. 8 up-left) each; axes: one value each */
 STDCALL uint64_t RawGameController_GetCurrentReading(obj *o, int32_t *buttons, uint32_t nbuttons,
         int32_t *switches, uint32_t nswitches, double *axes, uint32_t naxes) {
-    const df_line *dev = raw_device(o);
-    if (!dev) return 0;
+    if (!o || o->kind != K_RAW || !present(o)) return 0;
     const df_line *l = df_latest("wgiraw", o->id);
     for (uint32_t i = 0; i < nbuttons; i++) buttons[i] = 0;
     for (uint32_t i = 0; i < nswitches; i++) switches[i] = 0;
@@ -220,7 +229,7 @@ STDCALL uint16_t RawGameController_GetHardwareProductId(obj *o) { return (uint16
 STDCALL const WCHAR *RawGameController_GetDisplayName(obj *o) { const df_line *d = raw_device(o); return d ? wide(o, df_value(d, "name")) : NULL; }
 STDCALL const WCHAR *RawGameController_GetNonRoamableId(obj *o) { const df_line *d = raw_device(o); return d ? wide(o, df_value(d, "nrid")) : NULL; }
 STDCALL int RawGameController_IsRawGameController(obj *o) { return o && o->kind == K_RAW; }
-STDCALL obj *RawGameController_GetUser(obj *o) { return raw_device(o) ? user_of(o) : NULL; }
+STDCALL obj *RawGameController_GetUser(obj *o) { return o && o->kind == K_RAW ? user_of(o) : NULL; }
 
 static obj *counted(const df_line *dev, const char *key) {
     if (!dev || !df_value(dev, key)) return NULL;
