@@ -335,7 +335,7 @@ internal class ControllerMonitor : IDisposable {
         // applied later.
         if(!this.isInputAllowed) {
             using (this.syncLock.Lock()) {
-                this.pendingUpdates.Clear();
+                this.incomingUpdates.Clear();
             }
         }
     }
@@ -345,7 +345,7 @@ internal class ControllerMonitor : IDisposable {
 
         if(!this.isInputAllowed) {
             using (this.syncLock.Lock()) {
-                this.pendingUpdates.Clear();
+                this.incomingUpdates.Clear();
             }
         }
     }

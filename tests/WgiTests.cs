@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Rewired.Platforms.Microsoft.WindowsGamingInput;
+using Xunit;
+
+public class WgiTests
+{
+    static string Data(string name) { return Path.Combine(AppContext.BaseDirectory, "../../../data", name); }
+
+    static List<ControllerEntry> Frame(WindowsInputStart start, int frame)
+    {
+        StandIn.DeviceFile.SetFrame(frame);
+        start.wgiMonitor.RefreshIfRequested();
+        start.wgiMonitor.DispatchPendingUpdates();
+        return new List<ControllerEntry>(start.wgiMonitor.GetEntries());
+    }
+
+    static ControllerEntry Pad(List<ControllerEntry> entries, string name)
+    {
+        foreach (ControllerEntry e in entries) {
+            HidDevice3 raw = HidDevice3.FromDeviceInfo(e.Device);
+            string n = raw.ProductName;
+            raw.Reset();
+            if (n == name) return e;
+        }
+        return null;
+    }
+
+    // the start class: gamepad states by frame, a removal, a vibration the stand-in records, a key event
+    [Fact]
+    public void GamepadsReachTheHostThroughTheStartClass()
+    {
+        StandIn.DeviceFile.Load(Data("wgi-start.txt"));
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            List<VirtualKeyEvent> keys = new List<VirtualKeyEvent>();
+            ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> onKeyDown = (s, a) => keys.Add(new VirtualKeyEvent((int)a.Details, a.Source.ScanCode));
+            start.wgiCoreWindowKeys.Disconnected += onKeyDown;
+            try {
+                List<ControllerEntry> entries = Frame(start, 1);
+                Assert.Equal(2, entries.Count);
+                ControllerEntry pad1 = Pad(entries, "Pad One");
+                Assert.Equal(GamepadButtons.A | GamepadButtons.DPadUp, pad1.State.Buttons);
+                Assert.Equal(0.5, pad1.State.LeftThumbstickX);
+                Assert.Equal(1.0, pad1.State.RightTrigger);
+                Assert.Equal(-1.0, Pad(entries, "Pad Two").State.LeftThumbstickY);
+
+                pad1.SetVibration(1, 0.5f, false);
+                entries = Frame(start, 2);
+                Assert.Equal(0.5, pad1.Device.Vibration.RightMotor);
+                Assert.Equal(new[] { new VirtualKeyEvent(0x41, 0x1E) }, keys);
+
+                entries = Frame(start, 3);
+                Assert.Single(entries);
+                Assert.Same(pad1, entries[0]);
+                Assert.Equal(GamepadButtons.Menu, pad1.State.Buttons);
+                Assert.Equal(0.25, pad1.State.LeftTrigger);
+            } finally {
+                start.wgiCoreWindowKeys.Disconnected -= onKeyDown;
+            }
+        }
+    }
+
+    record struct VirtualKeyEvent(int Vk, uint Scan);
+
+    // scan rules: excluded Sony pads never become entries; an arrival keeps the entries already there
+    [Fact]
+    public void ScanExcludesSonyPadsAndKeepsEntriesOnArrival()
+    {
+        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            List<ControllerEntry> entries = Frame(start, 1);
+            Assert.Single(entries);
+            ControllerEntry pad1 = entries[0];
+            Assert.Equal(GamepadButtons.A, pad1.State.Buttons);
+
+            entries = Frame(start, 2);
+            Assert.Equal(2, entries.Count);
+            Assert.Same(pad1, Pad(entries, "Pad One"));
+            Assert.NotEqual(pad1.DeviceIndex, Pad(entries, "Pad Three").DeviceIndex);
+            Assert.Null(Pad(entries, "Sony Pad"));
+        }
+    }
+
+    // the raw controller reading comes back into the caller's arrays: buttons, switches and axes
+    [Fact]
+    public void RawControllerReadingFillsButtonsSwitchesAndAxes()
+    {
+        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        StandIn.DeviceFile.SetFrame(1);
+        List<HidDevice3> raws = new List<HidDevice3>();
+        HidDevice3.FillDeviceList(raws);
+        HidDevice3 wheel = raws.Find(r => r.ProductName == "Wheel");
+        bool[] buttons = new bool[wheel.ButtonCount];
+        HidAxisOffset[] switches = new HidAxisOffset[wheel.ElementCount];
+        double[] axes = new double[wheel.AxisCount];
+        wheel.ReadStateBits(buttons, switches, axes);
+        Assert.Equal(new[] { false, true, false, true }, buttons);
+        Assert.Equal(new[] { HidAxisOffset.Right }, switches);
+        Assert.Equal(new[] { 0.5, -1.0 }, axes);
+        foreach (HidDevice3 r in raws) r.Reset();
+    }
+
+    // while the host does not allow joystick input, queued readings are dropped and vibration is not sent
+    [Fact]
+    public void NoReadingsOrVibrationWhileInputIsNotAllowed()
+    {
+        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            try {
+                ControllerEntry pad1 = Frame(start, 1)[0];
+                StandIn.DeviceFile.SetFrame(2);
+                Rewired.ReInput.inputAllowed = false;
+                Rewired.ReInput.RaiseApplicationFocusChanged(false);
+                pad1.SetVibration(0, 1f, false);
+                start.wgiMonitor.DispatchPendingUpdates();
+                Frame(start, 3);
+                Assert.Equal(GamepadButtons.A, pad1.State.Buttons);
+                Assert.Equal(0.0, pad1.Device.Vibration.LeftMotor);
+            } finally {
+                Rewired.ReInput.inputAllowed = true;
+                Rewired.ReInput.RaiseApplicationFocusChanged(true);
+            }
+        }
+    }
+}
