@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using Rewired.Platforms.Microsoft.WindowsGamingInput;
 
 internal sealed class WgiOutput {
     private readonly WindowsInputStart start;
@@ -13,6 +14,9 @@ internal sealed class WgiOutput {
     private readonly List<HidDevice3> rawControllers = new List<HidDevice3>();
     // what the plug-in's event handlers received while the frame clock started the frame, printed in Frame()
     private readonly List<string> events = new List<string>();
+    // the host's names for the gamepad's elements, by index
+    private static readonly string[] ButtonNames = { "A", "B", "X", "Y", "LB", "RB", "View", "Menu", "LS", "RS", "Up", "Right", "Down", "Left" };
+    private static readonly string[] AxisNames = { "LX", "LY", "RX", "RY", "LT", "RT" };
 
     public WgiOutput(WindowsInputStart start, TextWriter output) {
         this.start = start;
@@ -24,7 +28,7 @@ internal sealed class WgiOutput {
         HidDevice3.DeviceDetached += OnRawDetached;
         foreach (ControllerEntry entry in start.wgiMonitor.GetEntries()) {
             known.Add(entry);
-            output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " " + Describe(entry.Device));
+            output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " \"" + entry.GetName() + "\" " + entry.GetVendorProduct());
         }
     }
 
@@ -51,15 +55,18 @@ internal sealed class WgiOutput {
         foreach (ControllerEntry entry in entries) {
             if (!known.Contains(entry)) {
                 known.Add(entry);
-                output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " " + Describe(entry.Device));
+                output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " \"" + entry.GetName() + "\" " + entry.GetVendorProduct());
             }
         }
+        foreach (IController controller in entries) {
+            controller.Update(Rewired.UpdateLoopType.Update);
+            List<string> pressed = new List<string>();
+            for (int i = 0; i < controller.GetButtonCount(); i++) if (controller.IsButtonPressed(i)) pressed.Add(ButtonNames[i]);
+            List<string> axes = new List<string>();
+            for (int i = 0; i < controller.GetAxisCount(); i++) axes.Add(AxisNames[i] + " " + controller.GetAxisValue(i).ToString("0.##", CultureInfo.InvariantCulture));
+            output.WriteLine("wgi: gamepad " + controller.DeviceIndex + ": buttons [" + string.Join(" ", pressed) + "], " + string.Join(", ", axes));
+        }
         foreach (ControllerEntry entry in entries) {
-            GamepadState s = entry.State;
-            output.WriteLine(string.Format(CultureInfo.InvariantCulture,
-                "wgi: gamepad {0}: buttons {1}, left stick {2:0.##} {3:0.##}, right stick {4:0.##} {5:0.##}, triggers {6:0.##} {7:0.##}",
-                entry.DeviceIndex, s.Buttons, s.LeftThumbstickX, s.LeftThumbstickY, s.RightThumbstickX, s.RightThumbstickY,
-                s.LeftTrigger, s.RightTrigger));
             GamepadVibration v = entry.Device.Vibration;
             if (v.LeftMotor != 0 || v.RightMotor != 0 || v.LeftTrigger != 0 || v.RightTrigger != 0) {
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture,
@@ -101,14 +108,6 @@ internal sealed class WgiOutput {
             raw.Reset();
         }
         rawControllers.Clear();
-    }
-
-    private static string Describe(SonyHidDevice device) {
-        HidDevice3 raw = HidDevice3.FromDeviceInfo(device);
-        if (raw == null) return "(no raw controller)";
-        string text = "\"" + raw.ProductName + "\" vid 0x" + raw.VendorId.ToString("x4") + " pid 0x" + raw.ProductId.ToString("x4");
-        raw.Reset();
-        return text;
     }
 
     private void OnRawAttached(HidDevice3 raw) {

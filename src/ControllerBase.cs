@@ -56,7 +56,7 @@ abstract partial class ControllerBase : IController, IDisposable {
             try { DeviceName = info.ProductName; } catch { DeviceName = "Gamepad"; }
             try { VendorProduct = new PidVid(info.ProductId, info.VendorId); } catch { VendorProduct = new PidVid((ushort)654, (ushort)1118); }
             try { DevicePath = info.DevicePath; } catch { DevicePath = string.Empty; }
-            try { IsEmulated = info.DvuHMWPMEkTBJlKWSIKISbzzZqBv; } catch { IsEmulated = false; }
+            try { IsEmulated = info.IsSteamDevice; } catch { IsEmulated = false; }
             // On a Steam match the name is replaced and GetVendorProduct reports the Steam ids,
             // while VendorProduct keeps the values read from the device.
             if (info.TryParseSteamIds(out steamVendorProduct)) {
@@ -67,7 +67,7 @@ abstract partial class ControllerBase : IController, IDisposable {
             _ = info.ButtonCount;
             _ = info.AxisCount;
             _ = info.ElementCount;
-            info.eGBTscFjXxfBzgmDojiBGCKemBHHb();
+            info.Reset();
         } else {
             DeviceName = "Gamepad";
             DevicePath = string.Empty;
@@ -95,8 +95,8 @@ abstract partial class ControllerBase : IController, IDisposable {
         extension = new WindowsGamingInputControllerExtension(this);
     }
 
-    public nint GetNativeHandle() { return rawDevice.lvZUCpNHudUNJROxWuhTumaqwvWG; }
-    public InputSource GetInputSource() { return InputSource.WindowsGamingInput; }
+    public nint GetNativeHandle() { return rawDevice.Handle; }
+    public Rewired.InputSource GetInputSource() { return Rewired.InputSource.WindowsGamingInput; }
     public HidDeviceBase RawDevice => rawDevice;
     public int GetDeviceIndex() { return deviceIndex; }
     public string GetName() { return DeviceName; }

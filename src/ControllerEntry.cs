@@ -1,45 +1,62 @@
 using System;
+using Rewired.Platforms.Microsoft.WindowsGamingInput;
 
 /// <summary>
 /// Written for the build (the project's own class, not in the first commit): ControllerMonitor's entry for
-/// one Windows Gaming Input gamepad. Members from the monitor's calls: created with the device, a controller
-/// id and the monitor's vibration handler; UpdateState takes the readings the monitor applies on the main
-/// thread. The host reads the state and sets vibration; a vibration goes to the monitor's handler, which
-/// queues it for the output thread. Motor order as in WindowsGamepadRumble: left, right, left trigger,
-/// right trigger.
+/// one Windows Gaming Input gamepad, a ControllerBase. Members from the monitor's calls: created with the
+/// device, a controller id and the monitor's vibration handler; UpdateState takes the readings the monitor
+/// applies on the main thread. Element order, counts (14 buttons, 6 axes) and motor order as in
+/// WindowsGamepadRumble (the same class in another version, which does not fit this ControllerBase). A
+/// vibration goes to the monitor's handler, which queues it for the output thread.
 /// </summary>
-internal sealed class ControllerEntry : IDisposable {
+internal sealed class ControllerEntry : ControllerBase {
 
     private readonly SonyHidDevice device;
-    private readonly int deviceIndex;
     private readonly Action<SonyHidDevice, GamepadVibration> vibrationChangedHandler;
-    private GamepadState state;
-    private double stateTime;
     private GamepadVibration vibration;
     private bool disposed;
 
-    public ControllerEntry(SonyHidDevice device, int deviceIndex, Action<SonyHidDevice, GamepadVibration> vibrationChangedHandler) {
+    public ControllerEntry(SonyHidDevice device, int deviceIndex, Action<SonyHidDevice, GamepadVibration> vibrationChangedHandler)
+        : base(WGIDeviceType.Gamepad, device, deviceIndex, 14, 6, 0) {
         this.device = device;
-        this.deviceIndex = deviceIndex;
         this.vibrationChangedHandler = vibrationChangedHandler;
     }
 
     public SonyHidDevice Device { get { return device; } }
 
-    public int DeviceIndex { get { return deviceIndex; } }
+    public override int DeviceIndex { get { return GetDeviceIndex(); } }
 
-    public bool IsConnected { get { return !disposed; } }
-
-    public GamepadState State { get { return state; } }
-
-    public double StateTime { get { return stateTime; } }
+    public override bool IsConnected { get { return !disposed; } }
 
     public void UpdateState(GamepadState state, double time) {
-        this.state = state;
-        this.stateTime = time;
+        ButtonLoop.SetValue(0, (state.Buttons & GamepadButtons.A) != 0, time);
+        ButtonLoop.SetValue(1, (state.Buttons & GamepadButtons.B) != 0, time);
+        ButtonLoop.SetValue(2, (state.Buttons & GamepadButtons.X) != 0, time);
+        ButtonLoop.SetValue(3, (state.Buttons & GamepadButtons.Y) != 0, time);
+        ButtonLoop.SetValue(4, (state.Buttons & GamepadButtons.LeftShoulder) != 0, time);
+        ButtonLoop.SetValue(5, (state.Buttons & GamepadButtons.RightShoulder) != 0, time);
+        ButtonLoop.SetValue(6, (state.Buttons & GamepadButtons.View) != 0, time);
+        ButtonLoop.SetValue(7, (state.Buttons & GamepadButtons.Menu) != 0, time);
+        ButtonLoop.SetValue(8, (state.Buttons & GamepadButtons.LeftThumbstick) != 0, time);
+        ButtonLoop.SetValue(9, (state.Buttons & GamepadButtons.RightThumbstick) != 0, time);
+        ButtonLoop.SetValue(10, (state.Buttons & GamepadButtons.DPadUp) != 0, time);
+        ButtonLoop.SetValue(11, (state.Buttons & GamepadButtons.DPadRight) != 0, time);
+        ButtonLoop.SetValue(12, (state.Buttons & GamepadButtons.DPadDown) != 0, time);
+        ButtonLoop.SetValue(13, (state.Buttons & GamepadButtons.DPadLeft) != 0, time);
+        Axes[0].Value = (float)state.LeftThumbstickX;
+        Axes[1].Value = (float)state.LeftThumbstickY;
+        Axes[2].Value = (float)state.RightThumbstickX;
+        Axes[3].Value = (float)state.RightThumbstickY;
+        Axes[4].Value = (float)state.LeftTrigger;
+        Axes[5].Value = (float)state.RightTrigger;
     }
 
-    public void SetVibration(int motorIndex, float value, bool stopOthers) {
+    public override float GetAxisValue(int index) {
+        if (index < 0 || index >= AxisCount) { return 0f; }
+        return Axes[index].Value;
+    }
+
+    public override void SetVibration(int motorIndex, float value, bool stopOthers) {
         if (motorIndex < 0 || motorIndex >= 4) return;
         if (stopOthers) vibration = default(GamepadVibration);
         switch (motorIndex) {
@@ -51,7 +68,12 @@ internal sealed class ControllerEntry : IDisposable {
         vibrationChangedHandler(device, vibration);
     }
 
-    public void Dispose() {
+    // the monitor polls the device on its input thread and hands the readings in through UpdateState
+    public override void Poll() { }
+
+    protected override bool DisposeCore(bool disposing) {
+        if (base.DisposeCore(disposing)) return true;
         disposed = true;
+        return false;
     }
 }

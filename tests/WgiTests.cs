@@ -19,12 +19,16 @@ public class WgiTests
     static ControllerEntry Pad(List<ControllerEntry> entries, string name)
     {
         foreach (ControllerEntry e in entries) {
-            HidDevice3 raw = HidDevice3.FromDeviceInfo(e.Device);
-            string n = raw.ProductName;
-            raw.Reset();
-            if (n == name) return e;
+            if (e.GetName() == name) return e;
         }
         return null;
+    }
+
+    static int[] Pressed(IController controller)
+    {
+        List<int> pressed = new List<int>();
+        for (int i = 0; i < controller.GetButtonCount(); i++) if (controller.IsButtonPressed(i)) pressed.Add(i);
+        return pressed.ToArray();
     }
 
     // the start class: gamepad states by frame, a removal, a vibration the stand-in records, a key event
@@ -40,10 +44,10 @@ public class WgiTests
                 List<ControllerEntry> entries = Frame(start, 1);
                 Assert.Equal(2, entries.Count);
                 ControllerEntry pad1 = Pad(entries, "Pad One");
-                Assert.Equal(GamepadButtons.A | GamepadButtons.DPadUp, pad1.State.Buttons);
-                Assert.Equal(0.5, pad1.State.LeftThumbstickX);
-                Assert.Equal(1.0, pad1.State.RightTrigger);
-                Assert.Equal(-1.0, Pad(entries, "Pad Two").State.LeftThumbstickY);
+                Assert.Equal(new[] { 0, 10 }, Pressed(pad1));
+                Assert.Equal(0.5f, pad1.GetAxisValue(0));
+                Assert.Equal(1f, pad1.GetAxisValue(5));
+                Assert.Equal(-1f, Pad(entries, "Pad Two").GetAxisValue(1));
 
                 pad1.SetVibration(1, 0.5f, false);
                 entries = Frame(start, 2);
@@ -53,8 +57,8 @@ public class WgiTests
                 entries = Frame(start, 3);
                 Assert.Single(entries);
                 Assert.Same(pad1, entries[0]);
-                Assert.Equal(GamepadButtons.Menu, pad1.State.Buttons);
-                Assert.Equal(0.25, pad1.State.LeftTrigger);
+                Assert.Equal(new[] { 7 }, Pressed(pad1));
+                Assert.Equal(0.25f, pad1.GetAxisValue(4));
             } finally {
                 start.wgiCoreWindowKeys.Disconnected -= onKeyDown;
             }
@@ -72,7 +76,7 @@ public class WgiTests
             List<ControllerEntry> entries = Frame(start, 1);
             Assert.Single(entries);
             ControllerEntry pad1 = entries[0];
-            Assert.Equal(GamepadButtons.A, pad1.State.Buttons);
+            Assert.Equal(new[] { 0 }, Pressed(pad1));
 
             entries = Frame(start, 2);
             Assert.Equal(2, entries.Count);
@@ -115,7 +119,7 @@ public class WgiTests
                 pad1.SetVibration(0, 1f, false);
                 start.wgiMonitor.DispatchPendingUpdates();
                 Frame(start, 3);
-                Assert.Equal(GamepadButtons.A, pad1.State.Buttons);
+                Assert.Equal(new[] { 0 }, Pressed(pad1));
                 Assert.Equal(0.0, pad1.Device.Vibration.LeftMotor);
             } finally {
                 Rewired.ReInput.inputAllowed = true;

@@ -2,6 +2,8 @@
 // reads. The host (example, tests) sets the fields and raises the events.
 namespace Rewired {
     public static class ReInput {
+        public static Rewired.Data.ConfigVars configVars = new Rewired.Data.ConfigVars();
+
         // whether the host lets controllers of a type give input (the host's focus/pause rules)
         public static bool inputAllowed = true;
 

@@ -1,0 +1,7 @@
+// Stand-in for the framework core's input source id (Rewired.InputSource); the plug-in casts numbers.
+namespace Rewired {
+    public enum InputSource {
+        Unknown = 0,
+        WindowsGamingInput = 5,
+    }
+}
