@@ -26,6 +26,14 @@ internal sealed class WgiOutput {
         start.wgiAcceleratorKeys.StateChanged += OnAcceleratorKey;
         HidDevice3.DeviceAttached += OnRawAttached;
         HidDevice3.DeviceDetached += OnRawDetached;
+        // the host asks the filter which devices are Windows Gaming Input's
+        ExclusionRules filter = start.wgiDeviceFilter;
+        foreach (StandIn.DeviceLine device in StandIn.DeviceFile.Devices()) {
+            if (device.Args.Count == 0 || !device.Args[0].StartsWith("wgi")) continue;
+            Rewired.PidVid pidVid = new Rewired.PidVid((ushort)device.GetInt("pid"), (ushort)device.GetInt("vid"));
+            output.WriteLine("wgi: filter (" + filter.Api + "): " + device.Id + " " + pidVid + " supported: "
+                + filter.IsSupportedDevice(null, device.Get("name"), null, pidVid));
+        }
         foreach (ControllerEntry entry in start.wgiMonitor.GetEntries()) {
             known.Add(entry);
             output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " \"" + entry.GetName() + "\" " + entry.GetVendorProduct());

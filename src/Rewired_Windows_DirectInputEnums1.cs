@@ -98,9 +98,3 @@ internal enum HidSource
 	XInput,
 	ManualHID
 }
-internal enum GamepadApi
-{
-	None,
-	XInput,
-	WindowsGamingInput
-}

@@ -16,6 +16,7 @@ internal sealed class WindowsInputStart : IDisposable {
     internal ControllerMonitor wgiMonitor;
     internal GamepadManager wgiCoreWindowKeys;
     internal StateMonitor wgiAcceleratorKeys;
+    internal GamingInputDeviceFilter wgiDeviceFilter;
     private int wgiNextControllerId;
 
 
@@ -35,6 +36,7 @@ internal sealed class WindowsInputStart : IDisposable {
         HidDevice3.Initialize();
         start.wgiCoreWindowKeys = GamepadManager.Instance;
         start.wgiAcceleratorKeys = StateMonitor.Instance;
+        start.wgiDeviceFilter = new GamingInputDeviceFilter(Rewired.ReInput.configVars, null, () => start.wgiNextControllerId++, null);
 
         return start;
     }

@@ -127,4 +127,18 @@ public class WgiTests
             }
         }
     }
+
+    // the filter: ids the core handles itself are left to it; Sony pads and raw-only controllers are not WGI's
+    [Fact]
+    public void FilterTakesOnlyConnectedGamepadsTheCoreDoesNotHandle()
+    {
+        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        StandIn.DeviceFile.SetFrame(2);
+        Rewired.PidVid pad1 = new Rewired.PidVid(0x0B12, 0x045E), pad3 = new Rewired.PidVid(0x0B13, 0x045E);
+        ExclusionRules filter = new GamingInputDeviceFilter(Rewired.ReInput.configVars, null, () => 0, p => p.Equals(pad3));
+        Assert.True(filter.IsSupportedDevice(null, null, null, pad1));
+        Assert.False(filter.IsSupportedDevice(null, null, null, pad3));
+        Assert.False(filter.IsSupportedDevice(null, null, null, new Rewired.PidVid(0x05C4, 0x054C)));
+        Assert.False(filter.IsSupportedDevice(null, null, null, new Rewired.PidVid(0xC262, 0x046D)));
+    }
 }

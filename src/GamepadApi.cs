@@ -1,0 +1,6 @@
+internal enum GamepadApi
+{
+	None,
+	XInput,
+	WindowsGamingInput
+}
