@@ -143,7 +143,7 @@ internal static class NativeGamingInput {
     public static extern NativeHandle RawGameController_GetRawGameController(IntPtr pRawGameControllers, UInt32 index);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
-    static extern UInt64 RawGameController_GetCurrentReading(IntPtr w, bool[] buttons, UInt32 buttonsSize, HidAxisOffset[] switches, UInt32 switchesSize, double[] axis, UInt32 axisSize);
+    static extern UInt64 RawGameController_GetCurrentReading(IntPtr w, [In, Out] bool[] buttons, UInt32 buttonsSize, HidAxisOffset[] switches, UInt32 switchesSize, double[] axis, UInt32 axisSize);
 
     /// <summary>
     /// Array lengths are taken from the arrays themselves, so each buffer's capacity is told to the
@@ -301,7 +301,7 @@ internal static class NativeGamingInput {
     static extern bool KeyEventArgs_GetHandled(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
-    static extern DeviceDescriptor KeyEventArgs_GetVirtualKey(IntPtr w);
+    static extern KeyCode KeyEventArgs_GetVirtualKey(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
     static extern IntPtr KeyEventArgs_GetKeyStatus(IntPtr w);
@@ -434,7 +434,7 @@ internal static class NativeGamingInput {
     static extern bool AcceleratorKeyEventArgs_GetHandled(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
-    static extern DeviceDescriptor AcceleratorKeyEventArgs_GetVirtualKey(IntPtr w);
+    static extern KeyCode AcceleratorKeyEventArgs_GetVirtualKey(IntPtr w);
 
     [DllImport(NativeLibraryName, CallingConvention = CallingConvention.StdCall)]
     static extern IntPtr AcceleratorKeyEventArgs_GetKeyStatus(IntPtr w);

@@ -19,7 +19,9 @@ namespace Rewired {
             }
         }
 
-        public ButtonLoopSet(Rewired.Config.UpdateLoopSetting setting, int count) : base(setting, () => new ButtonData(count)) { }
+        public readonly int buttonCount;
+
+        public ButtonLoopSet(Rewired.Config.UpdateLoopSetting setting, int count) : base(setting, () => new ButtonData(count)) { buttonCount = count; }
 
         // takes over another set's values (the plug-in copies a device's state into its new reader)
         public void Import(ButtonLoopSet other) {
