@@ -9,6 +9,7 @@ using Rewired.Platforms;
 using Rewired.Utils;
 using Rewired.Utils.Classes.Utility;
 using System.IO;
+using Rewired.Libraries.SharpDX.DirectInput;
 
     internal partial class JoystickInputManager : PlatformInputManager, IJoystickInputSource {
         private partial class JoystickDevice : IInputManagerJoystick, IInputManagerJoystickPublic {
@@ -246,8 +247,8 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 			secondaryState = new HidReportState();
 			ResetState(secondaryState);
 			syncLock = new object();
-			if (InputHost.Instance != null) {
-				InputHost.Instance.ThreadUpdateEvent += OnThreadUpdate;
+			if (InputThreadManager.InputThread != null) {
+				InputThreadManager.InputThread.ThreadUpdateEvent += OnThreadUpdate;
 			}
 		}
 		public void ApplyUpdateLoop()

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Rewired;
 using Rewired.Utils;
 using Rewired.Utils.Classes.Utility;
-using Rewired.Utils.Interfaces;
 
 internal partial class JoystickInputManager : PlatformInputManager, IJoystickInputSource
 {
@@ -247,9 +246,9 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
             }
 
             // Without this null check, teardown would fail once the host instance is gone.
-            if (InputHost.Instance != null)
+            if (InputThreadManager.InputThread != null)
             {
-                InputHost.Instance.ThreadUpdateEvent -= OnThreadUpdate;
+                InputThreadManager.InputThread.ThreadUpdateEvent -= OnThreadUpdate;
             }
 
             disposed = true;

@@ -11,6 +11,7 @@ internal sealed class WindowsInputStart : IDisposable {
     // part: hid
 
     // part: notify
+    internal DeviceNotificationListener deviceNotificationListener;
 
     // part: wgi
     internal ControllerMonitor wgiMonitor;
@@ -30,6 +31,8 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
+        InputThreadManager.Initialize();
+        start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
         start.wgiMonitor = new ControllerMonitor(() => start.wgiNextControllerId++);
@@ -50,6 +53,8 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
+        deviceNotificationListener.OnDestroy();
+        InputThreadManager.Shutdown();
 
         // part: wgi
         if (wgiMonitor != null) wgiMonitor.Dispose();

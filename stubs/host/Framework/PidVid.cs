@@ -9,6 +9,13 @@ namespace Rewired {
             this.vendorId = vendorId;
         }
 
+        // from a DirectInput product GUID: its first four bytes hold the vendor id (low word) and product id
+        public PidVid(System.Guid productGuid) {
+            byte[] b = productGuid.ToByteArray();
+            vendorId = System.BitConverter.ToUInt16(b, 0);
+            productId = System.BitConverter.ToUInt16(b, 2);
+        }
+
         public bool Equals(PidVid other) { return productId == other.productId && vendorId == other.vendorId; }
         public override bool Equals(object obj) { return obj is PidVid && Equals((PidVid)obj); }
         public override int GetHashCode() { return (vendorId << 16) | productId; }
