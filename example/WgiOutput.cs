@@ -40,12 +40,6 @@ internal sealed class WgiOutput {
         }
     }
 
-    public void Detach() {
-        start.wgiCoreWindowKeys.Connected -= OnKeyUp;
-        start.wgiCoreWindowKeys.Disconnected -= OnKeyDown;
-        start.wgiAcceleratorKeys.StateChanged -= OnAcceleratorKey;
-    }
-
     // one update frame of the host
     public void Frame() {
         foreach (string e in events) output.WriteLine(e);
