@@ -1,5 +1,6 @@
 using System;
 using Rewired.Platforms.Microsoft.WindowsGamingInput;
+using WgiButtons = Rewired.Platforms.Microsoft.WindowsGamingInput.GamepadButtons;
 
 /// <summary>
 /// Written for the build (the project's own class, not in the first commit): ControllerMonitor's entry for
@@ -29,20 +30,20 @@ internal sealed class ControllerEntry : ControllerBase {
     public override bool IsConnected { get { return !disposed; } }
 
     public void UpdateState(GamepadState state, double time) {
-        ButtonLoop.SetValue(0, (state.Buttons & GamepadButtons.A) != 0, time);
-        ButtonLoop.SetValue(1, (state.Buttons & GamepadButtons.B) != 0, time);
-        ButtonLoop.SetValue(2, (state.Buttons & GamepadButtons.X) != 0, time);
-        ButtonLoop.SetValue(3, (state.Buttons & GamepadButtons.Y) != 0, time);
-        ButtonLoop.SetValue(4, (state.Buttons & GamepadButtons.LeftShoulder) != 0, time);
-        ButtonLoop.SetValue(5, (state.Buttons & GamepadButtons.RightShoulder) != 0, time);
-        ButtonLoop.SetValue(6, (state.Buttons & GamepadButtons.View) != 0, time);
-        ButtonLoop.SetValue(7, (state.Buttons & GamepadButtons.Menu) != 0, time);
-        ButtonLoop.SetValue(8, (state.Buttons & GamepadButtons.LeftThumbstick) != 0, time);
-        ButtonLoop.SetValue(9, (state.Buttons & GamepadButtons.RightThumbstick) != 0, time);
-        ButtonLoop.SetValue(10, (state.Buttons & GamepadButtons.DPadUp) != 0, time);
-        ButtonLoop.SetValue(11, (state.Buttons & GamepadButtons.DPadRight) != 0, time);
-        ButtonLoop.SetValue(12, (state.Buttons & GamepadButtons.DPadDown) != 0, time);
-        ButtonLoop.SetValue(13, (state.Buttons & GamepadButtons.DPadLeft) != 0, time);
+        ButtonLoop.SetValue(0, (state.Buttons & WgiButtons.A) != 0, time);
+        ButtonLoop.SetValue(1, (state.Buttons & WgiButtons.B) != 0, time);
+        ButtonLoop.SetValue(2, (state.Buttons & WgiButtons.X) != 0, time);
+        ButtonLoop.SetValue(3, (state.Buttons & WgiButtons.Y) != 0, time);
+        ButtonLoop.SetValue(4, (state.Buttons & WgiButtons.LeftShoulder) != 0, time);
+        ButtonLoop.SetValue(5, (state.Buttons & WgiButtons.RightShoulder) != 0, time);
+        ButtonLoop.SetValue(6, (state.Buttons & WgiButtons.View) != 0, time);
+        ButtonLoop.SetValue(7, (state.Buttons & WgiButtons.Menu) != 0, time);
+        ButtonLoop.SetValue(8, (state.Buttons & WgiButtons.LeftThumbstick) != 0, time);
+        ButtonLoop.SetValue(9, (state.Buttons & WgiButtons.RightThumbstick) != 0, time);
+        ButtonLoop.SetValue(10, (state.Buttons & WgiButtons.DPadUp) != 0, time);
+        ButtonLoop.SetValue(11, (state.Buttons & WgiButtons.DPadRight) != 0, time);
+        ButtonLoop.SetValue(12, (state.Buttons & WgiButtons.DPadDown) != 0, time);
+        ButtonLoop.SetValue(13, (state.Buttons & WgiButtons.DPadLeft) != 0, time);
         Axes[0].Value = (float)state.LeftThumbstickX;
         Axes[1].Value = (float)state.LeftThumbstickY;
         Axes[2].Value = (float)state.RightThumbstickX;
