@@ -11,8 +11,14 @@ internal sealed class WindowsInputStart : IDisposable {
     // part: hid
 
     // part: notify
+    internal DeviceNotificationListener deviceNotificationListener;
 
     // part: wgi
+    internal ControllerMonitor wgiMonitor;
+    internal GamepadManager wgiCoreWindowKeys;
+    internal StateMonitor wgiAcceleratorKeys;
+    internal GamingInputDeviceFilter wgiDeviceFilter;
+    private int wgiNextControllerId;
 
 
     public static WindowsInputStart Start() {
@@ -25,8 +31,15 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
+        InputThreadManager.Initialize();
+        start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
+        start.wgiMonitor = new ControllerMonitor(() => start.wgiNextControllerId++);
+        HidDevice3.Initialize();
+        start.wgiCoreWindowKeys = GamepadManager.Instance;
+        start.wgiAcceleratorKeys = StateMonitor.Instance;
+        start.wgiDeviceFilter = new GamingInputDeviceFilter(Rewired.ReInput.configVars, null, () => start.wgiNextControllerId++, null);
 
         return start;
     }
@@ -40,8 +53,12 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
+        deviceNotificationListener.OnDestroy();
+        InputThreadManager.Shutdown();
 
         // part: wgi
+        if (wgiMonitor != null) wgiMonitor.Dispose();
+        HidDevice3.Shutdown();
 
     }
 }
