@@ -71,7 +71,7 @@ internal partial class NativeBridge {
     /// Wraps one native interface pointer. Every member checks the pointer before forwarding, so a
     /// proxy built on IntPtr.Zero throws on first use instead of passing null into native code.
     /// </summary>
-    private class NativePointerProxy : NativeJoystickApi {
+    private class NativePointerProxy : NativeJoystickApiBase {
         private IntPtr pointer;
 
         public NativePointerProxy(IntPtr handle) {
@@ -404,7 +404,7 @@ internal abstract class NativeFactoryBase {
 
     public abstract NativeCoreApi CreateCoreApi(uint eFormat, uint nWidth, string pBGRA);
 
-    public abstract NativeJoystickApi CreateUtilsApi(uint hSteamUser, string pchGroupID);
+    public abstract NativeJoystickApiBase CreateUtilsApi(uint hSteamUser, string pchGroupID);
 
     public abstract NativeInputApi CreateClientApi(uint hSteamUser, uint hSteamPipe, string pchVersion);
 }

@@ -41,7 +41,7 @@ abstract class NativeInputApi
 /// Abstract joystick-level surface; like NativeInputApi it declares no fields or bodies, so all
 /// behaviour lives in subclasses.
 /// </summary>
-abstract class NativeJoystickApi
+abstract class NativeJoystickApiBase
 {
     public abstract nint GetBaseHandle();
     public abstract uint GetFlags();
