@@ -1,0 +1,9 @@
+using System;
+using Rewired;
+
+internal enum DeviceClass
+{
+	Mouse,
+	Keyboard,
+	HumanInputDevice
+}
