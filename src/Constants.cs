@@ -1,21 +1,6 @@
 internal static class CollectionDefaults {
     public const int DefaultCapacity = 100;
 }
-internal static class DirectInputConstants {
-    public const string DirectInputProvider = "Rewired_DirectInput";
-    /// <summary>
-    /// StdCall is the same convention WindowProcedure declares, so the two stay consistent.
-    /// </summary>
-    public const System.Runtime.InteropServices.CallingConvention InteropCallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall;
-}
-/// <summary>
-/// default(DeviceState2) is Idle, because Idle is 0.
-/// </summary>
-internal enum DeviceState2 : int {
-    Idle = 0,
-    Active = 1,
-    Faulted = 2,
-}
 internal enum DeviceEventType : int {
     None = 0,
     Added = 1,
@@ -45,15 +30,6 @@ internal enum DevicePriority : int {
     Primary = 1,
     Secondary = 2,
     Tertiary = 3,
-}
-[System.FlagsAttribute]
-internal enum CapabilityFlags : int {
-    Rumble = 1,
-    ForceFeedback = 2,
-    Polling = 4,
-    Battery = 8,
-    Sensors = 16,
-    Calibration = 32,
 }
 /// <summary>
 /// Each value equals its button number, and gaps such as 6 to 9 or 14 to 32 have no name.
@@ -127,23 +103,6 @@ internal enum DataFormat : int {
     Format5 = 5,
     Format6 = 6,
     Format7 = 7,
-}
-/// <summary>
-/// Numbering starts at 1, so default(ScanMode) is 0 and matches no member.
-/// </summary>
-internal enum ScanMode : int {
-    Single = 1,
-    Continuous = 2,
-}
-/// <summary>
-/// Unknown is 255, the largest byte value, set apart from the 0 to 3 codes.
-/// </summary>
-internal enum ErrorCode : byte {
-    Unknown = 255,
-    None = 0,
-    Warning = 1,
-    Failure = 2,
-    Fatal = 3,
 }
 /// <summary>
 /// All values fit in a short, the largest being 22583; codes come in four runs of eight, each run
