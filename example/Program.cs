@@ -13,6 +13,7 @@ internal static class Program {
         using (WindowsInputStart start = WindowsInputStart.Start()) {
 
             // part: directinput (before the frames)
+            DirectInputOutput.Listen(start.joystickInputManager, start.deviceNotificationListener);
 
             // part: rawinput (before the frames)
 
@@ -28,6 +29,9 @@ internal static class Program {
                 Console.WriteLine("== frame " + frame);
 
                 // part: directinput (each frame)
+                DirectInputOutput.Frame(start.joystickInputManager);
+                // a frame's worth of time: the manager lists devices on its worker thread between frames
+                System.Threading.Thread.Sleep(20);
 
                 // part: rawinput (each frame)
 

@@ -5,6 +5,8 @@ using System;
 internal sealed class WindowsInputStart : IDisposable {
 
     // part: directinput
+    internal JoystickInputManager joystickInputManager;
+    private int nextJoystickId;
 
     // part: rawinput
 
@@ -18,15 +20,19 @@ internal sealed class WindowsInputStart : IDisposable {
 
     public static WindowsInputStart Start() {
         WindowsInputStart start = new WindowsInputStart();
+        // the input threads first: the managers' device readers join them
+        InputThreadManager.Initialize();
 
         // part: directinput
+        start.joystickInputManager = new JoystickInputManager(Rewired.ReInput.configVars.updateLoop, Rewired.ReInput.configVars.useXInput,
+            System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, Rewired.HardwareJoystickMap_InputManager.ForController, () => start.nextJoystickId++);
+        start.joystickInputManager.Initialize();
 
         // part: rawinput
 
         // part: hid
 
         // part: notify
-        InputThreadManager.Initialize();
         start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
@@ -37,6 +43,7 @@ internal sealed class WindowsInputStart : IDisposable {
     public void Dispose() {
 
         // part: directinput
+        joystickInputManager.OnDestroy();
 
         // part: rawinput
 

@@ -88,7 +88,7 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
             int[] hats = new int[capabilities.PovCount];
             for (int i = 0; i < hats.Length; i++) hats[i] = -1;
             long min = line.GetInt("min", 0), max = line.GetInt("max", 65535);
-            for (int i = 0; i < capabilities.AxeCount; i++) axes[i] = Scale((min + max) / 2, min, max);
+            for (int i = 0; i < capabilities.AxeCount; i++) axes[i] = Scale((min + max + 1) / 2, min, max);
             foreach (DeviceLine l in DeviceFile.Lines) {
                 if (l.Frame > DeviceFile.Frame || l.Id != line.Id) continue;
                 foreach (KeyValuePair<string, string> kv in l.Values) {

@@ -3,7 +3,8 @@
 // its lookup). This host has no controller definitions, so every controller gets the host's generic map for an
 // unknown controller, made from the counts the plug-in reports: axis i reads the i-th DirectInput axis (X, Y,
 // Z, RotationX, RotationY, RotationZ, Slider0, Slider1), button i reads button i, and each hat gives eight
-// buttons, one per direction.
+// buttons, one per direction (Up, UpRight, ... UpLeft): a straight direction counts within 90 degrees of it
+// (eight-way), a diagonal only when the hat points exactly there (four-way).
 using Rewired.Data.Mapping;
 
 namespace Rewired {
@@ -42,7 +43,7 @@ namespace Rewired {
                 for (int d = 0; d < 8; d++) {
                     di.Buttons_orig[info.hardwareButtonCount + h * 8 + d] = new HardwareJoystickMap.Platform_DirectInput_Base.Button {
                         sourceType = HardwareElementSourceTypeWithHat.Hat, sourceHat = h, sourceHatDirection = (HatDirection)d,
-                        sourceHatType = HatType.EightWay };
+                        sourceHatType = d % 2 == 0 ? HatType.EightWay : HatType.FourWay };
                 }
             }
             return new HardwareJoystickMap_InputManager {

@@ -1,7 +1,9 @@
 // Stand-in for the framework core's base of a platform input manager (Rewired.PlatformInputManager): the
 // members the host calls on a manager, and the delegates through which a manager reports devices to the
-// host. The host (example, tests) adds its handlers to the delegates.
+// host. The stand-in records everything handed over, in order, from construction on (so nothing raised
+// during Initialize is missed); the host (example, tests) takes the records with TakeHandedOver.
 using System;
+using System.Collections.Generic;
 
 namespace Rewired {
     public abstract class PlatformInputManager {
@@ -10,6 +12,24 @@ namespace Rewired {
         public Action<UpdateControllerInfoEventArgs> _UpdateControllerInfoEvent;
         public Action _SystemDeviceConnectedEvent;
         public Action _SystemDeviceDisconnectedEvent;
+
+        readonly List<object> handedOver = new List<object>();
+
+        protected PlatformInputManager() {
+            _DeviceConnectedEvent += c => handedOver.Add(c);
+            _DeviceDisconnectedEvent += a => handedOver.Add(a);
+            _UpdateControllerInfoEvent += a => handedOver.Add(a);
+            _SystemDeviceConnectedEvent += () => handedOver.Add("system device connected");
+            _SystemDeviceDisconnectedEvent += () => handedOver.Add("system device disconnected");
+        }
+
+        // the BridgedController, ControllerDisconnectedEventArgs, UpdateControllerInfoEventArgs and system
+        // notices handed over since the last call
+        public List<object> TakeHandedOver() {
+            List<object> list = new List<object>(handedOver);
+            handedOver.Clear();
+            return list;
+        }
 
         public abstract int deviceCount { get; }
         public abstract PlatformInputManager primaryInputManager { get; }

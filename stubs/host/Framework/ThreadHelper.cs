@@ -1,17 +1,17 @@
-// Stand-in for the framework core's worker thread helper: a background thread that raises ThreadUpdateEvent
-// at a fixed rate (fixedTimeStepFPS ticks per second) until disposed. No actions are queued to it by the
-// built code, so WaitForActionQueueToFinish only waits for a running tick to end.
+// Stand-in for the framework core's worker thread helper: raises ThreadUpdateEvent fixedTimeStepFPS times a
+// second until disposed. The input it serves only changes from one frame of the device file to the next, so
+// the ticks run on the host's frame clock: when a frame starts, fixedTimeStepFPS / 60 ticks (at least one),
+// in order, which keeps every run the same. No actions are queued to it by the built code, so
+// WaitForActionQueueToFinish has nothing to wait for.
 using System;
-using System.Threading;
 
 namespace Rewired.Utils.Classes.Utility {
     public class ThreadHelper : IDisposable {
-        readonly object tickLock = new object();
-        Thread thread;
-        volatile bool stop;
+        bool started;
+        bool stop;
 
         public int fixedTimeStepFPS;
-        public bool isRunning { get { return thread != null && !stop; } }
+        public bool isRunning { get { return started && !stop; } }
         public event Action ThreadUpdateEvent;
 
         ThreadHelper(int fps) { fixedTimeStepFPS = fps; }
@@ -21,28 +21,24 @@ namespace Rewired.Utils.Classes.Utility {
         }
 
         public void Start(bool isBackground) {
-            thread = new Thread(Run);
-            thread.IsBackground = isBackground;
-            thread.Start();
+            started = true;
+            StandIn.DeviceFile.FrameStarted += OnFrame;
         }
 
-        void Run() {
-            while (!stop) {
-                lock (tickLock) {
-                    Action handler = ThreadUpdateEvent;
-                    if (handler != null) handler();
-                }
-                Thread.Sleep(1000 / Math.Max(1, fixedTimeStepFPS));
+        void OnFrame(int frame) {
+            if (stop) return;
+            int ticks = Math.Max(1, fixedTimeStepFPS / 60);
+            for (int i = 0; i < ticks; i++) {
+                Action handler = ThreadUpdateEvent;
+                if (handler != null) handler();
             }
         }
 
-        public void WaitForActionQueueToFinish() {
-            lock (tickLock) { }
-        }
+        public void WaitForActionQueueToFinish() { }
 
         public void Dispose() {
             stop = true;
-            if (thread != null && thread != Thread.CurrentThread) thread.Join();
+            StandIn.DeviceFile.FrameStarted -= OnFrame;
         }
     }
 }
