@@ -10,15 +10,30 @@ namespace Rewired {
         // the update loop the host is running now
         public static UpdateLoopType currentUpdateLoop = UpdateLoopType.Update;
 
+        // whether the host lets controllers of a type give input (the host's focus/pause rules)
+        public static bool inputAllowed = true;
+
+        public static bool IsInputAllowed(ControllerType controllerType) { return inputAllowed; }
+
         public static uint absFrame { get { return (uint)StandIn.DeviceFile.Frame; } }
         public static float realTime { get { return StandIn.DeviceFile.Frame / 60f; } }
 
         public static event System.Action<UpdateLoopType> UpdateStartedEvent;
+        public static event System.Action<bool> ApplicationFocusChangedEvent;
+        public static event System.Action<bool> ApplicationPauseChangedEvent;
 
         // the host calls this at the start of each update loop
         public static void RaiseUpdateStarted(UpdateLoopType updateLoop) {
             currentUpdateLoop = updateLoop;
             if (UpdateStartedEvent != null) UpdateStartedEvent(updateLoop);
+        }
+
+        public static void RaiseApplicationFocusChanged(bool isInForeground) {
+            if (ApplicationFocusChangedEvent != null) ApplicationFocusChangedEvent(isInForeground);
+        }
+
+        public static void RaiseApplicationPauseChanged(bool isPaused) {
+            if (ApplicationPauseChangedEvent != null) ApplicationPauseChangedEvent(isPaused);
         }
     }
 }
