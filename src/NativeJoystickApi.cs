@@ -20,7 +20,8 @@ internal static class NativeJoystickApi {
     private static extern bool BluetoothFindDeviceClose(IntPtr find);
 
     /// <summary>
-    /// Counts the devices the search finds. The buffer holds one BLUETOOTH_DEVICE_INFO with its size set.
+    /// Counts the connected devices among those the search finds. The buffer holds one
+    /// BLUETOOTH_DEVICE_INFO with its size set; each found device is written into it.
     /// </summary>
     public static int ReadState(ref NativeInterop.NativeStateHeader header, Rewired.Utils.Classes.Data.NativeBuffer buffer) {
         IntPtr find = BluetoothFindFirstDevice(ref header, (IntPtr)buffer);
@@ -28,7 +29,7 @@ internal static class NativeJoystickApi {
         int count = 0;
         try {
             do {
-                count++;
+                if (Marshal.ReadInt32((IntPtr)buffer, NativeInterop.NativeStateFactory.ConnectedOffset) != 0) count++;
             } while (BluetoothFindNextDevice(find, (IntPtr)buffer));
         } finally {
             BluetoothFindDeviceClose(find);

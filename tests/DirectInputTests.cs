@@ -129,4 +129,26 @@ public class DirectInputTests {
             ReInput.configVars.useXInput = false;
         }
     }
+
+    // with a Bluetooth joystick listed, the manager polls the number of connected Bluetooth devices once a
+    // second (60 frames) and lists the devices again when it changed, so a removal is found without a notice
+    [Fact]
+    public void Bluetooth_RemovalIsFoundByTheOncePerSecondPoll() {
+        DeviceFile.Load("data/directinput-bluetooth.txt");
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            PlatformInputManager manager = start.joystickInputManager;
+            List<object> handed = manager.TakeHandedOver();
+            BridgedController bt = (BridgedController)handed.Find(o => o is BridgedController && ((BridgedController)o).productName == "BT Stick");
+            Assert.True(bt.hw_isBluetoothDevice);
+            Assert.Equal("My Stick", bt.sourceJoystick.name);
+            int found = -1;
+            for (int frame = 1; frame <= 90 && found < 0; frame++) {
+                DeviceFile.SetFrame(frame);
+                manager.Update(UpdateLoopType.Update);
+                if (manager.TakeHandedOver().Exists(o => o is ControllerDisconnectedEventArgs && ((ControllerDisconnectedEventArgs)o).joystickId == 0)) found = frame;
+                System.Threading.Thread.Sleep(2);
+            }
+            Assert.InRange(found, 60, 90);
+        }
+    }
 }
