@@ -8,13 +8,13 @@ using Rewired;
 
 internal static class DirectInputOutput {
 
-    sealed class Connected {
+    internal sealed class Connected {
         public BridgedController controller;
         public ControllerDataUpdater data;
     }
 
     static readonly string[] hatDirections = { "Up", "UpRight", "Right", "DownRight", "Down", "DownLeft", "Left", "UpLeft" };
-    static readonly List<Connected> connected = new List<Connected>();
+    internal static readonly List<Connected> connected = new List<Connected>();
 
     // the host forwards the system's device notices to its DirectInput manager
     public static void Listen(PlatformInputManager manager, Rewired.Interfaces.IDeviceManager listener) {

@@ -39,6 +39,7 @@ internal static class Program {
                 // part: hid (each frame)
 
                 // part: notify (each frame)
+                NotifyOutput.Frame();
 
                 // part: wgi (each frame)
                 wgi.Frame();

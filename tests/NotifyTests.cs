@@ -18,14 +18,34 @@ public class NotifyTests {
         for (int i = 0; i < count; i++) DeviceFile.NextFrame();
     }
 
+    // The host's side, as the example does it: notices go to the DirectInput manager, which lists the devices
+    // again on its worker thread; the joysticks it hands over make the host's list.
     [Fact]
-    public void StartClass_NoticesHidArrivalsAndRemovalsOnly() {
+    public void StartClass_NoticesHidArrivalsAndRemovalsAndTheJoystickListFollows() {
         DeviceFile.Load("data/notify-start.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
+            Rewired.PlatformInputManager manager = start.joystickInputManager;
             List<string> notices = Record(start.deviceNotificationListener);
+            start.deviceNotificationListener.DeviceArrived += e => manager.SystemDeviceConnected();
+            start.deviceNotificationListener.DeviceRemoved += e => manager.SystemDeviceDisconnected();
+            SortedDictionary<int, string> joysticks = new SortedDictionary<int, string>();
+            List<string> lists = new List<string>();
             Assert.True(InputThreadManager.IsInputThreadRunning);
-            RunFrames(5);
+            for (int frame = 1; frame <= 6; frame++) {
+                DeviceFile.NextFrame();
+                manager.Update(Rewired.UpdateLoopType.Update);
+                foreach (object o in manager.TakeHandedOver()) {
+                    Rewired.BridgedController c = o as Rewired.BridgedController;
+                    Rewired.ControllerDisconnectedEventArgs d = o as Rewired.ControllerDisconnectedEventArgs;
+                    if (c != null) joysticks[((Rewired.Interfaces.IInputManagerJoystick)c.sourceJoystick).rewiredId] = c.sourceJoystick.name;
+                    if (d != null) joysticks.Remove(d.joystickId);
+                }
+                string list = string.Join(",", joysticks.Values);
+                if (lists.Count == 0 || lists[lists.Count - 1] != list) lists.Add(list);
+                System.Threading.Thread.Sleep(20);
+            }
             Assert.Equal(new[] { "2 arrived", "4 removed" }, notices);
+            Assert.Equal(new[] { "Pad A", "Pad A,Pad B", "Pad B" }, lists);
         }
         Assert.Null(InputThreadManager.InputThread);
     }
