@@ -38,32 +38,32 @@ internal class CapabilityCatalog {
 
 	private static Guid _hidGuid;
 	private static List<HubNode> _cachedParentDevices;
-	private static List<DeviceRecord> _cachedDevices;
+	private static List<DeviceEntry> _cachedDevices;
 	private static List<DeviceNameEntry> _cachedExtraDevices;
 	private static NativeInterop.NativeDeviceHeader _deviceHeader;
 	private static NativeInterop.NativeLayoutFactory _layout;
 	private static NativeBuffer _traceBuffer;
 
 	/// <summary>
-	/// GetHIDDeviceCountNeedWorkaround reuses _traceBuffer. Its size value at offset 0 is written
+	/// GetDeviceCount reuses _traceBuffer. Its size value at offset 0 is written
 	/// once here and never rewritten.
 	/// </summary>
 	static CapabilityCatalog() {
 		_hidGuid = Guid.Empty;
 		_cachedParentDevices = new List<HubNode>();
-		_cachedDevices = new List<DeviceRecord>();
+		_cachedDevices = new List<DeviceEntry>();
 		_cachedExtraDevices = new List<DeviceNameEntry>();
 		_deviceHeader = new NativeInterop.NativeDeviceHeader {
-			kKrTWpLNEuDdbwRjSSkqoLmEuwN = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeDeviceHeader)),
-			acnQDzddzPZUkzUslHudLsZJNwk = true,
-			fRsVKLrKXpDahjPRnThIbYQyjUjg = true,
-			VBuUVyrwDmYKobFEgFPmXHdjKWy = false,
-			kWyuEnjjfRiSOcpTGZAbCVvEKDiE = true,
-			QZSwwtkxxnGYVQIkuqIZeiunpNZ = IntPtr.Zero
+			Size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeDeviceHeader)),
+			IncludeJoysticks = true,
+			IncludeGamepads = true,
+			IncludeMice = false,
+			IncludeKeyboards = true,
+			Context = IntPtr.Zero
 		};
 		_layout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
-		_traceBuffer = new NativeBuffer((int)_layout.kKrTWpLNEuDdbwRjSSkqoLmEuwN);
-		_traceBuffer.Write(_layout.kKrTWpLNEuDdbwRjSSkqoLmEuwN, 0);
+		_traceBuffer = new NativeBuffer((int)_layout.Size);
+		_traceBuffer.Write(_layout.Size, 0);
 	}
 
 	// Returns true if a HID device exists with this path
@@ -100,24 +100,24 @@ internal class CapabilityCatalog {
 		return result;
 	}
 
-	public static IList<DeviceRecord> GetDeviceRecords() {
+	public static IList<DeviceEntry> GetDeviceList() {
 		return LoadDeviceRecords();
 	}
 
-	public static DeviceCapabilities2 FindDevice(IList<DeviceRecord> devices, string deviceKey, StringComparison comparison) {
+	public static DeviceCapabilities2 FindDevice(IList<DeviceEntry> devices, string deviceKey, StringComparison comparison) {
 		if(devices == null) {
 			return null;
 		}
-		// No match yields a default record whose null DeviceKey makes ToUsbDevice return null.
-		return ToUsbDevice(devices.FirstOrDefault(x => x.DeviceKey.Equals(deviceKey, comparison)));
+		// No match yields a default record whose null Path makes CreateDevice return null.
+		return CreateDevice(devices.FirstOrDefault(x => x.Path.Equals(deviceKey, comparison)));
 	}
 
 	/// <summary>
-	/// A null or empty DeviceKey, or any exception while building, returns null.
+	/// A null or empty Path, or any exception while building, returns null.
 	/// </summary>
-	public static DeviceCapabilities2 ToUsbDevice(DeviceRecord record) {
+	public static DeviceCapabilities2 CreateDevice(DeviceEntry record) {
 		try {
-			if(string.IsNullOrEmpty(record.DeviceKey)) {
+			if(string.IsNullOrEmpty(record.Path)) {
 				return null;
 			}
 			return new DeviceCapabilities2(record.DevicePath, record.InstanceId, record.Description, record.Manufacturer, record.HubNumber, record.PortNumber, record.IsBluetoothDevice, record.BluetoothDeviceName);
@@ -133,13 +133,13 @@ internal class CapabilityCatalog {
 	/// <summary>
 	/// The scan runs now, but capabilities are built lazily from the shared list when enumerated.
 	/// </summary>
-	public static IEnumerable<DeviceCapabilities2> GetHIDDeviceInfos() {
-		IList<DeviceRecord> devices = LoadDeviceRecords();
+	public static IEnumerable<DeviceCapabilities2> GetDevices() {
+		IList<DeviceEntry> devices = LoadDeviceRecords();
 		return devices.Select(x => CreateCapabilities(x));
 	}
 
 	public static IEnumerable<DeviceCapabilities2> GetHIDDeviceInfos(string deviceKey) {
-		IEnumerable<DeviceRecord> devices = LoadDeviceRecords().Where(x => x.DeviceKey == deviceKey);
+		IEnumerable<DeviceEntry> devices = LoadDeviceRecords().Where(x => x.Path == deviceKey);
 		return devices.Select(x => CreateCapabilities(x));
 	}
 
@@ -148,37 +148,37 @@ internal class CapabilityCatalog {
 	/// when the result is enumerated.
 	/// </summary>
 	public static IEnumerable<DeviceCapabilities2> GetHIDDeviceInfos(int vendorId, params int[] productIds) {
-		IList<DeviceRecord> devices = LoadDeviceRecords();
+		IList<DeviceEntry> devices = LoadDeviceRecords();
 		return devices.Select(x => CreateCapabilities(x)
 			).Where(x =>
-				x.iwFzYyDtvcHoUTFxRzeYbFoWTKx.fikgariPnGObksuRfdbIuFUestc == vendorId && productIds.Contains(x.iwFzYyDtvcHoUTFxRzeYbFoWTKx.dZGPNLotGfLtbyoIJcSQrtUTdCT));
+				x.Attributes.VendorId == vendorId && productIds.Contains(x.Attributes.ProductId));
 	}
 
 	public static IEnumerable<DeviceCapabilities2> GetHIDDeviceInfos(int vendorId) {
-		IList<DeviceRecord> devices = LoadDeviceRecords();
+		IList<DeviceEntry> devices = LoadDeviceRecords();
 		return devices.Select(x => CreateCapabilities(x)
-			).Where(x => x.iwFzYyDtvcHoUTFxRzeYbFoWTKx.fikgariPnGObksuRfdbIuFUestc == vendorId);
+			).Where(x => x.Attributes.VendorId == vendorId);
 	}
 
 	/// <summary>
 	/// Runs a full scan on every call.
 	/// </summary>
 	public static bool HasBluetoothDevice() {
-		foreach(DeviceCapabilities2 device in GetHIDDeviceInfos()) {
-			if(device.SzOUfmEekpuFRrlUFPdzmuSNSnD) return true;
+		foreach(DeviceCapabilities2 device in GetDevices()) {
+			if(device.IsBluetooth) return true;
 		}
 		return false;
 	}
 
-	public static int GetHIDDevicesNeedWorkaround() {
-		return GetHIDDeviceCountNeedWorkaround(ref _deviceHeader, _traceBuffer);
+	public static int GetDeviceCount() {
+		return GetDeviceCount(ref _deviceHeader, _traceBuffer);
 	}
 
 	/// <summary>
 	/// Counts entries whose int at byte offset 20 of the reused buffer is positive. An exception is
 	/// swallowed, and the count reached so far is returned.
 	/// </summary>
-	public static int GetHIDDeviceCountNeedWorkaround(ref NativeInterop.NativeDeviceHeader header, NativeBuffer buffer) {
+	public static int GetDeviceCount(ref NativeInterop.NativeDeviceHeader header, NativeBuffer buffer) {
 		int count = 0;
 		try {
 			IntPtr handle = NativeInterop.rmEyktnpGDattDKIvoTMkqkjDUmg(ref header, (IntPtr)buffer);
@@ -196,11 +196,11 @@ internal class CapabilityCatalog {
 		return count;
 	}
 
-	private static DeviceCapabilities2 CreateCapabilities(DeviceRecord record) {
+	private static DeviceCapabilities2 CreateCapabilities(DeviceEntry record) {
 		return new DeviceCapabilities2(record.DevicePath, record.InstanceId, record.Description, record.Manufacturer, record.HubNumber, record.PortNumber, record.IsBluetoothDevice, record.BluetoothDeviceName);
 	}
 
-	private static IList<DeviceRecord> LoadDeviceRecords() {
+	private static IList<DeviceEntry> LoadDeviceRecords() {
 		// If the device set cannot be opened, the scan returns an empty list.
 		_cachedDevices.Clear();
 
@@ -262,7 +262,7 @@ internal class CapabilityCatalog {
 						skip = !IsHidDevice(devicePath, true);
 					}
 					if(!skip) {
-						_cachedDevices.Add(new DeviceRecord(devicePath, instanceId, description, manufacturer, locationInfo, isBluetooth, bluetoothName));
+						_cachedDevices.Add(new DeviceEntry(devicePath, instanceId, description, manufacturer, locationInfo, isBluetooth, bluetoothName));
 					}
 				}
 			}
@@ -527,24 +527,24 @@ internal class CapabilityCatalog {
 		IntPtr handle = IntPtr.Zero;
 		string devicePath = string.Empty;
 		try {
-			handle = DeviceCapabilities2.wImaOMKsMPlRGkiKFYwElPknWpu(path, Toggle.Off, GenericReadWrite, AWXBdeKtmWQTwOuFAaumctYGzMM.euibkpJAizPrqXoBYBMYFAmOeOr | AWXBdeKtmWQTwOuFAaumctYGzMM.UtgfemUMkSTJWTFBnAuebUoKbHM);
+			handle = DeviceCapabilities2.OpenHandle(path, Toggle.Off, GenericReadWrite, DeviceShareMode.ShareRead | DeviceShareMode.ShareWrite);
 			if(handle != IntPtr.Zero) {
-				devicePath = DeviceCapabilities2.iXhzPJWiqQKVmjqiXEDXVrATrlf(handle);
+				devicePath = DeviceCapabilities2.GetSerialNumber(handle);
 				isReady = true;
 			}
 		} catch {
-			if(handle != IntPtr.Zero) DeviceCapabilities2.tqPfkxwQjJYCZQpAeytflmUyYHF(handle);
+			if(handle != IntPtr.Zero) DeviceCapabilities2.CloseHandle(handle);
 			return false;
 		}
 		if(!isReady) return false;
 		if(string.IsNullOrEmpty(devicePath)) {
-			if(handle != IntPtr.Zero) DeviceCapabilities2.tqPfkxwQjJYCZQpAeytflmUyYHF(handle);
+			if(handle != IntPtr.Zero) DeviceCapabilities2.CloseHandle(handle);
 			return true;
 		}
 
 		NativeInterop.KJAFGIKGXdgBzARzQvvKclMgekfq descriptor = NativeInterop.KJAFGIKGXdgBzARzQvvKclMgekfq.hvcChEKHEhhgpTiDtsCrwRVbxucR(devicePath, out isReady);
 		if(!isReady) {
-			if(handle != IntPtr.Zero) DeviceCapabilities2.tqPfkxwQjJYCZQpAeytflmUyYHF(handle);
+			if(handle != IntPtr.Zero) DeviceCapabilities2.CloseHandle(handle);
 			return true;
 		}
 
@@ -558,9 +558,9 @@ internal class CapabilityCatalog {
 					result = _layout.skpahsUfjwCeoGdGaCwFfSajYCzt;
 					NativeInterop.GVjjodptkYJOGOrdCPSJYdkkTTe(enumHandle);
 					if(checkDescriptor && !result) {
-						uOwIObqDPMvdIIOQKVXmvYcWRpU header = DeviceCapabilities2.NdaVAxFxXEZxzhBrOXrhuZpjDqn(handle);
-						if(header.DDLfhMCxcpQjfqykgqdFWFYXokA > 0) {
-							int length = header.DDLfhMCxcpQjfqykgqdFWFYXokA;
+						HidCaps header = DeviceCapabilities2.GetCaps(handle);
+						if(header.InputReportByteLength > 0) {
+							int length = header.InputReportByteLength;
 							IntPtr data = Marshal.AllocHGlobal(length);
 							try {
 								// The result of both attempts is ignored; only the enumeration
@@ -586,7 +586,7 @@ internal class CapabilityCatalog {
 		} catch {
 		} finally {
 			if(handle != IntPtr.Zero) {
-				DeviceCapabilities2.tqPfkxwQjJYCZQpAeytflmUyYHF(handle);
+				DeviceCapabilities2.CloseHandle(handle);
 			}
 		}
 		return result;
@@ -666,7 +666,7 @@ internal class CapabilityCatalog {
 		int size = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);
 		bool success = HidCapsSource.ePQAjOBHzWZovsuNxmQoapfrjzvm(deviceInfoSet, ref deviceInfo, property, ref regType, buffer, size, ref requiredSize);
-		string value = success ? tSSBkrdOQmKOjiZwDntaSFwTYRlU.JbykbrYmMCpBQJZhdADoWWaYCoF(buffer, size) : string.Empty;
+		string value = success ? UnicodeStringReader.ReadUnicodeString(buffer, size) : string.Empty;
 		Marshal.FreeHGlobal(buffer);
 		return value;
 	}
@@ -687,7 +687,7 @@ internal class CapabilityCatalog {
 		int size = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);
 		bool success = HidCapsSource.FrtDDlBYWvpaSpHwoFramrivBQqk(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, buffer, size, ref requiredSize, 0);
-		string value = success ? tSSBkrdOQmKOjiZwDntaSFwTYRlU.JbykbrYmMCpBQJZhdADoWWaYCoF(buffer, size) : null;
+		string value = success ? UnicodeStringReader.ReadUnicodeString(buffer, size) : null;
 		Marshal.FreeHGlobal(buffer);
 		return value;
 	}
@@ -695,13 +695,13 @@ internal class CapabilityCatalog {
 	/// <summary>
 	/// Device description and location information cache entry
 	/// </summary>
-	public struct DeviceRecord {
+	public struct DeviceEntry {
 		/// <summary>
 		/// On Windows, the device file path
 		/// </summary>
 		public string DevicePath;
 
-		public string DeviceKey;
+		public string Path;
 
 		/// <summary>
 		/// Device instance id (for PnP functions)
@@ -718,9 +718,9 @@ internal class CapabilityCatalog {
 		public bool IsBluetoothDevice;
 		public string BluetoothDeviceName;
 
-		public DeviceRecord(string path, string instanceId, string description, string manufacturer, string locationInfo, bool isBluetoothDevice, string bluetoothDeviceName) {
+		public DeviceEntry(string path, string instanceId, string description, string manufacturer, string locationInfo, bool isBluetoothDevice, string bluetoothDeviceName) {
 			this.DevicePath = path;
-			this.DeviceKey = DeviceChangeConverter.MZbEEXJRirfncBIOiPqCXEIQPkR(path);
+			this.Path = DeviceChangeConverter.NormalizePath(path);
 			this.InstanceId = instanceId;
 			this.Description = description;
 			this.Manufacturer = manufacturer;

@@ -308,4 +308,13 @@ internal class DeviceCapabilities2 : Device
             pinned.Free();
         }
     }
+
+    /// <summary>
+    /// The serial number string, empty when the device has none.
+    /// </summary>
+    public static string GetSerialNumber(IntPtr deviceHandle)
+    {
+        byte[] data;
+        return GetSerialNumber(deviceHandle, out data) ? Rewired.Utils.StringTools.GetNullTerminatedUnicodeString(data) : string.Empty;
+    }
 }

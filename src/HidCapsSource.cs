@@ -79,6 +79,148 @@ internal static class HidCapsSource
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool ReadFile(IntPtr file, byte[] buffer, uint numberOfBytesToRead, out uint numberOfBytesRead, IntPtr overlapped);
 
+    // SETUPAPI AND CONFIGURATION MANAGER (device enumeration)
+
+    /// <summary>Size of the instance id buffer in bytes (MAX_DEVICE_ID_LEN wide characters).</summary>
+    public const int izBnUGdCMzBDvvnYdBjehrCWJnqV = DiAuSGzaIVoAmMdWwTMmesYFQq * 2;
+    /// <summary>MAX_DEVICE_ID_LEN, in characters.</summary>
+    public const int DiAuSGzaIVoAmMdWwTMmesYFQq = 200;
+
+    /// <summary>GUID_DEVINTERFACE_USB_HUB</summary>
+    public static readonly Guid hejeDivpfebCiyONabwVbXteFRA = new Guid("f18a0e88-c30c-11d0-8815-00a0c906bed8");
+    /// <summary>GUID_DEVCLASS_BLUETOOTH</summary>
+    public static readonly Guid gnmosuzfebiIRUpEachYEdIbkgh = new Guid("e0cbf06c-cd8b-4647-bb8a-263b43f0f974");
+    /// <summary>DEVPKEY_Device_BusReportedDeviceDesc</summary>
+    public static DevPropKey tHDbaKmFEZpSxRksPazkepkpYZZ = new DevPropKey(new Guid("540b947e-8b40-45bc-a8a2-6a0b894cbda2"), 4);
+
+    /// <summary>HidD_GetHidGuid</summary>
+    [DllImport("hid.dll", EntryPoint = "HidD_GetHidGuid")]
+    public static extern void fnPeDkHAozmDOMmNMoHWCLjzDizz(ref Guid hidGuid);
+
+    /// <summary>HidD_GetInputReport</summary>
+    [DllImport("hid.dll", EntryPoint = "HidD_GetInputReport")]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static extern bool gHLPaImFPiFXpzIEjCHnPtApFTJf(IntPtr hidDeviceObject, IntPtr reportBuffer, int reportBufferLength);
+
+    /// <summary>SetupDiGetClassDevsW</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevsW", CharSet = CharSet.Unicode)]
+    public static extern IntPtr esVGuFGPICUVvMHhFmAbXhdMUJk(ref Guid classGuid, string enumerator, int parent, int flags);
+
+    /// <summary>SetupDiEnumDeviceInfo</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInfo")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool kNRfUcplDUeIrsdTjRFvGuhJLwd(IntPtr deviceInfoSet, int memberIndex, ref DeviceInfoData deviceInfoData);
+
+    /// <summary>SetupDiEnumDeviceInterfaces</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInterfaces")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool IRYgBcYEcXCZxCpZDLWvWkcVBtg(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, ref Guid interfaceClassGuid, int memberIndex, ref InterfaceData deviceInterfaceData);
+
+    /// <summary>SetupDiGetDeviceInterfaceDetailW, size query</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInterfaceDetailW", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool soBchvZrdsvKacytFuKYkOxnohs(IntPtr deviceInfoSet, ref InterfaceData deviceInterfaceData, IntPtr deviceInterfaceDetailData, int deviceInterfaceDetailDataSize, ref int requiredSize, IntPtr deviceInfoData);
+
+    /// <summary>SetupDiGetDeviceInterfaceDetailW</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInterfaceDetailW", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool soBchvZrdsvKacytFuKYkOxnohs(IntPtr deviceInfoSet, ref InterfaceData deviceInterfaceData, ref PropertyBuffer deviceInterfaceDetailData, int deviceInterfaceDetailDataSize, ref int requiredSize, IntPtr deviceInfoData);
+
+    /// <summary>SetupDiGetDeviceInstanceIdW</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInstanceIdW", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool ArFixADCtgPIeFQHfJkKiJqgEkD(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, IntPtr deviceInstanceId, uint deviceInstanceIdSize, out uint requiredSize);
+
+    /// <summary>SetupDiGetDeviceRegistryPropertyW</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceRegistryPropertyW", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool ePQAjOBHzWZovsuNxmQoapfrjzvm(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, int property, ref int propertyRegDataType, IntPtr propertyBuffer, int propertyBufferSize, ref int requiredSize);
+
+    /// <summary>SetupDiGetDevicePropertyW</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDevicePropertyW", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool FrtDDlBYWvpaSpHwoFramrivBQqk(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, ref DevPropKey propertyKey, ref ulong propertyType, IntPtr propertyBuffer, int propertyBufferSize, ref int requiredSize, int flags);
+
+    /// <summary>SetupDiDestroyDeviceInfoList</summary>
+    [DllImport("setupapi.dll", EntryPoint = "SetupDiDestroyDeviceInfoList")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool xRMUFeQdAjiVXTMQodSipAeyQfG(IntPtr deviceInfoSet);
+
+    /// <summary>CM_Get_Parent</summary>
+    [DllImport("setupapi.dll", EntryPoint = "CM_Get_Parent")]
+    public static extern int ObgIwKzpiooDkrGdeLevPeoKITOf(out uint parentDevInst, uint devInst, int flags);
+
+    /// <summary>CM_Get_Child</summary>
+    [DllImport("setupapi.dll", EntryPoint = "CM_Get_Child")]
+    public static extern int IQAeIKBxnshwsaqAhamoxAzejRhB(out uint childDevInst, uint devInst, int flags);
+
+    /// <summary>CM_Get_Sibling</summary>
+    [DllImport("setupapi.dll", EntryPoint = "CM_Get_Sibling")]
+    public static extern int KWVXgkuOpCjtAeltdCcAfvSFJlXa(out uint siblingDevInst, uint devInst, int flags);
+
+    /// <summary>CM_Get_Device_ID_Size</summary>
+    [DllImport("setupapi.dll", EntryPoint = "CM_Get_Device_ID_Size")]
+    public static extern int ELSocKGGgWpfnSrarQnOIdqVeiY(out uint length, uint devInst, int flags);
+
+    /// <summary>CM_Get_Device_IDW</summary>
+    [DllImport("setupapi.dll", EntryPoint = "CM_Get_Device_IDW", CharSet = CharSet.Unicode)]
+    public static extern int bhIyeQiAhEQogMJkOmVxjcRaXSN(uint devInst, IntPtr buffer, int bufferLength, int flags);
+
+    /// <summary>SP_DEVINFO_DATA</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct DeviceInfoData
+    {
+        /// <summary>cbSize</summary>
+        public int sABInxxGAayVBFwfrujQbFmFrMt;
+        /// <summary>ClassGuid</summary>
+        public Guid sfdiXUIIIIWwACSWaQddxVujIdn;
+        /// <summary>DevInst</summary>
+        public int ueszVRzrFnMdnrFmVnUKUyIXGwH;
+        /// <summary>Reserved</summary>
+        public IntPtr HUjfNvUjdpfcVPmQPUONpEJODby;
+
+        /// <summary>The size to put in cbSize.</summary>
+        public int hLlVkFqReYvdktmfErwqKepEdjP { get { return Marshal.SizeOf(typeof(DeviceInfoData)); } }
+    }
+
+    /// <summary>SP_DEVICE_INTERFACE_DATA</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct InterfaceData
+    {
+        /// <summary>cbSize</summary>
+        public int sABInxxGAayVBFwfrujQbFmFrMt;
+        public Guid InterfaceClassGuid;
+        public int Flags;
+        public IntPtr Reserved;
+
+        /// <summary>The size to put in cbSize.</summary>
+        public int hLlVkFqReYvdktmfErwqKepEdjP { get { return Marshal.SizeOf(typeof(InterfaceData)); } }
+    }
+
+    /// <summary>SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize is the size of the fixed part only.</summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct PropertyBuffer
+    {
+        /// <summary>cbSize</summary>
+        public int eljWuyZBQQocLsfxaMdOKoMOMiE;
+        /// <summary>DevicePath</summary>
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string rexnEFzMJtEHwsYhZvyLGSxlVdK;
+    }
+
+    /// <summary>DEVPROPKEY</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct DevPropKey
+    {
+        public Guid FormatId;
+        public uint PropertyId;
+
+        public DevPropKey(Guid formatId, uint propertyId)
+        {
+            this.FormatId = formatId;
+            this.PropertyId = propertyId;
+        }
+    }
+
     /// <summary>
     /// HIDP_VALUE_CAPS (72 bytes). The range and single usage data share the eight slots of
     /// RangeData.UsageMaxUnion.

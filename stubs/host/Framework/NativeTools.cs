@@ -1,8 +1,11 @@
-// Stand-in for the framework core's native memory helpers.
+// Stand-in for the framework core's native memory helpers (Rewired.Utils.NativeTools): the called
+// members only.
+using System;
+
 namespace Rewired.Utils {
     public static class NativeTools {
-        public static unsafe void CopyMemory(System.IntPtr source, System.IntPtr destination, int sourceOffset, int destinationOffset, int length, bool unused) {
-            System.Buffer.MemoryCopy((byte*)source + sourceOffset, (byte*)destination + destinationOffset, length, length);
+        public static unsafe void CopyMemory(IntPtr source, IntPtr destination, int sourceOffset, int destinationOffset, int length, bool overlapSafe) {
+            Buffer.MemoryCopy((byte*)source + sourceOffset, (byte*)destination + destinationOffset, length, length);
         }
     }
 }
