@@ -26,5 +26,9 @@ public class HidTests
         h.Free();
         Console.WriteLine(string.Join(",", joy.ButtonStates) + " hat " + string.Join(",", joy.AxisValues) + " x " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.X, 0) + " y " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.Y, 0)+ " rz " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.RotationZ, 0) + " name " + joy.ProductName);
         joy.Dispose();
+        var list = CapabilityCatalog.GetDeviceList();
+        Console.WriteLine("catalog " + list.Count + " " + list[0].Path + " | " + list[0].InstanceId + " | " + list[0].Description);
+        var d2 = CapabilityCatalog.FindDevice(list, DeviceChangeConverter.NormalizePath(@"\\?\HID#VID_046D&PID_C216#pad1"), StringComparison.OrdinalIgnoreCase);
+        Console.WriteLine("found " + (d2 != null) + " " + d2?.ReadProductName() + " bt count " + CapabilityCatalog.GetDeviceCount());
     }
 }

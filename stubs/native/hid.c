@@ -462,3 +462,207 @@ int HidP_GetUsageValueArray(int type, USHORT page, USHORT link, USHORT usage, un
     }
     return HIDP_STATUS_USAGE_NOT_FOUND;
 }
+
+/* ---- setupapi.dll: the device set of the HID interface class; cfgmgr calls ---- */
+typedef struct { uint32_t d1; uint16_t d2, d3; unsigned char d4[8]; } GUID;
+static const GUID hid_guid = { 0x4D1E55B2, 0xF16F, 0x11CF, { 0x88, 0xCB, 0x00, 0x11, 0x11, 0x00, 0x00, 0x30 } };
+#define DEVINST_BASE 0x1000
+#define CR_SUCCESS 0
+#define CR_NO_SUCH_DEVNODE 0x0D
+
+typedef struct { uint32_t magic; int count; char ids[32][64]; } device_set;
+#define SET_MAGIC 0x53455453u
+typedef struct { ULONG cbSize; GUID ClassGuid; ULONG DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
+typedef struct { ULONG cbSize; GUID InterfaceClassGuid; ULONG Flags; uintptr_t Reserved; } SP_DEVICE_INTERFACE_DATA;
+
+void HidD_GetHidGuid(GUID *g) { if (g) *g = hid_guid; }
+
+intptr_t SetupDiGetClassDevsW(const GUID *g, const uint16_t *enumerator, intptr_t parent, ULONG flags) {
+    device_set *s = calloc(1, sizeof *s);
+    s->magic = SET_MAGIC;
+    if (g && !memcmp(g, &hid_guid, sizeof *g))
+        for (int i = 0; i < df_count() && s->count < 32; i++) {
+            const df_line *l = df_get(i);
+            if (!strcmp(l->verb, "device") && hid_device(l->id) == l) snprintf(s->ids[s->count++], 64, "%s", l->id);
+        }
+    return (intptr_t)s;
+}
+
+static const df_line *set_member(intptr_t set, ULONG devinst) {
+    device_set *s = (device_set *)set;
+    if (!s || s->magic != SET_MAGIC) return NULL;
+    const df_line *l = df_get((int)devinst - DEVINST_BASE);
+    for (int i = 0; l && i < s->count; i++) if (!strcmp(s->ids[i], l->id)) return hid_device(l->id);
+    return NULL;
+}
+
+int SetupDiEnumDeviceInfo(intptr_t set, ULONG index, SP_DEVINFO_DATA *info) {
+    device_set *s = (device_set *)set;
+    if (!s || s->magic != SET_MAGIC || (int)index >= s->count || !info) return 0;
+    const df_line *l = hid_device(s->ids[index]);
+    if (!l) return 0;
+    info->ClassGuid = hid_guid;
+    info->DevInst = (ULONG)(DEVINST_BASE + line_index(l));
+    info->Reserved = 0;
+    return 1;
+}
+
+int SetupDiEnumDeviceInterfaces(intptr_t set, SP_DEVINFO_DATA *info, const GUID *g, ULONG index, SP_DEVICE_INTERFACE_DATA *data) {
+    if (!info || !data || index != 0 || !set_member(set, info->DevInst)) return 0;
+    data->InterfaceClassGuid = hid_guid;
+    data->Flags = 1; /* SPINT_ACTIVE */
+    data->Reserved = info->DevInst;
+    return 1;
+}
+
+static int utf16_put(unsigned char *buf, int cap, const char *s) {
+    int n = (int)strlen(s);
+    if (!buf || cap < (n + 1) * 2) return 0;
+    for (int i = 0; i <= n; i++) { buf[2 * i] = (unsigned char)s[i]; buf[2 * i + 1] = 0; }
+    return 1;
+}
+
+int SetupDiGetDeviceInterfaceDetailW(intptr_t set, SP_DEVICE_INTERFACE_DATA *data, unsigned char *detail, ULONG size, ULONG *required, void *info) {
+    const df_line *d = data ? set_member(set, (ULONG)data->Reserved) : NULL;
+    if (!d) return 0;
+    char path[512]; hid_device_path(d, path, sizeof path);
+    ULONG need = 4 + (ULONG)(strlen(path) + 1) * 2;
+    if (required) *required = need;
+    if (!detail || size < need) return 0;
+    return utf16_put(detail + 4, (int)size - 4, path);
+}
+
+static void instance_id(const df_line *d, char *buf, int cap) {
+    snprintf(buf, cap, "HID\\VID_%04lX&PID_%04lX\\%s", df_int(d, "vid", 0), df_int(d, "pid", 0), d->id);
+}
+
+int SetupDiGetDeviceInstanceIdW(intptr_t set, SP_DEVINFO_DATA *info, unsigned char *buf, ULONG chars, ULONG *required) {
+    const df_line *d = info ? set_member(set, info->DevInst) : NULL;
+    if (!d) return 0;
+    char id[256]; instance_id(d, id, sizeof id);
+    if (required) *required = (ULONG)strlen(id) + 1;
+    return utf16_put(buf, (int)chars * 2, id);
+}
+
+static int string_property(const char *value, ULONG *type, unsigned char *buf, ULONG size, ULONG *required) {
+    if (!value) { if (required) *required = 0; return 0; }
+    ULONG need = (ULONG)(strlen(value) + 1) * 2;
+    if (required) *required = need;
+    if (type) *type = 1; /* REG_SZ */
+    return size >= need && utf16_put(buf, (int)size, value);
+}
+
+int SetupDiGetDeviceRegistryPropertyW(intptr_t set, SP_DEVINFO_DATA *info, ULONG prop, ULONG *type, unsigned char *buf, ULONG size, ULONG *required) {
+    const df_line *d = info ? set_member(set, info->DevInst) : NULL;
+    if (!d) { if (required) *required = 0; return 0; }
+    const char *key = prop == 0 ? "desc" : prop == 11 ? "maker" : prop == 12 ? "friendly" : prop == 13 ? "location" : NULL;
+    return string_property(key ? df_value(d, key) : NULL, type, buf, size, required);
+}
+
+typedef struct { GUID fmtid; ULONG pid; } DEVPROPKEY;
+static const GUID bus_reported_desc = { 0x540b947e, 0x8b40, 0x45bc, { 0xa8, 0xa2, 0x6a, 0x0b, 0x89, 0x4c, 0xbd, 0xa2 } };
+
+int SetupDiGetDevicePropertyW(intptr_t set, SP_DEVINFO_DATA *info, const DEVPROPKEY *key, uint64_t *type, unsigned char *buf, ULONG size, ULONG *required, ULONG flags) {
+    const df_line *d = info ? set_member(set, info->DevInst) : NULL;
+    if (!d || !key || memcmp(&key->fmtid, &bus_reported_desc, sizeof(GUID)) || key->pid != 4) { if (required) *required = 0; return 0; }
+    ULONG t = 0;
+    int ok = string_property(df_value(d, "name"), &t, buf, size, required);
+    if (type) *type = 0x12; /* DEVPROP_TYPE_STRING */
+    return ok;
+}
+
+int SetupDiDestroyDeviceInfoList(intptr_t set) {
+    device_set *s = (device_set *)set;
+    if (!s || s->magic != SET_MAGIC) return 0;
+    s->magic = 0;
+    free(s);
+    return 1;
+}
+
+/* the device file has no device tree: HID devices have no parent, child or sibling node */
+int CM_Get_Parent(ULONG *out, ULONG devinst, ULONG flags) { return CR_NO_SUCH_DEVNODE; }
+int CM_Get_Child(ULONG *out, ULONG devinst, ULONG flags) { return CR_NO_SUCH_DEVNODE; }
+int CM_Get_Sibling(ULONG *out, ULONG devinst, ULONG flags) { return CR_NO_SUCH_DEVNODE; }
+
+static const df_line *devinst_device(ULONG devinst) {
+    const df_line *l = df_get((int)devinst - DEVINST_BASE);
+    return l && !strcmp(l->verb, "device") ? hid_device(l->id) : NULL;
+}
+
+int CM_Get_Device_ID_Size(ULONG *len, ULONG devinst, ULONG flags) {
+    const df_line *d = devinst_device(devinst);
+    if (!d) return CR_NO_SUCH_DEVNODE;
+    char id[256]; instance_id(d, id, sizeof id);
+    *len = (ULONG)strlen(id);
+    return CR_SUCCESS;
+}
+
+int CM_Get_Device_IDW(ULONG devinst, unsigned char *buf, ULONG chars, ULONG flags) {
+    const df_line *d = devinst_device(devinst);
+    if (!d) return CR_NO_SUCH_DEVNODE;
+    char id[256]; instance_id(d, id, sizeof id);
+    return utf16_put(buf, (int)chars * 2, id) ? CR_SUCCESS : 0x1A; /* CR_BUFFER_SMALL */
+}
+
+/* HidD_GetInputReport: the newest report line of the device, when it has the device's report length */
+BOOLEAN HidD_GetInputReport(intptr_t h, unsigned char *buf, ULONG len) {
+    const df_line *d = hid_device_for_handle(h);
+    if (!d || !buf) return 0;
+    unsigned char tmp[512];
+    int n = hid_input_report(d->id, 0, tmp, sizeof tmp);
+    if (n <= 0 || n != (int)len) return 0;
+    memcpy(buf, tmp, n);
+    return 1;
+}
+
+/* ---- bthprops.cpl: the Bluetooth search finds the hid devices that have bt=<address> ---- */
+typedef struct { uint32_t magic; int next; } bt_find;
+typedef struct {
+    ULONG dwSize; uint64_t Address; ULONG ulClassofDevice; int fConnected, fRemembered, fAuthenticated;
+    USHORT stLastSeen[8], stLastUsed[8]; uint16_t szName[248];
+} BLUETOOTH_DEVICE_INFO;
+
+static int bt_fill(int from, BLUETOOTH_DEVICE_INFO *info) {
+    for (int i = from; i < df_count(); i++) {
+        const df_line *l = df_get(i);
+        if (strcmp(l->verb, "device") || hid_device(l->id) != l || !df_value(l, "bt")) continue;
+        if (info) {
+            char hex[32]; int n = 0;
+            for (const char *p = df_value(l, "bt"); *p && n < 12; p++) if (*p != ':' && *p != '-') hex[n++] = *p;
+            hex[n] = 0;
+            info->Address = strtoull(hex, NULL, 16);
+            info->fConnected = 1; info->fRemembered = 1; info->fAuthenticated = 1;
+            const char *name = df_value(l, "name");
+            int k = 0;
+            for (; name && name[k] && k < 247; k++) info->szName[k] = (unsigned char)name[k];
+            info->szName[k] = 0;
+        }
+        return i;
+    }
+    return -1;
+}
+
+intptr_t BluetoothFindFirstDevice(void *params, BLUETOOTH_DEVICE_INFO *info) {
+    int i = bt_fill(0, info);
+    if (i < 0) return 0;
+    bt_find *f = calloc(1, sizeof *f);
+    f->magic = SET_MAGIC; f->next = i + 1;
+    return (intptr_t)f;
+}
+
+int BluetoothFindNextDevice(intptr_t find, BLUETOOTH_DEVICE_INFO *info) {
+    bt_find *f = (bt_find *)find;
+    if (!f || f->magic != SET_MAGIC) return 0;
+    int i = bt_fill(f->next, info);
+    if (i < 0) return 0;
+    f->next = i + 1;
+    return 1;
+}
+
+int BluetoothFindDeviceClose(intptr_t find) {
+    bt_find *f = (bt_find *)find;
+    if (!f || f->magic != SET_MAGIC) return 0;
+    f->magic = 0;
+    free(f);
+    return 1;
+}
