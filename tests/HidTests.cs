@@ -15,7 +15,7 @@ public class HidTests
     public void Scratch()
     {
         StandIn.DeviceFile.Load(Data("hid-pad.txt"));
-        var dev = new DeviceCapabilities2(@"\\?\HID#VID_046D&PID_C216#pad1", "inst", "desc", "maker", 0, 0, false, "");
+        var dev = new DeviceCapabilities2(@"\\?\HID#pad1#{4d1e55b2-f16f-11cf-88cb-001111000030}", "inst", "desc", "maker", 0, 0, false, "");
         var joy = new HidJoystick(0, Level.Low, (IntPtr)1, dev);
         Assert.Equal(8, joy.ButtonCount);
         Assert.Equal(4, joy.AxisCount);
@@ -28,7 +28,7 @@ public class HidTests
         joy.Dispose();
         var list = CapabilityCatalog.GetDeviceList();
         Console.WriteLine("catalog " + list.Count + " " + list[0].Path + " | " + list[0].InstanceId + " | " + list[0].Description);
-        var d2 = CapabilityCatalog.FindDevice(list, DeviceChangeConverter.NormalizePath(@"\\?\HID#VID_046D&PID_C216#pad1"), StringComparison.OrdinalIgnoreCase);
+        var d2 = CapabilityCatalog.FindDevice(list, DeviceChangeConverter.NormalizePath(@"\\?\HID#pad1#{4d1e55b2-f16f-11cf-88cb-001111000030}"), StringComparison.OrdinalIgnoreCase);
         Console.WriteLine("found " + (d2 != null) + " " + d2?.ReadProductName() + " bt count " + CapabilityCatalog.GetDeviceCount());
     }
 }

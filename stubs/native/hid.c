@@ -26,7 +26,7 @@ typedef int32_t LONG;
 #define HIDP_STATUS_NOT_VALUE_ARRAY ((int)0xC011000B)
 
 #define MAX_AXES 16
-#define PERSISTENT_BASE 0x48440000
+#define PERSISTENT_BASE 0x5000 /* = the raw input handle of the device (rawinput.c) */
 #define OPEN_BASE 0x48450000
 #define MAX_OPEN 64
 #define MAX_OUT 32
@@ -47,8 +47,8 @@ static long num(const char *s) { return strtol(s, NULL, 0); }
 static void layout_of(const df_line *dev, hid_layout *L) {
     memset(L, 0, sizeof *L);
     L->rid = (int)df_int(dev, "rid", 0);
-    L->page = (USHORT)df_int(dev, "page", 1);
-    L->usage = (USHORT)df_int(dev, "usage", 5);
+    L->page = (USHORT)df_int(dev, "usagepage", 1);
+    L->usage = (USHORT)df_int(dev, "usage", 4);
     int bit = 8, index = 0;
     const char *b = df_value(dev, "buttons");
     if (b) {
@@ -99,7 +99,7 @@ static int line_index(const df_line *l) {
 const char *hid_device_path(const df_line *dev, char *buf, int cap) {
     const char *p = df_value(dev, "path");
     if (p) snprintf(buf, cap, "%s", p);
-    else snprintf(buf, cap, "\\\\?\\HID#VID_%04lX&PID_%04lX#%s", df_int(dev, "vid", 0), df_int(dev, "pid", 0), dev->id);
+    else snprintf(buf, cap, "\\\\?\\HID#%s#{4d1e55b2-f16f-11cf-88cb-001111000030}", dev->id);
     return buf;
 }
 
@@ -241,7 +241,7 @@ BOOLEAN HidD_GetAttributes(intptr_t h, HIDD_ATTRIBUTES *a) {
     if (!d || !a) return 0;
     a->VendorID = (USHORT)df_int(d, "vid", 0);
     a->ProductID = (USHORT)df_int(d, "pid", 0);
-    a->VersionNumber = (USHORT)df_int(d, "ver", 0);
+    a->VersionNumber = (USHORT)df_int(d, "version", 0);
     return 1;
 }
 

@@ -4,7 +4,7 @@
 #define HID_STANDIN_H
 #include <stdint.h>
 #include "devicefile.h"
-/* the device file path of a hid device line: path=... or \\?\HID#VID_xxxx&PID_xxxx#<id> */
+/* the device file path of a hid device line: path=... or \\?\HID#<id>#{hid class guid}, as rawinput.c names it */
 const char *hid_device_path(const df_line *dev, char *buf, int cap);
 /* the persistent handle of a hid device (also usable as its raw input handle), 0 if not present */
 intptr_t hid_device_handle(const char *id);
