@@ -676,24 +676,10 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
             // Extract the bits of this value
             int bitOffset = i * bitSize;
-            int byteOffset = bitOffset / 8;
-            int bitShift = bitOffset - byteOffset * 8;
-            int bitsLeft = bitSize;
-            for(int j = 0; j < bytesPerValue; j++)
+            for(int bit = 0; bit < bitSize; bit++)
             {
-                byte sourceByte = source[byteOffset + j];
-                // The bit loop stops at bitShift + min(8, bitsLeft) and does not cap at bit 7.
-                // When bitShift is non-zero, bits past 7 test as zero in the byte and are skipped,
-                // not carried into the next byte.
-                int bitEnd = bitShift + Math.Min(8, bitsLeft);
-                int targetBit = 0;
-                for(int bit = bitShift; bit < bitEnd; bit++)
-                {
-                    if((sourceByte & 1 << bit) != 0) valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
-                    targetBit++;
-                    bitsLeft--;
-                }
-                bitShift = 0;
+                int sourceBit = bitOffset + bit;
+                if((source[sourceBit / 8] & 1 << (sourceBit % 8)) != 0) valueBytes[bit / 8] = (byte)(valueBytes[bit / 8] | (byte)(1 << (bit % 8)));
             }
 
             uint value = 0u;

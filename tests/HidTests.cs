@@ -11,24 +11,85 @@ public class HidTests
         return System.IO.Path.Combine(dir, "tests", "data", name);
     }
 
-    [Fact]
-    public void Scratch()
+    // the device the source would create for a device file id (found by the SetupAPI scan)
+    static Device Open(string id)
     {
-        StandIn.DeviceFile.Load(Data("hid-pad.txt"));
-        var dev = new DeviceCapabilities2(@"\\?\HID#pad1#{4d1e55b2-f16f-11cf-88cb-001111000030}", "inst", "desc", "maker", 0, 0, false, "");
-        var joy = new HidJoystick(0, Level.Low, (IntPtr)1, dev);
-        Assert.Equal(8, joy.ButtonCount);
-        Assert.Equal(4, joy.AxisCount);
-        Assert.Equal(1, joy.HatCount);
-        byte[] report = { 0, 0x05, 0x02 | (200 << 4) & 0xf0, (200 >> 4) | (10 << 4) & 0xf0, (10 >> 4) | (128 << 4) & 0xf0, (128 >> 4) | (255 << 4) & 0xf0, 255 >> 4 };
-        GCHandle h = GCHandle.Alloc(report, GCHandleType.Pinned);
-        joy.UpdateValue(h.AddrOfPinnedObject(), report.Length, 1, report.Length, 1.0);
-        h.Free();
-        Console.WriteLine(string.Join(",", joy.ButtonStates) + " hat " + string.Join(",", joy.AxisValues) + " x " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.X, 0) + " y " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.Y, 0)+ " rz " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.RotationZ, 0) + " name " + joy.ProductName);
-        joy.Dispose();
         var list = CapabilityCatalog.GetDeviceList();
-        Console.WriteLine("catalog " + list.Count + " " + list[0].Path + " | " + list[0].InstanceId + " | " + list[0].Description);
-        var d2 = CapabilityCatalog.FindDevice(list, DeviceChangeConverter.NormalizePath(@"\\?\HID#pad1#{4d1e55b2-f16f-11cf-88cb-001111000030}"), StringComparison.OrdinalIgnoreCase);
-        Console.WriteLine("found " + (d2 != null) + " " + d2?.ReadProductName() + " bt count " + CapabilityCatalog.GetDeviceCount());
+        return CapabilityCatalog.FindDevice(list, DeviceChangeConverter.NormalizePath(@"\\?\HID#" + id + "#{4d1e55b2-f16f-11cf-88cb-001111000030}"), StringComparison.OrdinalIgnoreCase);
+    }
+
+    // hands one input report to the joystick as the Raw Input source does (data, total size, count, length)
+    static void Report(IJoystickDevice joystick, params byte[] report)
+    {
+        GCHandle h = GCHandle.Alloc(report, GCHandleType.Pinned);
+        try { joystick.UpdateValue(h.AddrOfPinnedObject(), report.Length, 1, report.Length, 0.0); }
+        finally { h.Free(); }
+    }
+
+    [Fact]
+    public void ValueArrayValuesAreUnpackedAcrossByteBoundaries()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("arr")))
+        {
+            Assert.Equal(3, joystick.AxisCount);
+            // 100, 700, 1000 as three 10-bit values after the report id byte
+            ulong bits = 100UL | 700UL << 10 | 1000UL << 20;
+            Report(joystick, 0, (byte)bits, (byte)(bits >> 8), (byte)(bits >> 16), (byte)(bits >> 24));
+            AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
+            Assert.Equal(Calibrated(100), mapping.GetRawAxisValue(RawInputAxis.X, 0));
+            Assert.Equal(Calibrated(700), mapping.GetRawAxisValue(RawInputAxis.Other, 0));
+            Assert.Equal(Calibrated(1000), mapping.GetRawAxisValue(RawInputAxis.Other, 1));
+        }
+    }
+
+    static int Calibrated(uint raw)
+    {
+        ScaledAxisItem item = new ScaledAxisItem(0, 1, 0x30, 0, 10, 0, 1023, 0, 1023, 0, 0, 0, false);
+        item.rawValue = raw;
+        return item.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+    }
+
+    [Fact]
+    public void ButtonsHatAndSignedAxisComeFromTheReport()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            Assert.Equal(new[] { -1 }, joystick.AxisValues); // no report yet
+            // report id 1; buttons 2 and 8; hat 3 (south-east), X 255, Y 0xC8 (-56 as a signed byte)
+            Report(joystick, 1, 0x82, 0x03 | 0xF0, 0x80 | 0x0F, 0x0C);
+            Assert.Equal(new[] { false, true, false, false, false, false, false, true }, joystick.ButtonStates);
+            Assert.Equal(new[] { 13500 }, joystick.AxisValues);
+            AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
+            Assert.Equal(65535, mapping.GetRawAxisValue(RawInputAxis.X, 0));
+            Assert.Equal(-28527, mapping.GetRawAxisValue(RawInputAxis.Y, 0));
+            // hat 8 is outside 0..7: centered; buttons not in the report are released
+            Report(joystick, 1, 0x01, 0x08, 0, 0);
+            Assert.Equal(new[] { true, false, false, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { -1 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
+    public void ReportsTheDeviceCannotParseDoNotSetValues()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            Report(joystick, 1, 0x01, 0x02, 0, 0);
+            // another report id: this device's values are kept
+            Report(joystick, 2, 0xFF, 0x07, 0xFF, 0xFF);
+            Assert.Equal(new[] { true, false, false, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 9000 }, joystick.AxisValues);
+            // shorter than the input report length: nothing of it is read (HidP_ refuses the report)
+            Report(joystick, 1, 0xFF, 0x07);
+            Assert.DoesNotContain(true, joystick.ButtonStates);
+            Assert.Equal(new[] { -1 }, joystick.AxisValues);
+            // the next whole report is read again
+            Report(joystick, 1, 0x04, 0x01, 0, 0);
+            Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+        }
     }
 }
