@@ -23,5 +23,6 @@ internal enum ButtonMask
 	Hold256 = 0x100,
 	Hold512 = 0x200,
 	Hold1024 = 0x400,
+	Hold2048 = 0x800,
 	None = 0
 }

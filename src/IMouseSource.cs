@@ -7,7 +7,7 @@ using Rewired.Utils;
 using Rewired.Config;
 using UnityEngine;
 
-internal class IMouseSource : IUnifiedMouseSource, IDisposable {
+internal class MouseSource : IUnifiedMouseSource, IDisposable {
     private UpdateLoopDataSet<MouseData> dataSets;
     private HardwareControllerMap_Game hardwareMapCache;
     private MouseSettings settings;
@@ -16,7 +16,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
     private bool disposed;
     private readonly object syncRoot = new object();
 
-    public IMouseSource(UpdateLoopSetting updateLoopSetting) {
+    public MouseSource(UpdateLoopSetting updateLoopSetting) {
         UpdateMouseCount();
         settings = new MouseSettings(true, 2f);
         dataSets = new UpdateLoopDataSet<MouseData>(updateLoopSetting);
@@ -43,7 +43,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
         inputAllowed = ReInput.IsInputAllowed(ControllerType.Mouse);
     }
 
-    public void ProcessMouseEvent(JoystickInputEvent e) {
+    public void ProcessRawEvent(MouseRawEvent e) {
         // Events are dropped entirely while input is not allowed, not queued.
         if(!inputAllowed) return;
 
@@ -57,7 +57,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
         }
     }
 
-    public void SuspendChanged(bool suspended) {
+    public void HandleEditorPause(bool suspended) {
         ClearData();
     }
 
@@ -73,11 +73,11 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
     private int UpdateMouseCount() {
         int oldCount = mouseCount;
         int count;
-        if(WindowsInputSource.TryGetMouseCount(LoadLevel.Low, out count)) {
+        if(RawInputManager.TryGetFrame(ViewMode.Compact, out count)) {
             mouseCount = count;
         } else {
             // Fallback reports at most one mouse, based only on whether any mouse is present.
-            mouseCount = NativeKeyboard.GetSystemMetrics(KeyboardLayouts.MousePresent) == 0 ? 0 : 1;
+            mouseCount = NativeKeyboard.GetSystemMetrics(KeyboardLayout.MousePresent) == 0 ? 0 : 1;
         }
         // Positive when mice were added, negative when removed, zero when unchanged.
         return mouseCount - oldCount;
@@ -214,7 +214,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
         GC.SuppressFinalize(this);
     }
 
-    ~IMouseSource() {
+    ~MouseSource() {
         Dispose(false);
     }
 
@@ -257,7 +257,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
             settings = windowsPrefs;
         }
 
-        public void ProcessWindowsEvent(JoystickInputEvent e) {
+        public void ProcessWindowsEvent(MouseRawEvent e) {
             ButtonMask buttons = e.Buttons;
             if(buttons != ButtonMask.None) {
                 // Only the two buttons that can be remapped by the swap are filtered; middle and
@@ -302,7 +302,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
             if(moveFlags == 0) {
                 x += e.Throttle * 0.5f;
                 y += e.Rotation * 0.5f * -1f;
-            } else if((moveFlags & MouseMoveFlags.Absolute) == 0) {
+            } else if((moveFlags & MouseMoveFlags.MoveAbsolute) == 0) {
                 // This branch assigns rather than accumulates, so only the last such event in an
                 // update is kept.
                 x = e.Throttle;
@@ -310,8 +310,8 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
             } else {
                 /* Absolute values are normalized to 0-65535, scale them to the screen */
                 bool virtualDesktop = (moveFlags & MouseMoveFlags.VirtualDesktop) != 0;
-                int screenWidth = NativeKeyboard.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.VirtualScreenWidth : KeyboardLayouts.ScreenWidth);
-                int screenHeight = NativeKeyboard.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.VirtualScreenHeight : KeyboardLayouts.ScreenHeight);
+                int screenWidth = NativeKeyboard.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenWidth : KeyboardLayout.ScreenWidth);
+                int screenHeight = NativeKeyboard.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenHeight : KeyboardLayout.ScreenHeight);
                 // Maps the 0-65535 range onto pixels, e.g. 32767 on a 1920-wide screen gives
                 // (int)(0.49999 * 1920) = 959.
                 int absX = (int)(e.Throttle / 65535.0f * screenWidth);
@@ -383,7 +383,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
             x = 0.0f;
             y = 0.0f;
             usage = 0u;
-            moveFlags = MouseMoveFlags.Default; // reset
+            moveFlags = MouseMoveFlags.MoveRelative; // reset
             wheel = 0.0f;
             horizontalWheel = 0.0f;
             Array.Clear(buttonsHeld, 0, 5);
@@ -453,11 +453,11 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
             if(desktop == IntPtr.Zero) {
                 return false;
             }
-            NativePoint clientOrigin;
+            IntPoint clientOrigin;
             if(!NativeKeyboard.GetClientOrigin(windowHandle, out clientOrigin)) {
                 return false;
             }
-            NativePoint cursorPosition;
+            IntPoint cursorPosition;
             if(!NativeKeyboard.GetCursorPos(out cursorPosition)) {
                 return false;
             }
@@ -512,7 +512,7 @@ internal class IMouseSource : IUnifiedMouseSource, IDisposable {
         }
 
         private void Refresh(bool scheduleNext) {
-            isButtonsSwapped = NativeKeyboard.GetSystemMetrics(KeyboardLayouts.SwapButton) > 0;
+            isButtonsSwapped = NativeKeyboard.GetSystemMetrics(KeyboardLayout.SwapButton) > 0;
             if(!scheduleNext) return;
             nextRefreshTime = ReInput.realTime + refreshInterval;
         }

@@ -9,7 +9,7 @@ internal struct PayloadUnion {
     [FieldOffset(0)]
     public ByteBlock AsByteBlock;
     [FieldOffset(0)]
-    public RawKeyboardData AsRawKeyboard;
+    public RawKeyboardData Keyboard;
     [FieldOffset(0)]
     public HeaderBlock AsHeader;
 }

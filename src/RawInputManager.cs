@@ -1015,7 +1015,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         if (this.inputMode == 0)
         {
-            this.bridge.SetEnabled(false);
+            RawInputBridge.SetEnabled(false);
             this.ReleaseMouseTarget();
         }
         this.mouseRegistered = false;
@@ -1107,7 +1107,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return;
         }
         this.mouseTargetWindow = target;
-        this.bridge.SetNotifyHandle(this.mouseTargetWindow, true);
+        RawInputBridge.SetNotifyHandle(this.mouseTargetWindow, true);
     }
 
     private void RefreshMouseTarget()
@@ -1118,7 +1118,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         this.RegisterMouse();
         // Notifications follow the window that was last seen as active.
-        this.bridge.SetNotifyHandle(this.activeWindowWatcher.value, true);
+        RawInputBridge.SetNotifyHandle(this.activeWindowWatcher.value, true);
     }
 
     private void RegisterMouse()
@@ -1512,7 +1512,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return;
         }
-        this.bridge.Initialize();
+        RawInputBridge.Initialize();
         if (this.handleJoysticks)
         {
             this.RegisterJoysticks();
@@ -1537,7 +1537,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             }
         }
         // The callback is fetched last, so WindowProc forwards nothing until setup is complete.
-        this.windowCallback = this.bridge.GetCallback();
+        this.windowCallback = RawInputBridge.GetCallback();
     }
 
     /// <summary>
@@ -1696,7 +1696,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void OnKeyboardEvent(DeviceArrivalInfo info)
     {
-        this.keyboardEvent.CopyFrom(ref info);
+        this.keyboardEvent.QueueKeyboardInput(ref info);
         this.ForwardKeyboardEvent(this.keyboardEvent);
     }
 
@@ -1774,7 +1774,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 this.unifiedKeyboard.Dispose();
             }
             // The message window is destroyed before the bridge is shut down.
-            this.bridge.Shutdown();
+            RawInputBridge.Shutdown();
         }
         if (this.deviceListBuffer != null)
         {

@@ -5,7 +5,7 @@ using System;
 /// NoHotKeys share 512.
 /// </summary>
 [Flags()]
-internal enum RawInputRegistrationFlags : int {
+internal enum ReportType : int {
 	Remove = 1,
 	Exclude = 16,
 	PageOnly = 32,

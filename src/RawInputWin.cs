@@ -8,7 +8,7 @@ using Point = Rewired.Libraries.SharpDX.Point;
 /// Thin P/Invoke layer over user32 raw input calls; every pointer argument is raw, so callers must
 /// pin or stack-allocate buffers and pass byte sizes themselves.
 /// </summary>
-internal static class RawInputNative
+internal static partial class RawInputNative
 {
     /// <summary>
     /// Returns a device count or -1; passing a null list with a count pointer is how the needed
@@ -95,19 +95,6 @@ internal struct RawInputData
     public IntPtr Payload;
     public uint Count;
     public Point Position;
-}
-
-/// <summary>
-/// Sequential layout so the fields map directly onto native memory; reordering them breaks
-/// marshaling.
-/// </summary>
-[StructLayout(LayoutKind.Sequential)]
-internal struct RawInputRecord
-{
-    internal int Identifier;
-    public int Size;
-    public int Offset;
-    public RawInputDeviceKind Kind;
 }
 
 [Flags]

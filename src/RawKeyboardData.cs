@@ -10,6 +10,6 @@ internal struct RawKeyboardData {
     public ScanCodeFlags Flags;
     public short Reserved;
     public short VKey;
-    public KeyState State;
-    public int ExtraInfo;
+    public KeyState Message;
+    public int ExtraInformation;
 }

@@ -253,37 +253,6 @@ internal abstract class InputEventBase
     }
 }
 
-internal class JoystickInputEvent : InputEventBase
-{
-    public ButtonMask Buttons;
-    public uint Flags;
-    public IntPtr DeviceHandle;
-    public uint Usage;
-    public JoystickAxes Axes;
-    public int Hat;
-    public int Throttle;
-    public int Rotation;
-
-    public void CaptureFrom(ref MouseEvent source)
-    {
-        Buttons = source.Buttons;
-        Flags = source.Flags;
-        DeviceHandle = source.DeviceHandle;
-        Usage = source.Usage;
-        Axes = source.Axes;
-        Hat = source.Hat;
-        Throttle = source.Throttle;
-        Rotation = source.Rotation;
-        // The timestamp is taken at capture time, not when the source event occurred.
-        Timestamp = Rewired.ReInput.realTime;
-        AssignEventId();
-    }
-
-    public JoystickInputEvent()
-    {
-    }
-}
-
 internal class KeyboardInputEvent : InputEventBase
 {
     public IntPtr DeviceHandle;

@@ -151,8 +151,8 @@ internal class ScaledAxisItem : ReportItem
   {
     // Sign-extension calibration only applies for bit sizes 1..31. Otherwise isCalibrationSet
     // stays false.
-    if (bitSize <= 0 || bitSize >= 32) return;
-    int range = 1 << bitSize;
+    if (BitSize <= 0 || BitSize >= 32) return;
+    int range = 1 << BitSize;
     int half = range >> 1;
     zeroValue = half - 1;
     zeroOffset = range * -1;

@@ -1,0 +1,48 @@
+using System;
+
+/// <summary>
+/// The typed calls that the Raw Input facade makes over the raw user32 entry points.
+/// </summary>
+internal static partial class RawInputNative
+{
+    /// <summary>
+    /// RID_INPUT: GetRawInputData returns the whole record, header and data.
+    /// </summary>
+    public const int RID_INPUT = 0x10000003;
+
+    public static unsafe int GetRawInputDeviceList(RawDeviceEntry[] devices, ref int count, int entrySize)
+    {
+        int n = count;
+        int result;
+        fixed (RawDeviceEntry* list = devices)
+        {
+            result = GetRawInputDeviceList((void*)list, (void*)&n, entrySize);
+        }
+        count = n;
+        return result;
+    }
+
+    public static unsafe int GetRawInputDeviceInfo(IntPtr device, StatusCode command, IntPtr data, ref int size)
+    {
+        int n = size;
+        int result = GetRawInputDeviceInfoW((void*)device, (int)command, (void*)data, (void*)&n);
+        size = n;
+        return result;
+    }
+
+    public static unsafe bool RegisterRawInputDevices(HidReportEntry[] devices, int count, int entrySize)
+    {
+        fixed (HidReportEntry* list = devices)
+        {
+            return RegisterRawInputDevices((void*)list, count, entrySize) != RawInputRegistration.Failed;
+        }
+    }
+
+    public static unsafe int GetRawInputData(IntPtr rawInput, int command, IntPtr data, ref int size, int headerSize)
+    {
+        int n = size;
+        int result = GetRawInputData((void*)rawInput, command, (void*)data, (void*)&n, headerSize);
+        size = n;
+        return result;
+    }
+}

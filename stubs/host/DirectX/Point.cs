@@ -1,0 +1,6 @@
+// Stand-in for the bundled DirectX wrapper's point (Rewired.Libraries.SharpDX.Point).
+namespace Rewired.Libraries.SharpDX {
+    public struct Point {
+        public int X, Y;
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the engine's component base (UnityEngine.Component).
+namespace UnityEngine {
+    public class Component {
+        public GameObject gameObject;
+    }
+}

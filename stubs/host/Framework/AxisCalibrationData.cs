@@ -1,0 +1,7 @@
+// Stand-in for the framework core's axis calibration (Rewired.AxisCalibrationData): a data holder.
+namespace Rewired {
+    public struct AxisCalibrationData {
+        public bool applyRangeCalibration;
+        public static AxisCalibrationData Raw { get { return new AxisCalibrationData(); } }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the framework core's axis coordinate mode (Rewired.AxisCoordinateMode).
+namespace Rewired {
+    public enum AxisCoordinateMode {
+        Absolute = 0,
+        Relative = 1,
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the framework core's element kind (Rewired.ControllerElementType).
+namespace Rewired {
+    public enum ControllerElementType {
+        Axis = 0,
+        Button = 1,
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the framework core's controller kind (Rewired.ControllerType).
+namespace Rewired {
+    public enum ControllerType {
+        Keyboard = 0,
+        Mouse = 1,
+        Joystick = 2,
+        Custom = 20,
+    }
+}

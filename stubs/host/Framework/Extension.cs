@@ -1,0 +1,10 @@
+// Stand-in for the framework core's controller extension (Rewired.Controller.Extension): a holder
+// that a driver creates for its controller's extra features.
+namespace Rewired {
+    public class Controller {
+        public class Extension {
+            public readonly string Kind;
+            public Extension(string kind) { Kind = kind; }
+        }
+    }
+}

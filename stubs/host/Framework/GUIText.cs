@@ -1,0 +1,9 @@
+// Stand-in for the framework core's on-screen debug text component (Rewired.Internal.GUIText).
+namespace Rewired.Internal {
+    public class GUIText : UnityEngine.Component {
+        public UnityEngine.TextAnchor anchor;
+        public UnityEngine.TextAlignment alignment;
+        public UnityEngine.Vector2 pixelOffset;
+        public string text;
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the framework core's logger (Rewired.Logger): prints what the plug-in logs.
+namespace Rewired {
+    public static class Logger {
+        public static void Log(object message) { System.Console.WriteLine("[log] " + message); }
+        public static void LogWarning(object message) { System.Console.WriteLine("[warning] " + message); }
+        public static void LogError(object message) { System.Console.WriteLine("[error] " + message); }
+        public static void LogError(object message, bool requiredThrottle) { LogError(message); }
+    }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the framework core's special axis kind (Rewired.Data.Mapping.SpecialAxisType).
+namespace Rewired.Data.Mapping {
+    public enum SpecialAxisType {
+        None = 0,
+    }
+}
