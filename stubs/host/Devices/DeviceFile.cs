@@ -37,6 +37,7 @@ namespace StandIn {
 
         [DllImport("standin")] static extern void StandIn_Load(string path);
         [DllImport("standin")] static extern void StandIn_SetFrame(int frame);
+        [DllImport("standin")] static extern void StandIn_DispatchRawInput();
 
         public static event Action<int> FrameStarted;
 
@@ -54,6 +55,7 @@ namespace StandIn {
         public static void SetFrame(int value) {
             frame = value;
             StandIn_SetFrame(value);
+            StandIn_DispatchRawInput(); // the raw keyboard and mouse input of this frame (WM_INPUT), before its update
             if (FrameStarted != null) FrameStarted(value);
         }
 
