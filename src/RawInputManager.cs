@@ -31,8 +31,8 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     private double lastTargetCheckTime;
     private MessageWindow messageWindow;
     private NativeCallback windowCallback;
-    private static NativeInterop.NativeDeviceHeader deviceHeader;
-    private NativeInterop.NativeLayoutFactory defaultLayout;
+    private static NativeInterop.NativeStateHeader deviceHeader;
+    private NativeInterop.NativeStateFactory defaultLayout;
     private Rewired.Utils.Classes.Data.NativeBuffer headerBuffer;
     private static Rewired.Internal.GUIText debugText;
     private static RawInputManager.UsageFilter[] supportedUsages = new RawInputManager.UsageFilter[]
@@ -104,25 +104,25 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             this.pendingJoysticks = new System.Collections.Generic.List<IJoystickDevice>();
             // Static, because it is passed by ref to the device count query. Every instance
             // rewrites it.
-            RawInputManager.deviceHeader = new NativeInterop.NativeDeviceHeader
+            RawInputManager.deviceHeader = new NativeInterop.NativeStateHeader
             {
-                Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeInterop.NativeDeviceHeader)),
-                IncludeJoysticks = true,
-                IncludeGamepads = true,
-                IncludeMice = false,
-                IncludeKeyboards = true,
-                Context = System.IntPtr.Zero
+                size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
+                option1 = true,
+                option2 = true,
+                option3 = false,
+                option4 = true,
+                handle = System.IntPtr.Zero
             };
-            this.defaultLayout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
+            this.defaultLayout = NativeInterop.NativeStateFactory.Create();
             // The header buffer is sized from the default layout, and that size is written at
             // offset 0.
-            this.headerBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)this.defaultLayout.Size);
-            this.headerBuffer.Write(this.defaultLayout.Size, 0);
+            this.headerBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)this.defaultLayout.size);
+            this.headerBuffer.Write(this.defaultLayout.size, 0);
             // Only input mode 0 creates the hidden message window and registers for raw input.
             // Other modes skip all native registration.
             if (this.inputMode == 0)
             {
-                this.CreateMessageWindow(new MessageWindow.WindowProcedure(this.WindowProc));
+                this.CreateMessageWindow(new MessageWindow.WindowProcDelegate(this.WindowProc));
                 this.InitializeRawInput();
             }
             if (handleJoysticks)
@@ -1465,7 +1465,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void CreateMessageWindow(MessageWindow.WindowProcedure windowProcedure)
+    private void CreateMessageWindow(MessageWindow.WindowProcDelegate windowProcedure)
     {
         bool failed = false;
         // Any failure, including a window with a zero handle, becomes one exception, which the
@@ -1491,7 +1491,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private static MessageWindow TryCreateMessageWindow(MessageWindow.WindowProcedure windowProcedure)
+    private static MessageWindow TryCreateMessageWindow(MessageWindow.WindowProcDelegate windowProcedure)
     {
         MessageWindow window = new MessageWindow("RewiredMesssageWindow", true, windowProcedure);
         if (window.Handle == System.IntPtr.Zero)

@@ -1,10 +1,12 @@
 /* Stand-in for the user32 Raw Input functions (device list and info, registration, GetRawInputData) and
    the keyboard, cursor, focus and system-metric queries that the Raw Input source, its keyboard and its
    mouse call. Keyboards and mice are the device file's `keyboard` and `mouse` devices; HID devices are
-   the other devices that carry a `vid` key. At each new frame the frame clock calls
-   StandIn_DispatchRawInput: every `key`, `move`, `button`, `wheel` and `hwheel` line of that frame (for
-   a present device) becomes one raw input record, and WM_INPUT carrying its handle is sent (through the
-   window stand-in's SendMessageW) to the window registered for the keyboard (usage 1/6) or mouse (1/2).
+   the `hid` devices of the HID stand-in (hid.h: same handles, paths and reports). At each new frame the
+   frame clock calls StandIn_DispatchRawInput: every `key`, `move`, `button`, `wheel` and `hwheel` line
+   of that frame (for a present device) becomes one raw input record, and WM_INPUT carrying its handle is
+   sent (through the window stand-in's SendMessageW) to the window registered for the keyboard (usage
+   1/6) or mouse (1/2); a hid device's `report` line of that frame goes to the window registered for the
+   device's usage page and usage.
    Verbs and keys are listed in README.md ("Device file: Raw Input source, keyboard, mouse"). */
 #include <stdint.h>
 #include <stdio.h>
@@ -12,6 +14,7 @@
 #include <string.h>
 #include <strings.h>
 #include "devicefile.h"
+#include "hid.h"
 
 typedef uint16_t WCHAR;
 
@@ -42,7 +45,7 @@ typedef struct {
     int32_t lLastX, lLastY; uint32_t ulExtraInformation;
 } RAWMOUSE;
 typedef struct { uint16_t MakeCode, Flags, Reserved, VKey; uint32_t Message, ExtraInformation; } RAWKEYBOARD;
-typedef struct { RAWINPUTHEADER header; union { RAWMOUSE mouse; RAWKEYBOARD keyboard; uint8_t hid[64]; } data; } RAWINPUT;
+typedef struct { RAWINPUTHEADER header; union { RAWMOUSE mouse; RAWKEYBOARD keyboard; uint8_t hid[72]; } data; } RAWINPUT;
 typedef struct {
     uint32_t cbSize, dwType;
     union {
@@ -100,7 +103,7 @@ static uint8_t raw_vk(uint8_t vk) {
 static const char *dev_type(const df_line *dev) { return df_arg(dev, 0); }
 static int is_keyboard(const df_line *d) { return d && dev_type(d) && !strcmp(dev_type(d), "keyboard"); }
 static int is_mouse(const df_line *d) { return d && dev_type(d) && !strcmp(dev_type(d), "mouse"); }
-static int is_hid(const df_line *d) { return d && !is_keyboard(d) && !is_mouse(d) && df_value(d, "vid"); }
+static int is_hid(const df_line *d) { return d && dev_type(d) && !strcmp(dev_type(d), "hid"); }
 static int is_raw_device(const df_line *d) { return is_keyboard(d) || is_mouse(d) || is_hid(d); }
 
 /* the present raw input devices, in file order; handle = HANDLE_BASE + index of the device line */
@@ -110,18 +113,22 @@ static int present_devices(const df_line **out, intptr_t *handles, int max) {
         const df_line *l = df_get(i);
         if (strcmp(l->verb, "device") || df_device(l->id) != l || !is_raw_device(l)) continue;
         if (out) out[n] = l;
-        if (handles) handles[n] = HANDLE_BASE + i;
+        if (handles) handles[n] = is_hid(l) ? hid_device_handle(l->id) : HANDLE_BASE + i;
         n++;
     }
     return n;
 }
 
 static const df_line *device_of_handle(intptr_t h) {
+    const df_line *hid = hid_device_for_handle(h);
+    if (hid) return hid;
+    if (h < HANDLE_BASE || h >= HANDLE_BASE + 0x1000) return NULL;
     const df_line *l = df_get((int)(h - HANDLE_BASE));
     return l && !strcmp(l->verb, "device") && df_device(l->id) == l && is_raw_device(l) ? l : NULL;
 }
 
 static intptr_t handle_of(const df_line *dev) {
+    if (is_hid(dev)) return hid_device_handle(dev->id);
     for (int i = 0; i < df_count(); i++) if (df_get(i) == dev) return HANDLE_BASE + i;
     return 0;
 }
@@ -141,7 +148,8 @@ uint32_t GetRawInputDeviceList(RAWINPUTDEVICELIST *list, uint32_t *count, uint32
 
 static void device_name(const df_line *d, char *out, size_t n) {
     const char *path = df_value(d, "path");
-    if (path) snprintf(out, n, "%s", path);
+    if (is_hid(d)) hid_device_path(d, out, (int)n);
+    else if (path) snprintf(out, n, "%s", path);
     else snprintf(out, n, "\\\\?\\HID#%s#{4d1e55b2-f16f-11cf-88cb-001111000030}", d->id);
 }
 
@@ -176,8 +184,8 @@ uint32_t GetRawInputDeviceInfoW(intptr_t device, uint32_t command, void *data, u
             info.u.hid.dwVendorId = (uint32_t)df_int(d, "vid", 0);
             info.u.hid.dwProductId = (uint32_t)df_int(d, "pid", 0);
             info.u.hid.dwVersionNumber = (uint32_t)df_int(d, "version", 0);
-            info.u.hid.usUsagePage = (uint16_t)df_int(d, "usagepage", 1);
-            info.u.hid.usUsage = (uint16_t)df_int(d, "usage", 4);
+            info.u.hid.usUsagePage = (uint16_t)df_int(d, "page", 1);
+            info.u.hid.usUsage = (uint16_t)df_int(d, "usage", 5);
         }
         memcpy(data, &info, need);
         return need;
@@ -289,6 +297,19 @@ static void mouse_record(const df_line *l, const df_line *dev) {
     send_record(r, target_of(1, 2));
 }
 
+/* RAWHID: one input report of a hid device, to the window registered for its usage page and usage */
+static void hid_record(const df_line *l, const df_line *dev) {
+    unsigned char report[64];
+    int n = hid_input_report(dev->id, 1, report, (int)sizeof report);
+    if (n <= 0) return;
+    RAWINPUT *r = new_record(dev, RIM_TYPEHID, 8 + (uint32_t)n);
+    uint32_t size = (uint32_t)n, count = 1;
+    memcpy(r->data.hid, &size, 4);
+    memcpy(r->data.hid + 4, &count, 4);
+    memcpy(r->data.hid + 8, report, (size_t)n);
+    send_record(r, target_of((uint16_t)df_int(dev, "page", 1), (uint16_t)df_int(dev, "usage", 5)));
+}
+
 /* called by the frame clock at each new frame: the input lines of every frame since the last one */
 void StandIn_DispatchRawInput(void) {
     int now = df_frame();
@@ -301,6 +322,7 @@ void StandIn_DispatchRawInput(void) {
             if (!strcmp(l->verb, "key") && is_keyboard(dev)) key_record(l, dev);
             else if ((!strcmp(l->verb, "move") || !strcmp(l->verb, "button") || !strcmp(l->verb, "wheel") ||
                       !strcmp(l->verb, "hwheel")) && is_mouse(dev)) mouse_record(l, dev);
+            else if (!strcmp(l->verb, "report") && is_hid(dev)) hid_record(l, dev);
         }
     }
     last_frame = now;

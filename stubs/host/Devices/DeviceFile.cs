@@ -37,6 +37,7 @@ namespace StandIn {
 
         [DllImport("standin")] static extern void StandIn_Load(string path);
         [DllImport("standin")] static extern void StandIn_SetFrame(int frame);
+        [DllImport("standin")] static extern void StandIn_DispatchMessages();
         [DllImport("standin")] static extern void StandIn_DispatchRawInput();
 
         public static event Action<int> FrameStarted;
@@ -55,6 +56,7 @@ namespace StandIn {
         public static void SetFrame(int value) {
             frame = value;
             StandIn_SetFrame(value);
+            StandIn_DispatchMessages(); // the window messages of this frame (device notices), before its update
             StandIn_DispatchRawInput(); // the raw keyboard and mouse input of this frame (WM_INPUT), before its update
             if (FrameStarted != null) FrameStarted(value);
         }

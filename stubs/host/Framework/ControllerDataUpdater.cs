@@ -4,10 +4,14 @@ namespace Rewired {
     public class ControllerDataUpdater {
         public readonly bool[] buttonValues;
         public readonly float[] axisValues;
+        public bool hasReceivedInput;
 
         public ControllerDataUpdater(int buttonCount, int axisCount) {
             buttonValues = new bool[buttonCount];
             axisValues = new float[axisCount];
         }
+
+        public int buttonCount { get { return buttonValues.Length; } }
+        public int axisCount { get { return axisValues.Length; } }
     }
 }

@@ -4,6 +4,6 @@ namespace Rewired {
         public static void Log(object message) { System.Console.WriteLine("[log] " + message); }
         public static void LogWarning(object message) { System.Console.WriteLine("[warning] " + message); }
         public static void LogError(object message) { System.Console.WriteLine("[error] " + message); }
-        public static void LogError(object message, bool requiredThrottle) { LogError(message); }
+        public static void LogError(object message, bool requiredThreadSafety) { LogError(message); }
     }
 }

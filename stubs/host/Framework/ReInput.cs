@@ -1,22 +1,38 @@
-// Stand-in for the framework core's static entry (Rewired.ReInput): the read members and the events the
-// plug-in listens to. The frame and time follow the device file's frame clock (60 frames a second).
+// Stand-in for the framework core's static entry point (Rewired.ReInput): the settings, clock and events the
+// plug-in reads. The host (example, tests) sets the fields and raises the events. Time follows the device
+// file's frame clock (60 frames a second).
 namespace Rewired {
     public static class ReInput {
+        public static Rewired.Platforms.EditorPlatform editorPlatform;
         public static Rewired.Data.ConfigVars configVars = new Rewired.Data.ConfigVars();
+        public static Rewired.Data.ConfigVars configuration = configVars;
+        public static Rewired.Platforms.Platform currentPlatform = Rewired.Platforms.Platform.Windows;
+        // the update loop the host is running now
+        public static UpdateLoopType currentUpdateLoop = UpdateLoopType.Update;
         public static bool isEditor;
         public static bool isAllowedEditorWindowFocused = true;
+
         public static uint absFrame { get { return (uint)StandIn.DeviceFile.Frame; } }
-        public static double realTime { get { return StandIn.DeviceFile.Frame / 60.0; } }
+        public static float realTime { get { return StandIn.DeviceFile.Frame / 60f; } }
+
+        // the host lets every controller type give input (no focus or pause rule in the example)
         public static bool IsInputAllowed(ControllerType controllerType) { return true; }
 
+        public static event System.Action<UpdateLoopType> UpdateStartedEvent;
         public static event System.Action<UpdateLoopType> UpdateEndedEvent;
         public static event System.Action<bool> TimeScalePauseChangedEvent;
         public static event System.Action<bool> EditorPauseChangedEvent;
         public static event System.Action<bool> ApplicationFocusChangedEvent;
         public static event System.Action<bool> ApplicationIsFullScreenChangedEvent;
 
-        // the host ends an update loop: the plug-in's sources drop that loop's one-frame values
-        public static void EndUpdate(UpdateLoopType updateLoop) {
+        // the host calls this at the start of each update loop
+        public static void RaiseUpdateStarted(UpdateLoopType updateLoop) {
+            currentUpdateLoop = updateLoop;
+            if (UpdateStartedEvent != null) UpdateStartedEvent(updateLoop);
+        }
+
+        // the host calls this at the end of each update loop
+        public static void RaiseUpdateEnded(UpdateLoopType updateLoop) {
             if (UpdateEndedEvent != null) UpdateEndedEvent(updateLoop);
         }
     }
