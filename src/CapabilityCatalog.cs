@@ -40,7 +40,7 @@ internal class CapabilityCatalog {
 	private static List<HubNode> _cachedParentDevices;
 	private static List<DeviceEntry> _cachedDevices;
 	private static List<DeviceNameEntry> _cachedExtraDevices;
-	private static NativeInterop.NativeDeviceHeader _deviceHeader;
+	private static NativeInterop.NativeStateHeader _deviceHeader;
 	private static NativeInterop.NativeLayoutFactory _layout;
 	private static NativeBuffer _traceBuffer;
 
@@ -53,13 +53,13 @@ internal class CapabilityCatalog {
 		_cachedParentDevices = new List<HubNode>();
 		_cachedDevices = new List<DeviceEntry>();
 		_cachedExtraDevices = new List<DeviceNameEntry>();
-		_deviceHeader = new NativeInterop.NativeDeviceHeader {
-			Size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeDeviceHeader)),
-			IncludeJoysticks = true,
-			IncludeGamepads = true,
-			IncludeMice = false,
-			IncludeKeyboards = true,
-			Context = IntPtr.Zero
+		_deviceHeader = new NativeInterop.NativeStateHeader {
+			size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
+			option1 = true,
+			option2 = true,
+			option3 = false,
+			option4 = true,
+			handle = IntPtr.Zero
 		};
 		_layout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
 		_traceBuffer = new NativeBuffer((int)_layout.Size);
@@ -178,7 +178,7 @@ internal class CapabilityCatalog {
 	/// Counts entries whose int at byte offset 20 of the reused buffer is positive. An exception is
 	/// swallowed, and the count reached so far is returned.
 	/// </summary>
-	public static int GetDeviceCount(ref NativeInterop.NativeDeviceHeader header, NativeBuffer buffer) {
+	public static int GetDeviceCount(ref NativeInterop.NativeStateHeader header, NativeBuffer buffer) {
 		int count = 0;
 		try {
 			IntPtr handle = NativeInterop.rmEyktnpGDattDKIvoTMkqkjDUmg(ref header, (IntPtr)buffer);

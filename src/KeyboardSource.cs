@@ -456,7 +456,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         get { return KeyCount; }
     }
 
-    public Controller.Extension ControllerExtension { get { return null; } }
+    public Rewired.Controller.Extension ControllerExtension { get { return null; } }
 
     /// <summary>
     /// Updates the Controller's input data.

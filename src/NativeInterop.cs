@@ -2,18 +2,48 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The Bluetooth device search (bthprops.cpl): the search parameters, the device info record and the
-/// find-first/next/close calls, and a Bluetooth address read from a device's serial number string.
+/// Native records of the Bluetooth device search that JoystickInputManager's DeviceStateTracker runs
+/// (bthprops.cpl). NativeStateHeader is BLUETOOTH_DEVICE_SEARCH_PARAMS: option1 to option4 are
+/// fReturnAuthenticated, fReturnRemembered, fReturnUnknown and fReturnConnected, handle is hRadio
+/// (zero: all radios). NativeStateFactory gives the size of BLUETOOTH_DEVICE_INFO, the record each found
+/// device is written into; the record starts with that size. NativeLayoutFactory is the whole
+/// BLUETOOTH_DEVICE_INFO record, which the HID device scan (CapabilityCatalog) reads field by field.
 /// </summary>
-internal static class NativeInterop
-{
-    /// <summary>BluetoothFindFirstDevice</summary>
-    [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindFirstDevice", SetLastError = true)]
-    public static extern IntPtr rmEyktnpGDattDKIvoTMkqkjDUmg(ref NativeDeviceHeader searchParams, IntPtr deviceInfo);
+internal static class NativeInterop {
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct NativeStateHeader {
+        public uint size;
+        [MarshalAs(UnmanagedType.Bool)] public bool option1;
+        [MarshalAs(UnmanagedType.Bool)] public bool option2;
+        [MarshalAs(UnmanagedType.Bool)] public bool option3;
+        [MarshalAs(UnmanagedType.Bool)] public bool option4;
+        [MarshalAs(UnmanagedType.Bool)] public bool issueInquiry;
+        public byte timeoutMultiplier;
+        public IntPtr handle;
+    }
+
+    internal struct NativeStateFactory {
+        // BLUETOOTH_DEVICE_INFO: size, address, class, connected, remembered, authenticated, two SYSTEMTIMEs, 248 WCHAR name
+        public const int AddressOffset = 8;
+        public const int ConnectedOffset = 20;
+        public const int NameOffset = 64;
+        public const int NameLength = 248;
+
+        public uint size;
+
+        public static NativeStateFactory Create() {
+            return new NativeStateFactory() { size = (uint)(NameOffset + NameLength * 2) };
+        }
+    }
 
     /// <summary>BluetoothFindFirstDevice</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindFirstDevice", SetLastError = true)]
-    public static extern IntPtr rmEyktnpGDattDKIvoTMkqkjDUmg(ref NativeDeviceHeader searchParams, ref NativeLayoutFactory deviceInfo);
+    public static extern IntPtr rmEyktnpGDattDKIvoTMkqkjDUmg(ref NativeStateHeader searchParams, IntPtr deviceInfo);
+
+    /// <summary>BluetoothFindFirstDevice</summary>
+    [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindFirstDevice", SetLastError = true)]
+    public static extern IntPtr rmEyktnpGDattDKIvoTMkqkjDUmg(ref NativeStateHeader searchParams, ref NativeLayoutFactory deviceInfo);
 
     /// <summary>BluetoothFindNextDevice</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindNextDevice", SetLastError = true)]
@@ -29,23 +59,6 @@ internal static class NativeInterop
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindDeviceClose", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool GVjjodptkYJOGOrdCPSJYdkkTTe(IntPtr find);
-
-    /// <summary>
-    /// BLUETOOTH_DEVICE_SEARCH_PARAMS: which remembered, authenticated, unknown and connected
-    /// devices the search returns, and the radio to search on (zero: all radios).
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
-    public struct NativeDeviceHeader
-    {
-        public uint Size;
-        [MarshalAs(UnmanagedType.Bool)] public bool IncludeJoysticks;
-        [MarshalAs(UnmanagedType.Bool)] public bool IncludeGamepads;
-        [MarshalAs(UnmanagedType.Bool)] public bool IncludeMice;
-        [MarshalAs(UnmanagedType.Bool)] public bool IncludeKeyboards;
-        [MarshalAs(UnmanagedType.Bool)] public bool IssueInquiry;
-        public byte TimeoutMultiplier;
-        public IntPtr Context;
-    }
 
     /// <summary>
     /// BLUETOOTH_DEVICE_INFO: the device's address, class, state and name. Connected sits at byte

@@ -262,3 +262,6 @@ void StandIn_DispatchMessages(void) {
     }
     last_frame = now;
 }
+
+/* SendMessageW: the other native stand-ins (raw input) deliver their messages through the same path */
+intptr_t SendMessageW(intptr_t hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam) { return send_message(hwnd, msg, wParam, lParam); }

@@ -6,5 +6,6 @@ namespace Rewired {
         RawInput = 1,
         DirectInput = 2,
         XInput = 3,
+        WindowsMouse = 5,
     }
 }

@@ -9,16 +9,31 @@ namespace Rewired {
         public static Rewired.Platforms.Platform currentPlatform = Rewired.Platforms.Platform.Windows;
         // the update loop the host is running now
         public static UpdateLoopType currentUpdateLoop = UpdateLoopType.Update;
+        public static bool isEditor;
+        public static bool isAllowedEditorWindowFocused = true;
 
         public static uint absFrame { get { return (uint)StandIn.DeviceFile.Frame; } }
         public static float realTime { get { return StandIn.DeviceFile.Frame / 60f; } }
 
+        // the host lets every controller type give input (no focus or pause rule in the example)
+        public static bool IsInputAllowed(ControllerType controllerType) { return true; }
+
         public static event System.Action<UpdateLoopType> UpdateStartedEvent;
+        public static event System.Action<UpdateLoopType> UpdateEndedEvent;
+        public static event System.Action<bool> TimeScalePauseChangedEvent;
+        public static event System.Action<bool> EditorPauseChangedEvent;
+        public static event System.Action<bool> ApplicationFocusChangedEvent;
+        public static event System.Action<bool> ApplicationIsFullScreenChangedEvent;
 
         // the host calls this at the start of each update loop
         public static void RaiseUpdateStarted(UpdateLoopType updateLoop) {
             currentUpdateLoop = updateLoop;
             if (UpdateStartedEvent != null) UpdateStartedEvent(updateLoop);
+        }
+
+        // the host calls this at the end of each update loop
+        public static void RaiseUpdateEnded(UpdateLoopType updateLoop) {
+            if (UpdateEndedEvent != null) UpdateEndedEvent(updateLoop);
         }
     }
 }
