@@ -47,8 +47,8 @@ static long num(const char *s) { return strtol(s, NULL, 0); }
 static void layout_of(const df_line *dev, hid_layout *L) {
     memset(L, 0, sizeof *L);
     L->rid = (int)df_int(dev, "rid", 0);
-    L->page = (USHORT)df_int(dev, "usagepage", 1);
-    L->usage = (USHORT)df_int(dev, "usage", 4);
+    L->page = (USHORT)df_int(dev, "page", 1);
+    L->usage = (USHORT)df_int(dev, "usage", 5);
     int bit = 8, index = 0;
     const char *b = df_value(dev, "buttons");
     if (b) {
