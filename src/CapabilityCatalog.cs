@@ -720,7 +720,7 @@ internal class CapabilityCatalog {
 
 		public DeviceEntry(string path, string instanceId, string description, string manufacturer, string locationInfo, bool isBluetoothDevice, string bluetoothDeviceName) {
 			this.DevicePath = path;
-			this.Path = DeviceChangeConverter.NormalizePath(path);
+			this.Path = PathUtility.NormalizePath(path);
 			this.InstanceId = instanceId;
 			this.Description = description;
 			this.Manufacturer = manufacturer;
