@@ -15,7 +15,7 @@ public class HidTests
     static Device Open(string id)
     {
         var list = CapabilityCatalog.GetDeviceList();
-        return CapabilityCatalog.FindDevice(list, DeviceChangeConverter.NormalizePath(@"\\?\HID#" + id + "#{4d1e55b2-f16f-11cf-88cb-001111000030}"), StringComparison.OrdinalIgnoreCase);
+        return CapabilityCatalog.FindDevice(list, PathUtility.NormalizePath(@"\\?\HID#" + id + "#{4d1e55b2-f16f-11cf-88cb-001111000030}"), StringComparison.OrdinalIgnoreCase);
     }
 
     // hands one input report to the joystick as the Raw Input source does (data, total size, count, length)
