@@ -1,6 +1,6 @@
 using System;
 
-internal static class PathUtility {
+internal static partial class PathUtility {
 
     public static string GetFileName(string path) {
         // Null and empty paths both give an empty string.

@@ -504,7 +504,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 try
                 {
                     HidDevice hidDevice = new HidDevice();
-                    hidDevice.Name = DeviceChangeConverter.NormalizePath(current.DevicePath);
+                    hidDevice.Name = PathUtility.NormalizePath(current.DevicePath);
                     hidDevice.Kind = ViewMode.Full;
                     hidDevice.Handle = System.IntPtr.Zero;
                     hidDevice.ProductId = current.Attributes.ProductId;
@@ -534,7 +534,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return null;
         }
-        string path = DeviceChangeConverter.NormalizePath(name);
+        string path = PathUtility.NormalizePath(name);
         if (string.IsNullOrEmpty(path))
         {
             return null;
@@ -610,7 +610,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 string productName = device.ReadProductName();
                 string bluetoothName = device.BluetoothName;
                 System.Guid productGuid = Rewired.Utils.MiscTools.CreateHIDProductGuid(device.Attributes.VendorId, device.Attributes.ProductId);
-                if (DeviceNameMatcher.IsXInputDevice(device.DevicePath, productName, bluetoothName, productGuid))
+                if (XInputDeviceDetector.IsXInputDevice(device.DevicePath, productName, bluetoothName, productGuid))
                 {
                     return null;
                 }
@@ -1659,12 +1659,12 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         try
         {
-            IJoystickDevice joystick = this.FindJoystick(Level.Low, state.DeviceHandle);
+            IJoystickDevice joystick = this.FindJoystick(Level.Low, state.device);
             if (joystick == null)
             {
                 return;
             }
-            joystick.UpdateValue(state.NativeHandle, state.ItemCount, state.ItemIndex, state.ItemUsage, state.Timestamp);
+            joystick.UpdateValue(state.NativeHandle, state.ItemCount, state.ItemIndex, state.ItemUsage, state.TimeStamp);
         }
         catch
         {
@@ -1819,8 +1819,8 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         private readonly string bluetoothName;
         private readonly bool isRawInputOnly;
         private readonly HidCaps reportCaps;
-        private readonly HidValueCaps[] valueCaps;
-        private readonly HidReportItem[] buttonCaps;
+        private readonly HidReportItem[] valueCaps;
+        private readonly TBMHpMWQxDQfIlTANmyrgcMepqR[] buttonCaps;
         private Toggle readMode;
         private Toggle writeMode;
 
@@ -1842,7 +1842,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 try
                 {
                     this.devicePath = devicePath;
-                    this.normalizedPath = DeviceChangeConverter.NormalizePath(devicePath);
+                    this.normalizedPath = PathUtility.NormalizePath(devicePath);
                     this.instanceId = instanceId;
                     this.description = Rewired.Utils.StringTools.SanitizeDeviceString(description);
                     this.manufacturer = Rewired.Utils.StringTools.SanitizeDeviceString(manufacturer);
@@ -1939,6 +1939,14 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             get
             {
                 return this.devicePath;
+            }
+        }
+
+        public string Description
+        {
+            get
+            {
+                return this.description;
             }
         }
 
@@ -2284,7 +2292,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return false;
         }
 
-        public HidValueCaps[] ValueCaps
+        public HidReportItem[] ValueCaps
         {
             get
             {
@@ -2292,7 +2300,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             }
         }
 
-        public HidReportItem[] ButtonCaps
+        public TBMHpMWQxDQfIlTANmyrgcMepqR[] ButtonCaps
         {
             get
             {

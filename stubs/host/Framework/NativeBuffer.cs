@@ -27,6 +27,7 @@ namespace Rewired.Utils.Classes.Data {
         }
 
         public int ReadInt(int offset) { return Marshal.ReadInt32(pointer, offset); }
+        public IntPtr GetPointer(int offset) { return pointer + offset; }
         public void Write(uint value, int offset) { Marshal.WriteInt32(pointer, offset, (int)value); }
 
         public static explicit operator IntPtr(NativeBuffer buffer) { return buffer.pointer; }
