@@ -9,7 +9,7 @@ using Rewired.Utils.Classes.Data;
 /// All scan state lives in static lists that are cleared and reused, so scans must not run
 /// concurrently.
 /// </summary>
-internal class CapabilityCatalog {
+internal partial class CapabilityCatalog {
 
 	/// <summary>
 	/// Ancestor device ids starting with this prefix, in any case, mark a device as
