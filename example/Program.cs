@@ -15,6 +15,7 @@ internal static class Program {
             // part: directinput (before the frames)
 
             // part: rawinput (before the frames)
+            RawInputOutput rawInputOutput = new RawInputOutput(start);
 
             // part: hid (before the frames)
 
@@ -30,6 +31,7 @@ internal static class Program {
                 // part: directinput (each frame)
 
                 // part: rawinput (each frame)
+                rawInputOutput.Frame();
 
                 // part: hid (each frame)
 

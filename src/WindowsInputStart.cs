@@ -7,6 +7,9 @@ internal sealed class WindowsInputStart : IDisposable {
     // part: directinput
 
     // part: rawinput
+    internal KeyboardSource keyboard;
+    internal MouseSource mouse;
+    internal RawInputManager rawInput;
 
     // part: hid
 
@@ -22,6 +25,9 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: directinput
 
         // part: rawinput
+        start.keyboard = new KeyboardSource(Rewired.ReInput.configVars.updateLoop);
+        start.mouse = new MouseSource(Rewired.ReInput.configVars.updateLoop);
+        start.rawInput = new RawInputManager(Rewired.ReInput.configVars, true, true, start.mouse, start.keyboard);
 
         // part: hid
 
@@ -39,6 +45,7 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: directinput
 
         // part: rawinput
+        rawInput.Dispose();
 
         // part: hid
 

@@ -420,3 +420,66 @@ int GetSystemMetrics(int index) {
         default: return 0;          /* screen sizes: no display */
     }
 }
+
+/* --- SetupAPI: the device interfaces of the HID class are the present `hid` devices --- */
+
+typedef struct { uint32_t cbSize; uint8_t InterfaceClassGuid[16]; uint32_t Flags; uintptr_t Reserved; } SP_DEVICE_INTERFACE_DATA;
+
+static const uint8_t hid_class_guid[16] = { 0xb2,0x55,0x1e,0x4d, 0x6f,0xf1, 0xcf,0x11, 0x88,0xcb,0x00,0x11,0x11,0x00,0x00,0x30 };
+#define MAX_SETS 8
+#define SET_BASE 0x6000
+static struct { int used, n; char ids[128][64]; } sets[MAX_SETS];
+
+void HidD_GetHidGuid(uint8_t *guid) { if (guid) memcpy(guid, hid_class_guid, 16); }
+
+/* a snapshot of the present hid devices when the class is the HID interface class, -1 otherwise */
+intptr_t SetupDiGetClassDevsW(const uint8_t *classGuid, const WCHAR *enumerator, intptr_t parent, uint32_t flags) {
+    if (!classGuid || memcmp(classGuid, hid_class_guid, 16)) return -1;
+    for (int s = 0; s < MAX_SETS; s++) {
+        if (sets[s].used) continue;
+        sets[s].used = 1;
+        sets[s].n = 0;
+        for (int i = 0; i < df_count() && sets[s].n < 128; i++) {
+            const df_line *l = df_get(i);
+            if (!strcmp(l->verb, "device") && df_device(l->id) == l && is_hid(l)) snprintf(sets[s].ids[sets[s].n++], 64, "%s", l->id);
+        }
+        return SET_BASE + s;
+    }
+    return -1;
+}
+
+static int set_index(intptr_t set) {
+    int s = (int)(set - SET_BASE);
+    return s >= 0 && s < MAX_SETS && sets[s].used ? s : -1;
+}
+
+int SetupDiEnumDeviceInterfaces(intptr_t set, void *deviceInfo, const uint8_t *guid, uint32_t index, SP_DEVICE_INTERFACE_DATA *data) {
+    int s = set_index(set);
+    if (s < 0 || !data || index >= (uint32_t)sets[s].n) return 0;
+    memcpy(data->InterfaceClassGuid, hid_class_guid, 16);
+    data->Flags = 1;
+    data->Reserved = index;
+    return 1;
+}
+
+/* SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize, then the device path */
+int SetupDiGetDeviceInterfaceDetailW(intptr_t set, const SP_DEVICE_INTERFACE_DATA *data, uint8_t *detail, uint32_t size, uint32_t *required, void *deviceInfo) {
+    int s = set_index(set);
+    if (s < 0 || !data || data->Reserved >= (uintptr_t)sets[s].n) return 0;
+    const df_line *d = df_device(sets[s].ids[data->Reserved]);
+    if (!d) return 0;
+    char path[512];
+    hid_device_path(d, path, sizeof path);
+    uint32_t need = 4 + ((uint32_t)strlen(path) + 1) * 2;
+    if (required) *required = need;
+    if (!detail || size < need) return 0;
+    for (size_t i = 0; i <= strlen(path); i++) ((WCHAR *)(detail + 4))[i] = (WCHAR)(unsigned char)path[i];
+    return 1;
+}
+
+int SetupDiDestroyDeviceInfoList(intptr_t set) {
+    int s = set_index(set);
+    if (s < 0) return 0;
+    sets[s].used = 0;
+    return 1;
+}

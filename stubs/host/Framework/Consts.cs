@@ -19,7 +19,7 @@ namespace Rewired {
             UnityEngine.KeyCode.KeypadPlus, UnityEngine.KeyCode.KeypadEnter, UnityEngine.KeyCode.KeypadEquals,
             UnityEngine.KeyCode.Space, UnityEngine.KeyCode.Backspace, UnityEngine.KeyCode.Tab, UnityEngine.KeyCode.Clear, UnityEngine.KeyCode.Return,
             UnityEngine.KeyCode.Pause, UnityEngine.KeyCode.Escape, UnityEngine.KeyCode.Exclaim, UnityEngine.KeyCode.DoubleQuote, UnityEngine.KeyCode.Hash,
-            UnityEngine.KeyCode.Dollar, UnityEngine.KeyCode.Ampersand, UnityEngine.KeyCode.Quote, UnityEngine.KeyCode.LeftParen, UnityEngine.KeyCode.RightParen,
+            UnityEngine.KeyCode.Dollar, UnityEngine.KeyCode.Percent, UnityEngine.KeyCode.Ampersand, UnityEngine.KeyCode.Quote, UnityEngine.KeyCode.LeftParen, UnityEngine.KeyCode.RightParen,
             UnityEngine.KeyCode.Asterisk, UnityEngine.KeyCode.Plus, UnityEngine.KeyCode.Comma, UnityEngine.KeyCode.Minus, UnityEngine.KeyCode.Period,
             UnityEngine.KeyCode.Slash, UnityEngine.KeyCode.Colon, UnityEngine.KeyCode.Semicolon, UnityEngine.KeyCode.Less, UnityEngine.KeyCode.Equals,
             UnityEngine.KeyCode.Greater, UnityEngine.KeyCode.Question, UnityEngine.KeyCode.At, UnityEngine.KeyCode.LeftBracket, UnityEngine.KeyCode.Backslash,
