@@ -18,6 +18,8 @@ internal static class Program {
             RawInputOutput rawInputOutput = new RawInputOutput(start);
 
             // part: hid (before the frames)
+            HidOutput hidOutput = new HidOutput(start);
+            hidOutput.List();
 
             // part: notify (before the frames)
             NotifyOutput.Listen(start.deviceNotificationListener);
@@ -34,6 +36,7 @@ internal static class Program {
                 rawInputOutput.Frame();
 
                 // part: hid (each frame)
+                hidOutput.Frame(frame);
 
                 // part: notify (each frame)
 

@@ -62,13 +62,15 @@ internal partial class RawInputBridge {
                 }
                 case ViewMode.Full: {
                     // RAWHID: report size, report count, then the reports. The info struct is laid
-                    // out as device handle, report pointer, report size, report count, status.
+                    // out as device handle, report pointer, total size, report count, report size
+                    // (the order HidJoystick.UpdateValue takes them in).
                     RawDeviceInfo report = new RawDeviceInfo();
                     byte* fields = (byte*)&report;
                     *(IntPtr*)fields = header->DeviceHandle;
                     *(IntPtr*)(fields + IntPtr.Size) = (IntPtr)(data + 8);
-                    *(int*)(fields + 2 * IntPtr.Size) = *(int*)data;
+                    *(int*)(fields + 2 * IntPtr.Size) = *(int*)data * *(int*)(data + 4);
                     *(int*)(fields + 2 * IntPtr.Size + 4) = *(int*)(data + 4);
+                    *(int*)(fields + 2 * IntPtr.Size + 8) = *(int*)data;
                     deviceInfoReceived?.Invoke(report);
                     break;
                 }
