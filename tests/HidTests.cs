@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -90,6 +92,39 @@ public class HidTests
             Report(joystick, 1, 0x04, 0x01, 0, 0);
             Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
             Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
+    public void StartListsHidGamepadsReadsTheirReportsAndSendsVibration()
+    {
+        StandIn.DeviceFile.Load(Data("hid-start.txt"));
+        StandIn.HidOutputReports.Clear();
+        using (WindowsInputStart start = WindowsInputStart.Start())
+        {
+            IList<IJoystickDevice> joysticks = start.rawInput.GetJoysticks<IJoystickDevice>();
+            IJoystickDevice pad = joysticks.First(j => j.ProductName == "HID Gamepad");
+            IJoystickDevice drv = joysticks.First(j => j.ProductName == "Driver Gamepad");
+            Assert.Equal(0x2341, pad.VendorId);
+            Assert.Equal(0x8036, pad.ProductId);
+            Assert.IsType<HidJoystick>(pad);
+            Assert.IsType<HidJoystick2>(drv);
+
+            StandIn.DeviceFile.SetFrame(1);
+            Assert.Equal(new[] { true, false, false, false, false, false, false, true }, pad.ButtonStates);
+            Assert.Equal(new[] { 9000 }, pad.AxisValues);
+            Assert.Equal(65535, ((AxisBindingSet)pad.Mapping).GetRawAxisValue(RawInputAxis.X, 0));
+            Assert.Equal(new[] { false, true, false, false, false, false, false, false }, drv.ButtonStates);
+            Assert.Equal(new[] { 18000 }, drv.AxisValues);
+
+            // a report shorter than the pad's report length: none of its pressed buttons reach the host
+            StandIn.DeviceFile.SetFrame(2);
+            Assert.DoesNotContain(true, pad.ButtonStates);
+
+            drv.Driver.SetVibration(1, 1f);
+            StandIn.HidOutputReport sent = StandIn.HidOutputReports.All().Single();
+            Assert.Equal("drv", sent.DeviceId);
+            Assert.Equal(new byte[] { 0, 0, 255 }, sent.Data);
         }
     }
 }
