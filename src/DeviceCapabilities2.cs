@@ -59,7 +59,19 @@ internal class DeviceCapabilities2 : Device
 
     public IntPtr Handle { get { return this.handle; } }
     public bool IsOpen { get; private set; }
-    public bool IsConnected { get { return true; } }
+    /// <summary>
+    /// True while the device answers an attribute query (through its open handle, or a handle opened
+    /// for the query).
+    /// </summary>
+    public bool IsConnected
+    {
+        get
+        {
+            HidAttributes queried = new HidAttributes();
+            queried.Size = Marshal.SizeOf(typeof(HidAttributes));
+            return this.WithHandle(h => HidCapsSource.GetAttributes(h, ref queried));
+        }
+    }
     public string ProductName { get { return this.ReadProductName(); } }
     public HidCaps Caps { get { return this.caps; } }
     public HidAttributes Attributes { get { return this.attributes; } }

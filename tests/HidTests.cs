@@ -96,6 +96,18 @@ public class HidTests
     }
 
     [Fact]
+    public void AJoystickIsAttachedUntilItsDeviceIsRemoved()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            Assert.True(joystick.IsAttached());
+            StandIn.DeviceFile.SetFrame(5);
+            Assert.False(joystick.IsAttached());
+        }
+    }
+
+    [Fact]
     public void StartListsHidGamepadsReadsTheirReportsAndSendsVibration()
     {
         StandIn.DeviceFile.Load(Data("hid-start.txt"));
