@@ -2,7 +2,7 @@
 /// The codes are sparse: 6 to 9 and 14 to 32 have no names, so casting a raw int here can give an
 /// unnamed value.
 /// </summary>
-internal enum KeyCode
+internal enum VirtualKeyCode
 {
     Unknown = 0,
     Code1 = 1,

@@ -34,7 +34,7 @@ internal static partial class RawInputNative
     {
         fixed (HidReportEntry* list = devices)
         {
-            return RegisterRawInputDevices((void*)list, count, entrySize) != RawInputRegistration.Failed;
+            return RegisterRawInputDevices((void*)list, count, entrySize) .Value != 0;
         }
     }
 

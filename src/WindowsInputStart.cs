@@ -17,6 +17,11 @@ internal sealed class WindowsInputStart : IDisposable {
     internal DeviceNotificationListener deviceNotificationListener;
 
     // part: wgi
+    internal ControllerMonitor wgiMonitor;
+    internal GamepadManager wgiCoreWindowKeys;
+    internal StateMonitor wgiAcceleratorKeys;
+    internal GamingInputDeviceFilter wgiDeviceFilter;
+    private int wgiNextControllerId;
 
 
     public static WindowsInputStart Start() {
@@ -36,6 +41,11 @@ internal sealed class WindowsInputStart : IDisposable {
         start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
+        start.wgiMonitor = new ControllerMonitor(() => start.wgiNextControllerId++);
+        HidDevice3.Initialize();
+        start.wgiCoreWindowKeys = GamepadManager.Instance;
+        start.wgiAcceleratorKeys = StateMonitor.Instance;
+        start.wgiDeviceFilter = new GamingInputDeviceFilter(Rewired.ReInput.configVars, null, () => start.wgiNextControllerId++, null);
 
         return start;
     }
@@ -54,6 +64,8 @@ internal sealed class WindowsInputStart : IDisposable {
         InputThreadManager.Shutdown();
 
         // part: wgi
+        if (wgiMonitor != null) wgiMonitor.Dispose();
+        HidDevice3.Shutdown();
 
     }
 }

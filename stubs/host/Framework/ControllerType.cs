@@ -1,4 +1,4 @@
-// Stand-in for the framework core's controller kind (Rewired.ControllerType).
+// Stand-in for the framework core's controller type.
 namespace Rewired {
     public enum ControllerType {
         Keyboard = 0,

@@ -12,17 +12,20 @@ namespace Rewired {
         public static bool isEditor;
         public static bool isAllowedEditorWindowFocused = true;
 
+        // whether the host lets controllers of a type give input (the host's focus/pause rules)
+        public static bool inputAllowed = true;
+
+        public static bool IsInputAllowed(ControllerType controllerType) { return inputAllowed; }
+
         public static uint absFrame { get { return (uint)StandIn.DeviceFile.Frame; } }
         public static float realTime { get { return StandIn.DeviceFile.Frame / 60f; } }
-
-        // the host lets every controller type give input (no focus or pause rule in the example)
-        public static bool IsInputAllowed(ControllerType controllerType) { return true; }
 
         public static event System.Action<UpdateLoopType> UpdateStartedEvent;
         public static event System.Action<UpdateLoopType> UpdateEndedEvent;
         public static event System.Action<bool> TimeScalePauseChangedEvent;
         public static event System.Action<bool> EditorPauseChangedEvent;
         public static event System.Action<bool> ApplicationFocusChangedEvent;
+        public static event System.Action<bool> ApplicationPauseChangedEvent;
         public static event System.Action<bool> ApplicationIsFullScreenChangedEvent;
 
         // the host calls this at the start of each update loop
@@ -34,6 +37,14 @@ namespace Rewired {
         // the host calls this at the end of each update loop
         public static void RaiseUpdateEnded(UpdateLoopType updateLoop) {
             if (UpdateEndedEvent != null) UpdateEndedEvent(updateLoop);
+        }
+
+        public static void RaiseApplicationFocusChanged(bool isInForeground) {
+            if (ApplicationFocusChangedEvent != null) ApplicationFocusChangedEvent(isInForeground);
+        }
+
+        public static void RaiseApplicationPauseChanged(bool isPaused) {
+            if (ApplicationPauseChangedEvent != null) ApplicationPauseChangedEvent(isPaused);
         }
     }
 }
