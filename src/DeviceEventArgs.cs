@@ -4,8 +4,8 @@
 internal struct DeviceConnectionEventArgs {
     public bool Connected;
     public DeviceSource Source;
-    public DeviceDescriptor Details;
-    public DeviceConnectionEventArgs(bool connected, DeviceSource source, DeviceDescriptor details) {
+    public VirtualKeyCode Details;
+    public DeviceConnectionEventArgs(bool connected, DeviceSource source, VirtualKeyCode details) {
         Connected = connected;
         Source = source;
         Details = details;
@@ -18,8 +18,8 @@ internal struct StateEventArgs {
     public AcceleratorKeyEventType Header;
     public bool Connected;
     public DeviceSource Device;
-    public DeviceDescriptor Details;
-    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, DeviceDescriptor details) {
+    public VirtualKeyCode Details;
+    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, VirtualKeyCode details) {
         Header = header;
         Connected = connected;
         Device = device;

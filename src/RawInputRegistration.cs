@@ -1,8 +1,10 @@
+using System.Runtime.InteropServices;
+
 /// <summary>
-/// Result of RegisterRawInputDevices: zero when the registration failed.
+/// A native BOOL (four bytes, nonzero is true) as the user32 and XInput imports pass and return it.
+/// Missing from the first commit; written from its callers (RawInputWin, XInputNative).
 /// </summary>
-internal enum RawInputRegistration
-{
-    Failed = 0,
-    Registered = 1
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+internal struct RawInputRegistration {
+    public int Value;
 }

@@ -1,5 +1,6 @@
 // Stand-in for the framework core's constant tables (Rewired.Consts): the keyboard key table (engine key
-// codes and names of the keys a keyboard controller has) and the unified mouse's elements.
+// codes and names of the keys a keyboard controller has), the unified mouse's elements, and the id lists
+// the plug-in reads (Sony pads, handled elsewhere).
 using System.Collections.Generic;
 
 namespace Rewired {
@@ -52,5 +53,12 @@ namespace Rewired {
             new ControllerElementIdentifier(7, "Mouse Button 4", "", "", ControllerElementType.Button, true),
             new ControllerElementIdentifier(8, "Mouse Button 5", "", "", ControllerElementType.Button, true),
         };
+
+        public static readonly IList<PidVid> pidVids_sony_dualShock4 = new List<PidVid> {
+            new PidVid(0x05C4, 0x054C), new PidVid(0x09CC, 0x054C)
+        }.AsReadOnly();
+        public static readonly IList<PidVid> pidVids_sony_dualSense = new List<PidVid> {
+            new PidVid(0x0CE6, 0x054C), new PidVid(0x0DF2, 0x054C)
+        }.AsReadOnly();
     }
 }
