@@ -16,8 +16,11 @@ internal static class Program {
             DirectInputOutput.Listen(start.joystickInputManager, start.deviceNotificationListener);
 
             // part: rawinput (before the frames)
+            RawInputOutput rawInputOutput = new RawInputOutput(start);
 
             // part: hid (before the frames)
+            HidOutput hidOutput = new HidOutput(start);
+            hidOutput.List();
 
             // part: notify (before the frames)
             NotifyOutput.Listen(start.deviceNotificationListener);
@@ -35,8 +38,10 @@ internal static class Program {
                 System.Threading.Thread.Sleep(20);
 
                 // part: rawinput (each frame)
+                rawInputOutput.Frame();
 
                 // part: hid (each frame)
+                hidOutput.Frame(frame);
 
                 // part: notify (each frame)
                 NotifyOutput.Frame();

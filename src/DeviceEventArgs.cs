@@ -4,8 +4,8 @@
 internal struct DeviceConnectionEventArgs {
     public bool Connected;
     public DeviceSource Source;
-    public KeyCode Details;
-    public DeviceConnectionEventArgs(bool connected, DeviceSource source, KeyCode details) {
+    public VirtualKeyCode Details;
+    public DeviceConnectionEventArgs(bool connected, DeviceSource source, VirtualKeyCode details) {
         Connected = connected;
         Source = source;
         Details = details;
@@ -18,8 +18,8 @@ internal struct StateEventArgs {
     public AcceleratorKeyEventType Header;
     public bool Connected;
     public DeviceSource Device;
-    public KeyCode Details;
-    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, KeyCode details) {
+    public VirtualKeyCode Details;
+    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, VirtualKeyCode details) {
         Header = header;
         Connected = connected;
         Device = device;

@@ -31,8 +31,8 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     private double lastTargetCheckTime;
     private MessageWindow messageWindow;
     private NativeCallback windowCallback;
-    private static NativeInterop.NativeDeviceHeader deviceHeader;
-    private NativeInterop.NativeLayoutFactory defaultLayout;
+    private static NativeInterop.NativeStateHeader deviceHeader;
+    private NativeInterop.NativeStateFactory defaultLayout;
     private Rewired.Utils.Classes.Data.NativeBuffer headerBuffer;
     private static Rewired.Internal.GUIText debugText;
     private static RawInputManager.UsageFilter[] supportedUsages = new RawInputManager.UsageFilter[]
@@ -104,25 +104,25 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             this.pendingJoysticks = new System.Collections.Generic.List<IJoystickDevice>();
             // Static, because it is passed by ref to the device count query. Every instance
             // rewrites it.
-            RawInputManager.deviceHeader = new NativeInterop.NativeDeviceHeader
+            RawInputManager.deviceHeader = new NativeInterop.NativeStateHeader
             {
-                Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeInterop.NativeDeviceHeader)),
-                IncludeJoysticks = true,
-                IncludeGamepads = true,
-                IncludeMice = false,
-                IncludeKeyboards = true,
-                Context = System.IntPtr.Zero
+                size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
+                option1 = true,
+                option2 = true,
+                option3 = false,
+                option4 = true,
+                handle = System.IntPtr.Zero
             };
-            this.defaultLayout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
+            this.defaultLayout = NativeInterop.NativeStateFactory.Create();
             // The header buffer is sized from the default layout, and that size is written at
             // offset 0.
-            this.headerBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)this.defaultLayout.Size);
-            this.headerBuffer.Write(this.defaultLayout.Size, 0);
+            this.headerBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)this.defaultLayout.size);
+            this.headerBuffer.Write(this.defaultLayout.size, 0);
             // Only input mode 0 creates the hidden message window and registers for raw input.
             // Other modes skip all native registration.
             if (this.inputMode == 0)
             {
-                this.CreateMessageWindow(new MessageWindow.WindowProcedure(this.WindowProc));
+                this.CreateMessageWindow(new MessageWindow.WindowProcDelegate(this.WindowProc));
                 this.InitializeRawInput();
             }
             if (handleJoysticks)
@@ -504,7 +504,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 try
                 {
                     HidDevice hidDevice = new HidDevice();
-                    hidDevice.Name = DeviceChangeConverter.NormalizePath(current.DevicePath);
+                    hidDevice.Name = PathUtility.NormalizePath(current.DevicePath);
                     hidDevice.Kind = ViewMode.Full;
                     hidDevice.Handle = System.IntPtr.Zero;
                     hidDevice.ProductId = current.Attributes.ProductId;
@@ -534,7 +534,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return null;
         }
-        string path = DeviceChangeConverter.NormalizePath(name);
+        string path = PathUtility.NormalizePath(name);
         if (string.IsNullOrEmpty(path))
         {
             return null;
@@ -610,7 +610,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 string productName = device.ReadProductName();
                 string bluetoothName = device.BluetoothName;
                 System.Guid productGuid = Rewired.Utils.MiscTools.CreateHIDProductGuid(device.Attributes.VendorId, device.Attributes.ProductId);
-                if (DeviceNameMatcher.IsXInputDevice(device.DevicePath, productName, bluetoothName, productGuid))
+                if (XInputDeviceDetector.IsXInputDevice(device.DevicePath, productName, bluetoothName, productGuid))
                 {
                     return null;
                 }
@@ -1015,7 +1015,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         if (this.inputMode == 0)
         {
-            this.bridge.SetEnabled(false);
+            RawInputBridge.SetEnabled(false);
             this.ReleaseMouseTarget();
         }
         this.mouseRegistered = false;
@@ -1107,7 +1107,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return;
         }
         this.mouseTargetWindow = target;
-        this.bridge.SetNotifyHandle(this.mouseTargetWindow, true);
+        RawInputBridge.SetNotifyHandle(this.mouseTargetWindow, true);
     }
 
     private void RefreshMouseTarget()
@@ -1118,7 +1118,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         this.RegisterMouse();
         // Notifications follow the window that was last seen as active.
-        this.bridge.SetNotifyHandle(this.activeWindowWatcher.value, true);
+        RawInputBridge.SetNotifyHandle(this.activeWindowWatcher.value, true);
     }
 
     private void RegisterMouse()
@@ -1465,7 +1465,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void CreateMessageWindow(MessageWindow.WindowProcedure windowProcedure)
+    private void CreateMessageWindow(MessageWindow.WindowProcDelegate windowProcedure)
     {
         bool failed = false;
         // Any failure, including a window with a zero handle, becomes one exception, which the
@@ -1491,7 +1491,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private static MessageWindow TryCreateMessageWindow(MessageWindow.WindowProcedure windowProcedure)
+    private static MessageWindow TryCreateMessageWindow(MessageWindow.WindowProcDelegate windowProcedure)
     {
         MessageWindow window = new MessageWindow("RewiredMesssageWindow", true, windowProcedure);
         if (window.Handle == System.IntPtr.Zero)
@@ -1512,7 +1512,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return;
         }
-        this.bridge.Initialize();
+        RawInputBridge.Initialize();
         if (this.handleJoysticks)
         {
             this.RegisterJoysticks();
@@ -1537,7 +1537,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             }
         }
         // The callback is fetched last, so WindowProc forwards nothing until setup is complete.
-        this.windowCallback = this.bridge.GetCallback();
+        this.windowCallback = RawInputBridge.GetCallback();
     }
 
     /// <summary>
@@ -1659,12 +1659,12 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         try
         {
-            IJoystickDevice joystick = this.FindJoystick(Level.Low, state.DeviceHandle);
+            IJoystickDevice joystick = this.FindJoystick(Level.Low, state.device);
             if (joystick == null)
             {
                 return;
             }
-            joystick.UpdateValue(state.NativeHandle, state.ItemCount, state.ItemIndex, state.ItemUsage, state.Timestamp);
+            joystick.UpdateValue(state.NativeHandle, state.ItemCount, state.ItemIndex, state.ItemUsage, state.TimeStamp);
         }
         catch
         {
@@ -1696,7 +1696,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void OnKeyboardEvent(DeviceArrivalInfo info)
     {
-        this.keyboardEvent.CopyFrom(ref info);
+        this.keyboardEvent.QueueKeyboardInput(ref info);
         this.ForwardKeyboardEvent(this.keyboardEvent);
     }
 
@@ -1774,7 +1774,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 this.unifiedKeyboard.Dispose();
             }
             // The message window is destroyed before the bridge is shut down.
-            this.bridge.Shutdown();
+            RawInputBridge.Shutdown();
         }
         if (this.deviceListBuffer != null)
         {
@@ -1819,8 +1819,8 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         private readonly string bluetoothName;
         private readonly bool isRawInputOnly;
         private readonly HidCaps reportCaps;
-        private readonly HidValueCaps[] valueCaps;
-        private readonly HidReportItem[] buttonCaps;
+        private readonly HidReportItem[] valueCaps;
+        private readonly TBMHpMWQxDQfIlTANmyrgcMepqR[] buttonCaps;
         private Toggle readMode;
         private Toggle writeMode;
 
@@ -1842,7 +1842,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 try
                 {
                     this.devicePath = devicePath;
-                    this.normalizedPath = DeviceChangeConverter.NormalizePath(devicePath);
+                    this.normalizedPath = PathUtility.NormalizePath(devicePath);
                     this.instanceId = instanceId;
                     this.description = Rewired.Utils.StringTools.SanitizeDeviceString(description);
                     this.manufacturer = Rewired.Utils.StringTools.SanitizeDeviceString(manufacturer);
@@ -1939,6 +1939,14 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             get
             {
                 return this.devicePath;
+            }
+        }
+
+        public string Description
+        {
+            get
+            {
+                return this.description;
             }
         }
 
@@ -2284,7 +2292,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return false;
         }
 
-        public HidValueCaps[] ValueCaps
+        public HidReportItem[] ValueCaps
         {
             get
             {
@@ -2292,7 +2300,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             }
         }
 
-        public HidReportItem[] ButtonCaps
+        public TBMHpMWQxDQfIlTANmyrgcMepqR[] ButtonCaps
         {
             get
             {

@@ -9,6 +9,9 @@ internal sealed class WindowsInputStart : IDisposable {
     private int nextJoystickId;
 
     // part: rawinput
+    internal KeyboardSource keyboard;
+    internal MouseSource mouse;
+    internal RawInputManager rawInput;
 
     // part: hid
 
@@ -34,6 +37,9 @@ internal sealed class WindowsInputStart : IDisposable {
         start.joystickInputManager.Initialize();
 
         // part: rawinput
+        start.keyboard = new KeyboardSource(Rewired.ReInput.configVars.updateLoop);
+        start.mouse = new MouseSource(Rewired.ReInput.configVars.updateLoop);
+        start.rawInput = new RawInputManager(Rewired.ReInput.configVars, true, true, start.mouse, start.keyboard);
 
         // part: hid
 
@@ -56,6 +62,7 @@ internal sealed class WindowsInputStart : IDisposable {
         joystickInputManager.OnDestroy();
 
         // part: rawinput
+        rawInput.Dispose();
 
         // part: hid
 

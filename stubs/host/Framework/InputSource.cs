@@ -6,6 +6,7 @@ namespace Rewired {
         RawInput = 1,
         DirectInput = 2,
         XInput = 3,
+        WindowsMouse = 5,
         WindowsGamingInput = 5,
     }
 }
