@@ -62,13 +62,17 @@ internal partial class RawInputBridge {
                 }
                 case ViewMode.Full: {
                     // RAWHID: report size, report count, then the reports. The info struct is laid
-                    // out as device handle, report pointer, report size, report count, status.
+                    // out as device handle, report pointer, bytes of all reports, report count (Flags),
+                    // report size (Status).
+                    int reportSize = *(int*)data;
+                    int reportCount = *(int*)(data + 4);
                     RawDeviceInfo report = new RawDeviceInfo();
                     byte* fields = (byte*)&report;
                     *(IntPtr*)fields = header->DeviceHandle;
                     *(IntPtr*)(fields + IntPtr.Size) = (IntPtr)(data + 8);
-                    *(int*)(fields + 2 * IntPtr.Size) = *(int*)data;
-                    *(int*)(fields + 2 * IntPtr.Size + 4) = *(int*)(data + 4);
+                    *(int*)(fields + 2 * IntPtr.Size) = reportSize * reportCount;
+                    report.Flags = reportCount;
+                    report.Status = reportSize;
                     deviceInfoReceived?.Invoke(report);
                     break;
                 }
