@@ -108,6 +108,24 @@ public class HidTests
     }
 
     [Fact]
+    public void ReportsReadOnTheReaderThreadReachTheJoystickAtItsUpdate()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Critical, IntPtr.Zero, Open("pad1")))
+        {
+            StandIn.DeviceFile.SetFrame(1);
+            System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
+            while (!joystick.ButtonStates[2] && waited.ElapsedMilliseconds < 2000)
+            {
+                System.Threading.Thread.Sleep(5);
+                joystick.Update(Rewired.UpdateLoopType.Update);
+            }
+            Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
     public void StartListsHidGamepadsReadsTheirReportsAndSendsVibration()
     {
         StandIn.DeviceFile.Load(Data("hid-start.txt"));
