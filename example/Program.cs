@@ -13,6 +13,7 @@ internal static class Program {
         using (WindowsInputStart start = WindowsInputStart.Start()) {
 
             // part: directinput (before the frames)
+            DirectInputOutput.Listen(start.joystickInputManager, start.deviceNotificationListener);
 
             // part: rawinput (before the frames)
             RawInputOutput rawInputOutput = new RawInputOutput(start);
@@ -32,6 +33,9 @@ internal static class Program {
                 Console.WriteLine("== frame " + frame);
 
                 // part: directinput (each frame)
+                DirectInputOutput.Frame(start.joystickInputManager);
+                // a frame's worth of time: the manager lists devices on its worker thread between frames
+                System.Threading.Thread.Sleep(20);
 
                 // part: rawinput (each frame)
                 rawInputOutput.Frame();
@@ -40,6 +44,7 @@ internal static class Program {
                 hidOutput.Frame(frame);
 
                 // part: notify (each frame)
+                NotifyOutput.Frame();
 
                 // part: wgi (each frame)
                 wgi.Frame();

@@ -5,6 +5,8 @@ using System;
 internal sealed class WindowsInputStart : IDisposable {
 
     // part: directinput
+    internal JoystickInputManager joystickInputManager;
+    private int nextJoystickId;
 
     // part: rawinput
     internal KeyboardSource keyboard;
@@ -26,8 +28,13 @@ internal sealed class WindowsInputStart : IDisposable {
 
     public static WindowsInputStart Start() {
         WindowsInputStart start = new WindowsInputStart();
+        // the input threads first: the managers' device readers join them
+        InputThreadManager.Initialize();
 
         // part: directinput
+        start.joystickInputManager = new JoystickInputManager(Rewired.ReInput.configVars.updateLoop, Rewired.ReInput.configVars.useXInput,
+            System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, Rewired.HardwareJoystickMap_InputManager.ForController, () => start.nextJoystickId++);
+        start.joystickInputManager.Initialize();
 
         // part: rawinput
         start.keyboard = new KeyboardSource(Rewired.ReInput.configVars.updateLoop);
@@ -37,7 +44,6 @@ internal sealed class WindowsInputStart : IDisposable {
         // part: hid
 
         // part: notify
-        InputThreadManager.Initialize();
         start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
@@ -53,6 +59,7 @@ internal sealed class WindowsInputStart : IDisposable {
     public void Dispose() {
 
         // part: directinput
+        joystickInputManager.OnDestroy();
 
         // part: rawinput
         rawInput.Dispose();
