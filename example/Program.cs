@@ -13,10 +13,14 @@ internal static class Program {
         using (WindowsInputStart start = WindowsInputStart.Start()) {
 
             // part: directinput (before the frames)
+            DirectInputOutput.Listen(start.joystickInputManager, start.deviceNotificationListener);
 
             // part: rawinput (before the frames)
+            RawInputOutput rawInputOutput = new RawInputOutput(start);
 
             // part: hid (before the frames)
+            HidOutput hidOutput = new HidOutput(start);
+            hidOutput.List();
 
             // part: notify (before the frames)
             NotifyOutput.Listen(start.deviceNotificationListener);
@@ -29,12 +33,18 @@ internal static class Program {
                 Console.WriteLine("== frame " + frame);
 
                 // part: directinput (each frame)
+                DirectInputOutput.Frame(start.joystickInputManager);
+                // a frame's worth of time: the manager lists devices on its worker thread between frames
+                System.Threading.Thread.Sleep(20);
 
                 // part: rawinput (each frame)
+                rawInputOutput.Frame();
 
                 // part: hid (each frame)
+                hidOutput.Frame(frame);
 
                 // part: notify (each frame)
+                NotifyOutput.Frame();
 
                 // part: wgi (each frame)
                 wgi.Frame();

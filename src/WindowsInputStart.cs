@@ -5,8 +5,13 @@ using System;
 internal sealed class WindowsInputStart : IDisposable {
 
     // part: directinput
+    internal JoystickInputManager joystickInputManager;
+    private int nextJoystickId;
 
     // part: rawinput
+    internal KeyboardSource keyboard;
+    internal MouseSource mouse;
+    internal RawInputManager rawInput;
 
     // part: hid
 
@@ -23,15 +28,22 @@ internal sealed class WindowsInputStart : IDisposable {
 
     public static WindowsInputStart Start() {
         WindowsInputStart start = new WindowsInputStart();
+        // the input threads first: the managers' device readers join them
+        InputThreadManager.Initialize();
 
         // part: directinput
+        start.joystickInputManager = new JoystickInputManager(Rewired.ReInput.configVars.updateLoop, Rewired.ReInput.configVars.useXInput,
+            System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle, Rewired.HardwareJoystickMap_InputManager.ForController, () => start.nextJoystickId++);
+        start.joystickInputManager.Initialize();
 
         // part: rawinput
+        start.keyboard = new KeyboardSource(Rewired.ReInput.configVars.updateLoop);
+        start.mouse = new MouseSource(Rewired.ReInput.configVars.updateLoop);
+        start.rawInput = new RawInputManager(Rewired.ReInput.configVars, true, true, start.mouse, start.keyboard);
 
         // part: hid
 
         // part: notify
-        InputThreadManager.Initialize();
         start.deviceNotificationListener = new DeviceNotificationListener();
 
         // part: wgi
@@ -47,8 +59,10 @@ internal sealed class WindowsInputStart : IDisposable {
     public void Dispose() {
 
         // part: directinput
+        joystickInputManager.OnDestroy();
 
         // part: rawinput
+        rawInput.Dispose();
 
         // part: hid
 

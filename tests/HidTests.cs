@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -11,20 +13,148 @@ public class HidTests
         return System.IO.Path.Combine(dir, "tests", "data", name);
     }
 
-    [Fact]
-    public void Scratch()
+    // the device the source would create for a device file id (found by the SetupAPI scan)
+    static Device Open(string id)
     {
-        StandIn.DeviceFile.Load(Data("hid-pad.txt"));
-        var dev = new DeviceCapabilities2(@"\\?\HID#VID_046D&PID_C216#pad1", "inst", "desc", "maker", 0, 0, false, "");
-        var joy = new HidJoystick(0, Level.Low, (IntPtr)1, dev);
-        Assert.Equal(8, joy.ButtonCount);
-        Assert.Equal(4, joy.AxisCount);
-        Assert.Equal(1, joy.HatCount);
-        byte[] report = { 0, 0x05, 0x02 | (200 << 4) & 0xf0, (200 >> 4) | (10 << 4) & 0xf0, (10 >> 4) | (128 << 4) & 0xf0, (128 >> 4) | (255 << 4) & 0xf0, 255 >> 4 };
+        var list = CapabilityCatalog.GetDeviceList();
+        return CapabilityCatalog.FindDevice(list, PathUtility.NormalizePath(@"\\?\HID#" + id + "#{4d1e55b2-f16f-11cf-88cb-001111000030}"), StringComparison.OrdinalIgnoreCase);
+    }
+
+    // hands one input report to the joystick as the Raw Input source does (data, total size, count, length)
+    static void Report(IJoystickDevice joystick, params byte[] report)
+    {
         GCHandle h = GCHandle.Alloc(report, GCHandleType.Pinned);
-        joy.UpdateValue(h.AddrOfPinnedObject(), report.Length, 1, report.Length, 1.0);
-        h.Free();
-        Console.WriteLine(string.Join(",", joy.ButtonStates) + " hat " + string.Join(",", joy.AxisValues) + " x " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.X, 0) + " y " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.Y, 0)+ " rz " + ((AxisBindingSet)joy.Mapping).GetRawAxisValue(RawInputAxis.RotationZ, 0) + " name " + joy.ProductName);
-        joy.Dispose();
+        try { joystick.UpdateValue(h.AddrOfPinnedObject(), report.Length, 1, report.Length, 0.0); }
+        finally { h.Free(); }
+    }
+
+    [Fact]
+    public void ValueArrayValuesAreUnpackedAcrossByteBoundaries()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("arr")))
+        {
+            Assert.Equal(3, joystick.AxisCount);
+            // 100, 700, 1000 as three 10-bit values after the report id byte
+            ulong bits = 100UL | 700UL << 10 | 1000UL << 20;
+            Report(joystick, 0, (byte)bits, (byte)(bits >> 8), (byte)(bits >> 16), (byte)(bits >> 24));
+            AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
+            Assert.Equal(Calibrated(100), mapping.GetRawAxisValue(RawInputAxis.X, 0));
+            Assert.Equal(Calibrated(700), mapping.GetRawAxisValue(RawInputAxis.Other, 0));
+            Assert.Equal(Calibrated(1000), mapping.GetRawAxisValue(RawInputAxis.Other, 1));
+        }
+    }
+
+    static int Calibrated(uint raw)
+    {
+        ScaledAxisItem item = new ScaledAxisItem(0, 1, 0x30, 0, 10, 0, 1023, 0, 1023, 0, 0, 0, false);
+        item.rawValue = raw;
+        return item.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+    }
+
+    [Fact]
+    public void ButtonsHatAndSignedAxisComeFromTheReport()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            Assert.Equal(new[] { -1 }, joystick.AxisValues); // no report yet
+            // report id 1; buttons 2 and 8; hat 3 (south-east), X 255, Y 0xC8 (-56 as a signed byte)
+            Report(joystick, 1, 0x82, 0x03 | 0xF0, 0x80 | 0x0F, 0x0C);
+            Assert.Equal(new[] { false, true, false, false, false, false, false, true }, joystick.ButtonStates);
+            Assert.Equal(new[] { 13500 }, joystick.AxisValues);
+            AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
+            Assert.Equal(65535, mapping.GetRawAxisValue(RawInputAxis.X, 0));
+            Assert.Equal(-28527, mapping.GetRawAxisValue(RawInputAxis.Y, 0));
+            // hat 8 is outside 0..7: centered; buttons not in the report are released
+            Report(joystick, 1, 0x01, 0x08, 0, 0);
+            Assert.Equal(new[] { true, false, false, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { -1 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
+    public void ReportsTheDeviceCannotParseDoNotSetValues()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            Report(joystick, 1, 0x01, 0x02, 0, 0);
+            // another report id: this device's values are kept
+            Report(joystick, 2, 0xFF, 0x07, 0xFF, 0xFF);
+            Assert.Equal(new[] { true, false, false, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 9000 }, joystick.AxisValues);
+            // shorter than the input report length: nothing of it is read (HidP_ refuses the report)
+            Report(joystick, 1, 0xFF, 0x07);
+            Assert.DoesNotContain(true, joystick.ButtonStates);
+            Assert.Equal(new[] { -1 }, joystick.AxisValues);
+            // the next whole report is read again
+            Report(joystick, 1, 0x04, 0x01, 0, 0);
+            Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
+    public void AJoystickIsAttachedUntilItsDeviceIsRemoved()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            Assert.True(joystick.IsAttached());
+            StandIn.DeviceFile.SetFrame(5);
+            Assert.False(joystick.IsAttached());
+        }
+    }
+
+    [Fact]
+    public void ReportsReadOnTheReaderThreadReachTheJoystickAtItsUpdate()
+    {
+        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        using (HidJoystick joystick = new HidJoystick(0, Level.Critical, IntPtr.Zero, Open("pad1")))
+        {
+            StandIn.DeviceFile.SetFrame(1);
+            System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
+            while (!joystick.ButtonStates[2] && waited.ElapsedMilliseconds < 2000)
+            {
+                System.Threading.Thread.Sleep(5);
+                joystick.Update(Rewired.UpdateLoopType.Update);
+            }
+            Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
+    public void StartListsHidGamepadsReadsTheirReportsAndSendsVibration()
+    {
+        StandIn.DeviceFile.Load(Data("hid-start.txt"));
+        StandIn.HidOutputReports.Clear();
+        using (WindowsInputStart start = WindowsInputStart.Start())
+        {
+            IList<IJoystickDevice> joysticks = start.rawInput.GetJoysticks<IJoystickDevice>();
+            IJoystickDevice pad = joysticks.First(j => j.ProductName == "HID Gamepad");
+            IJoystickDevice drv = joysticks.First(j => j.ProductName == "Driver Gamepad");
+            Assert.Equal(0x2341, pad.VendorId);
+            Assert.Equal(0x8036, pad.ProductId);
+            Assert.IsType<HidJoystick>(pad);
+            Assert.IsType<HidJoystick2>(drv);
+
+            StandIn.DeviceFile.SetFrame(1);
+            Assert.Equal(new[] { true, false, false, false, false, false, false, true }, pad.ButtonStates);
+            Assert.Equal(new[] { 9000 }, pad.AxisValues);
+            Assert.Equal(65535, ((AxisBindingSet)pad.Mapping).GetRawAxisValue(RawInputAxis.X, 0));
+            Assert.Equal(new[] { false, true, false, false, false, false, false, false }, drv.ButtonStates);
+            Assert.Equal(new[] { 18000 }, drv.AxisValues);
+
+            // a report shorter than the pad's report length: none of its pressed buttons reach the host
+            StandIn.DeviceFile.SetFrame(2);
+            Assert.DoesNotContain(true, pad.ButtonStates);
+
+            drv.Driver.SetVibration(1, 1f);
+            StandIn.HidOutputReport sent = StandIn.HidOutputReports.All().Single();
+            Assert.Equal("drv", sent.DeviceId);
+            Assert.Equal(new byte[] { 0, 0, 255 }, sent.Data);
+        }
     }
 }

@@ -9,6 +9,8 @@ namespace Rewired {
         public static Rewired.Platforms.Platform currentPlatform = Rewired.Platforms.Platform.Windows;
         // the update loop the host is running now
         public static UpdateLoopType currentUpdateLoop = UpdateLoopType.Update;
+        public static bool isEditor;
+        public static bool isAllowedEditorWindowFocused = true;
 
         // whether the host lets controllers of a type give input (the host's focus/pause rules)
         public static bool inputAllowed = true;
@@ -19,13 +21,22 @@ namespace Rewired {
         public static float realTime { get { return StandIn.DeviceFile.Frame / 60f; } }
 
         public static event System.Action<UpdateLoopType> UpdateStartedEvent;
+        public static event System.Action<UpdateLoopType> UpdateEndedEvent;
+        public static event System.Action<bool> TimeScalePauseChangedEvent;
+        public static event System.Action<bool> EditorPauseChangedEvent;
         public static event System.Action<bool> ApplicationFocusChangedEvent;
         public static event System.Action<bool> ApplicationPauseChangedEvent;
+        public static event System.Action<bool> ApplicationIsFullScreenChangedEvent;
 
         // the host calls this at the start of each update loop
         public static void RaiseUpdateStarted(UpdateLoopType updateLoop) {
             currentUpdateLoop = updateLoop;
             if (UpdateStartedEvent != null) UpdateStartedEvent(updateLoop);
+        }
+
+        // the host calls this at the end of each update loop
+        public static void RaiseUpdateEnded(UpdateLoopType updateLoop) {
+            if (UpdateEndedEvent != null) UpdateEndedEvent(updateLoop);
         }
 
         public static void RaiseApplicationFocusChanged(bool isInForeground) {
