@@ -1,13 +1,6 @@
 using System.Runtime.InteropServices;
 using Rewired.Libraries.SharpDX.RawInput;
 
-internal struct RawInputData
-{
-    public ObjectHandle Header;
-    public int Size;
-    public int Data;
-}
-
 /// <summary>
 /// Pack 1 with Size 16 fixes the layout at four ints for native interop.
 /// </summary>
@@ -18,20 +11,6 @@ internal struct IntVector4
     public int Top;
     public int Right;
     public int Bottom;
-}
-
-/// <summary>
-/// Fields add up to 16 bytes only if ScanCodeFlags and KeyState are each 2 bytes.
-/// </summary>
-[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 16)]
-internal struct RawKeyboardData
-{
-    public short MakeCode;
-    public ScanCodeFlags Flags;
-    public short Reserved;
-    public short VKey;
-    public KeyState KeyState;
-    public int ExtraInformation;
 }
 
 /// <summary>

@@ -1,0 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
+
+
+internal delegate void DataHandler(Payload data);
