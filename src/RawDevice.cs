@@ -6,7 +6,6 @@ using System.Security;
 using Rewired.Utils;
 using Rewired.Utils.Attributes;
 using Rewired.Utils.Classes.Utility;
-using Rewired.Utils.Interfaces;
 
 // Windows
 
