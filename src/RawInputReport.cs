@@ -1,5 +1,4 @@
 #pragma warning disable 1591
-using Rewired.Platforms.Windows.RawInput;
 
 /// <summary>
 /// Describes one element of a raw input report by report ID, HID usage page and usage, and its data
