@@ -3,14 +3,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using Rewired.UI.ControlMapper;
-using Rewired.Integration.UnityUI;
 using Rewired.Internal;
 using Rewired;
-using Rewired.ComponentControls;
 using Rewired.Interfaces;
-using Rewired.Utils.Interfaces;
-using Rewired.ComponentControls.Effects;
 
 internal abstract class CalibrationData
 {
