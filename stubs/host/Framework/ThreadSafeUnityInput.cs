@@ -1,12 +1,24 @@
 // Stand-in for the framework core's thread-safe engine input (Rewired.ThreadSafeUnityInput): the mouse
-// position the engine reports, watched while a mouse source runs.
+// position the engine reports (the sum of the device file's mouse moves up to the current frame, y up),
+// watched while a mouse source runs.
 namespace Rewired {
     public static class ThreadSafeUnityInput {
         public sealed class Mouse {
             int monitors;
             public bool isMonitoring { get { return monitors > 0; } }
             public void Monitor(bool enable) { monitors += enable ? 1 : -1; }
-            public UnityEngine.Vector2 mousePosition { get { return new UnityEngine.Vector2(0f, 0f); } }
+
+            public UnityEngine.Vector2 mousePosition {
+                get {
+                    float x = 0f, y = 0f;
+                    foreach (StandIn.DeviceLine l in StandIn.DeviceFile.Lines) {
+                        if (l.Frame > StandIn.DeviceFile.Frame || l.Verb != "move" || l.Args.Count < 2) continue;
+                        x += StandIn.DeviceFile.ParseInt(l.Args[0]);
+                        y -= StandIn.DeviceFile.ParseInt(l.Args[1]);
+                    }
+                    return new UnityEngine.Vector2(x, y);
+                }
+            }
         }
 
         public static readonly Mouse mouse = new Mouse();
