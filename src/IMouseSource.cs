@@ -77,7 +77,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             mouseCount = count;
         } else {
             // Fallback reports at most one mouse, based only on whether any mouse is present.
-            mouseCount = NativeKeyboard.GetSystemMetrics(KeyboardLayout.MousePresent) == 0 ? 0 : 1;
+            mouseCount = UserWindowApi.GetSystemMetrics(KeyboardLayout.MousePresent) == 0 ? 0 : 1;
         }
         // Positive when mice were added, negative when removed, zero when unchanged.
         return mouseCount - oldCount;
@@ -264,10 +264,10 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
                 // extra buttons on the frame still count.
                 if((buttons & ButtonMask.Lock1) != 0 || (buttons & ButtonMask.Lock4) != 0) {
                     // Ignore left and right button presses made on the window frame
-                    IntPtr foregroundWindow = NativeKeyboard.GetForegroundWindow();
+                    IntPtr foregroundWindow = UserWindowApi.GetForegroundWindow();
                     // The frame check applies only while the application's own main window is in
                     // the foreground.
-                    if(NativeKeyboard.GetMainWindow() == foregroundWindow && IsCursorOverNonClientArea(foregroundWindow)) {
+                    if(UserWindowApi.GetCachedActiveWindow() == foregroundWindow && IsCursorOverNonClientArea(foregroundWindow)) {
                         buttons &= ~ButtonMask.Lock1;
                         buttons &= ~ButtonMask.Lock4;
                     }
@@ -310,8 +310,8 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             } else {
                 /* Absolute values are normalized to 0-65535, scale them to the screen */
                 bool virtualDesktop = (moveFlags & MouseMoveFlags.VirtualDesktop) != 0;
-                int screenWidth = NativeKeyboard.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenWidth : KeyboardLayout.ScreenWidth);
-                int screenHeight = NativeKeyboard.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenHeight : KeyboardLayout.ScreenHeight);
+                int screenWidth = UserWindowApi.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenWidth : KeyboardLayout.ScreenWidth);
+                int screenHeight = UserWindowApi.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenHeight : KeyboardLayout.ScreenHeight);
                 // Maps the 0-65535 range onto pixels, e.g. 32767 on a 1920-wide screen gives
                 // (int)(0.49999 * 1920) = 959.
                 int absX = (int)(e.Throttle / 65535.0f * screenWidth);
@@ -449,20 +449,20 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
         }
 
         private static bool IsCursorOverNonClientArea(IntPtr windowHandle) {
-            IntPtr desktop = NativeKeyboard.OpenInputDesktop(0u, false, 0u);
+            IntPtr desktop = UserWindowApi.OpenInputDesktop(0u, false, 0u);
             if(desktop == IntPtr.Zero) {
                 return false;
             }
             IntPoint clientOrigin;
-            if(!NativeKeyboard.GetClientOrigin(windowHandle, out clientOrigin)) {
+            if(!UserWindowApi.ClientToScreen(windowHandle, out clientOrigin)) {
                 return false;
             }
             IntPoint cursorPosition;
-            if(!NativeKeyboard.GetCursorPos(out cursorPosition)) {
+            if(!UserWindowApi.GetCursorPos(out cursorPosition)) {
                 return false;
             }
             PackedRect clientRect;
-            if(!NativeKeyboard.GetClientRect(windowHandle, out clientRect)) {
+            if(!UserWindowApi.GetClientRect(windowHandle, out clientRect)) {
                 return false;
             }
             // Cursor position relative to the client origin; a value inside the client rect means
@@ -475,7 +475,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
                 return false; // cursor is inside the client area
             }
             PackedRect windowRect;
-            if(!NativeKeyboard.GetWindowRect(windowHandle, out windowRect)) {
+            if(!UserWindowApi.GetWindowRect(windowHandle, out windowRect)) {
                 return false;
             }
             if(cursorPosition.X < windowRect.Left) {
@@ -512,7 +512,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
         }
 
         private void Refresh(bool scheduleNext) {
-            isButtonsSwapped = NativeKeyboard.GetSystemMetrics(KeyboardLayout.SwapButton) > 0;
+            isButtonsSwapped = UserWindowApi.GetSystemMetrics(KeyboardLayout.SwapButton) > 0;
             if(!scheduleNext) return;
             nextRefreshTime = ReInput.realTime + refreshInterval;
         }

@@ -157,7 +157,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                 // If the keyboard state can't be read, the poll does nothing and the previous
                 // states are kept.
-                if(!NativeKeyboard.GetKeyboardState((IntPtr)keyBuffer))
+                if(!UserWindowApi.GetKeyboardState((IntPtr)keyBuffer))
                 {
                     return;
                 }
@@ -243,7 +243,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 // Shift can arrive with the generic virtual key. Mapping the scan code with the
                 // extended option resolves it to the left or right Shift key, and a resolved side
                 // passes straight through to recording.
-                aEvent.Key = (Keys)NativeKeyboard.MapVirtualKey((uint)aEvent.MakeCode, KeyboardLayout.MapVscToVkEx);
+                aEvent.Key = (Keys)UserWindowApi.MapVirtualKeyW((uint)aEvent.MakeCode, KeyboardLayout.MapVscToVkEx);
                 if(aEvent.Key == Keys.LShiftKey || aEvent.Key == Keys.RShiftKey) break;
 
                 KeyState state = aEvent.State;
@@ -254,16 +254,16 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                 // The asynchronous state is read before branching. A release uses it to find which
                 // Shift is still physically held after the other one lifts.
-                bool sShiftL = (NativeKeyboard.GetAsyncKeyState((int)Keys.LShiftKey) & 32768) != 0;
-                bool sShiftR = (NativeKeyboard.GetAsyncKeyState((int)Keys.RShiftKey) & 32768) != 0;
+                bool sShiftL = (UserWindowApi.GetAsyncKeyState((int)Keys.LShiftKey) & 32768) != 0;
+                bool sShiftR = (UserWindowApi.GetAsyncKeyState((int)Keys.RShiftKey) & 32768) != 0;
 
                 if(isDown)
                 {
                     // On a press, GetKeyState reports the message-synchronized state. Both sides
                     // can be held together, so each held side is recorded with its own recursive
                     // call.
-                    bool downL = (NativeKeyboard.GetKeyState((int)Keys.LShiftKey) & 32768) != 0;
-                    bool downR = (NativeKeyboard.GetKeyState((int)Keys.RShiftKey) & 32768) != 0;
+                    bool downL = (UserWindowApi.GetKeyState((int)Keys.LShiftKey) & 32768) != 0;
+                    bool downR = (UserWindowApi.GetKeyState((int)Keys.RShiftKey) & 32768) != 0;
                     if(downL)
                     {
                         aEvent.Key = Keys.LShiftKey;
@@ -304,7 +304,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
             {
                 // Generic Control that doesn't map to a side is dropped. If it does map, the E0
                 // flag picks the side, with extended meaning the right key.
-                var key = (Keys)NativeKeyboard.MapVirtualKey((uint)aEvent.MakeCode, KeyboardLayout.MapVscToVkEx);
+                var key = (Keys)UserWindowApi.MapVirtualKeyW((uint)aEvent.MakeCode, KeyboardLayout.MapVscToVkEx);
                 switch(key)
                 {
                     case Keys.LControlKey:
@@ -540,7 +540,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
         KeyboardLayout.KeyboardIdentifier keyboardIdentifier = GetKeyboardIdentifier();
         // The result of this call is discarded.
-        NativeKeyboard.MapVirtualKey((uint)key, KeyboardLayout.MapVkToVsc);
+        UserWindowApi.MapVirtualKeyW((uint)key, KeyboardLayout.MapVkToVsc);
 
         // Layout dependent keys
         if(IsOemKey(key))
@@ -673,7 +673,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     private static unsafe KeyboardLayout.KeyboardIdentifier GetKeyboardIdentifier()
     {
         // GetKeyboardLayout with thread id 0 returns the layout handle of the calling thread.
-        IntPtr hKL = NativeKeyboard.GetKeyboardLayout(0);
+        IntPtr hKL = UserWindowApi.GetKeyboardLayout(0);
         // The handle is the cache key. When it is unchanged, the layout name isn't queried again.
         if(hKL == cachedLayoutHandle) return cachedKeyboardIdentifier; // already cached
 
@@ -683,7 +683,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         // The name is read as a UTF-16 string and parsed as a hexadecimal number. For example,
         // "00000409" parses to 1033. That value is kept only if it is one of the
         // KeyboardIdentifier values; otherwise United States English is used.
-        NativeKeyboard.GetKeyboardLayoutName((IntPtr)bytes);
+        UserWindowApi.GetKeyboardLayoutNameW((IntPtr)bytes);
         string s = Marshal.PtrToStringUni((IntPtr)bytes);
         int langId;
         if(Int32.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out langId))

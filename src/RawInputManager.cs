@@ -86,7 +86,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             this.configVars = configVars;
             this.updateLoop = configVars.updateLoop;
-            this.activeWindowWatcher = new Rewired.Utils.Classes.Utility.ValueWatcher<System.IntPtr>(NativeKeyboard.GetActiveWindow(), new System.Func<System.IntPtr>(NativeKeyboard.GetActiveWindow), true);
+            this.activeWindowWatcher = new Rewired.Utils.Classes.Utility.ValueWatcher<System.IntPtr>(UserWindowApi.GetActiveWindow(), new System.Func<System.IntPtr>(UserWindowApi.GetActiveWindow), true);
             this.activeWindowWatcher.ChangedEvent += new System.Action<System.IntPtr>(this.OnActiveWindowChanged);
             this.watchers = new Rewired.Utils.Classes.Utility.ValueWatcher[]
             {
@@ -1040,7 +1040,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         System.IntPtr target;
         if (!this.isEditor)
         {
-            target = NativeKeyboard.GetActiveWindow();
+            target = UserWindowApi.GetActiveWindow();
         }
         else
         {
@@ -1165,7 +1165,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return false;
         }
         uint count = (uint)buffer.DeviceCount;
-        size = NativeKeyboard.GetRawInputDeviceList((System.IntPtr)buffer, ref count, (uint)buffer.DeviceStructSize);
+        size = UserWindowApi.GetRawInputDeviceList((System.IntPtr)buffer, ref count, (uint)buffer.DeviceStructSize);
         return size != 0u;
     }
 
@@ -1221,7 +1221,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             buffer = new DeviceBuffer(RawInputDeviceEntry.Size, 100);
             uint count = (uint)buffer.DeviceCount;
-            uint found = NativeKeyboard.GetRawInputDeviceList((System.IntPtr)buffer, ref count, (uint)buffer.DeviceStructSize);
+            uint found = UserWindowApi.GetRawInputDeviceList((System.IntPtr)buffer, ref count, (uint)buffer.DeviceStructSize);
             if (found == 0u)
             {
                 return System.IntPtr.Zero;
@@ -1343,7 +1343,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         System.IntPtr target;
         if (!this.isEditor)
         {
-            target = NativeKeyboard.GetActiveWindow();
+            target = UserWindowApi.GetActiveWindow();
         }
         else
         {

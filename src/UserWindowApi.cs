@@ -5,10 +5,10 @@ using Rewired.Utils;
 /// <summary>
 /// P/Invoke wrappers for user32 window, cursor, raw input, system metric and keyboard layout calls.
 /// </summary>
-internal static class UserWindowApi
+internal static partial class UserWindowApi
 {
 	[DllImport("user32.dll")]
-	private static extern IntPtr GetActiveWindow();
+	public static extern IntPtr GetActiveWindow();
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
 	public static extern IntPtr GetForegroundWindow();
@@ -36,13 +36,13 @@ internal static class UserWindowApi
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
 	public static extern uint GetRawInputDeviceList(IntPtr deviceList, ref uint deviceCount, uint size);
 
-	[DllImport("User32.dll")]
+	[DllImport("user32.dll")]
 	public static extern uint GetRegisteredRawInputDevices(IntPtr devices, ref uint deviceCount, uint size);
 
-	[DllImport("User32.dll")]
+	[DllImport("user32.dll")]
 	public static extern bool SystemParametersInfo(uint action, uint param, ref int value, uint winIni);
 
-	[DllImport("User32.dll")]
+	[DllImport("user32.dll")]
 	public static extern int GetSystemMetrics(int index);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
