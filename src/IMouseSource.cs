@@ -77,7 +77,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             mouseCount = count;
         } else {
             // Fallback reports at most one mouse, based only on whether any mouse is present.
-            mouseCount = UserWindowApi.GetSystemMetrics(KeyboardLayout.MousePresent) == 0 ? 0 : 1;
+            mouseCount = UserWindowApi.GetSystemMetrics(WndProcHolder.SM_MOUSEPRESENT) == 0 ? 0 : 1;
         }
         // Positive when mice were added, negative when removed, zero when unchanged.
         return mouseCount - oldCount;
@@ -310,8 +310,8 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             } else {
                 /* Absolute values are normalized to 0-65535, scale them to the screen */
                 bool virtualDesktop = (moveFlags & MouseMoveFlags.VirtualDesktop) != 0;
-                int screenWidth = UserWindowApi.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenWidth : KeyboardLayout.ScreenWidth);
-                int screenHeight = UserWindowApi.GetSystemMetrics(virtualDesktop ? KeyboardLayout.VirtualScreenHeight : KeyboardLayout.ScreenHeight);
+                int screenWidth = UserWindowApi.GetSystemMetrics(virtualDesktop ? WndProcHolder.SM_CXVIRTUALSCREEN : WndProcHolder.SM_CXSCREEN);
+                int screenHeight = UserWindowApi.GetSystemMetrics(virtualDesktop ? WndProcHolder.SM_CYVIRTUALSCREEN : WndProcHolder.SM_CYSCREEN);
                 // Maps the 0-65535 range onto pixels, e.g. 32767 on a 1920-wide screen gives
                 // (int)(0.49999 * 1920) = 959.
                 int absX = (int)(e.Throttle / 65535.0f * screenWidth);
@@ -512,7 +512,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
         }
 
         private void Refresh(bool scheduleNext) {
-            isButtonsSwapped = UserWindowApi.GetSystemMetrics(KeyboardLayout.SwapButton) > 0;
+            isButtonsSwapped = UserWindowApi.GetSystemMetrics(WndProcHolder.SM_SWAPBUTTON) > 0;
             if(!scheduleNext) return;
             nextRefreshTime = ReInput.realTime + refreshInterval;
         }
