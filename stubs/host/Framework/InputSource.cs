@@ -7,6 +7,6 @@ namespace Rewired {
         DirectInput = 2,
         XInput = 3,
         WindowsMouse = 5,
-        WindowsGamingInput = 5,
+        WindowsGamingInput = 6,
     }
 }
