@@ -73,13 +73,13 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         try {
             // The key is lowercased with the invariant culture so the lookup does not vary with
             // the system locale.
-            ControllerProfile device = NativeJoystickApi.GetProfile(hardwareIdentifierLookup.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+            DeviceCapabilities2 device = CapabilityCatalog.FindFirstDevice(hardwareIdentifierLookup.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             if(device == null) return;
             joystick.IsBluetooth = device.IsBluetooth;
             joystick.BluetoothDeviceName = device.BluetoothName;
             // The identifier is formatted before the profile is disposed, since formatting reads
             // from it.
-            hardwareIdentifierString = ProfileFormatter.Format(device, joystick.HardwareGuid, joystick.ProductName, joystick.BluetoothDeviceName);
+            hardwareIdentifierString = HidDeviceIdentifier.Create(device, joystick.HardwareGuid, joystick.ProductName, joystick.BluetoothDeviceName);
             device.Dispose();
         } catch(Exception) {
             // Unsupported device

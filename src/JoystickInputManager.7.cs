@@ -215,7 +215,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         private int ReadStateValue() {
             int value;
             try {
-                value = NativeJoystickApi.ReadState(ref stateHeader, buffer);
+                value = CapabilityCatalog.GetDeviceCount(ref stateHeader, buffer);
             } catch {
                 value = 0;
             }

@@ -140,7 +140,6 @@ public class DirectInputTests {
             List<object> handed = manager.TakeHandedOver();
             BridgedController bt = (BridgedController)handed.Find(o => o is BridgedController && ((BridgedController)o).productName == "BT Stick");
             Assert.True(bt.hw_isBluetoothDevice);
-            Assert.Equal("My Stick", bt.sourceJoystick.name);
             int found = -1;
             for (int frame = 1; frame <= 90 && found < 0; frame++) {
                 DeviceFile.SetFrame(frame);

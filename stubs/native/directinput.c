@@ -1,8 +1,8 @@
 /* Stand-in for bthprops.cpl's Bluetooth device search (BluetoothFindFirstDevice, BluetoothFindNextDevice,
-   BluetoothFindDeviceClose), which the DirectInput manager uses to count connected Bluetooth devices and to
-   name a joystick's Bluetooth device. The Bluetooth devices are the device lines with bluetooth=<address, 12
-   hex digits> that have arrived by the current frame: paired (remembered, authenticated) from their first
-   arrival on, connected while present. Names come from btname= (else name=). */
+   BluetoothFindDeviceClose), through which the DirectInput manager counts the connected Bluetooth devices and
+   the HID device scan checks a Bluetooth device's connection. The Bluetooth devices are the device lines with
+   bluetooth=<address, 12 hex digits> that have arrived by the current frame: paired (remembered,
+   authenticated) from their first arrival on, connected while present; their names come from name=. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -44,8 +44,7 @@ static int fill(const df_line *l, unsigned char *info) {
     *(int32_t *)(info + OFF_CONNECTED) = df_device(l->id) != NULL;
     *(int32_t *)(info + OFF_REMEMBERED) = 1;
     *(int32_t *)(info + OFF_AUTHENTICATED) = 1;
-    const char *name = df_value(l, "btname");
-    if (!name) name = df_value(l, "name");
+    const char *name = df_value(l, "name");
     uint16_t *w = (uint16_t *)(info + OFF_NAME);
     for (int i = 0; name && name[i] && i < NAME_CHARS - 1; i++) w[i] = (unsigned char)name[i];
     return 1;

@@ -579,8 +579,9 @@ int SetupDiDestroyDeviceInfoList(intptr_t set) {
     return 1;
 }
 
-/* the device file has no device tree: HID devices have no parent, child or sibling node */
-int CM_Get_Parent(ULONG *out, ULONG devinst, ULONG flags) { return CR_NO_SUCH_DEVNODE; }
+/* the device file has no device tree: HID devices have no child or sibling node; the only parent is
+   the Bluetooth HID node (BTHENUM) of a device with bluetooth=<address, 12 hex digits> */
+#define BTHENUM_BASE 0x8000
 int CM_Get_Child(ULONG *out, ULONG devinst, ULONG flags) { return CR_NO_SUCH_DEVNODE; }
 int CM_Get_Sibling(ULONG *out, ULONG devinst, ULONG flags) { return CR_NO_SUCH_DEVNODE; }
 
@@ -589,18 +590,45 @@ static const df_line *devinst_device(ULONG devinst) {
     return l && !strcmp(l->verb, "device") ? hid_device(l->id) : NULL;
 }
 
+/* the hid device below a Bluetooth HID node */
+static const df_line *bthenum_device(ULONG devinst) {
+    if (devinst < BTHENUM_BASE) return NULL;
+    const df_line *d = devinst_device(devinst - BTHENUM_BASE + DEVINST_BASE);
+    return d && df_value(d, "bluetooth") ? d : NULL;
+}
+
+int CM_Get_Parent(ULONG *out, ULONG devinst, ULONG flags) {
+    const df_line *d = devinst < BTHENUM_BASE ? devinst_device(devinst) : NULL;
+    if (!d || !df_value(d, "bluetooth")) return CR_NO_SUCH_DEVNODE;
+    *out = devinst - DEVINST_BASE + BTHENUM_BASE;
+    return CR_SUCCESS;
+}
+
+static int node_id(ULONG devinst, char *id, int cap) {
+    const df_line *d = bthenum_device(devinst);
+    if (d) {
+        char addr[13]; snprintf(addr, sizeof addr, "%s", df_value(d, "bluetooth"));
+        for (char *c = addr; *c; c++) if (*c >= 'a' && *c <= 'z') *c -= 32;
+        snprintf(id, cap, "BTHENUM\\{00001124-0000-1000-8000-00805f9b34fb}_VID&0002%04lX_PID&%04lX\\8&0&0&%s_C00000000",
+                 df_int(d, "vid", 0), df_int(d, "pid", 0), addr);
+        return 1;
+    }
+    d = devinst_device(devinst);
+    if (!d) return 0;
+    instance_id(d, id, cap);
+    return 1;
+}
+
 int CM_Get_Device_ID_Size(ULONG *len, ULONG devinst, ULONG flags) {
-    const df_line *d = devinst_device(devinst);
-    if (!d) return CR_NO_SUCH_DEVNODE;
-    char id[256]; instance_id(d, id, sizeof id);
+    char id[256];
+    if (!node_id(devinst, id, sizeof id)) return CR_NO_SUCH_DEVNODE;
     *len = (ULONG)strlen(id);
     return CR_SUCCESS;
 }
 
 int CM_Get_Device_IDW(ULONG devinst, unsigned char *buf, ULONG chars, ULONG flags) {
-    const df_line *d = devinst_device(devinst);
-    if (!d) return CR_NO_SUCH_DEVNODE;
-    char id[256]; instance_id(d, id, sizeof id);
+    char id[256];
+    if (!node_id(devinst, id, sizeof id)) return CR_NO_SUCH_DEVNODE;
     return utf16_put(buf, (int)chars * 2, id) ? CR_SUCCESS : 0x1A; /* CR_BUFFER_SMALL */
 }
 

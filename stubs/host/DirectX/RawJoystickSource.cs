@@ -31,11 +31,8 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
                 VendorId = vid,
                 ProductId = pid,
                 ProductName = line.Get("name", line.Id),
-                InterfacePath = line.Get("path", line.Get("bluetooth") != null
-                    ? string.Format("\\\\?\\hid#{{00001124-0000-1000-8000-00805f9b34fb}}_vid&0002{0:x4}_pid&{1:x4}#{2}&{3}#{{4d1e55b2-f16f-11cf-88cb-001111000030}}",
-                        vid, pid, line.Id, line.Get("bluetooth"))
-                    : string.Format("\\\\?\\hid#vid_{0:x4}&pid_{1:x4}{2}#{3}#{{4d1e55b2-f16f-11cf-88cb-001111000030}}",
-                        vid, pid, line.Get("xinput", "0") == "1" ? "&ig_00" : "", line.Id)),
+                InterfacePath = line.Get("path", string.Format("\\\\?\\hid#vid_{0:x4}&pid_{1:x4}{2}#{3}#{{4d1e55b2-f16f-11cf-88cb-001111000030}}",
+                    vid, pid, line.Get("xinput", "0") == "1" ? "&ig_00" : "", line.Id)),
             };
             int n = 0;
             foreach (DeviceLine d in DeviceFile.Devices(DirectInput.DeviceTypeWord)) {
