@@ -1,30 +1,44 @@
-// The host's view of the device notices: prints each arrival, removal and removal-pending notice the
-// plug-in's listener raises (they come while the frame clock is set, before the frame's update), with the
-// joystick list the host holds from the DirectInput manager (DirectInputOutput) before the notice, and the
-// list again once the manager has handed over the change.
-internal static class NotifyOutput {
+// The host's part for the device notices: forwards each arrival and removal the plug-in's listener raises
+// to the Raw Input source (its device-list refresh, run at the frame's end), and prints each notice
+// (arrival, removal, removal pending; they come while the frame clock is set, before the frame's update)
+// with the joystick lists the host holds: the DirectInput manager's (DirectInputOutput, which forwards the
+// notices to that manager) and the Raw Input source's HID joysticks; then the lists again each time they change.
+using System.Collections.Generic;
 
-    static string listAtNotice;
+internal sealed class NotifyOutput {
+    readonly WindowsInputStart start;
+    string shown;
+    bool refreshRawInput;
 
-    public static void Listen(Rewired.Interfaces.IDeviceManager listener) {
-        listener.DeviceArrived += e => Print("device arrived");
-        listener.DeviceRemoved += e => Print("device removed");
-        listener.DeviceDisconnectPendingEvent += e => Print("device removal pending");
+    public NotifyOutput(WindowsInputStart start) {
+        this.start = start;
+        shown = Lists();
+        start.deviceNotificationListener.DeviceArrived += e => { start.rawInput.SystemDeviceConnected(); refreshRawInput = true; Print("device arrived"); };
+        start.deviceNotificationListener.DeviceRemoved += e => { start.rawInput.SystemDeviceDisconnected(); refreshRawInput = true; Print("device removed"); };
+        start.deviceNotificationListener.DeviceDisconnectPendingEvent += e => Print("device removal pending");
     }
 
-    static string Joysticks() {
-        return "[" + string.Join(", ", DirectInputOutput.connected.ConvertAll(c => c.controller.sourceJoystick.name)) + "]";
+    string Lists() {
+        List<string> hid = new List<string>();
+        foreach (IJoystickDevice j in start.rawInput.GetJoysticks<IJoystickDevice>() ?? new List<IJoystickDevice>()) hid.Add(j.ProductName);
+        return "dinput [" + string.Join(", ", DirectInputOutput.connected.ConvertAll(c => c.controller.sourceJoystick.name))
+            + "], HID [" + string.Join(", ", hid) + "]";
     }
 
-    static void Print(string notice) {
-        listAtNotice = Joysticks();
-        System.Console.WriteLine("notice at frame " + StandIn.DeviceFile.Frame + ": " + notice + "; joysticks before: " + listAtNotice);
+    void Print(string notice) {
+        System.Console.WriteLine("notice at frame " + StandIn.DeviceFile.Frame + ": " + notice + "; joysticks before: " + shown);
     }
 
-    // each frame, after the managers' update: once the list differs from the one at the last notice, print it
-    public static void Frame() {
-        if (listAtNotice == null || Joysticks() == listAtNotice) return;
-        System.Console.WriteLine("notice: joysticks after: " + Joysticks());
-        listAtNotice = null;
+    // each frame, after the managers' update: the Raw Input source lists its devices again after a notice;
+    // when the lists differ from the ones last printed, print them
+    public void Frame() {
+        if (refreshRawInput) {
+            start.rawInput.RefreshJoysticks();
+            start.rawInput.ApplyPendingJoysticks();
+            refreshRawInput = false;
+        }
+        if (Lists() == shown) return;
+        shown = Lists();
+        System.Console.WriteLine("notice: joysticks after: " + shown);
     }
 }

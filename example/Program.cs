@@ -23,7 +23,7 @@ internal static class Program {
             hidOutput.List();
 
             // part: notify (before the frames)
-            NotifyOutput.Listen(start.deviceNotificationListener);
+            NotifyOutput notifyOutput = new NotifyOutput(start);
 
             // part: wgi (before the frames)
             WgiOutput wgi = new WgiOutput(start, Console.Out);
@@ -44,7 +44,7 @@ internal static class Program {
                 hidOutput.Frame(frame);
 
                 // part: notify (each frame)
-                NotifyOutput.Frame();
+                notifyOutput.Frame();
 
                 // part: wgi (each frame)
                 wgi.Frame();

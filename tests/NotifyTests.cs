@@ -19,17 +19,19 @@ public class NotifyTests {
     }
 
     // The host's side, as the example does it: notices go to the DirectInput manager, which lists the devices
-    // again on its worker thread; the joysticks it hands over make the host's list.
+    // again on its worker thread (the joysticks it hands over make the host's list), and to the Raw Input
+    // source, whose device list the host refreshes at the frame's end.
     [Fact]
-    public void StartClass_NoticesHidArrivalsAndRemovalsAndTheJoystickListFollows() {
+    public void StartClass_NoticesHidArrivalsAndRemovalsAndTheJoystickListsFollow() {
         DeviceFile.Load("data/notify-start.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             Rewired.PlatformInputManager manager = start.joystickInputManager;
             List<string> notices = Record(start.deviceNotificationListener);
-            start.deviceNotificationListener.DeviceArrived += e => manager.SystemDeviceConnected();
-            start.deviceNotificationListener.DeviceRemoved += e => manager.SystemDeviceDisconnected();
+            bool refresh = false;
+            start.deviceNotificationListener.DeviceArrived += e => { manager.SystemDeviceConnected(); start.rawInput.SystemDeviceConnected(); refresh = true; };
+            start.deviceNotificationListener.DeviceRemoved += e => { manager.SystemDeviceDisconnected(); start.rawInput.SystemDeviceDisconnected(); refresh = true; };
             SortedDictionary<int, string> joysticks = new SortedDictionary<int, string>();
-            List<string> lists = new List<string>();
+            List<string> lists = new List<string>(), hidLists = new List<string>();
             Assert.True(InputThreadManager.IsInputThreadRunning);
             for (int frame = 1; frame <= 6; frame++) {
                 DeviceFile.NextFrame();
@@ -40,14 +42,24 @@ public class NotifyTests {
                     if (c != null) joysticks[((Rewired.Interfaces.IInputManagerJoystick)c.sourceJoystick).rewiredId] = c.sourceJoystick.name;
                     if (d != null) joysticks.Remove(d.joystickId);
                 }
-                string list = string.Join(",", joysticks.Values);
-                if (lists.Count == 0 || lists[lists.Count - 1] != list) lists.Add(list);
+                if (refresh) {
+                    start.rawInput.RefreshJoysticks();
+                    start.rawInput.ApplyPendingJoysticks();
+                    refresh = false;
+                }
+                AddIfNew(lists, string.Join(",", joysticks.Values));
+                AddIfNew(hidLists, string.Join(",", System.Linq.Enumerable.Select(start.rawInput.GetJoysticks<IJoystickDevice>(), j => j.ProductName)));
                 System.Threading.Thread.Sleep(20);
             }
-            Assert.Equal(new[] { "2 arrived", "4 removed" }, notices);
+            Assert.Equal(new[] { "2 arrived", "2 arrived", "4 removed" }, notices);
             Assert.Equal(new[] { "Pad A", "Pad A,Pad B", "Pad B" }, lists);
+            Assert.Equal(new[] { "", "HID B" }, hidLists);
         }
         Assert.Null(InputThreadManager.InputThread);
+    }
+
+    static void AddIfNew(List<string> lists, string list) {
+        if (lists.Count == 0 || lists[lists.Count - 1] != list) lists.Add(list);
     }
 
     // In a player the shared window outlives a disposed listener and the next one takes it over; in the
