@@ -19,42 +19,6 @@ interface IComUnknown {
     int AddReference();
     int Release();
 }
-[Flags]
-enum ReportType : int {
-    Flag1 = 1,
-    Flag16 = 16,
-    Flag32 = 32,
-    /// <summary>
-    /// Flag48 is Flag16 | Flag32. HasFlag(Flag48) is true only when both bits are set.
-    /// </summary>
-    Flag48 = 48,
-    Flag256 = 256,
-    Flag512 = 512,
-    /// <summary>
-    /// Flag512Alias shares 512 with Flag512, so ToString and Enum.GetName may return either name
-    /// for that value.
-    /// </summary>
-    Flag512Alias = 512,
-    Flag1024 = 1024,
-    Flag4096 = 4096,
-    Flag8192 = 8192,
-    None = 0,
-}
-[Flags]
-enum InputSourceKind : int {
-    None = 0,
-    Flag1 = 1,
-    Flag256 = 256,
-    Flag65536 = 65536,
-    Flag131072 = 131072,
-    Flag262144 = 262144,
-}
-[StructLayout(LayoutKind.Sequential)]
-struct HeaderBlock {
-    public int X;
-    public int Y;
-    public int Z;
-}
 enum TouchPoint : int {
     Step0 = 0,
     Step1 = 1,
@@ -131,10 +95,6 @@ interface IAxisState {
 }
 interface IItemMatcher {
     bool Matches(ref MatchItem p0);
-}
-enum ToggleState : int {
-    Off = 0,
-    On = 1,
 }
 enum TimestampInfo : int {
     Key1 = 1,
@@ -241,85 +201,11 @@ enum TimestampInfo : int {
     Key100 = 100,
     Key101 = 101,
 }
-enum ButtonCode : int {
-    /// <summary>
-    /// The codes run from 0 to 57, so an array indexed by ButtonCode needs 58 slots.
-    /// </summary>
-    Button0 = 0,
-    Button1 = 1,
-    Button2 = 2,
-    Button3 = 3,
-    Button4 = 4,
-    Button5 = 5,
-    Button6 = 6,
-    Button7 = 7,
-    Button8 = 8,
-    Button9 = 9,
-    Button10 = 10,
-    Button11 = 11,
-    Button12 = 12,
-    Button13 = 13,
-    Button14 = 14,
-    Button15 = 15,
-    Button16 = 16,
-    Button17 = 17,
-    Button18 = 18,
-    Button19 = 19,
-    Button20 = 20,
-    Button21 = 21,
-    Button22 = 22,
-    Button23 = 23,
-    Button24 = 24,
-    Button25 = 25,
-    Button26 = 26,
-    Button27 = 27,
-    Button28 = 28,
-    Button29 = 29,
-    Button30 = 30,
-    Button31 = 31,
-    Button32 = 32,
-    Button33 = 33,
-    Button34 = 34,
-    Button35 = 35,
-    Button36 = 36,
-    Button37 = 37,
-    Button38 = 38,
-    Button39 = 39,
-    Button40 = 40,
-    Button41 = 41,
-    Button42 = 42,
-    Button43 = 43,
-    Button44 = 44,
-    Button45 = 45,
-    Button46 = 46,
-    Button47 = 47,
-    Button48 = 48,
-    Button49 = 49,
-    Button50 = 50,
-    Button51 = 51,
-    Button52 = 52,
-    Button53 = 53,
-    Button54 = 54,
-    Button55 = 55,
-    Button56 = 56,
-    Button57 = 57,
-}
 interface IControllerInput {
     bool IsEnabled {
         set;
     }
 
-}
-[Flags]
-enum CooperativeLevel : int {
-    /// <summary>
-    /// There is no zero member, so default(CooperativeLevel) has no name.
-    /// </summary>
-    Shift = 1,
-    Control = 2,
-    Alt = 4,
-    Command = 8,
-    Super = 16,
 }
 enum AxisCode : int {
     /// <summary>
@@ -337,55 +223,6 @@ enum AxisCode : int {
     Axis9 = 9,
     Axis10 = 10,
     Axis11 = 11,
-}
-interface IControllerSource : System.IDisposable {
-    Device Info {
-        get;
-    }
-    string Name {
-        get;
-    }
-    string Path {
-        get;
-    }
-    int VendorId {
-        get;
-    }
-    int ProductId {
-        get;
-    }
-    System.Guid ClassGuid {
-        get;
-    }
-    System.Guid InstanceGuid {
-        get;
-    }
-    Rewired.Windows.RawInput.DeviceType Category {
-        get;
-    }
-    bool IsConnected {
-        get;
-    }
-    string ProductName {
-        get;
-    }
-    string ManufacturerName {
-        get;
-    }
-    Rewired.HID.Drivers.HIDDeviceDriver Driver {
-        get;
-    }
-    Rewired.Controller.Extension ControllerExtension {
-        get;
-    }
-    bool IsSupported {
-        get;
-    }
-    void Update(Rewired.UpdateLoopType p0);
-    void UpdateFinished();
-    void Acquire();
-    void Unacquire();
-    bool IsAttached();
 }
 [StructLayout(LayoutKind.Sequential)]
 struct IdHolder {

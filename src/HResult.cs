@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// A COM result code (HRESULT, four bytes) as the COM interfaces (IComUnknown, IComReferenceCounted)
+/// return it. Missing from the first commit; its built users read no member, so it holds only the code.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct HResult {
+    public int Code;
+}
