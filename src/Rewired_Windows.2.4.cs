@@ -57,13 +57,6 @@ internal class ErrorCodeSetB
     public const int Code04409 = 385893385;
 }
 
-internal enum ConnectionState2
-{
-    Idle = 0,
-    Connecting = 1,
-    Connected = 2
-}
-
 [global::System.FlagsAttribute]
 internal enum FileAccessFlags
 {
@@ -120,17 +113,6 @@ internal interface IRemoteHandle
     int ReleaseHandle();
 }
 
-/// <summary>
-/// Sequential layout keeps the field order as declared, so the struct can be passed to native code
-/// that expects Payload followed by Size.
-/// </summary>
-[global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Sequential)]
-internal struct HandleRecord
-{
-    public BufferHeader Payload;
-    public int Size;
-}
-
 [global::System.FlagsAttribute]
 internal enum AccessRights
 {
@@ -152,12 +134,6 @@ internal enum AccessRights
     SecondaryRight10 = 512,
     SecondaryRight11 = 1024,
     None = 0
-}
-
-internal enum ToggleState
-{
-    Off = 0,
-    On = 1
 }
 
 [global::System.FlagsAttribute]
@@ -182,8 +158,6 @@ internal enum SignalLevel
     Level7 = 7,
     Level8 = 8
 }
-
-internal delegate TResult ValueFactory<out TResult>();
 
 internal class ErrorCodeSetD
 {
@@ -263,12 +237,6 @@ internal class ErrorCodeSetE
     public const int Code0C4E4 = 268485860;
     public const int Code04407 = 268452871;
     public const int Code0C4EC = 268485868;
-}
-
-internal enum ToggleMode
-{
-    Primary = 0,
-    Secondary = 1
 }
 
 [global::System.FlagsAttribute]
@@ -431,22 +399,6 @@ internal class ErrorCodeSetG
     public const int Code0C4E4 = 469812452;
     public const int Code144E0 = 469845216;
     public const int Code04601 = 469779969;
-}
-
-internal enum Phase
-{
-    Step0 = 0,
-    Step1 = 1,
-    Step2 = 2,
-    Step3 = 3,
-    Step4 = 4,
-    Step5 = 5,
-    Step6 = 6,
-    Step7 = 7,
-    Step8 = 8,
-    Step9 = 9,
-    Step10 = 10,
-    Step11 = 11
 }
 
 internal delegate void PairHandler<T1, T2>(T1 paramT1, T2 paramT2);

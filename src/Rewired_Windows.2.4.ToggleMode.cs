@@ -1,0 +1,6 @@
+
+internal enum ToggleMode
+{
+    Primary = 0,
+    Secondary = 1
+}

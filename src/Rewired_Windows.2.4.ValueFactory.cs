@@ -1,0 +1,2 @@
+
+internal delegate TResult ValueFactory<out TResult>();
