@@ -1,4 +1,4 @@
-/* Stand-in for the Windows Gaming Input native plug-in (DllImport "Rewired_WindowsGamingInput", StdCall):
+/* Stand-in for the Windows Gaming Input native plug-in (its DllImport name in NativeGamingInput.cs, StdCall):
    the functions NativeGamingInput.cs calls on the running paths. Every answer comes from the device file:
    - `device <id> wgi-gamepad ...` a gamepad (Windows.Gaming.Input.Gamepad; it is also a raw game controller,
      as in Windows); `device <id> wgi-raw ...` a raw game controller only. Values: vid, pid, name, nrid,

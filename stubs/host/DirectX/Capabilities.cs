@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's device capabilities (Rewired.Libraries.SharpDX.DirectInput.Capabilities,
+// Stand-in for the DirectX wrapper's device capabilities (Libraries.SharpDX.DirectInput.Capabilities,
 // DirectInput's DIDEVCAPS): object counts of a device.
 namespace Rewired.Libraries.SharpDX.DirectInput {
     public class Capabilities {

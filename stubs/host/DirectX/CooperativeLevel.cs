@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's cooperative level flags (Rewired.Libraries.SharpDX.DirectInput.CooperativeLevel),
+// Stand-in for the DirectX wrapper's cooperative level flags (Libraries.SharpDX.DirectInput.CooperativeLevel),
 // under the renamed flag names the plug-in uses: Alpha exclusive, Beta non-exclusive, Gamma foreground,
 // Delta background, Epsilon no Windows key.
 namespace Rewired.Libraries.SharpDX.DirectInput {

@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's device class filter (Rewired.Libraries.SharpDX.DirectInput.DeviceClass).
+// Stand-in for the DirectX wrapper's device class filter (Libraries.SharpDX.DirectInput.DeviceClass).
 namespace Rewired.Libraries.SharpDX.DirectInput {
     public enum DeviceClass {
         All = 0,

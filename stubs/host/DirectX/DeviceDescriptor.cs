@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's device properties (Rewired.Libraries.SharpDX.DirectInput.DeviceDescriptor,
+// Stand-in for the DirectX wrapper's device properties (Libraries.SharpDX.DirectInput.DeviceDescriptor,
 // DirectInput's DIPROP_* values): read from the device file; the axis range and the id method are set by the plug-in.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's enumerated device instance (Rewired.Libraries.SharpDX.DirectInput.DeviceInstanceInfo,
+// Stand-in for the DirectX wrapper's enumerated device instance (Libraries.SharpDX.DirectInput.DeviceInstanceInfo,
 // DirectInput's DIDEVICEINSTANCE): a data holder made by DirectInput.GetDevices from the device file.
 using System;
 

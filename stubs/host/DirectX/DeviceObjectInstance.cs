@@ -1,5 +1,5 @@
 // Stand-in for the DirectX wrapper's description of one device object (axis, button, POV hat)
-// (Rewired.Libraries.SharpDX.DirectInput.DeviceObjectInstance).
+// (Libraries.SharpDX.DirectInput.DeviceObjectInstance).
 namespace Rewired.Libraries.SharpDX.DirectInput {
     public class DeviceObjectInstance {
         public DeviceObjectId ObjectId;

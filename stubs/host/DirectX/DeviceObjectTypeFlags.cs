@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's object type flags (Rewired.Libraries.SharpDX.DirectInput.DeviceObjectTypeFlags).
+// Stand-in for the DirectX wrapper's object type flags (Libraries.SharpDX.DirectInput.DeviceObjectTypeFlags).
 namespace Rewired.Libraries.SharpDX.DirectInput {
     [System.Flags]
     public enum DeviceObjectTypeFlags {

@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's device type (Rewired.Libraries.SharpDX.DirectInput.DeviceType): the
+// Stand-in for the DirectX wrapper's device type (Libraries.SharpDX.DirectInput.DeviceType): the
 // DirectInput 8 device type numbers.
 namespace Rewired.Libraries.SharpDX.DirectInput {
     public enum DeviceType {

@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's DirectInput object (Rewired.Libraries.SharpDX.DirectInput.DirectInput,
+// Stand-in for the DirectX wrapper's DirectInput object (Libraries.SharpDX.DirectInput.DirectInput,
 // IDirectInput8): enumerates the present joysticks of the device file (type word "dinput", see README).
 using System;
 using System.Collections.Generic;

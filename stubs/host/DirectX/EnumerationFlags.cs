@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's enumeration flags (Rewired.Libraries.SharpDX.DirectInput.EnumerationFlags).
+// Stand-in for the DirectX wrapper's enumeration flags (Libraries.SharpDX.DirectInput.EnumerationFlags).
 namespace Rewired.Libraries.SharpDX.DirectInput {
     [System.Flags]
     public enum EnumerationFlags {

@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's integer range (Rewired.Libraries.SharpDX.DirectInput.IntegerRange).
+// Stand-in for the DirectX wrapper's integer range (Libraries.SharpDX.DirectInput.IntegerRange).
 namespace Rewired.Libraries.SharpDX.DirectInput {
     public struct IntegerRange {
         public int Minimum;

@@ -1,4 +1,4 @@
-// Stand-in for the bundled DirectX wrapper's raw keyboard message enum (Rewired.Libraries.SharpDX.RawInput.KeyState):
+// Stand-in for the bundled DirectX wrapper's raw keyboard message enum (Libraries.SharpDX.RawInput.KeyState):
 // the window message of a raw keyboard record.
 namespace Rewired.Libraries.SharpDX.RawInput {
     public enum KeyState {

@@ -1,4 +1,4 @@
-// Stand-in for the bundled DirectX wrapper's virtual key enum (Rewired.Libraries.SharpDX.Windows.Forms.Keys):
+// Stand-in for the bundled DirectX wrapper's virtual key enum (Libraries.SharpDX.Windows.Forms.Keys):
 // the Windows virtual-key codes.
 namespace Rewired.Libraries.SharpDX.Windows.Forms {
     public enum Keys {

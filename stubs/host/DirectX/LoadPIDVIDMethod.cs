@@ -1,5 +1,5 @@
 // Stand-in for the DirectX wrapper's choice of how a device's vendor and product ids are read
-// (Rewired.Libraries.SharpDX.DirectInput.LoadPIDVIDMethod).
+// (Libraries.SharpDX.DirectInput.LoadPIDVIDMethod).
 namespace Rewired.Libraries.SharpDX.DirectInput {
     public enum LoadPIDVIDMethod {
         ProductGuid = 0,

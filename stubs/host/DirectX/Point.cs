@@ -1,4 +1,4 @@
-// Stand-in for the bundled DirectX wrapper's point (Rewired.Libraries.SharpDX.Point).
+// Stand-in for the bundled DirectX wrapper's point (Libraries.SharpDX.Point).
 namespace Rewired.Libraries.SharpDX {
     public struct Point {
         public int X, Y;

@@ -1,4 +1,4 @@
-// Stand-in for the DirectX wrapper's joystick device (Rewired.Libraries.SharpDX.DirectInput.RawJoystickSource,
+// Stand-in for the DirectX wrapper's joystick device (Libraries.SharpDX.DirectInput.RawJoystickSource,
 // IDirectInputDevice8 of a joystick): the device file's "dinput" device with this instance GUID; its
 // objects come from the counts on its device line, its state from the "axis", "button" and "hat" lines
 // up to the current frame (README "Device file: DirectInput..."). Axis values are scaled from the

@@ -1,4 +1,4 @@
-// Stand-in for the bundled DirectX wrapper's raw keyboard flags (Rewired.Libraries.SharpDX.RawInput.ScanCodeFlags).
+// Stand-in for the bundled DirectX wrapper's raw keyboard flags (Libraries.SharpDX.RawInput.ScanCodeFlags).
 namespace Rewired.Libraries.SharpDX.RawInput {
     [System.Flags]
     public enum ScanCodeFlags : short {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's growable list (Rewired.Utils.Classes.Data.AList<T>): the called
+// Stand-in for the framework core's growable list (Utils.Classes.Data.AList<T>): the called
 // members only (_items, _count, Add, Clear, indexer).
 namespace Rewired.Utils.Classes.Data {
     public class AList<T> {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's array helpers (Rewired.Utils.ArrayTools): the called members only.
+// Stand-in for the framework core's array helpers (Utils.ArrayTools): the called members only.
 namespace Rewired.Utils {
     public static class ArrayTools {
         public static int IndexOf<T>(T[] array, T value) { return array == null ? -1 : System.Array.IndexOf(array, value); }

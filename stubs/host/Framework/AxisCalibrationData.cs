@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis calibration (Rewired.AxisCalibrationData): a data holder.
+// Stand-in for the framework core's axis calibration (AxisCalibrationData): a data holder.
 namespace Rewired {
     public struct AxisCalibrationData {
         public bool applyRangeCalibration;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis calibration kind (Rewired.Data.Mapping.AxisCalibrationType); the plug-in casts numbers.
+// Stand-in for the framework core's axis calibration kind (Data.Mapping.AxisCalibrationType); the plug-in casts numbers.
 namespace Rewired.Data.Mapping {
     public enum AxisCalibrationType {
         FullRange = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis coordinate mode (Rewired.AxisCoordinateMode).
+// Stand-in for the framework core's axis coordinate mode (AxisCoordinateMode).
 namespace Rewired {
     public enum AxisCoordinateMode {
         Absolute = 0,

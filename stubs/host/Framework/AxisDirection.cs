@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis direction of a hat source (Rewired.Data.Mapping.AxisDirection).
+// Stand-in for the framework core's axis direction of a hat source (Data.Mapping.AxisDirection).
 namespace Rewired.Data.Mapping {
     public enum AxisDirection {
         Vertical = 0,

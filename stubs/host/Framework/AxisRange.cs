@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis range (Rewired.AxisRange).
+// Stand-in for the framework core's axis range (AxisRange).
 namespace Rewired {
     public enum AxisRange {
         Full = 0,

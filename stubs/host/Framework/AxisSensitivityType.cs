@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis sensitivity kind (Rewired.AxisSensitivityType).
+// Stand-in for the framework core's axis sensitivity kind (AxisSensitivityType).
 namespace Rewired {
     public enum AxisSensitivityType {
         Multiplier = 0,

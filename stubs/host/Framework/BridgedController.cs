@@ -1,4 +1,4 @@
-// Stand-in for the framework core's description of a connected controller (Rewired.BridgedController): a
+// Stand-in for the framework core's description of a connected controller (BridgedController): a
 // data holder the plug-in hands to the host with the connect event.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hardware description of a controller (Rewired.BridgedControllerHWInfo):
+// Stand-in for the framework core's hardware description of a controller (BridgedControllerHWInfo):
 // a data holder the plug-in fills and the host reads (to choose the hardware map).
 using System;
 

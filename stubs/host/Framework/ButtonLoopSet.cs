@@ -1,4 +1,4 @@
-// Stand-in for the framework core's button state per update loop (Rewired.ButtonLoopSet): a value
+// Stand-in for the framework core's button state per update loop (ButtonLoopSet): a value
 // set is written to every loop's data; each loop keeps whether the button was down this frame.
 namespace Rewired {
     public class ButtonLoopSet : UpdateLoopDataSet<ButtonLoopSet.ButtonData> {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's configuration values (Rewired.Data.ConfigVars): a data holder the host fills.
+// Stand-in for the framework core's configuration values (Data.ConfigVars): a data holder the host fills.
 namespace Rewired.Data {
     public class ConfigVars {
         public Rewired.Config.UpdateLoopSetting updateLoop = Rewired.Config.UpdateLoopSetting.Update;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's constant tables (Rewired.Consts): the keyboard key table (engine key
+// Stand-in for the framework core's constant tables (Consts): the keyboard key table (engine key
 // codes and names of the keys a keyboard controller has), the unified mouse's elements, and the id lists
 // the plug-in reads (Sony pads, handled elsewhere).
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's controller data receiver (Rewired.ControllerDataUpdater): the plug-in
+// Stand-in for the framework core's controller data receiver (ControllerDataUpdater): the plug-in
 // writes a controller's button and axis values into it; the host (example, tests) reads them back.
 namespace Rewired {
     public class ControllerDataUpdater {

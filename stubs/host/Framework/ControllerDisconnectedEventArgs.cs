@@ -1,4 +1,4 @@
-// Stand-in for the framework core's disconnect notice (Rewired.ControllerDisconnectedEventArgs): a data holder.
+// Stand-in for the framework core's disconnect notice (ControllerDisconnectedEventArgs): a data holder.
 namespace Rewired {
     public class ControllerDisconnectedEventArgs {
         public readonly int joystickId;

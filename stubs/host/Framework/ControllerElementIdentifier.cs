@@ -1,4 +1,4 @@
-// Stand-in for the framework core's element identifier (Rewired.ControllerElementIdentifier): a data holder.
+// Stand-in for the framework core's element identifier (ControllerElementIdentifier): a data holder.
 namespace Rewired {
     public class ControllerElementIdentifier {
         public int id;

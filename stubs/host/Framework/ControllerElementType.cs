@@ -1,4 +1,4 @@
-// Stand-in for the framework core's element kind (Rewired.ControllerElementType).
+// Stand-in for the framework core's element kind (ControllerElementType).
 namespace Rewired {
     public enum ControllerElementType {
         Axis = 0,

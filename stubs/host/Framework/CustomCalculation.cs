@@ -1,4 +1,4 @@
-// Stand-in for the framework core's custom element calculation of a hardware map (Rewired.Data.Mapping.CustomCalculation):
+// Stand-in for the framework core's custom element calculation of a hardware map (Data.Mapping.CustomCalculation):
 // collects the source values of one update and combines them. This stand-in's calculation is their sum.
 using System.Collections.Generic;
 using Rewired.Utils.Classes.Data;

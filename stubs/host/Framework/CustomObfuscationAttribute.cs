@@ -1,5 +1,5 @@
 // Stand-in for the framework core's attribute that keeps a member's name through obfuscation
-// (Rewired.CustomObfuscationAttribute). It marks members only.
+// (CustomObfuscationAttribute). It marks members only.
 namespace Rewired {
     [System.AttributeUsage(System.AttributeTargets.All)]
     public class CustomObfuscationAttribute : System.Attribute {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's device connection kind (Rewired.HID.DeviceConnectionType).
+// Stand-in for the framework core's device connection kind (HID.DeviceConnectionType).
 namespace Rewired.HID {
     public enum DeviceConnectionType {
         Unknown = 0,

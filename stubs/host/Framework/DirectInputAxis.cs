@@ -1,4 +1,4 @@
-// Stand-in for the framework core's DirectInput axis ids (Rewired.Platforms.DirectInputAxis): 1 to 32, as the
+// Stand-in for the framework core's DirectInput axis ids (Platforms.DirectInputAxis): 1 to 32, as the
 // plug-in casts them.
 namespace Rewired.Platforms {
     public enum DirectInputAxis {

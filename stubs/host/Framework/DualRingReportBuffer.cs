@@ -1,5 +1,5 @@
 // Stand-in for the framework core's report queue between an input thread and the main thread
-// (Rewired.Utils.Classes.Utility.DualRingReportBuffer): the thread writes fixed-size reports; the main thread
+// (Utils.Classes.Utility.DualRingReportBuffer): the thread writes fixed-size reports; the main thread
 // takes all written so far (StartRead returns their byte count) and reads them one by one into ReadBuffer.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's enum helpers (Rewired.EnumConverter): the called members only.
+// Stand-in for the framework core's enum helpers (EnumConverter): the called members only.
 using System.Collections.Generic;
 
 namespace Rewired {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's controller extension (Rewired.Controller.Extension): a holder
+// Stand-in for the framework core's controller extension (Controller.Extension): a holder
 // that a driver creates for its controller's extra features.
 namespace Rewired.Controller {
     public class Extension {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's on-screen debug text component (Rewired.Internal.GUIText).
+// Stand-in for the framework core's on-screen debug text component (Internal.GUIText).
 namespace Rewired.Internal {
     public class GUIText : UnityEngine.Component {
         public UnityEngine.TextAnchor anchor;

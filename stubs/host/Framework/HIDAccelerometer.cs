@@ -1,4 +1,4 @@
-// Stand-in for the framework core's driver accelerometer (Rewired.HID.HIDAccelerometer).
+// Stand-in for the framework core's driver accelerometer (HID.HIDAccelerometer).
 namespace Rewired.HID {
     public class HIDAccelerometer {
     }

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's driver axis (Rewired.HID.HIDAxis).
+// Stand-in for the framework core's driver axis (HID.HIDAxis).
 namespace Rewired.HID {
     public class HIDAxis {
         public byte reportId;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's driver button (Rewired.HID.HIDButton).
+// Stand-in for the framework core's driver button (HID.HIDButton).
 namespace Rewired.HID {
     public class HIDButton {
         public bool rawValue;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's special-device drivers (Rewired.HID.Drivers.HIDDeviceDriver).
+// Stand-in for the framework core's special-device drivers (HID.Drivers.HIDDeviceDriver).
 // Which devices have a driver, and each driver's elements and report layout, come from the device
 // file: a "hid" device line with driver=<name> (README "Device file: HID joysticks"). The driver
 // parses input reports in the canonical packing the device file describes (report id byte, button

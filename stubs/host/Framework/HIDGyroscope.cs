@@ -1,4 +1,4 @@
-// Stand-in for the framework core's driver gyroscope (Rewired.HID.HIDGyroscope).
+// Stand-in for the framework core's driver gyroscope (HID.HIDGyroscope).
 namespace Rewired.HID {
     public class HIDGyroscope {
         public int updateCount;

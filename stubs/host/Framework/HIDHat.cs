@@ -1,4 +1,4 @@
-// Stand-in for the framework core's driver hat switch (Rewired.HID.HIDHat).
+// Stand-in for the framework core's driver hat switch (HID.HIDHat).
 namespace Rewired.HID {
     public class HIDHat {
         public byte reportId;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's driver touchpad (Rewired.HID.HIDTouchpad).
+// Stand-in for the framework core's driver touchpad (HID.HIDTouchpad).
 namespace Rewired.HID {
     public class HIDTouchpad {
     }

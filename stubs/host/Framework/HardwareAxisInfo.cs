@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis description (Rewired.Data.Mapping.HardwareAxisInfo): a data holder.
+// Stand-in for the framework core's axis description (Data.Mapping.HardwareAxisInfo): a data holder.
 namespace Rewired.Data.Mapping {
     public class HardwareAxisInfo {
         public readonly Rewired.AxisCoordinateMode dataFormat;

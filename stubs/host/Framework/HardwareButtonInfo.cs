@@ -1,4 +1,4 @@
-// Stand-in for the framework core's button description (Rewired.Data.Mapping.HardwareButtonInfo).
+// Stand-in for the framework core's button description (Data.Mapping.HardwareButtonInfo).
 namespace Rewired.Data.Mapping {
     public class HardwareButtonInfo {
     }

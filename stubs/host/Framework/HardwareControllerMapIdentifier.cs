@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hardware map key (Rewired.HardwareControllerMapIdentifier): a data holder.
+// Stand-in for the framework core's hardware map key (HardwareControllerMapIdentifier): a data holder.
 namespace Rewired {
     public struct HardwareControllerMapIdentifier {
         public System.Guid guid;

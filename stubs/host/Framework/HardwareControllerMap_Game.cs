@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hardware map as the game side uses it (Rewired.HardwareControllerMap_Game): a data holder.
+// Stand-in for the framework core's hardware map as the game side uses it (HardwareControllerMap_Game): a data holder.
 namespace Rewired {
     public class HardwareControllerMap_Game {
         public readonly string controllerName;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's kind of a hardware map element's source (Rewired.Data.Mapping.HardwareElementSourceTypeWithHat).
+// Stand-in for the framework core's kind of a hardware map element's source (Data.Mapping.HardwareElementSourceTypeWithHat).
 namespace Rewired.Data.Mapping {
     public enum HardwareElementSourceTypeWithHat {
         Button = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hardware joystick map (Rewired.Data.Mapping.HardwareJoystickMap): the
+// Stand-in for the framework core's hardware joystick map (Data.Mapping.HardwareJoystickMap): the
 // per-platform element tables that say which device axis, button or hat feeds each map element. Data holders.
 namespace Rewired.Data.Mapping {
     public class HardwareJoystickMap {

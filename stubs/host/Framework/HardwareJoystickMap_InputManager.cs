@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hardware map as a platform manager uses it (Rewired.HardwareJoystickMap_InputManager).
+// Stand-in for the framework core's hardware map as a platform manager uses it (HardwareJoystickMap_InputManager).
 // The host looks the map up for each controller the plug-in describes (ForController, passed to the manager as
 // its lookup). This host has no controller definitions, so every controller gets the host's generic map for an
 // unknown controller, made from the counts the plug-in reports: axis i reads the i-th DirectInput axis (X, Y,

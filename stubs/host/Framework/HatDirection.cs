@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hat direction (Rewired.Data.Mapping.HatDirection).
+// Stand-in for the framework core's hat direction (Data.Mapping.HatDirection).
 namespace Rewired.Data.Mapping {
     public enum HatDirection {
         Up = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's hat kind (Rewired.Data.Mapping.HatType).
+// Stand-in for the framework core's hat kind (Data.Mapping.HatType).
 namespace Rewired.Data.Mapping {
     public enum HatType {
         EightWay = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's output report sender (Rewired.HID.HidOutputReportHandler): hands
+// Stand-in for the framework core's output report sender (HID.HidOutputReportHandler): hands
 // each report to the device's write function, in the calling thread.
 namespace Rewired.HID {
     public class HidOutputReportHandler {

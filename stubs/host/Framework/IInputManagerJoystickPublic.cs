@@ -1,4 +1,4 @@
-// Stand-in for the framework core's public view of a platform manager's joystick (Rewired.Interfaces.IInputManagerJoystickPublic):
+// Stand-in for the framework core's public view of a platform manager's joystick (Interfaces.IInputManagerJoystickPublic):
 // what the host reads about it.
 namespace Rewired.Interfaces {
     public interface IInputManagerJoystickPublic {

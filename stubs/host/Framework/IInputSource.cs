@@ -1,4 +1,4 @@
-// Stand-in for the framework core's input source interface (Rewired.Interfaces.IInputSource).
+// Stand-in for the framework core's input source interface (Interfaces.IInputSource).
 namespace Rewired.Interfaces {
     public interface IInputSource {
     }

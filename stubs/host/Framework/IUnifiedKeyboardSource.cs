@@ -1,4 +1,4 @@
-// Stand-in for the framework core's unified keyboard interface (Rewired.Interfaces.IUnifiedKeyboardSource).
+// Stand-in for the framework core's unified keyboard interface (Interfaces.IUnifiedKeyboardSource).
 namespace Rewired.Interfaces {
     public interface IUnifiedKeyboardSource {
     }

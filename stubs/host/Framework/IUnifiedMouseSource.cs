@@ -1,4 +1,4 @@
-// Stand-in for the framework core's unified mouse interface (Rewired.Interfaces.IUnifiedMouseSource).
+// Stand-in for the framework core's unified mouse interface (Interfaces.IUnifiedMouseSource).
 namespace Rewired.Interfaces {
     public interface IUnifiedMouseSource {
     }

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's platform of a hardware map (Rewired.InputPlatform).
+// Stand-in for the framework core's platform of a hardware map (InputPlatform).
 namespace Rewired {
     public enum InputPlatform {
         Unknown = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's input source id (Rewired.InputSource); numbers as the plug-in uses them
+// Stand-in for the framework core's input source id (InputSource); numbers as the plug-in uses them
 // (src/InputSource.cs holds the same list).
 namespace Rewired {
     public enum InputSource {

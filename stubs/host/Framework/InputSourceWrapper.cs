@@ -1,5 +1,5 @@
 // Stand-in for the framework core's wrapper that hands a platform's native input object to the host as an
-// input source (Rewired.InputSourceWrapper<T>): it holds the object; the host has nothing to update on it.
+// input source (InputSourceWrapper<T>): it holds the object; the host has nothing to update on it.
 namespace Rewired {
     public class InputSourceWrapper<T> : Rewired.Interfaces.IInputSource {
         public readonly T source;

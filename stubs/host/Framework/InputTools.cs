@@ -1,4 +1,4 @@
-// Stand-in for the framework core's input helpers (Rewired.Utils.InputTools): the called members only.
+// Stand-in for the framework core's input helpers (Utils.InputTools): the called members only.
 namespace Rewired.Utils {
     public static class InputTools {
 

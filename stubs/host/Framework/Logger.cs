@@ -1,4 +1,4 @@
-// Stand-in for the framework core's logger (Rewired.Logger): prints what the plug-in logs.
+// Stand-in for the framework core's logger (Logger): prints what the plug-in logs.
 namespace Rewired {
     public static class Logger {
         public static void Log(object message) { System.Console.WriteLine("[log] " + message); }

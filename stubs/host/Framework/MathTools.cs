@@ -1,4 +1,4 @@
-// Stand-in for the framework core's math helpers (Rewired.Utils.MathTools): the called members only.
+// Stand-in for the framework core's math helpers (Utils.MathTools): the called members only.
 namespace Rewired.Utils {
     public static class MathTools {
         public static bool Approximately(float a, float b) { return System.Math.Abs(a - b) < 1e-6f; }

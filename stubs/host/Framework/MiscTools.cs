@@ -1,4 +1,4 @@
-// Stand-in for the framework core's misc helpers (Rewired.Utils.MiscTools): the called members only.
+// Stand-in for the framework core's misc helpers (Utils.MiscTools): the called members only.
 using System;
 using System.Security.Cryptography;
 using System.Text;

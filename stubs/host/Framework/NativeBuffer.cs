@@ -1,4 +1,4 @@
-// Stand-in for the framework core's unmanaged memory block (Rewired.Utils.Classes.Data.NativeBuffer):
+// Stand-in for the framework core's unmanaged memory block (Utils.Classes.Data.NativeBuffer):
 // the called members only.
 using System;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's native memory helpers (Rewired.Utils.NativeTools): the called
+// Stand-in for the framework core's native memory helpers (Utils.NativeTools): the called
 // members only.
 using System;
 

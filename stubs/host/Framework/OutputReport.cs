@@ -1,4 +1,4 @@
-// Stand-in for the framework core's HID output report (Rewired.HID.OutputReport): the report bytes,
+// Stand-in for the framework core's HID output report (HID.OutputReport): the report bytes,
 // byte 0 = report id.
 namespace Rewired.HID {
     public class OutputReport {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's platform id (Rewired.Platforms.Platform), read through ReInput.currentPlatform.
+// Stand-in for the framework core's platform id (Platforms.Platform), read through ReInput.currentPlatform.
 namespace Rewired.Platforms {
     public enum Platform {
         Unknown = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's base of a platform input manager (Rewired.PlatformInputManager): the
+// Stand-in for the framework core's base of a platform input manager (PlatformInputManager): the
 // members the host calls on a manager, and the delegates through which a manager reports devices to the
 // host. The stand-in records everything handed over, in order, from construction on (so nothing raised
 // during Initialize is missed); the host (example, tests) takes the records with TakeHandedOver.

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's axis pole (Rewired.Pole).
+// Stand-in for the framework core's axis pole (Pole).
 namespace Rewired {
     public enum Pole {
         Positive = 0,

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's static entry point (Rewired.ReInput): the settings, clock and events the
+// Stand-in for the framework core's static entry point (ReInput): the settings, clock and events the
 // plug-in reads. The host (example, tests) sets the fields and raises the events. Time follows the device
 // file's frame clock (60 frames a second).
 namespace Rewired {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's table of devices that need special handling (Rewired.HID.SpecialDevices).
+// Stand-in for the framework core's table of devices that need special handling (HID.SpecialDevices).
 // This host's table is empty: no device needs its relative axes turned into absolute ones.
 namespace Rewired.HID {
     public static class SpecialDevices {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's string helpers (Rewired.Utils.StringTools): the called members only.
+// Stand-in for the framework core's string helpers (Utils.StringTools): the called members only.
 namespace Rewired.Utils {
     public static class StringTools {
         public static string SanitizeDeviceString(string s) { return s == null ? null : s.Trim('\0', ' '); }

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's pooled temporary lists (Rewired.Utils.TempListPool).
+// Stand-in for the framework core's pooled temporary lists (Utils.TempListPool).
 using System.Collections.Generic;
 
 namespace Rewired.Utils {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's thread-safe engine input (Rewired.ThreadSafeUnityInput): the mouse
+// Stand-in for the framework core's thread-safe engine input (ThreadSafeUnityInput): the mouse
 // position the engine reports (the sum of the device file's mouse moves up to the current frame, y up),
 // watched while a mouse source runs.
 namespace Rewired {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's real-time timer (Rewired.Utils.Classes.Utility.TimerRealTime): runs for a
+// Stand-in for the framework core's real-time timer (Utils.Classes.Utility.TimerRealTime): runs for a
 // period of seconds on the host's clock (ReInput.realTime).
 namespace Rewired.Utils.Classes.Utility {
     public class TimerRealTime {

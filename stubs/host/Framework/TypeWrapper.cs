@@ -1,4 +1,4 @@
-// Stand-in for the framework core's typed value (Rewired.Utils.Classes.Data.TypeWrapper): holds a value and its kind.
+// Stand-in for the framework core's typed value (Utils.Classes.Data.TypeWrapper): holds a value and its kind.
 namespace Rewired.Utils.Classes.Data {
     public struct TypeWrapper {
         public enum DataType {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's description of a hat of an unknown controller (Rewired.UnknownControllerHat):
+// Stand-in for the framework core's description of a hat of an unknown controller (UnknownControllerHat):
 // a data holder naming the button slots of each hat direction.
 namespace Rewired {
     public struct UnknownControllerHat {

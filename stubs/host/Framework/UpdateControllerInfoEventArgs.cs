@@ -1,4 +1,4 @@
-// Stand-in for the framework core's controller info notice (Rewired.UpdateControllerInfoEventArgs): carries
+// Stand-in for the framework core's controller info notice (UpdateControllerInfoEventArgs): carries
 // the joystick whose identity the plug-in reports.
 namespace Rewired {
     public class UpdateControllerInfoEventArgs {

@@ -1,4 +1,4 @@
-// Stand-in for the framework core's per-update-loop data holder (Rewired.UpdateLoopDataSet<T>): one
+// Stand-in for the framework core's per-update-loop data holder (UpdateLoopDataSet<T>): one
 // data object per enabled update loop (in the order Update, FixedUpdate, OnGUI), Current = the one of the
 // loop set last. Either filled by a creator, or by index after construction.
 using System.Collections.Generic;

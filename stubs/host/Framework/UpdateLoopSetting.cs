@@ -1,4 +1,4 @@
-// Stand-in for the framework core's update loop flags (Rewired.Config.UpdateLoopSetting).
+// Stand-in for the framework core's update loop flags (Config.UpdateLoopSetting).
 namespace Rewired.Config {
     [System.Flags]
     public enum UpdateLoopSetting {

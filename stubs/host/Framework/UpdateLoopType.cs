@@ -1,4 +1,4 @@
-// Stand-in for the framework core's update loop kind (Rewired.UpdateLoopType).
+// Stand-in for the framework core's update loop kind (UpdateLoopType).
 namespace Rewired {
     public enum UpdateLoopType {
         Update = 0,

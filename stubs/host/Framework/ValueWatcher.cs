@@ -1,4 +1,4 @@
-// Stand-in for the framework core's value watcher (Rewired.Utils.Classes.Utility.ValueWatcher): reads a
+// Stand-in for the framework core's value watcher (Utils.Classes.Utility.ValueWatcher): reads a
 // value on each Update and raises ChangedEvent when it differs from the last one.
 namespace Rewired.Utils.Classes.Utility {
     public abstract class ValueWatcher {
