@@ -1,7 +1,6 @@
 // Stand-in for the framework core's axis calibration (AxisCalibrationData): a data holder.
 namespace Rewired {
     public struct AxisCalibrationData {
-        public bool applyRangeCalibration;
         public static AxisCalibrationData Raw { get { return new AxisCalibrationData(); } }
     }
 }

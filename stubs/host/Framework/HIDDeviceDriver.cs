@@ -61,9 +61,6 @@ namespace Rewired.HID.Drivers {
         public int VibrationMotorCount { get { return motors.Length; } }
 
         public readonly string Name;
-        public int ReportsParsed;
-        public int ReportsRejected;
-        public bool Disposed;
 
         readonly InitArgs args;
         readonly byte reportId;
@@ -137,7 +134,7 @@ namespace Rewired.HID.Drivers {
         // reads the report in the file's packing: report id byte, button bits, hat, axes (bit stream)
         public unsafe void ParseInputReport(IntPtr data, int length, double timestamp) {
             byte* p = (byte*)data;
-            if (length < args.inputReportLength || p[0] != reportId) { ReportsRejected++; return; }
+            if (length < args.inputReportLength || p[0] != reportId) return;
             int bit = 8;
             for (int i = 0; i < buttons.Length; i++, bit++) {
                 buttons[i].rawValue = ((p[bit >> 3] >> (bit & 7)) & 1) != 0;
@@ -145,7 +142,6 @@ namespace Rewired.HID.Drivers {
             }
             for (int i = 0; i < hats.Length; i++) { hats[i].rawValue = (int)Bits(p, bit, hatBits[i]); hats[i].timestamp = timestamp; bit += hatBits[i]; }
             for (int i = 0; i < axes.Length; i++) { axes[i].rawValue = (int)Bits(p, bit, axisBits[i]); axes[i].timestamp = timestamp; bit += axisBits[i]; }
-            ReportsParsed++;
         }
 
         static unsafe uint Bits(byte* p, int start, int count) {
@@ -165,6 +161,6 @@ namespace Rewired.HID.Drivers {
             args.writeReport(new OutputReport(data));
         }
 
-        public void Dispose() { Disposed = true; }
+        public void Dispose() { }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the framework core's driver gyroscope (HID.HIDGyroscope).
 namespace Rewired.HID {
     public class HIDGyroscope {
-        public int updateCount;
-        public void Update(UpdateLoopType updateLoop) { updateCount++; }
+        public void Update(UpdateLoopType updateLoop) { }
     }
 }

@@ -5,14 +5,11 @@ namespace Rewired.HID {
         public delegate bool WriteReportDelegate(OutputReport report);
 
         readonly WriteReportDelegate write;
-        public int WrittenCount;
-        public int FailedCount;
 
         public HidOutputReportHandler(WriteReportDelegate write) { this.write = write; }
 
         public void WriteReport(OutputReport report) {
-            if (write != null && write(report)) WrittenCount++;
-            else FailedCount++;
+            if (write != null) write(report);
         }
     }
 }

@@ -42,9 +42,5 @@ namespace Rewired {
         public static void RaiseApplicationFocusChanged(bool isInForeground) {
             if (ApplicationFocusChangedEvent != null) ApplicationFocusChangedEvent(isInForeground);
         }
-
-        public static void RaiseApplicationPauseChanged(bool isPaused) {
-            if (ApplicationPauseChangedEvent != null) ApplicationPauseChangedEvent(isPaused);
-        }
     }
 }

@@ -1,12 +1,10 @@
 // Stand-in for the framework core's thread-safe engine input (ThreadSafeUnityInput): the mouse
-// position the engine reports (the sum of the device file's mouse moves up to the current frame, y up),
-// watched while a mouse source runs.
+// position the engine reports (the sum of the device file's mouse moves up to the current frame, y up);
+// it needs no watching, so Monitor does nothing.
 namespace Rewired {
     public static class ThreadSafeUnityInput {
         public sealed class Mouse {
-            int monitors;
-            public bool isMonitoring { get { return monitors > 0; } }
-            public void Monitor(bool enable) { monitors += enable ? 1 : -1; }
+            public void Monitor(bool enable) { }
 
             public UnityEngine.Vector2 mousePosition {
                 get {
