@@ -4,7 +4,7 @@
 #define HID_STANDIN_H
 #include <stdint.h>
 #include "devicefile.h"
-/* the device file path of a hid device line: path=... or \\?\HID#<id>#{hid class guid}, as rawinput.c names it */
+/* the device path of a device line (hid, and rawinput.c's keyboards and mice): path=... or \\?\HID#<id>#{hid class guid} */
 const char *hid_device_path(const df_line *dev, char *buf, int cap);
 /* the persistent handle of a hid device (also usable as its raw input handle), 0 if not present */
 intptr_t hid_device_handle(const char *id);

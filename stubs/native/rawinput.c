@@ -146,19 +146,12 @@ uint32_t GetRawInputDeviceList(RAWINPUTDEVICELIST *list, uint32_t *count, uint32
     return (uint32_t)n;
 }
 
-static void device_name(const df_line *d, char *out, size_t n) {
-    const char *path = df_value(d, "path");
-    if (is_hid(d)) hid_device_path(d, out, (int)n);
-    else if (path) snprintf(out, n, "%s", path);
-    else snprintf(out, n, "\\\\?\\HID#%s#{4d1e55b2-f16f-11cf-88cb-001111000030}", d->id);
-}
-
 uint32_t GetRawInputDeviceInfoW(intptr_t device, uint32_t command, void *data, uint32_t *size) {
     const df_line *d = device_of_handle(device);
     if (!d || !size) return (uint32_t)-1;
     if (command == RIDI_DEVICENAME) {
         char name[512];
-        device_name(d, name, sizeof name);
+        hid_device_path(d, name, sizeof name);
         uint32_t need = (uint32_t)strlen(name) + 1;
         if (!data) { *size = need; return 0; }
         if (*size < need) { *size = need; return (uint32_t)-1; }
