@@ -6,13 +6,6 @@ using Xunit;
 
 public class HidTests
 {
-    static string Data(string name)
-    {
-        string dir = AppContext.BaseDirectory;
-        while (!System.IO.Directory.Exists(System.IO.Path.Combine(dir, "tests", "data"))) dir = System.IO.Path.GetDirectoryName(dir);
-        return System.IO.Path.Combine(dir, "tests", "data", name);
-    }
-
     // the device the source would create for a device file id (found by the SetupAPI scan)
     static Device Open(string id)
     {
@@ -31,7 +24,7 @@ public class HidTests
     [Fact]
     public void ValueArrayValuesAreUnpackedAcrossByteBoundaries()
     {
-        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("arr")))
         {
             Assert.Equal(3, joystick.AxisCount);
@@ -55,7 +48,7 @@ public class HidTests
     [Fact]
     public void ButtonsHatAndSignedAxisComeFromTheReport()
     {
-        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
         {
             Assert.Equal(new[] { -1 }, joystick.AxisValues); // no report yet
@@ -76,7 +69,7 @@ public class HidTests
     [Fact]
     public void ReportsTheDeviceCannotParseDoNotSetValues()
     {
-        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
         {
             Report(joystick, 1, 0x01, 0x02, 0, 0);
@@ -98,7 +91,7 @@ public class HidTests
     [Fact]
     public void AJoystickIsAttachedUntilItsDeviceIsRemoved()
     {
-        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
         {
             Assert.True(joystick.IsAttached());
@@ -110,7 +103,7 @@ public class HidTests
     [Fact]
     public void ReportsReadOnTheReaderThreadReachTheJoystickAtItsUpdate()
     {
-        StandIn.DeviceFile.Load(Data("hid-parse.txt"));
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.Critical, IntPtr.Zero, Open("pad1")))
         {
             StandIn.DeviceFile.SetFrame(1);
@@ -128,7 +121,7 @@ public class HidTests
     [Fact]
     public void StartListsHidGamepadsReadsTheirReportsAndSendsVibration()
     {
-        StandIn.DeviceFile.Load(Data("hid-start.txt"));
+        StandIn.DeviceFile.Load("data/hid-start.txt");
         StandIn.HidOutputReports.Clear();
         using (WindowsInputStart start = WindowsInputStart.Start())
         {

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Rewired.Platforms.Microsoft.WindowsGamingInput;
 using Xunit;
 
 public class WgiTests
 {
-    static string Data(string name) { return Path.Combine(AppContext.BaseDirectory, "../../../data", name); }
-
     static List<ControllerEntry> Frame(WindowsInputStart start, int frame)
     {
         StandIn.DeviceFile.SetFrame(frame);
@@ -35,7 +32,7 @@ public class WgiTests
     [Fact]
     public void GamepadsReachTheHostThroughTheStartClass()
     {
-        StandIn.DeviceFile.Load(Data("wgi-start.txt"));
+        StandIn.DeviceFile.Load("data/wgi-start.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             List<VirtualKeyEvent> keys = new List<VirtualKeyEvent>();
             ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> onKeyDown = (s, a) => keys.Add(new VirtualKeyEvent((int)a.Details, a.Source.ScanCode));
@@ -71,7 +68,7 @@ public class WgiTests
     [Fact]
     public void ScanExcludesSonyPadsAndKeepsEntriesOnArrival()
     {
-        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        StandIn.DeviceFile.Load("data/wgi-rules.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             List<ControllerEntry> entries = Frame(start, 1);
             Assert.Single(entries);
@@ -90,7 +87,7 @@ public class WgiTests
     [Fact]
     public void RawControllerReadingFillsButtonsSwitchesAndAxes()
     {
-        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        StandIn.DeviceFile.Load("data/wgi-rules.txt");
         StandIn.DeviceFile.SetFrame(1);
         List<HidDevice3> raws = new List<HidDevice3>();
         HidDevice3.FillDeviceList(raws);
@@ -109,7 +106,7 @@ public class WgiTests
     [Fact]
     public void NoReadingsOrVibrationWhileInputIsNotAllowed()
     {
-        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        StandIn.DeviceFile.Load("data/wgi-rules.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             try {
                 ControllerEntry pad1 = Frame(start, 1)[0];
@@ -132,7 +129,7 @@ public class WgiTests
     [Fact]
     public void FilterTakesOnlyConnectedGamepadsTheCoreDoesNotHandle()
     {
-        StandIn.DeviceFile.Load(Data("wgi-rules.txt"));
+        StandIn.DeviceFile.Load("data/wgi-rules.txt");
         StandIn.DeviceFile.SetFrame(2);
         Rewired.PidVid pad1 = new Rewired.PidVid(0x0B12, 0x045E), pad3 = new Rewired.PidVid(0x0B13, 0x045E);
         ExclusionRules filter = new GamingInputDeviceFilter(Rewired.ReInput.configVars, null, () => 0, p => p.Equals(pad3));
