@@ -1,6 +1,6 @@
 /* Stand-in for the XInput libraries (xinput1_4 ... xinput9_1_0) as far as XInputNative calls them
    through its public members: the pads are the device file's devices of type "xinput" (key slot=
-   the user index 0-3). Also the steam_api libraries, whose stand-in refuses (see below). */
+   the user index 0-3). */
 #include <string.h>
 #include <stdlib.h>
 #include "devicefile.h"
