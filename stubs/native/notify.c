@@ -157,8 +157,6 @@ intptr_t SetWindowLongPtrW(intptr_t hwnd, int index, intptr_t value) {
     windows[w].userdata = value;
     return old;
 }
-intptr_t GetWindowLongW(intptr_t hwnd, int index) { return (int32_t)GetWindowLongPtrW(hwnd, index); }
-intptr_t SetWindowLongW(intptr_t hwnd, int index, intptr_t value) { return (int32_t)SetWindowLongPtrW(hwnd, index, (int32_t)value); }
 
 intptr_t RegisterDeviceNotification(intptr_t recipient, const DEV_BROADCAST_DEVICEINTERFACE_W *filter, int flags) {
     if (find_window(recipient) < 0 || !filter || filter->dbcc_devicetype != DBT_DEVTYP_DEVICEINTERFACE) return 0;
@@ -172,7 +170,6 @@ intptr_t RegisterDeviceNotification(intptr_t recipient, const DEV_BROADCAST_DEVI
     }
     return 0;
 }
-intptr_t RegisterDeviceNotificationW(intptr_t r, const DEV_BROADCAST_DEVICEINTERFACE_W *f, int flags) { return RegisterDeviceNotification(r, f, flags); }
 
 int UnregisterDeviceNotification(intptr_t handle) {
     for (int i = 0; i < MAX_SLOTS; i++) if (notices[i].used && notices[i].handle == handle) { notices[i].used = 0; return 1; }
@@ -189,7 +186,6 @@ intptr_t SetWindowsHookEx(int id, HOOKPROC proc, void *module, uint32_t threadId
     }
     return 0;
 }
-intptr_t SetWindowsHookExW(int id, HOOKPROC proc, void *module, uint32_t threadId) { return SetWindowsHookEx(id, proc, module, threadId); }
 
 int UnhookWindowsHookEx(intptr_t handle) {
     int i = hook_index(handle);
