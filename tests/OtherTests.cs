@@ -1,14 +1,11 @@
-using System.IO;
 using Xunit;
 
 public class OtherTests
 {
-    static string Data(string name) { return Path.Combine(System.AppContext.BaseDirectory, "data", name); }
-
     [Fact]
     public void XInputSetStateReachesThePadInItsSlotWhileItIsConnected()
     {
-        StandIn.DeviceFile.Load(Data("other-xinput.txt"));
+        StandIn.DeviceFile.Load("data/other-xinput.txt");
         ProcessPhase saved = XInputOverrides.DllVersion;
         try {
             XInputOverrides.DllVersion = ProcessPhase.Dll1_4;
