@@ -42,6 +42,9 @@ public class NotifyTests {
                     if (c != null) joysticks[((Rewired.Interfaces.IInputManagerJoystick)c.sourceJoystick).rewiredId] = c.sourceJoystick.name;
                     if (d != null) joysticks.Remove(d.joystickId);
                 }
+                // a frame's worth of time, then the frame's end (as the example): the manager's worker lists its
+                // devices in between, so the two device scans (which share the HID scan's lists) do not overlap
+                System.Threading.Thread.Sleep(20);
                 if (refresh) {
                     start.rawInput.RefreshJoysticks();
                     start.rawInput.ApplyPendingJoysticks();
@@ -49,7 +52,6 @@ public class NotifyTests {
                 }
                 AddIfNew(lists, string.Join(",", joysticks.Values));
                 AddIfNew(hidLists, string.Join(",", System.Linq.Enumerable.Select(start.rawInput.GetJoysticks<IJoystickDevice>(), j => j.ProductName)));
-                System.Threading.Thread.Sleep(20);
             }
             Assert.Equal(new[] { "2 arrived", "2 arrived", "4 removed" }, notices);
             Assert.Equal(new[] { "Pad A", "Pad A,Pad B", "Pad B" }, lists);
