@@ -25,8 +25,6 @@ internal static class NativeInterop {
 
     internal struct NativeStateFactory {
         // BLUETOOTH_DEVICE_INFO: size, address, class, connected, remembered, authenticated, two SYSTEMTIMEs, 248 WCHAR name
-        public const int AddressOffset = 8;
-        public const int ConnectedOffset = 20;
         public const int NameOffset = 64;
         public const int NameLength = 248;
 
