@@ -292,6 +292,23 @@ int StandIn_HidOutput(int n, char *id, int idcap, int *frame, unsigned char *dat
 }
 void StandIn_HidOutputClear(void) { noutputs = 0; }
 
+/* read by the host stand-in's special-device driver, so the device line's layout is parsed here only:
+   report id, button count, hat bits/min/max (0 bits: no hat), and page, usage, bits, min, max of each
+   axis; returns the number of axes, -1 when the hid device is not present */
+int StandIn_HidLayout(const char *id, int *info, int *axes, int max_axes) {
+    const df_line *d = hid_device(id);
+    if (!d) return -1;
+    hid_layout L; layout_of(d, &L);
+    info[0] = L.rid; info[1] = L.nbuttons;
+    info[2] = L.has_hat ? L.hat.bits : 0; info[3] = L.hat.min; info[4] = L.hat.max;
+    int n = L.naxes < max_axes ? L.naxes : max_axes;
+    for (int i = 0; i < n; i++) {
+        int *a = &axes[5 * i];
+        a[0] = L.axes[i].page; a[1] = L.axes[i].usage; a[2] = L.axes[i].bits; a[3] = L.axes[i].min; a[4] = L.axes[i].max;
+    }
+    return n;
+}
+
 /* ---- preparsed data ---- */
 typedef struct { uint32_t magic; char id[64]; } preparsed;
 #define PP_MAGIC 0x50504944u

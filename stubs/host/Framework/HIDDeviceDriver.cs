@@ -85,47 +85,46 @@ namespace Rewired.HID.Drivers {
             return null;
         }
 
+        // the layout of the device line, as the hid.dll stand-in parses it (stubs/native/hid.c)
+        [System.Runtime.InteropServices.DllImport("standin")]
+        static extern int StandIn_HidLayout(string id, int[] info, int[] axes, int maxAxes);
+
         HIDDeviceDriver(StandIn.DeviceLine line, InitArgs args) {
             this.args = args;
             Name = line.Get("driver");
-            reportId = (byte)line.GetInt("rid", 0);
-            string b = line.Get("buttons");
-            int buttonCount = 0;
-            if (b != null) { string[] p = b.Split(':'); buttonCount = (int)(StandIn.DeviceFile.ParseInt(p[p.Length - 1]) - StandIn.DeviceFile.ParseInt(p[p.Length - 2]) + 1); }
-            buttons = new HIDButton[buttonCount];
-            for (int i = 0; i < buttonCount; i++) buttons[i] = new HIDButton();
+            int[] info = new int[5];
+            int[] axisInfo = new int[5 * 16];
+            int axisCount = Math.Max(0, StandIn_HidLayout(line.Id, info, axisInfo, 16));
+            reportId = (byte)info[0];
+            buttons = new HIDButton[info[1]];
+            for (int i = 0; i < buttons.Length; i++) buttons[i] = new HIDButton();
             List<int> hb = new List<int>();
             List<HIDHat> hl = new List<HIDHat>();
-            string h = line.Get("hat");
-            if (h != null) {
-                string[] p = h.Split(':');
+            if (info[2] > 0) {
                 HIDHat hat = new HIDHat { reportId = reportId };
                 hat.hidInfo.usagePage = 1; hat.hidInfo.usage = 0x39;
-                hat.hidInfo.bitSize = (int)StandIn.DeviceFile.ParseInt(p[0]);
-                hat.hidInfo.logicalMin = (int)StandIn.DeviceFile.ParseInt(p[1]);
-                hat.hidInfo.logicalMax = (int)StandIn.DeviceFile.ParseInt(p[2]);
+                hat.hidInfo.bitSize = info[2];
+                hat.hidInfo.logicalMin = info[3];
+                hat.hidInfo.logicalMax = info[4];
                 hat.rawValue = hat.hidInfo.logicalMax + 1;
                 hb.Add(hat.hidInfo.bitSize);
                 hl.Add(hat);
             }
             hats = hl.ToArray();
             hatBits = hb.ToArray();
-            List<HIDAxis> al = new List<HIDAxis>();
-            List<int> ab = new List<int>();
-            for (int i = 0; line.Get("axis" + i) != null; i++) {
-                string[] p = line.Get("axis" + i).Split(':');
+            axes = new HIDAxis[axisCount];
+            axisBits = new int[axisCount];
+            for (int i = 0; i < axisCount; i++) {
                 HIDAxis a = new HIDAxis { reportId = reportId };
-                a.hidInfo.usagePage = (ushort)StandIn.DeviceFile.ParseInt(p[0]);
-                a.hidInfo.usage = (ushort)StandIn.DeviceFile.ParseInt(p[1]);
-                a.hidInfo.bitSize = (int)StandIn.DeviceFile.ParseInt(p[2]);
-                a.hidInfo.logicalMin = (int)StandIn.DeviceFile.ParseInt(p[3]);
-                a.hidInfo.logicalMax = (int)StandIn.DeviceFile.ParseInt(p[4]);
+                a.hidInfo.usagePage = (ushort)axisInfo[5 * i];
+                a.hidInfo.usage = (ushort)axisInfo[5 * i + 1];
+                a.hidInfo.bitSize = axisInfo[5 * i + 2];
+                a.hidInfo.logicalMin = axisInfo[5 * i + 3];
+                a.hidInfo.logicalMax = axisInfo[5 * i + 4];
                 a.rawValue = (a.hidInfo.logicalMin + a.hidInfo.logicalMax + 1) / 2;
-                ab.Add(a.hidInfo.bitSize);
-                al.Add(a);
+                axisBits[i] = a.hidInfo.bitSize;
+                axes[i] = a;
             }
-            axes = al.ToArray();
-            axisBits = ab.ToArray();
             motors = new float[(int)line.GetInt("motors", 0)];
         }
 
