@@ -105,6 +105,13 @@ const df_line *df_latest(const char *verb, const char *id) {
     return found;
 }
 
+void df_wide(uint16_t *out, int cap, const char *s) {
+    int i = 0;
+    if (!out || cap <= 0) return;
+    for (; s && s[i] && i < cap - 1; i++) out[i] = (unsigned char)s[i];
+    out[i] = 0;
+}
+
 int df_device_changes(void) {
     int n = 0;
     for (int i = 0; i < df_count(); i++)

@@ -2,6 +2,7 @@
    clock that the host stand-in advances. Every part's native stand-in reads its input from here. */
 #ifndef DEVICEFILE_H
 #define DEVICEFILE_H
+#include <stdint.h>
 #define DF_MAX_ARGS 48
 typedef struct {
     int frame;
@@ -24,4 +25,6 @@ const df_line *df_device(const char *id);
 const df_line *df_latest(const char *verb, const char *id);
 /* counter that grows each time a device arrives or leaves, up to the current frame */
 int df_device_changes(void);
+/* s (NULL: empty) as UTF-16, one byte a character, in a buffer of cap characters: cut to cap - 1, terminated */
+void df_wide(uint16_t *out, int cap, const char *s);
 #endif

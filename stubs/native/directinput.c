@@ -45,8 +45,7 @@ static int fill(const df_line *l, unsigned char *info) {
     *(int32_t *)(info + OFF_REMEMBERED) = 1;
     *(int32_t *)(info + OFF_AUTHENTICATED) = 1;
     const char *name = df_value(l, "name");
-    uint16_t *w = (uint16_t *)(info + OFF_NAME);
-    for (int i = 0; name && name[i] && i < NAME_CHARS - 1; i++) w[i] = (unsigned char)name[i];
+    df_wide((uint16_t *)(info + OFF_NAME), NAME_CHARS, name);
     return 1;
 }
 

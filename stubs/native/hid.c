@@ -249,9 +249,7 @@ static BOOLEAN put_string(intptr_t h, const char *key, uint16_t *buf, ULONG len)
     const df_line *d = hid_device_for_handle(h);
     const char *s = d ? df_value(d, key) : NULL;
     if (!s || !buf) return 0;
-    ULONG n = 0, max = len / 2;
-    for (; s[n] && n + 1 < max; n++) buf[n] = (unsigned char)s[n];
-    if (max) buf[n] = 0;
+    df_wide(buf, (int)(len / 2), s);
     return 1;
 }
 BOOLEAN HidD_GetProductString(intptr_t h, uint16_t *b, ULONG len) { return put_string(h, "name", b, len); }
@@ -535,7 +533,7 @@ int SetupDiEnumDeviceInterfaces(intptr_t set, SP_DEVINFO_DATA *info, const GUID 
 static int utf16_put(unsigned char *buf, int cap, const char *s) {
     int n = (int)strlen(s);
     if (!buf || cap < (n + 1) * 2) return 0;
-    for (int i = 0; i <= n; i++) { buf[2 * i] = (unsigned char)s[i]; buf[2 * i + 1] = 0; }
+    df_wide((uint16_t *)buf, n + 1, s);
     return 1;
 }
 

@@ -155,7 +155,7 @@ uint32_t GetRawInputDeviceInfoW(intptr_t device, uint32_t command, void *data, u
         uint32_t need = (uint32_t)strlen(name) + 1;
         if (!data) { *size = need; return 0; }
         if (*size < need) { *size = need; return (uint32_t)-1; }
-        for (uint32_t i = 0; i < need; i++) ((WCHAR *)data)[i] = (WCHAR)(unsigned char)name[i];
+        df_wide((WCHAR *)data, (int)need, name);
         return need;
     }
     if (command == RIDI_DEVICEINFO) {
@@ -377,7 +377,7 @@ int GetKeyboardLayoutNameW(WCHAR *name) {
     const char *s = layout_name();
     size_t n = strlen(s);
     if (!name || n > 8) return 0;
-    for (size_t i = 0; i <= n; i++) name[i] = (WCHAR)(unsigned char)s[i];
+    df_wide(name, (int)n + 1, s);
     return 1;
 }
 

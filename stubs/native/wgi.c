@@ -62,9 +62,7 @@ static int is_persistent(obj *o) {
 
 static const WCHAR *wide(obj *o, const char *s) {
     if (!s) return NULL;
-    int i = 0;
-    for (; s[i] && i < 255; i++) o->wbuf[i] = (unsigned char)s[i];
-    o->wbuf[i] = 0;
+    df_wide(o->wbuf, 256, s);
     return o->wbuf;
 }
 
