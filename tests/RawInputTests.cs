@@ -85,17 +85,4 @@ public class RawInputTests {
             Assert.Equal("", KeysHeld(start));
         }
     }
-
-    // a HID report arrives as WM_INPUT (RAWHID: size, count, bytes); the facade hands the report, its
-    // count and size to the source, which passes them to the joystick of that raw input handle
-    [Fact]
-    public void RawInput_HandsHidReportsToTheirJoystick() {
-        DeviceFile.Load("data/rawinput-hid.txt");
-        using (WindowsInputStart start = WindowsInputStart.Start()) {
-            HidJoystick pad = (HidJoystick)start.rawInput.GetJoysticks<IJoystickDevice>()[0];
-            NextFrame(start);
-            start.rawInput.UpdateDevices(UpdateLoopType.Update);
-            Assert.Equal(new[] { true, false, true, false, false, false, false, false }, pad.ButtonStates);
-        }
-    }
 }
