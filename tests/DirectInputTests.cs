@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Rewired;
 using StandIn;
 using Xunit;
@@ -35,12 +36,12 @@ public class DirectInputTests {
             }
         }
 
-        // one frame: the clock, the manager's update, a frame's worth of time for its worker thread
+        // one frame: the clock, the manager's update, then the wait for what it queued on its worker thread
         public void Frame() {
             DeviceFile.NextFrame();
             manager.Update(UpdateLoopType.Update);
             Take();
-            System.Threading.Thread.Sleep(20);
+            WaitForWorker(manager);
         }
 
         public ControllerDataUpdater Pull(string name) {
@@ -51,6 +52,18 @@ public class DirectInputTests {
                 return data;
             }
             return null;
+        }
+    }
+
+    // waits until the work the manager queued on its worker thread (device listing, change count) has run, so
+    // that its result is taken at the next update whatever the worker thread's speed (at most 5 s)
+    static void WaitForWorker(PlatformInputManager manager) {
+        System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
+        foreach (FieldInfo f in manager.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)) {
+            if (!f.FieldType.IsGenericType || f.FieldType.GetGenericTypeDefinition() != typeof(Gate<>)) continue;
+            object gate = f.GetValue(manager);
+            FieldInfo state = f.FieldType.GetField("state", BindingFlags.NonPublic | BindingFlags.Instance);
+            while (gate != null && (int)state.GetValue(gate) == 1 && waited.ElapsedMilliseconds < 5000) System.Threading.Thread.Sleep(1); // 1: Queued
         }
     }
 
@@ -145,7 +158,7 @@ public class DirectInputTests {
                 DeviceFile.SetFrame(frame);
                 manager.Update(UpdateLoopType.Update);
                 if (manager.TakeHandedOver().Exists(o => o is ControllerDisconnectedEventArgs && ((ControllerDisconnectedEventArgs)o).joystickId == 0)) found = frame;
-                System.Threading.Thread.Sleep(2);
+                WaitForWorker(manager);
             }
             Assert.InRange(found, 60, 90);
         }
