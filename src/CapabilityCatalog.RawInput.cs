@@ -11,15 +11,12 @@ internal partial class CapabilityCatalog
     /// </summary>
     public static bool IsSandboxed()
     {
-        int count = 0;
-        RawInputNative.GetRawInputDeviceList(null, ref count, MarshalHelper.SizeOf<RawDeviceEntry>());
-        if (count <= 0)
+        RawDeviceEntry[] entries = RawInputNative.GetRawInputDeviceList();
+        if (entries == null || entries.Length == 0)
         {
             return false;
         }
-        RawDeviceEntry[] entries = new RawDeviceEntry[count];
-        int read = RawInputNative.GetRawInputDeviceList(entries, ref count, MarshalHelper.SizeOf<RawDeviceEntry>());
-        for (int i = 0; i < read; i++)
+        for (int i = 0; i < entries.Length; i++)
         {
             int nameLength = 0;
             RawInputNative.GetRawInputDeviceInfo(entries[i].DeviceHandle, StatusCode.Warning2, IntPtr.Zero, ref nameLength);
@@ -28,6 +25,6 @@ internal partial class CapabilityCatalog
                 return false;
             }
         }
-        return read > 0;
+        return true;
     }
 }

@@ -14,22 +14,12 @@ internal partial class RawInputManager
         count = 0;
         try
         {
-            int total = 0;
-            if (RawInputNative.GetRawInputDeviceList(null, ref total, MarshalHelper.SizeOf<RawDeviceEntry>()) < 0)
+            RawDeviceEntry[] entries = RawInputNative.GetRawInputDeviceList();
+            if (entries == null)
             {
                 return false;
             }
-            if (total == 0)
-            {
-                return true;
-            }
-            RawDeviceEntry[] entries = new RawDeviceEntry[total];
-            int read = RawInputNative.GetRawInputDeviceList(entries, ref total, MarshalHelper.SizeOf<RawDeviceEntry>());
-            if (read < 0)
-            {
-                return false;
-            }
-            for (int i = 0; i < read; i++)
+            for (int i = 0; i < entries.Length; i++)
             {
                 if (entries[i].Type == deviceType)
                 {

@@ -22,6 +22,30 @@ internal static partial class RawInputNative
         return result;
     }
 
+    /// <summary>
+    /// The present raw input devices: the count query, then the list. Null when the list can't be read.
+    /// </summary>
+    public static RawDeviceEntry[] GetRawInputDeviceList()
+    {
+        int total = 0;
+        if (GetRawInputDeviceList(null, ref total, MarshalHelper.SizeOf<RawDeviceEntry>()) < 0)
+        {
+            return null;
+        }
+        RawDeviceEntry[] entries = new RawDeviceEntry[total];
+        if (total == 0)
+        {
+            return entries;
+        }
+        int read = GetRawInputDeviceList(entries, ref total, MarshalHelper.SizeOf<RawDeviceEntry>());
+        if (read < 0)
+        {
+            return null;
+        }
+        Array.Resize(ref entries, read);
+        return entries;
+    }
+
     public static unsafe int GetRawInputDeviceInfo(IntPtr device, StatusCode command, IntPtr data, ref int size)
     {
         int n = size;
