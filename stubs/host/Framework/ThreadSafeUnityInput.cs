@@ -1,20 +1,24 @@
 // Stand-in for the framework core's thread-safe engine input (ThreadSafeUnityInput): the mouse
-// position the engine reports (the sum of the device file's mouse moves up to the current frame, y up);
-// it needs no watching, so Monitor does nothing.
+// position the engine reports, y up: the cursor of the user32 stand-in (stubs/native/rawinput.c, the sum of
+// the device file's mouse moves up to the current frame) with y turned; it needs no watching, so Monitor
+// does nothing.
+using System.Runtime.InteropServices;
+
 namespace Rewired {
     public static class ThreadSafeUnityInput {
         public sealed class Mouse {
+            [StructLayout(LayoutKind.Sequential)]
+            struct CursorPoint { public int x, y; }
+
+            [DllImport("standin")] static extern int GetCursorPos(out CursorPoint point);
+
             public void Monitor(bool enable) { }
 
             public UnityEngine.Vector2 mousePosition {
                 get {
-                    float x = 0f, y = 0f;
-                    foreach (StandIn.DeviceLine l in StandIn.DeviceFile.Lines) {
-                        if (l.Frame > StandIn.DeviceFile.Frame || l.Verb != "move" || l.Args.Count < 2) continue;
-                        x += StandIn.DeviceFile.ParseInt(l.Args[0]);
-                        y -= StandIn.DeviceFile.ParseInt(l.Args[1]);
-                    }
-                    return new UnityEngine.Vector2(x, y);
+                    CursorPoint p;
+                    GetCursorPos(out p);
+                    return new UnityEngine.Vector2(p.x, -p.y);
                 }
             }
         }
