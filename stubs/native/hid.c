@@ -249,9 +249,7 @@ static BOOLEAN put_string(intptr_t h, const char *key, uint16_t *buf, ULONG len)
     const df_line *d = hid_device_for_handle(h);
     const char *s = d ? df_value(d, key) : NULL;
     if (!s || !buf) return 0;
-    ULONG n = 0, max = len / 2;
-    for (; s[n] && n + 1 < max; n++) buf[n] = (unsigned char)s[n];
-    if (max) buf[n] = 0;
+    df_wide(buf, (int)(len / 2), s);
     return 1;
 }
 BOOLEAN HidD_GetProductString(intptr_t h, uint16_t *b, ULONG len) { return put_string(h, "name", b, len); }
@@ -291,6 +289,23 @@ int StandIn_HidOutput(int n, char *id, int idcap, int *frame, unsigned char *dat
     return len;
 }
 void StandIn_HidOutputClear(void) { noutputs = 0; }
+
+/* read by the host stand-in's special-device driver, so the device line's layout is parsed here only:
+   report id, button count, hat bits/min/max (0 bits: no hat), and page, usage, bits, min, max of each
+   axis; returns the number of axes, -1 when the hid device is not present */
+int StandIn_HidLayout(const char *id, int *info, int *axes, int max_axes) {
+    const df_line *d = hid_device(id);
+    if (!d) return -1;
+    hid_layout L; layout_of(d, &L);
+    info[0] = L.rid; info[1] = L.nbuttons;
+    info[2] = L.has_hat ? L.hat.bits : 0; info[3] = L.hat.min; info[4] = L.hat.max;
+    int n = L.naxes < max_axes ? L.naxes : max_axes;
+    for (int i = 0; i < n; i++) {
+        int *a = &axes[5 * i];
+        a[0] = L.axes[i].page; a[1] = L.axes[i].usage; a[2] = L.axes[i].bits; a[3] = L.axes[i].min; a[4] = L.axes[i].max;
+    }
+    return n;
+}
 
 /* ---- preparsed data ---- */
 typedef struct { uint32_t magic; char id[64]; } preparsed;
@@ -518,7 +533,7 @@ int SetupDiEnumDeviceInterfaces(intptr_t set, SP_DEVINFO_DATA *info, const GUID 
 static int utf16_put(unsigned char *buf, int cap, const char *s) {
     int n = (int)strlen(s);
     if (!buf || cap < (n + 1) * 2) return 0;
-    for (int i = 0; i <= n; i++) { buf[2 * i] = (unsigned char)s[i]; buf[2 * i + 1] = 0; }
+    df_wide((uint16_t *)buf, n + 1, s);
     return 1;
 }
 
