@@ -13,8 +13,6 @@ internal sealed class WindowsInputStart : IDisposable {
     internal MouseSource mouse;
     internal RawInputManager rawInput;
 
-    // part: hid
-
     // part: notify
     internal DeviceNotificationListener deviceNotificationListener;
 
@@ -24,7 +22,6 @@ internal sealed class WindowsInputStart : IDisposable {
     internal StateMonitor wgiAcceleratorKeys;
     internal GamingInputDeviceFilter wgiDeviceFilter;
     private int wgiNextControllerId;
-
 
     public static WindowsInputStart Start() {
         WindowsInputStart start = new WindowsInputStart();
@@ -40,8 +37,6 @@ internal sealed class WindowsInputStart : IDisposable {
         start.keyboard = new KeyboardSource(Rewired.ReInput.configVars.updateLoop);
         start.mouse = new MouseSource(Rewired.ReInput.configVars.updateLoop);
         start.rawInput = new RawInputManager(Rewired.ReInput.configVars, true, true, start.mouse, start.keyboard);
-
-        // part: hid
 
         // part: notify
         start.deviceNotificationListener = new DeviceNotificationListener();
@@ -63,8 +58,6 @@ internal sealed class WindowsInputStart : IDisposable {
 
         // part: rawinput
         rawInput.Dispose();
-
-        // part: hid
 
         // part: notify
         deviceNotificationListener.OnDestroy();
