@@ -50,6 +50,9 @@ internal static class Program {
                 wgi.Frame();
                 if (frame == 4) wgi.SetVibration(0, 0, 0.75f);
 
+                // part: xinput (each frame)
+                if (frame == 2) XInputOutput.SetVibration();
+
             }
         }
         return 0;

@@ -11,6 +11,9 @@ public class OtherTests
             XInputOverrides.DllVersion = ProcessPhase.Dll1_4;
             VersionPair vibration = new VersionPair { Major = 30000, Minor = 12000 };
             Assert.Equal(0, XInputNative.SetState(0, vibration));
+            int left, right; // the speeds the call passed reached the pad
+            Assert.True(StandIn.XInputVibration.Received(0, out left, out right));
+            Assert.Equal((30000, 12000), (left, right));
             Assert.Equal(1167, XInputNative.SetState(1, vibration)); // ERROR_DEVICE_NOT_CONNECTED
             StandIn.DeviceFile.SetFrame(3);
             Assert.Equal(1167, XInputNative.SetState(0, vibration));

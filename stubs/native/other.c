@@ -1,6 +1,7 @@
 /* Stand-in for the XInput libraries (xinput1_4 ... xinput9_1_0) as far as XInputNative calls them
    through its public members: the pads are the device file's devices of type "xinput" (key slot=
-   the user index 0-3). */
+   the user index 0-3). XInputSetState keeps the motor speeds that each slot's pad last received; the
+   host reads them back (StandIn_XInputVibration). */
 #include <string.h>
 #include <stdlib.h>
 #include "devicefile.h"
@@ -21,7 +22,21 @@ static const df_line *xinput_pad(int userIndex) {
     return NULL;
 }
 
-int XInputSetState(int userIndex, void *vibration) {
+typedef struct { unsigned short wLeftMotorSpeed, wRightMotorSpeed; } XINPUT_VIBRATION;
+static XINPUT_VIBRATION received[4];
+static int has_received[4];
+
+int XInputSetState(int userIndex, XINPUT_VIBRATION *vibration) {
     if (userIndex < 0 || userIndex > 3 || !xinput_pad(userIndex)) return ERROR_DEVICE_NOT_CONNECTED;
+    received[userIndex] = *vibration;
+    has_received[userIndex] = 1;
     return ERROR_SUCCESS;
+}
+
+/* read back by the host stand-in: whether the pad in this slot received any vibration, and the last speeds */
+int StandIn_XInputVibration(int userIndex, int *left, int *right) {
+    if (userIndex < 0 || userIndex > 3) return 0;
+    *left = received[userIndex].wLeftMotorSpeed;
+    *right = received[userIndex].wRightMotorSpeed;
+    return has_received[userIndex];
 }
