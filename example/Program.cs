@@ -28,6 +28,10 @@ internal static class Program {
             // part: wgi (before the frames)
             WgiOutput wgi = new WgiOutput(start, Console.Out);
 
+            // part: focus (before the frames): the focus change the frame clock raises from the device file
+            Rewired.ReInput.ApplicationFocusChangedEvent += focused => Console.WriteLine("focus at frame " + StandIn.DeviceFile.Frame + ": "
+                + (focused ? "gained" : "lost") + (Rewired.ReInput.inputAllowed ? " (input allowed)" : " (input not allowed)"));
+
             for (int frame = 1; frame <= frames; frame++) {
                 StandIn.DeviceFile.SetFrame(frame);
                 Console.WriteLine("== frame " + frame);

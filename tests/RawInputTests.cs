@@ -40,6 +40,17 @@ public class RawInputTests {
         Assert.Equal(new[] { "A", "A LeftShift", "A", "Space" }, KeysPerFrame("data/rawinput-keyboard.txt", 4));
     }
 
+    // a held key is kept on focus loss while the game runs in the background (background=1) and cleared
+    // when input is no longer allowed
+    [Fact]
+    public void StartClass_FocusLossClearsHeldKeysUnlessInBackground() {
+        try {
+            Assert.Equal(new[] { "A", "A", "A", "" }, KeysPerFrame("data/rawinput-focus.txt", 4));
+        } finally {
+            ReInput.inputAllowed = true;
+        }
+    }
+
     // relative moves are summed at half scale with y turned up, wheel deltas become notches, a button
     // counts down in the frame it is pressed
     [Fact]

@@ -54,14 +54,26 @@ namespace StandIn {
         }
 
         public static void SetFrame(int value) {
+            int last = value <= frame ? value - 1 : frame; // a clock set back (a new file) starts again
             frame = value;
             StandIn_SetFrame(value);
             StandIn_DispatchMessages(); // the window messages of this frame (device notices), before its update
+            // the focus lines of the frames since the last one, before this frame's raw input, which follows the new state
+            foreach (DeviceLine l in lines.FindAll(d => d.Verb == "focus" && d.Frame > last && d.Frame <= value)) Focus(l);
             StandIn_DispatchRawInput(); // the raw keyboard and mouse input of this frame (WM_INPUT), before its update
             if (FrameStarted != null) FrameStarted(value);
         }
 
         public static void NextFrame() { SetFrame(frame + 1); }
+
+        // lost: input is no longer allowed, unless background=1 (the game runs in the background); gained: allowed
+        // again. Then the framework's focus event is raised with the new state.
+        static void Focus(DeviceLine l) {
+            string state = l.Args.Count > 0 ? l.Args[0] : null;
+            if (state != "lost" && state != "gained") { Console.Error.WriteLine("[device file] line \"" + l + "\": needs lost or gained"); return; }
+            Rewired.ReInput.inputAllowed = state == "gained" || l.Get("background") == "1";
+            Rewired.ReInput.RaiseApplicationFocusChanged(state == "gained");
+        }
 
         internal static DeviceLine Parse(string raw) {
             List<string> tokens = Tokenize(raw);
