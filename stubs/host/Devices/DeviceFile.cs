@@ -54,12 +54,10 @@ namespace StandIn {
         }
 
         public static void SetFrame(int value) {
-            int last = value <= frame ? value - 1 : frame; // a clock set back (a new file) starts again
             frame = value;
             StandIn_SetFrame(value);
             StandIn_DispatchMessages(); // the window messages of this frame (device notices), before its update
-            // the focus lines of the frames since the last one, before this frame's raw input, which follows the new state
-            foreach (DeviceLine l in lines.FindAll(d => d.Verb == "focus" && d.Frame > last && d.Frame <= value)) Focus(l);
+            foreach (DeviceLine l in AtFrame("focus")) Focus(l); // before this frame's raw input, which follows the new state
             StandIn_DispatchRawInput(); // the raw keyboard and mouse input of this frame (WM_INPUT), before its update
             if (FrameStarted != null) FrameStarted(value);
         }
