@@ -111,10 +111,3 @@ void df_wide(uint16_t *out, int cap, const char *s) {
     for (; s && s[i] && i < cap - 1; i++) out[i] = (unsigned char)s[i];
     out[i] = 0;
 }
-
-int df_device_changes(void) {
-    int n = 0;
-    for (int i = 0; i < df_count(); i++)
-        if (lines[i].frame <= current_frame && (!strcmp(lines[i].verb, "device") || !strcmp(lines[i].verb, "remove"))) n++;
-    return n;
-}

@@ -23,8 +23,6 @@ const char *df_arg(const df_line *l, int n);                        /* n-th posi
 const df_line *df_device(const char *id);
 /* the newest line of verb for id at or before the current frame */
 const df_line *df_latest(const char *verb, const char *id);
-/* counter that grows each time a device arrives or leaves, up to the current frame */
-int df_device_changes(void);
 /* s (NULL: empty) as UTF-16, one byte a character, in a buffer of cap characters: cut to cap - 1, terminated */
 void df_wide(uint16_t *out, int cap, const char *s);
 #endif

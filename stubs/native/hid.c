@@ -125,8 +125,6 @@ const df_line *hid_device_for_handle(intptr_t h) {
     return NULL;
 }
 
-int hid_input_report_length(const df_line *dev) { hid_layout L; layout_of(dev, &L); return L.in_len; }
-
 static void put_bits(unsigned char *buf, int cap, int offset, int bits, unsigned long value) {
     for (int i = 0; i < bits; i++) {
         int b = offset + i;

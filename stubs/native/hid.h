@@ -10,8 +10,6 @@ const char *hid_device_path(const df_line *dev, char *buf, int cap);
 intptr_t hid_device_handle(const char *id);
 /* the device line behind a handle from hid_device_handle or CreateFileW, NULL if none or removed */
 const df_line *hid_device_for_handle(intptr_t handle);
-/* input report length of the device (report id byte + packed data) */
-int hid_input_report_length(const df_line *dev);
 /* the bytes of the report line of id at exactly the current frame (exact != 0) or the newest one at or
    before it (exact == 0); returns the report length (may differ from the device's report length when
    the line gives bytes=), 0 when there is none */

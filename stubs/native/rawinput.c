@@ -205,13 +205,6 @@ int RegisterRawInputDevices(const RAWINPUTDEVICE *devices, uint32_t count, uint3
     return 1;
 }
 
-uint32_t GetRegisteredRawInputDevices(RAWINPUTDEVICE *devices, uint32_t *count, uint32_t size) {
-    if (!count || size != sizeof(RAWINPUTDEVICE)) return (uint32_t)-1;
-    if (!devices || *count < (uint32_t)nregs) { *count = (uint32_t)nregs; return devices ? (uint32_t)-1 : 0; }
-    memcpy(devices, regs, sizeof(RAWINPUTDEVICE) * nregs);
-    return (uint32_t)nregs;
-}
-
 uint32_t GetRawInputData(intptr_t handle, uint32_t command, void *data, uint32_t *size, uint32_t headerSize) {
     int slot = (int)(handle - RECORD_BASE);
     if (slot < 0 || slot >= MAX_RECORDS || !size || headerSize != sizeof(RAWINPUTHEADER)) return (uint32_t)-1;

@@ -7,7 +7,7 @@
      `wgiraw <id> buttons=0,3 switches=1,0 axes=0.5,-1` a raw controller's reading from that frame on.
    - `corekey <key> down|up|char vk= scan= [extended=1] [menu=1] [repeat=] [wasdown=1] [handled=1]` a key
      event of the core window: the dispatcher's AcceleratorKeyActivated, then (down/up) KeyDown/KeyUp.
-   The host frame clock calls StandIn_Wgi_FrameStarted at each frame (stubs/host/Devices/GamingInputEvents.cs):
+   The host frame clock calls StandIn_Wgi_FrameStarted at each frame (stubs/host/Devices/DeviceFile.cs):
    the added/removed listeners the code set are called for each WGI device that arrives or leaves at the
    frames passed, and the key listeners for each corekey line. Objects are counted references like COM
    objects; a device's gamepad and raw controller objects live as long as the library, so the same
@@ -160,7 +160,6 @@ static obj *user_of(obj *device) {
 }
 
 STDCALL obj *Gamepad_GetUser(obj *pad) { return pad && pad->kind == K_GAMEPAD ? user_of(pad) : NULL; }
-STDCALL int Gamepad_IsGamepad(obj *o) { return o && o->kind == K_GAMEPAD; }
 
 /* the gamepad of a game controller: a gamepad itself, or the gamepad of a raw controller's device */
 STDCALL obj *Gamepad_FromGameController(obj *o) {
@@ -180,17 +179,8 @@ STDCALL obj *RawGameController_GetRawGameControllers(void) { return list_devices
 STDCALL uint32_t RawGameController_GetRawGameControllerCount(obj *list) { return Gamepad_GetGamepadCount(list); }
 STDCALL obj *RawGameController_GetRawGameController(obj *list, uint32_t index) { return list_item(list, index); }
 
-/* the device line of an object's device, present or gone (a controller object keeps its properties) */
-static const df_line *known(obj *o) {
-    const df_line *found = NULL;
-    for (int i = 0; o && i < df_count(); i++) {
-        const df_line *l = df_get(i);
-        if (l->frame <= df_frame() && !strcmp(l->verb, "device") && !strcmp(l->id, o->id)) found = l;
-    }
-    return found;
-}
-
-static const df_line *raw_device(obj *o) { return o && o->kind == K_RAW ? known(o) : NULL; }
+/* the device line of a raw controller's device, present or gone (a controller object keeps its properties) */
+static const df_line *raw_device(obj *o) { return o && o->kind == K_RAW ? df_latest("device", o->id) : NULL; }
 
 /* the n-th number of a comma list, or fallback */
 static double list_value(const char *v, int n, double fallback) {
@@ -226,7 +216,6 @@ STDCALL uint16_t RawGameController_GetHardwareVendorId(obj *o) { return (uint16_
 STDCALL uint16_t RawGameController_GetHardwareProductId(obj *o) { return (uint16_t)df_int(raw_device(o), "pid", 0); }
 STDCALL const WCHAR *RawGameController_GetDisplayName(obj *o) { const df_line *d = raw_device(o); return d ? wide(o, df_value(d, "name")) : NULL; }
 STDCALL const WCHAR *RawGameController_GetNonRoamableId(obj *o) { const df_line *d = raw_device(o); return d ? wide(o, df_value(d, "nrid")) : NULL; }
-STDCALL int RawGameController_IsRawGameController(obj *o) { return o && o->kind == K_RAW; }
 STDCALL obj *RawGameController_GetUser(obj *o) { return o && o->kind == K_RAW ? user_of(o) : NULL; }
 
 static obj *counted(const df_line *dev, const char *key) {

@@ -39,6 +39,7 @@ namespace StandIn {
         [DllImport("standin")] static extern void StandIn_SetFrame(int frame);
         [DllImport("standin")] static extern void StandIn_DispatchMessages();
         [DllImport("standin")] static extern void StandIn_DispatchRawInput();
+        [DllImport("standin")] static extern void StandIn_Wgi_FrameStarted(int frame);
 
         public static event Action<int> FrameStarted;
 
@@ -59,6 +60,7 @@ namespace StandIn {
             StandIn_DispatchMessages(); // the window messages of this frame (device notices), before its update
             foreach (DeviceLine l in AtFrame("focus")) Focus(l); // before this frame's raw input, which follows the new state
             StandIn_DispatchRawInput(); // the raw keyboard and mouse input of this frame (WM_INPUT), before its update
+            StandIn_Wgi_FrameStarted(value); // the WGI added/removed and key events of this frame, before its update
             if (FrameStarted != null) FrameStarted(value);
         }
 
@@ -126,21 +128,9 @@ namespace StandIn {
             return present;
         }
 
-        // the newest line of verb for id at or before the current frame
-        public static DeviceLine Latest(string verb, string id) {
-            DeviceLine found = null;
-            foreach (DeviceLine l in lines) if (l.Frame <= frame && l.Verb == verb && l.Id == id) found = l;
-            return found;
-        }
-
-        // the lines of verb (for id, or any id when null) at exactly the current frame
-        public static List<DeviceLine> AtFrame(string verb, string id = null) {
-            return lines.FindAll(l => l.Frame == frame && l.Verb == verb && (id == null || l.Id == id));
-        }
-
-        // counter that grows each time a device arrives or leaves, up to the current frame
-        public static int DeviceChanges {
-            get { return lines.FindAll(l => l.Frame <= frame && (l.Verb == "device" || l.Verb == "remove")).Count; }
+        // the lines of verb at exactly the current frame
+        public static List<DeviceLine> AtFrame(string verb) {
+            return lines.FindAll(l => l.Frame == frame && l.Verb == verb);
         }
     }
 }
