@@ -11,7 +11,7 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
         public string ProductName;
         internal int joystickId = -1;
         // the axis range every axis reports in, once set (DIPROP_RANGE)
-        public IntegerRange? rangeSet;
+        public IntegerRange? Range;
         public LoadPIDVIDMethod VidPidLoadMethod;
 
         // DIPROP_JOYSTICKID: the device's number in the game controller panel; fails for a device without one
@@ -20,11 +20,6 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
                 if (joystickId < 0) throw new InvalidOperationException("DIERR_UNSUPPORTED: no joystick id");
                 return joystickId;
             }
-        }
-
-        public IntegerRange Range {
-            get { return rangeSet.HasValue ? rangeSet.Value : new IntegerRange(0, 65535); }
-            set { rangeSet = value; }
         }
     }
 }

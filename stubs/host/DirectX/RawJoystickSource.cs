@@ -9,13 +9,12 @@ using System.Collections.Generic;
 using StandIn;
 
 namespace Rewired.Libraries.SharpDX.DirectInput {
-    public class RawJoystickSource : IDisposable {
+    public class RawJoystickSource {
         readonly Guid instanceGuid;
         readonly DeviceLine line;
         readonly DeviceDescriptor properties;
         readonly Capabilities capabilities;
         bool acquired;
-        IntPtr cooperativeWindow;
 
         public RawJoystickSource(DirectInput directInput, Guid instanceGuid) {
             this.instanceGuid = instanceGuid;
@@ -60,7 +59,6 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
 
         public void SetCooperativeLevel(IntPtr windowHandle, CooperativeLevel level) {
             Check();
-            cooperativeWindow = windowHandle;
         }
 
         public void Acquire() {
@@ -111,8 +109,8 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
 
         // from the device's range to the range the plug-in set (DIPROP_RANGE); unset: the device's own values
         int Scale(long value, long min, long max) {
-            if (!properties.rangeSet.HasValue || max == min) return (int)value;
-            IntegerRange r = properties.rangeSet.Value;
+            if (!properties.Range.HasValue || max == min) return (int)value;
+            IntegerRange r = properties.Range.Value;
             if (value < min) value = min;
             if (value > max) value = max;
             return (int)(r.Minimum + (value - min) * ((long)r.Maximum - r.Minimum) / (max - min));
@@ -121,7 +119,5 @@ namespace Rewired.Libraries.SharpDX.DirectInput {
         void Check() {
             if (DirectInput.Find(instanceGuid) == null) throw new InvalidOperationException("DIERR_INPUTLOST: device removed");
         }
-
-        public void Dispose() { acquired = false; }
     }
 }

@@ -10,8 +10,6 @@ namespace Rewired.Utils.Classes.Data {
             set { _items[index] = value; }
         }
 
-        public int Count { get { return _count; } }
-
         public void Add(T item) {
             if (_count == _items.Length) System.Array.Resize(ref _items, _items.Length * 2);
             _items[_count++] = item;

@@ -4,6 +4,5 @@ namespace Rewired.Internal {
         public UnityEngine.TextAnchor anchor;
         public UnityEngine.TextAlignment alignment;
         public UnityEngine.Vector2 pixelOffset;
-        public string text;
     }
 }

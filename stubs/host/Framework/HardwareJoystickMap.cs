@@ -63,7 +63,6 @@ namespace Rewired.Data.Mapping {
             public class Button : Button_Base { }
             public Axis[] Axes_orig;
             public Button[] Buttons_orig;
-            public Platform_RawInput_Base() { platform = InputPlatform.RawInput; }
         }
     }
 }

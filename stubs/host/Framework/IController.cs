@@ -2,15 +2,11 @@
 // the members the host (example, tests) calls.
 namespace Rewired.Platforms.Microsoft.WindowsGamingInput {
     public interface IController {
-        bool IsConnected { get; }
         int DeviceIndex { get; }
-        string GetName();
-        PidVid GetVendorProduct();
         int GetButtonCount();
         int GetAxisCount();
         bool IsButtonPressed(int index);
         float GetAxisValue(int index);
-        void SetVibration(int motorIndex, float value, bool stopOthers);
         void Update(UpdateLoopType updateLoop);
     }
 }

@@ -2,6 +2,5 @@
 namespace Rewired.Interfaces {
     public interface IInputManagerJoystick {
         int rewiredId { get; set; }
-        int inputManagerId { get; set; }
     }
 }

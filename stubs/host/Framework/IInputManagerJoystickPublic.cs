@@ -4,11 +4,5 @@ namespace Rewired.Interfaces {
     public interface IInputManagerJoystickPublic {
         string name { get; }
         long? systemId { get; }
-        int unityId { get; }
-        System.Guid instanceGuid { get; }
-        System.Guid persistentGuid { get; }
-        Rewired.Controller.Extension extension { get; }
-        void SetVibration(float amount, int motorIndex);
-        void StopVibration();
     }
 }

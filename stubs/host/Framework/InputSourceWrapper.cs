@@ -1,11 +1,8 @@
 // Stand-in for the framework core's wrapper that hands a platform's native input object to the host as an
-// input source (InputSourceWrapper<T>): it holds the object; the host has nothing to update on it.
+// input source (InputSourceWrapper<T>): it holds the object.
 namespace Rewired {
     public class InputSourceWrapper<T> : Rewired.Interfaces.IInputSource {
         public readonly T source;
         public InputSourceWrapper(T source) { this.source = source; }
-        public void Update() { }
-        public void UpdateDevices(UpdateLoopType updateLoop) { }
-        public void UpdateFinished() { }
     }
 }

@@ -4,6 +4,5 @@ namespace Rewired.HID {
     public class OutputReport {
         public readonly byte[] data;
         public OutputReport(byte[] data) { this.data = data; }
-        public byte reportId { get { return data != null && data.Length > 0 ? data[0] : (byte)0; } }
     }
 }

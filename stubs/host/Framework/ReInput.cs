@@ -9,7 +9,7 @@ namespace Rewired {
         public static Rewired.Platforms.Platform currentPlatform = Rewired.Platforms.Platform.Windows;
         // the update loop the host is running now
         public static UpdateLoopType currentUpdateLoop = UpdateLoopType.Update;
-        public static bool isEditor;
+        public static bool isEditor { get { return editorPlatform != Rewired.Platforms.EditorPlatform.None; } }
         public static bool isAllowedEditorWindowFocused = true;
 
         // whether the host lets controllers of a type give input (the host's focus/pause rules)
