@@ -96,7 +96,7 @@ abstract partial class ControllerBase : IController, IDisposable {
     }
 
     public nint GetNativeHandle() { return rawDevice.Handle; }
-    public Rewired.InputSource GetInputSource() { return Rewired.InputSource.WindowsGamingInput; }
+    public InputSource GetInputSource() { return InputSource.WindowsGamingInput; }
     public HidDeviceBase RawDevice => rawDevice;
     public int GetDeviceIndex() { return deviceIndex; }
     public string GetName() { return DeviceName; }

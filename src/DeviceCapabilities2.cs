@@ -19,7 +19,6 @@ internal class DeviceCapabilities2 : Device
     private readonly string devicePath;
     private readonly string instanceId;
     private readonly string description;
-    private readonly string manufacturer;
     private readonly int hubId;
     private readonly int portId;
     private readonly bool isBluetooth;
@@ -37,7 +36,6 @@ internal class DeviceCapabilities2 : Device
         this.devicePath = devicePath;
         this.instanceId = instanceId;
         this.description = Rewired.Utils.StringTools.SanitizeDeviceString(description);
-        this.manufacturer = Rewired.Utils.StringTools.SanitizeDeviceString(manufacturer);
         this.hubId = hubId;
         this.portId = portId;
         this.isBluetooth = isBluetoothDevice;
@@ -72,16 +70,13 @@ internal class DeviceCapabilities2 : Device
             return this.WithHandle(h => HidCapsSource.GetAttributes(h, ref queried));
         }
     }
-    public string ProductName { get { return this.ReadProductName(); } }
     public HidCaps Caps { get { return this.caps; } }
     public HidAttributes Attributes { get { return this.attributes; } }
     public string DevicePath { get { return this.devicePath; } }
     public string Description { get { return this.description; } }
-    public bool IsVirtual { get { return false; } set { } }
     public HidReportItem[] ValueCaps { get { return this.valueCaps; } }
     public TBMHpMWQxDQfIlTANmyrgcMepqR[] ButtonCaps { get { return this.buttonCaps; } }
     public string InstanceId { get { return this.instanceId; } }
-    public string Manufacturer { get { return this.manufacturer; } }
     public int HubId { get { return this.hubId; } }
     public int PortId { get { return this.portId; } }
     public bool IsBluetooth { get { return this.isBluetooth; } }
@@ -145,31 +140,10 @@ internal class DeviceCapabilities2 : Device
         return this.ReadString(HidCapsSource.GetSerialNumberString, out data);
     }
 
-    public string ReadPhysicalDescriptor()
-    {
-        return "";
-    }
-
-    public bool ReadPhysicalDescriptor(out byte[] data)
-    {
-        data = null;
-        return false;
-    }
-
     public bool Write(byte[] data)
-    {
-        return this.Write(data, 0);
-    }
-
-    public bool Write(byte[] data, int timeout)
     {
         if (data == null || data.Length == 0) return false;
         return this.WithHandle(h => HidCapsSource.SetOutputReport(h, data, data.Length));
-    }
-
-    public bool WriteFeatureData(byte[] data)
-    {
-        return false;
     }
 
     /// <summary>

@@ -69,7 +69,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// <summary>Always returns 0.</summary>
     public int PovCount { get { return 0; } }
     /// <summary>Returns the input source of this joystick.</summary>
-    public Rewired.InputSource Source { get { return (Rewired.InputSource)5; } }
+    public InputSource Source { get { return (InputSource)5; } }
     /// <summary>Returns the element mapping of this joystick.</summary>
     public ControllerMapping Mapping { get { return this._mapping; } }
 

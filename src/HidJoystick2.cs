@@ -102,9 +102,9 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return HidDriver.VibrationMotorCount;
         }
     }
-    public Rewired.InputSource Source {
+    public InputSource Source {
         get {
-            return (Rewired.InputSource)49;
+            return (InputSource)49;
         }
     }
     public HidOutputReportHandler OutputReportHandler {

@@ -174,7 +174,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     private class DeviceStateTracker {
         private NativeInterop.NativeStateHeader stateHeader;
         private NativeInterop.NativeStateFactory stateFactory;
-        private Rewired.Utils.Classes.Data.NativeBuffer buffer;
+        private NativeBuffer buffer;
         private int lastValue;
 
         public DeviceStateTracker() {
@@ -189,7 +189,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             stateFactory = NativeInterop.NativeStateFactory.Create();
             // The buffer is sized from the factory, and the size is also written at offset 0,
             // ahead of the data.
-            buffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)stateFactory.size);
+            buffer = new NativeBuffer((int)stateFactory.size);
             buffer.Write(stateFactory.size, 0);
         }
 

@@ -93,8 +93,8 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         }
 
 		[CustomObfuscation(rename = false)]
-        public override Rewired.InputSource inputSourceType {
-            get { return Rewired.InputSource.DirectInput; }
+        public override InputSource inputSourceType {
+            get { return InputSource.DirectInput; }
         }
 
 		[CustomObfuscation(rename = false)]

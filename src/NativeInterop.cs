@@ -24,14 +24,10 @@ internal static class NativeInterop {
     }
 
     internal struct NativeStateFactory {
-        // BLUETOOTH_DEVICE_INFO: size, address, class, connected, remembered, authenticated, two SYSTEMTIMEs, 248 WCHAR name
-        public const int NameOffset = 64;
-        public const int NameLength = 248;
-
         public uint size;
 
         public static NativeStateFactory Create() {
-            return new NativeStateFactory() { size = (uint)(NameOffset + NameLength * 2) };
+            return new NativeStateFactory() { size = (uint)Marshal.SizeOf(typeof(NativeLayoutFactory)) };
         }
     }
 

@@ -32,7 +32,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     private MessageWindow messageWindow;
     private NativeCallback windowCallback;
     private static NativeInterop.NativeStateHeader deviceHeader;
-    private NativeInterop.NativeStateFactory defaultLayout;
+    private NativeInterop.NativeLayoutFactory defaultLayout;
     private Rewired.Utils.Classes.Data.NativeBuffer headerBuffer;
     private static Rewired.Internal.GUIText debugText;
     private static RawInputManager.UsageFilter[] supportedUsages = new RawInputManager.UsageFilter[]
@@ -113,11 +113,11 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 option4 = true,
                 handle = System.IntPtr.Zero
             };
-            this.defaultLayout = NativeInterop.NativeStateFactory.Create();
+            this.defaultLayout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
             // The header buffer is sized from the default layout, and that size is written at
             // offset 0.
-            this.headerBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)this.defaultLayout.size);
-            this.headerBuffer.Write(this.defaultLayout.size, 0);
+            this.headerBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)this.defaultLayout.Size);
+            this.headerBuffer.Write(this.defaultLayout.Size, 0);
             // Only input mode 0 creates the hidden message window and registers for raw input.
             // Other modes skip all native registration.
             if (this.inputMode == 0)
