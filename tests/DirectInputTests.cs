@@ -9,9 +9,9 @@ public class DirectInputTests {
 
     // the host's side: the controllers the manager handed over, kept by joystick id. The manager lists
     // devices on its worker thread, so a change shows in the frame of the notice or the next one.
-    sealed class Host {
+    internal sealed class Host {
         public readonly PlatformInputManager manager;
-        public readonly Dictionary<int, BridgedController> controllers = new Dictionary<int, BridgedController>();
+        public readonly SortedDictionary<int, BridgedController> controllers = new SortedDictionary<int, BridgedController>();
         public readonly List<string> log = new List<string>();
 
         public Host(WindowsInputStart start) {

@@ -25,32 +25,23 @@ public class NotifyTests {
     public void StartClass_NoticesHidArrivalsAndRemovalsAndTheJoystickListsFollow() {
         DeviceFile.Load("data/notify-start.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
-            Rewired.PlatformInputManager manager = start.joystickInputManager;
+            DirectInputTests.Host host = new DirectInputTests.Host(start);
             List<string> notices = Record(start.deviceNotificationListener);
             bool refresh = false;
-            start.deviceNotificationListener.DeviceArrived += e => { manager.SystemDeviceConnected(); start.rawInput.SystemDeviceConnected(); refresh = true; };
-            start.deviceNotificationListener.DeviceRemoved += e => { manager.SystemDeviceDisconnected(); start.rawInput.SystemDeviceDisconnected(); refresh = true; };
-            SortedDictionary<int, string> joysticks = new SortedDictionary<int, string>();
+            start.deviceNotificationListener.DeviceArrived += e => { start.rawInput.SystemDeviceConnected(); refresh = true; };
+            start.deviceNotificationListener.DeviceRemoved += e => { start.rawInput.SystemDeviceDisconnected(); refresh = true; };
             List<string> lists = new List<string>(), hidLists = new List<string>();
             Assert.True(InputThreadManager.IsInputThreadRunning);
             for (int frame = 1; frame <= 6; frame++) {
-                DeviceFile.NextFrame();
-                manager.Update(Rewired.UpdateLoopType.Update);
-                foreach (object o in manager.TakeHandedOver()) {
-                    Rewired.BridgedController c = o as Rewired.BridgedController;
-                    Rewired.ControllerDisconnectedEventArgs d = o as Rewired.ControllerDisconnectedEventArgs;
-                    if (c != null) joysticks[((Rewired.Interfaces.IInputManagerJoystick)c.sourceJoystick).rewiredId] = c.sourceJoystick.name;
-                    if (d != null) joysticks.Remove(d.joystickId);
-                }
-                // a frame's worth of time, then the frame's end (as the example): the manager's worker lists its
-                // devices in between, so the two device scans (which share the HID scan's lists) do not overlap
-                System.Threading.Thread.Sleep(20);
+                // the frame's end comes after the manager's worker has listed its devices, so the two device
+                // scans (which share the HID scan's lists) do not overlap
+                host.Frame();
                 if (refresh) {
                     start.rawInput.RefreshJoysticks();
                     start.rawInput.ApplyPendingJoysticks();
                     refresh = false;
                 }
-                AddIfNew(lists, string.Join(",", joysticks.Values));
+                AddIfNew(lists, string.Join(",", System.Linq.Enumerable.Select(host.controllers.Values, c => c.sourceJoystick.name)));
                 AddIfNew(hidLists, string.Join(",", System.Linq.Enumerable.Select(start.rawInput.GetJoysticks<IJoystickDevice>(), j => j.ProductName)));
             }
             Assert.Equal(new[] { "2 arrived", "2 arrived", "4 removed" }, notices);
