@@ -37,8 +37,9 @@ internal sealed class NotifyOutput {
             start.rawInput.ApplyPendingJoysticks();
             refreshRawInput = false;
         }
-        if (Lists() == shown) return;
-        shown = Lists();
+        string lists = Lists();
+        if (lists == shown) return;
+        shown = lists;
         System.Console.WriteLine("notice: joysticks after: " + shown);
     }
 }

@@ -34,7 +34,13 @@ internal sealed class WgiOutput {
             output.WriteLine("wgi: filter (" + filter.Api + "): " + device.Id + " " + pidVid + " supported: "
                 + filter.IsSupportedDevice(null, device.Get("name"), null, pidVid));
         }
-        foreach (ControllerEntry entry in start.wgiMonitor.GetEntries()) {
+        PrintConnected(start.wgiMonitor.GetEntries());
+    }
+
+    // the entries not yet known: kept and printed as connected
+    private void PrintConnected(IList<ControllerEntry> entries) {
+        foreach (ControllerEntry entry in entries) {
+            if (known.Contains(entry)) continue;
             known.Add(entry);
             output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " \"" + entry.GetName() + "\" " + entry.GetVendorProduct());
         }
@@ -54,12 +60,7 @@ internal sealed class WgiOutput {
                 known.RemoveAt(i);
             }
         }
-        foreach (ControllerEntry entry in entries) {
-            if (!known.Contains(entry)) {
-                known.Add(entry);
-                output.WriteLine("wgi: gamepad connected: id " + entry.DeviceIndex + " \"" + entry.GetName() + "\" " + entry.GetVendorProduct());
-            }
-        }
+        PrintConnected(entries);
         foreach (IController controller in entries) {
             controller.Update(Rewired.UpdateLoopType.Update);
             List<string> pressed = new List<string>();
