@@ -58,7 +58,8 @@ namespace StandIn {
             frame = value;
             StandIn_SetFrame(value);
             StandIn_DispatchMessages(); // the window messages of this frame (device notices), before its update
-            foreach (DeviceLine l in AtFrame("focus")) Focus(l); // before this frame's raw input, which follows the new state
+            // before this frame's raw input, which follows the new state
+            foreach (DeviceLine l in lines.FindAll(x => x.Frame == frame && (x.Verb == "focus" || x.Verb == "pause" || x.Verb == "fullscreen"))) ApplicationChange(l);
             StandIn_DispatchRawInput(); // the raw keyboard and mouse input of this frame (WM_INPUT), before its update
             StandIn_Wgi_FrameStarted(value); // the WGI added/removed and key events of this frame, before its update
             if (FrameStarted != null) FrameStarted(value);
@@ -66,13 +67,18 @@ namespace StandIn {
 
         public static void NextFrame() { SetFrame(frame + 1); }
 
-        // lost: input is no longer allowed, unless background=1 (the game runs in the background); gained: allowed
-        // again. Then the framework's focus event is raised with the new state.
-        static void Focus(DeviceLine l) {
+        // focus lost|gained, pause on|off: lost and on stop input (Rewired.ReInput.inputAllowed = false) unless
+        // background=1 (the game runs in the background), gained and off allow it again; fullscreen on|off. Then the
+        // framework's event is raised with the new state.
+        static void ApplicationChange(DeviceLine l) {
+            string first = l.Verb == "focus" ? "lost" : "on", second = l.Verb == "focus" ? "gained" : "off";
             string state = l.Args.Count > 0 ? l.Args[0] : null;
-            if (state != "lost" && state != "gained") { Console.Error.WriteLine("[device file] line \"" + l + "\": needs lost or gained"); return; }
-            Rewired.ReInput.inputAllowed = state == "gained" || l.Get("background") == "1";
-            Rewired.ReInput.RaiseApplicationFocusChanged(state == "gained");
+            if (state != first && state != second) { Console.Error.WriteLine("[device file] line \"" + l + "\": needs " + first + " or " + second); return; }
+            bool isFirst = state == first;
+            if (l.Verb != "fullscreen") Rewired.ReInput.inputAllowed = !isFirst || l.Get("background") == "1";
+            if (l.Verb == "focus") Rewired.ReInput.RaiseApplicationFocusChanged(!isFirst);
+            else if (l.Verb == "pause") Rewired.ReInput.RaiseApplicationPauseChanged(isFirst);
+            else Rewired.ReInput.RaiseApplicationIsFullScreenChanged(isFirst);
         }
 
         internal static DeviceLine Parse(string raw) {
@@ -126,11 +132,6 @@ namespace StandIn {
                 } else if (l.Verb == "remove") present.RemoveAll(d => d.Id == l.Id);
             }
             return present;
-        }
-
-        // the lines of verb at exactly the current frame
-        public static List<DeviceLine> AtFrame(string verb) {
-            return lines.FindAll(l => l.Frame == frame && l.Verb == verb);
         }
     }
 }

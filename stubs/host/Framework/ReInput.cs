@@ -42,5 +42,13 @@ namespace Rewired {
         public static void RaiseApplicationFocusChanged(bool isInForeground) {
             if (ApplicationFocusChangedEvent != null) ApplicationFocusChangedEvent(isInForeground);
         }
+
+        public static void RaiseApplicationPauseChanged(bool isPaused) {
+            if (ApplicationPauseChangedEvent != null) ApplicationPauseChangedEvent(isPaused);
+        }
+
+        public static void RaiseApplicationIsFullScreenChanged(bool isFullScreen) {
+            if (ApplicationIsFullScreenChangedEvent != null) ApplicationIsFullScreenChangedEvent(isFullScreen);
+        }
     }
 }
