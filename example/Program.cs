@@ -28,6 +28,9 @@ internal static class Program {
             // part: wgi (before the frames)
             WgiOutput wgi = new WgiOutput(start, Console.Out);
 
+            // part: xinput (before the frames): the host's XInput library, and XInput enable on focus changes
+            XInputOutput.Listen();
+
             // part: focus (before the frames): the focus change the frame clock raises from the device file
             Rewired.ReInput.ApplicationFocusChangedEvent += focused => Console.WriteLine("focus at frame " + StandIn.DeviceFile.Frame + ": "
                 + (focused ? "gained" : "lost") + (Rewired.ReInput.inputAllowed ? " (input allowed)" : " (input not allowed)"));

@@ -24,4 +24,28 @@ public class OtherTests
             XInputOverrides.DllVersion = saved;
         }
     }
+
+    [Fact]
+    public void XInputEnableStopsThePadAndSendsItTheLastSpeedsAskedOnEnable()
+    {
+        StandIn.DeviceFile.Load("data/other-xinput.txt");
+        ProcessPhase saved = XInputOverrides.DllVersion;
+        try {
+            XInputOverrides.DllVersion = ProcessPhase.Dll1_3;
+            XInputNative.SetState(0, new VersionPair { Major = 30000, Minor = 12000 });
+            XInputNative.Enable(new RawInputRegistration { Value = 0 });
+            int left, right; // disabled: the pad stops
+            Assert.True(StandIn.XInputVibration.Received(0, out left, out right));
+            Assert.Equal((0, 0), (left, right));
+            Assert.Equal(0, XInputNative.SetState(0, new VersionPair { Major = 20000, Minor = 5000 }));
+            StandIn.XInputVibration.Received(0, out left, out right);
+            Assert.Equal((0, 0), (left, right));
+            XInputNative.Enable(new RawInputRegistration { Value = 1 });
+            StandIn.XInputVibration.Received(0, out left, out right);
+            Assert.Equal((20000, 5000), (left, right));
+        } finally {
+            XInputNative.Enable(new RawInputRegistration { Value = 1 });
+            XInputOverrides.DllVersion = saved;
+        }
+    }
 }
