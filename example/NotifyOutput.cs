@@ -3,6 +3,8 @@
 // (arrival, removal, removal pending; they come while the frame clock is set, before the frame's update)
 // with the joystick lists the host holds: the DirectInput manager's (DirectInputOutput, which forwards the
 // notices to that manager) and the Raw Input source's HID joysticks; then the lists again each time they change.
+// It also prints each window focus notice (the listener's DeviceNotification: Primary for a focus loss,
+// Secondary for a gain) with its frame and wParam.
 using System.Collections.Generic;
 
 internal sealed class NotifyOutput {
@@ -16,6 +18,8 @@ internal sealed class NotifyOutput {
         start.deviceNotificationListener.DeviceArrived += e => { start.rawInput.SystemDeviceConnected(); refreshRawInput = true; Print("device arrived"); };
         start.deviceNotificationListener.DeviceRemoved += e => { start.rawInput.SystemDeviceDisconnected(); refreshRawInput = true; Print("device removed"); };
         start.deviceNotificationListener.DeviceDisconnectPendingEvent += e => Print("device removal pending");
+        start.deviceNotificationListener.DeviceNotification += (wParam, kind) => System.Console.WriteLine("window focus notice at frame "
+            + StandIn.DeviceFile.Frame + ": " + kind + " (wParam " + wParam.ToIntValue() + ")");
     }
 
     string Lists() {

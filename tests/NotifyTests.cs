@@ -55,6 +55,23 @@ public class NotifyTests {
         if (lists.Count == 0 || lists[lists.Count - 1] != list) lists.Add(list);
     }
 
+    // A focus line sends WM_KILLFOCUS (lost) or WM_SETFOCUS (gained) to the listener's window: its
+    // DeviceNotification gives a loss (Primary) and then a gain (Secondary), wParam 0.
+    [Fact]
+    public void StartClass_FocusLinesGiveWindowFocusNotices() {
+        DeviceFile.Load("data/rawinput-focus.txt");
+        try {
+            using (WindowsInputStart start = WindowsInputStart.Start()) {
+                List<string> notices = new List<string>();
+                start.deviceNotificationListener.DeviceNotification += (wParam, kind) => notices.Add(DeviceFile.Frame + " " + kind + " " + wParam.ToIntValue());
+                RunFrames(3);
+                Assert.Equal(new[] { "2 Primary 0", "3 Secondary 0" }, notices);
+            }
+        } finally {
+            Rewired.ReInput.inputAllowed = true;
+        }
+    }
+
     // In a player the shared window outlives a disposed listener and the next one takes it over; in the
     // editor disposing destroys it and the next listener makes a new one. A disposed listener hears nothing.
     [Fact]

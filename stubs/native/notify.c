@@ -4,7 +4,9 @@
    The frame clock calls StandIn_DispatchMessages at each new frame: for every device that arrives, leaves
    or is about to leave at that frame in the device file, each window registered for the device's interface
    class gets WM_DEVICECHANGE with DBT_DEVICEARRIVAL / DBT_DEVICEREMOVECOMPLETE / DBT_DEVICEREMOVEPENDING
-   and a DEV_BROADCAST_DEVICEINTERFACE_W holding the class and the device path, as Windows sends it. */
+   and a DEV_BROADCAST_DEVICEINTERFACE_W holding the class and the device path, as Windows sends it; for
+   every `focus` line at that frame, every window the stand-in holds gets WM_KILLFOCUS (`lost`) or
+   WM_SETFOCUS (`gained`) with wParam 0 (the other window is none of this process's); in file order. */
 #define _GNU_SOURCE
 #include <stdint.h>
 #include <stdio.h>
@@ -21,6 +23,8 @@ typedef intptr_t (*HOOKPROC)(int code, intptr_t wParam, intptr_t lParam);
 
 #define WM_CREATE 0x0001
 #define WM_DESTROY 0x0002
+#define WM_SETFOCUS 0x0007
+#define WM_KILLFOCUS 0x0008
 #define WM_NCCREATE 0x0081
 #define WM_NCDESTROY 0x0082
 #define WM_DEVICECHANGE 0x0219
@@ -243,8 +247,16 @@ static void notify_device(int i, int event) {
     free(b);
 }
 
+/* sends the focus message of a focus line (lost, gained; another word sends nothing) to every window */
+static void notify_focus(const df_line *l) {
+    const char *state = df_arg(l, 0);
+    uint32_t msg = !state ? 0 : !strcmp(state, "lost") ? WM_KILLFOCUS : !strcmp(state, "gained") ? WM_SETFOCUS : 0;
+    if (!msg) return;
+    for (int w = 0; w < MAX_SLOTS; w++) if (windows[w].used) send_message(windows[w].hwnd, msg, 0, 0);
+}
+
 /* called by the frame clock (stubs/host/Devices/DeviceFile.cs) each time the frame is set: delivers the
-   notices of every frame after the last one delivered, up to the current one, in file order */
+   notices and focus messages of every frame after the last one delivered, up to the current one, in file order */
 void StandIn_DispatchMessages(void) {
     int now = df_frame();
     for (int f = last_frame + 1; f <= now; f++) {
@@ -254,6 +266,7 @@ void StandIn_DispatchMessages(void) {
             if (!strcmp(l->verb, "device")) notify_device(i, DBT_DEVICEARRIVAL);
             else if (!strcmp(l->verb, "removepending")) notify_device(i, DBT_DEVICEREMOVEPENDING);
             else if (!strcmp(l->verb, "remove")) notify_device(i, DBT_DEVICEREMOVECOMPLETE);
+            else if (!strcmp(l->verb, "focus")) notify_focus(l);
         }
     }
     last_frame = now;
