@@ -32,6 +32,10 @@ internal static class Program {
             Rewired.ReInput.ApplicationFocusChangedEvent += focused => Console.WriteLine("focus at frame " + StandIn.DeviceFile.Frame + ": "
                 + (focused ? "gained" : "lost") + (Rewired.ReInput.inputAllowed ? " (input allowed)" : " (input not allowed)"));
 
+            // part: pause (before the frames): the pause change the frame clock raises from the device file
+            Rewired.ReInput.ApplicationPauseChangedEvent += paused => Console.WriteLine("pause at frame " + StandIn.DeviceFile.Frame + ": "
+                + (paused ? "on" : "off") + (Rewired.ReInput.inputAllowed ? " (input allowed)" : " (input not allowed)"));
+
             for (int frame = 1; frame <= frames; frame++) {
                 StandIn.DeviceFile.SetFrame(frame);
                 Console.WriteLine("== frame " + frame);

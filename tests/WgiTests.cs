@@ -125,6 +125,24 @@ public class WgiTests
         }
     }
 
+    // a pause line (without background=1) stops the monitor taking readings; after the resume it takes them again
+    [Fact]
+    public void NoReadingsDuringAPauseAndReadingsAfterTheResume()
+    {
+        StandIn.DeviceFile.Load("data/wgi-pause.txt");
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            try {
+                ControllerEntry pad1 = Frame(start, 1)[0];
+                Frame(start, 2);
+                Assert.Equal(new[] { 0 }, Pressed(pad1));
+                Frame(start, 3);
+                Assert.Equal(new[] { 2 }, Pressed(pad1));
+            } finally {
+                Rewired.ReInput.inputAllowed = true;
+            }
+        }
+    }
+
     // the filter: ids the core handles itself are left to it; Sony pads and raw-only controllers are not WGI's
     [Fact]
     public void FilterTakesOnlyConnectedGamepadsTheCoreDoesNotHandle()
