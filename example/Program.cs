@@ -32,6 +32,10 @@ internal static class Program {
             Rewired.ReInput.ApplicationFocusChangedEvent += focused => Console.WriteLine("focus at frame " + StandIn.DeviceFile.Frame + ": "
                 + (focused ? "gained" : "lost") + (Rewired.ReInput.inputAllowed ? " (input allowed)" : " (input not allowed)"));
 
+            // part: fullscreen (before the frames): the full-screen change the frame clock raises from the device file
+            Rewired.ReInput.ApplicationIsFullScreenChangedEvent += fullScreen => Console.WriteLine("fullscreen at frame " + StandIn.DeviceFile.Frame + ": "
+                + (fullScreen ? "on" : "off"));
+
             for (int frame = 1; frame <= frames; frame++) {
                 StandIn.DeviceFile.SetFrame(frame);
                 Console.WriteLine("== frame " + frame);
