@@ -90,10 +90,10 @@ internal enum AccessFlags : int
 	Delete = 8,
 
 	/// <summary>
-	/// ReadWrite is 12, which is Execute | Delete, not Read | Write; testing HasFlag(ReadWrite)
-	/// matches only when both 4 and 8 are set.
+	/// ReadWrite is Read | Write; testing HasFlag(ReadWrite)
+	/// matches only when both 1 and 2 are set.
 	/// </summary>
-	ReadWrite = 12,
+	ReadWrite = Read | Write,
 
 	Admin = 16,
 
