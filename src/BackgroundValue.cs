@@ -199,6 +199,7 @@ internal class Gate<T> {
 					starter.owner = this;
 					starter.readyEvent = new System.Threading.ManualResetEvent(false);
 					this.thread = new System.Threading.Thread(new System.Threading.ThreadStart(starter.Run));
+					this.thread.IsBackground = true;
 					this.thread.Start();
 					starter.readyEvent.WaitOne();
 					return true;

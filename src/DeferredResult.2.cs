@@ -261,6 +261,7 @@ internal class DeferredResult<T> {
                 try {
                     starter.startedEvent = new System.Threading.ManualResetEvent(false);
                     thread = new System.Threading.Thread(new System.Threading.ThreadStart(starter.Run));
+                    thread.IsBackground = true;
                     thread.Start();
                     // Blocks the caller until the new thread has entered Run.
                     starter.startedEvent.WaitOne();
