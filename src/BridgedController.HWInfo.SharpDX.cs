@@ -191,6 +191,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputManagerP
                 IDirectInputDevice device = devices[i];
                 Guid deviceGuid = device.InstanceGuid;
                 var host = new ThreadedInputHost(_directInput, deviceGuid);
+                var createdHost = host;
                 DeviceInfo deviceInfo = host.Info;
 
                 bool isXInputDevice = false;
@@ -198,7 +199,10 @@ internal partial class DirectInputManager : PlatformInputManager, IInputManagerP
                     isXInputDevice = DeviceIdMatcher.IsXInputDevice(deviceInfo.DevicePath, StringTools.SanitizeDeviceString(device.ProductName), string.Empty, device.ProductGuid);
                     // With XInput enabled, controllers matched as XInput are skipped here because
                     // another path handles them.
-                    if (isXInputDevice) continue;
+                    if (isXInputDevice) {
+                        host.Dispose();
+                        continue;
+                    }
                 }
 
                 // Hashing the device path gives the same id each time a device is enumerated. The
@@ -277,6 +281,8 @@ internal partial class DirectInputManager : PlatformInputManager, IInputManagerP
                     host.SetCooperativeLevel(_windowHandle, CooperativeFlags.Background | CooperativeFlags.NonExclusive);
                     host.Acquire();
                 }
+
+                if (alreadyExists) createdHost.Dispose();
 
                 result.Add(new DeviceGroup(joystick, device));
             } catch (Exception) {
