@@ -93,12 +93,16 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 					UnpackState(ReportBufferB, ReportSourceA);
 					PackState(other.ReportSourceB, time, ReportBufferB);
 					UnpackState(ReportBufferB, ReportSourceB);
-					// Returns null when the other pump has no tracker, which leaves
-					// CurrentReportSource unchanged.
+					// Returns null when the other pump has no tracker, in which case
+					// CurrentReportSource goes back to ReportSourceA.
 					ReportStateField = AxisTracker.Create(other.ReportStateField, ReportSourceA);
 					if (ReportStateField != null)
 					{
 						CurrentReportSource = ReportStateField.AxisState;
+					}
+					else
+					{
+						CurrentReportSource = ReportSourceA;
 					}
 					IsPolling = other.IsPolling;
 				}

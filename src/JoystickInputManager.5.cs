@@ -291,6 +291,8 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 				pendingRecord = AxisCalibration.Create(other.pendingRecord, currentSnapshot);
 				if (pendingRecord != null) {
 					currentState = pendingRecord.State;
+				} else {
+					currentState = currentSnapshot;
 				}
 				recordingEnabled = other.recordingEnabled;
 			}
