@@ -680,9 +680,9 @@ internal partial class CapabilityCatalog {
 		ulong propertyType = 0;
 		int requiredSize = 0;
 		HidCapsSource.FrtDDlBYWvpaSpHwoFramrivBQqk(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0);
-		// Empty rather than null, so the caller does not fall back to the registry description.
+		// Null when the property is absent, so the caller falls back to the registry description.
 		if(requiredSize == 0) {
-			return string.Empty;
+			return null;
 		}
 		int size = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);

@@ -257,9 +257,6 @@ internal class UsbDeviceScanner
 					interfaceIndex++;
 					string devicePath = GetInterfaceDevicePath(deviceInfoSet, interfaceData);
 					string description = GetDeviceInstanceId(deviceInfoSet, ref devInfo);
-					// GetBusReportedDescription returns an empty string, not null, when the
-					// property has no size. In that case the ?? fallback to the device description
-					// does not apply.
 					string hardwareId = GetBusReportedDescription(deviceInfoSet, ref devInfo) ?? GetDeviceDescription(deviceInfoSet, ref devInfo);
 					string className = GetManufacturer(deviceInfoSet, ref devInfo);
 					string locationInfo = string.Empty;
@@ -789,7 +786,7 @@ internal class UsbDeviceScanner
 		NativeMethods2.gjyEhOaEYPjJwWJOjiSVpkZLUoHkA(deviceInfoSet, ref devInfo, ref NativeMethods2.wGTlFiBdqQsUAZFqAGhzJOzbYlqx, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0u);
 		if (requiredSize == 0)
 		{
-			return string.Empty;
+			return null;
 		}
 		int bufferSize = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(bufferSize);

@@ -150,4 +150,11 @@ public class HidTests
             Assert.Equal(new byte[] { 0, 0, 255 }, sent.Data);
         }
     }
+
+    [Fact]
+    public void ADeviceWithoutABusReportedDescriptionTakesTheRegistryDescription()
+    {
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
+        Assert.Equal("Plain HID Device", Open("plain").Description);
+    }
 }
