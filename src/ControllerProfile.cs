@@ -37,6 +37,10 @@ internal partial class ControllerProfile : IDisposable, IHidDeviceInfo
 
     private ToggleState writeAccess = ToggleState.Off;
 
+    private FileShareFlags shareMode = FileShareFlags.Read | FileShareFlags.Write;
+
+    private bool reopenOnInsert;
+
     private bool isMonitoring;
 
     private bool disposed;
@@ -285,6 +289,7 @@ internal partial class ControllerProfile : IDisposable, IHidDeviceInfo
 
         this.readAccess = readAccess;
         this.writeAccess = writeAccess;
+        this.shareMode = overlapped;
         
         try {
             // 0xC0000000 is GENERIC_READ | GENERIC_WRITE. The readAccess flag is what decides
@@ -650,18 +655,28 @@ internal partial class ControllerProfile : IDisposable, IHidDeviceInfo
                 // on the control pipe; everything else uses WriteFile.
                 if ((options & Rewired.HID.OutputReportOptions.REMOVE_FLAGS_MASK) == Rewired.HID.OutputReportOptions.Write) // force control transfer
                 {
-                    return NativeMethods.HidD_SetOutputReport(this.Handle, buffer, length);
+                    bool sent = NativeMethods.HidD_SetOutputReport(this.Handle, buffer, length);
+                    NativeMethods.CloseHandle(overlapped.EventHandle);
+                    return sent;
                 }
                 else
                 {
                     NativeMethods.WriteFile(this.Handle, buffer, (uint)length, out writeBytes, ref overlapped);
                 }
             }
-            catch { return false; }
+            catch { NativeMethods.CloseHandle(overlapped.EventHandle); return false; }
 
             // The wait results are WAIT_OBJECT_0 (0), WAIT_TIMEOUT (258) and WAIT_FAILED
             // (0xFFFFFFFF).
             uint writeResult = NativeMethods.WaitForSingleObject(overlapped.EventHandle, timeout);
+            if (writeResult != 0)
+            {
+                // Unfinished I/O is cancelled and given time to complete before the overlapped
+                // structure goes out of scope.
+                ControllerProfile.CancelIo(this.Handle);
+                NativeMethods.WaitForSingleObject(overlapped.EventHandle, timeout);
+            }
+            NativeMethods.CloseHandle(overlapped.EventHandle);
             switch (writeResult)
             {
                 case 0: return true; // write successful
@@ -753,9 +768,10 @@ internal partial class ControllerProfile : IDisposable, IHidDeviceInfo
 
     private void OnDeviceInserted()
     {
-        if (this.IsOpen)
+        if (this.reopenOnInsert && !this.IsOpen)
         {
-            OpenDevice();
+            this.reopenOnInsert = false;
+            OpenDevice(this.readAccess, this.writeAccess, this.shareMode);
         }
         if (deviceInserted != null)
         {
@@ -769,6 +785,7 @@ internal partial class ControllerProfile : IDisposable, IHidDeviceInfo
         {
             // The handle is closed before listeners are notified, so they never see an open handle
             // to a removed device.
+            this.reopenOnInsert = true;
             this.CloseDevice();
         }
         if (deviceRemoved != null)
