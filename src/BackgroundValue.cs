@@ -115,6 +115,7 @@ internal class Gate<T> {
 		
 		private static Gate<T>.SharedWorkerThread.WorkerQueue instance;
 		private static int registrationCount;
+		private static readonly object registrationLock = new object();
 		private static Gate<T>.SharedWorkerThread.WorkerQueue Instance {
 			get {
 				return instance ?? (instance = new Gate<T>.SharedWorkerThread.WorkerQueue());
@@ -134,20 +135,22 @@ internal class Gate<T> {
 		}
 	
 		public static void Register() {
-			Gate<T>.SharedWorkerThread.registrationCount++;
+			lock (registrationLock) Gate<T>.SharedWorkerThread.registrationCount++;
 		}
 	
 		public static void Unregister() {
-			Gate<T>.SharedWorkerThread.registrationCount--;
-			// The count is not locked, so Register and Unregister are expected on one thread.
-			if (Gate<T>.SharedWorkerThread.registrationCount < 0) Rewired.Logger.LogError("SharedThread: Too many calls to Unregister.", true);
-			if (Gate<T>.SharedWorkerThread.registrationCount == 0) {
-				Gate<T>.SharedWorkerThread.DisposeWorker();
+			// Locked, since the finalizer of an undisposed Gate unregisters on its own thread.
+			lock (registrationLock) {
+				Gate<T>.SharedWorkerThread.registrationCount--;
+				if (Gate<T>.SharedWorkerThread.registrationCount < 0) Rewired.Logger.LogError("SharedThread: Too many calls to Unregister.", true);
+				if (Gate<T>.SharedWorkerThread.registrationCount == 0) {
+					Gate<T>.SharedWorkerThread.DisposeWorker();
+				}
 			}
 		}
 		
 		public static void Queue(WaitCallback waitCallback) {
-			Gate<T>.SharedWorkerThread.Instance.Enqueue(waitCallback);
+			lock (registrationLock) Gate<T>.SharedWorkerThread.Instance.Enqueue(waitCallback);
 		}
 
 		private static void DisposeWorker() {

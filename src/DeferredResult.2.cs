@@ -120,6 +120,7 @@ internal class DeferredResult<T> {
     /// </summary>
     private sealed class SharedThreadPool {
         private static DeferredResult<T>.SharedThreadPool instance;
+        private static readonly object registrationLock = new object();
         private DeferredResult<T>.SharedThreadPool.WorkerQueue workerQueue;
         private int registrationCount;
         private bool disposed;
@@ -186,17 +187,23 @@ internal class DeferredResult<T> {
             disposed = true;
         }
         public static void Acquire() {
-            DeferredResult<T>.SharedThreadPool.Instance.Register();
+            lock (registrationLock) {
+                DeferredResult<T>.SharedThreadPool.Instance.Register();
+            }
         }
         public static void Release() {
-            DeferredResult<T>.SharedThreadPool current = DeferredResult<T>.SharedThreadPool.instance;
-            if (current == null) {
-                return;
+            lock (registrationLock) {
+                DeferredResult<T>.SharedThreadPool current = DeferredResult<T>.SharedThreadPool.instance;
+                if (current == null) {
+                    return;
+                }
+                current.Unregister();
             }
-            current.Unregister();
         }
         public static void QueueWorkItem(System.Threading.WaitCallback callback) {
-            DeferredResult<T>.SharedThreadPool.Instance.Enqueue(callback);
+            lock (registrationLock) {
+                DeferredResult<T>.SharedThreadPool.Instance.Enqueue(callback);
+            }
         }
         /// <summary>
         /// A single thread that runs callbacks in batches. Enqueue adds to pendingCallbacks under

@@ -120,6 +120,7 @@ internal class DeferredResult<T> {
     private sealed class SharedWorkerThread {
 
         private static SharedWorkerThread _instance;
+        private static readonly object _sync = new object();
 
         private WorkerQueue _workerQueue;
         private int _counter;
@@ -220,22 +221,28 @@ internal class DeferredResult<T> {
 
         public static void Acquire() {
 
-            Instance.Register();
+            lock(_sync) {
+                Instance.Register();
+            }
 
         }
 
         public static void Release() {
 
-            var instance = _instance;
-            if(instance == null) return;
+            lock(_sync) {
+                var instance = _instance;
+                if(instance == null) return;
 
-            instance.Unregister();
+                instance.Unregister();
+            }
 
         }
 
         public static void Enqueue(WaitCallback callback) {
 
-            Instance.QueueUserWorkItem(callback);
+            lock(_sync) {
+                Instance.QueueUserWorkItem(callback);
+            }
 
         }
 
@@ -304,6 +311,7 @@ internal class DeferredResult<T> {
                         ThreadLoop();
                     });
 
+                    _thread.IsBackground = true;
                     _thread.Start();
 
                     // Wait for the thread to start
