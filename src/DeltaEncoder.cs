@@ -119,7 +119,10 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
 			}
 			for (int m = 0; m < this.current.AccelerationSliders.Length; m++)
 			{
-				this.deltaState.AccelerationSliders[m] = this.current.AccelerationSliders[m] - this.baseline.AccelerationSliders[m];
+				if (this.deltaState.AccelerationSliders[m] != 0)
+				{
+					return true;
+				}
 			}
 			if (this.deltaState.ForceX != 0)
 			{
