@@ -285,7 +285,7 @@ internal partial class DeltaPlatformInputManager : PlatformInputManager, IPlatfo
                     IList<DeviceObject> objects = device.GetObjects();
                     if(objects != null)
                         for (Int32 i = 0; i < objects.Count; ++i)
-                            if((objects[i].ObjectType.Flags & DeviceObjectTypeFlags.ForceFeedbackActuator) != 0)
+                            if((objects[i].ObjectType.Flags & DeviceObjectTypeFlags.Axis) != 0)
                                 device.Properties.Range = new InputRange(-65535, 65535);
 					device.Properties.AxisMode = DeviceAxisMode.Absolute;
                     // Background and NonExclusive let input be read while the window is unfocused
