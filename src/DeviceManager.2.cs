@@ -63,6 +63,9 @@ internal class DeviceManager : IDisposable, IDeviceManager
 
     private static MessageWindow msgWindow;
 
+    // The instance whose window procedure the shared window currently calls.
+    private static DeviceManager msgWindowOwner;
+
     private RawInputReader _rawInputReader;
 
     private bool disposed;
@@ -137,18 +140,20 @@ internal class DeviceManager : IDisposable, IDeviceManager
 
         // Unregistering runs before the window is destroyed, so no notifications reach a window
         // that is already gone.
-        RemoveWMDeviceNotification();
+        bool isOwner = msgWindowOwner == this;
+        if (isOwner) RemoveWMDeviceNotification();
         if (platformIsSupported)
         {
             if (_rawInputReader != null) _rawInputReader.Dispose();
             // The shared window is destroyed only when the platform is supported. On an
             // unsupported platform it outlives this instance and is reused by the next one.
-            if (msgWindow != null)
+            if (isOwner && msgWindow != null)
             {
                 msgWindow.Dispose();
                 msgWindow = null;
             }
         }
+        if (isOwner) msgWindowOwner = null;
         disposed = true;
     }
 
@@ -166,6 +171,7 @@ internal class DeviceManager : IDisposable, IDeviceManager
     {
         // The message window is static and shared by all instances. A later instance reuses it and
         // takes over its window procedure, so only the newest instance receives messages.
+        msgWindowOwner = this;
         if (msgWindow == null)
         {
             msgWindow = new MessageWindow("RewiredWDMWindow", true, WndProc);
