@@ -176,6 +176,7 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
     private void Dispose(bool disposing)
     {
         if (disposed) return;
+        if (!disposing) { disposed = true; return; }
         if (isEditor)
         {
             UnregisterDeviceNotifications();
