@@ -17,13 +17,14 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     private readonly bool _platformInitialized; // true when running inside the editor
     /// <summary>
     /// This window is static, so every listener shares one. A later instance subclasses the
-    /// existing window instead of creating a new one, and disposing any instance in the editor
-    /// branch destroys it for all of them.
+    /// existing window instead of creating a new one; in the editor branch the last listener to
+    /// be disposed destroys it.
     /// </summary>
     private static MessageWindow _nativeWindow; // used to create window and get a handle
     private HookListener _hiddenMessageWindow; // hook used to listen for focus changes
     
     private bool _isDisposed;
+    private bool _holdsRegistration;
 
     /// <summary>
     /// Gets the handle of the window that receives the device notification messages.
@@ -93,8 +94,8 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             UnregisterNotifications();
             // Clean up the hook
             if(_hiddenMessageWindow != null) _hiddenMessageWindow.Dispose();
-            // Clean up the native window
-            if(_nativeWindow != null) {
+            // Clean up the native window once no listener holds the registration
+            if(_nativeWindow != null && !DeviceNotificationNative.IsRegistered) {
                 _nativeWindow.Dispose();
                 _nativeWindow = null;
             }
@@ -181,8 +182,11 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     
     private void RegisterNotifications() {
         DeviceNotificationNative.RegisterNotifications(_hWnd);
+        _holdsRegistration = true;
     }
     private void UnregisterNotifications() {
+        if(!_holdsRegistration) return;
+        _holdsRegistration = false;
         DeviceNotificationNative.UnregisterNotifications();
     }
     #endregion
@@ -190,13 +194,16 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     #region Native
 
     /// <summary>
-    /// The notification handle is static, so one registration is shared across all listeners. Each
-    /// new registration overwrites the previous handle.
+    /// The notification handle is static, so one registration is shared across all listeners. A
+    /// later listener shares it, and the last one to unregister releases it.
     /// </summary>
     private static class DeviceNotificationNative {
 
         private static IntPtr _notificationHandle;
         private static bool _isRegistered;
+        private static int _registrationCount;
+
+        public static bool IsRegistered { get { return _notificationHandle != IntPtr.Zero; } }
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
@@ -205,6 +212,10 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         private static extern bool UnregisterDeviceNotification(IntPtr handle);
 
         public static void RegisterNotifications(IntPtr hWnd) {
+            if(_notificationHandle != IntPtr.Zero) {
+                _registrationCount++;
+                return;
+            }
             DeviceBroadcastFilter filter = new DeviceBroadcastFilter();
             filter.DeviceType = 5; // DBT_DEVTYP_DEVICEINTERFACE
             filter.Reserved = 0;
@@ -219,12 +230,15 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             // handle, so notifications arrive as WM_DEVICECHANGE messages to hWnd.
             _notificationHandle = RegisterDeviceNotification(hWnd, buffer, 0); // DEVICE_NOTIFY_WINDOW_HANDLE
             _isRegistered = true;
+            if(_notificationHandle != IntPtr.Zero) _registrationCount = 1;
         }
 
         public static void UnregisterNotifications() {
             // Returns early when no registration handle was ever obtained.
             if(_notificationHandle == IntPtr.Zero) return;
+            if(--_registrationCount > 0) return;
             UnregisterDeviceNotification(_notificationHandle);
+            _notificationHandle = IntPtr.Zero;
             _isRegistered = false;
         }
 

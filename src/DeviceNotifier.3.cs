@@ -29,6 +29,7 @@ internal class DeviceNotifier : IDisposable {
 
     private KeyboardHookManager hook;
     private bool _disposed;
+    private bool _registered;
 
     /// <summary>
     /// Event raised when a device has arrived.
@@ -259,9 +260,13 @@ internal class DeviceNotifier : IDisposable {
 
     private void RegisterDeviceNotification() {
         NativeMethods.RegisterDeviceNotifications(WindowHandle);
+        _registered = true;
     }
 
     private void RemoveDevNotification() {
+        if(!_registered)
+            return;
+        _registered = false;
         NativeMethods.UnregisterDeviceNotifications();
     }
 
@@ -285,10 +290,11 @@ internal class DeviceNotifier : IDisposable {
         private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0;
 
         /// <summary>
-        /// Static, so a single registration is held for all instances; a second registration
-        /// overwrites the handle of the first.
+        /// Static, so a single registration is held for all instances; later registrations share
+        /// it and it is released when the last one is removed.
         /// </summary>
         private static IntPtr hDeviceNotification;
+        private static int registrationCount;
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", SetLastError = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr p0, IntPtr p1, Int32 nFlags);
@@ -297,6 +303,11 @@ internal class DeviceNotifier : IDisposable {
         private static extern bool UnregisterDeviceNotification(IntPtr p0);
 
         public static void RegisterDeviceNotifications(IntPtr windowHandle) {
+
+            if(hDeviceNotification != IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
 
             var dbi = new DeviceInterfaceFilter();
 
@@ -316,6 +327,8 @@ internal class DeviceNotifier : IDisposable {
             // on; a zero result leaves hDeviceNotification at zero, and unregistering then does
             // nothing.
             hDeviceNotification = RegisterDeviceNotification(windowHandle, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
+            if(hDeviceNotification != IntPtr.Zero)
+                registrationCount = 1;
         }
 
         public static void UnregisterDeviceNotifications() {
@@ -324,8 +337,11 @@ internal class DeviceNotifier : IDisposable {
             // back.
             if(hDeviceNotification == IntPtr.Zero)
                 return;
+            if(--registrationCount > 0)
+                return;
 
             UnregisterDeviceNotification(hDeviceNotification);
+            hDeviceNotification = IntPtr.Zero;
         }
 
         private static readonly Guid HIDGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");

@@ -102,6 +102,21 @@ public class NotifyTests {
         }
     }
 
+    // A listener made while another is alive shares its window and registration: it hears each notice once,
+    // and still hears them after the first one is disposed.
+    [Fact]
+    public void Listener_TwoAliveShareOneRegistration() {
+        DeviceFile.Load("data/notify-listener.txt");
+        DeviceNotificationListener first = new DeviceNotificationListener();
+        DeviceNotificationListener second = new DeviceNotificationListener();
+        List<string> notices = Record(second);
+        RunFrames(1);
+        first.Dispose();
+        RunFrames(2);
+        second.Dispose();
+        Assert.Equal(new[] { "1 arrived", "2 pending", "3 removed" }, notices);
+    }
+
     // Two message windows of one class name: the second registers the name with a number added, and each
     // window's messages reach only its own handler (found through the window's user data).
     [Fact]
