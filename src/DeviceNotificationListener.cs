@@ -89,6 +89,8 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         // Both the finalizer and OnDestroy can reach this method, so a second call returns here
         // without cleaning up again.
         if(_isDisposed) return;
+        // The window and registration are shared statics, so the finalizer leaves them alone.
+        if(!disposing) { _isDisposed = true; return; }
 
         if(_platformInitialized) {
             UnregisterNotifications();

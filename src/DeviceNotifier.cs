@@ -99,6 +99,7 @@ internal class DeviceNotifier :
             // release.
             if (notificationHandle == System.IntPtr.Zero) return;
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = System.IntPtr.Zero;
             isRegistered = false;
         }
 
@@ -233,6 +234,8 @@ internal class DeviceNotifier :
         // Guards against running teardown twice, for instance an explicit Dispose followed by the
         // finalizer.
         if (disposed) return;
+        // The window and registration are shared statics, so the finalizer leaves them alone.
+        if (!disposing) { disposed = true; return; }
 
         if (isEditor) {
             UnregisterNotifications();
