@@ -24,7 +24,7 @@ internal partial class DevicePlatformInput : PlatformInputManager, IBindable {
         public partial class DeviceDescriptor {
             #region Public Methods
 
-            public override string ToString3() {
+            public override string ToString() {
                 return "" + "rewiredId = " + PlayerId + "\n" +
                        "instanceGuid = " + InstanceGuid + "\n" +
                        "typeIdentifierGuid = " + GYdROoHaxiCvsACfRISIRbrCllIH + "\n" +
