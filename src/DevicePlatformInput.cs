@@ -220,7 +220,7 @@ internal partial class DevicePlatformInput : Rewired.PlatformInputManager, IBind
             }
         }
 
-        public override string ToString2() {
+        public override string ToString() {
             string text = "";
             text += "Joystick records: " + records.Count + "\n";
             for(int i = 0; i < records.Count; i++) {
