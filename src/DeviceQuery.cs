@@ -49,6 +49,7 @@ internal struct SequenceCursor<T> : IDisposable {
     private void Dispose(bool disposing) {
         if(disposed) return;
         disposed = true;
+        if(disposing && enumerator != null) enumerator.Dispose();
     }
 
 }
