@@ -214,6 +214,7 @@ partial class DirectInputJoystickManager : PlatformInputManager, IInputSource2 {
 		// Each device is built inside its own try block, so one failing device is left out without
 		// stopping the rest.
 		for(int i = 0; i < count; i++) { // not using foreach for GC reasons
+			InputDevice createdDevice = null;
 			try {
 				DeviceInstance instance = instances[i];
 				if(instance == null) continue;
@@ -221,6 +222,7 @@ partial class DirectInputJoystickManager : PlatformInputManager, IInputSource2 {
 				Guid instanceGuid = instance.InstanceGuid;
 
 				var device = new InputDevice(directInput, instanceGuid);
+				createdDevice = device;
 				DeviceQuery query = device.Properties;
 
 				bool isXInput = false;
@@ -228,7 +230,11 @@ partial class DirectInputJoystickManager : PlatformInputManager, IInputSource2 {
 				// exactly one input source.
 				if(isPollingEnabled) {
 					isXInput = XInputTools.IsXInputDevice(query.InterfacePath, StringTools.SanitizeDeviceString(instance.ProductName), string.Empty, instance.ProductGuid);
-					if(isXInput) continue; // XInput device, skip it
+					if(isXInput) { // XInput device, skip it
+						createdDevice = null;
+						device.Dispose();
+						continue;
+					}
 				}
 
 				// Create synthetic Guid for this device
@@ -242,7 +248,10 @@ partial class DirectInputJoystickManager : PlatformInputManager, IInputSource2 {
 						for(int j = 0; j < joystickEntries.Count; j++) {
 							if(joystickEntries[j] == null) continue;
 							if(joystickEntries[j].instanceGuidValue != synthGuid) continue;
+							createdDevice = null;
+							device.Dispose();
 							device = joystickEntries[j].ElementMap.joystickHost;
+							query = device.Properties;
 							found = true;
 							break;
 						}
@@ -321,7 +330,8 @@ partial class DirectInputJoystickManager : PlatformInputManager, IInputSource2 {
 
 				// Finish up - store data
 				deviceList.Add(new JoystickDeviceEntry(joystick, instance));
-			} catch(Exception) { } // could not create device, so don't finish creating joystick
+				createdDevice = null;
+			} catch(Exception) { if(createdDevice != null) createdDevice.Dispose(); } // could not create device, so don't finish creating joystick
 		}
 
 		return deviceList;
