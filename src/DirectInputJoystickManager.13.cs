@@ -324,7 +324,9 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 							// existing source is reused rather than opening a second one.
 							if (joysticks[j] != null && joysticks[j].instanceGuidValue == guidId)
 							{
+								source.Dispose();
 								source = joysticks[j].MapData.Source;
+								properties = source.Properties;
 								alreadyOpen = true;
 								break;
 							}
