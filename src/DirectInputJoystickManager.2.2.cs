@@ -289,6 +289,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IInput
 				}
 				joystick.CopyStateFrom(previous);
 				slotRegistry.RegisterDevice(joystick);
+				break;
 			}
 		}
 	}
