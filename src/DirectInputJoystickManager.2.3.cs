@@ -289,6 +289,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
 
                 controller.CopyFrom(previous);
                 idAssigner.AddOrUpdate(controller);
+                break;
             }
         }
     }
