@@ -212,6 +212,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IHidIn
                 if(!IsRewiredIdInUse(connectedJoysticks, previous.rewiredId) && joystick.GetMatchLevel(previous) >= requiredMatchLevel) {
                     joystick.CopyFrom(previous);
                     eventRaiser.Store(joystick);
+                    break;
                 }
             }
         }
