@@ -220,6 +220,7 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 
                 joystick.CopyStateFrom(previous);
                 joystickRegistry.AddOrUpdate(joystick);
+                break;
             }
         }
     }
