@@ -23,10 +23,9 @@ IPlatformInputSource {
         /// </summary>
         private float EvaluateAxisSource(Platform_RawOrDirectInput.Axis_Base axis, bool[] buttons, int[] hats) {
             if (axis.sourceType == HardwareElementSourceTypeWithHat.Axis) {
-                // Axis indices are accepted from 1 to 31 here, while IsButtonPressed also accepts
-                // 32.
+                // Axis indices are accepted from 1 to 32 here, as in IsButtonPressed.
                 if (axis.sourceAxis <= 0) return 0.0f;
-                if (axis.sourceAxis >= 32) return 0.0f;
+                if (axis.sourceAxis > 32) return 0.0f;
                 float value = GetDefaultAxisValue((DirectInputAxis) axis.sourceAxis);
                 return value;
             } else if (axis.sourceType == HardwareElementSourceTypeWithHat.Button) {
