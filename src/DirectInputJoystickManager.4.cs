@@ -31,7 +31,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IInput
         {
             if (element.sourceType == HardwareElementSourceTypeWithHat.Axis) {
                 if (element.sourceAxis <= 0) return 0.0f;
-                if (element.sourceAxis >= 32) return 0.0f;
+                if (element.sourceAxis > 32) return 0.0f;
                 float axisValue = GetDirectInputAxisValue((DirectInputAxis) element.sourceAxis);
                 return axisValue;
             } else if (element.sourceType == HardwareElementSourceTypeWithHat.Button) {
