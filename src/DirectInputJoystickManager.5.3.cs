@@ -106,8 +106,9 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 				if (value > 0f)
 				{
 					value = 0f;
+					return true;
 				}
-				return true;
+				break;
 			default:
 				return true;
 			}
