@@ -90,10 +90,10 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
             for (int i = 0; i < current.ButtonStates.Length; i++) {
                 if (delta.ButtonStates[i]) return true;
             }
-            // This loop recomputes the dpad deltas instead of testing them, so a dpad-only change
-            // does not by itself make this return true.
+            // This loop tests the dpad deltas, so a dpad-only change by itself makes this return
+            // true.
             for (int i = 0; i < current.DpadAxes.Length; i++) {
-                delta.DpadAxes[i] = current.DpadAxes[i] - previous.DpadAxes[i];
+                if (delta.DpadAxes[i] != 0) return true;
             }
             if (delta.SeptenaryAxisY != 0) return true;
             if (delta.SeptenaryAxisZ != 0) return true;
