@@ -143,6 +143,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IInput
 		/// the result.
 		/// </summary>
 		private System.Boolean HasAnyChange() {
+			if (DeltaState.AxisRightStickX != 0) return true;
 			if (DeltaState.AxisRightStickY != 0) return true;
 			if (DeltaState.AxisTriggerLeft != 0) return true;
 			if (DeltaState.AxisTriggerRight != 0) return true;
@@ -173,7 +174,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IInput
 			if (DeltaState.AxisMiscE != 0) return true;
 			if (DeltaState.AxisMiscF != 0) return true;
 			for (int i = 0; i < CurrentState2.HatValues.Length; i++) {
-				DeltaState.HatValues[i] = CurrentState2.HatValues[i] - PreviousState.HatValues[i];
+				if (DeltaState.HatValues[i] != 0) return true;
 			}
 			if (DeltaState.AxisGyroX != 0) return true;
 			if (DeltaState.AxisGyroY != 0) return true;

@@ -113,6 +113,7 @@ deltaState.CopyFrom(f.deltaState);
 /// small, because no threshold is applied.
 /// </summary>
 private bool HasAnyChange() {
+if (deltaState.axis0 != 0) return true;
 if (deltaState.axis1 != 0) return true;
 if (deltaState.axis2 != 0) return true;
 if (deltaState.axis3 != 0) return true;
