@@ -294,7 +294,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
         var entries = new List<DeviceEntry>();
         var devices = this.GetDirectInputDevices();
 
-        var count = devices.Count;
+        var count = devices != null ? devices.Count : 0;
         for (var i = 0; i < count; i++)
         {
             if (devices[i] == null)
