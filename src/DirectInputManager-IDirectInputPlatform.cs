@@ -125,6 +125,9 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
         /// result. Button changes are read from the ButtonStates flags, not from their sign.
         /// </summary>
         private bool HasNonZeroDelta() {
+            if (DeltaState.AxisLeftX != 0) {
+                return true;
+            }
             if (DeltaState.AxisLeftY != 0) {
                 return true;
             }
