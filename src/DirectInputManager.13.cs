@@ -220,11 +220,13 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IJoyst
         for(int i = 0; i < count; i++) {
             if(devices[i] == null) continue;
 
+            JoystickInputSource newSource = null;
             try {
                 // Get device info
                 HardwareJoystickInfo deviceInstance = devices[i];
                 Guid instanceGuid = deviceInstance.InstanceGuid;
-                JoystickInputSource source = new JoystickInputSource(directInput, instanceGuid);
+                newSource = new JoystickInputSource(directInput, instanceGuid);
+                JoystickInputSource source = newSource;
                 DeviceDescriptor descriptor = source.Descriptor;
                 bool isXInput = false;
 
@@ -323,10 +325,21 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IJoyst
                 }
 
                 list.Add(new DeviceEnumerator(joystick, deviceInstance));
+                if(!foundExisting) newSource = null; // now owned by the joystick
             } catch(Exception) {
+            } finally {
+                if(newSource != null) DisposeSource(newSource);
             }
         }
         return list;
+    }
+
+    private static void DisposeSource(JoystickInputSource s) {
+        IDisposable d = (object)s as IDisposable;
+        if(d == null) return;
+        try {
+            d.Dispose();
+        } catch(Exception) { }
     }
 
     private void Setup() {
