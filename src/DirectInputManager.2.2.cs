@@ -250,6 +250,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IDirec
                 }
                 newJoystick.CopyFrom(oldJoystick);
                 deviceIdPool.RecordInput(newJoystick);
+                break;
             }
         }
     }
