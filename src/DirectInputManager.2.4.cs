@@ -277,6 +277,7 @@ internal partial class DirectInputManager : PlatformInputManager {
                     // is updated to match.
                     joystick.CopyFrom(previous);
                     this.joystickRegistry.AddOrUpdate(joystick);
+                    break;
                 }
             }
         }
