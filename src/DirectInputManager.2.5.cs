@@ -89,6 +89,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
                 }
                 j.lUiBWUcrPzurXAHBsejPffvmxMHR(pj);
                 assigner.iBCNsDemUjXxsdUncpIJKESyOxt(j);
+                break;
             }
         }
     }
