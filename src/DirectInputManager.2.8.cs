@@ -191,6 +191,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IPlatf
                 if(device.CompareIdentity(oldDevice) < minScore) continue;
                 device.CopyStateFrom(oldDevice);
                 connectionTracker.Register(device);
+                break;
             }
         }
     }
