@@ -165,10 +165,10 @@ internal partial class DirectInputManager : PlatformInputManager, IValueHolder {
     }
 
     private void CommitPendingRefresh() {
-        this.devicesChanged = false;
-        // Starts at most one enumeration at a time. A change flagged while one is still running is
-        // dropped, because the flag was already cleared above.
+        // Starts at most one enumeration at a time. A change flagged while one is still running
+        // stays flagged and starts a new enumeration once that one is done.
         if(pendingDevices.IsResultPending) return; // we're still refreshing - do nothing
+        this.devicesChanged = false;
         pendingDevices.TryStart();
     }
 

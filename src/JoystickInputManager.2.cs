@@ -258,8 +258,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     }
 
     private void ProcessPendingRefresh() {
-        // A pending change starts the gate only if it is not already running, and the flag is
-        // cleared either way.
+        // A pending change starts the gate once it is not running. A change flagged while it runs
+        // stays flagged and starts a new listing after this one is taken.
         if(devicesChanged) {
             ClearPendingRefresh();
         }
@@ -270,8 +270,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     }
 
     private void ClearPendingRefresh() {
-        devicesChanged = false;
         if(deviceListGate.IsStarted) return;
+        devicesChanged = false;
         deviceListGate.Start();
     }
 

@@ -121,6 +121,17 @@ public class DirectInputTests {
         }
     }
 
+    // a joystick plugged in while the listing for the one before it is still running is listed next
+    [Fact]
+    public void Arrivals_OnTwoFramesInARowAreBothListed() {
+        DeviceFile.Load("data/directinput-arrivals.txt");
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            Host host = new Host(start);
+            for (int i = 0; i < 4; i++) host.Frame();
+            Assert.Equal(new[] { "connected B joystick 0 system 0", "connected C joystick 1 system 1" }, host.log);
+        }
+    }
+
     // a device that can't be acquired is passed over, an XInput pad is left to XInput, the run goes on;
     // a pull for an id the manager doesn't have leaves the data as it was
     [Fact]
