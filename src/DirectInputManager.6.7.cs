@@ -183,6 +183,9 @@ currentValue = value;
             if (deltaState.RightTrigger != 0) {
                 return true;
             }
+            if (deltaState.ThumbLeftX != 0) {
+                return true;
+            }
             return false;
         }
     }
