@@ -97,6 +97,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IPlatf
         /// change. It stops at the first one found.
         /// </summary>
         private bool HasChanges() {
+            if (deltaState.LeftStickX2 != 0) return true;
             if (deltaState.LeftStickY != 0) return true;
             if (deltaState.RightStickX != 0) return true;
             if (deltaState.LeftStickX != 0) return true;
