@@ -97,6 +97,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IDirec
         /// result. Float deltas are compared exactly with zero, so any tiny change counts.
         /// </summary>
         private bool HasAnyChange() {
+            if(DeltaState.PrimaryAxisW != 0) return true;
             if(DeltaState.SecondaryAxisX != 0) return true;
             if(DeltaState.SecondaryAxisY != 0) return true;
             if(DeltaState.AuxAxisX != 0) return true;
