@@ -149,6 +149,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager
         /// </summary>
         private bool HasChanges()
         {
+            if (deltaState.LeftStickY != 0) return true;
             if (deltaState.DPadX != 0) return true;
             if (deltaState.RightStickX != 0) return true;
             if (deltaState.RightStickY != 0) return true;
