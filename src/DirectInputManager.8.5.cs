@@ -96,8 +96,9 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IJoyst
         /// result.
         /// </summary>
         private bool HasDeltaChanges() {
-            // AxisA is never tested here, so a change on that axis alone leaves HasChanges false
-            // and PreviousState unchanged, even though its delta was written above.
+            // AxisA is tested like every other field, so a change on that axis alone sets
+            // HasChanges and advances PreviousState.
+            if (DeltaState.AxisA != 0) return true;
             if (DeltaState.AxisB != 0) return true;
             if (DeltaState.AxisC != 0) return true;
             if (DeltaState.AxisD != 0) return true;
