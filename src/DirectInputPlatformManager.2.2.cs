@@ -241,12 +241,13 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
             for(int i = 0; i < o; i++) {
                 var d = r[i];
                 // The check runs again for every candidate. After CopyFrom, device carries d's
-                // rewiredId, so ContainsRewiredId stops the same device or another from taking a
-                // second matching record.
+                // rewiredId, so ContainsRewiredId stops another device from taking the same
+                // record, and the search ends for this device.
                 if(d == null || ContainsRewiredId(b, d.rewiredId) || device.GetMatchScore(d) < desiredScore) continue;
 
                 device.CopyFrom(d);
                 scanState.Register(device); // add to the lookup
+                break;
             }
         }
     }
