@@ -267,10 +267,11 @@ internal partial class DirectInputPlatformManager : PlatformInputManager, IContr
 				{
 					continue;
 				}
-				// There is no break after a match. Once CopyFrom fills the rewiredId,
-				// ContainsRewiredId rejects the remaining previous devices for this one.
+				// The loop stops after the first match, so the device keeps the IDs of that
+				// previous device.
 				device.CopyFrom(previous);
 				assigner.RegisterOrUpdate(device);
+				break;
 			}
 		}
 	}
