@@ -129,9 +129,11 @@ partial class DirectInputPlatformManager {
                     WriteStateToBuffer(other.secondaryState, time, writeBuffer);
                     ReadStateFromBuffer(writeBuffer, secondaryState);
                     pendingCalibration = DirectInputPlatformManager.StateInterpolator.CloneFor(other.pendingCalibration, primaryState);
-                    // With no pending calibration, activeState is left as it was.
+                    // With no pending calibration, activeState returns to primaryState.
                     if (pendingCalibration != null) {
                         activeState = pendingCalibration.CurrentState;
+                    } else {
+                        activeState = primaryState;
                     }
                     isSuspended = other.isSuspended;
                 }
