@@ -25,7 +25,7 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
                 {
                     return 0f;
                 }
-                else if (element.sourceAxis >= 32)
+                else if (element.sourceAxis > 32)
                 {
                     return 0f;
                 }
