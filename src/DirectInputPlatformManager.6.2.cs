@@ -147,6 +147,7 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
             if (deltaState.RotationZ != 0) return true;
             if (deltaState.RotationY != 0) return true;
             if (deltaState.RotationX != 0) return true;
+            if (deltaState.PositionX != 0) return true;
             if (deltaState.PositionY != 0) return true;
             if (deltaState.PositionZ != 0) return true;
 
