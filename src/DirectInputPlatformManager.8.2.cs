@@ -70,7 +70,7 @@ internal partial class DirectInputPlatformManager :
 
             for (int i = 0; i < Sample.AccelerationSliders.Length; i++)
             {
-                Current.AccelerationSliders[i] = Sample.AccelerationSliders[i] - Previous.AccelerationSliders[i];
+                if (Current.AccelerationSliders[i] != 0) return true;
             }
 
             if (Current.ForceX != 0) return true;
