@@ -139,7 +139,7 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
         /// </summary>
         private bool HasAnyChange()
         {
-            if (this.delta.AxisTwentyThree != 0)
+            if (this.delta.AxisTwentyTwo != 0 || this.delta.AxisTwentyThree != 0)
                 return true;
             if (this.delta.AxisTwentyFour != 0 ||
                 this.delta.AxisThirteen != 0 ||
