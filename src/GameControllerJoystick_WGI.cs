@@ -60,8 +60,8 @@ internal class HidAxisControl : HidElementBase {
                 int maxValue = 1 << bitSize;
                 if(this.IsSigned) {
                     this.CenterValue = 0;
-                    this.LogicalMin = maxValue * -1;
-                    this.LogicalMax = maxValue - 1;
+                    this.LogicalMin = (maxValue >> 1) * -1;
+                    this.LogicalMax = (maxValue >> 1) - 1;
                 }
                 else {
                     // For unsigned data the centre is half the code space. With 8 bits that is 256
@@ -87,9 +87,9 @@ internal class HidAxisControl : HidElementBase {
             }
 
         } else {
-            // This is half the width of the range, and the minimum is not added. For 0..255 it
+            // This is the minimum plus half the width of the range. For 0..255 it
             // gives 127.
-            this.CenterValue = ((this.LogicalMax - this.LogicalMin) / 2);
+            this.CenterValue = this.LogicalMin + ((this.LogicalMax - this.LogicalMin) / 2);
         }
 
         this.Deadzone = 0;
