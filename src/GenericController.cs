@@ -32,7 +32,7 @@ internal abstract class GenericController : IDisposable, IJoystickInput {
     public string Name { get { if (!string.IsNullOrEmpty(_productName)) return _productName; _productName = hidDevice.ReadProductName(); if (string.IsNullOrEmpty(_productName)) _productName = "Unknown"; return _productName; } }
     private string _manufacturer;
     private bool _manufacturerFetched;
-    public string Path { get { if (_manufacturerFetched) return _manufacturer; _manufacturer = hidDevice.ReadManufacturer(); _manufacturerFetched = true; return _manufacturer; } }
+    public string Path { get { return hidDevice.DevicePath; } }
 
     public int VendorCode { get { return vendorId; } }
 
