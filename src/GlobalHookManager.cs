@@ -59,9 +59,9 @@ internal class GlobalHookManager : IDisposable {
         _instance = this;
         // determine if we are running as an x64 bit process
         is64Bit = IntPtr.Size == 8;
-        // Three pointer-sized fields plus a 4-byte time: 28 bytes on 64-bit, 16 on 32-bit. Each
-        // hook call copies exactly this many bytes.
-        cmpBuff = new byte[(IntPtr.Size * 3) + 4];
+        // Three pointer-sized fields plus a 4-byte time, padded to pointer alignment: 32 bytes on
+        // 64-bit, 16 on 32-bit. Each hook call copies exactly this many bytes.
+        cmpBuff = new byte[IntPtr.Size * 4];
     }
 
     // METHODS
@@ -115,7 +115,7 @@ internal class GlobalHookManager : IDisposable {
         if(_instance.is64Bit) {
             // On 64-bit the pointer field after the 4-byte time starts on an 8-byte boundary, so 4
             // padding bytes are skipped.
-            _instance.hookData.ExtraInfo = new IntPtr(BitConverter.ToInt32(_instance.cmpBuff, offset + 4));
+            _instance.hookData.ExtraInfo = new IntPtr(BitConverter.ToInt64(_instance.cmpBuff, offset + 4));
         } else {
             _instance.hookData.ExtraInfo = new IntPtr(BitConverter.ToInt32(_instance.cmpBuff, offset));
         }

@@ -37,9 +37,9 @@ internal class HookListener : IDisposable {
         if (_instance != null) throw new Exception("Singleton instance already exists!");
         _instance = this;
         _is64Bit = IntPtr.Size == 8;
-        // Large enough for two pointers, a uint and the extra field: 28 bytes on 64-bit and 16 on
-        // 32-bit.
-        _buffer = new byte[IntPtr.Size * 3 + 4];
+        // Large enough for two pointers, a uint padded to pointer alignment and the extra field:
+        // 32 bytes on 64-bit and 16 on 32-bit.
+        _buffer = new byte[IntPtr.Size * 4];
     }
 
     public void InstallHook(Action<NativeWord, NativeUWord, uint, IntPtr> callback, bool currentThreadOnly) {
@@ -81,7 +81,7 @@ internal class HookListener : IDisposable {
         // On 64-bit, the uint at offset 16 is followed by 4 bytes of padding, so the next field
         // starts at 24 instead of 20.
         if (instance._is64Bit) {
-            instance._hookData.ExtraInfo = new IntPtr(BitConverter.ToInt32(instance._buffer, offset + 4));
+            instance._hookData.ExtraInfo = new IntPtr(BitConverter.ToInt64(instance._buffer, offset + 4));
         } else {
             instance._hookData.ExtraInfo = new IntPtr(BitConverter.ToInt32(instance._buffer, offset));
         }
