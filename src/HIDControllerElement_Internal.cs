@@ -72,8 +72,8 @@ using Rewired.Utils;
                     int bitScale = 1 << bitSize;
                     if(IsSigned) {
                         NeutralValue = 0;
-                        this.LogicalMin = -bitScale;
-                        this.LogicalMax = bitScale - 1;
+                        this.LogicalMin = -(bitScale >> 1);
+                        this.LogicalMax = (bitScale >> 1) - 1;
                     }
                     else {
                         NeutralValue = bitScale >> 1;
