@@ -62,8 +62,8 @@ class HidAxisElement : HidElement {
 				int max = 1<<bitSize;
 				if(IsSigned){
 					ResetRawValue = 0;
-					LogicalMin = max * -1;
-					LogicalMax = max - 1;
+					LogicalMin = (max>>1) * -1;
+					LogicalMax = (max>>1) - 1;
 				} else {
 					ResetRawValue = max>>1;
 					LogicalMin = 0;
