@@ -97,12 +97,12 @@ internal class HidAxisElement : HidElement {
                 }
                 if (bitSize > 1 && bitSize < 32) {
                     // For bitSize 8 this is 256: unsigned gives 0..255 with default 128, signed
-                    // gives -256..255.
+                    // gives -128..127.
                     int point55BitSizeHl = 1 << bitSize;
                     if (IsSigned) {
                         DefaultValue = 0;
-                        LogicalMin = point55BitSizeHl * -1;
-                        LogicalMax = point55BitSizeHl - 1;
+                        LogicalMin = (point55BitSizeHl >> 1) * -1;
+                        LogicalMax = (point55BitSizeHl >> 1) - 1;
                     } else {
                         DefaultValue = point55BitSizeHl >> 1;
                         LogicalMin = 0;
