@@ -90,8 +90,8 @@ internal class HidAxisElement : HidInputElement {
                 int p1 = 1 << bitSize;
                 if(IsSigned) {
                     NeutralValue = 0;
-                    LogicalMinimum = -p1;
-                    LogicalMaximum = p1 - 1;
+                    LogicalMinimum = -(p1 >> 1);
+                    LogicalMaximum = (p1 >> 1) - 1;
                 } else {
                     NeutralValue = p1 >> 1;
                     LogicalMinimum = 0;
