@@ -26,7 +26,7 @@ internal class HardwareInputEvent : InputEvent
 		Minimum = value.stUoYwyhMbzwkccQbGFguSXiTAV;
 		Maximum = value.uvkilKFKXPGJCZNDTCjUosVWKCL;
 		Resolution = value.MuiqSPaddxEAhEMbTdFLhbEYaTsE;
-		// The native overload sets no timestamp, so Timestamp keeps whatever value it already had.
+		// Both overloads stamp the event with the current real time.
 		Timestamp = Rewired.ReInput.realTime;
 		AssignEventId();
 	}
@@ -41,6 +41,7 @@ internal class HardwareInputEvent : InputEvent
 		Minimum = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.JXPEDgcuZdHtxEzfINFIqHZGkDuF.kUnFUKEiTEFwWMSSOjUteVEqrhN;
 		Maximum = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.HSYDTUJqZlpxScinfbdKQzhjqGmf;
 		Resolution = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.usCDEqgMQFsRzBgpbTDUsNlWOnF;
+		Timestamp = Rewired.ReInput.realTime;
 		// Every copy takes a fresh event number, even when the same report is copied again.
 		AssignEventId();
 	}
