@@ -48,8 +48,8 @@ internal class HidAxis : HidElement2 {
                 int num = 1 << bitSize;
                 if (IsSigned) {
                     CenterValue = 0;
-                    LogicalMin = -1 * num;
-                    LogicalMax = num - 1;
+                    LogicalMin = -1 * (num >> 1);
+                    LogicalMax = (num >> 1) - 1;
                 } else {
                     // Unsigned center is the midpoint, so 8 bits give 256 >> 1 = 128.
                     CenterValue = num >> 1;
