@@ -51,8 +51,8 @@ internal class HidAxis : HidElement {
                 int range = 1 << bitSize;
                 if (this.IsSigned) {
                     NeutralValue = 0;
-                    this.LogicalMin = range * -1;
-                    this.LogicalMax = range - 1;
+                    this.LogicalMin = (range >> 1) * -1;
+                    this.LogicalMax = (range >> 1) - 1;
                 } else {
                     NeutralValue = range >> 1;
                     this.LogicalMin = 0;
