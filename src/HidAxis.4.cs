@@ -70,14 +70,14 @@ internal class HidAxis : HidElementBase {
         if
         ( bitSize > 1 && bitSize < 32 )
         {
-          // An 8-bit signed axis gets -256..255 here; unsigned gets 0..255 with rest 128.
+          // An 8-bit signed axis gets -128..127 here; unsigned gets 0..255 with rest 128.
           int i = 1 << bitSize;
           if
           ( IsSigned )
           {
             ResetValue = 0;
-            LogicalMin = i * -1;
-            LogicalMax = i - 1;
+            LogicalMin = ( i >> 1 ) * -1;
+            LogicalMax = ( i >> 1 ) - 1;
           }
           else
           {
