@@ -75,8 +75,8 @@ using Rewired.Utils;
 					int i = 1 << bitSize;
 					if (IsSigned) {
 						CenterValue = 0;
-						LogicalMin = i * -1;
-						LogicalMax = i - 1;
+						LogicalMin = (i >> 1) * -1;
+						LogicalMax = (i >> 1) - 1;
 					} else {
 						CenterValue = i >> 1;
 						LogicalMin = 0;
