@@ -116,8 +116,8 @@ internal class HidAxisElement :
                 int bitPower = (1 << bitSize);
                 if(this.IsSigned) {
                     this.CenterValue = 0;
-                    this.LogicalMin = bitPower * -1;
-                    this.LogicalMax = bitPower - 1;
+                    this.LogicalMin = (bitPower >> 1) * -1;
+                    this.LogicalMax = (bitPower >> 1) - 1;
                 } else {
                     // For 8 bits, the center is 128 in the range 0..255.
                     this.CenterValue = (bitPower) >> 1;
