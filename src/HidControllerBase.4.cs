@@ -48,13 +48,13 @@ abstract class HidControllerBase : IDisposable, IInputDevice
     /// </summary>
     public int ProductId => productId;
     /// <summary>
-    /// The product GUID.
-    /// </summary>
-    public Guid InstanceGuid => productGuid;
-    /// <summary>
     /// The GUID created by hashing the HID device path.
     /// </summary>
-    public Guid ProductGuid => hashGuid;
+    public Guid InstanceGuid => hashGuid;
+    /// <summary>
+    /// The product GUID.
+    /// </summary>
+    public Guid ProductGuid => productGuid;
     /// <summary>
     /// The Raw Input device type.
     /// </summary>
