@@ -70,8 +70,8 @@ internal class AxisRangeMapper : RawInputReport
                 if (IsSigned)
                 {
                     CenterValue = 0;
-                    MinValue = range * -1;
-                    MaxValue = range - 1;
+                    MinValue = (range >> 1) * -1;
+                    MaxValue = (range >> 1) - 1;
                 }
                 else
                 {
@@ -95,9 +95,8 @@ internal class AxisRangeMapper : RawInputReport
         }
         else
         {
-            // Center is half the span without adding MinValue, so it equals the midpoint only when
-            // MinValue is 0.
-            CenterValue = (MaxValue - MinValue) / 2;
+            // The midpoint of the range. For 0..255 it gives 127.
+            CenterValue = MinValue + (MaxValue - MinValue) / 2;
         }
 
         CenterOutput = 0;
@@ -106,8 +105,8 @@ internal class AxisRangeMapper : RawInputReport
         if (IsSigned)
         {
             EnableSignExtension();
-            // Overrides any center set above; for -127..127 this gives 1.
-            CenterValue = logicalMax + 1 + logicalMin;
+            // Overrides any center set above: a signed axis rests at the sign-extended value 0.
+            CenterValue = 0;
         }
 
         // Zero-based axes rest at 0 and map onto 0..65535 only.

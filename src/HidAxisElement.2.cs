@@ -134,7 +134,7 @@ internal class HidAxisElement :
                 this.LogicalMax = 0xffff;
             }
         } else {
-            this.CenterValue = (this.LogicalMax - this.LogicalMin) / 2;
+            this.CenterValue = this.LogicalMin + (this.LogicalMax - this.LogicalMin) / 2;
         }
         this.DefaultValue = 0;
         this.ScaledMin = -65535;

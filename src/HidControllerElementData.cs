@@ -100,8 +100,8 @@ internal class HidControllerAxisElementData : HidControl {
                 int fullBitValue = 1 << bitSize;
                 if(IsSigned) {
                     this.CenterValue = 0;
-                    this.LogicalMin = fullBitValue * -1;
-                    this.LogicalMax = fullBitValue - 1;
+                    this.LogicalMin = (fullBitValue >> 1) * -1;
+                    this.LogicalMax = (fullBitValue >> 1) - 1;
                 } else {
                     this.CenterValue = fullBitValue >> 1;
                     this.LogicalMin = 0;
@@ -119,8 +119,8 @@ internal class HidControllerAxisElementData : HidControl {
                 }
             }
         } else {
-            // Half the span, not the midpoint. It equals the midpoint only when LogicalMin is 0.
-            this.CenterValue = (this.LogicalMax - this.LogicalMin) / 2;
+            // Midpoint of the logical range.
+            this.CenterValue = this.LogicalMin + (this.LogicalMax - this.LogicalMin) / 2;
         }
 
         DefaultOutput = 0;
@@ -129,9 +129,8 @@ internal class HidControllerAxisElementData : HidControl {
 
         if(IsSigned) {
             CalculateSignValues();
-            // Uses the constructor arguments rather than the adjusted fields. For -127..127 this
-            // gives (127+1)+(-127) = 1.
-            CenterValue = (logicalMax + 1) + logicalMin;
+            // The center of a signed axis is the sign-extended value 0.
+            CenterValue = 0;
         }
 
         // Axis buttons map onto 0..65535 with rest at 0, so only one direction produces output.

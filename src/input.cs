@@ -63,8 +63,8 @@ internal class ScaledAxisItem : ReportItem
         if (this.IsSigned)
         {
           this.centerValue = 0;
-          this.logicalMin = max * -1;
-          this.logicalMax = max - 1;
+          this.logicalMin = (max >> 1) * -1;
+          this.logicalMax = (max >> 1) - 1;
         }
         else
         {
@@ -88,8 +88,8 @@ internal class ScaledAxisItem : ReportItem
     }
     else
     {
-      // This is half the width, not the midpoint. For 0..255 it gives 127.
-      this.centerValue = (this.logicalMax - this.logicalMin) / 2;
+      // The midpoint of the range. For 0..255 it gives 127.
+      this.centerValue = this.logicalMin + (this.logicalMax - this.logicalMin) / 2;
     }
     this.zeroedValue = 0;
     this.capMin = -65535;
@@ -97,8 +97,8 @@ internal class ScaledAxisItem : ReportItem
     if (this.IsSigned)
     {
       RecalculateZeroValue();
-      // This uses the constructor parameters, not the adjusted fields. For -128..127 it gives 0.
-      this.centerValue = logicalMax + 1 + logicalMin;
+      // The center of a signed axis is the sign-extended value 0.
+      this.centerValue = 0;
     }
     // Axis buttons report only the positive half, so the output runs 0..65535 and rests at 0.
     if (isAxisButton)

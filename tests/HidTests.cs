@@ -38,6 +38,20 @@ public class HidTests
         }
     }
 
+    [Fact]
+    public void ASignedAxisWithTooNarrowALogicalRangeReachesBothEnds()
+    {
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("narrow")))
+        {
+            AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
+            Report(joystick, 0, 0x7F); // 127, the largest signed byte
+            Assert.Equal(65535, mapping.GetRawAxisValue(RawInputAxis.X, 0));
+            Report(joystick, 0, 0x80); // -128
+            Assert.Equal(-65535, mapping.GetRawAxisValue(RawInputAxis.X, 0));
+        }
+    }
+
     static int Calibrated(uint raw)
     {
         ScaledAxisItem item = new ScaledAxisItem(0, 1, 0x30, 0, 10, 0, 1023, 0, 1023, 0, 0, 0, false);
