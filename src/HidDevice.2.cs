@@ -46,6 +46,8 @@ internal sealed partial class HidDevice : IHidDevice, IDisposable {
     private bool _isReporting;
     private OverlappedHolder<NativeMethods2.OverlappedData> _overlappedDataHolder;
     private OverlappedHolder<NativeMethods2.OverlappedEventData> _overlappedEventHolder;
+    private OverlappedHolder<NativeMethods2.OverlappedData> _writeOverlappedDataHolder;
+    private OverlappedHolder<NativeMethods2.OverlappedEventData> _writeOverlappedEventHolder;
     private IntPtr _readHandle;
     private IntPtr _writeHandle;
     private AccessState _accessState;
@@ -213,6 +215,8 @@ internal sealed partial class HidDevice : IHidDevice, IDisposable {
         _instanceId = ObjectInstanceTracker.Default.Register(this);
         _overlappedEventHolder = new OverlappedHolder<NativeMethods2.OverlappedEventData>();
         _overlappedDataHolder = new OverlappedHolder<NativeMethods2.OverlappedData>();
+        _writeOverlappedEventHolder = new OverlappedHolder<NativeMethods2.OverlappedEventData>();
+        _writeOverlappedDataHolder = new OverlappedHolder<NativeMethods2.OverlappedData>();
     }
 
     [Rewired.CustomObfuscation(rename = false)]
@@ -776,9 +780,9 @@ internal sealed partial class HidDevice : IHidDevice, IDisposable {
                 security.SecurityDescriptor = IntPtr.Zero;
                 security.InheritHandle = true;
                 security.Length = NativeMethods2.OverlappedData.Size;
-                _overlappedDataHolder.Value = security;
+                _writeOverlappedDataHolder.Value = security;
 
-                IntPtr eventHandle = NativeMethods2.CreateEvent(ObjectPinner.GetAddress(_overlappedDataHolder.PinnedObject), 0, 1, IntPtr.Zero);
+                IntPtr eventHandle = NativeMethods2.CreateEvent(ObjectPinner.GetAddress(_writeOverlappedDataHolder.PinnedObject), 0, 1, IntPtr.Zero);
                 if(eventHandle == IntPtr.Zero) {
                     return false;
                 }
@@ -787,21 +791,21 @@ internal sealed partial class HidDevice : IHidDevice, IDisposable {
                 overlapped.Offset = 0;
                 overlapped.OffsetHigh = 0;
                 overlapped.EventHandle = eventHandle;
-                _overlappedEventHolder.Value = overlapped;
+                _writeOverlappedEventHolder.Value = overlapped;
 
                 try {
-                    if(NativeMethods2.WriteFileOverlapped(_writeHandle, buffer, (uint)length, IntPtr.Zero, ObjectPinner.GetAddress(_overlappedEventHolder.PinnedObject))) {
+                    if(NativeMethods2.WriteFileOverlapped(_writeHandle, buffer, (uint)length, IntPtr.Zero, ObjectPinner.GetAddress(_writeOverlappedEventHolder.PinnedObject))) {
                         return true;
                     }
                     if(Marshal.GetLastWin32Error() != ErrorIoPending) {
                         return false;
                     }
 
-                    uint waitResult = NativeMethods2.WaitForSingleObject(_overlappedEventHolder.Value.EventHandle, waitTimeout);
+                    uint waitResult = NativeMethods2.WaitForSingleObject(_writeOverlappedEventHolder.Value.EventHandle, waitTimeout);
                     if(waitResult == WaitObject0 || waitResult == WaitIoCompletion) {
                         // The write counts as successful only if the overlapped result confirms
                         // it. A timeout or failed wait returns false.
-                        return NativeMethods.GetOverlappedResult(_writeHandle, ObjectPinner.GetAddress(_overlappedEventHolder.PinnedObject), out bytesWritten, false);
+                        return NativeMethods.GetOverlappedResult(_writeHandle, ObjectPinner.GetAddress(_writeOverlappedEventHolder.PinnedObject), out bytesWritten, false);
                     }
                     return false;
                 } catch {
@@ -810,7 +814,7 @@ internal sealed partial class HidDevice : IHidDevice, IDisposable {
                     // Cancelling before the event is closed stops a late completion from using the
                     // pinned block or the caller's buffer.
                     NativeMethods2.CancelIo(_writeHandle);
-                    IntPtr pendingEvent = _overlappedEventHolder.Value.EventHandle;
+                    IntPtr pendingEvent = _writeOverlappedEventHolder.Value.EventHandle;
                     if(pendingEvent != IntPtr.Zero) {
                         CloseEvent(pendingEvent);
                     }
@@ -875,6 +879,12 @@ internal sealed partial class HidDevice : IHidDevice, IDisposable {
             }
             if(_overlappedDataHolder != null) {
                 _overlappedDataHolder.Dispose();
+            }
+            if(_writeOverlappedEventHolder != null) {
+                _writeOverlappedEventHolder.Dispose();
+            }
+            if(_writeOverlappedDataHolder != null) {
+                _writeOverlappedDataHolder.Dispose();
             }
         }}
 
