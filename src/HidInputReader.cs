@@ -170,11 +170,10 @@ internal class HidInputReader : IDisposable
 				{
 					byte[] array = this.historyBuffer;
 					num2 = this.historyIndex;
-					this.historyIndex = num2 + 1;
+					this.historyIndex = (num2 + 1) % array.Length;
 					array[num2] = 3;
 				}
 				stopwatch.Stop();
-				this.OnStateChanged(true);
 				// For example, 350 - 120 ms elapsed leaves a 230 ms wait. When elapsed is 350 or
 				// more the result is not positive, so no wait happens.
 				num2 = (int)(num - (uint)stopwatch.ElapsedMilliseconds);
@@ -199,6 +198,10 @@ internal class HidInputReader : IDisposable
 		if (remaining > 0L)
 		{
 			this.threadHelper.Wait((int)remaining);
+		}
+		if (!reportRead)
+		{
+			return;
 		}
 		GCHandle reportHandle = GCHandle.Alloc(this.reportBuffer, GCHandleType.Pinned);
 		try
