@@ -763,11 +763,11 @@ internal class HidInputSource : IDisposable, IInputSource
 
 	private static int CompareJoysticks(IJoystickSource first, IJoystickSource second)
 	{
-		// If neither side has location info, this still returns 1. Such devices are only grouped
+		// If neither side has location info, this returns 0. Such devices are only grouped
 		// at the end, and their relative order is not fixed.
 		if (!((IHidReportSink)first).Device.HasLocationInfo)
 		{
-			return 1;
+			return ((IHidReportSink)second).Device.HasLocationInfo ? 1 : 0;
 		}
 		if (!((IHidReportSink)second).Device.HasLocationInfo)
 		{
