@@ -533,13 +533,12 @@ internal class HidInputSource : System.IDisposable, Rewired.Interfaces.IInputSou
     }
 
     /// <summary>
-    /// This comparer is not consistent: when neither joystick is XInput it returns 1 in both
-    /// directions. Array.Sort may then order non-XInput devices arbitrarily, and their relative
-    /// order can vary between merges.
+    /// XInput joysticks sort before the others. Two non-XInput joysticks compare as equal, and
+    /// Array.Sort is not stable, so their relative order can vary between merges.
     /// </summary>
     private static int CompareJoysticks(Joystick a, Joystick b) {
         // Both joysticks must implement IHidJoystick; the cast throws for any other Joystick type.
-        if (!((IHidJoystick)a).Device.IsXInput) return 1;
+        if (!((IHidJoystick)a).Device.IsXInput) return ((IHidJoystick)b).Device.IsXInput ? 1 : 0;
         if (!((IHidJoystick)b).Device.IsXInput) return -1;
 
         int hubA = ((IHidJoystick)a).Device.HubId;

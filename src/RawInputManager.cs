@@ -770,13 +770,13 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     /// <summary>
     /// XInput devices are ordered by hub id, then by port id. For example, hub 1 port 3 sorts
-    /// before hub 2 port 0.
+    /// before hub 2 port 0. They sort before the other devices, which compare as equal.
     /// </summary>
     private static int CompareJoysticks(IJoystickDevice a, IJoystickDevice b)
     {
         if (!a.DeviceInstance.IsXInputDevice)
         {
-            return 1;
+            return b.DeviceInstance.IsXInputDevice ? 1 : 0;
         }
         if (!b.DeviceInstance.IsXInputDevice)
         {

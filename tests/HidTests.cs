@@ -140,6 +140,8 @@ public class HidTests
         using (WindowsInputStart start = WindowsInputStart.Start())
         {
             IList<IJoystickDevice> joysticks = start.rawInput.GetJoysticks<IJoystickDevice>();
+            // non-XInput joysticks keep their listing order
+            Assert.Equal(new[] { "HID Gamepad", "Driver Gamepad" }, joysticks.Select(j => j.ProductName));
             IJoystickDevice pad = joysticks.First(j => j.ProductName == "HID Gamepad");
             IJoystickDevice drv = joysticks.First(j => j.ProductName == "Driver Gamepad");
             Assert.Equal(0x2341, pad.VendorId);
