@@ -450,7 +450,7 @@ internal class HidJoystick : JoystickBase, IDisposable, IRawInputSource, IJoysti
                     continue;
                 }
 
-                int buttonIndex = ArrayTools.IndexOf(_buttonUsages, usage);
+                int buttonIndex = FindButtonIndex(usage, reportId);
                 if (buttonIndex < 0) continue;
                 _buttonLoopSet.SetValue(buttonIndex, true, timestamp);
                 _buttonPressedInReport[buttonIndex] = true;
@@ -472,6 +472,15 @@ internal class HidJoystick : JoystickBase, IDisposable, IRawInputSource, IJoysti
                 _buttonPressedInReport[i] = false;
             }
         }
+    }
+
+    private int FindButtonIndex(ushort usage, byte reportId)
+    {
+        for (int i = 0; i < _buttonUsages.Length; i++)
+        {
+            if (_buttonUsages[i] == usage && _buttonReportIds[i] == reportId) return i;
+        }
+        return -1;
     }
 
     private void UpdateValues(AList<HidNative.NativeUsage> usages, IntPtr report, int reportLength, IntPtr preparsedData, byte reportId, double timestamp)
@@ -686,21 +695,13 @@ internal class HidJoystick : JoystickBase, IDisposable, IRawInputSource, IJoysti
             int byteOffset = bitOffset / 8;
             int bitShift = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
-            for (int i = 0; i < byteCount; i++)
+            for (int targetBit = 0; targetBit < bitsLeft; targetBit++)
             {
-                byte sourceByte = source[byteOffset + i];
-                int endBit = bitShift + Math.Min(8, bitsLeft);
-                int targetBit = 0;
-                for (int bit = bitShift; bit < endBit; bit++)
+                int bit = bitShift + targetBit;
+                if ((source[byteOffset + bit / 8] & 1 << (bit % 8)) != 0)
                 {
-                    if ((sourceByte & 1 << bit) != 0)
-                    {
-                        valueBytes[i] = (byte)(valueBytes[i] | (byte)(1 << targetBit));
-                    }
-                    targetBit++;
-                    bitsLeft--;
+                    valueBytes[targetBit / 8] = (byte)(valueBytes[targetBit / 8] | (byte)(1 << (targetBit % 8)));
                 }
-                bitShift = 0;
             }
 
             uint value = 0u;

@@ -449,7 +449,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
                 }
                 else if(usage != cap.GZrFQBJJUQjzlzIPQLsqnqxGnHY.eTDywWRcsSHIWQPhItzDMEmChfr) continue;
 
-                int buttonIndex = ArrayTools.IndexOf(this._buttonUsages, usage);
+                int buttonIndex = this.FindButtonIndex(usage, reportId);
                 if(buttonIndex < 0) continue;
 
                 // Pressed buttons are marked in the raw array so that the release pass below can
@@ -470,6 +470,15 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             if(this._rawButtonValues[i]) this._rawButtonValues[i] = false;
             else this._buttonLoopSet.SetValue(i, false, updateTimestamp);
         }
+    }
+
+    private int FindButtonIndex(ushort usage, byte reportId)
+    {
+        for(int i = 0; i < this._buttonUsages.Length; i++)
+        {
+            if(this._buttonUsages[i] == usage && this._reportIDs[i] == reportId) return i;
+        }
+        return -1;
     }
 
     private void UpdateValues(AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA> valueChanges, IntPtr reportData, int reportLength, IntPtr preparsedData, byte reportId, double updateTimestamp)

@@ -324,9 +324,9 @@ internal class HidJoystick2 : JoystickBase, IDisposable, HidJoystick, IUpdatable
                     continue;
                 }
 
-                // Looked up by usage alone, so if two items share a usage, the first index in
-                // _buttonUsages wins.
-                int buttonIndex = ArrayTools.IndexOf(_buttonUsages, usage);
+                // Looked up by usage and report ID, so a usage shared by items of two reports maps
+                // to the button of this report.
+                int buttonIndex = FindButtonIndex(usage, reportId);
                 if (buttonIndex < 0) continue;
 
                 _buttonLoopSet.SetValue(buttonIndex, true, timestamp);
@@ -343,6 +343,13 @@ internal class HidJoystick2 : JoystickBase, IDisposable, HidJoystick, IUpdatable
             }
             _buttonLoopSet.SetValue(i, false, timestamp);
         }
+    }
+
+    private int FindButtonIndex(ushort usage, byte reportId) {
+        for (int i = 0; i < _buttonUsages.Length; i++) {
+            if (_buttonUsages[i] == usage && _buttonReportIds[i] == reportId) return i;
+        }
+        return -1;
     }
 
     private void DecodeValues(AList<HidNativeMethods.HidRawReport> rawReports, IntPtr report, int reportSize, IntPtr preparsedData, byte reportId, float timestamp) {

@@ -362,9 +362,10 @@ internal class HidJoystickDevice : JoystickBase, IDisposable, IHidJoystick, IInp
                 } else {
                     if(usage != cap.NotRange.Usage) continue;
                 }
-                // Linear search, so a usage that appears twice in _buttonUsages always maps to its
-                // first index. For example, two caps both covering usage 3 drive a single button.
-                int buttonIndex = ArrayTools.IndexOf(_buttonUsages, usage);
+                // Linear search over the buttons of this report, so a usage that appears twice in
+                // one report maps to its first index there. For example, two caps of one report
+                // both covering usage 3 drive a single button.
+                int buttonIndex = FindButtonIndex(usage, reportId);
                 if(buttonIndex < 0) continue;
                 _buttonLoopSet.SetValue(buttonIndex, true, updateTime);
                 _buttonPressed[buttonIndex] = true;
@@ -382,6 +383,13 @@ internal class HidJoystickDevice : JoystickBase, IDisposable, IHidJoystick, IInp
                 _buttonPressed[i] = false;
             }
         }
+    }
+
+    private int FindButtonIndex(ushort usage, byte reportId) {
+        for(int i = 0; i < _buttonUsages.Length; i++) {
+            if(_buttonUsages[i] == usage && _buttonReportIds[i] == reportId) return i;
+        }
+        return -1;
     }
 
     private void UpdateValues(AList<HidNative.UsageValue> dataList, IntPtr report, int reportLength, IntPtr preparsedData, byte reportId, double updateTime) {
