@@ -647,23 +647,12 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
             int bitShift = bitOffset - byteOffset * 8;
             int bitsRemaining = bitSize;
 
-            for (int j = 0; j < bytesPerValue; j++) {
-                // A value that starts partway through a byte and spans bytesPerValue bytes can
-                // reach one byte further, and that last byte is never read here, so its top bits
-                // are lost; 6-bit value 1 at bit 6 reads only bytes 0 and 1.
-                byte sourceByte = source[byteOffset + j];
-                int bitCount = Math.Min(8, bitsRemaining);
-                int endBit = bitShift + bitCount;
-                int targetBit = 0;
-                for (int bit = bitShift; bit < endBit; bit++) {
-                    if ((sourceByte & (1 << bit)) != 0) {
-                        valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
-                    }
-                    targetBit++;
-                    bitsRemaining--;
+            for (int j = 0; j < bitSize; j++) {
+                // Each bit is read from its own source byte, so a value may cross byte boundaries.
+                int sourceBit = bitOffset + j;
+                if ((source[sourceBit / 8] & (1 << (sourceBit % 8))) != 0) {
+                    valueBytes[j / 8] = (byte)(valueBytes[j / 8] | (1 << (j % 8)));
                 }
-                // Only the first source byte starts at bitShift; later bytes start at bit 0.
-                bitShift = 0;
             }
 
             uint value = 0;

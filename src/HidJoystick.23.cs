@@ -701,22 +701,21 @@ internal class HidJoystick : HidJoystickBase, System.IDisposable, IJoystickSourc
 			int bitInByte = bitOffset - byteOffset * 8;
 			int bitsLeft = bitSize;
 			// Copies bitSize bits, low bit first, into valueBytes so the value is realigned to bit
-			// 0. Only the first byte read starts part-way in; later bytes start at bit 0.
+			// 0. Each output byte starts bitInByte bits into its source byte and may take its last
+			// bits from the next source byte.
 			for (int j = 0; j < byteCount; j++)
 			{
-				byte sourceByte = source[byteOffset + j];
 				int endBit = bitInByte + System.Math.Min(8, bitsLeft);
 				int targetBit = 0;
 				for (int bit = bitInByte; bit < endBit; bit++)
 				{
-					if ((sourceByte & (1 << bit)) != 0)
+					if ((source[byteOffset + j + (bit >> 3)] & (1 << (bit & 7))) != 0)
 					{
 						valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
 					}
 					targetBit++;
 					bitsLeft--;
 				}
-				bitInByte = 0;
 			}
 			uint value = 0u;
 			for (int k = 0; k < copyCount; k++)

@@ -520,22 +520,20 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             int bitOffset = startBit - startByte * 8;
             int bitsRemaining = bitSize;
 
-            // The loop reads bytesPerValue source bytes from startByte. When bitOffset is
-            // non-zero, the value's last bits can lie in one more byte that is not read.
+            // The loop fills bytesPerValue bytes from startByte. When bitOffset is non-zero, each
+            // output byte takes its last bits from the next source byte.
             for (int j = 0; j < bytesPerValue; j++) {
-                byte sourceByte = ptr[startByte + j];
                 int endBit = bitOffset + Math.Min(8, bitsRemaining);
                 int targetBit = 0;
                 for (int bit = bitOffset; bit < endBit; bit++) {
-                    if ((sourceByte & (1 << bit)) != 0) {
+                    if ((ptr[startByte + j + (bit >> 3)] & (1 << (bit & 7))) != 0) {
                         valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
                     }
                     targetBit++;
                     bitsRemaining--;
                 }
-                // After the first source byte, reading continues from bit 0. The target bit
+                // Each output byte starts bitOffset bits into its own source byte. The target bit
                 // restarts at 0 for each output byte.
-                bitOffset = 0;
             }
 
             uint value = 0;

@@ -395,21 +395,19 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
             int bitStart = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
 
-            // Bits are gathered one byte at a time into bits[], starting at bitStart in the first
-            // source byte and at bit 0 in the later ones. The count of bits taken from each byte
-            // is capped by bitsLeft, so the element never takes bits from the next one.
+            // Bits are gathered one output byte at a time into bits[], starting at bitStart in
+            // source byte j and going on into the next source byte. The count of bits taken for
+            // each byte is capped by bitsLeft, so the element never takes bits from the next one.
             for (int j = 0; j < byteCount; j++) {
-                byte sourceByte = source[byteOffset + j];
                 int bitEnd = bitStart + Math.Min(8, bitsLeft);
                 int target = 0;
                 for (int bit = bitStart; bit < bitEnd; bit++) {
-                    if ((sourceByte & 1 << bit) != 0) {
+                    if ((source[byteOffset + j + (bit >> 3)] & 1 << (bit & 7)) != 0) {
                         bits[j] = (byte)(bits[j] | (byte)(1 << target));
                     }
                     target++;
                     bitsLeft--;
                 }
-                bitStart = 0;
             }
 
             // Only the low four bytes are copied into value, so any element wider than 32 bits is

@@ -470,18 +470,17 @@ internal class WindowsJoystickSource : IJoystickSource, IDisposable, IJoystickIn
             int bitShift = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
             for(int j = 0; j < bytesPerValue; j++) {
-                byte sourceByte = source[byteOffset + j];
                 int bitEnd = bitShift + Math.Min(8, bitsLeft);
                 int targetBit = 0;
                 for(int bit = bitShift; bit < bitEnd; bit++) {
-                    if((sourceByte & (1 << bit)) != 0) {
+                    if((source[byteOffset + j + (bit >> 3)] & (1 << (bit & 7))) != 0) {
                         valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
                     }
                     targetBit++;
                     bitsLeft--;
                 }
-                // After the first byte, extraction continues from bit 0 of the next source byte.
-                bitShift = 0;
+                // Each output byte starts bitShift bits into its source byte and may go on into the
+                // next one.
             }
             uint value = 0;
             for(int j = 0; j < copyLength; j++) {
