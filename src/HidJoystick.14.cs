@@ -387,9 +387,9 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
             // report just received are read; elements of other reports keep the values they had.
             if(info.KdbOUtKaLJTpumDdBrIqfYjBaCX != reportId) continue;
             if(info.tRsNZIjguEappxmfhjaLDiCRxep) {
-                uint usageRange = (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh - (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD + 1;
+                uint usageRange = (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.vxbBxcjnXwEZsbIfhwKTkYrLsOd - (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.WDvUPpFnSlCYafQhbfCRELQxHRuy + 1;
                 ushort min = info.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD;
-                bool minMaxDiff = info.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh > min;
+                bool minMaxDiff = info.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh > min && (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh - (uint)min + 1 == usageRange;
                 for(int j = 0; j < usageRange; j++) {
                     if(minMaxDiff) min = (ushort)(info.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD + j);
                     ReadValue(usages, i, cap, length, min, preparsedData, pReport, j);
@@ -530,23 +530,18 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
             int remainingBits = bitDepth;
 
             for(int b = 0; b < bytesPerValue; b++) {
-                byte data = sourceBytes[startByte + b];
                 int bitCount = System.Math.Min(8, remainingBits);
-                int endBit = bitOffset + bitCount;
                 int destBit = 0;
-                // Because endBit comes from bitOffset plus up to 8 bits, it can pass 8 on an
-                // unaligned first byte. Shifts past bit 7 test zero, so those bits are dropped
-                // rather than carried into the next destination byte.
-                for(int bit = bitOffset; bit < endBit; bit++) {
-                    if((data & (1 << bit)) != 0) {
+                // Each destination bit is read from its own packed source position, so bits of an
+                // unaligned value that cross a byte boundary land in the right destination byte.
+                for(int bit = 0; bit < bitCount; bit++) {
+                    int srcBit = startByte * 8 + bitOffset + b * 8 + bit;
+                    if((sourceBytes[srcBit >> 3] & (1 << (srcBit & 7))) != 0) {
                         valueBytes[b] = (byte)(valueBytes[b] | (byte)(1 << destBit));
                     }
                     destBit++;
                     remainingBits--;
                 }
-                // Only the first source byte of a value starts mid-byte, and later bytes are read
-                // from bit 0.
-                bitOffset = 0;
             }
 
             uint returnValue = 0;
