@@ -330,12 +330,12 @@ internal class HidAxisElement : HidElement {
             }
             if (bitSize > 1 && bitSize < 32) {
                 // For an 8-bit field, i = 256, giving 0..255 with center 128 when unsigned, or
-                // -256..255 when signed.
+                // -128..127 when signed.
                 int i = 1 << bitSize;
                 if (isSigned) {
                     LogicalCenter = 0;
-                    LogicalMin = i * -1;
-                    LogicalMax = i - 1;
+                    LogicalMin = (i >> 1) * -1;
+                    LogicalMax = (i >> 1) - 1;
                 } else {
                     LogicalCenter = i >> 1;
                     LogicalMin = 0;
