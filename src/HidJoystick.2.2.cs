@@ -405,12 +405,13 @@ internal class HidJoystick : HidControllerSource, IDisposable, IHidUpdatable, IJ
             if(caps.ReportID != reportId) continue;
 
             if(caps.IsRange) {
-                // Inclusive usage count. When UsageMax equals UsageMin, the loop runs once and
-                // keeps UsageMin. The child index j still selects the data index in
+                // One pass per data index, matching the children created in CreateElements. Each
+                // data index gets its own usage only when the usage and data index counts match;
+                // otherwise UsageMin is kept. The child index j still selects the data index in
                 // TryGetDataValue.
-                uint usageCount = (uint)caps.Range.UsageMax - (uint)caps.Range.UsageMin + 1u;
+                uint usageCount = (uint)caps.Range.DataIndexMax - (uint)caps.Range.DataIndexMin + 1u;
                 ushort usage = caps.Range.UsageMin;
-                bool hasUsageRange = caps.Range.UsageMax > usage;
+                bool hasUsageRange = caps.Range.UsageMax > usage && (uint)caps.Range.UsageMax - (uint)caps.Range.UsageMin + 1u == usageCount;
                 for(int j = 0; j < usageCount; j++) {
                     if(hasUsageRange) usage = (ushort)(caps.Range.UsageMin + j);
                     ReadValue(dataList, i, entry, reportLength, usage, preparsedData, report, j);
@@ -556,21 +557,11 @@ internal class HidJoystick : HidControllerSource, IDisposable, IHidUpdatable, IJ
             int bitShift = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
 
-            for(int i = 0; i < valueByteCount; i++) {
-                byte sourceByte = source[byteOffset + i];
-                int bitCount = Math.Min(8, bitsLeft);
-                int endBit = bitShift + bitCount;
-                int targetBit = 0;
-                for(int bit = bitShift; bit < endBit; bit++) {
-                    if((sourceByte & (1 << bit)) != 0) {
-                        valueBytes[i] = (byte)(valueBytes[i] | (byte)(1 << targetBit));
-                    }
-                    targetBit++;
-                    bitsLeft--;
+            for(int bit = 0; bit < bitsLeft; bit++) {
+                int sourceBit = bitShift + bit;
+                if((source[byteOffset + (sourceBit >> 3)] & (1 << (sourceBit & 7))) != 0) {
+                    valueBytes[bit >> 3] = (byte)(valueBytes[bit >> 3] | (byte)(1 << (bit & 7)));
                 }
-                // Only the first source byte of a value starts at the item's bit shift. Every
-                // later byte is read from bit 0.
-                bitShift = 0;
             }
 
             uint value = 0u;
