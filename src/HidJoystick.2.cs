@@ -584,21 +584,18 @@ internal class HidJoystick : HidDeviceBase, IDisposable, IInputDevice, IJoystick
             int byteOffset = bitOffset / 8;
             int bitIndex = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
-            // The bits are copied LSB first, byte by byte. After the first source byte, reading
-            // continues from bit 0 of the next byte.
+            // The bits are copied LSB first, byte by byte. Each source bit is located from the
+            // element's starting bit, so reading crosses source byte boundaries as needed.
             for (int j = 0; j < byteCount; j++) {
-                byte sourceByte = source[byteOffset + j];
                 int bitCount = Math.Min(8, bitsLeft);
-                int bitEnd = bitIndex + bitCount;
-                int targetBit = 0;
-                for (int k = bitIndex; k < bitEnd; k++) {
-                    if ((sourceByte & 1 << k) != 0) {
-                        valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
+                for (int k = 0; k < bitCount; k++) {
+                    int sourceBit = bitIndex + j * 8 + k;
+                    byte sourceByte = source[byteOffset + (sourceBit >> 3)];
+                    if ((sourceByte & 1 << (sourceBit & 7)) != 0) {
+                        valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << k));
                     }
-                    targetBit++;
-                    bitsLeft--;
                 }
-                bitIndex = 0;
+                bitsLeft -= bitCount;
             }
 
             uint value = 0u;
