@@ -211,6 +211,9 @@ internal class HidJoystick : JoystickBase, System.IDisposable, IJoystickSource, 
         for (int i = 0; i < hatCount; i++) {
             // The driver's raw value is cast to uint before it is stored. Degrees is then read
             // back from it and cached in hatValues.
+            if (hats[i] == null) {
+                continue;
+            }
             hats[i].RawValue = (uint)hidDriver.hats[i].rawValue;
             hatValues[i] = hats[i].Degrees;
         }
@@ -220,6 +223,9 @@ internal class HidJoystick : JoystickBase, System.IDisposable, IJoystickSource, 
             return;
         }
         for (int i = 0; i < axisCount; i++) {
+            if (axes[i] == null) {
+                continue;
+            }
             axes[i].RawValue = (uint)hidDriver.axes[i].rawValue;
         }
     }

@@ -190,7 +190,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
         gyroscopes = HidDriver.gyroscopes;
         touchpads = HidDriver.touchpads;
         for (int i = 0; i < axisCount; i++) {
-            // A null driver axis leaves a null item here, which UpdateAxes would then dereference.
+            // A null driver axis leaves a null item here, which UpdateAxes skips.
             axisItems[i] = CreateAxisItem(HidDriver.axes[i]);
             axisCollector.AddAxis(axisItems[i]);
         }
@@ -212,6 +212,9 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return;
         }
         for (int i = 0; i < hatCount; i++) {
+            if (hatItems[i] == null) {
+                continue;
+            }
             // Setting RawValue updates Value, which is then copied into hatValues for AxisValues.
             hatItems[i].rawValue = (uint)HidDriver.hats[i].rawValue;
             hatValues[i] = hatItems[i].tzpEIyRpCwzBwjtHGRMgheqaMCl;
@@ -222,6 +225,9 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return;
         }
         for (int i = 0; i < axisCount; i++) {
+            if (axisItems[i] == null) {
+                continue;
+            }
             axisItems[i].rawValue = (uint)HidDriver.axes[i].rawValue;
         }
     }
