@@ -79,16 +79,18 @@ internal class HidJoystick : IHidDevice, IDisposable, IJoystickInput, IInputDevi
                 return;
             }
 
-            IntPtr bufferPtr = report;
-            // The first byte of a report is taken as its report ID; a zero-length report is
-            // treated as ID 0.
-            byte reportId = (reportByteLength > 0) ? Marshal.ReadByte(bufferPtr, 0) : (byte)0;
+            for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                IntPtr bufferPtr = new IntPtr(report.ToInt64() + (long)r * reportByteLength);
+                // The first byte of a report is taken as its report ID; a zero-length report is
+                // treated as ID 0.
+                byte reportId = (reportByteLength > 0) ? Marshal.ReadByte(bufferPtr, 0) : (byte)0;
 
-            // The raw data list must be filled before WriteValuesToSet, which looks values up in
-            // _nativeButtonValueBuffer.
-            ReadRawReport(bufferPtr, reportByteLength, preparsedData, _nativeButtonValueBuffer, _hidUsageValuesBuffer);
-            ReadNativeButtons(bufferPtr, reportByteLength, preparsedData, reportId, time);
-            WriteValuesToSet(_nativeButtonValueBuffer, bufferPtr, reportByteLength, preparsedData, reportId, time);
+                // The raw data list must be filled before WriteValuesToSet, which looks values up in
+                // _nativeButtonValueBuffer.
+                ReadRawReport(bufferPtr, reportByteLength, preparsedData, _nativeButtonValueBuffer, _hidUsageValuesBuffer);
+                ReadNativeButtons(bufferPtr, reportByteLength, preparsedData, reportId, time);
+                WriteValuesToSet(_nativeButtonValueBuffer, bufferPtr, reportByteLength, preparsedData, reportId, time);
+            }
 
         } catch {
             // if this fails, we'll be missing data. Just nap it.
@@ -339,12 +341,12 @@ internal class HidJoystick : IHidDevice, IDisposable, IJoystickInput, IInputDevi
             var cap = axisCap.Capabilities;
             if(cap.ReportID != reportId) continue;
             if(cap.IsRange) {
-                // Usage count of a range, inclusive: UsageMin 48, UsageMax 50 gives 3 reads.
-                var count2 = (uint)cap.Range.UsageMax - (uint)cap.Range.UsageMin + 1;
+                // Data index count of a range, inclusive: DataIndexMin 2, DataIndexMax 4 gives 3 reads.
+                var count2 = (uint)cap.Range.DataIndexMax - (uint)cap.Range.DataIndexMin + 1;
                 var usage = cap.Range.UsageMin;
-                // When UsageMax equals UsageMin every read uses the same usage and only the data
-                // index, via j, differs.
-                var rangeIsGreater = cap.Range.UsageMax > usage;
+                // Unless there is one usage per data index, every read uses the same usage and only
+                // the data index, via j, differs.
+                var rangeIsGreater = cap.Range.UsageMax > usage && (uint)cap.Range.UsageMax - (uint)usage + 1 == count2;
                 for(int j = 0; j < count2; j++) {
                     if(rangeIsGreater) usage = (ushort)(cap.Range.UsageMin + j);
                     ReadValue(usageDataBuffer, i, axisCap, usage, bufferPtr, preparsedData, reportByteLength, j);
@@ -495,7 +497,8 @@ internal class HidJoystick : IHidDevice, IDisposable, IJoystickInput, IInputDevi
                 int bitsToShift = currentModIndex + bitCount;
                 int c = 0;
                 for(int k = currentModIndex; k < bitsToShift; k++) {
-                    var bitEnabled = (bb & (1 << k)) != 0;
+                    int bitPos = bitIndex + (j * 8) + c;
+                    var bitEnabled = (ptr[bitPos >> 3] & (1 << (bitPos & 7))) != 0;
 
                     if(bitEnabled == true) {
                         buffer[j] = (byte)(buffer[j] | (byte)(1 << c));
@@ -503,8 +506,8 @@ internal class HidJoystick : IHidDevice, IDisposable, IJoystickInput, IInputDevi
                     c++;
                     bitsLeft--;
                 }
-                // Only the first source byte starts at an offset inside the byte; later bytes are
-                // read from bit 0.
+                // The loop bounds only set how many bits are taken; each bit is read at its
+                // absolute position from bitIndex.
                 currentModIndex = 0;
             }
 

@@ -158,17 +158,22 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             // return after this point still frees it.
             if(!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(this.Device.Handle, ref preparsedData)) return;
 
-            byte reportId = 0;
-            // With a zero length, no byte is read and report ID 0 is assumed.
-            if(value > 0) reportId = Marshal.ReadByte(reportEntry, 0);
+            // The data holds byteIndex reports of value bytes each; each is parsed in turn.
+            for(int r = 0; r < Math.Max(1, byteIndex); r++)
+            {
+                IntPtr report = new IntPtr(reportEntry.ToInt64() + (long)r * value);
+                byte reportId = 0;
+                // With a zero length, no byte is read and report ID 0 is assumed.
+                if(value > 0) reportId = Marshal.ReadByte(report, 0);
 
-            // The raw data items must be parsed before UpdateValues, which looks up single values
-            // in this list by data index.
-            ParseData(reportEntry, value, preparsedData, this._rawValueChanges, this._packetBuffer); // parse raw value changes
-            // Buttons are decoded directly from the report through the button usage call and do
-            // not depend on the parsed value list.
-            this.UpdateButtons(reportEntry, value, preparsedData, reportId, updateTimestamp);
-            this.UpdateValues(this._rawValueChanges, reportEntry, value, preparsedData, reportId, updateTimestamp);
+                // The raw data items must be parsed before UpdateValues, which looks up single values
+                // in this list by data index.
+                ParseData(report, value, preparsedData, this._rawValueChanges, this._packetBuffer); // parse raw value changes
+                // Buttons are decoded directly from the report through the button usage call and do
+                // not depend on the parsed value list.
+                this.UpdateButtons(report, value, preparsedData, reportId, updateTimestamp);
+                this.UpdateValues(this._rawValueChanges, report, value, preparsedData, reportId, updateTimestamp);
+            }
         }
         catch { }
         finally
@@ -513,16 +518,15 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
             if (l2.IsRange)
             {
-                uint count = (uint)l2.RangeData.UsageMax - (uint)l2.RangeData.UsageMin + 1u;
+                uint count = (uint)l2.RangeData.DataIndexMax - (uint)l2.RangeData.DataIndexMin + 1u;
                 // Each value cap is matched only against items of the current report ID, so caps
                 // from other reports keep their last values until their own report arrives.
                 ushort usage = l2.RangeData.UsageMin;
-                // When the range spans more than one usage, each index gets its own usage
-                // (UsageMin + i). Otherwise every index reuses UsageMin, e.g. UsageMin = UsageMax
-                // = 0x30 with 3 data indices gives three reads all on usage 0x30.
-                bool rangeIsMin = l2.RangeData.UsageMax > usage; // one usage per index, else all indices share the minimum usage
-                // The loop runs over the usage span, not the data-index span. So a range with one
-                // usage spread over several data indices is read once here, at arrayIndex 0.
+                // When the usage span matches the data-index span, each index gets its own usage
+                // (UsageMin + i), as in BuildElements. Otherwise every index reuses UsageMin, e.g.
+                // UsageMin = UsageMax = 0x30 with 3 data indices gives three reads all on usage 0x30.
+                bool rangeIsMin = l2.RangeData.UsageMax > usage && (uint)l2.RangeData.UsageMax - usage + 1u == count; // one usage per index, else all indices share the minimum usage
+                // The loop runs over the data-index span, one read per element built for the range.
                 for(int i = 0; i < count; i++)
                 {
                     if(rangeIsMin) usage = (ushort)(l2.RangeData.UsageMin + i);

@@ -81,6 +81,22 @@ public class HidTests
     }
 
     [Fact]
+    public void EveryReportOfOneMessageIsRead()
+    {
+        StandIn.DeviceFile.Load("data/hid-parse.txt");
+        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        {
+            // two 5-byte reports in one message (total size, count 2, length): button 1 and hat 2, then button 3 and hat 1
+            byte[] reports = { 1, 0x01, 0x02, 0, 0, 1, 0x04, 0x01, 0, 0 };
+            GCHandle h = GCHandle.Alloc(reports, GCHandleType.Pinned);
+            try { joystick.UpdateValue(h.AddrOfPinnedObject(), reports.Length, 2, 5, 0.0); }
+            finally { h.Free(); }
+            Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
+            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+        }
+    }
+
+    [Fact]
     public void ReportsTheDeviceCannotParseDoNotSetValues()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
