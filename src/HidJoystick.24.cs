@@ -419,13 +419,14 @@ internal class HidJoystick : HidJoystickBase, IDisposable, IJoystickSource {
             if (field.ReportId != reportId) continue;
 
             if (field.IsRange) {
-                // Uses the same inclusive count as the layout. The usage only advances when the
-                // range covers more than one usage, matching usagePerDataIndex in
+                // Uses the same data index count as the layout. The usage only advances when
+                // usages map one to one onto data indices, matching usagePerDataIndex in
                 // DetermineDataFormat.
+                int dataIndexCount = field.Range.DataIndexMax - field.Range.DataIndexMin + 1;
                 uint usageCount = (uint)field.Range.UsageMax - (uint)field.Range.UsageMin + 1u;
                 ushort usage = field.Range.UsageMin;
-                bool hasMultipleUsages = field.Range.UsageMax > usage;
-                for (int j = 0; j < usageCount; j++) {
+                bool hasMultipleUsages = usageCount > 1u && usageCount == dataIndexCount;
+                for (int j = 0; j < dataIndexCount; j++) {
                     if (hasMultipleUsages) usage = (ushort)(field.Range.UsageMin + j);
                     ReadValue(dataList, i, capture, reportLength, usage, preparsedData, report, j);
                 }
@@ -549,20 +550,19 @@ internal class HidJoystick : HidJoystickBase, IDisposable, IJoystickSource {
             int bitsLeft = bitSize;
 
             for (int i = 0; i < bytesPerValue; i++) {
-                byte sourceByte = source[byteOffset + i];
-                // The bits of each target byte are taken from a single source byte starting at
-                // bitShift. After the first byte the shift resets to 0.
+                // The bits of each target byte are the next bitCount bits after bitShift, and may
+                // span two source bytes.
                 int bitCount = Math.Min(8, bitsLeft);
-                int bitEnd = bitShift + bitCount;
+                int bitStart = bitShift + i * 8;
+                int bitEnd = bitStart + bitCount;
                 int targetBit = 0;
-                for (int bit = bitShift; bit < bitEnd; bit++) {
-                    if ((sourceByte & 1 << bit) != 0) {
+                for (int bit = bitStart; bit < bitEnd; bit++) {
+                    if ((source[byteOffset + (bit >> 3)] & 1 << (bit & 7)) != 0) {
                         valueBytes[i] = (byte)(valueBytes[i] | (byte)(1 << targetBit));
                     }
                     targetBit++;
                     bitsLeft--;
                 }
-                bitShift = 0;
             }
 
             uint value = 0u;
