@@ -207,8 +207,8 @@ internal class HidJoystick : HidControllerBase, IDisposable, IInputDevice, IInpu
         // Created before InitializeElements, which adds one report per axis to it.
         this._reportCollector = new ReportCollector();
 
-        // Reads all element counts and arrays from the driver, so the driver must be non-null here
-        // even though the check above allows null.
+        // Reads all element counts and arrays from the driver when one was supplied; otherwise
+        // every element count stays zero.
         InitializeElements();
 
         // Called only after every axis report has been added; nothing is added after this.
@@ -294,12 +294,14 @@ internal class HidJoystick : HidControllerBase, IDisposable, IInputDevice, IInpu
     private void InitializeElements() {
         // Counts are taken once from the driver; the arrays below are sized from them and are not
         // resized later.
-        this._buttonCount = this.driver.ButtonCount;
-        this._axisCount = this.driver.AxisCount;
-        this._hatCount = this.driver.HatCount;
-        this._accelerometerCount = this.driver.AccelerometerCount;
-        this._gyroscopeCount = this.driver.GyroscopeCount;
-        this._touchpadCount = this.driver.TouchpadCount;
+        if(this.driver != null) {
+            this._buttonCount = this.driver.ButtonCount;
+            this._axisCount = this.driver.AxisCount;
+            this._hatCount = this.driver.HatCount;
+            this._accelerometerCount = this.driver.AccelerometerCount;
+            this._gyroscopeCount = this.driver.GyroscopeCount;
+            this._touchpadCount = this.driver.TouchpadCount;
+        }
 
         axes = new HidAxisItem[this._axisCount];
         hats = new HidHatSwitchItem[this._hatCount];
@@ -311,9 +313,11 @@ internal class HidJoystick : HidControllerBase, IDisposable, IInputDevice, IInpu
 
         // These arrays are shared with the driver rather than copied, so driver updates show up
         // here directly.
-        accelerometers = this.driver.accelerometers;
-        gyroscopes = this.driver.gyroscopes;
-        touchpads = this.driver.touchpads;
+        if(this.driver != null) {
+            accelerometers = this.driver.accelerometers;
+            gyroscopes = this.driver.gyroscopes;
+            touchpads = this.driver.touchpads;
+        }
 
         for(int i = 0; i < this._axisCount; i++) {
             // Create an Axis wrapper for the DeviceElement
