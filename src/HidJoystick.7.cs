@@ -44,9 +44,9 @@ internal class HidJoystick : HidControllerSource, IDisposable, IJoystickInput, I
 
 	public bool[] ButtonStates { get { return this._buttons.Current.effectiveValue; } }
 	public int[] AxisValues { get { return this._axisValues; } }
-	public int ValueCount { get { return this._buttonCount; } }
-	public int ButtonCount { get { return this._scaledAxisCount; } }
-	public int AxisCount { get { return this._hatSwitchCount; } }
+	public int ValueCount { get { return this._hatSwitchCount; } }
+	public int ButtonCount { get { return this._buttonCount; } }
+	public int AxisCount { get { return this._scaledAxisCount; } }
 	public bool HasValues { get { return this._buttonCount > 0 || this._scaledAxisCount > 0 || this._hatSwitchCount > 0; } }
 
 	public bool SupportsForceFeedback { get { return false; } }
@@ -261,6 +261,10 @@ internal class HidJoystick : HidControllerSource, IDisposable, IJoystickInput, I
 			this._buttons = new Rewired.ButtonLoopSet(Rewired.ReInput.configVars.updateLoop, this._buttonCount);
 			this._buttonCapsEntries = buttonEntries.ToArray();
 		}
+		if(this._buttons == null)
+		{
+			this._buttons = new Rewired.ButtonLoopSet(Rewired.ReInput.configVars.updateLoop, 0);
+		}
 
 		ValueCaps[] valueCaps = HidDeviceState.InputValueCaps;
 		if(valueCaps != null)
@@ -463,10 +467,11 @@ internal class HidJoystick : HidControllerSource, IDisposable, IJoystickInput, I
 			if(caps.IsRange)
 			{
 				uint usageCount = (uint)caps.Range.UsageMax - (uint)caps.Range.UsageMin + 1u;
+				int dataIndexCount = caps.Range.DataIndexMax - caps.Range.DataIndexMin + 1;
 				ushort usage = caps.Range.UsageMin;
 				// When UsageMax equals UsageMin, every entry in the range reads the same usage.
-				bool usagePerValue = caps.Range.UsageMax > usage;
-				for(int j = 0; j < usageCount; j++)
+				bool usagePerValue = usageCount > 1u && usageCount == dataIndexCount;
+				for(int j = 0; j < dataIndexCount; j++)
 				{
 					if(usagePerValue)
 					{
@@ -627,23 +632,13 @@ internal class HidJoystick : HidControllerSource, IDisposable, IJoystickInput, I
 			int bitShift = bitOffset - byteOffset * 8;
 			int bitsRemaining = bitSize;
 
-			for(int byteIndex = 0; byteIndex < bytesPerValue; byteIndex++)
+			for(int targetBit = 0; targetBit < bitsRemaining; targetBit++)
 			{
-				byte sourceByte = source[byteOffset + byteIndex];
-				int bitEnd = bitShift + Math.Min(8, bitsRemaining);
-				int targetBit = 0;
-				for(int sourceBit = bitShift; sourceBit < bitEnd; sourceBit++)
+				int sourceBit = bitShift + targetBit;
+				if((source[byteOffset + sourceBit / 8] & (1 << (sourceBit % 8))) != 0)
 				{
-					if((sourceByte & (1 << sourceBit)) != 0)
-					{
-						valueBuffer[byteIndex] = (byte)(valueBuffer[byteIndex] | (byte)(1 << targetBit));
-					}
-					targetBit++;
-					bitsRemaining--;
+					valueBuffer[targetBit / 8] = (byte)(valueBuffer[targetBit / 8] | (byte)(1 << (targetBit % 8)));
 				}
-				// Only the first byte of a value can start mid-byte. Later bytes are read from bit
-				// 0.
-				bitShift = 0;
 			}
 
 			uint value = 0u;
