@@ -145,7 +145,10 @@ class HidJoystick : JoystickBase, IDisposable, IInputDevice, IInputDevice2
 
             if (HidNativeApi.GetPreparsedData(Device.Handle, ref preparsedData))
             {
-                var report = buffer;
+                int count = reportCount > 1 ? reportCount : 1;
+                for (int r = 0; r < count; r++)
+                {
+                var report = new IntPtr(buffer.ToInt64() + (long)r * reportLength);
                 var reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
 
                 // Read all data items of the report first
@@ -156,6 +159,7 @@ class HidJoystick : JoystickBase, IDisposable, IInputDevice, IInputDevice2
 
                 // Update other values
                 UpdateOtherValues(_dataItems, report, reportLength, preparsedData, reportId, currTime);
+                }
             }
         }
         catch
