@@ -621,13 +621,13 @@ internal class HidJoystick2 : JoystickBase, IJoystickDevice {
 			int byteOffset = bitOffset / 8;
 			int startBit = bitOffset - byteOffset * 8;
 			int bitsLeft = bitSize;
-			for(int j = 0; j < byteCount; j++) {
+			int targetBit = 0;
+			for(int j = 0; bitsLeft > 0; j++) {
 				byte sourceByte = source[byteOffset + j];
-				int endBit = startBit + Math.Min(8, bitsLeft);
-				int targetBit = 0;
+				int endBit = Math.Min(8, startBit + bitsLeft);
 				for(int k = startBit; k < endBit; k++) {
 					if((sourceByte & 1 << k) != 0) {
-						valueBytes[j] |= (byte)(1 << targetBit);
+						valueBytes[targetBit / 8] |= (byte)(1 << (targetBit % 8));
 					}
 					targetBit++;
 					bitsLeft--;
