@@ -391,7 +391,13 @@ internal class HidJoystick2 : HidJoystickBase, IDisposable, HidJoystick3, IHidJo
                     if(usage != buttonCap.NotRange.Usage) continue;
                 }
 
-                int buttonIndex = ArrayTools.IndexOf(_buttonUsages, usage);
+                int buttonIndex = -1;
+                for(int k = 0; k < _buttonUsages.Length; k++) {
+                    if(_buttonUsages[k] == usage && _buttonReportIds[k] == reportId) {
+                        buttonIndex = k;
+                        break;
+                    }
+                }
                 if(buttonIndex < 0) continue;
 
                 // Pressed
@@ -634,21 +640,13 @@ internal class HidJoystick2 : HidJoystickBase, IDisposable, HidJoystick3, IHidJo
             int bitShift = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
 
-            for(int j = 0; j < bytesPerValue; j++) {
-                byte sourceByte = source[byteOffset + j];
-                // Each pass copies at most 8 bits, starting at bitShift in the current source
-                // byte. After the first byte, reading starts at bit 0.
-                int endBit = bitShift + Math.Min(8, bitsLeft);
-                int destBit = 0;
-                for(int k = bitShift; k < endBit; k++) {
-                    if((sourceByte & (1 << k)) != 0) {
-                        valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << destBit));
-                    }
-                    destBit++;
-                    bitsLeft--;
+            for(int b = 0; b < bitsLeft; b++) {
+                // Each pass copies one bit, counting from bitShift in the first source byte and
+                // carrying on into the following bytes.
+                int srcBit = bitShift + b;
+                if((source[byteOffset + (srcBit >> 3)] & (1 << (srcBit & 7))) != 0) {
+                    valueBytes[b >> 3] = (byte)(valueBytes[b >> 3] | (1 << (b & 7)));
                 }
-                // Only the first source byte starts at an offset. Later bytes are read from bit 0.
-                bitShift = 0;
             }
 
             uint value = 0u;
