@@ -456,12 +456,12 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
 
             if (caps.VllumZElJhGJxzLTFGvyPkayuYA)
             {
-                // Worked in uint. For a range of usages 0x30 to 0x32 this gives count 3.
-                uint count = (uint)caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat - (uint)caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX + 1;
+                // One step per data index, matching the elements built at setup.
+                int count = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.XIsAuAYGQRnXAzuIRfQtkGFaBnM - caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.afafiJeqFIRsKSbYVwlhRtyAGGXI + 1;
                 ushort usage = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX;
-                // When min equals max, every step reuses the same usage and only the index y
-                // changes.
-                bool isRange = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat > usage;
+                // When the usages do not map one per data index, every step reuses the same usage
+                // and only the index y changes.
+                bool isRange = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat > usage && caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat - usage + 1 == count;
                 for (int y = 0; y < count; y++)
                 {
                     if (isRange) usage = (ushort)(caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX + y);
@@ -631,23 +631,12 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
             }
 
             int startBit = i * bitSize;
-            int startByte = startBit / 8;
-            int bitOffset = startBit - startByte * 8;
-            int bitsRemaining = bitSize;
 
-            for (int y = 0; y < byteCount; y++) {
-                byte sourceByte = source[startByte + y];
-                int bitCount = Math.Min(8, bitsRemaining);
-                int endBit = bitOffset + bitCount;
-                int destBit = 0;
-                for (int bit = bitOffset; bit < endBit; bit++) {
-                    if ((sourceByte & (1 << bit)) != 0) {
-                        valueBytes[y] = (byte)(valueBytes[y] | (byte)(1 << destBit));
-                    }
-                    destBit++;
-                    bitsRemaining--;
+            for (int bit = 0; bit < bitSize; bit++) {
+                int srcBit = startBit + bit;
+                if ((source[srcBit >> 3] & (1 << (srcBit & 7))) != 0) {
+                    valueBytes[bit >> 3] = (byte)(valueBytes[bit >> 3] | (byte)(1 << (bit & 7)));
                 }
-                bitOffset = 0;
             }
 
             uint value = 0;
