@@ -206,6 +206,7 @@ internal class HidJoystick2 : BaseHIDInputDevice, IDisposable, IJoystickSource, 
 	private void UpdateAxes() {
 		if(_axisCount == 0) return;
 		for(int i = 0; i < _axisCount; i++) {
+			if(_allAxes[i] == null) continue;
 			_allAxes[i].rawValue = (uint)hidDriver.axes[i].rawValue;
 		}
 	}
@@ -216,6 +217,7 @@ internal class HidJoystick2 : BaseHIDInputDevice, IDisposable, IJoystickSource, 
 	private void UpdateHats() {
 		if(_hatCount == 0) return;
 		for(int j = 0; j < _hatCount; j++) {
+			if(_hats[j] == null) continue;
 			_hats[j].rawValue = (uint)hidDriver.hats[j].rawValue;
 			// Angle is derived from rawValue, so rawValue must be set first.
 			_hatValues[j] = _hats[j].Angle;
