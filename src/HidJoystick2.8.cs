@@ -200,13 +200,13 @@ internal class HidJoystick2 : JoystickBase, IDisposable, HidJoystick, IUpdatable
                 }
                 itemEntries.Add(new ReportItemEntry(buttonItems[i]));
             }
-
-            _buttonReportIds = buttonReportIds.ToArray();
-            _buttonPressed = new bool[_buttonCount];
-            _buttonUsages = buttonUsages.ToArray();
-            _buttonLoopSet = new ButtonLoopSet(ReInput.UserData.ConfigVars.updateLoop, _buttonCount);
-            _buttonItemEntries = itemEntries.ToArray();
         }
+
+        _buttonReportIds = buttonReportIds.ToArray();
+        _buttonPressed = new bool[_buttonCount];
+        _buttonUsages = buttonUsages.ToArray();
+        _buttonLoopSet = new ButtonLoopSet(ReInput.UserData.ConfigVars.updateLoop, _buttonCount);
+        _buttonItemEntries = itemEntries.ToArray();
 
         var valueFields = Device.ValueFields;
         if (valueFields != null) {
@@ -516,20 +516,20 @@ internal class HidJoystick2 : JoystickBase, IDisposable, HidJoystick, IUpdatable
             int bitsLeft = bitSize;
 
             for (int i = 0; i < valueByteCount; i++) {
-                byte sourceByte = source[byteOffset + i];
                 int bitCount = Math.Min(8, bitsLeft);
                 int bitEnd = bitShift + bitCount;
                 int targetBit = 0;
                 for (int bit = bitShift; bit < bitEnd; bit++) {
-                    if ((sourceByte & (1 << bit)) != 0) {
+                    byte sourceByte = source[byteOffset + (bit >> 3)];
+                    if ((sourceByte & (1 << (bit & 7))) != 0) {
                         valueBytes[i] = (byte)(valueBytes[i] | (byte)(1 << targetBit));
                     }
                     targetBit++;
                     bitsLeft--;
                 }
-                // Only the first source byte of an element starts mid-byte. The following bytes
-                // are read from bit 0.
-                bitShift = 0;
+                // Each following value byte is read starting eight bits further into the source,
+                // so it may span two source bytes.
+                bitShift += 8;
             }
 
             uint value = 0u;
@@ -586,9 +586,11 @@ internal class HidJoystick2 : JoystickBase, IDisposable, HidJoystick, IUpdatable
     }
 
     private void OnReport(IntPtr buffer, int reportSize, int reportCount, float timestamp) {
-        // The total buffer size is the report size times the report count, while decoding uses one
-        // report's size.
-        UpdateValue(buffer, reportSize * reportCount, reportCount, reportSize, timestamp);
+        // The buffer holds reportCount reports of reportSize bytes each, and each report is
+        // decoded on its own.
+        for (int i = 0; i < reportCount; i++) {
+            UpdateValue(new IntPtr(buffer.ToInt64() + (long)i * reportSize), reportSize, 1, reportSize, timestamp);
+        }
     }
 
     #endregion
