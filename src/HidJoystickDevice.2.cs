@@ -413,12 +413,12 @@ internal class HidJoystickDevice : JoystickBase, IDisposable, IHidJoystick, IInp
             if(cap.ReportID != reportId) continue; // not for this report
 
             if(cap.IsRange) {
-                // A range cap is walked once per usage, and the index o doubles as the data-index
-                // offset (dim). When UsageMin equals UsageMax there is a single pass, and the same
-                // usage is kept for it.
-                uint iterationCount = unchecked((uint)cap.Range.UsageMax - (uint)cap.Range.UsageMin + 1u);
+                // A range cap is walked once per data index, and the index o doubles as the data-index
+                // offset (dim). Each index gets its own usage only when the usage span matches the
+                // data-index span; otherwise every index keeps UsageMin.
+                uint iterationCount = unchecked((uint)cap.Range.DataIndexMax - (uint)cap.Range.DataIndexMin + 1u);
                 ushort usage = cap.Range.UsageMin;
-                bool usagePerIndex = cap.Range.UsageMax > usage;
+                bool usagePerIndex = cap.Range.UsageMax > usage && unchecked((uint)(cap.Range.UsageMax - usage + 1)) == iterationCount;
                 for(int o = 0; o < iterationCount; o++) {
                     if(usagePerIndex) {
                         usage = unchecked((ushort)(cap.Range.UsageMin + o));
@@ -548,15 +548,15 @@ internal class HidJoystickDevice : JoystickBase, IDisposable, IHidJoystick, IInp
             int byteOffset = bitPosition / 8;
             int bitOffset = bitPosition - (byteOffset * 8);
             int bitsLeft = bitSize;
-            // Each destination byte reads up to 8 bits starting at bitOffset within one source
-            // byte. After the first byte bitOffset is 0, so each later byte is read from bit 0.
+            // Each destination byte reads up to 8 bits starting at its absolute source bit
+            // position, so the bits may span two source bytes.
             for(int i = 0; i < bytesPerValue; i++) {
-                byte b = bytes[byteOffset + i];
+                int srcBase = bitPosition + i * 8;
                 int bitsToRead = Math.Min(8, bitsLeft);
                 int endBit = bitOffset + bitsToRead;
                 int destBit = 0;
                 for(int bit = bitOffset; bit < endBit; bit++) {
-                    if((b & (1 << bit)) != 0) {
+                    if((bytes[(srcBase + destBit) >> 3] & (1 << ((srcBase + destBit) & 7))) != 0) {
                         valueBytes[i] = (byte)(valueBytes[i] | (byte)(1 << destBit));
                     }
                     destBit++;
@@ -594,9 +594,10 @@ internal class HidJoystickDevice : JoystickBase, IDisposable, IHidJoystick, IInp
     }
 
     private void OnRawReport(IntPtr reportPtr, int reportLength, int reportCount, double time) {
-        // Passes the whole batch length but treats the batch as a single report of reportLength,
-        // so only the first report in the pointer is parsed.
-        UpdateValue(reportPtr, reportLength * reportCount, reportCount, reportLength, time);
+        // Parses each report in the batch in order.
+        for(int r = 0; r < reportCount; r++) {
+            UpdateValue(new IntPtr(reportPtr.ToInt64() + (long)r * reportLength), reportLength, 1, reportLength, time);
+        }
     }
 
     protected override void Dispose(bool disposing) {
