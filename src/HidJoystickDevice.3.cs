@@ -724,22 +724,22 @@ internal class HidJoystickDevice : HidControllerBase, IDisposable, IInputSource2
                         int bitInByte = bitOffset - byteOffset * 8;
                         int bitsLeft = bitSize;
                         int byteIndex = 0;
-                        while (byteIndex < byteCount)
+                        int targetBit = 0;
+                        while (bitsLeft > 0)
                         {
                             byte sourceByte = source[byteOffset + byteIndex];
-                            int bitsInByte = Math.Min(8, bitsLeft);
+                            int bitsInByte = Math.Min(8 - bitInByte, bitsLeft);
                             // Bits are gathered one source byte at a time; after the first byte
-                            // reading continues from bit 0. Each gathered chunk lands in its own
-                            // output byte starting at its low bit.
+                            // reading continues from bit 0. Gathered bits are packed contiguously
+                            // into the output bytes starting at the lowest bit.
                             int endBit = bitInByte + bitsInByte;
-                            int targetBit = 0;
                             int bit = bitInByte;
                             while (bit < endBit)
                             {
                                 bool isSet = ((sourceByte & 1 << bit) != 0);
                                 if (isSet)
                                 {
-                                    valueBytes[byteIndex] = (byte)(valueBytes[byteIndex] | (byte)(1 << targetBit));
+                                    valueBytes[targetBit / 8] = (byte)(valueBytes[targetBit / 8] | (byte)(1 << (targetBit % 8)));
                                 }
                                 targetBit++;
                                 bitsLeft--;
@@ -794,9 +794,12 @@ internal class HidJoystickDevice : HidControllerBase, IDisposable, IInputSource2
     private void OnReport(IntPtr reportBuffer, int reportLength, int reportCount, float time)
     {
         // The buffer holds reportCount reports of reportLength bytes each, so its total length is
-        // their product, e.g. 3 reports of 64 bytes give 192. Only the first report's id and bytes
-        // are parsed, because reportLength is passed as the parse length.
-        UpdateValue(reportBuffer, reportLength * reportCount, reportCount, reportLength, time);
+        // their product, e.g. 3 reports of 64 bytes give 192. Each report is parsed in order, oldest
+        // first.
+        for (int i = 0; i < reportCount; i++)
+        {
+            UpdateValue(new IntPtr(reportBuffer.ToInt64() + (long)i * reportLength), reportLength, 1, reportLength, time);
+        }
     }
 
     /// <summary>
