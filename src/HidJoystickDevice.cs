@@ -170,20 +170,26 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
 
             // Preparsed data is fetched for every report and is always freed in the finally block.
             if(HidNativeApi.HidD_GetPreparsedData(Device.Handle, ref preparsedData)) {
-                byte reportId;
-                // When the report has data, its first byte is read as the report ID. A zero-length
-                // report is treated as report ID 0.
-                if(reportLength > 0) {
-                    reportId = Marshal.ReadByte(report, 0);
-                } else {
-                    reportId = 0;
-                }
+                // Each report in the buffer is parsed in turn, reportLength bytes apart.
+                IntPtr firstReport = report;
+                int count = reportCount > 1 ? reportCount : 1;
+                for(int r = 0; r < count; r++) {
+                    report = new IntPtr(firstReport.ToInt64() + (long)r * reportLength);
+                    byte reportId;
+                    // When the report has data, its first byte is read as the report ID. A zero-length
+                    // report is treated as report ID 0.
+                    if(reportLength > 0) {
+                        reportId = Marshal.ReadByte(report, 0);
+                    } else {
+                        reportId = 0;
+                    }
 
-                // The data list has to be filled before UpdateAxes runs, because single value
-                // controls read their values from it.
-                ReadReportData(report, reportLength, preparsedData, dataList, dataBuffer);
-                UpdateButtons(report, reportLength, preparsedData, reportId, timestamp);
-                UpdateAxes(dataList, report, reportLength, preparsedData, reportId, timestamp);
+                    // The data list has to be filled before UpdateAxes runs, because single value
+                    // controls read their values from it.
+                    ReadReportData(report, reportLength, preparsedData, dataList, dataBuffer);
+                    UpdateButtons(report, reportLength, preparsedData, reportId, timestamp);
+                    UpdateAxes(dataList, report, reportLength, preparsedData, reportId, timestamp);
+                }
             }
         } catch {
         } finally {
@@ -205,7 +211,7 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
     public override void Update(UpdateLoopType updateLoop) {
         base.Update(updateLoop);
 
-        buttonLoopSet.SetUpdateLoop(updateLoop);
+        if(buttonLoopSet != null) buttonLoopSet.SetUpdateLoop(updateLoop);
         if(joystickSourceType == JoystickSourceType.Hid && rawInputReader != null) {
             rawInputReader.Update();
         }
@@ -216,7 +222,7 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
     /// one frame.
     /// </summary>
     public override void UpdateFinished() {
-        buttonLoopSet.Current.ClearWasTrueThisFrame();
+        if(buttonLoopSet != null) buttonLoopSet.Current.ClearWasTrueThisFrame();
     }
 
     public override void Acquire() {
@@ -646,18 +652,12 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
             int bitsRemaining = bitSize;
 
             // Extract the bits of this value
-            for(int j = 0; j < prbyte; j++) {
-                byte sourceByte = byteArray[byteOffset + j];
-                int bitsToRead = Math.Min(8, bitsRemaining);
-                int endBit = startBit + bitsToRead;
-                int targetBit = 0;
-                for(int bit = startBit; bit < endBit; bit++) {
-                    bool isSet = (sourceByte & (1 << bit)) != 0;
-                    if(isSet) valueBytes[j] = (byte)(valueBytes[j] | (byte)(1 << targetBit));
-                    targetBit++;
-                    bitsRemaining--;
-                }
-                startBit = 0;
+            for(int bit = 0; bit < bitSize; bit++) {
+                int sourceBit = startBit + bit;
+                byte sourceByte = byteArray[byteOffset + sourceBit / 8];
+                bool isSet = (sourceByte & (1 << (sourceBit % 8))) != 0;
+                if(isSet) valueBytes[bit / 8] = (byte)(valueBytes[bit / 8] | (byte)(1 << (bit % 8)));
+                bitsRemaining--;
             }
 
             UInt32 value = 0;
