@@ -520,11 +520,11 @@ internal class HidJoystick : JoystickBase, IDisposable, IRawInputSource, IJoysti
 
             if (caps.IsRange)
             {
-                // The count is inclusive. UsageMin 48 and UsageMax 49 gives 2 reads, with j passed
-                // as the range index.
-                uint count = (uint)caps.Range.UsageMax - (uint)caps.Range.UsageMin + 1u;
+                // The count is inclusive. DataIndexMin 2 and DataIndexMax 3 gives 2 reads, with j
+                // passed as the range index.
+                uint count = (uint)caps.Range.DataIndexMax - (uint)caps.Range.DataIndexMin + 1u;
                 ushort usage = caps.Range.UsageMin;
-                bool multipleUsages = caps.Range.UsageMax > usage;
+                bool multipleUsages = caps.Range.UsageMax > usage && (uint)caps.Range.UsageMax - usage + 1u == count;
                 for (int j = 0; j < count; j++)
                 {
                     if (multipleUsages)

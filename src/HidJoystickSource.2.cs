@@ -418,9 +418,10 @@ internal class HidJoystickSource : JoystickBase, IDisposable, IJoystickSource, I
 
             if (caps.IsRange) {
                 uint usageCount = (uint)caps.Range.UsageMax - (uint)caps.Range.UsageMin + 1u;
+                int dataIndexCount = caps.Range.DataIndexMax - caps.Range.DataIndexMin + 1;
                 ushort usage = caps.Range.UsageMin;
-                bool multipleUsages = caps.Range.UsageMax > usage;
-                for (int j = 0; j < usageCount; j++) {
+                bool multipleUsages = usageCount > 1u && usageCount == dataIndexCount;
+                for (int j = 0; j < dataIndexCount; j++) {
                     if (multipleUsages) {
                         usage = (ushort)(caps.Range.UsageMin + j);
                     }
@@ -581,16 +582,16 @@ internal class HidJoystickSource : JoystickBase, IDisposable, IJoystickSource, I
                 int targetBit = 0;
 
                 for (int bit = bitShift; bit < endBit; bit++) {
-                    if ((sourceByte & (1 << bit)) != 0) {
+                    byte bitByte = bit < 8 ? sourceByte : source[byteOffset + i + 1];
+                    if ((bitByte & (1 << (bit & 7))) != 0) {
                         value[i] = (byte)(value[i] | (byte)(1 << targetBit));
                     }
                     targetBit++;
                     bitsLeft--;
                 }
 
-                // Only the first output byte of an item starts partway into a source byte. Every
-                // later byte starts at bit 0.
-                bitShift = 0;
+                // Every output byte of an item starts at the same bitShift in its source byte and
+                // takes any remaining bits from the next source byte.
             }
 
             uint rawValue = 0u;
