@@ -459,14 +459,14 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             if(cap.sZcaFhTIfIILvVJlfSMAsvfyOjh != reportId) continue;
 
             if(cap.VOxrjIgpfRdYrYAHVMUtCtNcLvF) {
-                // This is computed as unsigned, so a usage max below the usage min wraps around to
-                // a very large count instead of going negative.
-                uint usageCount = (uint)cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh - (uint)cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + 1u;
+                // The loop walks the data index span, matching the groups built in Setup.
+                int usageCount = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh - cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + 1;
+                int dataIndexCount = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.RZoRHeqdOtAOoOUXDlhbrMOgWmV - cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.eBgAfzGSFoINmMSHTKhpgIvgKlEz + 1;
                 ushort usage = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS;
-                // When the cap names only one usage, every data index in the range shares that
-                // usage and only the element position changes.
-                bool hasUsageRange = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh > usage;
-                for(int j = 0; j < usageCount; j++) {
+                // Unless both spans have the same length, every data index in the range shares
+                // the minimum usage and only the element position changes.
+                bool hasUsageRange = usageCount > 1 && usageCount == dataIndexCount;
+                for(int j = 0; j < dataIndexCount; j++) {
                     if(hasUsageRange) usage = (ushort)(cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + j);
                     UpdateValueElement(stateBuffer, i, entry, reportLength, usage, decodedData, report, j);
                 }
@@ -597,22 +597,13 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             int bitShift = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
 
-            // This copies up to eight bits from each source byte into the next target byte,
-            // starting at bitShift only in the first byte. When bitShift is not zero, a target
-            // byte takes only the high bits of one source byte, so a field that crosses a byte
-            // boundary is not joined into one contiguous value.
-            for(int b = 0; b < byteCount; b++) {
-                byte sourceByte = source[byteOffset + b];
-                int end = bitShift + Math.Min(8, bitsLeft);
-                int targetBit = 0;
-                for(int bit = bitShift; bit < end; bit++) {
-                    if((sourceByte & (1 << bit)) != 0) {
-                        valueBytes[b] = (byte)(valueBytes[b] | (byte)(1 << targetBit));
-                    }
-                    targetBit++;
-                    bitsLeft--;
+            // This copies each bit of the field in order, so a field that crosses a byte
+            // boundary is joined into one contiguous value.
+            for(int bit = 0; bit < bitsLeft; bit++) {
+                int sourceBit = bitOffset + bit;
+                if((source[sourceBit / 8] & (1 << (sourceBit % 8))) != 0) {
+                    valueBytes[bit / 8] = (byte)(valueBytes[bit / 8] | (byte)(1 << (bit % 8)));
                 }
-                bitShift = 0;
             }
 
             uint value = 0u;
