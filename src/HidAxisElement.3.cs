@@ -79,8 +79,8 @@ internal class HidAxisElement : HidElement
 				if (IsSigned)
 				{
 					NeutralValue = 0;
-					LogicalMin = num * -1;
-					LogicalMax = num - 1;
+					LogicalMin = (num >> 1) * -1;
+					LogicalMax = (num >> 1) - 1;
 				}
 				else
 				{
@@ -105,7 +105,7 @@ internal class HidAxisElement : HidElement
 		else
 		{
 			// For 0..1023 this gives a neutral of 511.
-			NeutralValue = (LogicalMax - LogicalMin) / 2;
+			NeutralValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
 		}
 		CenterOutput = 0;
 		CalibrationMin = -65535;

@@ -61,8 +61,8 @@ internal class HidAxisElement : HidElement {
                 int range = 1 << bitSize;
                 if (IsSigned) {
                     Center = 0;
-                    LogicalMin = range * -1;
-                    LogicalMax = range - 1;
+                    LogicalMin = (range >> 1) * -1;
+                    LogicalMax = (range >> 1) - 1;
                 }
                 else {
                     Center = range >> 1;
@@ -82,9 +82,8 @@ internal class HidAxisElement : HidElement {
             }
         }
         else {
-            // Half the span, not the midpoint: for 0..1023 this gives 511, which matches the true
-            // center only when LogicalMin is 0.
-            Center = (LogicalMax - LogicalMin) / 2;
+            // The midpoint of the range: for 0..1023 this gives 511.
+            Center = LogicalMin + (LogicalMax - LogicalMin) / 2;
         }
         NullValue = 0;
         PhysicalMin = -65535;

@@ -87,8 +87,8 @@ internal class HidAxisItem : HidItemBase
                 if (IsSigned)
                 {
                     NeutralValue = 0;
-                    LogicalMin = d * -1;
-                    LogicalMax = d - 1;
+                    LogicalMin = (d >> 1) * -1;
+                    LogicalMax = (d >> 1) - 1;
                 }
                 else
                 {
@@ -117,9 +117,8 @@ internal class HidAxisItem : HidItemBase
         }
         else
         {
-            // This is half the range width and does not add LogicalMin. A range of 0..255 gives
-            // 127.
-            NeutralValue = (LogicalMax - LogicalMin) / 2;
+            // This is the midpoint of the range. A range of 0..255 gives 127.
+            NeutralValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
         }
 
         NeutralOutput = 0;

@@ -351,9 +351,8 @@ internal class HidAxisElement : HidElement {
                 LogicalMax = 65535;
             }
         } else {
-            // This is half the span, not the midpoint, so it matches the true center only when
-            // LogicalMin is 0. For 0..255 it gives 127.
-            LogicalCenter = (LogicalMax - LogicalMin) / 2;
+            // This is the midpoint of the range. For 0..255 it gives 127.
+            LogicalCenter = LogicalMin + (LogicalMax - LogicalMin) / 2;
         }
 
         zeroValue = 0;

@@ -50,8 +50,8 @@ internal class HidScaledAxis : HidElementBase {
                 int range = 1 << bitSize;
                 if (IsSigned) {
                     Center = 0;
-                    LogicalMin = -range;
-                    LogicalMax = range - 1;
+                    LogicalMin = -(range >> 1);
+                    LogicalMax = (range >> 1) - 1;
                 } else {
                     Center = range >> 1;
                     LogicalMin = 0;
@@ -67,7 +67,7 @@ internal class HidScaledAxis : HidElementBase {
                 LogicalMax = 65535;
             }
         } else {
-            Center = (LogicalMax - LogicalMin) / 2;
+            Center = LogicalMin + (LogicalMax - LogicalMin) / 2;
         }
 
         NeutralValue = 0;

@@ -78,7 +78,7 @@ internal class HidValueItem : HidControllerElement {
             }
         } else {
             // Centered ranges map onto -65535..65535, so 0..255 maps 127 to about -510, not 0.
-            CenterValue = (LogicalMaximum - LogicalMinimum) / 2;
+            CenterValue = LogicalMinimum + (LogicalMaximum - LogicalMinimum) / 2;
         }
 
         CenterOutput = 0;

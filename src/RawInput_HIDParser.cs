@@ -74,8 +74,8 @@ internal class HidAxisItem : HidReportItem {
 				var range = 1 << bitSize;
 				if(isSigned) {
 					logicalCenter = 0;
-					this.logicalMin = range * -1;
-					this.logicalMax = range - 1;
+					this.logicalMin = (range >> 1) * -1;
+					this.logicalMax = (range >> 1) - 1;
 				} else {
 					logicalCenter = range / 2;
 					this.logicalMin = 0;
@@ -94,8 +94,8 @@ internal class HidAxisItem : HidReportItem {
 				}
 			}
 		} else {
-			// Center is half the span, e.g. 0..255 gives 127.
-			logicalCenter = (this.logicalMax - this.logicalMin) / 2;
+			// Center is the midpoint of the range, e.g. 0..255 gives 127.
+			logicalCenter = this.logicalMin + (this.logicalMax - this.logicalMin) / 2;
 		}
 		defaultValue = 0; // axis null zone
 		outputMin = -65535;

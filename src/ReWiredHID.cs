@@ -68,8 +68,8 @@ internal class HidAxisItem : HidElement
                 if (IsSigned)
                 {
                     CenterValue = 0;
-                    LogicalMinimum = range * -1;
-                    LogicalMaximum = range - 1;
+                    LogicalMinimum = (range >> 1) * -1;
+                    LogicalMaximum = (range >> 1) - 1;
                 }
                 else
                 {
@@ -93,8 +93,8 @@ internal class HidAxisItem : HidElement
         }
         else
         {
-            // Half the width, not offset by the minimum: 0..1023 gives 511.
-            CenterValue = (LogicalMaximum - LogicalMinimum) / 2;
+            // The midpoint of the range: 0..1023 gives 511.
+            CenterValue = LogicalMinimum + (LogicalMaximum - LogicalMinimum) / 2;
         }
 
         DefaultValue = 0;

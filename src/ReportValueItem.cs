@@ -66,8 +66,8 @@ internal class ReportValueItem : ReportItem {
 
                 if (IsSigned) {
                     Offset = 0;
-                    LogicalMin = maskPower * -1;
-                    LogicalMax = maskPower - 1;
+                    LogicalMin = (maskPower >> 1) * -1;
+                    LogicalMax = (maskPower >> 1) - 1;
                 } else {
                     Offset = maskPower >> 1;
                     LogicalMin = 0;
@@ -86,7 +86,7 @@ internal class ReportValueItem : ReportItem {
                 }
             }
         } else {
-            Offset = (logicalMax - logicalMin) / 2; // half the logical range
+            Offset = logicalMin + (logicalMax - logicalMin) / 2; // midpoint of the logical range
         }
 
         DefaultValue = 0;

@@ -57,8 +57,8 @@ internal class CalibratedAxisElement : HidElementInfo
 
         if (logicalMin <= logicalMax && logicalMax - logicalMin >= 2)
         {
-            // The centre is half the span, measured from zero: 0..255 gives 127.
-            CenterValue = (MaxValue - MinValue) / 2;
+            // The centre is the midpoint of the range: 0..255 gives 127.
+            CenterValue = MinValue + (MaxValue - MinValue) / 2;
         }
         else
         {
@@ -75,8 +75,8 @@ internal class CalibratedAxisElement : HidElementInfo
                 if (IsSigned)
                 {
                     CenterValue = 0;
-                    MinValue = rangeSize * -1;
-                    MaxValue = rangeSize - 1;
+                    MinValue = (rangeSize >> 1) * -1;
+                    MaxValue = (rangeSize >> 1) - 1;
                 }
                 else
                 {

@@ -250,7 +250,7 @@ internal class HidValueItem : HidReportItem {
         IsSigned = logicalMin < 0 || logicalMax < 0;
         // When the reported logical range is reversed or spans fewer than 3 values, the range is
         // rebuilt from the bit size. For example, 8 bits unsigned gives 0..255 with center 128,
-        // and signed gives -256..255 with center 0.
+        // and signed gives -128..127 with center 0.
         if (logicalMin > logicalMax || logicalMax - logicalMin < 2) {
             if (logicalMin == 0 && logicalMax < 0 && physicalMin == 0 && physicalMax < 0) {
                 IsSigned = false;
@@ -259,8 +259,8 @@ internal class HidValueItem : HidReportItem {
                 int range = 1 << bitSize;
                 if (IsSigned) {
                     CenterValue = 0;
-                    LogicalMin = range * -1;
-                    LogicalMax = range - 1;
+                    LogicalMin = (range >> 1) * -1;
+                    LogicalMax = (range >> 1) - 1;
                 } else {
                     CenterValue = range >> 1;
                     LogicalMin = 0;
@@ -276,9 +276,9 @@ internal class HidValueItem : HidReportItem {
                 LogicalMax = 65535;
             }
         } else {
-            // The center is half the span, not offset by LogicalMin, and uses integer division.
-            // For example, 0..255 gives 127.
-            CenterValue = (LogicalMax - LogicalMin) / 2;
+            // The center is the midpoint of the range and uses integer division. For example,
+            // 0..255 gives 127.
+            CenterValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
         }
         NeutralOutput = 0;
         DeltaMin = -65535;
