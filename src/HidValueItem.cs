@@ -60,8 +60,8 @@ internal class HidValueItem : HidControllerElement {
                 int range = 1 << bitSize;
                 if (IsSigned) {
                     CenterValue = 0;
-                    LogicalMinimum = range * -1;
-                    LogicalMaximum = range - 1;
+                    LogicalMinimum = (range >> 1) * -1;
+                    LogicalMaximum = (range >> 1) - 1;
                 } else {
                     CenterValue = range >> 1;
                     LogicalMinimum = 0;
