@@ -583,13 +583,12 @@ internal class InputSourceManager : IDisposable, Rewired.Interfaces.IInputSource
 
     /// <summary>
     /// Orders joysticks by physical location: LocationIndex first, then LocationSubIndex. A device
-    /// without location info compares greater than anything it is checked against, so it sorts
-    /// after located devices. Two unlocated devices each report 1, so their relative order is not
-    /// consistent.
+    /// without location info compares greater than any located device, so it sorts
+    /// after located devices. Two unlocated devices compare equal.
     /// </summary>
     private static int CompareJoysticks(IJoystick a, IJoystick b) {
         if (!((DirectInputJoystick)a).Device.HasLocationInfo) {
-            return 1;
+            return ((DirectInputJoystick)b).Device.HasLocationInfo ? 1 : 0;
         }
         if (!((DirectInputJoystick)b).Device.HasLocationInfo) {
             return -1;
