@@ -24,8 +24,7 @@ internal class JoystickInputEvent : InputEvent {
     }
 
     /// <summary>
-    /// Timestamp is not set here, unlike the JoystickData overload, so it retains the previous
-    /// value.
+    /// Timestamp is set here, as in the JoystickData overload.
     /// </summary>
     public unsafe void Update(RawInputData* e) {
         Source = (InputSource2)e->data.joystick.element.source;
@@ -38,6 +37,7 @@ internal class JoystickInputEvent : InputEvent {
         Value = e->data.joystick.element.value;
         Axis = e->data.joystick.axis;
         Index = e->data.joystick.index;
+        Timestamp = ReInput.realTime;
         AssignNextEventId();
     }
 }
