@@ -245,7 +245,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                     // Only runs when XInput use is on; the matched device is dropped from the scan
                     // so a pad read through XInput is not listed a second time here.
                     isExcluded = NameMatcher.IsXInputDevice(deviceInfo.InterfacePath, StringTools.SanitizeDeviceString(detectionDevInfo.ProductName), string.Empty, detectionDevInfo.ProductGuid);
-                    if(isExcluded) continue; // excluded so go to next device
+                    if(isExcluded) { apiDevice_DInput.Dispose(); continue; } // excluded so go to next device
                 }
                 // Create the Guid to use for the controller
                 Guid instanceGuid;
@@ -278,8 +278,10 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                             isDestroying = true; // found an active controller matching this one
                             // A controller already open for this guid keeps its acquired device,
                             // so the new controller wraps that one and the device freshly made
-                            // above is not used.
+                            // above is released.
+                            apiDevice_DInput.Dispose();
                             apiDevice_DInput = controllers[index].InputBuffer.Owner;
+                            deviceInfo = apiDevice_DInput.Properties;
                             break;
                         }
                     }

@@ -243,7 +243,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         // Devices that the XInput check flags are skipped entirely while XInput
                         // use is on, so those controllers never get a DirectInput entry and are
                         // left to the other interface.
-                        if (useBufferedDataMode) continue;
+                        if (useBufferedDataMode) { (deviceInstance as IDisposable)?.Dispose(); continue; }
                     }
 
                     // Try to reuse the device's System Device Id. Check if another device already has it.
@@ -257,10 +257,12 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                             for (int j = 0; j < controllers.Count; j++) {
                                 if (controllers[j] == null) continue;
                                 // A match means this physical device is already open. The existing
-                                // reader is reused instead of the fresh one, and the acquire setup
-                                // below is skipped for it.
+                                // reader is reused and the fresh one released, and the acquire
+                                // setup below is skipped for it.
                                 if (controllers[j].instanceGuidValue == sanitizedHardwareGuid) {
+                                    (deviceInstance as IDisposable)?.Dispose();
                                     deviceInstance = controllers[j].SourceMap.Source;
+                                    deviceInstanceEx = deviceInstance.Properties;
                                     mustGenerateNewId = true;
                                     break;
                                 }
