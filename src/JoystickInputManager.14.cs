@@ -256,7 +256,10 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 							// A matched device reuses the handle the existing entry already owns;
 							// the freshly created handle is not started, and the isExistingDevice
 							// flag below keeps its setup from running twice.
+							var disposableDevice = (object)device as System.IDisposable;
+							if(disposableDevice != null) disposableDevice.Dispose();
 							device = controllers[j].Owner.InputSource; // reuse the device already in use
+							descriptor = device.descriptor;
 							isExistingDevice = true;
 							break;
 						}
