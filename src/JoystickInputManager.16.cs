@@ -308,7 +308,11 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
                         info.Flags);
                     // With UseXInput on, devices that XInputDeviceDetector reports as XInput are
                     // left out of the list.
-                    if (isHardwareIdentified) continue;
+                    if (isHardwareIdentified)
+                    {
+                        source.Dispose();
+                        continue;
+                    }
                 }
 
                 // With an interface path the key is an SHA-256 hash of that path, so the same
@@ -329,7 +333,9 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
                             if (joysticks[j].instanceKey != productGuid) continue;
                             // Reuses the open handle matched by instanceKey and drops the
                             // PlatformJoystick created above, so no device is opened twice.
+                            source.Dispose();
                             source = joysticks[j].SourceJoystick.Source;
+                            diInfo = source.Properties;
                             isConnected = true;
                             break;
                         }
