@@ -198,6 +198,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IInputSource
                 if (device.CompareIdentity(previousDevice) < minimumMatch) continue;
                 device.CopyFrom(previousDevice);
                 pollState.Register(device);
+                break;
             }
         }
     }
