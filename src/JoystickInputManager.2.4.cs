@@ -275,6 +275,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
                 if (ctrl.GetMatchScore(oldCtrl) < requiredScore) continue;
                 ctrl.CopyStateFrom(oldCtrl);
                 stateCache.Upsert(ctrl);
+                break;
             }
         }
     }
