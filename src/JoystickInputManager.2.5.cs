@@ -200,6 +200,7 @@ internal partial class JoystickInputManager {
                 if(ContainsRewiredId(newJoysticks, previous.rewiredId) || joystick.GetMatchLevel(previous) < minMatchLevel) continue;
                 joystick.CopyStateFrom(previous);
                 assigner.Register(joystick);
+                break;
             }
         }
     }
