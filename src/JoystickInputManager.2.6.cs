@@ -285,12 +285,12 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager
         {
           x = r[w];
           // A previous device is reused only if its id is not already held in the new list. This
-          // keeps two new devices from sharing one id, though a later match can still overwrite v
-          // via CopyFrom, so the last qualifying match wins.
+          // keeps two new devices from sharing one id, and the first qualifying match wins.
           if (x != null && !this.ContainsRewiredId(b, x.rewiredId) && v.MatchLevel(x) >= t)
           {
             v.CopyFrom(x);
             this.joystickMapper.AddOrUpdate(v);
+            break;
           }
           ++w;
         }
