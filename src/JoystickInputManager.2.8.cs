@@ -268,6 +268,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 				{
 					device.CopyStateFrom(device2);
 					deviceAssigner.UpsertRecord(device);
+					break;
 				}
 			}
 		}
