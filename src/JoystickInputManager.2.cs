@@ -225,6 +225,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
                 newDevice.CopyStateFrom(oldDevice);
                 idPool.AddOrUpdate(newDevice);
+                break;
             }
         }
     }

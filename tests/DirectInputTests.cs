@@ -132,6 +132,17 @@ public class DirectInputTests {
         }
     }
 
+    // a new device of the same type as several removed ones takes over the first one's ids
+    [Fact]
+    public void Ids_ANewDeviceTakesTheIdsOfTheFirstRemovedDeviceOfItsType() {
+        DeviceFile.Load("data/directinput-replaced.txt");
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            Host host = new Host(start);
+            for (int i = 0; i < 4; i++) host.Frame();
+            Assert.Equal("connected Pad joystick 0 system 0", host.log[host.log.Count - 1]);
+        }
+    }
+
     // a device that can't be acquired is passed over, an XInput pad is left to XInput, the run goes on;
     // a pull for an id the manager doesn't have leaves the data as it was
     [Fact]
