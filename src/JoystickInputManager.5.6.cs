@@ -365,6 +365,8 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
                         // When a snapshot exists, readers see its filtered state instead of the
                         // raw primary report.
                         ActiveReport = CurrentSnapshot.CurrentState;
+                    } else {
+                        ActiveReport = PrimaryReport;
                     }
                     IsReadingEnabled = other.IsReadingEnabled;
                 }
