@@ -184,7 +184,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
       else
       {
         wrapThreshold = 27000;
-        tolerance = 9000;
+        tolerance = direction % 2 == 0 ? 9000 : 4500;
       }
       // Up sits at 0, so readings near 36000 must wrap to negative before the window test. With
       // the eight-way threshold 27000, a reading of 31500 becomes -4500, which falls inside the up

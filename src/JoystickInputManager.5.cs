@@ -33,7 +33,7 @@ wrapValue = 31500;
 range = 4500;
 } else {
 wrapValue = 27000;
-range = 9000;
+range = direction % 2 == 0 ? 9000 : 4500;
 }
 // Hat values are hundredths of a degree, so 36000 is a full turn. For the up direction, a reading
 // past the wrap point is shifted negative so it compares against 0. For example, 35000 becomes
