@@ -132,6 +132,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IInp
 		/// the result. Empty arrays add nothing.
 		/// </summary>
 		private bool HasPendingChanges() {
+			if (delta.AxisValue1 != 0) return true;
 			if (delta.AxisValue2 != 0) return true;
 			if (delta.AxisValue3 != 0) return true;
 			if (delta.AxisValue4 != 0) return true;
