@@ -206,6 +206,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
             Int32 index3;
             Int32 index4;
             Int32 index5;
+            if (deltaState.Value01 != 0) return true;
             if (deltaState.Value02 != 0) return true;
             if (deltaState.Value07 != 0) return true;
             if (deltaState.Value06 != 0) return true;
