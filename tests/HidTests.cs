@@ -16,8 +16,14 @@ public class HidTests
     // hands one input report to the joystick as the Raw Input source does (data, total size, count, length)
     static void Report(IJoystickDevice joystick, params byte[] report)
     {
-        GCHandle h = GCHandle.Alloc(report, GCHandleType.Pinned);
-        try { joystick.UpdateValue(h.AddrOfPinnedObject(), report.Length, 1, report.Length, 0.0); }
+        Reports(joystick, 1, report);
+    }
+
+    // count reports of equal length in one message (total size, count, length)
+    static void Reports(IJoystickDevice joystick, int count, params byte[] reports)
+    {
+        GCHandle h = GCHandle.Alloc(reports, GCHandleType.Pinned);
+        try { joystick.UpdateValue(h.AddrOfPinnedObject(), reports.Length, count, reports.Length / count, 0.0); }
         finally { h.Free(); }
     }
 
@@ -86,11 +92,8 @@ public class HidTests
         StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
         {
-            // two 5-byte reports in one message (total size, count 2, length): button 1 and hat 2, then button 3 and hat 1
-            byte[] reports = { 1, 0x01, 0x02, 0, 0, 1, 0x04, 0x01, 0, 0 };
-            GCHandle h = GCHandle.Alloc(reports, GCHandleType.Pinned);
-            try { joystick.UpdateValue(h.AddrOfPinnedObject(), reports.Length, 2, 5, 0.0); }
-            finally { h.Free(); }
+            // two 5-byte reports in one message: button 1 and hat 2, then button 3 and hat 1
+            Reports(joystick, 2, 1, 0x01, 0x02, 0, 0, 1, 0x04, 0x01, 0, 0);
             Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
             Assert.Equal(new[] { 4500 }, joystick.AxisValues);
         }
