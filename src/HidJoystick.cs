@@ -525,7 +525,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
                 // When the usage span matches the data-index span, each index gets its own usage
                 // (UsageMin + i), as in BuildElements. Otherwise every index reuses UsageMin, e.g.
                 // UsageMin = UsageMax = 0x30 with 3 data indices gives three reads all on usage 0x30.
-                bool rangeIsMin = l2.RangeData.UsageMax > usage && (uint)l2.RangeData.UsageMax - usage + 1u == count; // one usage per index, else all indices share the minimum usage
+                bool rangeIsMin = (uint)l2.RangeData.UsageMax - usage + 1u == count; // one usage per index, else all indices share the minimum usage
                 // The loop runs over the data-index span, one read per element built for the range.
                 for(int i = 0; i < count; i++)
                 {
