@@ -642,10 +642,6 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
             }
 
             int bitOffset = i * bitSize;
-            int byteOffset = bitOffset / 8;
-            // Bit position inside the first byte; value 1 of 6 bits starts at bit 6 of byte 0.
-            int bitShift = bitOffset - byteOffset * 8;
-            int bitsRemaining = bitSize;
 
             for (int j = 0; j < bitSize; j++) {
                 // Each bit is read from its own source byte, so a value may cross byte boundaries.

@@ -491,7 +491,6 @@ internal class HidJoystick : IHidDevice, IDisposable, IJoystickInput, IInputDevi
             int bitsLeft = bitSize;
 
             for(int j = 0; j < intSize; j++) {
-                byte bb = ptr[byteIndex + j];
 
                 int bitCount = Math.Min(8, bitsLeft);
                 int bitsToShift = currentModIndex + bitCount;

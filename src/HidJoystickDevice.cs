@@ -649,7 +649,6 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
             int bitOffset = i * bitSize;
             int byteOffset = bitOffset / 8;
             int startBit = bitOffset - byteOffset * 8;
-            int bitsRemaining = bitSize;
 
             // Extract the bits of this value
             for(int bit = 0; bit < bitSize; bit++) {
@@ -657,7 +656,6 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
                 byte sourceByte = byteArray[byteOffset + sourceBit / 8];
                 bool isSet = (sourceByte & (1 << (sourceBit % 8))) != 0;
                 if(isSet) valueBytes[bit / 8] = (byte)(valueBytes[bit / 8] | (byte)(1 << (bit % 8)));
-                bitsRemaining--;
             }
 
             UInt32 value = 0;

@@ -575,8 +575,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         if(bitSize == 0) return;
 
         // Each element is bitSize bits packed back to back. For example, with bitSize 12 and
-        // element 1, bitOffset is 12, byteOffset is 1 and bitShift is 4, so reading starts at bit
-        // 4 of source byte 1.
+        // element 1, bitOffset is 12, so reading starts at bit 4 of source byte 1.
         int remainderBits = bitSize % 8;
         int byteCount = bitSize / 8;
         if(remainderBits != 0) byteCount++;
@@ -593,8 +592,6 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             }
 
             int bitOffset = element * bitSize;
-            int byteOffset = bitOffset / 8;
-            int bitShift = bitOffset - byteOffset * 8;
             int bitsLeft = bitSize;
 
             // This copies each bit of the field in order, so a field that crosses a byte
