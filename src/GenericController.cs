@@ -30,8 +30,6 @@ internal abstract class GenericController : IDisposable, IJoystickInput {
     public abstract void UpdateFinished();
     private string _productName;
     public string Name { get { if (!string.IsNullOrEmpty(_productName)) return _productName; _productName = hidDevice.ReadProductName(); if (string.IsNullOrEmpty(_productName)) _productName = "Unknown"; return _productName; } }
-    private string _manufacturer;
-    private bool _manufacturerFetched;
     public string Path { get { return hidDevice.DevicePath; } }
 
     public int VendorCode { get { return vendorId; } }
