@@ -105,11 +105,14 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
 		}
 
 		/// <summary>
-		/// Checks every delta field except X, so a change only in X leaves HasChanges false and the
-		/// baseline is not advanced.
+		/// Checks every delta field and returns true as soon as any of them is non-zero.
 		/// </summary>
 		private bool HasNonZeroDelta()
 		{
+			if (delta.X != 0)
+			{
+				return true;
+			}
 			if (delta.Y != 0)
 			{
 				return true;
