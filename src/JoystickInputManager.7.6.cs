@@ -154,6 +154,9 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
             if (this.deltaState.AxisRotationY != 0) {
                 return true;
             }
+            if (this.deltaState.AxisRotationZ != 0) {
+                return true;
+            }
             for (int i = 0; i < this.sourceState.Sliders.Length; i++) {
                 if (this.deltaState.Sliders[i] != 0) {
                     return true;
@@ -172,7 +175,9 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
                 }
             }
             for (int i = 0; i < this.sourceState.AccelerationSliders.Length; i++) {
-                this.deltaState.AccelerationSliders[i] = this.sourceState.AccelerationSliders[i] - this.previousState.AccelerationSliders[i];
+                if (this.deltaState.AccelerationSliders[i] != 0) {
+                    return true;
+                }
             }
             if (this.deltaState.ForceX != 0) {
                 return true;
