@@ -84,6 +84,9 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
         /// other field counts when its difference is not exactly zero.
         /// </summary>
         private bool HasNonZeroDelta() {
+            if (DeltaState.X != 0) {
+                return true;
+            }
             if (DeltaState.Y != 0) {
                 return true;
             }
