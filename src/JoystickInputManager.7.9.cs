@@ -152,7 +152,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IInputSource
         private bool HasNonZeroDelta()
         {
             if (DeltaState.Value15 != 0 || DeltaState.Value16 != 0 || DeltaState.Value17 != 0 || DeltaState.Value19 != 0 || DeltaState.Value20 != 0 || DeltaState.Value04 != 0 || DeltaState.Value01 != 0 || DeltaState.Value05 != 0 || DeltaState.Value08 != 0 || DeltaState.Value06 != 0
-                || DeltaState.Value02 != 0 || DeltaState.Value03 != 0 || DeltaState.Value07 != 0 || DeltaState.Value09 != 0 || DeltaState.Value10 != 0 || DeltaState.Value11 != 0 || DeltaState.Value13 != 0 || DeltaState.Value14 != 0
+                || DeltaState.Value02 != 0 || DeltaState.Value03 != 0 || DeltaState.Value07 != 0 || DeltaState.Value09 != 0 || DeltaState.Value10 != 0 || DeltaState.Value11 != 0 || DeltaState.Value12 != 0 || DeltaState.Value13 != 0 || DeltaState.Value14 != 0
                 || DeltaState.Value18 != 0 || DeltaState.Value21 != 0 || DeltaState.Value22 != 0 || DeltaState.Value23 != 0 || DeltaState.Value24 != 0)
             {
                 return true;
