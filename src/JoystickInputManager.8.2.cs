@@ -96,6 +96,10 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         /// </summary>
         private bool HasAnyDelta()
         {
+            if (deltaState.PrimaryX != 0)
+            {
+                return true;
+            }
             if (deltaState.PrimaryY != 0)
             {
                 return true;
