@@ -75,6 +75,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
         /// change; the order of checks only affects how soon it returns.
         /// </summary>
         private bool DetectChanges() {
+            if(deltaState.AxisLeftTrigger != 0.0f) return true;
             if(deltaState.AxisMisc12 != 0.0f) return true;
             if(deltaState.AxisMisc9 != 0.0f) return true;
             if(deltaState.AxisMisc10 != 0.0f) return true;
