@@ -104,6 +104,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 		/// Checks whether any delta value is non-zero.
 		/// </summary>
 		private bool HasNonZeroDelta() {
+			if(Delta.Pitch != 0) return true;
 			if(Delta.Roll != 0) return true;
 			if(Delta.Yaw != 0) return true;
 			if(Delta.Throttle != 0) return true;
