@@ -181,6 +181,7 @@ return true;
 for (n = 0; n < currentState.XBiIVmBJxdTOfxjronbxaixHEaMA.Length; n++)
 if (deltaState.XBiIVmBJxdTOfxjronbxaixHEaMA[n])
 return true;
+if (deltaState.wFEOyFSIiBuQLToiSRegEhIXosq != 0) return true;
 if (deltaState.tkXOCniFAtnowBpdNCNhfnJEfNid != 0) return true;
 if (deltaState.SSEbGCElLlJCHXuSEJRbNViOMEV != 0) return true;
 if (deltaState.YfbMDzHiOghaUAKBhcSDGmBGBzKG != 0) return true;
