@@ -109,6 +109,10 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 						// the buffered one.
 						this.hoduvyOqQcGLjqqHLunHlVsMzaC = this.uQvICScEgRDvjsniFgFCJKPGaeY.State;
 					}
+					else
+					{
+						this.hoduvyOqQcGLjqqHLunHlVsMzaC = this.xLimuiIezNIlbVHeJUVQyNGgTke;
+					}
 					this.yqNgRMZdNjjSEDnaCJmwfQzRRbop = other.yqNgRMZdNjjSEDnaCJmwfQzRRbop;
 				}
 			}
