@@ -593,14 +593,14 @@ internal class JoystickInputSource : IDisposable, Rewired.Interfaces.IInputSourc
     /// <summary>
     /// Sort order: joysticks whose hardware id is not unique go after the rest. Everything else is
     /// ordered by VendorId and then by ProductId, so the same set of devices gets the same ids on
-    /// every scan. When both sides are non-unique, the comparer returns 1 regardless of argument
-    /// order.
+    /// every scan. When both sides are non-unique, they are ordered by VendorId and ProductId in
+    /// the same way.
     /// </summary>
     private static int CompareJoysticks(IInputDevice2 j1, IInputDevice2 j2) {
-        if (((IInputDevice)j1).Info.IsHardwareIdUnique == false)
-            return 1;
-        else if (((IInputDevice)j2).Info.IsHardwareIdUnique == false)
-            return -1;
+        bool u1 = ((IInputDevice)j1).Info.IsHardwareIdUnique;
+        bool u2 = ((IInputDevice)j2).Info.IsHardwareIdUnique;
+        if (u1 != u2)
+            return u1 ? -1 : 1;
 
         int i1 = ((IInputDevice)j1).Info.VendorId;
         int i2 = ((IInputDevice)j2).Info.VendorId;
