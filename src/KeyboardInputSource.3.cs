@@ -177,9 +177,9 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource, IGetSe
                     if(lShift && rShift) {
                         return;
                     } else if(lShift) {
-                        e.VKeyName = Keys.LShiftKey;
-                    } else if(rShift) {
                         e.VKeyName = Keys.RShiftKey;
+                    } else if(rShift) {
+                        e.VKeyName = Keys.LShiftKey;
                     } else {
                         // On a release with neither Shift physically down, both sides are released
                         // so no side is left stuck as held.
@@ -623,6 +623,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource, IGetSe
                 bool buttonState = e.KeyState == KeyState.KeyFirst || e.KeyState == KeyState.SystemKeyDown;
 
                 int index = KeyboardInputSource.keyCodeToSourceIndexMap[keyCode];
+                if(index < 0) continue;
                 bool wasDown = _currentButtonState[index];
                 _currentButtonState[index] = buttonState;
                 // Keep presses that are released again before the frame is read
