@@ -221,6 +221,7 @@ if(r<0) continue;
 if(r>=keyCodeToButtonIndex.Length) continue;
 // keyCodeToButtonIndex holds -1 for key codes that Consts._keyboardKeyValues does not list.
 int u=keyCodeToButtonIndex[r];
+if(u<0) continue;
 bool wasPressed=buttonStates[u];
 bool t=false;
 KeyState state=a.State;
