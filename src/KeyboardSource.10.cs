@@ -636,6 +636,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
 				// Down and Held both count as pressed. Any other phase marks the key as released.
 				bool value = phase == KeyPhase.Down || phase == KeyPhase.Held;
 				int index = keyCodeToIndex[keyCode];
+				if (index < 0) continue;
 				bool wasDown = currentReadState[index];
 				currentReadState[index] = value;
 				// A press is latched here apart from the held state. A key pressed and released
