@@ -193,7 +193,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        _dataSets.Current.CopyButtonValues(dataUpdater);
+        lock(_lock) _dataSets.Current.CopyButtonValues(dataUpdater);
     }
 
     public void Clear()
@@ -301,6 +301,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 // Key codes that exist in the lookup table but are not keyboard elements map to -1
                 // here; the table is filled with -1 in the static constructor.
                 var keyIndex = _keyIndices[key];
+                if(keyIndex < 0) continue;
                 var pressed = false;
                 switch(keyEvent.State)
                 {
