@@ -202,7 +202,7 @@ internal class KeyboardSource : System.IDisposable, Rewired.Interfaces.IUnifiedK
                 }
                 // Exactly one side is still held, so the other side is the one being released and
                 // is recorded below. For example, if left is held, the release goes to RShiftKey.
-                keyEvent.Key = leftHeld ? Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey : Rewired.Libraries.SharpDX.Windows.Forms.Keys.RShiftKey;
+                keyEvent.Key = leftHeld ? Rewired.Libraries.SharpDX.Windows.Forms.Keys.RShiftKey : Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
             }
         } else if (keyEvent.Key == Rewired.Libraries.SharpDX.Windows.Forms.Keys.ControlKey) {
             // Control is accepted only when the scan code maps to a sided Control key. Otherwise
