@@ -63,11 +63,11 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 				// must appear in the keyboard key value list.
 				int index = KeyboardSource.keyValueToIndex[keyValue];
 				bool isPressed;
-				// Only the Down2 and Up2 edges count as held; every other edge releases the key.
+				// Only the Down and Down2 edges count as held; every other edge releases the key.
 				switch (keyEvent.State)
 				{
+				case ButtonEdge.Down:
 				case ButtonEdge.Down2:
-				case ButtonEdge.Up2:
 					isPressed = true;
 					break;
 				default:
