@@ -182,7 +182,9 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
 	public int ElementCount { get { return keyCount; } }
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-		_data.Current.WriteButtonValues(dataUpdater);
+		lock(_lock) {
+			_data.Current.WriteButtonValues(dataUpdater);
+		}
 	}
 
 	public void Clear() {
