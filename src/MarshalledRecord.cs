@@ -342,7 +342,7 @@ unsafe class MarshalledRecord {
             }
         } w.HeaderPointer = headerMemory;
 
-        // Name must be non-null, because Name.Length is read for the copy below. The temporary
+        // Name must be non-null, because its ANSI copy is read for the copy below. The temporary
         // ANSI copy is freed right after copying, so the record never points at it.
         IntPtr nameMemory = Marshal.StringToHGlobalAnsi(this.Name);
         // The name bytes go into the reserved block starting at ReservedByte001. This relies on
@@ -350,11 +350,14 @@ unsafe class MarshalledRecord {
         // removed, reordered or retyped without changing the native layout.
         fixed (byte* nameBuffer =
             &w.ReservedByte001) {
-            // Exactly Name.Length bytes are copied. That count is the character count, so the ANSI
-            // form must take one byte per character and the name must not exceed 260 characters to
-            // stay inside the reserved block. The terminating zero is not copied, so a record from
+            // The byte length of the ANSI form is copied, capped at the 260 reserved bytes so the
+            // copy stays inside the reserved block. The terminating zero is not copied, so a record from
             // CreateNative, whose bytes start at zero, keeps the name terminated.
-            BufferCopier.CopyMemory((IntPtr)nameBuffer, nameMemory, this.Name.Length);
+            int nameLength = 0;
+            while (nameLength < 260 && ((byte*)nameMemory)[nameLength] != 0) {
+                nameLength++;
+            }
+            BufferCopier.CopyMemory((IntPtr)nameBuffer, nameMemory, nameLength);
         }
         Marshal.FreeHGlobal(nameMemory);
     }
