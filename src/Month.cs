@@ -15,4 +15,5 @@ internal enum Month {
     September = 9,
     October = 10,
     November = 11,
+    December = 12,
 }
