@@ -584,7 +584,16 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 	public void UpdateInputData(Rewired.ControllerDataUpdater dataUpdater)
 	{
 		// Current depends on the last SetUpdateLoop call, so ProcessUpdateLoop must come first.
-		updateLoopData.Current.WriteToControllerData(dataUpdater);
+		object obj;
+		Monitor.Enter(obj = syncRoot);
+		try
+		{
+			updateLoopData.Current.WriteToControllerData(dataUpdater);
+		}
+		finally
+		{
+			Monitor.Exit(obj);
+		}
 	}
 
 	public void Clear()
