@@ -189,7 +189,10 @@ internal class MouseInputSource : System.IDisposable, IUnifiedMouseSource
     }
     public void UpdateInputData(ControllerDataUpdater dataUpdater )
     {
-        this.frameStates.Current.WriteTo(dataUpdater);
+        lock( syncRoot )
+        {
+            this.frameStates.Current.WriteTo(dataUpdater);
+        }
     }
     public void Clear()
     {
