@@ -115,7 +115,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        currentState.WriteToUpdater(dataUpdater);
+        lock(stateLock) currentState.WriteToUpdater(dataUpdater);
     }
 
     public void Clear() {
@@ -313,7 +313,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             // Both the down and the up flag can be set in the same event.
             if((flags & downFlag) == downFlag) {
                 // A press and a release in one event cancel out as None, so the held state does
-                // not change, and only the down-up flag set by Pressed could record it.
+                // not change, and UpdateButtonState records the click through the down-up flag.
                 if((flags & upFlag) == upFlag) return ButtonPhase.None;
                 return ButtonPhase.Pressed;
             }
@@ -332,7 +332,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             }
             // The down-up flag keeps a press and release that arrive in the same frame visible for
             // one update, since buttonDownStates would already be false again.
-            if(phase == ButtonPhase.Pressed) buttonDownUpStates[buttonIndex] = true; // Keeps a press that is released within the same frame
+            if(phase == ButtonPhase.Pressed || (flags & downFlag) == downFlag) buttonDownUpStates[buttonIndex] = true; // Keeps a press that is released within the same frame
         }
 
         private static bool IsOnWindowFrame(IntPtr window) {
