@@ -3,6 +3,7 @@ using Rewired.Internal;
 using Rewired.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Rewired.Utils;
 using Rewired.Data.Mapping;
 using Rewired.Utils.Interfaces;
@@ -37,6 +38,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         private readonly bool[] buttonPressedThisFrame;
         private RefreshTimer refreshTimer;
         private uint lastResetFrame;
+
+        [DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
 
         public UpdateLoopState(RefreshTimer windowsPrefs,
             UpdateLoopType updateLoop)
@@ -255,6 +259,8 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             {
                 return false;
             }
+
+            CloseDesktop(desktop);
 
             NativePoint clientOrigin;
             if (!NativeKeyboard.GetClientOrigin(window, out clientOrigin))
@@ -523,11 +529,14 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
     public Vector2 MousePosition => ThreadSafeUnityInput.mouse.mousePosition;
 
     /// <summary>
-    /// Reads without the lock; the state consumed is the one for the loop currently set.
+    /// Reads under the lock; the state consumed is the one for the loop currently set.
     /// </summary>
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        updateLoopStates.Current.WriteControllerData(dataUpdater);
+        lock (syncRoot)
+        {
+            updateLoopStates.Current.WriteControllerData(dataUpdater);
+        }
     }
 
     public void Clear()
