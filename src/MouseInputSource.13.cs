@@ -210,7 +210,10 @@ internal class MouseInputSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        loopStates.Current.WriteData(dataUpdater);
+        lock(syncRoot)
+        {
+            loopStates.Current.WriteData(dataUpdater);
+        }
     }
 
     public void Clear()
