@@ -679,8 +679,11 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        // Reads without taking _lock.
-        _updateLoopDataSet.Current.WriteToDataUpdater(dataUpdater);
+        // Reads and clears under _lock, so snapshots from the input thread are not lost.
+        lock(_lock)
+        {
+            _updateLoopDataSet.Current.WriteToDataUpdater(dataUpdater);
+        }
     }
 
     #endregion
