@@ -166,7 +166,9 @@ internal class MouseInputSource : IUnifiedMouseSource, System.IDisposable {
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        _dataSet.Current.WriteToUpdater(dataUpdater);
+        lock(_threadSafeLock) {
+            _dataSet.Current.WriteToUpdater(dataUpdater);
+        }
     }
 
     public void Clear() {
