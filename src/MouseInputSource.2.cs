@@ -214,7 +214,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource, IGetSetEnabl
         /// cursor must still lie within the window rectangle.
         /// </summary>
         private static bool IsCursorInNonClientArea(IntPtr window) {
-            if(NativeMethods.OpenInputDesktop(0U, false, 0U) == IntPtr.Zero) return false;
+            IntPtr inputDesktop = NativeMethods.OpenInputDesktop(0U, false, 0U);
+            if(inputDesktop == IntPtr.Zero) return false;
+            CloseDesktop(inputDesktop);
             PackedPair clientOrigin;
             if(!NativeMethods.GetClientOrigin(window, out clientOrigin)) return false;
             PackedPair cursor;
@@ -228,6 +230,8 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource, IGetSetEnabl
             if(!NativeMethods.GetWindowRect(window, out windowRect)) return false;
             return cursor.First >= windowRect.Left && cursor.First <= windowRect.Right && cursor.Second >= windowRect.Top && cursor.Second <= windowRect.Bottom;
         }
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
         private enum ButtonTransition {
             None = 0,
             Down = 1,
@@ -418,7 +422,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource, IGetSetEnabl
         }
     }
     public void UpdateInputData(Rewired.ControllerDataUpdater dataUpdater) {
-        loopStates.Current.WriteToData(dataUpdater);
+        using(stateLock.Lock()) loopStates.Current.WriteToData(dataUpdater);
     }
     public void Clear() {
         ResetAllStates();
