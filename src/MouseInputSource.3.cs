@@ -194,7 +194,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
 
-        updaterDataSet.Current.UpdateControllerData(dataUpdater);
+        lock(offPollingStateLock) {
+            updaterDataSet.Current.UpdateControllerData(dataUpdater);
+        }
     }
 
     public void Clear() {
@@ -392,7 +394,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
                 int width = NativeMouse.GetSystemMetrics(virtualDesktop ? MouseButtonFlag.VirtualScreenWidth : MouseButtonFlag.ScreenWidth);
                 int height = NativeMouse.GetSystemMetrics(virtualDesktop ? MouseButtonFlag.VirtualScreenHeight : MouseButtonFlag.ScreenHeight);
                 int absoluteX = (int)(data.PositionX / 65535f * width);
-                int absoluteY = (int)((65535f - data.PositionY / 65535f) * height);
+                int absoluteY = (int)((65535f - data.PositionY) / 65535f * height);
 
                 // The first absolute event after a reset only seeds the last position, so it adds
                 // zero movement instead of a jump from the origin.
