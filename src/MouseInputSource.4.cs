@@ -6,6 +6,7 @@ using Rewired.Interfaces;
 using Rewired.Data.Mapping;
 
 using System;
+using System.Runtime.InteropServices;
 
 // Desktop mouse device
 
@@ -77,7 +78,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        _data.Current.WriteToControllerData(dataUpdater);
+        lock(_syncLock) {
+            _data.Current.WriteToControllerData(dataUpdater);
+        }
     }
 
     #endregion
@@ -452,10 +455,14 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             }
         }
 
+        [DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOverWindowFrame(IntPtr window) {
             IntPtr desktop = Win32Native.OpenInputDesktop(0u, false, 0u);
             // Any failed Win32 call counts as "not on the frame", so the press is kept.
             if(desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
             Win32Point clientOrigin;
             if(!Win32Native.GetClientOrigin(window, out clientOrigin)) return false;
             Win32Point cursor;
