@@ -55,7 +55,9 @@ internal class MouseInputSource
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        dataSets.Current.FillControllerData(dataUpdater);
+        lock(lockObject) {
+            dataSets.Current.FillControllerData(dataUpdater);
+        }
     }
 
     public void ChangeUpdateLoop(UpdateLoopType loop) {
