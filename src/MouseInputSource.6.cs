@@ -134,7 +134,10 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
     public void UpdateInputData(Rewired.ControllerDataUpdater dataUpdater)
     {
         // Reads only the state for the current update loop, as set by SetUpdateLoop.
-        updateLoopDataSets.Current.WriteInputData(dataUpdater);
+        lock (syncLock)
+        {
+            updateLoopDataSets.Current.WriteInputData(dataUpdater);
+        }
     }
 
 
