@@ -167,7 +167,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
         // Reads from the current loop's state, which clears its deltas once per frame after
         // writing.
-        _dataSet.Current.WriteAxisData(dataUpdater);
+        lock (pollingLock) {
+            _dataSet.Current.WriteAxisData(dataUpdater);
+        }
     }
 
     public void Clear() {
