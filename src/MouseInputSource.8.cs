@@ -175,7 +175,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
         // called on game thread
-        _consumer.Current.FillControllerData(dataUpdater);
+        lock(_sync) {
+            _consumer.Current.FillControllerData(dataUpdater);
+        }
     }
 
     public void Clear() {
