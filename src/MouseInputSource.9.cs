@@ -174,7 +174,11 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
 
 	public void UpdateInputData(Rewired.ControllerDataUpdater dataUpdater)
 	{
-		this.activeBuffer.CopyToDataUpdater(dataUpdater);
+		object lockObject = this.syncRoot;
+		lock (lockObject)
+		{
+			this.activeBuffer.CopyToDataUpdater(dataUpdater);
+		}
 	}
 
 	public void Clear()
