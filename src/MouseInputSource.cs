@@ -141,7 +141,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        this.activeLoopData.WriteControllerData(dataUpdater);
+        lock(this._data) {
+            this.activeLoopData.WriteControllerData(dataUpdater);
+        }
     }
 
     public void Clear()
