@@ -172,7 +172,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
     #region ControllerSource Methods
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        updateLoopData.Current.WriteToUpdater(dataUpdater); // update input data for current update loop
+        lock(lockObj) {
+            updateLoopData.Current.WriteToUpdater(dataUpdater); // update input data for current update loop
+        }
     }
 
     public void Clear() {
