@@ -23,6 +23,7 @@ internal partial class NativeBridge
             [DllImport("steam_api64", EntryPoint = "SteamController")]
             private static extern nint SteamController();
             [DllImport("steam_api64", EntryPoint = "SteamAPI_IsSteamRunning")]
+            [return: MarshalAs(UnmanagedType.I1)]
             private static extern bool SteamAPI_IsSteamRunning();
             [DllImport("steam_api64", EntryPoint = "SteamAPI_RestartAppIfNecessary")]
             private static extern void SteamAPI_RestartAppIfNecessary(uint appId);
@@ -260,7 +261,7 @@ internal partial class NativeBridge
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUtils_GetImageRGBA")]
             private static extern bool SteamAPI_ISteamUtils_GetImageRGBA(IntPtr instance, int image, IntPtr destBuffer, int destBufferSize);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUtils_GetCSERIPPort")]
-            private static extern bool SteamAPI_ISteamUtils_GetCSERIPPort(IntPtr instance, ref uint ip, ref char port);
+            private static extern bool SteamAPI_ISteamUtils_GetCSERIPPort(IntPtr instance, ref uint ip, [MarshalAs(UnmanagedType.U2)] ref char port);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUtils_GetCurrentBatteryPower")]
             private static extern byte SteamAPI_ISteamUtils_GetCurrentBatteryPower(IntPtr instance);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUtils_GetAppID")]
