@@ -57,14 +57,19 @@ internal class NativeRecord {
         }
         data.Handle = handle;
         // The name is converted to ANSI bytes in temporary unmanaged memory. The copy below takes
-        // Name.Length bytes and not the terminating zero. Any bytes after the name keep their
+        // the encoded bytes, at most 260, and not the terminating zero. Any bytes after the name keep their
         // earlier contents, which are zero when the struct came from CreateData.
         nameBuffer = Marshal.StringToHGlobalAnsi(Name);
         // Pinning keeps the struct's address fixed during the raw copy. Sequential layout places
         // Buffer001 through Buffer260 back to back, so Buffer001 is the start of a 260-byte inline
         // name buffer.
         fixed (void* target = &data.Buffer001) {
-            MemoryCopier.Copy((IntPtr)target, nameBuffer, Name.Length);
+            byte* source = (byte*)nameBuffer.ToPointer();
+            int length = 0;
+            while (length < 260 && source[length] != 0) {
+                length++;
+            }
+            MemoryCopier.Copy((IntPtr)target, nameBuffer, length);
         }
         // Only the temporary ANSI copy is freed here. The bytes already copied into data stay.
         Marshal.FreeHGlobal(nameBuffer);
