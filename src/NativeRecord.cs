@@ -371,13 +371,15 @@ internal class NativeRecord
             {
                 // One byte less than the 260 buffer fields, so the last byte is never written by
                 // the copy and can hold the terminator. For example, a 300-character Text copies
-                // 259 bytes and leaves byte 259 unchanged.
+                // 259 bytes and puts the terminator in byte 259.
                 int textCapacity = 260 - 1;
-                // Copies at most the text length, so a short Text leaves the rest of the buffer as
-                // it was. For example, "pad" copies 3 bytes and leaves bytes 3 to 259 untouched.
+                // Copies at most the text length and then a terminator, so a short Text leaves the
+                // bytes after the terminator as they were. For example, "pad" copies 3 bytes, puts
+                // the terminator in byte 3 and leaves bytes 4 to 259 untouched.
                 int textLength = System.Math.Min(Text.Length, textCapacity);
                 NativeMemory.Copy(
                 (System.IntPtr)textStart, textPointer, textLength);
+                ((byte*)textStart)[textLength] = 0;
             }
         }
         // Frees only the temporary ANSI copy; the provider block stays alive because the
