@@ -30,13 +30,13 @@ using System.Runtime.InteropServices;
       record.NativeBuffer = nativeBuffer;
       // This makes a temporary ANSI copy, because the record stores single-byte text.
       IntPtr textPtr = Marshal.StringToHGlobalAnsi(Text);
-      // The length is capped at TextCapacity. For example, a 300-character Text copies only 260
-      // bytes. A null Text fails at this line.
-      int textLength = Math.Min(Text.Length, TextCapacity);
-      // Only textLength bytes are copied from the start of the inline area, and the bytes after
-      // them stay as they were. The copy starts at the address of TextByte000, so it depends on
+      // The length is capped at TextCapacity - 1 to leave room for the terminating zero. For
+      // example, a 300-character Text copies only 259 bytes. A null Text fails at this line.
+      int textLength = Math.Min(Text.Length, TextCapacity - 1);
+      // Only textLength bytes are copied from the start of the inline area, followed by a
+      // terminating zero. The copy starts at the address of TextByte000, so it depends on
       // the byte fields being contiguous.
-      fixed (void* textField = &record.TextByte000) MemoryHelper.CopyMemory((IntPtr)textField, textPtr, textLength);
+      fixed (byte* textField = &record.TextByte000) { MemoryHelper.CopyMemory((IntPtr)textField, textPtr, textLength); textField[textLength] = 0; }
       // The temporary ANSI copy is no longer needed once its bytes are in the record.
       Marshal.FreeHGlobal(textPtr);
     }
