@@ -347,10 +347,10 @@ internal class NativeRecordMarshaler {
         // field; pinning the first one gives the start of a 260-byte buffer the copy can write
         // through.
         fixed(void* dst = &w.NameByte001) {
-            // Copies Label.Length bytes, so the terminator that StringToHGlobalAnsi adds is not
-            // copied. Bytes past that count keep what w already held, which is zero for a record
-            // made by CreateRecord.
-            MemoryCopier.Copy((IntPtr)dst, src, Label.Length);
+            // Copies Label.Length bytes, at most the 260 the buffer holds, so the terminator that
+            // StringToHGlobalAnsi adds is not copied. Bytes past that count keep what w already
+            // held, which is zero for a record made by CreateRecord.
+            MemoryCopier.Copy((IntPtr)dst, src, Math.Min(Label.Length, 260));
         }
         // The temporary ANSI copy must outlive the copy above and is released here. The record
         // keeps the bytes, not this pointer.
