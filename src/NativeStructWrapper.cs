@@ -82,10 +82,9 @@ internal class NativeStructWrapper
         // are written into the name field.
         fixed (void* pathPtr = &data.PathByte001)
         {
-            // Copies Name.Length bytes from the ANSI buffer into the name field, starting at its
-            // first byte. The field is 260 bytes, so callers must keep Name to at most 260
-            // characters.
-            MemoryCopier.Copy(new IntPtr(pathPtr), namePtr, Name.Length);
+            // Copies up to Name.Length bytes from the ANSI buffer into the name field, starting at
+            // its first byte. The field is 260 bytes, so at most 260 bytes are copied.
+            MemoryCopier.Copy(new IntPtr(pathPtr), namePtr, Math.Min(Name.Length, 260));
         }
         // The temporary ANSI string is released here. The record keeps only the copied bytes,
         // never this pointer.
