@@ -65,6 +65,11 @@ internal class NativeWindow : IDisposable {
 
 	private static extern  bool IsWindow(IntPtr p0);
 
+	[DllImport("user32.dll", EntryPoint = "PostMessageW", SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+
+	private static extern  bool PostMessage(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+
 	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 	private struct WindowCreateParams {
 		public IntPtr CreateParamsPointer;
@@ -138,8 +143,8 @@ internal class NativeWindow : IDisposable {
 	}
 
 	/// <summary>
-	/// The tracker entry is released only on explicit Dispose; the window and class are released on
-	/// either path, and the flag makes repeat calls do nothing.
+	/// The tracker entry is released only on explicit Dispose; from the finalizer the window is asked to
+	/// close on its own thread and its procedure is kept reachable, and the flag makes repeat calls do nothing.
 	/// </summary>
 	void Dispose(bool disposing) {
 		if(disposed) return;
@@ -148,6 +153,12 @@ internal class NativeWindow : IDisposable {
 		}
 
 		if(windowHandle != IntPtr.Zero) {
+			if(!disposing) {
+				GCHandle.Alloc(wndProcDelegate);
+				PostMessage(windowHandle, 0x0010, IntPtr.Zero, IntPtr.Zero);
+				disposed = true;
+				return;
+			}
 			DestroyWindow(windowHandle);
 			windowHandle = IntPtr.Zero;
 		}
