@@ -318,14 +318,21 @@ internal class ParentRecord {
 		// Handle stays IntPtr.Zero when there is no child, which lets FreeHandle skip the free.
 		w.Handle = childPointer;
 		var namePointer = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(Name);
-		// The length is capped at 260 so the copy cannot run past Padding259. The count is taken
-		// from the string's character count, not from the size of the converted ANSI block. A null
-		// Name throws here, because the string is converted before its length is read.
-		int nameLength = System.Math.Min(Name.Length, 260);
+		// The length is capped at 259 so the copy and its terminator cannot run past Padding259. The
+		// count is taken from the byte size of the converted ANSI block, not from the string's
+		// character count. A null Name throws here, because the string is converted before its
+		// length is read.
+		int nameLength = 0;
+		if (Name.Length > 0) {
+			while (nameLength < 259 && ((byte*)namePointer)[nameLength] != 0) nameLength++;
+		}
 		// Padding000 through Padding259 are 260 consecutive bytes used as the inline name buffer,
 		// so the address of the first one is the start of the buffer. At most nameLength bytes are
-		// copied, and bytes past the copied name keep whatever the record already held.
-		fixed (byte* nameBuffer = &w.Padding000) MemoryOps.CopyMemory( (System.IntPtr)(nameBuffer), (System.IntPtr)namePointer , nameLength );
+		// copied, and bytes past the copied name are set to zero, which also terminates it.
+		fixed (byte* nameBuffer = &w.Padding000) {
+			MemoryOps.CopyMemory( (System.IntPtr)(nameBuffer), (System.IntPtr)namePointer , nameLength );
+			for (int i = nameLength; i < 260; i++) nameBuffer[i] = 0;
+		}
 		// The temporary ANSI copy is only a source for the inline buffer, so it is released right
 		// after the copy.
 		System.Runtime.InteropServices.Marshal.FreeHGlobal(namePointer);
