@@ -20,8 +20,7 @@ internal class RawDeviceEvent : InputEvent {
         Minimum = inputEvent.Minimum;
         Maximum = inputEvent.Maximum;
         Delta = inputEvent.Delta;
-        // Only this overload stamps a time; events built from a raw report keep whatever Timestamp
-        // they already held.
+        // Both overloads stamp the current time.
         Timestamp = Rewired.ReInput.realTime;
         AssignEventId();
     }
@@ -39,6 +38,7 @@ internal class RawDeviceEvent : InputEvent {
         Minimum = report->Payload.Value.Header.Minimum;
         Maximum = report->Payload.Value.Maximum;
         Delta = report->Payload.Value.Delta;
+        Timestamp = Rewired.ReInput.realTime;
         AssignEventId();
     }
 
