@@ -218,11 +218,13 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
             // stay in front.
             int startCount = results.Count;
 
-            EventHistory history;
-            // An unknown name adds nothing and returns 0.
-            if(histories.TryGetValue(deviceName, out history)) {
-                for(int i = 0; i < history.Events.Count; i++) {
-                    results.Add(history.Events[i]);
+            using(syncLock.Lock()) {
+                EventHistory history;
+                // An unknown name adds nothing and returns 0.
+                if(histories.TryGetValue(deviceName, out history)) {
+                    for(int i = 0; i < history.Events.Count; i++) {
+                        results.Add(history.Events[i]);
+                    }
                 }
             }
 
