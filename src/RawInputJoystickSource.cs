@@ -614,7 +614,7 @@ internal partial class RawInputJoystickSource : IDisposable, IInputSource {
     }
 
     private static int CompareJoysticks(IJoystickState a, IJoystickState b) {
-        if (!a.Device.IsVirtual) return 1;
+        if (!a.Device.IsVirtual) return b.Device.IsVirtual ? 1 : 0;
         if (!b.Device.IsVirtual) return -1;
 
         int aVendorId = a.Device.VendorId;
