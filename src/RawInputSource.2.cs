@@ -95,7 +95,7 @@ internal class RawInputSource : IDisposable, IInputSource {
             this.isEditor = ReInput.isEditor;
             this.joysticks = new List<IJoystickDevice>();
             this.joysticksReadOnly = new ReadOnlyCollection<IJoystickDevice>(this.joysticks);
-            this.pendingJoysticks = new List<IJoystickDevice>();
+            this.pendingJoysticks = null;
             // The header is kept in a static field and passed by reference to every device-list
             // version query. Size must hold the struct's own marshalled size.
             stateHeader = new NativeInterop.NativeStateHeader() {
@@ -155,10 +155,12 @@ internal class RawInputSource : IDisposable, IInputSource {
         if (this.handleJoysticks) {
             lock (this.lockObject) {
                 // WaitAndRefreshJoysticks fills pendingJoysticks under the same lock, so this swap
-                // never sees a half-built list. Clearing the list afterwards keeps the next frame
+                // never sees a half-built list. Dropping the list afterwards keeps the next frame
                 // from applying it twice.
-                UpdateJoystickList(ref this.joysticks, this.pendingJoysticks);
-                this.pendingJoysticks.Clear();
+                if (this.pendingJoysticks != null) {
+                    UpdateJoystickList(ref this.joysticks, this.pendingJoysticks);
+                    this.pendingJoysticks = null;
+                }
             }
         }
         if (this.handleKeyboard) this.RegisterKeyboard();
