@@ -578,8 +578,8 @@ internal partial class RawInputSource : IDisposable, IInputSource {
     }
 
     static int CompareJoysticks(IJoystickOutput a, IJoystickOutput b) {
-        if(!((IJoystickInput)a).Device.IsSimulated) return 1;
-        if(!((IJoystickInput)b).Device.IsSimulated) return -1;
+        if(!((IJoystickInput)a).Device.IsSimulated && ((IJoystickInput)b).Device.IsSimulated) return 1;
+        if(((IJoystickInput)a).Device.IsSimulated && !((IJoystickInput)b).Device.IsSimulated) return -1;
         int aHub = ((IJoystickInput)a).Device.HubId;
         int bHub = ((IJoystickInput)b).Device.HubId;
         if(aHub < bHub) return -1;
