@@ -591,6 +591,7 @@ internal class RawKeyboardSource : IDisposable, IUnifiedKeyboardSource {
                 KeyState keyState = keyEvent.State;
                 bool buttonDown = keyState == KeyState.KeyFirst || keyState == KeyState.SystemKeyDown;
                 int value = RawKeyboardSource._keyCodeToElementIndex[keyCode];
+                if(value < 0) continue; // key code is not in the keyboard key list
                 bool state = _rawInputkeys[value];
                 _rawInputkeys[value] = buttonDown;
                 // _keys latches a press until the frame is refreshed, so a key pressed and
