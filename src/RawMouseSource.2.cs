@@ -6,6 +6,7 @@ using Rewired.Utils;
 using Rewired.Utils.Classes.Data;
 using Rewired.Config;
 using Rewired.Data.Mapping;
+using System.Runtime.InteropServices;
 
 #pragma warning disable 1591
 
@@ -98,7 +99,9 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource {
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        currentUpdateLoop.WriteToUpdater(dataUpdater);
+        lock(_threadSafeLock) {
+            currentUpdateLoop.WriteToUpdater(dataUpdater);
+        }
     }
 
     public void OnApplicationFocusChanged(bool focus) {
@@ -371,6 +374,7 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource {
             IntPtr desktop = NativeMouseApi.OpenInputDesktop(0u, false, 0u);
             // Any failing native call counts as "not in the frame", so the press is kept.
             if(desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
             CursorPoint clientOrigin;
             if(!NativeMouseApi.ClientToScreen(window, out clientOrigin)) return false;
             CursorPoint cursor;
@@ -386,6 +390,9 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource {
             if(!NativeMouseApi.GetWindowRect(window, out windowRect)) return false;
             return cursor.x >= windowRect.left && cursor.x <= windowRect.right && cursor.y >= windowRect.top && cursor.y <= windowRect.bottom;
         }
+
+        [DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
 
         private enum ButtonTransition : int {
             None = 0,
