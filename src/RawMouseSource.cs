@@ -587,7 +587,10 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater)
 	{
-		_loopStates.Current.CopyToUpdater(dataUpdater);
+		lock (_syncRoot)
+		{
+			_loopStates.Current.CopyToUpdater(dataUpdater);
+		}
 	}
 
 	public void Clear()
