@@ -74,10 +74,20 @@ internal class RecordMarshaler
 		// passed as a pointer. The struct is fixed in place so the byte copy has a stable address.
 		fixed (void* ptr = &w.ReservedByte001)
 		{
-			// Copies recordName.Length bytes, so the ANSI string's terminating zero is not copied;
-			// the name stays terminated only because the bytes after it are still zero. The inline
-			// area holds 260 bytes, and a longer name writes past the end of the struct.
-			NativeMemory.Copy((System.IntPtr)ptr, hglobal, this.recordName.Length);
+			// Copies the ANSI bytes up to 259 of them, then zero-fills the rest of the 260-byte
+			// inline area so the name is always terminated and no earlier name remains.
+			byte* src = (byte*)(void*)hglobal;
+			byte* dst = (byte*)ptr;
+			int byteCount = 0;
+			while (byteCount < 259 && src[byteCount] != 0)
+			{
+				byteCount++;
+			}
+			NativeMemory.Copy((System.IntPtr)ptr, hglobal, byteCount);
+			for (int i = byteCount; i < 260; i++)
+			{
+				dst[i] = 0;
+			}
 		}
 		// The temporary ANSI copy is freed as soon as its bytes are inside the record, so the
 		// native side never holds this pointer.
