@@ -53,7 +53,7 @@ internal class RecordMarshaller {
         // Stays IntPtr.Zero when there is no Writer, so FreeElement has nothing to release for
         // that record.
         u.ElementPointer = elementPointer;
-        // Title must not be null, because Title.Length is read two lines below. The ANSI block is
+        // Title must not be null, because its ANSI copy is read below. The ANSI block is
         // only a staging copy and is freed again once its bytes are in the buffer.
         var titlePointer = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(this.Title);
         // Takes the address of the first title byte and treats the following TitleBuffer fields as
@@ -61,13 +61,13 @@ internal class RecordMarshaller {
         // title fields stay adjacent and in order. The pin is needed because u may live in movable
         // managed memory.
         fixed (void* buffer = &u.TitleBuffer001) {
-            // Copies Title.Length bytes from the ANSI copy of Title into the buffer, so the
-            // terminating zero byte is not copied. The buffer keeps whatever bytes it held past
-            // that point: a record made by CreateNative starts zeroed, while a reused one keeps an
-            // earlier, longer title's tail. The copy is not checked against the 260 title bytes.
-            // The count is in UTF-16 characters, which matches the ANSI byte count only when each
-            // character becomes one byte.
-            MemoryCopier.Copy((IntPtr)buffer, titlePointer, this.Title.Length);
+            // Copies the ANSI bytes of Title, counted up to their terminating zero and at most 259
+            // of them, into the buffer and then writes a terminating zero byte after them, so the
+            // copy always fits in the 260 title bytes and no earlier, longer title's tail is read.
+            var titleLength = 0;
+            while (titleLength < 259 && ((byte*)titlePointer)[titleLength] != 0) { titleLength++; }
+            MemoryCopier.Copy((IntPtr)buffer, titlePointer, titleLength);
+            ((byte*)buffer)[titleLength] = 0;
         }
 
         // Freed after the copy and on every normal path. If the copy throws, this line is not
