@@ -336,7 +336,9 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
             // A failure while refreshing devices or reading the clock drops this poll silently
             // instead of throwing on the polling thread; the next tick tries again.
             try {
-                parentHost.UpdateDevicesIfNeeded(currentStates);
+                lock (this.syncLock) {
+                    parentHost.UpdateDevicesIfNeeded(currentStates);
+                }
                 time = ReInput.realTime;
             } catch {
                 return;
