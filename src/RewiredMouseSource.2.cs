@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using Rewired;
 using Rewired.Config;
 using Rewired.Data;
@@ -183,7 +184,10 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        _updateLoopData.Current.FillUpdateData(dataUpdater);
+        lock(_updateLock)
+        {
+            _updateLoopData.Current.FillUpdateData(dataUpdater);
+        }
     }
 
     public void Clear()
@@ -557,6 +561,9 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource
 
         #region Click Events
 
+        [DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         /// <summary>
         /// Returns false whenever any Win32 call fails, so a failed query never suppresses a click.
         /// </summary>
@@ -564,6 +571,7 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource
         {
             IntPtr desktop = NativeMethods.OpenInputDesktop(0u, false, 0u);
             if(desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
 
             ScreenPoint clientOrigin;
             if(!NativeMethods.GetClientOrigin(window, out clientOrigin)) return false;
