@@ -165,7 +165,9 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource {
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        loopStates.Current.FillControllerData(dataUpdater);
+        lock (syncRoot) {
+            loopStates.Current.FillControllerData(dataUpdater);
+        }
     }
 
     public void Clear() {
@@ -315,10 +317,8 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource {
                 int Temp5 = NativeInput.GetMetric(Temp4 ? KeyboardLayoutIds.VirtualScreenWidth : KeyboardLayoutIds.ScreenWidth);
                 int Temp6 = NativeInput.GetMetric(Temp4 ? KeyboardLayoutIds.VirtualScreenHeight : KeyboardLayoutIds.ScreenHeight);
                 int Temp7 = (int)(i.ValueMax / 65535f * Temp5);
-                // Division binds before subtraction here, so the result is (65535 -
-                // ValueIndex/65535) * height rather than a normalised height; ValueIndex 0 on a
-                // 1080-pixel screen gives about 70.8 million.
-                int Temp8 = (int)((65535f - i.ValueIndex / 65535f) * Temp6);
+                // Y is inverted and normalised: (65535 - ValueIndex) / 65535 * height.
+                int Temp8 = (int)((65535f - i.ValueIndex) / 65535f * Temp6);
                 // The first absolute sample after a reset only sets the reference point, so it
                 // produces zero movement instead of a jump from the origin.
                 if (!hasAbsolutePosition) {
