@@ -245,7 +245,10 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater)
 	{
-		_mouseStates.Current.WriteToData(dataUpdater);
+		lock (_syncRoot)
+		{
+			_mouseStates.Current.WriteToData(dataUpdater);
+		}
 	}
 
 	public void Clear()
@@ -484,7 +487,7 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 				// The position is normalised to 0..65535 and scaled to the screen size; for
 				// example 32767.5 on a 1920-wide screen gives about 960.
 				absoluteX = (int)(mouseEvent.DeltaY / 65535f * screenWidth);
-				absoluteY = (int)((65535f - mouseEvent.WheelDelta / 65535f) * screenHeight);
+				absoluteY = (int)((65535f - mouseEvent.WheelDelta) / 65535f * screenHeight);
 
 				// The first absolute sample only seeds the last position, so it adds zero movement
 				// instead of a jump from the origin; ResetState clears the flag to reseed.
