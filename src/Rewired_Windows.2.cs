@@ -113,10 +113,9 @@ internal enum DeviceObjectFlags2
 	VendorDefined = 67108864,
 	Alias = 134217728,
 	/// <summary>
-	/// 2147483647 is int.MaxValue, so every bit below the sign bit is set and this overlaps every
-	/// other member.
+	/// -2147483648 is int.MinValue, so only the sign bit is set and this overlaps no other member.
 	/// </summary>
-	Optional = 2147483647
+	Optional = -2147483648
 }
 
 internal enum OverlapMode
