@@ -97,6 +97,7 @@ private partial class DeltaFrame
     /// </summary>
     private bool HasAnyDifference(){
 
+		if( this.difference.FirstAxisX != 0 ) return true;
 		if( this.difference.BrakeAxis != 0 ) return true;
 		if( this.difference.ClutchAxis != 0 ) return true;
 		if( this.difference.LeftTriggerAxis != 0 ) return true;
