@@ -132,23 +132,31 @@ internal class SdlInterop
         public int WindowId;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Explicit)]
     public struct SdlEvent
     {
         /// <summary>
-        /// With sequential layout, each member gets its own region in declaration order and they do
-        /// not overlap. Keyboard starts at offset 4, after this Kind, and each nested record also
-        /// carries its own Kind field. Adding, removing or reordering a member moves every member
-        /// after it.
+        /// With explicit layout, every member starts at offset 0 and they overlap. Keyboard starts
+        /// at offset 0, sharing its bytes with this Kind, and each nested record also
+        /// carries its own Kind field at the same place. Each member must keep its offset of 0.
         /// </summary>
+        [FieldOffset(0)]
         public EventType Kind;
+        [FieldOffset(0)]
         public KeyboardEvent Keyboard;
+        [FieldOffset(0)]
         public MouseMotionEvent MouseMotion;
+        [FieldOffset(0)]
         public MouseButtonEvent MouseButton;
+        [FieldOffset(0)]
         public ControllerButtonEvent ControllerButton;
+        [FieldOffset(0)]
         public WindowEvent Window;
+        [FieldOffset(0)]
         public TextInputEvent TextInput;
+        [FieldOffset(0)]
         public JoystickButtonEvent JoystickButton;
+        [FieldOffset(0)]
         public QuitEvent Quit;
     }
 
