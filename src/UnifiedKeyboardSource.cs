@@ -248,11 +248,11 @@ internal class UnifiedKeyboardSource : IDisposable, IUnifiedKeyboardSource {
                     // because it cannot be tied to one side.
                     if(leftDown && rightDown) return;
                     // The released side is whichever still reads as up; the event is re-labelled
-                    // as the side still down so its buffered state stays true.
+                    // as that side so the side still down keeps its buffered state.
                     if(leftDown) {
-                        keyboardMap.virtualKey = Keys.LShiftKey;
-                    } else if(rightDown) {
                         keyboardMap.virtualKey = Keys.RShiftKey;
+                    } else if(rightDown) {
+                        keyboardMap.virtualKey = Keys.LShiftKey;
                     } else { // release both
                         keyboardMap.virtualKey = Keys.LShiftKey;
                         HandleRawKeyEvent(keyboardMap);
@@ -670,6 +670,7 @@ internal class UnifiedKeyboardSource : IDisposable, IUnifiedKeyboardSource {
                 // lookupTable holds -1 for key codes not in Consts._keyboardKeyValues; the bounds
                 // check above does not filter those out.
                 int buttonIndex = lookupTable[key];
+                if(buttonIndex < 0) continue;
                 bool oldState = buttons[buttonIndex];
                 buttons[buttonIndex] = isDown; // set stored value
                 // A key that was already down, or an event that releases it, never sets
