@@ -154,7 +154,9 @@ internal class UnifiedMouseSource : IDisposable, IUnifiedMouseSource
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-		_dispatcher.WriteInputData(dataUpdater);
+		lock(_lockObj) {
+			_dispatcher.WriteInputData(dataUpdater);
+		}
     }
 
     public void Clear()
@@ -419,6 +421,9 @@ internal class UnifiedMouseSource : IDisposable, IUnifiedMouseSource
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOverWindowFrame(IntPtr windowHandle) {
             ScreenBounds windowRect;
             IntPtr desktop = NativeMouseMethods.OpenInputDesktop(0u, false, 0u);
@@ -426,6 +431,7 @@ internal class UnifiedMouseSource : IDisposable, IUnifiedMouseSource
             if (desktop == IntPtr.Zero) {
                 return false;
             }
+            CloseDesktop(desktop);
 
             MousePoint clientOrigin;
             if (!NativeMouseMethods.GetClientOrigin(windowHandle, out clientOrigin)) {
