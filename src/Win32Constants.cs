@@ -511,8 +511,8 @@ internal class Win32Constants {
     /// runs would be zero.
     /// </summary>
     static Win32Constants() {
-        // The handle is built from -3 at run time because an `IntPtr` cannot be a `const`.
-        InvalidHandle = new IntPtr(-3);
+        // The handle is built from -1 at run time because an `IntPtr` cannot be a `const`.
+        InvalidHandle = new IntPtr(-1);
         Offset1 = 56;
         Offset2 = 67;
         Offset3 = 80;
