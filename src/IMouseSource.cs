@@ -435,8 +435,8 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
                 }
             }
             // Pressed is latched for the rest of the update so a press and release inside one
-            // update is still seen as down.
-            if(buttonState == ButtonState.Down) {
+            // update is still seen as down, also when one event carries both flags.
+            if((flags & downFlag) == downFlag) {
                 // Start of button press
                 buttonsPressed[index] = true;
             }
