@@ -420,12 +420,16 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOnWindowFrame(IntPtr hwnd)
         {
             // When no input desktop can be opened, the cursor is treated as not on the frame, so
             // the press is kept.
             IntPtr desktop = KeyCodeConverter.OpenInputDesktop(0u, false, 0u);
             if(desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
 
             ScreenPoint clientOrigin;
             if(!KeyCodeConverter.ClientToScreen(hwnd, out clientOrigin)) return false;
