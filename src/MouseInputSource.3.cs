@@ -528,12 +528,16 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOverNonClientArea(IntPtr hwnd) {
 
             IntPtr desktop = NativeMouse.OpenInputDesktop(0u, false, 0u);
             // If any native query fails, the cursor is treated as inside the client area, so
             // clicks are kept.
             if(desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
 
             PackedPair clientOrigin;
             if(!NativeMouse.GetClientOrigin(hwnd, out clientOrigin)) return false;
