@@ -447,6 +447,9 @@ internal class MouseInputSource : IUnifiedMouseSource, System.IDisposable {
             _buttonDownQueued[buttonIndex] = true;
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         /// <summary>
         /// Returns true if the cursor is inside the window but outside its client area.
         /// </summary>
@@ -454,6 +457,7 @@ internal class MouseInputSource : IUnifiedMouseSource, System.IDisposable {
             IntPtr desktop = NativeMethods.OpenInputDesktop(0u, false, 0u);
             // If any native query fails, the press is treated as a client-area click and kept.
             if(desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
 
             MouseSample clientOrigin;
             if(!NativeMethods.ClientToScreen(window, out clientOrigin)) return false;
