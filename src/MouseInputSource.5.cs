@@ -294,7 +294,7 @@ internal class MouseInputSource
                 int width = NativeKeyboardApi.BsQFIREwhLbVsliTUigtDAUjSdVy(virtualDesktop ? SystemMetric.cYmRhYPpIayCEzHerZUhHTEmaLD : SystemMetric.kcOyiDKHYZMDaTohiCbUqjTPthg);
                 int height = NativeKeyboardApi.BsQFIREwhLbVsliTUigtDAUjSdVy(virtualDesktop ? SystemMetric.werxuZbPvgJPoxMZyAljVNlhboNd : SystemMetric.ClpCBmClNOIzQYFJqSWwjnXyipD);
                 int absoluteX = (int)(eventData.PositionY / 65535f * width);
-                int absoluteY = (int)((65535f - eventData.Wheel / 65535f) * height);
+                int absoluteY = (int)((65535f - eventData.Wheel) / 65535f * height);
                 // The first absolute sample only seeds the baseline, so it adds a delta of zero
                 // rather than a jump from the origin.
                 if(!hasLastAbsolute) {
