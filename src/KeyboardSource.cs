@@ -283,11 +283,11 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 // dropped and neither key is released.
                 if(sShiftL && sShiftR) return;
 
-                // With one Shift still held, the event is applied to the side that is still held
-                // and recorded with its original state. For example, if left is still held, the
-                // event is recorded as LShiftKey.
-                if(sShiftL) aEvent.Key = Keys.LShiftKey;
-                else if(sShiftR) aEvent.Key = Keys.RShiftKey;
+                // With one Shift still held, the other side is the one released and the event
+                // is recorded for it with its original state. For example, if left is still held,
+                // the event is recorded as RShiftKey.
+                if(sShiftL) aEvent.Key = Keys.RShiftKey;
+                else if(sShiftR) aEvent.Key = Keys.LShiftKey;
                 else
                 {
                     // With neither Shift held, both sides are released so that no side stays stuck
