@@ -810,9 +810,10 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                         break;
                 }
 
-                // The bounds check above keeps this lookup inside the table. The stored index is
-                // then used directly as the array index.
+                // The bounds check above keeps this lookup inside the table. A key code that is
+                // not a keyboard key, such as KeyCode.None, stores -1 and is skipped.
                 int arrayIndex = KeyboardSource.keyCodeToIndex[keyCode];
+                if(arrayIndex < 0) continue;
                 bool wasDown = isDown[arrayIndex];
                 isDown[arrayIndex] = keyIsDown;
                 // justPressed stays true until the next per-frame clear. A press and release
