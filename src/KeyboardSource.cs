@@ -464,7 +464,10 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
         // This reads the buffer of the current update loop, so SetUpdateLoop must run first.
-        bufferSet.Current.CopyButtonValues(dataUpdater);
+        lock(syncRoot)
+        {
+            bufferSet.Current.CopyButtonValues(dataUpdater);
+        }
     }
 
     /// <summary>
