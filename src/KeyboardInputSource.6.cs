@@ -62,8 +62,8 @@ return; }
 // When both Shift keys still read as down, this event changes neither side, so the states are left
 // as they are.
 if(s&&p) return;
-if(s) a.Key=Keys.LShiftKey;
-else if(p) a.Key=Keys.RShiftKey;
+if(s) a.Key=Keys.RShiftKey;
+else if(p) a.Key=Keys.LShiftKey;
 else {
 a.Key=Keys.LShiftKey;
 ProcessRawKeyEvent(a);
