@@ -165,12 +165,12 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 // side, so it is dropped and both stay held until a later event or resync releases
                 // them.
                 if(leftDown && rightDown) return;
-                // Exactly one side is still down, so the release is assigned to that side and
+                // Exactly one side is still down, so the release is assigned to the other side and
                 // falls through to the normal state update.
                 if(leftDown) {
-                    inputEvent.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
-                } else if(rightDown) {
                     inputEvent.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.RShiftKey;
+                } else if(rightDown) {
+                    inputEvent.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
                 } else {
                     // Neither shift key is reported as held, release both
                     inputEvent.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
