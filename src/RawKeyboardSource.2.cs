@@ -230,9 +230,9 @@ internal class RawKeyboardSource : IDisposable, IUnifiedKeyboardSource {
                     // ignored because either side may still be held.
                     if(leftDown && rightDown) return;
                     if(leftDown) {
-                        keyEvent.VKey = Keys.LShiftKey;
-                    } else if(rightDown) {
                         keyEvent.VKey = Keys.RShiftKey;
+                    } else if(rightDown) {
+                        keyEvent.VKey = Keys.LShiftKey;
                     } else { // neither side is held, release both
                         keyEvent.VKey = Keys.LShiftKey;
                         ProcessKeyEvent(keyEvent);
