@@ -508,9 +508,8 @@ internal class KeyboardSource : System.IDisposable, Rewired.Interfaces.IUnifiedK
             int count = KeyboardSource.TranslateKeyCodes(keyEvent, keyCodeBuffer);
             for (int i = 0; i < count; i++) {
                 int keyValue = (int)keyCodeBuffer[i];
-                // Only the upper bound is checked, so a value inside the table whose slot holds -1
-                // would index keyStates at -1. Every engine code produced by TranslateKeyCodes
-                // must therefore appear in Rewired.Consts._keyboardKeyValues.
+                // Values outside the table are skipped here; a value inside it whose slot holds -1
+                // is not in Rewired.Consts._keyboardKeyValues and is skipped below.
                 if (keyValue < 0 || keyValue >= KeyboardSource.keyValueToIndex.Length) continue;
                 bool isDown;
                 switch (keyEvent.State) {
@@ -528,6 +527,7 @@ internal class KeyboardSource : System.IDisposable, Rewired.Interfaces.IUnifiedK
                     }
                 }
                 int index = KeyboardSource.keyValueToIndex[keyValue];
+                if (index < 0) continue;
                 bool wasDown = keyStates[index];
                 keyStates[index] = isDown;
                 // Only an up-to-down transition sets the press latch. It stays set until
