@@ -59,9 +59,12 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 				{
 					continue;
 				}
-				// The index is not checked against -1, so every key code the translation emits
-				// must appear in the keyboard key value list.
+				// A key code that is not in the keyboard key value list maps to -1 and is skipped.
 				int index = KeyboardSource.keyValueToIndex[keyValue];
+				if (index < 0)
+				{
+					continue;
+				}
 				bool isPressed;
 				// Only the Down and Down2 edges count as held; every other edge releases the key.
 				switch (keyEvent.State)
