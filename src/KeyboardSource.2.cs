@@ -1073,8 +1073,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 int keyCodeValue = (int)keyCode;
                 if(keyCodeValue < 0) continue;
                 // Codes outside the reverse table are skipped; a code inside it whose entry is -1
-                // would index _keyDown at -1, so every mapped code must be one of the keyboard key
-                // values.
+                // is not one of the keyboard key values and is skipped below.
                 if(keyCodeValue >= KeyboardSource.s_keyCodeToIndex.Length) continue;
 
                 bool isDown;
@@ -1093,6 +1092,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 }
 
                 int index = KeyboardSource.s_keyCodeToIndex[keyCodeValue];
+                if(index < 0) continue;
                 bool wasDown = _keyDown[index];
                 _keyDown[index] = isDown;
 
