@@ -583,6 +583,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
 				bool pressed = state == ControllerState.KeyDown || state == ControllerState.SysKeyDown;
 				// Get array index of this keycode in _buttonValues
 				int buttonValueIndex = _keyMap[keyCode];
+				if(buttonValueIndex < 0) continue;
 				bool previousValue = _buttonValues[buttonValueIndex];
 				_buttonValues[buttonValueIndex] = pressed;
 				// Remember new presses so a key released before the next update still registers
