@@ -306,7 +306,9 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource, IGetSe
     }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        _updateLoopData.Current.WriteButtonValues(dataUpdater);
+        lock(_lockObj) {
+            _updateLoopData.Current.WriteButtonValues(dataUpdater);
+        }
     }
 
     public void Clear() {
