@@ -141,7 +141,7 @@ private static readonly int[] keyCodeToButtonIndex=null;
 private int keyboardCount;
 private static readonly int maxKeyCodeValue;
 public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-updateStates.Current.CopyButtonValues(dataUpdater); }
+lock(syncRoot) updateStates.Current.CopyButtonValues(dataUpdater); }
 public void Clear() {
 ResetAllStates(); }
 private static HardwareControllerMap_Game CreateControllerMap() {
