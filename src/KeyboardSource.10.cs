@@ -159,7 +159,9 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
 	}
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-		currentUpdater.CopyToUpdater(dataUpdater);
+		lock(lockKeyState) {
+			currentUpdater.CopyToUpdater(dataUpdater);
+		}
 	}
 
 	public void Clear() {
