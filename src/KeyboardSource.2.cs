@@ -313,7 +313,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     {
         // Only the data for the loop set by the last SetUpdateLoop call is copied, so Update must
         // run for a loop before its values are read.
-        _loopDataSet.Current.CopyToButtonValues(dataUpdater);
+        lock(_lock) _loopDataSet.Current.CopyToButtonValues(dataUpdater);
     }
     public void Clear()
     {
