@@ -294,7 +294,7 @@ internal class KeyboardSource : System.IDisposable, Rewired.Interfaces.IUnifiedK
     }
 
     public void UpdateInputData(Rewired.ControllerDataUpdater dataUpdater) {
-        loopStates.Current.CopyButtonValues(dataUpdater);
+        lock (syncRoot) loopStates.Current.CopyButtonValues(dataUpdater);
     }
 
     public void Clear() {
