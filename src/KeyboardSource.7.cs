@@ -440,8 +440,10 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater)
 	{
-		// Reads without the lock, unlike the other paths that touch the loop data.
-		_updateLoopData.Current.CopyButtonValues(dataUpdater);
+		lock (_lock)
+		{
+			_updateLoopData.Current.CopyButtonValues(dataUpdater);
+		}
 	}
 
 	public void Clear()
