@@ -328,7 +328,9 @@ internal class RawKeyboardSource : IDisposable, IUnifiedKeyboardSource {
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
         // Writes the data set for the loop chosen by the last SetUpdateLoop call in PollKeyboard.
-        _data.Current.WriteButtonValues(dataUpdater);
+        lock(_syncRoot) {
+            _data.Current.WriteButtonValues(dataUpdater);
+        }
     }
 
     public void Clear() {
