@@ -351,7 +351,9 @@ internal class UnifiedKeyboardSource : IDisposable, IUnifiedKeyboardSource {
     /// </summary>
     /// <param name="dataUpdater"></param>
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        _dataSet.Current.CopyButtonValues(dataUpdater);
+        lock(_lockObject) {
+            _dataSet.Current.CopyButtonValues(dataUpdater);
+        }
     }
 
     /// <summary>
