@@ -144,7 +144,9 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
     public Rewired.Controller.Extension controllerExtension { get { return null; } }
 
     public void UpdateInputData(ControllerDataUpdater updater) {
-        dataSets.Current.UpdateInputData(updater);
+        lock(syncRoot) {
+            dataSets.Current.UpdateInputData(updater);
+        }
     }
 
     public void Clear() {
