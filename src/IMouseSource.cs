@@ -455,6 +455,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             if(desktop == IntPtr.Zero) {
                 return false;
             }
+            UserWindowApi.CloseDesktop(desktop);
             IntPoint clientOrigin;
             if(!UserWindowApi.ClientToScreen(windowHandle, out clientOrigin)) {
                 return false;

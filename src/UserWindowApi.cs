@@ -52,6 +52,9 @@ internal static partial class UserWindowApi
 	public static extern IntPtr OpenInputDesktop(uint flags, bool inherit, uint desiredAccess);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
+	public static extern bool CloseDesktop(IntPtr desktop);
+
+	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]
 	public static extern bool ClientToScreen(IntPtr hWnd, out IntPoint point);
 
 	[DllImport("user32", CallingConvention = CallingConvention.StdCall)]

@@ -382,6 +382,7 @@ int ClientToScreen(intptr_t hwnd, POINT *p) { return 0; }
 int GetClientRect(intptr_t hwnd, RECT *r) { return 0; }
 int GetWindowRect(intptr_t hwnd, RECT *r) { return 0; }
 intptr_t OpenInputDesktop(uint32_t flags, int inherit, uint32_t access) { return 0; }
+int CloseDesktop(intptr_t desktop) { return 1; }
 
 /* the cursor: the sum of every mouse's moves up to the current frame */
 int GetCursorPos(POINT *p) {
