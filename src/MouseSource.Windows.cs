@@ -489,10 +489,15 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             if(state == ButtonState.Pressed) sticky[n] = true;
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOverWindowFrame(IntPtr window) {
 
             IntPtr mainWindow = NativeInput.GetMainWindow(0u, false, 0u);
             if(mainWindow == IntPtr.Zero) return false;
+            // The handle is the input desktop's, opened only for this test.
+            CloseDesktop(mainWindow);
 
             NativePoint clientOrigin;
             if(!NativeInput.GetClientOrigin(window, out clientOrigin)) return false;
