@@ -237,16 +237,21 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 			}
 		}
 
+		[System.Runtime.InteropServices.DllImport("user32.dll")]
+		private static extern bool CloseDesktop(IntPtr hDesktop);
+
 		/// <summary>
 		/// Every native failure returns false, so the click is kept rather than dropped. The
 		/// client-area test includes its edges.
 		/// </summary>
 		private static bool IsCursorOnWindowFrame(IntPtr window)
 		{
-			if (NativeKeyboard.NsFUVmmwBILUxvWAvgDEVnIPMWW(0u, false, 0u) == IntPtr.Zero)
+			IntPtr desktop = NativeKeyboard.NsFUVmmwBILUxvWAvgDEVnIPMWW(0u, false, 0u);
+			if (desktop == IntPtr.Zero)
 			{
 				return false;
 			}
+			CloseDesktop(desktop);
 			MousePoint clientOrigin;
 			if (!NativeKeyboard.UdFEEeBLLGfSsyMLoyPxTVyGyfZ(window, out clientOrigin))
 			{
