@@ -433,6 +433,9 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource {
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOnWindowFrame(IntPtr i)
         {
             IntPtr Temp = NativeInput.GetInputHandle(0u, false, 0u);
@@ -440,6 +443,7 @@ internal class RewiredMouseSource : IDisposable, IUnifiedMouseSource {
             {
                 return false;
             }
+            CloseDesktop(Temp);
             ScreenPoint first;
             if (!NativeInput.GetWindowOrigin(i, out first))
             {
