@@ -222,6 +222,9 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 			}
 		}
 
+		[System.Runtime.InteropServices.DllImport("user32.dll")]
+		private static extern bool CloseDesktop(IntPtr hDesktop);
+
 		/// <summary>
 		/// The check fails closed: any native call that fails returns false, so the click is kept.
 		/// A cursor inside the client rectangle is never treated as frame.
@@ -233,6 +236,7 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 			{
 				return false;
 			}
+			CloseDesktop(desktopHandle);
 			if (!NativeMouseApi.gGlZdAGkKJRUegoSEiVWbIsuwhh(windowHandle, out ExtraHookInfo clientOrigin))
 			{
 				return false;
