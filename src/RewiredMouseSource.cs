@@ -668,6 +668,9 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 			}
 		}
 
+		[System.Runtime.InteropServices.DllImport("user32.dll")]
+		private static extern bool CloseDesktop(nint hDesktop);
+
 		private static bool IsCursorInNonClientArea(nint hWnd)
 		{
 			nint desktop = NativeMouseApi.tYAWMDKrnKGIYZDQYVGzbCqdBWQ(0u, false, 0u);
@@ -676,6 +679,7 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 			{
 				return false;
 			}
+			CloseDesktop(desktop);
 
 			CursorSnapshot clientOrigin;
 			if (!NativeMouseApi.evAhDWfTbSPdHADWRIihpxyaUpN(hWnd, out clientOrigin))
