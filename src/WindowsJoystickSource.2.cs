@@ -347,12 +347,14 @@ internal class WindowsJoystickSource : IJoystickSource, IDisposable, IJoystickIn
             if(caps.reportId != reportId) continue;
             if(caps.isRange) {
                 uint usageRange = (uint)caps.range.usageMax - (uint)caps.range.usageMin + 1u;
+                int dataIndexCount = caps.range.dataIndexMax - caps.range.dataIndexMin + 1;
                 ushort usage = caps.range.usageMin;
-                // When usageMin equals usageMax, every index in the range reuses the same usage.
-                bool changeUsage = caps.range.usageMax > usage;
-                // The loop covers the usage range, while the subIndex j also selects the data
+                // Each index gets its own usage only when the usage and data index counts match, as
+                // in BuildElements. Otherwise every index in the range reuses usageMin.
+                bool changeUsage = caps.range.usageMax > usage && usageRange == dataIndexCount;
+                // The loop covers the data index range, and the subIndex j selects the data
                 // index in TryGetUsageValue.
-                for(int j = 0; j < usageRange; j++) {
+                for(int j = 0; j < dataIndexCount; j++) {
                     if(changeUsage) usage = (ushort)(caps.range.usageMin + j);
                     UpdateValueElement(usageValues, i, wrapper, reportLength, usage, preparsedData, report, j);
                 }
