@@ -256,15 +256,16 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
                 continue;
             }
 
-            // A range cap is read once per usage, and j is passed as the element index. When
-            // UsageMin equals UsageMax, the same usage is read count times, with j ranging over
-            // that count.
+            // A range cap is read once per data index. When each data index has its own usage,
+            // the element index is 0. Otherwise every data index shares UsageMin and j is passed
+            // as the element index.
             uint usageCount = (uint)(caps.Range.UsageMax - caps.Range.UsageMin + 1);
+            int dataIndexCount = caps.Range.DataIndexMax - caps.Range.DataIndexMin + 1;
             ushort usage = caps.Range.UsageMin;
-            bool hasManyUsages = caps.Range.UsageMax > usage;
-            for (int j = 0; j < usageCount; j++) {
+            bool hasManyUsages = usageCount > 1 && usageCount == dataIndexCount;
+            for (int j = 0; j < dataIndexCount; j++) {
                 if (hasManyUsages) usage = (ushort)(caps.Range.UsageMin + j);
-                ReadValue(node, reportCount, reportLength, usage, preparsedData, report, j);
+                ReadValue(node, reportCount, reportLength, usage, preparsedData, report, hasManyUsages ? 0 : j);
             }
         }
 
@@ -282,7 +283,7 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
         if (count <= 1) {
             uint value;
             if (!TryGetUsageValue(node, reportLength, preparsedData, report, usage, out value)) return;
-            StoreValue(caps.UsagePage, usage, value, 0);
+            StoreValue(caps.UsagePage, usage, value, index);
             return;
         }
 
@@ -419,9 +420,9 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
             }
 
             if (CodePointRules.MatchesEitherRule(usagePage, usage)) {
-                SetAxisValue(usagePage, usage, index, value);
+                SetAxisValue(usagePage, usage, index * reportCount + i, value);
             } else if (CodePointRules.IsFirstWithSuffix(usagePage, usage)) {
-                SetOtherValue(usagePage, usage, index, value);
+                SetOtherValue(usagePage, usage, index * reportCount + i, value);
             }
         }
     }
