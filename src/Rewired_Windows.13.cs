@@ -106,9 +106,9 @@ internal class CalibratedAxisElement : HidElementInfo
         if (IsSigned)
         {
             ConfigureSignExtension();
-            // For signed axes this replaces the centre chosen above. A logical range of -128..127
-            // gives 0.
-            CenterValue = logicalMax + 1 + logicalMin;
+            // For signed axes this replaces the centre chosen above: a signed axis rests at the
+            // sign-extended value 0.
+            CenterValue = 0;
         }
 
         // Axis buttons rest at 0 and map onto 0..CalibratedMax instead of the full signed output
