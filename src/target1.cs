@@ -285,9 +285,9 @@ internal class HidValueItem : HidReportItem {
         DeltaMax = 65535;
         if (IsSigned) {
             InitSignConversion();
-            // This uses the constructor arguments, not the rebuilt fields. For example, -128..127
-            // gives 0, so a centered signed axis maps to NeutralOutput.
-            CenterValue = logicalMax + 1 + logicalMin;
+            // A signed axis rests at the sign-extended value 0, so a centered signed axis maps to
+            // NeutralOutput.
+            CenterValue = 0;
         }
         // Axis buttons produce output from 0 to 65535, and the resting value 0 maps to
         // NeutralOutput.
