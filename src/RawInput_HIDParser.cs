@@ -104,8 +104,8 @@ internal class HidAxisItem : HidReportItem {
 		if(isSigned) {
 			// signed
 			InitSignConversion();
-			// This uses the constructor arguments, not the replaced range, e.g. -128..127 gives 0.
-			logicalCenter = logicalMax + 1 + logicalMin;
+			// A signed axis rests at the sign-extended value 0.
+			logicalCenter = 0;
 		}
 		// Button axes rest at 0 and produce only 0..65535.
 		if(isAxisButton) { // if this axis is really a button, reset center (neutral position)
