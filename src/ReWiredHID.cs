@@ -104,8 +104,8 @@ internal class HidAxisItem : HidElement
         if (IsSigned)
         {
             SetupSignWrap();
-            // Overrides the center set above, using the constructor arguments: -128..127 gives 0.
-            CenterValue = logicalMax + 1 + logicalMin;
+            // Overrides the center set above: a signed axis rests at the sign-extended value 0.
+            CenterValue = 0;
         }
 
         // Axis buttons start at 0, so their scaled output covers only 0..65535.
