@@ -386,13 +386,14 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             if (buttonCap.uEZevZVgnAFqtbwWnMSDpDGpcllz != reportId) continue;
 
             if (buttonCap.PUCisosjvNELvhjxTkAkFhEhUgJD) {
-                // The usage count is computed in uint, so an inverted range would wrap to a huge
-                // count. The isRange check below only decides whether the usage advances per
-                // index.
+                // The loop runs once per data index, as CreateElements builds the elements. The
+                // usage advances per index only when the usage range spans more than one usage and
+                // matches the data range.
                 uint numUsages = (uint)buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.vMmfvNngIjAQvGphEWdzqrUGIvhW - (uint)buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh + 1;
+                int numData = buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.RaFbUIGoIhpmiqvkNspoIIvlJLLT - buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.abRaeTUpTmEjsrQuZDzwtrSZDWK + 1;
                 ushort startUsage = buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh;
-                var isRange = buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.vMmfvNngIjAQvGphEWdzqrUGIvhW > startUsage;
-                for (int j = 0; j < (int)numUsages; ++j) {
+                var isRange = numUsages > 1 && numUsages == numData;
+                for (int j = 0; j < numData; ++j) {
                     if (isRange) startUsage = (ushort)(buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh + j);
                     this.ProcessValue(list, i, v, reportLen, startUsage, preparsedDataPtr, buffer, j);
                 }
