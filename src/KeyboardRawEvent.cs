@@ -19,7 +19,6 @@ internal class KeyboardRawEvent : InputRecord
     MakeCode = info.MakeCode;
     ScanFlags = info.ScanCodeFlags;
     State = info.KeyState;
-    // Only this overload stamps the time. The pointer overload leaves timestamp unchanged.
     timestamp = Rewired.ReInput.realTime;
     Preprocess();
   }
@@ -32,6 +31,7 @@ internal class KeyboardRawEvent : InputRecord
     MakeCode = (*data).Anchor.Keyboard.MakeCode;
     ScanFlags = (*data).Anchor.Keyboard.Flags;
     State = (*data).Anchor.Keyboard.Message;
+    timestamp = Rewired.ReInput.realTime;
     Preprocess();
   }
 
