@@ -16,6 +16,7 @@ class MessageWindow : IDisposable {
 
     private const int registerClassRetryCount = 20;
     private const uint WM_CREATE = 1u;
+    private const uint WM_CLOSE = 0x0010u;
     private const int GWL_USERDATA = -21;
 
     private readonly ushort atom;
@@ -51,6 +52,10 @@ class MessageWindow : IDisposable {
     [DllImport("user32.dll", EntryPoint = "IsWindow", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     private static extern bool IsWindow(IntPtr hWnd);
+
+    [DllImport("user32.dll", EntryPoint = "PostMessageW", SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
+    private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
     public MessageWindow(string className, bool createMessageOnlyWindow, WindowProcDelegate staticCustomWndProcDelegate) {
 
@@ -109,6 +114,14 @@ class MessageWindow : IDisposable {
 
         // Close the window
         if(_hWnd != IntPtr.Zero) {
+            // The finalizer thread cannot destroy the window, and the class cannot go while it
+            // exists: ask the window's own thread to close it and keep its procedure reachable.
+            if(!disposing) {
+                GCHandle.Alloc(wndProc);
+                PostMessage(_hWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                isDisposed = true;
+                return;
+            }
             DestroyWindow(_hWnd);
             _hWnd = IntPtr.Zero; // set it to zero so we don't try to destroy it again
         }
