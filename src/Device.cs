@@ -15,7 +15,7 @@ internal interface Device : IDisposable
     string DevicePath { get; }
     string Description { get; }
     HidReportItem[] ValueCaps { get; }
-    TBMHpMWQxDQfIlTANmyrgcMepqR[] ButtonCaps { get; }
+    HidButtonCaps[] ButtonCaps { get; }
     string InstanceId { get; }
     int HubId { get; }
     int PortId { get; }

@@ -26,7 +26,7 @@ internal class DeviceCapabilities2 : Device
     private readonly HidCaps caps;
     private readonly HidAttributes attributes;
     private readonly HidReportItem[] valueCaps;
-    private readonly TBMHpMWQxDQfIlTANmyrgcMepqR[] buttonCaps;
+    private readonly HidButtonCaps[] buttonCaps;
 
     /// <summary>
     /// Opens the device without read or write access for the queries, and closes it again.
@@ -75,7 +75,7 @@ internal class DeviceCapabilities2 : Device
     public string DevicePath { get { return this.devicePath; } }
     public string Description { get { return this.description; } }
     public HidReportItem[] ValueCaps { get { return this.valueCaps; } }
-    public TBMHpMWQxDQfIlTANmyrgcMepqR[] ButtonCaps { get { return this.buttonCaps; } }
+    public HidButtonCaps[] ButtonCaps { get { return this.buttonCaps; } }
     public string InstanceId { get { return this.instanceId; } }
     public int HubId { get { return this.hubId; } }
     public int PortId { get { return this.portId; } }
@@ -261,14 +261,14 @@ internal class DeviceCapabilities2 : Device
         }
     }
 
-    public static TBMHpMWQxDQfIlTANmyrgcMepqR[] GetButtonCaps(IntPtr deviceHandle, int reportType, ushort count)
+    public static HidButtonCaps[] GetButtonCaps(IntPtr deviceHandle, int reportType, ushort count)
     {
-        if (count == 0) return new TBMHpMWQxDQfIlTANmyrgcMepqR[0];
+        if (count == 0) return new HidButtonCaps[0];
         IntPtr preparsedData = IntPtr.Zero;
         if (!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
         try
         {
-            TBMHpMWQxDQfIlTANmyrgcMepqR[] caps = new TBMHpMWQxDQfIlTANmyrgcMepqR[count];
+            HidButtonCaps[] caps = new HidButtonCaps[count];
             ushort length = count;
             int status = HidCapsSource.GetButtonCaps(reportType, caps, ref length, preparsedData);
             if (status != HidCapsSource.HidpStatusSuccess) throw new Exception("Could not get the HID button caps. Status: 0x" + status.ToString("x"));

@@ -42,7 +42,7 @@ internal static class HidCapsSource
     public static extern int GetValueCaps(int reportType, [In, Out] ValueCaps[] valueCaps, ref ushort valueCapsLength, IntPtr preparsedData);
 
     [DllImport("hid.dll", EntryPoint = "HidP_GetButtonCaps")]
-    public static extern int GetButtonCaps(int reportType, [In, Out] TBMHpMWQxDQfIlTANmyrgcMepqR[] buttonCaps, ref ushort buttonCapsLength, IntPtr preparsedData);
+    public static extern int GetButtonCaps(int reportType, [In, Out] HidButtonCaps[] buttonCaps, ref ushort buttonCapsLength, IntPtr preparsedData);
 
     [DllImport("hid.dll", EntryPoint = "HidD_GetAttributes")]
     [return: MarshalAs(UnmanagedType.U1)]

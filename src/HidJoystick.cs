@@ -256,7 +256,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // capabilities.
         this._buttonCount = 0; // reset the buttonCount
 
-        TBMHpMWQxDQfIlTANmyrgcMepqR[] hidButtonCaps = this.Device.ButtonCaps;
+        HidButtonCaps[] hidButtonCaps = this.Device.ButtonCaps;
         List<ushort> buttonUsageList = new List<ushort>();
         List<byte> reportIdList = new List<byte>();
         List<ButtonCapWrapper> buttonCapList = new List<ButtonCapWrapper>();
@@ -267,16 +267,16 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         {
             for (int i = 0; i < hidButtonCaps.Length; i++)
             {
-                TBMHpMWQxDQfIlTANmyrgcMepqR cap = hidButtonCaps[i];
+                HidButtonCaps cap = hidButtonCaps[i];
                 // Button caps outside the accepted usage page are skipped. They get no index,
                 // report ID or wrapper.
-                if (!CharacterClassifier.IsInSecondaryGroup(cap.yhRIDoizOUQQUPaBUgYvylNFjOF)) continue;
+                if (!CharacterClassifier.IsInSecondaryGroup(cap.UsagePage)) continue;
 
-                if (cap.uFFCQrBLadGQbMXHnOzOgwBwQRQ)
+                if (cap.IsRange)
                 {
                     // Button range
-                    ushort usageMin = cap.OTdzyEOMMVSnjPPcWhxseuayOgbj.tgtfjZJIKJvhrJqbfccdwzsRiEF;
-                    ushort usageMax = cap.OTdzyEOMMVSnjPPcWhxseuayOgbj.ONdXQCOZRFRNvYFPsIjXmeBHGjm;
+                    ushort usageMin = cap.Range.UsageMin;
+                    ushort usageMax = cap.Range.UsageMax;
                     // The range is inclusive, so usages 1..12 give 12 buttons. The list index of
                     // each usage becomes its button index.
                     int count = usageMax - usageMin + 1;
@@ -287,17 +287,17 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
                         // Report IDs are stored in parallel with the button usages, one per
                         // button. UpdateButtons uses them to release only the buttons of the
                         // report being read.
-                        reportIdList.Add(cap.PVCFhOwZkkpxzVucPfHzGNNuOfq);
+                        reportIdList.Add(cap.ReportID);
                     }
                 }
                 else
                 {
                     // Single button
-                    ushort usage = cap.GZrFQBJJUQjzlzIPQLsqnqxGnHY.eTDywWRcsSHIWQPhItzDMEmChfr;
-                    if (!CharacterClassifier.MatchesSecondary(cap.yhRIDoizOUQQUPaBUgYvylNFjOF, usage)) continue;
+                    ushort usage = cap.NotRange.Usage;
+                    if (!CharacterClassifier.MatchesSecondary(cap.UsagePage, usage)) continue;
                     this._buttonCount++;
                     buttonUsageList.Add(usage);
-                    reportIdList.Add(cap.PVCFhOwZkkpxzVucPfHzGNNuOfq);
+                    reportIdList.Add(cap.ReportID);
                 }
 
                 buttonCapList.Add(new ButtonCapWrapper(cap));
@@ -420,27 +420,27 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // Set the pressed buttons
         for(int i = 0; i < caps.Length; i++)
         {
-            TBMHpMWQxDQfIlTANmyrgcMepqR cap = caps[i].Caps;
+            HidButtonCaps cap = caps[i].Caps;
             // Only caps of the current report are read. Buttons of other report IDs keep their
             // state.
-            if(cap.PVCFhOwZkkpxzVucPfHzGNNuOfq != reportId) continue; // not the same report ID
+            if(cap.ReportID != reportId) continue; // not the same report ID
 
-            bool isRange = cap.uFFCQrBLadGQbMXHnOzOgwBwQRQ;
+            bool isRange = cap.IsRange;
             ushort usageMin;
             ushort usageMax;
             if(isRange)
             {
-                usageMin = cap.OTdzyEOMMVSnjPPcWhxseuayOgbj.tgtfjZJIKJvhrJqbfccdwzsRiEF;
-                usageMax = cap.OTdzyEOMMVSnjPPcWhxseuayOgbj.ONdXQCOZRFRNvYFPsIjXmeBHGjm;
+                usageMin = cap.Range.UsageMin;
+                usageMax = cap.Range.UsageMax;
             }
             else
             {
-                usageMin = cap.GZrFQBJJUQjzlzIPQLsqnqxGnHY.eTDywWRcsSHIWQPhItzDMEmChfr;
+                usageMin = cap.NotRange.Usage;
                 usageMax = usageMin;
             }
 
             uint usageCount = (uint)maxUsages;
-            int status = HidCapsSource.lcodxPCpzITvVNcIrlWeZITTfwb(0, cap.yhRIDoizOUQQUPaBUgYvylNFjOF, cap.MDTsnURdNTDHeiVFFaIaMiETFHma, (IntPtr)usages, ref usageCount, preparsedData, reportData, (uint)reportLength);
+            int status = HidCapsSource.lcodxPCpzITvVNcIrlWeZITTfwb(0, cap.UsagePage, cap.LinkCollection, (IntPtr)usages, ref usageCount, preparsedData, reportData, (uint)reportLength);
             if(status != HidpStatusSuccess) continue;
 
             for(int j = 0; j < usageCount; j++)
@@ -452,7 +452,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
                     // is filtered to this cap's own range or single usage.
                     if(usage < usageMin || usage > usageMax) continue;
                 }
-                else if(usage != cap.GZrFQBJJUQjzlzIPQLsqnqxGnHY.eTDywWRcsSHIWQPhItzDMEmChfr) continue;
+                else if(usage != cap.NotRange.Usage) continue;
 
                 int buttonIndex = this.FindButtonIndex(usage, reportId);
                 if(buttonIndex < 0) continue;
@@ -826,9 +826,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
     private class ButtonCapWrapper
     {
-        public readonly TBMHpMWQxDQfIlTANmyrgcMepqR Caps;
+        public readonly HidButtonCaps Caps;
 
-        public ButtonCapWrapper(TBMHpMWQxDQfIlTANmyrgcMepqR cap)
+        public ButtonCapWrapper(HidButtonCaps cap)
         {
             this.Caps = cap;
         }

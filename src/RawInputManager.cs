@@ -1820,7 +1820,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         private readonly bool isRawInputOnly;
         private readonly HidCaps reportCaps;
         private readonly HidReportItem[] valueCaps;
-        private readonly TBMHpMWQxDQfIlTANmyrgcMepqR[] buttonCaps;
+        private readonly HidButtonCaps[] buttonCaps;
         private Toggle readMode;
         private Toggle writeMode;
 
@@ -2300,7 +2300,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             }
         }
 
-        public TBMHpMWQxDQfIlTANmyrgcMepqR[] ButtonCaps
+        public HidButtonCaps[] ButtonCaps
         {
             get
             {
