@@ -263,10 +263,10 @@ internal static class HidCapsSource
     /// HIDP_DATA (8 bytes): data index, reserved, then the raw value (or the on flag of a button).
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct COagNqEDBOjdQijtKYCPiTRgcnKA
+    public struct HidpData
     {
-        public ushort tQuvOGgxTRVEflgJRkHDuczjoNF;
+        public ushort DataIndex;
         public ushort Reserved;
-        public uint KdewVvdLUIjFOXHUUIMYhDDrsIr;
+        public uint RawValue;
     }
 }

@@ -27,7 +27,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     private ushort[] _buttonUsages;
     private AxisBindingSet _mapping;
     private readonly nxiTpUPsIdxBsTKUSEFeOwAawPd _macInputCallback;
-    private readonly AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA> _rawValueChanges;
+    private readonly AList<HidCapsSource.HidpData> _rawValueChanges;
     private NativeBuffer _packetBuffer;
     private bool _disposed;
 
@@ -83,7 +83,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     public HidJoystick(int joystickId, Level joystickSourceType, IntPtr joystickSourceHandle, Device hidDevice)
         : base(hidDevice)
     {
-        this._rawValueChanges = new AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA>();
+        this._rawValueChanges = new AList<HidCapsSource.HidpData>();
         this._packetBuffer = new NativeBuffer(0);
 
         this._joystickId = joystickId;
@@ -110,7 +110,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     private HidJoystick(int joystickId, Level joystickSourceType, DeviceCapabilities2 hidDevice)
         : base(hidDevice)
     {
-        this._rawValueChanges = new AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA>();
+        this._rawValueChanges = new AList<HidCapsSource.HidpData>();
         this._packetBuffer = new NativeBuffer(0);
 
         this._joystickId = joystickId;
@@ -486,7 +486,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         return -1;
     }
 
-    private void UpdateValues(AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA> valueChanges, IntPtr reportData, int reportLength, IntPtr preparsedData, byte reportId, double updateTimestamp)
+    private void UpdateValues(AList<HidCapsSource.HidpData> valueChanges, IntPtr reportData, int reportLength, IntPtr preparsedData, byte reportId, double updateTimestamp)
     {
         if(this._axisCount == 0 && this._hatCount == 0) return;
 
@@ -544,7 +544,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             this._hatValues[i] = this._hatList[i].tzpEIyRpCwzBwjtHGRMgheqaMCl;
     }
 
-    private void ReadValue(AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA> rVC, int controllerElementIndex, ValueCapWrapper ctrlElement, int reportLength, ushort usage, IntPtr preparsedData, IntPtr reportData, int arrayIndex)
+    private void ReadValue(AList<HidCapsSource.HidpData> rVC, int controllerElementIndex, ValueCapWrapper ctrlElement, int reportLength, ushort usage, IntPtr preparsedData, IntPtr reportData, int arrayIndex)
     {
         HidReportItem epe = ctrlElement.Caps;
         ushort usageCount = epe.ReportCount;
@@ -582,7 +582,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         }
     }
 
-    private bool TryGetRawValue(AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA> valueChanges, HidReportItem rIe, int arrayIndex, out uint value)
+    private bool TryGetRawValue(AList<HidCapsSource.HidpData> valueChanges, HidReportItem rIe, int arrayIndex, out uint value)
     {
         int count = valueChanges._count;
 
@@ -603,9 +603,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // wins. If no item carries this data index, the element is left unchanged for this report.
         for(int i = 0; i < count; i++)
         {
-            if(valueChanges._items[i].tQuvOGgxTRVEflgJRkHDuczjoNF == dataIndex)
+            if(valueChanges._items[i].DataIndex == dataIndex)
             {
-                value = valueChanges[i].KdewVvdLUIjFOXHUUIMYhDDrsIr;
+                value = valueChanges[i].RawValue;
                 return true;
             }
         }
@@ -624,7 +624,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         return false;
     }
 
-    private static unsafe bool ParseData(IntPtr reportData, int reportLength, IntPtr preparsedData, AList<HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA> valueChanges, NativeBuffer packetBuffer)
+    private static unsafe bool ParseData(IntPtr reportData, int reportLength, IntPtr preparsedData, AList<HidCapsSource.HidpData> valueChanges, NativeBuffer packetBuffer)
     {
         valueChanges.Clear(); // clear existing data
         int maxWrites = HidCapsSource.riWptOPTsqiCjIzRpmlkFOdhIUy(0, preparsedData); // Get the max # of data items
@@ -641,7 +641,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         int retVal = HidCapsSource.fkQhLymPxCxkutqkgKmpCYCQkjh(0, arrayPtr, ref numWrites, preparsedData, reportData, (uint)reportLength);
         if (retVal == HidpStatusSuccess && numWrites > 0u)
         {
-            HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA* raw = (HidCapsSource.COagNqEDBOjdQijtKYCPiTRgcnKA*)arrayPtr;
+            HidCapsSource.HidpData* raw = (HidCapsSource.HidpData*)arrayPtr;
             for(int i = 0; i < numWrites; i++)
             {
                 valueChanges.Add(raw[i]); // add the data to the value changes
