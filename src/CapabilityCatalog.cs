@@ -565,10 +565,10 @@ internal partial class CapabilityCatalog {
 							try {
 								// The result of both attempts is ignored; only the enumeration
 								// result decides the return value.
-								if(!HidCapsSource.gHLPaImFPiFXpzIEjCHnPtApFTJf(handle, data, length)) {
+								if(!HidCapsSource.GetInputReport(handle, data, length)) {
 									// Some devices return an error, so try a second time
 									Marshal.WriteByte(data, 1);
-									HidCapsSource.gHLPaImFPiFXpzIEjCHnPtApFTJf(handle, data, length);
+									HidCapsSource.GetInputReport(handle, data, length);
 								}
 							} catch {
 							} finally {
@@ -633,7 +633,7 @@ internal partial class CapabilityCatalog {
 	private static Guid HidGuid {
 		get {
 			if(_hidGuid.Equals(Guid.Empty)) {
-				HidCapsSource.fnPeDkHAozmDOMmNMoHWCLjzDizz(ref _hidGuid);
+				HidCapsSource.GetHidGuid(ref _hidGuid);
 			}
 			return _hidGuid;
 		}

@@ -218,7 +218,7 @@ internal class DeviceCapabilities2 : Device
     public static HidCaps GetCaps(IntPtr deviceHandle)
     {
         IntPtr preparsedData = IntPtr.Zero;
-        if (!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
+        if (!HidCapsSource.GetPreparsedData(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
         try
         {
             HidCaps caps;
@@ -228,7 +228,7 @@ internal class DeviceCapabilities2 : Device
         }
         finally
         {
-            HidCapsSource.ancyhzRiiVwCWdgcjuayJBSgCFaF(preparsedData);
+            HidCapsSource.FreePreparsedData(preparsedData);
         }
     }
 
@@ -244,7 +244,7 @@ internal class DeviceCapabilities2 : Device
     {
         if (count == 0) return new HidReportItem[0];
         IntPtr preparsedData = IntPtr.Zero;
-        if (!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
+        if (!HidCapsSource.GetPreparsedData(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
         try
         {
             HidCapsSource.ValueCaps[] caps = new HidCapsSource.ValueCaps[count];
@@ -257,7 +257,7 @@ internal class DeviceCapabilities2 : Device
         }
         finally
         {
-            HidCapsSource.ancyhzRiiVwCWdgcjuayJBSgCFaF(preparsedData);
+            HidCapsSource.FreePreparsedData(preparsedData);
         }
     }
 
@@ -265,7 +265,7 @@ internal class DeviceCapabilities2 : Device
     {
         if (count == 0) return new HidButtonCaps[0];
         IntPtr preparsedData = IntPtr.Zero;
-        if (!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
+        if (!HidCapsSource.GetPreparsedData(deviceHandle, ref preparsedData)) throw new Exception("Could not get the HID preparsed data.");
         try
         {
             HidButtonCaps[] caps = new HidButtonCaps[count];
@@ -277,7 +277,7 @@ internal class DeviceCapabilities2 : Device
         }
         finally
         {
-            HidCapsSource.ancyhzRiiVwCWdgcjuayJBSgCFaF(preparsedData);
+            HidCapsSource.FreePreparsedData(preparsedData);
         }
     }
 

@@ -9,31 +9,25 @@ internal static class HidCapsSource
 {
     public const int HidpStatusSuccess = 0x110000;
 
-    /// <summary>HidD_GetPreparsedData</summary>
     [DllImport("hid.dll", EntryPoint = "HidD_GetPreparsedData", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static extern bool RCKHPUBWraTAWnviHiQwtCACcEX(IntPtr hidDeviceObject, ref IntPtr preparsedData);
+    public static extern bool GetPreparsedData(IntPtr hidDeviceObject, ref IntPtr preparsedData);
 
-    /// <summary>HidD_FreePreparsedData</summary>
     [DllImport("hid.dll", EntryPoint = "HidD_FreePreparsedData")]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static extern bool ancyhzRiiVwCWdgcjuayJBSgCFaF(IntPtr preparsedData);
+    public static extern bool FreePreparsedData(IntPtr preparsedData);
 
-    /// <summary>HidP_GetUsages</summary>
     [DllImport("hid.dll", EntryPoint = "HidP_GetUsages")]
-    public static extern int lcodxPCpzITvVNcIrlWeZITTfwb(int reportType, ushort usagePage, ushort linkCollection, IntPtr usageList, ref uint usageLength, IntPtr preparsedData, IntPtr report, uint reportLength);
+    public static extern int GetUsages(int reportType, ushort usagePage, ushort linkCollection, IntPtr usageList, ref uint usageLength, IntPtr preparsedData, IntPtr report, uint reportLength);
 
-    /// <summary>HidP_GetUsageValueArray</summary>
     [DllImport("hid.dll", EntryPoint = "HidP_GetUsageValueArray")]
-    public static extern int tCAEiBDYhqkudLMGKhrMsfGbepP(int reportType, ushort usagePage, ushort linkCollection, ushort usage, IntPtr usageValue, ushort usageValueByteLength, IntPtr preparsedData, IntPtr report, uint reportLength);
+    public static extern int GetUsageValueArray(int reportType, ushort usagePage, ushort linkCollection, ushort usage, IntPtr usageValue, ushort usageValueByteLength, IntPtr preparsedData, IntPtr report, uint reportLength);
 
-    /// <summary>HidP_MaxDataListLength</summary>
     [DllImport("hid.dll", EntryPoint = "HidP_MaxDataListLength")]
-    public static extern int riWptOPTsqiCjIzRpmlkFOdhIUy(int reportType, IntPtr preparsedData);
+    public static extern int MaxDataListLength(int reportType, IntPtr preparsedData);
 
-    /// <summary>HidP_GetData</summary>
     [DllImport("hid.dll", EntryPoint = "HidP_GetData")]
-    public static extern int fkQhLymPxCxkutqkgKmpCYCQkjh(int reportType, IntPtr dataList, ref uint dataLength, IntPtr preparsedData, IntPtr report, uint reportLength);
+    public static extern int GetData(int reportType, IntPtr dataList, ref uint dataLength, IntPtr preparsedData, IntPtr report, uint reportLength);
 
     [DllImport("hid.dll", EntryPoint = "HidP_GetCaps")]
     public static extern int GetCaps(IntPtr preparsedData, out HidCaps capabilities);
@@ -93,14 +87,12 @@ internal static class HidCapsSource
     /// <summary>DEVPKEY_Device_BusReportedDeviceDesc</summary>
     public static DevPropKey tHDbaKmFEZpSxRksPazkepkpYZZ = new DevPropKey(new Guid("540b947e-8b40-45bc-a8a2-6a0b894cbda2"), 4);
 
-    /// <summary>HidD_GetHidGuid</summary>
     [DllImport("hid.dll", EntryPoint = "HidD_GetHidGuid")]
-    public static extern void fnPeDkHAozmDOMmNMoHWCLjzDizz(ref Guid hidGuid);
+    public static extern void GetHidGuid(ref Guid hidGuid);
 
-    /// <summary>HidD_GetInputReport</summary>
     [DllImport("hid.dll", EntryPoint = "HidD_GetInputReport")]
     [return: MarshalAs(UnmanagedType.U1)]
-    public static extern bool gHLPaImFPiFXpzIEjCHnPtApFTJf(IntPtr hidDeviceObject, IntPtr reportBuffer, int reportBufferLength);
+    public static extern bool GetInputReport(IntPtr hidDeviceObject, IntPtr reportBuffer, int reportBufferLength);
 
     /// <summary>SetupDiGetClassDevsW</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevsW", CharSet = CharSet.Unicode)]

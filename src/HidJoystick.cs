@@ -156,7 +156,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
             // Preparsed data is fetched for each report and freed in the finally block. Any early
             // return after this point still frees it.
-            if(!HidCapsSource.RCKHPUBWraTAWnviHiQwtCACcEX(this.Device.Handle, ref preparsedData)) return;
+            if(!HidCapsSource.GetPreparsedData(this.Device.Handle, ref preparsedData)) return;
 
             // The data holds byteIndex reports of value bytes each; each is parsed in turn.
             for(int r = 0; r < Math.Max(1, byteIndex); r++)
@@ -179,7 +179,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         finally
         {
             // Free data buffer
-            try { if(preparsedData != IntPtr.Zero) HidCapsSource.ancyhzRiiVwCWdgcjuayJBSgCFaF(preparsedData); } catch { }
+            try { if(preparsedData != IntPtr.Zero) HidCapsSource.FreePreparsedData(preparsedData); } catch { }
             try
             {
                 // Device was open for reading only so close it now
@@ -440,7 +440,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             }
 
             uint usageCount = (uint)maxUsages;
-            int status = HidCapsSource.lcodxPCpzITvVNcIrlWeZITTfwb(0, cap.UsagePage, cap.LinkCollection, (IntPtr)usages, ref usageCount, preparsedData, reportData, (uint)reportLength);
+            int status = HidCapsSource.GetUsages(0, cap.UsagePage, cap.LinkCollection, (IntPtr)usages, ref usageCount, preparsedData, reportData, (uint)reportLength);
             if(status != HidpStatusSuccess) continue;
 
             for(int j = 0; j < usageCount; j++)
@@ -616,7 +616,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
     private bool GetUsageValueArray(HidReportItem rIe, int reportLength, IntPtr preparsedData, IntPtr reportData, ushort usage, int usageCount, int bufferSize, IntPtr buffer)
     {
-        int status = HidCapsSource.tCAEiBDYhqkudLMGKhrMsfGbepP(0, rIe.UsagePage, rIe.LinkCollection, usage, buffer, (ushort)bufferSize, preparsedData, reportData, (uint)reportLength);
+        int status = HidCapsSource.GetUsageValueArray(0, rIe.UsagePage, rIe.LinkCollection, usage, buffer, (ushort)bufferSize, preparsedData, reportData, (uint)reportLength);
         if(status == HidpStatusSuccess)
         {
             return true;
@@ -627,7 +627,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     private static unsafe bool ParseData(IntPtr reportData, int reportLength, IntPtr preparsedData, AList<HidCapsSource.HidpData> valueChanges, NativeBuffer packetBuffer)
     {
         valueChanges.Clear(); // clear existing data
-        int maxWrites = HidCapsSource.riWptOPTsqiCjIzRpmlkFOdhIUy(0, preparsedData); // Get the max # of data items
+        int maxWrites = HidCapsSource.MaxDataListLength(0, preparsedData); // Get the max # of data items
         // Each data item is assumed to take 8 bytes in the packet buffer, so the size is the
         // maximum item count times 8. For example, 20 items need 160 bytes.
         int packetBufferSize = maxWrites * 8; // size of byte array
@@ -638,7 +638,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // On input this is the capacity in items. The call then overwrites it with the number of
         // items actually written, which bounds the copy loop below.
         uint numWrites = (uint)maxWrites;
-        int retVal = HidCapsSource.fkQhLymPxCxkutqkgKmpCYCQkjh(0, arrayPtr, ref numWrites, preparsedData, reportData, (uint)reportLength);
+        int retVal = HidCapsSource.GetData(0, arrayPtr, ref numWrites, preparsedData, reportData, (uint)reportLength);
         if (retVal == HidpStatusSuccess && numWrites > 0u)
         {
             HidCapsSource.HidpData* raw = (HidCapsSource.HidpData*)arrayPtr;
