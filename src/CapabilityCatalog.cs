@@ -70,18 +70,18 @@ internal partial class CapabilityCatalog {
 	public static bool IsDevicePresent(string path) {
 		bool result = false;
 		Guid hidGuid = HidGuid; // get the guid for HID devices
-		IntPtr deviceInfoSet = HidCapsSource.esVGuFGPICUVvMHhFmAbXhdMUJk(ref hidGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
+		IntPtr deviceInfoSet = HidCapsSource.GetClassDevs(ref hidGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
 
 		// If we didn't get -1, then we were successful...
 		if(deviceInfoSet.ToInt64() != -1) {
 			HidCapsSource.DeviceInfoData deviceInfo = CreateDeviceInfoData();
 			int deviceIndex = 0;
-			while(HidCapsSource.kNRfUcplDUeIrsdTjRFvGuhJLwd(deviceInfoSet, deviceIndex, ref deviceInfo)) {
+			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				HidCapsSource.InterfaceData interfaceData = default(HidCapsSource.InterfaceData);
 				interfaceData.sABInxxGAayVBFwfrujQbFmFrMt = Marshal.SizeOf(interfaceData);
 				int interfaceIndex = 0;
-				while(HidCapsSource.IRYgBcYEcXCZxCpZDLWvWkcVBtg(deviceInfoSet, ref deviceInfo, ref hidGuid, interfaceIndex, ref interfaceData)) {
+				while(HidCapsSource.EnumDeviceInterfaces(deviceInfoSet, ref deviceInfo, ref hidGuid, interfaceIndex, ref interfaceData)) {
 					interfaceIndex++;
 					// Ordinal, case-sensitive comparison; the search stops at the first match.
 					if(path == GetDevicePath(deviceInfoSet, interfaceData)) {
@@ -95,7 +95,7 @@ internal partial class CapabilityCatalog {
 			}
 
 			// Call this to free the list we allocated earlier with SetupDiGetClassDevs.
-			HidCapsSource.xRMUFeQdAjiVXTMQodSipAeyQfG(deviceInfoSet);
+			HidCapsSource.DestroyDeviceInfoList(deviceInfoSet);
 		}
 		return result;
 	}
@@ -205,7 +205,7 @@ internal partial class CapabilityCatalog {
 		_cachedDevices.Clear();
 
 		Guid hidGuid = HidGuid;
-		IntPtr deviceInfoSet = HidCapsSource.esVGuFGPICUVvMHhFmAbXhdMUJk(ref hidGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
+		IntPtr deviceInfoSet = HidCapsSource.GetClassDevs(ref hidGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
 
 		// If we didn't get -1, then we were successful...
 		if(deviceInfoSet.ToInt64() != -1) {
@@ -220,12 +220,12 @@ internal partial class CapabilityCatalog {
 			_cachedExtraDevices.Clear();
 			List<DeviceNameEntry> extraDevices = _cachedExtraDevices;
 
-			while(HidCapsSource.kNRfUcplDUeIrsdTjRFvGuhJLwd(deviceInfoSet, deviceIndex, ref deviceInfo)) {
+			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				HidCapsSource.InterfaceData interfaceData = default(HidCapsSource.InterfaceData);
 				interfaceData.sABInxxGAayVBFwfrujQbFmFrMt = interfaceData.hLlVkFqReYvdktmfErwqKepEdjP;
 				int interfaceIndex = 0;
-				while(HidCapsSource.IRYgBcYEcXCZxCpZDLWvWkcVBtg(deviceInfoSet, ref deviceInfo, ref hidGuid, interfaceIndex, ref interfaceData)) {
+				while(HidCapsSource.EnumDeviceInterfaces(deviceInfoSet, ref deviceInfo, ref hidGuid, interfaceIndex, ref interfaceData)) {
 					interfaceIndex++;
 
 					string devicePath = GetDevicePath(deviceInfoSet, interfaceData);
@@ -268,7 +268,7 @@ internal partial class CapabilityCatalog {
 			}
 
 			// Call this to free the list we allocated earlier with SetupDiGetClassDevs.
-			HidCapsSource.xRMUFeQdAjiVXTMQodSipAeyQfG(deviceInfoSet);
+			HidCapsSource.DestroyDeviceInfoList(deviceInfoSet);
 		}
 
 		// This is the shared static list, cleared and refilled by every scan. A list returned
@@ -279,19 +279,19 @@ internal partial class CapabilityCatalog {
 
 	private static void PopulateParentDevices(List<HubNode> parents) {
 		Guid classGuid = HidCapsSource.hejeDivpfebCiyONabwVbXteFRA;
-		IntPtr deviceInfoSet = HidCapsSource.esVGuFGPICUVvMHhFmAbXhdMUJk(ref classGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
+		IntPtr deviceInfoSet = HidCapsSource.GetClassDevs(ref classGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
 
 		// If we didn't get -1, then we were successful...
 		if(deviceInfoSet.ToInt64() != -1) {
 			HidCapsSource.DeviceInfoData deviceInfo = CreateDeviceInfoData();
 			int deviceIndex = 0;
 
-			while(HidCapsSource.kNRfUcplDUeIrsdTjRFvGuhJLwd(deviceInfoSet, deviceIndex, ref deviceInfo)) {
+			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				HidCapsSource.InterfaceData interfaceData = default(HidCapsSource.InterfaceData);
 				interfaceData.sABInxxGAayVBFwfrujQbFmFrMt = interfaceData.hLlVkFqReYvdktmfErwqKepEdjP;
 				int interfaceIndex = 0;
-				while(HidCapsSource.IRYgBcYEcXCZxCpZDLWvWkcVBtg(deviceInfoSet, ref deviceInfo, ref classGuid, interfaceIndex, ref interfaceData)) {
+				while(HidCapsSource.EnumDeviceInterfaces(deviceInfoSet, ref deviceInfo, ref classGuid, interfaceIndex, ref interfaceData)) {
 					interfaceIndex++;
 
 					string locationInfo = GetLocationInformation(deviceInfoSet, ref deviceInfo);
@@ -312,21 +312,21 @@ internal partial class CapabilityCatalog {
 				}
 			}
 
-			HidCapsSource.xRMUFeQdAjiVXTMQodSipAeyQfG(deviceInfoSet);
+			HidCapsSource.DestroyDeviceInfoList(deviceInfoSet);
 		}
 	}
 
 	private static List<DeviceNameEntry> PopulateDeviceNames(List<DeviceNameEntry> names) {
 		Guid classGuid = HidCapsSource.gnmosuzfebiIRUpEachYEdIbkgh;
-		IntPtr deviceInfoSet = HidCapsSource.esVGuFGPICUVvMHhFmAbXhdMUJk(ref classGuid, null, 0, DigcfPresent);
+		IntPtr deviceInfoSet = HidCapsSource.GetClassDevs(ref classGuid, null, 0, DigcfPresent);
 		if(deviceInfoSet.ToInt64() != -1) {
 			HidCapsSource.DeviceInfoData deviceInfo = CreateDeviceInfoData();
 			int deviceIndex = 0;
-			while(HidCapsSource.kNRfUcplDUeIrsdTjRFvGuhJLwd(deviceInfoSet, deviceIndex, ref deviceInfo)) {
+			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				names.Add(new DeviceNameEntry((uint)deviceInfo.ueszVRzrFnMdnrFmVnUKUyIXGwH, GetFriendlyName(deviceInfoSet, ref deviceInfo)));
 			}
-			HidCapsSource.xRMUFeQdAjiVXTMQodSipAeyQfG(deviceInfoSet);
+			HidCapsSource.DestroyDeviceInfoList(deviceInfoSet);
 		}
 		return names;
 	}
@@ -359,12 +359,12 @@ internal partial class CapabilityCatalog {
 	/// </summary>
 	private static List<uint> GetChildren(uint deviceHandle) {
 		uint child;
-		int status = HidCapsSource.IQAeIKBxnshwsaqAhamoxAzejRhB(out child, deviceHandle, 0);
+		int status = HidCapsSource.GetChild(out child, deviceHandle, 0);
 		if(status != 0) return null;
 		List<uint> result = new List<uint>();
 		result.Add(child);
 		while(true) {
-			status = HidCapsSource.KWVXgkuOpCjtAeltdCcAfvSFJlXa(out child, child, 0);
+			status = HidCapsSource.GetSibling(out child, child, 0);
 			if(status != 0) return result;
 			result.Add(child);
 		}
@@ -377,13 +377,13 @@ internal partial class CapabilityCatalog {
 	/// </summary>
 	private static string GetDeviceId(uint deviceHandle) {
 		uint length;
-		if(HidCapsSource.ELSocKGGgWpfnSrarQnOIdqVeiY(out length, deviceHandle, 0) != 0) return string.Empty;
+		if(HidCapsSource.GetDeviceIdSize(out length, deviceHandle, 0) != 0) return string.Empty;
 		if(length == 0) return string.Empty;
 		length++; // add 1 for null terminator
 		int size = (int)length * Marshal.SystemDefaultCharSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);
 		try {
-			int status = HidCapsSource.bhIyeQiAhEQogMJkOmVxjcRaXSN(deviceHandle, buffer, (int)length, 0);
+			int status = HidCapsSource.GetDeviceId(deviceHandle, buffer, (int)length, 0);
 			if(status != 0) return string.Empty;
 			return Marshal.PtrToStringUni(buffer, (int)length - 1);
 		} finally {
@@ -445,7 +445,7 @@ internal partial class CapabilityCatalog {
 		deviceId = string.Empty;
 		parentHandle = 0;
 		uint parent;
-		for(uint current = deviceHandle; HidCapsSource.ObgIwKzpiooDkrGdeLevPeoKITOf(out parent, current, 0) == 0; current = parent) {
+		for(uint current = deviceHandle; HidCapsSource.GetParent(out parent, current, 0) == 0; current = parent) {
 			string id = GetDeviceId(parent);
 			if(id == string.Empty) break;
 			if(id.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) {
@@ -491,16 +491,16 @@ internal partial class CapabilityCatalog {
 		if(string.IsNullOrEmpty(deviceName)) return false;
 
 		uint parent;
-		int status = HidCapsSource.ObgIwKzpiooDkrGdeLevPeoKITOf(out parent, deviceHandle, 0); // first get the parent so we can get the children
+		int status = HidCapsSource.GetParent(out parent, deviceHandle, 0); // first get the parent so we can get the children
 		if(status != 0) return false;
 
 		uint firstChild;
-		status = HidCapsSource.IQAeIKBxnshwsaqAhamoxAzejRhB(out firstChild, parent, 0);
+		status = HidCapsSource.GetChild(out firstChild, parent, 0);
 		if(status != 0) return false;
 
 		uint sibling = firstChild;
 		if(sibling == deviceHandle) {
-			status = HidCapsSource.KWVXgkuOpCjtAeltdCcAfvSFJlXa(out sibling, sibling, 0);
+			status = HidCapsSource.GetSibling(out sibling, sibling, 0);
 			if(status != 0) return false;
 		}
 
@@ -512,7 +512,7 @@ internal partial class CapabilityCatalog {
 				hubHandle = sibling;
 				return true;
 			}
-			status = HidCapsSource.KWVXgkuOpCjtAeltdCcAfvSFJlXa(out sibling, sibling, 0);
+			status = HidCapsSource.GetSibling(out sibling, sibling, 0);
 		} while(status == 0);
 		return false;
 	}
@@ -607,10 +607,10 @@ internal partial class CapabilityCatalog {
 			eljWuyZBQQocLsfxaMdOKoMOMiE = IntPtr.Size == 4 ? 4 + Marshal.SystemDefaultCharSize : 8
 		};
 		// first call with an empty buffer to get the required buffer size
-		HidCapsSource.soBchvZrdsvKacytFuKYkOxnohs(deviceInfoSet, ref interfaceData, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
+		HidCapsSource.GetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
 		// A failed second call yields a null path, and LoadDeviceRecords still records that
 		// interface.
-		if(!HidCapsSource.soBchvZrdsvKacytFuKYkOxnohs(deviceInfoSet, ref interfaceData, ref detail, requiredSize, ref requiredSize, IntPtr.Zero)) {
+		if(!HidCapsSource.GetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, ref detail, requiredSize, ref requiredSize, IntPtr.Zero)) {
 			return null;
 		}
 		return detail.rexnEFzMJtEHwsYhZvyLGSxlVdK;
@@ -619,7 +619,7 @@ internal partial class CapabilityCatalog {
 	private static string GetInstanceId(IntPtr deviceInfoSet, ref HidCapsSource.DeviceInfoData deviceInfo) {
 		IntPtr buffer = Marshal.AllocHGlobal(HidCapsSource.izBnUGdCMzBDvvnYdBjehrCWJnqV);
 		uint requiredSize;
-		bool success = HidCapsSource.ArFixADCtgPIeFQHfJkKiJqgEkD(deviceInfoSet, ref deviceInfo, buffer, (uint)HidCapsSource.DiAuSGzaIVoAmMdWwTMmesYFQq, out requiredSize);
+		bool success = HidCapsSource.GetDeviceInstanceId(deviceInfoSet, ref deviceInfo, buffer, (uint)HidCapsSource.DiAuSGzaIVoAmMdWwTMmesYFQq, out requiredSize);
 		// On failure the literal "FAILED" is stored as the instance id, never null.
 		string instanceId = success ? Marshal.PtrToStringUni(buffer, (int)requiredSize) : "FAILED";
 		Marshal.FreeHGlobal(buffer);
@@ -658,14 +658,14 @@ internal partial class CapabilityCatalog {
 	private static string GetRegistryProperty(IntPtr deviceInfoSet, ref HidCapsSource.DeviceInfoData deviceInfo, int property) {
 		int requiredSize = 0;
 		int regType = 0;
-		HidCapsSource.ePQAjOBHzWZovsuNxmQoapfrjzvm(deviceInfoSet, ref deviceInfo, property, ref regType, IntPtr.Zero, 0, ref requiredSize);
+		HidCapsSource.GetDeviceRegistryProperty(deviceInfoSet, ref deviceInfo, property, ref regType, IntPtr.Zero, 0, ref requiredSize);
 		// Null when the property is absent; empty when the second read fails.
 		if(requiredSize == 0) {
 			return null;
 		}
 		int size = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);
-		bool success = HidCapsSource.ePQAjOBHzWZovsuNxmQoapfrjzvm(deviceInfoSet, ref deviceInfo, property, ref regType, buffer, size, ref requiredSize);
+		bool success = HidCapsSource.GetDeviceRegistryProperty(deviceInfoSet, ref deviceInfo, property, ref regType, buffer, size, ref requiredSize);
 		string value = success ? UnicodeStringReader.ReadUnicodeString(buffer, size) : string.Empty;
 		Marshal.FreeHGlobal(buffer);
 		return value;
@@ -679,14 +679,14 @@ internal partial class CapabilityCatalog {
 		}
 		ulong propertyType = 0;
 		int requiredSize = 0;
-		HidCapsSource.FrtDDlBYWvpaSpHwoFramrivBQqk(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0);
+		HidCapsSource.GetDeviceProperty(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0);
 		// Null when the property is absent, so the caller falls back to the registry description.
 		if(requiredSize == 0) {
 			return null;
 		}
 		int size = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);
-		bool success = HidCapsSource.FrtDDlBYWvpaSpHwoFramrivBQqk(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, buffer, size, ref requiredSize, 0);
+		bool success = HidCapsSource.GetDeviceProperty(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, buffer, size, ref requiredSize, 0);
 		string value = success ? UnicodeStringReader.ReadUnicodeString(buffer, size) : null;
 		Marshal.FreeHGlobal(buffer);
 		return value;

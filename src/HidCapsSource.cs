@@ -94,69 +94,56 @@ internal static class HidCapsSource
     [return: MarshalAs(UnmanagedType.U1)]
     public static extern bool GetInputReport(IntPtr hidDeviceObject, IntPtr reportBuffer, int reportBufferLength);
 
-    /// <summary>SetupDiGetClassDevsW</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevsW", CharSet = CharSet.Unicode)]
-    public static extern IntPtr esVGuFGPICUVvMHhFmAbXhdMUJk(ref Guid classGuid, string enumerator, int parent, int flags);
+    public static extern IntPtr GetClassDevs(ref Guid classGuid, string enumerator, int parent, int flags);
 
-    /// <summary>SetupDiEnumDeviceInfo</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInfo")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool kNRfUcplDUeIrsdTjRFvGuhJLwd(IntPtr deviceInfoSet, int memberIndex, ref DeviceInfoData deviceInfoData);
+    public static extern bool EnumDeviceInfo(IntPtr deviceInfoSet, int memberIndex, ref DeviceInfoData deviceInfoData);
 
-    /// <summary>SetupDiEnumDeviceInterfaces</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInterfaces")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool IRYgBcYEcXCZxCpZDLWvWkcVBtg(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, ref Guid interfaceClassGuid, int memberIndex, ref InterfaceData deviceInterfaceData);
+    public static extern bool EnumDeviceInterfaces(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, ref Guid interfaceClassGuid, int memberIndex, ref InterfaceData deviceInterfaceData);
 
     /// <summary>SetupDiGetDeviceInterfaceDetailW, size query</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInterfaceDetailW", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool soBchvZrdsvKacytFuKYkOxnohs(IntPtr deviceInfoSet, ref InterfaceData deviceInterfaceData, IntPtr deviceInterfaceDetailData, int deviceInterfaceDetailDataSize, ref int requiredSize, IntPtr deviceInfoData);
+    public static extern bool GetDeviceInterfaceDetail(IntPtr deviceInfoSet, ref InterfaceData deviceInterfaceData, IntPtr deviceInterfaceDetailData, int deviceInterfaceDetailDataSize, ref int requiredSize, IntPtr deviceInfoData);
 
-    /// <summary>SetupDiGetDeviceInterfaceDetailW</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInterfaceDetailW", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool soBchvZrdsvKacytFuKYkOxnohs(IntPtr deviceInfoSet, ref InterfaceData deviceInterfaceData, ref PropertyBuffer deviceInterfaceDetailData, int deviceInterfaceDetailDataSize, ref int requiredSize, IntPtr deviceInfoData);
+    public static extern bool GetDeviceInterfaceDetail(IntPtr deviceInfoSet, ref InterfaceData deviceInterfaceData, ref PropertyBuffer deviceInterfaceDetailData, int deviceInterfaceDetailDataSize, ref int requiredSize, IntPtr deviceInfoData);
 
-    /// <summary>SetupDiGetDeviceInstanceIdW</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInstanceIdW", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool ArFixADCtgPIeFQHfJkKiJqgEkD(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, IntPtr deviceInstanceId, uint deviceInstanceIdSize, out uint requiredSize);
+    public static extern bool GetDeviceInstanceId(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, IntPtr deviceInstanceId, uint deviceInstanceIdSize, out uint requiredSize);
 
-    /// <summary>SetupDiGetDeviceRegistryPropertyW</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceRegistryPropertyW", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool ePQAjOBHzWZovsuNxmQoapfrjzvm(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, int property, ref int propertyRegDataType, IntPtr propertyBuffer, int propertyBufferSize, ref int requiredSize);
+    public static extern bool GetDeviceRegistryProperty(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, int property, ref int propertyRegDataType, IntPtr propertyBuffer, int propertyBufferSize, ref int requiredSize);
 
-    /// <summary>SetupDiGetDevicePropertyW</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDevicePropertyW", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool FrtDDlBYWvpaSpHwoFramrivBQqk(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, ref DevPropKey propertyKey, ref ulong propertyType, IntPtr propertyBuffer, int propertyBufferSize, ref int requiredSize, int flags);
+    public static extern bool GetDeviceProperty(IntPtr deviceInfoSet, ref DeviceInfoData deviceInfoData, ref DevPropKey propertyKey, ref ulong propertyType, IntPtr propertyBuffer, int propertyBufferSize, ref int requiredSize, int flags);
 
-    /// <summary>SetupDiDestroyDeviceInfoList</summary>
     [DllImport("setupapi.dll", EntryPoint = "SetupDiDestroyDeviceInfoList")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool xRMUFeQdAjiVXTMQodSipAeyQfG(IntPtr deviceInfoSet);
+    public static extern bool DestroyDeviceInfoList(IntPtr deviceInfoSet);
 
-    /// <summary>CM_Get_Parent</summary>
     [DllImport("setupapi.dll", EntryPoint = "CM_Get_Parent")]
-    public static extern int ObgIwKzpiooDkrGdeLevPeoKITOf(out uint parentDevInst, uint devInst, int flags);
+    public static extern int GetParent(out uint parentDevInst, uint devInst, int flags);
 
-    /// <summary>CM_Get_Child</summary>
     [DllImport("setupapi.dll", EntryPoint = "CM_Get_Child")]
-    public static extern int IQAeIKBxnshwsaqAhamoxAzejRhB(out uint childDevInst, uint devInst, int flags);
+    public static extern int GetChild(out uint childDevInst, uint devInst, int flags);
 
-    /// <summary>CM_Get_Sibling</summary>
     [DllImport("setupapi.dll", EntryPoint = "CM_Get_Sibling")]
-    public static extern int KWVXgkuOpCjtAeltdCcAfvSFJlXa(out uint siblingDevInst, uint devInst, int flags);
+    public static extern int GetSibling(out uint siblingDevInst, uint devInst, int flags);
 
-    /// <summary>CM_Get_Device_ID_Size</summary>
     [DllImport("setupapi.dll", EntryPoint = "CM_Get_Device_ID_Size")]
-    public static extern int ELSocKGGgWpfnSrarQnOIdqVeiY(out uint length, uint devInst, int flags);
+    public static extern int GetDeviceIdSize(out uint length, uint devInst, int flags);
 
-    /// <summary>CM_Get_Device_IDW</summary>
     [DllImport("setupapi.dll", EntryPoint = "CM_Get_Device_IDW", CharSet = CharSet.Unicode)]
-    public static extern int bhIyeQiAhEQogMJkOmVxjcRaXSN(uint devInst, IntPtr buffer, int bufferLength, int flags);
+    public static extern int GetDeviceId(uint devInst, IntPtr buffer, int bufferLength, int flags);
 
     /// <summary>SP_DEVINFO_DATA</summary>
     [StructLayout(LayoutKind.Sequential)]
