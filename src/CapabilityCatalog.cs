@@ -79,7 +79,7 @@ internal partial class CapabilityCatalog {
 			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				HidCapsSource.InterfaceData interfaceData = default(HidCapsSource.InterfaceData);
-				interfaceData.sABInxxGAayVBFwfrujQbFmFrMt = Marshal.SizeOf(interfaceData);
+				interfaceData.Size = Marshal.SizeOf(interfaceData);
 				int interfaceIndex = 0;
 				while(HidCapsSource.EnumDeviceInterfaces(deviceInfoSet, ref deviceInfo, ref hidGuid, interfaceIndex, ref interfaceData)) {
 					interfaceIndex++;
@@ -223,7 +223,7 @@ internal partial class CapabilityCatalog {
 			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				HidCapsSource.InterfaceData interfaceData = default(HidCapsSource.InterfaceData);
-				interfaceData.sABInxxGAayVBFwfrujQbFmFrMt = interfaceData.hLlVkFqReYvdktmfErwqKepEdjP;
+				interfaceData.Size = interfaceData.StructSize;
 				int interfaceIndex = 0;
 				while(HidCapsSource.EnumDeviceInterfaces(deviceInfoSet, ref deviceInfo, ref hidGuid, interfaceIndex, ref interfaceData)) {
 					interfaceIndex++;
@@ -236,7 +236,7 @@ internal partial class CapabilityCatalog {
 					string manufacturer = GetManufacturer(deviceInfoSet, ref deviceInfo);
 					string locationInfo = string.Empty;
 
-					uint deviceHandle = (uint)deviceInfo.ueszVRzrFnMdnrFmVnUKUyIXGwH;
+					uint deviceHandle = (uint)deviceInfo.DevInst;
 					// A match on a hub entry (ParentIndex -1) only logs and keeps searching; only
 					// a descendant entry supplies the location string.
 					for(int count = parentDevices.Count, i = 0; i < count; i++) {
@@ -278,7 +278,7 @@ internal partial class CapabilityCatalog {
 	}
 
 	private static void PopulateParentDevices(List<HubNode> parents) {
-		Guid classGuid = HidCapsSource.hejeDivpfebCiyONabwVbXteFRA;
+		Guid classGuid = HidCapsSource.UsbHubInterfaceGuid;
 		IntPtr deviceInfoSet = HidCapsSource.GetClassDevs(ref classGuid, null, 0, DigcfPresent | DigcfDeviceInterface);
 
 		// If we didn't get -1, then we were successful...
@@ -289,7 +289,7 @@ internal partial class CapabilityCatalog {
 			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
 				HidCapsSource.InterfaceData interfaceData = default(HidCapsSource.InterfaceData);
-				interfaceData.sABInxxGAayVBFwfrujQbFmFrMt = interfaceData.hLlVkFqReYvdktmfErwqKepEdjP;
+				interfaceData.Size = interfaceData.StructSize;
 				int interfaceIndex = 0;
 				while(HidCapsSource.EnumDeviceInterfaces(deviceInfoSet, ref deviceInfo, ref classGuid, interfaceIndex, ref interfaceData)) {
 					interfaceIndex++;
@@ -298,12 +298,12 @@ internal partial class CapabilityCatalog {
 					// Each hub entry goes in with ParentIndex -1, followed by all its descendants,
 					// which point back at it. Example: a hub at index 0 with three descendants
 					// fills indexes 1 to 3 with ParentIndex 0, and the next hub lands at 4.
-					parents.Add(new HubNode(-1, (uint)deviceInfo.ueszVRzrFnMdnrFmVnUKUyIXGwH, locationInfo)); // get location info of the parent
+					parents.Add(new HubNode(-1, (uint)deviceInfo.DevInst, locationInfo)); // get location info of the parent
 					int parentIndex = parents.Count - 1;
 					// Descendants cover every depth, so a device below nested hubs is listed under
 					// each enumerated ancestor. The lookup in LoadDeviceRecords keeps the first
 					// match in list order.
-					List<uint> children = GetDescendants((uint)deviceInfo.ueszVRzrFnMdnrFmVnUKUyIXGwH); // get children
+					List<uint> children = GetDescendants((uint)deviceInfo.DevInst); // get children
 					if(children != null) {
 						for(int i = 0; i < children.Count; i++) {
 							parents.Add(new HubNode(parentIndex, children[i], null)); // add child
@@ -317,14 +317,14 @@ internal partial class CapabilityCatalog {
 	}
 
 	private static List<DeviceNameEntry> PopulateDeviceNames(List<DeviceNameEntry> names) {
-		Guid classGuid = HidCapsSource.gnmosuzfebiIRUpEachYEdIbkgh;
+		Guid classGuid = HidCapsSource.BluetoothClassGuid;
 		IntPtr deviceInfoSet = HidCapsSource.GetClassDevs(ref classGuid, null, 0, DigcfPresent);
 		if(deviceInfoSet.ToInt64() != -1) {
 			HidCapsSource.DeviceInfoData deviceInfo = CreateDeviceInfoData();
 			int deviceIndex = 0;
 			while(HidCapsSource.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref deviceInfo)) {
 				deviceIndex++;
-				names.Add(new DeviceNameEntry((uint)deviceInfo.ueszVRzrFnMdnrFmVnUKUyIXGwH, GetFriendlyName(deviceInfoSet, ref deviceInfo)));
+				names.Add(new DeviceNameEntry((uint)deviceInfo.DevInst, GetFriendlyName(deviceInfoSet, ref deviceInfo)));
 			}
 			HidCapsSource.DestroyDeviceInfoList(deviceInfoSet);
 		}
@@ -594,17 +594,17 @@ internal partial class CapabilityCatalog {
 
 	private static HidCapsSource.DeviceInfoData CreateDeviceInfoData() {
 		HidCapsSource.DeviceInfoData data = default(HidCapsSource.DeviceInfoData);
-		data.sABInxxGAayVBFwfrujQbFmFrMt = data.hLlVkFqReYvdktmfErwqKepEdjP;
-		data.ueszVRzrFnMdnrFmVnUKUyIXGwH = 0;
-		data.sfdiXUIIIIWwACSWaQddxVujIdn = Guid.Empty;
-		data.HUjfNvUjdpfcVPmQPUONpEJODby = IntPtr.Zero;
+		data.Size = data.StructSize;
+		data.DevInst = 0;
+		data.ClassGuid = Guid.Empty;
+		data.Reserved = IntPtr.Zero;
 		return data;
 	}
 
 	private static string GetDevicePath(IntPtr deviceInfoSet, HidCapsSource.InterfaceData interfaceData) {
 		int requiredSize = 0;
 		HidCapsSource.PropertyBuffer detail = new HidCapsSource.PropertyBuffer {
-			eljWuyZBQQocLsfxaMdOKoMOMiE = IntPtr.Size == 4 ? 4 + Marshal.SystemDefaultCharSize : 8
+			Size = IntPtr.Size == 4 ? 4 + Marshal.SystemDefaultCharSize : 8
 		};
 		// first call with an empty buffer to get the required buffer size
 		HidCapsSource.GetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
@@ -613,13 +613,13 @@ internal partial class CapabilityCatalog {
 		if(!HidCapsSource.GetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, ref detail, requiredSize, ref requiredSize, IntPtr.Zero)) {
 			return null;
 		}
-		return detail.rexnEFzMJtEHwsYhZvyLGSxlVdK;
+		return detail.DevicePath;
 	}
 
 	private static string GetInstanceId(IntPtr deviceInfoSet, ref HidCapsSource.DeviceInfoData deviceInfo) {
-		IntPtr buffer = Marshal.AllocHGlobal(HidCapsSource.izBnUGdCMzBDvvnYdBjehrCWJnqV);
+		IntPtr buffer = Marshal.AllocHGlobal(HidCapsSource.InstanceIdBufferSize);
 		uint requiredSize;
-		bool success = HidCapsSource.GetDeviceInstanceId(deviceInfoSet, ref deviceInfo, buffer, (uint)HidCapsSource.DiAuSGzaIVoAmMdWwTMmesYFQq, out requiredSize);
+		bool success = HidCapsSource.GetDeviceInstanceId(deviceInfoSet, ref deviceInfo, buffer, (uint)HidCapsSource.MaxDeviceIdLength, out requiredSize);
 		// On failure the literal "FAILED" is stored as the instance id, never null.
 		string instanceId = success ? Marshal.PtrToStringUni(buffer, (int)requiredSize) : "FAILED";
 		Marshal.FreeHGlobal(buffer);
@@ -679,14 +679,14 @@ internal partial class CapabilityCatalog {
 		}
 		ulong propertyType = 0;
 		int requiredSize = 0;
-		HidCapsSource.GetDeviceProperty(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0);
+		HidCapsSource.GetDeviceProperty(deviceInfoSet, ref deviceInfo, ref HidCapsSource.BusReportedDeviceDescKey, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0);
 		// Null when the property is absent, so the caller falls back to the registry description.
 		if(requiredSize == 0) {
 			return null;
 		}
 		int size = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(size);
-		bool success = HidCapsSource.GetDeviceProperty(deviceInfoSet, ref deviceInfo, ref HidCapsSource.tHDbaKmFEZpSxRksPazkepkpYZZ, ref propertyType, buffer, size, ref requiredSize, 0);
+		bool success = HidCapsSource.GetDeviceProperty(deviceInfoSet, ref deviceInfo, ref HidCapsSource.BusReportedDeviceDescKey, ref propertyType, buffer, size, ref requiredSize, 0);
 		string value = success ? UnicodeStringReader.ReadUnicodeString(buffer, size) : null;
 		Marshal.FreeHGlobal(buffer);
 		return value;

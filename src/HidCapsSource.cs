@@ -76,16 +76,16 @@ internal static class HidCapsSource
     // SETUPAPI AND CONFIGURATION MANAGER (device enumeration)
 
     /// <summary>Size of the instance id buffer in bytes (MAX_DEVICE_ID_LEN wide characters).</summary>
-    public const int izBnUGdCMzBDvvnYdBjehrCWJnqV = DiAuSGzaIVoAmMdWwTMmesYFQq * 2;
+    public const int InstanceIdBufferSize = MaxDeviceIdLength * 2;
     /// <summary>MAX_DEVICE_ID_LEN, in characters.</summary>
-    public const int DiAuSGzaIVoAmMdWwTMmesYFQq = 200;
+    public const int MaxDeviceIdLength = 200;
 
     /// <summary>GUID_DEVINTERFACE_USB_HUB</summary>
-    public static readonly Guid hejeDivpfebCiyONabwVbXteFRA = new Guid("f18a0e88-c30c-11d0-8815-00a0c906bed8");
+    public static readonly Guid UsbHubInterfaceGuid = new Guid("f18a0e88-c30c-11d0-8815-00a0c906bed8");
     /// <summary>GUID_DEVCLASS_BLUETOOTH</summary>
-    public static readonly Guid gnmosuzfebiIRUpEachYEdIbkgh = new Guid("e0cbf06c-cd8b-4647-bb8a-263b43f0f974");
+    public static readonly Guid BluetoothClassGuid = new Guid("e0cbf06c-cd8b-4647-bb8a-263b43f0f974");
     /// <summary>DEVPKEY_Device_BusReportedDeviceDesc</summary>
-    public static DevPropKey tHDbaKmFEZpSxRksPazkepkpYZZ = new DevPropKey(new Guid("540b947e-8b40-45bc-a8a2-6a0b894cbda2"), 4);
+    public static DevPropKey BusReportedDeviceDescKey = new DevPropKey(new Guid("540b947e-8b40-45bc-a8a2-6a0b894cbda2"), 4);
 
     [DllImport("hid.dll", EntryPoint = "HidD_GetHidGuid")]
     public static extern void GetHidGuid(ref Guid hidGuid);
@@ -150,16 +150,13 @@ internal static class HidCapsSource
     public struct DeviceInfoData
     {
         /// <summary>cbSize</summary>
-        public int sABInxxGAayVBFwfrujQbFmFrMt;
-        /// <summary>ClassGuid</summary>
-        public Guid sfdiXUIIIIWwACSWaQddxVujIdn;
-        /// <summary>DevInst</summary>
-        public int ueszVRzrFnMdnrFmVnUKUyIXGwH;
-        /// <summary>Reserved</summary>
-        public IntPtr HUjfNvUjdpfcVPmQPUONpEJODby;
+        public int Size;
+        public Guid ClassGuid;
+        public int DevInst;
+        public IntPtr Reserved;
 
         /// <summary>The size to put in cbSize.</summary>
-        public int hLlVkFqReYvdktmfErwqKepEdjP { get { return Marshal.SizeOf(typeof(DeviceInfoData)); } }
+        public int StructSize { get { return Marshal.SizeOf(typeof(DeviceInfoData)); } }
     }
 
     /// <summary>SP_DEVICE_INTERFACE_DATA</summary>
@@ -167,13 +164,13 @@ internal static class HidCapsSource
     public struct InterfaceData
     {
         /// <summary>cbSize</summary>
-        public int sABInxxGAayVBFwfrujQbFmFrMt;
+        public int Size;
         public Guid InterfaceClassGuid;
         public int Flags;
         public IntPtr Reserved;
 
         /// <summary>The size to put in cbSize.</summary>
-        public int hLlVkFqReYvdktmfErwqKepEdjP { get { return Marshal.SizeOf(typeof(InterfaceData)); } }
+        public int StructSize { get { return Marshal.SizeOf(typeof(InterfaceData)); } }
     }
 
     /// <summary>SP_DEVICE_INTERFACE_DETAIL_DATA_W: cbSize is the size of the fixed part only.</summary>
@@ -181,9 +178,8 @@ internal static class HidCapsSource
     public struct PropertyBuffer
     {
         /// <summary>cbSize</summary>
-        public int eljWuyZBQQocLsfxaMdOKoMOMiE;
-        /// <summary>DevicePath</summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string rexnEFzMJtEHwsYhZvyLGSxlVdK;
+        public int Size;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string DevicePath;
     }
 
     /// <summary>DEVPROPKEY</summary>
