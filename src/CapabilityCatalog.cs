@@ -181,13 +181,13 @@ internal partial class CapabilityCatalog {
 	public static int GetDeviceCount(ref NativeInterop.NativeStateHeader header, NativeBuffer buffer) {
 		int count = 0;
 		try {
-			IntPtr handle = NativeInterop.rmEyktnpGDattDKIvoTMkqkjDUmg(ref header, (IntPtr)buffer);
+			IntPtr handle = NativeInterop.BluetoothFindFirstDevice(ref header, (IntPtr)buffer);
 			while(handle != IntPtr.Zero) {
 				if(buffer.ReadInt(20) > 0) {
 					count++;
 				}
-				if(!NativeInterop.JuDbDXDGgCRciCbTOBQOdEMclDRu(handle, (IntPtr)buffer)) {
-					NativeInterop.GVjjodptkYJOGOrdCPSJYdkkTTe(handle);
+				if(!NativeInterop.BluetoothFindNextDevice(handle, (IntPtr)buffer)) {
+					NativeInterop.BluetoothFindDeviceClose(handle);
 					break;
 				}
 			}
@@ -542,7 +542,7 @@ internal partial class CapabilityCatalog {
 			return true;
 		}
 
-		NativeInterop.KJAFGIKGXdgBzARzQvvKclMgekfq descriptor = NativeInterop.KJAFGIKGXdgBzARzQvvKclMgekfq.hvcChEKHEhhgpTiDtsCrwRVbxucR(devicePath, out isReady);
+		NativeInterop.BluetoothAddress descriptor = NativeInterop.BluetoothAddress.Parse(devicePath, out isReady);
 		if(!isReady) {
 			if(handle != IntPtr.Zero) DeviceCapabilities2.CloseHandle(handle);
 			return true;
@@ -552,11 +552,11 @@ internal partial class CapabilityCatalog {
 		try {
 			// Enumerates into the shared static _deviceHeader and _layout, so two of these checks
 			// must not run at once.
-			IntPtr enumHandle = NativeInterop.rmEyktnpGDattDKIvoTMkqkjDUmg(ref _deviceHeader, ref _layout);
+			IntPtr enumHandle = NativeInterop.BluetoothFindFirstDevice(ref _deviceHeader, ref _layout);
 			while(enumHandle != IntPtr.Zero) {
-				if(_layout.nkbOUuLiqvERPCtXqONrcItYOBTH.eWHDuWCUDLnfvjUIgiUgpqLFRFgV(ref descriptor)) {
-					result = _layout.skpahsUfjwCeoGdGaCwFfSajYCzt;
-					NativeInterop.GVjjodptkYJOGOrdCPSJYdkkTTe(enumHandle);
+				if(_layout.Address.Equals(ref descriptor)) {
+					result = _layout.Connected;
+					NativeInterop.BluetoothFindDeviceClose(enumHandle);
 					if(checkDescriptor && !result) {
 						HidCaps header = DeviceCapabilities2.GetCaps(handle);
 						if(header.InputReportByteLength > 0) {
@@ -578,8 +578,8 @@ internal partial class CapabilityCatalog {
 					}
 					break;
 				}
-				if(!NativeInterop.JuDbDXDGgCRciCbTOBQOdEMclDRu(enumHandle, ref _layout)) {
-					NativeInterop.GVjjodptkYJOGOrdCPSJYdkkTTe(enumHandle);
+				if(!NativeInterop.BluetoothFindNextDevice(enumHandle, ref _layout)) {
+					NativeInterop.BluetoothFindDeviceClose(enumHandle);
 					break;
 				}
 			}

@@ -31,28 +31,23 @@ internal static class NativeInterop {
         }
     }
 
-    /// <summary>BluetoothFindFirstDevice</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindFirstDevice", SetLastError = true)]
-    public static extern IntPtr rmEyktnpGDattDKIvoTMkqkjDUmg(ref NativeStateHeader searchParams, IntPtr deviceInfo);
+    public static extern IntPtr BluetoothFindFirstDevice(ref NativeStateHeader searchParams, IntPtr deviceInfo);
 
-    /// <summary>BluetoothFindFirstDevice</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindFirstDevice", SetLastError = true)]
-    public static extern IntPtr rmEyktnpGDattDKIvoTMkqkjDUmg(ref NativeStateHeader searchParams, ref NativeLayoutFactory deviceInfo);
+    public static extern IntPtr BluetoothFindFirstDevice(ref NativeStateHeader searchParams, ref NativeLayoutFactory deviceInfo);
 
-    /// <summary>BluetoothFindNextDevice</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindNextDevice", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool JuDbDXDGgCRciCbTOBQOdEMclDRu(IntPtr find, IntPtr deviceInfo);
+    public static extern bool BluetoothFindNextDevice(IntPtr find, IntPtr deviceInfo);
 
-    /// <summary>BluetoothFindNextDevice</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindNextDevice", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool JuDbDXDGgCRciCbTOBQOdEMclDRu(IntPtr find, ref NativeLayoutFactory deviceInfo);
+    public static extern bool BluetoothFindNextDevice(IntPtr find, ref NativeLayoutFactory deviceInfo);
 
-    /// <summary>BluetoothFindDeviceClose</summary>
     [DllImport("bthprops.cpl", EntryPoint = "BluetoothFindDeviceClose", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool GVjjodptkYJOGOrdCPSJYdkkTTe(IntPtr find);
+    public static extern bool BluetoothFindDeviceClose(IntPtr find);
 
     /// <summary>
     /// BLUETOOTH_DEVICE_INFO: the device's address, class, state and name. Connected sits at byte
@@ -62,11 +57,9 @@ internal static class NativeInterop {
     public struct NativeLayoutFactory
     {
         public uint Size;
-        /// <summary>Address</summary>
-        public KJAFGIKGXdgBzARzQvvKclMgekfq nkbOUuLiqvERPCtXqONrcItYOBTH;
+        public BluetoothAddress Address;
         public uint ClassOfDevice;
-        /// <summary>Connected</summary>
-        [MarshalAs(UnmanagedType.Bool)] public bool skpahsUfjwCeoGdGaCwFfSajYCzt;
+        [MarshalAs(UnmanagedType.Bool)] public bool Connected;
         [MarshalAs(UnmanagedType.Bool)] public bool Remembered;
         [MarshalAs(UnmanagedType.Bool)] public bool Authenticated;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] LastSeen;
@@ -88,7 +81,7 @@ internal static class NativeInterop {
     /// BLUETOOTH_ADDRESS: six bytes in the low part of a 64-bit value.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct KJAFGIKGXdgBzARzQvvKclMgekfq
+    public struct BluetoothAddress
     {
         public ulong Value;
 
@@ -96,9 +89,9 @@ internal static class NativeInterop {
         /// Reads an address written as 12 hex digits, with or without ':' or '-' between the bytes;
         /// success is false for any other text.
         /// </summary>
-        public static KJAFGIKGXdgBzARzQvvKclMgekfq hvcChEKHEhhgpTiDtsCrwRVbxucR(string text, out bool success)
+        public static BluetoothAddress Parse(string text, out bool success)
         {
-            KJAFGIKGXdgBzARzQvvKclMgekfq address = new KJAFGIKGXdgBzARzQvvKclMgekfq();
+            BluetoothAddress address = new BluetoothAddress();
             success = false;
             if (string.IsNullOrEmpty(text)) return address;
             string hex = text.Replace(":", "").Replace("-", "");
@@ -109,8 +102,7 @@ internal static class NativeInterop {
             return address;
         }
 
-        /// <summary>Equals</summary>
-        public bool eWHDuWCUDLnfvjUIgiUgpqLFRFgV(ref KJAFGIKGXdgBzARzQvvKclMgekfq other)
+        public bool Equals(ref BluetoothAddress other)
         {
             return (this.Value & 0xFFFFFFFFFFFFUL) == (other.Value & 0xFFFFFFFFFFFFUL);
         }
