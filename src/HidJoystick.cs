@@ -26,7 +26,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     private UsageEntry[] _elements;
     private ushort[] _buttonUsages;
     private AxisBindingSet _mapping;
-    private readonly nxiTpUPsIdxBsTKUSEFeOwAawPd _macInputCallback;
+    private readonly HidReaderThread _macInputCallback;
     private readonly AList<HidCapsSource.HidpData> _rawValueChanges;
     private NativeBuffer _packetBuffer;
     private bool _disposed;
@@ -102,7 +102,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // Mac OS X - set up callback
         if(this._sourceType == Level.Critical)
         {
-            this._macInputCallback = new nxiTpUPsIdxBsTKUSEFeOwAawPd(this.Device.DevicePath, this.Device.Caps.InputReportByteLength, this.ProductName, new nxiTpUPsIdxBsTKUSEFeOwAawPd.AQWZmNWopOsfvZHNFhsXvYuNSMT(this.OnMacInputReport));
+            this._macInputCallback = new HidReaderThread(this.Device.DevicePath, this.Device.Caps.InputReportByteLength, this.ProductName, new HidReaderThread.InputReportCallback(this.OnMacInputReport));
         }
     }
 
@@ -196,7 +196,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     public override void Update(UpdateLoopType updateLoop) {
         base.Update(updateLoop);
         ((UpdateLoopDataSet<ButtonLoopSet.ButtonData>)this._buttonLoopSet).SetUpdateLoop(updateLoop);
-        if(this._sourceType == Level.Critical && this._macInputCallback != null) this._macInputCallback.ohFDAZENzmtZidYGcTYjWGPRDQW();
+        if(this._sourceType == Level.Critical && this._macInputCallback != null) this._macInputCallback.Poll();
     }
 
     /// <summary>

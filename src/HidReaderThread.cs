@@ -7,13 +7,13 @@ using System.Threading;
 /// Reads a HID device's input reports on a thread of its own (ReadFile on the device path) and
 /// queues them; the poll hands the queued reports to the callback on the caller's thread, in order.
 /// </summary>
-internal class nxiTpUPsIdxBsTKUSEFeOwAawPd : IDisposable
+internal class HidReaderThread : IDisposable
 {
     /// <summary>
     /// Receives one report: its data, its length, the number of reports in the data and the time
     /// it was read in seconds.
     /// </summary>
-    public delegate void AQWZmNWopOsfvZHNFhsXvYuNSMT(IntPtr reportData, int reportLength, int reportCount, double timestamp);
+    public delegate void InputReportCallback(IntPtr reportData, int reportLength, int reportCount, double timestamp);
 
     private const uint GenericRead = 0x80000000u;
     private const int MaxQueuedReports = 64;
@@ -21,7 +21,7 @@ internal class nxiTpUPsIdxBsTKUSEFeOwAawPd : IDisposable
     private readonly string devicePath;
     private readonly int reportLength;
     private readonly string productName;
-    private readonly AQWZmNWopOsfvZHNFhsXvYuNSMT callback;
+    private readonly InputReportCallback callback;
     private readonly Queue<KeyValuePair<byte[], double>> reports = new Queue<KeyValuePair<byte[], double>>();
     private readonly object sync = new object();
     private readonly Thread thread;
@@ -30,7 +30,7 @@ internal class nxiTpUPsIdxBsTKUSEFeOwAawPd : IDisposable
     private volatile bool stopRequested;
     private bool disposed;
 
-    public nxiTpUPsIdxBsTKUSEFeOwAawPd(string devicePath, int inputReportLength, string productName, AQWZmNWopOsfvZHNFhsXvYuNSMT callback)
+    public HidReaderThread(string devicePath, int inputReportLength, string productName, InputReportCallback callback)
     {
         this.devicePath = devicePath;
         this.reportLength = inputReportLength;
@@ -52,7 +52,7 @@ internal class nxiTpUPsIdxBsTKUSEFeOwAawPd : IDisposable
     /// <summary>
     /// Hands every report queued since the last poll to the callback.
     /// </summary>
-    public void ohFDAZENzmtZidYGcTYjWGPRDQW()
+    public void Poll()
     {
         while (true)
         {
