@@ -169,67 +169,67 @@ internal class AxisBindingSet : ControllerMapping
 			{
 				return 0;
 			}
-			return this.xAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.xAxis.Value;
 		case RawInputAxis.Y:
 			if (this.yAxis == null)
 			{
 				return 0;
 			}
-			return this.yAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.yAxis.Value;
 		case RawInputAxis.Z:
 			if (this.zAxis == null)
 			{
 				return 0;
 			}
-			return this.zAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.zAxis.Value;
 		case RawInputAxis.RotationX:
 			if (this.rotationXAxis == null)
 			{
 				return 0;
 			}
-			return this.rotationXAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.rotationXAxis.Value;
 		case RawInputAxis.RotationY:
 			if (this.rotationYAxis == null)
 			{
 				return 0;
 			}
-			return this.rotationYAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.rotationYAxis.Value;
 		case RawInputAxis.RotationZ:
 			if (this.rotationZAxis == null)
 			{
 				return 0;
 			}
-			return this.rotationZAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.rotationZAxis.Value;
 		case RawInputAxis.Slider0:
 			if (this.sliderAxes[0] == null)
 			{
 				return 0;
 			}
-			return this.sliderAxes[0].tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.sliderAxes[0].Value;
 		case RawInputAxis.Slider1:
 			if (this.sliderAxes[1] == null)
 			{
 				return 0;
 			}
-			return this.sliderAxes[1].tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.sliderAxes[1].Value;
 		case RawInputAxis.VelocityX:
 			if (this.velocityXAxis == null)
 			{
 				return 0;
 			}
-			return this.velocityXAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.velocityXAxis.Value;
 		case RawInputAxis.VelocityY:
 			if (this.velocityYAxis == null)
 			{
 				return 0;
 			}
-			return this.velocityYAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.velocityYAxis.Value;
 		case RawInputAxis.VelocityZ:
 			if (this.velocityZAxis == null)
 			{
 				return 0;
 			}
-			return this.velocityZAxis.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.velocityZAxis.Value;
 		case RawInputAxis.Other:
 			if (index < 0 || this.otherAxes.Length <= index)
 			{
@@ -239,7 +239,7 @@ internal class AxisBindingSet : ControllerMapping
 			{
 				return 0;
 			}
-			return this.otherAxes[index].tzpEIyRpCwzBwjtHGRMgheqaMCl;
+			return this.otherAxes[index].Value;
 		default:
 			return 0;
 		}

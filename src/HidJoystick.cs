@@ -541,7 +541,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
         // Update cached hat values
         for (int i = 0; i < this._hatCount; i++)
-            this._hatValues[i] = this._hatList[i].tzpEIyRpCwzBwjtHGRMgheqaMCl;
+            this._hatValues[i] = this._hatList[i].Value;
     }
 
     private void ReadValue(AList<HidCapsSource.HidpData> rVC, int controllerElementIndex, ValueCapWrapper ctrlElement, int reportLength, ushort usage, IntPtr preparsedData, IntPtr reportData, int arrayIndex)

@@ -217,7 +217,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             }
             // Setting RawValue updates Value, which is then copied into hatValues for AxisValues.
             hatItems[i].rawValue = (uint)HidDriver.hats[i].rawValue;
-            hatValues[i] = hatItems[i].tzpEIyRpCwzBwjtHGRMgheqaMCl;
+            hatValues[i] = hatItems[i].Value;
         }
     }
     private void UpdateAxes() {

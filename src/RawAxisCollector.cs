@@ -28,7 +28,7 @@ internal class RawAxisCollector : ControllerMapping
 		{
 			return 0f;
 		}
-		return this.NormalizeValue(this.axes[index].tzpEIyRpCwzBwjtHGRMgheqaMCl);
+		return this.NormalizeValue(this.axes[index].Value);
 	}
 
 	public int GetAxisFlags(int index)

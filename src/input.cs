@@ -17,7 +17,7 @@ internal class ScaledAxisItem : ReportItem
   public readonly uint UnitsExponent;
   public readonly int reportIndex;
   public uint rawValue;
-  public virtual int tzpEIyRpCwzBwjtHGRMgheqaMCl
+  public virtual int Value
   {
     get
     {
@@ -172,7 +172,7 @@ internal class HatSwitchItem : ReportItem
   private readonly int rangeDivisor;
 
   public uint rawValue;
-  public int tzpEIyRpCwzBwjtHGRMgheqaMCl
+  public int Value
   {
     get
     {

@@ -62,7 +62,7 @@ public class HidTests
     {
         ScaledAxisItem item = new ScaledAxisItem(0, 1, 0x30, 0, 10, 0, 1023, 0, 1023, 0, 0, 0, false);
         item.rawValue = raw;
-        return item.tzpEIyRpCwzBwjtHGRMgheqaMCl;
+        return item.Value;
     }
 
     [Fact]
