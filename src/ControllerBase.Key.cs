@@ -4,5 +4,5 @@
 /// device's hash code follows it).
 /// </summary>
 abstract partial class ControllerBase {
-    private static readonly string btviCRqFyRcTCfrLwLRdkbMlNzozA = "WindowsGamingInput";
+    private static readonly string HashKeyPrefix = "WindowsGamingInput";
 }

@@ -82,7 +82,7 @@ abstract partial class ControllerBase : IController, IDisposable {
 
         // With a device path, the same path always hashes to the same id; without one, the key
         // mixes in the device object's hash code instead.
-        HashGuid = MiscTools.CreateGuidHashSHA256(string.IsNullOrEmpty(DevicePath) ? btviCRqFyRcTCfrLwLRdkbMlNzozA + "_" + device.GetHashCode().ToString() : DevicePath);
+        HashGuid = MiscTools.CreateGuidHashSHA256(string.IsNullOrEmpty(DevicePath) ? HashKeyPrefix + "_" + device.GetHashCode().ToString() : DevicePath);
         // Guid.Empty marks a device with no path; otherwise the instance id equals HashGuid.
         InstanceGuid = string.IsNullOrEmpty(DevicePath) ? Guid.Empty : HashGuid;
         ButtonLoop = new ButtonLoopSet(ReInput.configVars.updateLoop, buttonCount);
