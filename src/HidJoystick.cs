@@ -26,7 +26,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     private UsageEntry[] _elements;
     private ushort[] _buttonUsages;
     private AxisBindingSet _mapping;
-    private readonly HidReaderThread _macInputCallback;
+    private readonly HidReaderThread _reportReader;
     private readonly AList<HidCapsSource.HidpData> _rawValueChanges;
     private NativeBuffer _packetBuffer;
     private bool _disposed;
@@ -102,7 +102,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         // Mac OS X - set up callback
         if(this._sourceType == Level.Critical)
         {
-            this._macInputCallback = new HidReaderThread(this.Device.DevicePath, this.Device.Caps.InputReportByteLength, this.ProductName, new HidReaderThread.InputReportCallback(this.OnMacInputReport));
+            this._reportReader = new HidReaderThread(this.Device.DevicePath, this.Device.Caps.InputReportByteLength, this.ProductName, new HidReaderThread.InputReportCallback(this.OnInputReport));
         }
     }
 
@@ -125,17 +125,17 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// <summary>
     /// Used for internal processing only. Do not call.
     /// </summary>
-    /// <param name="reportEntry">The report data.</param>
-    /// <param name="reportStructureIndex">The total data size.</param>
-    /// <param name="byteIndex">The report count.</param>
-    /// <param name="value">The report length.</param>
+    /// <param name="reportData">The report data.</param>
+    /// <param name="dataSize">The total data size.</param>
+    /// <param name="reportCount">The report count.</param>
+    /// <param name="reportLength">The report length.</param>
     /// <param name="updateTimestamp">The update timestamp.</param>
-    public void UpdateValue(IntPtr reportEntry, int reportStructureIndex, int byteIndex, int value, double updateTimestamp)
+    public void UpdateValue(IntPtr reportData, int dataSize, int reportCount, int reportLength, double updateTimestamp)
     {
         // After disposal the packet buffer and native callback may already be released, so no
         // report is processed.
         if (this._disposed) return; // disposed
-        if (reportStructureIndex <= 0) return;
+        if (dataSize <= 0) return;
 
         bool hidDeviceWasClosed = false;
         IntPtr preparsedData = IntPtr.Zero;
@@ -158,21 +158,21 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             // return after this point still frees it.
             if(!HidCapsSource.GetPreparsedData(this.Device.Handle, ref preparsedData)) return;
 
-            // The data holds byteIndex reports of value bytes each; each is parsed in turn.
-            for(int r = 0; r < Math.Max(1, byteIndex); r++)
+            // The data holds reportCount reports of reportLength bytes each; each is parsed in turn.
+            for(int r = 0; r < Math.Max(1, reportCount); r++)
             {
-                IntPtr report = new IntPtr(reportEntry.ToInt64() + (long)r * value);
+                IntPtr report = new IntPtr(reportData.ToInt64() + (long)r * reportLength);
                 byte reportId = 0;
                 // With a zero length, no byte is read and report ID 0 is assumed.
-                if(value > 0) reportId = Marshal.ReadByte(report, 0);
+                if(reportLength > 0) reportId = Marshal.ReadByte(report, 0);
 
                 // The raw data items must be parsed before UpdateValues, which looks up single values
                 // in this list by data index.
-                ParseData(report, value, preparsedData, this._rawValueChanges, this._packetBuffer); // parse raw value changes
+                ParseData(report, reportLength, preparsedData, this._rawValueChanges, this._packetBuffer); // parse raw value changes
                 // Buttons are decoded directly from the report through the button usage call and do
                 // not depend on the parsed value list.
-                this.UpdateButtons(report, value, preparsedData, reportId, updateTimestamp);
-                this.UpdateValues(this._rawValueChanges, report, value, preparsedData, reportId, updateTimestamp);
+                this.UpdateButtons(report, reportLength, preparsedData, reportId, updateTimestamp);
+                this.UpdateValues(this._rawValueChanges, report, reportLength, preparsedData, reportId, updateTimestamp);
             }
         }
         catch { }
@@ -196,7 +196,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     public override void Update(UpdateLoopType updateLoop) {
         base.Update(updateLoop);
         ((UpdateLoopDataSet<ButtonLoopSet.ButtonData>)this._buttonLoopSet).SetUpdateLoop(updateLoop);
-        if(this._sourceType == Level.Critical && this._macInputCallback != null) this._macInputCallback.Poll();
+        if(this._sourceType == Level.Critical && this._reportReader != null) this._reportReader.Poll();
     }
 
     /// <summary>
@@ -510,32 +510,32 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         }
 
         // Go through all value caps to match up with the report
-        for(int o = 0; o < list.Length; o++)
+        for(int capIndex = 0; capIndex < list.Length; capIndex++)
         {
-            ValueCapWrapper l = list[o];
-            HidReportItem l2 = l.Caps;
-            if(l2.ReportId != reportId) continue; // not the same report ID
+            ValueCapWrapper wrapper = list[capIndex];
+            HidReportItem cap = wrapper.Caps;
+            if(cap.ReportId != reportId) continue; // not the same report ID
 
-            if (l2.IsRange)
+            if (cap.IsRange)
             {
-                uint count = (uint)l2.RangeData.DataIndexMax - (uint)l2.RangeData.DataIndexMin + 1u;
+                uint count = (uint)cap.RangeData.DataIndexMax - (uint)cap.RangeData.DataIndexMin + 1u;
                 // Each value cap is matched only against items of the current report ID, so caps
                 // from other reports keep their last values until their own report arrives.
-                ushort usage = l2.RangeData.UsageMin;
+                ushort usage = cap.RangeData.UsageMin;
                 // When the usage span matches the data-index span, each index gets its own usage
                 // (UsageMin + i), as in BuildElements. Otherwise every index reuses UsageMin, e.g.
                 // UsageMin = UsageMax = 0x30 with 3 data indices gives three reads all on usage 0x30.
-                bool rangeIsMin = (uint)l2.RangeData.UsageMax - usage + 1u == count; // one usage per index, else all indices share the minimum usage
+                bool rangeIsMin = (uint)cap.RangeData.UsageMax - usage + 1u == count; // one usage per index, else all indices share the minimum usage
                 // The loop runs over the data-index span, one read per element built for the range.
                 for(int i = 0; i < count; i++)
                 {
-                    if(rangeIsMin) usage = (ushort)(l2.RangeData.UsageMin + i);
-                    this.ReadValue(valueChanges, o, l, reportLength, usage, preparsedData, reportData, i);
+                    if(rangeIsMin) usage = (ushort)(cap.RangeData.UsageMin + i);
+                    this.ReadValue(valueChanges, capIndex, wrapper, reportLength, usage, preparsedData, reportData, i);
                 }
             }
             else
             {
-                this.ReadValue(valueChanges, o, l, reportLength, l2.SingleData.Usage, preparsedData, reportData, -1);
+                this.ReadValue(valueChanges, capIndex, wrapper, reportLength, cap.SingleData.Usage, preparsedData, reportData, -1);
             }
         }
 
@@ -544,29 +544,29 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
             this._hatValues[i] = this._hatList[i].Value;
     }
 
-    private void ReadValue(AList<HidCapsSource.HidpData> rVC, int controllerElementIndex, ValueCapWrapper ctrlElement, int reportLength, ushort usage, IntPtr preparsedData, IntPtr reportData, int arrayIndex)
+    private void ReadValue(AList<HidCapsSource.HidpData> valueChanges, int controllerElementIndex, ValueCapWrapper ctrlElement, int reportLength, ushort usage, IntPtr preparsedData, IntPtr reportData, int arrayIndex)
     {
-        HidReportItem epe = ctrlElement.Caps;
-        ushort usageCount = epe.ReportCount;
+        HidReportItem cap = ctrlElement.Caps;
+        ushort usageCount = cap.ReportCount;
 
         if(usageCount > 1)
         {
             // Value array
-            if(epe.BitSize <= 0) return;
+            if(cap.BitSize <= 0) return;
 
             // The buffer is rounded up to whole bytes. For example, 3 values of 10 bits are 30
             // bits, so byteCount is 3 and extraByte is 1, giving 4 bytes.
-            int byteCount = usageCount * epe.BitSize / 8;
-            int extraByte = usageCount * epe.BitSize % 8 == 0 ? 0 : 1;
+            int byteCount = usageCount * cap.BitSize / 8;
+            int extraByte = usageCount * cap.BitSize % 8 == 0 ? 0 : 1;
             int bufferSize = byteCount + extraByte;
             // Alloc data
             IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
 
             // The buffer is freed after the call whether or not the read succeeded. An exception
             // thrown before the free would leak it, because there is no try/finally.
-            if (this.GetUsageValueArray(epe, reportLength, preparsedData, reportData, usage, usageCount, bufferSize, buffer))
+            if (this.GetUsageValueArray(cap, reportLength, preparsedData, reportData, usage, usageCount, bufferSize, buffer))
             {
-                this.ProcessValueArray(controllerElementIndex, epe.UsagePage, usage, arrayIndex, usageCount, buffer, bufferSize, epe.BitSize);
+                this.ProcessValueArray(controllerElementIndex, cap.UsagePage, usage, arrayIndex, usageCount, buffer, bufferSize, cap.BitSize);
             }
 
             // Free data
@@ -576,27 +576,27 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
 
         // Single value
         uint value;
-        if(this.TryGetRawValue(rVC, epe, arrayIndex, out value))
+        if(this.TryGetRawValue(valueChanges, cap, arrayIndex, out value))
         {
-            this.SetElementValue(controllerElementIndex, epe.UsagePage, usage, value, arrayIndex, 0);
+            this.SetElementValue(controllerElementIndex, cap.UsagePage, usage, value, arrayIndex, 0);
         }
     }
 
-    private bool TryGetRawValue(AList<HidCapsSource.HidpData> valueChanges, HidReportItem rIe, int arrayIndex, out uint value)
+    private bool TryGetRawValue(AList<HidCapsSource.HidpData> valueChanges, HidReportItem cap, int arrayIndex, out uint value)
     {
         int count = valueChanges._count;
 
         int dataIndex;
         if(arrayIndex >= 0)
         {
-            HidReportItem.ItemRange range = rIe.RangeData;
+            HidReportItem.ItemRange range = cap.RangeData;
             // The data index is clamped to DataIndexMax, so an arrayIndex past the end of the
             // range resolves to the last data index instead of some other control's index.
-            dataIndex = UnityEngine.Mathf.Min(range.DataIndexMin + arrayIndex, (int)rIe.RangeData.DataIndexMax);
+            dataIndex = UnityEngine.Mathf.Min(range.DataIndexMin + arrayIndex, (int)cap.RangeData.DataIndexMax);
         }
         else
         {
-            dataIndex = rIe.SingleData.DataIndex;
+            dataIndex = cap.SingleData.DataIndex;
         }
 
         // This is a linear search over the data items parsed from this report. The first match
@@ -614,9 +614,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         return false;
     }
 
-    private bool GetUsageValueArray(HidReportItem rIe, int reportLength, IntPtr preparsedData, IntPtr reportData, ushort usage, int usageCount, int bufferSize, IntPtr buffer)
+    private bool GetUsageValueArray(HidReportItem cap, int reportLength, IntPtr preparsedData, IntPtr reportData, ushort usage, int usageCount, int bufferSize, IntPtr buffer)
     {
-        int status = HidCapsSource.GetUsageValueArray(0, rIe.UsagePage, rIe.LinkCollection, usage, buffer, (ushort)bufferSize, preparsedData, reportData, (uint)reportLength);
+        int status = HidCapsSource.GetUsageValueArray(0, cap.UsagePage, cap.LinkCollection, usage, buffer, (ushort)bufferSize, preparsedData, reportData, (uint)reportLength);
         if(status == HidpStatusSuccess)
         {
             return true;
@@ -725,7 +725,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         hat.rawValue = value;
     }
 
-    private void OnMacInputReport(IntPtr reportData, int reportLength, int reportCount, double timestamp)
+    private void OnInputReport(IntPtr reportData, int reportLength, int reportCount, double timestamp)
     {
         // The native callback's values are passed on in order: the product of length and count,
         // then count, then length. UpdateValue uses the last of these as the byte count to read
@@ -743,7 +743,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         if(disposing)
         {
             // free managed resources
-            if(this._macInputCallback != null) this._macInputCallback.Dispose();
+            if(this._reportReader != null) this._reportReader.Dispose();
             // The packet buffer is owned by this joystick, which created it in the constructor, so
             // it is disposed here.
             if(this._packetBuffer != null) this._packetBuffer.Dispose();
