@@ -131,7 +131,7 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
     /// </summary>
     public HidControllerBase(Device hidDevice) {
         Device = hidDevice;
-        RawDeviceType2 = GetDeviceType((ushort)hidDevice.Caps.UsagePage, (ushort)hidDevice.Caps.Usage);
+        RawDeviceType2 = GetDeviceType(hidDevice.Caps.UsagePage, hidDevice.Caps.Usage);
         vendorId = hidDevice.Attributes.VendorId;
         productId = hidDevice.Attributes.ProductId;
         SerialNumber = hidDevice.ReadSerialNumber();

@@ -63,6 +63,6 @@ internal class RawAxisCollector : ControllerMapping
 		{
 			return 0f;
 		}
-		return Rewired.Utils.MathTools.Clamp((float)Rewired.Utils.MathTools.Abs(value) / 65535f * (float)Rewired.Utils.MathTools.Sign(value), -1f, 1f);
+		return Rewired.Utils.MathTools.Clamp(Rewired.Utils.MathTools.Abs(value) / 65535f * Rewired.Utils.MathTools.Sign(value), -1f, 1f);
 	}
 }
