@@ -589,10 +589,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         int dataIndex;
         if(arrayIndex >= 0)
         {
-            HidReportItem.ItemRange range = cap.RangeData;
             // The data index is clamped to DataIndexMax, so an arrayIndex past the end of the
             // range resolves to the last data index instead of some other control's index.
-            dataIndex = UnityEngine.Mathf.Min(range.DataIndexMin + arrayIndex, (int)cap.RangeData.DataIndexMax);
+            dataIndex = UnityEngine.Mathf.Min(cap.RangeData.DataIndexMin + arrayIndex, cap.RangeData.DataIndexMax);
         }
         else
         {
