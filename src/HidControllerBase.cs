@@ -173,19 +173,19 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
     private static Rewired.Windows.RawInput.DeviceType GetDeviceType(ushort usagePage, ushort usage) {
         // Only the Generic Desktop usage page (1) maps to a known device type; any other page
         // gives Unknown whatever the usage.
-        if (usagePage != 1) {
+        if (usagePage != (ushort)DeviceUsagePage.GenericDesktop) {
             return Rewired.Windows.RawInput.DeviceType.Unknown;
         }
         switch (usage) {
-        case 4:
+        case (ushort)DeviceUsage.Joystick:
             return Rewired.Windows.RawInput.DeviceType.Joystick;
-        case 5:
+        case (ushort)DeviceUsage.Gamepad:
             return Rewired.Windows.RawInput.DeviceType.Gamepad;
-        case 6:
+        case (ushort)DeviceUsage.Keyboard:
             return Rewired.Windows.RawInput.DeviceType.Keyboard;
-        case 2:
+        case (ushort)DeviceUsage.Mouse:
             return Rewired.Windows.RawInput.DeviceType.Mouse;
-        case 8:
+        case (ushort)DeviceUsage.MultiAxisController:
             return Rewired.Windows.RawInput.DeviceType.MultiAxisController;
         default:
             return Rewired.Windows.RawInput.DeviceType.Unknown;
