@@ -15,7 +15,7 @@ internal partial class CapabilityCatalog {
 	/// Ancestor device ids starting with this prefix, in any case, mark a device as
 	/// Bluetooth-enumerated.
 	/// </summary>
-	private const string BusTypeUSBWindowsPhoneName = "BTHENUM";
+	private const string BluetoothEnumeratorPrefix = "BTHENUM";
 
 	/// <summary>
 	/// SetupAPI DIGCF_PRESENT and DIGCF_DEVICEINTERFACE; the values must match the native flags.
@@ -40,12 +40,12 @@ internal partial class CapabilityCatalog {
 	private static List<HubNode> _cachedParentDevices;
 	private static List<DeviceEntry> _cachedDevices;
 	private static List<DeviceNameEntry> _cachedExtraDevices;
-	private static NativeInterop.NativeStateHeader _deviceHeader;
-	private static NativeInterop.NativeLayoutFactory _layout;
-	private static NativeBuffer _traceBuffer;
+	private static NativeInterop.NativeStateHeader _searchParams;
+	private static NativeInterop.NativeLayoutFactory _deviceInfo;
+	private static NativeBuffer _deviceInfoBuffer;
 
 	/// <summary>
-	/// GetDeviceCount reuses _traceBuffer. Its size value at offset 0 is written
+	/// GetDeviceCount reuses _deviceInfoBuffer. Its size value at offset 0 is written
 	/// once here and never rewritten.
 	/// </summary>
 	static CapabilityCatalog() {
@@ -53,7 +53,7 @@ internal partial class CapabilityCatalog {
 		_cachedParentDevices = new List<HubNode>();
 		_cachedDevices = new List<DeviceEntry>();
 		_cachedExtraDevices = new List<DeviceNameEntry>();
-		_deviceHeader = new NativeInterop.NativeStateHeader {
+		_searchParams = new NativeInterop.NativeStateHeader {
 			size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
 			option1 = true,
 			option2 = true,
@@ -61,9 +61,9 @@ internal partial class CapabilityCatalog {
 			option4 = true,
 			handle = IntPtr.Zero
 		};
-		_layout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
-		_traceBuffer = new NativeBuffer((int)_layout.Size);
-		_traceBuffer.Write(_layout.Size, 0);
+		_deviceInfo = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
+		_deviceInfoBuffer = new NativeBuffer((int)_deviceInfo.Size);
+		_deviceInfoBuffer.Write(_deviceInfo.Size, 0);
 	}
 
 	// Returns true if a HID device exists with this path
@@ -171,17 +171,17 @@ internal partial class CapabilityCatalog {
 	}
 
 	public static int GetDeviceCount() {
-		return GetDeviceCount(ref _deviceHeader, _traceBuffer);
+		return GetDeviceCount(ref _searchParams, _deviceInfoBuffer);
 	}
 
 	/// <summary>
 	/// Counts entries whose int at byte offset 20 of the reused buffer is positive. An exception is
 	/// swallowed, and the count reached so far is returned.
 	/// </summary>
-	public static int GetDeviceCount(ref NativeInterop.NativeStateHeader header, NativeBuffer buffer) {
+	public static int GetDeviceCount(ref NativeInterop.NativeStateHeader searchParams, NativeBuffer buffer) {
 		int count = 0;
 		try {
-			IntPtr handle = NativeInterop.BluetoothFindFirstDevice(ref header, (IntPtr)buffer);
+			IntPtr handle = NativeInterop.BluetoothFindFirstDevice(ref searchParams, (IntPtr)buffer);
 			while(handle != IntPtr.Zero) {
 				if(buffer.ReadInt(20) > 0) {
 					count++;
@@ -418,7 +418,7 @@ internal partial class CapabilityCatalog {
 
 		string parentId;
 		uint parentHandle;
-		if(FindInParents(deviceHandle, BusTypeUSBWindowsPhoneName, out parentId, out parentHandle)) { // bluetooth device
+		if(FindInParents(deviceHandle, BluetoothEnumeratorPrefix, out parentId, out parentHandle)) { // bluetooth device
 			isBluetooth = true;
 			// Names are loaded once per scan, on the first Bluetooth device; the list is cleared
 			// in LoadDeviceRecords. If none are found, the load is repeated for the next Bluetooth
@@ -525,11 +525,11 @@ internal partial class CapabilityCatalog {
 	private static bool IsHidDevice(string path, bool checkDescriptor = true) {
 		bool isReady = false;
 		IntPtr handle = IntPtr.Zero;
-		string devicePath = string.Empty;
+		string serialNumber = string.Empty;
 		try {
 			handle = DeviceCapabilities2.OpenHandle(path, Toggle.Off, GenericReadWrite, DeviceShareMode.ShareRead | DeviceShareMode.ShareWrite);
 			if(handle != IntPtr.Zero) {
-				devicePath = DeviceCapabilities2.GetSerialNumber(handle);
+				serialNumber = DeviceCapabilities2.GetSerialNumber(handle);
 				isReady = true;
 			}
 		} catch {
@@ -537,12 +537,12 @@ internal partial class CapabilityCatalog {
 			return false;
 		}
 		if(!isReady) return false;
-		if(string.IsNullOrEmpty(devicePath)) {
+		if(string.IsNullOrEmpty(serialNumber)) {
 			if(handle != IntPtr.Zero) DeviceCapabilities2.CloseHandle(handle);
 			return true;
 		}
 
-		NativeInterop.BluetoothAddress descriptor = NativeInterop.BluetoothAddress.Parse(devicePath, out isReady);
+		NativeInterop.BluetoothAddress address = NativeInterop.BluetoothAddress.Parse(serialNumber, out isReady);
 		if(!isReady) {
 			if(handle != IntPtr.Zero) DeviceCapabilities2.CloseHandle(handle);
 			return true;
@@ -550,17 +550,17 @@ internal partial class CapabilityCatalog {
 
 		bool result = false;
 		try {
-			// Enumerates into the shared static _deviceHeader and _layout, so two of these checks
+			// Enumerates into the shared static _searchParams and _deviceInfo, so two of these checks
 			// must not run at once.
-			IntPtr enumHandle = NativeInterop.BluetoothFindFirstDevice(ref _deviceHeader, ref _layout);
+			IntPtr enumHandle = NativeInterop.BluetoothFindFirstDevice(ref _searchParams, ref _deviceInfo);
 			while(enumHandle != IntPtr.Zero) {
-				if(_layout.Address.Equals(ref descriptor)) {
-					result = _layout.Connected;
+				if(_deviceInfo.Address.Equals(ref address)) {
+					result = _deviceInfo.Connected;
 					NativeInterop.BluetoothFindDeviceClose(enumHandle);
 					if(checkDescriptor && !result) {
-						HidCaps header = DeviceCapabilities2.GetCaps(handle);
-						if(header.InputReportByteLength > 0) {
-							int length = header.InputReportByteLength;
+						HidCaps caps = DeviceCapabilities2.GetCaps(handle);
+						if(caps.InputReportByteLength > 0) {
+							int length = caps.InputReportByteLength;
 							IntPtr data = Marshal.AllocHGlobal(length);
 							try {
 								// The result of both attempts is ignored; only the enumeration
@@ -578,7 +578,7 @@ internal partial class CapabilityCatalog {
 					}
 					break;
 				}
-				if(!NativeInterop.BluetoothFindNextDevice(enumHandle, ref _layout)) {
+				if(!NativeInterop.BluetoothFindNextDevice(enumHandle, ref _deviceInfo)) {
 					NativeInterop.BluetoothFindDeviceClose(enumHandle);
 					break;
 				}
