@@ -20,7 +20,7 @@ internal sealed class HidOutput {
     public void List() {
         foreach (IJoystickDevice j in Joysticks())
             Console.WriteLine("HID joystick " + j.InstanceId + ": \"" + j.ProductName + "\" by \"" + j.Manufacturer + "\" vid=0x" + j.VendorId.ToString("x4") +
-                " pid=0x" + j.ProductId.ToString("x4") + " product guid " + j.ProductGuid2 + " " + j.GetType().Name +
+                " pid=0x" + j.ProductId.ToString("x4") + " product guid " + j.ProductGuid + " " + j.GetType().Name +
                 (j.Driver != null ? " (driver " + j.Driver.Name + ", " + j.PovCount + " vibration motors)" : "") +
                 ": " + j.ButtonCount + " buttons, " + j.AxisCount + " axes, " + j.HatCount + " hats, path " + j.DeviceInstance.DevicePath);
     }

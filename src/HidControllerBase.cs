@@ -14,9 +14,9 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
     protected Device Device;
     protected readonly int vendorId;
     protected readonly int productId;
-    protected readonly System.Guid ProductGuid;
-    protected readonly System.Guid PathGuid2;
-    protected readonly Rewired.Windows.RawInput.DeviceType RawDeviceType2;
+    protected readonly System.Guid productGuid;
+    protected readonly System.Guid pathGuid;
+    protected readonly Rewired.Windows.RawInput.DeviceType rawDeviceType;
     protected readonly string SerialNumber;
     protected Rewired.HID.Drivers.HIDDeviceDriver HidDriver;
     protected Rewired.Controller.Extension ExtensionHandle;
@@ -70,19 +70,19 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
             return productId;
         }
     }
-    public System.Guid ProductGuid2 {
+    public System.Guid ProductGuid {
         get {
-            return ProductGuid;
+            return productGuid;
         }
     }
     public System.Guid PathGuid {
         get {
-            return PathGuid2;
+            return pathGuid;
         }
     }
     public Rewired.Windows.RawInput.DeviceType RawDeviceType {
         get {
-            return RawDeviceType2;
+            return rawDeviceType;
         }
     }
     public bool IsConnected2 {
@@ -102,7 +102,7 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
             }
             // Built from ProductGuid, ProductName and Description, so those must be ready before
             // the first call; the result is cached even if null.
-            devicePath = HidDeviceIdentifier.Create(Device, ProductGuid, ProductName, Description);
+            devicePath = HidDeviceIdentifier.Create(Device, productGuid, ProductName, Description);
             devicePathRead = true;
             return devicePath;
         }
@@ -131,14 +131,14 @@ internal abstract class HidControllerBase : System.IDisposable, IControllerSourc
     /// </summary>
     public HidControllerBase(Device hidDevice) {
         Device = hidDevice;
-        RawDeviceType2 = GetDeviceType(hidDevice.Caps.UsagePage, hidDevice.Caps.Usage);
+        rawDeviceType = GetDeviceType(hidDevice.Caps.UsagePage, hidDevice.Caps.Usage);
         vendorId = hidDevice.Attributes.VendorId;
         productId = hidDevice.Attributes.ProductId;
         SerialNumber = hidDevice.ReadSerialNumber();
         // The same vendor and product always give the same GUID, so identical models share it,
         // while PathGuid differs per device path.
-        ProductGuid = MiscTools.CreateHIDProductGuid(vendorId, productId);
-        PathGuid2 = MiscTools.CreateGuidHashSHA1(Device.DevicePath);
+        productGuid = MiscTools.CreateHIDProductGuid(vendorId, productId);
+        pathGuid = MiscTools.CreateGuidHashSHA1(Device.DevicePath);
     }
     public virtual void Update(UpdateLoopType updateLoop) {
         if (HidDriver != null) {

@@ -11,7 +11,7 @@ internal interface IControllerSource : System.IDisposable
     string Manufacturer { get; }
     int VendorId { get; }
     int ProductId { get; }
-    System.Guid ProductGuid2 { get; }
+    System.Guid ProductGuid { get; }
     System.Guid PathGuid { get; }
     Rewired.Windows.RawInput.DeviceType RawDeviceType { get; }
     bool IsConnected2 { get; }
