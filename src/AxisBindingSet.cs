@@ -51,7 +51,7 @@ internal class AxisBindingSet : ControllerMapping
 
 	public AxisBindingSet()
 	{
-		this.sliderAxes = new ScaledAxisItem[2];
+		this.sliderAxes = new ScaledAxisItem[MaxSliderCount];
 		this.unassignedAxes = new List<ScaledAxisItem>();
 	}
 
@@ -67,7 +67,7 @@ internal class AxisBindingSet : ControllerMapping
 		bool assigned = false;
 		// Only items with this field equal to 1 can take a fixed slot. All other items go to the
 		// unassigned list.
-		if (item.UsagePage == 1)
+		if (item.UsagePage == (ushort)DeviceUsagePage.GenericDesktop)
 		{
 			switch (item.Usage)
 			{
