@@ -1,4 +1,4 @@
-internal class CodePointRules
+internal class HidUsageRules
 {
     public const ushort ClassOne = 1;
 
@@ -12,22 +12,22 @@ internal class CodePointRules
 
     /// <summary>
     /// Class 9 has no case here, so it is never primary. Class 12 is always false because
-    /// GroupThreeRanges.MatchesPrimary always returns false.
+    /// GroupThreeRanges.IsAxis always returns false.
     /// </summary>
-    public static bool MatchesFirstRule(ushort classId, ushort code)
+    public static bool IsAxisUsage(ushort usagePage, ushort usage)
     {
-        switch (classId)
+        switch (usagePage)
         {
             case 1:
                 // The class numbers and range tables are paired by the switch, not by name: class
                 // 5 uses GroupFourRanges and class 12 uses GroupThreeRanges.
-                return CodePointRules.GroupOneRanges.MatchesPrimary(code);
+                return HidUsageRules.GroupOneRanges.IsAxis(usage);
             case 2:
-                return CodePointRules.GroupTwoRanges.MatchesPrimary(code);
+                return HidUsageRules.GroupTwoRanges.IsAxis(usage);
             case 5:
-                return CodePointRules.GroupFourRanges.MatchesPrimary(code);
+                return HidUsageRules.GroupFourRanges.IsAxis(usage);
             case 12:
-                return CodePointRules.GroupThreeRanges.MatchesPrimary(code);
+                return HidUsageRules.GroupThreeRanges.IsAxis(usage);
             default:
                 return false;
         }
@@ -37,30 +37,30 @@ internal class CodePointRules
     /// Primary is tested first and short-circuits, so the secondary test runs only when the primary
     /// one fails.
     /// </summary>
-    public static bool MatchesEitherRule(ushort classId, ushort code)
+    public static bool IsAxisOrButtonUsage(ushort usagePage, ushort usage)
     {
-        return CodePointRules.MatchesFirstRule(classId, code) || CodePointRules.MatchesSecondRule(classId, code);
+        return HidUsageRules.IsAxisUsage(usagePage, usage) || HidUsageRules.IsButtonUsage(usagePage, usage);
     }
 
     /// <summary>
     /// Class 9 is accepted for every code, including 0 and 65535, so it is the only class with no
     /// range table.
     /// </summary>
-    public static bool MatchesSecondRule(ushort classId, ushort code)
+    public static bool IsButtonUsage(ushort usagePage, ushort usage)
     {
-        switch (classId)
+        switch (usagePage)
         {
             case 1:
-                return CodePointRules.GroupOneRanges.MatchesSecondary(code);
+                return HidUsageRules.GroupOneRanges.IsButton(usage);
             case 2:
-                return CodePointRules.GroupTwoRanges.MatchesSecondary(code);
+                return HidUsageRules.GroupTwoRanges.IsButton(usage);
             case 5:
-                return CodePointRules.GroupFourRanges.MatchesSecondary(code);
+                return HidUsageRules.GroupFourRanges.IsButton(usage);
             case 9:
                 // No per-code check is made for class 9.
                 return true;
             case 12:
-                return CodePointRules.GroupThreeRanges.MatchesSecondary(code);
+                return HidUsageRules.GroupThreeRanges.IsButton(usage);
             default:
                 return false;
         }
@@ -69,31 +69,31 @@ internal class CodePointRules
     /// <summary>
     /// This is true for classes 1, 2, 5, 9 and 12. Classes 2 and 5 satisfy both helper tests.
     /// </summary>
-    public static bool IsSpecialCode(ushort classId)
+    public static bool IsSupportedPage(ushort usagePage)
     {
-        return CodePointRules.IsFirstSpecialCode(classId) || CodePointRules.IsSecondSpecialCode(classId);
+        return HidUsageRules.IsAxisPage(usagePage) || HidUsageRules.IsButtonPage(usagePage);
     }
 
-    public static bool IsFirstSpecialCode(ushort classId)
+    public static bool IsAxisPage(ushort usagePage)
     {
-        return classId == 1 || classId == 2 || classId == 5;
-    }
-
-    /// <summary>
-    /// Classes 2 and 5 also appear in IsFirstSpecialCode, so the two sets overlap.
-    /// </summary>
-    public static bool IsSecondSpecialCode(ushort classId)
-    {
-        return classId == 9 || classId == 12 || classId == 2 || classId == 5;
+        return usagePage == 1 || usagePage == 2 || usagePage == 5;
     }
 
     /// <summary>
-    /// Only the pair (class 1, code 57) matches. Code 57 passes neither MatchesPrimary nor
-    /// MatchesSecondary for class 1.
+    /// Classes 2 and 5 also appear in IsAxisPage, so the two sets overlap.
     /// </summary>
-    public static bool IsFirstWithSuffix(ushort classId, ushort code)
+    public static bool IsButtonPage(ushort usagePage)
     {
-        return classId == 1 && code == 57;
+        return usagePage == 9 || usagePage == 12 || usagePage == 2 || usagePage == 5;
+    }
+
+    /// <summary>
+    /// Only the pair (class 1, code 57) matches. Code 57 passes neither IsAxis nor
+    /// IsButton for class 1.
+    /// </summary>
+    public static bool IsHatUsage(ushort usagePage, ushort usage)
+    {
+        return usagePage == 1 && usage == 57;
     }
 
     public static class GroupOneRanges
@@ -115,7 +115,7 @@ internal class CodePointRules
         /// The accepted codes are 48–56 and 64–70. The gap 57–63 is rejected here, so 57 returns
         /// false and 64 returns true.
         /// </summary>
-        public static bool MatchesPrimary(ushort code)
+        public static bool IsAxis(ushort code)
         {
             bool result;
             if (code >= 48 && code <= 70)
@@ -134,7 +134,7 @@ internal class CodePointRules
         /// The accepted codes are 61, 62 and 144–147. None of these are primary, so no class 1 code
         /// matches both rules.
         /// </summary>
-        public static bool MatchesSecondary(ushort code)
+        public static bool IsButton(ushort code)
         {
             bool result;
             // The outer 61–147 window rejects most codes with two comparisons before the exact
@@ -238,7 +238,7 @@ internal class CodePointRules
         /// The primary and secondary sets split 176–208 with no overlap and no gap. For example,
         /// 179 is secondary, 184 is primary, and 209 is neither.
         /// </summary>
-        public static bool MatchesPrimary(ushort code)
+        public static bool IsAxis(ushort code)
         {
             // Codes outside 176–208 are rejected before the finer tests.
             if (code < 176 || code > 208)
@@ -253,9 +253,9 @@ internal class CodePointRules
             return (code >= 184 && code <= 187) || code >= 195;
         }
 
-        public static bool MatchesSecondary(ushort code)
+        public static bool IsButton(ushort code)
         {
-            // This holds the complement of MatchesPrimary within 176–208: 179, 180, 183, 188–190
+            // This holds the complement of IsAxis within 176–208: 179, 180, 183, 188–190
             // and 192–194.
             return code == 179 || code == 180 || code == 183 || (code >= 188 && code <= 190) || (code >= 192 && code <= 194);
         }
@@ -302,14 +302,14 @@ internal class CodePointRules
     {
         /// <summary>
         /// This group never has primary codes, so every supported code for it comes from
-        /// MatchesSecondary.
+        /// IsButton.
         /// </summary>
-        public static bool MatchesPrimary(ushort code)
+        public static bool IsAxis(ushort code)
         {
             return false;
         }
 
-        public static bool MatchesSecondary(ushort code)
+        public static bool IsButton(ushort code)
         {
             // Codes are tested in three bands: up to 245, 246–323, and above 323. Each band checks
             // only the ranges that can fall inside it.
@@ -352,7 +352,7 @@ internal class CodePointRules
         }
 
         /// <summary>
-        /// Some listed codes are rejected by MatchesSecondary. For example, 1, 54, 128, 224, 257,
+        /// Some listed codes are rejected by IsButton. For example, 1, 54, 128, 224, 257,
         /// 352 and 512 all return false.
         /// </summary>
         public enum GroupThreeCode : ushort
@@ -601,12 +601,12 @@ internal class CodePointRules
         /// Codes 33–41 are primary and 42–54 are secondary, which are adjacent and disjoint. For
         /// example, 41 is primary, 42 is secondary, and 32 is neither.
         /// </summary>
-        public static bool MatchesPrimary(ushort code)
+        public static bool IsAxis(ushort code)
         {
             return code >= 33 && code <= 41;
         }
 
-        public static bool MatchesSecondary(ushort code)
+        public static bool IsButton(ushort code)
         {
             return code >= 42 && code <= 54;
         }
