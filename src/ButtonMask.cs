@@ -6,9 +6,9 @@ using System;
 [Flags]
 internal enum ButtonMask
 {
-	Lock1 = 1,
+	LeftButtonDown = 1,
 	Lock2 = 2,
-	Lock4 = 4,
+	RightButtonDown = 4,
 	Lock8 = 8,
 	Lock16 = 0x10,
 	Lock32 = 0x20,
@@ -22,7 +22,7 @@ internal enum ButtonMask
 	Hold128 = 0x80,
 	Hold256 = 0x100,
 	Hold512 = 0x200,
-	Hold1024 = 0x400,
-	Hold2048 = 0x800,
+	VerticalWheel = 0x400,
+	HorizontalWheel = 0x800,
 	None = 0
 }

@@ -264,14 +264,14 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             if(buttons != ButtonMask.None) {
                 // Only the two buttons that can be remapped by the swap are filtered; middle and
                 // extra buttons on the frame still count.
-                if((buttons & ButtonMask.Lock1) != 0 || (buttons & ButtonMask.Lock4) != 0) {
+                if((buttons & ButtonMask.LeftButtonDown) != 0 || (buttons & ButtonMask.RightButtonDown) != 0) {
                     // Ignore left and right button presses made on the window frame
                     IntPtr foregroundWindow = UserWindowApi.GetForegroundWindow();
                     // The frame check applies only while the application's own main window is in
                     // the foreground.
                     if(UserWindowApi.GetCachedActiveWindow() == foregroundWindow && IsCursorOverNonClientArea(foregroundWindow)) {
-                        buttons &= ~ButtonMask.Lock1;
-                        buttons &= ~ButtonMask.Lock4;
+                        buttons &= ~ButtonMask.LeftButtonDown;
+                        buttons &= ~ButtonMask.RightButtonDown;
                     }
                 }
                 int buttonFlags = (int)buttons;
@@ -341,9 +341,9 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             int delta = MathTools.Abs(e.Hat) < 120 ? MathTools.Sign(e.Hat) : e.Hat / 120;
             // The direction step is applied only when one of the wheel flags is set; vertical
             // takes precedence if both are.
-            if((buttons & ButtonMask.Hold1024) != 0) {
+            if((buttons & ButtonMask.VerticalWheel) != 0) {
                 wheel += delta;
-            } else if((buttons & ButtonMask.Hold2048) != 0) {
+            } else if((buttons & ButtonMask.HorizontalWheel) != 0) {
                 horizontalWheel += delta;
             }
         }
