@@ -12,7 +12,6 @@ internal abstract class InputEvent
 
 	public void AssignEventId()
 	{
-		InputEvent inputEvent = this;
 		uint id;
 		// The counter wraps to 0 after uint.MaxValue instead of overflowing, so ids repeat after
 		// that many events.
@@ -26,7 +25,7 @@ internal abstract class InputEvent
 			id = 0u;
 			InputEvent.idCounter = id;
 		}
-		inputEvent.EventId = id;
+		this.EventId = id;
 	}
 
 	public override string ToString()
