@@ -15,7 +15,7 @@ internal abstract class InputEvent
 		uint id;
 		// The counter wraps to 0 after uint.MaxValue instead of overflowing, so ids repeat after
 		// that many events.
-		if (InputEvent.idCounter != 4294967295u)
+		if (InputEvent.idCounter != uint.MaxValue)
 		{
 			id = InputEvent.idCounter;
 			InputEvent.idCounter = id + 1u;
