@@ -21,7 +21,7 @@ internal enum KeyModifiers : int {
     Control = 512,
 }
 
-internal enum DisplayMode : int {
+internal enum FocusNoticeKind : int {
     None = 0,
     Primary = 1,
     Secondary = 2,

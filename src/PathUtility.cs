@@ -14,14 +14,14 @@ internal static partial class PathUtility {
     /// <summary>
     /// Any value other than 8 or 7 maps to None.
     /// </summary>
-    public static DisplayMode MapToPrimaryKind(uint value) {
+    public static FocusNoticeKind MapToPrimaryKind(uint value) {
         switch (value) {
             case 8:
-                return DisplayMode.Primary;
+                return FocusNoticeKind.Primary;
             case 7:
-                return DisplayMode.Secondary;
+                return FocusNoticeKind.Secondary;
             default:
-                return DisplayMode.None;
+                return FocusNoticeKind.None;
         }
     }
 }
