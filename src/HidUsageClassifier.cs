@@ -1,4 +1,4 @@
-internal class CharClassifier {
+internal class HidUsageClassifier {
 
 public const ushort ClassAscii = 1;
 public const ushort ClassExtended = 2;
@@ -11,11 +11,11 @@ public const ushort ClassSymbol = 12;
 /// primary set here, and group 12's primary test always returns false, so both yield false for
 /// every code. Any other group number also yields false.
 /// </summary>
-public static bool MatchesClass(ushort a, ushort b) {
-return (a == 1) && AsciiClassifier.IsHexDigit(b) ||
-(a == 2) && ExtendedClassifier.IsExtendedLetter(b) ||
-(a == 5) && PunctuationClassifier.IsLowPunctuation(b) ||
-(a == 12) && SymbolClassifier.IsNeverMatched(b)
+public static bool IsAxisUsage(ushort usagePage, ushort usage) {
+return (usagePage == 1) && GenericDesktop.IsAxis(usage) ||
+(usagePage == 2) && Simulation.IsAxis(usage) ||
+(usagePage == 5) && Game.IsAxis(usage) ||
+(usagePage == 12) && Consumer.IsAxis(usage)
 ;
 }
 
@@ -23,61 +23,61 @@ return (a == 1) && AsciiClassifier.IsHexDigit(b) ||
 /// The primary test runs first and the secondary test is skipped when it succeeds. The result is
 /// the same either way, because both tests only read their arguments.
 /// </summary>
-public static bool MatchesAnyClass(ushort a, ushort b) {
-return MatchesClass(a, b) ||
-MatchesSecondaryClass(a, b);
+public static bool IsAxisOrButtonUsage(ushort usagePage, ushort usage) {
+return IsAxisUsage(usagePage, usage) ||
+IsButtonUsage(usagePage, usage);
 }
 
 /// <summary>
 /// Group 9 matches every code in its secondary set. For example, (9, 0) and (9, 65535) are both
-/// true, so MatchesAnyClass is true for every code in group 9.
+/// true, so IsAxisOrButtonUsage is true for every code in group 9.
 /// </summary>
-public static bool MatchesSecondaryClass(ushort a, ushort b) {
-return (a == 1) && AsciiClassifier.IsAsciiSymbolSubset(b) ||
-(a == 2) && ExtendedClassifier.IsExtendedSymbol(b) ||
-(a == 5) && PunctuationClassifier.IsHighPunctuation(b) ||
-(a == 9) ||                    (a == 12) && SymbolClassifier.IsSymbolCode(b)
+public static bool IsButtonUsage(ushort usagePage, ushort usage) {
+return (usagePage == 1) && GenericDesktop.IsButton(usage) ||
+(usagePage == 2) && Simulation.IsButton(usage) ||
+(usagePage == 5) && Game.IsButton(usage) ||
+(usagePage == 9) ||                    (usagePage == 12) && Consumer.IsButton(usage)
 ;
 }
 
-public static bool IsKnownClass(ushort a) {
+public static bool IsSupportedPage(ushort usagePage) {
 // The two lists overlap on 2 and 5, so the union is exactly {1, 2, 5, 9, 12}, the values of the
 // class constants.
-return IsAsciiCode(a) || IsBoundaryCode(a);
+return IsAxisPage(usagePage) || IsButtonPage(usagePage);
 }
 
-public static bool IsAsciiCode(ushort a) {
-return (a == 1) || (a == 2) || (a == 5)
+public static bool IsAxisPage(ushort usagePage) {
+return (usagePage == 1) || (usagePage == 2) || (usagePage == 5)
 ;
 }
 
-public static bool IsBoundaryCode(ushort a) {
-return (a == 9) || (a == 12) ||             (a == 2) || (a == 5)
+public static bool IsButtonPage(ushort usagePage) {
+return (usagePage == 9) || (usagePage == 12) ||             (usagePage == 2) || (usagePage == 5)
 ;
 }
 
-public static bool IsAsciiDigitPair(ushort a, ushort b) {
+public static bool IsHatUsage(ushort usagePage, ushort usage) {
 // Code 57 in group 1 lies in neither the primary nor the secondary set, so this pair is checked on
 // its own.
-return (a == 1) && (b == 57)
+return (usagePage == 1) && (usage == 57)
 ;
 }
 
-public static class AsciiClassifier {
+public static class GenericDesktop {
 
-public static bool IsAsciiControlSubset(ushort a) {
+public static bool IsJoystickUsage(ushort a) {
 return (a == 4) || (a == 5) || (a == 8)
 ;
 }
 
-public static bool IsHexDigit(ushort a) {
+public static bool IsAxis(ushort a) {
 // Two ranges: 48..56 and 64..70. Codes 57..63 are outside both, and 61 and 62 fall in the
 // secondary set instead.
 return (a >= 48 && a <= 56) || (a >= 64 && a <= 70)
 ;
 }
 
-public static bool IsAsciiSymbolSubset(ushort a) {
+public static bool IsButton(ushort a) {
 return (a == 61) || (a == 62) || (a >= 144 && a <= 147)
 ;
 }
@@ -159,10 +159,10 @@ Code183 = 183,
 }
 }
 
-public static class ExtendedClassifier
+public static class Simulation
 {
-public static bool IsExtendedLetter(ushort a) {
-// Together with IsExtendedSymbol this splits 176..208 with no gaps and no overlap. For example,
+public static bool IsAxis(ushort a) {
+// Together with IsButton this splits 176..208 with no gaps and no overlap. For example,
 // 179 is a symbol, 184 is a letter and 191 is a letter. Keep both methods in step when a code
 // moves between sets.
 return (a >= 176 && a <= 178) || (a == 181) || (a == 182) ||
@@ -170,7 +170,7 @@ return (a >= 176 && a <= 178) || (a == 181) || (a == 182) ||
 ;
 }
 
-public static bool IsExtendedSymbol(ushort a) {
+public static bool IsButton(ushort a) {
 return (a == 179) || (a == 180) || (a == 183) ||
 (a >= 188 && a <= 190) || (a >= 192 && a <= 194)
 ;
@@ -213,13 +213,13 @@ Code208 = 208,
 }
 }
 
-public static class SymbolClassifier
+public static class Consumer
 {
-public static bool IsNeverMatched(ushort a) {
+public static bool IsAxis(ushort a) {
 return false;
 }
 
-public static bool IsSymbolCode(ushort a) {
+public static bool IsButton(ushort a) {
 // The ranges are inclusive and written in ascending order. Gaps such as 165, 186, 189 and 191 are
 // deliberately outside the set even though the enum lists them.
 return (a >= 32 && a <= 34) || (a >= 48 && a <= 53) || (a >= 64 && a <= 72) ||
@@ -468,16 +468,16 @@ Code65535 = 65535,
 }
 }
 
-public static class PunctuationClassifier
+public static class Game
 {
-public static bool IsLowPunctuation(ushort a) {
-// Together with IsHighPunctuation this covers 33..54 with no overlap. 41 is low and 42 is high.
+public static bool IsAxis(ushort a) {
+// Together with IsButton this covers 33..54 with no overlap. 41 is low and 42 is high.
 // Code 32 and codes 55 and 57 are listed in the enum but are in neither set.
 return (a >= 33 && a <= 41)
 ;
 }
 
-public static bool IsHighPunctuation(ushort a) {
+public static bool IsButton(ushort a) {
 return (a >= 42 && a <= 54)
 ;
 }
