@@ -1,10 +1,10 @@
 internal class HidUsageClassifier {
 
-public const ushort ClassAscii = 1;
-public const ushort ClassExtended = 2;
-public const ushort ClassPunctuation = 5;
-public const ushort ClassControl = 9;
-public const ushort ClassSymbol = 12;
+public const ushort GenericDesktopPage = 1;
+public const ushort SimulationPage = 2;
+public const ushort GamePage = 5;
+public const ushort ButtonPage = 9;
+public const ushort ConsumerPage = 12;
 
 /// <summary>
 /// The first argument picks the group and the second is the code tested within it. Group 9 has no

@@ -1,18 +1,18 @@
 internal class HidUsageRules
 {
-    public const ushort ClassOne = 1;
+    public const ushort GenericDesktopPage = 1;
 
-    public const ushort ClassTwo = 2;
+    public const ushort SimulationPage = 2;
 
-    public const ushort ClassFive = 5;
+    public const ushort GamePage = 5;
 
-    public const ushort ClassNine = 9;
+    public const ushort ButtonPage = 9;
 
-    public const ushort ClassTwelve = 12;
+    public const ushort ConsumerPage = 12;
 
     /// <summary>
     /// Class 9 has no case here, so it is never primary. Class 12 is always false because
-    /// GroupThreeRanges.IsAxis always returns false.
+    /// Consumer.IsAxis always returns false.
     /// </summary>
     public static bool IsAxisUsage(ushort usagePage, ushort usage)
     {
@@ -20,14 +20,14 @@ internal class HidUsageRules
         {
             case 1:
                 // The class numbers and range tables are paired by the switch, not by name: class
-                // 5 uses GroupFourRanges and class 12 uses GroupThreeRanges.
-                return HidUsageRules.GroupOneRanges.IsAxis(usage);
+                // 5 uses Game and class 12 uses Consumer.
+                return HidUsageRules.GenericDesktop.IsAxis(usage);
             case 2:
-                return HidUsageRules.GroupTwoRanges.IsAxis(usage);
+                return HidUsageRules.Simulation.IsAxis(usage);
             case 5:
-                return HidUsageRules.GroupFourRanges.IsAxis(usage);
+                return HidUsageRules.Game.IsAxis(usage);
             case 12:
-                return HidUsageRules.GroupThreeRanges.IsAxis(usage);
+                return HidUsageRules.Consumer.IsAxis(usage);
             default:
                 return false;
         }
@@ -51,16 +51,16 @@ internal class HidUsageRules
         switch (usagePage)
         {
             case 1:
-                return HidUsageRules.GroupOneRanges.IsButton(usage);
+                return HidUsageRules.GenericDesktop.IsButton(usage);
             case 2:
-                return HidUsageRules.GroupTwoRanges.IsButton(usage);
+                return HidUsageRules.Simulation.IsButton(usage);
             case 5:
-                return HidUsageRules.GroupFourRanges.IsButton(usage);
+                return HidUsageRules.Game.IsButton(usage);
             case 9:
                 // No per-code check is made for class 9.
                 return true;
             case 12:
-                return HidUsageRules.GroupThreeRanges.IsButton(usage);
+                return HidUsageRules.Consumer.IsButton(usage);
             default:
                 return false;
         }
@@ -96,9 +96,9 @@ internal class HidUsageRules
         return usagePage == 1 && usage == 57;
     }
 
-    public static class GroupOneRanges
+    public static class GenericDesktop
     {
-        public static bool IsShortGroupMember(ushort code)
+        public static bool IsJoystickUsage(ushort code)
         {
             switch (code)
             {
@@ -232,7 +232,7 @@ internal class HidUsageRules
         }
     }
 
-    public static class GroupTwoRanges
+    public static class Simulation
     {
         /// <summary>
         /// The primary and secondary sets split 176–208 with no overlap and no gap. For example,
@@ -298,7 +298,7 @@ internal class HidUsageRules
         }
     }
 
-    public static class GroupThreeRanges
+    public static class Consumer
     {
         /// <summary>
         /// This group never has primary codes, so every supported code for it comes from
@@ -595,7 +595,7 @@ internal class HidUsageRules
         }
     }
 
-    public static class GroupFourRanges
+    public static class Game
     {
         /// <summary>
         /// Codes 33–41 are primary and 42–54 are secondary, which are adjacent and disjoint. For
