@@ -12,10 +12,10 @@ public const ushort ConsumerPage = 12;
 /// every code. Any other group number also yields false.
 /// </summary>
 public static bool IsAxisUsage(ushort usagePage, ushort usage) {
-return (usagePage == 1) && GenericDesktop.IsAxis(usage) ||
-(usagePage == 2) && Simulation.IsAxis(usage) ||
-(usagePage == 5) && Game.IsAxis(usage) ||
-(usagePage == 12) && Consumer.IsAxis(usage)
+return (usagePage == GenericDesktopPage) && GenericDesktop.IsAxis(usage) ||
+(usagePage == SimulationPage) && Simulation.IsAxis(usage) ||
+(usagePage == GamePage) && Game.IsAxis(usage) ||
+(usagePage == ConsumerPage) && Consumer.IsAxis(usage)
 ;
 }
 
@@ -33,10 +33,10 @@ IsButtonUsage(usagePage, usage);
 /// true, so IsAxisOrButtonUsage is true for every code in group 9.
 /// </summary>
 public static bool IsButtonUsage(ushort usagePage, ushort usage) {
-return (usagePage == 1) && GenericDesktop.IsButton(usage) ||
-(usagePage == 2) && Simulation.IsButton(usage) ||
-(usagePage == 5) && Game.IsButton(usage) ||
-(usagePage == 9) ||                    (usagePage == 12) && Consumer.IsButton(usage)
+return (usagePage == GenericDesktopPage) && GenericDesktop.IsButton(usage) ||
+(usagePage == SimulationPage) && Simulation.IsButton(usage) ||
+(usagePage == GamePage) && Game.IsButton(usage) ||
+(usagePage == ButtonPage) ||                    (usagePage == ConsumerPage) && Consumer.IsButton(usage)
 ;
 }
 
@@ -47,19 +47,19 @@ return IsAxisPage(usagePage) || IsButtonPage(usagePage);
 }
 
 public static bool IsAxisPage(ushort usagePage) {
-return (usagePage == 1) || (usagePage == 2) || (usagePage == 5)
+return (usagePage == GenericDesktopPage) || (usagePage == SimulationPage) || (usagePage == GamePage)
 ;
 }
 
 public static bool IsButtonPage(ushort usagePage) {
-return (usagePage == 9) || (usagePage == 12) ||             (usagePage == 2) || (usagePage == 5)
+return (usagePage == ButtonPage) || (usagePage == ConsumerPage) ||             (usagePage == SimulationPage) || (usagePage == GamePage)
 ;
 }
 
 public static bool IsHatUsage(ushort usagePage, ushort usage) {
 // Code 57 in group 1 lies in neither the primary nor the secondary set, so this pair is checked on
 // its own.
-return (usagePage == 1) && (usage == 57)
+return (usagePage == GenericDesktopPage) && (usage == HidUsages.HatSwitch)
 ;
 }
 

@@ -18,15 +18,15 @@ internal class HidUsageRules
     {
         switch (usagePage)
         {
-            case 1:
+            case GenericDesktopPage:
                 // The class numbers and range tables are paired by the switch, not by name: class
                 // 5 uses Game and class 12 uses Consumer.
                 return HidUsageRules.GenericDesktop.IsAxis(usage);
-            case 2:
+            case SimulationPage:
                 return HidUsageRules.Simulation.IsAxis(usage);
-            case 5:
+            case GamePage:
                 return HidUsageRules.Game.IsAxis(usage);
-            case 12:
+            case ConsumerPage:
                 return HidUsageRules.Consumer.IsAxis(usage);
             default:
                 return false;
@@ -50,16 +50,16 @@ internal class HidUsageRules
     {
         switch (usagePage)
         {
-            case 1:
+            case GenericDesktopPage:
                 return HidUsageRules.GenericDesktop.IsButton(usage);
-            case 2:
+            case SimulationPage:
                 return HidUsageRules.Simulation.IsButton(usage);
-            case 5:
+            case GamePage:
                 return HidUsageRules.Game.IsButton(usage);
-            case 9:
+            case ButtonPage:
                 // No per-code check is made for class 9.
                 return true;
-            case 12:
+            case ConsumerPage:
                 return HidUsageRules.Consumer.IsButton(usage);
             default:
                 return false;
@@ -76,7 +76,7 @@ internal class HidUsageRules
 
     public static bool IsAxisPage(ushort usagePage)
     {
-        return usagePage == 1 || usagePage == 2 || usagePage == 5;
+        return usagePage == GenericDesktopPage || usagePage == SimulationPage || usagePage == GamePage;
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ internal class HidUsageRules
     /// </summary>
     public static bool IsButtonPage(ushort usagePage)
     {
-        return usagePage == 9 || usagePage == 12 || usagePage == 2 || usagePage == 5;
+        return usagePage == ButtonPage || usagePage == ConsumerPage || usagePage == SimulationPage || usagePage == GamePage;
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ internal class HidUsageRules
     /// </summary>
     public static bool IsHatUsage(ushort usagePage, ushort usage)
     {
-        return usagePage == 1 && usage == 57;
+        return usagePage == GenericDesktopPage && usage == HidUsages.HatSwitch;
     }
 
     public static class GenericDesktop
