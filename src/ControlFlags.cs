@@ -7,9 +7,9 @@ internal enum ControlFlags
 	/// The Alt members repeat the values 1 through 32, so a set bit converts back to the first
 	/// name, not the Alt one.
 	/// </summary>
-	Bit1 = 1,
+	LeftButtonDown = 1,
 	Bit2 = 2,
-	Bit4 = 4,
+	RightButtonDown = 4,
 	Bit8 = 8,
 	Bit16 = 16,
 	Bit32 = 32,
@@ -23,6 +23,6 @@ internal enum ControlFlags
 	Bit128 = 128,
 	Bit256 = 256,
 	Bit512 = 512,
-	Bit1024 = 1024,
+	VerticalWheel = 1024,
 	None = 0
 }

@@ -275,16 +275,16 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             ControlFlags flags = item.Flags;
 
             if(flags != ControlFlags.None) {
-                // Bit1 and Bit4 are the left and right press flags. Only presses are filtered
+                // LeftButtonDown and RightButtonDown are the press flags. Only presses are filtered
                 // here; releases still pass, so a held button can still go up.
-                if((flags & ControlFlags.Bit1) != 0 || (flags & ControlFlags.Bit4) != 0) {
+                if((flags & ControlFlags.LeftButtonDown) != 0 || (flags & ControlFlags.RightButtonDown) != 0) {
                     // Ignore presses made on the window frame
                     IntPtr hwnd = KeyCodeConverter.GetActiveWindow();
                     if(KeyCodeConverter.GetForegroundWindow() == hwnd && IsCursorOnWindowFrame(hwnd)) {
                         // The press flags are cleared from the local copy only. The release flags
                         // and the wheel flags stay in it for the steps below.
-                        flags &= ~ControlFlags.Bit1;
-                        flags &= ~ControlFlags.Bit4;
+                        flags &= ~ControlFlags.LeftButtonDown;
+                        flags &= ~ControlFlags.RightButtonDown;
                     }
                 }
 
@@ -318,7 +318,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
                 this.DeltaY += item.DeltaY * 0.5f * -1f;
             }
 
-            if((flags & ControlFlags.Bit1024) != 0) {
+            if((flags & ControlFlags.VerticalWheel) != 0) {
                 // Wheel data is divided by 120 per notch before it is cast to float, so it
                 // truncates toward zero. Raw 240 gives 2; raw 60 gives 0.
                 this.WheelDelta += item.WheelData / wheelDeltaPerNotch;
