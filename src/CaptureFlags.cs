@@ -10,11 +10,11 @@ internal enum CaptureFlags
 	Held = 0x10,
 	Released = 0x20,
 	Changed = 0x30,
-	Repeat = 0x100,
+	InputSink = 0x100,
 	Extended = 0x200,
 	Extra = 0x200,
 	Dragging = 0x400,
 	Focused = 0x1000,
-	Hovered = 0x2000,
+	DeviceNotify = 0x2000,
 	None = 0
 }

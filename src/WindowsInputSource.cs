@@ -637,10 +637,10 @@ internal partial class WindowsInputSource : IDisposable, IInputSource {
             try {
                 // All four usages here match supportedUsages. Adding a usage in one place without
                 // the other breaks enumeration or delivery.
-                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Joystick, CaptureFlags.Repeat | CaptureFlags.Hovered, messageWindow.Handle); // usage page 1, usage 4 (joystick)
-                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Gamepad, CaptureFlags.Repeat | CaptureFlags.Hovered, messageWindow.Handle); // usage page 1, usage 5 (gamepad)
-                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.MultiAxisController, CaptureFlags.Repeat | CaptureFlags.Hovered, messageWindow.Handle); // usage page 1, usage 8 (multi-axis controller)
-                RawInputHub.RegisterDevice(UsagePage.Consumer, Usage.ConsumerControl, CaptureFlags.Repeat | CaptureFlags.Hovered, messageWindow.Handle); // usage page 12, usage 1 (consumer control)
+                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Joystick, CaptureFlags.InputSink | CaptureFlags.DeviceNotify, messageWindow.Handle); // usage page 1, usage 4 (joystick)
+                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Gamepad, CaptureFlags.InputSink | CaptureFlags.DeviceNotify, messageWindow.Handle); // usage page 1, usage 5 (gamepad)
+                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.MultiAxisController, CaptureFlags.InputSink | CaptureFlags.DeviceNotify, messageWindow.Handle); // usage page 1, usage 8 (multi-axis controller)
+                RawInputHub.RegisterDevice(UsagePage.Consumer, Usage.ConsumerControl, CaptureFlags.InputSink | CaptureFlags.DeviceNotify, messageWindow.Handle); // usage page 12, usage 1 (consumer control)
             } catch {
                 failed = true;
             }
@@ -870,7 +870,7 @@ internal partial class WindowsInputSource : IDisposable, IInputSource {
         if(hTarget != IntPtr.Zero) {
             bool exception = false;
             try {
-                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Mouse, CaptureFlags.Repeat, hTarget);
+                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Mouse, CaptureFlags.InputSink, hTarget);
             } catch {
                 exception = true;
             }
@@ -915,7 +915,7 @@ internal partial class WindowsInputSource : IDisposable, IInputSource {
             bool failed = false;
             RunOnMessageThread(delegate () { // Must be done in message thread
                 try {
-                    RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Mouse, CaptureFlags.Repeat, messageWindow.Handle); // usage page 1, usage 2 (mouse)
+                    RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Mouse, CaptureFlags.InputSink, messageWindow.Handle); // usage page 1, usage 2 (mouse)
                 } catch {
                     failed = true;
                 }
@@ -952,7 +952,7 @@ internal partial class WindowsInputSource : IDisposable, IInputSource {
             bool failed = false;
             RunOnMessageThread(delegate () { // Must be done in message thread
                 try {
-                    RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Keyboard, CaptureFlags.Repeat, messageWindow.Handle); // usage page 1, usage 6 (keyboard)
+                    RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Keyboard, CaptureFlags.InputSink, messageWindow.Handle); // usage page 1, usage 6 (keyboard)
                 } catch {
                     failed = true;
                 }
@@ -995,7 +995,7 @@ internal partial class WindowsInputSource : IDisposable, IInputSource {
         if(hTarget != IntPtr.Zero) {
             bool exception = false;
             try {
-                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Keyboard, CaptureFlags.Repeat, hTarget);
+                RawInputHub.RegisterDevice(UsagePage.GenericDesktop, Usage.Keyboard, CaptureFlags.InputSink, hTarget);
             } catch {
                 exception = true;
             }
