@@ -873,7 +873,7 @@ internal class FlagConstants
 
 	public static int StateSlot78 = 88;
 
-	public static int StateSlot79 = 23;
+	public static int SwapButton = 23;
 
 	public static int StateSlot80 = 8196;
 
@@ -886,7 +886,7 @@ internal class FlagConstants
 	/// <summary>
 	/// Shared mutable values that start at 2, 0, 1 and 3; any writer changes them for every reader.
 	/// </summary>
-	public static uint ScratchUInt01 = 2u;
+	public static uint MapVkToChar = 2u;
 
 	public static uint ScratchUInt02 = 0u;
 

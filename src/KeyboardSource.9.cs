@@ -273,7 +273,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     int index = 0;
     // The character lookup uses the raw virtual key, not the left/right-resolved keyType. That is
     // harmless because modifier keys have no mapped character in the table.
-    uint character = NativeKeyMapper.MapVirtualKey((uint) keyEvent.Key, FlagConstants.ScratchUInt01);
+    uint character = NativeKeyMapper.MapVirtualKey((uint) keyEvent.Key, FlagConstants.MapVkToChar);
     if (KeyboardSource.charKeyCodes.ContainsKey(character))
     {
       keyCodes[index++] = KeyboardSource.charKeyCodes[character];

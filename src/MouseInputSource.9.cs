@@ -597,7 +597,7 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
 			}
 			// hasDevice is re-read on every refresh, including construction, so the button routing
 			// follows system changes within one interval.
-			this.hasDevice = (NativeKeyMapper.GetSystemMetrics(FlagConstants.StateSlot79) > 0);
+			this.hasDevice = (NativeKeyMapper.GetSystemMetrics(FlagConstants.SwapButton) > 0);
 		}
 	}
 }
