@@ -19,9 +19,9 @@ internal static class XInputOutput {
 
     public static void SetVibration() {
         for (int slot = 0; slot < 4; slot++) {
-            VersionPair vibration = new VersionPair { Major = (ushort)(16000 * (slot + 1)), Minor = (ushort)(4000 * (slot + 1)) };
+            VersionPair vibration = new VersionPair { LeftMotorSpeed = (ushort)(16000 * (slot + 1)), RightMotorSpeed = (ushort)(4000 * (slot + 1)) };
             int result = XInputNative.SetState(slot, vibration);
-            Console.WriteLine("  XInput " + XInputOverrides.DllVersion + " slot " + slot + ": SetState left=" + vibration.Major + " right=" + vibration.Minor +
+            Console.WriteLine("  XInput " + XInputOverrides.DllVersion + " slot " + slot + ": SetState left=" + vibration.LeftMotorSpeed + " right=" + vibration.RightMotorSpeed +
                 " returned " + result + "; " + Received(slot));
         }
     }

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential, Pack = 2)]
 internal struct VersionPair
 {
-	public ushort Major;
+	public ushort LeftMotorSpeed;
 
-	public ushort Minor;
+	public ushort RightMotorSpeed;
 }

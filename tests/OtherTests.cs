@@ -9,7 +9,7 @@ public class OtherTests
         ProcessPhase saved = XInputOverrides.DllVersion;
         try {
             XInputOverrides.DllVersion = ProcessPhase.Dll1_4;
-            VersionPair vibration = new VersionPair { Major = 30000, Minor = 12000 };
+            VersionPair vibration = new VersionPair { LeftMotorSpeed = 30000, RightMotorSpeed = 12000 };
             Assert.Equal(0, XInputNative.SetState(0, vibration));
             int left, right; // the speeds the call passed reached the pad
             Assert.True(StandIn.XInputVibration.Received(0, out left, out right));
@@ -32,12 +32,12 @@ public class OtherTests
         ProcessPhase saved = XInputOverrides.DllVersion;
         try {
             XInputOverrides.DllVersion = ProcessPhase.Dll1_3;
-            XInputNative.SetState(0, new VersionPair { Major = 30000, Minor = 12000 });
+            XInputNative.SetState(0, new VersionPair { LeftMotorSpeed = 30000, RightMotorSpeed = 12000 });
             XInputNative.Enable(new RawInputRegistration { Value = 0 });
             int left, right; // disabled: the pad stops
             Assert.True(StandIn.XInputVibration.Received(0, out left, out right));
             Assert.Equal((0, 0), (left, right));
-            Assert.Equal(0, XInputNative.SetState(0, new VersionPair { Major = 20000, Minor = 5000 }));
+            Assert.Equal(0, XInputNative.SetState(0, new VersionPair { LeftMotorSpeed = 20000, RightMotorSpeed = 5000 }));
             StandIn.XInputVibration.Received(0, out left, out right);
             Assert.Equal((0, 0), (left, right));
             XInputNative.Enable(new RawInputRegistration { Value = 1 });
