@@ -166,9 +166,9 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             }
         } else if(msg == 0x0008 || msg == 0x0007) { // WM_KILLFOCUS, WM_SETFOCUS
             var handler = DeviceNotification;
-            // Both focus messages pass their message id through MapToPrimaryKind, so subscribers
+            // Both focus messages pass their message id through MapFocusMessage, so subscribers
             // can tell a focus loss from a focus gain.
-            if(handler != null) handler(wParam, PathUtility.MapToPrimaryKind(msg));
+            if(handler != null) handler(wParam, PathUtility.MapFocusMessage(msg));
         }
     }
 
@@ -178,7 +178,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     private void _OnHookMessage(NativeWord lParam, NativeUWord wParam, uint msg, IntPtr hWnd) {
         if(msg == 0x0008) { // WM_KILLFOCUS
             var handler = DeviceNotification;
-            if(handler != null) handler(wParam, PathUtility.MapToPrimaryKind(msg));
+            if(handler != null) handler(wParam, PathUtility.MapFocusMessage(msg));
         }
     }
     

@@ -14,7 +14,7 @@ internal static partial class PathUtility {
     /// <summary>
     /// Any value other than 8 or 7 maps to None.
     /// </summary>
-    public static FocusNoticeKind MapToPrimaryKind(uint value) {
+    public static FocusNoticeKind MapFocusMessage(uint value) {
         switch (value) {
             case 8:
                 return FocusNoticeKind.Primary;
