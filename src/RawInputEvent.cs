@@ -13,11 +13,10 @@ abstract class RawInputEvent {
 
     public override string ToString() {
         var text = "";
-        object obj = text;
 
         text = string.Concat(new object[]
        {
-            obj,
+            text,
             "eventId: ",
             EventId,
             "\n"
