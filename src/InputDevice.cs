@@ -55,13 +55,13 @@ internal class InputDevice {
         InputDevice device = null;
         ViewMode kind = details.Type;
         switch (kind) {
-            case ViewMode.Full:
+            case ViewMode.Hid:
                 device = new HidDevice(ref details, name, handle);
                 break;
-            case ViewMode.Detailed:
+            case ViewMode.Keyboard:
                 device = new DetailedDevice(ref details, name, handle);
                 break;
-            case ViewMode.Compact:
+            case ViewMode.Mouse:
                 device = new GamepadDevice(ref details, name, handle);
                 break;
             default:

@@ -35,7 +35,7 @@ internal partial class RawInputBridge {
             RawInputCursor* header = (RawInputCursor*)buffer;
             byte* data = buffer + headerSize;
             switch (header->Type) {
-                case ViewMode.Compact: {
+                case ViewMode.Mouse: {
                     DeviceRemovalInfo mouse = new DeviceRemovalInfo();
                     mouse.DeviceHandle = header->DeviceHandle;
                     mouse.Axes = (MouseMoveFlags)(*(ushort*)data);
@@ -48,7 +48,7 @@ internal partial class RawInputBridge {
                     deviceRemoved?.Invoke(mouse);
                     break;
                 }
-                case ViewMode.Detailed: {
+                case ViewMode.Keyboard: {
                     RawKeyboardData* keyboardData = (RawKeyboardData*)data;
                     DeviceArrivalInfo keyboard = new DeviceArrivalInfo();
                     keyboard.DeviceHandle = header->DeviceHandle;
@@ -60,7 +60,7 @@ internal partial class RawInputBridge {
                     deviceArrived?.Invoke(keyboard);
                     break;
                 }
-                case ViewMode.Full: {
+                case ViewMode.Hid: {
                     // RAWHID: report size, report count, then the reports. The info struct is laid
                     // out as device handle, report pointer, bytes of all reports, report count (Flags),
                     // report size (Status).

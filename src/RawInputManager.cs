@@ -382,7 +382,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             try
             {
                 InputDevice rawDevice = rawDevices[i];
-                if (rawDevice == null || rawDevice.Kind != ViewMode.Full)
+                if (rawDevice == null || rawDevice.Kind != ViewMode.Hid)
                 {
                     continue;
                 }
@@ -505,7 +505,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 {
                     HidDevice hidDevice = new HidDevice();
                     hidDevice.Name = PathUtility.NormalizePath(current.DevicePath);
-                    hidDevice.Kind = ViewMode.Full;
+                    hidDevice.Kind = ViewMode.Hid;
                     hidDevice.Handle = System.IntPtr.Zero;
                     hidDevice.ProductId = current.Attributes.ProductId;
                     hidDevice.VendorId = current.Attributes.VendorId;

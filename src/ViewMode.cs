@@ -1,9 +1,9 @@
 /// <summary>
-/// Compact is 0, so a default or zeroed field reads as Compact.
+/// Mouse is 0, so a default or zeroed field reads as Mouse.
 /// </summary>
 enum ViewMode : int
 {
-    Compact = 0,
-    Detailed = 1,
-    Full = 2
+    Mouse = 0,
+    Keyboard = 1,
+    Hid = 2
 }

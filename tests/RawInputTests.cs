@@ -84,9 +84,9 @@ public class RawInputTests {
         DeviceFile.Load("data/rawinput-devices.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             int count;
-            Assert.True(RawInputManager.TryGetFrame(ViewMode.Detailed, out count));
+            Assert.True(RawInputManager.TryGetFrame(ViewMode.Keyboard, out count));
             Assert.Equal(2, count);
-            Assert.True(RawInputManager.TryGetFrame(ViewMode.Compact, out count));
+            Assert.True(RawInputManager.TryGetFrame(ViewMode.Mouse, out count));
             Assert.Equal(1, count);
             NextFrame(start);
             start.keyboard.HandleLayoutChange(true);
