@@ -22,15 +22,15 @@ internal class ItemLookupState : InputRecord
 
   public bool StartDeviceEnumeration(ref RawDeviceInfo info, ReportCollection reportCollection)
   {
-    ItemIndex = info.Flags;
-    ItemUsage = info.Status;
+    ItemIndex = info.ReportCount;
+    ItemUsage = info.ReportSize;
     device = info.DeviceHandle;
-    ItemCount = info.AvailableCount;
-    int sz = info.AvailableCount;
+    ItemCount = info.DataSize;
+    int sz = info.DataSize;
     // Descriptions longer than the collection's limit are rejected before any data is read.
     if (sz > reportCollection.maxDeviceInterfaceStringCreationLength) return false;
     collection = reportCollection;
-    if (!reportCollection.GetDataFromBuffer(info.NativeHandle, sz, out collectionHandle)) return false;
+    if (!reportCollection.GetDataFromBuffer(info.ReportData, sz, out collectionHandle)) return false;
     Preprocess();
     return true;
   }

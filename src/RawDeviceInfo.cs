@@ -6,32 +6,32 @@ using System;
 internal struct RawDeviceInfo {
     public IntPtr DeviceHandle;
 
-    private IntPtr nativeHandle;
+    private IntPtr reportData;
 
-    private int availableCount;
+    private int dataSize;
 
-    public int Flags;
+    public int ReportCount;
 
-    public int Status;
+    public int ReportSize;
 
     /// <summary>
-    /// Requires both a positive count and a non-zero native handle.
+    /// Requires both a positive data size and a non-zero report pointer.
     /// </summary>
     internal bool IsValid {
         get {
-            return availableCount > 0 && nativeHandle != IntPtr.Zero;
+            return dataSize > 0 && reportData != IntPtr.Zero;
         }
     }
 
-    public IntPtr NativeHandle {
+    public IntPtr ReportData {
         get {
-            return nativeHandle;
+            return reportData;
         }
     }
 
-    public int AvailableCount {
+    public int DataSize {
         get {
-            return availableCount;
+            return dataSize;
         }
     }
 }

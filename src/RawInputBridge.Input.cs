@@ -62,8 +62,8 @@ internal partial class RawInputBridge {
                 }
                 case ViewMode.Hid: {
                     // RAWHID: report size, report count, then the reports. The info struct is laid
-                    // out as device handle, report pointer, bytes of all reports, report count (Flags),
-                    // report size (Status).
+                    // out as device handle, report pointer, bytes of all reports, report count,
+                    // report size.
                     int reportSize = *(int*)data;
                     int reportCount = *(int*)(data + 4);
                     RawDeviceInfo report = new RawDeviceInfo();
@@ -71,8 +71,8 @@ internal partial class RawInputBridge {
                     *(IntPtr*)fields = header->DeviceHandle;
                     *(IntPtr*)(fields + IntPtr.Size) = (IntPtr)(data + 8);
                     *(int*)(fields + 2 * IntPtr.Size) = reportSize * reportCount;
-                    report.Flags = reportCount;
-                    report.Status = reportSize;
+                    report.ReportCount = reportCount;
+                    report.ReportSize = reportSize;
                     deviceInfoReceived?.Invoke(report);
                     break;
                 }

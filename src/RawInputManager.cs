@@ -1648,7 +1648,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             {
                 return;
             }
-            joystick.UpdateValue(info.NativeHandle, info.AvailableCount, info.Flags, info.Status, 0.0);
+            joystick.UpdateValue(info.ReportData, info.DataSize, info.ReportCount, info.ReportSize, 0.0);
         }
         catch
         {
