@@ -100,7 +100,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         if(!this.Device.IsOpen) Logger.LogError("Failed to open HID device for reading. This device (" + this.ProductName + ") may not function.");
 
         // Mac OS X - set up callback
-        if(this._sourceType == Level.Critical)
+        if(this._sourceType == Level.Hid)
         {
             this._reportReader = new HidReaderThread(this.Device.DevicePath, this.Device.Caps.InputReportByteLength, this.ProductName, new HidReaderThread.InputReportCallback(this.OnInputReport));
         }
@@ -141,9 +141,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
         IntPtr preparsedData = IntPtr.Zero;
         try
         {
-            // On the Critical source type, reports come through the native callback rather than
+            // On the Hid source type, reports come through the native callback rather than
             // the HID buffer. In that case the device is not reopened here, only rechecked.
-            bool useHidBuffer = this._sourceType != Level.Critical;
+            bool useHidBuffer = this._sourceType != Level.Hid;
             if (!this.Device.IsOpen)
             {
                 // Reopen device if needed for reading
@@ -196,7 +196,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     public override void Update(UpdateLoopType updateLoop) {
         base.Update(updateLoop);
         ((UpdateLoopDataSet<ButtonLoopSet.ButtonData>)this._buttonLoopSet).SetUpdateLoop(updateLoop);
-        if(this._sourceType == Level.Critical && this._reportReader != null) this._reportReader.Poll();
+        if(this._sourceType == Level.Hid && this._reportReader != null) this._reportReader.Poll();
     }
 
     /// <summary>

@@ -565,7 +565,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 }
             }
         }
-        return this.CreateJoystick(Level.Low, device, handle, usagePage, usage, joystickId);
+        return this.CreateJoystick(Level.RawInput, device, handle, usagePage, usage, joystickId);
     }
 
     private IJoystickDevice CreateHidJoystick(CapabilityCatalog.DeviceEntry entry, int joystickId)
@@ -593,7 +593,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return null;
         }
-        return this.CreateJoystick(Level.Critical, device, System.IntPtr.Zero, usagePage, usage, joystickId);
+        return this.CreateJoystick(Level.Hid, device, System.IntPtr.Zero, usagePage, usage, joystickId);
     }
 
     private IJoystickDevice CreateJoystick(Level level, Device device, System.IntPtr handle, ushort usagePage, ushort usage, int joystickId)
@@ -1643,7 +1643,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         try
         {
-            IJoystickDevice joystick = this.FindJoystick(Level.Low, info.DeviceHandle);
+            IJoystickDevice joystick = this.FindJoystick(Level.RawInput, info.DeviceHandle);
             if (joystick == null)
             {
                 return;
@@ -1659,7 +1659,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         try
         {
-            IJoystickDevice joystick = this.FindJoystick(Level.Low, state.device);
+            IJoystickDevice joystick = this.FindJoystick(Level.RawInput, state.device);
             if (joystick == null)
             {
                 return;

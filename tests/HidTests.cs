@@ -31,7 +31,7 @@ public class HidTests
     public void ValueArrayValuesAreUnpackedAcrossByteBoundaries()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("arr")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("arr")))
         {
             Assert.Equal(3, joystick.AxisCount);
             // 100, 700, 1000 as three 10-bit values after the report id byte
@@ -48,7 +48,7 @@ public class HidTests
     public void ASignedAxisWithTooNarrowALogicalRangeReachesBothEnds()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("narrow")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("narrow")))
         {
             AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
             Report(joystick, 0, 0x7F); // 127, the largest signed byte
@@ -69,7 +69,7 @@ public class HidTests
     public void ButtonsHatAndSignedAxisComeFromTheReport()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("pad1")))
         {
             Assert.Equal(new[] { -1 }, joystick.AxisValues); // no report yet
             // report id 1; buttons 2 and 8; hat 3 (south-east), X 255, Y 0xC8 (-56 as a signed byte)
@@ -90,7 +90,7 @@ public class HidTests
     public void EveryReportOfOneMessageIsRead()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("pad1")))
         {
             // two 5-byte reports in one message: button 1 and hat 2, then button 3 and hat 1
             Reports(joystick, 2, 1, 0x01, 0x02, 0, 0, 1, 0x04, 0x01, 0, 0);
@@ -103,7 +103,7 @@ public class HidTests
     public void ReportsTheDeviceCannotParseDoNotSetValues()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("pad1")))
         {
             Report(joystick, 1, 0x01, 0x02, 0, 0);
             // another report id: this device's values are kept
@@ -125,7 +125,7 @@ public class HidTests
     public void AJoystickIsAttachedUntilItsDeviceIsRemoved()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Low, IntPtr.Zero, Open("pad1")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("pad1")))
         {
             Assert.True(joystick.IsAttached());
             StandIn.DeviceFile.SetFrame(5);
@@ -137,7 +137,7 @@ public class HidTests
     public void ReportsReadOnTheReaderThreadReachTheJoystickAtItsUpdate()
     {
         StandIn.DeviceFile.Load("data/hid-parse.txt");
-        using (HidJoystick joystick = new HidJoystick(0, Level.Critical, IntPtr.Zero, Open("pad1")))
+        using (HidJoystick joystick = new HidJoystick(0, Level.Hid, IntPtr.Zero, Open("pad1")))
         {
             StandIn.DeviceFile.SetFrame(1);
             System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
