@@ -9,7 +9,7 @@ internal static class SpaceNavigatorRegistry
     /// <summary>
     /// Shared by every entry as its dead zone value, not as a scaling factor.
     /// </summary>
-    const float sensitivity = 0.034f;
+    const float deadZone = 0.034f;
 
     /// <summary>
     /// A device matched only by name still counts, but a disabled entry reports false.
@@ -81,9 +81,9 @@ internal static class SpaceNavigatorRegistry
     /// All entries share vendor 1133 and a -350..350 axis range centred on 0.
     /// </summary>
     private static DeviceEntry[] devices = new DeviceEntry[] {
-        new DeviceEntry(1133, 50726, "SpaceNavigator", true, -350, 350, 0, sensitivity),
-        new DeviceEntry(1133, 50728, "SpaceNavigator for Notebooks", true, -350, 350, 0, sensitivity),
-        new DeviceEntry(1133, 50727, "Space Explorer", true, -350, 350, 0, sensitivity)
+        new DeviceEntry(1133, 50726, "SpaceNavigator", true, -350, 350, 0, deadZone),
+        new DeviceEntry(1133, 50728, "SpaceNavigator for Notebooks", true, -350, 350, 0, deadZone),
+        new DeviceEntry(1133, 50727, "Space Explorer", true, -350, 350, 0, deadZone)
     };
 
     class DeviceEntry
