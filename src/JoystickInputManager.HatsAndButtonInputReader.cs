@@ -89,7 +89,7 @@ switch (source.axisCalibrationType) {
 // Type 0 calibrates against a fixed -1 to 1 span. Type 2 uses the source's own min and max. Type 1
 // only applies the dead zone.
 case (AxisCalibrationType)0:
-value = InputTools.GetCalibratedAxisValueClamped(value, source.axisZero, (float)-1, (float)1, source.axisDeadZone, source.invert, false, AxisSensitivityType.Multiplier, (float)1, null);
+value = InputTools.GetCalibratedAxisValueClamped(value, source.axisZero, -1f, 1f, source.axisDeadZone, source.invert, false, AxisSensitivityType.Multiplier, 1f, null);
 break;
 case (AxisCalibrationType)1:
 if (source.axisDeadZone > 0.0f && MathTools.Abs(value) <= source.axisDeadZone) {
@@ -97,7 +97,7 @@ value = 0.0f;
 }
 break;
 case (AxisCalibrationType)2:
-value = InputTools.GetCalibratedAxisValueClamped(value, source.axisZero, source.axisMin, source.axisMax, source.axisDeadZone, source.invert, false, AxisSensitivityType.Multiplier, (float)1, null);
+value = InputTools.GetCalibratedAxisValueClamped(value, source.axisZero, source.axisMin, source.axisMax, source.axisDeadZone, source.invert, false, AxisSensitivityType.Multiplier, 1f, null);
 break;
 }
 } else {
@@ -151,7 +151,7 @@ info.definitionMatchTag = DefinitionMatchTag;
 }
 private void FillControllerInfo(BridgedController controller)
 {
-FillHardwareInfo((controller as BridgedControllerHWInfo));
+FillHardwareInfo(controller);
 controller.sourceJoystick = this;
 controller.gameHardwareMap = hardwareMap.ToGameHardwareControllerMap();
 controller.instanceName = InstanceName;
@@ -198,7 +198,7 @@ return hats;
 public void Dispose5()
 {
 Dispose4(true);
-GC.SuppressFinalize((object)this);
+GC.SuppressFinalize(this);
 }
 ~JoystickDevice() {
 Dispose4(false);
@@ -341,7 +341,7 @@ for (int i = 0; i < deviceId; i++) buttons[i] = (this.readBuffer[i] == 0) ? fals
 float time;
 // The report's timestamp is a float stored in the bytes at offsets 264 to 267, after the button
 // data.
-fixed(byte* tp = readBuffer) time = (float)(*((float*)(tp + 264)));
+fixed(byte* tp = readBuffer) time = *((float*)(tp + 264));
 for (int i = 0; i < deviceId; i++) buttonLoopSet.SetValue(i, buttons[i], time);
 reportCount--;
 }

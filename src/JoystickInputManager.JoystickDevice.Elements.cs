@@ -97,12 +97,12 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 			}
 			else if (element.sourceType == Rewired.Data.Mapping.HardwareElementSourceTypeWithHat.Custom)
 			{
-				Rewired.Data.Mapping.CustomCalculation customCalculation = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculation;
+				Rewired.Data.Mapping.CustomCalculation customCalculation = element.customCalculation;
 				if (!(customCalculation == null))
 				{
 					if (customCalculation.ResultType == Rewired.Utils.Classes.Data.TypeWrapper.DataType.Float)
 					{
-						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculationSourceData;
+						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = element.customCalculationSourceData;
 						if (customCalculationSourceData == null)
 						{
 							return 0f;
@@ -278,7 +278,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 						{
 							return false;
 						}
-						Rewired.Data.Mapping.CustomCalculation customCalculation = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculation;
+						Rewired.Data.Mapping.CustomCalculation customCalculation = element.customCalculation;
 						if (customCalculation == null)
 						{
 							return false;
@@ -287,7 +287,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 						{
 							return false;
 						}
-						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculationSourceData;
+						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = element.customCalculationSourceData;
 						if (customCalculationSourceData == null)
 						{
 							return false;
