@@ -50,7 +50,6 @@ internal class Gate<T> {
 	/// an untaken result is dropped.
 	/// </summary>
 	public bool Start() {
-		bool result;
 		lock (syncRoot) {
 			if (state == Gate<T>.ValueState.Queued) return false;
 			currentValue = default(T);

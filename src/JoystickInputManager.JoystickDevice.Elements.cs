@@ -16,8 +16,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 				{
 					if (element.sourceAxis <= 32)
 					{
-						float axisValue = this.ReadDirectInputAxis((Rewired.Platforms.DirectInputAxis)element.sourceAxis);
-						return axisValue;
+						return this.ReadDirectInputAxis((Rewired.Platforms.DirectInputAxis)element.sourceAxis);
 					}
 				}
 			}
@@ -127,8 +126,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 						}
 						// If processing fails, or the result is not a float, the result is 0, the
 						// same as an idle axis.
-						bool processed = customCalculation.Process();
-						if (!processed)
+						if (!customCalculation.Process())
 						{
 							return 0f;
 						}
@@ -321,8 +319,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 								}
 							}
 						}
-						bool processed = customCalculation.Process();
-						if (!processed)
+						if (!customCalculation.Process())
 						{
 							return false;
 						}

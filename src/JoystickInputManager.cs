@@ -228,8 +228,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 var device = devices[i];
                 if (device == null) continue;
                 try {
-                    Guid deviceInstanceGuid = device.InstanceGuid;
-                    var deviceInstance = new RawJoystickSource(directInput, deviceInstanceGuid);
+                    var deviceInstance = new RawJoystickSource(directInput, device.InstanceGuid);
 
                     var deviceInstanceEx = deviceInstance.Properties;
                     bool useBufferedDataMode = false;
