@@ -44,7 +44,7 @@ return (hatValue < (testValue + range) && hatValue > (testValue - range));
 private float HatAxisValue(int hatValue, AxisDirection direction)
 {
 if (hatValue < 0) return 0.0f;
-if (direction == (AxisDirection)0) {
+if (direction == AxisDirection.Vertical) {
 // Readings exactly at 9000 or 27000 fall through to 0, so pure left or right gives no vertical
 // value.
 if (hatValue < 9000 || hatValue > 27000) return 1.0f;
@@ -88,15 +88,15 @@ break;
 switch (source.axisCalibrationType) {
 // Type 0 calibrates against a fixed -1 to 1 span. Type 2 uses the source's own min and max. Type 1
 // only applies the dead zone.
-case (AxisCalibrationType)0:
+case AxisCalibrationType.FullRange:
 value = InputTools.GetCalibratedAxisValueClamped(value, source.axisZero, -1f, 1f, source.axisDeadZone, source.invert, false, AxisSensitivityType.Multiplier, 1f, null);
 break;
-case (AxisCalibrationType)1:
+case AxisCalibrationType.DeadZoneOnly:
 if (source.axisDeadZone > 0.0f && MathTools.Abs(value) <= source.axisDeadZone) {
 value = 0.0f;
 }
 break;
-case (AxisCalibrationType)2:
+case AxisCalibrationType.MinMax:
 value = InputTools.GetCalibratedAxisValueClamped(value, source.axisZero, source.axisMin, source.axisMax, source.axisDeadZone, source.invert, false, AxisSensitivityType.Multiplier, 1f, null);
 break;
 }
@@ -113,7 +113,7 @@ if (kind == DeviceKind.Element21) return (global::Rewired.ControlDeviceType)3;
 if (kind == DeviceKind.Element18) return (global::Rewired.ControlDeviceType)1;
 if (kind == DeviceKind.Element23) return (global::Rewired.ControlDeviceType)7;
 if (kind == DeviceKind.Element22) return (global::Rewired.ControlDeviceType)10;
-return (global::Rewired.ControlDeviceType)100;
+return global::Rewired.ControlDeviceType.Unknown;
 }
 private void LoadHardwareMap()
 {
