@@ -224,17 +224,17 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     }
 
     private enum DeviceKind : int {
-        Element17 = 17,
-        Element18 = 18,
-        Element19 = 19,
-        Element20 = 20,
-        Element21 = 21,
-        Element22 = 22,
-        Element23 = 23,
-        Element24 = 24,
-        Element25 = 25,
-        Element26 = 26,
-        Element27 = 27,
-        Element28 = 28,
+        Device = 17,
+        Mouse = 18,
+        Keyboard = 19,
+        Joystick = 20,
+        Gamepad = 21,
+        Driving = 22,
+        Flight = 23,
+        FirstPerson = 24,
+        ControlDevice = 25,
+        ScreenPointer = 26,
+        Remote = 27,
+        Supplemental = 28,
     }
 }

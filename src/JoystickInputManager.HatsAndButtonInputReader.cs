@@ -107,12 +107,12 @@ return true;
 }
 private ControlDeviceType ToControlDeviceType(DeviceKind kind)
 {
-if (kind == DeviceKind.Element19) return (global::Rewired.ControlDeviceType)0;
-if (kind == DeviceKind.Element20) return (global::Rewired.ControlDeviceType)2;
-if (kind == DeviceKind.Element21) return (global::Rewired.ControlDeviceType)3;
-if (kind == DeviceKind.Element18) return (global::Rewired.ControlDeviceType)1;
-if (kind == DeviceKind.Element23) return (global::Rewired.ControlDeviceType)7;
-if (kind == DeviceKind.Element22) return (global::Rewired.ControlDeviceType)10;
+if (kind == DeviceKind.Keyboard) return (global::Rewired.ControlDeviceType)0;
+if (kind == DeviceKind.Joystick) return (global::Rewired.ControlDeviceType)2;
+if (kind == DeviceKind.Gamepad) return (global::Rewired.ControlDeviceType)3;
+if (kind == DeviceKind.Mouse) return (global::Rewired.ControlDeviceType)1;
+if (kind == DeviceKind.Flight) return (global::Rewired.ControlDeviceType)7;
+if (kind == DeviceKind.Driving) return (global::Rewired.ControlDeviceType)10;
 return global::Rewired.ControlDeviceType.Unknown;
 }
 private void LoadHardwareMap()
