@@ -95,8 +95,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
                     // Devices whose source cannot be reset are not polled this frame.
                     if(!controller.TryResetSource()) continue;
-                    // While updates are suppressed, XInput devices are skipped.
-                    if(suppressUpdates && controller.IsXInputDevice) continue;
+                    // While XInput is in use, XInput devices are skipped.
+                    if(useXInput && controller.IsXInputDevice) continue;
 
                     // Update the device
                     controller.Update();

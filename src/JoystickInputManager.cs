@@ -16,7 +16,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         private int controllerCount;
         private ControllerIdPool idPool;
         private bool devicesChanged;
-        private bool suppressUpdates;
+        private bool useXInput;
         private UpdateLoopSetting updateLoopSetting;
         
         private Action<int, ControllerDataUpdater> inputDataUpdateDelegate;
@@ -42,7 +42,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         /// </summary>
         public bool UseXInput {
             set {
-                suppressUpdates = value;
+                useXInput = value;
             }
         }
 
@@ -53,7 +53,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         public JoystickInputManager(UpdateLoopSetting updateLoopSetting, bool useXInput, IntPtr windowHandle, Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> getHardwareJoystickMap_InputManager, Func<int> getNewJoystickId) {
             try {
                 this.updateLoopSetting = updateLoopSetting;
-                suppressUpdates = useXInput;
+                this.useXInput = useXInput;
                 this.windowHandle = windowHandle;
                 createJoystickMap = getHardwareJoystickMap_InputManager;
                 nextJoystickId = getNewJoystickId;
@@ -231,9 +231,9 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                     var deviceInstance = new RawJoystickSource(directInput, device.InstanceGuid);
 
                     var deviceInstanceEx = deviceInstance.Properties;
-                    bool useBufferedDataMode = false;
-                    if (suppressUpdates) {
-                        useBufferedDataMode = XInputDeviceDetector.IsXInputDevice(
+                    bool isXInputDevice = false;
+                    if (useXInput) {
+                        isXInputDevice = XInputDeviceDetector.IsXInputDevice(
                             deviceInstanceEx.InterfacePath,
                             Rewired.Utils.StringTools.SanitizeDeviceString(device.ProductName),
                             string.Empty, // hardwareIdentifier
@@ -242,7 +242,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         // Devices that the XInput check flags are skipped entirely while XInput
                         // use is on, so those controllers never get a DirectInput entry and are
                         // left to the other interface.
-                        if (useBufferedDataMode) { (deviceInstance as IDisposable)?.Dispose(); continue; }
+                        if (isXInputDevice) { (deviceInstance as IDisposable)?.Dispose(); continue; }
                     }
 
                     // Try to reuse the device's System Device Id. Check if another device already has it.
@@ -277,7 +277,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                     controllerData.Kind = (DeviceKind)device.Type;
                     var deviceCapabilities = deviceInstance.Capabilities;
                     controllerData.ProductId = deviceInstanceEx.ProductId;
-                    controllerData.IsXInputDevice = useBufferedDataMode;
+                    controllerData.IsXInputDevice = isXInputDevice;
                     try {
                         // Some devices cannot report a joystick id. For those the priority falls
                         // back to 0 instead of failing the whole device.
