@@ -250,7 +250,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                     Guid sanitizedHardwareGuid = !string.IsNullOrEmpty(deviceInstanceEx.InterfacePath) ?
                         Rewired.Utils.MiscTools.CreateGuidHashSHA256(deviceInstanceEx.InterfacePath) :
                         device.InstanceGuid;
-                    bool mustGenerateNewId = false;
+                    bool alreadyOpen = false;
                     lock (deviceLock) {
                         if (controllers != null) {
                             for (int j = 0; j < controllers.Count; j++) {
@@ -262,7 +262,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                                     (deviceInstance as IDisposable)?.Dispose();
                                     deviceInstance = controllers[j].SourceMap.Source;
                                     deviceInstanceEx = deviceInstance.Properties;
-                                    mustGenerateNewId = true;
+                                    alreadyOpen = true;
                                     break;
                                 }
                             }
@@ -304,7 +304,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                     // Range, cooperative level and acquire run only for a newly opened device. A
                     // reused reader keeps the settings from its first pass, so nothing is set up
                     // twice.
-                    if (!mustGenerateNewId) {
+                    if (!alreadyOpen) {
                         deviceObjects = deviceInstance.GetObjects();
                         // Get the axis range of each axis
                         if (deviceObjects != null) {
