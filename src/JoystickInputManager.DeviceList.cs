@@ -8,7 +8,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         List<JoystickDevice> newList = new List<JoystickDevice>();
 
         // The count is rebuilt from scratch for each batch.
-        unstableCount = 0;
+        bluetoothDeviceCount = 0;
         int count = (batch != null) ? batch.Count : 0;
 
         for (int i = 0; i < count; i++) {
@@ -21,7 +21,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                 controller.Initialize2();
 
                 if(controller.IsBluetooth)
-                    unstableCount++;
+                    bluetoothDeviceCount++;
 
                 newList.Add(controller);
             } catch(Exception) {
@@ -30,8 +30,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         }
 
         // The change flag is cleared only when no Bluetooth devices were found.
-        if(unstableCount == 0) changeFlag.Reset();
-        flagSource.SetLastValue(unstableCount);
+        if(bluetoothDeviceCount == 0) changeFlag.Reset();
+        flagSource.SetLastValue(bluetoothDeviceCount);
 
         // The ids, events and list swap happen under one lock, so the update loop never sees a
         // half-built list.

@@ -27,7 +27,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         private TimerRealTime pollTimer;
         
         private Gate<bool> changeFlag;
-        private int unstableCount;
+        private int bluetoothDeviceCount;
 
         private Gate<List<ControllerBatch>> deviceListGate;
         
@@ -188,13 +188,13 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         }
 
         /// <summary>
-        /// This does nothing while unstableCount is 0. Otherwise it is a small state machine across
+        /// This does nothing while bluetoothDeviceCount is 0. Otherwise it is a small state machine across
         /// frames: it waits one timer period, then starts the change check, and once both the check
         /// and the timer are finished and no list rebuild is running, it raises devicesChanged and
         /// starts the timer again. The result is at most one check per timer period.
         /// </summary>
         private void PollDeviceChanges() {
-            if (unstableCount == 0) return;
+            if (bluetoothDeviceCount == 0) return;
             if (!changeFlag.IsStarted) {
                 if (!pollTimer.running) {
                     pollTimer.Start();
