@@ -51,7 +51,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             // Connections are raised after disconnections. The swapped arguments report devices in
             // the new list that are missing from the old one, matched by instance GUID.
             NotifyConnectionChanges(newList, oldList, true);
-            RefreshJoystickList(newList, oldList);
+            DisposeRemovedJoysticks(newList, oldList);
 
             // The list is replaced only after events have compared old against new.
             controllers = newList; // Update the controllers with the new list

@@ -7,7 +7,7 @@ using static Rewired.Data.Mapping.HardwareJoystickMap;
 
 internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoystickInputSource {
 
-    private void RefreshJoystickList(List<JoystickDevice> currentJoysticks, List<JoystickDevice> previousJoysticks) {
+    private void DisposeRemovedJoysticks(List<JoystickDevice> currentJoysticks, List<JoystickDevice> previousJoysticks) {
         // Every previous device that is absent from the current list is disposed. A null current
         // list disposes all of them.
         if(previousJoysticks == null) return;
