@@ -137,14 +137,14 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         // list falls straight through to the pool lookups.
         bool areListsNotEmpty = oldCount > 0 && newCount > 0;
         if(areListsNotEmpty) {
-            AssignIdsByPass(newCount, newList, oldCount, oldList, ControllerIdPool.AssignmentPass.ByInstanceGuid);
-            AssignIdsByPass(newCount, newList, oldCount, oldList, ControllerIdPool.AssignmentPass.ByTypeGuid);
+            AssignIdsFromOldList(newCount, newList, oldCount, oldList, ControllerIdPool.AssignmentPass.ByInstanceGuid);
+            AssignIdsFromOldList(newCount, newList, oldCount, oldList, ControllerIdPool.AssignmentPass.ByTypeGuid);
         }
 
         // Devices not matched against the previous list try identifiers remembered in the pool,
         // first by instance GUID and then by type GUID.
-        AssignIdsForPass(newCount, newList, ControllerIdPool.AssignmentPass.ByInstanceGuid);
-        AssignIdsForPass(newCount, newList, ControllerIdPool.AssignmentPass.ByTypeGuid);
+        AssignIdsFromPool(newCount, newList, ControllerIdPool.AssignmentPass.ByInstanceGuid);
+        AssignIdsFromPool(newCount, newList, ControllerIdPool.AssignmentPass.ByTypeGuid);
 
         // Find the devices whose IDs haven't been assigned yet
         for(int i = 0; i < newCount; i++) {
@@ -205,7 +205,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     }
 
 
-    private void AssignIdsByPass(int newDeviceCount, List<JoystickDevice> newDevices, int oldDeviceCount, List<JoystickDevice> oldDevices, ControllerIdPool.AssignmentPass pass) {
+    private void AssignIdsFromOldList(int newDeviceCount, List<JoystickDevice> newDevices, int oldDeviceCount, List<JoystickDevice> oldDevices, ControllerIdPool.AssignmentPass pass) {
         // An instance GUID match requires a comparison score of at least 2. The looser type GUID
         // pass accepts 1.
         int minScore = (pass == ControllerIdPool.AssignmentPass.ByInstanceGuid) ? 2 : 1;
@@ -230,7 +230,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         }
     }
 
-    private void AssignIdsForPass(int count, List<JoystickDevice> list, ControllerIdPool.AssignmentPass pass) {
+    private void AssignIdsFromPool(int count, List<JoystickDevice> list, ControllerIdPool.AssignmentPass pass) {
         for(int i = 0; i < count; i++) {
             JoystickDevice device = list[i];
             if(device == null) continue;
