@@ -220,7 +220,7 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 	}
 	private partial class ButtonInputReader : IDisposable {
 		public bool[] CurrentButtons => buttonLoopSet.Current.effectiveValue;
-		private readonly int deviceId = default;
+		private readonly int buttonCount = default;
 		private readonly ButtonLoopSet buttonLoopSet = default;
 		private readonly DualRingReportBuffer reportBuffer = default;
 		public readonly RawJoystickSource Source = default;
@@ -236,9 +236,9 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 		public ButtonInputReader(RawJoystickSource source, UpdateLoopSetting updateLoops)
 		{
 			Source = source;
-			deviceId = source.DeviceInfo.DeviceId;
+			buttonCount = source.DeviceInfo.DeviceId;
 			reportBuffer = new DualRingReportBuffer((268), (25));
-			buttonLoopSet = new ButtonLoopSet(updateLoops, deviceId);
+			buttonLoopSet = new ButtonLoopSet(updateLoops, buttonCount);
 			readBuffer = reportBuffer.ReadBuffer;
 			writeBuffer = new byte[(268)];
 			currentSnapshot = new HidReportState();
@@ -277,8 +277,8 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 		{
 			if (other == null) return;
 			if (other == this) return;
-			// Copying happens only between readers for the same device.
-			if (other.deviceId != deviceId) return;
+			// Copying happens only between readers with the same button count.
+			if (other.buttonCount != buttonCount) return;
 			float time = ReInput.realTime;
 			// Both readers are locked so neither background thread writes while state is copied
 			// across. Reports are copied through writeBuffer stamped with the current time.
@@ -336,13 +336,13 @@ while (this.reportBuffer.Read() > 0) {
 // With more than one report queued, only button bytes are copied so each intermediate press is
 // still fed to the loop set. The last report is fully unpacked into the state.
 if (reportCount > 1) {
-for (int i = 0; i < deviceId; i++) buttons[i] = (this.readBuffer[i] == 0) ? false : true;
+for (int i = 0; i < buttonCount; i++) buttons[i] = (this.readBuffer[i] == 0) ? false : true;
 } else UnpackReport(readBuffer, state);
 float time;
 // The report's timestamp is a float stored in the bytes at offsets 264 to 267, after the button
 // data.
 fixed(byte* tp = readBuffer) time = *((float*)(tp + 264));
-for (int i = 0; i < deviceId; i++) buttonLoopSet.SetValue(i, buttons[i], time);
+for (int i = 0; i < buttonCount; i++) buttonLoopSet.SetValue(i, buttons[i], time);
 reportCount--;
 }
 		}
