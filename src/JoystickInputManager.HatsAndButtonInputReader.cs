@@ -297,9 +297,9 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 				recordingEnabled = other.recordingEnabled;
 			}
 		}
-		public void RecordEntry(int first, int second, int third, float time)
+		public void RecordEntry(int axisMin, int axisMax, int axisZero, float eventTimeout)
 		{
-			pendingRecord = new AxisCalibration(currentSnapshot, first, second, third, time);
+			pendingRecord = new AxisCalibration(currentSnapshot, axisMin, axisMax, axisZero, eventTimeout);
 			currentState = pendingRecord.State;
 		}
 		private bool disposed = default;

@@ -293,11 +293,11 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                     ApplyProfile(controllerData, deviceInstanceEx, out controllerData.DefinitionMatchTag);
                     // Special device relative axes conversion support
                     if (Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName)) {
-                        int minX;
-                        int maxX;
-                        int maxY;
-                        if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName, out minX, out maxX, out maxY)) {
-                            controllerData.SourceMap.RecordEntry(minX, maxX, maxY, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName));
+                        int axisMin;
+                        int axisMax;
+                        int axisZero;
+                        if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName, out axisMin, out axisMax, out axisZero)) {
+                            controllerData.SourceMap.RecordEntry(axisMin, axisMax, axisZero, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName));
                         }
                     }
 
