@@ -297,7 +297,7 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 				recordingEnabled = other.recordingEnabled;
 			}
 		}
-		public void RecordEntry(int axisMin, int axisMax, int axisZero, float eventTimeout)
+		public void EnableRelativeAxisConversion(int axisMin, int axisMax, int axisZero, float eventTimeout)
 		{
 			pendingRecord = new AxisCalibration(currentSnapshot, axisMin, axisMax, axisZero, eventTimeout);
 			currentState = pendingRecord.State;

@@ -297,7 +297,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         int axisMax;
                         int axisZero;
                         if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName, out axisMin, out axisMax, out axisZero)) {
-                            controllerData.SourceMap.RecordEntry(axisMin, axisMax, axisZero, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName));
+                            controllerData.SourceMap.EnableRelativeAxisConversion(axisMin, axisMax, axisZero, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName));
                         }
                     }
 
