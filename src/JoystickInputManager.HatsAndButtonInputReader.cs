@@ -225,7 +225,7 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 		private readonly DualRingReportBuffer reportBuffer = default;
 		public readonly RawJoystickSource Source = default;
 		private readonly HidReportState currentSnapshot = default;
-		private AxisCalibration pendingRecord = default;
+		private AxisCalibration axisCalibration = default;
 		public HidReportState CurrentState => currentState;
 		private readonly HidReportState secondaryState = default;
 		private readonly object syncLock = default;
@@ -257,7 +257,7 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 			// Buffered reports are drained once per update loop, before any pending calibration
 			// sample is processed.
 			ReadBufferedButtons(currentSnapshot);
-			if (pendingRecord != null) pendingRecord.ProcessSample(ReInput.realTime);
+			if (axisCalibration != null) axisCalibration.ProcessSample(ReInput.realTime);
 		}
 		public void ClearFrameFlags()
 		{
@@ -288,9 +288,9 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 				UnpackReport(writeBuffer, currentSnapshot);
 				PackReport(other.secondaryState, time, writeBuffer);
 				UnpackReport(writeBuffer, secondaryState);
-				pendingRecord = AxisCalibration.Create(other.pendingRecord, currentSnapshot);
-				if (pendingRecord != null) {
-					currentState = pendingRecord.State;
+				axisCalibration = AxisCalibration.Create(other.axisCalibration, currentSnapshot);
+				if (axisCalibration != null) {
+					currentState = axisCalibration.State;
 				} else {
 					currentState = currentSnapshot;
 				}
@@ -299,8 +299,8 @@ public static int CompareBySequence(JoystickDevice first, JoystickDevice second)
 		}
 		public void EnableRelativeAxisConversion(int axisMin, int axisMax, int axisZero, float eventTimeout)
 		{
-			pendingRecord = new AxisCalibration(currentSnapshot, axisMin, axisMax, axisZero, eventTimeout);
-			currentState = pendingRecord.State;
+			axisCalibration = new AxisCalibration(currentSnapshot, axisMin, axisMax, axisZero, eventTimeout);
+			currentState = axisCalibration.State;
 		}
 		private bool disposed = default;
 		/// <summary>
