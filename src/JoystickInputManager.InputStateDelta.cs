@@ -41,8 +41,8 @@ deltaState = new HidReportState();
 /// Call once per frame after the source snapshot is updated. Deltas are current minus previous, so
 /// axis3 going from 0.25 to 0.75 gives 0.5, and 0.75 to 0.25 gives -0.5.
 /// </summary>
-public void ComputeDelta(float f) {
-frameTime = f;
+public void ComputeDelta(float time) {
+frameTime = time;
 deltaState.axis0 = currentState.axis0 - previousState.axis0;
 deltaState.axis1 = currentState.axis1 - previousState.axis1;
 deltaState.axis2 = currentState.axis2 - previousState.axis2;
@@ -89,13 +89,13 @@ deltaState.axisArray3[i] = currentState.axisArray3[i] - previousState.axisArray3
 for (int i = 0; i < currentState.axisArray4.Length; i++) {
 deltaState.axisArray4[i] = currentState.axisArray4[i] - previousState.axisArray4[i];
 }
-// ElapsedTime holds the f of the last call that saw a change, not of every call. With no change it
+// ElapsedTime holds the time of the last call that saw a change, not of every call. With no change it
 // keeps its old value.
 hasChanged = HasAnyChange();
 // The baseline is copied only on change. When nothing changed, the deltas are zero, so the
 // previous values already match and the baseline stays put.
 if (hasChanged) {
-elapsedTime = f;
+elapsedTime = time;
 previousState.CopyFrom(currentState);
 }
 }
@@ -103,10 +103,10 @@ previousState.CopyFrom(currentState);
 /// Only frameTime, the baseline and the deltas are copied. CurrentState, HasChanged and ElapsedTime
 /// keep this instance's own values.
 /// </summary>
-public void CopyFrom(JoystickInputManager.InputStateDelta f) {
-frameTime = f.frameTime;
-previousState.CopyFrom(f.previousState);
-deltaState.CopyFrom(f.deltaState);
+public void CopyFrom(JoystickInputManager.InputStateDelta source) {
+frameTime = source.frameTime;
+previousState.CopyFrom(source.previousState);
+deltaState.CopyFrom(source.deltaState);
 }
 /// <summary>
 /// Returns at the first nonzero axis delta or flipped button. Any difference at all counts, however
