@@ -21,8 +21,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                 // matches or the same physical instance has the same element counts.
                 if (!entries[i].Matches(joystick, AssignmentPass.ByInstanceGuid)) continue;
 
-                entries[i].rewiredId2 = joystick.rewiredId;
-                entries[i].instanceGuid2 = joystick.instanceGuid;
+                entries[i].rewiredId = joystick.rewiredId;
+                entries[i].instanceGuid = joystick.instanceGuid;
                 entries[i].typeIdentifierGuid = joystick.hashGuid;
                 entries[i].lastInputManagerId = joystick.inputManagerId;
                 entries[i].hardwareAxisCount = joystick.HardwareAxisCount;
@@ -38,8 +38,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             }
 
             InputSnapshot snapshot = new InputSnapshot();
-            snapshot.rewiredId2 = joystick.rewiredId;
-            snapshot.instanceGuid2 = joystick.instanceGuid;
+            snapshot.rewiredId = joystick.rewiredId;
+            snapshot.instanceGuid = joystick.instanceGuid;
             snapshot.typeIdentifierGuid = joystick.hashGuid;
             snapshot.lastInputManagerId = joystick.inputManagerId;
             snapshot.hardwareAxisCount = joystick.HardwareAxisCount;
@@ -70,7 +70,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         private void RemoveMatching(int rewiredId, Guid instanceGuid, int keepIndex) {
             for (int i = entries.Count - 1; i >= 0; i--) {
                 if (i == keepIndex) continue;
-                if (entries[i].rewiredId2 == rewiredId || entries[i].instanceGuid2 == instanceGuid) {
+                if (entries[i].rewiredId == rewiredId || entries[i].instanceGuid == instanceGuid) {
                     entries.RemoveAt(i);
                 }
             }
@@ -87,8 +87,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         }
 
         public class InputSnapshot {
-            public int rewiredId2;
-            public Guid instanceGuid2;
+            public int rewiredId;
+            public Guid instanceGuid;
             public Guid typeIdentifierGuid;
             public int lastInputManagerId;
             public int hardwareAxisCount;
@@ -98,7 +98,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             public bool Matches(JoystickDevice joystick, AssignmentPass pass) {
                 // A matching rewiredId wins outright, before any element count or guid is checked,
                 // whatever the pass.
-                if (joystick.rewiredId == rewiredId2) return true;
+                if (joystick.rewiredId == rewiredId) return true;
                 // Axis, button and hat counts must all agree before any guid counts. A device with
                 // the same type guid but a different layout is never matched.
                 if (hardwareAxisCount != joystick.HardwareAxisCount) return false;
@@ -107,7 +107,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
                 switch (pass) {
                     case AssignmentPass.ByInstanceGuid:
-                        return instanceGuid2 == joystick.instanceGuid;
+                        return instanceGuid == joystick.instanceGuid;
                     case AssignmentPass.ByTypeGuid:
                         return typeIdentifierGuid == joystick.hashGuid;
                     // An unknown pass value never matches unless the rewiredId already matched.
@@ -118,8 +118,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
             public override string ToString() {
                 string result = "";
-                result = result + "rewiredId = " + rewiredId2 + "\n";
-                result = result + "instanceGuid = " + instanceGuid2 + "\n";
+                result = result + "rewiredId = " + rewiredId + "\n";
+                result = result + "instanceGuid = " + instanceGuid + "\n";
                 result = result + "typeIdentifierGuid = " + typeIdentifierGuid + "\n";
                 result = result + "lastInputManagerId = " + lastInputManagerId + "\n";
                 result = result + "hardwareAxisCount = " + hardwareAxisCount + "\n";

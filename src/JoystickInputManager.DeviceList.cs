@@ -238,7 +238,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
             ControllerIdPool.InputSnapshot snapshot = idPool.Find(device, pass);
             if(snapshot == null) continue;
-            if(ContainsRewiredId(list, snapshot.rewiredId2)) continue;
+            if(ContainsRewiredId(list, snapshot.rewiredId)) continue;
 
             int inputManagerId = snapshot.lastInputManagerId;
             // A negative remembered id means the snapshot has no usable id, so the device is left
@@ -253,7 +253,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             }
 
             device.inputManagerId = inputManagerId;
-            device.rewiredId = snapshot.rewiredId2;
+            device.rewiredId = snapshot.rewiredId;
             idPool.AddOrUpdate(device);
         }
     }
