@@ -26,7 +26,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                 entries[i].typeIdentifierGuid = joystick.hashGuid;
                 entries[i].lastInputManagerId = joystick.inputManagerId;
                 entries[i].hardwareAxisCount = joystick.HardwareAxisCount;
-                entries[i].hardwareButtonCount = joystick.ButtonCount;
+                entries[i].hardwareButtonCount = joystick.HardwareButtonCount;
                 entries[i].hardwareHatCount = joystick.HardwareHatCount;
                 // Runs after the update so the kept entry is the only one left holding this
                 // rewiredId or instanceGuid. Other records sharing either value are dropped, which
@@ -43,7 +43,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             snapshot.typeIdentifierGuid = joystick.hashGuid;
             snapshot.lastInputManagerId = joystick.inputManagerId;
             snapshot.hardwareAxisCount = joystick.HardwareAxisCount;
-            snapshot.hardwareButtonCount = joystick.ButtonCount;
+            snapshot.hardwareButtonCount = joystick.HardwareButtonCount;
             snapshot.hardwareHatCount = joystick.HardwareHatCount;
             entries.Add(snapshot);
             // The new record is last, so entries.Count - 1 is its index. Any older records with
@@ -102,7 +102,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                 // Axis, button and hat counts must all agree before any guid counts. A device with
                 // the same type guid but a different layout is never matched.
                 if (hardwareAxisCount != joystick.HardwareAxisCount) return false;
-                if (hardwareButtonCount != joystick.ButtonCount) return false;
+                if (hardwareButtonCount != joystick.HardwareButtonCount) return false;
                 if (hardwareHatCount != joystick.HardwareHatCount) return false;
 
                 switch (pass) {

@@ -60,9 +60,9 @@ private bool ReadCustomButton(HardwareJoystickMap.Platform_RawOrDirectInput.Cust
 value = false;
 if (source.sourceType != 0) return false;
 int index = source.sourceButton;
-// Only indices below 128 are read, even if ButtonCount is larger. Synthetic hat buttons start at
+// Only indices below 128 are read, even if HardwareButtonCount is larger. Synthetic hat buttons start at
 // 128.
-if ((index < 0 || index >= ButtonCount) || index >= 128) return false;
+if ((index < 0 || index >= HardwareButtonCount) || index >= 128) return false;
 value = buttons[index];
 return true;
 }
@@ -139,7 +139,7 @@ info.inputSource = info.inputManagerSource;
 info.deviceType = ToControlDeviceType(Kind);
 info.hardwareIdentifier = BuildHardwareIdentifier();
 info.hardwareAxisCount = HardwareAxisCount;
-info.hardwareButtonCount = ButtonCount;
+info.hardwareButtonCount = HardwareButtonCount;
 info.hardwareHatCount = HardwareHatCount;
 info.hw_productName = ProductName;
 info.hw_productId = ProductId;

@@ -25,9 +25,9 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 				int buttonIndex = element.sourceButton;
 				if (buttonIndex >= 0)
 				{
-					if (buttonIndex < this.ButtonCount)
+					if (buttonIndex < this.HardwareButtonCount)
 					{
-						// The button must be below both the device's ButtonCount and 128, so the
+						// The button must be below both the device's HardwareButtonCount and 128, so the
 						// buttons array is only indexed inside both limits.
 						if (buttonIndex < 128)
 						{
@@ -257,7 +257,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 				int buttonIndex = element.sourceButton;
 				if (buttonIndex >= 0)
 				{
-					if (buttonIndex < this.ButtonCount)
+					if (buttonIndex < this.HardwareButtonCount)
 					{
 						if (buttonIndex < 128)
 						{

@@ -45,7 +45,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         public int AxisCount;
         public int ButtonCount2;
         public int HardwareAxisCount;
-        public int ButtonCount;
+        public int HardwareButtonCount;
         public int HardwareHatCount;
         public bool IsXInputDevice;
         private float[] axisValues;
@@ -121,7 +121,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             this.AxisCount = this.HardwareAxisCount;
             // Each hat adds 8 button slots on top of the physical buttons, so 12 buttons and 1 hat
             // give 20 entries.
-            this.ButtonCount2 = this.ButtonCount + this.HardwareHatCount * 8;
+            this.ButtonCount2 = this.HardwareButtonCount + this.HardwareHatCount * 8;
             // The map must be loaded before the type GUID and name are read from it below, and
             // before Update, which casts hardwareMap.map.
             LoadHardwareMap();
@@ -197,7 +197,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             if(joystick.rewiredIdStorage == this.rewiredIdStorage) return 2;
 
             if(this.HardwareAxisCount != joystick.HardwareAxisCount) return 0;
-            if(this.ButtonCount != joystick.ButtonCount) return 0;
+            if(this.HardwareButtonCount != joystick.HardwareButtonCount) return 0;
             if(this.HardwareHatCount != joystick.HardwareHatCount) return 0;
 
             if(joystick.instanceGuid == this.instanceGuid) return 2;

@@ -287,7 +287,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         controllerData.Priority = 0;
                     }
                     controllerData.HardwareAxisCount = deviceCapabilities.AxeCount;
-                    controllerData.ButtonCount = deviceCapabilities.ButtonCount;
+                    controllerData.HardwareButtonCount = deviceCapabilities.ButtonCount;
 
                     controllerData.HardwareHatCount = deviceCapabilities.PovCount;
                     ApplyProfile(controllerData, deviceInstanceEx, out controllerData.DefinitionMatchTag);
