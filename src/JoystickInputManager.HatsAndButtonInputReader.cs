@@ -124,7 +124,7 @@ Rewired.Logger.LogError(  "Default hardware map not found!");
 return;
 }
 AxisCount = hardwareMap.axisCount;
-ButtonCount2 = hardwareMap.buttonCount;
+ButtonCount = hardwareMap.buttonCount;
 }
 private string BuildHardwareIdentifier()
 {
@@ -161,7 +161,7 @@ controller.controllerTypeGuid = ControllerTypeGuid;
 controller.controllerExtension = @extension;
 controller.isXInputDevice = IsXInputDevice;
 controller.axisCount = AxisCount;
-controller.buttonCount = ButtonCount2;
+controller.buttonCount = ButtonCount;
 }
 private UnknownControllerHat[] CreateUnknownHats()
 {

@@ -43,7 +43,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         public string BluetoothDeviceName;
         public string DefinitionMatchTag;
         public int AxisCount;
-        public int ButtonCount2;
+        public int ButtonCount;
         public int HardwareAxisCount;
         public int HardwareButtonCount;
         public int HardwareHatCount;
@@ -121,7 +121,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             this.AxisCount = this.HardwareAxisCount;
             // Each hat adds 8 button slots on top of the physical buttons, so 12 buttons and 1 hat
             // give 20 entries.
-            this.ButtonCount2 = this.HardwareButtonCount + this.HardwareHatCount * 8;
+            this.ButtonCount = this.HardwareButtonCount + this.HardwareHatCount * 8;
             // The map must be loaded before the type GUID and name are read from it below, and
             // before Update, which casts hardwareMap.map.
             LoadHardwareMap();
@@ -131,7 +131,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             // The arrays are sized from the derived counts; ReadAxis and ReadButton throw if the
             // map lists more entries than these.
             this.axisValues = new float[this.AxisCount];
-            this.buttonValues = new bool[this.ButtonCount2];
+            this.buttonValues = new bool[this.ButtonCount];
             // Source data is fetched before the first Update so the initial state is filled rather
             // than left all zero.
             this.SourceMap.EnableRecording();
@@ -177,9 +177,9 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         public void FillData(ControllerDataUpdater dataUpdater) {
             // The updater was built for a fixed axis and button layout; copying into a mismatched
             // one would write out of range, so it throws instead.
-            if(this.AxisCount != dataUpdater.axisCount || this.ButtonCount2 != dataUpdater.buttonCount) throw new System.Exception("This controller signature does not match the data object!");
+            if(this.AxisCount != dataUpdater.axisCount || this.ButtonCount != dataUpdater.buttonCount) throw new System.Exception("This controller signature does not match the data object!");
             for(int i = 0; i < this.AxisCount; i++) dataUpdater.axisValues[i] = this.axisValues[i];
-            for(int i = 0; i < this.ButtonCount2; i++) dataUpdater.buttonValues[i] = this.buttonValues[i];
+            for(int i = 0; i < this.ButtonCount; i++) dataUpdater.buttonValues[i] = this.buttonValues[i];
 
             // Will be used to determine if controller data has been polled ever
             if(this.hasReceivedInput && !dataUpdater.hasReceivedInput) dataUpdater.hasReceivedInput = true;
@@ -268,7 +268,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         }
 
         private void UpdateButtons(bool[] buttonStates, int[] povValues) {
-            if(this.ButtonCount2 <= 0) return;
+            if(this.ButtonCount <= 0) return;
             InputPlatform platform = this.hardwareMap.map.platform;
             if(platform == InputPlatform.RawInput) {
                 Platform_RawInput_Base rawInputMap = (Platform_RawInput_Base)this.hardwareMap.map;
@@ -291,7 +291,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         }
 
         private void ReadButton(Platform_RawOrDirectInput.Button_Base button, int index, bool[] buttonStates, int[] povValues) {
-            if(index >= this.ButtonCount2) throw new System.Exception("Number of buttons in hardware map does not match number of buttons found in controller!");
+            if(index >= this.ButtonCount) throw new System.Exception("Number of buttons in hardware map does not match number of buttons found in controller!");
             this.buttonValues[index] = EvaluateButton(button, buttonStates, povValues);
             // A pressed button also counts as received input.
             if(!this.hasReceivedInput && this.buttonValues[index]) this.hasReceivedInput = true;
