@@ -18,7 +18,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             try {
                 JoystickDevice controller = batch[i].Joystick;
                 // If initialization throws, the device is dropped from this batch.
-                controller.Initialize2();
+                controller.Initialize();
 
                 if(controller.IsBluetooth)
                     bluetoothDeviceCount++;

@@ -114,7 +114,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             rewiredIdStorage = -1;
         }
 
-        public void Initialize2() {
+        public void Initialize() {
             // The hash mixes product name and hardware GUID, so two identical models share it;
             // CompareWith treats a hash match as a weaker match than an instance GUID match.
             this.hashGuid = Rewired.Utils.MiscTools.CreateGuidHashSHA1(ProductName + HardwareGuid);
@@ -140,7 +140,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
         /// <summary>
         /// Carries ids, values and the received-input flag from an earlier entry for the same
-        /// device. Only the shared prefix of each array is copied when sizes differ. Initialize2
+        /// device. Only the shared prefix of each array is copied when sizes differ. Initialize
         /// must have run on both, or the arrays are null.
         /// </summary>
         public void CopyStateFrom(JoystickDevice srcJoy) {
