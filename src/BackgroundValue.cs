@@ -83,19 +83,19 @@ internal class Gate<T> {
 	}
 
 	public void Dispose() {
-		Dispose4(true);
+		Dispose(true);
 		GC.SuppressFinalize(this);
 	}
 	
 	~Gate() {
-		Dispose4(false);
+		Dispose(false);
 	}
 	
 	/// <summary>
 	/// Unregisters even from the finalizer so the shared registration count still drops when an
 	/// instance is not disposed explicitly.
 	/// </summary>
-	protected virtual void Dispose4(bool disposing) {
+	protected virtual void Dispose(bool disposing) {
 		if (this.disposed) return;
 		if (disposing) {
 			this.Reset();
@@ -262,15 +262,15 @@ internal class Gate<T> {
 			}
 		
 			public void Dispose() {
-				Dispose6(true);
+				Dispose(true);
 				System.GC.SuppressFinalize(this);
 			}
 			
 			~WorkerQueue() {
-				Dispose6(false);
+				Dispose(false);
 			}
 			
-			protected virtual void Dispose6(bool disposing) {
+			protected virtual void Dispose(bool disposing) {
 				if (this.disposed) return;
 				Stop();
 				this.disposed = true;

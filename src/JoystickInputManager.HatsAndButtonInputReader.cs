@@ -195,19 +195,19 @@ firstButton + 7
 hats[hatIndex] = new UnknownControllerHat(buttons); }
 return hats;
 }
-public void Dispose5()
+public void Dispose()
 {
-Dispose4(true);
+Dispose(true);
 GC.SuppressFinalize(this);
 }
 ~JoystickDevice() {
-Dispose4(false);
+Dispose(false);
 }
 /// <summary>
 /// The source map is released only on an explicit dispose. The finalizer path just marks the object
 /// disposed.
 /// </summary>
-protected virtual void Dispose4(bool disposing)
+protected virtual void Dispose(bool disposing)
 {
 if (disposed) return;
 if (disposing) if (SourceMap != null) SourceMap.Dispose();

@@ -16,7 +16,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             // Contains uses reference or overridden equality, so only the same object kept across
             // refreshes survives.
             if(currentJoysticks != null && currentJoysticks.Contains(previousJoysticks[i])) continue;
-            previousJoysticks[i].Dispose5();
+            previousJoysticks[i].Dispose();
         }
     }
 

@@ -128,7 +128,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         // The source is detached before disposal, so no later read goes through a
                         // disposed device.
                         controllers[i].ResetSource();
-                        controllers[i].Dispose5();
+                        controllers[i].Dispose();
                     }
                 }
             }
