@@ -21,8 +21,8 @@ if (hatValue < 0) return false;
 if (hardwareMap.isUnknownController && !Rewired.Utils.InputTools.HandleForced4WayHatsOnUnknownControllers(direction, ref hatType)) return false;
 // Each direction index is 45 degrees apart, so direction 2 tests against 9000, which is 90
 // degrees.
-int centerValue = 45 * 100;
-int testValue = centerValue * direction;
+int directionStep = 45 * 100;
+int testValue = directionStep * direction;
 int wrapValue;
 int range;
 // A four-way hat must report the direction exactly. An eight-way hat also counts diagonals, so
