@@ -55,10 +55,10 @@ internal partial class CapabilityCatalog {
 		_cachedExtraDevices = new List<DeviceNameEntry>();
 		_searchParams = new NativeInterop.NativeStateHeader {
 			size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
-			option1 = true,
-			option2 = true,
-			option3 = false,
-			option4 = true,
+			returnAuthenticated = true,
+			returnRemembered = true,
+			returnUnknown = false,
+			returnConnected = true,
 			handle = IntPtr.Zero
 		};
 		_deviceInfo = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();

@@ -180,10 +180,10 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         public DeviceStateTracker() {
             stateHeader = new NativeInterop.NativeStateHeader() {
                 size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
-                option1 = true,
-                option2 = true,
-                option3 = false,
-                option4 = true,
+                returnAuthenticated = true,
+                returnRemembered = true,
+                returnUnknown = false,
+                returnConnected = true,
                 handle = IntPtr.Zero
             };
             stateFactory = NativeInterop.NativeStateFactory.Create();

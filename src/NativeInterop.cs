@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// Native records of the Bluetooth device search that JoystickInputManager's DeviceStateTracker runs
-/// (bthprops.cpl). NativeStateHeader is BLUETOOTH_DEVICE_SEARCH_PARAMS: option1 to option4 are
+/// (bthprops.cpl). NativeStateHeader is BLUETOOTH_DEVICE_SEARCH_PARAMS: the four return flags are
 /// fReturnAuthenticated, fReturnRemembered, fReturnUnknown and fReturnConnected, handle is hRadio
 /// (zero: all radios). NativeStateFactory gives the size of BLUETOOTH_DEVICE_INFO, the record each found
 /// device is written into; the record starts with that size. NativeLayoutFactory is the whole
@@ -14,10 +14,10 @@ internal static class NativeInterop {
     [StructLayout(LayoutKind.Sequential)]
     internal struct NativeStateHeader {
         public uint size;
-        [MarshalAs(UnmanagedType.Bool)] public bool option1;
-        [MarshalAs(UnmanagedType.Bool)] public bool option2;
-        [MarshalAs(UnmanagedType.Bool)] public bool option3;
-        [MarshalAs(UnmanagedType.Bool)] public bool option4;
+        [MarshalAs(UnmanagedType.Bool)] public bool returnAuthenticated;
+        [MarshalAs(UnmanagedType.Bool)] public bool returnRemembered;
+        [MarshalAs(UnmanagedType.Bool)] public bool returnUnknown;
+        [MarshalAs(UnmanagedType.Bool)] public bool returnConnected;
         [MarshalAs(UnmanagedType.Bool)] public bool issueInquiry;
         public byte timeoutMultiplier;
         public IntPtr handle;

@@ -107,10 +107,10 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             RawInputManager.deviceHeader = new NativeInterop.NativeStateHeader
             {
                 size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)),
-                option1 = true,
-                option2 = true,
-                option3 = false,
-                option4 = true,
+                returnAuthenticated = true,
+                returnRemembered = true,
+                returnUnknown = false,
+                returnConnected = true,
                 handle = System.IntPtr.Zero
             };
             this.defaultLayout = NativeInterop.NativeLayoutFactory.CreateDefaultHeader();
