@@ -30,7 +30,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         public Guid ControllerTypeGuid;
         public string controllerName;
         public readonly ButtonInputReader SourceMap;
-        public DeviceInstanceInfo hardwareIdentifier;
+        public DeviceInstanceInfo deviceInstance;
         public DeviceKind Kind;
         public string InstanceName;
         public string ProductName;

@@ -269,7 +269,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         }
                     }
                     JoystickDevice controllerData = new JoystickDevice(new ButtonInputReader(deviceInstance, updateLoopSetting), createJoystickMap);
-                    controllerData.hardwareIdentifier = device;
+                    controllerData.deviceInstance = device;
                     controllerData.InstanceName = device.InstanceName;
                     controllerData.instanceGuidValue = sanitizedHardwareGuid;
                     controllerData.ProductName = Rewired.Utils.StringTools.SanitizeDeviceString(device.ProductName);
