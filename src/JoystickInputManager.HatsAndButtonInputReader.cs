@@ -204,13 +204,13 @@ GC.SuppressFinalize(this);
 Dispose(false);
 }
 /// <summary>
-/// The source map is released only on an explicit dispose. The finalizer path just marks the object
+/// The reader is released only on an explicit dispose. The finalizer path just marks the object
 /// disposed.
 /// </summary>
 protected virtual void Dispose(bool disposing)
 {
 if (disposed) return;
-if (disposing) if (SourceMap != null) SourceMap.Dispose();
+if (disposing) if (Reader != null) Reader.Dispose();
 disposed = true;
 }
 /// <summary>

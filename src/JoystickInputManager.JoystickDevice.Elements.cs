@@ -147,69 +147,69 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 			switch (axis)
 			{
 			case Rewired.Platforms.DirectInputAxis.X:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lX);
+				return this.NormalizeAxis(this.Reader.CurrentState.lX);
 			case Rewired.Platforms.DirectInputAxis.Y:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lY);
+				return this.NormalizeAxis(this.Reader.CurrentState.lY);
 			case Rewired.Platforms.DirectInputAxis.Z:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lZ);
+				return this.NormalizeAxis(this.Reader.CurrentState.lZ);
 			case Rewired.Platforms.DirectInputAxis.RotationX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lRx);
+				return this.NormalizeAxis(this.Reader.CurrentState.lRx);
 			case Rewired.Platforms.DirectInputAxis.RotationY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lRy);
+				return this.NormalizeAxis(this.Reader.CurrentState.lRy);
 			case Rewired.Platforms.DirectInputAxis.RotationZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lRz);
+				return this.NormalizeAxis(this.Reader.CurrentState.lRz);
 			case Rewired.Platforms.DirectInputAxis.Slider0:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglSlider[0]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglSlider[0]);
 			case Rewired.Platforms.DirectInputAxis.Slider1:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglSlider[1]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglSlider[1]);
 			case Rewired.Platforms.DirectInputAxis.VelocityX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lVX);
+				return this.NormalizeAxis(this.Reader.CurrentState.lVX);
 			case Rewired.Platforms.DirectInputAxis.VelocityY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lVY);
+				return this.NormalizeAxis(this.Reader.CurrentState.lVY);
 			case Rewired.Platforms.DirectInputAxis.VelocityZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lVZ);
+				return this.NormalizeAxis(this.Reader.CurrentState.lVZ);
 			case Rewired.Platforms.DirectInputAxis.AngularVelocityX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lVRx);
+				return this.NormalizeAxis(this.Reader.CurrentState.lVRx);
 			case Rewired.Platforms.DirectInputAxis.AngularVelocityY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lVRy);
+				return this.NormalizeAxis(this.Reader.CurrentState.lVRy);
 			case Rewired.Platforms.DirectInputAxis.AngularVelocityZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lVRz);
+				return this.NormalizeAxis(this.Reader.CurrentState.lVRz);
 			case Rewired.Platforms.DirectInputAxis.VelocitySlider0:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglVSlider[0]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglVSlider[0]);
 			case Rewired.Platforms.DirectInputAxis.VelocitySlider1:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglVSlider[1]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglVSlider[1]);
 			case Rewired.Platforms.DirectInputAxis.AccelerationX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lAX);
+				return this.NormalizeAxis(this.Reader.CurrentState.lAX);
 			case Rewired.Platforms.DirectInputAxis.AccelerationY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lAY);
+				return this.NormalizeAxis(this.Reader.CurrentState.lAY);
 			case Rewired.Platforms.DirectInputAxis.AccelerationZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lAZ);
+				return this.NormalizeAxis(this.Reader.CurrentState.lAZ);
 			case Rewired.Platforms.DirectInputAxis.AngularAccelerationX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lARx);
+				return this.NormalizeAxis(this.Reader.CurrentState.lARx);
 			case Rewired.Platforms.DirectInputAxis.AngularAccelerationY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lARy);
+				return this.NormalizeAxis(this.Reader.CurrentState.lARy);
 			case Rewired.Platforms.DirectInputAxis.AngularAccelerationZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lARz);
+				return this.NormalizeAxis(this.Reader.CurrentState.lARz);
 			case Rewired.Platforms.DirectInputAxis.AccelerationSlider0:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglASlider[0]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglASlider[0]);
 			case Rewired.Platforms.DirectInputAxis.AccelerationSlider1:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglASlider[1]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglASlider[1]);
 			case Rewired.Platforms.DirectInputAxis.ForceX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lFX);
+				return this.NormalizeAxis(this.Reader.CurrentState.lFX);
 			case Rewired.Platforms.DirectInputAxis.ForceY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lFY);
+				return this.NormalizeAxis(this.Reader.CurrentState.lFY);
 			case Rewired.Platforms.DirectInputAxis.ForceZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lFZ);
+				return this.NormalizeAxis(this.Reader.CurrentState.lFZ);
 			case Rewired.Platforms.DirectInputAxis.TorqueX:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lFRx);
+				return this.NormalizeAxis(this.Reader.CurrentState.lFRx);
 			case Rewired.Platforms.DirectInputAxis.TorqueY:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lFRy);
+				return this.NormalizeAxis(this.Reader.CurrentState.lFRy);
 			case Rewired.Platforms.DirectInputAxis.TorqueZ:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.lFRz);
+				return this.NormalizeAxis(this.Reader.CurrentState.lFRz);
 			case Rewired.Platforms.DirectInputAxis.ForceSlider0:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglFSlider[0]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglFSlider[0]);
 			case Rewired.Platforms.DirectInputAxis.ForceSlider1:
-				return this.NormalizeAxis(this.SourceMap.CurrentState.rglFSlider[1]);
+				return this.NormalizeAxis(this.Reader.CurrentState.rglFSlider[1]);
 			}
 			return 0f;
 		}

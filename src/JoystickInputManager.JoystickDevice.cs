@@ -29,7 +29,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         private int inputManagerIdStorage;
         public Guid ControllerTypeGuid;
         public string controllerName;
-        public readonly ButtonInputReader SourceMap;
+        public readonly ButtonInputReader Reader;
         public DeviceInstanceInfo deviceInstance;
         public DeviceKind Kind;
         public string InstanceName;
@@ -107,7 +107,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         public void StopVibration() { }
 
         public JoystickDevice(ButtonInputReader sourceJoystick, System.Func<BridgedControllerHWInfo, HardwareJoystickMap_InputManager> getHardwareJoystickMap_InputManager) {
-            this.SourceMap = sourceJoystick;
+            this.Reader = sourceJoystick;
             this.hardwareMapFactory = getHardwareJoystickMap_InputManager;
             // Both ids start at -1 to mark them unassigned until the manager sets them.
             inputManagerIdStorage = -1;
@@ -134,7 +134,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             this.buttonValues = new bool[this.ButtonCount];
             // Source data is fetched before the first Update so the initial state is filled rather
             // than left all zero.
-            this.SourceMap.EnableRecording();
+            this.Reader.EnableRecording();
             Update();
         }
 
@@ -156,21 +156,21 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             }
 
             this.hasReceivedInput = srcJoy.hasReceivedInput;
-            this.SourceMap.CopyFrom(srcJoy.SourceMap);
+            this.Reader.CopyFrom(srcJoy.Reader);
         }
 
         [CustomObfuscation(rename = false)]
         public void Update() {
-            this.SourceMap.ApplyUpdateLoop();
-            bool[] _btnVals = this.SourceMap.CurrentButtons;
-            int[] _povVals = this.SourceMap.CurrentState.PovValues;
+            this.Reader.ApplyUpdateLoop();
+            bool[] _btnVals = this.Reader.CurrentButtons;
+            int[] _povVals = this.Reader.CurrentState.PovValues;
 
             // Translate source data to Rewired axes and buttons using the hardware controller map
             UpdateAxes(_btnVals, _povVals);
             UpdateButtons(_btnVals, _povVals);
 
             // Frame flags are cleared only after axes and buttons have read this frame's data.
-            this.SourceMap.ClearFrameFlags();
+            this.Reader.ClearFrameFlags();
         }
 
         [CustomObfuscation(rename = false)]
@@ -232,7 +232,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         /// </summary>
         public bool TryResetSource() {
             try {
-                this.SourceMap.Source.ForceForeground();
+                this.Reader.Source.ForceForeground();
                 return true;
             } catch {
                 return false;
@@ -245,7 +245,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         /// </summary>
         public void ResetSource() {
             try {
-                if(this.SourceMap.Source != null) this.SourceMap.Source.TryUnacquireDevice();
+                if(this.Reader.Source != null) this.Reader.Source.TryUnacquireDevice();
             } catch { }
         }
 

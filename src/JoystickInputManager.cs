@@ -260,7 +260,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                                 // setup below is skipped for it.
                                 if (controllers[j].instanceGuidValue == sanitizedHardwareGuid) {
                                     (deviceInstance as IDisposable)?.Dispose();
-                                    deviceInstance = controllers[j].SourceMap.Source;
+                                    deviceInstance = controllers[j].Reader.Source;
                                     deviceInstanceEx = deviceInstance.Properties;
                                     alreadyOpen = true;
                                     break;
@@ -297,7 +297,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         int axisMax;
                         int axisZero;
                         if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName, out axisMin, out axisMax, out axisZero)) {
-                            controllerData.SourceMap.EnableRelativeAxisConversion(axisMin, axisMax, axisZero, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName));
+                            controllerData.Reader.EnableRelativeAxisConversion(axisMin, axisMax, axisZero, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)deviceInstanceEx.VendorId, (ushort)deviceInstanceEx.ProductId, deviceInstanceEx.ProductName));
                         }
                     }
 
