@@ -93,8 +93,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                     var controller = controllers[i];
                     if(controller == null) continue;
 
-                    // Devices whose source cannot be reset are not polled this frame.
-                    if(!controller.TryResetSource()) continue;
+                    // Devices whose source cannot be brought to the foreground are not polled this frame.
+                    if(!controller.TryForceForeground()) continue;
                     // While XInput is in use, XInput devices are skipped.
                     if(useXInput && controller.IsXInputDevice) continue;
 

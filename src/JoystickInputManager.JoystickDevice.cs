@@ -230,7 +230,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         /// Returns false rather than throwing when the source can't be brought to the foreground,
         /// so the caller can decide what to do.
         /// </summary>
-        public bool TryResetSource() {
+        public bool TryForceForeground() {
             try {
                 this.Reader.Source.ForceForeground();
                 return true;
@@ -241,9 +241,9 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
         /// <summary>
         /// Errors while unacquiring are ignored so a device that has already gone away doesn't stop
-        /// the reset.
+        /// the teardown.
         /// </summary>
-        public void ResetSource() {
+        public void UnacquireSource() {
             try {
                 if(this.Reader.Source != null) this.Reader.Source.TryUnacquireDevice();
             } catch { }

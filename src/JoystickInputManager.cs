@@ -127,7 +127,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                         if (controllers[i] == null) continue;
                         // The source is detached before disposal, so no later read goes through a
                         // disposed device.
-                        controllers[i].ResetSource();
+                        controllers[i].UnacquireSource();
                         controllers[i].Dispose();
                     }
                 }
