@@ -262,7 +262,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         // A pending change starts the gate once it is not running. A change flagged while it runs
         // stays flagged and starts a new listing after this one is taken.
         if(devicesChanged) {
-            ClearPendingRefresh();
+            StartPendingRefresh();
         }
         // A result is read only once the running gate completes.
         if(deviceListGate.IsStarted && deviceListGate.TryComplete()) {
@@ -270,7 +270,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         }
     }
 
-    private void ClearPendingRefresh() {
+    private void StartPendingRefresh() {
         if(deviceListGate.IsStarted) return;
         devicesChanged = false;
         deviceListGate.Start();
