@@ -72,7 +72,7 @@ internal class Gate<T> {
 	
 	/// <summary>
 	/// Skips the work if Reset ran after queuing, since state is then no longer Queued. The
-	/// delegate runs under the lock, so Reset and TryStart block until it returns.
+	/// delegate runs under the lock, so Reset and Start block until it returns.
 	/// </summary>
 	private void Compute(object userObject) {
 		lock (syncRoot) {
