@@ -37,15 +37,15 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                 return;
             }
 
-            InputSnapshot snapshot = new InputSnapshot();
-            snapshot.rewiredId = joystick.rewiredId;
-            snapshot.instanceGuid = joystick.instanceGuid;
-            snapshot.typeIdentifierGuid = joystick.hashGuid;
-            snapshot.lastInputManagerId = joystick.inputManagerId;
-            snapshot.hardwareAxisCount = joystick.HardwareAxisCount;
-            snapshot.hardwareButtonCount = joystick.HardwareButtonCount;
-            snapshot.hardwareHatCount = joystick.HardwareHatCount;
-            entries.Add(snapshot);
+            JoystickRecord record = new JoystickRecord();
+            record.rewiredId = joystick.rewiredId;
+            record.instanceGuid = joystick.instanceGuid;
+            record.typeIdentifierGuid = joystick.hashGuid;
+            record.lastInputManagerId = joystick.inputManagerId;
+            record.hardwareAxisCount = joystick.HardwareAxisCount;
+            record.hardwareButtonCount = joystick.HardwareButtonCount;
+            record.hardwareHatCount = joystick.HardwareHatCount;
+            entries.Add(record);
             // The new record is last, so entries.Count - 1 is its index. Any older records with
             // the same rewiredId or instanceGuid are removed, which leaves at most one record per
             // id and per instance guid.
@@ -57,7 +57,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         /// ByTypeGuid, several identical controllers can match the same record, so callers must
         /// handle that themselves.
         /// </summary>
-        public InputSnapshot Find(JoystickDevice joystick, AssignmentPass pass) {
+        public JoystickRecord Find(JoystickDevice joystick, AssignmentPass pass) {
             int count = entries.Count;
             for (int i = 0; i < count; i++) {
                 if (entries[i].Matches(joystick, pass)) {
@@ -86,7 +86,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             return result;
         }
 
-        public class InputSnapshot {
+        public class JoystickRecord {
             public int rewiredId;
             public Guid instanceGuid;
             public Guid typeIdentifierGuid;

@@ -236,24 +236,24 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             if(device == null) continue;
             if(device.inputManagerId >= 0) continue;
 
-            ControllerIdPool.InputSnapshot snapshot = idPool.Find(device, pass);
-            if(snapshot == null) continue;
-            if(ContainsRewiredId(list, snapshot.rewiredId)) continue;
+            ControllerIdPool.JoystickRecord record = idPool.Find(device, pass);
+            if(record == null) continue;
+            if(ContainsRewiredId(list, record.rewiredId)) continue;
 
-            int inputManagerId = snapshot.lastInputManagerId;
-            // A negative remembered id means the snapshot has no usable id, so the device is left
+            int inputManagerId = record.lastInputManagerId;
+            // A negative remembered id means the record has no usable id, so the device is left
             // for later assignment.
             if(inputManagerId < 0) continue;
 
             // The remembered id is reused unless another device already holds it. If it is taken,
-            // a free id is chosen and saved back into the snapshot.
+            // a free id is chosen and saved back into the record.
             if(!IsIdAvailable(list, inputManagerId)) {
                 inputManagerId = NextFreeInputManagerId(list);
-                snapshot.lastInputManagerId = inputManagerId;
+                record.lastInputManagerId = inputManagerId;
             }
 
             device.inputManagerId = inputManagerId;
-            device.rewiredId = snapshot.rewiredId;
+            device.rewiredId = record.rewiredId;
             idPool.AddOrUpdate(device);
         }
     }

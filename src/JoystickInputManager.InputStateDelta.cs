@@ -162,9 +162,9 @@ private partial class ControllerIdPool {
 /// <summary>
 /// Starts empty. Nothing shown here adds entries.
 /// </summary>
-private List<InputSnapshot> entries;
+private List<JoystickRecord> entries;
 public ControllerIdPool() {
-entries = new List<InputSnapshot>();
+entries = new List<JoystickRecord>();
 }
 }
 }
