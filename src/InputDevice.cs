@@ -53,8 +53,7 @@ internal class InputDevice {
     /// </summary>
     internal static InputDevice Create(ref DeviceDetails details, string name, IntPtr handle) {
         InputDevice device = null;
-        ViewMode kind = details.Type;
-        switch (kind) {
+        switch (details.Type) {
             case ViewMode.Hid:
                 device = new HidDevice(ref details, name, handle);
                 break;

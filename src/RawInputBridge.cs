@@ -324,8 +324,7 @@ internal partial class RawInputBridge {
     /// other codes are ignored.
     /// </summary>
     private static void HandleNotification(IntPtr code, IntPtr data) {
-        int value = code.ToInt32();
-        switch (value) {
+        switch (code.ToInt32()) {
             case 1:
                 reportReceived?.Invoke(data);
                 break;
@@ -340,8 +339,7 @@ internal partial class RawInputBridge {
         // Message 255 is processed locally and, when enabled and the window still exists, passed
         // on to the window's prior procedure; message 254 carries bridge notifications. Always
         // returns zero.
-        uint message = msg;
-        switch (message) {
+        switch (msg) {
             case 255:
                 ProcessInputMessage(lParam);
                 if (isEnabled && WindowInterop.IsWindow(notifyWindow)) {

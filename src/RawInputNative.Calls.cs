@@ -16,7 +16,7 @@ internal static partial class RawInputNative
         int result;
         fixed (RawDeviceEntry* list = devices)
         {
-            result = GetRawInputDeviceList((void*)list, (void*)&n, entrySize);
+            result = GetRawInputDeviceList(list, &n, entrySize);
         }
         count = n;
         return result;
@@ -49,7 +49,7 @@ internal static partial class RawInputNative
     public static unsafe int GetRawInputDeviceInfo(IntPtr device, StatusCode command, IntPtr data, ref int size)
     {
         int n = size;
-        int result = GetRawInputDeviceInfoW((void*)device, (int)command, (void*)data, (void*)&n);
+        int result = GetRawInputDeviceInfoW((void*)device, (int)command, (void*)data, &n);
         size = n;
         return result;
     }
@@ -58,14 +58,14 @@ internal static partial class RawInputNative
     {
         fixed (HidReportEntry* list = devices)
         {
-            return RegisterRawInputDevices((void*)list, count, entrySize) .Value != 0;
+            return RegisterRawInputDevices(list, count, entrySize) .Value != 0;
         }
     }
 
     public static unsafe int GetRawInputData(IntPtr rawInput, int command, IntPtr data, ref int size, int headerSize)
     {
         int n = size;
-        int result = GetRawInputData((void*)rawInput, command, (void*)data, (void*)&n, headerSize);
+        int result = GetRawInputData((void*)rawInput, command, (void*)data, &n, headerSize);
         size = n;
         return result;
     }
