@@ -34,7 +34,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     private static readonly Dictionary<int, Dictionary<int, KeyCode>> layoutKeyOverrides = new Dictionary<int, Dictionary<int, KeyCode>>()
     {
         {
-            1033, // US english
+            (int)KeyboardLayout.KeyboardIdentifier.United_States_English, // US english
             new Dictionary<int, KeyCode>()
             {
                 { (int)Keys.Oem7, KeyCode.Quote },
@@ -52,7 +52,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
             }
         },
         {
-            2057, // uk english
+            (int)KeyboardLayout.KeyboardIdentifier.United_Kingdom_English, // uk english
             new Dictionary<int, KeyCode>()
             {
                 { (int)Keys.Oem8, KeyCode.BackQuote },
@@ -60,7 +60,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
             }
         },
         {
-            1106, // Welsh
+            (int)KeyboardLayout.KeyboardIdentifier.Welsh, // Welsh
             new Dictionary<int, KeyCode>()
             {
                 { (int)Keys.Oem8, KeyCode.BackQuote },
@@ -68,7 +68,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
             }
         },
         {
-            1031, // German
+            (int)KeyboardLayout.KeyboardIdentifier.German, // German
             new Dictionary<int, KeyCode>()
             {
                 { (int)Keys.OemOpenBrackets, KeyCode.Backslash },
@@ -711,7 +711,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         // For a layout with no override table, the US English table is used.
         if(!layoutKeyOverrides.TryGetValue((int)keyboardIdentifier, out dict))
         {
-            dict = layoutKeyOverrides[1033]; // fallback to US english
+            dict = layoutKeyOverrides[(int)KeyboardLayout.KeyboardIdentifier.United_States_English]; // fallback to US english
         }
 
         bool didSucceedLookup = dict.TryGetValue((int)key, out outKeyCode);
@@ -719,7 +719,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         // German has no entry for Oemcomma, so it becomes Comma.
         if(!didSucceedLookup && keyboardIdentifier != KeyboardLayout.KeyboardIdentifier.United_States_English)
         {
-            dict = layoutKeyOverrides[1033];
+            dict = layoutKeyOverrides[(int)KeyboardLayout.KeyboardIdentifier.United_States_English];
             didSucceedLookup = dict.TryGetValue((int)key, out outKeyCode);
         }
         return didSucceedLookup;
@@ -882,7 +882,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         /// This buffer is shared by every instance. Its length of 2 covers the most codes one event
         /// writes, which is RMenu giving AltGr and RightAlt.
         /// </summary>
-        private static readonly KeyCode[] keyCodeBuffer = new KeyCode[2];
+        private static readonly KeyCode[] keyCodeBuffer = new KeyCode[MaxKeyCodesPerEvent];
 
         private enum KeyPhase
         {

@@ -301,7 +301,7 @@ internal partial class RawInputBridge {
         HidReportEntry[] entries = new HidReportEntry[1];
         entries[0].UsagePage = (short)usagePage;
         entries[0].Usage = (short)usage;
-        entries[0].Flags = 1;
+        entries[0].Flags = (int)ReportType.Remove;
         entries[0].TargetHandle = IntPtr.Zero;
         RawInputNative.RegisterRawInputDevices(entries, 1, MarshalHelper.SizeOf<HidReportEntry>());
     }
