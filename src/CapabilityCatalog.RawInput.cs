@@ -1,8 +1,7 @@
 using System;
 
 /// <summary>
-/// The sandbox check of the HID device scan (CapabilityCatalog.cs), which RawInputManager calls and
-/// no copy of the scan has.
+/// The sandbox check of the HID device scan (CapabilityCatalog.cs), which RawInputManager calls.
 /// </summary>
 internal partial class CapabilityCatalog
 {

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// A native BOOL (four bytes, nonzero is true) as the user32 and XInput imports pass and return it.
-/// Missing from the first commit; written from its callers (RawInputWin, XInputNative).
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct RawInputRegistration {
