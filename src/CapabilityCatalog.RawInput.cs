@@ -18,7 +18,7 @@ internal partial class CapabilityCatalog
         for (int i = 0; i < entries.Length; i++)
         {
             int nameLength = 0;
-            RawInputNative.GetRawInputDeviceInfo(entries[i].DeviceHandle, StatusCode.Warning2, IntPtr.Zero, ref nameLength);
+            RawInputNative.GetRawInputDeviceInfo(entries[i].DeviceHandle, StatusCode.DeviceName, IntPtr.Zero, ref nameLength);
             if (nameLength > 0)
             {
                 return false;

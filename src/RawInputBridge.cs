@@ -186,14 +186,14 @@ internal partial class RawInputBridge {
             int nameLength = 0;
             // First call asks only for the name length in characters; a zero length marks the
             // device as nameless for the sandbox check.
-            RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.Warning2, IntPtr.Zero, ref nameLength);
+            RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.DeviceName, IntPtr.Zero, ref nameLength);
             if (nameLength == 0) {
                 noName = true;
             }
             // The buffer lives on the stack per iteration, so very long names or many devices grow
             // stack use inside this loop.
             char* nameBuffer = stackalloc char[nameLength];
-            RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.Warning2, (IntPtr)nameBuffer, ref nameLength);
+            RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.DeviceName, (IntPtr)nameBuffer, ref nameLength);
             // The reported length includes the terminating null, which is dropped here; a length
             // of 0 yields an empty name.
             int charCount = (nameLength > 0) ? (nameLength - 1) : 0;
@@ -247,7 +247,7 @@ internal partial class RawInputBridge {
             names[i] = name;
             int result = 0;
             int infoSize = 0;
-            result = RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.Warning3, IntPtr.Zero, ref infoSize);
+            result = RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.DeviceInfo, IntPtr.Zero, ref infoSize);
             // No info size counts toward the sandbox check only when the device also had no name.
             if (infoSize == 0) {
                 if (noName) {
@@ -256,7 +256,7 @@ internal partial class RawInputBridge {
             } else {
                 byte* infoBuffer = stackalloc byte[infoSize];
                 *(int*)infoBuffer = infoSize;
-                result = RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.Warning3, (IntPtr)infoBuffer, ref infoSize);
+                result = RawInputNative.GetRawInputDeviceInfo(handle, StatusCode.DeviceInfo, (IntPtr)infoBuffer, ref infoSize);
                 // Only a non-negative result yields a device; failures are skipped without
                 // counting.
                 if (result >= 0) {

@@ -2,9 +2,9 @@
 /// All codes share 0x2 in the top nibble, which sets them apart from ErrorCode's 0x1 values.
 /// </summary>
 internal enum StatusCode {
-    Warning1 = 0x20000005,
+    PreparsedData = 0x20000005,
 
-    Warning2 = 0x20000007,
+    DeviceName = 0x20000007,
 
-    Warning3 = 0x2000000B,
+    DeviceInfo = 0x2000000B,
 }
