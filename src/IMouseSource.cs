@@ -73,7 +73,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
     private int UpdateMouseCount() {
         int oldCount = mouseCount;
         int count;
-        if(RawInputManager.TryGetFrame(ViewMode.Mouse, out count)) {
+        if(RawInputManager.TryGetDeviceCount(ViewMode.Mouse, out count)) {
             mouseCount = count;
         } else {
             // Fallback reports at most one mouse, based only on whether any mouse is present.

@@ -362,7 +362,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         // on it.
         int pastAbsFrame = lastFrame;
         int absFrame;
-        if(RawInputManager.TryGetFrame(ViewMode.Keyboard, out absFrame))
+        if(RawInputManager.TryGetDeviceCount(ViewMode.Keyboard, out absFrame))
         {
             lastFrame = absFrame;
         }

@@ -9,7 +9,7 @@ internal partial class RawInputManager
     /// Counts the raw input devices of the given type (mouse, keyboard or HID). Returns false when the
     /// device list can't be read, so the caller falls back to its own estimate.
     /// </summary>
-    public static bool TryGetFrame(ViewMode deviceType, out int count)
+    public static bool TryGetDeviceCount(ViewMode deviceType, out int count)
     {
         count = 0;
         try

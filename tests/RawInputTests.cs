@@ -77,16 +77,16 @@ public class RawInputTests {
             KeysPerFrame("data/rawinput-modifiers.txt", 6));
     }
 
-    // the keyboard counts the raw input keyboards (RawInputManager.TryGetFrame): when the count drops,
+    // the keyboard counts the raw input keyboards (RawInputManager.TryGetDeviceCount): when the count drops,
     // held keys are cleared (A stays held but is no longer reported); when it does not, they stay
     [Fact]
     public void Keyboard_ClearsHeldKeysOnlyWhenAKeyboardLeaves() {
         DeviceFile.Load("data/rawinput-devices.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             int count;
-            Assert.True(RawInputManager.TryGetFrame(ViewMode.Keyboard, out count));
+            Assert.True(RawInputManager.TryGetDeviceCount(ViewMode.Keyboard, out count));
             Assert.Equal(2, count);
-            Assert.True(RawInputManager.TryGetFrame(ViewMode.Mouse, out count));
+            Assert.True(RawInputManager.TryGetDeviceCount(ViewMode.Mouse, out count));
             Assert.Equal(1, count);
             NextFrame(start);
             start.keyboard.HandleLayoutChange(true);
