@@ -19,7 +19,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     private UpdateLoopDataSet<KeyStateBuffer> bufferSet;
     private HardwareControllerMap_Game hardwareMapCache;
     private bool inputAllowed;
-    private int lastFrame;
+    private int keyboardCount;
 
     // Unity key code to index of key
     private static readonly int[] keyCodeToIndex;
@@ -110,7 +110,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     public KeyboardSource(UpdateLoopSetting updateLoopSetting)
     {
-        _GetAbsFrame();
+        UpdateKeyboardCount();
 
         // Create update loop dataset
         bufferSet = new UpdateLoopDataSet<KeyStateBuffer>(updateLoopSetting);
@@ -343,37 +343,37 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     public void HandleEditorPause(bool aPauseState)
     {
-        _InitHardwareMap();
+        ClearData();
     }
 
     public void HandleLayoutChange(bool aState)
     {
-        int absFrame = _GetAbsFrame();
-        // The buffers are cleared only when the frame count went backwards.
-        if(absFrame < 0)
+        int change = UpdateKeyboardCount();
+        // The buffers are cleared only when the keyboard count went down.
+        if(change < 0)
         {
-            _InitHardwareMap();
+            ClearData();
         }
     }
 
-    private int _GetAbsFrame()
+    private int UpdateKeyboardCount()
     {
-        // The previous value is captured before lastFrame is overwritten, since the delta depends
+        // The previous value is captured before keyboardCount is overwritten, since the delta depends
         // on it.
-        int pastAbsFrame = lastFrame;
-        int absFrame;
-        if(RawInputManager.TryGetDeviceCount(ViewMode.Keyboard, out absFrame))
+        int oldCount = keyboardCount;
+        int count;
+        if(RawInputManager.TryGetDeviceCount(ViewMode.Keyboard, out count))
         {
-            lastFrame = absFrame;
+            keyboardCount = count;
         }
         else
         {
             // Force reset
-            lastFrame = 1;
+            keyboardCount = 1;
         }
-        // This returns the change in frame since the last call. If no frame is available,
-        // lastFrame is forced to 1, and the difference is computed from that.
-        return lastFrame - pastAbsFrame;
+        // This returns the change in count since the last call. If no count is available,
+        // keyboardCount is forced to 1, and the difference is computed from that.
+        return keyboardCount - oldCount;
     }
 
     private void HandleApplicationFocusChangedEvent(bool appHasFocus)
@@ -386,7 +386,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         // Clear states if focus is lost
         if(!inputAllowed)
         {
-            _InitHardwareMap();
+            ClearData();
         }
     }
 
@@ -416,7 +416,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         }
     }
 
-    private void _InitHardwareMap()
+    private void ClearData()
     {
         lock(syncRoot)
         {
@@ -475,7 +475,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     /// </summary>
     public void Clear()
     {
-        _InitHardwareMap();
+        ClearData();
     }
 
     #region Static
