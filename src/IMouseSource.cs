@@ -236,8 +236,8 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
 
     private class MouseData {
         public readonly UpdateLoopType updateLoop;
-        public uint flags;
-        public uint usage;
+        public uint rawButtons;
+        public uint buttonData;
         public MouseMoveFlags moveFlags;
         public float x;
         public float y;
@@ -289,10 +289,10 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
                 ProcessButton(4, buttonFlags, 256, 512); /* x2 */
             }
 
-            flags = e.Flags;
-            usage = e.Usage;
+            rawButtons = e.RawButtons;
+            buttonData = e.ButtonData;
             MouseMoveFlags oldMoveFlags = moveFlags;
-            moveFlags = e.Axes;
+            moveFlags = e.MoveFlags;
             // A change of move mode invalidates the last absolute position, so the next absolute
             // event starts a fresh baseline instead of jumping.
             if(moveFlags != oldMoveFlags) {
@@ -302,13 +302,13 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
             // Relative motion accumulates across events until the next clear; each raw count is
             // halved and Y is negated so up is positive.
             if(moveFlags == 0) {
-                x += e.Throttle * 0.5f;
-                y += e.Rotation * 0.5f * -1f;
+                x += e.LastX * 0.5f;
+                y += e.LastY * 0.5f * -1f;
             } else if((moveFlags & MouseMoveFlags.MoveAbsolute) == 0) {
                 // This branch assigns rather than accumulates, so only the last such event in an
                 // update is kept.
-                x = e.Throttle;
-                y = e.Rotation;
+                x = e.LastX;
+                y = e.LastY;
             } else {
                 /* Absolute values are normalized to 0-65535, scale them to the screen */
                 bool virtualDesktop = (moveFlags & MouseMoveFlags.VirtualDesktop) != 0;
@@ -316,10 +316,10 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
                 int screenHeight = UserWindowApi.GetSystemMetrics(virtualDesktop ? WndProcHolder.SM_CYVIRTUALSCREEN : WndProcHolder.SM_CYSCREEN);
                 // Maps the 0-65535 range onto pixels, e.g. 32767 on a 1920-wide screen gives
                 // (int)(0.49999 * 1920) = 959.
-                int absX = (int)(e.Throttle / 65535.0f * screenWidth);
+                int absX = (int)(e.LastX / 65535.0f * screenWidth);
                 // Y is inverted before scaling so that upward movement gives a positive delta,
                 // matching the sign flip applied to relative motion.
-                int absY = (int)((65535.0f - e.Rotation) / 65535.0f * screenHeight);
+                int absY = (int)((65535.0f - e.LastY) / 65535.0f * screenHeight);
                 if(!absoluteInitialized) { // The first absolute position produces no delta
                     lastAbsoluteX = absX;
                     lastAbsoluteY = absY;
@@ -335,10 +335,10 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
 
             // The early return skips wheel handling only; button and motion state above have
             // already been updated.
-            if(e.Hat == 0) return;
+            if(e.WheelDelta == 0) return;
             // Wheel values below one notch (120) still count as one step in their direction;
             // larger values are whole notches, e.g. 360 gives 3 and -50 gives -1.
-            int delta = MathTools.Abs(e.Hat) < 120 ? MathTools.Sign(e.Hat) : e.Hat / 120;
+            int delta = MathTools.Abs(e.WheelDelta) < 120 ? MathTools.Sign(e.WheelDelta) : e.WheelDelta / 120;
             // The direction step is applied only when one of the wheel flags is set; vertical
             // takes precedence if both are.
             if((buttons & ButtonMask.VerticalWheel) != 0) {
@@ -384,7 +384,7 @@ internal class MouseSource : IUnifiedMouseSource, IDisposable {
         public void DiscardQueuedEventsAndClearData() {
             x = 0.0f;
             y = 0.0f;
-            usage = 0u;
+            buttonData = 0u;
             moveFlags = MouseMoveFlags.MoveRelative; // reset
             wheel = 0.0f;
             horizontalWheel = 0.0f;

@@ -3,24 +3,24 @@ using System;
 internal class MouseRawEvent : InputEventBase
 {
     public ButtonMask Buttons;
-    public uint Flags;
+    public uint RawButtons;
     public IntPtr DeviceHandle;
-    public uint Usage;
-    public MouseMoveFlags Axes;
-    public int Hat;
-    public int Throttle;
-    public int Rotation;
+    public uint ButtonData;
+    public MouseMoveFlags MoveFlags;
+    public int WheelDelta;
+    public int LastX;
+    public int LastY;
 
     public void CopyFrom(ref DeviceRemovalInfo source)
     {
         Buttons = source.Buttons;
-        Flags = source.Flags;
+        RawButtons = source.RawButtons;
         DeviceHandle = source.DeviceHandle;
-        Usage = source.Usage;
-        Axes = source.Axes;
-        Hat = source.Hat;
-        Throttle = source.Throttle;
-        Rotation = source.Rotation;
+        ButtonData = source.ButtonData;
+        MoveFlags = source.MoveFlags;
+        WheelDelta = source.WheelDelta;
+        LastX = source.LastX;
+        LastY = source.LastY;
         // The timestamp is taken at capture time, not when the source event occurred.
         Timestamp = Rewired.ReInput.realTime;
         AssignNextEventId();

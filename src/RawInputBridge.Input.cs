@@ -38,13 +38,13 @@ internal partial class RawInputBridge {
                 case ViewMode.Mouse: {
                     DeviceRemovalInfo mouse = new DeviceRemovalInfo();
                     mouse.DeviceHandle = header->DeviceHandle;
-                    mouse.Axes = (MouseMoveFlags)(*(ushort*)data);
+                    mouse.MoveFlags = (MouseMoveFlags)(*(ushort*)data);
                     mouse.Buttons = (ButtonMask)(*(ushort*)(data + 4));
-                    mouse.Usage = *(ushort*)(data + 6);
-                    mouse.Hat = *(short*)(data + 6);
-                    mouse.Flags = *(uint*)(data + 8);
-                    mouse.Throttle = *(int*)(data + 12);
-                    mouse.Rotation = *(int*)(data + 16);
+                    mouse.ButtonData = *(ushort*)(data + 6);
+                    mouse.WheelDelta = *(short*)(data + 6);
+                    mouse.RawButtons = *(uint*)(data + 8);
+                    mouse.LastX = *(int*)(data + 12);
+                    mouse.LastY = *(int*)(data + 16);
                     deviceRemoved?.Invoke(mouse);
                     break;
                 }
