@@ -3,7 +3,7 @@ using Rewired.Libraries.SharpDX.RawInput;
 using Rewired.Libraries.SharpDX.Windows.Forms;
 
 /// <summary>
-/// The keyboard record of one WM_INPUT message, as RawInputBridge.DeviceArrived hands it on.
+/// The keyboard record of one WM_INPUT message, as RawInputBridge.KeyboardInput hands it on.
 /// </summary>
 internal struct DeviceArrivalInfo
 {

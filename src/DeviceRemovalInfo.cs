@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// The mouse record of one WM_INPUT message, as RawInputBridge.DeviceRemoved hands it on: button flags,
+/// The mouse record of one WM_INPUT message, as RawInputBridge.MouseInput hands it on: button flags,
 /// button data, raw buttons, move flags, wheel delta and the x and y movement.
 /// </summary>
 internal struct DeviceRemovalInfo

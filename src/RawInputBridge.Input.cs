@@ -3,8 +3,8 @@ using Rewired.Libraries.SharpDX.RawInput;
 using Rewired.Libraries.SharpDX.Windows.Forms;
 
 /// <summary>
-/// Reading of one WM_INPUT record and its hand-off to the subscribers: mouse records to DeviceRemoved,
-/// keyboard records to DeviceArrived, HID reports to DeviceInfoReceived.
+/// Reading of one WM_INPUT record and its hand-off to the subscribers: mouse records to MouseInput,
+/// keyboard records to KeyboardInput, HID reports to HidInput.
 /// </summary>
 internal partial class RawInputBridge {
     private const int RawInputBufferSize = 8192;
@@ -45,7 +45,7 @@ internal partial class RawInputBridge {
                     mouse.RawButtons = *(uint*)(data + 8);
                     mouse.LastX = *(int*)(data + 12);
                     mouse.LastY = *(int*)(data + 16);
-                    deviceRemoved?.Invoke(mouse);
+                    mouseInput?.Invoke(mouse);
                     break;
                 }
                 case ViewMode.Keyboard: {
@@ -57,7 +57,7 @@ internal partial class RawInputBridge {
                     keyboard.Key = (Keys)keyboardData->VKey;
                     keyboard.KeyState = keyboardData->Message;
                     keyboard.ExtraInformation = keyboardData->ExtraInformation;
-                    deviceArrived?.Invoke(keyboard);
+                    keyboardInput?.Invoke(keyboard);
                     break;
                 }
                 case ViewMode.Hid: {
@@ -71,9 +71,9 @@ internal partial class RawInputBridge {
                     *(IntPtr*)fields = header->DeviceHandle;
                     *(IntPtr*)(fields + IntPtr.Size) = (IntPtr)(data + 8);
                     *(int*)(fields + 2 * IntPtr.Size) = reportSize * reportCount;
-                    report.ReportCount = reportCount;
-                    report.ReportSize = reportSize;
-                    deviceInfoReceived?.Invoke(report);
+                    report.Flags = reportCount;
+                    report.Status = reportSize;
+                    hidInput?.Invoke(report);
                     break;
                 }
             }

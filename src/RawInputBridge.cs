@@ -19,121 +19,121 @@ internal partial class RawInputBridge {
 
     private static bool wndProcPending;
 
-    private static Action<DeviceArrivalInfo> deviceArrived;
+    private static Action<DeviceArrivalInfo> keyboardInput;
 
-    private static Action<DeviceRemovalInfo> deviceRemoved;
+    private static Action<DeviceRemovalInfo> mouseInput;
 
-    private static Action<RawDeviceInfo> deviceInfoReceived;
+    private static Action<RawDeviceInfo> hidInput;
 
-    private static Action<IntPtr> reportReceived;
+    private static Action<IntPtr> deviceConnected;
 
-    private static Action initCompleted;
+    private static Action deviceDisconnected;
 
     /// <summary>
     /// Lock-free subscribe and unsubscribe: retries until no other thread swapped the delegate
     /// between the read and the exchange.
     /// </summary>
-    public static event Action<DeviceArrivalInfo> DeviceArrived {
+    public static event Action<DeviceArrivalInfo> KeyboardInput {
         add {
-            Action<DeviceArrivalInfo> current = deviceArrived;
+            Action<DeviceArrivalInfo> current = keyboardInput;
             Action<DeviceArrivalInfo> previous;
             do {
                 previous = current;
                 Action<DeviceArrivalInfo> combined = (Action<DeviceArrivalInfo>)Delegate.Combine(previous, value);
-                current = Interlocked.CompareExchange(ref deviceArrived, combined, previous);
+                current = Interlocked.CompareExchange(ref keyboardInput, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action<DeviceArrivalInfo> current = deviceArrived;
+            Action<DeviceArrivalInfo> current = keyboardInput;
             Action<DeviceArrivalInfo> previous;
             do {
                 previous = current;
                 Action<DeviceArrivalInfo> combined = (Action<DeviceArrivalInfo>)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref deviceArrived, combined, previous);
+                current = Interlocked.CompareExchange(ref keyboardInput, combined, previous);
             } while ((object)current != (object)previous);
         }
     }
 
-    public static event Action<DeviceRemovalInfo> DeviceRemoved {
+    public static event Action<DeviceRemovalInfo> MouseInput {
         add {
-            Action<DeviceRemovalInfo> current = deviceRemoved;
+            Action<DeviceRemovalInfo> current = mouseInput;
             Action<DeviceRemovalInfo> previous;
             do {
                 previous = current;
                 Action<DeviceRemovalInfo> combined = (Action<DeviceRemovalInfo>)Delegate.Combine(previous, value);
-                current = Interlocked.CompareExchange(ref deviceRemoved, combined, previous);
+                current = Interlocked.CompareExchange(ref mouseInput, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action<DeviceRemovalInfo> current = deviceRemoved;
+            Action<DeviceRemovalInfo> current = mouseInput;
             Action<DeviceRemovalInfo> previous;
             do {
                 previous = current;
                 Action<DeviceRemovalInfo> combined = (Action<DeviceRemovalInfo>)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref deviceRemoved, combined, previous);
+                current = Interlocked.CompareExchange(ref mouseInput, combined, previous);
             } while ((object)current != (object)previous);
         }
     }
 
-    public static event Action<RawDeviceInfo> DeviceInfoReceived {
+    public static event Action<RawDeviceInfo> HidInput {
         add {
-            Action<RawDeviceInfo> current = deviceInfoReceived;
+            Action<RawDeviceInfo> current = hidInput;
             Action<RawDeviceInfo> previous;
             do {
                 previous = current;
                 Action<RawDeviceInfo> combined = (Action<RawDeviceInfo>)Delegate.Combine(previous, value);
-                current = Interlocked.CompareExchange(ref deviceInfoReceived, combined, previous);
+                current = Interlocked.CompareExchange(ref hidInput, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action<RawDeviceInfo> current = deviceInfoReceived;
+            Action<RawDeviceInfo> current = hidInput;
             Action<RawDeviceInfo> previous;
             do {
                 previous = current;
                 Action<RawDeviceInfo> combined = (Action<RawDeviceInfo>)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref deviceInfoReceived, combined, previous);
+                current = Interlocked.CompareExchange(ref hidInput, combined, previous);
             } while ((object)current != (object)previous);
         }
     }
 
-    public static event Action<IntPtr> ReportReceived {
+    public static event Action<IntPtr> DeviceConnectedEvent {
         add {
-            Action<IntPtr> current = reportReceived;
+            Action<IntPtr> current = deviceConnected;
             Action<IntPtr> previous;
             do {
                 previous = current;
                 Action<IntPtr> combined = (Action<IntPtr>)Delegate.Combine(previous, value);
-                current = Interlocked.CompareExchange(ref reportReceived, combined, previous);
+                current = Interlocked.CompareExchange(ref deviceConnected, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action<IntPtr> current = reportReceived;
+            Action<IntPtr> current = deviceConnected;
             Action<IntPtr> previous;
             do {
                 previous = current;
                 Action<IntPtr> combined = (Action<IntPtr>)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref reportReceived, combined, previous);
+                current = Interlocked.CompareExchange(ref deviceConnected, combined, previous);
             } while ((object)current != (object)previous);
         }
     }
 
-    public static event Action InitCompleted {
+    public static event Action DeviceDisconnectedEvent {
         add {
-            Action current = initCompleted;
+            Action current = deviceDisconnected;
             Action previous;
             do {
                 previous = current;
                 Action combined = (Action)Delegate.Combine(previous, value);
-                current = Interlocked.CompareExchange(ref initCompleted, combined, previous);
+                current = Interlocked.CompareExchange(ref deviceDisconnected, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action current = initCompleted;
+            Action current = deviceDisconnected;
             Action previous;
             do {
                 previous = current;
                 Action combined = (Action)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref initCompleted, combined, previous);
+                current = Interlocked.CompareExchange(ref deviceDisconnected, combined, previous);
             } while ((object)current != (object)previous);
         }
     }
@@ -307,12 +307,12 @@ internal partial class RawInputBridge {
     }
 
     /// <summary>
-    /// Clears subscribers and window state; report and init-completed subscribers are kept.
+    /// Clears subscribers and window state; device connect and disconnect subscribers are kept.
     /// </summary>
     internal static void ResetState() {
-        deviceArrived = null;
-        deviceRemoved = null;
-        deviceInfoReceived = null;
+        keyboardInput = null;
+        mouseInput = null;
+        hidInput = null;
         notifyWindow = IntPtr.Zero;
         isEnabled = false;
         previousWndProc = IntPtr.Zero;
@@ -320,16 +320,16 @@ internal partial class RawInputBridge {
     }
 
     /// <summary>
-    /// Code 1 forwards the data pointer to report subscribers, code 2 signals init completion;
+    /// Code 1 forwards the data pointer to device-connected subscribers, code 2 signals a disconnect;
     /// other codes are ignored.
     /// </summary>
     private static void HandleNotification(IntPtr code, IntPtr data) {
         switch (code.ToInt32()) {
             case 1:
-                reportReceived?.Invoke(data);
+                deviceConnected?.Invoke(data);
                 break;
             case 2:
-                initCompleted?.Invoke();
+                deviceDisconnected?.Invoke();
                 break;
         }
     }
@@ -337,8 +337,8 @@ internal partial class RawInputBridge {
     [MonoPInvokeCallback(typeof(NativeCallback))]
     private static IntPtr WindowProc(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam) {
         // Message 255 is processed locally and, when enabled and the window still exists, passed
-        // on to the window's prior procedure; message 254 carries bridge notifications. Always
-        // returns zero.
+        // on to the window's prior procedure; message 254 carries device connect and disconnect
+        // notifications. Always returns zero.
         switch (msg) {
             case 255:
                 ProcessInputMessage(lParam);

@@ -1427,20 +1427,20 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         if (this.handleJoysticks)
         {
-            RawInputBridge.DeviceInfoReceived += new System.Action<RawDeviceInfo>(this.OnDeviceInfo);
+            RawInputBridge.HidInput += new System.Action<RawDeviceInfo>(this.OnDeviceInfo);
         }
         if (this.handleMouse)
         {
-            RawInputBridge.DeviceRemoved += new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
+            RawInputBridge.MouseInput += new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
         }
         if (this.handleKeyboard)
         {
-            RawInputBridge.DeviceArrived += new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
+            RawInputBridge.KeyboardInput += new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
         }
         if (this.handleJoysticks || this.handleMouse || this.handleKeyboard)
         {
-            RawInputBridge.ReportReceived += new System.Action<System.IntPtr>(this.OnReport);
-            RawInputBridge.InitCompleted += new System.Action(this.OnInitCompleted);
+            RawInputBridge.DeviceConnectedEvent += new System.Action<System.IntPtr>(this.OnDeviceConnected);
+            RawInputBridge.DeviceDisconnectedEvent += new System.Action(this.OnDeviceDisconnected);
         }
     }
 
@@ -1448,20 +1448,20 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         if (this.handleJoysticks)
         {
-            RawInputBridge.DeviceInfoReceived -= new System.Action<RawDeviceInfo>(this.OnDeviceInfo);
+            RawInputBridge.HidInput -= new System.Action<RawDeviceInfo>(this.OnDeviceInfo);
         }
         if (this.handleMouse)
         {
-            RawInputBridge.DeviceRemoved -= new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
+            RawInputBridge.MouseInput -= new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
         }
         if (this.handleKeyboard)
         {
-            RawInputBridge.DeviceArrived -= new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
+            RawInputBridge.KeyboardInput -= new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
         }
         if (this.handleJoysticks || this.handleMouse || this.handleKeyboard)
         {
-            RawInputBridge.ReportReceived -= new System.Action<System.IntPtr>(this.OnReport);
-            RawInputBridge.InitCompleted -= new System.Action(this.OnInitCompleted);
+            RawInputBridge.DeviceConnectedEvent -= new System.Action<System.IntPtr>(this.OnDeviceConnected);
+            RawInputBridge.DeviceDisconnectedEvent -= new System.Action(this.OnDeviceDisconnected);
         }
     }
 
@@ -1711,12 +1711,12 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void OnReport(System.IntPtr handle)
+    private void OnDeviceConnected(System.IntPtr handle)
     {
         this.rawInputDirty = true;
     }
 
-    private void OnInitCompleted()
+    private void OnDeviceDisconnected()
     {
         this.rawInputDirty = true;
     }
