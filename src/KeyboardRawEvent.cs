@@ -11,7 +11,7 @@ internal class KeyboardRawEvent : InputRecord
   public ScanCodeFlags ScanFlags;
   public KeyState State;
 
-  public void QueueKeyboardInput(ref DeviceArrivalInfo info)
+  public void QueueKeyboardInput(ref KeyboardRecord info)
   {
     device = info.DeviceHandle;
     ExtraInformation = info.ExtraInformation;

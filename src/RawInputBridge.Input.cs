@@ -36,7 +36,7 @@ internal partial class RawInputBridge {
             byte* data = buffer + headerSize;
             switch (header->Type) {
                 case ViewMode.Mouse: {
-                    DeviceRemovalInfo mouse = new DeviceRemovalInfo();
+                    MouseRecord mouse = new MouseRecord();
                     mouse.DeviceHandle = header->DeviceHandle;
                     mouse.MoveFlags = (MouseMoveFlags)(*(ushort*)data);
                     mouse.Buttons = (ButtonMask)(*(ushort*)(data + 4));
@@ -50,7 +50,7 @@ internal partial class RawInputBridge {
                 }
                 case ViewMode.Keyboard: {
                     RawKeyboardData* keyboardData = (RawKeyboardData*)data;
-                    DeviceArrivalInfo keyboard = new DeviceArrivalInfo();
+                    KeyboardRecord keyboard = new KeyboardRecord();
                     keyboard.DeviceHandle = header->DeviceHandle;
                     keyboard.MakeCode = (ushort)keyboardData->MakeCode;
                     keyboard.ScanCodeFlags = keyboardData->Flags;

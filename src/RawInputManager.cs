@@ -1431,11 +1431,11 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         if (this.handleMouse)
         {
-            RawInputBridge.MouseInput += new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
+            RawInputBridge.MouseInput += new System.Action<MouseRecord>(this.OnMouseEvent);
         }
         if (this.handleKeyboard)
         {
-            RawInputBridge.KeyboardInput += new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
+            RawInputBridge.KeyboardInput += new System.Action<KeyboardRecord>(this.OnKeyboardEvent);
         }
         if (this.handleJoysticks || this.handleMouse || this.handleKeyboard)
         {
@@ -1452,11 +1452,11 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         if (this.handleMouse)
         {
-            RawInputBridge.MouseInput -= new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
+            RawInputBridge.MouseInput -= new System.Action<MouseRecord>(this.OnMouseEvent);
         }
         if (this.handleKeyboard)
         {
-            RawInputBridge.KeyboardInput -= new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
+            RawInputBridge.KeyboardInput -= new System.Action<KeyboardRecord>(this.OnKeyboardEvent);
         }
         if (this.handleJoysticks || this.handleMouse || this.handleKeyboard)
         {
@@ -1674,7 +1674,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// <summary>
     /// One event object is reused for every event, so handlers must not keep it after returning.
     /// </summary>
-    private void OnMouseEvent(DeviceRemovalInfo info)
+    private void OnMouseEvent(MouseRecord info)
     {
         this.mouseEvent.CopyFrom(ref info);
         this.ForwardMouseEvent(this.mouseEvent);
@@ -1694,7 +1694,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void OnKeyboardEvent(DeviceArrivalInfo info)
+    private void OnKeyboardEvent(KeyboardRecord info)
     {
         this.keyboardEvent.QueueKeyboardInput(ref info);
         this.ForwardKeyboardEvent(this.keyboardEvent);

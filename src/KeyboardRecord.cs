@@ -5,7 +5,7 @@ using Rewired.Libraries.SharpDX.Windows.Forms;
 /// <summary>
 /// The keyboard record of one WM_INPUT message, as RawInputBridge.KeyboardInput hands it on.
 /// </summary>
-internal struct DeviceArrivalInfo
+internal struct KeyboardRecord
 {
     public IntPtr DeviceHandle;
     public int ExtraInformation;
