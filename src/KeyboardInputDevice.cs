@@ -3,9 +3,9 @@ using System;
 /// <summary>
 /// A keyboard in the raw input device list (device type 1).
 /// </summary>
-internal class DetailedDevice : InputDevice
+internal class KeyboardInputDevice : InputDevice
 {
-    internal DetailedDevice(ref DeviceDetails rawDeviceInfo, string deviceName, IntPtr deviceHandle)
+    internal KeyboardInputDevice(ref DeviceDetails rawDeviceInfo, string deviceName, IntPtr deviceHandle)
         : base(ref rawDeviceInfo, deviceName, deviceHandle)
     {
     }
