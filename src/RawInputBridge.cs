@@ -285,7 +285,7 @@ internal partial class RawInputBridge {
     /// Registers a single usage page and usage with the given flags and target window for raw input
     /// delivery.
     /// </summary>
-    public static void SendReport(DeviceUsagePage usagePage, DeviceUsage usage, ReportType reportType, IntPtr target) {
+    public static void RegisterDevice(DeviceUsagePage usagePage, DeviceUsage usage, ReportType reportType, IntPtr target) {
         HidReportEntry[] entries = new HidReportEntry[1];
         entries[0].UsagePage = (short)usagePage;
         entries[0].Usage = (short)usage;
@@ -295,9 +295,9 @@ internal partial class RawInputBridge {
     }
 
     /// <summary>
-    /// Same registration with flag 1 and no target window.
+    /// Same registration with the remove flag and no target window.
     /// </summary>
-    public static void SendKeyState(DeviceUsagePage usagePage, DeviceUsage usage) {
+    public static void UnregisterDevice(DeviceUsagePage usagePage, DeviceUsage usage) {
         HidReportEntry[] entries = new HidReportEntry[1];
         entries[0].UsagePage = (short)usagePage;
         entries[0].Usage = (short)usage;

@@ -820,10 +820,10 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             try
             {
-                RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.Joystick, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
-                RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.Gamepad, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
-                RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.MultiAxisController, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
-                RawInputBridge.SendReport(DeviceUsagePage.Consumer, DeviceUsage.ConsumerControl, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
+                RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Joystick, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
+                RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Gamepad, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
+                RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.MultiAxisController, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
+                RawInputBridge.RegisterDevice(DeviceUsagePage.Consumer, DeviceUsage.ConsumerControl, ReportType.InputSink | ReportType.DeviceNotify, this.messageWindow.Handle);
             }
             catch
             {
@@ -847,10 +847,10 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             try
             {
-                RawInputBridge.SendKeyState(DeviceUsagePage.GenericDesktop, DeviceUsage.Joystick);
-                RawInputBridge.SendKeyState(DeviceUsagePage.GenericDesktop, DeviceUsage.Gamepad);
-                RawInputBridge.SendKeyState(DeviceUsagePage.GenericDesktop, DeviceUsage.MultiAxisController);
-                RawInputBridge.SendKeyState(DeviceUsagePage.Consumer, DeviceUsage.ConsumerControl);
+                RawInputBridge.UnregisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Joystick);
+                RawInputBridge.UnregisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Gamepad);
+                RawInputBridge.UnregisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.MultiAxisController);
+                RawInputBridge.UnregisterDevice(DeviceUsagePage.Consumer, DeviceUsage.ConsumerControl);
             }
             catch
             {
@@ -1058,7 +1058,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             bool sendFailed = false;
             try
             {
-                RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.Mouse, ReportType.InputSink, target);
+                RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Mouse, ReportType.InputSink, target);
             }
             catch
             {
@@ -1077,7 +1077,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             {
                 try
                 {
-                    RawInputBridge.SendKeyState(DeviceUsagePage.GenericDesktop, DeviceUsage.Mouse);
+                    RawInputBridge.UnregisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Mouse);
                 }
                 catch
                 {
@@ -1130,7 +1130,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             {
                 try
                 {
-                    RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.Mouse, ReportType.InputSink, this.messageWindow.Handle);
+                    RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Mouse, ReportType.InputSink, this.messageWindow.Handle);
                 }
                 catch
                 {
@@ -1294,7 +1294,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             {
                 try
                 {
-                    RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.Keyboard, ReportType.InputSink, this.messageWindow.Handle);
+                    RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Keyboard, ReportType.InputSink, this.messageWindow.Handle);
                 }
                 catch
                 {
@@ -1361,7 +1361,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             bool sendFailed = false;
             try
             {
-                RawInputBridge.SendReport(DeviceUsagePage.GenericDesktop, DeviceUsage.Keyboard, ReportType.InputSink, target);
+                RawInputBridge.RegisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Keyboard, ReportType.InputSink, target);
             }
             catch
             {
@@ -1380,7 +1380,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             {
                 try
                 {
-                    RawInputBridge.SendKeyState(DeviceUsagePage.GenericDesktop, DeviceUsage.Keyboard);
+                    RawInputBridge.UnregisterDevice(DeviceUsagePage.GenericDesktop, DeviceUsage.Keyboard);
                 }
                 catch
                 {
