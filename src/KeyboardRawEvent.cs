@@ -25,12 +25,12 @@ internal class KeyboardRawEvent : InputRecord
 
   public unsafe void QueueKeyboardInput(RawInputPair* data)
   {
-    device = (*data).Cursor.DeviceHandle;
-    ExtraInformation = (*data).Anchor.Keyboard.ExtraInformation;
-    Key = (Keys)(*data).Anchor.Keyboard.VKey;
-    MakeCode = (*data).Anchor.Keyboard.MakeCode;
-    ScanFlags = (*data).Anchor.Keyboard.Flags;
-    State = (*data).Anchor.Keyboard.Message;
+    device = (*data).Header.DeviceHandle;
+    ExtraInformation = (*data).Data.Keyboard.ExtraInformation;
+    Key = (Keys)(*data).Data.Keyboard.VKey;
+    MakeCode = (*data).Data.Keyboard.MakeCode;
+    ScanFlags = (*data).Data.Keyboard.Flags;
+    State = (*data).Data.Keyboard.Message;
     timestamp = Rewired.ReInput.realTime;
     Preprocess();
   }

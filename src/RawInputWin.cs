@@ -74,8 +74,8 @@ internal enum RawInputFlags
 [StructLayout(LayoutKind.Sequential)]
 internal struct RawInputPair
 {
-    public RawInputCursor Cursor;
-    public PayloadUnion Anchor;
+    public RawInputCursor Header;
+    public PayloadUnion Data;
 }
 
 internal enum RawInputQuery
