@@ -74,7 +74,7 @@ internal enum RawInputFlags
 [StructLayout(LayoutKind.Sequential)]
 internal struct RawInputPair
 {
-    public RawInputCursor Header;
+    public RawInputRecordHeader Header;
     public PayloadUnion Data;
 }
 
