@@ -11,7 +11,7 @@ internal class KeyboardRawEvent : InputRecord
   public ScanCodeFlags ScanFlags;
   public KeyState State;
 
-  public void QueueKeyboardInput(ref KeyboardRecord info)
+  public void CopyFrom(ref KeyboardRecord info)
   {
     device = info.DeviceHandle;
     ExtraInformation = info.ExtraInformation;
@@ -23,7 +23,7 @@ internal class KeyboardRawEvent : InputRecord
     Preprocess();
   }
 
-  public unsafe void QueueKeyboardInput(RawInputPair* data)
+  public unsafe void CopyFrom(RawInputPair* data)
   {
     device = (*data).Header.DeviceHandle;
     ExtraInformation = (*data).Data.Keyboard.ExtraInformation;

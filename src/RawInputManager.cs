@@ -1696,7 +1696,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void OnKeyboardEvent(KeyboardRecord info)
     {
-        this.keyboardEvent.QueueKeyboardInput(ref info);
+        this.keyboardEvent.CopyFrom(ref info);
         this.ForwardKeyboardEvent(this.keyboardEvent);
     }
 
