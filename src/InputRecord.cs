@@ -2,8 +2,8 @@ using System;
 
 /// <summary>
 /// Base of the raw input records that the Raw Input source hands to its keyboard and HID readers. A
-/// record is filled in place and reused; Preprocess stamps it with the next record id once its fields
-/// are set.
+/// record is filled in place and reused; AssignNextEventId stamps it with the next record id once its
+/// fields are set.
 /// </summary>
 internal abstract class InputRecord
 {
@@ -26,7 +26,7 @@ internal abstract class InputRecord
         timestamp = 0.0;
     }
 
-    protected void Preprocess()
+    protected void AssignNextEventId()
     {
         // Ids are shared by every record type; uint.MaxValue is never handed out.
         if (nextEventId == uint.MaxValue)

@@ -30,8 +30,8 @@ internal class ItemLookupState : InputRecord
     // Descriptions longer than the collection's limit are rejected before any data is read.
     if (sz > reportCollection.maxDeviceInterfaceStringCreationLength) return false;
     collection = reportCollection;
-    if (!reportCollection.GetDataFromBuffer(info.ReportData, sz, out collectionHandle)) return false;
-    Preprocess();
+    if (!reportCollection.GetDataFromBuffer(info.NativeHandle, sz, out collectionHandle)) return false;
+    AssignNextEventId();
     return true;
   }
 

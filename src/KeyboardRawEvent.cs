@@ -20,7 +20,7 @@ internal class KeyboardRawEvent : InputRecord
     ScanFlags = info.ScanCodeFlags;
     State = info.KeyState;
     timestamp = Rewired.ReInput.realTime;
-    Preprocess();
+    AssignNextEventId();
   }
 
   public unsafe void CopyFrom(RawInputPair* data)
@@ -32,7 +32,7 @@ internal class KeyboardRawEvent : InputRecord
     ScanFlags = (*data).Data.Keyboard.Flags;
     State = (*data).Data.Keyboard.Message;
     timestamp = Rewired.ReInput.realTime;
-    Preprocess();
+    AssignNextEventId();
   }
 
   public override string ToString()
