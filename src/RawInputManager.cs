@@ -1655,7 +1655,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void OnItemLookup(ItemLookupState state)
+    private void OnHidRawEvent(HidRawEvent state)
     {
         try
         {
@@ -1664,7 +1664,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             {
                 return;
             }
-            joystick.UpdateValue(state.NativeHandle, state.ItemCount, state.ItemIndex, state.ItemUsage, state.TimeStamp);
+            joystick.UpdateValue(state.NativeHandle, state.DataSize, state.ReportCount, state.ReportSize, state.TimeStamp);
         }
         catch
         {

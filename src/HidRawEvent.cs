@@ -2,12 +2,12 @@ using System;
 using Rewired.Libraries.SharpDX.RawInput;
 using Rewired.Libraries.SharpDX.Windows.Forms;
 
-internal class ItemLookupState : InputRecord
+internal class HidRawEvent : InputRecord
 {
-  public int ItemIndex;
-  public int ItemUsage;
+  public int ReportCount;
+  public int ReportSize;
   public IntPtr device;
-  public int ItemCount;
+  public int DataSize;
   private ReportCollection.CollectionHandle collectionHandle;
   private ReportCollection collection;
 
@@ -20,13 +20,13 @@ internal class ItemLookupState : InputRecord
     }
   }
 
-  public bool StartDeviceEnumeration(ref RawDeviceInfo info, ReportCollection reportCollection)
+  public bool TryCopyFrom(ref RawDeviceInfo info, ReportCollection reportCollection)
   {
-    ItemIndex = info.ReportCount;
-    ItemUsage = info.ReportSize;
+    ReportCount = info.Flags;
+    ReportSize = info.Status;
     device = info.DeviceHandle;
-    ItemCount = info.DataSize;
-    int sz = info.DataSize;
+    DataSize = info.AvailableCount;
+    int sz = info.AvailableCount;
     // Descriptions longer than the collection's limit are rejected before any data is read.
     if (sz > reportCollection.maxDeviceInterfaceStringCreationLength) return false;
     collection = reportCollection;
