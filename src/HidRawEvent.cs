@@ -16,7 +16,7 @@ internal class HidRawEvent : InputRecord
     get
     {
       if (collection == null) return IntPtr.Zero;
-      return collection.GetState(collectionHandle);
+      return collection.GetDataPointer(collectionHandle);
     }
   }
 
@@ -28,9 +28,9 @@ internal class HidRawEvent : InputRecord
     DataSize = info.AvailableCount;
     int sz = info.AvailableCount;
     // Descriptions longer than the collection's limit are rejected before any data is read.
-    if (sz > reportCollection.maxDeviceInterfaceStringCreationLength) return false;
+    if (sz > reportCollection.maxBlockLength) return false;
     collection = reportCollection;
-    if (!reportCollection.GetDataFromBuffer(info.NativeHandle, sz, out collectionHandle)) return false;
+    if (!reportCollection.TryStoreCopy(info.NativeHandle, sz, out collectionHandle)) return false;
     AssignNextEventId();
     return true;
   }
@@ -44,7 +44,7 @@ internal class HidRawEvent : InputRecord
       IntPtr pointer;
       // The stored data is copied from the previous collection into the new one. The handle is
       // replaced by the new collection's handle.
-      if (previous.TryGetDataPointer(collectionHandle, out pointer) && newCollection.GetDataFromBuffer(pointer, collectionHandle.descriptionLength, out collectionHandle))
+      if (previous.TryGetDataPointer(collectionHandle, out pointer) && newCollection.TryStoreCopy(pointer, collectionHandle.descriptionLength, out collectionHandle))
       {
         return true;
       }
@@ -59,6 +59,6 @@ internal class HidRawEvent : InputRecord
   public void Reset()
   {
     collection = null;
-    collectionHandle = ReportCollection.CollectionHandle.Empty2;
+    collectionHandle = ReportCollection.CollectionHandle.Empty;
   }
 }

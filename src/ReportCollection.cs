@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 /// </summary>
 internal class ReportCollection : IDisposable
 {
-    public int maxDeviceInterfaceStringCreationLength = 4096;
+    public int maxBlockLength = 4096;
 
     private readonly List<IntPtr> blocks = new List<IntPtr>();
 
@@ -21,7 +21,7 @@ internal class ReportCollection : IDisposable
         /// <summary>
         /// Names no block: index -1, length 0.
         /// </summary>
-        public static CollectionHandle Empty2
+        public static CollectionHandle Empty
         {
             get { return new CollectionHandle { index = -1, descriptionLength = 0 }; }
         }
@@ -30,9 +30,9 @@ internal class ReportCollection : IDisposable
     /// <summary>
     /// Copies length bytes from source into a new block.
     /// </summary>
-    public bool GetDataFromBuffer(IntPtr source, int length, out CollectionHandle handle)
+    public bool TryStoreCopy(IntPtr source, int length, out CollectionHandle handle)
     {
-        handle = CollectionHandle.Empty2;
+        handle = CollectionHandle.Empty;
         if (source == IntPtr.Zero || length <= 0)
         {
             return false;
@@ -59,7 +59,7 @@ internal class ReportCollection : IDisposable
         return pointer != IntPtr.Zero;
     }
 
-    public IntPtr GetState(CollectionHandle handle)
+    public IntPtr GetDataPointer(CollectionHandle handle)
     {
         IntPtr pointer;
         return TryGetDataPointer(handle, out pointer) ? pointer : IntPtr.Zero;
