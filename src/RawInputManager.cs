@@ -120,7 +120,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             this.headerBuffer.Write(this.defaultLayout.Size, 0);
             // Only input mode 0 creates the hidden message window and registers for raw input.
             // Other modes skip all native registration.
-            if (this.inputMode == 0)
+            if (this.inputMode == RawInputMode.MessageWindow)
             {
                 this.CreateMessageWindow(new MessageWindow.WindowProcDelegate(this.WindowProc));
                 this.InitializeRawInput();
@@ -811,7 +811,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void RegisterJoysticks()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -838,7 +838,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void UnregisterJoysticks()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -882,7 +882,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             }
             return;
         }
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             if (this.handleMouse && !this.mouseRegistered)
             {
@@ -941,7 +941,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return;
         }
         this.lastTargetCheckTime = now;
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             if (this.handleMouse && !this.mouseRegistered)
             {
@@ -981,7 +981,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void EnsureMouseRegistered()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             if (this.handleMouse && !this.mouseRegistered)
             {
@@ -1013,7 +1013,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void UnregisterMouse()
     {
-        if (this.inputMode == 0)
+        if (this.inputMode == RawInputMode.MessageWindow)
         {
             RawInputBridge.SetEnabled(false);
             this.ReleaseMouseTarget();
@@ -1033,7 +1033,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return;
         }
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1097,7 +1097,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void SetMouseTarget(System.IntPtr target)
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1112,7 +1112,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void RefreshMouseTarget()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1123,7 +1123,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void RegisterMouse()
     {
-        if (this.inputMode == 0)
+        if (this.inputMode == RawInputMode.MessageWindow)
         {
             bool failed = false;
             this.Execute(() =>
@@ -1260,7 +1260,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void SetKeyboardTarget(System.IntPtr target)
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1274,7 +1274,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void RefreshKeyboard()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1287,7 +1287,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void RegisterKeyboard()
     {
-        if (this.inputMode == 0)
+        if (this.inputMode == RawInputMode.MessageWindow)
         {
             bool failed = false;
             this.Execute(() =>
@@ -1319,7 +1319,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
 
     private void UnregisterKeyboard()
     {
-        if (this.inputMode == 0)
+        if (this.inputMode == RawInputMode.MessageWindow)
         {
             this.ReleaseKeyboardTarget();
         }
@@ -1336,7 +1336,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return;
         }
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1400,7 +1400,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void UnregisterAll()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             if (this.handleMouse)
             {
@@ -1508,7 +1508,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     private void InitializeRawInput()
     {
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
@@ -1550,7 +1550,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return;
         }
-        if (this.inputMode != 0)
+        if (this.inputMode != RawInputMode.MessageWindow)
         {
             return;
         }
