@@ -234,7 +234,8 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     }
 
     /// <summary>
-    /// Reads the flag set by report and init events. Passing false peeks at it without clearing.
+    /// Reads the flag set by device connect and disconnect events. Passing false peeks at it without
+    /// clearing.
     /// </summary>
     public bool ConsumeRawInputDirty(bool reset)
     {
