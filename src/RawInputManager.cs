@@ -550,9 +550,9 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             device = RawInputManager.RawHidDevice.CreateFromHandle(handle, name);
         }
-        if (usagePage == 1)
+        if (usagePage == (ushort)DeviceUsagePage.GenericDesktop)
         {
-            if (usage == 4 || usage == 5)
+            if (usage == (ushort)DeviceUsage.Joystick || usage == (ushort)DeviceUsage.Gamepad)
             {
                 string productName = device.ReadProductName();
                 string bluetoothName = device.BluetoothName;
@@ -583,9 +583,9 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             return null;
         }
         bool flag = false;
-        if (usagePage == 1)
+        if (usagePage == (ushort)DeviceUsagePage.GenericDesktop)
         {
-            if (usage == 4 || usage == 5)
+            if (usage == (ushort)DeviceUsage.Joystick || usage == (ushort)DeviceUsage.Gamepad)
             {
                 flag = DeviceExclusionList.Contains(Rewired.Utils.MiscTools.CreateHIDProductGuid(device.Attributes.VendorId, device.Attributes.ProductId), device.ReadProductName(), device.BluetoothName);
             }
@@ -601,12 +601,12 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     {
         // Anything outside the checked page and usage class needs a vendor driver.
         // CreateJoystickDevice drops such devices when custom drivers are disabled.
-        bool requiresCustomDriver = usagePage != 1 || !CharacterClassifier.DigitAndLetterClass.IsSparseMember(usage);
+        bool requiresCustomDriver = usagePage != (ushort)DeviceUsagePage.GenericDesktop || !CharacterClassifier.DigitAndLetterClass.IsSparseMember(usage);
         // With XInput enabled, devices matched as XInput are not created here, so they are not
         // handled twice.
-        if (this.configVars.useXInput && usagePage == 1)
+        if (this.configVars.useXInput && usagePage == (ushort)DeviceUsagePage.GenericDesktop)
         {
-            if (usage == 4 || usage == 5)
+            if (usage == (ushort)DeviceUsage.Joystick || usage == (ushort)DeviceUsage.Gamepad)
             {
                 string productName = device.ReadProductName();
                 string bluetoothName = device.BluetoothName;
@@ -1189,18 +1189,18 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
             switch (type)
             {
                 case Rewired.ControllerType.Keyboard:
-                    if (entry->UsagePage == 1 && entry->Usage == 6 && entry->Target != System.IntPtr.Zero && entry->Target != this.messageWindow.Handle)
+                    if (entry->UsagePage == (ushort)DeviceUsagePage.GenericDesktop && entry->Usage == (ushort)DeviceUsage.Keyboard && entry->Target != System.IntPtr.Zero && entry->Target != this.messageWindow.Handle)
                     {
                         target = entry->Target;
                         return true;
                     }
                     break;
                 case Rewired.ControllerType.Mouse:
-                    if (entry->UsagePage != 1)
+                    if (entry->UsagePage != (ushort)DeviceUsagePage.GenericDesktop)
                     {
                         break;
                     }
-                    if (entry->Usage == 2 && entry->Target != System.IntPtr.Zero && entry->Target != this.messageWindow.Handle)
+                    if (entry->Usage == (ushort)DeviceUsage.Mouse && entry->Target != System.IntPtr.Zero && entry->Target != this.messageWindow.Handle)
                     {
                         target = entry->Target;
                         return true;
@@ -1236,7 +1236,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
                 Rewired.Logger.Log("usagePage = " + entry->UsagePage);
                 Rewired.Logger.Log("flags = " + entry->Flags);
                 Rewired.Logger.Log("target = " + entry->Target);
-                if (entry->UsagePage == 1 && entry->Usage == 2 && entry->Target != System.IntPtr.Zero && entry->Target != this.messageWindow.Handle)
+                if (entry->UsagePage == (ushort)DeviceUsagePage.GenericDesktop && entry->Usage == (ushort)DeviceUsage.Mouse && entry->Target != System.IntPtr.Zero && entry->Target != this.messageWindow.Handle)
                 {
                     return entry->Target;
                 }
