@@ -582,15 +582,15 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         {
             return null;
         }
-        bool flag = false;
+        bool excluded = false;
         if (usagePage == (ushort)DeviceUsagePage.GenericDesktop)
         {
             if (usage == (ushort)DeviceUsage.Joystick || usage == (ushort)DeviceUsage.Gamepad)
             {
-                flag = DeviceExclusionList.Contains(Rewired.Utils.MiscTools.CreateHIDProductGuid(device.Attributes.VendorId, device.Attributes.ProductId), device.ReadProductName(), device.BluetoothName);
+                excluded = DeviceExclusionList.Contains(Rewired.Utils.MiscTools.CreateHIDProductGuid(device.Attributes.VendorId, device.Attributes.ProductId), device.ReadProductName(), device.BluetoothName);
             }
         }
-        if (!flag)
+        if (!excluded)
         {
             return null;
         }
