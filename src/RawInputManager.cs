@@ -209,12 +209,12 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// </summary>
     public bool HasDeviceCountChanged()
     {
-        int num = this.GetRawInputDeviceCount();
-        if (num == this.lastDeviceCount)
+        int count = this.GetRawInputDeviceCount();
+        if (count == this.lastDeviceCount)
         {
             return false;
         }
-        this.lastDeviceCount = num;
+        this.lastDeviceCount = count;
         return true;
     }
 
@@ -460,17 +460,17 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         int newCount = incoming.Count;
         int oldCount = current.Count;
-        IJoystickDevice[] array = incoming.ToArray();
-        if (array.Length > 0)
+        IJoystickDevice[] sorted = incoming.ToArray();
+        if (sorted.Length > 0)
         {
-            System.Array.Sort<IJoystickDevice>(array, new System.Comparison<IJoystickDevice>(RawInputManager.CompareJoysticks));
+            System.Array.Sort<IJoystickDevice>(sorted, new System.Comparison<IJoystickDevice>(RawInputManager.CompareJoysticks));
         }
         for (int i = 0; i < oldCount; i++)
         {
             IJoystickDevice device = current[i];
             // A device survives when any incoming entry has the same PathGuid, even if that entry
             // is a different object.
-            if (device == null || System.Array.Find<IJoystickDevice>(array, x => x.PathGuid == device.PathGuid) != null)
+            if (device == null || System.Array.Find<IJoystickDevice>(sorted, x => x.PathGuid == device.PathGuid) != null)
             {
                 continue;
             }
@@ -482,12 +482,12 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         // [A, null, B], A gets id 0 and B gets id 2.
         for (int j = 0; j < newCount; j++)
         {
-            if (array[j] == null)
+            if (sorted[j] == null)
             {
                 continue;
             }
-            array[j].SetJoystickId(j);
-            current.Add(array[j]);
+            sorted[j].SetJoystickId(j);
+            current.Add(sorted[j]);
         }
     }
 
