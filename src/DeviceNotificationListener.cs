@@ -127,7 +127,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     private IntPtr _MessageHandler(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam) {
         // The handler takes lParam first and wParam second, which is the reverse of the window
         // procedure's order.
-        _OnWMDeviceChange((NativeWord)lParam, (NativeUWord)wParam, msg, hWnd);
+        _OnWMDeviceChange(lParam, wParam, msg, hWnd);
         // Zero is returned for every message, including the ones that are not handled here.
         return IntPtr.Zero;
     }

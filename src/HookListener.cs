@@ -72,9 +72,9 @@ internal class HookListener : IDisposable {
         // Copies the native structure into the managed buffer before parsing it.
         Marshal.Copy(lParam, instance._buffer, 0, instance._buffer.Length);
         int offset = 0;
-        instance._hookData.ActionCode = (IntPtr)NativeWord.FromBytes(instance._buffer, offset);
+        instance._hookData.ActionCode = NativeWord.FromBytes(instance._buffer, offset);
         offset += NativeWord.PointerSize;
-        instance._hookData.WParam = (IntPtr)NativeUWord.FromBytes(instance._buffer, offset);
+        instance._hookData.WParam = NativeUWord.FromBytes(instance._buffer, offset);
         offset += NativeUWord.PointerSize;
         instance._hookData.Time = BitConverter.ToUInt32(instance._buffer, offset);
         offset += 4;
@@ -87,7 +87,7 @@ internal class HookListener : IDisposable {
         }
         // A negative code means the hook must not process the message. It is still passed on.
         if (code >= 0) {
-            instance._callback.Invoke((NativeWord)instance._hookData.ActionCode, (NativeUWord)instance._hookData.WParam, instance._hookData.Time, instance._hookData.ExtraInfo);
+            instance._callback.Invoke(instance._hookData.ActionCode, instance._hookData.WParam, instance._hookData.Time, instance._hookData.ExtraInfo);
         }
         // The message always goes on to the next hook, so other hooks and the window still receive
         // it.
