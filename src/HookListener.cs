@@ -37,7 +37,7 @@ internal class HookListener : IDisposable {
         if (_instance != null) throw new Exception("Singleton instance already exists!");
         _instance = this;
         _is64Bit = IntPtr.Size == 8;
-        // Large enough for two pointers, a uint padded to pointer alignment and the extra field:
+        // Large enough for two pointers, a uint padded to pointer alignment and the window handle:
         // 32 bytes on 64-bit and 16 on 32-bit.
         _buffer = new byte[IntPtr.Size * 4];
     }
@@ -72,22 +72,22 @@ internal class HookListener : IDisposable {
         // Copies the native structure into the managed buffer before parsing it.
         Marshal.Copy(lParam, instance._buffer, 0, instance._buffer.Length);
         int offset = 0;
-        instance._hookData.ActionCode = NativeWord.FromBytes(instance._buffer, offset);
+        instance._hookData.LParam = NativeWord.FromBytes(instance._buffer, offset);
         offset += NativeWord.PointerSize;
         instance._hookData.WParam = NativeUWord.FromBytes(instance._buffer, offset);
         offset += NativeUWord.PointerSize;
-        instance._hookData.Time = BitConverter.ToUInt32(instance._buffer, offset);
+        instance._hookData.Message = BitConverter.ToUInt32(instance._buffer, offset);
         offset += 4;
         // On 64-bit, the uint at offset 16 is followed by 4 bytes of padding, so the next field
         // starts at 24 instead of 20.
         if (instance._is64Bit) {
-            instance._hookData.ExtraInfo = new IntPtr(BitConverter.ToInt64(instance._buffer, offset + 4));
+            instance._hookData.HWnd = new IntPtr(BitConverter.ToInt64(instance._buffer, offset + 4));
         } else {
-            instance._hookData.ExtraInfo = new IntPtr(BitConverter.ToInt32(instance._buffer, offset));
+            instance._hookData.HWnd = new IntPtr(BitConverter.ToInt32(instance._buffer, offset));
         }
         // A negative code means the hook must not process the message. It is still passed on.
         if (code >= 0) {
-            instance._callback.Invoke(instance._hookData.ActionCode, instance._hookData.WParam, instance._hookData.Time, instance._hookData.ExtraInfo);
+            instance._callback.Invoke(instance._hookData.LParam, instance._hookData.WParam, instance._hookData.Message, instance._hookData.HWnd);
         }
         // The message always goes on to the next hook, so other hooks and the window still receive
         // it.
@@ -118,9 +118,9 @@ internal class HookListener : IDisposable {
     private delegate IntPtr HookProcedureDelegate(int nCode, IntPtr wParam, IntPtr lParam);
 
     private struct HookData {
-        public IntPtr ActionCode;
+        public IntPtr LParam;
         public IntPtr WParam;
-        public uint Time;
-        public IntPtr ExtraInfo;
+        public uint Message;
+        public IntPtr HWnd;
     }
 }
