@@ -21,7 +21,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     /// be disposed destroys it.
     /// </summary>
     private static MessageWindow _nativeWindow; // used to create window and get a handle
-    private HookListener _hiddenMessageWindow; // hook used to listen for focus changes
+    private HookListener _focusHook; // hook used to listen for focus changes
     
     private bool _isDisposed;
     private bool _holdsRegistration;
@@ -63,10 +63,10 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
 
         if(_platformInitialized) {
             // Create the hook
-            _hiddenMessageWindow = new HookListener();
+            _focusHook = new HookListener();
 
             // Listen for focus changes
-            _hiddenMessageWindow.InstallHook(new System.Action<NativeWord, NativeUWord, uint, IntPtr>(_OnHookMessage), true);
+            _focusHook.InstallHook(new System.Action<NativeWord, NativeUWord, uint, IntPtr>(_OnHookMessage), true);
         }
     }
 
@@ -95,7 +95,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         if(_platformInitialized) {
             UnregisterNotifications();
             // Clean up the hook
-            if(_hiddenMessageWindow != null) _hiddenMessageWindow.Dispose();
+            if(_focusHook != null) _focusHook.Dispose();
             // Clean up the native window once no listener holds the registration
             if(_nativeWindow != null && !DeviceNotificationNative.IsRegistered) {
                 _nativeWindow.Dispose();
