@@ -14,7 +14,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     private IntPtr _hWnd;
     private HookListener _messageWindow;
 
-    private readonly bool _platformInitialized; // true when running inside the editor
+    private readonly bool _isEditor; // true when running inside the editor
     /// <summary>
     /// This window is static, so every listener shares one. A later instance subclasses the
     /// existing window instead of creating a new one; in the editor branch the last listener to
@@ -38,7 +38,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     public DeviceNotificationListener() {
         // Whether an editor platform is present decides if the focus hook is installed and which
         // cleanup branch Dispose takes.
-        _platformInitialized = Rewired.ReInput.editorPlatform != Rewired.Platforms.EditorPlatform.None;
+        _isEditor = Rewired.ReInput.editorPlatform != Rewired.Platforms.EditorPlatform.None;
         try {
             Internal_Initilize();
         } catch {
@@ -61,7 +61,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         // Register the window for device notifications
         RegisterNotifications();
 
-        if(_platformInitialized) {
+        if(_isEditor) {
             // Create the hook
             _focusHook = new HookListener();
 
@@ -92,7 +92,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         // The window and registration are shared statics, so the finalizer leaves them alone.
         if(!disposing) { _isDisposed = true; return; }
 
-        if(_platformInitialized) {
+        if(_isEditor) {
             UnregisterNotifications();
             // Clean up the hook
             if(_focusHook != null) _focusHook.Dispose();
