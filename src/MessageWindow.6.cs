@@ -27,7 +27,7 @@ class MessageWindow : IDisposable {
     private int registerClassAttempts;
     private uint _instanceId;
     private WindowProcDelegate wndProc;
-    private WindowProcDelegate staticWndProc;
+    private WindowProcDelegate customWndProc;
 
     [DllImport("user32.dll", EntryPoint = "RegisterClassW", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
@@ -65,7 +65,7 @@ class MessageWindow : IDisposable {
         _instanceId = ObjectInstanceTracker.Default.Register(this);
         _className = className;
         wndProc = StaticWndProc;
-        this.staticWndProc = staticCustomWndProcDelegate;
+        this.customWndProc = staticCustomWndProcDelegate;
         registerClassAttempts = 0;
 
         var wndClass = new WindowClassEx();
@@ -179,7 +179,7 @@ class MessageWindow : IDisposable {
         // Messages are looked up by the id stored in the window's user data, so a window whose id
         // is no longer registered, or a message before WM_CREATE stored it, skips the custom
         // handler and only reaches DefWindowProc.
-        if(doCustomWndProc && ObjectInstanceTracker.Default.TryGetInstance<MessageWindow>(index, out instance)) instance.staticWndProc(hWnd, msg, wParam, lParam);
+        if(doCustomWndProc && ObjectInstanceTracker.Default.TryGetInstance<MessageWindow>(index, out instance)) instance.customWndProc(hWnd, msg, wParam, lParam);
 
         // Default processing always runs, even after the custom handler, and its result is what is
         // returned.
@@ -190,8 +190,8 @@ class MessageWindow : IDisposable {
     /// Replaces the handler that StaticWndProc forwards to for this instance; messages already
     /// being handled are unaffected.
     /// </summary>
-    public void SetCustomWndProc(WindowProcDelegate staticWndProc) {
-        this.staticWndProc = staticWndProc;
+    public void SetCustomWndProc(WindowProcDelegate customWndProc) {
+        this.customWndProc = customWndProc;
     }
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
