@@ -49,7 +49,7 @@ abstract partial class ControllerBase : IController, IDisposable {
         AxisCount = axisCount;
         FeatureCount = featureCount;
 
-        var info = HidDevice3.FromDeviceInfo(device);
+        var info = HidDevice3.FromGameController(device);
         if (info != null) {
             // Each property read has its own try, so one failing read falls back to its default
             // without losing the others.

@@ -129,7 +129,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
     /// <summary>
     /// Returns null both when the native call gives an invalid handle and when it throws.
     /// </summary>
-    public static HidDevice3 FromDeviceInfo(HidDeviceBase j) {
+    public static HidDevice3 FromGameController(HidDeviceBase j) {
         try {
             NativeHandle ret = NativeGamingInput.RawGameController_FromGameController(j.Handle);
             if (!ret.IsValid) return null;

@@ -91,7 +91,7 @@ internal class SonyHidDevice : HidDeviceBase {
 				HandleValue gamepadHandle = new HandleValue(NativeGamingInput.Gamepad_GetGamepad(gamepads, (uint)i));
 				if (gamepadHandle.HasValue) {
 					SonyHidDevice device = new SonyHidDevice(gamepadHandle);
-					HidDevice3 hidDevice = HidDevice3.FromDeviceInfo(device);
+					HidDevice3 hidDevice = HidDevice3.FromGameController(device);
 					if (hidDevice != null) {
 						PidVid pidVid = new PidVid(hidDevice.ProductId, hidDevice.VendorId);
 						// The id lookup object is released as soon as its ids are read.
@@ -127,7 +127,7 @@ internal class SonyHidDevice : HidDeviceBase {
 		for (int i = 0; i < count; i++) {
 			HandleValue gamepadHandle = new HandleValue(NativeGamingInput.Gamepad_GetGamepad(gamepads, (uint)i));
 			if (gamepadHandle.HasValue) {
-				HidDevice3 hidDevice = HidDevice3.FromDeviceInfo(new SonyHidDevice(gamepadHandle));
+				HidDevice3 hidDevice = HidDevice3.FromGameController(new SonyHidDevice(gamepadHandle));
 				// Pads failing this check are skipped without matching.
 				if (hidDevice != null && hidDevice.IsValid()) {
 					found = MatchesDevice(vendorId, productId, hidDevice);
