@@ -211,7 +211,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
 
     }
 
-    public ButtonLabel GetElementType(int index)
+    public ButtonLabel GetButtonLabel(int index)
     {
         if (!DeviceHandle.HasValue) return ButtonLabel.None;
         return NativeGamingInput.RawGameController_GetButtonLabel(DeviceHandle, index);
