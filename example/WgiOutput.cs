@@ -100,7 +100,7 @@ internal sealed class WgiOutput {
                 bool[] buttons = new bool[raw.ButtonCount];
                 HidAxisOffset[] switches = new HidAxisOffset[raw.ElementCount];
                 double[] axes = new double[raw.AxisCount];
-                raw.ReadStateBits(buttons, switches, axes);
+                raw.GetCurrentReading(buttons, switches, axes);
                 List<string> pressed = new List<string>();
                 for (int i = 0; i < buttons.Length; i++) if (buttons[i]) pressed.Add(i.ToString());
                 List<string> axisText = new List<string>();

@@ -217,7 +217,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         return NativeGamingInput.RawGameController_GetButtonLabel(DeviceHandle, index);
     }
 
-    public ulong ReadStateBits(bool[] buttons, HidAxisOffset[] switches, double[] axes)
+    public ulong GetCurrentReading(bool[] buttons, HidAxisOffset[] switches, double[] axes)
     {
         if (!DeviceHandle.HasValue) return 0;
         return NativeGamingInput.GetRawGameControllerReading(DeviceHandle, buttons, switches, axes);

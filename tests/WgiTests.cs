@@ -95,7 +95,7 @@ public class WgiTests
         bool[] buttons = new bool[wheel.ButtonCount];
         HidAxisOffset[] switches = new HidAxisOffset[wheel.ElementCount];
         double[] axes = new double[wheel.AxisCount];
-        wheel.ReadStateBits(buttons, switches, axes);
+        wheel.GetCurrentReading(buttons, switches, axes);
         Assert.Equal(new[] { false, true, false, true }, buttons);
         Assert.Equal(new[] { HidAxisOffset.Right }, switches);
         Assert.Equal(new[] { 0.5, -1.0 }, axes);
