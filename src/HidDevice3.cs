@@ -230,7 +230,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         return NativeGamingInput.RawGameController_GetSwitchKind(DeviceHandle, index);
     }
 
-    public HidGamepad GetDeviceChild()
+    public HidGamepad TryGetBatteryReport()
     {
         if (!DeviceHandle.HasValue) return null;
         NativeHandle result = NativeGamingInput.RawGameController_TryGetBatteryReport(DeviceHandle);
