@@ -238,7 +238,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         return new HidGamepad(new HandleValue(result.Value));
     }
 
-    public XInputGamepad GetParentDevice()
+    public XInputGamepad GetHeadset()
     {
         if (!DeviceHandle.HasValue) return null;
         NativeHandle result = NativeGamingInput.RawGameController_GetHeadset(DeviceHandle);
