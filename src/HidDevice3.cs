@@ -246,7 +246,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         return new XInputGamepad(new HandleValue(result));
     }
 
-    public bool IsPresent()
+    public bool IsWireless()
     {
         if (!DeviceHandle.HasValue) return false;
         return NativeGamingInput.RawGameController_GetIsWireless(DeviceHandle);
