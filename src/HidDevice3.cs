@@ -252,7 +252,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         return NativeGamingInput.RawGameController_GetIsWireless(DeviceHandle);
     }
 
-    public DeviceIdentity GetReport()
+    public DeviceIdentity GetUser()
     {
         if (!DeviceHandle.HasValue) return null;
         NativeHandle result = NativeGamingInput.RawGameController_GetUser(DeviceHandle);
