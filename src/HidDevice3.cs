@@ -278,7 +278,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         }
     }
 
-    public int HatCount
+    public int ForceFeedbackMotorCount
     {
         get
         {
@@ -297,7 +297,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         get
         {
             if (!DeviceHandle.HasValue) return 0;
-            // Released after counting, like the collection in HatCount.
+            // Released after counting, like the collection in ForceFeedbackMotorCount.
             NativeHandle result = NativeGamingInput.RawGameController_GetSimpleHapticsControllers(DeviceHandle);
             if (!result.IsValid) return 0;
             uint count = NativeGamingInput.RawGameController_GetSimpleHapticsControllerCount(result.Value);
