@@ -292,7 +292,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         }
     }
 
-    public int BallCount
+    public int SimpleHapticsControllerCount
     {
         get
         {
