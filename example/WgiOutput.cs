@@ -98,7 +98,7 @@ internal sealed class WgiOutput {
                 gamepad.Reset();
             } else {
                 bool[] buttons = new bool[raw.ButtonCount];
-                HidAxisOffset[] switches = new HidAxisOffset[raw.ElementCount];
+                HidAxisOffset[] switches = new HidAxisOffset[raw.SwitchCount];
                 double[] axes = new double[raw.AxisCount];
                 raw.GetCurrentReading(buttons, switches, axes);
                 List<string> pressed = new List<string>();

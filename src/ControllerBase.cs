@@ -66,7 +66,7 @@ abstract partial class ControllerBase : IController, IDisposable {
             }
             _ = info.ButtonCount;
             _ = info.AxisCount;
-            _ = info.ElementCount;
+            _ = info.SwitchCount;
             info.Reset();
         } else {
             DeviceName = "Gamepad";

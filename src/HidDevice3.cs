@@ -226,7 +226,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
     public HatMode GetHatMode(int index)
     {
         // Out-of-range indexes and a missing handle fall back to EightWay rather than throwing.
-        if (!DeviceHandle.HasValue || index < 0 || index >= ElementCount) return HatMode.EightWay;
+        if (!DeviceHandle.HasValue || index < 0 || index >= SwitchCount) return HatMode.EightWay;
         return NativeGamingInput.RawGameController_GetSwitchKind(DeviceHandle, index);
     }
 
@@ -324,7 +324,7 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
         }
     }
 
-    public int ElementCount
+    public int SwitchCount
     {
         get
         {

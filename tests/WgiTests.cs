@@ -93,7 +93,7 @@ public class WgiTests
         HidDevice3.FillDeviceList(raws);
         HidDevice3 wheel = raws.Find(r => r.ProductName == "Wheel");
         bool[] buttons = new bool[wheel.ButtonCount];
-        HidAxisOffset[] switches = new HidAxisOffset[wheel.ElementCount];
+        HidAxisOffset[] switches = new HidAxisOffset[wheel.SwitchCount];
         double[] axes = new double[wheel.AxisCount];
         wheel.GetCurrentReading(buttons, switches, axes);
         Assert.Equal(new[] { false, true, false, true }, buttons);
