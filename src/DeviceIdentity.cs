@@ -3,7 +3,7 @@ internal sealed class DeviceIdentity : InputDeviceBase, System.IEquatable<Device
     /// With no handle this returns an empty string; otherwise the value comes from
     /// GetUserNonRoamableId, not from a product name lookup.
     /// </summary>
-    public string ProductName {
+    public string NonRoamableId {
         get {
             if (!DeviceHandle.HasValue) {
                 return string.Empty;
