@@ -128,13 +128,13 @@ internal sealed class WgiOutput {
     private void OnKeyDown(GamepadManager sender, DeviceConnectionEventArgs args) { PrintKey("key down", args); }
 
     private void PrintKey(string what, DeviceConnectionEventArgs args) {
-        events.Add("wgi: core window " + what + ": virtual key " + (int)args.Details + ", scan " + args.Source.ScanCode
-            + ", repeat " + args.Source.RepeatCount + ", released " + args.Source.IsKeyReleased + ", was down " + args.Source.WasKeyDown
-            + ", handled " + args.Connected);
+        events.Add("wgi: core window " + what + ": virtual key " + (int)args.VirtualKey + ", scan " + args.KeyStatus.ScanCode
+            + ", repeat " + args.KeyStatus.RepeatCount + ", released " + args.KeyStatus.IsKeyReleased + ", was down " + args.KeyStatus.WasKeyDown
+            + ", handled " + args.Handled);
     }
 
     private void OnAcceleratorKey(StateMonitor sender, StateEventArgs args) {
-        events.Add("wgi: accelerator key " + args.Header + ": virtual key " + (int)args.Details + ", scan " + args.Device.ScanCode
-            + ", menu " + args.Device.IsMenuKeyDown + ", handled " + args.Connected);
+        events.Add("wgi: accelerator key " + args.EventType + ": virtual key " + (int)args.VirtualKey + ", scan " + args.KeyStatus.ScanCode
+            + ", menu " + args.KeyStatus.IsMenuKeyDown + ", handled " + args.Handled);
     }
 }

@@ -1,28 +1,28 @@
 /// <summary>
-/// Carries the data for one connect or disconnect notification.
+/// Carries the data for one core-window key event.
 /// </summary>
 internal struct DeviceConnectionEventArgs {
-    public bool Connected;
-    public DeviceSource Source;
-    public VirtualKeyCode Details;
-    public DeviceConnectionEventArgs(bool connected, DeviceSource source, VirtualKeyCode details) {
-        Connected = connected;
-        Source = source;
-        Details = details;
+    public bool Handled;
+    public DeviceSource KeyStatus;
+    public VirtualKeyCode VirtualKey;
+    public DeviceConnectionEventArgs(bool handled, DeviceSource keyStatus, VirtualKeyCode virtualKey) {
+        Handled = handled;
+        KeyStatus = keyStatus;
+        VirtualKey = virtualKey;
     }
 }
 /// <summary>
-/// Header holds the accelerator key event type taken from the native arguments.
+/// EventType holds the accelerator key event type taken from the native arguments.
 /// </summary>
 internal struct StateEventArgs {
-    public AcceleratorKeyEventType Header;
-    public bool Connected;
-    public DeviceSource Device;
-    public VirtualKeyCode Details;
-    public StateEventArgs(AcceleratorKeyEventType header, bool connected, DeviceSource device, VirtualKeyCode details) {
-        Header = header;
-        Connected = connected;
-        Device = device;
-        Details = details;
+    public AcceleratorKeyEventType EventType;
+    public bool Handled;
+    public DeviceSource KeyStatus;
+    public VirtualKeyCode VirtualKey;
+    public StateEventArgs(AcceleratorKeyEventType eventType, bool handled, DeviceSource keyStatus, VirtualKeyCode virtualKey) {
+        EventType = eventType;
+        Handled = handled;
+        KeyStatus = keyStatus;
+        VirtualKey = virtualKey;
     }
 }

@@ -35,7 +35,7 @@ public class WgiTests
         StandIn.DeviceFile.Load("data/wgi-start.txt");
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             List<VirtualKeyEvent> keys = new List<VirtualKeyEvent>();
-            ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> onKeyDown = (s, a) => keys.Add(new VirtualKeyEvent((int)a.Details, a.Source.ScanCode));
+            ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> onKeyDown = (s, a) => keys.Add(new VirtualKeyEvent((int)a.VirtualKey, a.KeyStatus.ScanCode));
             start.wgiCoreWindowKeys.Disconnected += onKeyDown;
             try {
                 List<ControllerEntry> entries = Frame(start, 1);
