@@ -21,8 +21,8 @@ internal sealed class WgiOutput {
     public WgiOutput(WindowsInputStart start, TextWriter output) {
         this.start = start;
         this.output = output;
-        start.wgiCoreWindowKeys.Connected += OnKeyUp;
-        start.wgiCoreWindowKeys.Disconnected += OnKeyDown;
+        start.wgiCoreWindowKeys.KeyUp += OnKeyUp;
+        start.wgiCoreWindowKeys.KeyDown += OnKeyDown;
         start.wgiAcceleratorKeys.StateChanged += OnAcceleratorKey;
         HidDevice3.DeviceAttached += OnRawAttached;
         HidDevice3.DeviceDetached += OnRawDetached;

@@ -2,8 +2,8 @@ internal class GamepadManager : InputDeviceBase {
     private static readonly GamepadManager instance;
     private EventRegistration keyDownRegistration;
     private EventRegistration keyUpRegistration;
-    private ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> connectedHandler;
-    private ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> disconnectedHandler;
+    private ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> keyUpHandler;
+    private ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> keyDownHandler;
     /// <summary>
     /// Runs once on first use. It binds to the main core window, installs the static key callbacks
     /// and then registers the native listeners. A failure is rethrown, so the type cannot be used
@@ -49,11 +49,11 @@ internal class GamepadManager : InputDeviceBase {
         HandleKeyEvent(sender, args, true);
     }
     /// <summary>
-    /// Key up raises Connected and key down raises Disconnected. Exceptions are swallowed so that
+    /// Key up raises KeyUp and key down raises KeyDown. Exceptions are swallowed so that
     /// none cross back into native code. Both handles are always released in finally, even on early
     /// returns.
     /// </summary>
-    private static void HandleKeyEvent(NativeHandle sender, NativeHandle args, bool connected) {
+    private static void HandleKeyEvent(NativeHandle sender, NativeHandle args, bool keyUp) {
         try {
             if (!sender.IsValid || !args.IsValid) {
                 return;
@@ -63,10 +63,10 @@ internal class GamepadManager : InputDeviceBase {
                 return;
             }
             DeviceConnectionEventArgs eventArgs = NativeGamingInput.GetKeyEventArgs(args.Value);
-            if (connected) {
-                manager.RaiseConnected(ref eventArgs);
+            if (keyUp) {
+                manager.RaiseKeyUp(ref eventArgs);
             } else {
-                manager.RaiseDisconnected(ref eventArgs);
+                manager.RaiseKeyDown(ref eventArgs);
             }
             return;
         } catch {
@@ -76,20 +76,20 @@ internal class GamepadManager : InputDeviceBase {
             args.Release();
         }
     }
-    public event ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> Connected {
+    public event ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> KeyUp {
         add {
-            connectedHandler += value;
+            keyUpHandler += value;
         }
         remove {
-            connectedHandler -= value;
+            keyUpHandler -= value;
         }
     }
-    public event ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> Disconnected {
+    public event ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> KeyDown {
         add {
-            disconnectedHandler += value;
+            keyDownHandler += value;
         }
         remove {
-            disconnectedHandler -= value;
+            keyDownHandler -= value;
         }
     }
     private GamepadManager(HandleValue handle) : base(handle) {
@@ -131,14 +131,14 @@ internal class GamepadManager : InputDeviceBase {
     /// <summary>
     /// Handlers run synchronously on the native callback thread.
     /// </summary>
-    private void RaiseDisconnected(ref DeviceConnectionEventArgs args) {
-        if (disconnectedHandler != null) {
-            disconnectedHandler.Invoke(this, args);
+    private void RaiseKeyDown(ref DeviceConnectionEventArgs args) {
+        if (keyDownHandler != null) {
+            keyDownHandler.Invoke(this, args);
         }
     }
-    private void RaiseConnected(ref DeviceConnectionEventArgs args) {
-        if (connectedHandler != null) {
-            connectedHandler.Invoke(this, args);
+    private void RaiseKeyUp(ref DeviceConnectionEventArgs args) {
+        if (keyUpHandler != null) {
+            keyUpHandler.Invoke(this, args);
         }
     }
 }

@@ -36,7 +36,7 @@ public class WgiTests
         using (WindowsInputStart start = WindowsInputStart.Start()) {
             List<VirtualKeyEvent> keys = new List<VirtualKeyEvent>();
             ChangeEventHandler<GamepadManager, DeviceConnectionEventArgs> onKeyDown = (s, a) => keys.Add(new VirtualKeyEvent((int)a.VirtualKey, a.KeyStatus.ScanCode));
-            start.wgiCoreWindowKeys.Disconnected += onKeyDown;
+            start.wgiCoreWindowKeys.KeyDown += onKeyDown;
             try {
                 List<ControllerEntry> entries = Frame(start, 1);
                 Assert.Equal(2, entries.Count);
@@ -57,7 +57,7 @@ public class WgiTests
                 Assert.Equal(new[] { 7 }, Pressed(pad1));
                 Assert.Equal(0.25f, pad1.GetAxisValue(4));
             } finally {
-                start.wgiCoreWindowKeys.Disconnected -= onKeyDown;
+                start.wgiCoreWindowKeys.KeyDown -= onKeyDown;
             }
         }
     }
