@@ -154,7 +154,7 @@ internal class ControllerMonitor : IDisposable {
             // skipped, but the item still goes back to the pool.
             int entryIndex = IndexOfEntry(this.entries, pendingUpdate.Device);
             if(entryIndex >= 0) {
-                this.entries[entryIndex].UpdateState(pendingUpdate.Identity, pendingUpdate.Time);
+                this.entries[entryIndex].UpdateState(pendingUpdate.State, pendingUpdate.Time);
             }
 
             pendingUpdate.Return();
@@ -217,7 +217,7 @@ internal class ControllerMonitor : IDisposable {
             // Queued under outputLock. The output thread swaps this queue out and applies it.
             PendingDeviceChange pendingChange = this.pendingChangePool.Get();
             pendingChange.Device = source;
-            pendingChange.Info = vibration;
+            pendingChange.Vibration = vibration;
             this.pendingChanges.Enqueue(pendingChange);
         }
     }
@@ -360,7 +360,7 @@ internal class ControllerMonitor : IDisposable {
             for(int count = this.workingEntries.Count, i = 0; i < count; i++) {
                 PendingDeviceUpdate pendingUpdate = this.pendingUpdatePool.Get();
                 pendingUpdate.Device = this.workingEntries[i].Device;
-                pendingUpdate.Identity = pendingUpdate.Device.GetCurrentReading();
+                pendingUpdate.State = pendingUpdate.Device.GetCurrentReading();
                 pendingUpdate.Time = ReInput.realTime;
                 this.incomingUpdates.Enqueue(pendingUpdate);
             }
@@ -379,7 +379,7 @@ internal class ControllerMonitor : IDisposable {
             try {
                 // An exception from one device is swallowed so the remaining changes are still
                 // applied. The item is returned to the pool either way.
-                pendingChange.Device.Vibration = pendingChange.Info;
+                pendingChange.Device.Vibration = pendingChange.Vibration;
             } catch { }
             pendingChange.Return();
         }
@@ -490,7 +490,7 @@ internal class ControllerMonitor : IDisposable {
 
     private class PendingDeviceUpdate : PoolableItemBase {
         public SonyHidDevice Device;
-        public GamepadState Identity;
+        public GamepadState State;
         public double Time;
 
         /// <summary>
@@ -498,18 +498,18 @@ internal class ControllerMonitor : IDisposable {
         /// </summary>
         protected override void Clear() {
             this.Device = null;
-            this.Identity = default(GamepadState);
+            this.State = default(GamepadState);
             this.Time = 0d;
         }
     }
 
     private sealed class PendingDeviceChange : PoolableItemBase {
         public SonyHidDevice Device;
-        public GamepadVibration Info;
+        public GamepadVibration Vibration;
 
         protected override void Clear() {
             this.Device = null;
-            this.Info = default(GamepadVibration);
+            this.Vibration = default(GamepadVibration);
         }
     }
 
