@@ -53,15 +53,15 @@ internal class ControllerMonitor : IDisposable {
     #endregion
 
     #region Paths
-    private static readonly Guid[] SwitchGuid = new Guid[]
+    private static readonly Guid[] XboxGuid = new Guid[]
     {
         new Guid("02e0045e-0000-0000-0000-504944564944"),
     };
-    private static readonly string[] SwitchProductName = new string[]
+    private static readonly string[] XboxProductName = new string[]
     {
         "Xbox Bluetooth Gamepad",
     };
-    private static readonly string[] SwitchDisplayName = new string[]
+    private static readonly string[] XboxDisplayName = new string[]
     {
         "Xbox Wireless Controller.*",
     };
@@ -176,13 +176,13 @@ internal class ControllerMonitor : IDisposable {
         // The product name is checked first, by exact match ignoring case or by pattern. The
         // device path is checked only if neither matches.
         if(!string.IsNullOrEmpty(productName)) {
-            for(int i = 0; i < SwitchProductName.Length; i++) {
-                if(productName.Equals(SwitchProductName[i], StringComparison.OrdinalIgnoreCase)) {
+            for(int i = 0; i < XboxProductName.Length; i++) {
+                if(productName.Equals(XboxProductName[i], StringComparison.OrdinalIgnoreCase)) {
                     return true;
                 }
             }
-            for(int i = 0; i < SwitchDisplayName.Length; i++) {
-                if(Regex.IsMatch(productName, SwitchDisplayName[i], RegexOptions.IgnoreCase)) {
+            for(int i = 0; i < XboxDisplayName.Length; i++) {
+                if(Regex.IsMatch(productName, XboxDisplayName[i], RegexOptions.IgnoreCase)) {
                     return true;
                 }
             }
