@@ -294,7 +294,7 @@ internal class SonyHidDevice : HidDeviceBase {
 		if ((other == null) || !other.DeviceHandle.HasValue) {
 			return false;
 		}
-		return (IntPtr)DeviceHandle.Pointer == other.DeviceHandle.Pointer;
+		return DeviceHandle.Pointer == other.DeviceHandle.Pointer;
 	}
 	
 	/// <summary>
