@@ -18,7 +18,7 @@ internal sealed class NotifyOutput {
         start.deviceNotificationListener.DeviceArrived += e => { start.rawInput.SystemDeviceConnected(); refreshRawInput = true; Print("device arrived"); };
         start.deviceNotificationListener.DeviceRemoved += e => { start.rawInput.SystemDeviceDisconnected(); refreshRawInput = true; Print("device removed"); };
         start.deviceNotificationListener.DeviceDisconnectPendingEvent += e => Print("device removal pending");
-        start.deviceNotificationListener.DeviceNotification += (wParam, kind) => System.Console.WriteLine("window focus notice at frame "
+        start.deviceNotificationListener.FocusChanged += (wParam, kind) => System.Console.WriteLine("window focus notice at frame "
             + StandIn.DeviceFile.Frame + ": " + kind + " (wParam " + wParam.ToIntValue() + ")");
     }
 

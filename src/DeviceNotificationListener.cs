@@ -5,7 +5,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
 
     public event System.Action<System.EventArgs> DeviceArrived;
     public event System.Action<System.EventArgs> DeviceRemoved;
-    public event System.Action<NativeUWord, FocusNoticeKind> DeviceNotification;
+    public event System.Action<NativeUWord, FocusNoticeKind> FocusChanged;
     public event System.Action<System.EventArgs> DeviceDisconnectPendingEvent;
 
     /// <summary>
@@ -165,7 +165,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
                     break;
             }
         } else if(msg == 0x0008 || msg == 0x0007) { // WM_KILLFOCUS, WM_SETFOCUS
-            var handler = DeviceNotification;
+            var handler = FocusChanged;
             // Both focus messages pass their message id through MapFocusMessage, so subscribers
             // can tell a focus loss from a focus gain.
             if(handler != null) handler(wParam, PathUtility.MapFocusMessage(msg));
@@ -177,7 +177,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     /// </summary>
     private void _OnHookMessage(NativeWord lParam, NativeUWord wParam, uint msg, IntPtr hWnd) {
         if(msg == 0x0008) { // WM_KILLFOCUS
-            var handler = DeviceNotification;
+            var handler = FocusChanged;
             if(handler != null) handler(wParam, PathUtility.MapFocusMessage(msg));
         }
     }

@@ -63,7 +63,7 @@ public class NotifyTests {
         try {
             using (WindowsInputStart start = WindowsInputStart.Start()) {
                 List<string> notices = new List<string>();
-                start.deviceNotificationListener.DeviceNotification += (wParam, kind) => notices.Add(DeviceFile.Frame + " " + kind + " " + wParam.ToIntValue());
+                start.deviceNotificationListener.FocusChanged += (wParam, kind) => notices.Add(DeviceFile.Frame + " " + kind + " " + wParam.ToIntValue());
                 RunFrames(3);
                 Assert.Equal(new[] { "2 Primary 0", "3 Secondary 0" }, notices);
             }
