@@ -74,15 +74,15 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
     /// The list is cleared first, so when the controller collection cannot be obtained the caller
     /// gets an empty list. Entries whose handle has no value are skipped.
     /// </summary>
-    public static void FillDeviceList(List<HidDevice3> j) {
-        j.Clear();
+    public static void FillDeviceList(List<HidDevice3> results) {
+        results.Clear();
         HandleValue result = new HandleValue(NativeGamingInput.RawGameController_GetRawGameControllers());
         if (result.HasValue) {
             int count = (int)NativeGamingInput.RawGameController_GetRawGameControllerCount(result);
             for (int i = 0; i < count; i++) {
                 HandleValue joy = new HandleValue(NativeGamingInput.RawGameController_GetRawGameController(result, (uint)i));
                 if (joy.HasValue) {
-                    j.Add(new HidDevice3(joy));
+                    results.Add(new HidDevice3(joy));
                 }
             }
         }
@@ -129,9 +129,9 @@ internal class HidDevice3 : HidDeviceBase, IInputDevice {
     /// <summary>
     /// Returns null both when the native call gives an invalid handle and when it throws.
     /// </summary>
-    public static HidDevice3 FromGameController(HidDeviceBase j) {
+    public static HidDevice3 FromGameController(HidDeviceBase device) {
         try {
-            NativeHandle ret = NativeGamingInput.RawGameController_FromGameController(j.Handle);
+            NativeHandle ret = NativeGamingInput.RawGameController_FromGameController(device.Handle);
             if (!ret.IsValid) return null;
             return new HidDevice3(new HandleValue(ret));
         } catch(Exception ex) {
