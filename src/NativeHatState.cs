@@ -1,7 +1,7 @@
 /// <summary>
 /// One 4-byte action-origin code, as the native side writes them into the origins arrays of the
-/// Steam controller imports (NativeBridge.Imports.SteamNativeImpl, WinIApi). Missing from the first
-/// commit; no caller names a value, so none is listed.
+/// Steam controller imports (NativeBridge.Imports.SteamNativeImpl, WinIApi). No caller names a
+/// value, so none is listed.
 /// </summary>
 internal enum NativeHatState : int {
 }

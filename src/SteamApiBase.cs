@@ -1,7 +1,7 @@
 /// <summary>
 /// The calls a Steam native implementation gives (the client library's init, restart check, running
-/// check, interface handles and callback pump). Missing from the first commit; written from its one
-/// implementation, NativeBridge.Imports.SteamNativeImpl.
+/// check, interface handles and callback pump). Its one implementation is
+/// NativeBridge.Imports.SteamNativeImpl.
 /// </summary>
 internal abstract class SteamApiBase {
     public abstract nint GetSteamClientHandle();
