@@ -77,8 +77,7 @@ internal static class XInputNative {
     /// </summary>
     private static unsafe int GetKeystrokeCore(int userIndex, int reserved, void* keystroke) {
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             case ProcessPhase.Dll1_3: return GetKeystroke_1_3(userIndex,reserved,keystroke);
             case ProcessPhase.Dll1_2 : return GetKeystroke_1_2(userIndex,reserved,keystroke);
             case ProcessPhase.Dll1_1: return GetKeystroke_1_1(userIndex,reserved,keystroke);
@@ -91,8 +90,7 @@ internal static class XInputNative {
     /// copy, valid only until the native call returns; the caller's value is never written back.
     /// </summary>
     public static unsafe int SetState(int userIndex, VersionPair vibration) {
-       int result = SetStateCore(userIndex, &vibration);
-	   return result;
+       return SetStateCore(userIndex, &vibration);
     }
     /// <summary>
     /// Unlike the keystroke, audio and battery routes, this switch has a 1.4 case. Unmatched
@@ -100,8 +98,7 @@ internal static class XInputNative {
     /// </summary>
     private static unsafe int SetStateCore(int userIndex, void* vibration) {
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             case ProcessPhase.Dll1_4:return SetState_1_4(userIndex,vibration);
             case ProcessPhase.Dll1_3:return SetState_1_3(userIndex,vibration);
             case ProcessPhase.Dll1_2:return SetState_1_2(userIndex,vibration);
@@ -117,8 +114,7 @@ internal static class XInputNative {
     /// </summary>
     private static unsafe int GetDSoundAudioDeviceGuidsCore(int userIndex, void* renderGuid, void* captureGuid) {
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             case ProcessPhase.Dll1_3: return GetDSoundAudioDeviceGuids_1_3(userIndex,renderGuid,captureGuid);
             case ProcessPhase.Dll1_2 : return GetDSoundAudioDeviceGuids_1_2(userIndex,renderGuid,captureGuid);
             case ProcessPhase.Dll1_1: return GetDSoundAudioDeviceGuids_1_1(userIndex,renderGuid,captureGuid);
@@ -136,8 +132,7 @@ internal static class XInputNative {
         // is null, the call falls through to the version switch below.
         if(XInputOverrides.GetStateOverrideEnabled && XInputOverrides.GetStateOverride != null) return XInputOverrides.GetStateOverride(userIndex,state);
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             // Only state, vibration and capabilities reach the 1.4 library; keystroke,
             // audio-device, battery and enable calls have no 1.4 case and fall to their default.
             case ProcessPhase.Dll1_4:return GetState_1_4(userIndex,state);
@@ -155,8 +150,7 @@ internal static class XInputNative {
     /// </summary>
     private static unsafe int GetCapabilitiesCore(int userIndex, int flags, void* capabilities) {
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             case ProcessPhase.Dll1_4:return GetCapabilities_1_4(userIndex,flags,capabilities);
             case ProcessPhase.Dll1_3:return GetCapabilities_1_3(userIndex,flags,capabilities);
             case ProcessPhase.Dll1_2:return GetCapabilities_1_2(userIndex,flags,capabilities);
@@ -171,8 +165,7 @@ internal static class XInputNative {
     /// </summary>
     private static unsafe int GetBatteryInformationCore(int userIndex, int deviceType, void* batteryInformation) {
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             case ProcessPhase.Dll1_3: return GetBatteryInformation_1_3(userIndex,deviceType,batteryInformation);
             case ProcessPhase.Dll1_2 : return GetBatteryInformation_1_2(userIndex,deviceType,batteryInformation);
             case ProcessPhase.Dll1_1: return GetBatteryInformation_1_1(userIndex,deviceType,batteryInformation);
@@ -192,8 +185,7 @@ internal static class XInputNative {
     /// </summary>
     private static void EnableCore(NativeBool enable) {
         ProcessPhase version = XInputOverrides.DllVersion;
-        ProcessPhase selected = version;
-        switch(selected) {
+        switch(version) {
             default: break;
             case ProcessPhase.Dll1_3 : Enable_1_3(enable);break;
             case ProcessPhase.Dll1_2: Enable_1_2(enable);break;
