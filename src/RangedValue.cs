@@ -49,7 +49,7 @@ internal class RangedValue
     /// maximum of 0 gives NaN or an infinity before the clamp.
     /// </summary>
     private float ToNormalized(int value) {
-        return MathTools.Clamp((float)value / (float)maximum, 0f, 1f);
+        return MathTools.Clamp((float)value / maximum, 0f, 1f);
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ disposed=false;}
 /// exhaustion State and Value keep the last entry.
 /// </summary>
 public bool Advance()
-{if(!((IEnumerator)enumerator).MoveNext()){return true;}
+{if(!enumerator.MoveNext()){return true;}
 StateEntry<T0>entry=enumerator.Current;
 state=entry.State;
 value=entry.Value;
