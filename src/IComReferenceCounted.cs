@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 internal interface IComReferenceCounted
 {
 	[PreserveSig]
-	HResult QueryInterface(ref System.Guid p0, out nint p1);
+	HResult QueryInterface(ref System.Guid interfaceId, out nint handle);
 	[PreserveSig]
 	int AddReference();
 	[PreserveSig]

@@ -7,5 +7,5 @@ internal interface IConfigurableInputDevice : System.IDisposable, IInputDevice
 {
 	void SetEffectParameters(System.IntPtr p0, int p1, int p2, int p3, double p4);
 
-	void SetIndex(int p0);
+	void SetIndex(int index);
 }

@@ -24,17 +24,17 @@ internal interface IGamepadDevice : System.IDisposable
 
 	void StopVibration();
 
-	bool IsMotorActive(int p0);
+	bool IsMotorActive(int motorIndex);
 
-	float GetMotorLevel(int p0);
+	float GetMotorLevel(int motorIndex);
 
-	int GetButtonIndex(int p0);
+	int GetButtonIndex(int index);
 
-	int GetAxisIndex(int p0);
+	int GetAxisIndex(int index);
 
-	void AttachTo(IGamepadDevice p0);
+	void AttachTo(IGamepadDevice device);
 
-	void SetUpdateLoop(UpdateLoopType p0);
+	void SetUpdateLoop(UpdateLoopType updateLoop);
 
 	void ResetState();
 }

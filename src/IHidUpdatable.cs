@@ -21,7 +21,7 @@ internal interface IHidUpdatable : IDisposable
     Rewired.Controller.Extension ControllerExtension { get; }
     bool IsAcquired { get; }
 
-    void Update(Rewired.UpdateLoopType p0);
+    void Update(Rewired.UpdateLoopType updateLoop);
     void UpdateFinished();
     void Acquire();
     void Unacquire();

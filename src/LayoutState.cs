@@ -37,9 +37,9 @@ internal struct LayoutState
     /// The layout is passed by ref, so Reset acts on the caller's storage rather than on a copy of
     /// the 260-char struct.
     /// </summary>
-    internal void ResetLayout(ref CharLayout a)
+    internal void ResetLayout(ref CharLayout buffer)
     {
-        a.Reset();
+        buffer.Reset();
     }
     
     /// <summary>

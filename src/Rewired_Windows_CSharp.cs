@@ -15,7 +15,7 @@ enum VibrationState : short {
 /// </summary>
 [System.Runtime.InteropServices.GuidAttribute("00000000-0000-0000-C000-000000000046")]
 interface IComUnknown {
-    HResult QueryInterface(ref System.Guid p0, out nint p1);
+    HResult QueryInterface(ref System.Guid interfaceId, out nint handle);
     int AddReference();
     int Release();
 }
@@ -94,7 +94,7 @@ interface IAxisState {
 
 }
 interface IItemMatcher {
-    bool Matches(ref MatchItem p0);
+    bool Matches(ref MatchItem item);
 }
 enum TimestampInfo : int {
     Key1 = 1,

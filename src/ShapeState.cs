@@ -31,9 +31,9 @@ internal struct ShapeState
     /// The buffer is taken by ref so the call works on the caller's own storage instead of a copy.
     /// Passing the 520-byte struct by value would also copy the whole block.
     /// </summary>
-    internal void ClearText(ref TextBuffer a)
+    internal void ClearText(ref TextBuffer buffer)
     {
-        a.Clear();
+        buffer.Clear();
     }
 
     /// <summary>
