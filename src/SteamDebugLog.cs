@@ -8,32 +8,32 @@ static class SteamDebugLog
 {
     // make sure the compiler defines the prerpreprocess marco STEAM_DEBUG if this behavior is wanted
     [Conditional("STEAM_DEBUG")]
-    public static void LogSteamDebug(object w)
+    public static void LogSteamDebug(object message)
     {
         // A null argument is replaced with an empty string, so the call logs the bare prefix
         // instead of throwing on ToString.
-        if (w == null)
-            w ??= string.Empty;
-        Rewired.Logger.Log("[STEAMDEBUG] " + w.ToString());
+        if (message == null)
+            message ??= string.Empty;
+        Rewired.Logger.Log("[STEAMDEBUG] " + message.ToString());
     }
     // make sure the compiler defines the prerpreprocess marco STEAM_DEBUG if this behavior is wanted
     [Conditional("STEAM_DEBUG")]
 
-    public static void LogSteamWarning(object w)
+    public static void LogSteamWarning(object message)
     {
         // Same null handling as LogSteamDebug, routed to the warning log.
-        if (w == null)
-            w ??= string.Empty;
-        Rewired.Logger.LogWarning("[STEAMDEBUG] " + w.ToString());
+        if (message == null)
+            message ??= string.Empty;
+        Rewired.Logger.LogWarning("[STEAMDEBUG] " + message.ToString());
     }
 
     // make sure the compiler defines the prerpreprocess marco STEAM_DEBUG if this behavior is wanted
     [Conditional("STEAM_DEBUG")]
-    public static void LogSteamError(object w)
+    public static void LogSteamError(object message)
     {
         // Same null handling as LogSteamDebug, routed to the error log.
-        if (w == null)
-            w ??= string.Empty;
-        Rewired.Logger.LogError("[STEAMDEBUG] " + w.ToString());
+        if (message == null)
+            message ??= string.Empty;
+        Rewired.Logger.LogError("[STEAMDEBUG] " + message.ToString());
     }
 }
