@@ -8,7 +8,7 @@ internal class PovHatAxis : RawInputReport
 {
     public readonly int RangeMin;
     public readonly int RangeMax;
-    public readonly int PreviousIndex;
+    public readonly int ResetPosition;
     public readonly int SentinelValue;
     public readonly int BaseIndex;
     public readonly int LastReportedIndex;
@@ -51,10 +51,10 @@ internal class PovHatAxis : RawInputReport
         Granularity = granularity;
         // Reset value sits just outside the range so HatAngle returns -1; below zero it is placed
         // past the top instead, since the raw position is unsigned.
-        PreviousIndex = logicalMin - 1;
-        if (PreviousIndex < 0)
+        ResetPosition = logicalMin - 1;
+        if (ResetPosition < 0)
         {
-            PreviousIndex = logicalMax + 1;
+            ResetPosition = logicalMax + 1;
         }
 
         LastReportedIndex = -1;
@@ -67,6 +67,6 @@ internal class PovHatAxis : RawInputReport
 
     public override void Process()
     {
-        RawPosition = (uint)PreviousIndex;
+        RawPosition = (uint)ResetPosition;
     }
 }
