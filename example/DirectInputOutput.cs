@@ -66,8 +66,8 @@ internal static class DirectInputOutput {
         for (int h = 0; h < c.controller.hardwareHatCount; h++) {
             sb.Append(" | hat ").Append(h).Append(':');
             bool any = false;
-            for (int d = 0; d < 8; d++) {
-                int i = c.controller.hardwareButtonCount + h * 8 + d;
+            for (int d = 0; d < hatDirections.Length; d++) {
+                int i = c.controller.hardwareButtonCount + h * hatDirections.Length + d;
                 if (i < c.data.buttonCount && c.data.buttonValues[i]) { sb.Append(' ').Append(hatDirections[d]); any = true; }
             }
             if (!any) sb.Append(" centred");

@@ -9,7 +9,7 @@ internal sealed class RawInputOutput {
     static readonly string[] mouseButtons = { "left", "right", "middle", "x1", "x2" };
     readonly WindowsInputStart start;
     readonly ControllerDataUpdater keyboardData = new ControllerDataUpdater(Consts.keyboardKeyCount, 0);
-    readonly ControllerDataUpdater mouseData = new ControllerDataUpdater(5, 4);
+    readonly ControllerDataUpdater mouseData = new ControllerDataUpdater(mouseButtons.Length, 4);
 
     public RawInputOutput(WindowsInputStart start) { this.start = start; }
 
