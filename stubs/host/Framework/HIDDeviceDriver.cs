@@ -98,8 +98,8 @@ namespace Rewired.HID.Drivers {
             reportId = (byte)info[0];
             buttons = new HIDButton[info[1]];
             for (int i = 0; i < buttons.Length; i++) buttons[i] = new HIDButton();
-            List<int> hb = new List<int>();
-            List<HIDHat> hl = new List<HIDHat>();
+            List<int> hatBitList = new List<int>();
+            List<HIDHat> hatList = new List<HIDHat>();
             if (info[2] > 0) {
                 HIDHat hat = new HIDHat { reportId = reportId };
                 hat.hidInfo.usagePage = 1; hat.hidInfo.usage = 0x39;
@@ -107,11 +107,11 @@ namespace Rewired.HID.Drivers {
                 hat.hidInfo.logicalMin = info[3];
                 hat.hidInfo.logicalMax = info[4];
                 hat.rawValue = hat.hidInfo.logicalMax + 1;
-                hb.Add(hat.hidInfo.bitSize);
-                hl.Add(hat);
+                hatBitList.Add(hat.hidInfo.bitSize);
+                hatList.Add(hat);
             }
-            hats = hl.ToArray();
-            hatBits = hb.ToArray();
+            hats = hatList.ToArray();
+            hatBits = hatBitList.ToArray();
             axes = new HIDAxis[axisCount];
             axisBits = new int[axisCount];
             for (int i = 0; i < axisCount; i++) {
