@@ -22,15 +22,15 @@ internal class HidRawEvent : InputRecord
 
   public bool TryCopyFrom(ref RawDeviceInfo info, ReportCollection reportCollection)
   {
-    ReportCount = info.Flags;
-    ReportSize = info.Status;
+    ReportCount = info.ReportCount;
+    ReportSize = info.ReportSize;
     device = info.DeviceHandle;
-    DataSize = info.AvailableCount;
-    int sz = info.AvailableCount;
+    DataSize = info.DataSize;
+    int sz = info.DataSize;
     // Descriptions longer than the collection's limit are rejected before any data is read.
     if (sz > reportCollection.maxBlockLength) return false;
     collection = reportCollection;
-    if (!reportCollection.TryStoreCopy(info.NativeHandle, sz, out collectionHandle)) return false;
+    if (!reportCollection.TryStoreCopy(info.ReportData, sz, out collectionHandle)) return false;
     AssignNextEventId();
     return true;
   }

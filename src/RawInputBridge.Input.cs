@@ -71,8 +71,8 @@ internal partial class RawInputBridge {
                     *(IntPtr*)fields = header->DeviceHandle;
                     *(IntPtr*)(fields + IntPtr.Size) = (IntPtr)(data + 8);
                     *(int*)(fields + 2 * IntPtr.Size) = reportSize * reportCount;
-                    report.Flags = reportCount;
-                    report.Status = reportSize;
+                    report.ReportCount = reportCount;
+                    report.ReportSize = reportSize;
                     hidInput?.Invoke(report);
                     break;
                 }

@@ -32,7 +32,7 @@ public class OtherTests
         ProcessPhase saved = XInputOverrides.DllVersion;
         try {
             XInputOverrides.DllVersion = ProcessPhase.Dll1_3;
-            XInputNative.SetState(0, new VersionPair { Major = 30000, Minor = 12000 });
+            XInputNative.SetState(0, new VersionPair { LeftMotorSpeed = 30000, RightMotorSpeed = 12000 });
             XInputNative.Enable(new NativeBool { Value = 0 });
             int left, right; // disabled: the pad stops
             Assert.True(StandIn.XInputVibration.Received(0, out left, out right));
