@@ -364,11 +364,11 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
     }
 
     private void StoreValue(ushort usagePage, ushort usage, uint value, int index) {
-        if (HidUsageRules.IsAxisOrButtonUsage(usagePage, usage)) {
+        if (CodePointRules.IsAxisOrButtonUsage(usagePage, usage)) {
             SetAxisValue(usagePage, usage, index, value);
             return;
         }
-        if (HidUsageRules.IsHatUsage(usagePage, usage)) {
+        if (CodePointRules.IsHatUsage(usagePage, usage)) {
             // Each element sits bitSize bits after the previous one, so element i starts at bit i
             // * bitSize. Example: with bitSize 12, element 1 starts at bit 12, which is byte 1,
             // bit 4.
@@ -419,9 +419,9 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
                 ((byte*)&value)[j] = bits[j];
             }
 
-            if (HidUsageRules.IsAxisOrButtonUsage(usagePage, usage)) {
+            if (CodePointRules.IsAxisOrButtonUsage(usagePage, usage)) {
                 SetAxisValue(usagePage, usage, index * reportCount + i, value);
-            } else if (HidUsageRules.IsHatUsage(usagePage, usage)) {
+            } else if (CodePointRules.IsHatUsage(usagePage, usage)) {
                 SetOtherValue(usagePage, usage, index * reportCount + i, value);
             }
         }
@@ -455,7 +455,7 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
 
         if (buttonCaps != null) {
             for (int i = 0; i < buttonCaps.Length; i++) {
-                if (!HidUsageRules.IsButtonPage(buttonCaps[i].UsagePage)) continue;
+                if (!CodePointRules.IsButtonPage(buttonCaps[i].UsagePage)) continue;
 
                 if (buttonCaps[i].IsRange) {
                     ushort first = buttonCaps[i].Range.UsageMin;
@@ -469,7 +469,7 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
                         reportIds.Add(buttonCaps[i].ReportId);
                     }
                 } else {
-                    if (!HidUsageRules.IsButtonUsage(buttonCaps[i].UsagePage, buttonCaps[i].NotRange.Usage)) continue;
+                    if (!CodePointRules.IsButtonUsage(buttonCaps[i].UsagePage, buttonCaps[i].NotRange.Usage)) continue;
                     _buttonCount++;
                     usages.Add(buttonCaps[i].NotRange.Usage);
                     reportIds.Add(buttonCaps[i].ReportId);
@@ -493,7 +493,7 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
         List<ValueCapability> valueItems = new List<ValueCapability>();
 
         for (int i = 0; i < valueCaps.Length; i++) {
-            if (!HidUsageRules.IsSupportedPage(valueCaps[i].UsagePage)) continue;
+            if (!CodePointRules.IsSupportedPage(valueCaps[i].UsagePage)) continue;
 
             if (!valueCaps[i].IsRange) {
                 ushort usage = valueCaps[i].NotRange.Usage;
@@ -569,14 +569,14 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
     private void AddValue(List<ReportValueItem> axisItems, List<ValueCapability> valueItems, ref ValueCaps caps, ushort usage, bool isRange, int dataOffset, int index) {
         int dataIndex = isRange ? caps.Range.DataIndexMin + dataOffset : caps.NotRange.DataIndex;
 
-        if (HidUsageRules.IsAxisOrButtonUsage(caps.UsagePage, usage)) {
-            ReportValueItem item = new ReportValueItem(caps.ReportId, caps.UsagePage, usage, dataIndex, caps.BitSize, caps.UnitsExp, caps.Units, caps.LogicalMin, caps.LogicalMax, caps.PhysicalMin, caps.PhysicalMax, index, HidUsageRules.IsButtonUsage(caps.UsagePage, usage));
+        if (CodePointRules.IsAxisOrButtonUsage(caps.UsagePage, usage)) {
+            ReportValueItem item = new ReportValueItem(caps.ReportId, caps.UsagePage, usage, dataIndex, caps.BitSize, caps.UnitsExp, caps.Units, caps.LogicalMin, caps.LogicalMax, caps.PhysicalMin, caps.PhysicalMax, index, CodePointRules.IsButtonUsage(caps.UsagePage, usage));
             _axisMapper.AddAxis(item);
             axisItems.Add(item);
             return;
         }
 
-        if (HidUsageRules.IsHatUsage(caps.UsagePage, usage)) {
+        if (CodePointRules.IsHatUsage(caps.UsagePage, usage)) {
             valueItems.Add(new ValueCapability(caps.ReportId, caps.UsagePage, usage, dataIndex, caps.BitSize, caps.UnitsExp, caps.Units, caps.LogicalMin, caps.LogicalMax, caps.PhysicalMin, caps.PhysicalMax, index));
         }
     }

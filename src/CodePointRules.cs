@@ -1,4 +1,4 @@
-internal class HidUsageRules
+internal class CodePointRules
 {
     public const ushort GenericDesktopPage = 1;
 
@@ -12,7 +12,7 @@ internal class HidUsageRules
 
     /// <summary>
     /// Class 9 has no case here, so it is never primary. Class 12 is always false because
-    /// Consumer.IsAxis always returns false.
+    /// GroupThreeRanges.IsAxis always returns false.
     /// </summary>
     public static bool IsAxisUsage(ushort usagePage, ushort usage)
     {
@@ -20,14 +20,14 @@ internal class HidUsageRules
         {
             case GenericDesktopPage:
                 // The class numbers and range tables are paired by the switch, not by name: class
-                // 5 uses Game and class 12 uses Consumer.
-                return HidUsageRules.GenericDesktop.IsAxis(usage);
+                // 5 uses GroupFourRanges and class 12 uses GroupThreeRanges.
+                return CodePointRules.GroupOneRanges.IsAxis(usage);
             case SimulationPage:
-                return HidUsageRules.Simulation.IsAxis(usage);
+                return CodePointRules.GroupTwoRanges.IsAxis(usage);
             case GamePage:
-                return HidUsageRules.Game.IsAxis(usage);
+                return CodePointRules.GroupFourRanges.IsAxis(usage);
             case ConsumerPage:
-                return HidUsageRules.Consumer.IsAxis(usage);
+                return CodePointRules.GroupThreeRanges.IsAxis(usage);
             default:
                 return false;
         }
@@ -39,7 +39,7 @@ internal class HidUsageRules
     /// </summary>
     public static bool IsAxisOrButtonUsage(ushort usagePage, ushort usage)
     {
-        return HidUsageRules.IsAxisUsage(usagePage, usage) || HidUsageRules.IsButtonUsage(usagePage, usage);
+        return CodePointRules.IsAxisUsage(usagePage, usage) || CodePointRules.IsButtonUsage(usagePage, usage);
     }
 
     /// <summary>
@@ -51,16 +51,16 @@ internal class HidUsageRules
         switch (usagePage)
         {
             case GenericDesktopPage:
-                return HidUsageRules.GenericDesktop.IsButton(usage);
+                return CodePointRules.GroupOneRanges.IsButton(usage);
             case SimulationPage:
-                return HidUsageRules.Simulation.IsButton(usage);
+                return CodePointRules.GroupTwoRanges.IsButton(usage);
             case GamePage:
-                return HidUsageRules.Game.IsButton(usage);
+                return CodePointRules.GroupFourRanges.IsButton(usage);
             case ButtonPage:
                 // No per-code check is made for class 9.
                 return true;
             case ConsumerPage:
-                return HidUsageRules.Consumer.IsButton(usage);
+                return CodePointRules.GroupThreeRanges.IsButton(usage);
             default:
                 return false;
         }
@@ -71,7 +71,7 @@ internal class HidUsageRules
     /// </summary>
     public static bool IsSupportedPage(ushort usagePage)
     {
-        return HidUsageRules.IsAxisPage(usagePage) || HidUsageRules.IsButtonPage(usagePage);
+        return CodePointRules.IsAxisPage(usagePage) || CodePointRules.IsButtonPage(usagePage);
     }
 
     public static bool IsAxisPage(ushort usagePage)
@@ -96,7 +96,7 @@ internal class HidUsageRules
         return usagePage == GenericDesktopPage && usage == HidUsages.HatSwitch;
     }
 
-    public static class GenericDesktop
+    public static class GroupOneRanges
     {
         public static bool IsJoystickUsage(ushort code)
         {
@@ -232,7 +232,7 @@ internal class HidUsageRules
         }
     }
 
-    public static class Simulation
+    public static class GroupTwoRanges
     {
         /// <summary>
         /// The primary and secondary sets split 176–208 with no overlap and no gap. For example,
@@ -298,7 +298,7 @@ internal class HidUsageRules
         }
     }
 
-    public static class Consumer
+    public static class GroupThreeRanges
     {
         /// <summary>
         /// This group never has primary codes, so every supported code for it comes from
@@ -595,7 +595,7 @@ internal class HidUsageRules
         }
     }
 
-    public static class Game
+    public static class GroupFourRanges
     {
         /// <summary>
         /// Codes 33–41 are primary and 42–54 are secondary, which are adjacent and disjoint. For
