@@ -195,7 +195,7 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 
 	private HidAxisElement CreateAxisElement(HIDAxis axis) {
 		if(axis == null) return null;
-		return new HidAxisElement(axis.reportId, axis.hidInfo.usagePage, axis.hidInfo.usage, axis.hidInfo.dataIndex, axis.hidInfo.bitSize, axis.hidInfo.logicalMin, axis.hidInfo.logicalMax, axis.hidInfo.physicalMin, axis.hidInfo.physicalMax, axis.hidInfo.units, axis.hidInfo.unitsExp, 0, HidUsageClassifier.IsButtonUsage(axis.hidInfo.usagePage, axis.hidInfo.usage));
+		return new HidAxisElement(axis.reportId, axis.hidInfo.usagePage, axis.hidInfo.usage, axis.hidInfo.dataIndex, axis.hidInfo.bitSize, axis.hidInfo.logicalMin, axis.hidInfo.logicalMax, axis.hidInfo.physicalMin, axis.hidInfo.physicalMax, axis.hidInfo.units, axis.hidInfo.unitsExp, 0, CharClassifier.IsButtonUsage(axis.hidInfo.usagePage, axis.hidInfo.usage));
 	}
 
 	private HidHatElement CreateHatElement(HIDHat hat) {

@@ -457,7 +457,7 @@ internal partial class RawInputSource : IDisposable, IInputSource {
     IJoystickOutput CreateJoystick(Priority priority, DeviceHandle device, IntPtr systemHandle, ushort usagePage, ushort usage, int joystickIndex) {
         // A custom driver is mandatory for any device outside usage page 1, or whose usage fails
         // the classifier check.
-        bool requireCustomDriver = usagePage != 1 || !HidUsageClassifier.GenericDesktop.IsJoystickUsage(usage);
+        bool requireCustomDriver = usagePage != 1 || !CharClassifier.AsciiClassifier.IsJoystickUsage(usage);
 
         // XInput devices are handled elsewhere
         if(configVars.useXInput && usagePage == 1) {

@@ -1,4 +1,4 @@
-internal class HidUsageClassifier {
+internal class CharClassifier {
 
 public const ushort GenericDesktopPage = 1;
 public const ushort SimulationPage = 2;
@@ -12,10 +12,10 @@ public const ushort ConsumerPage = 12;
 /// every code. Any other group number also yields false.
 /// </summary>
 public static bool IsAxisUsage(ushort usagePage, ushort usage) {
-return (usagePage == GenericDesktopPage) && GenericDesktop.IsAxis(usage) ||
-(usagePage == SimulationPage) && Simulation.IsAxis(usage) ||
-(usagePage == GamePage) && Game.IsAxis(usage) ||
-(usagePage == ConsumerPage) && Consumer.IsAxis(usage)
+return (usagePage == GenericDesktopPage) && AsciiClassifier.IsAxis(usage) ||
+(usagePage == SimulationPage) && ExtendedClassifier.IsAxis(usage) ||
+(usagePage == GamePage) && PunctuationClassifier.IsAxis(usage) ||
+(usagePage == ConsumerPage) && SymbolClassifier.IsAxis(usage)
 ;
 }
 
@@ -33,10 +33,10 @@ IsButtonUsage(usagePage, usage);
 /// true, so IsAxisOrButtonUsage is true for every code in group 9.
 /// </summary>
 public static bool IsButtonUsage(ushort usagePage, ushort usage) {
-return (usagePage == GenericDesktopPage) && GenericDesktop.IsButton(usage) ||
-(usagePage == SimulationPage) && Simulation.IsButton(usage) ||
-(usagePage == GamePage) && Game.IsButton(usage) ||
-(usagePage == ButtonPage) ||                    (usagePage == ConsumerPage) && Consumer.IsButton(usage)
+return (usagePage == GenericDesktopPage) && AsciiClassifier.IsButton(usage) ||
+(usagePage == SimulationPage) && ExtendedClassifier.IsButton(usage) ||
+(usagePage == GamePage) && PunctuationClassifier.IsButton(usage) ||
+(usagePage == ButtonPage) ||                    (usagePage == ConsumerPage) && SymbolClassifier.IsButton(usage)
 ;
 }
 
@@ -63,7 +63,7 @@ return (usagePage == GenericDesktopPage) && (usage == HidUsages.HatSwitch)
 ;
 }
 
-public static class GenericDesktop {
+public static class AsciiClassifier {
 
 public static bool IsJoystickUsage(ushort a) {
 return (a == 4) || (a == 5) || (a == 8)
@@ -159,7 +159,7 @@ Code183 = 183,
 }
 }
 
-public static class Simulation
+public static class ExtendedClassifier
 {
 public static bool IsAxis(ushort a) {
 // Together with IsButton this splits 176..208 with no gaps and no overlap. For example,
@@ -213,7 +213,7 @@ Code208 = 208,
 }
 }
 
-public static class Consumer
+public static class SymbolClassifier
 {
 public static bool IsAxis(ushort a) {
 return false;
@@ -468,7 +468,7 @@ Code65535 = 65535,
 }
 }
 
-public static class Game
+public static class PunctuationClassifier
 {
 public static bool IsAxis(ushort a) {
 // Together with IsButton this covers 33..54 with no overlap. 41 is low and 42 is high.
