@@ -5,7 +5,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
 
     public event System.Action<System.EventArgs> DeviceArrived;
     public event System.Action<System.EventArgs> DeviceRemoved;
-    public event System.Action<NativeUWord, FocusNoticeKind> FocusChanged;
+    public event System.Action<NativeUWord, DisplayMode> FocusChanged;
     public event System.Action<System.EventArgs> DeviceDisconnectPendingEvent;
 
     /// <summary>

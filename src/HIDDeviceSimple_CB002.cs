@@ -21,7 +21,7 @@ internal enum KeyModifiers : int {
     Control = 512,
 }
 
-internal enum FocusNoticeKind : int {
+internal enum DisplayMode : int {
     None = 0,
     Primary = 1,
     Secondary = 2,

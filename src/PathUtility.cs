@@ -14,14 +14,14 @@ internal static partial class PathUtility {
     /// <summary>
     /// Any value other than 8 or 7 maps to None.
     /// </summary>
-    public static FocusNoticeKind MapFocusMessage(uint value) {
+    public static DisplayMode MapFocusMessage(uint value) {
         switch (value) {
             case 8:
-                return FocusNoticeKind.Primary;
+                return DisplayMode.Primary;
             case 7:
-                return FocusNoticeKind.Secondary;
+                return DisplayMode.Secondary;
             default:
-                return FocusNoticeKind.None;
+                return DisplayMode.None;
         }
     }
 }
