@@ -11,7 +11,7 @@ internal class KeyboardRawEvent : InputRecord
   public ScanCodeFlags ScanFlags;
   public KeyState State;
 
-  public void CopyFrom(ref KeyboardRecord info)
+  public void CopyFrom(ref DeviceArrivalInfo info)
   {
     device = info.DeviceHandle;
     ExtraInformation = info.ExtraInformation;

@@ -11,7 +11,7 @@ internal class MouseRawEvent : InputEventBase
     public int LastX;
     public int LastY;
 
-    public void CopyFrom(ref MouseRecord source)
+    public void CopyFrom(ref DeviceRemovalInfo source)
     {
         Buttons = source.Buttons;
         RawButtons = source.RawButtons;

@@ -36,7 +36,7 @@ internal partial class RawInputBridge {
             byte* data = buffer + headerSize;
             switch (header->Type) {
                 case ViewMode.Mouse: {
-                    MouseRecord mouse = new MouseRecord();
+                    DeviceRemovalInfo mouse = new DeviceRemovalInfo();
                     mouse.DeviceHandle = header->DeviceHandle;
                     mouse.MoveFlags = (MouseMoveFlags)(*(ushort*)data);
                     mouse.Buttons = (ButtonMask)(*(ushort*)(data + 4));
@@ -50,7 +50,7 @@ internal partial class RawInputBridge {
                 }
                 case ViewMode.Keyboard: {
                     RawKeyboardData* keyboardData = (RawKeyboardData*)data;
-                    KeyboardRecord keyboard = new KeyboardRecord();
+                    DeviceArrivalInfo keyboard = new DeviceArrivalInfo();
                     keyboard.DeviceHandle = header->DeviceHandle;
                     keyboard.MakeCode = (ushort)keyboardData->MakeCode;
                     keyboard.ScanCodeFlags = keyboardData->Flags;

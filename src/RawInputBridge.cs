@@ -19,9 +19,9 @@ internal partial class RawInputBridge {
 
     private static bool wndProcPending;
 
-    private static Action<KeyboardRecord> keyboardInput;
+    private static Action<DeviceArrivalInfo> keyboardInput;
 
-    private static Action<MouseRecord> mouseInput;
+    private static Action<DeviceRemovalInfo> mouseInput;
 
     private static Action<RawDeviceInfo> hidInput;
 
@@ -33,43 +33,43 @@ internal partial class RawInputBridge {
     /// Lock-free subscribe and unsubscribe: retries until no other thread swapped the delegate
     /// between the read and the exchange.
     /// </summary>
-    public static event Action<KeyboardRecord> KeyboardInput {
+    public static event Action<DeviceArrivalInfo> KeyboardInput {
         add {
-            Action<KeyboardRecord> current = keyboardInput;
-            Action<KeyboardRecord> previous;
+            Action<DeviceArrivalInfo> current = keyboardInput;
+            Action<DeviceArrivalInfo> previous;
             do {
                 previous = current;
-                Action<KeyboardRecord> combined = (Action<KeyboardRecord>)Delegate.Combine(previous, value);
+                Action<DeviceArrivalInfo> combined = (Action<DeviceArrivalInfo>)Delegate.Combine(previous, value);
                 current = Interlocked.CompareExchange(ref keyboardInput, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action<KeyboardRecord> current = keyboardInput;
-            Action<KeyboardRecord> previous;
+            Action<DeviceArrivalInfo> current = keyboardInput;
+            Action<DeviceArrivalInfo> previous;
             do {
                 previous = current;
-                Action<KeyboardRecord> combined = (Action<KeyboardRecord>)Delegate.Remove(previous, value);
+                Action<DeviceArrivalInfo> combined = (Action<DeviceArrivalInfo>)Delegate.Remove(previous, value);
                 current = Interlocked.CompareExchange(ref keyboardInput, combined, previous);
             } while ((object)current != (object)previous);
         }
     }
 
-    public static event Action<MouseRecord> MouseInput {
+    public static event Action<DeviceRemovalInfo> MouseInput {
         add {
-            Action<MouseRecord> current = mouseInput;
-            Action<MouseRecord> previous;
+            Action<DeviceRemovalInfo> current = mouseInput;
+            Action<DeviceRemovalInfo> previous;
             do {
                 previous = current;
-                Action<MouseRecord> combined = (Action<MouseRecord>)Delegate.Combine(previous, value);
+                Action<DeviceRemovalInfo> combined = (Action<DeviceRemovalInfo>)Delegate.Combine(previous, value);
                 current = Interlocked.CompareExchange(ref mouseInput, combined, previous);
             } while ((object)current != (object)previous);
         }
         remove {
-            Action<MouseRecord> current = mouseInput;
-            Action<MouseRecord> previous;
+            Action<DeviceRemovalInfo> current = mouseInput;
+            Action<DeviceRemovalInfo> previous;
             do {
                 previous = current;
-                Action<MouseRecord> combined = (Action<MouseRecord>)Delegate.Remove(previous, value);
+                Action<DeviceRemovalInfo> combined = (Action<DeviceRemovalInfo>)Delegate.Remove(previous, value);
                 current = Interlocked.CompareExchange(ref mouseInput, combined, previous);
             } while ((object)current != (object)previous);
         }

@@ -1432,11 +1432,11 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         if (this.handleMouse)
         {
-            RawInputBridge.MouseInput += new System.Action<MouseRecord>(this.OnMouseEvent);
+            RawInputBridge.MouseInput += new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
         }
         if (this.handleKeyboard)
         {
-            RawInputBridge.KeyboardInput += new System.Action<KeyboardRecord>(this.OnKeyboardEvent);
+            RawInputBridge.KeyboardInput += new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
         }
         if (this.handleJoysticks || this.handleMouse || this.handleKeyboard)
         {
@@ -1453,11 +1453,11 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
         if (this.handleMouse)
         {
-            RawInputBridge.MouseInput -= new System.Action<MouseRecord>(this.OnMouseEvent);
+            RawInputBridge.MouseInput -= new System.Action<DeviceRemovalInfo>(this.OnMouseEvent);
         }
         if (this.handleKeyboard)
         {
-            RawInputBridge.KeyboardInput -= new System.Action<KeyboardRecord>(this.OnKeyboardEvent);
+            RawInputBridge.KeyboardInput -= new System.Action<DeviceArrivalInfo>(this.OnKeyboardEvent);
         }
         if (this.handleJoysticks || this.handleMouse || this.handleKeyboard)
         {
@@ -1675,7 +1675,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
     /// <summary>
     /// One event object is reused for every event, so handlers must not keep it after returning.
     /// </summary>
-    private void OnMouseEvent(MouseRecord info)
+    private void OnMouseEvent(DeviceRemovalInfo info)
     {
         this.mouseEvent.CopyFrom(ref info);
         this.ForwardMouseEvent(this.mouseEvent);
@@ -1695,7 +1695,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void OnKeyboardEvent(KeyboardRecord info)
+    private void OnKeyboardEvent(DeviceArrivalInfo info)
     {
         this.keyboardEvent.CopyFrom(ref info);
         this.ForwardKeyboardEvent(this.keyboardEvent);

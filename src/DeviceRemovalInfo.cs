@@ -4,7 +4,7 @@ using System;
 /// The mouse record of one WM_INPUT message, as RawInputBridge.MouseInput hands it on: button flags,
 /// button data, raw buttons, move flags, wheel delta and the x and y movement.
 /// </summary>
-internal struct MouseRecord
+internal struct DeviceRemovalInfo
 {
     public ButtonMask Buttons;
     public uint RawButtons;

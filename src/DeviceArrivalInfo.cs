@@ -5,7 +5,7 @@ using Rewired.Libraries.SharpDX.Windows.Forms;
 /// <summary>
 /// The keyboard record of one WM_INPUT message, as RawInputBridge.KeyboardInput hands it on.
 /// </summary>
-internal struct KeyboardRecord
+internal struct DeviceArrivalInfo
 {
     public IntPtr DeviceHandle;
     public int ExtraInformation;
