@@ -58,10 +58,10 @@ internal class InputDevice {
                 device = new HidDevice(ref details, name, handle);
                 break;
             case ViewMode.Keyboard:
-                device = new KeyboardInputDevice(ref details, name, handle);
+                device = new DetailedDevice(ref details, name, handle);
                 break;
             case ViewMode.Mouse:
-                device = new MouseInputDevice(ref details, name, handle);
+                device = new GamepadDevice(ref details, name, handle);
                 break;
             default:
                 throw new InvalidOperationException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Unsupported Device Type [{0}]", (int)details.Type));

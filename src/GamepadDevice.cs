@@ -3,9 +3,9 @@ using System;
 /// <summary>
 /// A mouse in the raw input device list (device type 0).
 /// </summary>
-internal class MouseInputDevice : InputDevice
+internal class GamepadDevice : InputDevice
 {
-    internal MouseInputDevice(ref DeviceDetails rawDeviceInfo, string deviceName, IntPtr deviceHandle)
+    internal GamepadDevice(ref DeviceDetails rawDeviceInfo, string deviceName, IntPtr deviceHandle)
         : base(ref rawDeviceInfo, deviceName, deviceHandle)
     {
     }

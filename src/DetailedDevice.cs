@@ -3,9 +3,9 @@ using System;
 /// <summary>
 /// A keyboard in the raw input device list (device type 1).
 /// </summary>
-internal class KeyboardInputDevice : InputDevice
+internal class DetailedDevice : InputDevice
 {
-    internal KeyboardInputDevice(ref DeviceDetails rawDeviceInfo, string deviceName, IntPtr deviceHandle)
+    internal DetailedDevice(ref DeviceDetails rawDeviceInfo, string deviceName, IntPtr deviceHandle)
         : base(ref rawDeviceInfo, deviceName, deviceHandle)
     {
     }
