@@ -25,14 +25,14 @@ internal partial class RawInputBridge {
         if (inputBuffer == null) {
             return;
         }
-        int headerSize = MarshalHelper.SizeOf<RawInputRecordHeader>();
+        int headerSize = MarshalHelper.SizeOf<RawInputCursor>();
         int size = inputBuffer.Length;
         fixed (byte* buffer = inputBuffer) {
             // A record larger than the buffer, or any failure, reads as -1 and is dropped.
             if (RawInputNative.GetRawInputData(rawInputHandle, RawInputNative.RID_INPUT, (IntPtr)buffer, ref size, headerSize) <= 0) {
                 return;
             }
-            RawInputRecordHeader* header = (RawInputRecordHeader*)buffer;
+            RawInputCursor* header = (RawInputCursor*)buffer;
             byte* data = buffer + headerSize;
             switch (header->Type) {
                 case ViewMode.Mouse: {

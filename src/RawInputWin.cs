@@ -74,7 +74,7 @@ internal enum RawInputFlags
 [StructLayout(LayoutKind.Sequential)]
 internal struct RawInputPair
 {
-    public RawInputRecordHeader Header;
+    public RawInputCursor Header;
     public PayloadUnion Data;
 }
 

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// RAWINPUTHEADER: the header in front of each raw input record.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-internal struct RawInputRecordHeader
+internal struct RawInputCursor
 {
     public ViewMode Type;
     public int Size;
