@@ -1656,7 +1656,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         }
     }
 
-    private void OnHidRawEvent(HidRawEvent state)
+    private void OnHidRawEvent(ItemLookupState state)
     {
         try
         {

@@ -2,7 +2,7 @@ using System;
 using Rewired.Libraries.SharpDX.RawInput;
 using Rewired.Libraries.SharpDX.Windows.Forms;
 
-internal class HidRawEvent : InputRecord
+internal class ItemLookupState : InputRecord
 {
   public int ReportCount;
   public int ReportSize;
