@@ -10,7 +10,7 @@ internal static class XInputOutput {
         XInputOverrides.DllVersion = ProcessPhase.Dll1_3;
         Rewired.ReInput.ApplicationFocusChangedEvent += focused => {
             int enable = focused ? 1 : 0;
-            XInputNative.Enable(new NativeBool { Value = enable });
+            XInputNative.Enable(new RawInputRegistration { Value = enable });
             Console.WriteLine("XInput at frame " + StandIn.DeviceFile.Frame + ": Enable(" + enable + ")");
             for (int slot = 0; slot < 4; slot++)
                 Console.WriteLine("  XInput " + XInputOverrides.DllVersion + " slot " + slot + ": " + Received(slot));

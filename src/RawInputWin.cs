@@ -32,7 +32,7 @@ internal static partial class RawInputNative
 
     [DllImport("user32.dll", EntryPoint = "RegisterRawInputDevices", CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    private static extern unsafe NativeBool RegisterRawInputDevices(void* pRawInputDevices, int uiDevices, int cbSize);
+    private static extern unsafe RawInputRegistration RegisterRawInputDevices(void* pRawInputDevices, int uiDevices, int cbSize);
 
     /// <summary>
     /// The header size argument must match the native header layout for the running process

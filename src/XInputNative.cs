@@ -63,13 +63,13 @@ internal static class XInputNative {
 	[System.Runtime.InteropServices.DllImport("xinput1_3.dll", EntryPoint = "XInputGetBatteryInformation", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)][System.Security.SuppressUnmanagedCodeSecurityAttribute]
 	private static extern unsafe int GetBatteryInformation_1_3(int userIndex, int deviceType, void* batteryInformation);
 	[System.Runtime.InteropServices.DllImport("xinput9_1_0.dll", EntryPoint = "XInputEnable", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)][System.Security.SuppressUnmanagedCodeSecurityAttribute]
-	private static extern void Enable_9_1_0(NativeBool enable);
+	private static extern void Enable_9_1_0(RawInputRegistration enable);
 	[System.Runtime.InteropServices.DllImport("xinput1_1.dll", EntryPoint = "XInputEnable", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)][System.Security.SuppressUnmanagedCodeSecurityAttribute]
-	private static extern void Enable_1_1(NativeBool enable);
+	private static extern void Enable_1_1(RawInputRegistration enable);
 	[System.Runtime.InteropServices.DllImport("xinput1_2.dll", EntryPoint = "XInputEnable", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)][System.Security.SuppressUnmanagedCodeSecurityAttribute]
-	private static extern void Enable_1_2(NativeBool enable);
+	private static extern void Enable_1_2(RawInputRegistration enable);
 	[System.Runtime.InteropServices.DllImport("xinput1_3.dll", EntryPoint = "XInputEnable", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)][System.Security.SuppressUnmanagedCodeSecurityAttribute]
-	private static extern void Enable_1_3(NativeBool enable);
+	private static extern void Enable_1_3(RawInputRegistration enable);
     /// <summary>
     /// Routes to the library chosen by XInputOverrides.DllVersion, read on every call, so changing
     /// it takes effect on the next call. Versions without a case, 1.4 included, return 0 and leave
@@ -176,14 +176,14 @@ internal static class XInputNative {
     /// <summary>
     /// Returns nothing, so callers cannot tell whether any library received the call.
     /// </summary>
-    public static void Enable(NativeBool enable) {
+    public static void Enable(RawInputRegistration enable) {
          EnableCore(enable);
     }
     /// <summary>
     /// The default label is listed first, but C# matches the explicit cases regardless of order;
     /// 1.4 and unmatched versions reach default and do nothing.
     /// </summary>
-    private static void EnableCore(NativeBool enable) {
+    private static void EnableCore(RawInputRegistration enable) {
         ProcessPhase version = XInputOverrides.DllVersion;
         switch(version) {
             default: break;

@@ -33,18 +33,18 @@ public class OtherTests
         try {
             XInputOverrides.DllVersion = ProcessPhase.Dll1_3;
             XInputNative.SetState(0, new VersionPair { LeftMotorSpeed = 30000, RightMotorSpeed = 12000 });
-            XInputNative.Enable(new NativeBool { Value = 0 });
+            XInputNative.Enable(new RawInputRegistration { Value = 0 });
             int left, right; // disabled: the pad stops
             Assert.True(StandIn.XInputVibration.Received(0, out left, out right));
             Assert.Equal((0, 0), (left, right));
             Assert.Equal(0, XInputNative.SetState(0, new VersionPair { LeftMotorSpeed = 20000, RightMotorSpeed = 5000 }));
             StandIn.XInputVibration.Received(0, out left, out right);
             Assert.Equal((0, 0), (left, right));
-            XInputNative.Enable(new NativeBool { Value = 1 });
+            XInputNative.Enable(new RawInputRegistration { Value = 1 });
             StandIn.XInputVibration.Received(0, out left, out right);
             Assert.Equal((20000, 5000), (left, right));
         } finally {
-            XInputNative.Enable(new NativeBool { Value = 1 });
+            XInputNative.Enable(new RawInputRegistration { Value = 1 });
             XInputOverrides.DllVersion = saved;
         }
     }

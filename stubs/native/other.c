@@ -39,7 +39,7 @@ int XInputSetState(int userIndex, XINPUT_VIBRATION *vibration) {
     return ERROR_SUCCESS;
 }
 
-/* enable is a BOOL (NativeBool: four bytes, nonzero is true) */
+/* enable is a BOOL (RawInputRegistration: four bytes, nonzero is true) */
 void XInputEnable(int enable) {
     static const XINPUT_VIBRATION stopped;
     enabled = enable != 0;
