@@ -37,7 +37,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
                 return;
             }
 
-            JoystickRecord record = new JoystickRecord();
+            InputSnapshot record = new InputSnapshot();
             record.rewiredId = joystick.rewiredId;
             record.instanceGuid = joystick.instanceGuid;
             record.typeIdentifierGuid = joystick.hashGuid;
@@ -57,7 +57,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
         /// ByTypeGuid, several identical controllers can match the same record, so callers must
         /// handle that themselves.
         /// </summary>
-        public JoystickRecord Find(JoystickDevice joystick, AssignmentPass pass) {
+        public InputSnapshot Find(JoystickDevice joystick, AssignmentPass pass) {
             int count = entries.Count;
             for (int i = 0; i < count; i++) {
                 if (entries[i].Matches(joystick, pass)) {
@@ -86,7 +86,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             return result;
         }
 
-        public class JoystickRecord {
+        public class InputSnapshot {
             public int rewiredId;
             public Guid instanceGuid;
             public Guid typeIdentifierGuid;

@@ -236,7 +236,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             if(device == null) continue;
             if(device.inputManagerId >= 0) continue;
 
-            ControllerIdPool.JoystickRecord record = idPool.Find(device, pass);
+            ControllerIdPool.InputSnapshot record = idPool.Find(device, pass);
             if(record == null) continue;
             if(ContainsRewiredId(list, record.rewiredId)) continue;
 

@@ -162,9 +162,9 @@ private partial class ControllerIdPool {
 /// <summary>
 /// Starts empty. Nothing shown here adds entries.
 /// </summary>
-private List<JoystickRecord> entries;
+private List<InputSnapshot> entries;
 public ControllerIdPool() {
-entries = new List<JoystickRecord>();
+entries = new List<InputSnapshot>();
 }
 }
 }
