@@ -3,9 +3,8 @@ using Rewired.Platforms.Microsoft.WindowsGamingInput;
 using WgiButtons = Rewired.Platforms.Microsoft.WindowsGamingInput.GamepadButtons;
 
 /// <summary>
-/// Written for the build (the project's own class, not in the first commit): ControllerMonitor's entry for
-/// one Windows Gaming Input gamepad, a ControllerBase. Members from the monitor's calls: created with the
-/// device, a controller id and the monitor's vibration handler; UpdateState takes the readings the monitor
+/// ControllerMonitor's entry for one Windows Gaming Input gamepad, a ControllerBase. Members from the
+/// monitor's calls: created with the device, a controller id and the monitor's vibration handler; UpdateState takes the readings the monitor
 /// applies on the main thread. Element order, counts (14 buttons, 6 axes) and motor order as in
 /// WindowsGamepadRumble (the same class in another version, which does not fit this ControllerBase). A
 /// vibration goes to the monitor's handler, which queues it for the output thread.

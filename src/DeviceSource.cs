@@ -1,5 +1,4 @@
-// Written for the build: the key-status block of a core-window key event (the project's own type, not in
-// the first commit). Members from NativeGamingInput.ReadKeyStatus, which fills them.
+// The key-status block of a core-window key event, filled by NativeGamingInput.ReadKeyStatus.
 internal struct DeviceSource {
     public bool IsExtendedKey;
     public bool IsMenuKeyDown;

@@ -1,8 +1,7 @@
 using Rewired;
 
 /// <summary>
-/// Written for the build (the project's own interface, not in the first commit): what a device filter
-/// answers for the API it stands for. Members from GamingInputDeviceFilter, which implements it.
+/// What a device filter answers for the API it stands for. GamingInputDeviceFilter implements it.
 /// </summary>
 internal interface ExclusionRules {
     GamepadApi Api { get; }

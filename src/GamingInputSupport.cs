@@ -1,8 +1,7 @@
 using Rewired;
 
 /// <summary>
-/// Written for the build (the project's own class, not in the first commit): whether Windows Gaming Input
-/// serves a device with these ids. It asks SonyHidDevice.ContainsDevice, which looks through the gamepads
+/// Whether Windows Gaming Input serves a device with these ids. It asks SonyHidDevice.ContainsDevice, which looks through the gamepads
 /// Windows Gaming Input has now (ids read or parsed from a Steam id) and never takes the pads excluded
 /// there; the monitor of this version handles gamepads only.
 /// </summary>

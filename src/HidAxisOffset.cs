@@ -1,5 +1,4 @@
-// Written for the build: the position of one switch (hat) in a raw game controller reading (the project's
-// own type, not in the first commit). One 32-bit value per switch, filled by the native reading; centre
+// The position of one switch (hat) in a raw game controller reading. One 32-bit value per switch, filled by the native reading; centre
 // is zero and the eight directions go round clockwise from up.
 internal enum HidAxisOffset {
     Center = 0,

@@ -1,4 +1,3 @@
-// Written for the build: the argument type of HidDevice3's element handlers (the project's own type, not
-// in the first commit). No caller reads a member of it.
+// The argument type of HidDevice3's element handlers. No caller reads a member of it.
 internal struct HidStateArgs {
 }
