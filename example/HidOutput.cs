@@ -21,7 +21,7 @@ internal sealed class HidOutput {
         foreach (IJoystickDevice j in Joysticks())
             Console.WriteLine("HID joystick " + j.InstanceId + ": \"" + j.ProductName + "\" by \"" + j.Manufacturer + "\" vid=0x" + j.VendorId.ToString("x4") +
                 " pid=0x" + j.ProductId.ToString("x4") + " product guid " + j.ProductGuid + " " + j.GetType().Name +
-                (j.Driver != null ? " (driver " + j.Driver.Name + ", " + j.PovCount + " vibration motors)" : "") +
+                (j.Driver != null ? " (driver " + j.Driver.Name + ", " + j.VibrationMotorCount + " vibration motors)" : "") +
                 ": " + j.ButtonCount + " buttons, " + j.AxisCount + " axes, " + j.HatCount + " hats, path " + j.DeviceInstance.DevicePath);
     }
 
@@ -31,7 +31,7 @@ internal sealed class HidOutput {
         // the host's vibration call on the driver joysticks, at frame 6 (full on motor 0, half on motor 1)
         if (frame == 6)
             foreach (IJoystickDevice j in Joysticks())
-                if (j.Driver != null && j.PovCount > 0) {
+                if (j.Driver != null && j.VibrationMotorCount > 0) {
                     Console.WriteLine("  HID " + j.InstanceId + ": vibration motor 0 = 1.0, motor 1 = 0.5");
                     j.Driver.SetVibration(0, 1f);
                     j.Driver.SetVibration(1, 0.5f);
@@ -58,7 +58,7 @@ internal sealed class HidOutput {
             for (int i = 0; i < j.AxisCount; i++) sb.Append(' ').Append(i).Append('=').Append(collected.GetAxisValue(i).ToString("0.000"));
         }
         sb.Append(" hats=");
-        int[] hats = j.AxisValues;
+        int[] hats = j.HatValues;
         for (int i = 0; i < hats.Length; i++) sb.Append(i > 0 ? "," : "").Append(hats[i]);
         return sb.ToString();
     }

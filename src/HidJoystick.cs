@@ -39,7 +39,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// <summary>
     /// Gets the joystick source type.
     /// </summary>
-    public Level Calibration { get { return this._sourceType; } }
+    public Level SourceType { get { return this._sourceType; } }
 
     /// <summary>
     /// Gets the joystick source handle.
@@ -54,7 +54,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// <summary>
     /// Gets the hat values on the joystick, if any.
     /// </summary>
-    public int[] AxisValues { get { return this._hatValues; } }
+    public int[] HatValues { get { return this._hatValues; } }
 
     /// <summary>Returns the number of buttons on this joystick.</summary>
     public int ButtonCount { get { return this._buttonCount; } }
@@ -67,7 +67,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, IControllerSource, 
     /// <summary>Always returns <c>false</c>.</summary>
     public bool IsActive { get { return false; } }
     /// <summary>Always returns 0.</summary>
-    public int PovCount { get { return 0; } }
+    public int VibrationMotorCount { get { return 0; } }
     /// <summary>Returns the input source of this joystick.</summary>
     public InputSource Source { get { return (InputSource)5; } }
     /// <summary>Returns the element mapping of this joystick.</summary>

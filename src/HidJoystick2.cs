@@ -35,7 +35,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return joystickId;
         }
     }
-    public Level Calibration {
+    public Level SourceType {
         get {
             return sourceType;
         }
@@ -53,7 +53,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
     /// <summary>
     /// Returns the per-hat values, one entry per hat, with -1 for a hat that has not yet reported.
     /// </summary>
-    public int[] AxisValues {
+    public int[] HatValues {
         get {
             return hatValues;
         }
@@ -83,7 +83,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
         }
     }
     /// <summary>
-    /// Reports whether the driver has any vibration motors, and PovCount returns that motor count;
+    /// Reports whether the driver has any vibration motors, and VibrationMotorCount returns that motor count;
     /// both are 0 or false without a driver.
     /// </summary>
     public bool IsActive {
@@ -94,7 +94,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             return HidDriver.VibrationMotorCount > 0;
         }
     }
-    public int PovCount {
+    public int VibrationMotorCount {
         get {
             if (HidDriver == null) {
                 return 0;
@@ -215,7 +215,7 @@ internal class HidJoystick2 : HidControllerBase, System.IDisposable, IController
             if (hatItems[i] == null) {
                 continue;
             }
-            // Setting RawValue updates Value, which is then copied into hatValues for AxisValues.
+            // Setting RawValue updates Value, which is then copied into hatValues for HatValues.
             hatItems[i].rawValue = (uint)HidDriver.hats[i].rawValue;
             hatValues[i] = hatItems[i].Value;
         }

@@ -761,7 +761,7 @@ internal partial class RawInputManager : System.IDisposable, Rewired.Interfaces.
         for (int i = 0; i < this.joysticks.Count; i++)
         {
             IJoystickDevice joystick = this.joysticks[i];
-            if (joystick.Calibration == level && joystick.NativeHandle == handle)
+            if (joystick.SourceType == level && joystick.NativeHandle == handle)
             {
                 return joystick;
             }

@@ -2,18 +2,18 @@ using System;
 
 internal interface IJoystickDevice : System.IDisposable, IControllerSource {
     int InstanceId { get; }
-    Level Calibration { get; }
+    Level SourceType { get; }
     nint NativeHandle { get; }
 
     bool[] ButtonStates { get; }
-    int[] AxisValues { get; }
+    int[] HatValues { get; }
     int ButtonCount { get; }
     int AxisCount { get; }
     int HatCount { get; }
 
     bool IsConnected { get; }
     bool IsActive { get; }
-    int PovCount { get; }
+    int VibrationMotorCount { get; }
     ControllerMapping Mapping { get; }
     Rewired.InputSource Source { get; }
 

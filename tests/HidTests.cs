@@ -71,18 +71,18 @@ public class HidTests
         StandIn.DeviceFile.Load("data/hid-parse.txt");
         using (HidJoystick joystick = new HidJoystick(0, Level.RawInput, IntPtr.Zero, Open("pad1")))
         {
-            Assert.Equal(new[] { -1 }, joystick.AxisValues); // no report yet
+            Assert.Equal(new[] { -1 }, joystick.HatValues); // no report yet
             // report id 1; buttons 2 and 8; hat 3 (south-east), X 255, Y 0xC8 (-56 as a signed byte)
             Report(joystick, 1, 0x82, 0x03 | 0xF0, 0x80 | 0x0F, 0x0C);
             Assert.Equal(new[] { false, true, false, false, false, false, false, true }, joystick.ButtonStates);
-            Assert.Equal(new[] { 13500 }, joystick.AxisValues);
+            Assert.Equal(new[] { 13500 }, joystick.HatValues);
             AxisBindingSet mapping = (AxisBindingSet)joystick.Mapping;
             Assert.Equal(65535, mapping.GetRawAxisValue(RawInputAxis.X, 0));
             Assert.Equal(-28527, mapping.GetRawAxisValue(RawInputAxis.Y, 0));
             // hat 8 is outside 0..7: centered; buttons not in the report are released
             Report(joystick, 1, 0x01, 0x08, 0, 0);
             Assert.Equal(new[] { true, false, false, false, false, false, false, false }, joystick.ButtonStates);
-            Assert.Equal(new[] { -1 }, joystick.AxisValues);
+            Assert.Equal(new[] { -1 }, joystick.HatValues);
         }
     }
 
@@ -95,7 +95,7 @@ public class HidTests
             // two 5-byte reports in one message: button 1 and hat 2, then button 3 and hat 1
             Reports(joystick, 2, 1, 0x01, 0x02, 0, 0, 1, 0x04, 0x01, 0, 0);
             Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
-            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+            Assert.Equal(new[] { 4500 }, joystick.HatValues);
         }
     }
 
@@ -109,15 +109,15 @@ public class HidTests
             // another report id: this device's values are kept
             Report(joystick, 2, 0xFF, 0x07, 0xFF, 0xFF);
             Assert.Equal(new[] { true, false, false, false, false, false, false, false }, joystick.ButtonStates);
-            Assert.Equal(new[] { 9000 }, joystick.AxisValues);
+            Assert.Equal(new[] { 9000 }, joystick.HatValues);
             // shorter than the input report length: nothing of it is read (HidP_ refuses the report)
             Report(joystick, 1, 0xFF, 0x07);
             Assert.DoesNotContain(true, joystick.ButtonStates);
-            Assert.Equal(new[] { -1 }, joystick.AxisValues);
+            Assert.Equal(new[] { -1 }, joystick.HatValues);
             // the next whole report is read again
             Report(joystick, 1, 0x04, 0x01, 0, 0);
             Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
-            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+            Assert.Equal(new[] { 4500 }, joystick.HatValues);
         }
     }
 
@@ -147,7 +147,7 @@ public class HidTests
                 joystick.Update(Rewired.UpdateLoopType.Update);
             }
             Assert.Equal(new[] { false, false, true, false, false, false, false, false }, joystick.ButtonStates);
-            Assert.Equal(new[] { 4500 }, joystick.AxisValues);
+            Assert.Equal(new[] { 4500 }, joystick.HatValues);
         }
     }
 
@@ -170,10 +170,10 @@ public class HidTests
 
             StandIn.DeviceFile.SetFrame(1);
             Assert.Equal(new[] { true, false, false, false, false, false, false, true }, pad.ButtonStates);
-            Assert.Equal(new[] { 9000 }, pad.AxisValues);
+            Assert.Equal(new[] { 9000 }, pad.HatValues);
             Assert.Equal(65535, ((AxisBindingSet)pad.Mapping).GetRawAxisValue(RawInputAxis.X, 0));
             Assert.Equal(new[] { false, true, false, false, false, false, false, false }, drv.ButtonStates);
-            Assert.Equal(new[] { 18000 }, drv.AxisValues);
+            Assert.Equal(new[] { 18000 }, drv.HatValues);
 
             // a report shorter than the pad's report length: none of its pressed buttons reach the host
             StandIn.DeviceFile.SetFrame(2);
