@@ -54,7 +54,7 @@ abstract partial class ControllerBase : IController, IDisposable {
             // Each property read has its own try, so one failing read falls back to its default
             // without losing the others.
             try { DeviceName = info.ProductName; } catch { DeviceName = "Gamepad"; }
-            try { VendorProduct = new PidVid(info.ProductId, info.VendorId); } catch { VendorProduct = new PidVid(654, 1118); }
+            try { VendorProduct = new PidVid(info.ProductId, info.VendorId); } catch { VendorProduct = new PidVid((ushort)654, (ushort)1118); }
             try { DevicePath = info.DevicePath; } catch { DevicePath = string.Empty; }
             try { IsEmulated = info.IsSteamDevice; } catch { IsEmulated = false; }
             // On a Steam match the name is replaced and GetVendorProduct reports the Steam ids,
@@ -71,7 +71,7 @@ abstract partial class ControllerBase : IController, IDisposable {
         } else {
             DeviceName = "Gamepad";
             DevicePath = string.Empty;
-            VendorProduct = new PidVid(654, 1118);
+            VendorProduct = new PidVid((ushort)654, (ushort)1118);
         }
 
         

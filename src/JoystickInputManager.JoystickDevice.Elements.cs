@@ -96,12 +96,12 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 			}
 			else if (element.sourceType == Rewired.Data.Mapping.HardwareElementSourceTypeWithHat.Custom)
 			{
-				Rewired.Data.Mapping.CustomCalculation customCalculation = element.customCalculation;
+				Rewired.Data.Mapping.CustomCalculation customCalculation = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculation;
 				if (!(customCalculation == null))
 				{
 					if (customCalculation.ResultType == Rewired.Utils.Classes.Data.TypeWrapper.DataType.Float)
 					{
-						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = element.customCalculationSourceData;
+						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculationSourceData;
 						if (customCalculationSourceData == null)
 						{
 							return 0f;
@@ -276,7 +276,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 						{
 							return false;
 						}
-						Rewired.Data.Mapping.CustomCalculation customCalculation = element.customCalculation;
+						Rewired.Data.Mapping.CustomCalculation customCalculation = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculation;
 						if (customCalculation == null)
 						{
 							return false;
@@ -285,7 +285,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 						{
 							return false;
 						}
-						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = element.customCalculationSourceData;
+						Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.CustomCalculationSourceData[] customCalculationSourceData = ((Rewired.Data.Mapping.HardwareJoystickMap.Platform_RawOrDirectInput.Element)element).customCalculationSourceData;
 						if (customCalculationSourceData == null)
 						{
 							return false;
