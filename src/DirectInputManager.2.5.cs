@@ -27,12 +27,12 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             try {
                 joystick = availableJoysticks[i].Device;
                 joystick.pWCWRIQGSuaHwdDzWokBkpHWnGQ();
-                if(joystick.ApskSorjxfArBjvpVGABBvnqysNC) activeJoystickCount++;
+                if(joystick.IsBluetooth) activeJoystickCount++;
                 newJoysticks.Add(joystick);
             } catch {}
         }
 
-        if(activeJoystickCount == 0) changePending.ckUyCGcwNspOpsccRrmYFIzRRxG();
+        if(activeJoystickCount == 0) changePending.Clear();
 
         deviceLookup.SetLastState(activeJoystickCount);
 
@@ -139,10 +139,10 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             ControllerProfile ch = DeviceStateReader.XcjhhBGIoODRJvpzKCEOHBCiOpxp(guidStr.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             if(ch == null) return;
 
-            joystick.ApskSorjxfArBjvpVGABBvnqysNC = ch.dPnKhpPpglVvIZeDzftgbpcUzQk;
-            joystick.IDOiIIKZCrJkLVIiLJoMaMwzDDS = ch.XfybwHHNXJnlvGpZcaXBYscAaIkZ;
+            joystick.IsBluetooth = ch.dPnKhpPpglVvIZeDzftgbpcUzQk;
+            joystick.BluetoothName = ch.XfybwHHNXJnlvGpZcaXBYscAaIkZ;
 
-            searchDeviceConfigFileRootNamespace = ProfileKeyBuilder.RkuzChbTTwsCNVPGBKVUVjKYTXP(ch, joystick.jNYyNoGVecaqQrUegLqqtxkeBtX, joystick.DdIFWWeKEiMZDPCegNcwKlidpZhb, joystick.IDOiIIKZCrJkLVIiLJoMaMwzDDS);
+            searchDeviceConfigFileRootNamespace = ProfileKeyBuilder.RkuzChbTTwsCNVPGBKVUVjKYTXP(ch, joystick.PidVidKey, joystick.ProductName, joystick.BluetoothName);
 
             // The profile is disposed only after the namespace has been built from it.
             ch.Dispose();
@@ -161,7 +161,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
                 try {
                     if(connectedJoysticks[i] == null) continue;
                     if(!connectedJoysticks[i].XsWXKRdbOgLcVQKOvXgxQgugSCt()) continue;
-                    if(forceUpdate && connectedJoysticks[i].JBzrkHtYkokNPWKZkiqJindwEpc) continue;
+                    if(forceUpdate && connectedJoysticks[i].IsXInputDevice) continue;
                     connectedJoysticks[i].Update();
                 } catch { }
             }

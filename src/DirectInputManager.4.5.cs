@@ -17,7 +17,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 			{
 				return false;
 			}
-			if (ArbeYZIJBakhvJkvkFwHzOhJxxy.isUnknownController && !InputTools.HandleForced4WayHatsOnUnknownControllers(direction, ref hatType))
+			if (HardwareMap.isUnknownController && !InputTools.HandleForced4WayHatsOnUnknownControllers(direction, ref hatType))
 			{
 				return false;
 			}
@@ -182,14 +182,14 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		private void LoadHardwareMap()
 		{
 			// Without a map the axis and button counts stay unchanged and the error is logged.
-			ArbeYZIJBakhvJkvkFwHzOhJxxy = seEldynTinaHzzBeBLpdMHrsIHi.Invoke(IwsoVqwnvGzzSphVcKZbgoUKItI());
-			if (ArbeYZIJBakhvJkvkFwHzOhJxxy == null)
+			HardwareMap = hardwareMapFactory.Invoke(CreateHardwareInfo());
+			if (HardwareMap == null)
 			{
 				Rewired.Logger.LogError("Default hardware map not found!");
 				return;
 			}
-			vKlujWgkxoBengsvjKCsbKYOeo = ArbeYZIJBakhvJkvkFwHzOhJxxy.axisCount;
-			qxRAKPApZGBjdIQhkCsKCujKRIfK = ArbeYZIJBakhvJkvkFwHzOhJxxy.buttonCount;
+			MapAxisCount = HardwareMap.axisCount;
+			MapButtonCount = HardwareMap.buttonCount;
 		}
 
 		private void Refresh()
@@ -201,26 +201,26 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 			// The identifier joins platform, source, a name, the product id and the pid/vid value.
 			// The Bluetooth name is used only for Bluetooth devices with a non-empty one;
 			// otherwise the product name is used.
-			return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}", ReInput.currentPlatform.ToString(), InputSource.DirectInput, (!ApskSorjxfArBjvpVGABBvnqysNC || string.IsNullOrEmpty(IDOiIIKZCrJkLVIiLJoMaMwzDDS)) ? DdIFWWeKEiMZDPCegNcwKlidpZhb : IDOiIIKZCrJkLVIiLJoMaMwzDDS, qAfznqEETPDIXRKIkqRHULkaBeb, jNYyNoGVecaqQrUegLqqtxkeBtX));
+			return InputTools.FormatHardwareIdentifierString(string.Format("{0}{1}{2}{3}{4}", ReInput.currentPlatform.ToString(), InputSource.DirectInput, (!IsBluetooth || string.IsNullOrEmpty(BluetoothName)) ? ProductName : BluetoothName, ProductId, PidVidKey));
 		}
 
 		private void FillControllerInfo(BridgedControllerHWInfo info)
 		{
 			info.inputManagerSource = InputSource.DirectInput;
 			info.inputSource = info.inputManagerSource;
-			info.deviceType = GetControlDeviceType(xlLcEKGoGjwWmmNgUBNBeRksPLxj);
+			info.deviceType = GetControlDeviceType(Kind);
 			info.hardwareIdentifier = GetHardwareIdentifier();
-			info.hardwareAxisCount = ozrLXGjAYLDmhiabQWbXuJOawOZG;
+			info.hardwareAxisCount = HardwareAxisCount;
 			info.hardwareButtonCount = ButtonCount;
 			info.hardwareHatCount = HatCount;
-			info.hw_productName = DdIFWWeKEiMZDPCegNcwKlidpZhb;
+			info.hw_productName = ProductName;
 			info.hw_deviceGuid = instanceGuid;
-			info.hw_productId = qAfznqEETPDIXRKIkqRHULkaBeb;
-			info.hw_pidVid = new PidVid(jNYyNoGVecaqQrUegLqqtxkeBtX);
-			info.hw_isBluetoothDevice = ApskSorjxfArBjvpVGABBvnqysNC;
+			info.hw_productId = ProductId;
+			info.hw_pidVid = new PidVid(PidVidKey);
+			info.hw_isBluetoothDevice = IsBluetooth;
 			// Never null; an empty string stands for no Bluetooth name.
-			info.hw_bluetoothDeviceName = ((!string.IsNullOrEmpty(IDOiIIKZCrJkLVIiLJoMaMwzDDS)) ? IDOiIIKZCrJkLVIiLJoMaMwzDDS : string.Empty);
-			info.definitionMatchTag = bZukBNuQIGWOtYUMnciDAocIfzX;
+			info.hw_bluetoothDeviceName = ((!string.IsNullOrEmpty(BluetoothName)) ? BluetoothName : string.Empty);
+			info.definitionMatchTag = DefinitionTag;
 		}
 
 		/// <summary>
@@ -231,14 +231,14 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 			FillControllerInfo((BridgedControllerHWInfo)controller);
 			controller.sourceJoystick = this;
 			// This dereferences the hardware map, so LoadHardwareMap must have found one.
-			controller.gameHardwareMap = ArbeYZIJBakhvJkvkFwHzOhJxxy.ToGameHardwareControllerMap();
-			controller.instanceName = hqVucaGqdsOZdBApVSjjIosrWoA;
-			controller.productName = DdIFWWeKEiMZDPCegNcwKlidpZhb;
-			controller.isXInputDevice = JBzrkHtYkokNPWKZkiqJindwEpc;
-			controller.axisCount = vKlujWgkxoBengsvjKCsbKYOeo;
-			controller.buttonCount = qxRAKPApZGBjdIQhkCsKCujKRIfK;
+			controller.gameHardwareMap = HardwareMap.ToGameHardwareControllerMap();
+			controller.instanceName = InstanceName;
+			controller.productName = ProductName;
+			controller.isXInputDevice = IsXInputDevice;
+			controller.axisCount = MapAxisCount;
+			controller.buttonCount = MapButtonCount;
 			controller.unknownControllerHats = CreateUnknownControllerHats();
-			controller.controllerTypeGuid = IZxTuMvKCckCblMDKMLowotiQxg;
+			controller.controllerTypeGuid = ControllerTypeGuid;
 			controller.controllerExtension = extension;
 		}
 
@@ -247,13 +247,13 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		/// </summary>
 		private void ClearValues()
 		{
-			for (int i = 0; i < qxRAKPApZGBjdIQhkCsKCujKRIfK; i++)
+			for (int i = 0; i < MapButtonCount; i++)
 			{
-				cVIJFlTNWUpTjhPkKYmkCOJdDoT[i] = false;
+				buttonStates[i] = false;
 			}
-			for (int i = 0; i < vKlujWgkxoBengsvjKCsbKYOeo; i++)
+			for (int i = 0; i < MapAxisCount; i++)
 			{
-				EJmlGWqShJosiRjQyCXaNsiNdUs[i] = 0f;
+				axisValues[i] = 0f;
 			}
 		}
 
@@ -263,7 +263,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		/// </summary>
 		private UnknownControllerHat[] CreateUnknownControllerHats()
 		{
-			if (!xdtiMflgmCoLFIXcGqFaTBzcjcn)
+			if (!hasEmptyMapGuid)
 			{
 				return null;
 			}
@@ -298,7 +298,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		/// </summary>
 		protected virtual void Dispose(bool disposing)
 		{
-			if (gjEvBZyqaDEIcjoVMcrjjrSPURpN)
+			if (disposed)
 			{
 				return;
 			}
@@ -306,7 +306,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 			{
 				MapData.Dispose();
 			}
-			gjEvBZyqaDEIcjoVMcrjjrSPURpN = true;
+			disposed = true;
 		}
 
 		public static int CompareBySortOrder(JoystickEntry a, JoystickEntry b)
@@ -399,7 +399,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		public ButtonSnapshotBuffer(HardwareSource source, Rewired.Config.UpdateLoopSetting updateLoops)
 		{
 			Source = source;
-			buttonCount = source.HOFGYVavFkZTSGpYGfrPQzVwDnZh.crEYdhHQVkjpcDjJPYVyryURjDJ;
+			buttonCount = source.Info.ButtonCount;
 			// The report buffer holds 25 reports of 268 bytes each.
 			reportBuffer = new Rewired.Utils.Classes.Utility.DualRingReportBuffer(268, 25);
 			buttonLoopSet = new ButtonLoopSet(updateLoops, buttonCount);
@@ -410,13 +410,13 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 			activeTable = primaryTable;
 			// Both tables are initialised before the thread event is hooked, so the first thread
 			// update sees ready tables.
-			ckUyCGcwNspOpsccRrmYFIzRRxG(primaryTable);
+			Clear(primaryTable);
 			secondaryTable = new ButtonStateTable();
-			ckUyCGcwNspOpsccRrmYFIzRRxG(secondaryTable);
+			Clear(secondaryTable);
 			syncRoot = new object();
 			if (InputThreadManager.ActiveInputThread != null)
 			{
-				InputThreadManager.ActiveInputThread.ThreadUpdateEvent += AHkdSrqPOKOdYlDXkwkFcNvWTgM;
+				InputThreadManager.ActiveInputThread.ThreadUpdateEvent += OnThreadUpdate;
 			}
 		}
 
@@ -474,16 +474,16 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 				lock (other.syncRoot)
 				{
 					buttonLoopSet.Import(other.buttonLoopSet);
-					csnDZChVTqsxaOPbbtmzgdwOcebD(other.primaryTable, time, scratchBuffer);
-					uwLSjFRMYeOyRYoHSuRRoiKxtSJ(scratchBuffer, primaryTable);
-					csnDZChVTqsxaOPbbtmzgdwOcebD(other.secondaryTable, time, scratchBuffer);
-					uwLSjFRMYeOyRYoHSuRRoiKxtSJ(scratchBuffer, secondaryTable);
+					SerializeReport(other.primaryTable, time, scratchBuffer);
+					DeserializeReport(scratchBuffer, primaryTable);
+					SerializeReport(other.secondaryTable, time, scratchBuffer);
+					DeserializeReport(scratchBuffer, secondaryTable);
 					// The snapshot is rebuilt against this buffer's primary table, and activeTable
 					// follows it only when a snapshot exists.
-					snapshot = ButtonSnapshot.ApLEqfSPeXfNxucvIfrybLttIOY(other.snapshot, primaryTable);
+					snapshot = ButtonSnapshot.Create(other.snapshot, primaryTable);
 					if (snapshot != null)
 					{
-						activeTable = snapshot.kLOjPEwlPJgHublIyqJhPFMlvvhp;
+						activeTable = snapshot.State;
 					}
 					suspended = other.suspended;
 				}
@@ -494,7 +494,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		{
 			// A new snapshot replaces any previous one and becomes the active table source.
 			snapshot = new ButtonSnapshot(primaryTable, first, second, third, value);
-			activeTable = snapshot.kLOjPEwlPJgHublIyqJhPFMlvvhp;
+			activeTable = snapshot.State;
 		}
 	}
 }

@@ -14,23 +14,23 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
         /// </summary>
         private void OnThreadUpdate() {
             // Nothing is recorded while this flag is false.
-            if (!sUadxNBiVEwGFRzUBKKipftYWRgP) {
+            if (!isEnabled) {
                 return;
             }
             float timestamp;
-            lock (sQcmJxbKoLRzqzTyGHFxFFUucPi) {
+            lock (syncRoot) {
                 // If the update throws, the method returns before serializing, so no report
                 // without a timestamp enters the buffer.
                 try {
-                    Updater.bftYSXWMFhsArzLfGFvjIzLuQCo(HfwUuZwGPPDQjoBULJuqtXhIQFi);
+                    Updater.ReadState(HfwUuZwGPPDQjoBULJuqtXhIQFi);
                     timestamp = ReInput.realTime;
                 } catch {
                     return;
                 }
-                SerializeReport(HfwUuZwGPPDQjoBULJuqtXhIQFi, timestamp, nSfXcfoAddacSNaPONxhSWeNOjA);
-                // Each write is BgOGHLYiRyxhoJoEAijdECsIhAAT bytes. ApplyBufferedReports divides
+                SerializeReport(HfwUuZwGPPDQjoBULJuqtXhIQFi, timestamp, writeBuffer);
+                // Each write is ReportSize bytes. ApplyBufferedReports divides
                 // by the same size to count reports, so the two must stay equal.
-                dDfBziixApSFFQcqXQCuJxbjitS.Write(nSfXcfoAddacSNaPONxhSWeNOjA, BgOGHLYiRyxhoJoEAijdECsIhAAT);
+                reportBuffer.Write(writeBuffer, ReportSize);
             }
         }
         /// <summary>
@@ -42,33 +42,33 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             // Integer division counts whole reports. For example, with 156-byte reports, 468 bytes
             // give 3: the first two take the buttons-only path and the third is fully
             // deserialized.
-            int reportCount = (dDfBziixApSFFQcqXQCuJxbjitS.StartRead()) / BgOGHLYiRyxhoJoEAijdECsIhAAT;
+            int reportCount = (reportBuffer.StartRead()) / ReportSize;
             if (reportCount == 0) {
                 return;
             }
             var buttons = state.PjuUiXpbodbpyfzkUUjLriJAMuv;
-            while (dDfBziixApSFFQcqXQCuJxbjitS.Read() > 0) {
+            while (reportBuffer.Read() > 0) {
                 int i;
                 // reportCount counts down and reaches 1 on the final report, which takes the full
                 // path.
                 if (reportCount > 1) {
-                    for (i = 0; i < khrFkFxAiQSNBnvMuoQMVreZApA; i++) {
+                    for (i = 0; i < buttonCount; i++) {
                         // Reads the leading button bytes straight from the report; any nonzero
                         // byte counts as pressed.
-                        buttons[i] = (mJlaHLfDWIageqPqrMXmVWwXrmM[i] != 0);
+                        buttons[i] = (readBuffer[i] != 0);
                     }
                 } else {
-                    DeserializeReport(mJlaHLfDWIageqPqrMXmVWwXrmM, state);
+                    DeserializeReport(readBuffer, state);
                 }
                 float timestamp;
-                // hYbFINhQNMcLoRFdyoyiKFZQLkqd must equal the offset where SerializeReport stores
-                // the timestamp, KItYmvlLlHHONdjMchTZCGCtpkA + 136.
-                fixed (byte* fixedOfBytes = mJlaHLfDWIageqPqrMXmVWwXrmM) {
-                    timestamp = *((float*)(fixedOfBytes + hYbFINhQNMcLoRFdyoyiKFZQLkqd));
+                // ButtonDataSize must equal the offset where SerializeReport stores
+                // the timestamp, MaxButtons + 136.
+                fixed (byte* fixedOfBytes = readBuffer) {
+                    timestamp = *((float*)(fixedOfBytes + ButtonDataSize));
                 }
                 // Every button is pushed with the report's timestamp, including buttons that did
                 // not change.
-                for (int i2 = 0; i2 < khrFkFxAiQSNBnvMuoQMVreZApA; i2++) {
+                for (int i2 = 0; i2 < buttonCount; i2++) {
                     ysRymNVPfKdeRsmozMtgQkshDLn.SetValue(i2, buttons[i2], timestamp);
                 }
                 reportCount--;
@@ -88,11 +88,11 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
                 int[] axisValuesDataClipOverrideAxisLimit = state.CFMQUoeKwKejCecpkOVbugXDNnj;
                 // Copies the bool array as raw bytes, one byte per managed bool.
                 fixed (bool* fixedOfBool = state.PjuUiXpbodbpyfzkUUjLriJAMuv) {
-                    Marshal.Copy(report, 0, (IntPtr)fixedOfBool, KItYmvlLlHHONdjMchTZCGCtpkA);
+                    Marshal.Copy(report, 0, (IntPtr)fixedOfBool, MaxButtons);
                 }
                 // The ints start directly after the button bytes, with no padding even when the
                 // button count is not a multiple of 4.
-                ptr = (int*)((byte*)ptr + KItYmvlLlHHONdjMchTZCGCtpkA);
+                ptr = (int*)((byte*)ptr + MaxButtons);
                 // Only two entries of each axis array are stored; ClearState resets the same two.
                 for (int i = 0; i < 2; ++i) {
                     axisValuesRaw[i] = *ptr;
@@ -165,9 +165,9 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             }
         }
         /// <summary>
-        /// Layout: KItYmvlLlHHONdjMchTZCGCtpkA button bytes, then 34 ints (2, 9, 2, 3, 2, 3, 2, 3,
+        /// Layout: MaxButtons button bytes, then 34 ints (2, 9, 2, 3, 2, 3, 2, 3,
         /// 2, 6 in the order below), then the float timestamp. A report therefore needs
-        /// KItYmvlLlHHONdjMchTZCGCtpkA + 140 bytes; a value of 16 gives 156. The report array must
+        /// MaxButtons + 140 bytes; a value of 16 gives 156. The report array must
         /// be at least that long.
         /// </summary>
         private unsafe void SerializeReport(ButtonStateTable state, float timestamp, byte[] report) {
@@ -179,9 +179,9 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
                 int[] axisValuesSIncludeDeadZone = state.jnGwaOdYNxreDVRoYjTYdBDHvPLc;
                 int[] axisValuesDataClipOverrideAxisLimit = state.CFMQUoeKwKejCecpkOVbugXDNnj;
                 fixed (bool* fixedOfBool = state.PjuUiXpbodbpyfzkUUjLriJAMuv) {
-                    Marshal.Copy((IntPtr)fixedOfBool, report, 0, KItYmvlLlHHONdjMchTZCGCtpkA);
+                    Marshal.Copy((IntPtr)fixedOfBool, report, 0, MaxButtons);
                 }
-                ptr = (int*)((byte*)ptr + KItYmvlLlHHONdjMchTZCGCtpkA);
+                ptr = (int*)((byte*)ptr + MaxButtons);
                 for (int i = 0; i < 2; ++i) {
                     *ptr = axisValuesRaw[i];
                     ptr = ((int*)(((byte*)ptr) + 4));
@@ -260,8 +260,8 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
         /// the buffer and both tables are reset.
         /// </summary>
         private void ClearBuffers() {
-            lock (sQcmJxbKoLRzqzTyGHFxFFUucPi) {
-                dDfBziixApSFFQcqXQCuJxbjitS.Clear();
+            lock (syncRoot) {
+                reportBuffer.Clear();
                 ClearState(HfwUuZwGPPDQjoBULJuqtXhIQFi);
                 ClearState(jmXKBbfyngWmeFLSCsOGZxKbdqs);
             }
@@ -273,7 +273,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             if (state == null) {
                 return;
             }
-            System.Array.Clear(state.PjuUiXpbodbpyfzkUUjLriJAMuv, 0, KItYmvlLlHHONdjMchTZCGCtpkA);
+            System.Array.Clear(state.PjuUiXpbodbpyfzkUUjLriJAMuv, 0, MaxButtons);
             System.Array.Clear(state.OxhOOYAYkblWRNGsDeTxQEAVIUa, 0, 2);
             state.DubEpyTFiBmhzeqWfCHVjcILKTO = 0;
             state.nJyxDRBWeUQDaFGCMHlqFLLaupj = 0;
@@ -319,7 +319,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
         /// thread event is unhooked on both paths, including from the finalizer.
         /// </summary>
         protected virtual void Dispose5(bool disposing) {
-            if (gjEvBZyqaDEIcjoVMcrjjrSPURpN) {
+            if (disposed) {
                 return;
             }
             if (disposing) {
@@ -330,7 +330,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             if (InputThreadManager.ActiveInputThread != null) {
                 InputThreadManager.ActiveInputThread.ThreadUpdateEvent -= OnThreadUpdate;
             }
-            gjEvBZyqaDEIcjoVMcrjjrSPURpN = true;
+            disposed = true;
         }
     }
     private partial class ButtonSnapshot {

@@ -53,7 +53,7 @@ partial class DirectInputManager
 				// SampleTime + latency already counts as too old.
 				if (time >= stateBuffer.SampleTime + latency)
 				{
-					targetState.ckUyCGcwNspOpsccRrmYFIzRRxG();
+					targetState.Clear();
 				}
 				// Returns without copying, so the target keeps its previous values while the
 				// sample is fresh but not yet frozen.
@@ -122,7 +122,7 @@ partial class DirectInputManager
 		{
 			// The target state is copied before the buffer and the range, so the whole snapshot,
 			// range included, matches the other one afterwards.
-			targetState.UpDByWFRVpXHUWaJAGUEfNNECDPp(other.targetState);
+			targetState.CopyFrom(other.targetState);
 			stateBuffer.CopyFrom(other.stateBuffer);
 			rangeMin = other.rangeMin;
 			rangeMax = other.rangeMax;

@@ -84,7 +84,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 				}
 				// Axis, button and hat counts must all be equal before any GUID is compared, so a
 				// device with a different layout never takes this record's slot.
-				if (HardwareAxisCount != joystick.ozrLXGjAYLDmhiabQWbXuJOawOZG)
+				if (HardwareAxisCount != joystick.HardwareAxisCount)
 				{
 					return false;
 				}
@@ -103,7 +103,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 				case AssignmentMode.None:
 					return InstanceGuid == joystick.instanceGuid;
 				case AssignmentMode.TypeIdentifier:
-					return TypeIdentifierGuid == joystick.VAZcGqbymWimyIFmJmZrkbrajFyV;
+					return TypeIdentifierGuid == joystick.typeIdentifierGuid;
 				// Any other mode value never matches unless the id already did.
 				default:
 					return false;
@@ -233,17 +233,17 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		{
 			this.QueryBlock = default(RawInputInterop.DeviceQueryBlock);
 			// The block carries its own marshalled size.
-			this.QueryBlock.XdEhUmIXWciroUhwsccrAfKRtioN = (uint)Marshal.SizeOf(typeof(RawInputInterop.DeviceQueryBlock));
+			this.QueryBlock.Size = (uint)Marshal.SizeOf(typeof(RawInputInterop.DeviceQueryBlock));
 			this.QueryBlock.RLSILuezhLNrzHkdFDHgWhdMgHN = true;
 			this.QueryBlock.CUDfMMewBpLsebFGBltLFBkdGYO = true;
 			this.QueryBlock.qhVAOrwRcaWUfTZmCBvbCDpoEpH = false;
 			this.QueryBlock.XpHgQmyMbZoIXBLUobGagUXTlFPD = true;
 			this.QueryBlock.lTtgmmvdxpObOowbIekCjbOwbck = IntPtr.Zero;
 			this.QueryInfo = RawInputInterop.DeviceQueryFactory.VUrTxcFVqCcQCFHZNRjcAeZhAio();
-			this.ReadBuffer = new NativeBuffer((int)this.QueryInfo.XdEhUmIXWciroUhwsccrAfKRtioN);
+			this.ReadBuffer = new NativeBuffer((int)this.QueryInfo.Size);
 			// The buffer holds one value as large as the stored size, and that size is written at
 			// offset 0.
-			this.ReadBuffer.Write(this.QueryInfo.XdEhUmIXWciroUhwsccrAfKRtioN, 0);
+			this.ReadBuffer.Write(this.QueryInfo.Size, 0);
 		}
 	}
 

@@ -11,7 +11,7 @@ internal class HidReportEvent : InputEvent {
     public nint NativeHandle {
         get {
             if (device == null) return System.IntPtr.Zero;
-            return device.gcnvpoFDVWtkbzrcxyBnVhMsRXx(elementKey);
+            return device.GetNativeHandle(elementKey);
         }
     }
 
@@ -23,16 +23,16 @@ internal class HidReportEvent : InputEvent {
     /// id is assigned only after a successful bind.
     /// </summary>
     public bool TryBind(ref ReportItem item, DeviceHandle newDevice) {
-        ReportOffset = item.TYDVijRqXtwQklKJuBcapWPjiPd;
-        ReportLength = item.qkHfkgaUnlMGkemechGzFKtoMyS;
-        Handle = item.WiejNcksLDDKXxMaZCdIKBWFJnRC;
-        ItemIndex = item.cBceVyWLVxUsEjDhiHElJgfSfYbO;
-        int num = item.cBceVyWLVxUsEjDhiHElJgfSfYbO;
+        ReportOffset = item.Offset;
+        ReportLength = item.Length;
+        Handle = item.DeviceHandle;
+        ItemIndex = item.Index;
+        int num = item.Index;
         // Offset, length, handle and index are already overwritten at this point, even when the
         // bind fails.
-        if (num > newDevice.wugrBiTiAkSxSnVBEOFIBlezDTH) return false;
+        if (num > newDevice.MaxItemIndex) return false;
         device = newDevice;
-        if (!newDevice.xKCCOMHftunoWDnqxKfynirJbue(item.OKzbPkcVZGvEVdiHqwuyqlNHwMp, num, out elementKey)) return false;
+        if (!newDevice.TryGetElementKey(item.NativeHandle, num, out elementKey)) return false;
         AssignEventId();
         return true;
     }
@@ -46,7 +46,7 @@ internal class HidReportEvent : InputEvent {
             DeviceHandle previousDevice = this.device;
             this.device = newDevice;
             IntPtr intPtr;
-            if (previousDevice.gUNubPKVPqMHxWUvbJHJrWcMiSy(elementKey, out intPtr) && newDevice.xKCCOMHftunoWDnqxKfynirJbue(intPtr, elementKey.nMYYtiUpsnHGfQnFygiFyPhWwCU, out elementKey)) return true;
+            if (previousDevice.TryGetNativeHandle(elementKey, out intPtr) && newDevice.TryGetElementKey(intPtr, elementKey.Index, out elementKey)) return true;
         }
         // Failure clears both fields so NativeHandle afterwards returns IntPtr.Zero.
         device = null;

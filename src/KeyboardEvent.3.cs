@@ -13,12 +13,12 @@ internal class KeyboardEvent : InputEvent {
     /// event.
     /// </summary>
     public void CopyFrom(ref KeyboardData data) {
-        Handle = data.WiejNcksLDDKXxMaZCdIKBWFJnRC;
-        ExtraInformation = data.tjFULRvXfAQHcQdnwrKLPVTjHSu;
-        Key = data.DekGgkfoNVaDWwQxCvRCuSsEHcIK;
-        MakeCode = data.IoqvRNPmxYrTtboVjxBZiNFipUd;
-        ScanCodeFlags = data.FxtcxmgzpeQEEUAhORvlENbPiYgE;
-        State = data.NEcIeKpiRkssRwpNJXkglPtpWQV;
+        Handle = data.DeviceHandle;
+        ExtraInformation = data.ExtraInformation;
+        Key = data.Key;
+        MakeCode = data.MakeCode;
+        ScanCodeFlags = data.ScanCodeFlags;
+        State = data.State;
         Timestamp = Rewired.ReInput.realTime;
         AssignEventId();
     }
@@ -27,12 +27,12 @@ internal class KeyboardEvent : InputEvent {
     /// Leaves Timestamp untouched, unlike CopyFrom; the pointer must reference a keyboard record.
     /// </summary>
     public unsafe void CopyFromNative(RawInputData* data) {
-        Handle = (*data).bzUMacnAeAxYzoJKQSNqlENIQL.WiejNcksLDDKXxMaZCdIKBWFJnRC;
-        ExtraInformation = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.eajAdehiNMBBlCWoXhYszBZLVVG.tjFULRvXfAQHcQdnwrKLPVTjHSu;
-        Key = (KeyCode2)(*data).tjDXxCwbFBXJKrifdmSmpllLDBU.eajAdehiNMBBlCWoXhYszBZLVVG.BmwdPSIMiSIQMneInIAKMOpXkKY;
-        MakeCode = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.eajAdehiNMBBlCWoXhYszBZLVVG.IoqvRNPmxYrTtboVjxBZiNFipUd;
-        ScanCodeFlags = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.eajAdehiNMBBlCWoXhYszBZLVVG.kOYxVEJjrpasrUKdrauNQcvycUtC;
-        State = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.eajAdehiNMBBlCWoXhYszBZLVVG.rNzWsbRtOOtSPAiJhygTSnQJSHy;
+        Handle = (*data).Header.DeviceHandle;
+        ExtraInformation = (*data).Data.Keyboard.ExtraInformation;
+        Key = (KeyCode2)(*data).Data.Keyboard.VKey;
+        MakeCode = (*data).Data.Keyboard.MakeCode;
+        ScanCodeFlags = (*data).Data.Keyboard.Flags;
+        State = (*data).Data.Keyboard.Message;
         AssignEventId();
     }
 

@@ -15,12 +15,12 @@ internal class PointerEvent : InputEvent {
     /// id.
     /// </summary>
     public void CopyFrom(ref PointerData data) {
-        Source = data.OtPdMTHyxEcmkCQRGfVrlQlviYKY;
+        Source = data.ButtonFlags;
         Sequence = data.PjuUiXpbodbpyfzkUUjLriJAMuv;
-        Handle = data.WiejNcksLDDKXxMaZCdIKBWFJnRC;
-        ExtraInformation = data.tjFULRvXfAQHcQdnwrKLPVTjHSu;
-        Phase = data.DDZINqnABVvaGEVBWgvtMjYbRdZ;
-        DeltaX = data.kuvUmfBWCUlohsmoyeXuXVSzjpT;
+        Handle = data.DeviceHandle;
+        ExtraInformation = data.ExtraInformation;
+        Phase = data.MoveFlags;
+        DeltaX = data.DeltaX;
         DeltaY = data.oZNDHPHeJwKVVKLxGuZEcBTBdoVv;
         DeltaWheel = data.SPHASyDzCGQaGIJFInLXMOeLnHc;
         Timestamp = Rewired.ReInput.realTime;
@@ -32,14 +32,14 @@ internal class PointerEvent : InputEvent {
     /// it.
     /// </summary>
     public unsafe void CopyFromNative(RawInputData* data) {
-        Source = (MouseButtons)(*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.RUmjlfHrVOCjsDnXTSzWesXNTpyr.OtPdMTHyxEcmkCQRGfVrlQlviYKY;
-        Sequence = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.fbYeVYdLReaBGipPDAZhBULrqjHf;
-        Handle = (*data).bzUMacnAeAxYzoJKQSNqlENIQL.WiejNcksLDDKXxMaZCdIKBWFJnRC;
-        ExtraInformation = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.tjFULRvXfAQHcQdnwrKLPVTjHSu;
-        Phase = (PointerPhase)(*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.kOYxVEJjrpasrUKdrauNQcvycUtC;
-        DeltaX = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.RUmjlfHrVOCjsDnXTSzWesXNTpyr.oSYIwDJuXtcuNGNmNbgjwVQzaZJ;
-        DeltaY = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.VoxipRJVDSbjPuzDexTKEbpwNwo;
-        DeltaWheel = (*data).tjDXxCwbFBXJKrifdmSmpllLDBU.JQmsPYVdqwgnlJQVyoXwWJwYNRS.cPpfvpRQAomFuRcBwdlGRpRHyAX;
+        Source = (MouseButtons)(*data).Data.Mouse.Buttons.ButtonFlags;
+        Sequence = (*data).Data.Mouse.ButtonData;
+        Handle = (*data).Header.DeviceHandle;
+        ExtraInformation = (*data).Data.Mouse.ExtraInformation;
+        Phase = (PointerPhase)(*data).Data.Mouse.Flags;
+        DeltaX = (*data).Data.Mouse.Buttons.LastX;
+        DeltaY = (*data).Data.Mouse.LastY;
+        DeltaWheel = (*data).Data.Mouse.WheelDelta;
         AssignEventId();
     }
 }
