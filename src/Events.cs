@@ -52,7 +52,7 @@ internal class HidValueState : InputEventBase
             // Returns IntPtr.Zero when the value has no report item, such as after ResetValue or a
             // failed replace.
             if (hidDevice == null) return IntPtr.Zero;
-            return hidDevice.iOmENwbBKImuGGapdruXOlJfoyUa(hidDeviceReportInfo);
+            return hidDevice.GetNativeHandle(hidDeviceReportInfo);
         }
     }
 
@@ -63,19 +63,19 @@ internal class HidValueState : InputEventBase
     public bool TryReadValue(ref HidInputValue rawInput, HidReportItem hidDevice)
     {
         // Populate the event fields
-        this.ReportOffset = rawInput.DPWdExTZOvmZNaPOwwjEJrWuTPC;
-        this.ReportSize = rawInput.qbMDVqswanwILbBhyPWVdcwjtxn;
-        this.DeviceHandle = rawInput.YShmnwglAFAXyaWnXYbafALABMw;
-        this.ItemValue = rawInput.ekrhieWNOtoMzkOuwhtNUosLfIC;
+        this.ReportOffset = rawInput.Offset;
+        this.ReportSize = rawInput.Size;
+        this.DeviceHandle = rawInput.DeviceHandle;
+        this.ItemValue = rawInput.Index;
 
-        int dataLength = rawInput.ekrhieWNOtoMzkOuwhtNUosLfIC;
+        int dataLength = rawInput.Index;
         // Make sure it can fit in buffer
-        if (dataLength > hidDevice.wdpHbqDqNiLlzsPEIDauvxtsVew) return false;
+        if (dataLength > hidDevice.MaxItemIndex) return false;
 
         this.hidDevice = hidDevice;
         // An event ID is assigned only after the value has been stored, so a failed read never
         // uses up an ordering number.
-        if (!hidDevice.hZTeBWHnkguKpCGlhKCAZsyUbDXj(rawInput.MaaYreoOIIeMsgCOcLTCQiESwzY, dataLength, out this.hidDeviceReportInfo)) return false;
+        if (!hidDevice.TryGetValueCursor(rawInput.NativeHandle, dataLength, out this.hidDeviceReportInfo)) return false;
         AssignEventId();
 
         return true;
@@ -91,10 +91,10 @@ internal class HidValueState : InputEventBase
             // instance already points at the new item.
             this.hidDevice = hidDevice;
             nint ptr;
-            if (oldHidDevice.mmYGZZfAOwAJCEZabPydYDdFffFR(hidDeviceReportInfo, out ptr))
+            if (oldHidDevice.TryGetNativeHandle(hidDeviceReportInfo, out ptr))
             {
                 // Update the ptr to the new location
-                if (hidDevice.hZTeBWHnkguKpCGlhKCAZsyUbDXj(ptr, hidDeviceReportInfo.jYTkpfOkctHRdJxkkDWdAtAFRlv, out hidDeviceReportInfo))
+                if (hidDevice.TryGetValueCursor(ptr, hidDeviceReportInfo.Index, out hidDeviceReportInfo))
                 {
                     // success
                     return true;
@@ -134,14 +134,14 @@ internal class MouseInputEvent : InputEventBase
     public void setup(ref RawMouseData rawInputMouse)
     {
         // Populate the event fields
-        this.ButtonFlags = rawInputMouse.YHAtoLoWsEOkDLBOfDgPFcovvpnq;
-        this.ButtonData = rawInputMouse.HyrmmJhrfjtARozxECUrNeEJRPC;
-        this.DeviceHandle = rawInputMouse.YShmnwglAFAXyaWnXYbafALABMw;
-        this.ExtraInformation = rawInputMouse.duIejNhheAgRBNDayYlzhUWuFrR;
-        this.MouseMode = rawInputMouse.NoAlnmvCINNozDLUCdSVwPHeTYu;
-        this.DeltaX = rawInputMouse.aDaealNXaYtVOpjfwJqYvEWoUBs;
-        this.DeltaY = rawInputMouse.kNOTjXovIwvRaInwIHykjeGIuJw;
-        this.Wheel = rawInputMouse.OBCeQOFwJGICLVcGEUfzizXEMaX;
+        this.ButtonFlags = rawInputMouse.ButtonFlags;
+        this.ButtonData = rawInputMouse.ButtonData;
+        this.DeviceHandle = rawInputMouse.DeviceHandle;
+        this.ExtraInformation = rawInputMouse.ExtraInformation;
+        this.MouseMode = rawInputMouse.MoveFlags;
+        this.DeltaX = rawInputMouse.DeltaX;
+        this.DeltaY = rawInputMouse.DeltaY;
+        this.Wheel = rawInputMouse.WheelDelta;
 
         // Only the ref-struct overloads stamp the time. The pointer overloads below leave
         // Timestamp as it was.
@@ -156,14 +156,14 @@ internal class MouseInputEvent : InputEventBase
     public unsafe void setup(RawInputBlock* rawInput)
     {
         // Populate the event fields
-        this.ButtonFlags = (OptionFlags)rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.XkxoLnBEOEXdHoZIRlCgQFWOwIT.YHAtoLoWsEOkDLBOfDgPFcovvpnq;
-        this.ButtonData = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.tKHdlEhUCgHGbddYRfyNuBGesAq;
-        this.DeviceHandle = rawInput->rUmaXowNVahuzwQCKxgrUTRUtLw.YShmnwglAFAXyaWnXYbafALABMw;
-        this.ExtraInformation = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.duIejNhheAgRBNDayYlzhUWuFrR;
-        this.MouseMode = (LevelFlags)rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.kZVPZIRnchyBEXDupGXrwXevspA;
-        this.DeltaX = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.XkxoLnBEOEXdHoZIRlCgQFWOwIT.kEZnWFHKGhKcsXstTFFFCBXinca;
-        this.DeltaY = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.RaiuPFJHSYtvulgKelqoaxinbFP;
-        this.Wheel = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.FAvCDMNbhoBbSCXAkTyYkRfDqkp.gFqRgjFBbcetZWObuGDinGyWRzw;
+        this.ButtonFlags = (OptionFlags)rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.Buttons.ButtonFlags;
+        this.ButtonData = rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.ButtonData;
+        this.DeviceHandle = rawInput->Header.DeviceHandle;
+        this.ExtraInformation = rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.ExtraInformation;
+        this.MouseMode = (LevelFlags)rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.Flags;
+        this.DeltaX = rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.Buttons.LastX;
+        this.DeltaY = rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.LastY;
+        this.Wheel = rawInput->Data.FAvCDMNbhoBbSCXAkTyYkRfDqkp.WheelDelta;
 
         AssignEventId();
     }
@@ -181,12 +181,12 @@ internal class KeyboardInputEvent : InputEventBase
     public void setup(ref RawKeyboardData rawInputKeyboard)
     {
         // Populate the event fields
-        this.DeviceHandle = rawInputKeyboard.YShmnwglAFAXyaWnXYbafALABMw;
-        this.ExtraInformation = rawInputKeyboard.duIejNhheAgRBNDayYlzhUWuFrR;
-        this.KeyCode = rawInputKeyboard.TtbUIemLGFWTxTumYRwuetfLlXb;
-        this.MakeCode = rawInputKeyboard.WDhhpDfRiGkBQUsEfcsvZWGlZfSF;
-        this.ScanCodeFlags = rawInputKeyboard.NgkSZyjDkoZUfFleGRYRpruIMxR;
-        this.State = rawInputKeyboard.PpxlEGzPGqmeyziEDjLAJvwoXxm;
+        this.DeviceHandle = rawInputKeyboard.DeviceHandle;
+        this.ExtraInformation = rawInputKeyboard.ExtraInformation;
+        this.KeyCode = rawInputKeyboard.Key;
+        this.MakeCode = rawInputKeyboard.MakeCode;
+        this.ScanCodeFlags = rawInputKeyboard.ScanCodeFlags;
+        this.State = rawInputKeyboard.State;
 
         this.Timestamp = ReInput.realTime;
         AssignEventId();
@@ -199,12 +199,12 @@ internal class KeyboardInputEvent : InputEventBase
     public unsafe void setup(RawInputBlock* rawInput)
     {
         // Populate the event fields
-        this.DeviceHandle = rawInput->rUmaXowNVahuzwQCKxgrUTRUtLw.YShmnwglAFAXyaWnXYbafALABMw;
-        this.ExtraInformation = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.oQyqpgzXCYFEQTdxPpjOTgQYavh.duIejNhheAgRBNDayYlzhUWuFrR;
-        this.KeyCode = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.oQyqpgzXCYFEQTdxPpjOTgQYavh.VchFZMCgvWfQpiVLhrpaiSqYCHdk;
-        this.MakeCode = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.oQyqpgzXCYFEQTdxPpjOTgQYavh.WDhhpDfRiGkBQUsEfcsvZWGlZfSF;
-        this.ScanCodeFlags = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.oQyqpgzXCYFEQTdxPpjOTgQYavh.kZVPZIRnchyBEXDupGXrwXevspA;
-        this.State = rawInput->hvYZXSozQBrRdgbwnTvINQsEeab.oQyqpgzXCYFEQTdxPpjOTgQYavh.bEwcrnVaFGHnoXlItcNzccVYwbBl;
+        this.DeviceHandle = rawInput->Header.DeviceHandle;
+        this.ExtraInformation = rawInput->Data.Keyboard.ExtraInformation;
+        this.KeyCode = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)rawInput->Data.Keyboard.VKey;
+        this.MakeCode = rawInput->Data.Keyboard.MakeCode;
+        this.ScanCodeFlags = rawInput->Data.Keyboard.Flags;
+        this.State = rawInput->Data.Keyboard.Message;
 
         AssignEventId();
     }

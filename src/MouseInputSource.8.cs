@@ -108,7 +108,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
         int delta;
         if(HidInputSource.fpyflMRfbjjmihPaKtMwWjYzDrlf(SettingKeys.FAvCDMNbhoBbSCXAkTyYkRfDqkp, out delta)) _lastMouseWheelDelta = delta;
         else {
-            _lastMouseWheelDelta = NativeMouseApi.jRzrHjSXLUKvqeLKaQfgWgOLISK(MouseDeviceKinds.zAWtHKRdJKtVxuxvWOfyybkQCvW) == 0 ? 0 : 1;
+            _lastMouseWheelDelta = NativeMouseApi.GetSystemMetrics(MouseDeviceKinds.zAWtHKRdJKtVxuxvWOfyybkQCvW) == 0 ? 0 : 1;
         }
         // Both values are 0 or 1 when the second branch is used, so the result is -1 (lost), 0 or
         // 1. For example, 1 then 0 gives -1.
@@ -310,10 +310,10 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
 
                 // Ignore left and right presses made on the window frame
                 if((mouseFlags & (OptionFlags.OptionOne | OptionFlags.OptionFour)) != 0) {
-                    IntPtr windowHandle = NativeMouseApi.KXsnYRayVzqjVKADUjEATXieSqC();
+                    IntPtr windowHandle = NativeMouseApi.GetForegroundWindow();
                     // Presses are dropped only when the foreground window is this one and the
                     // cursor is on its frame. Any failed native query keeps the press.
-                    if(NativeMouseApi.DhfXCJInRTPmkDyQpshLWRAUjei() == windowHandle && PendingIsCursorVisibleFunctionExceptionCheck(windowHandle)) {
+                    if(NativeMouseApi.GetActiveWindow() == windowHandle && PendingIsCursorVisibleFunctionExceptionCheck(windowHandle)) {
                         mouseFlags &= ~OptionFlags.OptionOne;
                         mouseFlags &= ~OptionFlags.OptionFour;
                     }
@@ -444,28 +444,28 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
 
         // Returns true if the cursor is inside the window but outside its client area
         private static bool PendingIsCursorVisibleFunctionExceptionCheck(IntPtr cursorHandle) {
-            var globalCursorHandle = NativeMouseApi.JrqFXyGtRcZhTtTerBjTfNoICyP(0u, false, 0u);
+            var globalCursorHandle = NativeMouseApi.OpenInputDesktop(0u, false, 0u);
             if(globalCursorHandle == IntPtr.Zero) return false;
 
             ScreenPoint cursorInfo;
-            if(!NativeMouseApi.WAcaWahSVyfgMkktylskFhMZAcAS(cursorHandle, out cursorInfo)) return false;
+            if(!NativeMouseApi.GetClientOrigin(cursorHandle, out cursorInfo)) return false;
             ScreenPoint globalCursorInfo;
-            if(!NativeMouseApi.EjaFYMaCjqyXjNTboDURWnvbAmn(out globalCursorInfo)) return false;
+            if(!NativeMouseApi.GetCursorPos(out globalCursorInfo)) return false;
             ScreenBounds clientBounds;
-            if(!NativeMouseApi.bviuaQKRtxjLNHSVlrYKjEHxHhR(cursorHandle, out clientBounds)) return false;
+            if(!NativeMouseApi.GetClientRect(cursorHandle, out clientBounds)) return false;
             // The offsets are the cursor position relative to the client origin. When they fall
             // within 0 to the client size, the cursor is inside the client area.
-            int xOffset = globalCursorInfo.wtWIGtioLRbsFXCsBJRazRIfFAx - cursorInfo.wtWIGtioLRbsFXCsBJRazRIfFAx;
-            int yOffset = globalCursorInfo.WFDjrKKNhhuyPoXMkinhvYALquS - cursorInfo.WFDjrKKNhhuyPoXMkinhvYALquS;
-            bool offsetCursorStillInOriginalPos = xOffset >= 0 && yOffset >= 0 && xOffset <= clientBounds.sWJvvJeDYFobrZNtKYvfOsCXBYXi && yOffset <= clientBounds.qNuTlvBGYpVXCSFgDDAJKKuZhtWH;
+            int xOffset = globalCursorInfo.X - cursorInfo.X;
+            int yOffset = globalCursorInfo.Y - cursorInfo.Y;
+            bool offsetCursorStillInOriginalPos = xOffset >= 0 && yOffset >= 0 && xOffset <= clientBounds.Right && yOffset <= clientBounds.Bottom;
             // Clicks inside the client area are never treated as frame clicks.
             if(offsetCursorStillInOriginalPos) return false; // cursor is in the client area
             ScreenBounds windowBounds;
-            if(!NativeMouseApi.NrGsTzbIsZSWsuUtUNdqcVqeyeA(cursorHandle, out windowBounds)) return false;
+            if(!NativeMouseApi.GetWindowRect(cursorHandle, out windowBounds)) return false;
 
             // The cursor lies outside the client area, so it counts as on the frame only if it is
             // also within the window bounds.
-            return globalCursorInfo.wtWIGtioLRbsFXCsBJRazRIfFAx >= windowBounds.zqSaIZlUVkzUtFWVVeGEfsWltSf && globalCursorInfo.wtWIGtioLRbsFXCsBJRazRIfFAx <= windowBounds.sWJvvJeDYFobrZNtKYvfOsCXBYXi && globalCursorInfo.WFDjrKKNhhuyPoXMkinhvYALquS >= windowBounds.djHoDwguToDeqGprMBNblqUOgsiK && globalCursorInfo.WFDjrKKNhhuyPoXMkinhvYALquS <= windowBounds.qNuTlvBGYpVXCSFgDDAJKKuZhtWH;
+            return globalCursorInfo.X >= windowBounds.Left && globalCursorInfo.X <= windowBounds.Right && globalCursorInfo.Y >= windowBounds.Top && globalCursorInfo.Y <= windowBounds.Bottom;
         }
 
         private enum ButtonTransition : int {
@@ -533,9 +533,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
         void DoRefresh(bool scheduleNext) {
             if(_useRealTimeRefresh) {
                 // Without real-time refresh, the speed keeps its initial value of 10.
-                NativeMouseApi.wWUQmSfYHmUWjBWVuJZBLnSpRBc(112u, 0u, ref _mouseSpeed, 0u);
+                NativeMouseApi.SystemParametersInfo(112u, 0u, ref _mouseSpeed, 0u);
             }
-            _isMouseAvailable = NativeMouseApi.jRzrHjSXLUKvqeLKaQfgWgOLISK(MouseDeviceKinds.LNEjygjpDOELObkgtFNyfKBSupB) > 0;
+            _isMouseAvailable = NativeMouseApi.GetSystemMetrics(MouseDeviceKinds.LNEjygjpDOELObkgtFNyfKBSupB) > 0;
             if(scheduleNext) {
                 // For example, with realTime at 10.0 and an interval of 2, the next check is due
                 // at 12.0.
