@@ -175,12 +175,12 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         this.__propertyData.Finish();
 
         // Open the HID Device for reading
-        this.aPCPajmvuTtTmUkjHqCTxIgcmdm.OpenDevice();
-        if(!this.aPCPajmvuTtTmUkjHqCTxIgcmdm.btEbkYFuhaqbucTbmEQrcTHHzsL) Logger.LogError("Failed to open HID device for reading. This device (" + PctqgOEXkwVGESkEqGpzCorawTv + ") may not function.");
+        this.Device.OpenDevice();
+        if(!this.Device.IsOpen) Logger.LogError("Failed to open HID device for reading. This device (" + DeviceName + ") may not function.");
         if(_joystickSourceType == JoystickSource.FsFnWLafdrkBguDFUetsasSkTeT) {
             // Only this source type gets a poller. Its callback feeds reports into UpdateValue,
             // and Update drives the poller each frame.
-            _hashRemapManager = new ReportPoller(this.aPCPajmvuTtTmUkjHqCTxIgcmdm.UsHUwQEGvFdcygkkpImlicCnHXK, this.aPCPajmvuTtTmUkjHqCTxIgcmdm.RMYbhhXwWMyaZDNASaYjSoFrbbd.gZpvYxxchHFQnJerSJAgyceNAkRn, PctqgOEXkwVGESkEqGpzCorawTv,
+            _hashRemapManager = new ReportPoller(this.Device.DeviceHandle, this.Device.Capabilities.InputReportByteLength, DeviceName,
                 new ReportPoller.ReportCallback(this.OnReportReceived));
         }
     }
@@ -196,15 +196,15 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             bool mayReopen = _joystickSourceType != JoystickSource.FsFnWLafdrkBguDFUetsasSkTeT;
 
             // Make sure device is open
-            if (!this.aPCPajmvuTtTmUkjHqCTxIgcmdm.btEbkYFuhaqbucTbmEQrcTHHzsL) {
-                if (mayReopen) this.aPCPajmvuTtTmUkjHqCTxIgcmdm.OpenDevice();
-                if (!this.aPCPajmvuTtTmUkjHqCTxIgcmdm.btEbkYFuhaqbucTbmEQrcTHHzsL) return;
+            if (!this.Device.IsOpen) {
+                if (mayReopen) this.Device.OpenDevice();
+                if (!this.Device.IsOpen) return;
                 // The device was opened only for this call, so it is closed again in the finally
                 // block.
                 didOpen = true;
             }
 
-            if (HidApi.cpgXqjcewUVdIvQhjVTVHiiYAGK(this.aPCPajmvuTtTmUkjHqCTxIgcmdm.DcZCdSEaCTqczmNSLOlxRAqQriAj, ref decodedData)) {
+            if (HidApi.GetPreparsedData(this.Device.FileHandle, ref decodedData)) {
                 nint report = data;
                 // The first byte of a report is its report ID. An empty report is treated as ID 0.
                 byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
@@ -220,9 +220,9 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             try {
                 // The decoded data from the native call must be released on every path, including
                 // early returns and exceptions.
-                if(decodedData != IntPtr.Zero) HidApi.LFYHAMmrtjabMnepVORXhHisTDt(decodedData);
+                if(decodedData != IntPtr.Zero) HidApi.FreePreparsedData(decodedData);
             } catch { }
-            try { if (didOpen) this.aPCPajmvuTtTmUkjHqCTxIgcmdm.CloseDevice(); } catch { }
+            try { if (didOpen) this.Device.CloseDevice(); } catch { }
         }
     }
 
@@ -232,7 +232,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         ((UpdateLoopDataSet<ButtonLoopSet.ButtonData>)_buttonLoopSet).SetUpdateLoop(updateLoop);
 
         if(_joystickSourceType == JoystickSource.FsFnWLafdrkBguDFUetsasSkTeT && this._hashRemapManager != null) {
-            this._hashRemapManager.XypwhofJiGaxirGFKdvYgjdThUR();
+            this._hashRemapManager.Update();
         }
     }
 
@@ -251,7 +251,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
     private void Setup() {
         this._buttonCount = 0;
 
-        HidButtonCap[] buttonCaps = aPCPajmvuTtTmUkjHqCTxIgcmdm.vJdXlGPNXXjpmwEWiJsFZgNRmyn;
+        HidButtonCap[] buttonCaps = Device.ButtonCaps;
         var buttonIndices = new List<ushort>();
         var buttonReportIds = new List<byte>();
         var buttonEntries = new List<ButtonCapEntry>();
@@ -261,22 +261,22 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
                 HidButtonCap buttonCap = buttonCaps[i];
                 // Skipped caps add nothing to any list, so _buttonValues, _buttonIndices and the
                 // button loop set all stay the same length as _buttonCount.
-                if(!DeviceQuirks.dKsEpGDenUWRjEqaTZFcObLvRKtc(buttonCap.PShueDLGFyUtAReKaOlKMQzBiQA)) continue;
+                if(!DeviceQuirks.IsButtonUsagePage(buttonCap.UsagePage)) continue;
 
-                if(buttonCap.VOxrjIgpfRdYrYAHVMUtCtNcLvF) { // range
-                    ushort usageMin = buttonCap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS;
-                    ushort usageMax = buttonCap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh;
+                if(buttonCap.IsRange) { // range
+                    ushort usageMin = buttonCap.Range.UsageMin;
+                    ushort usageMax = buttonCap.Range.UsageMax;
                     int usageCount = usageMax - usageMin + 1;
                     for(int j = 0; j < usageCount; j++) {
                         _buttonCount++;
                         buttonIndices.Add((ushort)(usageMin + j));
-                        buttonReportIds.Add(buttonCap.sZcaFhTIfIILvVJlfSMAsvfyOjh);
+                        buttonReportIds.Add(buttonCap.ReportId);
                     }
                 } else { // not a range
-                    if(!DeviceQuirks.JciMyWgqbiACgBdvCZjSVGTodQM(buttonCap.PShueDLGFyUtAReKaOlKMQzBiQA, buttonCap.bgJismwaZaEGrlKIsBaRZVDCcfR.BHpDvpghJsbGCCyYyEchmKYUnuf)) continue;
+                    if(!DeviceQuirks.IsKnownUsage(buttonCap.UsagePage, buttonCap.NotRange.Usage)) continue;
                     _buttonCount++;
-                    buttonIndices.Add(buttonCap.bgJismwaZaEGrlKIsBaRZVDCcfR.BHpDvpghJsbGCCyYyEchmKYUnuf);
-                    buttonReportIds.Add(buttonCap.sZcaFhTIfIILvVJlfSMAsvfyOjh);
+                    buttonIndices.Add(buttonCap.NotRange.Usage);
+                    buttonReportIds.Add(buttonCap.ReportId);
                 }
                 buttonEntries.Add(new ButtonCapEntry(buttonCap));
             }
@@ -290,7 +290,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             _buttonsFlat = buttonEntries.ToArray();
         }
 
-        RtopRWVKDicBpcofPNANUpDLIvja[] valueCaps = aPCPajmvuTtTmUkjHqCTxIgcmdm.TurGpnBprKiapNahBEXTlbohpaDz;
+        RtopRWVKDicBpcofPNANUpDLIvja[] valueCaps = Device.ValueCaps;
         if(valueCaps == null) {
             // With no value caps, FindElement still needs a non-null array.
             if(_dataIndexArray == null) _dataIndexArray = new ElementNode[0];
@@ -304,14 +304,14 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
 
         for(int i = 0; i < valueCaps.Length; i++) {
             RtopRWVKDicBpcofPNANUpDLIvja cap = valueCaps[i];
-            if(!DeviceQuirks.PBHHFyaIPXrrRWyInXOLjitnZZx(cap.PShueDLGFyUtAReKaOlKMQzBiQA)) continue;
+            if(!DeviceQuirks.IsUsagePageSupported(cap.UsagePage)) continue;
 
-            if(cap.VOxrjIgpfRdYrYAHVMUtCtNcLvF) { // range
+            if(cap.IsRange) { // range
                 // A range cap can span several data indices. Each data index gets its own group,
                 // stored in the same order as the caps, so that capIndex in FindElement lines up
                 // with this list.
-                int dataIndexCount = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.RZoRHeqdOtAOoOUXDlhbrMOgWmV - cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.eBgAfzGSFoINmMSHTKhpgIvgKlEz + 1;
-                int usageCount = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh - cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + 1;
+                int dataIndexCount = cap.Range.DataIndexMax - cap.Range.DataIndexMin + 1;
+                int usageCount = cap.Range.UsageMax - cap.Range.UsageMin + 1;
                 // Usages advance with the data index only when both spans have the same length.
                 // Otherwise every index reuses the minimum usage.
                 bool usagePerIndex = usageCount > 1 && usageCount == dataIndexCount;
@@ -321,9 +321,9 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
 
                 for(int rangeIndex = 0; rangeIndex < dataIndexCount; rangeIndex++) {
                     ushort usage = usagePerIndex
-                        ? (ushort)(cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + rangeIndex)
-                        : cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS;
-                    int reportCount = cap.FZdHoWagZdIUTEbThnCRVfPUvLB;
+                        ? (ushort)(cap.Range.UsageMin + rangeIndex)
+                        : cap.Range.UsageMin;
+                    int reportCount = cap.ReportCount;
                     // A report count of zero still creates an empty group, so each range position
                     // stays addressable even though FindElement will find nothing in it.
                     rangeGroup.Groups[rangeIndex] = new SingleElementGroup(reportCount);
@@ -341,8 +341,8 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
                     }
                 }
             } else { // not a range
-                ushort usage = cap.bgJismwaZaEGrlKIsBaRZVDCcfR.BHpDvpghJsbGCCyYyEchmKYUnuf;
-                int reportCount = cap.FZdHoWagZdIUTEbThnCRVfPUvLB;
+                ushort usage = cap.NotRange.Usage;
+                int reportCount = cap.ReportCount;
                 var group = new SingleElementGroup(reportCount);
                 dataIndexNodes.Add(group);
 
@@ -387,21 +387,21 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
 
         for(int i = 0; i < entries.Length; i++) {
             HidButtonCap cap = entries[i].element;
-            if(cap.sZcaFhTIfIILvVJlfSMAsvfyOjh != reportId) continue;
+            if(cap.ReportId != reportId) continue;
 
-            bool isRange = cap.VOxrjIgpfRdYrYAHVMUtCtNcLvF;
+            bool isRange = cap.IsRange;
             ushort usageMin;
             ushort usageMax;
             if(isRange) {
-                usageMin = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS;
-                usageMax = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh;
+                usageMin = cap.Range.UsageMin;
+                usageMax = cap.Range.UsageMax;
             } else {
-                usageMin = cap.bgJismwaZaEGrlKIsBaRZVDCcfR.BHpDvpghJsbGCCyYyEchmKYUnuf;
+                usageMin = cap.NotRange.Usage;
                 usageMax = usageMin;
             }
 
             uint usageCount = (uint)maxUsages;
-            int result = HidApi.UQGsIqUKcckOFcuZLivDrqpFKac(0, cap.PShueDLGFyUtAReKaOlKMQzBiQA, cap.pkjDQxGeYnwooUVUjQvLCsyFfNhj, (IntPtr)(void*)usages, ref usageCount, decodedData, report, (uint)reportLength);
+            int result = HidApi.GetUsages(0, cap.UsagePage, cap.LinkCollection, (IntPtr)(void*)usages, ref usageCount, decodedData, report, (uint)reportLength);
             if(result != HidpStatusSuccess) continue;
 
             for(int j = 0; j < usageCount; j++) {
@@ -409,7 +409,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
                 if(isRange) {
                     if(usage < usageMin || usage > usageMax) continue;
                 } else {
-                    if(usage != cap.bgJismwaZaEGrlKIsBaRZVDCcfR.BHpDvpghJsbGCCyYyEchmKYUnuf) continue;
+                    if(usage != cap.NotRange.Usage) continue;
                 }
 
                 // This lookup returns the first match, so if two caps report the same usage, they
@@ -447,31 +447,31 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         for(int i = 0; i < _treeCount; i++) {
             // Elements of this report are cleared first, so any value the report does not include
             // reads as cleared rather than stale.
-            if(_buttons[i].pXCtciyqLsCvKGhGKKtkKGGDft == reportId) _buttons[i].Clear();
+            if(_buttons[i].ReportId == reportId) _buttons[i].Clear();
         }
         for(int i = 0; i < _dpadCount; i++) {
-            if(_dpads[i].pXCtciyqLsCvKGhGKKtkKGGDft == reportId) _dpads[i].Clear();
+            if(_dpads[i].ReportId == reportId) _dpads[i].Clear();
         }
 
         for(int i = 0; i < entries.Length; i++) {
             AxisCapEntry entry = entries[i];
             RtopRWVKDicBpcofPNANUpDLIvja cap = entry.element;
-            if(cap.sZcaFhTIfIILvVJlfSMAsvfyOjh != reportId) continue;
+            if(cap.ReportId != reportId) continue;
 
-            if(cap.VOxrjIgpfRdYrYAHVMUtCtNcLvF) {
+            if(cap.IsRange) {
                 // The loop walks the data index span, matching the groups built in Setup.
-                int usageCount = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.hGNuMvdGIbeLzWYYCpzsYLpLAMh - cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + 1;
-                int dataIndexCount = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.RZoRHeqdOtAOoOUXDlhbrMOgWmV - cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.eBgAfzGSFoINmMSHTKhpgIvgKlEz + 1;
-                ushort usage = cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS;
+                int usageCount = cap.Range.UsageMax - cap.Range.UsageMin + 1;
+                int dataIndexCount = cap.Range.DataIndexMax - cap.Range.DataIndexMin + 1;
+                ushort usage = cap.Range.UsageMin;
                 // Unless both spans have the same length, every data index in the range shares
                 // the minimum usage and only the element position changes.
                 bool hasUsageRange = usageCount > 1 && usageCount == dataIndexCount;
                 for(int j = 0; j < dataIndexCount; j++) {
-                    if(hasUsageRange) usage = (ushort)(cap.lXVDHpjqTpvCpLufemIFUgCyIiqC.YZBMIqeBJlIxlRezVFeMCYDFwdS + j);
+                    if(hasUsageRange) usage = (ushort)(cap.Range.UsageMin + j);
                     UpdateValueElement(stateBuffer, i, entry, reportLength, usage, decodedData, report, j);
                 }
             } else {
-                UpdateValueElement(stateBuffer, i, entry, reportLength, cap.bgJismwaZaEGrlKIsBaRZVDCcfR.BHpDvpghJsbGCCyYyEchmKYUnuf, decodedData, report, -1);
+                UpdateValueElement(stateBuffer, i, entry, reportLength, cap.NotRange.Usage, decodedData, report, -1);
             }
         }
 
@@ -482,19 +482,19 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
 
     private void UpdateValueElement(AList<HidApi.HidEventRecord> stateBuffer, int capIndex, AxisCapEntry entry, int reportLength, ushort usage, nint decodedData, nint report, int rangeIndex) {
         RtopRWVKDicBpcofPNANUpDLIvja cap = entry.element;
-        ushort reportCount = cap.FZdHoWagZdIUTEbThnCRVfPUvLB;
+        ushort reportCount = cap.ReportCount;
 
         if(reportCount > 1) {
-            if(cap.lNOGCriENmfFabCfjDihCtYftSST <= 0) return;
+            if(cap.BitSize <= 0) return;
             // The buffer is rounded up to whole bytes. For example, a report count of 3 with a bit
             // size of 10 gives 30 bits, which needs 4 bytes.
-            int totalBits = reportCount * cap.lNOGCriENmfFabCfjDihCtYftSST;
+            int totalBits = reportCount * cap.BitSize;
             int bufferSize = totalBits / 8 + (totalBits % 8 == 0 ? 0 : 1);
             // This is unmanaged memory for one call. It is freed right after, so it must not be
             // kept past this method.
             nint buffer = Marshal.AllocHGlobal(bufferSize);
             if(UpdateValueWithHidGetUsageValue(cap, reportLength, decodedData, report, usage, reportCount, bufferSize, buffer)) {
-                ProcessValueArray(capIndex, cap.PShueDLGFyUtAReKaOlKMQzBiQA, usage, rangeIndex, reportCount, buffer, bufferSize, cap.lNOGCriENmfFabCfjDihCtYftSST);
+                ProcessValueArray(capIndex, cap.UsagePage, usage, rangeIndex, reportCount, buffer, bufferSize, cap.BitSize);
             }
             Marshal.FreeHGlobal(buffer);
             return;
@@ -502,7 +502,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
 
         uint value;
         if(UpdateRawStateBuffer(stateBuffer, cap, rangeIndex, out value)) {
-            SetModifiedValue(capIndex, cap.PShueDLGFyUtAReKaOlKMQzBiQA, usage, value, rangeIndex, 0);
+            SetModifiedValue(capIndex, cap.UsagePage, usage, value, rangeIndex, 0);
         }
     }
 
@@ -510,12 +510,12 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         int count = bufferList._count;
         int usageIndexOffset;
 
-        if(usageIndex >= 0) usageIndexOffset = UnityEngine.Mathf.Min(value.lXVDHpjqTpvCpLufemIFUgCyIiqC.eBgAfzGSFoINmMSHTKhpgIvgKlEz + usageIndex, (int)value.lXVDHpjqTpvCpLufemIFUgCyIiqC.RZoRHeqdOtAOoOUXDlhbrMOgWmV); // in case the values are spread across a range
-        else usageIndexOffset = value.bgJismwaZaEGrlKIsBaRZVDCcfR.COvQnRYWjleptMGxmyiKxNxCRG;
+        if(usageIndex >= 0) usageIndexOffset = UnityEngine.Mathf.Min(value.Range.DataIndexMin + usageIndex, (int)value.Range.DataIndexMax); // in case the values are spread across a range
+        else usageIndexOffset = value.NotRange.DataIndex;
 
         for(int i = 0; i < count; ++i) {
-            if(bufferList._items[i].COvQnRYWjleptMGxmyiKxNxCRG == usageIndexOffset) {
-                bufferValue = bufferList[i].hrGIkEUrLmfaKdDBufdtCDxxWEmh;
+            if(bufferList._items[i].DataIndex == usageIndexOffset) {
+                bufferValue = bufferList[i].RawValue;
                 return true;
             }
         }
@@ -525,7 +525,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
     }
 
     private bool UpdateValueWithHidGetUsageValue(RtopRWVKDicBpcofPNANUpDLIvja value, int reportLength, nint decodedData, nint report, ushort usageId, int reportCount, int bufferSize, nint dataBuffer) {
-        int result = HidApi.IgoFHsugqMVRtFDFeWXbKGaznVW(0, value.PShueDLGFyUtAReKaOlKMQzBiQA, value.pkjDQxGeYnwooUVUjQvLCsyFfNhj, usageId, dataBuffer, (ushort)bufferSize, decodedData, report, (uint)reportLength);
+        int result = HidApi.GetUsageValueArray(0, value.UsagePage, value.LinkCollection, usageId, dataBuffer, (ushort)bufferSize, decodedData, report, (uint)reportLength);
 
         if(result == HidpStatusSuccess) {
             return true;
@@ -538,7 +538,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         // values by data index here, so this must run before ProcessValues.
         stateBuffer.Clear();
 
-        int numInputs = HidApi.MqsQtxeEMUBNnYMyVVFZvsmzWrd(0, decodedData);
+        int numInputs = HidApi.MaxDataListLength(0, decodedData);
 
         // Each entry is assumed to take 8 bytes. The buffer only grows and is reused across
         // reports.
@@ -549,7 +549,7 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         nint data = reportBuffer.Pointer;
 
         uint numInputsBuffer = (uint)numInputs;
-        int result = HidApi.KTiIIRDapmQYgxdYQngKuaPWktu(0, data, ref numInputsBuffer, decodedData, report, (uint)reportLength);
+        int result = HidApi.GetData(0, data, ref numInputsBuffer, decodedData, report, (uint)reportLength);
         if(result == HidpStatusSuccess && numInputsBuffer > 0) {
             HidApi.HidEventRecord* arr = (HidApi.HidEventRecord*)(void*)data;
             for(int i = 0; i < numInputsBuffer; ++i) {
@@ -562,9 +562,9 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
     }
 
     private void SetModifiedValue(int capIndex, ushort usagePage, ushort usage, uint value, int rangeIndex, int elementIndex) {
-        if(DeviceQuirks.TKBYBwaQTASesSPlBwbmmFYWxjv(usagePage, usage)) {
+        if(DeviceQuirks.IsAxis(usagePage, usage)) {
             SetModifiedButton(capIndex, usagePage, usage, rangeIndex, elementIndex, value);
-        } else if(DeviceQuirks.BzwADLrknJZouMfkzbhnqwyhOnw(usagePage, usage)) {
+        } else if(DeviceQuirks.IsHatSwitch(usagePage, usage)) {
             SetModifiedAxis(capIndex, usagePage, usage, rangeIndex, elementIndex, value);
         }
     }
@@ -608,9 +608,9 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
                 ((byte*)&value)[b] = valueBytes[b];
             }
 
-            if(DeviceQuirks.TKBYBwaQTASesSPlBwbmmFYWxjv(usagePage, usage)) {
+            if(DeviceQuirks.IsAxis(usagePage, usage)) {
                 SetModifiedButton(capIndex, usagePage, usage, rangeIndex, element, value);
-            } else if(DeviceQuirks.BzwADLrknJZouMfkzbhnqwyhOnw(usagePage, usage)) {
+            } else if(DeviceQuirks.IsHatSwitch(usagePage, usage)) {
                 SetModifiedAxis(capIndex, usagePage, usage, rangeIndex, element, value);
             }
         }
@@ -655,15 +655,15 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
         // Range caps address their items by data index start plus range position, while single
         // caps use their own data index; UpdateRawStateBuffer builds the same offset, so both must
         // stay in step.
-        int accessIndex = (isRange) ? value.lXVDHpjqTpvCpLufemIFUgCyIiqC.eBgAfzGSFoINmMSHTKhpgIvgKlEz + rangeIndex : value.bgJismwaZaEGrlKIsBaRZVDCcfR.COvQnRYWjleptMGxmyiKxNxCRG;
+        int accessIndex = (isRange) ? value.Range.DataIndexMin + rangeIndex : value.NotRange.DataIndex;
 
-        if(DeviceQuirks.TKBYBwaQTASesSPlBwbmmFYWxjv(value.PShueDLGFyUtAReKaOlKMQzBiQA, usage)) {
-            AxisElement axisElement = new AxisElement(value.sZcaFhTIfIILvVJlfSMAsvfyOjh, value.PShueDLGFyUtAReKaOlKMQzBiQA, usage, accessIndex, value.lNOGCriENmfFabCfjDihCtYftSST, value.eVzgQwJmzQTvgcsrhLhhukMsKsi, value.QpDbsVCMNfhxZBVEtoPVXRJvixg, value.iaRajoUBbVDmRAtnBPmBfumgxSlU, value.SQKDFXDlAkMqaRpxuYHSMPYyjZBS, value.vqnaVCHFlUsSMTQLacNHpbFscAN, value.UsAqtghucsLoCQMWBvvYKDrEspg, elementIndex, DeviceQuirks.JciMyWgqbiACgBdvCZjSVGTodQM(value.PShueDLGFyUtAReKaOlKMQzBiQA, usage));
+        if(DeviceQuirks.IsAxis(value.UsagePage, usage)) {
+            AxisElement axisElement = new AxisElement(value.ReportId, value.UsagePage, usage, accessIndex, value.BitSize, value.IsAbsolute, value.HasNull, value.LogicalMin, value.LogicalMax, value.PhysicalMin, value.PhysicalMax, elementIndex, DeviceQuirks.IsKnownUsage(value.UsagePage, usage));
             axisElements.Add(axisElement);
             propertyData.AddAxis(axisElement);
             return axisElement;
-        } else if(DeviceQuirks.BzwADLrknJZouMfkzbhnqwyhOnw(value.PShueDLGFyUtAReKaOlKMQzBiQA, usage)) {
-            HatSwitchItem hatSwitch = new HatSwitchItem(value.sZcaFhTIfIILvVJlfSMAsvfyOjh, value.PShueDLGFyUtAReKaOlKMQzBiQA, usage, accessIndex, value.lNOGCriENmfFabCfjDihCtYftSST, value.eVzgQwJmzQTvgcsrhLhhukMsKsi, value.QpDbsVCMNfhxZBVEtoPVXRJvixg, value.iaRajoUBbVDmRAtnBPmBfumgxSlU, value.SQKDFXDlAkMqaRpxuYHSMPYyjZBS, value.vqnaVCHFlUsSMTQLacNHpbFscAN, value.UsAqtghucsLoCQMWBvvYKDrEspg, elementIndex);
+        } else if(DeviceQuirks.IsHatSwitch(value.UsagePage, usage)) {
+            HatSwitchItem hatSwitch = new HatSwitchItem(value.ReportId, value.UsagePage, usage, accessIndex, value.BitSize, value.IsAbsolute, value.HasNull, value.LogicalMin, value.LogicalMax, value.PhysicalMin, value.PhysicalMax, elementIndex);
             hatSwitches.Add(hatSwitch);
             return hatSwitch;
         }
