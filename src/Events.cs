@@ -66,11 +66,11 @@ internal class HidValueState : InputEventBase
         this.ReportOffset = rawInput.Offset;
         this.ReportSize = rawInput.Size;
         this.DeviceHandle = rawInput.DeviceHandle;
-        this.ItemValue = rawInput.Index;
+        this.ItemValue = rawInput.ekrhieWNOtoMzkOuwhtNUosLfIC;
 
-        int dataLength = rawInput.Index;
+        int dataLength = rawInput.ekrhieWNOtoMzkOuwhtNUosLfIC;
         // Make sure it can fit in buffer
-        if (dataLength > hidDevice.MaxItemIndex) return false;
+        if (dataLength > hidDevice.wdpHbqDqNiLlzsPEIDauvxtsVew) return false;
 
         this.hidDevice = hidDevice;
         // An event ID is assigned only after the value has been stored, so a failed read never
@@ -94,7 +94,7 @@ internal class HidValueState : InputEventBase
             if (oldHidDevice.TryGetNativeHandle(hidDeviceReportInfo, out ptr))
             {
                 // Update the ptr to the new location
-                if (hidDevice.TryGetValueCursor(ptr, hidDeviceReportInfo.Index, out hidDeviceReportInfo))
+                if (hidDevice.TryGetValueCursor(ptr, hidDeviceReportInfo.jYTkpfOkctHRdJxkkDWdAtAFRlv, out hidDeviceReportInfo))
                 {
                     // success
                     return true;

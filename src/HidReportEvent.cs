@@ -26,11 +26,11 @@ internal class HidReportEvent : InputEvent {
         ReportOffset = item.Offset;
         ReportLength = item.Length;
         Handle = item.DeviceHandle;
-        ItemIndex = item.Index;
-        int num = item.Index;
+        ItemIndex = item.cBceVyWLVxUsEjDhiHElJgfSfYbO;
+        int num = item.cBceVyWLVxUsEjDhiHElJgfSfYbO;
         // Offset, length, handle and index are already overwritten at this point, even when the
         // bind fails.
-        if (num > newDevice.MaxItemIndex) return false;
+        if (num > newDevice.wugrBiTiAkSxSnVBEOFIBlezDTH) return false;
         device = newDevice;
         if (!newDevice.TryGetElementKey(item.NativeHandle, num, out elementKey)) return false;
         AssignEventId();
@@ -46,7 +46,7 @@ internal class HidReportEvent : InputEvent {
             DeviceHandle previousDevice = this.device;
             this.device = newDevice;
             IntPtr intPtr;
-            if (previousDevice.TryGetNativeHandle(elementKey, out intPtr) && newDevice.TryGetElementKey(intPtr, elementKey.Index, out elementKey)) return true;
+            if (previousDevice.TryGetNativeHandle(elementKey, out intPtr) && newDevice.TryGetElementKey(intPtr, elementKey.nMYYtiUpsnHGfQnFygiFyPhWwCU, out elementKey)) return true;
         }
         // Failure clears both fields so NativeHandle afterwards returns IntPtr.Zero.
         device = null;
