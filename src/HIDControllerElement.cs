@@ -46,14 +46,14 @@ internal class HidReportEvent : InputEvent {
             if (device == null) {
                 return IntPtr.Zero;
             }
-            return device.FCddYHwHamfXCMsKVxkcuGeprlh(reportItem);
+            return device.GetNativeHandle(reportItem);
         }
     }
 
     public bool TryBind(ref HidJoystickInputData inputData, HidDevice hidDevice) {
         ReportId = inputData.oBRBiMsziNdLRUobCeybeMrsSSzj;
         ElementIndex = inputData.HMPCUJZbSDAnJZjYGOEyudVxlcQ;
-        reportHandle = inputData.hkoqkFVaopvzeKFGhBUNmgcMfZHH;
+        reportHandle = inputData.DeviceHandle;
         DataLength = inputData.FbauKNtaeVDVnIRDMjrmNyHTOoj;
         int dataLength = inputData.FbauKNtaeVDVnIRDMjrmNyHTOoj;
         // Data longer than the device reports is refused before the device is attached.
@@ -61,7 +61,7 @@ internal class HidReportEvent : InputEvent {
             return false;
         }
         device = hidDevice;
-        if (!hidDevice.MjCtepkYKQZkbiDMTWolQGVSMrc(inputData.dLtueHZNycNzaKizOuLnLyxUkav, dataLength, out reportItem)) {
+        if (!hidDevice.TryGetReportItem(inputData.NativeHandle, dataLength, out reportItem)) {
             return false;
         }
         // Ids are assigned only on a successful bind, so failed binds use no id.
@@ -76,8 +76,8 @@ internal class HidReportEvent : InputEvent {
             // The old device is still needed to read the item's data before rebinding it on the
             // new one.
             device = newDevice;
-            if (previousDevice.FvPbMeKfyEjaQapZgZqEBCSGHsgT(reportItem, out data)) {
-                if (newDevice.MjCtepkYKQZkbiDMTWolQGVSMrc(data, reportItem.EMIthOrkKFonnzNHCJFCVWjNOlG, out reportItem)) {
+            if (previousDevice.TryGetNativeHandle(reportItem, out data)) {
+                if (newDevice.TryGetReportItem(data, reportItem.EMIthOrkKFonnzNHCJFCVWjNOlG, out reportItem)) {
                     return true;
                 }
             }

@@ -10,14 +10,14 @@ internal class DeviceSnapshot : InputEvent {
 	}
 
 	public void CopyFrom(ref ControllerDataRecord data) {
-		this.ControllerKind = data.duBvnyJFOeCFDezpNmoiCxXdrsYI;
-		this.Timestamp2 = data.yGenyqWFRLCeLAqQgQXAUWnRQqf;
-		this.DeviceHandle = data.hkoqkFVaopvzeKFGhBUNmgcMfZHH;
-		this.ExtraInformation = data.YHXAguJAOyueNHtZGNvWxytoLeuB;
-		this.Element = data.mfLQyLKDyjENfrQpoCIiHpaizLVs;
-		this.Index = data.PdGrSTejeMIUGHIATVhvarkmVXz;
-		this.Value = data.ZxLWgaHJgWxkyyPJcXkDgdlCpGH;
-		this.Range = data.pSNbXjwEgubhJljtuGzCbyVOFHk;
+		this.ControllerKind = data.Source;
+		this.Timestamp2 = data.Sequence;
+		this.DeviceHandle = data.DeviceHandle;
+		this.ExtraInformation = data.ExtraInformation;
+		this.Element = data.Phase;
+		this.Index = data.Value;
+		this.Value = data.Axis;
+		this.Range = data.Index;
 		// Stamped with the Rewired clock at copy time, separate from Timestamp2, which comes from
 		// the source record.
 		this.Timestamp = Rewired.ReInput.realTime;
@@ -30,14 +30,14 @@ internal class DeviceSnapshot : InputEvent {
 	/// time of its previous fill unless the caller sets it.
 	/// </summary>
 	public unsafe void CopyFrom(NativeInputEvent* data) {
-		this.ControllerKind = (DeviceKind)data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.aWwqMYatauVYLGyldkKXJnhExHc.duBvnyJFOeCFDezpNmoiCxXdrsYI;
-		this.Timestamp2 = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.SBOaFxADmMCchLEjvNkqvfriOZH;
-		this.DeviceHandle = data->MIdfQFJfVOSVnGjYublQRexMaNN.hkoqkFVaopvzeKFGhBUNmgcMfZHH;
-		this.ExtraInformation = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.YHXAguJAOyueNHtZGNvWxytoLeuB;
-		this.Element = (HardwareElement)data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.HNUKQzmJONHCWhmDVZfWtnNnaAz;
-		this.Index = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.aWwqMYatauVYLGyldkKXJnhExHc.NtKQVsaTgRaTmpXSfOXiHfyeTlT;
-		this.Value = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.kQpOAaevaybQuFdvQTiVvMDbTKu;
-		this.Range = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.soaVffaPNWCtMeTrCgXbhhYVlMW.XjEYOoqvEQTJdadeUGRtaPJISZh;
+		this.ControllerKind = (DeviceKind)data->Data.Joystick.Element.Source;
+		this.Timestamp2 = data->Data.Joystick.Sequence;
+		this.DeviceHandle = data->Header.DeviceHandle;
+		this.ExtraInformation = data->Data.Joystick.ExtraInformation;
+		this.Element = (HardwareElement)data->Data.Joystick.Flags;
+		this.Index = data->Data.Joystick.Element.Value;
+		this.Value = data->Data.Joystick.Axis;
+		this.Range = data->Data.Joystick.Index;
 		this.AssignEventId();
 	}
 
@@ -60,12 +60,12 @@ internal class KeyEventInfo : InputEvent {
 	/// Each fill overwrites every field, so one instance can be reused for successive key events.
 	/// </summary>
 	public void CopyFrom(ref MouseInputData data) {
-		this.DeviceHandle = data.hkoqkFVaopvzeKFGhBUNmgcMfZHH;
-		this.ExtraInformation = data.YHXAguJAOyueNHtZGNvWxytoLeuB;
-		this.Key = data.yCyYVDFmivActxOHqekBxlKJiQYd;
-		this.MakeCode = data.npyCcoJoOiPaCzYtJYkGHAjnUif;
-		this.ScanFlags = data.oUxVKHSTAItrxfFNsqMgkZXUusc;
-		this.State = data.yDqQRrKRiQkHeBUjnHTrWaDojaD;
+		this.DeviceHandle = data.DeviceHandle;
+		this.ExtraInformation = data.ExtraInformation;
+		this.Key = data.Key;
+		this.MakeCode = data.MakeCode;
+		this.ScanFlags = data.ScanCodeFlags;
+		this.State = data.State;
 		this.Timestamp = Rewired.ReInput.realTime;
 		this.AssignEventId();
 	}
@@ -74,12 +74,12 @@ internal class KeyEventInfo : InputEvent {
 	/// Like the controller overload, this sets no Timestamp and reads through an unchecked pointer.
 	/// </summary>
 	public unsafe void CopyFrom(NativeInputEvent* data) {
-		this.DeviceHandle = data->MIdfQFJfVOSVnGjYublQRexMaNN.hkoqkFVaopvzeKFGhBUNmgcMfZHH;
-		this.ExtraInformation = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.DAhCtVCHqkcXIbzOdxQhYctAGdK.YHXAguJAOyueNHtZGNvWxytoLeuB;
-		this.Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)data->OmTfWfEPkblqxqGBBhxhWGTWllWn.DAhCtVCHqkcXIbzOdxQhYctAGdK.mlwQwttGXaCffMqeHDbXrmBKCMQf;
-		this.MakeCode = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.DAhCtVCHqkcXIbzOdxQhYctAGdK.npyCcoJoOiPaCzYtJYkGHAjnUif;
-		this.ScanFlags = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.DAhCtVCHqkcXIbzOdxQhYctAGdK.HNUKQzmJONHCWhmDVZfWtnNnaAz;
-		this.State = data->OmTfWfEPkblqxqGBBhxhWGTWllWn.DAhCtVCHqkcXIbzOdxQhYctAGdK.MQjcjWiIpoPOonrfBfDSbqaGuuy;
+		this.DeviceHandle = data->Header.DeviceHandle;
+		this.ExtraInformation = data->Data.Keyboard.ExtraInformation;
+		this.Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)data->Data.Keyboard.VKey;
+		this.MakeCode = data->Data.Keyboard.MakeCode;
+		this.ScanFlags = data->Data.Keyboard.Flags;
+		this.State = data->Data.Keyboard.Message;
 		this.AssignEventId();
 	}
 
