@@ -189,19 +189,19 @@ partial class JoystickInputManager : PlatformInputManager, IInputPlatform {
  /// gate, and a stopped timer is started again.
  /// </summary>
  void RefreshPollingState() {
-  if(this.refreshGate.xJKtbdFolzruzZlgONxGxLvbAvy) {
-   if(!this.refreshGate.rYLKgXUkEPGQayMPzgrQwTRRNRA()) {
+  if(this.refreshGate.isBusy) {
+   if(!this.refreshGate.TryComplete()) {
     return;
    }
    if(this.pollTimer.running) {
     return;
    }
-   if(this.joystickInfoLoader.xJKtbdFolzruzZlgONxGxLvbAvy) {
+   if(this.joystickInfoLoader.isBusy) {
     return;
    }
    // A pending change reported by the gate marks the devices as changed before polling starts
    // again.
-   if(this.refreshGate.AzTFZVSTcnAAGkwinKbHVNesvsHJ) {
+   if(this.refreshGate.value) {
     this.devicesChanged = true;
    }
    this.pollTimer.Start();
@@ -209,7 +209,7 @@ partial class JoystickInputManager : PlatformInputManager, IInputPlatform {
   }
   if(this.pollTimer.running) {
    if(this.pollTimer.Update()) {
-    this.refreshGate.OwcwlIYJSExWcaYXBgmqzWmfqeP();
+    this.refreshGate.Start();
    }
   }else {
    this.pollTimer.Start();
@@ -223,14 +223,14 @@ partial class JoystickInputManager : PlatformInputManager, IInputPlatform {
    if(devices[i] != null) {
     try {
      DeviceDescriptor2 device = devices[i];
-     Guid instanceGuid = device.aVhloHYnebPaQrOoocEHzSpCRjB;
+     Guid instanceGuid = device.InstanceGuid;
      lhfiNnIBLKyIKnsOdBmdPmaniKr joy = new lhfiNnIBLKyIKnsOdBmdPmaniKr(this.directInput, instanceGuid);
-     DeviceDescriptor descriptor = joy.ygHBtayRazdtgjHoBCPCtlqwEJHT;
+     DeviceDescriptor descriptor = joy.Descriptor;
      bool isXInput = false;
      // XInput filtering runs only when the flag is set. Devices that match it are skipped
      // entirely, so IsVirtual is always false for the entries that get built.
      if(this.updateEnabled) {
-      isXInput = DeviceFilter.POYGAhALrILKiRWdOGEZbMdyQqs(descriptor.AucmLLnvBODTnCQfcFmAZOqfixS, StringTools.SanitizeDeviceString(device.GiEqgXWznCHluCawBFFEWyilAxa), string.Empty, device.jAFvWzpdXNsuENbPhSrxSjwJYew);
+      isXInput = DeviceFilter.IsXInputDevice(descriptor.DevicePath, StringTools.SanitizeDeviceString(device.ProductName), string.Empty, device.ProductGuid);
       if(isXInput) {
        continue;
       }
@@ -238,7 +238,7 @@ partial class JoystickInputManager : PlatformInputManager, IInputPlatform {
      // The identity is a SHA-256 hash of the descriptor string when one exists and falls back to
      // the instance GUID otherwise, so the same physical device keeps the same identity from one
      // rebuild to the next.
-     Guid guid = !string.IsNullOrEmpty(descriptor.AucmLLnvBODTnCQfcFmAZOqfixS) ? MiscTools.CreateGuidHashSHA256(descriptor.AucmLLnvBODTnCQfcFmAZOqfixS) : device.aVhloHYnebPaQrOoocEHzSpCRjB;
+     Guid guid = !string.IsNullOrEmpty(descriptor.DevicePath) ? MiscTools.CreateGuidHashSHA256(descriptor.DevicePath) : device.InstanceGuid;
      bool found = false;
      lock(this.syncLock) {
       if(this.controllers != null) {
@@ -258,13 +258,13 @@ partial class JoystickInputManager : PlatformInputManager, IInputPlatform {
      }
      DeviceIdentity identity = new DeviceIdentity(new ButtonStateSync(joy, this.updateLoopSetting), this.hardwareMapFactory);
      identity.HardwareInfo = device;
-     identity.DeviceLabel = device.YaFYqUPJrDApwWzcWlAzMVyERCm;
+     identity.DeviceLabel = device.InstanceName;
      identity.InstanceIdentity = guid;
-     identity.BaseName = StringTools.SanitizeDeviceString(device.GiEqgXWznCHluCawBFFEWyilAxa);
-     identity.DevicePidVidGuid = device.jAFvWzpdXNsuENbPhSrxSjwJYew;
-     identity.JoystickType = (DeviceType) device.RKBGDtEMeTvimKAFraCqfzqHmCCf;
-     AxisRangeInfo axisInfo = joy.MbtQqNVvarapLqzfiWvGUjiqik;
-     identity.ProductId = descriptor.PFWmhDcSjXBZeKzWFBGATdQgLJi;
+     identity.BaseName = StringTools.SanitizeDeviceString(device.ProductName);
+     identity.DevicePidVidGuid = device.ProductGuid;
+     identity.JoystickType = (DeviceType) device.DeviceType;
+     AxisRangeInfo axisInfo = joy.Capabilities;
+     identity.ProductId = descriptor.ProductId;
      identity.IsVirtual = isXInput;
      // The revision number is read inside a try, and it falls back to 0 when the read throws, so
      // one bad property does not drop the whole device.
@@ -273,41 +273,41 @@ partial class JoystickInputManager : PlatformInputManager, IInputPlatform {
      }catch(Exception) {
       identity.RevisionNumber = 0;
      }
-     identity.HardwareAxisCount = axisInfo.fYuPbAzfGbBuKEwMhKmeVTecoZWX;
-     identity.ButtonCount2 = axisInfo.tGuMlQdZGwHTRvfScAEhANpNMBc;
-     identity.HatCount = axisInfo.EtkbRnirQtXcNgcCyktrDQlQseg;
+     identity.HardwareAxisCount = axisInfo.AxisCount;
+     identity.ButtonCount2 = axisInfo.ButtonCount;
+     identity.HatCount = axisInfo.PovCount;
      this.PopulateDeviceState(identity, descriptor, out identity.DefinitionMatchTag);
      try {
       string productName;
       try {
-       productName = descriptor.GiEqgXWznCHluCawBFFEWyilAxa;
+       productName = descriptor.ProductName;
       }catch {
        productName = identity.BaseName;
       }
       // A range override is applied only when the device needs relative-to-absolute conversion and
       // its ranges can also be found. Any failure here is ignored, and the device is added with
       // its default ranges.
-      if(SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort) descriptor.LRxFKFHafYXRAinwekUOIvftgss, (ushort) descriptor.PFWmhDcSjXBZeKzWFBGATdQgLJi, productName) && SpecialDevices.GetRelativeAxisRanges((ushort) descriptor.LRxFKFHafYXRAinwekUOIvftgss, (ushort) descriptor.PFWmhDcSjXBZeKzWFBGATdQgLJi, productName, out int min, out int max, out int centerOffset)) {
-       identity.ButtonSync.SetAxisSnapshot(min, max, centerOffset, SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort) descriptor.LRxFKFHafYXRAinwekUOIvftgss, (ushort) descriptor.PFWmhDcSjXBZeKzWFBGATdQgLJi, productName));
+      if(SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort) descriptor.VendorId, (ushort) descriptor.ProductId, productName) && SpecialDevices.GetRelativeAxisRanges((ushort) descriptor.VendorId, (ushort) descriptor.ProductId, productName, out int min, out int max, out int centerOffset)) {
+       identity.ButtonSync.SetAxisSnapshot(min, max, centerOffset, SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort) descriptor.VendorId, (ushort) descriptor.ProductId, productName));
       }
      }catch(Exception) {
      }
      // Only devices new to this rebuild get their ranges, mode and window binding set up and are
      // then acquired, because reused devices were already set up in an earlier rebuild.
      if(!found) {
-      IList<HidElement> elements = joy.HbFcNsEYfLAWhRXeQLuIcNZrYqwq();
+      IList<HidElement> elements = joy.GetObjects();
       if(elements != null) {
        for(int e = 0; e < elements.Count; e++) {
         // A matching element widens the device range to -65535..65535. Later matches set the same
         // value again, so the loop does not stop at the first hit.
-        if((elements[e].ZFdfDTbyfdYTDSorIIyOKcAtMAX.Flags & ElementFlags.PxsxYjTNJgtrPFlcqmPJeexWxRa) != 0) {
-         joy.ygHBtayRazdtgjHoBCPCtlqwEJHT.ufsAZgjoIFVHJVJDJFoaOYJvozn = new AxisRange2(-65535, 65535);
+        if((elements[e].ObjectId.Flags & ElementFlags.PxsxYjTNJgtrPFlcqmPJeexWxRa) != 0) {
+         joy.Descriptor.Range = new AxisRange2(-65535, 65535);
         }
        }
       }
-      joy.ygHBtayRazdtgjHoBCPCtlqwEJHT.HyITBjibSmtDgUhUkxRvxkYrcQu = AxisMode.AhNgUsdaAsHgUKNniPPsqinodua;
-      joy.xtmyzAGEmqmRVqjeCuWHowQExJg(this.windowHandle, ReadFlags.XUMDWFLgwNNqhvasYydCNbxhWOj | ReadFlags.MnVpFABPcYIReGmqpPDTbSakhihI);
-      joy.UHuhAkeIzNlntrdBPayKizyHhsz();
+      joy.Descriptor.AxisMode = AxisMode.AhNgUsdaAsHgUKNniPPsqinodua;
+      joy.SetCooperativeLevel(this.windowHandle, ReadFlags.XUMDWFLgwNNqhvasYydCNbxhWOj | ReadFlags.MnVpFABPcYIReGmqpPDTbSakhihI);
+      joy.Acquire();
      }
      entries.Add(new JoystickEntry(identity, device));
     }catch(Exception) {
