@@ -164,7 +164,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 			lock(syncRoot) {
 				try {
 					byte* keyStates = stackalloc byte[MAX_VIRTUAL_KEYS];
-					if(WindowLongAccess.iyInTJnFukTxRHFbeCXbecjLyfl((System.IntPtr)keyStates)) {
+					if(WindowLongAccess.GetKeyboardState((System.IntPtr)keyStates)) {
 						for(int i = 0; i < MAX_VIRTUAL_KEYS; i++) {
 							// Generic Shift, Control and Menu are skipped because their left and
 							// right keys sit in the same 0-255 range and are polled as separate
@@ -192,14 +192,14 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 
 							// The event object is reused, so every field is set again before each
 							// call.
-							reusableEvent.wbkYttvGzKGIiEuLxBXlRaDqQjAQ();
-							reusableEvent.aNmahvlYGlrjKKzAGFGwpmZcUOI = ReInput.realTime;
-							reusableEvent.AKptPKqkcQiWKpnsGmIqliPtkOY = System.IntPtr.Zero;
-							reusableEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = (Keys)i;
-							reusableEvent.xsjYPpYBcgxSvNCLXvEbhuBkkqL = 0;
-							reusableEvent.iKgEITAGbzvapCbrvjUWgnrlnqL = isDown ? ScanCodeFlags.Make : ScanCodeFlags.Break;
-							reusableEvent.jEwkPpMiJHBxNPleRCUsuJTraoOa = isDown ? KeyState.KeyFirst : KeyState.KeyUp;
-							reusableEvent.lEcKtaanHvLRjGTUeqWOfRXmMsK = 0;
+							reusableEvent.Clear();
+							reusableEvent.Timestamp = ReInput.realTime;
+							reusableEvent.DeviceHandle = System.IntPtr.Zero;
+							reusableEvent.Key = (Keys)i;
+							reusableEvent.MakeCode = 0;
+							reusableEvent.ScanCodeFlags = isDown ? ScanCodeFlags.Make : ScanCodeFlags.Break;
+							reusableEvent.State = isDown ? KeyState.KeyFirst : KeyState.KeyUp;
+							reusableEvent.ExtraInformation = 0;
 							ProcessKeyEvent(reusableEvent);
 						}
 					}
@@ -211,15 +211,15 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 	public void ProcessKeyEvent(KeyboardEventQueue keyEvent) {
 		if(!inputAllowed) return;
 
-		switch(keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG) {
+		switch(keyEvent.Key) {
 			case Keys.ShiftKey: {
 				// resolve the side of a generic shift key from its scan code
-				keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = (Keys)(int)WindowLongAccess.XPWCUPPzALufIikqgERDGUvTwIX((uint)keyEvent.xsjYPpYBcgxSvNCLXvEbhuBkkqL, WindowHandleValues.wLxGlYHBBjibZkZOGeNzbJnMFKV);
+				keyEvent.Key = (Keys)(int)WindowLongAccess.MapVirtualKey((uint)keyEvent.MakeCode, WindowHandleValues.wLxGlYHBBjibZkZOGeNzbJnMFKV);
 				// A scan code that maps to one side settles it. Otherwise the side is worked out
 				// from the current key states.
-				if(keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG == Keys.LShiftKey || keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG == Keys.RShiftKey) break;
+				if(keyEvent.Key == Keys.LShiftKey || keyEvent.Key == Keys.RShiftKey) break;
 
-				var state = keyEvent.jEwkPpMiJHBxNPleRCUsuJTraoOa;
+				var state = keyEvent.State;
 				bool down = state == KeyState.KeyFirst || state == KeyState.SystemKeyDown || state == KeyState.KeyLast;
 
 				bool lshiftDown = (WindowLongAccess.kOLdOtmezVCRTgYDEkGvXsuhIbB(VK_LSHIFT) & 0x8000) != 0;
@@ -233,11 +233,11 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 					bool rshiftAsyncDown = (WindowLongAccess.BixwzjnmLHkiSoEGqBXxuVRrpwA(VK_RSHIFT) & 0x8000) != 0;
 
 					if(lshiftAsyncDown) {
-						keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = Keys.LShiftKey;
+						keyEvent.Key = Keys.LShiftKey;
 						ProcessKeyEvent(keyEvent);
 					}
 					if(rshiftAsyncDown) {
-						keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = Keys.RShiftKey;
+						keyEvent.Key = Keys.RShiftKey;
 						ProcessKeyEvent(keyEvent);
 					}
 					return;
@@ -247,33 +247,33 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 				if(lshiftDown && rshiftDown) return;
 
 				if(lshiftDown) {
-					keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = Keys.LShiftKey;
+					keyEvent.Key = Keys.LShiftKey;
 					break;
 				}
 
 				if(rshiftDown) {
-					keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = Keys.RShiftKey;
+					keyEvent.Key = Keys.RShiftKey;
 					break;
 				}
 
 				// neither side is down: release both
-				keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = Keys.LShiftKey;
+				keyEvent.Key = Keys.LShiftKey;
 				ProcessKeyEvent(keyEvent);
-				keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = Keys.RShiftKey;
+				keyEvent.Key = Keys.RShiftKey;
 				ProcessKeyEvent(keyEvent);
 				return;
 			}
 			case Keys.ControlKey: {
-				var mapped = (Keys)(int)WindowLongAccess.XPWCUPPzALufIikqgERDGUvTwIX((uint)keyEvent.xsjYPpYBcgxSvNCLXvEbhuBkkqL, WindowHandleValues.wLxGlYHBBjibZkZOGeNzbJnMFKV);
+				var mapped = (Keys)(int)WindowLongAccess.MapVirtualKey((uint)keyEvent.MakeCode, WindowHandleValues.wLxGlYHBBjibZkZOGeNzbJnMFKV);
 				// Generic Control events whose scan code maps to neither side are dropped whole.
 				// The side is then taken from the E0 flag, not from the mapped value.
 				if(mapped != Keys.LControlKey && mapped != Keys.RControlKey) return;
-				keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = (keyEvent.iKgEITAGbzvapCbrvjUWgnrlnqL & ScanCodeFlags.E0) != 0 ? Keys.RControlKey : Keys.LControlKey;
+				keyEvent.Key = (keyEvent.ScanCodeFlags & ScanCodeFlags.E0) != 0 ? Keys.RControlKey : Keys.LControlKey;
 				break;
 			}
 			case Keys.Menu: {
 				// The E0 flag marks the right Alt. Without it the key counts as left.
-				keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG = (keyEvent.iKgEITAGbzvapCbrvjUWgnrlnqL & ScanCodeFlags.E0) != 0 ? Keys.RMenu : Keys.LMenu;
+				keyEvent.Key = (keyEvent.ScanCodeFlags & ScanCodeFlags.E0) != 0 ? Keys.RMenu : Keys.LMenu;
 				break;
 			}
 		}
@@ -281,21 +281,21 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 		// keyDownStates and every update loop's buffer change under one lock, so a clear from
 		// another thread cannot fall between them.
 		lock(syncRoot) {
-			var keyState = keyEvent.jEwkPpMiJHBxNPleRCUsuJTraoOa;
+			var keyState = keyEvent.State;
 
 			// Only KeyFirst and SystemKeyDown count as down. Every other state, KeyLast included,
 			// records a release.
 			switch(keyState) {
 				case KeyState.KeyFirst: {
-					keyDownStates[(int)keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG] = true;
+					keyDownStates[(int)keyEvent.Key] = true;
 					break;
 				}
 				case KeyState.SystemKeyDown: {
-					keyDownStates[(int)keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG] = true;
+					keyDownStates[(int)keyEvent.Key] = true;
 					break;
 				}
 				default: {
-					keyDownStates[(int)keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG] = false;
+					keyDownStates[(int)keyEvent.Key] = false;
 					break;
 				}
 			}
@@ -495,11 +495,11 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 	/// return from the layout branch and never reach the switch.
 	/// </summary>
 	public static int FillKeyCodes(KeyboardEventQueue keyEvent, KeyCode[] keyCodes) {
-		Keys keyCode = keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG;
+		Keys keyCode = keyEvent.Key;
 
 		int count = 0;
 		var identifier = GetKeyboardIdentifier();
-		WindowLongAccess.XPWCUPPzALufIikqgERDGUvTwIX((uint)keyEvent.NhAaaoVoqThBCqPUAXzGQtxFoAG, WindowHandleValues.vTtdRZgTWJMpYlbVSDGprkhVLHRS);
+		WindowLongAccess.MapVirtualKey((uint)keyEvent.Key, WindowHandleValues.vTtdRZgTWJMpYlbVSDGprkhVLHRS);
 
 		if(IsOemKey(keyCode)) {
 			// OEM keys depend on the keyboard layout
@@ -518,7 +518,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 			case Keys.Clear: keyCodes[count++] = KeyCode.Clear; break;
 			case Keys.Return: {
 				// the extended flag marks the keypad enter key
-				keyCodes[count++] = (keyEvent.iKgEITAGbzvapCbrvjUWgnrlnqL & ScanCodeFlags.E0) != 0 ? KeyCode.KeypadEnter : KeyCode.Return;
+				keyCodes[count++] = (keyEvent.ScanCodeFlags & ScanCodeFlags.E0) != 0 ? KeyCode.KeypadEnter : KeyCode.Return;
 				break;
 			}
 			case Keys.Pause: keyCodes[count++] = KeyCode.Pause; break;
@@ -636,7 +636,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 
 	private static WindowHandleValues.KeyboardIdentifier GetKeyboardIdentifier() {
 		unsafe {
-			System.IntPtr hkl = WindowLongAccess.JazAJAykKLycvnqoWdCGKghzCyXP(0);
+			System.IntPtr hkl = WindowLongAccess.GetKeyboardLayout(0);
 			// The result is cached per layout handle, so the name is read only when the layout
 			// changes. lastKeyboardLayout starts at zero, so a zero handle returns US English
 			// without any read.
@@ -644,7 +644,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 			var identifier = WindowHandleValues.KeyboardIdentifier.United_States_English;
 			// 128 bytes hold 64 UTF-16 characters.
 			byte* keyboardLayoutName = stackalloc byte[128];
-			WindowLongAccess.saTqQXzayfHEhgpifrwPLJTdciq((System.IntPtr)keyboardLayoutName);
+			WindowLongAccess.GetKeyboardLayoutName((System.IntPtr)keyboardLayoutName);
 			int id;
 			// The layout name is parsed as hex, so "00000407" gives 1031 and selects the German
 			// map. A name that does not parse, or an id missing from KeyboardIdentifier, leaves US
@@ -701,7 +701,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 				var keyValue = (int)keyCodeBuffer[i];
 				// Codes past the end of the reverse table are ignored.
 				if(keyValue >= 0 && keyValue < KeyboardSource.keyValueToIndex.Length) {
-					var state = keyEvent.jEwkPpMiJHBxNPleRCUsuJTraoOa;
+					var state = keyEvent.State;
 					bool down;
 					switch(state) {
 						case KeyState.KeyFirst: { down = true; break; }
