@@ -100,8 +100,8 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IInput
                 return;
             }
 
-            device.isBluetooth = mapping.vNZTCPrPrMgRDBpViLTpCtMKhYmi;
-            device.bluetoothName = mapping.LPMsLffVEoijaLvJjcpYiiWhovg;
+            device.isBluetooth = mapping.IsBluetooth;
+            device.bluetoothName = mapping.BluetoothName;
             displayName = DeviceStringFormatter.RMCHnBRCCLYCGvVCEnpJHpqhCsX(mapping, device.guidSeed, device.fallbackName, device.bluetoothName);
             // Dispose is not reached if the formatter throws; the exception is swallowed and
             // displayName may already be empty.
@@ -342,9 +342,9 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IInput
 
         // Device groups are only processed when both conditions on the pending devices hold;
         // otherwise this update does nothing.
-        if (pendingDevices.alMdogRZaMQmTPyYmQrGCFKGTqR && pendingDevices.aSZuiUGePccLOsHlBiCWXIscfpze())
+        if (pendingDevices.isBusy && pendingDevices.TryComplete())
         {
-            ProcessDeviceGroups(pendingDevices.NuTZyKSqjMgmioaKFOvZiJHRUFs);
+            ProcessDeviceGroups(pendingDevices.value);
         }
     }
 
@@ -352,9 +352,9 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IInput
     {
         needsRefresh = false;
 
-        if (pendingDevices.alMdogRZaMQmTPyYmQrGCFKGTqR) return;
+        if (pendingDevices.isBusy) return;
 
-        pendingDevices.ZPqhWDAfRbDiUiczreZwDUVOJYkA();
+        pendingDevices.Start();
 
     }
 
@@ -380,7 +380,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IInput
             int num = devices.Count;
             for (int k = 0; k < num; k++)
             {
-                if (devices[k] != null && !ContainsJoystickGuid(devices[k].pahFlUJAbOIhyMbGWUPFsASdjzqO))
+                if (devices[k] != null && !ContainsJoystickGuid(devices[k].InstanceGuid))
                 {
                     return true;
                 }
@@ -419,7 +419,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IInput
         int count = devices.Count;
         for (int i = 0; i < count; i++)
         {
-            if (devices[i] != null && devices[i].pahFlUJAbOIhyMbGWUPFsASdjzqO == instanceGuid)
+            if (devices[i] != null && devices[i].InstanceGuid == instanceGuid)
             {
                 return true;
             }
