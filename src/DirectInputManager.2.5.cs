@@ -139,8 +139,8 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             ControllerProfile ch = DeviceStateReader.XcjhhBGIoODRJvpzKCEOHBCiOpxp(guidStr.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             if(ch == null) return;
 
-            joystick.IsBluetooth = ch.dPnKhpPpglVvIZeDzftgbpcUzQk;
-            joystick.BluetoothName = ch.XfybwHHNXJnlvGpZcaXBYscAaIkZ;
+            joystick.IsBluetooth = ch.IsBluetooth;
+            joystick.BluetoothName = ch.BluetoothName;
 
             searchDeviceConfigFileRootNamespace = ProfileKeyBuilder.RkuzChbTTwsCNVPGBKVUVjKYTXP(ch, joystick.PidVidKey, joystick.ProductName, joystick.BluetoothName);
 
@@ -170,15 +170,15 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
 
     private void ProcessPendingDevices() {
         if(devicesChanged) ResetPendingDevices();
-        if(deviceInfoCache.yNaYTGzAfpQLOfEQhqFFQEsbduL && deviceInfoCache.iqxVhyaGQDAsXGWjOdaLXnSNlMh()) {
-            ApplyPendingDevices(deviceInfoCache.DdMwcdwileulDEOiCmKlivIolHu);
+        if(deviceInfoCache.isBusy && deviceInfoCache.TryComplete()) {
+            ApplyPendingDevices(deviceInfoCache.value);
         }
     }
 
     private void ResetPendingDevices() {
         devicesChanged = false;
-        if(deviceInfoCache.yNaYTGzAfpQLOfEQhqFFQEsbduL) return;
-        deviceInfoCache.JzYKMriWpSyZTEnWylghUpqdtxu();
+        if(deviceInfoCache.isBusy) return;
+        deviceInfoCache.Start();
     }
 
     private void ApplyPendingDevices(List<DeviceSnapshot> snapshots) {
@@ -196,7 +196,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
     private bool HasDeviceChanges(IList<DeviceInstance> devices) {
         lock(syncLock) {
             for(int i = 0, count = devices.Count; i < count; i++) {
-                if(devices[i] != null && !JoystickExistsWithGuid(devices[i].tEPNQqssqdilnZyYTsrGIlyQeGk)) return true;
+                if(devices[i] != null && !JoystickExistsWithGuid(devices[i].InstanceGuid)) return true;
             }
             for(int i = 0, count = connectedJoysticks.Count; i < count; i++) {
                 if(connectedJoysticks[i] != null && !DeviceListContainsGuid(devices, connectedJoysticks[i].instanceGuid)) return true;
@@ -217,7 +217,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
 
     private bool DeviceListContainsGuid(IList<DeviceInstance> devices, Guid instanceGuid) {
         for(int i = 0, count = devices.Count; i < count; i++) {
-            if(devices[i] != null && devices[i].tEPNQqssqdilnZyYTsrGIlyQeGk == instanceGuid) return true;
+            if(devices[i] != null && devices[i].InstanceGuid == instanceGuid) return true;
         }
         return false;
     }
