@@ -142,12 +142,12 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
 		private Rewired.Utils.Classes.Data.NativeBuffer StateBuffer;
 		private int lastStateValue;
 		public DeviceCache() {
-			NativeInfo = new qdRXuPTzkUftFFBvDVhBlAbowpz.cBRqfidhxaGuPtLhGfUBZuyEeve() { gHfgGdrfJPLNZrTNxpZNkjTkBmz = (uint)Marshal.SizeOf(typeof(qdRXuPTzkUftFFBvDVhBlAbowpz.cBRqfidhxaGuPtLhGfUBZuyEeve)), wOfukzLaweubKcPSMYUMXIibFiC = true, hdmynJVGOQInROrLUsBpMxHInLP = true, DqkfsyHTADMcYydsFYQVJLEFwhW = false, gVquSvHiVywchqlYvDIURQtyiCy = true, GsEkOtSuqCUkjNlKZvhakzFBrYr = IntPtr.Zero };
-			NativeDescriptor = qdRXuPTzkUftFFBvDVhBlAbowpz.HnJdEQvvKPCLHHnutOKyDFkjlcOR.auQgxhfmhbaGfOkyWoSIdPOIQPhY();
-			StateBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)NativeDescriptor.gHfgGdrfJPLNZrTNxpZNkjTkBmz);
+			NativeInfo = new qdRXuPTzkUftFFBvDVhBlAbowpz.cBRqfidhxaGuPtLhGfUBZuyEeve() { size = (uint)Marshal.SizeOf(typeof(qdRXuPTzkUftFFBvDVhBlAbowpz.cBRqfidhxaGuPtLhGfUBZuyEeve)), returnAuthenticated = true, returnRemembered = true, returnUnknown = false, returnConnected = true, handle = IntPtr.Zero };
+			NativeDescriptor = qdRXuPTzkUftFFBvDVhBlAbowpz.HnJdEQvvKPCLHHnutOKyDFkjlcOR.Create();
+			StateBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)NativeDescriptor.size);
 			// The state buffer is sized from the descriptor's size field and that same value is
 			// written at offset 0.
-			StateBuffer.Write(NativeDescriptor.gHfgGdrfJPLNZrTNxpZNkjTkBmz, 0);
+			StateBuffer.Write(NativeDescriptor.size, 0);
 		}
 		/// <summary>
 		/// Reports true once per change: the new value is stored, so an unchanged next read returns
@@ -170,7 +170,7 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
 			try {
 				// Any exception reads as 0, so a failure after a nonzero state counts as one
 				// change.
-				int state = MappingCatalog.nPUJBsmEaNysflIAShXTpFfLwRo(ref NativeInfo, StateBuffer);
+				int state = MappingCatalog.GetDeviceCount(ref NativeInfo, StateBuffer);
 				return state;
 			} catch { return 0; }
 		}
