@@ -164,16 +164,16 @@ internal partial class DirectInputManager {
         /// The first field holds the marshalled size of NativeDeviceState, and it is computed with
         /// Marshal.SizeOf so it matches the native layout.
         /// </summary>
-        DirectInputNative.NativeDeviceState deviceState = new DirectInputNative.NativeDeviceState() { XuFQuiMEPepzDXfrccBPVvBOYPF = (uint)Marshal.SizeOf(typeof(DirectInputNative.NativeDeviceState)), FVTeKsyuqPHnIEgiFAoAaZkZgeu = true, EhUrmIidEnCeHDcNVqKlfnbigvpo = true, gWOuzZoYDmKQwAUnYgLzyQzCnsZ = false, HcOSqmgpsBSQiCWDySlMaAGGbsoD = true, pHmUwUxmitQdfzceQFGgXXhhKdN = IntPtr.Zero };
-        DirectInputNative.NativeStateBuilder stateInfo = DirectInputNative.NativeStateBuilder.NJqbTcTyhOkpjUnSFaZAmwSkPUZ();
+        DirectInputNative.NativeDeviceState deviceState = new DirectInputNative.NativeDeviceState() { size = (uint)Marshal.SizeOf(typeof(DirectInputNative.NativeDeviceState)), returnAuthenticated = true, returnRemembered = true, returnUnknown = false, returnConnected = true, handle = IntPtr.Zero };
+        DirectInputNative.NativeStateBuilder stateInfo = DirectInputNative.NativeStateBuilder.Create();
         NativeBuffer stateBuffer;
         int lastState;
 
         public HotplugMonitor() {
             // The buffer is sized from the builder's first field and that same value is written at
             // offset 0, so the native call sees the expected structure size.
-            stateBuffer = new NativeBuffer((int)stateInfo.XuFQuiMEPepzDXfrccBPVvBOYPF);
-            stateBuffer.Write(stateInfo.XuFQuiMEPepzDXfrccBPVvBOYPF, 0);
+            stateBuffer = new NativeBuffer((int)stateInfo.size);
+            stateBuffer.Write(stateInfo.size, 0);
         }
 
         public bool HasStateChanged() {
@@ -198,7 +198,7 @@ internal partial class DirectInputManager {
             try {
                 // The struct is passed by ref together with a buffer whose first field was set to
                 // the builder's size in the constructor.
-                int deviceList = NativeStateReader.EjyvTlLYquUrnNfaLbJNKappnyQ(ref this.deviceState, this.stateBuffer);
+                int deviceList = NativeStateReader.GetDeviceCount(ref this.deviceState, this.stateBuffer);
                 return deviceList;
             } catch {
                 return 0;
