@@ -151,18 +151,18 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
         {
             dataFormat = new DirectInputInterop.DataFormat
             {
-                LTDglWyeJMSAlcaesoHRMCCYhyQ = (uint)Marshal.SizeOf(typeof(DirectInputInterop.DataFormat)),
-                XJJbzWOeanXigbjvRLoKjqfZbNxf = true,
-                WwKKvyYQSXOTnRnMXVWtwAmwLAo = true,
-                clEvkNWEUCfWkhOVKmqNpcTnYvb = false,
-                VbGJbYQbmdYtUlOIeFhShLBOgHz = true,
-                bSgNlMLiPTpPDIzlIJbeYFIrnuA = IntPtr.Zero
+                size = (uint)Marshal.SizeOf(typeof(DirectInputInterop.DataFormat)),
+                returnAuthenticated = true,
+                returnRemembered = true,
+                returnUnknown = false,
+                returnConnected = true,
+                handle = IntPtr.Zero
             };
-            formatInfo = DirectInputInterop.DataFormatFactory.BtoutUhdxwNXTdFeTuwGpZXamDE();
-            stateBuffer = new NativeBuffer((int)formatInfo.LTDglWyeJMSAlcaesoHRMCCYhyQ);
+            formatInfo = DirectInputInterop.DataFormatFactory.Create();
+            stateBuffer = new NativeBuffer((int)formatInfo.size);
             // The buffer's first bytes are written with the size value taken from formatInfo
             // before it is handed to the native call.
-            stateBuffer.Write(formatInfo.LTDglWyeJMSAlcaesoHRMCCYhyQ, 0);
+            stateBuffer.Write(formatInfo.size, 0);
         }
         public bool HasStateChanged()
         {
@@ -185,7 +185,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
             int result;
             try
             {
-                int num = DirectInputApi.WwkZCVjIsCTnZkVdXmNFHRyrFHFg(ref dataFormat, stateBuffer);
+                int num = DirectInputApi.GetDeviceCount(ref dataFormat, stateBuffer);
                 result =  num;
             }
             catch
