@@ -218,7 +218,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		{
 			try
 			{
-				int result = DeviceStateReader.SYnFrbCDvgPCGEEjPugppyookZrt(ref this.QueryBlock, this.ReadBuffer);
+				int result = DeviceStateReader.GetDeviceCount(ref this.QueryBlock, this.ReadBuffer);
 				return result;
 			}
 			catch
@@ -233,17 +233,17 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2
 		{
 			this.QueryBlock = default(RawInputInterop.DeviceQueryBlock);
 			// The block carries its own marshalled size.
-			this.QueryBlock.Size = (uint)Marshal.SizeOf(typeof(RawInputInterop.DeviceQueryBlock));
-			this.QueryBlock.RLSILuezhLNrzHkdFDHgWhdMgHN = true;
-			this.QueryBlock.CUDfMMewBpLsebFGBltLFBkdGYO = true;
-			this.QueryBlock.qhVAOrwRcaWUfTZmCBvbCDpoEpH = false;
-			this.QueryBlock.XpHgQmyMbZoIXBLUobGagUXTlFPD = true;
-			this.QueryBlock.lTtgmmvdxpObOowbIekCjbOwbck = IntPtr.Zero;
-			this.QueryInfo = RawInputInterop.DeviceQueryFactory.VUrTxcFVqCcQCFHZNRjcAeZhAio();
-			this.ReadBuffer = new NativeBuffer((int)this.QueryInfo.Size);
+			this.QueryBlock.size = (uint)Marshal.SizeOf(typeof(RawInputInterop.DeviceQueryBlock));
+			this.QueryBlock.returnAuthenticated = true;
+			this.QueryBlock.returnRemembered = true;
+			this.QueryBlock.returnUnknown = false;
+			this.QueryBlock.returnConnected = true;
+			this.QueryBlock.handle = IntPtr.Zero;
+			this.QueryInfo = RawInputInterop.DeviceQueryFactory.Create();
+			this.ReadBuffer = new NativeBuffer((int)this.QueryInfo.size);
 			// The buffer holds one value as large as the stored size, and that size is written at
 			// offset 0.
-			this.ReadBuffer.Write(this.QueryInfo.Size, 0);
+			this.ReadBuffer.Write(this.QueryInfo.size, 0);
 		}
 	}
 
