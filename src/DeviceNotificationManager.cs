@@ -250,13 +250,13 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 		{
 			if ((message == 8 || message == 7) && deviceChanged != null)
 			{
-				deviceChanged(messageSource, NotificationConverter.IbZdTHBnELpHBQBWjvKGkeXAEhOJ(message));
+				deviceChanged(messageSource, NotificationConverter.FromMessage(message));
 			}
 			return;
 		}
 		// The hidden window is shared across instances, so messages addressed to any other window
 		// handle are ignored for the device-change events.
-		int eventType = messageSource.RdHaGHKcbUkmafAEObzwueXcHu();
+		int eventType = messageSource.ToInt32();
 		if (hWnd != windowHandle)
 		{
 			return;
@@ -299,7 +299,7 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 	{
 		if (message == 8 && deviceChanged != null)
 		{
-			deviceChanged(messageSource, NotificationConverter.IbZdTHBnELpHBQBWjvKGkeXAEhOJ(message));
+			deviceChanged(messageSource, NotificationConverter.FromMessage(message));
 		}
 	}
 
@@ -310,20 +310,20 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 		if (hiddenWindow == null)
 		{
 			hiddenWindow = new HiddenWindow("RewiredWDMWindow", true, WindowProc);
-			if (hiddenWindow.NcEmRXJJAzFYhfFvWiYQfpTAmtMA == IntPtr.Zero)
+			if (hiddenWindow.Handle == IntPtr.Zero)
 			{
 				throw new Exception("Error creating window.");
 			}
 		}
 		else
 		{
-			if (hiddenWindow.NcEmRXJJAzFYhfFvWiYQfpTAmtMA == IntPtr.Zero)
+			if (hiddenWindow.Handle == IntPtr.Zero)
 			{
 				throw new Exception("Message window has invalid handle.");
 			}
-			hiddenWindow.WtWoEzaeaolvtYrbWrbjtqRvBWjd(WindowProc);
+			hiddenWindow.SetCustomWndProc(WindowProc);
 		}
-		windowHandle = hiddenWindow.NcEmRXJJAzFYhfFvWiYQfpTAmtMA;
+		windowHandle = hiddenWindow.Handle;
 	}
 
 	private IntPtr WindowProc(IntPtr hWnd, uint message, IntPtr wParam, IntPtr lParam)
