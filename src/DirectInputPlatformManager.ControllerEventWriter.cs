@@ -14,7 +14,7 @@ partial class DirectInputPlatformManager : PlatformInputManager, IDirectInputPla
 	        // A failed poll or clock read drops this tick entirely, so nothing half-read is
 	        // queued.
 	        try {
-	            Source.muJQUWzMkKfTUbhZSvgfwJseEeBs(axisEventStore);
+	            Source.ReadState(axisEventStore);
 	            now = ReInput.realTime;
 	        } catch {
 	            return;
@@ -29,13 +29,13 @@ partial class DirectInputPlatformManager : PlatformInputManager, IDirectInputPla
 
                 // An event is only queued when the fresh poll differs from the last written state,
                 // so an idle controller adds nothing.
-                if (axisEventStore.eHGjGYOhcBTCWKFZxJtMzKsiJNk(buttonEventStore)) return;
+                if (axisEventStore.Equals(buttonEventStore)) return;
                 using (var newEvent = inputEventQueue.T_CreateEvent()) {
                     ControllerState.WriteEvent(axisEventStore, now, newEvent.Event);
                 }
                 // Updating the comparison baseline after the write keeps the next tick diffing
                 // against what was actually queued.
-                buttonEventStore.FdfGwPkwmGTQjqQpSLROCOoYzri(axisEventStore);
+                buttonEventStore.CopyFrom(axisEventStore);
             }
         }
 
@@ -57,8 +57,8 @@ partial class DirectInputPlatformManager : PlatformInputManager, IDirectInputPla
             // touches it.
             eventBuffer.Reset();
             lock (syncRoot) {
-                axisEventStore.hjiabTXAaPeXGwpQHehEWwATjEl();
-                buttonEventStore.hjiabTXAaPeXGwpQHehEWwATjEl();
+                axisEventStore.Clear();
+                buttonEventStore.Clear();
                 inputEventQueue.Clear();
             }
             buttonLoop.Clear();
