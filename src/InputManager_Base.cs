@@ -40,8 +40,8 @@ internal class AxisCollector : AxisSourceBase {
         bool hasPriority = false;
         // Only elements with this field equal to 1 can take a slot; all others go straight to the
         // extra list.
-        if (axis.EAYihxtNYoNJkvyUikxVCIwSzsD == 1) {
-            switch (axis.TcBPnyjErTSnScAUYwKrDQhIepQb) {
+        if (axis.UsagePage == 1) {
+            switch (axis.Usage) {
                 // Each slot keeps the first axis of its kind. A later duplicate is not dropped but
                 // falls through to the extra list.
                 case 48:
@@ -124,32 +124,32 @@ internal class AxisCollector : AxisSourceBase {
     public int GetRawAxisValue(Rewired.Platforms.RawInputAxis axis, int extraIndex) {
         switch (axis) {
             case Rewired.Platforms.RawInputAxis.xPosition:
-                return xAxis == null ? 0 : xAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return xAxis == null ? 0 : xAxis.Value;
             case Rewired.Platforms.RawInputAxis.yPosition:
-                return yAxis == null ? 0 : yAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return yAxis == null ? 0 : yAxis.Value;
             case Rewired.Platforms.RawInputAxis.zPosition:
-                return zAxis == null ? 0 : zAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return zAxis == null ? 0 : zAxis.Value;
             case Rewired.Platforms.RawInputAxis.xRotation:
-                return rxAxis == null ? 0 : rxAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return rxAxis == null ? 0 : rxAxis.Value;
             case Rewired.Platforms.RawInputAxis.yRotation:
-                return ryAxis == null ? 0 : ryAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return ryAxis == null ? 0 : ryAxis.Value;
             case Rewired.Platforms.RawInputAxis.zRotation:
-                return rzAxis == null ? 0 : rzAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return rzAxis == null ? 0 : rzAxis.Value;
             case (Rewired.Platforms.RawInputAxis)7:
-                return sliders[0] == null ? 0 : sliders[0].SwziXOARwbkdVGfypSfOuXzJbKH;
+                return sliders[0] == null ? 0 : sliders[0].Value;
             case (Rewired.Platforms.RawInputAxis)8:
-                return sliders[1] == null ? 0 : sliders[1].SwziXOARwbkdVGfypSfOuXzJbKH;
+                return sliders[1] == null ? 0 : sliders[1].Value;
             case (Rewired.Platforms.RawInputAxis)9:
-                return vxAxis == null ? 0 : vxAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return vxAxis == null ? 0 : vxAxis.Value;
             case (Rewired.Platforms.RawInputAxis)10:
-                return vyAxis == null ? 0 : vyAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return vyAxis == null ? 0 : vyAxis.Value;
             case (Rewired.Platforms.RawInputAxis)11:
-                return vzAxis == null ? 0 : vzAxis.SwziXOARwbkdVGfypSfOuXzJbKH;
+                return vzAxis == null ? 0 : vzAxis.Value;
             default:
                 if ((int)axis == 1000) {
                     // Needs Finish to have run first; otherwise extraAxes is null and this throws.
                     if (extraIndex < 0 || extraAxes.Length <= extraIndex) break;
-                    return extraAxes[extraIndex] == null ? 0 : extraAxes[extraIndex].SwziXOARwbkdVGfypSfOuXzJbKH;
+                    return extraAxes[extraIndex] == null ? 0 : extraAxes[extraIndex].Value;
                 }
                 break;
         }
