@@ -211,7 +211,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
 
         if (message == WmDeviceChange)
         {
-            kind = payload.yZnPyxnKzWQrWZCkKEwANJgwedDD();
+            kind = payload.ToInt32();
 
             if (window != windowHandle)
             {
@@ -323,7 +323,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
                 throw new System.Exception("Message window has invalid handle.");
             }
 
-            messageWindow.hMIwOKtbBirRbIRIwqSYDBOhwQ(
+            messageWindow.SetCustomWndProc(
                 new HiddenMessageWindow.WndProcDelegate(
                     WindowProc
                     )
