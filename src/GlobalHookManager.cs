@@ -103,11 +103,11 @@ internal class GlobalHookManager : IDisposable {
         System.Runtime.InteropServices.Marshal.Copy(lParam, _instance.cmpBuff, 0, _instance.cmpBuff.Length);
         int offset = 0;
 
-        _instance.hookData.Sender = (IntPtr)EventSource.frupUtzhFdUmyfKicKAxveZMXDf(_instance.cmpBuff, offset);
-        offset += EventSource.RTyKJseFAZJdxswOXeOigULDRsU;
+        _instance.hookData.Sender = (IntPtr)EventSource.FromBytes(_instance.cmpBuff, offset);
+        offset += EventSource.PointerSize;
 
-        _instance.hookData.Payload = (IntPtr)EventPayload.frupUtzhFdUmyfKicKAxveZMXDf(_instance.cmpBuff, offset);
-        offset += EventPayload.RTyKJseFAZJdxswOXeOigULDRsU;
+        _instance.hookData.Payload = (IntPtr)EventPayload.FromBytes(_instance.cmpBuff, offset);
+        offset += EventPayload.PointerSize;
 
         _instance.hookData.Time = BitConverter.ToUInt32(_instance.cmpBuff, offset);
         offset += sizeof(Int32);
