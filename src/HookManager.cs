@@ -90,8 +90,8 @@ internal class HookManager : IDisposable
         // Copies a fixed number of bytes from lParam before parsing any field.
         Marshal.Copy(lParam, instance.buffer, 0, instance.buffer.Length);
         offset = 0;
-        instance.eventData.DeviceHandle = (IntPtr)WindowSender.CLaInsjDHzlNLFBbLuWmGQVyhCd(instance.buffer, offset);
-        offset += WindowSender.cjufircUTBUTGMrlmavtFHXtCMN;
+        instance.eventData.DeviceHandle = (IntPtr)WindowSender.FromBytes(instance.buffer, offset);
+        offset += WindowSender.PointerSize;
         instance.eventData.RawData = (IntPtr)WindowHandle.FromBytes(instance.buffer, offset);
         offset += WindowHandle.PointerSize;
         // On 64-bit the Tag comes from the four bytes after the DataSize field. On 32-bit it reads
