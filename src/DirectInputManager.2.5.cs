@@ -26,7 +26,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
             if(availableJoysticks[i] == null || !availableJoysticks[i].IsComplete) continue;
             try {
                 joystick = availableJoysticks[i].Device;
-                joystick.pWCWRIQGSuaHwdDzWokBkpHWnGQ();
+                joystick.Initialize();
                 if(joystick.IsBluetooth) activeJoystickCount++;
                 newJoysticks.Add(joystick);
             } catch {}
@@ -84,10 +84,10 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
                 JoystickEntry pj = prevJoysticks[x];
                 if(pj == null
                    || ContainsRewiredId(newJoysticks, pj.rewiredId)
-                   || j.XxZYVKyKTiUTqoBOGaDDQNzcBwf(pj) < m) { // Only assign match if pj has at least "m" matching values.
+                   || j.CompareWith(pj) < m) { // Only assign match if pj has at least "m" matching values.
                     continue;
                 }
-                j.lUiBWUcrPzurXAHBsejPffvmxMHR(pj);
+                j.UpdateCachedJoystickData(pj);
                 assigner.iBCNsDemUjXxsdUncpIJKESyOxt(j);
                 break;
             }
@@ -128,7 +128,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
         searchDeviceConfigFileRootNamespace = string.Empty;
         if(joystick == null || info == null) return;
 
-        string guidStr = NameFormatter.zjGTSEUbohLzxhgDWCaFKHmHeguf(info.PzIcCqFAPKJnMcdNRUjXwDpleylH);
+        string guidStr = NameFormatter.GetFileName(info.DevicePath);
         // Without a GUID string there is no profile key, so the joystick keeps its current values
         // and the namespace stays empty.
         if(string.IsNullOrEmpty(guidStr)) return;
@@ -226,11 +226,11 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
         try {
             IList<DeviceInstance> tmp = directInput.GetDevices(DeviceType.ZVJcirDPnNzvlBNXbKPZFlbApUJu, DeviceEnumFilter.dLYaQpDodDYROmEHErqAfftesNLT);
             // The count is kept in step with the returned list and is zero on failure or null.
-            NPCFsLbeiOpAmrYBuhmEytctAbA = tmp == null ? 0 : tmp.Count;
+            attachedDeviceCount = tmp == null ? 0 : tmp.Count;
             return tmp;
         } catch {
             Logger.LogError("Error getting devices from Direct Input!");
-            NPCFsLbeiOpAmrYBuhmEytctAbA = 0;
+            attachedDeviceCount = 0;
             // On failure an empty list is returned, so callers never receive null.
             return Rewired.Utils.EmptyObjects<DeviceInstance>.EmptyReadOnlyIListT;
         }

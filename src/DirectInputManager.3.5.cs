@@ -18,8 +18,8 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
         int deviceCount = directInput.GetDeviceCount(DeviceType.GameControl, DeviceEnumFilter.AttachedOnly);
         // A change in the count of attached game controllers always signals a change and records
         // the new count for the next check.
-        if(NPCFsLbeiOpAmrYBuhmEytctAbA != deviceCount) {
-            NPCFsLbeiOpAmrYBuhmEytctAbA = deviceCount;
+        if(attachedDeviceCount != deviceCount) {
+            attachedDeviceCount = deviceCount;
             return true;
         } else {
             // With an unchanged count, the device lookup is only asked about changes while at
