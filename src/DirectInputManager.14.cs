@@ -84,7 +84,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IInput
             return;
         }
 
-        string fileName = PathHelper.GetFileName(info.LaJHIqdGjUrFvMJOEVEvmXEoFhj);
+        string fileName = PathHelper.GetFileName(info.DevicePath);
         if (string.IsNullOrEmpty(fileName))
         {
             return;
