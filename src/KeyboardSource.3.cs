@@ -324,7 +324,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 		int first = keyboardCount;
 		int count;
 		// If the device count cannot be read, one keyboard is assumed.
-		if(RawInputJoystickSource.iJZwJrxpkbWIkwFZnesRodCkUBf(RawInputDeviceInfo.bJBOtXRoXGifEcxIkBHhQeSVAWhb, out count)) {
+		if(RawInputJoystickSource.TryGetDeviceCount(RawInputDeviceInfo.bJBOtXRoXGifEcxIkBHhQeSVAWhb, out count)) {
 			keyboardCount = count;
 		} else {
 			keyboardCount = 1;
