@@ -106,7 +106,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
         // present is not reported as newly appeared on the first device update.
         int oldLastWheelDelta = _lastMouseWheelDelta;
         int delta;
-        if(HidInputSource.fpyflMRfbjjmihPaKtMwWjYzDrlf(SettingKeys.FAvCDMNbhoBbSCXAkTyYkRfDqkp, out delta)) _lastMouseWheelDelta = delta;
+        if(HidInputSource.TryGetDeviceCount(SettingKeys.FAvCDMNbhoBbSCXAkTyYkRfDqkp, out delta)) _lastMouseWheelDelta = delta;
         else {
             _lastMouseWheelDelta = NativeMouseApi.GetSystemMetrics(MouseDeviceKinds.zAWtHKRdJKtVxuxvWOfyybkQCvW) == 0 ? 0 : 1;
         }
