@@ -69,7 +69,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputSource2 
                 // Every button is pushed with the report's timestamp, including buttons that did
                 // not change.
                 for (int i2 = 0; i2 < buttonCount; i2++) {
-                    ysRymNVPfKdeRsmozMtgQkshDLn.SetValue(i2, buttons[i2], timestamp);
+                    buttonLoopSet.SetValue(i2, buttons[i2], timestamp);
                 }
                 reportCount--;
             }
