@@ -213,7 +213,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                     // The state buffer lives on the stack and is filled by the native call. When
                     // the call returns false, nothing is dispatched and virtualKeyDown keeps its
                     // previous values.
-                    if (NativeKeyboardInput.QavFQsToCVNOUxIzpqYeLXEJQZW((IntPtr)ptr))
+                    if (NativeKeyboardInput.GetKeyboardState((IntPtr)ptr))
                     {
                         for (int i = 0; i < VirtualKeyCount; i++)
                         {
@@ -243,13 +243,13 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                                 if (!virtualKeyDown[i])
                                 {
                                     pollEvent.OzZhMIHHklWBhYUjoeNyBwtoSSj();
-                                    pollEvent.EMZKcULhHKsbDcIuTdOfAufeOzr = ReInput.realTime;
-                                    pollEvent.iMCCAjSyfbfvRLeNFisbOZtjcPd = IntPtr.Zero;
-                                    pollEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = (KeyboardKey)i;
-                                    pollEvent.BRUJuEcIrRGBuIdbYuSaJWbqmXu = 0;
-                                    pollEvent.QMVAzyqooIfmssOHuHUHBHDlQDiu = DtzGfBIgCJkveQKxYHitSNLbbAe.WJGqQjfrdmNmLIzMPiOKGIsyoEr;
-                                    pollEvent.BCJTUKeIeoiMEpKXGYPrLjjvRfn = ResultCode.Value256;
-                                    pollEvent.HFRzAXQDUCmCycnmzDYJWZdugVp = 0;
+                                    pollEvent.Timestamp = ReInput.realTime;
+                                    pollEvent.DeviceHandle = IntPtr.Zero;
+                                    pollEvent.Key = (KeyboardKey)i;
+                                    pollEvent.MakeCode = 0;
+                                    pollEvent.ScanFlags = ScanCodeFlags.WJGqQjfrdmNmLIzMPiOKGIsyoEr;
+                                    pollEvent.State = ResultCode.Value256;
+                                    pollEvent.ExtraInformation = 0;
                                     DispatchKeyEvent(pollEvent);
                                 }
                                 continue;
@@ -260,13 +260,13 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                             if (virtualKeyDown[i])
                             {
                                 pollEvent.OzZhMIHHklWBhYUjoeNyBwtoSSj();
-                                pollEvent.EMZKcULhHKsbDcIuTdOfAufeOzr = ReInput.realTime;
-                                pollEvent.iMCCAjSyfbfvRLeNFisbOZtjcPd = IntPtr.Zero;
-                                pollEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = (KeyboardKey)i;
-                                pollEvent.BRUJuEcIrRGBuIdbYuSaJWbqmXu = 0;
-                                pollEvent.QMVAzyqooIfmssOHuHUHBHDlQDiu = DtzGfBIgCJkveQKxYHitSNLbbAe.yiLGEKECnJBLkGSZjQCOONFhdgga;
-                                pollEvent.BCJTUKeIeoiMEpKXGYPrLjjvRfn = ResultCode.Value257;
-                                pollEvent.HFRzAXQDUCmCycnmzDYJWZdugVp = 0;
+                                pollEvent.Timestamp = ReInput.realTime;
+                                pollEvent.DeviceHandle = IntPtr.Zero;
+                                pollEvent.Key = (KeyboardKey)i;
+                                pollEvent.MakeCode = 0;
+                                pollEvent.ScanFlags = ScanCodeFlags.yiLGEKECnJBLkGSZjQCOONFhdgga;
+                                pollEvent.State = ResultCode.Value257;
+                                pollEvent.ExtraInformation = 0;
                                 DispatchKeyEvent(pollEvent);
                             }
                         }
@@ -288,11 +288,11 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
             return;
         }
 
-        switch (keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz)
+        switch (keyEvent.Key)
         {
             case KeyboardKey.LnkevLXlAbRypLSbzPgidNxstxV:
                 {
-                    KeyboardKey mappedKey = (KeyboardKey)NativeKeyboardInput.fslpOylVomfRXAOWdSsMpmPFDba((uint)keyEvent.BRUJuEcIrRGBuIdbYuSaJWbqmXu, KeyboardLayoutCatalog.EoKBfxttOSEdEEHuXrswExFYmse);
+                    KeyboardKey mappedKey = (KeyboardKey)NativeKeyboardInput.MapVirtualKeyW((uint)keyEvent.MakeCode, KeyboardLayoutCatalog.MapVscToVkEx);
                     // The event is kept only when the native mapping returns one of these two
                     // keys; any other result drops it.
                     if (mappedKey != KeyboardKey.cbJiTEbSHGPLiEgCAXbAvjlZoDD && mappedKey != KeyboardKey.YENzcdiicrwUyuOrgTjZOZbaCyt)
@@ -302,19 +302,19 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                     // Bit 2 of the flags field picks the right-hand key; without it the left-hand
                     // key is used.
-                    keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = (((int)keyEvent.QMVAzyqooIfmssOHuHUHBHDlQDiu & 2) != 0) ? KeyboardKey.YENzcdiicrwUyuOrgTjZOZbaCyt : KeyboardKey.cbJiTEbSHGPLiEgCAXbAvjlZoDD;
+                    keyEvent.Key = (((int)keyEvent.ScanFlags & 2) != 0) ? KeyboardKey.YENzcdiicrwUyuOrgTjZOZbaCyt : KeyboardKey.cbJiTEbSHGPLiEgCAXbAvjlZoDD;
                     break;
                 }
             case KeyboardKey.eyUXWqXdOKuMdSZokQNimyxbbOT:
-                keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = (((int)keyEvent.QMVAzyqooIfmssOHuHUHBHDlQDiu & 2) != 0) ? KeyboardKey.xBHIjTZRSHMMqUPtyWwqLRQrcui : KeyboardKey.WWLrgRQfZYIsCPqbabDwrgKkIvH;
+                keyEvent.Key = (((int)keyEvent.ScanFlags & 2) != 0) ? KeyboardKey.xBHIjTZRSHMMqUPtyWwqLRQrcui : KeyboardKey.WWLrgRQfZYIsCPqbabDwrgKkIvH;
                 break;
             case KeyboardKey.nzXQMPUPMMBSWFudkRvVartCtTtO:
                 {
-                    keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = (KeyboardKey)NativeKeyboardInput.fslpOylVomfRXAOWdSsMpmPFDba((uint)keyEvent.BRUJuEcIrRGBuIdbYuSaJWbqmXu, KeyboardLayoutCatalog.EoKBfxttOSEdEEHuXrswExFYmse);
-                    if (keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz != KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA && keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz != KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH)
+                    keyEvent.Key = (KeyboardKey)NativeKeyboardInput.MapVirtualKeyW((uint)keyEvent.MakeCode, KeyboardLayoutCatalog.MapVscToVkEx);
+                    if (keyEvent.Key != KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA && keyEvent.Key != KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH)
                     {
                         bool isKeyDown;
-                        switch (keyEvent.BCJTUKeIeoiMEpKXGYPrLjjvRfn)
+                        switch (keyEvent.State)
                         {
                             case ResultCode.Value256:
                             case ResultCode.Value260:
@@ -328,24 +328,24 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                         // Bit 0x8000 of each query result marks that side as down. The values 160
                         // and 161 are passed to query the two sides separately.
-                        bool flag = (NativeKeyboardInput.ONwCTUEikeGiQSfqTCdwqeSbUNo(160) & 32768) != 0;
-                        bool flag2 = (NativeKeyboardInput.ONwCTUEikeGiQSfqTCdwqeSbUNo(161) & 32768) != 0;
+                        bool flag = (NativeKeyboardInput.GetAsyncKeyState(160) & 32768) != 0;
+                        bool flag2 = (NativeKeyboardInput.GetAsyncKeyState(161) & 32768) != 0;
                         // On a down event, the event is re-sent once for each side that reads as
                         // down. Each re-sent event carries a different key, so it takes the
                         // general path and does not come back into this case.
                         if (isKeyDown)
                         {
-                            bool flag3 = (NativeKeyboardInput.tFIJHGXSwkflPQgedXqsXjenPZd(160) & 32768) != 0;
-                            bool flag4 = (NativeKeyboardInput.tFIJHGXSwkflPQgedXqsXjenPZd(161) & 32768) != 0;
+                            bool flag3 = (NativeKeyboardInput.GetKeyState(160) & 32768) != 0;
+                            bool flag4 = (NativeKeyboardInput.GetKeyState(161) & 32768) != 0;
                             if (flag3)
                             {
-                                keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
+                                keyEvent.Key = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
                                 DispatchKeyEvent(keyEvent);
                             }
 
                             if (flag4)
                             {
-                                keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
+                                keyEvent.Key = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
                                 DispatchKeyEvent(keyEvent);
                             }
 
@@ -364,17 +364,17 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                         if (flag)
                         {
-                            keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
+                            keyEvent.Key = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
                         }
                         else if (flag2)
                         {
-                            keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
+                            keyEvent.Key = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
                         }
                         else
                         {
-                            keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
+                            keyEvent.Key = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
                             DispatchKeyEvent(keyEvent);
-                            keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
+                            keyEvent.Key = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
                             DispatchKeyEvent(keyEvent);
                             return;
                         }
@@ -385,16 +385,16 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
         lock (syncRoot)
         {
-            switch (keyEvent.BCJTUKeIeoiMEpKXGYPrLjjvRfn)
+            switch (keyEvent.State)
             {
                 case ResultCode.Value256:
                 case ResultCode.Value260:
                     // virtualKeyDown is indexed by the engine key value, so every dispatched key
                     // value must be below 256.
-                    virtualKeyDown[(int)keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz] = true;
+                    virtualKeyDown[(int)keyEvent.Key] = true;
                     break;
                 default:
-                    virtualKeyDown[(int)keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz] = false;
+                    virtualKeyDown[(int)keyEvent.Key] = false;
                     break;
             }
 
@@ -427,7 +427,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     private int RefreshPhaseValue()
     {
         int previous = phaseValue;
-        if (SettingsReader.AHkXUvFbAYPjMIrCiuYNDwqamKg(PhaseKind.PhaseOne, out var value))
+        if (SettingsReader.TryGetDeviceCount(PhaseKind.PhaseOne, out var value))
         {
             phaseValue = value;
         }
@@ -585,10 +585,10 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     public static int TranslateKeyEvent(KeyInputEvent keyEvent, KeyCode[] keyCodes)
     {
-        KeyboardKey key = keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz;
+        KeyboardKey key = keyEvent.Key;
         int count = 0;
         KeyboardLayoutCatalog.KeyboardLayoutId keyboardLayout = GetCurrentKeyboardLayout();
-        NativeKeyboardInput.fslpOylVomfRXAOWdSsMpmPFDba((uint)keyEvent.rgnRDZfGliYmZMyuLfKBvFVPxPz, KeyboardLayoutCatalog.NREOayxlJopgBPepNFAqDVHRowyE);
+        NativeKeyboardInput.MapVirtualKeyW((uint)keyEvent.Key, KeyboardLayoutCatalog.MapVkToVsc);
         if (IsLayoutDependentKey(key))
         {
             if (TryGetLayoutKeyCode(key, keyboardLayout, out var value))
@@ -759,7 +759,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 break;
             case KeyboardKey.WmnNaYFXzRakiLbUsaqyGFHeEeOf:
                 // The same key maps to KeypadEnter or Return, depending on flag bit 2.
-                if (((int)keyEvent.QMVAzyqooIfmssOHuHUHBHDlQDiu & 2) != 0)
+                if (((int)keyEvent.ScanFlags & 2) != 0)
                 {
                     keyCodes[count++] = KeyCode.KeypadEnter;
                 }
@@ -913,7 +913,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     private static KeyboardLayoutCatalog.KeyboardLayoutId GetCurrentKeyboardLayout()
     {
-        IntPtr layoutHandle = NativeKeyboardInput.nzMaVlQTGyfAyTbKXANVXNNvXNi(0);
+        IntPtr layoutHandle = NativeKeyboardInput.GetKeyboardLayout(0);
         // The layout is read again only when the native handle changes. The cache is static, so
         // all instances share it.
         if (layoutHandle == lastKeyboardLayoutHandle)
@@ -925,7 +925,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         unsafe
         {
             byte* ptr = stackalloc byte[128];
-            NativeKeyboardInput.KygNMqHpBEXGgOAseygKchpzRpB((IntPtr)ptr);
+            NativeKeyboardInput.GetKeyboardLayoutNameW((IntPtr)ptr);
             int result;
             // The layout name is parsed as hexadecimal. A string that cannot be parsed, or a value
             // not in the enum, leaves the default id.
@@ -1000,7 +1000,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 }
 
                 bool isDown;
-                switch (keyEvent.BCJTUKeIeoiMEpKXGYPrLjjvRfn)
+                switch (keyEvent.State)
                 {
                     case ResultCode.Value256:
                     case ResultCode.Value260:

@@ -94,13 +94,13 @@ internal class MouseInputSource
     {
         int previous = phaseSetting;
         int value;
-        if(SettingsReader.AHkXUvFbAYPjMIrCiuYNDwqamKg(PhaseKind.PhaseZero, out value))
+        if(SettingsReader.TryGetDeviceCount(PhaseKind.PhaseZero, out value))
         {
             phaseSetting = value;
         }
         else
         {
-            phaseSetting = NativeKeyboardInput.WQjeTxFAJtcrbqlBQusYKeeOJPpp(KeyboardLayoutCatalog.OLOfRRHAjnbGYJriBPyVBMFcvHAW) == 0 ? 0 : 1;
+            phaseSetting = NativeKeyboardInput.GetSystemMetrics(KeyboardLayoutCatalog.SM_MOUSEPRESENT) == 0 ? 0 : 1;
         }
         // The return is the change, so 0 means no change. Only the first-phase fallback is reduced
         // to 0 or 1.
@@ -358,7 +358,7 @@ internal class MouseInputSource
 
         public void Accumulate(RawMouseEvent rawData)
         {
-            var type = (uint)rawData.vAtSkRybnOeqBFrKBjyjAluCwsoQ;
+            var type = (uint)rawData.ButtonFlags;
             if(type != 0)
             {
                 // A press or release reported while the cursor is on the frame of the foreground
@@ -397,11 +397,11 @@ internal class MouseInputSource
             }
 
             LastEventTime = rawData.uBzpEvJuTtfYtHcoWHAQezRrNwJi;
-            LastEventId = rawData.HFRzAXQDUCmCycnmzDYJWZdugVp;
+            LastEventId = rawData.ExtraInformation;
 
             // Process position
             var lastMode = mode;
-            mode = rawData.vjXxuNLhhMjqgGmmLQYTcTQsEtk;
+            mode = rawData.Flags;
             // Absolute deltas are only meaningful against a reading taken in the same mode, so the
             // origin is dropped whenever the mode changes.
             if(mode != lastMode)
@@ -412,21 +412,21 @@ internal class MouseInputSource
             if(mode == 0)
             {
                 // No flags set, which means relative
-                cursorX += rawData.HRMIaYwpgofWnAKNdGbtTNpoKMn * 0.5f;
-                cursorY += rawData.rYLHhEQnxKPCCxPjGHKFLuFObdh * 0.5f * -1f; // invert vertical
+                cursorX += rawData.LastX * 0.5f;
+                cursorY += rawData.LastY * 0.5f * -1f; // invert vertical
             }
             else if((mode & MouseMode.ACpUywOatGAskNNRLvCrnQjhJmo) != 0)
             {
                 bool xIsVirtual = ((mode & MouseMode.QqlgLgBMnHbZEWLiXUTTjKJAgbkj) != 0);
-                var absoluteIntWidth = NativeKeyboardInput.WQjeTxFAJtcrbqlBQusYKeeOJPpp(xIsVirtual ? KeyboardLayoutCatalog.tYXLqafmwQzgVwFgfVWUvJkoojt : KeyboardLayoutCatalog.xhjutjgckrLfrQyjkxdzKqjDDZUe);
-                var absoluteIntHeight = NativeKeyboardInput.WQjeTxFAJtcrbqlBQusYKeeOJPpp(xIsVirtual ? KeyboardLayoutCatalog.nEUTljFrJMnlfiKVaRtIdWLdSwp : KeyboardLayoutCatalog.ZJUOQGcBlekDPBxLiYVVTwfgHgh);
+                var absoluteIntWidth = NativeKeyboardInput.GetSystemMetrics(xIsVirtual ? KeyboardLayoutCatalog.SM_CXVIRTUALSCREEN : KeyboardLayoutCatalog.SM_CXSCREEN);
+                var absoluteIntHeight = NativeKeyboardInput.GetSystemMetrics(xIsVirtual ? KeyboardLayoutCatalog.SM_CYVIRTUALSCREEN : KeyboardLayoutCatalog.SM_CYSCREEN);
 
                 // convert to unit coords then to device coords
-                var deviceX = (int)(rawData.HRMIaYwpgofWnAKNdGbtTNpoKMn / 65535.0f * absoluteIntWidth);
+                var deviceX = (int)(rawData.LastX / 65535.0f * absoluteIntWidth);
                 // The absolute Y reading is flipped against the 0..65535 range before scaling, so
                 // a raw 0 maps to the full height and 65535 maps to 0. With a height of 1080, a
                 // raw 32767 gives about 540.
-                var deviceY = (int)((65535.0f - rawData.rYLHhEQnxKPCCxPjGHKFLuFObdh) / 65535.0f * absoluteIntHeight);
+                var deviceY = (int)((65535.0f - rawData.LastY) / 65535.0f * absoluteIntHeight);
 
                 // first reading after a mode change sets the origin
                 if(!hasAbsoluteOrigin)
@@ -447,17 +447,17 @@ internal class MouseInputSource
             {
                 // In the remaining modes the raw values replace the accumulated cursor instead of
                 // adding to it.
-                cursorX = rawData.HRMIaYwpgofWnAKNdGbtTNpoKMn;
-                cursorY = rawData.rYLHhEQnxKPCCxPjGHKFLuFObdh;
+                cursorX = rawData.LastX;
+                cursorY = rawData.LastY;
             }
 
             // Process Mouse scroll wheel
-            if(rawData.XImzYXZAeqiIqDALlEfmWfgSWwen != 0) // Any data given at all?
+            if(rawData.WheelDelta != 0) // Any data given at all?
             {
                 // Wheel values of 120 count as one notch, so 360 adds 3 and -240 adds -2. Any
                 // nonzero value below one notch still counts as a single step in its sign, so a
                 // reading of 30 adds 1 and -15 adds -1 and small deltas are not truncated to zero.
-                int delta = ((MathTools.Abs(rawData.XImzYXZAeqiIqDALlEfmWfgSWwen) < WheelDelta) ? MathTools.Sign(rawData.XImzYXZAeqiIqDALlEfmWfgSWwen) : (rawData.XImzYXZAeqiIqDALlEfmWfgSWwen / WheelDelta));
+                int delta = ((MathTools.Abs(rawData.WheelDelta) < WheelDelta) ? MathTools.Sign(rawData.WheelDelta) : (rawData.WheelDelta / WheelDelta));
 
                 // Vertical Scroll
                 if((type & (uint)OptionFlags.Value1024) != 0)
@@ -599,20 +599,20 @@ internal class MouseInputSource
         private static bool IsCursorOverWindowFrame(IntPtr windowHandle)
         {
             const UInt32 firstArgument = 0, lastArgument = 0;
-            var handle = NativeKeyboardInput.yWexpkWsFTPuEiGrBLzxNGKBfTe(firstArgument, false, lastArgument);
+            var handle = NativeKeyboardInput.OpenInputDesktop(firstArgument, false, lastArgument);
             if(IntPtr.Zero == handle)
                 return false;
 
             PackedPoint origin;
-            if(!NativeKeyboardInput.vGmoBotYPVPmHpesAdWEPyeYOvd(windowHandle, out origin))
+            if(!NativeKeyboardInput.ClientToScreen(windowHandle, out origin))
                 return false;
 
             PackedPoint cursor;
-            if(!NativeKeyboardInput.lbiiYVahbZyyrCivKuhOgTfixSp(out cursor))
+            if(!NativeKeyboardInput.GetCursorPos(out cursor))
                 return false;
 
             ScreenRect clientRect;
-            if(!NativeKeyboardInput.AOuEKYSIdYokUAYSDmacHetmcuu(windowHandle, out clientRect))
+            if(!NativeKeyboardInput.GetClientRect(windowHandle, out clientRect))
                 return false;
 
             var offsetX = cursor.X - origin.X;
@@ -621,20 +621,20 @@ internal class MouseInputSource
             // A cursor inside the client area, measured from the client origin, is never treated
             // as on the frame. Any failed native query also answers false, so the event is kept.
             if(offsetX >= 0 && offsetY >= 0
-                && offsetX <= clientRect.VJTTAHgyOsUAoMqakJOBsowETKm
-                && offsetY <= clientRect.BccRinRTSEiOTZGfdwMlkBAWJaj)
+                && offsetX <= clientRect.Right
+                && offsetY <= clientRect.Bottom)
                 return false;
 
             ScreenRect windowRect;
-            if(!NativeKeyboardInput.qXAOUrldGqexfjlLiAlKGEtbkbnC(windowHandle, out windowRect))
+            if(!NativeKeyboardInput.GetWindowRect(windowHandle, out windowRect))
                 return false;
 
             // A cursor is on the frame only when it lies outside the client area but still inside
             // the window rectangle, with both edges inclusive.
-            return cursor.X >= windowRect.MKEjCGtQINoSTKZLtLIeLhWkxit
-                        && cursor.X <= windowRect.VJTTAHgyOsUAoMqakJOBsowETKm
-                        && cursor.Y >= windowRect.EpRluukJwNRWbXyWchpJBkiJvlN
-                        && cursor.Y <= windowRect.BccRinRTSEiOTZGfdwMlkBAWJaj;
+            return cursor.X >= windowRect.Left
+                        && cursor.X <= windowRect.Right
+                        && cursor.Y >= windowRect.Top
+                        && cursor.Y <= windowRect.Bottom;
         }
     }
     
@@ -718,10 +718,10 @@ internal class MouseInputSource
             // value, which starts at 10.
             if(applySpeedValue)
             {
-                NativeKeyboardInput.BgOfwibTAehdBILDlAhpAzTNWOsQ(getMouseSpeed, b, ref speedValue, f);
+                NativeKeyboardInput.SystemParametersInfo(getMouseSpeed, b, ref speedValue, f);
             }
             // Any positive value means the buttons are swapped.
-            swapButtonsValue = (0 < NativeKeyboardInput.WQjeTxFAJtcrbqlBQusYKeeOJPpp(KeyboardLayoutCatalog.aNSIgCrBybeJPmhvPpYqTvyXsoy));
+            swapButtonsValue = (0 < NativeKeyboardInput.GetSystemMetrics(KeyboardLayoutCatalog.SM_SWAPBUTTON));
             // The constructor read does not schedule the next one, so the first RefreshIfDue reads
             // again at once.
             if(scheduleNext) nextRefreshTime = ReInput.realTime + refreshInterval;
