@@ -9,7 +9,7 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
             }
             // The flags array is filled in place. On the quick path the previous report's flags
             // stay in any slot at or past axisCount.
-            bool[] n = a.KCZdxtQQpPCXDMqThDHcoOKDPKn;
+            bool[] n = a.Buttons;
             while (reportBuffer.Read() > 0) {
                 int o;
                 // With more than one report pending, only the first axisCount raw bytes are turned
@@ -42,12 +42,12 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
         private unsafe void UnpackState(byte[] a, DeviceReportState b) {
             fixed (byte* n = a) {
                 int* o = (int*)n;
-                int[] p = b.cWtabMiHYBAKTBbZCybIGlcckiAO;
-                int[] q = b.PmTznwnZAvgIgwYsGqYdDZZKjVH;
-                int[] r = b.PEYKpAjWqrPOjezFCeVfFkwGSvz;
-                int[] s = b.qowMDqQxvxMJgqngBdpOAyYEkKs;
-                int[] t = b.VekZtQRLKMGBzFFpzqunvMKGjuK;
-                fixed (bool* u = b.KCZdxtQQpPCXDMqThDHcoOKDPKn) {
+                int[] p = b.Hats;
+                int[] q = b.Sliders;
+                int[] r = b.Sliders2;
+                int[] s = b.Sliders3;
+                int[] t = b.Sliders4;
+                fixed (bool* u = b.Buttons) {
                     System.Runtime.InteropServices.Marshal.Copy(a, 0, (System.IntPtr)(void*)u, ButtonIndexLimit);
                 }
                 // The ints start right after the button bytes, at byte offset ButtonIndexLimit,
@@ -57,69 +57,69 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
                     q[v] = *o;
                     o = (int*)((nint)o + 4);
                 }
-                b.EKLCOQDsQHnYQsDWiZsXoiBSSfhC = *o;
+                b.Axis1 = *o;
                 o = (int*)((nint)o + 4);
-                b.kxICttiWGMlcXaWoHVDmMhMnAzY = *o;
+                b.Axis2 = *o;
                 o = (int*)((nint)o + 4);
-                b.PjQuMGNvcPpdKFOUOdSMJaJZaMle = *o;
+                b.Axis3 = *o;
                 o = (int*)((nint)o + 4);
-                b.YxIuZnAJCckiJRVWJZgYDgPdZsT = *o;
+                b.Axis4 = *o;
                 o = (int*)((nint)o + 4);
-                b.gQxkcotehhqHYgQsofnXrAuSeKy = *o;
+                b.Axis5 = *o;
                 o = (int*)((nint)o + 4);
-                b.VYmZsJFmarhQfiQPzDrXcPJYizJA = *o;
+                b.Axis6 = *o;
                 o = (int*)((nint)o + 4);
-                b.ohGKjWThNlJLvTJXgDhkghlhahK = *o;
+                b.Axis7 = *o;
                 o = (int*)((nint)o + 4);
-                b.ElimXavdvLlkXwXtUMfySXcqBon = *o;
+                b.Axis8 = *o;
                 o = (int*)((nint)o + 4);
-                b.htQjntQSsCplHeYJiMIaTHVnYQe = *o;
+                b.Axis9 = *o;
                 o = (int*)((nint)o + 4);
                 for (int w = 0; w < 2; w++) {
                     r[w] = *o;
                     o = (int*)((nint)o + 4);
                 }
-                b.LtTxOkYCpwansdlOSmBzOLaAMQS = *o;
+                b.Axis10 = *o;
                 o = (int*)((nint)o + 4);
-                b.TbwiboLJEzyyhubnYOfYpBKZuJH = *o;
+                b.Axis11 = *o;
                 o = (int*)((nint)o + 4);
-                b.OCPdViaqkkeEfSjvgUXSymRBSGh = *o;
+                b.Axis12 = *o;
                 o = (int*)((nint)o + 4);
                 for (int x = 0; x < 2; x++) {
                     p[x] = *o;
                     o = (int*)((nint)o + 4);
                 }
-                b.IAwOtoidHyiHytYbdWbYgjHOOLh = *o;
+                b.Axis13 = *o;
                 o = (int*)((nint)o + 4);
-                b.VOfdNnFqllBEVgADytJUDImntsG = *o;
+                b.Axis14 = *o;
                 o = (int*)((nint)o + 4);
-                b.EIgClsKGAwonbukgSaYnvNHSJdpk = *o;
+                b.Axis15 = *o;
                 o = (int*)((nint)o + 4);
                 for (int y = 0; y < 2; y++) {
                     s[y] = *o;
                     o = (int*)((nint)o + 4);
                 }
-                b.LqSRQFimUMhxUgOPYFEvQRbkApe = *o;
+                b.Axis16 = *o;
                 o = (int*)((nint)o + 4);
-                b.DkZyXeAqIXYOJrZeMrmONXywnWb = *o;
+                b.Axis17 = *o;
                 o = (int*)((nint)o + 4);
-                b.yCXBJnAgLPSSciEsAnZZZpmzHRuB = *o;
+                b.Axis18 = *o;
                 o = (int*)((nint)o + 4);
                 for (int z = 0; z < 2; z++) {
                     t[z] = *o;
                     o = (int*)((nint)o + 4);
                 }
-                b.surLYKuJYPebIwOnwjgkBddInTaw = *o;
+                b.Axis19 = *o;
                 o = (int*)((nint)o + 4);
-                b.pRVhhUkOROfitDuXQcsyIqQwRJI = *o;
+                b.Axis20 = *o;
                 o = (int*)((nint)o + 4);
-                b.KRCdpbdQUGWTYJCXNldoIizNgTb = *o;
+                b.Axis21 = *o;
                 o = (int*)((nint)o + 4);
-                b.dLtKkbLexwfsoGetZBnYOESShVwz = *o;
+                b.Axis22 = *o;
                 o = (int*)((nint)o + 4);
-                b.ZrrbjomvHYEdTziXBfDBBFLKjATP = *o;
+                b.Axis23 = *o;
                 o = (int*)((nint)o + 4);
-                b.VYpuzmavkSwcdmJayARbIfqDuRdV = *o;
+                b.Axis24 = *o;
                 o = (int*)((nint)o + 4);
             }
         }
@@ -131,12 +131,12 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
         private unsafe void PackState(DeviceReportState a, float b, byte[] n) {
             fixed (byte* o = n) {
                 int* p = (int*)o;
-                int[] q = a.cWtabMiHYBAKTBbZCybIGlcckiAO;
-                int[] r = a.PmTznwnZAvgIgwYsGqYdDZZKjVH;
-                int[] s = a.PEYKpAjWqrPOjezFCeVfFkwGSvz;
-                int[] t = a.qowMDqQxvxMJgqngBdpOAyYEkKs;
-                int[] u = a.VekZtQRLKMGBzFFpzqunvMKGjuK;
-                fixed (bool* v = a.KCZdxtQQpPCXDMqThDHcoOKDPKn) {
+                int[] q = a.Hats;
+                int[] r = a.Sliders;
+                int[] s = a.Sliders2;
+                int[] t = a.Sliders3;
+                int[] u = a.Sliders4;
+                fixed (bool* v = a.Buttons) {
                     System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)(void*)v, n, 0, ButtonIndexLimit);
                 }
                 p = (int*)((nint)p + ButtonIndexLimit);
@@ -144,69 +144,69 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
                     *p = r[w];
                     p = (int*)((nint)p + 4);
                 }
-                *p = a.EKLCOQDsQHnYQsDWiZsXoiBSSfhC;
+                *p = a.Axis1;
                 p = (int*)((nint)p + 4);
-                *p = a.kxICttiWGMlcXaWoHVDmMhMnAzY;
+                *p = a.Axis2;
                 p = (int*)((nint)p + 4);
-                *p = a.PjQuMGNvcPpdKFOUOdSMJaJZaMle;
+                *p = a.Axis3;
                 p = (int*)((nint)p + 4);
-                *p = a.YxIuZnAJCckiJRVWJZgYDgPdZsT;
+                *p = a.Axis4;
                 p = (int*)((nint)p + 4);
-                *p = a.gQxkcotehhqHYgQsofnXrAuSeKy;
+                *p = a.Axis5;
                 p = (int*)((nint)p + 4);
-                *p = a.VYmZsJFmarhQfiQPzDrXcPJYizJA;
+                *p = a.Axis6;
                 p = (int*)((nint)p + 4);
-                *p = a.ohGKjWThNlJLvTJXgDhkghlhahK;
+                *p = a.Axis7;
                 p = (int*)((nint)p + 4);
-                *p = a.ElimXavdvLlkXwXtUMfySXcqBon;
+                *p = a.Axis8;
                 p = (int*)((nint)p + 4);
-                *p = a.htQjntQSsCplHeYJiMIaTHVnYQe;
+                *p = a.Axis9;
                 p = (int*)((nint)p + 4);
                 for (int x = 0; x < 2; x++) {
                     *p = s[x];
                     p = (int*)((nint)p + 4);
                 }
-                *p = a.LtTxOkYCpwansdlOSmBzOLaAMQS;
+                *p = a.Axis10;
                 p = (int*)((nint)p + 4);
-                *p = a.TbwiboLJEzyyhubnYOfYpBKZuJH;
+                *p = a.Axis11;
                 p = (int*)((nint)p + 4);
-                *p = a.OCPdViaqkkeEfSjvgUXSymRBSGh;
+                *p = a.Axis12;
                 p = (int*)((nint)p + 4);
                 for (int y = 0; y < 2; y++) {
                     *p = q[y];
                     p = (int*)((nint)p + 4);
                 }
-                *p = a.IAwOtoidHyiHytYbdWbYgjHOOLh;
+                *p = a.Axis13;
                 p = (int*)((nint)p + 4);
-                *p = a.VOfdNnFqllBEVgADytJUDImntsG;
+                *p = a.Axis14;
                 p = (int*)((nint)p + 4);
-                *p = a.EIgClsKGAwonbukgSaYnvNHSJdpk;
+                *p = a.Axis15;
                 p = (int*)((nint)p + 4);
                 for (int z = 0; z < 2; z++) {
                     *p = t[z];
                     p = (int*)((nint)p + 4);
                 }
-                *p = a.LqSRQFimUMhxUgOPYFEvQRbkApe;
+                *p = a.Axis16;
                 p = (int*)((nint)p + 4);
-                *p = a.DkZyXeAqIXYOJrZeMrmONXywnWb;
+                *p = a.Axis17;
                 p = (int*)((nint)p + 4);
-                *p = a.yCXBJnAgLPSSciEsAnZZZpmzHRuB;
+                *p = a.Axis18;
                 p = (int*)((nint)p + 4);
                 for (int aa = 0; aa < 2; aa++) {
                     *p = u[aa];
                     p = (int*)((nint)p + 4);
                 }
-                *p = a.surLYKuJYPebIwOnwjgkBddInTaw;
+                *p = a.Axis19;
                 p = (int*)((nint)p + 4);
-                *p = a.pRVhhUkOROfitDuXQcsyIqQwRJI;
+                *p = a.Axis20;
                 p = (int*)((nint)p + 4);
-                *p = a.KRCdpbdQUGWTYJCXNldoIizNgTb;
+                *p = a.Axis21;
                 p = (int*)((nint)p + 4);
-                *p = a.dLtKkbLexwfsoGetZBnYOESShVwz;
+                *p = a.Axis22;
                 p = (int*)((nint)p + 4);
-                *p = a.ZrrbjomvHYEdTziXBfDBBFLKjATP;
+                *p = a.Axis23;
                 p = (int*)((nint)p + 4);
-                *p = a.VYpuzmavkSwcdmJayARbIfqDuRdV;
+                *p = a.Axis24;
                 p = (int*)((nint)p + 4);
                 *(float*)p = *&b;
                 p = (int*)((nint)p + 4);
@@ -232,39 +232,39 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
             }
             // Only the first ButtonIndexLimit flags and the first two entries of each pair array
             // are cleared. That matches what UnpackState and PackState use.
-            System.Array.Clear((System.Array)a.KCZdxtQQpPCXDMqThDHcoOKDPKn, 0, ButtonIndexLimit);
-            System.Array.Clear((System.Array)a.PmTznwnZAvgIgwYsGqYdDZZKjVH, 0, 2);
-            a.EKLCOQDsQHnYQsDWiZsXoiBSSfhC = 0;
-            a.kxICttiWGMlcXaWoHVDmMhMnAzY = 0;
-            a.PjQuMGNvcPpdKFOUOdSMJaJZaMle = 0;
-            a.YxIuZnAJCckiJRVWJZgYDgPdZsT = 0;
-            a.gQxkcotehhqHYgQsofnXrAuSeKy = 0;
-            a.VYmZsJFmarhQfiQPzDrXcPJYizJA = 0;
-            a.ohGKjWThNlJLvTJXgDhkghlhahK = 0;
-            a.ElimXavdvLlkXwXtUMfySXcqBon = 0;
-            a.htQjntQSsCplHeYJiMIaTHVnYQe = 0;
-            System.Array.Clear((System.Array)a.PEYKpAjWqrPOjezFCeVfFkwGSvz, 0, 2);
-            a.LtTxOkYCpwansdlOSmBzOLaAMQS = 0;
-            a.TbwiboLJEzyyhubnYOfYpBKZuJH = 0;
-            a.OCPdViaqkkeEfSjvgUXSymRBSGh = 0;
+            System.Array.Clear((System.Array)a.Buttons, 0, ButtonIndexLimit);
+            System.Array.Clear((System.Array)a.Sliders, 0, 2);
+            a.Axis1 = 0;
+            a.Axis2 = 0;
+            a.Axis3 = 0;
+            a.Axis4 = 0;
+            a.Axis5 = 0;
+            a.Axis6 = 0;
+            a.Axis7 = 0;
+            a.Axis8 = 0;
+            a.Axis9 = 0;
+            System.Array.Clear((System.Array)a.Sliders2, 0, 2);
+            a.Axis10 = 0;
+            a.Axis11 = 0;
+            a.Axis12 = 0;
             // Unlike the other fields, this pair resets to -1, not 0.
             for (int b = 0; b < 2; b++) {
-                a.cWtabMiHYBAKTBbZCybIGlcckiAO[b] = -1;
+                a.Hats[b] = -1;
             }
-            a.IAwOtoidHyiHytYbdWbYgjHOOLh = 0;
-            a.VOfdNnFqllBEVgADytJUDImntsG = 0;
-            a.EIgClsKGAwonbukgSaYnvNHSJdpk = 0;
-            System.Array.Clear((System.Array)a.qowMDqQxvxMJgqngBdpOAyYEkKs, 0, 2);
-            a.LqSRQFimUMhxUgOPYFEvQRbkApe = 0;
-            a.DkZyXeAqIXYOJrZeMrmONXywnWb = 0;
-            a.yCXBJnAgLPSSciEsAnZZZpmzHRuB = 0;
-            System.Array.Clear((System.Array)a.VekZtQRLKMGBzFFpzqunvMKGjuK, 0, 2);
-            a.surLYKuJYPebIwOnwjgkBddInTaw = 0;
-            a.pRVhhUkOROfitDuXQcsyIqQwRJI = 0;
-            a.KRCdpbdQUGWTYJCXNldoIizNgTb = 0;
-            a.dLtKkbLexwfsoGetZBnYOESShVwz = 0;
-            a.ZrrbjomvHYEdTziXBfDBBFLKjATP = 0;
-            a.VYpuzmavkSwcdmJayARbIfqDuRdV = 0;
+            a.Axis13 = 0;
+            a.Axis14 = 0;
+            a.Axis15 = 0;
+            System.Array.Clear((System.Array)a.Sliders3, 0, 2);
+            a.Axis16 = 0;
+            a.Axis17 = 0;
+            a.Axis18 = 0;
+            System.Array.Clear((System.Array)a.Sliders4, 0, 2);
+            a.Axis19 = 0;
+            a.Axis20 = 0;
+            a.Axis21 = 0;
+            a.Axis22 = 0;
+            a.Axis23 = 0;
+            a.Axis24 = 0;
         }
         public void Dispose() {
             ReleaseResources(true);
@@ -283,8 +283,8 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
                 if (a) {
                     Disable();
                 }
-                if (zljrevNQcMFnzAUJgwyLlOAmkJV.vkXAPwDAwUquGNYwDLeRWHxSQmZs != null) {
-                    zljrevNQcMFnzAUJgwyLlOAmkJV.vkXAPwDAwUquGNYwDLeRWHxSQmZs.ThreadUpdateEvent -= new System.Action(OnThreadUpdate);
+                if (InputThreadManager.InputThread != null) {
+                    InputThreadManager.InputThread.ThreadUpdateEvent -= new System.Action(OnThreadUpdate);
                 }
                 disposed = true;
             }
@@ -321,10 +321,10 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
         }
         /// <summary>
         /// Takes axisMin, axisMax, axisZero and the timeout from the existing loop, then hands it
-        /// to VmbHDgwEndfmlHXFJGeUKAGLpakP after the new state is built.
+        /// to CopyFrom after the new state is built.
         /// </summary>
         private ButtonSampleLoop(DirectInputJoystickManager.ButtonSampleLoop source, DeviceReportState state) : this(state, source.axisMin, source.axisMax, source.axisZero, source.eventTimeout) {
-            VmbHDgwEndfmlHXFJGeUKAGLpakP(source);
+            CopyFrom(source);
         }
         private ButtonSampleLoop(int axisMin, int axisMax, int axisZero, float axisTimeout) {
             this.axisMin = axisMin;
@@ -336,62 +336,62 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
         /// a is the current time on the same scale as the source's timestamp.
         /// </summary>
         public void Update2(float a) {
-            source.KLIMbyafRaUyKwiJXmmuMDuDElKf(a);
+            source.ComputeDelta(a);
             // With no fresh data, the state is kept until eventTimeout has passed since the
             // source's timestamp. For example, a timestamp of 10.0 with a timeout of 0.5 clears
             // the state once a >= 10.5.
-            if (!source.gAuNVTZaqfYBozVcCMdWDROLPka) {
-                if (a >= source.UmAWYFlOAxcKRneYnbOAkiutdge + eventTimeout) {
-                    state.bXmXWmLvFuSGOPJsQNVOCUmAsSf();
+            if (!source.HasChanges) {
+                if (a >= source.Timestamp + eventTimeout) {
+                    state.Reset();
                 }
                 return;
             }
             // Button flags come from n unchanged. All int fields come from b through
-            // HNBEptQdnxULfxlvlznYcaZLgXX.
-            DeviceReportState b = source.HbTSLarqNsqnJgVHZoNFlwoMvnw, n = source.xMLJgvdPWwYkrqJQkGiViRwmJxKc;
-            state.dLtKkbLexwfsoGetZBnYOESShVwz = HNBEptQdnxULfxlvlznYcaZLgXX(b.dLtKkbLexwfsoGetZBnYOESShVwz);
-            state.ZrrbjomvHYEdTziXBfDBBFLKjATP = HNBEptQdnxULfxlvlznYcaZLgXX(b.ZrrbjomvHYEdTziXBfDBBFLKjATP);
-            state.VYpuzmavkSwcdmJayARbIfqDuRdV = HNBEptQdnxULfxlvlznYcaZLgXX(b.VYpuzmavkSwcdmJayARbIfqDuRdV);
-            state.IAwOtoidHyiHytYbdWbYgjHOOLh = HNBEptQdnxULfxlvlznYcaZLgXX(b.IAwOtoidHyiHytYbdWbYgjHOOLh);
-            state.VOfdNnFqllBEVgADytJUDImntsG = HNBEptQdnxULfxlvlznYcaZLgXX(b.VOfdNnFqllBEVgADytJUDImntsG);
-            state.EIgClsKGAwonbukgSaYnvNHSJdpk = HNBEptQdnxULfxlvlznYcaZLgXX(b.EIgClsKGAwonbukgSaYnvNHSJdpk);
+            // Dequantize.
+            DeviceReportState b = source.Delta, n = source.Source;
+            state.Axis22 = Dequantize(b.Axis22);
+            state.Axis23 = Dequantize(b.Axis23);
+            state.Axis24 = Dequantize(b.Axis24);
+            state.Axis13 = Dequantize(b.Axis13);
+            state.Axis14 = Dequantize(b.Axis14);
+            state.Axis15 = Dequantize(b.Axis15);
             // The loop bounds use this state's array lengths, so each source array must be at
             // least as long.
-            for (int o = 0; o < state.qowMDqQxvxMJgqngBdpOAyYEkKs.Length; o++) {
-                state.qowMDqQxvxMJgqngBdpOAyYEkKs[o] = HNBEptQdnxULfxlvlznYcaZLgXX(b.qowMDqQxvxMJgqngBdpOAyYEkKs[o]);
+            for (int o = 0; o < state.Sliders3.Length; o++) {
+                state.Sliders3[o] = Dequantize(b.Sliders3[o]);
             }
-            for (int p = 0; p < state.cWtabMiHYBAKTBbZCybIGlcckiAO.Length; p++) {
-                state.cWtabMiHYBAKTBbZCybIGlcckiAO[p] = HNBEptQdnxULfxlvlznYcaZLgXX(b.cWtabMiHYBAKTBbZCybIGlcckiAO[p]);
+            for (int p = 0; p < state.Hats.Length; p++) {
+                state.Hats[p] = Dequantize(b.Hats[p]);
             }
-            for (int q = 0; q < state.KCZdxtQQpPCXDMqThDHcoOKDPKn.Length; q++) {
-                state.KCZdxtQQpPCXDMqThDHcoOKDPKn[q] = n.KCZdxtQQpPCXDMqThDHcoOKDPKn[q];
+            for (int q = 0; q < state.Buttons.Length; q++) {
+                state.Buttons[q] = n.Buttons[q];
             }
-            state.surLYKuJYPebIwOnwjgkBddInTaw = HNBEptQdnxULfxlvlznYcaZLgXX(b.surLYKuJYPebIwOnwjgkBddInTaw);
-            state.pRVhhUkOROfitDuXQcsyIqQwRJI = HNBEptQdnxULfxlvlznYcaZLgXX(b.pRVhhUkOROfitDuXQcsyIqQwRJI);
-            state.KRCdpbdQUGWTYJCXNldoIizNgTb = HNBEptQdnxULfxlvlznYcaZLgXX(b.KRCdpbdQUGWTYJCXNldoIizNgTb);
-            state.ohGKjWThNlJLvTJXgDhkghlhahK = HNBEptQdnxULfxlvlznYcaZLgXX(b.ohGKjWThNlJLvTJXgDhkghlhahK);
-            state.ElimXavdvLlkXwXtUMfySXcqBon = HNBEptQdnxULfxlvlznYcaZLgXX(b.ElimXavdvLlkXwXtUMfySXcqBon);
-            state.htQjntQSsCplHeYJiMIaTHVnYQe = HNBEptQdnxULfxlvlznYcaZLgXX(b.htQjntQSsCplHeYJiMIaTHVnYQe);
-            for (int r = 0; r < state.VekZtQRLKMGBzFFpzqunvMKGjuK.Length; r++) {
-                state.VekZtQRLKMGBzFFpzqunvMKGjuK[r] = HNBEptQdnxULfxlvlznYcaZLgXX(b.VekZtQRLKMGBzFFpzqunvMKGjuK[r]);
+            state.Axis19 = Dequantize(b.Axis19);
+            state.Axis20 = Dequantize(b.Axis20);
+            state.Axis21 = Dequantize(b.Axis21);
+            state.Axis7 = Dequantize(b.Axis7);
+            state.Axis8 = Dequantize(b.Axis8);
+            state.Axis9 = Dequantize(b.Axis9);
+            for (int r = 0; r < state.Sliders4.Length; r++) {
+                state.Sliders4[r] = Dequantize(b.Sliders4[r]);
             }
-            state.EKLCOQDsQHnYQsDWiZsXoiBSSfhC = HNBEptQdnxULfxlvlznYcaZLgXX(b.EKLCOQDsQHnYQsDWiZsXoiBSSfhC);
-            state.kxICttiWGMlcXaWoHVDmMhMnAzY = HNBEptQdnxULfxlvlznYcaZLgXX(b.kxICttiWGMlcXaWoHVDmMhMnAzY);
-            state.PjQuMGNvcPpdKFOUOdSMJaJZaMle = HNBEptQdnxULfxlvlznYcaZLgXX(b.PjQuMGNvcPpdKFOUOdSMJaJZaMle);
-            state.YxIuZnAJCckiJRVWJZgYDgPdZsT = HNBEptQdnxULfxlvlznYcaZLgXX(b.YxIuZnAJCckiJRVWJZgYDgPdZsT);
-            state.gQxkcotehhqHYgQsofnXrAuSeKy = HNBEptQdnxULfxlvlznYcaZLgXX(b.gQxkcotehhqHYgQsofnXrAuSeKy);
-            state.VYmZsJFmarhQfiQPzDrXcPJYizJA = HNBEptQdnxULfxlvlznYcaZLgXX(b.VYmZsJFmarhQfiQPzDrXcPJYizJA);
-            for (int s = 0; s < state.PmTznwnZAvgIgwYsGqYdDZZKjVH.Length; s++) {
-                state.PmTznwnZAvgIgwYsGqYdDZZKjVH[s] = HNBEptQdnxULfxlvlznYcaZLgXX(b.PmTznwnZAvgIgwYsGqYdDZZKjVH[s]);
+            state.Axis1 = Dequantize(b.Axis1);
+            state.Axis2 = Dequantize(b.Axis2);
+            state.Axis3 = Dequantize(b.Axis3);
+            state.Axis4 = Dequantize(b.Axis4);
+            state.Axis5 = Dequantize(b.Axis5);
+            state.Axis6 = Dequantize(b.Axis6);
+            for (int s = 0; s < state.Sliders.Length; s++) {
+                state.Sliders[s] = Dequantize(b.Sliders[s]);
             }
-            state.LtTxOkYCpwansdlOSmBzOLaAMQS = HNBEptQdnxULfxlvlznYcaZLgXX(b.LtTxOkYCpwansdlOSmBzOLaAMQS);
-            state.TbwiboLJEzyyhubnYOfYpBKZuJH = HNBEptQdnxULfxlvlznYcaZLgXX(b.TbwiboLJEzyyhubnYOfYpBKZuJH);
-            state.OCPdViaqkkeEfSjvgUXSymRBSGh = HNBEptQdnxULfxlvlznYcaZLgXX(b.OCPdViaqkkeEfSjvgUXSymRBSGh);
-            state.LqSRQFimUMhxUgOPYFEvQRbkApe = HNBEptQdnxULfxlvlznYcaZLgXX(b.LqSRQFimUMhxUgOPYFEvQRbkApe);
-            state.DkZyXeAqIXYOJrZeMrmONXywnWb = HNBEptQdnxULfxlvlznYcaZLgXX(b.DkZyXeAqIXYOJrZeMrmONXywnWb);
-            state.yCXBJnAgLPSSciEsAnZZZpmzHRuB = HNBEptQdnxULfxlvlznYcaZLgXX(b.yCXBJnAgLPSSciEsAnZZZpmzHRuB);
-            for (int t = 0; t < state.PEYKpAjWqrPOjezFCeVfFkwGSvz.Length; t++) {
-                state.PEYKpAjWqrPOjezFCeVfFkwGSvz[t] = HNBEptQdnxULfxlvlznYcaZLgXX(b.PEYKpAjWqrPOjezFCeVfFkwGSvz[t]);
+            state.Axis10 = Dequantize(b.Axis10);
+            state.Axis11 = Dequantize(b.Axis11);
+            state.Axis12 = Dequantize(b.Axis12);
+            state.Axis16 = Dequantize(b.Axis16);
+            state.Axis17 = Dequantize(b.Axis17);
+            state.Axis18 = Dequantize(b.Axis18);
+            for (int t = 0; t < state.Sliders2.Length; t++) {
+                state.Sliders2[t] = Dequantize(b.Sliders2[t]);
             }
         }
     }
