@@ -14,12 +14,12 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 		private unsafe void ReadSnapshot(byte[] data, ButtonSnapshot snapshot) {
 			fixed (byte* p = data) {
 				int* n = (int*) p;
-				int[] q = snapshot.OWxEfnvftLvBcBCwLKDQDFtEuqw;
-				int[] o = snapshot.jGFIXEVjNbxXiGbhttzgzMpyjdX;
-				int[] r = snapshot.lEUGrlaZbhusKaSadtNjPfrqwGLu;
-				int[] s = snapshot.KSscTJiGOzFeZGBhofOIcuFugcMl;
-				int[] t = snapshot.pAyCzRdxKUcSAroQWBrUBBvayiR;
-				fixed (bool* c = snapshot.kaCbYWacbtipaGopfisNwAVPrJoy) {
+				int[] q = snapshot.Hats;
+				int[] o = snapshot.Sliders;
+				int[] r = snapshot.Sliders2;
+				int[] s = snapshot.Sliders3;
+				int[] t = snapshot.Sliders4;
+				fixed (bool* c = snapshot.Buttons) {
 					// Copies one byte per bool for ButtonIndexLimit entries. The bool array and
 					// data must both hold at least that many bytes.
 					Marshal.Copy (data, 0, (IntPtr) c, ButtonIndexLimit);
@@ -33,69 +33,69 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 					o[i] = *n;
 					n = (int*) ((nint) n + 4);
 				}
-				snapshot.smVlOzChnLbKltkHJPBPULYklEP = *n;
+				snapshot.Axis1 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.OxYEbWIUrKbGuGYRFceqtwNXmKgg = *n;
+				snapshot.Axis2 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.nYKldyfXiLUvMvHbxbdIjKPbIcJ = *n;
+				snapshot.Axis3 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.sVGBJGEecgHRiUnAwOuUhnWLMJju = *n;
+				snapshot.Axis4 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.UqnaRLeFGvgPvaUlALSRkRhAwkcS = *n;
+				snapshot.Axis5 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.bUqZDqvFNvjpEEAWQAyVpOYspsv = *n;
+				snapshot.Axis6 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.EKYCZrjiixscUxSOZsLcUFiLkxm = *n;
+				snapshot.Axis7 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.kGkkNHRFCBoCiCOwlwbocHrUvRP = *n;
+				snapshot.Axis8 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.HmGYPYwTFUQjkGeKBjledLQTgWAi = *n;
+				snapshot.Axis9 = *n;
 				n = (int*) ((nint) n + 4);
 				for (int i = 0; i < 2; i++) {
 					r[i] = *n;
 					n = (int*) ((nint) n + 4);
 				}
-				snapshot.nDNCAZhaMgWFLdBRznVdOchenKei = *n;
+				snapshot.Axis10 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.dugCXLpubtXbOAacvgKGXHFrpRj = *n;
+				snapshot.Axis11 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.kGFFQXgCHudZSxcqHyxKcOYrqMLK = *n;
+				snapshot.Axis12 = *n;
 				n = (int*) ((nint) n + 4);
 				for (int i = 0; i < 2; i++) {
 					q[i] = *n;
 					n = (int*) ((nint) n + 4);
 				}
-				snapshot.owoRlHCmoqNgRHNsGAuWYWMyPAT = *n;
+				snapshot.Axis13 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.xphooGxlGrVvgEnMDcaCDflJvweQ = *n;
+				snapshot.Axis14 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.kyyGPVuhwuSdQGdxblFbtrAmhfF = *n;
+				snapshot.Axis15 = *n;
 				n = (int*) ((nint) n + 4);
 				for (int i = 0; i < 2; i++) {
 					s[i] = *n;
 					n = (int*) ((nint) n + 4);
 				}
-				snapshot.rTgVajOKXSHOKIHHeQkGqKKTEQPk = *n;
+				snapshot.Axis16 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.tlNgTVyNnDBjmkBjdIGUoldWvtFp = *n;
+				snapshot.Axis17 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.QJWkScKiJNpPJulbhcILphsBVRC = *n;
+				snapshot.Axis18 = *n;
 				n = (int*) ((nint) n + 4);
 				for (int i = 0; i < 2; i++) {
 					t[i] = *n;
 					n = (int*) ((nint) n + 4);
 				}
-				snapshot.CzzabtWDfJyYtQwaPLwuHVwyFcY = *n;
+				snapshot.Axis19 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.JqVAUnAAeMLmWvPOpFdyYORWXKo = *n;
+				snapshot.Axis20 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.oNMDQEZErYRnzbMYoLKasRkvlLB = *n;
+				snapshot.Axis21 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.PJlXKAxPUwXzNQgoeAGCiVPuLTE = *n;
+				snapshot.Axis22 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.pMjOEFMOmUgUiCZEcwgVorCqOOvj = *n;
+				snapshot.Axis23 = *n;
 				n = (int*) ((nint) n + 4);
-				snapshot.dulMBPCTOIHdGQGlPsubPNtfNRV = *n;
+				snapshot.Axis24 = *n;
 				n = (int*) ((nint) n + 4);
 			}
 		}
@@ -108,12 +108,12 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 		private unsafe void WriteSnapshot(ButtonSnapshot snapshot, float time, byte[] data) {
 			fixed (byte* p = data) {
 				int* q = (int*) p;
-				int[] r = snapshot.OWxEfnvftLvBcBCwLKDQDFtEuqw;
-				int[] o = snapshot.jGFIXEVjNbxXiGbhttzgzMpyjdX;
-				int[] s = snapshot.lEUGrlaZbhusKaSadtNjPfrqwGLu;
-				int[] t = snapshot.KSscTJiGOzFeZGBhofOIcuFugcMl;
-				int[] u = snapshot.pAyCzRdxKUcSAroQWBrUBBvayiR;
-				fixed (bool* c = snapshot.kaCbYWacbtipaGopfisNwAVPrJoy) {
+				int[] r = snapshot.Hats;
+				int[] o = snapshot.Sliders;
+				int[] s = snapshot.Sliders2;
+				int[] t = snapshot.Sliders3;
+				int[] u = snapshot.Sliders4;
+				fixed (bool* c = snapshot.Buttons) {
 					Marshal.Copy ((IntPtr) c, data, 0, ButtonIndexLimit);
 				}
 				// Advances by ButtonIndexLimit bytes, not ints. n and q are int pointers, so they
@@ -123,69 +123,69 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 					*q = o[i];
 					q = (int*) ((nint) q + 4);
 				}
-				*q = snapshot.smVlOzChnLbKltkHJPBPULYklEP;
+				*q = snapshot.Axis1;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.OxYEbWIUrKbGuGYRFceqtwNXmKgg;
+				*q = snapshot.Axis2;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.nYKldyfXiLUvMvHbxbdIjKPbIcJ;
+				*q = snapshot.Axis3;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.sVGBJGEecgHRiUnAwOuUhnWLMJju;
+				*q = snapshot.Axis4;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.UqnaRLeFGvgPvaUlALSRkRhAwkcS;
+				*q = snapshot.Axis5;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.bUqZDqvFNvjpEEAWQAyVpOYspsv;
+				*q = snapshot.Axis6;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.EKYCZrjiixscUxSOZsLcUFiLkxm;
+				*q = snapshot.Axis7;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.kGkkNHRFCBoCiCOwlwbocHrUvRP;
+				*q = snapshot.Axis8;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.HmGYPYwTFUQjkGeKBjledLQTgWAi;
+				*q = snapshot.Axis9;
 				q = (int*) ((nint) q + 4);
 				for (int i = 0; i < 2; i++) {
 					*q = s[i];
 					q = (int*) ((nint) q + 4);
 				}
-				*q = snapshot.nDNCAZhaMgWFLdBRznVdOchenKei;
+				*q = snapshot.Axis10;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.dugCXLpubtXbOAacvgKGXHFrpRj;
+				*q = snapshot.Axis11;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.kGFFQXgCHudZSxcqHyxKcOYrqMLK;
+				*q = snapshot.Axis12;
 				q = (int*) ((nint) q + 4);
 				for (int i = 0; i < 2; i++) {
 					*q = r[i];
 					q = (int*) ((nint) q + 4);
 				}
-				*q = snapshot.owoRlHCmoqNgRHNsGAuWYWMyPAT;
+				*q = snapshot.Axis13;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.xphooGxlGrVvgEnMDcaCDflJvweQ;
+				*q = snapshot.Axis14;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.kyyGPVuhwuSdQGdxblFbtrAmhfF;
+				*q = snapshot.Axis15;
 				q = (int*) ((nint) q + 4);
 				for (int i = 0; i < 2; i++) {
 					*q = t[i];
 					q = (int*) ((nint) q + 4);
 				}
-				*q = snapshot.rTgVajOKXSHOKIHHeQkGqKKTEQPk;
+				*q = snapshot.Axis16;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.tlNgTVyNnDBjmkBjdIGUoldWvtFp;
+				*q = snapshot.Axis17;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.QJWkScKiJNpPJulbhcILphsBVRC;
+				*q = snapshot.Axis18;
 				q = (int*) ((nint) q + 4);
 				for (int i = 0; i < 2; i++) {
 					*q = u[i];
 					q = (int*) ((nint) q + 4);
 				}
-				*q = snapshot.CzzabtWDfJyYtQwaPLwuHVwyFcY;
+				*q = snapshot.Axis19;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.JqVAUnAAeMLmWvPOpFdyYORWXKo;
+				*q = snapshot.Axis20;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.oNMDQEZErYRnzbMYoLKasRkvlLB;
+				*q = snapshot.Axis21;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.PJlXKAxPUwXzNQgoeAGCiVPuLTE;
+				*q = snapshot.Axis22;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.pMjOEFMOmUgUiCZEcwgVorCqOOvj;
+				*q = snapshot.Axis23;
 				q = (int*) ((nint) q + 4);
-				*q = snapshot.dulMBPCTOIHdGQGlPsubPNtfNRV;
+				*q = snapshot.Axis24;
 				q = (int*) ((nint) q + 4);
 				*(float*) q = time;
 				q = (int*) ((nint) q + 4);
@@ -209,40 +209,40 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 			if (snapshot == null) {
 				return;
 			}
-			Array.Clear (snapshot.kaCbYWacbtipaGopfisNwAVPrJoy, 0, ButtonIndexLimit);
-			Array.Clear (snapshot.jGFIXEVjNbxXiGbhttzgzMpyjdX, 0, 2);
-			snapshot.smVlOzChnLbKltkHJPBPULYklEP = 0;
-			snapshot.OxYEbWIUrKbGuGYRFceqtwNXmKgg = 0;
-			snapshot.nYKldyfXiLUvMvHbxbdIjKPbIcJ = 0;
-			snapshot.sVGBJGEecgHRiUnAwOuUhnWLMJju = 0;
-			snapshot.UqnaRLeFGvgPvaUlALSRkRhAwkcS = 0;
-			snapshot.bUqZDqvFNvjpEEAWQAyVpOYspsv = 0;
-			snapshot.EKYCZrjiixscUxSOZsLcUFiLkxm = 0;
-			snapshot.kGkkNHRFCBoCiCOwlwbocHrUvRP = 0;
-			snapshot.HmGYPYwTFUQjkGeKBjledLQTgWAi = 0;
-			Array.Clear (snapshot.lEUGrlaZbhusKaSadtNjPfrqwGLu, 0, 2);
-			snapshot.nDNCAZhaMgWFLdBRznVdOchenKei = 0;
-			snapshot.dugCXLpubtXbOAacvgKGXHFrpRj = 0;
-			snapshot.kGFFQXgCHudZSxcqHyxKcOYrqMLK = 0;
+			Array.Clear (snapshot.Buttons, 0, ButtonIndexLimit);
+			Array.Clear (snapshot.Sliders, 0, 2);
+			snapshot.Axis1 = 0;
+			snapshot.Axis2 = 0;
+			snapshot.Axis3 = 0;
+			snapshot.Axis4 = 0;
+			snapshot.Axis5 = 0;
+			snapshot.Axis6 = 0;
+			snapshot.Axis7 = 0;
+			snapshot.Axis8 = 0;
+			snapshot.Axis9 = 0;
+			Array.Clear (snapshot.Sliders2, 0, 2);
+			snapshot.Axis10 = 0;
+			snapshot.Axis11 = 0;
+			snapshot.Axis12 = 0;
 			// This array resets to -1 rather than 0, unlike every other field. Code that treats 0
 			// as the neutral value for it would misread a cleared snapshot.
 			for (int i = 0; i < 2; i++) {
-				snapshot.OWxEfnvftLvBcBCwLKDQDFtEuqw[i] = -1;
+				snapshot.Hats[i] = -1;
 			}
-			snapshot.owoRlHCmoqNgRHNsGAuWYWMyPAT = 0;
-			snapshot.xphooGxlGrVvgEnMDcaCDflJvweQ = 0;
-			snapshot.kyyGPVuhwuSdQGdxblFbtrAmhfF = 0;
-			Array.Clear (snapshot.KSscTJiGOzFeZGBhofOIcuFugcMl, 0, 2);
-			snapshot.rTgVajOKXSHOKIHHeQkGqKKTEQPk = 0;
-			snapshot.tlNgTVyNnDBjmkBjdIGUoldWvtFp = 0;
-			snapshot.QJWkScKiJNpPJulbhcILphsBVRC = 0;
-			Array.Clear (snapshot.pAyCzRdxKUcSAroQWBrUBBvayiR, 0, 2);
-			snapshot.CzzabtWDfJyYtQwaPLwuHVwyFcY = 0;
-			snapshot.JqVAUnAAeMLmWvPOpFdyYORWXKo = 0;
-			snapshot.oNMDQEZErYRnzbMYoLKasRkvlLB = 0;
-			snapshot.PJlXKAxPUwXzNQgoeAGCiVPuLTE = 0;
-			snapshot.pMjOEFMOmUgUiCZEcwgVorCqOOvj = 0;
-			snapshot.dulMBPCTOIHdGQGlPsubPNtfNRV = 0;
+			snapshot.Axis13 = 0;
+			snapshot.Axis14 = 0;
+			snapshot.Axis15 = 0;
+			Array.Clear (snapshot.Sliders3, 0, 2);
+			snapshot.Axis16 = 0;
+			snapshot.Axis17 = 0;
+			snapshot.Axis18 = 0;
+			Array.Clear (snapshot.Sliders4, 0, 2);
+			snapshot.Axis19 = 0;
+			snapshot.Axis20 = 0;
+			snapshot.Axis21 = 0;
+			snapshot.Axis22 = 0;
+			snapshot.Axis23 = 0;
+			snapshot.Axis24 = 0;
 		}
 		/// <summary>
 		/// Standard dispose pattern. The finalizer path skips DisableUpdates and only unhooks the
@@ -265,8 +265,8 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 			}
 			// The runtime object may already be gone at shutdown, so the handler is removed only
 			// if it still exists.
-			if (PlatformRuntime.ZgFoJFsJTUTankxraNuPnsgsipf != null) {
-				PlatformRuntime.ZgFoJFsJTUTankxraNuPnsgsipf.ThreadUpdateEvent -= OnThreadUpdate;
+			if (PlatformRuntime.InputThread != null) {
+				PlatformRuntime.InputThread.ThreadUpdateEvent -= OnThreadUpdate;
 			}
 			isDisposed = true;
 		}
@@ -325,53 +325,53 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 			if (reader.HasChanges) {
 				delta = reader.DeltaState;
 				source = reader.SourceState;
-				filteredState.PJlXKAxPUwXzNQgoeAGCiVPuLTE = ScaleAxis (delta.PJlXKAxPUwXzNQgoeAGCiVPuLTE);
-				filteredState.pMjOEFMOmUgUiCZEcwgVorCqOOvj = ScaleAxis (delta.pMjOEFMOmUgUiCZEcwgVorCqOOvj);
-				filteredState.dulMBPCTOIHdGQGlPsubPNtfNRV = ScaleAxis (delta.dulMBPCTOIHdGQGlPsubPNtfNRV);
-				filteredState.owoRlHCmoqNgRHNsGAuWYWMyPAT = ScaleAxis (delta.owoRlHCmoqNgRHNsGAuWYWMyPAT);
-				filteredState.xphooGxlGrVvgEnMDcaCDflJvweQ = ScaleAxis (delta.xphooGxlGrVvgEnMDcaCDflJvweQ);
-				filteredState.kyyGPVuhwuSdQGdxblFbtrAmhfF = ScaleAxis (delta.kyyGPVuhwuSdQGdxblFbtrAmhfF);
+				filteredState.Axis22 = ScaleAxis (delta.Axis22);
+				filteredState.Axis23 = ScaleAxis (delta.Axis23);
+				filteredState.Axis24 = ScaleAxis (delta.Axis24);
+				filteredState.Axis13 = ScaleAxis (delta.Axis13);
+				filteredState.Axis14 = ScaleAxis (delta.Axis14);
+				filteredState.Axis15 = ScaleAxis (delta.Axis15);
 				// These loops take their bound from filteredState. The delta and source arrays
 				// must be at least as long as the filtered ones.
-				for (int i = 0; i < filteredState.KSscTJiGOzFeZGBhofOIcuFugcMl.Length; i++) {
-					filteredState.KSscTJiGOzFeZGBhofOIcuFugcMl[i] = ScaleAxis (delta.KSscTJiGOzFeZGBhofOIcuFugcMl[i]);
+				for (int i = 0; i < filteredState.Sliders3.Length; i++) {
+					filteredState.Sliders3[i] = ScaleAxis (delta.Sliders3[i]);
 				}
-				for (int i = 0; i < filteredState.OWxEfnvftLvBcBCwLKDQDFtEuqw.Length; i++) {
-					filteredState.OWxEfnvftLvBcBCwLKDQDFtEuqw[i] = ScaleAxis (delta.OWxEfnvftLvBcBCwLKDQDFtEuqw[i]);
+				for (int i = 0; i < filteredState.Hats.Length; i++) {
+					filteredState.Hats[i] = ScaleAxis (delta.Hats[i]);
 				}
-				for (int i = 0; i < filteredState.kaCbYWacbtipaGopfisNwAVPrJoy.Length; i++) {
-					filteredState.kaCbYWacbtipaGopfisNwAVPrJoy[i] = source.kaCbYWacbtipaGopfisNwAVPrJoy[i];
+				for (int i = 0; i < filteredState.Buttons.Length; i++) {
+					filteredState.Buttons[i] = source.Buttons[i];
 				}
-				filteredState.CzzabtWDfJyYtQwaPLwuHVwyFcY = ScaleAxis (delta.CzzabtWDfJyYtQwaPLwuHVwyFcY);
-				filteredState.JqVAUnAAeMLmWvPOpFdyYORWXKo = ScaleAxis (delta.JqVAUnAAeMLmWvPOpFdyYORWXKo);
-				filteredState.oNMDQEZErYRnzbMYoLKasRkvlLB = ScaleAxis (delta.oNMDQEZErYRnzbMYoLKasRkvlLB);
-				filteredState.EKYCZrjiixscUxSOZsLcUFiLkxm = ScaleAxis (delta.EKYCZrjiixscUxSOZsLcUFiLkxm);
-				filteredState.kGkkNHRFCBoCiCOwlwbocHrUvRP = ScaleAxis (delta.kGkkNHRFCBoCiCOwlwbocHrUvRP);
-				filteredState.HmGYPYwTFUQjkGeKBjledLQTgWAi = ScaleAxis (delta.HmGYPYwTFUQjkGeKBjledLQTgWAi);
-				for (int i = 0; i < filteredState.pAyCzRdxKUcSAroQWBrUBBvayiR.Length; i++) {
-					filteredState.pAyCzRdxKUcSAroQWBrUBBvayiR[i] = ScaleAxis (delta.pAyCzRdxKUcSAroQWBrUBBvayiR[i]);
+				filteredState.Axis19 = ScaleAxis (delta.Axis19);
+				filteredState.Axis20 = ScaleAxis (delta.Axis20);
+				filteredState.Axis21 = ScaleAxis (delta.Axis21);
+				filteredState.Axis7 = ScaleAxis (delta.Axis7);
+				filteredState.Axis8 = ScaleAxis (delta.Axis8);
+				filteredState.Axis9 = ScaleAxis (delta.Axis9);
+				for (int i = 0; i < filteredState.Sliders4.Length; i++) {
+					filteredState.Sliders4[i] = ScaleAxis (delta.Sliders4[i]);
 				}
-				filteredState.smVlOzChnLbKltkHJPBPULYklEP = ScaleAxis (delta.smVlOzChnLbKltkHJPBPULYklEP);
-				filteredState.OxYEbWIUrKbGuGYRFceqtwNXmKgg = ScaleAxis (delta.OxYEbWIUrKbGuGYRFceqtwNXmKgg);
-				filteredState.nYKldyfXiLUvMvHbxbdIjKPbIcJ = ScaleAxis (delta.nYKldyfXiLUvMvHbxbdIjKPbIcJ);
-				filteredState.sVGBJGEecgHRiUnAwOuUhnWLMJju = ScaleAxis (delta.sVGBJGEecgHRiUnAwOuUhnWLMJju);
-				filteredState.UqnaRLeFGvgPvaUlALSRkRhAwkcS = ScaleAxis (delta.UqnaRLeFGvgPvaUlALSRkRhAwkcS);
-				filteredState.bUqZDqvFNvjpEEAWQAyVpOYspsv = ScaleAxis (delta.bUqZDqvFNvjpEEAWQAyVpOYspsv);
-				for (int i = 0; i < filteredState.jGFIXEVjNbxXiGbhttzgzMpyjdX.Length; i++) {
-					filteredState.jGFIXEVjNbxXiGbhttzgzMpyjdX[i] = ScaleAxis (delta.jGFIXEVjNbxXiGbhttzgzMpyjdX[i]);
+				filteredState.Axis1 = ScaleAxis (delta.Axis1);
+				filteredState.Axis2 = ScaleAxis (delta.Axis2);
+				filteredState.Axis3 = ScaleAxis (delta.Axis3);
+				filteredState.Axis4 = ScaleAxis (delta.Axis4);
+				filteredState.Axis5 = ScaleAxis (delta.Axis5);
+				filteredState.Axis6 = ScaleAxis (delta.Axis6);
+				for (int i = 0; i < filteredState.Sliders.Length; i++) {
+					filteredState.Sliders[i] = ScaleAxis (delta.Sliders[i]);
 				}
-				filteredState.nDNCAZhaMgWFLdBRznVdOchenKei = ScaleAxis (delta.nDNCAZhaMgWFLdBRznVdOchenKei);
-				filteredState.dugCXLpubtXbOAacvgKGXHFrpRj = ScaleAxis (delta.dugCXLpubtXbOAacvgKGXHFrpRj);
-				filteredState.kGFFQXgCHudZSxcqHyxKcOYrqMLK = ScaleAxis (delta.kGFFQXgCHudZSxcqHyxKcOYrqMLK);
-				filteredState.rTgVajOKXSHOKIHHeQkGqKKTEQPk = ScaleAxis (delta.rTgVajOKXSHOKIHHeQkGqKKTEQPk);
-				filteredState.tlNgTVyNnDBjmkBjdIGUoldWvtFp = ScaleAxis (delta.tlNgTVyNnDBjmkBjdIGUoldWvtFp);
-				filteredState.QJWkScKiJNpPJulbhcILphsBVRC = ScaleAxis (delta.QJWkScKiJNpPJulbhcILphsBVRC);
-				for (int i = 0; i < filteredState.lEUGrlaZbhusKaSadtNjPfrqwGLu.Length; i++) {
-					filteredState.lEUGrlaZbhusKaSadtNjPfrqwGLu[i] = ScaleAxis (delta.lEUGrlaZbhusKaSadtNjPfrqwGLu[i]);
+				filteredState.Axis10 = ScaleAxis (delta.Axis10);
+				filteredState.Axis11 = ScaleAxis (delta.Axis11);
+				filteredState.Axis12 = ScaleAxis (delta.Axis12);
+				filteredState.Axis16 = ScaleAxis (delta.Axis16);
+				filteredState.Axis17 = ScaleAxis (delta.Axis17);
+				filteredState.Axis18 = ScaleAxis (delta.Axis18);
+				for (int i = 0; i < filteredState.Sliders2.Length; i++) {
+					filteredState.Sliders2[i] = ScaleAxis (delta.Sliders2[i]);
 				}
 			}
 			else if (currentTime >= reader.ChangeTime + eventTimeout) {
-				filteredState.ZWgFcVDtWkGjxZljnIiUdwjcskZc ();
+				filteredState.Reset ();
 			}
 		}
 		/// <summary>
@@ -379,7 +379,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickPla
 		/// exactly like the source, not like its own constructor arguments.
 		/// </summary>
 		public void CopyFrom(AxisFilter source) {
-			filteredState.rqlysVMMInLhUhRGgFAIeUXhgHU (source.filteredState);
+			filteredState.CopyFrom (source.filteredState);
 			reader.CopyFrom (source.reader);
 			axisMin = source.axisMin;
 			axisMax = source.axisMax;
