@@ -157,11 +157,11 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 		{
 			if (deviceListCache != null)
 			{
-				deviceListCache.heYiVLsgjLBeFaCRzKSaFrhfNiWg();
+				deviceListCache.Dispose();
 			}
 			if (pollGate != null)
 			{
-				pollGate.heYiVLsgjLBeFaCRzKSaFrhfNiWg();
+				pollGate.Dispose();
 			}
 			// Skipped when the constructor failed before any device list existed.
 			if (devices != null)
@@ -254,9 +254,9 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 		/// </summary>
 		private void UpdatePollTimer()
 		{
-			if (pollGate.BNmfErOOMVrUlMupPJRQtGEmAsJ)
+			if (pollGate.IsBusy)
 			{
-				if (!pollGate.ZotawBDCplXhexOJcRNAesqIyxl())
+				if (!pollGate.TryComplete())
 				{
 					return;
 				}
@@ -264,12 +264,12 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 				{
 					return;
 				}
-				if (deviceListCache.BNmfErOOMVrUlMupPJRQtGEmAsJ)
+				if (deviceListCache.IsBusy)
 				{
 					return;
 				}
 				// A detected count change is turned into a pending rescan for the next pass.
-				if (pollGate.mOlXNVLJqPLGGfczgFtPVPklBei)
+				if (pollGate.Result)
 				{
 					deviceChangePending = true;
 				}
@@ -285,7 +285,7 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 			{
 				return;
 			}
-			pollGate.mEffOhPxFsHygvTtMKeUnTlmHmb();
+			pollGate.Start();
 		}
 
 		private System.Collections.Generic.List<DirectInputJoystickManager.DetectedDevice> BuildDeviceList()
@@ -304,17 +304,17 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 				try
 				{
 					DeviceInstance deviceInstance = collection[i];
-					System.Guid systemGuid = deviceInstance.WBJGfLFkJZuSKezizjAPvRKPbsu;
+					System.Guid systemGuid = deviceInstance.InstanceGuid;
 					// The device is opened by its system instance GUID before any filtering, so
 					// capabilities can be read for the XInput check and the identity hash.
 					FaRPTbLveeXpMsfGoJSnNIXaklM m = new FaRPTbLveeXpMsfGoJSnNIXaklM(directInput, systemGuid);
-					DeviceCapabilities2 capabilities = m.OnjPtyzJFBCymBKcOifUNbTbnakr;
+					DeviceCapabilities2 capabilities = m.Properties;
 					bool flag = false;
 					// When XInput is in use, devices matched by name and product GUID are skipped
 					// here so the same pad is not reported twice.
 					if (updatesEnabled)
 					{
-						flag = DeviceNameMatcher.tiuWajNYAqPqmOYjDoVRjKCnRhF(capabilities.aYGCLFyomofMhJZprtSOVFToOOx, Rewired.Utils.StringTools.SanitizeDeviceString(deviceInstance.ipwgyRRUEaWYoRkaMedMUMJwjlN), string.Empty, deviceInstance.BorGlKmyfnvdOEJtsZrfKFrEbPB);
+						flag = DeviceNameMatcher.IsXInputDevice(capabilities.InterfacePath, Rewired.Utils.StringTools.SanitizeDeviceString(deviceInstance.ProductName), string.Empty, deviceInstance.ProductGuid);
 						if (flag)
 						{
 							continue;
@@ -323,7 +323,7 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 					// Identity is a SHA-256 hash of the capability string when one exists, so a
 					// device keeps the same id across rescans; with an empty string the system
 					// instance GUID is used instead.
-					System.Guid deviceGuid = !string.IsNullOrEmpty(capabilities.aYGCLFyomofMhJZprtSOVFToOOx) ? Rewired.Utils.MiscTools.CreateGuidHashSHA256(capabilities.aYGCLFyomofMhJZprtSOVFToOOx) : systemGuid;
+					System.Guid deviceGuid = !string.IsNullOrEmpty(capabilities.InterfacePath) ? Rewired.Utils.MiscTools.CreateGuidHashSHA256(capabilities.InterfacePath) : systemGuid;
 					bool flag2 = false;
 					// A device already in the list reuses its open source, and flag2 keeps the
 					// setup below from running on it again.
@@ -345,28 +345,28 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 					}
 					DirectInputJoystickManager.DeviceInfo deviceInfo = new DirectInputJoystickManager.DeviceInfo(new DirectInputJoystickManager.DeviceDataSource(m, updateLoopSetting), getJoystickMap);
 					deviceInfo.hardwareIdentity = deviceInstance;
-					deviceInfo.productName = deviceInstance.yCrgYwAYkxkeXPiHRidIYVPVjRK;
+					deviceInfo.productName = deviceInstance.InstanceName;
 					deviceInfo.deviceInstanceId = deviceGuid;
-					deviceInfo.defaultName = Rewired.Utils.StringTools.SanitizeDeviceString(deviceInstance.ipwgyRRUEaWYoRkaMedMUMJwjlN);
-					deviceInfo.productGuid = deviceInstance.BorGlKmyfnvdOEJtsZrfKFrEbPB;
-					deviceInfo.joystickLayout = (ControllerCategory)deviceInstance.tNbTyrPToptAkXjVuaRuzANdjKl;
-					DeviceSettings settings = m.kLPYzgUYqKaohENygHKCSbhhcBTc;
-					deviceInfo.hardwareIndex = capabilities.rTnymxWbrTFEVcjlPYlIfJYNiusy;
+					deviceInfo.defaultName = Rewired.Utils.StringTools.SanitizeDeviceString(deviceInstance.ProductName);
+					deviceInfo.productGuid = deviceInstance.ProductGuid;
+					deviceInfo.joystickLayout = (ControllerCategory)deviceInstance.DeviceType;
+					DeviceSettings settings = m.Capabilities;
+					deviceInfo.hardwareIndex = capabilities.ProductId;
 					// Skipped devices never reach this line, so in practice this is always false.
 					deviceInfo.isVirtual = flag;
 					// Reading the slot can throw on some devices; the slot then falls back to 0
 					// rather than dropping the device.
 					try
 					{
-						deviceInfo.rawSlot = capabilities.TchakghBvLeaGtriyBNLslqnPFPa;
+						deviceInfo.rawSlot = capabilities.ProductVersion;
 					}
 					catch (System.Exception)
 					{
 						deviceInfo.rawSlot = 0;
 					}
-					deviceInfo.vendorId = settings.JpIlPKwDdJgdYvMYoHGiNkVnMqz;
-					deviceInfo.ButtonCount = settings.TtOGMYcrcQdIZuQblzkjGkiShnJF;
-					deviceInfo.AxisCount = settings.ozODxbbfvZXGFzxQvoNtJpKRXUH;
+					deviceInfo.vendorId = settings.AxisCount;
+					deviceInfo.ButtonCount = settings.ButtonCount;
+					deviceInfo.AxisCount = settings.PovCount;
 					LoadJoystickProfile(deviceInfo, capabilities, out deviceInfo.serialNumber);
 					// Relative-to-absolute axis setup is best effort; a failure here leaves the
 					// device usable without it.
@@ -377,20 +377,20 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 						// used for the special-device lookup.
 						try
 						{
-							deviceName = capabilities.ipwgyRRUEaWYoRkaMedMUMJwjlN;
+							deviceName = capabilities.ProductName;
 						}
 						catch
 						{
 							deviceName = deviceInfo.defaultName;
 						}
-						if (Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)capabilities.zQHbZHcSGwbUANvuvnSOECYyPHVg, (ushort)capabilities.rTnymxWbrTFEVcjlPYlIfJYNiusy, deviceName))
+						if (Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)capabilities.VendorId, (ushort)capabilities.ProductId, deviceName))
 						{
 							int xRange;
 							int yRange;
 							int zRange;
-							if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)capabilities.zQHbZHcSGwbUANvuvnSOECYyPHVg, (ushort)capabilities.rTnymxWbrTFEVcjlPYlIfJYNiusy, deviceName, out xRange, out yRange, out zRange))
+							if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)capabilities.VendorId, (ushort)capabilities.ProductId, deviceName, out xRange, out yRange, out zRange))
 							{
-								deviceInfo.PlatformData.EnqueueEvent(xRange, yRange, zRange, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)capabilities.zQHbZHcSGwbUANvuvnSOECYyPHVg, (ushort)capabilities.rTnymxWbrTFEVcjlPYlIfJYNiusy, deviceName));
+								deviceInfo.PlatformData.EnqueueEvent(xRange, yRange, zRange, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)capabilities.VendorId, (ushort)capabilities.ProductId, deviceName));
 							}
 						}
 					}
@@ -401,22 +401,22 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 					// window handle and flags are bound, then the device is acquired.
 					if (!flag2)
 					{
-						System.Collections.Generic.IList<DeviceObjectInfo> dataInfo = m.fhgLksFSlaRbzQkBMEIhVuDqFJl();
+						System.Collections.Generic.IList<DeviceObjectInfo> dataInfo = m.GetObjects();
 						if (dataInfo != null)
 						{
 							for (int k = 0; k < dataInfo.Count; k++)
 							{
-								if ((dataInfo[k].bjNLHTxCGBCIFJafNCISUPbsFtiH.Flags & ObjectFlags.tSWYzWQaOPmTSoevgxDsSWXekV) != 0)
+								if ((dataInfo[k].ObjectId.Flags & ObjectFlags.tSWYzWQaOPmTSoevgxDsSWXekV) != 0)
 								{
 									// Any object carrying this flag widens the device's axis range
 									// to -65535..65535, a span of 131070 steps.
-									m.OnjPtyzJFBCymBKcOifUNbTbnakr.EZYNZakTfrnKFQkROtWmKLmoICG = new AxisRange2(-65535, 65535);
+									m.Properties.Range = new AxisRange2(-65535, 65535);
 								}
 							}
 						}
-						m.OnjPtyzJFBCymBKcOifUNbTbnakr.lKudFxjtOCvkgMPIzWDlEnfmNDNX = DeviceClass2.cdpraukupWolQZMdvHfkhaCzFBNh;
-						m.PIRzKBeBSvMZtlcNmrJkbrTCiH(windowHandle, ModifierFlags.Control | ModifierFlags.Super);
-						m.aoYGlczNQtUeroqJKgQGsMRKsIK();
+						m.Properties.AutoCenter = DeviceClass2.cdpraukupWolQZMdvHfkhaCzFBNh;
+						m.SetCooperativeLevel(windowHandle, ModifierFlags.Control | ModifierFlags.Super);
+						m.Acquire();
 					}
 					list.Add(new DirectInputJoystickManager.DetectedDevice(deviceInfo, deviceInstance));
 				}
