@@ -60,7 +60,7 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 
 		public void ApplyReport(MouseInputReport report)
 		{
-			ButtonFlags flags = report.QcMNQFGabZiQkEuthoUMvhcyvjYu;
+			ButtonFlags flags = report.ButtonFlags;
 			if (flags != 0)
 			{
 				if ((flags & ButtonFlags.sSpxZlpHhyRLKdabmiRQoGZjQgv) != 0 || (flags & ButtonFlags.EQroLgZcTLgsCMeMXXifwOCEautA) != 0)
@@ -94,34 +94,34 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 			}
 			Sequence = report.VaKuyrxlHoKyAGxBeQyvlWPtfqj;
 			Timestamp = report.eJkukTsECXNcPvRXLahwEVxuKoV;
-			CurrentPhase = report.MQoBTBhPpXcOPFVPxggqLmMqgiOe;
+			CurrentPhase = report.Flags;
 			// A nonzero phase replaces the movement outright. A zero phase adds half of each
 			// report to the running total and flips Y. For example, reports of (10, 10) and (4, 6)
 			// give DeltaX 7 and DeltaY -8.
 			if ((int)CurrentPhase != 0)
 			{
-				DeltaX = report.uHbgCIUparnwOBPwDLuURXbsXpR;
-				DeltaY = report.YyAtWVgtHcdxgykcLnydRcjWqRv;
+				DeltaX = report.X;
+				DeltaY = report.Y;
 			}
 			else
 			{
-				DeltaX += report.uHbgCIUparnwOBPwDLuURXbsXpR * 0.5f;
-				DeltaY += report.YyAtWVgtHcdxgykcLnydRcjWqRv * 0.5f * -1f;
+				DeltaX += report.X * 0.5f;
+				DeltaY += report.Y * 0.5f * -1f;
 			}
-			if (report.giPucDtZsrRkTDNaNOVLvNgSTpG == 0)
+			if (report.WheelDelta == 0)
 			{
 				return;
 			}
 			int steps;
 			// A delta of 240 gives 2 steps and -300 gives -2, because integer division truncates.
 			// A delta smaller than one step, such as 60, still counts as 1 step in its direction.
-			if (MathTools.Abs(report.giPucDtZsrRkTDNaNOVLvNgSTpG) >= WheelDeltaPerStep)
+			if (MathTools.Abs(report.WheelDelta) >= WheelDeltaPerStep)
 			{
-				steps = report.giPucDtZsrRkTDNaNOVLvNgSTpG / WheelDeltaPerStep;
+				steps = report.WheelDelta / WheelDeltaPerStep;
 			}
 			else
 			{
-				steps = MathTools.Sign(report.giPucDtZsrRkTDNaNOVLvNgSTpG);
+				steps = MathTools.Sign(report.WheelDelta);
 			}
 			// Only this flag feeds the WheelSteps axis. Horizontal deltas go to SmoothWheelDelta,
 			// which CopyToUpdater never reads. A delta with neither flag is dropped.
@@ -246,40 +246,40 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 		/// </summary>
 		private static bool IsCursorOnWindowFrame(IntPtr window)
 		{
-			IntPtr desktop = NativeKeyboard.NsFUVmmwBILUxvWAvgDEVnIPMWW(0u, false, 0u);
+			IntPtr desktop = NativeKeyboard.OpenInputDesktop(0u, false, 0u);
 			if (desktop == IntPtr.Zero)
 			{
 				return false;
 			}
 			CloseDesktop(desktop);
 			MousePoint clientOrigin;
-			if (!NativeKeyboard.UdFEEeBLLGfSsyMLoyPxTVyGyfZ(window, out clientOrigin))
+			if (!NativeKeyboard.ClientToScreen(window, out clientOrigin))
 			{
 				return false;
 			}
 			MousePoint cursor;
-			if (!NativeKeyboard.IsNYBYWfPWMiJZFraYMGaHbkiUa(out cursor))
+			if (!NativeKeyboard.GetCursorPos(out cursor))
 			{
 				return false;
 			}
 			ScreenBounds clientBounds;
-			if (!NativeKeyboard.zjDmySmMfFUClBDjdCSLBkroIzM(window, out clientBounds))
+			if (!NativeKeyboard.GetClientRect(window, out clientBounds))
 			{
 				return false;
 			}
-			int offsetX = cursor.uHbgCIUparnwOBPwDLuURXbsXpR - clientOrigin.uHbgCIUparnwOBPwDLuURXbsXpR;
-			int offsetY = cursor.YyAtWVgtHcdxgykcLnydRcjWqRv - clientOrigin.YyAtWVgtHcdxgykcLnydRcjWqRv;
-			bool insideClient = offsetX >= 0 && offsetY >= 0 && offsetX <= clientBounds.cMwtpNSMQdaTPXRSKlegeaySOUI && offsetY <= clientBounds.iVPxvptUQLWdeUQODEdAslEGbDV;
+			int offsetX = cursor.X - clientOrigin.X;
+			int offsetY = cursor.Y - clientOrigin.Y;
+			bool insideClient = offsetX >= 0 && offsetY >= 0 && offsetX <= clientBounds.Right && offsetY <= clientBounds.Bottom;
 			if (insideClient)
 			{
 				return false;
 			}
 			ScreenBounds windowBounds;
-			if (!NativeKeyboard.ZqxLovFcKnIXKaqsKFTpgOllMkDz(window, out windowBounds))
+			if (!NativeKeyboard.GetWindowRect(window, out windowBounds))
 			{
 				return false;
 			}
-			return cursor.uHbgCIUparnwOBPwDLuURXbsXpR >= windowBounds.lPvGaMJTMQaSeHXeRsyDTRSqlnP && cursor.uHbgCIUparnwOBPwDLuURXbsXpR <= windowBounds.cMwtpNSMQdaTPXRSKlegeaySOUI && cursor.YyAtWVgtHcdxgykcLnydRcjWqRv >= windowBounds.zTuRgmAkRYxbCCYRABMoFnyVcIr && cursor.YyAtWVgtHcdxgykcLnydRcjWqRv <= windowBounds.iVPxvptUQLWdeUQODEdAslEGbDV;
+			return cursor.X >= windowBounds.Left && cursor.X <= windowBounds.Right && cursor.Y >= windowBounds.Top && cursor.Y <= windowBounds.Bottom;
 		}
 	}
 
@@ -363,9 +363,9 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 		{
 			if (_isDirty)
 			{
-				NativeKeyboard.chfkGmLEWvSDwBQkRFVQCvXJSNKE(112u, 0u, ref _pollRate, 0u);
+				NativeKeyboard.SystemParametersInfo(112u, 0u, ref _pollRate, 0u);
 			}
-			_isAllowed = NativeKeyboard.xoEGfrkgTeePMDmaEiOdHiyDMGjB(KeyboardIdentifierSource.ZlMiqtDBoUMeuvQvNBlgTjiDhGy) > 0;
+			_isAllowed = NativeKeyboard.GetSystemMetrics(KeyboardIdentifierSource.SM_SWAPBUTTON) > 0;
 			if (scheduleNext)
 			{
 				_nextRefreshTime = ReInput.realTime + _refreshInterval;
@@ -487,13 +487,13 @@ internal class RawMouseSource : IDisposable, IUnifiedMouseSource
 	{
 		int previous = _systemMouseState;
 		int value;
-		if (ACUfafcKbQDEYduahGbigchacIEe.jmLdcKxzKBhdMHjCOWazNJcklUm(DeviceRole.Unset, out value))
+		if (RawInputManager.TryGetDeviceCount(DeviceRole.Unset, out value))
 		{
 			_systemMouseState = value;
 		}
 		else
 		{
-			_systemMouseState = (NativeKeyboard.xoEGfrkgTeePMDmaEiOdHiyDMGjB(KeyboardIdentifierSource.tafklFfZnknidkjLjbYsQnJziWaA) == 0) ? 0 : 1;
+			_systemMouseState = (NativeKeyboard.GetSystemMetrics(KeyboardIdentifierSource.SM_MOUSEPRESENT) == 0) ? 0 : 1;
 		}
 		return _systemMouseState - previous;
 	}
