@@ -336,24 +336,24 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
         }
 
         private static bool IsOnWindowFrame(IntPtr window) {
-            IntPtr result = KeyCodeTranslator.FbrnToSyAyNKaeDjhisjZDdVndi(0u, false, 0u);
+            IntPtr result = KeyCodeTranslator.OpenInputDesktop(0u, false, 0u);
             // Any failed query returns false, so the press is then kept rather than dropped.
             if(result == IntPtr.Zero) return false;
             PointerSnapshot clientOrigin;
-            if(!KeyCodeTranslator.IrvcwihGKoaohgvkoTRIeNHCpDpb(window, out clientOrigin)) return false;
+            if(!KeyCodeTranslator.ClientToScreen(window, out clientOrigin)) return false;
             PointerSnapshot cursor;
-            if(!KeyCodeTranslator.SYlPyAwvcaSJWKJguitpeGcsdVGh(out cursor)) return false;
+            if(!KeyCodeTranslator.GetCursorPos(out cursor)) return false;
             ScreenBounds clientBounds;
-            if(!KeyCodeTranslator.tLdhYASHwlZTwKoOxobmVMYkFEy(window, out clientBounds)) return false;
-            int offsetX = cursor.wiZosKqlkZvMDGNZZitdBGlusph - clientOrigin.wiZosKqlkZvMDGNZZitdBGlusph;
-            int offsetY = cursor.UvWKROCLwbnkaldFuPODPdRQZHt - clientOrigin.UvWKROCLwbnkaldFuPODPdRQZHt;
+            if(!KeyCodeTranslator.GetClientRect(window, out clientBounds)) return false;
+            int offsetX = cursor.X - clientOrigin.X;
+            int offsetY = cursor.Y - clientOrigin.Y;
             // A cursor inside the client rectangle, measured from the client origin, is not on the
             // frame; only points outside it but inside the window bounds count.
-            bool insideClient = offsetX >= 0 && offsetY >= 0 && offsetX <= clientBounds.oGUZVNuVTVIpUUgkMiQTjqBElviZ && offsetY <= clientBounds.mZhDJnKTXdxHvvVvNjbxvebSVOdA;
+            bool insideClient = offsetX >= 0 && offsetY >= 0 && offsetX <= clientBounds.Right && offsetY <= clientBounds.Bottom;
             if(insideClient) return false;
             ScreenBounds windowBounds;
-            if(!KeyCodeTranslator.VaXIpWxNSZKXHxPMMwSqUMsfZfT(window, out windowBounds)) return false;
-            return cursor.wiZosKqlkZvMDGNZZitdBGlusph >= windowBounds.jbPEwKjDQsjfpGANXLYsNMviWxb && cursor.wiZosKqlkZvMDGNZZitdBGlusph <= windowBounds.oGUZVNuVTVIpUUgkMiQTjqBElviZ && cursor.UvWKROCLwbnkaldFuPODPdRQZHt >= windowBounds.tyCJdyoeGgmsLHKwGfkFFKNVFFRA && cursor.UvWKROCLwbnkaldFuPODPdRQZHt <= windowBounds.mZhDJnKTXdxHvvVvNjbxvebSVOdA;
+            if(!KeyCodeTranslator.GetWindowRect(window, out windowBounds)) return false;
+            return cursor.X >= windowBounds.Left && cursor.X <= windowBounds.Right && cursor.Y >= windowBounds.Top && cursor.Y <= windowBounds.Bottom;
         }
     }
 
@@ -397,8 +397,8 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
         private void ApplySettings(bool scheduleNext) {
             // The poll count is updated only while polling is active; before that it keeps its
             // starting value of 10.
-            if(pollingActive) KeyCodeTranslator.iKXajapjFLMTxGgZBeaplHkJEig(0x70, 0, ref pollCount, 0);
-            mouseAvailable = KeyCodeTranslator.zGkZXxMtAKSWVhEFunGGgnJGzHr(KeyCodeTable.PXHmYazpQIKDdqAlzskAFTINUMi) > 0;
+            if(pollingActive) KeyCodeTranslator.SystemParametersInfo(0x70, 0, ref pollCount, 0);
+            mouseAvailable = KeyCodeTranslator.GetSystemMetrics(KeyCodeTable.SM_SWAPBUTTON) > 0;
             // The constructor applies the settings without scheduling, so nextRefreshTime stays
             // zero and the first Tick refreshes at once.
             if(scheduleNext) nextRefreshTime = ReInput.realTime + refreshInterval;
