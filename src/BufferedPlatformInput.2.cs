@@ -89,19 +89,19 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
             if (a == null || b == null)
                 return;
 
-            string r = DeviceNameResolver.aRtjGBsobPhdYVyhOLVJbPipMBm(b.IjrynxNAuCptkKrLnITHFrbDRfM);
+            string r = DeviceNameResolver.GetFileName(b.DevicePath);
             // With no resolved name there is nothing to look up, and o stays empty.
             if (string.IsNullOrEmpty(r))
                 return;
 
             try {
-                DeviceProfile c = DeviceProfileLookup.QrCnvActnccPkcNXMbzYeyYaVWjd(r.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+                DeviceProfile c = DeviceProfileLookup.Open(r.ToLower(System.Globalization.CultureInfo.InvariantCulture));
                 if (c == null)
                     return;
-                a.IsBluetooth = c.eHSStgzatJsPrfFrlLYmWxikDSk;
-                a.BluetoothName = c.QsVQyMnmObWnQTIfeKiRBjukjve;
+                a.IsBluetooth = c.IsBluetooth;
+                a.BluetoothName = c.BluetoothName;
                 // Build the name from the profile
-                o = DeviceNameFormatter.MHBGCqNwCWCGgndiTfyWimOeliBH(c, a.PidVidGuid, a.ProductName, a.BluetoothName);
+                o = DeviceNameFormatter.BuildName(c, a.PidVidGuid, a.ProductName, a.BluetoothName);
                 // Dispose is skipped if the formatter throws. The exception is swallowed, and o
                 // keeps whatever value it had when the throw happened.
                 c.Dispose();
@@ -145,11 +145,11 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
                 System.Collections.Generic.IList<IDirectInputDevice> tmp = directInput.GetDevices(ManagerFlags.IdwpwqbeenIpOgldzLuJGMvyIdXg, PollingMode.iOhrEmMoufFNdFcbKUXQgYrAOkLh);
                 // On an error the count is reset to 0 and an empty read-only list is returned.
                 // Callers never get null from here.
-                OAnZgUPjdcIYPHIrsUTENZiNFIG = tmp != null ? tmp.Count : 0;
+                lastDeviceCount = tmp != null ? tmp.Count : 0;
                 return tmp;
             } catch {
                 Rewired.Logger.LogError("Error getting devices from Direct Input!");
-                OAnZgUPjdcIYPHIrsUTENZiNFIG = 0;
+                lastDeviceCount = 0;
                 return Rewired.Utils.EmptyObjects<IDirectInputDevice>.EmptyReadOnlyIListT;
             }
         }
@@ -173,7 +173,7 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
             BufferedPlatformInput.JoystickDevice e;
             bool d = a > 0 && b > 0;
             if (b > 0) {
-                r.Sort(BufferedPlatformInput.JoystickDevice.TcejzAtsBlGecddLJCHahSoRCDCh);
+                r.Sort(BufferedPlatformInput.JoystickDevice.CompareBySecondaryIndex);
             }
 
             if (d) {
@@ -367,13 +367,13 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
                 ResetPendingUpdate();
             }
 
-            if (!deferredDeviceList.xFHSHVNfiZFIpNesrQFPhFgZIJZ) {
+            if (!deferredDeviceList.IsBusy) {
                 return;
             }
 
             // Now rebuild the controller list
-            if (deferredDeviceList.lyEFOlKHxvixkgLmGZDPeMStzah()) {
-                ProcessDeviceList(deferredDeviceList.EyYkczWVfRuVSekkQXUAVQxOSSo);
+            if (deferredDeviceList.TryComplete()) {
+                ProcessDeviceList(deferredDeviceList.Result);
             }
         }
 
@@ -383,11 +383,11 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
         private void ResetPendingUpdate() {
             pendingUpdate = false;
 
-            if (deferredDeviceList.xFHSHVNfiZFIpNesrQFPhFgZIJZ) {
+            if (deferredDeviceList.IsBusy) {
                 return;
             }
 
-            deferredDeviceList.UWtAQiMHXswmkssXkjOhxzlRbEe();
+            deferredDeviceList.Start();
         }
 
         /// <summary>
@@ -412,7 +412,7 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
                 // second, so a swap with the same count is still detected.
                 for (i = a.Count, j = 0; j < i; j++) {
                     // see if there is any new device
-                    if (a[j] != null && !ContainsDeviceGuid(a[j].iXeEWnbObNmfEjUeJDUCCzmwkbwc))
+                    if (a[j] != null && !ContainsDeviceGuid(a[j].InstanceGuid))
                         return true;
                 }
 
@@ -451,7 +451,7 @@ internal partial class BufferedPlatformInput : Rewired.PlatformInputManager, ITo
         private bool ContainsGuid(System.Collections.Generic.IList<IDirectInputDevice> a, System.Guid b) {
             // loop through native devices reported
             for (int i = a.Count, j = 0; j < i; j++) {
-                if (a[j] != null && a[j].iXeEWnbObNmfEjUeJDUCCzmwkbwc == b)
+                if (a[j] != null && a[j].InstanceGuid == b)
                     return true;
             }
             return false;
