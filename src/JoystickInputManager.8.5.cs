@@ -199,7 +199,7 @@ partial class JoystickInputManager : Rewired.PlatformInputManager, IDirectInputS
 		{
 			nativeInfo = new uRkiCmBluKVPPrvdFNFsHXuzopg.vSHMdTuVuRTXnlbmxkEoPqMtSmD()
 			{
-				qEUBXspuAHzWBLPzpjXNOIxjXMx = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(uRkiCmBluKVPPrvdFNFsHXuzopg.vSHMdTuVuRTXnlbmxkEoPqMtSmD)),
+				cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(uRkiCmBluKVPPrvdFNFsHXuzopg.vSHMdTuVuRTXnlbmxkEoPqMtSmD)),
 				wcUtBeDDxwVFSITgMOSMnIUwAeG = true,
 				fsFFBMLGHQFgBmCVAfctEaFXKzJs = true,
 				NcDiRlaFJJpAKiQGgRQDAteVKtOu = false,
@@ -209,8 +209,8 @@ partial class JoystickInputManager : Rewired.PlatformInputManager, IDirectInputS
 			nativeConfig = uRkiCmBluKVPPrvdFNFsHXuzopg.lRZQCGAfDKLGnHmtEpIapAzuigP.iDlECaaIixQcbIUSOGMKhXwVqFd();
 			// The first bytes of the buffer hold the configuration's size field, written at offset
 			// 0.
-			buffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)nativeConfig.qEUBXspuAHzWBLPzpjXNOIxjXMx);
-			buffer.Write(nativeConfig.qEUBXspuAHzWBLPzpjXNOIxjXMx, 0);
+			buffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)nativeConfig.cbSize);
+			buffer.Write(nativeConfig.cbSize, 0);
 		}
 		public bool HasChanged()
 		{
