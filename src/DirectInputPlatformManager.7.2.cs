@@ -150,7 +150,7 @@ internal partial class DirectInputPlatformManager {
 
 		public DeviceChangeNotifier() {
 			reportStruct = new RawInputNative.NativeHidDeviceInfo() {
-				MPcbCzAvnZWoJQGIsPtlkQhLAQTb = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(RawInputNative.NativeHidDeviceInfo)),
+				cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(RawInputNative.NativeHidDeviceInfo)),
 				UGkGbPHKumSKrTPKFOwWJMsSxcP = true,
 				BdfdYXiFsAnvTYpiRVeTVGJjbybj = true,
 				zfjQnuXRmXLiSXblGOJfDCwsfoc = false,
@@ -159,10 +159,10 @@ internal partial class DirectInputPlatformManager {
 			};
 
 			reportStructInfo = RawInputNative.NativeHidReportInfo.OuJPCpwRrdnYpHjJLYhqZeynWWP();
-			nativeBuffer = new NativeBuffer((int)reportStructInfo.MPcbCzAvnZWoJQGIsPtlkQhLAQTb);
+			nativeBuffer = new NativeBuffer((int)reportStructInfo.cbSize);
 			// The buffer's first bytes hold the struct size, written right after allocating a
 			// buffer of that size.
-			nativeBuffer.Write(reportStructInfo.MPcbCzAvnZWoJQGIsPtlkQhLAQTb, 0);
+			nativeBuffer.Write(reportStructInfo.cbSize, 0);
 		}
 
 		public bool HasStateChanged() {
