@@ -178,15 +178,15 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IPlatf
 		public DeviceChangeTracker()
 		{
 			nativeInfo = default(NativeStructs.NativeDeviceInfo);
-			nativeInfo.oaHpFKaurAioJVvVeIaprbVatuU = (uint)Marshal.SizeOf(typeof(NativeStructs.NativeDeviceInfo));
+			nativeInfo.cbSize = (uint)Marshal.SizeOf(typeof(NativeStructs.NativeDeviceInfo));
 			nativeInfo.iCDHEKSvAjWRCKrINHjqERgrVPx = true;
 			nativeInfo.vpOLByYOeHyjPuSnJgpTPpbQxQe = true;
 			nativeInfo.ZATERQekOLCUEVwIHgfIlMREPb = false;
 			nativeInfo.yHQpHKOLIrAFsiWhiDGqdMUhiDdR = true;
 			nativeInfo.YzcxGYTOGTDrpdErYclAnDcXdoK = IntPtr.Zero;
 			structLayout = NativeStructs.NativeStructLayout.wbmfEIzxFqkjhEZwTQDqIuIGImO();
-			nativeBuffer = new NativeBuffer((int)structLayout.oaHpFKaurAioJVvVeIaprbVatuU);
-			nativeBuffer.Write(structLayout.oaHpFKaurAioJVvVeIaprbVatuU, 0);
+			nativeBuffer = new NativeBuffer((int)structLayout.cbSize);
+			nativeBuffer.Write(structLayout.cbSize, 0);
 		}
 
 		public bool HasChanged()
