@@ -21,10 +21,10 @@ internal class MessageWindow : IDisposable {
             CreateWindowParams* cs = (CreateWindowParams*)(void*)lParam;
             // A zero CreateParams means no id was passed, so nothing is stored.
             if(cs->CreateParams != IntPtr.Zero) {
-                rRUajVDTpFFDEEfCNJNSAcrxWrwU.ocmUEurhgWrFHLVlLCGZUYDwPOh(hWnd, /*GWL_USERDATA*/-21, cs->CreateParams);
+                rRUajVDTpFFDEEfCNJNSAcrxWrwU.SetWindowLongPtr(hWnd, /*GWL_USERDATA*/-21, cs->CreateParams);
             }
         } else {
-            IntPtr objId = rRUajVDTpFFDEEfCNJNSAcrxWrwU.NxKMZeEiHbSWCYHnJBXuQdPuhhz(hWnd, /*GWL_USERDATA*/-21);
+            IntPtr objId = rRUajVDTpFFDEEfCNJNSAcrxWrwU.GetWindowLongPtr(hWnd, /*GWL_USERDATA*/-21);
             wId = (uint/*UInt32*/)objId.ToInt32();
             wType = true;
         }
@@ -135,7 +135,7 @@ internal class MessageWindow : IDisposable {
     /// Same as CreateWindow except for the parent handle argument.
     /// </summary>
     private IntPtr CreateMessageOnlyWindow(string className, IntPtr createParams) {
-        return CreateWindowEx(0u, className, string.Empty, 0u, 0, 0, 0, 0, xIKfNKEdswrvycUfQrmgROKzfPG.cEUxtrDkgDUGqBhhllIarRkOelVb, IntPtr.Zero, IntPtr.Zero, createParams);
+        return CreateWindowEx(0u, className, string.Empty, 0u, 0, 0, 0, 0, xIKfNKEdswrvycUfQrmgROKzfPG.HWND_MESSAGE, IntPtr.Zero, IntPtr.Zero, createParams);
     }
 
     public void SetCustomWndProc(WindowProcDelegate/*!*/ wndProc) {
