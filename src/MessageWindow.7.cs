@@ -138,7 +138,7 @@ internal class MessageWindow : System.IDisposable
 
   private nint CreateMessageOnlyWindow(string windowClassName, nint param) => 
   MessageWindow.CreateWindowEx(0U, windowClassName, string.Empty, 0U, 0, 0, 0, 0, 
-  KeyboardLayoutIds.rxzdQLrehpAbDjTaIjKqBZzCkIWC, System.IntPtr.Zero, System.IntPtr.Zero, param);
+  KeyboardLayoutIds.HWND_MESSAGE, System.IntPtr.Zero, System.IntPtr.Zero, param);
 
   [Rewired.Utils.Attributes.MonoPInvokeCallback(typeof (MessageWindow.WndProcDelegate))]
   private static unsafe nint StaticWndProc(
@@ -157,11 +157,11 @@ internal class MessageWindow : System.IDisposable
     {
       MessageWindow.CreateStruct* createStruct = (MessageWindow.CreateStruct*) lParam;
       if ((*createStruct).CreateParams != System.IntPtr.Zero)
-        NativeInput.zLZDhENSvkrIkfRcoMSJuHMwSco(hWnd, MessageWindow.GWL_USERDATA, (*createStruct).CreateParams);
+        NativeInput.SetWindowLongPtr(hWnd, MessageWindow.GWL_USERDATA, (*createStruct).CreateParams);
     }
     else
     {
-      System.IntPtr userData = NativeInput.QgbbnUJmSLPjzkWyweJmAaQsWKmr(hWnd, MessageWindow.GWL_USERDATA);
+      System.IntPtr userData = NativeInput.GetWindowLongPtr(hWnd, MessageWindow.GWL_USERDATA);
       // A window whose user data was never set yields id 0, which the tracker lookup is expected
       // to miss; such messages get only default handling.
       uint id = (uint) userData.ToInt32();
