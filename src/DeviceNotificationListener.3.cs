@@ -192,7 +192,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             }
             return;
         }
-        int eventType = wParam.lsOKFmOQnTgBOlVjoAaBAqNaivm();
+        int eventType = wParam.ToInt32();
         // The window is shared through a static field, so messages addressed to any other handle
         // are dropped and only the handle cached by this instance raises events.
         if (hWnd != this._windowHandle)
