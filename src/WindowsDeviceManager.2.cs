@@ -183,7 +183,7 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
             }
             // Each listed code raises exactly one event. Any other code, including
             // DBT_DEVNODES_CHANGED, raises nothing.
-            switch (device.WHFjSAqkjpoJYcFHosmvLRIIbXx())
+            switch (device.ToInt32())
             {
                 case 32768:
                     {
