@@ -136,7 +136,7 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
   {
     if (messageId == WM_DEVICECHANGE)
     {
-      int deviceEventType = message.gtuEbPffwtsnGWOzmFFgtSwbeXsy();
+      int deviceEventType = message.ToInt32();
       // Device-change messages sent to any window other than this instance's own window are
       // ignored.
       if (!(handle == this.windowHandle))
