@@ -117,7 +117,7 @@ internal partial class DirectInputManager : global::Rewired.PlatformInputManager
                 return;
             }
             axisCount = hardwareMap.axisCount;
-            aBrSbnTmOvArubsbRjANxsNusdvm = hardwareMap.buttonCount;
+            buttonCount = hardwareMap.buttonCount;
         }
 
         private string BuildHardwareIdentifier()
@@ -158,7 +158,7 @@ internal partial class DirectInputManager : global::Rewired.PlatformInputManager
             controller.productName = fallbackName;
             controller.isXInputDevice = isVirtual;
             controller.axisCount = axisCount;
-            controller.buttonCount = aBrSbnTmOvArubsbRjANxsNusdvm;
+            controller.buttonCount = buttonCount;
             controller.unknownControllerHats = BuildUnknownHats();
             controller.controllerTypeGuid = controllerTypeGuid;
             controller.controllerExtension = @extension;
