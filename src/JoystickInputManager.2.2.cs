@@ -68,7 +68,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IInp
    }
 
    /// <summary>
-   /// Returns the attached game controllers and records their count in OWecFgZNyUGePRyrPpUBTerpdin.
+   /// Returns the attached game controllers and records their count in lastDeviceCount.
    /// DeviceCountChanged compares against that count.
    /// </summary>
    private System.Collections.Generic.IList<DeviceDescriptor2> GetDirectInputDevices()
@@ -77,13 +77,13 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IInp
       {
          System.Collections.Generic.IList<DeviceDescriptor2> devices = directInput.GetDevices
             ( global::DeviceType.GameController , DeviceFlags.AttachedOnly );
-         OWecFgZNyUGePRyrPpUBTerpdin = devices != null ? devices.Count : 0;
+         lastDeviceCount = devices != null ? devices.Count : 0;
          return devices;
       }
       catch
       {
          Rewired.Logger.LogError( "Error getting devices from Direct Input!" );
-         OWecFgZNyUGePRyrPpUBTerpdin = 0;
+         lastDeviceCount = 0;
          // On failure the count is reset to 0 and an empty list is returned instead of null.
          return Rewired.Utils.EmptyObjects<DeviceDescriptor2>.EmptyReadOnlyIListT;
       }
@@ -390,9 +390,9 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IInp
    private bool DeviceCountChanged()
    {
       int count = directInput.GetDeviceCount( global::DeviceType.GameController , DeviceFlags.AttachedOnly );
-      if( OWecFgZNyUGePRyrPpUBTerpdin != count )
+      if( lastDeviceCount != count )
       {
-         OWecFgZNyUGePRyrPpUBTerpdin = count;
+         lastDeviceCount = count;
          return true;
       }
       if( activeCount > 0 ) 
