@@ -29,7 +29,7 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
                     p = *(float*)((nint)q + ReportDataOffset);
                 }
                 for (int r = 0; r < axisCount; r++) {
-                    dSrNLliOTEkPqHDsseLuALtczaYO.SetValue(r, n[r], p);
+                    buttonLoopSet.SetValue(r, n[r], p);
                 }
                 // Counts down so the last report read is the one that reaches the full unpack.
                 b--;
