@@ -162,7 +162,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
             // use the state from last frame.
             this.InputMap.RunThreadUpdate(); // poll the joystick and get the state data
             var buttonValues = this.InputMap.ButtonEffectiveValues;
-            var reportValues = this.InputMap.ActiveReportView.AqXHicRLcyboHHOOsUsaBLGTgSg;
+            var reportValues = this.InputMap.ActiveReportView.HatValues;
             ReadAxes(buttonValues, reportValues); // do axes
             ReadButtons(buttonValues, reportValues); // do buttons
             // Per-frame button flags are cleared only after axes and buttons have been read, since
