@@ -18,26 +18,26 @@ internal static class SharedBufferFacade
 		// Dispose.
 		sharedBuffer?.Dispose();
 		sharedBuffer = null;
-		RawInputForwarder.MgQDTUCnDAYBdPwifsSAgxwNccAD();
+		RawInputForwarder.Reset();
 	}
 
 	public static WindowMessageCallback GetSharedStatus()
 	{
-		return RawInputForwarder.dPaxCZNCRtYEKjSEkXAXDgVDMocK();
+		return RawInputForwarder.GetWindowMessageCallback();
 	}
 
 	public static void ConfigureSharedBuffer(IntPtr w, bool x)
 	{
-		RawInputForwarder.HOnIrMBoyYGxXdZpSRaiuCrMkdhaA(w, x);
+		RawInputForwarder.SetWindow(w, x);
 	}
 
 	public static void SetSharedFlag(bool w)
 	{
-		RawInputForwarder.EccHRhATBNrmvvzrHCouaunlTCLdb(w);
+		RawInputForwarder.SetForwardMessages(w);
 	}
 
 	public static void SetSharedCallback(RawInputForwardHandler w)
 	{
-		RawInputForwarder.mtEpDgjDtNfIxXqZZFlBJWaxDtiwA = w;
+		RawInputForwarder.ForwardHandler = w;
 	}
 }
