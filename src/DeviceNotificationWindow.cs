@@ -44,7 +44,7 @@ internal class DeviceNotificationWindow : IDisposable {
 		if(isEditor)
 		{
 			editorMessageListener = new MessageListener();
-			editorMessageListener.trEKtBdZZQCxyZbFujfyupWMBjf(OnEditorMessage, true);
+			editorMessageListener.Install(OnEditorMessage, true);
 		}
 	}
 	public void Dispose()
@@ -94,7 +94,7 @@ internal class DeviceNotificationWindow : IDisposable {
 		// value, and the check against our own window comes after it.
 		if(message == 0x0219)
 		{
-			int eventType = device.JbwcMXuhiLfSukwzPREMNwNJIMaH();
+			int eventType = device.ToInt32();
 			if(hWnd != handle)
 				return;
 			switch(eventType)
@@ -120,7 +120,7 @@ internal class DeviceNotificationWindow : IDisposable {
 		if(message == 8 || message == 7)
 		{
 			if(deviceMessageReceived != null)
-				deviceMessageReceived(device, DeviceEventConverter.QCihEoNOdcnJEPdggztFpgCnoS(message));
+				deviceMessageReceived(device, DeviceEventConverter.MapPlatform(message));
 		}
 	}
 	void OnEditorMessage(WindowMessageSource source, InputDevice device, uint message, IntPtr hWnd)
@@ -129,7 +129,7 @@ internal class DeviceNotificationWindow : IDisposable {
 		if(message == 8)
 		{
 			if(deviceMessageReceived != null)
-				deviceMessageReceived(device, DeviceEventConverter.QCihEoNOdcnJEPdggztFpgCnoS(message));
+				deviceMessageReceived(device, DeviceEventConverter.MapPlatform(message));
 		}
 	}
 	void CreateMessageWindow()
