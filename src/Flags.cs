@@ -118,10 +118,10 @@ internal class WindowMessageHook : IDisposable
         int index;
         Marshal.Copy(lParam, instance.buffer, 0, instance.buffer.Length);
         index = 0;
-        instance.eventData.FirstPointer = (IntPtr)WindowContext.HjWLnYodRUjaoGTxGuEAnIxmqdB(instance.buffer, index);
-        index += WindowContext.nkSwwHrhUaJShPCxrWADmFdvBIo;
-        instance.eventData.SecondPointer = (IntPtr)InputDevice.HjWLnYodRUjaoGTxGuEAnIxmqdB(instance.buffer, index);
-        index += InputDevice.nkSwwHrhUaJShPCxrWADmFdvBIo;
+        instance.eventData.FirstPointer = (IntPtr)WindowContext.FromBytes(instance.buffer, index);
+        index += WindowContext.PointerSize;
+        instance.eventData.SecondPointer = (IntPtr)InputDevice.FromBytes(instance.buffer, index);
+        index += InputDevice.PointerSize;
         instance.eventData.Timestamp = BitConverter.ToUInt32(instance.buffer, index);
         index += 4;
         if (!instance.is64Bit)
