@@ -256,7 +256,7 @@ partial class DirectInputPlatformManager : PlatformInputManager, IControllerInpu
             }
             // Unsubscribing prevents the host's thread update event from keeping this instance
             // alive and from calling OnThreadUpdate after disposal.
-            if (InputHost.ZFOScRulKKjPsZtvqFQWcLKOeRXT != null) InputHost.ZFOScRulKKjPsZtvqFQWcLKOeRXT.ThreadUpdateEvent -= OnThreadUpdate;
+            if (InputHost.ThreadUpdater != null) InputHost.ThreadUpdater.ThreadUpdateEvent -= OnThreadUpdate;
             IsDisposed = true;
         }
         /// <summary>
