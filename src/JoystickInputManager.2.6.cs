@@ -332,7 +332,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager
 
   private void RefreshIfNeeded()
   {
-    if (this.hesDseYqkLelrinJKYUNcemBjjMu)
+    if (this.deviceChangePending)
       this.ClearRefreshRequest();
     // A rebuild happens only when the latch is ready and can be acquired. Otherwise the previous
     // list stays in place.
@@ -343,7 +343,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager
 
   private void ClearRefreshRequest()
   {
-    this.hesDseYqkLelrinJKYUNcemBjjMu = false;
+    this.deviceChangePending = false;
     if (this.deviceListLatch.IsReady)
       return;
     this.deviceListLatch.Refresh();
@@ -450,7 +450,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager
           }
         }
         if (!v)
-          this.ZAGfruNEOxapjglLVgoRUaroEGUP(a[t], o);
+          this.RaiseDeviceEvent(a[t], o);
       }
     }
   }
