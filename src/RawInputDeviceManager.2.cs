@@ -176,7 +176,7 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
             return;
         }
 
-        int eventType = wParam.mZvYMumDUPlBidIltTBhoMqJEjj();
+        int eventType = wParam.ToInt32();
         // Device notifications addressed to any window other than this manager's own are ignored.
         if (hWnd != windowHandle) return;
 
