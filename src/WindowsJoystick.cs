@@ -47,7 +47,7 @@ internal class BufferedAxisCollector : AxisCollectorBase {
 
     public int GetRawValue(int index) {
         if(index < 0 || index >= _axisElementsArray.Length) return 0;
-        return (int)_axisElementsArray[index].YoAyuaYNqKgavoiicqFCGMMgFzM;
+        return (int)_axisElementsArray[index].rawValue;
     }
 
     /// <summary>
@@ -109,8 +109,8 @@ internal class PlatformAxisCollector : AxisCollectorBase {
         bool added = false;
         // Slots are only considered when this field equals 1; other values send the element to the
         // leftover list.
-        if(element.zTicfCGtqEkQunoWZdWyYMGqnwGG == 1) {
-            switch(element.ghryGJxtClkfEfYcbarSHCfmHsF) {
+        if(element.usagePage == 1) {
+            switch(element.usage) {
                 case 48:
                     // First element wins a slot; a later duplicate of the same usage falls through
                     // to the leftover list.
