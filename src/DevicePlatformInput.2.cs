@@ -27,7 +27,7 @@ internal partial class DevicePlatformInput : PlatformInputManager, IBindable {
             public override string ToString() {
                 return "" + "rewiredId = " + PlayerId + "\n" +
                        "instanceGuid = " + InstanceGuid + "\n" +
-                       "typeIdentifierGuid = " + GYdROoHaxiCvsACfRISIRbrCllIH + "\n" +
+                       "typeIdentifierGuid = " + TypeIdentifierGuid + "\n" +
                        "lastInputManagerId = " + InputManagerId + "\n" +
                        "hardwareAxisCount = " + HardwareAxisCount + "\n" +
                        "hardwareButtonCount = " + HardwareButtonCount + "\n" +
@@ -237,20 +237,20 @@ internal partial class DevicePlatformInput : PlatformInputManager, IBindable {
 
         public NativeStateTracker() {
             nativeSettings = new oIukKdqflsDIUfsIqYzCVFbMnXiR.NativeDeviceStruct {
-                MyIAFmDmPAfkqoLEWCQOEPfqGLGhb =
+                size =
                     (uint)Marshal.SizeOf(typeof (oIukKdqflsDIUfsIqYzCVFbMnXiR.NativeDeviceStruct)),
-                UGIfePSeAawPXuoFZzinJDUQJYve = true,
-                UDRcQBKOmnIUiYxQRTmkaHStejVD = true,
-                KzVBNaXwbjDAmdmMwSnOjnzpKxCB = false,
-                EZmoOtrHzSooCJIDHBAPseIVqtvy = true,
-                VgfZBTHaeeDpBbjEjJmiBczGhuSEc = IntPtr.Zero
+                returnAuthenticated = true,
+                returnRemembered = true,
+                returnUnknown = false,
+                returnConnected = true,
+                handle = IntPtr.Zero
             };
 
-            nativeInfo = oIukKdqflsDIUfsIqYzCVFbMnXiR.NativeStructInfo.mkaMrWFimVtgUovmeoFEfZLgSmsD();
-            buffer = new NativeBuffer((int)nativeInfo.RNCedJktGaiMRppyfEOQkzruhBaxA);
+            nativeInfo = oIukKdqflsDIUfsIqYzCVFbMnXiR.NativeStructInfo.CreateDefaultHeader();
+            buffer = new NativeBuffer((int)nativeInfo.Size);
             // The buffer is sized from this value and the same value is written at offset 0 before
             // any read.
-            buffer.Write(nativeInfo.RNCedJktGaiMRppyfEOQkzruhBaxA, 0);
+            buffer.Write(nativeInfo.Size, 0);
         }
 
         #endregion
@@ -282,7 +282,7 @@ internal partial class DevicePlatformInput : PlatformInputManager, IBindable {
 
         private int ReadNativeValue() {
             try {
-                return NativeStateReader.uYKjELdakzakKjJQDAXhqvpbNJRhb(ref nativeSettings, buffer);
+                return NativeStateReader.GetDeviceCount(ref nativeSettings, buffer);
             } catch {
                 return 0;
             }
