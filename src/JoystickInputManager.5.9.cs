@@ -274,18 +274,18 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		{
 			rawInfo = new NativeRawInput.RawInputDeviceInfo
 			{
-				JvYbTVmZNmaQtKcbWeaPhaiIDwRL = (uint)Marshal.SizeOf(typeof(NativeRawInput.RawInputDeviceInfo)),
-				ReQIRVIzkDRmsBpwbKTAXnVBBNcF = true,
-				GtBANxSLQhvZdjxRribjGtWaJAv = true,
-				uDLXJCGxKgCrsFrKsRsZBvdlYvu = false,
-				FoVBJHEWeXszCPVFKtKMRNlODHs = true,
-				vEpvxZJjslFzLecaeKscgJoxPlZ = IntPtr.Zero
+				Size = (uint)Marshal.SizeOf(typeof(NativeRawInput.RawInputDeviceInfo)),
+				returnAuthenticated = true,
+				returnRemembered = true,
+				returnUnknown = false,
+				returnConnected = true,
+				handle = IntPtr.Zero
 			};
-			rawQuery = NativeRawInput.RawInputQuery.LDrNGVjPzWJNBZaApJBYPSruViD();
-			buffer = new NativeBuffer((int)rawQuery.JvYbTVmZNmaQtKcbWeaPhaiIDwRL);
+			rawQuery = NativeRawInput.RawInputQuery.CreateDefaultHeader();
+			buffer = new NativeBuffer((int)rawQuery.Size);
 			// The buffer is sized from the query's first field and that same value is written at
 			// offset 0 before any call uses it.
-			buffer.Write(rawQuery.JvYbTVmZNmaQtKcbWeaPhaiIDwRL, 0);
+			buffer.Write(rawQuery.Size, 0);
 		}
 
 		/// <summary>
@@ -319,7 +319,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		{
 			try
 			{
-				return RawInputApi.KcvmAonwgtzNzGgnJgDkfMdUHOg(ref rawInfo, buffer);
+				return RawInputApi.GetDeviceCount(ref rawInfo, buffer);
 			}
 			catch
 			{
