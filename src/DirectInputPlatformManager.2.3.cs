@@ -35,7 +35,7 @@ internal partial class DirectInputPlatformManager :
         }
         if ( deviceCountCache == 0 )
         {
-            changeFlag . HiZXouBeUwSjMilqeAHIgfMkpYuO () ;
+            changeFlag . ResetState () ;
         }
 
         deviceTracker . SetLastValue ( deviceCountCache ) ;
@@ -78,19 +78,19 @@ internal partial class DirectInputPlatformManager :
         result = string . Empty ;
         if ( joystick == null || capabilities == null ) return ;
 
-        string mapName = DeviceEventHelper . OYPUMknTjpfNIfjNtdAJahReatMe ( capabilities . ogJvsWeiUIyvxgODivJBSFOIabHB ) ;
+        string mapName = DeviceEventHelper . GetFileName ( capabilities . DevicePath ) ;
         if ( string . IsNullOrEmpty ( mapName ) ) return ;
         ControllerMap map = null ;
         try
         {
             // The map name is lower-cased with the invariant culture so the lookup gives the same
             // result under any system locale.
-            map = ControllerMapLoader . iEuAztpwnUZrwzdQzwBKldpbckD ( mapName . ToLower ( System . Globalization . CultureInfo . InvariantCulture ) ) ;
+            map = ControllerMapLoader . Load ( mapName . ToLower ( System . Globalization . CultureInfo . InvariantCulture ) ) ;
             if ( map == null ) return ;
-            joystick . useAlternateName = map . SMctHqihFfJriJDFGTIsTDKpmWA ;
-            joystick . alternateName = map . wezBupkCIPTjSxMDRtdPECDxrPA ;
+            joystick . useAlternateName = map . UseAlternateName ;
+            joystick . alternateName = map . AlternateName ;
             {
-                result = ControllerInfoFormatter . oHrMvVKGYgCjmFiOcdsMfchpBQl ( map , joystick . mapGuid , joystick . fallbackName , joystick . alternateName ) ;
+                result = ControllerInfoFormatter . BuildName ( map , joystick . mapGuid , joystick . fallbackName , joystick . alternateName ) ;
             }
             map . Dispose () ;
         }
@@ -292,17 +292,17 @@ internal partial class DirectInputPlatformManager :
         {
             ClearPendingRefresh () ;
         }
-        if ( ! deviceCache . DqvnQcYimruSvpOYAiYVgoROqpz ) return ;
-        if ( deviceCache . HTuDNKKHBPTueEMjxNYRctjgfJJN () )
+        if ( ! deviceCache . HasValue ) return ;
+        if ( deviceCache . TryConsume () )
         {
-            ApplyDevices ( deviceCache . ksgicCTQtzUwEWCOhxCOSQENNqA ) ;
+            ApplyDevices ( deviceCache . Value ) ;
         }
     }
 
     void ClearPendingRefresh ( )
     {
         devicesChanged = false ;
-        if ( ! deviceCache . DqvnQcYimruSvpOYAiYVgoROqpz ) deviceCache . wUXRCJZQHUccoOkdFcHbbsGYkeSw () ;
+        if ( ! deviceCache . HasValue ) deviceCache . Request () ;
     }
 
     void ApplyDevices ( List < DeviceRecord > records ) // Poll controllers with provided device list
@@ -320,7 +320,7 @@ internal partial class DirectInputPlatformManager :
             // active joystick is missing from the devices. Null items on either side are ignored.
             for ( int count = devices . Count , i = 0 ; i < count ; i ++ )
             {
-                if ( devices [ i ] != null && ! ContainsJoystickGuid ( devices [ i ] . EzOSsGFjdrhKETdWeRUWwMPbVEG ) ) return true ;
+                if ( devices [ i ] != null && ! ContainsJoystickGuid ( devices [ i ] . InstanceGuid ) ) return true ;
             }
             for ( int count = activeJoysticks . Count , i = 0 ; i < count ; i ++ )
             {
@@ -338,7 +338,7 @@ internal partial class DirectInputPlatformManager :
 
     bool ContainsDeviceGuid ( IList < IDeviceInstance > devices , Guid guid )
     {
-        for ( int count = devices . Count , i = 0 ; i < count ; i ++ ) if ( devices [ i ] != null && devices [ i ] . EzOSsGFjdrhKETdWeRUWwMPbVEG == guid ) return true;
+        for ( int count = devices . Count , i = 0 ; i < count ; i ++ ) if ( devices [ i ] != null && devices [ i ] . InstanceGuid == guid ) return true;
         return false;
     }
 }
