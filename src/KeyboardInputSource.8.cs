@@ -277,7 +277,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource
         // The return value is the change in the counter. A negative result makes SyncInput clear
         // all state. When the query fails, the counter is reset to 1.
         int before = _syncCounter;
-        if (MouseCursorQuery.hkVDmuajxOZuCmopZdBBbTvBtdIz(MouseDeviceId.khRxMORKrzHqAckaYofbfdWeaqK, out int value)) _syncCounter = value;
+        if (MouseCursorQuery.TryGetState(MouseDeviceId.khRxMORKrzHqAckaYofbfdWeaqK, out int value)) _syncCounter = value;
         else _syncCounter = 1;
 
         return _syncCounter - before;
