@@ -120,7 +120,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                 byte* keyboardState = stackalloc byte[VirtualKeyCount];
                 // If the keyboard state snapshot cannot be read, the whole poll is skipped and
                 // held states stay as they were, rather than every key being reported as released.
-                if (!NativeKeyboardApi.DFYDUUlGovCsZaMxpKkFbJyJabg(new IntPtr(keyboardState))) return;
+                if (!NativeKeyboardApi.GetKeyboardState(new IntPtr(keyboardState))) return;
                 for (Numeric virtualKey = 0; virtualKey < VirtualKeyCount; virtualKey++) {
                     // Mouse buttons and the shared modifier codes are skipped here. Polled events
                     // carry MakeCode 0, so the left/right split in HandleRawKey could not tell the
@@ -182,21 +182,21 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
         switch (add.Key)
         {
             case RsK.ShiftKey:
-                add.Key = (RsK)(int)NativeKeyboardApi.eyOswWPaSUeFAPKYdMShVnpNVbQ((uint)add.MakeCode, SystemMetric.FivAkTBqqcDZLFrwTncNyJjKoYS);
+                add.Key = (RsK)(int)NativeKeyboardApi.MapVirtualKey((uint)add.MakeCode, SystemMetric.FivAkTBqqcDZLFrwTncNyJjKoYS);
                 // A make code that already maps to a sided shift needs no further work and is
                 // stored as that side.
                 if (add.Key == RsK.LShiftKey || add.Key == RsK.RShiftKey) break;
                 var state = add.State;
                 var isDown = state == KeyState.KeyFirst || state == KeyState.SystemKeyDown || state == KeyState.KeyLast;
-                bool leftShiftDown = Convert.ToBoolean(NativeKeyboardApi.TOBFDkkBSGcxTNhbHORPSnanekM(160) & 0x8000);
-                bool rightShiftDown = Convert.ToBoolean(NativeKeyboardApi.TOBFDkkBSGcxTNhbHORPSnanekM(161) & 0x8000);
+                bool leftShiftDown = Convert.ToBoolean(NativeKeyboardApi.GetKeyState(160) & 0x8000);
+                bool rightShiftDown = Convert.ToBoolean(NativeKeyboardApi.GetKeyState(161) & 0x8000);
                 // On a press, each shift side whose async state shows it held gets its own
                 // recursive event, so pressing both sides yields two presses. If neither side
                 // reads as held, nothing is recorded.
                 if (isDown)
                 {
-                    var leftPressed = Convert.ToBoolean(NativeKeyboardApi.ipDMkbcwMgHAhJehEJNdfRCfnVT(160) & 0x8000);
-                    var rightPressed = Convert.ToBoolean(NativeKeyboardApi.ipDMkbcwMgHAhJehEJNdfRCfnVT(161) & 0x8000);
+                    var leftPressed = Convert.ToBoolean(NativeKeyboardApi.GetAsyncKeyState(160) & 0x8000);
+                    var rightPressed = Convert.ToBoolean(NativeKeyboardApi.GetAsyncKeyState(161) & 0x8000);
                     if (leftPressed)
                     {
                         add.Key = RsK.LShiftKey;
@@ -226,7 +226,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                 }
                 break;
             case RsK.ControlKey:
-                var mappedKey = (RsK)(int)NativeKeyboardApi.eyOswWPaSUeFAPKYdMShVnpNVbQ((uint)add.MakeCode, SystemMetric.FivAkTBqqcDZLFrwTncNyJjKoYS);
+                var mappedKey = (RsK)(int)NativeKeyboardApi.MapVirtualKey((uint)add.MakeCode, SystemMetric.FivAkTBqqcDZLFrwTncNyJjKoYS);
                 // Control events whose make code does not map to a sided control are dropped. The
                 // E0 prefix marks the right-hand key.
                 if (mappedKey != RsK.LControlKey && mappedKey != RsK.RControlKey) return;
@@ -398,7 +398,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
         var key = a.Key;
         var count = 0;
         var keyboardId = GetKeyboardIdentifier();
-        NativeKeyboardApi.eyOswWPaSUeFAPKYdMShVnpNVbQ((uint)(int)a.Key, SystemMetric.IQxMhIFshGoECWPzBBSRjajTeYMi);
+        NativeKeyboardApi.MapVirtualKey((uint)(int)a.Key, SystemMetric.IQxMhIFshGoECWPzBBSRjajTeYMi);
         // Layout-dependent keys return after the override lookup and never reach the switch below.
         if (IsLayoutDependentKey(key))
         {
@@ -525,11 +525,11 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
     /// </summary>
     private static unsafe SystemMetric.KeyboardIdentifier GetKeyboardIdentifier()
     {
-        IntPtr layoutHandle = NativeKeyboardApi.aujtMToDjMRVlMcQDSUcvJrdjCW(0);
+        IntPtr layoutHandle = NativeKeyboardApi.GetKeyboardLayout(0);
         if (layoutHandle == cachedLayoutHandle) return cachedKeyboardId;
         var keyboardId = SystemMetric.KeyboardIdentifier.United_States_English;
         byte* layoutNameBuffer = stackalloc byte[128];
-        NativeKeyboardApi.ZSDCSMxHJmdHnTyYeaUdYaLnhtb(new IntPtr(layoutNameBuffer));
+        NativeKeyboardApi.GetKeyboardLayoutName(new IntPtr(layoutNameBuffer));
         var layoutName = Marshal.PtrToStringUni(new IntPtr(layoutNameBuffer));
         Numeric layoutValue;
         // The layout name is a hexadecimal string. Values that do not parse, or that match no
