@@ -40,32 +40,32 @@ internal class CapabilityProfile
     internal CapabilityProfile(
         Devices.DeviceCapabilities caps)
     {
-        this.Width = caps.LNmEorpuXgDwEPgfLlZGpkhaMAF;
-        this.Depth = caps.oCjciVjTdQTwbPBOYgaKNKjTSOw;
-        this.IsActive = caps.zYFkWcDCjYAHTrLAdZQQRGWpQSu;
-        this.Version = caps.GWCXqNaayCdFmGvxDKaDxzbJTPbq;
-        this.Height = caps.hkooYBUAMrYrsVvfGwLVzAauXZe;
-        this.Format = caps.GuQbIkVhJVQovjXxlpUPceVcSLL;
-        this.Flags = caps.nnjikGsTJiBGJopvXVhChmOFjrBd;
+        this.Width = caps.UsagePage;
+        this.Depth = caps.ReportId;
+        this.IsActive = caps.IsAlias;
+        this.Version = caps.BitField;
+        this.Height = caps.LinkCollection;
+        this.Format = caps.LinkUsage;
+        this.Flags = caps.LinkUsagePage;
         // This flag is assigned before the channel branch below reads it, so this line must stay
         // ahead of the if statement.
-        this.IsExtended = caps.FMcvOkGBlDoUpWftmkghxJvPrFS;
-        this.IsLooping = caps.rEFeGbIpLUNVBGdKXBjoXwfVeHu;
-        this.IsCompressed = caps.IcxjundVSMihryHhXkvkowsXaDyg;
-        this.IsInterleaved = caps.trDMOxDPMLdPVHfwYIrbPGApuMpp;
-        this.IsSigned = caps.rlmsPLLLGKLkxVyCGJAEAHpnDEY;
-        this.Mode = caps.ylEGIZBaiLBXVZYHYPwVouArVqz;
-        this.Quality = caps.hQJwWFYeJaFQwaKWOlYfwCMKTSBn;
-        this.Rank = caps.FXiDdSCaifETWSzYElPOizrrxRA;
+        this.IsExtended = caps.IsRange;
+        this.IsLooping = caps.IsStringRange;
+        this.IsCompressed = caps.IsDesignatorRange;
+        this.IsInterleaved = caps.IsAbsolute;
+        this.IsSigned = caps.HasNull;
+        this.Mode = caps.Reserved;
+        this.Quality = caps.BitSize;
+        this.Rank = caps.ReportCount;
         // The array reference is stored as given. Changes made to that array after construction
         // are therefore seen through this field, and a null array is kept as null.
-        this.Offsets = caps.AkXdKOYUDBhBWxpklOaJDRspCnP;
-        this.Checksum = caps.OPVqSpNgDkWOvKxQqDSKlzlpezy;
-        this.FrameSize = caps.dQiBukjBrKEtAdRwJQERdUDVpGYQ;
-        this.OriginX = caps.iAekwKbyoUEPyeRFEpPrZdYNYAj;
-        this.OriginY = caps.WJWqXxsFHxmPJHhJClaVgZzOlDl;
-        this.SampleCount = caps.oUYzOWodJDngBxSAcKHRZFaWIMs;
-        this.Priority = caps.WNRoBfPrOqMhwjeKLgxGEmWTzPUU;
+        this.Offsets = caps.Reserved2Items;
+        this.Checksum = caps.UnitsExp;
+        this.FrameSize = caps.Units;
+        this.OriginX = caps.LogicalMin;
+        this.OriginY = caps.LogicalMax;
+        this.SampleCount = caps.PhysicalMin;
+        this.Priority = caps.PhysicalMax;
 
         // Only one channel set is filled. The other keeps its default value, with all eight
         // channels at zero, so a reader must check IsExtended before choosing PrimaryChannels or
@@ -76,21 +76,21 @@ internal class CapabilityProfile
             // The source channel array must hold at least eight entries. A shorter array throws
             // IndexOutOfRangeException partway through, and no profile is built.
             descriptor.Channel0 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[0];
+                    caps.RangeData.UsageMaxUnion[0];
             descriptor.Channel1 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[1];
+                    caps.RangeData.UsageMaxUnion[1];
             descriptor.Channel2 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[2];
+                    caps.RangeData.UsageMaxUnion[2];
             descriptor.Channel3 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[3];
+                    caps.RangeData.UsageMaxUnion[3];
             descriptor.Channel4 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[4];
+                    caps.RangeData.UsageMaxUnion[4];
             descriptor.Channel5 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[5];
+                    caps.RangeData.UsageMaxUnion[5];
             descriptor.Channel6 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[6];
+                    caps.RangeData.UsageMaxUnion[6];
             descriptor.Channel7 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[7];
+                    caps.RangeData.UsageMaxUnion[7];
             // PrimaryChannelSet is a struct, so it is copied here. Channels written to the local
             // descriptor after this assignment would not reach the profile.
             this.PrimaryChannels = descriptor;
@@ -99,21 +99,21 @@ internal class CapabilityProfile
         {
             var descriptor = new SecondaryChannelSet();
             descriptor.Channel0 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[0];
+                    caps.RangeData.UsageMaxUnion[0];
             descriptor.Channel1 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[1];
+                    caps.RangeData.UsageMaxUnion[1];
             descriptor.Channel2 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[2];
+                    caps.RangeData.UsageMaxUnion[2];
             descriptor.Channel3 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[3];
+                    caps.RangeData.UsageMaxUnion[3];
             descriptor.Channel4 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[4];
+                    caps.RangeData.UsageMaxUnion[4];
             descriptor.Channel5 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[5];
+                    caps.RangeData.UsageMaxUnion[5];
             descriptor.Channel6 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[6];
+                    caps.RangeData.UsageMaxUnion[6];
             descriptor.Channel7 =
-                    caps.PIuybmjPvmYihaNZMoFHFIzOFOdJ.MNHnayscClGTLfsFwBLAczneIcn[7];
+                    caps.RangeData.UsageMaxUnion[7];
             // As in the extended branch, the struct is assigned only after all eight channels are
             // set, because later writes to the local copy would be lost.
             this.SecondaryChannels = descriptor;
