@@ -106,8 +106,8 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
 
     [Rewired.CustomObfuscation(rename = false)]
     public override void OnDestroy() {
-        if (joystickListLatch != null) joystickListLatch.SdOSpruSaUycqYVWzMrQQaNqZBX();
-        if (deviceCheckLatch != null) deviceCheckLatch.SdOSpruSaUycqYVWzMrQQaNqZBX();
+        if (joystickListLatch != null) joystickListLatch.Release();
+        if (deviceCheckLatch != null) deviceCheckLatch.Release();
         // Each device is disconnected before it is disposed. Both happen under the lock so that
         // UpdateControllerData cannot read a device while it is being torn down.
         if (devices != null) {
@@ -175,11 +175,11 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
         // The device-count check waits while the poll timer is still running or the joystick list
         // is refreshing. When the count has changed, the pending flag is raised and the timer
         // restarts.
-        if (deviceCheckLatch.iNgkoZMnrEpnQWrwZmNuQALlZdI) {
-            if (!deviceCheckLatch.evdSrtDJAuaXPbtFugHeCDpNuVyj()) return;
+        if (deviceCheckLatch.IsReady) {
+            if (!deviceCheckLatch.TryAcquire()) return;
             if (pollTimer.running) return;
-            if (joystickListLatch.iNgkoZMnrEpnQWrwZmNuQALlZdI) return;
-            if (deviceCheckLatch.BTbmElHJuOdTtibaqKNbdcAinyzJ) deviceChangePending = true;
+            if (joystickListLatch.IsReady) return;
+            if (deviceCheckLatch.IsActive) deviceChangePending = true;
             pollTimer.Start();
         } else {
             // A stopped timer is restarted first. The check is refreshed only after a full
@@ -189,7 +189,7 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
                 return;
             }
             if (!pollTimer.Update()) return;
-            deviceCheckLatch.FeGhegBMIlKFRbhZIrWAUuGfKkl();
+            deviceCheckLatch.Refresh();
         }
     }
 
@@ -202,29 +202,29 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
             // on with the rest. It can appear in a later scan once it responds.
             try {
                 var ins = di[i];
-                var deviceGuid = ins.vFpmndBifOUpDyoIrOnTQFaWJbT;
+                var deviceGuid = ins.InstanceGuid;
                 var dxDevice = new global::DirectInputDevice(directInput, deviceGuid);
-                var hwInfo = dxDevice.lipuEStisGspJAnkMbHyWEMghLr;
+                var hwInfo = dxDevice.Properties;
                 bool isEmu = false;
                 // With XInput in use, a device the name matcher flags is dropped from the list
                 // entirely. Because of this, isEmu can only be true further down when the skipped
                 // path did not match.
                 if (skipUpdates) {
-                    isEmu = DeviceNameMatcher.CciYPJZKphtTTKAbTWurWFBwYyA(
-                        hwInfo.RASiStkmJvzWUMHvnuSqFqWdbxgo
-                        , StringTools.SanitizeDeviceString(ins.TEcrdJXvFzEHFBuaGtahdMllAQm)
+                    isEmu = DeviceNameMatcher.IsXInputDevice(
+                        hwInfo.InterfacePath
+                        , StringTools.SanitizeDeviceString(ins.ProductName)
                         , string.Empty
-                        , ins.cZbiLRmQFcPdnKrFwTHLhASFBGEj
+                        , ins.ProductGuid
                     );
                     if (isEmu) continue;
                 }
                 // Devices with a non-empty hardware path get an id hashed from that path, so the
                 // same physical device keeps one id across rescans. Without a path, the
                 // DirectInput instance guid from enumeration is used instead.
-                Guid instanceGuid = !String.IsNullOrEmpty(hwInfo.RASiStkmJvzWUMHvnuSqFqWdbxgo) ?
-                    MiscTools.CreateGuidHashSHA256(hwInfo.RASiStkmJvzWUMHvnuSqFqWdbxgo)
+                Guid instanceGuid = !String.IsNullOrEmpty(hwInfo.InterfacePath) ?
+                    MiscTools.CreateGuidHashSHA256(hwInfo.InterfacePath)
                     :
-                    ins.vFpmndBifOUpDyoIrOnTQFaWJbT
+                    ins.InstanceGuid
                     ;
 
                 bool found = false;
@@ -248,24 +248,24 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
                 );
 
                 device.joystickState = ins;
-                device.displayName = ins.PxnErkWSnqugZRdqBBqZalGMpGSa;
+                device.displayName = ins.InstanceName;
                 device.instanceGuidValue = instanceGuid;
-                device.productName = Rewired.Utils.StringTools.SanitizeDeviceString(ins.TEcrdJXvFzEHFBuaGtahdMllAQm);
-                device.hashSalt = ins.cZbiLRmQFcPdnKrFwTHLhASFBGEj;
-                device.connection = (DeviceCategory)ins.CHvNSZDowaKtVPmDqjyKAMModEcA;
-                var caps = dxDevice.RsZoyGKmBXwUCCbmoIqurcwqiKS;
-                device.joystickIndex = hwInfo.WkxtvNQVEIIIspEdBglsoJVCqZp;
+                device.productName = Rewired.Utils.StringTools.SanitizeDeviceString(ins.ProductName);
+                device.hashSalt = ins.ProductGuid;
+                device.connection = (DeviceCategory)ins.Type;
+                var caps = dxDevice.Capabilities;
+                device.joystickIndex = hwInfo.ProductId;
                 device.isVirtual = isEmu;
                 // A failed revision read is not fatal. The revision falls back to 0 and the device
                 // is still listed.
                 try {
-                    device.revision = hwInfo.wvpvSUJmWKmczpUqaHZlWvTwivK;
+                    device.revision = hwInfo.Revision;
                 } catch (Exception) {
                     device.revision = 0;
                 }
-                device.sourceAxisCount = caps.ewCcecdyGKgntDbEsKGWfuIysHyT;
-                device.ButtonCount = caps.wmYCTisyXTpWwolznUmVvjvHYIO;
-                device.HatCount = caps.ZACiDXnSISEqGpQbpRbJqXvQuiI;
+                device.sourceAxisCount = caps.AxeCount;
+                device.ButtonCount = caps.ButtonCount;
+                device.HatCount = caps.PovCount;
                 LoadMapping(device, hwInfo, out device.serialNumber);
 
                 // The relative-to-absolute axis setup is optional. Any failure here leaves the
@@ -275,19 +275,19 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
                     // The product name from the hardware info is preferred. The sanitized
                     // enumeration name is the fallback when that read throws.
                     try {
-                        productName = hwInfo.TEcrdJXvFzEHFBuaGtahdMllAQm;
+                        productName = hwInfo.ProductName;
                     } catch {
                         productName = device.productName;
                     }
 
-                    if (Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)hwInfo.KuTAnpWzzdMulbOmnOAstaVnboI, (ushort)hwInfo.WkxtvNQVEIIIspEdBglsoJVCqZp, productName)) {
+                    if (Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)hwInfo.VendorId, (ushort)hwInfo.ProductId, productName)) {
                         int xMinValue, yMinValue, zMinValue;
-                        if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)hwInfo.KuTAnpWzzdMulbOmnOAstaVnboI, (ushort)hwInfo.WkxtvNQVEIIIspEdBglsoJVCqZp, productName, out xMinValue, out yMinValue, out zMinValue)) {
+                        if (Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)hwInfo.VendorId, (ushort)hwInfo.ProductId, productName, out xMinValue, out yMinValue, out zMinValue)) {
                             device.RawState.SetPendingEvent(
                                 xMinValue,
                                 yMinValue,
                                 zMinValue,
-                                Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)hwInfo.KuTAnpWzzdMulbOmnOAstaVnboI, (ushort)hwInfo.WkxtvNQVEIIIspEdBglsoJVCqZp, productName)
+                                Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)hwInfo.VendorId, (ushort)hwInfo.ProductId, productName)
                             );
                         }
                     }
@@ -298,18 +298,18 @@ internal partial class DirectInputManager : PlatformInputManager, IPlatformInput
                 // device that is new in this scan. A reused device already has them, and running
                 // them again on an acquired device would change a live one.
                 if (!found) {
-                    var objects = dxDevice.UphDAYNnlyuJSADsJAKgKaxjooOB();
+                    var objects = dxDevice.GetObjects();
                     if (objects != null) {
                         for (int j = 0; j < objects.Count; j++) {
-                            if ((objects[j].CMBPCbhVlIwAyVupDfGolGqrZOv.Flags & DeviceObjectFlags.GWYFHTYnJHoymQJshNzlPnNEdZA) == 0) continue;
+                            if ((objects[j].ObjectId.Flags & DeviceObjectFlags.GWYFHTYnJHoymQJshNzlPnNEdZA) == 0) continue;
                             // Each axis flagged as such gets the symmetric range -65535 to 65535,
                             // so raw readings from every device share one scale around zero.
-                            dxDevice.lipuEStisGspJAnkMbHyWEMghLr.fPEUyGoCsgUniADPKUNStxZdrTT = new AxisRange2(-65535, 65535);
+                            dxDevice.Properties.Range = new AxisRange2(-65535, 65535);
                         }
                     }
-                    dxDevice.lipuEStisGspJAnkMbHyWEMghLr.WNkaAJnKtXexFLhEhjDHGOonouS = DirectInputConstants.ZFbfRMyBKTnenVWvphNSRFDewXM;
-                    dxDevice.aeAfqcRpsHTYatkoVSgfNfqSqPA(windowHandle, DeviceAccessFlags.EVwzLlOqiwqzIkeyRxVeklThbAR | DeviceAccessFlags.XfxEYcbQoxgUFFbyEojbRrYfpoVD);
-                    dxDevice.TFEmMafdxocObcPiOWoxXCdFtEX();
+                    dxDevice.Properties.WNkaAJnKtXexFLhEhjDHGOonouS = DirectInputConstants.ZFbfRMyBKTnenVWvphNSRFDewXM;
+                    dxDevice.SetCooperativeLevel(windowHandle, DeviceAccessFlags.EVwzLlOqiwqzIkeyRxVeklThbAR | DeviceAccessFlags.XfxEYcbQoxgUFFbyEojbRrYfpoVD);
+                    dxDevice.Acquire();
                 }
 
                 rs.Add(new JoystickEntry(device, ins));
