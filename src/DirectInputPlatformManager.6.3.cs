@@ -12,28 +12,28 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
             // StartRead returns the queued byte count; dividing by the fixed snapshot size gives
             // the number of snapshots. For example, 300 bytes at 100 bytes each is 3 snapshots.
             // Zero means nothing was queued, so no button event is raised.
-            int count = MgkBtSBXJxYJurMugkweypWQGokz.StartRead() / uwJPGfpWoqrIRVKjfXAbgDTtTJk;
+            int count = snapshotQueue.StartRead() / SnapshotSize;
             if (count == 0) {
                 return;
             }
-            bool[] buttons = state.wkngIpIufthfLfhujcDDCXqdffFb;
-            while (MgkBtSBXJxYJurMugkweypWQGokz.Read() > 0) {
+            bool[] buttons = state.Buttons;
+            while (snapshotQueue.Read() > 0) {
                 // Every snapshot except the last updates only the button flags, so each
                 // intermediate press or release is still replayed with its own time. Only the
                 // newest snapshot is fully decoded, which leaves the axis and other int fields at
                 // their latest values.
                 if (count > 1) {
                     for (int i = 0; i < LDwMBYEJLUaUarzbZiWAzaYcsHF; i++) {
-                        buttons[i] = ZJmGsnkEJQgkDUmqEyvqgnDmlxcP[i] != 0;
+                        buttons[i] = snapshotBuffer[i] != 0;
                     }
                 } else {
-                    ReadControllerStateData(ZJmGsnkEJQgkDUmqEyvqgnDmlxcP, state);
+                    ReadControllerStateData(snapshotBuffer, state);
                 }
                 float time;
                 // The timestamp is read as a float at its fixed offset in the snapshot. This
                 // offset must match where WriteControllerStateData stores the time.
-                fixed (byte* bytes = ZJmGsnkEJQgkDUmqEyvqgnDmlxcP) {
-                    time = *(float*)(bytes + CYwMLfzFMMcLXPDvJRCmzUgrdxE);
+                fixed (byte* bytes = snapshotBuffer) {
+                    time = *(float*)(bytes + TimeOffset);
                 }
                 // Every button is reported for every snapshot, not only the ones that changed.
                 // Each call carries that snapshot's time.
@@ -56,15 +56,15 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
                 int[] values3 = state.hAhBbAdxnfZylNrlmUuzcaCuuic;
                 int[] values5 = state.QsLexcEOExewwXHklfpApikuOUp;
                 int[] values6 = state.jbJQTAFvSAyIvalDPgNlCkeyUaX;
-                fixed (bool* buttons = state.wkngIpIufthfLfhujcDDCXqdffFb) {
+                fixed (bool* buttons = state.Buttons) {
                     // Each managed bool takes one byte, so the button block copies byte for byte.
                     // A nonzero byte other than 1 is copied as is here, unlike the "!= 0" test in
                     // the button-only path.
-                    Marshal.Copy(data, 0, (IntPtr)buttons, xMgYCNYGmTlRivpYPCrDDobQrrkd);
+                    Marshal.Copy(data, 0, (IntPtr)buttons, ButtonCount);
                 }
                 // The ints start right after the button bytes, so the button count sets their
                 // offset.
-                int* ptr = (int*)(bytes + xMgYCNYGmTlRivpYPCrDDobQrrkd);
+                int* ptr = (int*)(bytes + ButtonCount);
                 for (int i = 0; i < 2; i++) {
                     values1[i] = *ptr++;
                 }
@@ -118,12 +118,12 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
                 int[] values3 = state.hAhBbAdxnfZylNrlmUuzcaCuuic;
                 int[] values5 = state.QsLexcEOExewwXHklfpApikuOUp;
                 int[] values6 = state.jbJQTAFvSAyIvalDPgNlCkeyUaX;
-                fixed (bool* buttons = state.wkngIpIufthfLfhujcDDCXqdffFb) {
+                fixed (bool* buttons = state.Buttons) {
                     // This copies in the opposite direction to the read, from the bool array into
                     // the snapshot bytes.
-                    Marshal.Copy((IntPtr)buttons, data, 0, xMgYCNYGmTlRivpYPCrDDobQrrkd);
+                    Marshal.Copy((IntPtr)buttons, data, 0, ButtonCount);
                 }
-                int* ptr = (int*)(bytes + xMgYCNYGmTlRivpYPCrDDobQrrkd);
+                int* ptr = (int*)(bytes + ButtonCount);
                 for (int i = 0; i < 2; i++) {
                     *ptr++ = values1[i];
                 }
@@ -172,8 +172,8 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
         /// the reset is never replayed against the cleared state.
         /// </summary>
         private void ClearControllerAppStateQueue() {
-            lock (VrluiPCJbTEDXvforupfrPpVQOW) {
-                MgkBtSBXJxYJurMugkweypWQGokz.Clear();
+            lock (syncLock) {
+                snapshotQueue.Clear();
                 ClearControllerAppState(yBpIYtARWXLWQfqAklSchLWlNGIJ);
                 ClearControllerAppState(YjCVEHKxguCGRNiIbxIQrulYcrC);
             }
@@ -184,7 +184,7 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
             if (state == null) {
                 return;
             }
-            Array.Clear(state.wkngIpIufthfLfhujcDDCXqdffFb, 0, xMgYCNYGmTlRivpYPCrDDobQrrkd);
+            Array.Clear(state.Buttons, 0, ButtonCount);
             Array.Clear(state.ttsEPihnflhuiDmmsOvrmtxqLuY, 0, 2);
             state.cvkpEIoruTpQQeYUYgZbFrFcPyL = 0;
             state.WinxtfeprMZCFLPMzhLmvKeLouV = 0;
@@ -233,7 +233,7 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
         /// The flag makes release run once, whether it comes from Dispose or from the finalizer.
         /// </summary>
         protected virtual void ReleaseResources(bool disposing) {
-            if (FMFFDrLcnRhOFhuJtgTxDIdaGMFf) {
+            if (disposed) {
                 return;
             }
             // Resume is called only on explicit disposal, not from the finalizer thread.
@@ -242,12 +242,12 @@ internal partial class DirectInputPlatformManager : Rewired.PlatformInputManager
             }
             // The cast to object makes this a plain reference check, bypassing any overloaded
             // equality operator.
-            if ((object)InputRuntime.JvyiqtUHYWJWybuWjmDPeLxmWWc != null) {
-                InputRuntime.JvyiqtUHYWJWybuWjmDPeLxmWWc.ThreadUpdateEvent -= OnThreadUpdate;
+            if ((object)InputRuntime.ThreadUpdater != null) {
+                InputRuntime.ThreadUpdater.ThreadUpdateEvent -= OnThreadUpdate;
             }
             // The flag is set last, so the handler is always removed before the object counts as
             // released.
-            FMFFDrLcnRhOFhuJtgTxDIdaGMFf = true;
+            disposed = true;
         }
     }
 
