@@ -112,13 +112,13 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 		int previous = _swapButtons;
 
 		int value;
-		if (ConfigStore.JgCwkyBDBHOxpnUXvhYhxYcMSeq(ConfigKey.bPDLgiNFeAuyZahbHqfZaTbetwc, out value))
+		if (ConfigStore.TryGetState(ConfigKey.bPDLgiNFeAuyZahbHqfZaTbetwc, out value))
 		{
 			_swapButtons = value;
 		}
 		else
 		{
-			_swapButtons = NativeMouseApi.LzHsMXKjUcTmpUjxLShTYsgiLJL(SystemMetric.LoyqZxVEZukuYQSKGAxymUTZDLw) == 0 ? 0 : 1;
+			_swapButtons = NativeMouseApi.GetSystemMetrics(SystemMetric.LoyqZxVEZukuYQSKGAxymUTZDLw) == 0 ? 0 : 1;
 		}
 
 		// The result is -1, 0 or 1 because both values are always 0 or 1.
@@ -480,9 +480,9 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 			{
 				virtualDesktop = (Buttons & MouseButtonFlags.JZTgmCSaRQlhQcKSYvjqaoTcfSC) != 0;
 
-				screenWidth = NativeMouseApi.LzHsMXKjUcTmpUjxLShTYsgiLJL(virtualDesktop ? SystemMetric.gljaFYnZITtGDLMMgRirBJmUEzDa : SystemMetric.cJnUDkkQqpBpSnFxAZQRizlHFmq);
+				screenWidth = NativeMouseApi.GetSystemMetrics(virtualDesktop ? SystemMetric.gljaFYnZITtGDLMMgRirBJmUEzDa : SystemMetric.cJnUDkkQqpBpSnFxAZQRizlHFmq);
 
-				int screenHeight = NativeMouseApi.LzHsMXKjUcTmpUjxLShTYsgiLJL(virtualDesktop ? SystemMetric.qqBALxHjDaFxcRvifFdwFRJPGTp : SystemMetric.WEwplmoaVjNdTeadfrmqzVxMHPZ);
+				int screenHeight = NativeMouseApi.GetSystemMetrics(virtualDesktop ? SystemMetric.qqBALxHjDaFxcRvifFdwFRJPGTp : SystemMetric.WEwplmoaVjNdTeadfrmqzVxMHPZ);
 
 				// The position is normalised to 0..65535 and scaled to the screen size; for
 				// example 32767.5 on a 1920-wide screen gives about 960.
@@ -673,7 +673,7 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 
 		private static bool IsCursorInNonClientArea(nint hWnd)
 		{
-			nint desktop = NativeMouseApi.tYAWMDKrnKGIYZDQYVGzbCqdBWQ(0u, false, 0u);
+			nint desktop = NativeMouseApi.OpenInputDesktop(0u, false, 0u);
 
 			if (desktop == IntPtr.Zero)
 			{
@@ -682,52 +682,52 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 			CloseDesktop(desktop);
 
 			CursorSnapshot clientOrigin;
-			if (!NativeMouseApi.evAhDWfTbSPdHADWRIihpxyaUpN(hWnd, out clientOrigin))
+			if (!NativeMouseApi.ClientToScreen(hWnd, out clientOrigin))
 			{
 				return false;
 			}
 
 			CursorSnapshot cursor;
-			if (!NativeMouseApi.imAwFogIHMqKabmEDcAUIAFSirsx(out cursor))
+			if (!NativeMouseApi.GetCursorPos(out cursor))
 			{
 				return false;
 			}
 
 			ScreenBounds clientBounds;
-			if (!NativeMouseApi.VaShboQUPZNAWplwOQQXbKnAjoI(hWnd, out clientBounds))
+			if (!NativeMouseApi.GetClientRect(hWnd, out clientBounds))
 			{
 				return false;
 			}
 
-			int x = cursor.AWmLCqidQziwrfNbaKHAhLtEpWR - clientOrigin.AWmLCqidQziwrfNbaKHAhLtEpWR;
-			int y = cursor.gPryswAMHRAjWWwhXPzulruyMnP - clientOrigin.gPryswAMHRAjWWwhXPzulruyMnP;
+			int x = cursor.X - clientOrigin.X;
+			int y = cursor.Y - clientOrigin.Y;
 
 			// The cursor offset relative to the client origin is checked against the client size;
 			// if it falls inside, the cursor is in the client area.
-			if (x >= 0 && y >= 0 && x <= clientBounds.QzxjsfmvuzsesjtAnhXcGeasBSG && y <= clientBounds.IHMikHFhcPSIJcqLkhUGUkCoBaJk)
+			if (x >= 0 && y >= 0 && x <= clientBounds.Right && y <= clientBounds.Bottom)
 			{
 				return false;
 			}
 
 			ScreenBounds windowBounds;
-			if (!NativeMouseApi.dZwavZpQupjZlQxdfJCbwrfPfzB(hWnd, out windowBounds))
+			if (!NativeMouseApi.GetWindowRect(hWnd, out windowBounds))
 			{
 				return false;
 			}
 
 			// Any failed native call or a cursor outside the window bounds yields false, so the
 			// click is kept.
-			if (cursor.AWmLCqidQziwrfNbaKHAhLtEpWR < windowBounds.PYarZkdwaWcqFnjfwcwVzGSIRuP)
+			if (cursor.X < windowBounds.Left)
 			{
 				return false;
 			}
 
-			if (cursor.AWmLCqidQziwrfNbaKHAhLtEpWR > windowBounds.QzxjsfmvuzsesjtAnhXcGeasBSG)
+			if (cursor.X > windowBounds.Right)
 			{
 				return false;
 			}
 
-			return cursor.gPryswAMHRAjWWwhXPzulruyMnP >= windowBounds.ZNlZWIcSvCLbtoOOrbTgGlgpahfI && cursor.gPryswAMHRAjWWwhXPzulruyMnP <= windowBounds.IHMikHFhcPSIJcqLkhUGUkCoBaJk;
+			return cursor.Y >= windowBounds.Top && cursor.Y <= windowBounds.Bottom;
 		}
 	}
 
@@ -831,10 +831,10 @@ internal class RewiredMouseSource : System.IDisposable, Rewired.Interfaces.IUnif
 		{
 			if (_pollingEnabled)
 			{
-				NativeMouseApi.OuyTzObgolBtLlbTgJdCHJBrWmE(112u, 0u, ref _frameBudget, 0u);
+				NativeMouseApi.SystemParametersInfo(112u, 0u, ref _frameBudget, 0u);
 			}
 
-			_isActive = NativeMouseApi.LzHsMXKjUcTmpUjxLShTYsgiLJL(SystemMetric.risxtKllxuuQVZUBINBjtdfxheQJ) > 0;
+			_isActive = NativeMouseApi.GetSystemMetrics(SystemMetric.risxtKllxuuQVZUBINBjtdfxheQJ) > 0;
 
 			if (scheduleNext)
 			{
