@@ -182,100 +182,100 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 				case DirectInputAxis.X:
 					// Each case normalizes one raw integer field of the current state through
 					// NormalizeRawAxis, so every axis is clamped to between -1 and 1.
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.wFEOyFSIiBuQLToiSRegEhIXosq);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.X);
 					break;
 				case DirectInputAxis.Y:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.QXZZDtjjuWmrzGLGiifvNjeAXfJ);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.Y);
 					break;
 				case DirectInputAxis.Z:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.SYJPRdnrNSmZJPovDzMDhiRVopj);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.Z);
 					break;
 				case DirectInputAxis.Rx:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.FhUfsjArsyzJKOAwYaJmjeeKXcxE);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.RotationX);
 					break;
 				case DirectInputAxis.Ry:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.MuNBpiAYExXOtVyOBuhuDpFnhJEE);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.RotationY);
 					break;
 				case DirectInputAxis.Rz:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.JjEBBxLNruFbVCFfpsmJDXibMUtz);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.RotationZ);
 					break;
 				case DirectInputAxis.Slider1:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.zISxsxTMWxTGONdpqBjuYEvYDHw[0]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.Sliders[0]);
 					break;
 				case DirectInputAxis.Slider2:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.zISxsxTMWxTGONdpqBjuYEvYDHw[1]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.Sliders[1]);
 					break;
 				case DirectInputAxis.Velocity_X:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.boJgmXxclRjhyJfqHeAWrPGSGcoG);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.VelocityX);
 					break;
 				case DirectInputAxis.Velocity_Y:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.sfvRJrpgrKyTDaUMdEKKgfciqaA);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.VelocityY);
 					break;
 				case DirectInputAxis.Velocity_Z:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.RKgwRiwIrEcQwGwOiZDKLAMVuyhc);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.VelocityZ);
 					break;
 				case DirectInputAxis.Dial1:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.pAiFBHEugnNFXaAnRlJQsQYlMKK);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AngularVelocityX);
 					break;
 				case DirectInputAxis.Dial2:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.ZEGaSjJqALetrqPkzqsMKYHoJetF);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AngularVelocityY);
 					break;
 				case DirectInputAxis.UnknownV02:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.gyNHgQVFSidnARGhJuWLXgInzyq);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AngularVelocityZ);
 					break;
 				case DirectInputAxis.UnknownV03:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.EKQDTDKepQJIFeIqOJIJncnGfTWi[0]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.VelocitySliders[0]);
 					break;
 				case DirectInputAxis.UnknownV04:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.EKQDTDKepQJIFeIqOJIJncnGfTWi[1]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.VelocitySliders[1]);
 					break;
 				case DirectInputAxis.UnknownV05:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.JrlqUNnalFIQwcjDBKSbcPyEgQpA);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AccelerationX);
 					break;
 				case DirectInputAxis.UnknownV06:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.xDiReadrnSOtpXFZwarOYSbtcfOk);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AccelerationY);
 					break;
 				case DirectInputAxis.UnknownV07:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.WWmedVEcDFAriiMZlvquNTgTDpn);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AccelerationZ);
 					break;
 				case DirectInputAxis.UnknownV08:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.LrioUkFTkuAoxuFEuVtwVzypEwV);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AngularAccelerationX);
 					break;
 				case DirectInputAxis.UnknownV09:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.tkXOCniFAtnowBpdNCNhfnJEfNid);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AngularAccelerationY);
 					break;
 				case DirectInputAxis.UnknownV10:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.SSEbGCElLlJCHXuSEJRbNViOMEV);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AngularAccelerationZ);
 					break;
 				case DirectInputAxis.UnknownV11:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.YltNexaLnzCfUZbnbKyBRQiMmGL[0]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AccelerationSliders[0]);
 					break;
 				case DirectInputAxis.UnknownV12:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.YltNexaLnzCfUZbnbKyBRQiMmGL[1]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.AccelerationSliders[1]);
 					break;
 				case DirectInputAxis.UnknownV13:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.YfbMDzHiOghaUAKBhcSDGmBGBzKG);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.ForceX);
 					break;
 				case DirectInputAxis.UnknownV14:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.WBQNKzOnpnyELHgIxBPmfzKReFJ);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.ForceY);
 					break;
 				case DirectInputAxis.UnknownV15:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.ZWpsZtfdXkmyHfHyJfsimNwJbxxH);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.ForceZ);
 					break;
 				case DirectInputAxis.UnknownV16:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.WOQkfTxbJWzjFXlJkpRkWCknjvt);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.TorqueX);
 					break;
 				case DirectInputAxis.UnknownV17:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.AqdTOtHXfLiEdUXhttFuTJNiHEzc);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.TorqueY);
 					break;
 				case DirectInputAxis.UnknownV18:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.vjdbguhRqJCqYptbtxPrBDZhqWi);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.TorqueZ);
 					break;
 				case DirectInputAxis.UnknownV19:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.IYyQmJejfxLBVHJanqUNVSVQrvx[0]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.ForceSliders[0]);
 					break;
 				case DirectInputAxis.UnknownV20:
-					v = NormalizeRawAxis(SourceJoystick.CurrentState.IYyQmJejfxLBVHJanqUNVSVQrvx[1]);
+					v = NormalizeRawAxis(SourceJoystick.CurrentState.ForceSliders[1]);
 					break;
 				default:
 					// Axes with no case here read 0. This covers any value that GetAxisValue or

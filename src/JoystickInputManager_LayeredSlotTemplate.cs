@@ -10,7 +10,7 @@ private partial class AxisProcessor
 /// </summary>
 public void CopyFrom(AxisProcessor other)
 {
-baseState.StXnvOhGwrwHsgGimAmpIvaHXic(other.baseState);
+baseState.CopyFrom(other.baseState);
 deltaState.CopyFrom(other.deltaState);
 axisMin = other.axisMin;
 axisMax = other.axisMax;
@@ -76,49 +76,49 @@ sampleTime = time;
 
 // Each loop is bounded by the length of the array in currentState, so previousState and deltaState
 // must hold arrays at least that long or the indexing throws.
-for (j = 0; j < currentState.pqLBZTGnlZVCzICADGVovVFibFUF.Length; j++)
-deltaState.pqLBZTGnlZVCzICADGVovVFibFUF[j] = currentState.pqLBZTGnlZVCzICADGVovVFibFUF[j] - previousState.pqLBZTGnlZVCzICADGVovVFibFUF[j];
-deltaState.sfvRJrpgrKyTDaUMdEKKgfciqaA = currentState.sfvRJrpgrKyTDaUMdEKKgfciqaA - previousState.sfvRJrpgrKyTDaUMdEKKgfciqaA;
-deltaState.RKgwRiwIrEcQwGwOiZDKLAMVuyhc = currentState.RKgwRiwIrEcQwGwOiZDKLAMVuyhc - previousState.RKgwRiwIrEcQwGwOiZDKLAMVuyhc;
-deltaState.pAiFBHEugnNFXaAnRlJQsQYlMKK = currentState.pAiFBHEugnNFXaAnRlJQsQYlMKK - previousState.pAiFBHEugnNFXaAnRlJQsQYlMKK;
-deltaState.ZEGaSjJqALetrqPkzqsMKYHoJetF = currentState.ZEGaSjJqALetrqPkzqsMKYHoJetF - previousState.ZEGaSjJqALetrqPkzqsMKYHoJetF;
-deltaState.gyNHgQVFSidnARGhJuWLXgInzyq = currentState.gyNHgQVFSidnARGhJuWLXgInzyq - previousState.gyNHgQVFSidnARGhJuWLXgInzyq;
+for (j = 0; j < currentState.PointOfViewControllers.Length; j++)
+deltaState.PointOfViewControllers[j] = currentState.PointOfViewControllers[j] - previousState.PointOfViewControllers[j];
+deltaState.VelocityY = currentState.VelocityY - previousState.VelocityY;
+deltaState.VelocityZ = currentState.VelocityZ - previousState.VelocityZ;
+deltaState.AngularVelocityX = currentState.AngularVelocityX - previousState.AngularVelocityX;
+deltaState.AngularVelocityY = currentState.AngularVelocityY - previousState.AngularVelocityY;
+deltaState.AngularVelocityZ = currentState.AngularVelocityZ - previousState.AngularVelocityZ;
 
-for (m = 0; m < currentState.EKQDTDKepQJIFeIqOJIJncnGfTWi.Length; m++)
-deltaState.EKQDTDKepQJIFeIqOJIJncnGfTWi[m] = currentState.EKQDTDKepQJIFeIqOJIJncnGfTWi[m] - previousState.EKQDTDKepQJIFeIqOJIJncnGfTWi[m];
-for (n = 0; n < currentState.YltNexaLnzCfUZbnbKyBRQiMmGL.Length; n++)
-deltaState.YltNexaLnzCfUZbnbKyBRQiMmGL[n] = currentState.YltNexaLnzCfUZbnbKyBRQiMmGL[n] - previousState.YltNexaLnzCfUZbnbKyBRQiMmGL[n];
+for (m = 0; m < currentState.VelocitySliders.Length; m++)
+deltaState.VelocitySliders[m] = currentState.VelocitySliders[m] - previousState.VelocitySliders[m];
+for (n = 0; n < currentState.AccelerationSliders.Length; n++)
+deltaState.AccelerationSliders[n] = currentState.AccelerationSliders[n] - previousState.AccelerationSliders[n];
 // This array holds flags, which cannot be subtracted, so its delta is true where the value differs
 // from the previous report. HasDeltaChanges tests it for true instead of non-zero.
-for (k = 0; k < currentState.XBiIVmBJxdTOfxjronbxaixHEaMA.Length; k++)
-deltaState.XBiIVmBJxdTOfxjronbxaixHEaMA[k] = !(currentState.XBiIVmBJxdTOfxjronbxaixHEaMA[k] == previousState.XBiIVmBJxdTOfxjronbxaixHEaMA[k]);
-deltaState.wFEOyFSIiBuQLToiSRegEhIXosq = currentState.wFEOyFSIiBuQLToiSRegEhIXosq - previousState.wFEOyFSIiBuQLToiSRegEhIXosq;
+for (k = 0; k < currentState.Buttons.Length; k++)
+deltaState.Buttons[k] = !(currentState.Buttons[k] == previousState.Buttons[k]);
+deltaState.X = currentState.X - previousState.X;
 
-for (s = 0; s < currentState.IYyQmJejfxLBVHJanqUNVSVQrvx.Length; s++)
-deltaState.IYyQmJejfxLBVHJanqUNVSVQrvx[s] = currentState.IYyQmJejfxLBVHJanqUNVSVQrvx[s] - previousState.IYyQmJejfxLBVHJanqUNVSVQrvx[s];
+for (s = 0; s < currentState.ForceSliders.Length; s++)
+deltaState.ForceSliders[s] = currentState.ForceSliders[s] - previousState.ForceSliders[s];
 // Every field of the report gets a delta here, so a field added to InputReport needs its own
 // subtraction here and its own zero test in HasDeltaChanges, or changes to it will never be seen.
-deltaState.YfbMDzHiOghaUAKBhcSDGmBGBzKG = currentState.YfbMDzHiOghaUAKBhcSDGmBGBzKG - previousState.YfbMDzHiOghaUAKBhcSDGmBGBzKG;
-deltaState.WBQNKzOnpnyELHgIxBPmfzKReFJ = currentState.WBQNKzOnpnyELHgIxBPmfzKReFJ - previousState.WBQNKzOnpnyELHgIxBPmfzKReFJ;
-deltaState.ZWpsZtfdXkmyHfHyJfsimNwJbxxH = currentState.ZWpsZtfdXkmyHfHyJfsimNwJbxxH - previousState.ZWpsZtfdXkmyHfHyJfsimNwJbxxH;
-deltaState.WOQkfTxbJWzjFXlJkpRkWCknjvt = currentState.WOQkfTxbJWzjFXlJkpRkWCknjvt - previousState.WOQkfTxbJWzjFXlJkpRkWCknjvt;
-deltaState.AqdTOtHXfLiEdUXhttFuTJNiHEzc = currentState.AqdTOtHXfLiEdUXhttFuTJNiHEzc - previousState.AqdTOtHXfLiEdUXhttFuTJNiHEzc;
-deltaState.vjdbguhRqJCqYptbtxPrBDZhqWi = currentState.vjdbguhRqJCqYptbtxPrBDZhqWi - previousState.vjdbguhRqJCqYptbtxPrBDZhqWi;
-deltaState.FhUfsjArsyzJKOAwYaJmjeeKXcxE = currentState.FhUfsjArsyzJKOAwYaJmjeeKXcxE - previousState.FhUfsjArsyzJKOAwYaJmjeeKXcxE;
-deltaState.MuNBpiAYExXOtVyOBuhuDpFnhJEE = currentState.MuNBpiAYExXOtVyOBuhuDpFnhJEE - previousState.MuNBpiAYExXOtVyOBuhuDpFnhJEE;
-deltaState.JjEBBxLNruFbVCFfpsmJDXibMUtz = currentState.JjEBBxLNruFbVCFfpsmJDXibMUtz - previousState.JjEBBxLNruFbVCFfpsmJDXibMUtz;
+deltaState.ForceX = currentState.ForceX - previousState.ForceX;
+deltaState.ForceY = currentState.ForceY - previousState.ForceY;
+deltaState.ForceZ = currentState.ForceZ - previousState.ForceZ;
+deltaState.TorqueX = currentState.TorqueX - previousState.TorqueX;
+deltaState.TorqueY = currentState.TorqueY - previousState.TorqueY;
+deltaState.TorqueZ = currentState.TorqueZ - previousState.TorqueZ;
+deltaState.RotationX = currentState.RotationX - previousState.RotationX;
+deltaState.RotationY = currentState.RotationY - previousState.RotationY;
+deltaState.RotationZ = currentState.RotationZ - previousState.RotationZ;
 
-for (i = 0; i < currentState.zISxsxTMWxTGONdpqBjuYEvYDHw.Length; i++)
-deltaState.zISxsxTMWxTGONdpqBjuYEvYDHw[i] = currentState.zISxsxTMWxTGONdpqBjuYEvYDHw[i] - previousState.zISxsxTMWxTGONdpqBjuYEvYDHw[i];
-deltaState.WWmedVEcDFAriiMZlvquNTgTDpn = currentState.WWmedVEcDFAriiMZlvquNTgTDpn - previousState.WWmedVEcDFAriiMZlvquNTgTDpn;
-deltaState.LrioUkFTkuAoxuFEuVtwVzypEwV = currentState.LrioUkFTkuAoxuFEuVtwVzypEwV - previousState.LrioUkFTkuAoxuFEuVtwVzypEwV;
-deltaState.QXZZDtjjuWmrzGLGiifvNjeAXfJ = currentState.QXZZDtjjuWmrzGLGiifvNjeAXfJ - previousState.QXZZDtjjuWmrzGLGiifvNjeAXfJ;
-deltaState.SYJPRdnrNSmZJPovDzMDhiRVopj = currentState.SYJPRdnrNSmZJPovDzMDhiRVopj - previousState.SYJPRdnrNSmZJPovDzMDhiRVopj;
-deltaState.tkXOCniFAtnowBpdNCNhfnJEfNid = currentState.tkXOCniFAtnowBpdNCNhfnJEfNid - previousState.tkXOCniFAtnowBpdNCNhfnJEfNid;
-deltaState.SSEbGCElLlJCHXuSEJRbNViOMEV = currentState.SSEbGCElLlJCHXuSEJRbNViOMEV - previousState.SSEbGCElLlJCHXuSEJRbNViOMEV;
-deltaState.JrlqUNnalFIQwcjDBKSbcPyEgQpA = currentState.JrlqUNnalFIQwcjDBKSbcPyEgQpA - previousState.JrlqUNnalFIQwcjDBKSbcPyEgQpA;
-deltaState.xDiReadrnSOtpXFZwarOYSbtcfOk = currentState.xDiReadrnSOtpXFZwarOYSbtcfOk - previousState.xDiReadrnSOtpXFZwarOYSbtcfOk;
-deltaState.boJgmXxclRjhyJfqHeAWrPGSGcoG = currentState.boJgmXxclRjhyJfqHeAWrPGSGcoG - previousState.boJgmXxclRjhyJfqHeAWrPGSGcoG;
+for (i = 0; i < currentState.Sliders.Length; i++)
+deltaState.Sliders[i] = currentState.Sliders[i] - previousState.Sliders[i];
+deltaState.AccelerationZ = currentState.AccelerationZ - previousState.AccelerationZ;
+deltaState.AngularAccelerationX = currentState.AngularAccelerationX - previousState.AngularAccelerationX;
+deltaState.Y = currentState.Y - previousState.Y;
+deltaState.Z = currentState.Z - previousState.Z;
+deltaState.AngularAccelerationY = currentState.AngularAccelerationY - previousState.AngularAccelerationY;
+deltaState.AngularAccelerationZ = currentState.AngularAccelerationZ - previousState.AngularAccelerationZ;
+deltaState.AccelerationX = currentState.AccelerationX - previousState.AccelerationX;
+deltaState.AccelerationY = currentState.AccelerationY - previousState.AccelerationY;
+deltaState.VelocityX = currentState.VelocityX - previousState.VelocityX;
 
 hasChanges = HasDeltaChanges();
 if (hasChanges)
@@ -129,7 +129,7 @@ elapsedTime = time;
 // previousState is only replaced when something changed, so each delta is measured against the
 // last changed report rather than the last sample. A drift smaller than one step per sample still
 // adds up and is reported once it shows.
-previousState.StXnvOhGwrwHsgGimAmpIvaHXic(currentState);
+previousState.CopyFrom(currentState);
 }
 }
 
@@ -141,62 +141,62 @@ previousState.StXnvOhGwrwHsgGimAmpIvaHXic(currentState);
 public void CopyFrom(DeltaTracker other)
 {
 sampleTime = other.sampleTime;
-previousState.StXnvOhGwrwHsgGimAmpIvaHXic(other.previousState);
-deltaState.StXnvOhGwrwHsgGimAmpIvaHXic(other.deltaState);
+previousState.CopyFrom(other.previousState);
+deltaState.CopyFrom(other.deltaState);
 }
 
 private bool HasDeltaChanges()
 {
 int i, j, k, m, n, s;
-if (deltaState.QXZZDtjjuWmrzGLGiifvNjeAXfJ != 0)
+if (deltaState.Y != 0)
 return true;
-if (deltaState.SYJPRdnrNSmZJPovDzMDhiRVopj != 0) return true;
-if (deltaState.FhUfsjArsyzJKOAwYaJmjeeKXcxE != 0) return true;
-if (deltaState.MuNBpiAYExXOtVyOBuhuDpFnhJEE != 0) return true;
-if (deltaState.JjEBBxLNruFbVCFfpsmJDXibMUtz != 0) return true;
+if (deltaState.Z != 0) return true;
+if (deltaState.RotationX != 0) return true;
+if (deltaState.RotationY != 0) return true;
+if (deltaState.RotationZ != 0) return true;
 
 // The tests are in a different order from ComputeDelta, which does not matter because any single
 // non-zero field is enough and the first one found returns true.
-for (i = 0; i < currentState.zISxsxTMWxTGONdpqBjuYEvYDHw.Length; i++)
-if (deltaState.zISxsxTMWxTGONdpqBjuYEvYDHw[i] != 0)
+for (i = 0; i < currentState.Sliders.Length; i++)
+if (deltaState.Sliders[i] != 0)
 return true;
 
-for (j = 0; j < currentState.pqLBZTGnlZVCzICADGVovVFibFUF.Length; j++)
-if (deltaState.pqLBZTGnlZVCzICADGVovVFibFUF[j] != 0) return true;
-if (deltaState.boJgmXxclRjhyJfqHeAWrPGSGcoG != 0) return true;
-if (deltaState.sfvRJrpgrKyTDaUMdEKKgfciqaA != 0) return true;
-if (deltaState.RKgwRiwIrEcQwGwOiZDKLAMVuyhc != 0) return true;
-if (deltaState.pAiFBHEugnNFXaAnRlJQsQYlMKK != 0) return true;
-if (deltaState.ZEGaSjJqALetrqPkzqsMKYHoJetF != 0) return true;
-if (deltaState.gyNHgQVFSidnARGhJuWLXgInzyq != 0) return true;
+for (j = 0; j < currentState.PointOfViewControllers.Length; j++)
+if (deltaState.PointOfViewControllers[j] != 0) return true;
+if (deltaState.VelocityX != 0) return true;
+if (deltaState.VelocityY != 0) return true;
+if (deltaState.VelocityZ != 0) return true;
+if (deltaState.AngularVelocityX != 0) return true;
+if (deltaState.AngularVelocityY != 0) return true;
+if (deltaState.AngularVelocityZ != 0) return true;
 
-for (k = 0; k < currentState.EKQDTDKepQJIFeIqOJIJncnGfTWi.Length; k++)
-if (deltaState.EKQDTDKepQJIFeIqOJIJncnGfTWi[k] != 0)
+for (k = 0; k < currentState.VelocitySliders.Length; k++)
+if (deltaState.VelocitySliders[k] != 0)
 return true;
 
-for (m = 0; m < currentState.YltNexaLnzCfUZbnbKyBRQiMmGL.Length; m++)
-if (deltaState.YltNexaLnzCfUZbnbKyBRQiMmGL[m] != 0)
+for (m = 0; m < currentState.AccelerationSliders.Length; m++)
+if (deltaState.AccelerationSliders[m] != 0)
 return true;
 
-for (n = 0; n < currentState.XBiIVmBJxdTOfxjronbxaixHEaMA.Length; n++)
-if (deltaState.XBiIVmBJxdTOfxjronbxaixHEaMA[n])
+for (n = 0; n < currentState.Buttons.Length; n++)
+if (deltaState.Buttons[n])
 return true;
-if (deltaState.wFEOyFSIiBuQLToiSRegEhIXosq != 0) return true;
-if (deltaState.tkXOCniFAtnowBpdNCNhfnJEfNid != 0) return true;
-if (deltaState.SSEbGCElLlJCHXuSEJRbNViOMEV != 0) return true;
-if (deltaState.YfbMDzHiOghaUAKBhcSDGmBGBzKG != 0) return true;
-if (deltaState.WBQNKzOnpnyELHgIxBPmfzKReFJ != 0) return true;
-if (deltaState.ZWpsZtfdXkmyHfHyJfsimNwJbxxH != 0) return true;
-if (deltaState.WOQkfTxbJWzjFXlJkpRkWCknjvt != 0) return true;
-if (deltaState.AqdTOtHXfLiEdUXhttFuTJNiHEzc != 0) return true;
-if (deltaState.vjdbguhRqJCqYptbtxPrBDZhqWi != 0) return true;
-if (deltaState.JrlqUNnalFIQwcjDBKSbcPyEgQpA != 0) return true;
-if (deltaState.xDiReadrnSOtpXFZwarOYSbtcfOk != 0) return true;
-if (deltaState.WWmedVEcDFAriiMZlvquNTgTDpn != 0) return true;
-if (deltaState.LrioUkFTkuAoxuFEuVtwVzypEwV != 0) return true;
+if (deltaState.X != 0) return true;
+if (deltaState.AngularAccelerationY != 0) return true;
+if (deltaState.AngularAccelerationZ != 0) return true;
+if (deltaState.ForceX != 0) return true;
+if (deltaState.ForceY != 0) return true;
+if (deltaState.ForceZ != 0) return true;
+if (deltaState.TorqueX != 0) return true;
+if (deltaState.TorqueY != 0) return true;
+if (deltaState.TorqueZ != 0) return true;
+if (deltaState.AccelerationX != 0) return true;
+if (deltaState.AccelerationY != 0) return true;
+if (deltaState.AccelerationZ != 0) return true;
+if (deltaState.AngularAccelerationX != 0) return true;
 
-for (s = 0; s < currentState.IYyQmJejfxLBVHJanqUNVSVQrvx.Length; s++)
-if (deltaState.IYyQmJejfxLBVHJanqUNVSVQrvx[s] != 0)
+for (s = 0; s < currentState.ForceSliders.Length; s++)
+if (deltaState.ForceSliders[s] != 0)
 return true;
 // Reached only when every field and array element of the delta is zero; a report identical to the
 // previous one leaves hasChanges false and previousState untouched.
