@@ -8,19 +8,19 @@ internal partial class NativeBridge {
         public override int ReadValue(ulong hSteamUser, ulong hSteamPipe, ulong hAppId, ref uint nTotalFilesSizeOut) {
             // Runs the guard before zeroing the out value; if the guard throws, the caller's ref
             // argument is left unchanged.
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
             // The value is cleared before the native call, so a caller that ignores the return
             // code reads 0 rather than its own earlier value.
             nTotalFilesSizeOut = 0;
-            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.bFqxqAzZKoevoXpEQsCYjosPBurCA(iDixpnPbEQEjQodlpeeiwGwjwtgC, hSteamUser, hSteamPipe, hAppId, ref nTotalFilesSizeOut);
+            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.bFqxqAzZKoevoXpEQsCYjosPBurCA(pointer, hSteamUser, hSteamPipe, hAppId, ref nTotalFilesSizeOut);
         }
 
         public override int ReadHatStates(ulong hSteamUser, ulong hSteamPipe, ulong hAppId, NativeHatState[] pDetailsOut) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
 
             // The caller owns pDetailsOut and sizes it; this proxy passes the array through
             // without checking its length.
-            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.CtFxwWmxWKQCDKEPdNNDirkXWbWI(iDixpnPbEQEjQodlpeeiwGwjwtgC, hSteamUser, hSteamPipe, hAppId, pDetailsOut);
+            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.CtFxwWmxWKQCDKEPdNNDirkXWbWI(pointer, hSteamUser, hSteamPipe, hAppId, pDetailsOut);
         }
 
         /// <summary>
@@ -28,42 +28,42 @@ internal partial class NativeBridge {
         /// native table with the stored handle as the first argument.
         /// </summary>
         public override ulong ResolveId(string compressedFile) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
 
-            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.mLnAMhGdxBQFoTKOYGrxWKKTNZSSA(iDixpnPbEQEjQodlpeeiwGwjwtgC, compressedFile);
+            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.mLnAMhGdxBQFoTKOYGrxWKKTNZSSA(pointer, compressedFile);
         }
 
         public override NativeDeviceInfo OpenDeviceInfo(ulong steamUser, ulong hAppId) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
 
-            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.teolJJhVkEeLGLpMReZJlVLQeIFv(iDixpnPbEQEjQodlpeeiwGwjwtgC, steamUser, hAppId);
+            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.teolJJhVkEeLGLpMReZJlVLQeIFv(pointer, steamUser, hAppId);
         }
 
         public override int ReadValueChecked(ulong hSteamUser, ulong hSteamPipe, ulong hAppId, ref uint nTotalFilesSizeOut) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
             // Cleared here for the same reason as in ReadValue: a failed native call leaves 0
             // rather than the caller's earlier value.
             nTotalFilesSizeOut = 0;
 
-            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.UVAjgeiDgagamfQEkyHdZiavdzMX(iDixpnPbEQEjQodlpeeiwGwjwtgC, hSteamUser, hSteamPipe, hAppId, ref nTotalFilesSizeOut);
+            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.UVAjgeiDgagamfQEkyHdZiavdzMX(pointer, hSteamUser, hSteamPipe, hAppId, ref nTotalFilesSizeOut);
         }
 
         public override int ReadHatStatesChecked(ulong hSteamUser, ulong hSteamPipe, ulong hAppId, NativeHatState[] pDetailsOut) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
 
-            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.YfaJctxsWRLTseabpoOIsbDHyEOl(iDixpnPbEQEjQodlpeeiwGwjwtgC, hSteamUser, hSteamPipe, hAppId, pDetailsOut);
+            return NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.YfaJctxsWRLTseabpoOIsbDHyEOl(pointer, hSteamUser, hSteamPipe, hAppId, pDetailsOut);
         }
 
         public override void SetDeviceMapping(ulong steamUser, ulong hAppId) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
 
-            NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.XfiZnUReQfELOwBlcFmoECwkjCVF(iDixpnPbEQEjQodlpeeiwGwjwtgC, steamUser, hAppId);
+            NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.XfiZnUReQfELOwBlcFmoECwkjCVF(pointer, steamUser, hAppId);
         }
 
         public override void SetAxisValue(ulong hSteamUser, uint nAppID, ushort nQueuePosition) {
-            sBbbrFQKCveelcEoPCwQyPmnkXrY();
+            CheckPointer();
 
-            NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.RXLlchPFScSSLnnSPlbQSOkyxJHy(iDixpnPbEQEjQodlpeeiwGwjwtgC, hSteamUser, nAppID, nQueuePosition);
+            NativeBridge.NativeInterfaces.rqKOmPhVcaQpOxJSdhrjZfCnSDld.RXLlchPFScSSLnnSPlbQSOkyxJHy(pointer, hSteamUser, nAppID, nQueuePosition);
         }
     }
 
