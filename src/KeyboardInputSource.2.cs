@@ -236,7 +236,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 	// Translates a native key event to UnityEngine.KeyCode values.
 	public static int TranslateKeys(KeyboardEvent keyEvent, KeyCode[] keyCodes) {
 		int i = 0;
-		var keyId = keyEvent.hqemRCHBwnFxexcmDScEdPOUyKM;
+		var keyId = keyEvent.Key;
 
 		// Some native ids stand for a key with left and right variants. They are first narrowed to
 		// one side, using the event fields tested below, and only then mapped to key codes by the
@@ -245,7 +245,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 			case KeyboardKeyId.djSrnUiOeNMZdFtxmgMYzinwUQK: {
 					// The value 54 selects the second of the two shift variants; every other value
 					// gives the first.
-					if(keyEvent.HQJhVHMmJKrGJQKtCSjrMMzfYpB == 54) {
+					if(keyEvent.MakeCode == 54) {
 						keyId = KeyboardKeyId.YenKLMdYJuAfLFRokhmGhMuoNWT;
 					} else {
 						keyId = KeyboardKeyId.STeuNnTNuGvftvLjNjzpUgzIdvl;
@@ -255,11 +255,11 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 			case KeyboardKeyId.TNhHUSzEwgzdUyIptoTdtlbjdwc: {
 					// Bit 2 of this flags field picks the right-hand variant; clear picks the
 					// left. The same bit separates keypad Enter from Return below.
-					keyId = (keyEvent.KMIKfxWWSDfCZZCReGrQLiLiwGV & 2) != 0 ? KeyboardKeyId.IPNQhCUGdoznRkMlMecArReyHF : KeyboardKeyId.kBIVBVBbePQzRtWgIcjBdvzYdwu;
+					keyId = (keyEvent.ScanCodeFlags & 2) != 0 ? KeyboardKeyId.IPNQhCUGdoznRkMlMecArReyHF : KeyboardKeyId.kBIVBVBbePQzRtWgIcjBdvzYdwu;
 					break;
 				}
 			case KeyboardKeyId.wlTYfvbOoLfLItrkygmhmVdaqZg: {
-					if((keyEvent.KMIKfxWWSDfCZZCReGrQLiLiwGV & 2) != 0) {
+					if((keyEvent.ScanCodeFlags & 2) != 0) {
 						keyId = KeyboardKeyId.viMpiFnzqPJhjxJtvtrhRLbPlgZ;
 					} else {
 						keyId = KeyboardKeyId.MYOSzjiDzNNPxeeroYvUdsrtPyc;
@@ -270,7 +270,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 
 		// The character lookup uses the untranslated key id from the event rather than the shift,
 		// control or alt variant chosen above. A hit returns one code and skips the main switch.
-		uint converted = KeyCodeConverter.hhiYtdNdOpHecjjEpTxBpWLWVGX((uint)keyEvent.hqemRCHBwnFxexcmDScEdPOUyKM, ConversionMode.XRNrBhDujpafgcVfNIxzXGHMsxV);
+		uint converted = KeyCodeConverter.MapVirtualKey((uint)keyEvent.Key, ConversionMode.XRNrBhDujpafgcVfNIxzXGHMsxV);
 		// The table maps each punctuation code to itself, so a converted value that equals one of
 		// these codes is reported as that code.
 		if(characterKeyCodes.ContainsKey(converted)) {
@@ -284,7 +284,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 			case KeyboardKeyId.TyQCMTFJRkoCZdoVvNNheYKgRoZ: keyCodes[i++] = KeyCode.Tab; break;
 			case KeyboardKeyId.FWEEDPfWgWEDiDXwCtLZeBOjGgbh: keyCodes[i++] = KeyCode.Clear; break;
 			case KeyboardKeyId.SPsMNRxxJMbpVcFEszNjULTlgtl: {
-					if((keyEvent.KMIKfxWWSDfCZZCReGrQLiLiwGV & 2) != 0) {
+					if((keyEvent.ScanCodeFlags & 2) != 0) {
 						keyCodes[i++] = KeyCode.KeypadEnter;
 					} else {
 						keyCodes[i++] = KeyCode.Return;
@@ -430,7 +430,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 				if(keyCode < 0 || keyCode >= KeyboardInputSource.keyCodeToIndex.Length) continue;
 				// A key counts as held only for the two down status codes; any other status,
 				// including repeats of other kinds, stores the key as released.
-				bool pressed = keyEvent.NaSkVDWibbfNjKUkEpjmHjloQWY == StatusCode.Status256 || keyEvent.NaSkVDWibbfNjKUkEpjmHjloQWY == StatusCode.Status260;
+				bool pressed = keyEvent.State == StatusCode.Status256 || keyEvent.State == StatusCode.Status260;
 				int index = KeyboardInputSource.keyCodeToIndex[keyCode];
 				bool wasPressed = this.buttonStates[index];
 				this.buttonStates[index] = pressed;
