@@ -110,10 +110,10 @@ internal class HiddenMessageWindow : IDisposable
 	{
 		Marshal.Copy(lParam, instance.buffer, 0, instance.buffer.Length);
 		int offset = 0;
-		instance.hookData.Code = (IntPtr)WindowHandle.EsNfUiCpHzpQSgklgsvHxrellOaG(instance.buffer, offset);
-		offset += WindowHandle.gtHztbyBEFydBjQbDYzCmYgcRhN;
-		instance.hookData.Param = (IntPtr)NotificationPayload.EsNfUiCpHzpQSgklgsvHxrellOaG(instance.buffer, offset);
-		offset += NotificationPayload.gtHztbyBEFydBjQbDYzCmYgcRhN;
+		instance.hookData.Code = (IntPtr)WindowHandle.FromBytes(instance.buffer, offset);
+		offset += WindowHandle.PointerSize;
+		instance.hookData.Param = (IntPtr)NotificationPayload.FromBytes(instance.buffer, offset);
+		offset += NotificationPayload.PointerSize;
 		instance.hookData.Flags = BitConverter.ToUInt32(instance.buffer, offset);
 		offset += 4;
 		if (instance.is64Bit)
