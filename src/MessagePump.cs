@@ -57,10 +57,10 @@ internal class MessagePump : IDisposable
 		// the previous field's size.
 		Marshal.Copy(lParam, MessagePump.instance.buffer, 0, MessagePump.instance.buffer.Length);
 		int num = 0;
-		MessagePump.instance.hookData.ObjectHandle = (IntPtr)NativeWindowHandle.gPPAXBBOyswNtMHpSamkIiBkUSKF(MessagePump.instance.buffer, num);
-		num += NativeWindowHandle.URJUuKFvjCqwgKqnfhuthIDRcxd;
-		MessagePump.instance.hookData.EventCode = (IntPtr)MessageSource.gPPAXBBOyswNtMHpSamkIiBkUSKF(MessagePump.instance.buffer, num);
-		num += MessageSource.URJUuKFvjCqwgKqnfhuthIDRcxd;
+		MessagePump.instance.hookData.ObjectHandle = (IntPtr)NativeWindowHandle.FromBytes(MessagePump.instance.buffer, num);
+		num += NativeWindowHandle.PointerSize;
+		MessagePump.instance.hookData.EventCode = (IntPtr)MessageSource.FromBytes(MessagePump.instance.buffer, num);
+		num += MessageSource.PointerSize;
 		MessagePump.instance.hookData.ThreadId = BitConverter.ToUInt32(MessagePump.instance.buffer, num);
 		num += 4;
 		if (MessagePump.instance.is64Bit)
