@@ -51,7 +51,7 @@ internal struct FileSearchData
 		{
 			// 260 matches the count of FileNameChar fields, so the read never runs past
 			// FileNameChar260 into Attributes.
-			FileName = NativeMemory.aevsgqbWnjFqjBfSqErwhQMPNYbu((System.IntPtr)(void*)namePtr, 260);
+			FileName = NativeMemory.ReadUnicodeString((System.IntPtr)(void*)namePtr, 260);
 		}
 		Attributes = buffer.Attributes;
 		Index = buffer.Index;
@@ -69,7 +69,7 @@ internal struct FileSearchData
 				// out back to back; it also assumes Slots holds at least five elements. Changing
 				// the number of Entry fields or the array length in Slots without changing this
 				// count would read or write past one of the blocks.
-				NativeMemory.ytjuhtKLSKXmXLuQTqJMxTfaDTRT((System.IntPtr)destination, (System.IntPtr)source, 5 * sizeof(ReservedEntry));
+				NativeMemory.Copy((System.IntPtr)destination, (System.IntPtr)source, 5 * sizeof(ReservedEntry));
 			}
 		}
 		LastWriteTime = buffer.LastWriteTime;
