@@ -144,8 +144,8 @@ internal class HidAxis : HidElementBase {
     {
       // Wrap is only set up for bit sizes 1 to 31, so the shift cannot overflow.
       if
-      ( wBOesgbAkgushznNrtwKRyIqdhH <= 0 || wBOesgbAkgushznNrtwKRyIqdhH >= 32 ) return;
-      int range = 1 << wBOesgbAkgushznNrtwKRyIqdhH;
+      ( bitSize <= 0 || bitSize >= 32 ) return;
+      int range = 1 << bitSize;
       int i5 = range >> 1;
       wrapThreshold = i5 - 1;
       wrapOffset = range * -1;
