@@ -84,7 +84,7 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
 
         if (isInEditor) {
             editorNotifier = new DeviceNotifier();
-            editorNotifier.MRwmpcwHoJPjUUhstPJeMdBygEE(OnEditorMessage, true);
+            editorNotifier.InstallHook(OnEditorMessage, true);
         }
     }
 
@@ -139,7 +139,7 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
             // DeviceNotificationReceived; every other message is dropped here.
             if (msg == 8u || msg == 7u) {
                 if (deviceNotificationReceived != null) {
-                    deviceNotificationReceived(source, DeviceNameMapper.jBotqhpQUeswpNWGjgFzpYxwTLh(msg));
+                    deviceNotificationReceived(source, DeviceNameMapper.GetEventArgs(msg));
                 }
             }
             return;
@@ -147,7 +147,7 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
 
         // The event type is read before the handle check, but it is only acted on once the message
         // is known to belong to this window.
-        int eventType = source.sZUSDglQcCRNQtKOWvqItMWhAnN();
+        int eventType = source.ToInt32();
         // The static message window is shared, so notices for another handle are ignored rather
         // than raised as events.
         if (hWnd != this.windowHandle) { // Message does not apply to this window
@@ -182,7 +182,7 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
         // passed on.
         if (msg == 8u) {
             if (deviceNotificationReceived != null) {
-                deviceNotificationReceived(source, DeviceNameMapper.jBotqhpQUeswpNWGjgFzpYxwTLh(msg));
+                deviceNotificationReceived(source, DeviceNameMapper.GetEventArgs(msg));
             }
         }
     }
