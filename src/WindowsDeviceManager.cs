@@ -180,7 +180,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
         this.RegisterNotifications();
         if(this.isEditor) {
             this.rawMessageRouter = new global::RawMessageRouter();
-            this.rawMessageRouter.ICwvOmGSQeJbqDoAQXORMHiGdha(new System.Action<global::WindowMessageSource, global::InputDevice2, uint, System.IntPtr>(this.OnRawMessage), true);
+            this.rawMessageRouter.InstallHook(new System.Action<global::WindowMessageSource, global::InputDevice2, uint, System.IntPtr>(this.OnRawMessage), true);
         }
     }
     
@@ -229,7 +229,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
     private void OnWindowMessage(global::WindowMessageSource source, global::InputDevice2 device, uint message, System.IntPtr hWnd) {
         int eventType = 0;
         // eventType is only read for 0x219 (WmDeviceChange). For every other message it stays 0.
-        if(message == 0x00000219) eventType = device.mtErmaNxktzYgagOzntIvrBXUpS();
+        if(message == 0x00000219) eventType = device.ToInt32();
         switch (message) {
             case 0x00000219:
                 // Device-change notices addressed to any other window handle raise no event.
@@ -267,7 +267,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
             case 0x00000007:
             case 0x00000008:
                 if(this.deviceChanged != null) {
-                    this.deviceChanged(device, global::DeviceChangeConverter.jTyKjxHTXPWlLWNqCAaWrKCAcZF(message));
+                    this.deviceChanged(device, global::DeviceChangeConverter.GetEventArgs(message));
                 }
                 break;
         }
@@ -278,14 +278,14 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
             // The first instance creates the shared window. A zero handle means creation failed,
             // and the constructor's catch then disposes.
             WindowsDeviceManager.messageWindow = new MessageWindow("RewiredWDMWindow", true, new MessageWindow.WindowProcedure(this.WindowProc));
-            if(WindowsDeviceManager.messageWindow.gqrRCxZHHxeRxNaNnPCQmxMCWiX == System.IntPtr.Zero) throw new System.Exception("Error creating window.");
+            if(WindowsDeviceManager.messageWindow.Handle == System.IntPtr.Zero) throw new System.Exception("Error creating window.");
         } else {
-            if(WindowsDeviceManager.messageWindow.gqrRCxZHHxeRxNaNnPCQmxMCWiX == System.IntPtr.Zero) throw new System.Exception("Message window has invalid handle.");
+            if(WindowsDeviceManager.messageWindow.Handle == System.IntPtr.Zero) throw new System.Exception("Message window has invalid handle.");
             // Reusing the shared window means replacing its window procedure, so that messages go
             // to this instance rather than an earlier one.
-            WindowsDeviceManager.messageWindow.redKPNmxbgxanQFNdnzzkuQjVFw(new MessageWindow.WindowProcedure(this.WindowProc));
+            WindowsDeviceManager.messageWindow.SetCustomWndProc(new MessageWindow.WindowProcedure(this.WindowProc));
         }
-        this.windowHandle = WindowsDeviceManager.messageWindow.gqrRCxZHHxeRxNaNnPCQmxMCWiX;
+        this.windowHandle = WindowsDeviceManager.messageWindow.Handle;
     }
     
     private IntPtr WindowProc(IntPtr hWnd, uint message, IntPtr wParam, IntPtr lParam) {
@@ -300,7 +300,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
         // editor.
         if(message == 0x00000008) {
             if(this.deviceChanged != null) {
-                this.deviceChanged(device, global::DeviceChangeConverter.jTyKjxHTXPWlLWNqCAaWrKCAcZF(message));
+                this.deviceChanged(device, global::DeviceChangeConverter.GetEventArgs(message));
             }
         }
     }
