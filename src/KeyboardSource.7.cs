@@ -521,7 +521,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 		}
 		int count = 0;
 		WindowConstants.KeyboardIdentifier keyboardIdentifier = GetKeyboardIdentifier();
-		WindowUserData.nnLCDpEMoyDyWzlnYVMeijjqBCjK((uint)keyEvent.Key, WindowConstants.NQunQdYtNgBjQkNWcEKKgOfcjbru);
+		WindowUserData.MapVirtualKeyW((uint)keyEvent.Key, WindowConstants.VirtualKeyMapType);
 		// Punctuation keys return here with zero or one code from the layout tables, so they never
 		// reach the fixed switch below, even where a case for them would match.
 		if (IsOemKey(keys))
@@ -840,7 +840,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
 	private static unsafe WindowConstants.KeyboardIdentifier GetKeyboardIdentifier()
 	{
-		IntPtr layoutHandle = WindowUserData.bdgAOipDFgiOhaenmYIpWapCjMz(0);
+		IntPtr layoutHandle = WindowUserData.GetKeyboardLayout(0);
 		// The layout id is parsed only when the layout handle changes; until then the cached
 		// identifier is returned.
 		if (layoutHandle == lastLayoutHandle)
@@ -851,7 +851,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 		// The text is read as UTF-16 from this 128 byte buffer and stops at the first null
 		// character.
 		byte* buffer = stackalloc byte[128];
-		WindowUserData.GeOtodwHvSCIvtvvLsGctEJWaCA((IntPtr)buffer);
+		WindowUserData.GetKeyboardLayoutName((IntPtr)buffer);
 		string text = Marshal.PtrToStringUni((IntPtr)buffer);
 		// The layout name is parsed as hexadecimal; if it does not parse or names no known
 		// identifier, United States English is used.
