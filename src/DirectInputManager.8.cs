@@ -14,18 +14,18 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IDirec
         public DeviceIdAllocator() {
             // The size field is set to the marshalled size of the struct.
             XInputState = new NativeInterop.RawInputDeviceInfo {
-                PTDucItcepKQyKibCGYeFQiqDqd = (uint)Marshal.SizeOf(typeof(NativeInterop.RawInputDeviceInfo)),
-                LFRRcWXXFGPuhPZazizhcBPpmLI = true,
-                MRIqkgTPdyJZkdKLjZLStJEIWyX = true,
-                ceKGsPABltQptgFGkflcluvLIGSF = false,
-                LMAuDSBFBSezTBtZUcojylnkSDC = true,
-                pgoeMSdQFeafUwemesUPIJoFqldR = global::System.IntPtr.Zero
+                Size = (uint)Marshal.SizeOf(typeof(NativeInterop.RawInputDeviceInfo)),
+                returnAuthenticated = true,
+                returnRemembered = true,
+                returnUnknown = false,
+                returnConnected = true,
+                handle = global::System.IntPtr.Zero
             };
-            XInputGamepadExStruct = NativeInterop.RawInputDeviceInfoFactory.DDuHfEcnOZuTCXQYdlJhyYnSeVr();
+            XInputGamepadExStruct = NativeInterop.RawInputDeviceInfoFactory.CreateDefaultHeader();
             // The buffer is sized from the factory struct's size field, and that same size is
             // written at offset 0.
-            NativeBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)XInputGamepadExStruct.PTDucItcepKQyKibCGYeFQiqDqd);
-            NativeBuffer.Write(XInputGamepadExStruct.PTDucItcepKQyKibCGYeFQiqDqd, 0);
+            NativeBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)XInputGamepadExStruct.Size);
+            NativeBuffer.Write(XInputGamepadExStruct.Size, 0);
         }
 
         public bool HasChanged() {
@@ -47,7 +47,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IDirec
         /// </summary>
         private int GetState() {
             try {
-                int result = DeviceInfoFactory.ScmJETiaVhlmKCLubOpwUeKLGZe(ref XInputState, NativeBuffer);
+                int result = DeviceInfoFactory.GetDeviceCount(ref XInputState, NativeBuffer);
                 return result;
             } catch {
                 return 0;
@@ -109,27 +109,27 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IDirec
         /// Returns true if any record matches the joystick
         /// </summary>
         public bool HasMatchingRecord(JoystickDevice joystick, MatchMode mode) {
-            for(int i = 0, L = oILumlkZYMgDIOeSpfdcyjYhJhN.Count; i < L; i++) if(oILumlkZYMgDIOeSpfdcyjYhJhN[i].Matches(joystick, mode)) return true;
+            for(int i = 0, L = entries.Count; i < L; i++) if(entries[i].Matches(joystick, mode)) return true;
             return false;
         }
         /// <summary>
         /// Deferred; records are tested only as the caller enumerates, in list order.
         /// </summary>
         public IEnumerable<InputRecord> EnumerateMatchingRecords(JoystickDevice joystick, MatchMode mode) {
-            for(int i = 0, L = oILumlkZYMgDIOeSpfdcyjYhJhN.Count; i < L; i++) {
-                if(oILumlkZYMgDIOeSpfdcyjYhJhN[i].Matches(joystick, mode)) yield return oILumlkZYMgDIOeSpfdcyjYhJhN[i];
+            for(int i = 0, L = entries.Count; i < L; i++) {
+                if(entries[i].Matches(joystick, mode)) yield return entries[i];
             }
         }
 
         private void RemoveConflictingRecords(int rewiredId, Guid instanceGuid, int keepIndex) {
             // Walks backwards so that RemoveAt only shifts entries already visited, and keepIndex
             // still names the same record when it is reached.
-            for(int i = oILumlkZYMgDIOeSpfdcyjYhJhN.Count - 1; i >= 0; i--) {
+            for(int i = entries.Count - 1; i >= 0; i--) {
                 if(i == keepIndex) continue;
                 // A record is removed if it shares either the Rewired id or the instance guid, not
                 // only both.
-                if(oILumlkZYMgDIOeSpfdcyjYhJhN[i].RewiredId == rewiredId || oILumlkZYMgDIOeSpfdcyjYhJhN[i].InstanceGuid == instanceGuid) {
-                    oILumlkZYMgDIOeSpfdcyjYhJhN.RemoveAt(i);
+                if(entries[i].RewiredId == rewiredId || entries[i].InstanceGuid == instanceGuid) {
+                    entries.RemoveAt(i);
                 }
             }
         }
@@ -138,10 +138,10 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, IDirec
             string text = "";
             string previous = text;
             // Records are numbered from 0 and separated by a blank line.
-            text = previous + "Joystick records: " + oILumlkZYMgDIOeSpfdcyjYhJhN.Count + "\n";
-            for(int i = 0; i < oILumlkZYMgDIOeSpfdcyjYhJhN.Count; i++) {
+            text = previous + "Joystick records: " + entries.Count + "\n";
+            for(int i = 0; i < entries.Count; i++) {
                 previous = text;
-                text = previous + "Record " + i + ":\n" + oILumlkZYMgDIOeSpfdcyjYhJhN[i].ToString() + "\n\n";
+                text = previous + "Record " + i + ":\n" + entries[i].ToString() + "\n\n";
             }
             return text;
         }
