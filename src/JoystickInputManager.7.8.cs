@@ -213,19 +213,19 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             // The first field of the header is set to its own marshalled size, as native structs
             // often require before a call.
             Header = new NativeJoystickInterop.StateHeader() {
-                    mBaMttRkZchAsLvhOlmvIBImPVd = (uint)Marshal.SizeOf(typeof(NativeJoystickInterop.StateHeader)),
-                    qXczAfrTcPrTvQwunrYmxYhlieA = true,
-                    nilUmPbKEryhskJTbiFFimcIbHL = true,
-                    XXfkIelNUwdUfBKEspMrAnLLPnMH = false,
-                    mPrUEbrheJMxRMhTCTKmneRuqwI = true,
-                    GMLfylwosppECdFasOzOIFITBUr = System.IntPtr.Zero
+                    Size = (uint)Marshal.SizeOf(typeof(NativeJoystickInterop.StateHeader)),
+                    returnAuthenticated = true,
+                    returnRemembered = true,
+                    returnUnknown = false,
+                    returnConnected = true,
+                    handle = System.IntPtr.Zero
                 };
 
-            Info = NativeJoystickInterop.StateInfo.mOXbNxgSjUUoGfQUrXUyAdBUUVzl();
-            StateBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)Info.mBaMttRkZchAsLvhOlmvIBImPVd);
+            Info = NativeJoystickInterop.StateInfo.CreateDefaultHeader();
+            StateBuffer = new Rewired.Utils.Classes.Data.NativeBuffer((int)Info.Size);
             // The info's size is also written at offset 0 of the buffer sized from it, so the
             // native side finds a size prefix there.
-            StateBuffer.Write(Info.mBaMttRkZchAsLvhOlmvIBImPVd, 0);
+            StateBuffer.Write(Info.Size, 0);
         }
 
         /// <summary>
@@ -254,7 +254,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             // Any exception from the native query reads as 0. If lastCounter is also 0, such a
             // failure looks like no change.
             try {
-                int returnValue = NativeStateQuery.bhBlfmAOcaYuSJlmzfVhPPoHwKa(ref Header, StateBuffer);
+                int returnValue = NativeStateQuery.GetDeviceCount(ref Header, StateBuffer);
                 return returnValue;
             } catch {
                 return 0;
