@@ -17,36 +17,36 @@ internal class RawKeyboardReport : RawInputReportBase
 
     public void Set(ref RawKeyboardData data)
     {
-      Device = data.DugOkrSNxNkabEhyJKnQcfphuaRp;
-      ExtraInformation = data.NhVXdNrcHPCZdMpnNFYvROIPCMSK;
-      Key = data.VHZNmQAXtOjdoYmSlzwoMSSTqJzu;
-      MakeCode = data.SVKSAPdCIbtWJwcWzdGAViarbkZP;
-      ScanFlags = data.HKhBcrTXPrHLPUbASvzAJkFXgrIf;
-      State = data.AJYSmZuFjAfWpemQjfjCmqmHKlvt;
+      Device = data.DeviceHandle;
+      ExtraInformation = data.ExtraInformation;
+      Key = data.Key;
+      MakeCode = data.MakeCode;
+      ScanFlags = data.ScanCodeFlags;
+      State = data.State;
       // Only the managed path stamps the current real time here. SetFromNative leaves the
       // inherited time field as it was.
-      rmBnoeWGWIaUpbFFLYYgqDwseiIFA = Rewired.ReInput.realTime;
-      FXWggIVXmodlLAsmTJcwvYyHQbvwA();
+      Timestamp = Rewired.ReInput.realTime;
+      AssignEventId();
     }
 
     public unsafe void SetFromNative(
       NativeRawKeyboardData* data)
     {
-      Device = (*data).ktlqtdVnuHzZszjIVmQiFjdwjnkhA.IuxmlTgNCGqnbyLGpBFSKaUBfKFnA;
-      ExtraInformation = (*data).lmHyrCbpIgwyxArsWFiUUAxENWLC.SEZSYlPLnWKtOcZnxnwCLQAzEvBr.UvyzFzsryBcHctTckqPeliUjJUFc;
+      Device = (*data).Header.DeviceHandle;
+      ExtraInformation = (*data).Data.Keyboard.ExtraInformation;
       // The native key value is cast straight to Keys with no range check, so an unknown code
       // keeps its raw number.
-      Key = (Keys) (*data).lmHyrCbpIgwyxArsWFiUUAxENWLC.SEZSYlPLnWKtOcZnxnwCLQAzEvBr.fmNMhzYyqfhgpcjRXyIuFUaLChcy;
-      MakeCode = (*data).lmHyrCbpIgwyxArsWFiUUAxENWLC.SEZSYlPLnWKtOcZnxnwCLQAzEvBr.kjDdBfMUqxaytkSegKfgWAYwCNND;
-      ScanFlags = (*data).lmHyrCbpIgwyxArsWFiUUAxENWLC.SEZSYlPLnWKtOcZnxnwCLQAzEvBr.OSDTGIobJQXNLjdqYFVSQxVaFMOI;
-      State = (*data).lmHyrCbpIgwyxArsWFiUUAxENWLC.SEZSYlPLnWKtOcZnxnwCLQAzEvBr.bxcAJRPSiHcGCKzmUvFqscXeJHTM;
-      FXWggIVXmodlLAsmTJcwvYyHQbvwA();
+      Key = (Keys) (*data).Data.Keyboard.VKey;
+      MakeCode = (*data).Data.Keyboard.MakeCode;
+      ScanFlags = (*data).Data.Keyboard.Flags;
+      State = (*data).Data.Keyboard.Message;
+      AssignEventId();
     }
 
     /// <summary>
     /// Lists this report's fields one per line, followed by the base class text.
     /// </summary>
-    public override string fecaBscBNQGVvEzYyluocNjhnXyDb()
+    public override string ToString()
     {
         return 
             "device: " + Device.ToString() + "\n" + 
@@ -55,6 +55,6 @@ internal class RawKeyboardReport : RawInputReportBase
             "makeCode: " + MakeCode.ToString() + "\n" + 
             "scanCodeFlags: " + ScanFlags.ToString() + "\n" +
             "state: " + State.ToString() + "\n" + 
-            base.fecaBscBNQGVvEzYyluocNjhnXyDb();
+            base.ToString();
     }
 }
