@@ -29,7 +29,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 // before the first read.
                 int* p = (int*)buffer;
 
-                fixed (bool* flags = dest.RHNCIvKjuFAnHgAoAwfscFyUqoOe)
+                fixed (bool* flags = dest.Buttons)
                 {
                     // Each bool takes one byte here, so exactly 128 bytes of flags are copied and
                     // no padding sits between flags and ints.
@@ -43,54 +43,54 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 // every later field.
                 for (int i = 0; i < 2; i++)
                 {
-                    dest.IPGETmYioTdPwqScxkXImdzvUVB[i] = *p; p++;
+                    dest.AxisPair0[i] = *p; p++;
                 }
-                dest.NMInSsZydLtWbDMbHSobNxUrIdH = *p; p++;
-                dest.tdLwdvDNaccKXmZIwufXxQgSuxQ = *p; p++;
-                dest.CiRlxCeSCrAzQDMvncgtoziavjj = *p; p++;
-                dest.FuXVNnnwfKDTTTANwzzlsczKBiH = *p; p++;
-                dest.fxewFqMvXFbBUwhmXqJmOzYlPNg = *p; p++;
-                dest.OzhZFdyCPodfogHYITkeezkzYLw = *p; p++;
-                dest.vDDdMCecbVVebPbXJddHkJLQTAGB = *p; p++;
-                dest.JgzKLyCoVpTAZuKnrayPDnCPHaru = *p; p++;
-                dest.glLcUhdNCcAYLsOHVGoRywzCfngA = *p; p++;
+                dest.Axis0 = *p; p++;
+                dest.Axis1 = *p; p++;
+                dest.Axis2 = *p; p++;
+                dest.Axis3 = *p; p++;
+                dest.Axis4 = *p; p++;
+                dest.Axis5 = *p; p++;
+                dest.Axis6 = *p; p++;
+                dest.Axis7 = *p; p++;
+                dest.Axis8 = *p; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    dest.MlLttSCpwHbmdbiflSSSFaCjzfzC[i] = *p; p++;
+                    dest.AxisPair1[i] = *p; p++;
                 }
-                dest.OeCbCgFnTEcFiOlYfQWGdhUcdtEi = *p; p++;
-                dest.UChASieTuDmDlsipbJJpFGeulwZI = *p; p++;
-                dest.TNSuIsZNQMcLfEaxXNclHYlitzf = *p; p++;
+                dest.Axis9 = *p; p++;
+                dest.Axis10 = *p; p++;
+                dest.Axis11 = *p; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    dest.duuEUjakbchFVdFFkVdbCQcRVQC[i] = *p; p++;
+                    dest.Povs[i] = *p; p++;
                 }
-                dest.DejhncPytSimozJfKFHvHtbhSup = *p; p++;
-                dest.CnuKqdwwHPfpBsoXFvpzcSMWMNA = *p; p++;
-                dest.JhcYmdlekGQjKisNdmMearMtQrN = *p; p++;
+                dest.Axis12 = *p; p++;
+                dest.Axis13 = *p; p++;
+                dest.Axis14 = *p; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    dest.dTlsHqfWLJgleaJmcHnvbcezkHy[i] = *p; p++;
+                    dest.AxisPair2[i] = *p; p++;
                 }
-                dest.KwxByYGLQahKpbgGdwfrjvxMKrbH = *p; p++;
-                dest.ETYrTijUsngjRvqafEJjEqQZLSnf = *p; p++;
-                dest.vRKqRnTcljxHoWBszgtqsAGAZqu = *p; p++;
+                dest.Axis15 = *p; p++;
+                dest.Axis16 = *p; p++;
+                dest.Axis17 = *p; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    dest.AtnEKMihuasQjDNzCQLYSitlRhC[i] = *p; p++;
+                    dest.AxisPair3[i] = *p; p++;
                 }
-                dest.xpsvzYNfqbAQSgptXEcHSMFhqjy = *p; p++;
-                dest.cYWaCGFYdywFfDFTzvCRRYwLAuG = *p; p++;
-                dest.HWZOOjGuuaIpQJqVmOLTlBTcMox = *p; p++;
-                dest.asgdPjkHLGIFmFclssTpsxsnAywx = *p; p++;
-                dest.AlyIEgPplacYLbGFwQlseLxxufH = *p; p++;
+                dest.Axis18 = *p; p++;
+                dest.Axis19 = *p; p++;
+                dest.Axis20 = *p; p++;
+                dest.Axis21 = *p; p++;
+                dest.Axis22 = *p; p++;
                 // The trailing float written by SerializeState is not read back, so an incoming
                 // buffer may be 4 bytes shorter than an outgoing one.
-                dest.OcaAIgJHEwPHfejeFKbIEaGmVmp = *p; p++;
+                dest.Axis23 = *p; p++;
             }
         }
 
@@ -108,7 +108,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
             {
                 int* p = (int*)buffer;
 
-                fixed (bool* flags = src.RHNCIvKjuFAnHgAoAwfscFyUqoOe)
+                fixed (bool* flags = src.Buttons)
                 {
                     // This copies the 128 flag bytes to the head of dest. The ints then start at
                     // offset 128.
@@ -121,52 +121,52 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 // in the wrong fields on the other side.
                 for (int i = 0; i < 2; i++)
                 {
-                    *p = src.IPGETmYioTdPwqScxkXImdzvUVB[i]; p++;
+                    *p = src.AxisPair0[i]; p++;
                 }
-                *p = src.NMInSsZydLtWbDMbHSobNxUrIdH; p++;
-                *p = src.tdLwdvDNaccKXmZIwufXxQgSuxQ; p++;
-                *p = src.CiRlxCeSCrAzQDMvncgtoziavjj; p++;
-                *p = src.FuXVNnnwfKDTTTANwzzlsczKBiH; p++;
-                *p = src.fxewFqMvXFbBUwhmXqJmOzYlPNg; p++;
-                *p = src.OzhZFdyCPodfogHYITkeezkzYLw; p++;
-                *p = src.vDDdMCecbVVebPbXJddHkJLQTAGB; p++;
-                *p = src.JgzKLyCoVpTAZuKnrayPDnCPHaru; p++;
-                *p = src.glLcUhdNCcAYLsOHVGoRywzCfngA; p++;
+                *p = src.Axis0; p++;
+                *p = src.Axis1; p++;
+                *p = src.Axis2; p++;
+                *p = src.Axis3; p++;
+                *p = src.Axis4; p++;
+                *p = src.Axis5; p++;
+                *p = src.Axis6; p++;
+                *p = src.Axis7; p++;
+                *p = src.Axis8; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    *p = src.MlLttSCpwHbmdbiflSSSFaCjzfzC[i]; p++;
+                    *p = src.AxisPair1[i]; p++;
                 }
-                *p = src.OeCbCgFnTEcFiOlYfQWGdhUcdtEi; p++;
-                *p = src.UChASieTuDmDlsipbJJpFGeulwZI; p++;
-                *p = src.TNSuIsZNQMcLfEaxXNclHYlitzf; p++;
+                *p = src.Axis9; p++;
+                *p = src.Axis10; p++;
+                *p = src.Axis11; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    *p = src.duuEUjakbchFVdFFkVdbCQcRVQC[i]; p++;
+                    *p = src.Povs[i]; p++;
                 }
-                *p = src.DejhncPytSimozJfKFHvHtbhSup; p++;
-                *p = src.CnuKqdwwHPfpBsoXFvpzcSMWMNA; p++;
-                *p = src.JhcYmdlekGQjKisNdmMearMtQrN; p++;
+                *p = src.Axis12; p++;
+                *p = src.Axis13; p++;
+                *p = src.Axis14; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    *p = src.dTlsHqfWLJgleaJmcHnvbcezkHy[i]; p++;
+                    *p = src.AxisPair2[i]; p++;
                 }
-                *p = src.KwxByYGLQahKpbgGdwfrjvxMKrbH; p++;
-                *p = src.ETYrTijUsngjRvqafEJjEqQZLSnf; p++;
-                *p = src.vRKqRnTcljxHoWBszgtqsAGAZqu; p++;
+                *p = src.Axis15; p++;
+                *p = src.Axis16; p++;
+                *p = src.Axis17; p++;
 
                 for (int i = 0; i < 2; i++)
                 {
-                    *p = src.AtnEKMihuasQjDNzCQLYSitlRhC[i]; p++;
+                    *p = src.AxisPair3[i]; p++;
                 }
-                *p = src.xpsvzYNfqbAQSgptXEcHSMFhqjy; p++;
-                *p = src.cYWaCGFYdywFfDFTzvCRRYwLAuG; p++;
-                *p = src.HWZOOjGuuaIpQJqVmOLTlBTcMox; p++;
-                *p = src.asgdPjkHLGIFmFclssTpsxsnAywx; p++;
-                *p = src.AlyIEgPplacYLbGFwQlseLxxufH; p++;
-                *p = src.OcaAIgJHEwPHfejeFKbIEaGmVmp; p++;
+                *p = src.Axis18; p++;
+                *p = src.Axis19; p++;
+                *p = src.Axis20; p++;
+                *p = src.Axis21; p++;
+                *p = src.Axis22; p++;
+                *p = src.Axis23; p++;
 
                 *(float*)p = deadZone; p++;
             }
@@ -199,41 +199,41 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
             if (state == null) return;
             // Every field this method zeroes is one that DeserializeState fills. A new field needs
             // a reset here as well.
-            Array.Clear(state.RHNCIvKjuFAnHgAoAwfscFyUqoOe, 0, 128);
-            Array.Clear(state.IPGETmYioTdPwqScxkXImdzvUVB, 0, 2);
-            state.NMInSsZydLtWbDMbHSobNxUrIdH = 0;
-            state.tdLwdvDNaccKXmZIwufXxQgSuxQ = 0;
-            state.CiRlxCeSCrAzQDMvncgtoziavjj = 0;
-            state.FuXVNnnwfKDTTTANwzzlsczKBiH = 0;
-            state.fxewFqMvXFbBUwhmXqJmOzYlPNg = 0;
-            state.OzhZFdyCPodfogHYITkeezkzYLw = 0;
-            state.vDDdMCecbVVebPbXJddHkJLQTAGB = 0;
-            state.JgzKLyCoVpTAZuKnrayPDnCPHaru = 0;
-            state.glLcUhdNCcAYLsOHVGoRywzCfngA = 0;
-            Array.Clear(state.MlLttSCpwHbmdbiflSSSFaCjzfzC, 0, 2);
-            state.OeCbCgFnTEcFiOlYfQWGdhUcdtEi = 0;
-            state.UChASieTuDmDlsipbJJpFGeulwZI = 0;
-            state.TNSuIsZNQMcLfEaxXNclHYlitzf = 0;
+            Array.Clear(state.Buttons, 0, 128);
+            Array.Clear(state.AxisPair0, 0, 2);
+            state.Axis0 = 0;
+            state.Axis1 = 0;
+            state.Axis2 = 0;
+            state.Axis3 = 0;
+            state.Axis4 = 0;
+            state.Axis5 = 0;
+            state.Axis6 = 0;
+            state.Axis7 = 0;
+            state.Axis8 = 0;
+            Array.Clear(state.AxisPair1, 0, 2);
+            state.Axis9 = 0;
+            state.Axis10 = 0;
+            state.Axis11 = 0;
             // Unlike every other field, this pair resets to -1, not 0, so Array.Clear cannot stand
             // in for it.
             for (int i = 0; i < 2; i++)
             {
-                state.duuEUjakbchFVdFFkVdbCQcRVQC[i] = -1;
+                state.Povs[i] = -1;
             }
-            state.DejhncPytSimozJfKFHvHtbhSup = 0;
-            state.CnuKqdwwHPfpBsoXFvpzcSMWMNA = 0;
-            state.JhcYmdlekGQjKisNdmMearMtQrN = 0;
-            Array.Clear(state.dTlsHqfWLJgleaJmcHnvbcezkHy, 0, 2);
-            state.KwxByYGLQahKpbgGdwfrjvxMKrbH = 0;
-            state.ETYrTijUsngjRvqafEJjEqQZLSnf = 0;
-            state.vRKqRnTcljxHoWBszgtqsAGAZqu = 0;
-            Array.Clear(state.AtnEKMihuasQjDNzCQLYSitlRhC, 0, 2);
-            state.xpsvzYNfqbAQSgptXEcHSMFhqjy = 0;
-            state.cYWaCGFYdywFfDFTzvCRRYwLAuG = 0;
-            state.HWZOOjGuuaIpQJqVmOLTlBTcMox = 0;
-            state.asgdPjkHLGIFmFclssTpsxsnAywx = 0;
-            state.AlyIEgPplacYLbGFwQlseLxxufH = 0;
-            state.OcaAIgJHEwPHfejeFKbIEaGmVmp = 0;
+            state.Axis12 = 0;
+            state.Axis13 = 0;
+            state.Axis14 = 0;
+            Array.Clear(state.AxisPair2, 0, 2);
+            state.Axis15 = 0;
+            state.Axis16 = 0;
+            state.Axis17 = 0;
+            Array.Clear(state.AxisPair3, 0, 2);
+            state.Axis18 = 0;
+            state.Axis19 = 0;
+            state.Axis20 = 0;
+            state.Axis21 = 0;
+            state.Axis22 = 0;
+            state.Axis23 = 0;
         }
 
         /// <summary>
@@ -399,55 +399,55 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
             InputReportState source = filterState.Source;
             // Every axis value is taken from the delta and rescaled. Fields missing here stay at
             // their previous or reset values.
-            targetState.asgdPjkHLGIFmFclssTpsxsnAywx = RemapAxisValue(delta.asgdPjkHLGIFmFclssTpsxsnAywx);
-            targetState.AlyIEgPplacYLbGFwQlseLxxufH = RemapAxisValue(delta.AlyIEgPplacYLbGFwQlseLxxufH);
-            targetState.OcaAIgJHEwPHfejeFKbIEaGmVmp = RemapAxisValue(delta.OcaAIgJHEwPHfejeFKbIEaGmVmp);
-            targetState.DejhncPytSimozJfKFHvHtbhSup = RemapAxisValue(delta.DejhncPytSimozJfKFHvHtbhSup);
-            targetState.CnuKqdwwHPfpBsoXFvpzcSMWMNA = RemapAxisValue(delta.CnuKqdwwHPfpBsoXFvpzcSMWMNA);
-            targetState.JhcYmdlekGQjKisNdmMearMtQrN = RemapAxisValue(delta.JhcYmdlekGQjKisNdmMearMtQrN);
-            for (int j = 0; j < targetState.dTlsHqfWLJgleaJmcHnvbcezkHy.Length; j++)
+            targetState.Axis21 = RemapAxisValue(delta.Axis21);
+            targetState.Axis22 = RemapAxisValue(delta.Axis22);
+            targetState.Axis23 = RemapAxisValue(delta.Axis23);
+            targetState.Axis12 = RemapAxisValue(delta.Axis12);
+            targetState.Axis13 = RemapAxisValue(delta.Axis13);
+            targetState.Axis14 = RemapAxisValue(delta.Axis14);
+            for (int j = 0; j < targetState.AxisPair2.Length; j++)
             {
-                targetState.dTlsHqfWLJgleaJmcHnvbcezkHy[j] = RemapAxisValue(delta.dTlsHqfWLJgleaJmcHnvbcezkHy[j]);
+                targetState.AxisPair2[j] = RemapAxisValue(delta.AxisPair2[j]);
             }
-            for (int j = 0; j < targetState.duuEUjakbchFVdFFkVdbCQcRVQC.Length; j++)
+            for (int j = 0; j < targetState.Povs.Length; j++)
             {
-                targetState.duuEUjakbchFVdFFkVdbCQcRVQC[j] = RemapAxisValue(delta.duuEUjakbchFVdFFkVdbCQcRVQC[j]);
+                targetState.Povs[j] = RemapAxisValue(delta.Povs[j]);
             }
             // Flags are copied one for one, because RemapAxisValue applies only to int axis
             // values.
-            for (int j = 0; j < targetState.RHNCIvKjuFAnHgAoAwfscFyUqoOe.Length; j++)
+            for (int j = 0; j < targetState.Buttons.Length; j++)
             {
-                targetState.RHNCIvKjuFAnHgAoAwfscFyUqoOe[j] = source.RHNCIvKjuFAnHgAoAwfscFyUqoOe[j];
+                targetState.Buttons[j] = source.Buttons[j];
             }
-            targetState.xpsvzYNfqbAQSgptXEcHSMFhqjy = RemapAxisValue(delta.xpsvzYNfqbAQSgptXEcHSMFhqjy);
-            targetState.cYWaCGFYdywFfDFTzvCRRYwLAuG = RemapAxisValue(delta.cYWaCGFYdywFfDFTzvCRRYwLAuG);
-            targetState.HWZOOjGuuaIpQJqVmOLTlBTcMox = RemapAxisValue(delta.HWZOOjGuuaIpQJqVmOLTlBTcMox);
-            targetState.vDDdMCecbVVebPbXJddHkJLQTAGB = RemapAxisValue(delta.vDDdMCecbVVebPbXJddHkJLQTAGB);
-            targetState.JgzKLyCoVpTAZuKnrayPDnCPHaru = RemapAxisValue(delta.JgzKLyCoVpTAZuKnrayPDnCPHaru);
-            targetState.glLcUhdNCcAYLsOHVGoRywzCfngA = RemapAxisValue(delta.glLcUhdNCcAYLsOHVGoRywzCfngA);
-            for (int j = 0; j < targetState.AtnEKMihuasQjDNzCQLYSitlRhC.Length; j++)
+            targetState.Axis18 = RemapAxisValue(delta.Axis18);
+            targetState.Axis19 = RemapAxisValue(delta.Axis19);
+            targetState.Axis20 = RemapAxisValue(delta.Axis20);
+            targetState.Axis6 = RemapAxisValue(delta.Axis6);
+            targetState.Axis7 = RemapAxisValue(delta.Axis7);
+            targetState.Axis8 = RemapAxisValue(delta.Axis8);
+            for (int j = 0; j < targetState.AxisPair3.Length; j++)
             {
-                targetState.AtnEKMihuasQjDNzCQLYSitlRhC[j] = RemapAxisValue(delta.AtnEKMihuasQjDNzCQLYSitlRhC[j]);
+                targetState.AxisPair3[j] = RemapAxisValue(delta.AxisPair3[j]);
             }
-            targetState.NMInSsZydLtWbDMbHSobNxUrIdH = RemapAxisValue(delta.NMInSsZydLtWbDMbHSobNxUrIdH);
-            targetState.tdLwdvDNaccKXmZIwufXxQgSuxQ = RemapAxisValue(delta.tdLwdvDNaccKXmZIwufXxQgSuxQ);
-            targetState.CiRlxCeSCrAzQDMvncgtoziavjj = RemapAxisValue(delta.CiRlxCeSCrAzQDMvncgtoziavjj);
-            targetState.FuXVNnnwfKDTTTANwzzlsczKBiH = RemapAxisValue(delta.FuXVNnnwfKDTTTANwzzlsczKBiH);
-            targetState.fxewFqMvXFbBUwhmXqJmOzYlPNg = RemapAxisValue(delta.fxewFqMvXFbBUwhmXqJmOzYlPNg);
-            targetState.OzhZFdyCPodfogHYITkeezkzYLw = RemapAxisValue(delta.OzhZFdyCPodfogHYITkeezkzYLw);
-            for (int j = 0; j < targetState.IPGETmYioTdPwqScxkXImdzvUVB.Length; j++)
+            targetState.Axis0 = RemapAxisValue(delta.Axis0);
+            targetState.Axis1 = RemapAxisValue(delta.Axis1);
+            targetState.Axis2 = RemapAxisValue(delta.Axis2);
+            targetState.Axis3 = RemapAxisValue(delta.Axis3);
+            targetState.Axis4 = RemapAxisValue(delta.Axis4);
+            targetState.Axis5 = RemapAxisValue(delta.Axis5);
+            for (int j = 0; j < targetState.AxisPair0.Length; j++)
             {
-                targetState.IPGETmYioTdPwqScxkXImdzvUVB[j] = RemapAxisValue(delta.IPGETmYioTdPwqScxkXImdzvUVB[j]);
+                targetState.AxisPair0[j] = RemapAxisValue(delta.AxisPair0[j]);
             }
-            targetState.OeCbCgFnTEcFiOlYfQWGdhUcdtEi = RemapAxisValue(delta.OeCbCgFnTEcFiOlYfQWGdhUcdtEi);
-            targetState.UChASieTuDmDlsipbJJpFGeulwZI = RemapAxisValue(delta.UChASieTuDmDlsipbJJpFGeulwZI);
-            targetState.TNSuIsZNQMcLfEaxXNclHYlitzf = RemapAxisValue(delta.TNSuIsZNQMcLfEaxXNclHYlitzf);
-            targetState.KwxByYGLQahKpbgGdwfrjvxMKrbH = RemapAxisValue(delta.KwxByYGLQahKpbgGdwfrjvxMKrbH);
-            targetState.ETYrTijUsngjRvqafEJjEqQZLSnf = RemapAxisValue(delta.ETYrTijUsngjRvqafEJjEqQZLSnf);
-            targetState.vRKqRnTcljxHoWBszgtqsAGAZqu = RemapAxisValue(delta.vRKqRnTcljxHoWBszgtqsAGAZqu);
-            for (int j = 0; j < targetState.MlLttSCpwHbmdbiflSSSFaCjzfzC.Length; j++)
+            targetState.Axis9 = RemapAxisValue(delta.Axis9);
+            targetState.Axis10 = RemapAxisValue(delta.Axis10);
+            targetState.Axis11 = RemapAxisValue(delta.Axis11);
+            targetState.Axis15 = RemapAxisValue(delta.Axis15);
+            targetState.Axis16 = RemapAxisValue(delta.Axis16);
+            targetState.Axis17 = RemapAxisValue(delta.Axis17);
+            for (int j = 0; j < targetState.AxisPair1.Length; j++)
             {
-                targetState.MlLttSCpwHbmdbiflSSSFaCjzfzC[j] = RemapAxisValue(delta.MlLttSCpwHbmdbiflSSSFaCjzfzC[j]);
+                targetState.AxisPair1[j] = RemapAxisValue(delta.AxisPair1[j]);
             }
         }
 
