@@ -274,9 +274,9 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
 
             // The handler is removed on both paths. A live subscription would otherwise keep
             // calling OnThreadUpdate on a disposed reader.
-            if (InputHost.kYuqyxFUsZbAOFaajQiypXlDIB != null)
+            if (InputHost.InputThread != null)
             {
-                InputHost.kYuqyxFUsZbAOFaajQiypXlDIB.ThreadUpdateEvent -= OnThreadUpdate;
+                InputHost.InputThread.ThreadUpdateEvent -= OnThreadUpdate;
             }
 
             disposed = true;
@@ -387,7 +387,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
                 // so the last input is held. Only after the timeout is it reset.
                 if (currentTime >= filterState.UpdateTime + axisTimeout)
                 {
-                    targetState.iDtWciqyLIqrUVWsrbhpjdQpoPx();
+                    targetState.ResetState();
                 }
                 // With no changes, no remapping runs, even after a reset.
                 return;
@@ -459,7 +459,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IJoystickInp
         {
             // State is copied before the range settings, and both are overwritten, so a target
             // built with other limits takes the source's limits.
-            targetState.AjqagoPlFJjRxfDXmUMlajsiLXwK(source.targetState);
+            targetState.CopyFrom(source.targetState);
             filterState.CopyFrom(source.filterState);
             axisMin = source.axisMin;
             axisMax = source.axisMax;
