@@ -83,8 +83,8 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
     {
         int previousValue = systemSettingValue;
         int value;
-        if (InputSourceManager.CFwIMmvJDHRzaTdIWdrCGHIJIEgx(SystemSettingKeys.aRdzXspcZEwwKGtwkFYsQlphRFg, out value)) systemSettingValue = value;
-        else systemSettingValue = NativeMouse.YBnCYHmYvkTJimjyotSQaOYhjvZ(NativeConstants.EHSQGlhFysuDukBZfbVjKdOSjmP) == 0 ? 0 : 1;
+        if (InputSourceManager.TryGetDeviceCount(SystemSettingKeys.aRdzXspcZEwwKGtwkFYsQlphRFg, out value)) systemSettingValue = value;
+        else systemSettingValue = NativeMouse.GetSystemMetrics(NativeConstants.MousePresent) == 0 ? 0 : 1;
         // Returns the change, negative when the value dropped.
         return systemSettingValue - previousValue;
     }
@@ -281,7 +281,7 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
 
         public void ApplyRawEvent(MouseEventData args)
         {
-            MouseEventFlags flags = args.xOdlNlYNYLWbYifJfvhQhSbXMBW;
+            MouseEventFlags flags = args.ButtonFlags;
             if (flags != 0)
             {
                 // When the cursor is over the border or title bar of the window reported by the
@@ -289,8 +289,8 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
                 // cleared, so clicks there never register as a press.
                 if ((flags & MouseEventFlags.NgSUINhZTqRxcjZhsaIzyzVIZAd) != 0 || (flags & MouseEventFlags.zDGeJQjHtHjauEOQDqTSKgcncRjf) != 0)
                 {
-                    IntPtr windowHandle = NativeMouse.tRuPbtChhVtnFYTlYuImnsoWfSZ();
-                    if (NativeMouse.eQxunxaQddfXaDFmbIOfelIwXwt() == windowHandle && IsCursorInNonClientArea(windowHandle))
+                    IntPtr windowHandle = NativeMouse.GetActiveWindow();
+                    if (NativeMouse.GetForegroundWindow() == windowHandle && IsCursorInNonClientArea(windowHandle))
                     {
                         flags &= ~(MouseEventFlags)1;
                         flags &= ~(MouseEventFlags)4;
@@ -318,7 +318,7 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
 
             SequenceNumber = args.muxLeJrKtoaKiEARmHZUxlhWCql;
             EventTimestamp = args.BKRNOxwJoHqThjRLNTBVSYNPjxH;
-            ButtonState = args.bJBfivnsLRBYlaLZrcVBJgcZqDID;
+            ButtonState = args.StateFlags;
             // A zero state means relative motion and is accumulated. Otherwise the state is
             // absolute, unless the flag tested next is set, in which case the coordinates are
             // taken as they stand.
@@ -326,26 +326,26 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
             {
                 // Relative motion is scaled by 0.5 and Y is negated so upward movement is
                 // positive; a raw delta of (10, 4) adds (5, -2).
-                PositionX += args.NQpOiGEfxkmaVwMLiFbZaJPoLD * 0.5f;
-                PositionY += args.noXfGmknPTzbHaVamIOBFPGpuPB * 0.5f * -1f;
+                PositionX += args.X * 0.5f;
+                PositionY += args.Y * 0.5f * -1f;
             }
             else if ((ButtonState & GrsKOcYRjgyqpfMvmuSxKlUPQJS.GTjoNCwiUNEmndKqhNynizqGMvAC) == 0)
             {
                 // Coordinates here replace the accumulated position instead of adding to it.
-                PositionX = args.NQpOiGEfxkmaVwMLiFbZaJPoLD;
-                PositionY = args.noXfGmknPTzbHaVamIOBFPGpuPB;
+                PositionX = args.X;
+                PositionY = args.Y;
             }
             else
             {
                 bool virtualDesktop = (ButtonState & GrsKOcYRjgyqpfMvmuSxKlUPQJS.IHnCqYuELItUBGBTtGUPUkdjnBE) != 0;
-                int widthMetric = virtualDesktop ? NativeConstants.dwDjyYHAcLSpKfLqBXGMtaGRVtP : NativeConstants.bpboDZEaWcFNiFpWCgihWbReefcC;
-                int width = NativeMouse.YBnCYHmYvkTJimjyotSQaOYhjvZ(widthMetric);
-                int height = NativeMouse.YBnCYHmYvkTJimjyotSQaOYhjvZ(virtualDesktop ? NativeConstants.lROccPpxbVXxwvRaAwxGfofSmlL : NativeConstants.LHCFLofWDjYnAFEaUVDRoDZHwrXS);
+                int widthMetric = virtualDesktop ? NativeConstants.VirtualScreenWidth : NativeConstants.ScreenWidth;
+                int width = NativeMouse.GetSystemMetrics(widthMetric);
+                int height = NativeMouse.GetSystemMetrics(virtualDesktop ? NativeConstants.VirtualScreenHeight : NativeConstants.ScreenHeight);
                 // Absolute coordinates arrive normalised to 0..65535 and are converted to pixels
                 // of the primary or virtual desktop; Y is flipped so it grows upward. On a
                 // 1920-wide screen, an X of 32767 gives about 959.
-                int absoluteX = (int)(args.NQpOiGEfxkmaVwMLiFbZaJPoLD / 65535f * width);
-                int absoluteY = (int)((65535f - args.noXfGmknPTzbHaVamIOBFPGpuPB) / 65535f * height);
+                int absoluteX = (int)(args.X / 65535f * width);
+                int absoluteY = (int)((65535f - args.Y) / 65535f * height);
                 // The first absolute sample only seeds the last position, so it contributes zero
                 // motion instead of a jump from the origin.
                 if (!hasLastAbsolute)
@@ -362,11 +362,11 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
                 lastAbsoluteY = absoluteY;
             }
 
-            if (args.XiuNNjvnOvuThLKqFeKypDAhCEY == 0) return;
+            if (args.WheelData == 0) return;
             // Wheel deltas are counted in notches of 120. Any non-zero value below one notch still
             // counts as one step in its direction, so 60 gives 1, -30 gives -1 and 360 gives 3.
             // Integer division drops the remainder, so 200 gives 1.
-            int wheel = Rewired.Utils.MathTools.Abs(args.XiuNNjvnOvuThLKqFeKypDAhCEY) < WheelDelta ? Rewired.Utils.MathTools.Sign(args.XiuNNjvnOvuThLKqFeKypDAhCEY) : args.XiuNNjvnOvuThLKqFeKypDAhCEY / WheelDelta;
+            int wheel = Rewired.Utils.MathTools.Abs(args.WheelData) < WheelDelta ? Rewired.Utils.MathTools.Sign(args.WheelData) : args.WheelData / WheelDelta;
             // The vertical wheel returns early, so one event never feeds both wheels.
             if ((flags & MouseEventFlags.jPShgNTpFityHhjFdvYyCjxjgZe) != 0)
             {
@@ -474,19 +474,19 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
             CursorPoint cursor;
             CursorPoint clientOrigin;
             ScreenBounds clientBounds;
-            IntPtr desktop = NativeMouse.yzgibEewrCWbXbWGlwRnHiuebRO(0u, false, 0u);
+            IntPtr desktop = NativeMouse.OpenInputDesktop(0u, false, 0u);
             if (desktop == IntPtr.Zero) return false;
-            if (!NativeMouse.zkuWbIJPhWNpWmKPsNDMRVMrPNT(windowHandle, out clientOrigin)) return false;
-            if (!NativeMouse.jsaGpwQdHOEQdBXBkLvhhivVOZok(out cursor)) return false;
-            if (!NativeMouse.SCoXZcchTXnCBZOnlivsFSXBaSKH(windowHandle, out clientBounds)) return false;
-            int clientX = cursor.NQpOiGEfxkmaVwMLiFbZaJPoLD - clientOrigin.NQpOiGEfxkmaVwMLiFbZaJPoLD;
-            int clientY = cursor.noXfGmknPTzbHaVamIOBFPGpuPB - clientOrigin.noXfGmknPTzbHaVamIOBFPGpuPB;
+            if (!NativeMouse.GetClientOrigin(windowHandle, out clientOrigin)) return false;
+            if (!NativeMouse.GetCursorPos(out cursor)) return false;
+            if (!NativeMouse.GetClientRect(windowHandle, out clientBounds)) return false;
+            int clientX = cursor.X - clientOrigin.X;
+            int clientY = cursor.Y - clientOrigin.Y;
             // A cursor inside the client rectangle is never in the non-client area. Any failed
             // native call also returns false, so clicks are kept.
-            if (clientX >= 0 && clientY >= 0 && clientX <= clientBounds.DMRuElOVitImlRzJQoWDwvKtPvI && clientY <= clientBounds.JViVMFlIqXPAIKwCPVlnoIozgEZi) return false;
+            if (clientX >= 0 && clientY >= 0 && clientX <= clientBounds.Right && clientY <= clientBounds.Bottom) return false;
             ScreenBounds windowBounds;
-            if (!NativeMouse.exYTjBJuwzRCwyiGUsRUWZhWJdB(windowHandle, out windowBounds)) return false;
-            return cursor.NQpOiGEfxkmaVwMLiFbZaJPoLD >= windowBounds.GWqJyNEgGjaSePwPFLsCTsLsIPh && cursor.NQpOiGEfxkmaVwMLiFbZaJPoLD <= windowBounds.DMRuElOVitImlRzJQoWDwvKtPvI && cursor.noXfGmknPTzbHaVamIOBFPGpuPB >= windowBounds.MADumKMxdOzwkYaZWaeVFECuXBf && cursor.noXfGmknPTzbHaVamIOBFPGpuPB <= windowBounds.JViVMFlIqXPAIKwCPVlnoIozgEZi;
+            if (!NativeMouse.GetWindowRect(windowHandle, out windowBounds)) return false;
+            return cursor.X >= windowBounds.Left && cursor.X <= windowBounds.Right && cursor.Y >= windowBounds.Top && cursor.Y <= windowBounds.Bottom;
         }
     }
 
@@ -531,9 +531,9 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
             {
                 // The poll rate is only queried while the timer is enabled; otherwise it keeps its
                 // value, 10 at first.
-                NativeMouse.TnSfHGXkOtBJAHeVPcrnntqgwtE(112u, 0u, ref pollRate, 0u);
+                NativeMouse.SystemParametersInfo(112u, 0u, ref pollRate, 0u);
             }
-            hardwareActive = NativeMouse.YBnCYHmYvkTJimjyotSQaOYhjvZ(NativeConstants.sFOHRAJEjwWEEtsGblkGVZVyNCM) > 0;
+            hardwareActive = NativeMouse.GetSystemMetrics(NativeConstants.SwapButton) > 0;
             if (scheduleNext) nextRefreshTime = Rewired.ReInput.realTime + refreshInterval;
         }
     }
