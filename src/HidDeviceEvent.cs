@@ -22,7 +22,7 @@ internal class HidDeviceEvent : InputEventBase
 			{
 				return IntPtr.Zero;
 			}
-			return device.DFxxhHPxvYKsFthUtIHpIxmQOJn(elementInfo);
+			return device.GetHandle(elementInfo);
 		}
 	}
 
@@ -31,16 +31,16 @@ internal class HidDeviceEvent : InputEventBase
 		// The report fields are copied before any check, so they are set even when binding fails.
 		UsagePage = a.mTRhRoDdzpRIvpiEiGGQuGsFmlV;
 		Usage = a.TfNhpvgNPzughqRzsPwTGQWETFi;
-		DeviceHandle = a.buyXqdithFyLQpbzBuPsCMnfqhj;
-		ElementIndex = a.XqsrPpObnpcWRgtuejJXrvAafPLe;
-		int elementIndex = a.XqsrPpObnpcWRgtuejJXrvAafPLe;
-		if (elementIndex > b.VzaBVrZlaeBDLtLWCDOoKYRNIUrh)
+		DeviceHandle = a.DeviceHandle;
+		ElementIndex = a.DataLength;
+		int elementIndex = a.DataLength;
+		if (elementIndex > b.Capacity)
 		{
 			return false;
 		}
 		// The device is kept even if the element lookup below fails.
 		device = b;
-		if (!b.IZQqITJrNmIYLForfUqCyOCfExA(a.dtdVLzulEWsLQfSjenAMpdirVjX, elementIndex, out elementInfo))
+		if (!b.TryGetNode(a.Data, elementIndex, out elementInfo))
 		{
 			return false;
 		}
@@ -58,7 +58,7 @@ internal class HidDeviceEvent : InputEventBase
 			device = a;
 			// The handle is resolved through the old device, then the same element is looked up on
 			// the new one.
-			if (previousDevice.BLVhAIHjkGlgHCufdIdhsPHmTOn(elementInfo, out IntPtr handle) && a.IZQqITJrNmIYLForfUqCyOCfExA(handle, elementInfo.UfOvEwKHXjClTCMmkCplApmsTbwT, out elementInfo))
+			if (previousDevice.TryGetNextAddress(elementInfo, out IntPtr handle) && a.TryGetNode(handle, elementInfo.Length, out elementInfo))
 			{
 				return true;
 			}
@@ -73,6 +73,6 @@ internal class HidDeviceEvent : InputEventBase
 	{
 		device = null;
 		// This uses the sentinel element info rather than default.
-		elementInfo = HidDevice2.HidElementInfo.CmanZFkqSQlQLEnbyVZtNXdeTLn;
+		elementInfo = HidDevice2.HidElementInfo.Empty;
 	}
 }

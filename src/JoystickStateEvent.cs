@@ -24,14 +24,14 @@ internal class JoystickStateEvent : InputEventBase
 	/// </summary>
 	public void CaptureState(ref JoystickInputReport a)
 	{
-		Device = a.zbXStAeIJOYGbCVIjGATXCAUCLy;
-		StateFlags = a.uwgnKIvkCpGDxGfxSHidsoqoSvRr;
-		DeviceHandle = a.buyXqdithFyLQpbzBuPsCMnfqhj;
-		ButtonState = a.CPfPAJnXKChfAWcEiXjDKypRRAx;
-		Hat = a.cpNNnbjqjJYyHKIwKiFTJFlDoYn;
-		XAxis = a.FmlbAqjTuWzDgbcbiTbCvKwNVcrp;
-		YAxis = a.JGXVjYifrmzGERzqKGniCgipgbv;
-		ZAxis = a.nCBZEFDlLADarYhMUFqnNItdtiK;
+		Device = a.ButtonFlags;
+		StateFlags = a.ButtonData;
+		DeviceHandle = a.DeviceHandle;
+		ButtonState = a.ExtraInformation;
+		Hat = a.MoveFlags;
+		XAxis = a.DeltaX;
+		YAxis = a.DeltaY;
+		ZAxis = a.WheelDelta;
 		base.Timestamp = ReInput.realTime;
 		AssignNextEventId();
 	}
@@ -43,14 +43,14 @@ internal class JoystickStateEvent : InputEventBase
 	public unsafe void CaptureState(RawInputPacket* a)
 	{
 		// The enum casts are not range-checked, so unknown values pass through.
-		Device = (JoystickReport)(*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.ilexFcRjxAZWnxFYZyrijdanguQ.zbXStAeIJOYGbCVIjGATXCAUCLy;
-		StateFlags = (*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.UQORBHnKleTrFuWIFRUBNtgTqij;
-		DeviceHandle = (*a).Header.buyXqdithFyLQpbzBuPsCMnfqhj;
-		ButtonState = (*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.CPfPAJnXKChfAWcEiXjDKypRRAx;
-		Hat = (HatSwitchDirection)(*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.TeMNzFNFLbuCoYdgjVxrFIGCiXD;
-		XAxis = (*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.ilexFcRjxAZWnxFYZyrijdanguQ.BZKyaIXitxJACSbfNUpHvFvNXUl;
-		YAxis = (*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.obdrKIVlbIVFYiYAeGlcXcKMleO;
-		ZAxis = (*a).Body.ifamoTFMGiaRwDHAknOKbHRyxWoC.JNzatiCFmmHQhOJYeSuwCMKbYdvP;
+		Device = (JoystickReport)(*a).Body.Mouse.Buttons.ButtonFlags;
+		StateFlags = (*a).Body.Mouse.ButtonData;
+		DeviceHandle = (*a).Header.DeviceHandle;
+		ButtonState = (*a).Body.Mouse.ExtraInformation;
+		Hat = (HatSwitchDirection)(*a).Body.Mouse.Flags;
+		XAxis = (*a).Body.Mouse.Buttons.LastX;
+		YAxis = (*a).Body.Mouse.LastY;
+		ZAxis = (*a).Body.Mouse.WheelDelta;
 		AssignNextEventId();
 	}
 }

@@ -22,12 +22,12 @@ internal class RawKeyboardEvent : InputEventBase
 	/// </summary>
 	public void CaptureState(ref KeyboardInputReport a)
 	{
-		DeviceHandle = a.buyXqdithFyLQpbzBuPsCMnfqhj;
-		ExtraInformation = a.CPfPAJnXKChfAWcEiXjDKypRRAx;
-		Key = a.cSwoajqhpDbQDAAcAiWmPnHyaps;
-		MakeCode = a.bBsLGQZVNKziCrSBhCavjgBGVoR;
-		ScanFlags = a.aZjbgxpVhwobBAaqAieDWSYrRmU;
-		State = a.qqoeNPxMzeSjYqOgLpGQaBCZTfz;
+		DeviceHandle = a.DeviceHandle;
+		ExtraInformation = a.ExtraInformation;
+		Key = a.Key;
+		MakeCode = a.MakeCode;
+		ScanFlags = a.ScanCodeFlags;
+		State = a.State;
 		base.Timestamp = ReInput.realTime;
 		AssignNextEventId();
 	}
@@ -38,13 +38,13 @@ internal class RawKeyboardEvent : InputEventBase
 	/// </summary>
 	public unsafe void CaptureState(RawInputPacket* a)
 	{
-		DeviceHandle = (*a).Header.buyXqdithFyLQpbzBuPsCMnfqhj;
-		ExtraInformation = (*a).Body.ZUzGAfvhnItvmCtpPXXImfqvGXo.CPfPAJnXKChfAWcEiXjDKypRRAx;
+		DeviceHandle = (*a).Header.DeviceHandle;
+		ExtraInformation = (*a).Body.Keyboard.ExtraInformation;
 		// The cast to Keys does not validate the value.
-		Key = (Keys)(*a).Body.ZUzGAfvhnItvmCtpPXXImfqvGXo.aFmGfJSWISfoLtlBxFDsTVQzdpuJ;
-		MakeCode = (*a).Body.ZUzGAfvhnItvmCtpPXXImfqvGXo.bBsLGQZVNKziCrSBhCavjgBGVoR;
-		ScanFlags = (*a).Body.ZUzGAfvhnItvmCtpPXXImfqvGXo.TeMNzFNFLbuCoYdgjVxrFIGCiXD;
-		State = (*a).Body.ZUzGAfvhnItvmCtpPXXImfqvGXo.AcjMAwROgQuFAWhAtEdliNzzVLI;
+		Key = (Keys)(*a).Body.Keyboard.VKey;
+		MakeCode = (*a).Body.Keyboard.MakeCode;
+		ScanFlags = (*a).Body.Keyboard.Flags;
+		State = (*a).Body.Keyboard.Message;
 		AssignNextEventId();
 	}
 
