@@ -59,12 +59,12 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
         _valueArrayBuilder.Finish();
         
         HidDeviceHandle.OpenDevice();
-        if(!HidDeviceHandle.ZWFEAWIvohLqcFTXCbhVjbqwMQns) {
-            Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + fAggoqKtPyLMKeICDBOADmzecMQ + ") may not function.");
+        if(!HidDeviceHandle.IsOpen) {
+            Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + ProductName + ") may not function.");
         }
 
         if(joystickSourceType == JoystickSourceType.doMHEZjvwcYegRutoYaUtPxZAuv) {
-            _idf = new HidInputReader(HidDeviceHandle.oCwmuGJJMmwkYHIPKfCIfZASvpN, HidDeviceHandle.dKJGHjCSDXAnZKcmscnJiDugUFZq.KwitqfmIuGIDdLSXaedEJvRoXAdF, fAggoqKtPyLMKeICDBOADmzecMQ, new HidInputReader.aaLjedWzqnweORyMDqxvlxHvneP(OnInputReceived));
+            _idf = new HidInputReader(HidDeviceHandle.DevicePath, HidDeviceHandle.Caps.InputReportByteLength, ProductName, new HidInputReader.InputReportCallback(OnInputReceived));
         }
     }
 
@@ -95,17 +95,17 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
         try {
             try {
 
-                if(!HidDeviceHandle.ZWFEAWIvohLqcFTXCbhVjbqwMQns) {
+                if(!HidDeviceHandle.IsOpen) {
                     if(joystickSourceType != JoystickSourceType.doMHEZjvwcYegRutoYaUtPxZAuv) {
                         HidDeviceHandle.OpenDevice();
                     }
-                    if(!HidDeviceHandle.ZWFEAWIvohLqcFTXCbhVjbqwMQns) { return; }
+                    if(!HidDeviceHandle.IsOpen) { return; }
                     // The device was not open, so it is opened just for this read and closed again
                     // in the finally block.
                     release = true; // opened only for this read
                 }
 
-                if(!HidApi.CLxvYnvHfXsmACEVDnizOEZdBgiG(HidDeviceHandle.tYIfROhuVKvxxiscxDGFDGLfSMs, ref preparsedData)) { return; }
+                if(!HidApi.GetPreparsedData(HidDeviceHandle.Handle, ref preparsedData)) { return; }
 
                 // The first byte of a report is its report ID. When reportLength is 0 the ID is
                 // taken as 0.
@@ -123,7 +123,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
             try { 
                 // Preparsed data fetched for this report must be released on every path, including
                 // early returns and exceptions.
-                if(preparsedData != System.IntPtr.Zero) HidApi.vCZmqQlTsgFkAYRJrDetoxZXhpL(preparsedData);
+                if(preparsedData != System.IntPtr.Zero) HidApi.FreePreparsedData(preparsedData);
             } catch { }
             
             try {
@@ -138,7 +138,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
         
         if(joystickSourceType == JoystickSourceType.doMHEZjvwcYegRutoYaUtPxZAuv) {
             if(_idf != null) {
-                _idf.xUgULkmFxBqncAercdEajpGqrezq();
+                _idf.Poll();
             }
         }
     }
@@ -157,7 +157,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     }
 
     public override bool IsAttached() {
-        return HidDeviceHandle.WHDcRunFILfQcQHDZcKhlqbttSe;
+        return HidDeviceHandle.IsConnected;
     }
 
     public void SetJoystickId(int joystickId) {
@@ -173,7 +173,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     private void BuildElements() {
         buttonCount = 0;
 
-        HidButtonCaps[] caps = HidDeviceHandle.JnctFCWJIUEcmfLoOeNneCqiUQNB;
+        HidButtonCaps[] caps = HidDeviceHandle.ButtonCaps;
         List<ushort> usages = new List<ushort>();
 
         // Buttons
@@ -181,24 +181,24 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
             List<byte> reportIds = new List<byte>();
             List<ButtonCapture> cl = new List<ButtonCapture>();
             for(int i = 0; i < caps.Length; i++) {
-                if(!dOUhiodzJYTAMgighCAEkVmCoswA.RMrAXUHfeZAEvsTAhYiGQquCBuHk(caps[i].vWoWMHCKQhciIiQkKsAwVnGqGaeH)) continue;
-                if(caps[i].tRsNZIjguEappxmfhjaLDiCRxep) {
-                    ushort minUsage = caps[i].VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD;
-                    ushort maxUsage = caps[i].VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh;
+                if(!dOUhiodzJYTAMgighCAEkVmCoswA.IsInSecondaryGroup(caps[i].UsagePage)) continue;
+                if(caps[i].IsRange) {
+                    ushort minUsage = caps[i].Range.UsageMin;
+                    ushort maxUsage = caps[i].Range.UsageMax;
                     // For example, a range of usages 1 to 16 yields 16 buttons, each getting its
                     // own slot, usage and report ID at the same index across the three lists.
                     int usageCount = maxUsage - minUsage + 1;
                     for(int x = 0; x < usageCount; x++) {
                         buttonCount++;
                         usages.Add((ushort)(minUsage + x));
-                        reportIds.Add(caps[i].KdbOUtKaLJTpumDdBrIqfYjBaCX);
+                        reportIds.Add(caps[i].ReportID);
                     }
                 } else {
-                    ushort usage = caps[i].RJEcUcxmEbXXbKnqCFRrEfobyRh.jemfplpIiveZAloWAnpUdmrfBpK;
-                    if(!dOUhiodzJYTAMgighCAEkVmCoswA.tzdaMWfpMjHhwaBHoaMeYiuZJra(caps[i].vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage)) continue;
+                    ushort usage = caps[i].NotRange.Usage;
+                    if(!dOUhiodzJYTAMgighCAEkVmCoswA.MatchesSecondary(caps[i].UsagePage, usage)) continue;
                     buttonCount++;
                     usages.Add(usage);
-                    reportIds.Add(caps[i].KdbOUtKaLJTpumDdBrIqfYjBaCX);
+                    reportIds.Add(caps[i].ReportID);
                 }
                 // Button captures are added only for capabilities that passed the filters above,
                 // matching the usages counted for them.
@@ -212,7 +212,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
         }
 
         // Values
-        HidValueCaps[] valueCaps = HidDeviceHandle.vqydZzcKgTdtvBDDvVobIoXSNArO;
+        HidValueCaps[] valueCaps = HidDeviceHandle.ValueCaps;
         if(valueCaps != null) {
             List<ValueCapture> vl = new List<ValueCapture>();
             List<AxisEntry> axisEntryList = new List<AxisEntry>();
@@ -221,11 +221,11 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
 
             for(int i = 0; i < valueCaps.Length; i++) {
                 HidValueCaps cap = valueCaps[i];
-                if(!dOUhiodzJYTAMgighCAEkVmCoswA.xzSknujEUKQyBzzsLgudaNYEDzBD(cap.vWoWMHCKQhciIiQkKsAwVnGqGaeH)) continue;
+                if(!dOUhiodzJYTAMgighCAEkVmCoswA.IsInAnyGroup(cap.UsagePage)) continue;
 
-                if(cap.tRsNZIjguEappxmfhjaLDiCRxep) {
-                    int dataCount = cap.VUIjptauIctNtoMRKUjnRQlJsMQ.vxbBxcjnXwEZsbIfhwKTkYrLsOd - cap.VUIjptauIctNtoMRKUjnRQlJsMQ.WDvUPpFnSlCYafQhbfCRELQxHRuy + 1;
-                    int usageCount = cap.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh - cap.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD + 1;
+                if(cap.IsRange) {
+                    int dataCount = cap.Range.DataIndexMax - cap.Range.DataIndexMin + 1;
+                    int usageCount = cap.Range.UsageMax - cap.Range.UsageMin + 1;
                     // A usage is assigned to each data index only when the usage range and
                     // data-index range are the same length. Otherwise every element shares the
                     // minimum usage. For example, usages 0x30 to 0x32 over 3 data indices give
@@ -236,9 +236,9 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
                     groups.Add(rangeGroup);
                     for(int j = 0; j < dataCount; j++) {
                         ushort usage = usagePerData ?
-                            (ushort)(cap.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD + j) :
-                            cap.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD;
-                        int reportCount = cap.tCupeWfnitZUgjDHTWkGSCYpJvg;
+                            (ushort)(cap.Range.UsageMin + j) :
+                            cap.Range.UsageMin;
+                        int reportCount = cap.ReportCount;
                         rangeGroup.Groups[j] = new SingleGroup(reportCount);
                         if(reportCount > 1) {
                             for(int x = 0; x < reportCount; x++) {
@@ -256,8 +256,8 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
                         }
                     }
                 } else {
-                    ushort usage = cap.RJEcUcxmEbXXbKnqCFRrEfobyRh.jemfplpIiveZAloWAnpUdmrfBpK;
-                    int reportCount = cap.tCupeWfnitZUgjDHTWkGSCYpJvg;
+                    ushort usage = cap.NotRange.Usage;
+                    int reportCount = cap.ReportCount;
                     SingleGroup singleGroup = new SingleGroup(reportCount);
                     groups.Add(singleGroup);
                     if(reportCount > 1) {
@@ -310,20 +310,20 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
 
         for(int i = 0; i < captures.Length; i++) {
             HidButtonCaps cap = captures[i].Caps;
-            if(cap.KdbOUtKaLJTpumDdBrIqfYjBaCX != reportId) continue;
-            bool isRange = cap.tRsNZIjguEappxmfhjaLDiCRxep;
+            if(cap.ReportID != reportId) continue;
+            bool isRange = cap.IsRange;
             ushort min;
             ushort max;
             if(isRange) {
-                min = cap.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD;
-                max = cap.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh;
+                min = cap.Range.UsageMin;
+                max = cap.Range.UsageMax;
             } else {
-                min = cap.RJEcUcxmEbXXbKnqCFRrEfobyRh.jemfplpIiveZAloWAnpUdmrfBpK;
+                min = cap.NotRange.Usage;
                 max = min;
             }
 
             uint usageCount = (uint)maxUsages;
-            int status = HidApi.enHOiiDhtbPZNPCbfKXziDUoFOM(0, cap.vWoWMHCKQhciIiQkKsAwVnGqGaeH, cap.JowGulffXkDxqFqoBWOvhTLHatBP, (IntPtr)usageBuffer, ref usageCount, preparsedData, pReport, (uint)length);
+            int status = HidApi.GetUsages(0, cap.UsagePage, cap.LinkCollection, (IntPtr)usageBuffer, ref usageCount, preparsedData, pReport, (uint)length);
             if(status != HidpStatusSuccess) continue;
 
             for(int x = 0; x < usageCount; x++) {
@@ -331,7 +331,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
                 if(isRange) {
                     if(usage < min || usage > max) continue;
                 } else {
-                    if(usage != cap.RJEcUcxmEbXXbKnqCFRrEfobyRh.jemfplpIiveZAloWAnpUdmrfBpK) continue;
+                    if(usage != cap.NotRange.Usage) continue;
                 }
                 // This is a linear search per pressed usage. When two capabilities share a usage,
                 // the first index wins.
@@ -385,17 +385,17 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
             var info = cap.Caps;
             // Each value capability belongs to exactly one report ID, so only captures for the
             // report just received are read; elements of other reports keep the values they had.
-            if(info.KdbOUtKaLJTpumDdBrIqfYjBaCX != reportId) continue;
-            if(info.tRsNZIjguEappxmfhjaLDiCRxep) {
-                uint usageRange = (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.vxbBxcjnXwEZsbIfhwKTkYrLsOd - (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.WDvUPpFnSlCYafQhbfCRELQxHRuy + 1;
-                ushort min = info.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD;
-                bool minMaxDiff = info.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh > min && (uint)info.VUIjptauIctNtoMRKUjnRQlJsMQ.ZJAWKzuHyotbRjggcKAhRMYuoFh - (uint)min + 1 == usageRange;
+            if(info.ReportID != reportId) continue;
+            if(info.IsRange) {
+                uint usageRange = (uint)info.Range.DataIndexMax - (uint)info.Range.DataIndexMin + 1;
+                ushort min = info.Range.UsageMin;
+                bool minMaxDiff = info.Range.UsageMax > min && (uint)info.Range.UsageMax - (uint)min + 1 == usageRange;
                 for(int j = 0; j < usageRange; j++) {
-                    if(minMaxDiff) min = (ushort)(info.VUIjptauIctNtoMRKUjnRQlJsMQ.ycKqevnWloRbquMOlioUXnfkMuD + j);
+                    if(minMaxDiff) min = (ushort)(info.Range.UsageMin + j);
                     ReadValue(usages, i, cap, length, min, preparsedData, pReport, j);
                 }
             } else {
-                ReadValue(usages, i, cap, length, info.RJEcUcxmEbXXbKnqCFRrEfobyRh.jemfplpIiveZAloWAnpUdmrfBpK, preparsedData, pReport, -1);
+                ReadValue(usages, i, cap, length, info.NotRange.Usage, preparsedData, pReport, -1);
             }
         }
 
@@ -407,21 +407,21 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     private void ReadValue(AList<HidApi.HidUsageValue> usages, int groupIndex, ValueCapture capture, int length, ushort usage, nint preparsedData, nint pReport, int elementIndex) {
 
         HidValueCaps axisInfo = capture.Caps;
-        ushort reportCount = axisInfo.tCupeWfnitZUgjDHTWkGSCYpJvg;
+        ushort reportCount = axisInfo.ReportCount;
 
         if(reportCount > 1) { // array
 
-            if(axisInfo.LrDjmtvPEvqWebqJLNTFizdAwEe <= 0) return;
+            if(axisInfo.BitSize <= 0) return;
 
             // Bytes needed to hold reportCount values of the given bit size, rounded up. For
             // example, 3 values of 10 bits make 30 bits, so 3 full bytes plus 1 for the remainder
             // gives 4.
-            int usageReturnLen = (reportCount * axisInfo.LrDjmtvPEvqWebqJLNTFizdAwEe / 8 + ((reportCount * axisInfo.LrDjmtvPEvqWebqJLNTFizdAwEe % 8 == 0) ? 0 : 1));
+            int usageReturnLen = (reportCount * axisInfo.BitSize / 8 + ((reportCount * axisInfo.BitSize % 8 == 0) ? 0 : 1));
             // The buffer is unmanaged and freed after the read whether or not it succeeded, so
             // each array read allocates and releases its own block.
             nint valueBuffer = Marshal.AllocHGlobal(usageReturnLen);
             if(GetUsageValueArray(axisInfo, length, preparsedData, pReport, usage, reportCount, usageReturnLen, valueBuffer)) {
-                ReadValueArray(groupIndex, axisInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage, elementIndex, reportCount, valueBuffer, usageReturnLen, axisInfo.LrDjmtvPEvqWebqJLNTFizdAwEe);
+                ReadValueArray(groupIndex, axisInfo.UsagePage, usage, elementIndex, reportCount, valueBuffer, usageReturnLen, axisInfo.BitSize);
             }
             Marshal.FreeHGlobal(valueBuffer);
 
@@ -429,7 +429,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
 
             uint returnValue;
             if(FindUsageValue(usages, axisInfo, elementIndex, out returnValue)) {
-                SetElementValue(groupIndex, axisInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage, returnValue, elementIndex, 0);
+                SetElementValue(groupIndex, axisInfo.UsagePage, usage, returnValue, elementIndex, 0);
             }
 
         }
@@ -440,19 +440,19 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
         int len = usages._count;
         int dataIndex;
         if(elementIndex >= 0) {
-            var axisRange = axisInfo.VUIjptauIctNtoMRKUjnRQlJsMQ;
+            var axisRange = axisInfo.Range;
             // In a range capability, data indices run contiguously from the minimum, and the index
             // is clamped to the maximum so an element past the range reuses the last index instead
             // of missing.
-            dataIndex = Mathf.Min(axisRange.WDvUPpFnSlCYafQhbfCRELQxHRuy + elementIndex, (int)axisInfo.VUIjptauIctNtoMRKUjnRQlJsMQ.vxbBxcjnXwEZsbIfhwKTkYrLsOd);
+            dataIndex = Mathf.Min(axisRange.DataIndexMin + elementIndex, (int)axisInfo.Range.DataIndexMax);
         } else {
-            dataIndex = axisInfo.RJEcUcxmEbXXbKnqCFRrEfobyRh.mGPeCbEFdobAfUAsZFTUZkaGrGy;
+            dataIndex = axisInfo.NotRange.DataIndex;
         }
         // Values are matched by data index, not usage, because several elements of a range can
         // share one usage.
         for(int i = 0; i < len; i++) {
-            if(usages._items[i].mGPeCbEFdobAfUAsZFTUZkaGrGy == dataIndex) {
-                returnValue = usages[i].PNLhKINvCvqnSaqtWAIHKXESwmM;
+            if(usages._items[i].DataIndex == dataIndex) {
+                returnValue = usages[i].RawValue;
                 return true;
             }
         }
@@ -461,7 +461,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     }
 
     private bool GetUsageValueArray(HidValueCaps capInfo, int length, nint preparsedData, nint pReport, ushort usage, int reportCount, int usageReturnLen, nint valueBuffer) {
-        int status = HidApi.oklzpydpiDOfjyizOpnNDqXIZYq(0, capInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, capInfo.JowGulffXkDxqFqoBWOvhTLHatBP, usage, valueBuffer, (ushort)usageReturnLen, preparsedData, pReport, (uint)length);
+        int status = HidApi.GetUsageValueArray(0, capInfo.UsagePage, capInfo.LinkCollection, usage, valueBuffer, (ushort)usageReturnLen, preparsedData, pReport, (uint)length);
         if(status == HidpStatusSuccess) return true;
         return false;
     }
@@ -469,7 +469,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     private static unsafe bool ReadReportData(nint pReport, int length, nint preparsedData, AList<HidApi.HidUsageValue> usages, NativeBuffer dataBuffer) {
         usages.Clear();
 
-        int usageReturnLen = HidApi.kmzyEthcLVIWpfdSzGoxHsXGUwVj(0, preparsedData);
+        int usageReturnLen = HidApi.MaxDataListLength(0, preparsedData);
         // Each returned entry is given 8 bytes. The buffer only grows, and is reused across
         // reports.
         int usageArrayByteLen = usageReturnLen * 8;
@@ -479,7 +479,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
 
         nint usageArray = dataBuffer.Pointer;
         uint maxLen = (uint)usageReturnLen;
-        int status = HidApi.wfFcNaQjinDqbENRgQsElJwhOSe(0, usageArray, ref maxLen, preparsedData, pReport, (uint)length);
+        int status = HidApi.GetData(0, usageArray, ref maxLen, preparsedData, pReport, (uint)length);
         if(status == HidpStatusSuccess && maxLen > 0) {
             HidApi.HidUsageValue* usagesReturned = (HidApi.HidUsageValue*)usageArray;
             for(int u = 0; u < maxLen; u++) {
@@ -491,9 +491,9 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     }
 
     private void SetElementValue(int groupIndex, ushort usagePage, ushort usage, uint returnValue, int arrayIndex, int elementIndex) {
-        if(dOUhiodzJYTAMgighCAEkVmCoswA.vNUggBtXnZPSendKlBODxiorNIV(usagePage, usage)) {
+        if(dOUhiodzJYTAMgighCAEkVmCoswA.MatchesAny(usagePage, usage)) {
             SetAxisEntryValue(groupIndex, usagePage, usage, arrayIndex, elementIndex, returnValue);
-        } else if(dOUhiodzJYTAMgighCAEkVmCoswA.fBrquPiaSOOIivEMRQCDvKRKsaA(usagePage, usage)) {
+        } else if(dOUhiodzJYTAMgighCAEkVmCoswA.IsSpecialPair(usagePage, usage)) {
             SetHatItemValue(groupIndex, usagePage, usage, arrayIndex, elementIndex, returnValue);
         }
     }
@@ -550,9 +550,9 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
                 returnBytes[b] = valueBytes[b];
             }
 
-            if(dOUhiodzJYTAMgighCAEkVmCoswA.vNUggBtXnZPSendKlBODxiorNIV(usagePage, usage)) {
+            if(dOUhiodzJYTAMgighCAEkVmCoswA.MatchesAny(usagePage, usage)) {
                 SetAxisEntryValue(groupIndex, usagePage, usage, arrayIndex, i, returnValue);
-            } else if(dOUhiodzJYTAMgighCAEkVmCoswA.fBrquPiaSOOIivEMRQCDvKRKsaA(usagePage, usage)) {
+            } else if(dOUhiodzJYTAMgighCAEkVmCoswA.IsSpecialPair(usagePage, usage)) {
                 SetHatItemValue(groupIndex, usagePage, usage, arrayIndex, i, returnValue);
             }
         }
@@ -561,7 +561,7 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     private void SetAxisEntryValue(int groupIndex, ushort usagePage, ushort usage, int arrayIndex, int elementIndex, uint returnValue) {
         AxisEntry element = FindElement(elementGroups, groupIndex, arrayIndex, elementIndex) as AxisEntry;
         if(element == null) return;
-        element.PwFgzYjEWGQdAhyEuKdCixIWPTO = returnValue;
+        element.rawValue = returnValue;
     }
 
     private void SetHatItemValue(int groupIndex, ushort usagePage, ushort usage, int arrayIndex, int elementIndex, uint returnValue) {
@@ -594,16 +594,16 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
     }
 
     private static HidReportItem CreateElement(List<AxisEntry> axisEntryList, List<HidHatSwitchItem> hatItemList, RawAxisMapper valueArrayBuilder, HidValueCaps capInfo, ushort usage, bool isRange, int rangeIndex, int arrayIndex) {
-        int dataIndex = isRange ? capInfo.VUIjptauIctNtoMRKUjnRQlJsMQ.WDvUPpFnSlCYafQhbfCRELQxHRuy + rangeIndex : capInfo.RJEcUcxmEbXXbKnqCFRrEfobyRh.mGPeCbEFdobAfUAsZFTUZkaGrGy;
+        int dataIndex = isRange ? capInfo.Range.DataIndexMin + rangeIndex : capInfo.NotRange.DataIndex;
 
-        if(dOUhiodzJYTAMgighCAEkVmCoswA.vNUggBtXnZPSendKlBODxiorNIV(capInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage)) {
-            var axisEntry = new AxisEntry(capInfo.KdbOUtKaLJTpumDdBrIqfYjBaCX, capInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage, dataIndex, capInfo.LrDjmtvPEvqWebqJLNTFizdAwEe, capInfo.UsmCrwGxJHWcwZFSPymTnTdVeRS, capInfo.ySYcEDFqWcImFoHoTekpKYuUSTId, capInfo.CxKdNsTekEGxHGoVvUDrziDWFiP, capInfo.uTFGpRAkZfrhquMFIXwyuAzHgjnC, capInfo.TmmUdKEieTjnMaJzWLhfwFsBmtf, capInfo.iOBQCciRvlICUdBkxjMgLpUzFUK, arrayIndex, dOUhiodzJYTAMgighCAEkVmCoswA.tzdaMWfpMjHhwaBHoaMeYiuZJra(capInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage));
+        if(dOUhiodzJYTAMgighCAEkVmCoswA.MatchesAny(capInfo.UsagePage, usage)) {
+            var axisEntry = new AxisEntry(capInfo.ReportID, capInfo.UsagePage, usage, dataIndex, capInfo.BitSize, capInfo.LogicalMin, capInfo.LogicalMax, capInfo.PhysicalMin, capInfo.PhysicalMax, capInfo.Units, capInfo.UnitsExp, arrayIndex, dOUhiodzJYTAMgighCAEkVmCoswA.MatchesSecondary(capInfo.UsagePage, usage));
             axisEntryList.Add(axisEntry);
             valueArrayBuilder.AddAxis(axisEntry);
             return axisEntry;
         }
-        if(dOUhiodzJYTAMgighCAEkVmCoswA.fBrquPiaSOOIivEMRQCDvKRKsaA(capInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage)) {
-            var hatItem = new HidHatSwitchItem(capInfo.KdbOUtKaLJTpumDdBrIqfYjBaCX, capInfo.vWoWMHCKQhciIiQkKsAwVnGqGaeH, usage, dataIndex, capInfo.LrDjmtvPEvqWebqJLNTFizdAwEe, capInfo.UsmCrwGxJHWcwZFSPymTnTdVeRS, capInfo.ySYcEDFqWcImFoHoTekpKYuUSTId, capInfo.CxKdNsTekEGxHGoVvUDrziDWFiP, capInfo.uTFGpRAkZfrhquMFIXwyuAzHgjnC, capInfo.TmmUdKEieTjnMaJzWLhfwFsBmtf, capInfo.iOBQCciRvlICUdBkxjMgLpUzFUK, arrayIndex);
+        if(dOUhiodzJYTAMgighCAEkVmCoswA.IsSpecialPair(capInfo.UsagePage, usage)) {
+            var hatItem = new HidHatSwitchItem(capInfo.ReportID, capInfo.UsagePage, usage, dataIndex, capInfo.BitSize, capInfo.LogicalMin, capInfo.LogicalMax, capInfo.PhysicalMin, capInfo.PhysicalMax, capInfo.Units, capInfo.UnitsExp, arrayIndex);
             hatItemList.Add(hatItem);
             return hatItem;
         }

@@ -29,7 +29,7 @@ internal class AxisBuffer : KTChiwdxGubOKbIpLiZAWSTaCtKj
         return NormalizeRawValue
         (
             axes[index]
-            .qnUVTZfaUHbtqHWyWpGjGQpBmmSc
+            .Value
         );
     }
 
@@ -44,7 +44,7 @@ internal class AxisBuffer : KTChiwdxGubOKbIpLiZAWSTaCtKj
         }
         return (int)(
                 axes[index]
-                .PwFgzYjEWGQdAhyEuKdCixIWPTO);
+                .rawValue);
     }
 
     /// <summary>
@@ -148,8 +148,8 @@ internal class RawAxisMapper : KTChiwdxGubOKbIpLiZAWSTaCtKj
             return;
         }
         bool assigned = false;
-        if (axis.yurgbyQKhGReXhueDTdisuYOmbM == 1) {
-            switch (axis.fumgdxKVVpcjddqQrMhQmdbIvmPE) {
+        if (axis.UsagePage == 1) {
+            switch (axis.Usage) {
             case 48:
                 if (leftThumbX == null) {
                     leftThumbX = axis;
@@ -238,68 +238,68 @@ internal class RawAxisMapper : KTChiwdxGubOKbIpLiZAWSTaCtKj
                 return 0;
             }
             return leftThumbX
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.LeftThumbY:
             if (leftThumbY == null) {
                 return 0;
             }
             return leftThumbY
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.RightThumbX:
             if (rightThumbX == null) {
                 return 0;
             }
             return rightThumbX
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.RightThumbY:
             if (rightThumbY == null) {
                 return 0;
             }
             return rightThumbY
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.LeftTrigger:
             if (leftTrigger == null) {
                 return 0;
             }
             return leftTrigger
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.RightTrigger:
             if (rightTrigger == null) {
                 return 0;
             }
             return rightTrigger
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         // The first slider that was added answers LStickX, and the second answers LStickY.
         case Rewired.Platforms.RawInputAxis.LStickX:
             if (sliderAxes[0] == null) {
                 return 0;
             }
             return sliderAxes[0]
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.LStickY:
             if (sliderAxes[1] == null) {
                 return 0;
             }
             return sliderAxes[1]
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.DPad:
             if (dPad == null) {
                 return 0;
             }
             return dPad
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.RT:
             if (rt == null) {
                 return 0;
             }
             return rt
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         case Rewired.Platforms.RawInputAxis.LT:
             if (lt == null) {
                 return 0;
             }
             return lt
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         // Extra indices follow the order in which unassigned axes were added. This requires that
         // Finish has run, because extraAxes is built there.
         case Rewired.Platforms.RawInputAxis.Extra:
@@ -310,7 +310,7 @@ internal class RawAxisMapper : KTChiwdxGubOKbIpLiZAWSTaCtKj
                 return 0;
             }
             return extraAxes[index]
-                   .qnUVTZfaUHbtqHWyWpGjGQpBmmSc;
+                   .Value;
         default:
             return 0;
         }
