@@ -359,7 +359,7 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
             return productName;
         }
 
-        productName = Device.AbavGTruAKGDHxvEamQPAHpnHvam();
+        productName = Device.ReadProductName();
 
         if(String.IsNullOrEmpty(productName)) {
             productName = "Unknown";
@@ -378,7 +378,7 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
             return devicePath;
         }
 
-        devicePath = Device.aBTeeunwstnMMguzteoGOyBAcTpN();
+        devicePath = Device.GetDevicePath();
         devicePathCached = true;
         return devicePath;
     }
@@ -411,12 +411,12 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
     /// <summary>
     /// Whether the device is online.
     /// </summary>
-    public bool GetIsOnline() => Device.GzngPLwLABxoFVKlCcHHDqUzilXW;
+    public bool GetIsOnline() => Device.IsConnected;
 
     /// <summary>
     /// Instance name.
     /// </summary>
-    public string GetInstanceName() => Device.YFtmQIECmxBcdiCrDfHwTleUDedX;
+    public string GetInstanceName() => Device.InstanceName;
 
     /// <summary>
     /// Raw device name.
@@ -426,12 +426,12 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
     /// <summary>
     /// Number of buttons.
     /// </summary>
-    public int GetButtonCount() => Device.ElcbwlPWnhtxDPaNmmUjdLJeGhtBA;
+    public int GetButtonCount() => Device.ButtonCount;
 
     /// <summary>
     /// Number of axes.
     /// </summary>
-    public int GetAxisCount() => Device.cqDZXGapuFCGdxZfDjBPByFxaiqc;
+    public int GetAxisCount() => Device.AxisCount;
 
     /// <summary>
     /// Display name of the device.
@@ -442,7 +442,7 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
             return displayName;
         }
 
-        displayName = JoystickSupport.ecNbZddrOHMwSYcibnfgcrXviExB(Device, ProductGuid, GuPSliyqYBbstFIOFdKirKcUEcbEb, LgjaRJbjtkakjhbkfsqnjBqizCBVA);
+        displayName = JoystickSupport.GetDeviceName(Device, ProductGuid, GuPSliyqYBbstFIOFdKirKcUEcbEb, LgjaRJbjtkakjhbkfsqnjBqizCBVA);
         displayNameCached = true;
         return displayName;
     }
@@ -486,10 +486,10 @@ abstract partial class RawInputControllerBase : IHidDeviceInfo, IDisposable {
         WindowHandle = windowHandle;
 
         // The usage page and usage are narrowed to ushort before mapping to a DeviceType.
-        DeviceType = DeviceTypeFromUsage((ushort)device.AZiAYzMmNdOopaHchnCjumAkTcIf.KstErPYfMMWdUdftcFfhcKzqHjLJA, (ushort)device.AZiAYzMmNdOopaHchnCjumAkTcIf.TcsaLWUNNLeAacEEyAyQDFhSizwt);
+        DeviceType = DeviceTypeFromUsage((ushort)device.Caps.UsagePage, (ushort)device.Caps.Usage);
         VendorId = device.cTgXqoVaoORpiNHErqhbyiTRavFeA.tfVZnWeIMlpqTsKLCETnfEnMoGWsA;
         ProductId = device.cTgXqoVaoORpiNHErqhbyiTRavFeA.UHcAheeYOaiPiaasPmilirVthtib;
-        DeviceName = device.dEiHsLjCpzZXHBudBQKqaKaKsRfC();
+        DeviceName = device.GetDeviceName();
         // The product GUID depends only on VID and PID, so devices of the same model share it.
         // HashGuid is derived per device.
         ProductGuid = MiscTools.CreateHIDProductGuid(VendorId, ProductId);

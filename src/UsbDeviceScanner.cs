@@ -33,7 +33,7 @@ internal class UsbDeviceScanner
 			// The GUID is fetched lazily and stays fetched once it is no longer empty.
 			if (hidGuid.Equals(Guid.Empty))
 			{
-				NativeMethods2.fhmUPGhRWhyGOdCQtJTxnQXBOxLO(ref hidGuid);
+				NativeMethods2.GetHidGuid(ref hidGuid);
 			}
 			return hidGuid;
 		}
@@ -48,17 +48,17 @@ internal class UsbDeviceScanner
 		deviceProperties = new List<DeviceProperty>();
 		NativeDeviceApi.DeviceNotifyFilter filter;
 		filter = default(NativeDeviceApi.DeviceNotifyFilter);
-		filter.ssUulRzJIHGnBGdVBBNSusPzEJFR = (uint)Marshal.SizeOf(typeof(NativeDeviceApi.DeviceNotifyFilter));
-		filter.kHEOjckzBfMRkCgKKaJzyazJaNcO = true;
-		filter.wLRRWkaJRsHoTsoaGQKcFofiyxEL = true;
-		filter.qsBgvmdUfudgPXEdlhZpAzBwfMio = false;
-		filter.ixqglYJBkXlWjatEHGBBEJolEpsYB = true;
-		filter.prnIamlkhlwRkJxLqeziNbNkFqPDA = IntPtr.Zero;
+		filter.size = (uint)Marshal.SizeOf(typeof(NativeDeviceApi.DeviceNotifyFilter));
+		filter.returnAuthenticated = true;
+		filter.returnRemembered = true;
+		filter.returnUnknown = false;
+		filter.returnConnected = true;
+		filter.handle = IntPtr.Zero;
 		notifyFilter = filter;
-		bufferSpec = NativeDeviceApi.NativeBufferSpec.CigatvlCdQRRjOFstsxEQwtxQVdL();
+		bufferSpec = NativeDeviceApi.NativeBufferSpec.CreateDefaultHeader();
 		// The buffer is sized from the spec, and that size is also written at offset 0.
-		notifyBuffer = new NativeBuffer((int)bufferSpec.hGUWScCyZrusmVihgOHIWpBhSPlQ);
-		notifyBuffer.Write(bufferSpec.hGUWScCyZrusmVihgOHIWpBhSPlQ, 0);
+		notifyBuffer = new NativeBuffer((int)bufferSpec.Size);
+		notifyBuffer.Write(bufferSpec.Size, 0);
 	}
 
 	public static bool HasDeviceNamed(string devicePath)
@@ -67,18 +67,18 @@ internal class UsbDeviceScanner
 		Guid guid = HidGuid;
 		// The flags are DIGCF_PRESENT | DIGCF_DEVICEINTERFACE, so only present devices exposing
 		// the interface class are listed. The comparison is exact and case-sensitive.
-		IntPtr deviceInfoSet = NativeMethods2.MHttBTIUwtjUKRnEwHQokSpYcKVU(ref guid, null, 0, 18);
+		IntPtr deviceInfoSet = NativeMethods2.GetClassDevs(ref guid, null, 0, 18);
 		if (deviceInfoSet.ToInt64() != -1)
 		{
 			NativeMethods2.DevInfoData devInfo = CreateDevInfoData();
 			int deviceIndex = 0;
-			while (NativeMethods2.CUvgDWtqVBYZlhqDOvBWuJAshjQg(deviceInfoSet, deviceIndex, ref devInfo))
+			while (NativeMethods2.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref devInfo))
 			{
 				deviceIndex++;
 				NativeMethods2.DeviceInterfaceData interfaceData = default(NativeMethods2.DeviceInterfaceData);
-				interfaceData.vetYYsKTyECtWyRbWVClSpGuHlBdA = Marshal.SizeOf(interfaceData);
+				interfaceData.Size = Marshal.SizeOf(interfaceData);
 				int interfaceIndex = 0;
-				while (NativeMethods2.rIFCewImOYYyngygliyiFLTcQXKG(deviceInfoSet, ref devInfo, ref guid, interfaceIndex, ref interfaceData))
+				while (NativeMethods2.EnumDeviceInterfaces(deviceInfoSet, ref devInfo, ref guid, interfaceIndex, ref interfaceData))
 				{
 					interfaceIndex++;
 					if (devicePath == GetInterfaceDevicePath(deviceInfoSet, interfaceData))
@@ -93,7 +93,7 @@ internal class UsbDeviceScanner
 				}
 			}
 			// The info set is destroyed on every path that created it.
-			NativeMethods2.tusVawJlxIfimtbUqEcDizYhNzknA(deviceInfoSet);
+			NativeMethods2.DestroyDeviceInfoList(deviceInfoSet);
 		}
 		return found;
 	}
@@ -187,7 +187,7 @@ internal class UsbDeviceScanner
 	{
 		foreach (HidDevice device in GetAllDeviceEntries())
 		{
-			if (device.GzngPLwLABxoFVKlCcHHDqUzilXW)
+			if (device.IsConnected)
 			{
 				return true;
 			}
@@ -205,7 +205,7 @@ internal class UsbDeviceScanner
 		int count = 0;
 		try
 		{
-			IntPtr search = NativeDeviceApi.RDSKhjrBOQagfQOgTcEsIysDcVDD(ref filter, (IntPtr)buffer);
+			IntPtr search = NativeDeviceApi.BluetoothFindFirstDevice(ref filter, (IntPtr)buffer);
 			while (search != IntPtr.Zero)
 			{
 				// Counts only entries whose int at byte offset 20 of the buffer is positive. The
@@ -214,9 +214,9 @@ internal class UsbDeviceScanner
 				{
 					count++;
 				}
-				if (!NativeDeviceApi.ydFHwrrQgmiipalUKeoIQkBNyMhGA(search, (IntPtr)buffer))
+				if (!NativeDeviceApi.BluetoothFindNextDevice(search, (IntPtr)buffer))
 				{
-					NativeDeviceApi.BvKYGOrlhfkiqHCkpWsdidhvshpG(search);
+					NativeDeviceApi.BluetoothFindDeviceClose(search);
 					break;
 				}
 			}
@@ -236,7 +236,7 @@ internal class UsbDeviceScanner
 		hidDevices.Clear();
 		deviceInfos.Clear();
 		Guid guid = HidGuid;
-		IntPtr deviceInfoSet = NativeMethods2.MHttBTIUwtjUKRnEwHQokSpYcKVU(ref guid, null, 0, 18);
+		IntPtr deviceInfoSet = NativeMethods2.GetClassDevs(ref guid, null, 0, 18);
 		if (deviceInfoSet.ToInt64() != -1)
 		{
 			NativeMethods2.DevInfoData devInfo = CreateDevInfoData();
@@ -246,13 +246,13 @@ internal class UsbDeviceScanner
 			List<DeviceNode> nodes = deviceNodes;
 			deviceProperties.Clear();
 			List<DeviceProperty> properties = deviceProperties;
-			while (NativeMethods2.CUvgDWtqVBYZlhqDOvBWuJAshjQg(deviceInfoSet, deviceIndex, ref devInfo))
+			while (NativeMethods2.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref devInfo))
 			{
 				deviceIndex++;
 				NativeMethods2.DeviceInterfaceData interfaceData = default(NativeMethods2.DeviceInterfaceData);
-				interfaceData.vetYYsKTyECtWyRbWVClSpGuHlBdA = interfaceData.NqNgbhZcxxDdVkYOXNWlbyFcbMZAA;
+				interfaceData.Size = interfaceData.StructSize;
 				int interfaceIndex = 0;
-				while (NativeMethods2.rIFCewImOYYyngygliyiFLTcQXKG(deviceInfoSet, ref devInfo, ref guid, interfaceIndex, ref interfaceData))
+				while (NativeMethods2.EnumDeviceInterfaces(deviceInfoSet, ref devInfo, ref guid, interfaceIndex, ref interfaceData))
 				{
 					interfaceIndex++;
 					string devicePath = GetInterfaceDevicePath(deviceInfoSet, interfaceData);
@@ -260,7 +260,7 @@ internal class UsbDeviceScanner
 					string hardwareId = GetBusReportedDescription(deviceInfoSet, ref devInfo) ?? GetDeviceDescription(deviceInfoSet, ref devInfo);
 					string className = GetManufacturer(deviceInfoSet, ref devInfo);
 					string locationInfo = string.Empty;
-					uint devInst = (uint)devInfo.yjNNSEiMhVUGTDjxTQpZhDpTjpjKA;
+					uint devInst = (uint)devInfo.DevInst;
 					int nodeCount = nodes.Count;
 					// Each parent node is followed in the list by its descendants, and they carry
 					// its index. A match here takes the parent's location string. A matching
@@ -301,34 +301,34 @@ internal class UsbDeviceScanner
 					}
 				}
 			}
-			NativeMethods2.tusVawJlxIfimtbUqEcDizYhNzknA(deviceInfoSet);
+			NativeMethods2.DestroyDeviceInfoList(deviceInfoSet);
 		}
 		return deviceInfos;
 	}
 
 	private static void CollectDeviceNodes(List<DeviceNode> nodes)
 	{
-		Guid guid = NativeMethods2.hInzTYDoIPKJAAfXklOQXDYnAOsx;
-		IntPtr deviceInfoSet = NativeMethods2.MHttBTIUwtjUKRnEwHQokSpYcKVU(ref guid, null, 0, 18);
+		Guid guid = NativeMethods2.UsbHubInterfaceGuid;
+		IntPtr deviceInfoSet = NativeMethods2.GetClassDevs(ref guid, null, 0, 18);
 		if (deviceInfoSet.ToInt64() != -1)
 		{
 			NativeMethods2.DevInfoData devInfo = CreateDevInfoData();
 			int deviceIndex = 0;
-			while (NativeMethods2.CUvgDWtqVBYZlhqDOvBWuJAshjQg(deviceInfoSet, deviceIndex, ref devInfo))
+			while (NativeMethods2.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref devInfo))
 			{
 				deviceIndex++;
 				NativeMethods2.DeviceInterfaceData interfaceData = default(NativeMethods2.DeviceInterfaceData);
-				interfaceData.vetYYsKTyECtWyRbWVClSpGuHlBdA = interfaceData.NqNgbhZcxxDdVkYOXNWlbyFcbMZAA;
+				interfaceData.Size = interfaceData.StructSize;
 				int interfaceIndex = 0;
-				while (NativeMethods2.rIFCewImOYYyngygliyiFLTcQXKG(deviceInfoSet, ref devInfo, ref guid, interfaceIndex, ref interfaceData))
+				while (NativeMethods2.EnumDeviceInterfaces(deviceInfoSet, ref devInfo, ref guid, interfaceIndex, ref interfaceData))
 				{
 					interfaceIndex++;
 					string locationInformation = GetLocationInformation(deviceInfoSet, ref devInfo);
 					// The parent is added first so that its index, taken on the next line, can be
 					// stored in each descendant. Only parent entries carry a location string.
-					nodes.Add(new DeviceNode(-1, (uint)devInfo.yjNNSEiMhVUGTDjxTQpZhDpTjpjKA, locationInformation));
+					nodes.Add(new DeviceNode(-1, (uint)devInfo.DevInst, locationInformation));
 					int parentIndex = nodes.Count - 1;
-					List<uint> descendants = GetDescendants((uint)devInfo.yjNNSEiMhVUGTDjxTQpZhDpTjpjKA);
+					List<uint> descendants = GetDescendants((uint)devInfo.DevInst);
 					if (descendants != null)
 					{
 						for (int i = 0; i < descendants.Count; i++)
@@ -338,26 +338,26 @@ internal class UsbDeviceScanner
 					}
 				}
 			}
-			NativeMethods2.tusVawJlxIfimtbUqEcDizYhNzknA(deviceInfoSet);
+			NativeMethods2.DestroyDeviceInfoList(deviceInfoSet);
 		}
 	}
 
 	private static List<DeviceProperty> CollectDeviceProperties(List<DeviceProperty> properties)
 	{
-		Guid guid = NativeMethods2.oUnFvrYBRJeBNmrmLgTyBvQyvhFeA;
+		Guid guid = NativeMethods2.BluetoothClassGuid;
 		// Flag 2 is DIGCF_PRESENT alone, so all present devices of this class are listed, not
 		// interfaces.
-		IntPtr deviceInfoSet = NativeMethods2.MHttBTIUwtjUKRnEwHQokSpYcKVU(ref guid, null, 0, 2);
+		IntPtr deviceInfoSet = NativeMethods2.GetClassDevs(ref guid, null, 0, 2);
 		if (deviceInfoSet.ToInt64() != -1)
 		{
 			NativeMethods2.DevInfoData devInfo = CreateDevInfoData();
 			int deviceIndex = 0;
-			while (NativeMethods2.CUvgDWtqVBYZlhqDOvBWuJAshjQg(deviceInfoSet, deviceIndex, ref devInfo))
+			while (NativeMethods2.EnumDeviceInfo(deviceInfoSet, deviceIndex, ref devInfo))
 			{
 				deviceIndex++;
-				properties.Add(new DeviceProperty((uint)devInfo.yjNNSEiMhVUGTDjxTQpZhDpTjpjKA, GetFriendlyName(deviceInfoSet, ref devInfo)));
+				properties.Add(new DeviceProperty((uint)devInfo.DevInst, GetFriendlyName(deviceInfoSet, ref devInfo)));
 			}
-			NativeMethods2.tusVawJlxIfimtbUqEcDizYhNzknA(deviceInfoSet);
+			NativeMethods2.DestroyDeviceInfoList(deviceInfoSet);
 		}
 		return properties;
 	}
@@ -393,13 +393,13 @@ internal class UsbDeviceScanner
 		uint child;
 		// A non-zero result means there are no children, which gives null rather than an empty
 		// list.
-		if (NativeMethods2.NvyOfgudJJCYjhGOtmLLvnZonrOA(out child, devInst, 0u) != 0)
+		if (NativeMethods2.GetChild(out child, devInst, 0u) != 0)
 		{
 			return null;
 		}
 		List<uint> children = new List<uint>();
 		children.Add(child);
-		while (NativeMethods2.MuaVxClrenMXKmaRJKTDVwYrHnMj(out child, child, 0u) == 0)
+		while (NativeMethods2.GetSibling(out child, child, 0u) == 0)
 		{
 			children.Add(child);
 		}
@@ -409,7 +409,7 @@ internal class UsbDeviceScanner
 	private static string GetDeviceIdString(uint devInst)
 	{
 		uint length;
-		if (NativeMethods2.OdOXgRzbiGvNXFDDUhNjeMcTEpWaA(out length, devInst, 0u) != 0)
+		if (NativeMethods2.GetDeviceIdSize(out length, devInst, 0u) != 0)
 		{
 			return string.Empty;
 		}
@@ -423,11 +423,11 @@ internal class UsbDeviceScanner
 		IntPtr buffer = Marshal.AllocHGlobal((int)length * Marshal.SystemDefaultCharSize);
 		try
 		{
-			if (NativeMethods2.veJHCKckzUhWfuZxiSRTskXRxqap(devInst, buffer, (int)length, 0u) != 0)
+			if (NativeMethods2.GetDeviceId(devInst, buffer, (int)length, 0u) != 0)
 			{
 				return string.Empty;
 			}
-			return StringMarshal.FUvnGbKqswcdzPwcJKgbRroeTocm(buffer, (int)length);
+			return StringMarshal.PtrToStringUni(buffer, (int)length);
 		}
 		finally
 		{
@@ -494,7 +494,7 @@ internal class UsbDeviceScanner
 		uint parent;
 		// Walks up the tree one parent at a time. It stops at the first ancestor whose ID starts
 		// with the prefix, or when an ID cannot be read.
-		while (NativeMethods2.bkGmyOmIHuepHAkakBrUhJwdkVTfA(out parent, current, 0u) == 0)
+		while (NativeMethods2.GetParent(out parent, current, 0u) == 0)
 		{
 			string parentId = GetDeviceIdString(parent);
 			if (parentId == string.Empty)
@@ -557,18 +557,18 @@ internal class UsbDeviceScanner
 		{
 			return false;
 		}
-		if (NativeMethods2.bkGmyOmIHuepHAkakBrUhJwdkVTfA(out var parent, devInst, 0u) != 0)
+		if (NativeMethods2.GetParent(out var parent, devInst, 0u) != 0)
 		{
 			return false;
 		}
-		if (NativeMethods2.NvyOfgudJJCYjhGOtmLLvnZonrOA(out var firstChild, parent, 0u) != 0)
+		if (NativeMethods2.GetChild(out var firstChild, parent, 0u) != 0)
 		{
 			return false;
 		}
 		uint current = firstChild;
 		// The device itself is skipped when it is the first child. If it has no next sibling,
 		// there is nothing to compare.
-		if (current == devInst && NativeMethods2.MuaVxClrenMXKmaRJKTDVwYrHnMj(out current, current, 0u) != 0)
+		if (current == devInst && NativeMethods2.GetSibling(out current, current, 0u) != 0)
 		{
 			return false;
 		}
@@ -586,7 +586,7 @@ internal class UsbDeviceScanner
 				return true;
 			}
 		}
-		while (NativeMethods2.MuaVxClrenMXKmaRJKTDVwYrHnMj(out current, current, 0u) == 0);
+		while (NativeMethods2.GetSibling(out current, current, 0u) == 0);
 		return false;
 	}
 
@@ -626,7 +626,7 @@ internal class UsbDeviceScanner
 			}
 			return true;
 		}
-		NativeDeviceApi.ParsedDeviceKey deviceKey = NativeDeviceApi.ParsedDeviceKey.LuUmQmdJEjhwgCUfKmXPVibKJGCAA(deviceString, out opened);
+		NativeDeviceApi.ParsedDeviceKey deviceKey = NativeDeviceApi.ParsedDeviceKey.Parse(deviceString, out opened);
 		if (!opened)
 		{
 			if (handle != IntPtr.Zero)
@@ -638,21 +638,21 @@ internal class UsbDeviceScanner
 		bool connected = false;
 		try
 		{
-			IntPtr search = NativeDeviceApi.yznmPAGTOZBNbyrHyYceljeUOvRH(ref notifyFilter, ref bufferSpec);
+			IntPtr search = NativeDeviceApi.BluetoothFindFirstDevice(ref notifyFilter, ref bufferSpec);
 			while (search != IntPtr.Zero)
 			{
-				if (bufferSpec.DAHuCTwhDxYeUrZZBTORDXKBmKQK.fqFlOnTNDUdhKPGtrsXGWeEjRnrE(ref deviceKey))
+				if (bufferSpec.Address.Equals(ref deviceKey))
 				{
-					connected = bufferSpec.LTRuXcQvcAATiCCOHiAmFljkaJoIb;
-					NativeDeviceApi.BvKYGOrlhfkiqHCkpWsdidhvshpG(search);
+					connected = bufferSpec.Connected;
+					NativeDeviceApi.BluetoothFindDeviceClose(search);
 					// The search handle is already closed here. The report goes to a device that
 					// is listed but not connected, and any failure is ignored.
 					if (sendReportIfDisconnected && !connected)
 					{
 						DeviceCapabilities capabilities = HidDevice.ReadCapabilities(handle);
-						if (capabilities.tyQvGUFNkGTmZCMUahlskiuuSztI > 0)
+						if (capabilities.InputReportByteLength > 0)
 						{
-							int reportLength = capabilities.tyQvGUFNkGTmZCMUahlskiuuSztI;
+							int reportLength = capabilities.InputReportByteLength;
 							IntPtr report = Marshal.AllocHGlobal(reportLength);
 							try
 							{
@@ -660,10 +660,10 @@ internal class UsbDeviceScanner
 								{
 									// If the first write of the zeroed report fails, it is retried
 									// once with the first byte set to 1.
-									if (!NativeMethods2.isivDTpzykehzadhItZcgsLYtEww(handle, report, reportLength))
+									if (!NativeMethods2.GetInputReport(handle, report, reportLength))
 									{
 										Marshal.WriteByte(report, (byte)1);
-										NativeMethods2.isivDTpzykehzadhItZcgsLYtEww(handle, report, reportLength);
+										NativeMethods2.GetInputReport(handle, report, reportLength);
 									}
 								}
 								catch
@@ -678,9 +678,9 @@ internal class UsbDeviceScanner
 					}
 					break;
 				}
-				if (!NativeDeviceApi.kVOCtuNRkIftZuFXJtOiuJlRkOnm(search, ref bufferSpec))
+				if (!NativeDeviceApi.BluetoothFindNextDevice(search, ref bufferSpec))
 				{
-					NativeDeviceApi.BvKYGOrlhfkiqHCkpWsdidhvshpG(search);
+					NativeDeviceApi.BluetoothFindDeviceClose(search);
 					break;
 				}
 			}
@@ -703,10 +703,10 @@ internal class UsbDeviceScanner
 	private static NativeMethods2.DevInfoData CreateDevInfoData()
 	{
 		NativeMethods2.DevInfoData result = default(NativeMethods2.DevInfoData);
-		result.GzSXEkePAKJhHzfZhIAPGgBpEIid = result.xmeYFkEDYonswgIysDBokRzGGXOp;
-		result.yjNNSEiMhVUGTDjxTQpZhDpTjpjKA = 0;
-		result.cKroksKodMEXTPGrdWuorvXoEuar = Guid.Empty;
-		result.vfWhfzmttpFTehQwhOoGBMxGHMAkc = IntPtr.Zero;
+		result.Size = result.StructSize;
+		result.DevInst = 0;
+		result.ClassGuid = Guid.Empty;
+		result.Reserved = IntPtr.Zero;
 		return result;
 	}
 
@@ -715,22 +715,22 @@ internal class UsbDeviceScanner
 		int requiredSize = 0;
 		NativeMethods2.DevicePropertyData detail = new NativeMethods2.DevicePropertyData
 		{
-			uxKFEjeLHrPwuzPTkgCuRxRBfhXMA = ((IntPtr.Size == 4) ? (4 + Marshal.SystemDefaultCharSize) : 8)
+			Size = ((IntPtr.Size == 4) ? (4 + Marshal.SystemDefaultCharSize) : 8)
 		};
 		// This first call only obtains requiredSize for the second call.
-		NativeMethods2.fpbWCoOkVxIatOREWCTakCGtpGBT(deviceInfoSet, ref interfaceData, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
-		if (!NativeMethods2.GAiCurHHyLXWdUOsUKbbdsBURrxVA(deviceInfoSet, ref interfaceData, ref detail, requiredSize, ref requiredSize, IntPtr.Zero))
+		NativeMethods2.GetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, IntPtr.Zero, 0, ref requiredSize, IntPtr.Zero);
+		if (!NativeMethods2.GetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, ref detail, requiredSize, ref requiredSize, IntPtr.Zero))
 		{
 			return null;
 		}
-		return detail.wEhSuIxRSdUBzwaCPsGxPUKcJBPe;
+		return detail.DevicePath;
 	}
 
 	private static string GetDeviceInstanceId(IntPtr deviceInfoSet, ref NativeMethods2.DevInfoData devInfo)
 	{
-		IntPtr buffer = Marshal.AllocHGlobal(NativeMethods2.hweIMFLXYCoKXKeIXfZElAXJWxYe);
+		IntPtr buffer = Marshal.AllocHGlobal(NativeMethods2.InstanceIdBufferSize);
 		// On failure the literal "FAILED" is returned in place of an ID.
-		string result = ((!NativeMethods2.gqvRxVrVYhQjtkJrLuPIbgvUHzvm(deviceInfoSet, ref devInfo, buffer, (uint)NativeMethods2.aZfZqOWQdbpXeeeVicrehwpukvQBA, out var requiredSize)) ? "FAILED" : StringMarshal.FUvnGbKqswcdzPwcJKgbRroeTocm(buffer, (int)requiredSize));
+		string result = ((!NativeMethods2.GetDeviceInstanceId(deviceInfoSet, ref devInfo, buffer, (uint)NativeMethods2.MaxDeviceIdLength, out var requiredSize)) ? "FAILED" : StringMarshal.PtrToStringUni(buffer, (int)requiredSize));
 		Marshal.FreeHGlobal(buffer);
 		return result;
 	}
@@ -761,14 +761,14 @@ internal class UsbDeviceScanner
 		int propertyType = 0;
 		// This call only reports the needed size. A size of zero gives null, while a failed read
 		// gives an empty string.
-		NativeMethods2.VOVAyNStNJcDhbTxHhXUYfOcoNoO(deviceInfoSet, ref devInfo, property, ref propertyType, IntPtr.Zero, 0, ref requiredSize);
+		NativeMethods2.GetDeviceRegistryProperty(deviceInfoSet, ref devInfo, property, ref propertyType, IntPtr.Zero, 0, ref requiredSize);
 		if (requiredSize == 0)
 		{
 			return null;
 		}
 		int bufferSize = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
-		string result = ((!NativeMethods2.VOVAyNStNJcDhbTxHhXUYfOcoNoO(deviceInfoSet, ref devInfo, property, ref propertyType, buffer, bufferSize, ref requiredSize)) ? string.Empty : StringMarshal.PlzULtFKRwkqPGIbKtwrGpCYPGMB(buffer, bufferSize));
+		string result = ((!NativeMethods2.GetDeviceRegistryProperty(deviceInfoSet, ref devInfo, property, ref propertyType, buffer, bufferSize, ref requiredSize)) ? string.Empty : StringMarshal.ReadUnicodeString(buffer, bufferSize));
 		Marshal.FreeHGlobal(buffer);
 		return result;
 	}
@@ -783,14 +783,14 @@ internal class UsbDeviceScanner
 		}
 		ulong propertyType = 0uL;
 		int requiredSize = 0;
-		NativeMethods2.gjyEhOaEYPjJwWJOjiSVpkZLUoHkA(deviceInfoSet, ref devInfo, ref NativeMethods2.wGTlFiBdqQsUAZFqAGhzJOzbYlqx, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0u);
+		NativeMethods2.GetDeviceProperty(deviceInfoSet, ref devInfo, ref NativeMethods2.BusReportedDeviceDescKey, ref propertyType, IntPtr.Zero, 0, ref requiredSize, 0u);
 		if (requiredSize == 0)
 		{
 			return null;
 		}
 		int bufferSize = requiredSize;
 		IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
-		string result = ((!NativeMethods2.gjyEhOaEYPjJwWJOjiSVpkZLUoHkA(deviceInfoSet, ref devInfo, ref NativeMethods2.wGTlFiBdqQsUAZFqAGhzJOzbYlqx, ref propertyType, buffer, bufferSize, ref requiredSize, 0u)) ? null : StringMarshal.PlzULtFKRwkqPGIbKtwrGpCYPGMB(buffer, bufferSize));
+		string result = ((!NativeMethods2.GetDeviceProperty(deviceInfoSet, ref devInfo, ref NativeMethods2.BusReportedDeviceDescKey, ref propertyType, buffer, bufferSize, ref requiredSize, 0u)) ? null : StringMarshal.ReadUnicodeString(buffer, bufferSize));
 		Marshal.FreeHGlobal(buffer);
 		return result;
 	}
