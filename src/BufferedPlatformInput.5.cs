@@ -151,7 +151,7 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			{
 				return;
 			}
-			bool[] buttons = report.QmPIQGJgfJlUZBUEGYZLKrTsRnd;
+			bool[] buttons = report.Buttons;
 			while (ReportRingBuffer.Read() > 0)
 			{
 				// With more than one report queued, the earlier ones only copy the 128 button
@@ -194,12 +194,12 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			fixed (byte* ptr = data)
 			{
 				int* ptr2 = (int*)ptr;
-				int[] pairA = report.yKkzMfMilhexPgrntYcKFmvNvyr;
-				int[] pairB = report.HCYCIXaafPAzagbEJLRtXlIQphuo;
-				int[] pairC = report.JPTbnsofiBuKnfHGDbadnjbhCiC;
-				int[] pairD = report.uCrjmTZLSPVgqroYOQoWalVtCoP;
-				int[] pairE = report.VPzdSvdCbcoivZUTyllvZRJzPaxj;
-				fixed (bool* buttonPtr = report.QmPIQGJgfJlUZBUEGYZLKrTsRnd)
+				int[] pairA = report.Povs;
+				int[] pairB = report.AxisPair0;
+				int[] pairC = report.AxisPair1;
+				int[] pairD = report.AxisPair2;
+				int[] pairE = report.AxisPair3;
+				fixed (bool* buttonPtr = report.Buttons)
 				{
 					// This copies the bool array byte for byte, so each button is one byte, and
 					// the buttons array must hold at least 128 entries.
@@ -211,73 +211,73 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 					pairB[i] = *ptr2;
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				report.IaUbrfidflbfWGEsGltNsUOrxtKK = *ptr2;
+				report.Axis0 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.sHVjKrthvsQRotqiUIsSqXIOAjE = *ptr2;
+				report.Axis1 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.VuBdnlKWTbZUAcAgLpHCitQsKUM = *ptr2;
+				report.Axis2 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.KJFTYHZsYBLDAUtObKMfAEYhNkE = *ptr2;
+				report.Axis3 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.muDLMsIcLZEBnOpxmHSVlsxuPI = *ptr2;
+				report.Axis4 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.RifYVoSbPRqxtrFdcqsLlUMfcxg = *ptr2;
+				report.Axis5 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.cWXLSlGDoTSelWPjnwYaYBeAQvv = *ptr2;
+				report.Axis6 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.OwjaRHuTQtuCPdRHRaJqekxPCZO = *ptr2;
+				report.Axis7 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.lEVpOKFpHuZCDpnjthRqedIIMEZj = *ptr2;
+				report.Axis8 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int j = 0; j < 2; j++)
 				{
 					pairC[j] = *ptr2;
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				report.BiSYXnNOkSHmbucWFzpHmndRMhG = *ptr2;
+				report.Axis9 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.RmzQYXGnrZlBbjpJHgyKFrDajTc = *ptr2;
+				report.Axis10 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.SrCYBgxDoYLhONXbvTISYSSwIKR = *ptr2;
+				report.Axis11 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int j = 0; j < 2; j++)
 				{
 					pairA[j] = *ptr2;
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				report.MkrnCHfAwOHqqoYTelkSQJSrHUG = *ptr2;
+				report.Axis12 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.LDewlIUOWJhgJnsfpQdSlLbYoAl = *ptr2;
+				report.Axis13 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.AsbzCPLvfQSGrpwCRRHvhjApPxG = *ptr2;
+				report.Axis14 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int i = 0; i < 2; i++)
 				{
 					pairD[i] = *ptr2;
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				report.RzfoBrrZTiYAfdkyMAmKooOAGHW = *ptr2;
+				report.Axis15 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.DAMZQHZExrGbTqASDlyInMhXhpS = *ptr2;
+				report.Axis16 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.cOEdkQbrgdUbsgBCRqAREphYMDTh = *ptr2;
+				report.Axis17 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int i = 0; i < 2; i++)
 				{
 					pairE[i] = *ptr2;
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				report.ekaKjbjsrlsMArvFrLdoVxmfjNH = *ptr2;
+				report.Axis18 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.liIlEhfUokxFdEQfJppsCjFBuBx = *ptr2;
+				report.Axis19 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.SdJEFCqFjqvTSQDnQwXimcisHJE = *ptr2;
+				report.Axis20 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				report.hcyoVQElGSjBcHjZUXsGAcFjWHBR = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				report.LagEnPjUikEXLoHzCYOPlbMbKfe = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				report.BqofUZFfLkrJjHdUlbMxQZncxDGN = *ptr2;
+				report.Axis23 = *ptr2;
 				ptr2 = (int*)((nint)ptr2 + 4);
 			}
 		}
@@ -291,12 +291,12 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			fixed (byte* ptr = data)
 			{
 				int* ptr2 = (int*)ptr;
-				int[] pairA = report.yKkzMfMilhexPgrntYcKFmvNvyr;
-				int[] pairB = report.HCYCIXaafPAzagbEJLRtXlIQphuo;
-				int[] pairC = report.JPTbnsofiBuKnfHGDbadnjbhCiC;
-				int[] pairD = report.uCrjmTZLSPVgqroYOQoWalVtCoP;
-				int[] pairE = report.VPzdSvdCbcoivZUTyllvZRJzPaxj;
-				fixed (bool* buttonPtr = report.QmPIQGJgfJlUZBUEGYZLKrTsRnd)
+				int[] pairA = report.Povs;
+				int[] pairB = report.AxisPair0;
+				int[] pairC = report.AxisPair1;
+				int[] pairD = report.AxisPair2;
+				int[] pairE = report.AxisPair3;
+				fixed (bool* buttonPtr = report.Buttons)
 				{
 					Marshal.Copy((IntPtr)(void*)buttonPtr, data, 0, 128);
 				}
@@ -306,73 +306,73 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 					*ptr2 = pairB[i];
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				*ptr2 = report.IaUbrfidflbfWGEsGltNsUOrxtKK;
+				*ptr2 = report.Axis0;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.sHVjKrthvsQRotqiUIsSqXIOAjE;
+				*ptr2 = report.Axis1;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.VuBdnlKWTbZUAcAgLpHCitQsKUM;
+				*ptr2 = report.Axis2;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.KJFTYHZsYBLDAUtObKMfAEYhNkE;
+				*ptr2 = report.Axis3;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.muDLMsIcLZEBnOpxmHSVlsxuPI;
+				*ptr2 = report.Axis4;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.RifYVoSbPRqxtrFdcqsLlUMfcxg;
+				*ptr2 = report.Axis5;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.cWXLSlGDoTSelWPjnwYaYBeAQvv;
+				*ptr2 = report.Axis6;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.OwjaRHuTQtuCPdRHRaJqekxPCZO;
+				*ptr2 = report.Axis7;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.lEVpOKFpHuZCDpnjthRqedIIMEZj;
+				*ptr2 = report.Axis8;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int j = 0; j < 2; j++)
 				{
 					*ptr2 = pairC[j];
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				*ptr2 = report.BiSYXnNOkSHmbucWFzpHmndRMhG;
+				*ptr2 = report.Axis9;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.RmzQYXGnrZlBbjpJHgyKFrDajTc;
+				*ptr2 = report.Axis10;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.SrCYBgxDoYLhONXbvTISYSSwIKR;
+				*ptr2 = report.Axis11;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int i = 0; i < 2; i++)
 				{
 					*ptr2 = pairA[i];
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				*ptr2 = report.MkrnCHfAwOHqqoYTelkSQJSrHUG;
+				*ptr2 = report.Axis12;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.LDewlIUOWJhgJnsfpQdSlLbYoAl;
+				*ptr2 = report.Axis13;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.AsbzCPLvfQSGrpwCRRHvhjApPxG;
+				*ptr2 = report.Axis14;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int j = 0; j < 2; j++)
 				{
 					*ptr2 = pairD[j];
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				*ptr2 = report.RzfoBrrZTiYAfdkyMAmKooOAGHW;
+				*ptr2 = report.Axis15;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.DAMZQHZExrGbTqASDlyInMhXhpS;
+				*ptr2 = report.Axis16;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.cOEdkQbrgdUbsgBCRqAREphYMDTh;
+				*ptr2 = report.Axis17;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				for (int j = 0; j < 2; j++)
 				{
 					*ptr2 = pairE[j];
 					ptr2 = (int*)((nint)ptr2 + 4);
 				}
-				*ptr2 = report.ekaKjbjsrlsMArvFrLdoVxmfjNH;
+				*ptr2 = report.Axis18;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.liIlEhfUokxFdEQfJppsCjFBuBx;
+				*ptr2 = report.Axis19;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.SdJEFCqFjqvTSQDnQwXimcisHJE;
+				*ptr2 = report.Axis20;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				*ptr2 = report.hcyoVQElGSjBcHjZUXsGAcFjWHBR;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				*ptr2 = report.LagEnPjUikEXLoHzCYOPlbMbKfe;
 				ptr2 = (int*)((nint)ptr2 + 4);
-				*ptr2 = report.BqofUZFfLkrJjHdUlbMxQZncxDGN;
+				*ptr2 = report.Axis23;
 				ptr2 = (int*)((nint)ptr2 + 4);
 				*(float*)ptr2 = time;
 				ptr2 = (int*)((nint)ptr2 + 4);
@@ -398,40 +398,40 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			{
 				return;
 			}
-			Array.Clear(report.QmPIQGJgfJlUZBUEGYZLKrTsRnd, 0, 128);
-			Array.Clear(report.HCYCIXaafPAzagbEJLRtXlIQphuo, 0, 2);
-			report.IaUbrfidflbfWGEsGltNsUOrxtKK = 0;
-			report.sHVjKrthvsQRotqiUIsSqXIOAjE = 0;
-			report.VuBdnlKWTbZUAcAgLpHCitQsKUM = 0;
-			report.KJFTYHZsYBLDAUtObKMfAEYhNkE = 0;
-			report.muDLMsIcLZEBnOpxmHSVlsxuPI = 0;
-			report.RifYVoSbPRqxtrFdcqsLlUMfcxg = 0;
-			report.cWXLSlGDoTSelWPjnwYaYBeAQvv = 0;
-			report.OwjaRHuTQtuCPdRHRaJqekxPCZO = 0;
-			report.lEVpOKFpHuZCDpnjthRqedIIMEZj = 0;
-			Array.Clear(report.JPTbnsofiBuKnfHGDbadnjbhCiC, 0, 2);
-			report.BiSYXnNOkSHmbucWFzpHmndRMhG = 0;
-			report.RmzQYXGnrZlBbjpJHgyKFrDajTc = 0;
-			report.SrCYBgxDoYLhONXbvTISYSSwIKR = 0;
+			Array.Clear(report.Buttons, 0, 128);
+			Array.Clear(report.AxisPair0, 0, 2);
+			report.Axis0 = 0;
+			report.Axis1 = 0;
+			report.Axis2 = 0;
+			report.Axis3 = 0;
+			report.Axis4 = 0;
+			report.Axis5 = 0;
+			report.Axis6 = 0;
+			report.Axis7 = 0;
+			report.Axis8 = 0;
+			Array.Clear(report.AxisPair1, 0, 2);
+			report.Axis9 = 0;
+			report.Axis10 = 0;
+			report.Axis11 = 0;
 			for (int i = 0; i < 2; i++)
 			{
 				// These two entries reset to -1, not 0, so -1 is the empty value for this pair.
-				report.yKkzMfMilhexPgrntYcKFmvNvyr[i] = -1;
+				report.Povs[i] = -1;
 			}
-			report.MkrnCHfAwOHqqoYTelkSQJSrHUG = 0;
-			report.LDewlIUOWJhgJnsfpQdSlLbYoAl = 0;
-			report.AsbzCPLvfQSGrpwCRRHvhjApPxG = 0;
-			Array.Clear(report.uCrjmTZLSPVgqroYOQoWalVtCoP, 0, 2);
-			report.RzfoBrrZTiYAfdkyMAmKooOAGHW = 0;
-			report.DAMZQHZExrGbTqASDlyInMhXhpS = 0;
-			report.cOEdkQbrgdUbsgBCRqAREphYMDTh = 0;
-			Array.Clear(report.VPzdSvdCbcoivZUTyllvZRJzPaxj, 0, 2);
-			report.ekaKjbjsrlsMArvFrLdoVxmfjNH = 0;
-			report.liIlEhfUokxFdEQfJppsCjFBuBx = 0;
-			report.SdJEFCqFjqvTSQDnQwXimcisHJE = 0;
+			report.Axis12 = 0;
+			report.Axis13 = 0;
+			report.Axis14 = 0;
+			Array.Clear(report.AxisPair2, 0, 2);
+			report.Axis15 = 0;
+			report.Axis16 = 0;
+			report.Axis17 = 0;
+			Array.Clear(report.AxisPair3, 0, 2);
+			report.Axis18 = 0;
+			report.Axis19 = 0;
+			report.Axis20 = 0;
 			report.hcyoVQElGSjBcHjZUXsGAcFjWHBR = 0;
 			report.LagEnPjUikEXLoHzCYOPlbMbKfe = 0;
-			report.BqofUZFfLkrJjHdUlbMxQZncxDGN = 0;
+			report.Axis23 = 0;
 		}
 
 		public void Dispose()

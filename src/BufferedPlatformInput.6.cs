@@ -31,55 +31,55 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			DeviceReport source = this.deltaSource.Source;
 			this.axisState.hcyoVQElGSjBcHjZUXsGAcFjWHBR = this.Dequantize(delta.hcyoVQElGSjBcHjZUXsGAcFjWHBR);
 			this.axisState.LagEnPjUikEXLoHzCYOPlbMbKfe = this.Dequantize(delta.LagEnPjUikEXLoHzCYOPlbMbKfe);
-			this.axisState.BqofUZFfLkrJjHdUlbMxQZncxDGN = this.Dequantize(delta.BqofUZFfLkrJjHdUlbMxQZncxDGN);
-			this.axisState.MkrnCHfAwOHqqoYTelkSQJSrHUG = this.Dequantize(delta.MkrnCHfAwOHqqoYTelkSQJSrHUG);
-			this.axisState.LDewlIUOWJhgJnsfpQdSlLbYoAl = this.Dequantize(delta.LDewlIUOWJhgJnsfpQdSlLbYoAl);
-			this.axisState.AsbzCPLvfQSGrpwCRRHvhjApPxG = this.Dequantize(delta.AsbzCPLvfQSGrpwCRRHvhjApPxG);
+			this.axisState.Axis23 = this.Dequantize(delta.Axis23);
+			this.axisState.Axis12 = this.Dequantize(delta.Axis12);
+			this.axisState.Axis13 = this.Dequantize(delta.Axis13);
+			this.axisState.Axis14 = this.Dequantize(delta.Axis14);
 			// The loops below run over axisState's array lengths but index into the delta's
 			// arrays, so each delta array must be at least as long as its axisState counterpart.
-			for (int i = 0; i < this.axisState.uCrjmTZLSPVgqroYOQoWalVtCoP.Length; i++)
+			for (int i = 0; i < this.axisState.AxisPair2.Length; i++)
 			{
-				this.axisState.uCrjmTZLSPVgqroYOQoWalVtCoP[i] = this.Dequantize(delta.uCrjmTZLSPVgqroYOQoWalVtCoP[i]);
+				this.axisState.AxisPair2[i] = this.Dequantize(delta.AxisPair2[i]);
 			}
-			for (int j = 0; j < this.axisState.yKkzMfMilhexPgrntYcKFmvNvyr.Length; j++)
+			for (int j = 0; j < this.axisState.Povs.Length; j++)
 			{
-				this.axisState.yKkzMfMilhexPgrntYcKFmvNvyr[j] = this.Dequantize(delta.yKkzMfMilhexPgrntYcKFmvNvyr[j]);
+				this.axisState.Povs[j] = this.Dequantize(delta.Povs[j]);
 			}
-			for (int m = 0; m < this.axisState.QmPIQGJgfJlUZBUEGYZLKrTsRnd.Length; m++)
+			for (int m = 0; m < this.axisState.Buttons.Length; m++)
 			{
 				// These entries are copied from Source, not from the delta. The delta holds only
 				// change flags for them, so the current values are taken as they are.
-				this.axisState.QmPIQGJgfJlUZBUEGYZLKrTsRnd[m] = source.QmPIQGJgfJlUZBUEGYZLKrTsRnd[m];
+				this.axisState.Buttons[m] = source.Buttons[m];
 			}
-			this.axisState.ekaKjbjsrlsMArvFrLdoVxmfjNH = this.Dequantize(delta.ekaKjbjsrlsMArvFrLdoVxmfjNH);
-			this.axisState.liIlEhfUokxFdEQfJppsCjFBuBx = this.Dequantize(delta.liIlEhfUokxFdEQfJppsCjFBuBx);
-			this.axisState.SdJEFCqFjqvTSQDnQwXimcisHJE = this.Dequantize(delta.SdJEFCqFjqvTSQDnQwXimcisHJE);
-			this.axisState.cWXLSlGDoTSelWPjnwYaYBeAQvv = this.Dequantize(delta.cWXLSlGDoTSelWPjnwYaYBeAQvv);
-			this.axisState.OwjaRHuTQtuCPdRHRaJqekxPCZO = this.Dequantize(delta.OwjaRHuTQtuCPdRHRaJqekxPCZO);
-			this.axisState.lEVpOKFpHuZCDpnjthRqedIIMEZj = this.Dequantize(delta.lEVpOKFpHuZCDpnjthRqedIIMEZj);
-			for (int l = 0; l < this.axisState.VPzdSvdCbcoivZUTyllvZRJzPaxj.Length; l++)
+			this.axisState.Axis18 = this.Dequantize(delta.Axis18);
+			this.axisState.Axis19 = this.Dequantize(delta.Axis19);
+			this.axisState.Axis20 = this.Dequantize(delta.Axis20);
+			this.axisState.Axis6 = this.Dequantize(delta.Axis6);
+			this.axisState.Axis7 = this.Dequantize(delta.Axis7);
+			this.axisState.Axis8 = this.Dequantize(delta.Axis8);
+			for (int l = 0; l < this.axisState.AxisPair3.Length; l++)
 			{
-				this.axisState.VPzdSvdCbcoivZUTyllvZRJzPaxj[l] = this.Dequantize(delta.VPzdSvdCbcoivZUTyllvZRJzPaxj[l]);
+				this.axisState.AxisPair3[l] = this.Dequantize(delta.AxisPair3[l]);
 			}
-			this.axisState.IaUbrfidflbfWGEsGltNsUOrxtKK = this.Dequantize(delta.IaUbrfidflbfWGEsGltNsUOrxtKK);
-			this.axisState.sHVjKrthvsQRotqiUIsSqXIOAjE = this.Dequantize(delta.sHVjKrthvsQRotqiUIsSqXIOAjE);
-			this.axisState.VuBdnlKWTbZUAcAgLpHCitQsKUM = this.Dequantize(delta.VuBdnlKWTbZUAcAgLpHCitQsKUM);
-			this.axisState.KJFTYHZsYBLDAUtObKMfAEYhNkE = this.Dequantize(delta.KJFTYHZsYBLDAUtObKMfAEYhNkE);
-			this.axisState.muDLMsIcLZEBnOpxmHSVlsxuPI = this.Dequantize(delta.muDLMsIcLZEBnOpxmHSVlsxuPI);
-			this.axisState.RifYVoSbPRqxtrFdcqsLlUMfcxg = this.Dequantize(delta.RifYVoSbPRqxtrFdcqsLlUMfcxg);
-			for (int k = 0; k < this.axisState.HCYCIXaafPAzagbEJLRtXlIQphuo.Length; k++)
+			this.axisState.Axis0 = this.Dequantize(delta.Axis0);
+			this.axisState.Axis1 = this.Dequantize(delta.Axis1);
+			this.axisState.Axis2 = this.Dequantize(delta.Axis2);
+			this.axisState.Axis3 = this.Dequantize(delta.Axis3);
+			this.axisState.Axis4 = this.Dequantize(delta.Axis4);
+			this.axisState.Axis5 = this.Dequantize(delta.Axis5);
+			for (int k = 0; k < this.axisState.AxisPair0.Length; k++)
 			{
-				this.axisState.HCYCIXaafPAzagbEJLRtXlIQphuo[k] = this.Dequantize(delta.HCYCIXaafPAzagbEJLRtXlIQphuo[k]);
+				this.axisState.AxisPair0[k] = this.Dequantize(delta.AxisPair0[k]);
 			}
-			this.axisState.BiSYXnNOkSHmbucWFzpHmndRMhG = this.Dequantize(delta.BiSYXnNOkSHmbucWFzpHmndRMhG);
-			this.axisState.RmzQYXGnrZlBbjpJHgyKFrDajTc = this.Dequantize(delta.RmzQYXGnrZlBbjpJHgyKFrDajTc);
-			this.axisState.SrCYBgxDoYLhONXbvTISYSSwIKR = this.Dequantize(delta.SrCYBgxDoYLhONXbvTISYSSwIKR);
-			this.axisState.RzfoBrrZTiYAfdkyMAmKooOAGHW = this.Dequantize(delta.RzfoBrrZTiYAfdkyMAmKooOAGHW);
-			this.axisState.DAMZQHZExrGbTqASDlyInMhXhpS = this.Dequantize(delta.DAMZQHZExrGbTqASDlyInMhXhpS);
-			this.axisState.cOEdkQbrgdUbsgBCRqAREphYMDTh = this.Dequantize(delta.cOEdkQbrgdUbsgBCRqAREphYMDTh);
-			for (int n = 0; n < this.axisState.JPTbnsofiBuKnfHGDbadnjbhCiC.Length; n++)
+			this.axisState.Axis9 = this.Dequantize(delta.Axis9);
+			this.axisState.Axis10 = this.Dequantize(delta.Axis10);
+			this.axisState.Axis11 = this.Dequantize(delta.Axis11);
+			this.axisState.Axis15 = this.Dequantize(delta.Axis15);
+			this.axisState.Axis16 = this.Dequantize(delta.Axis16);
+			this.axisState.Axis17 = this.Dequantize(delta.Axis17);
+			for (int n = 0; n < this.axisState.AxisPair1.Length; n++)
 			{
-				this.axisState.JPTbnsofiBuKnfHGDbadnjbhCiC[n] = this.Dequantize(delta.JPTbnsofiBuKnfHGDbadnjbhCiC[n]);
+				this.axisState.AxisPair1[n] = this.Dequantize(delta.AxisPair1[n]);
 			}
 		}
 
@@ -89,7 +89,7 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 		/// </summary>
 		public void CopyFrom(BufferedPlatformInput.AxisTracker other)
 		{
-			this.axisState.TcaSmLvHIBIJrcYdGyrIriHwtqNk(other.axisState);
+			this.axisState.CopyFrom(other.axisState);
 			this.deltaSource.CopyFrom(other.deltaSource);
 			this.axisMin = other.axisMin;
 			this.axisMax = other.axisMax;
@@ -172,55 +172,55 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			this.computedAt = currentTime;
 			this.deltaState.hcyoVQElGSjBcHjZUXsGAcFjWHBR = this.current.hcyoVQElGSjBcHjZUXsGAcFjWHBR - this.baseline.hcyoVQElGSjBcHjZUXsGAcFjWHBR;
 			this.deltaState.LagEnPjUikEXLoHzCYOPlbMbKfe = this.current.LagEnPjUikEXLoHzCYOPlbMbKfe - this.baseline.LagEnPjUikEXLoHzCYOPlbMbKfe;
-			this.deltaState.BqofUZFfLkrJjHdUlbMxQZncxDGN = this.current.BqofUZFfLkrJjHdUlbMxQZncxDGN - this.baseline.BqofUZFfLkrJjHdUlbMxQZncxDGN;
-			this.deltaState.MkrnCHfAwOHqqoYTelkSQJSrHUG = this.current.MkrnCHfAwOHqqoYTelkSQJSrHUG - this.baseline.MkrnCHfAwOHqqoYTelkSQJSrHUG;
-			this.deltaState.LDewlIUOWJhgJnsfpQdSlLbYoAl = this.current.LDewlIUOWJhgJnsfpQdSlLbYoAl - this.baseline.LDewlIUOWJhgJnsfpQdSlLbYoAl;
-			this.deltaState.AsbzCPLvfQSGrpwCRRHvhjApPxG = this.current.AsbzCPLvfQSGrpwCRRHvhjApPxG - this.baseline.AsbzCPLvfQSGrpwCRRHvhjApPxG;
+			this.deltaState.Axis23 = this.current.Axis23 - this.baseline.Axis23;
+			this.deltaState.Axis12 = this.current.Axis12 - this.baseline.Axis12;
+			this.deltaState.Axis13 = this.current.Axis13 - this.baseline.Axis13;
+			this.deltaState.Axis14 = this.current.Axis14 - this.baseline.Axis14;
 			// These loops run over the current report's array lengths, so the baseline and delta
 			// arrays must be at least that long.
-			for (int i = 0; i < this.current.uCrjmTZLSPVgqroYOQoWalVtCoP.Length; i++)
+			for (int i = 0; i < this.current.AxisPair2.Length; i++)
 			{
-				this.deltaState.uCrjmTZLSPVgqroYOQoWalVtCoP[i] = this.current.uCrjmTZLSPVgqroYOQoWalVtCoP[i] - this.baseline.uCrjmTZLSPVgqroYOQoWalVtCoP[i];
+				this.deltaState.AxisPair2[i] = this.current.AxisPair2[i] - this.baseline.AxisPair2[i];
 			}
-			for (int j = 0; j < this.current.yKkzMfMilhexPgrntYcKFmvNvyr.Length; j++)
+			for (int j = 0; j < this.current.Povs.Length; j++)
 			{
-				this.deltaState.yKkzMfMilhexPgrntYcKFmvNvyr[j] = this.current.yKkzMfMilhexPgrntYcKFmvNvyr[j] - this.baseline.yKkzMfMilhexPgrntYcKFmvNvyr[j];
+				this.deltaState.Povs[j] = this.current.Povs[j] - this.baseline.Povs[j];
 			}
-			for (int m = 0; m < this.current.QmPIQGJgfJlUZBUEGYZLKrTsRnd.Length; m++)
+			for (int m = 0; m < this.current.Buttons.Length; m++)
 			{
 				// The entries of this array are compared for inequality rather than subtracted, so
 				// the delta holds true wherever an entry differs from the baseline.
-				this.deltaState.QmPIQGJgfJlUZBUEGYZLKrTsRnd[m] = (this.current.QmPIQGJgfJlUZBUEGYZLKrTsRnd[m] != this.baseline.QmPIQGJgfJlUZBUEGYZLKrTsRnd[m]);
+				this.deltaState.Buttons[m] = (this.current.Buttons[m] != this.baseline.Buttons[m]);
 			}
-			this.deltaState.ekaKjbjsrlsMArvFrLdoVxmfjNH = this.current.ekaKjbjsrlsMArvFrLdoVxmfjNH - this.baseline.ekaKjbjsrlsMArvFrLdoVxmfjNH;
-			this.deltaState.liIlEhfUokxFdEQfJppsCjFBuBx = this.current.liIlEhfUokxFdEQfJppsCjFBuBx - this.baseline.liIlEhfUokxFdEQfJppsCjFBuBx;
-			this.deltaState.SdJEFCqFjqvTSQDnQwXimcisHJE = this.current.SdJEFCqFjqvTSQDnQwXimcisHJE - this.baseline.SdJEFCqFjqvTSQDnQwXimcisHJE;
-			this.deltaState.cWXLSlGDoTSelWPjnwYaYBeAQvv = this.current.cWXLSlGDoTSelWPjnwYaYBeAQvv - this.baseline.cWXLSlGDoTSelWPjnwYaYBeAQvv;
-			this.deltaState.OwjaRHuTQtuCPdRHRaJqekxPCZO = this.current.OwjaRHuTQtuCPdRHRaJqekxPCZO - this.baseline.OwjaRHuTQtuCPdRHRaJqekxPCZO;
-			this.deltaState.lEVpOKFpHuZCDpnjthRqedIIMEZj = this.current.lEVpOKFpHuZCDpnjthRqedIIMEZj - this.baseline.lEVpOKFpHuZCDpnjthRqedIIMEZj;
-			for (int l = 0; l < this.current.VPzdSvdCbcoivZUTyllvZRJzPaxj.Length; l++)
+			this.deltaState.Axis18 = this.current.Axis18 - this.baseline.Axis18;
+			this.deltaState.Axis19 = this.current.Axis19 - this.baseline.Axis19;
+			this.deltaState.Axis20 = this.current.Axis20 - this.baseline.Axis20;
+			this.deltaState.Axis6 = this.current.Axis6 - this.baseline.Axis6;
+			this.deltaState.Axis7 = this.current.Axis7 - this.baseline.Axis7;
+			this.deltaState.Axis8 = this.current.Axis8 - this.baseline.Axis8;
+			for (int l = 0; l < this.current.AxisPair3.Length; l++)
 			{
-				this.deltaState.VPzdSvdCbcoivZUTyllvZRJzPaxj[l] = this.current.VPzdSvdCbcoivZUTyllvZRJzPaxj[l] - this.baseline.VPzdSvdCbcoivZUTyllvZRJzPaxj[l];
+				this.deltaState.AxisPair3[l] = this.current.AxisPair3[l] - this.baseline.AxisPair3[l];
 			}
-			this.deltaState.IaUbrfidflbfWGEsGltNsUOrxtKK = this.current.IaUbrfidflbfWGEsGltNsUOrxtKK - this.baseline.IaUbrfidflbfWGEsGltNsUOrxtKK;
-			this.deltaState.sHVjKrthvsQRotqiUIsSqXIOAjE = this.current.sHVjKrthvsQRotqiUIsSqXIOAjE - this.baseline.sHVjKrthvsQRotqiUIsSqXIOAjE;
-			this.deltaState.VuBdnlKWTbZUAcAgLpHCitQsKUM = this.current.VuBdnlKWTbZUAcAgLpHCitQsKUM - this.baseline.VuBdnlKWTbZUAcAgLpHCitQsKUM;
-			this.deltaState.KJFTYHZsYBLDAUtObKMfAEYhNkE = this.current.KJFTYHZsYBLDAUtObKMfAEYhNkE - this.baseline.KJFTYHZsYBLDAUtObKMfAEYhNkE;
-			this.deltaState.muDLMsIcLZEBnOpxmHSVlsxuPI = this.current.muDLMsIcLZEBnOpxmHSVlsxuPI - this.baseline.muDLMsIcLZEBnOpxmHSVlsxuPI;
-			this.deltaState.RifYVoSbPRqxtrFdcqsLlUMfcxg = this.current.RifYVoSbPRqxtrFdcqsLlUMfcxg - this.baseline.RifYVoSbPRqxtrFdcqsLlUMfcxg;
-			for (int k = 0; k < this.current.HCYCIXaafPAzagbEJLRtXlIQphuo.Length; k++)
+			this.deltaState.Axis0 = this.current.Axis0 - this.baseline.Axis0;
+			this.deltaState.Axis1 = this.current.Axis1 - this.baseline.Axis1;
+			this.deltaState.Axis2 = this.current.Axis2 - this.baseline.Axis2;
+			this.deltaState.Axis3 = this.current.Axis3 - this.baseline.Axis3;
+			this.deltaState.Axis4 = this.current.Axis4 - this.baseline.Axis4;
+			this.deltaState.Axis5 = this.current.Axis5 - this.baseline.Axis5;
+			for (int k = 0; k < this.current.AxisPair0.Length; k++)
 			{
-				this.deltaState.HCYCIXaafPAzagbEJLRtXlIQphuo[k] = this.current.HCYCIXaafPAzagbEJLRtXlIQphuo[k] - this.baseline.HCYCIXaafPAzagbEJLRtXlIQphuo[k];
+				this.deltaState.AxisPair0[k] = this.current.AxisPair0[k] - this.baseline.AxisPair0[k];
 			}
-			this.deltaState.BiSYXnNOkSHmbucWFzpHmndRMhG = this.current.BiSYXnNOkSHmbucWFzpHmndRMhG - this.baseline.BiSYXnNOkSHmbucWFzpHmndRMhG;
-			this.deltaState.RmzQYXGnrZlBbjpJHgyKFrDajTc = this.current.RmzQYXGnrZlBbjpJHgyKFrDajTc - this.baseline.RmzQYXGnrZlBbjpJHgyKFrDajTc;
-			this.deltaState.SrCYBgxDoYLhONXbvTISYSSwIKR = this.current.SrCYBgxDoYLhONXbvTISYSSwIKR - this.baseline.SrCYBgxDoYLhONXbvTISYSSwIKR;
-			this.deltaState.RzfoBrrZTiYAfdkyMAmKooOAGHW = this.current.RzfoBrrZTiYAfdkyMAmKooOAGHW - this.baseline.RzfoBrrZTiYAfdkyMAmKooOAGHW;
-			this.deltaState.DAMZQHZExrGbTqASDlyInMhXhpS = this.current.DAMZQHZExrGbTqASDlyInMhXhpS - this.baseline.DAMZQHZExrGbTqASDlyInMhXhpS;
-			this.deltaState.cOEdkQbrgdUbsgBCRqAREphYMDTh = this.current.cOEdkQbrgdUbsgBCRqAREphYMDTh - this.baseline.cOEdkQbrgdUbsgBCRqAREphYMDTh;
-			for (int n = 0; n < this.current.JPTbnsofiBuKnfHGDbadnjbhCiC.Length; n++)
+			this.deltaState.Axis9 = this.current.Axis9 - this.baseline.Axis9;
+			this.deltaState.Axis10 = this.current.Axis10 - this.baseline.Axis10;
+			this.deltaState.Axis11 = this.current.Axis11 - this.baseline.Axis11;
+			this.deltaState.Axis15 = this.current.Axis15 - this.baseline.Axis15;
+			this.deltaState.Axis16 = this.current.Axis16 - this.baseline.Axis16;
+			this.deltaState.Axis17 = this.current.Axis17 - this.baseline.Axis17;
+			for (int n = 0; n < this.current.AxisPair1.Length; n++)
 			{
-				this.deltaState.JPTbnsofiBuKnfHGDbadnjbhCiC[n] = this.current.JPTbnsofiBuKnfHGDbadnjbhCiC[n] - this.baseline.JPTbnsofiBuKnfHGDbadnjbhCiC[n];
+				this.deltaState.AxisPair1[n] = this.current.AxisPair1[n] - this.baseline.AxisPair1[n];
 			}
 			// HasChanged is read only after every field of the delta is rebuilt, so it always sees
 			// this call's differences and never a partly updated delta.
@@ -233,7 +233,7 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 				// Timestamp records the last call that found a change, not the last call. The idle
 				// timeout in Decode counts from this value.
 				this.snapshotTime = currentTime;
-				this.baseline.TcaSmLvHIBIJrcYdGyrIriHwtqNk(this.current);
+				this.baseline.CopyFrom(this.current);
 			}
 		}
 	}

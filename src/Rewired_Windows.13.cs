@@ -390,7 +390,7 @@ internal unsafe class RawInputEvent : InputEventBase
     public void Capture(ref RawEventData a)
     {
         Source = a.VfwOOIOfqmBwFuxzdxafhGxAQbK;
-        this.Sequence = a.QmPIQGJgfJlUZBUEGYZLKrTsRnd;
+        this.Sequence = a.Buttons;
         Handle = a.TILwNvOYAfAKyBEKVMYGemSvsUJ;
         this.Status = a.qrajTULNiuiFJKeTaRpLBwXVxneH;
         this.Kind = a.UNwWNzJpKxcatcBpQIYvinCRiAFc;
