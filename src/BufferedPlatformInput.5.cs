@@ -7,15 +7,15 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 		public ButtonReportPump(DeviceInput source, UpdateLoopSetting updateLoops)
 		{
 			ReportSink = source;
-			ReportSlot = source.WnilEUJMYKtBpZgkKtANIPPYYSR.xFvedqpvOOEpVdAdVqoqOiMjQcJ;
-			// The capacity is a quarter of InputRuntime.tVknutFSrhMxGNRZgtIaLKTWdegb;
-			// UTdwHEseIIGfRcbaQtObinuiKtAg is the size of one packed report.
-			ReportRingBuffer = new DualRingReportBuffer(UTdwHEseIIGfRcbaQtObinuiKtAg, (int)(InputRuntime.tVknutFSrhMxGNRZgtIaLKTWdegb * 0.25f));
+			ReportSlot = source.DeviceInfo.SourceId;
+			// The capacity is a quarter of InputRuntime.UpdateRate;
+			// ReportBufferSize is the size of one packed report.
+			ReportRingBuffer = new DualRingReportBuffer(ReportBufferSize, (int)(InputRuntime.UpdateRate * 0.25f));
 			ButtonLoop = new ButtonLoopSet(updateLoops, ReportSlot);
 			// ReportBufferA is the buffer that Read fills, so ReadReports decodes straight from
 			// it; ReportBufferB is the scratch buffer for packing.
 			ReportBufferA = ReportRingBuffer.ReadBuffer;
-			ReportBufferB = new byte[UTdwHEseIIGfRcbaQtObinuiKtAg];
+			ReportBufferB = new byte[ReportBufferSize];
 			ReportSourceA = new DeviceReport();
 			CurrentReportSource = ReportSourceA;
 			ResetState(ReportSourceA);
@@ -24,9 +24,9 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			SyncLock = new object();
 			// The thread hook is optional; without it nothing is queued and UpdateButtons finds
 			// the buffer empty.
-			if (InputRuntime.daQxsZLCToGZUFPMEerFfzgxCeue != null)
+			if (InputRuntime.InputThread != null)
 			{
-				InputRuntime.daQxsZLCToGZUFPMEerFfzgxCeue.ThreadUpdateEvent += OnThreadUpdate;
+				InputRuntime.InputThread.ThreadUpdateEvent += OnThreadUpdate;
 			}
 		}
 
@@ -130,7 +130,7 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 				float a;
 				try
 				{
-					ReportSink.omKhEYsmIVhYCETZWEIpedFDUtwT(ReportSourceB);
+					ReportSink.ReadState(ReportSourceB);
 					a = ReInput.realTime;
 				}
 				catch
@@ -138,15 +138,15 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 					return;
 				}
 				PackState(ReportSourceB, a, ReportBufferB);
-				ReportRingBuffer.Write(ReportBufferB, UTdwHEseIIGfRcbaQtObinuiKtAg);
+				ReportRingBuffer.Write(ReportBufferB, ReportBufferSize);
 			}
 		}
 
 		private unsafe void ReadReports(DeviceReport report)
 		{
-			// The ring buffer holds whole records of UTdwHEseIIGfRcbaQtObinuiKtAg bytes each, so
+			// The ring buffer holds whole records of ReportBufferSize bytes each, so
 			// dividing the readable byte count gives the number of queued reports.
-			int num = ReportRingBuffer.StartRead() / UTdwHEseIIGfRcbaQtObinuiKtAg;
+			int num = ReportRingBuffer.StartRead() / ReportBufferSize;
 			if (num == 0)
 			{
 				return;
@@ -459,9 +459,9 @@ internal partial class BufferedPlatformInput : PlatformInputManager, IToggleable
 			{
 				Disable();
 			}
-			if (InputRuntime.daQxsZLCToGZUFPMEerFfzgxCeue != null)
+			if (InputRuntime.InputThread != null)
 			{
-				InputRuntime.daQxsZLCToGZUFPMEerFfzgxCeue.ThreadUpdateEvent -= OnThreadUpdate;
+				InputRuntime.InputThread.ThreadUpdateEvent -= OnThreadUpdate;
 			}
 			IsDisposed = true;
 		}

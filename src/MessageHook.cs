@@ -104,10 +104,10 @@ internal class MessageHook : IDisposable
         // get out the information in the message
         int start = 0;
         // Fields are read in order, and start advances by each field's size.
-        instance.eventData.StartPointer = (nint)DeviceSender.BITukeuSKovIeEmvpKwLvIeMqTo(instance.buffer, start);
-        start += DeviceSender.zhZaNvAbDIWvhNLzUHgUOaqPpgVB;
-        instance.eventData.EndPointer = (nint)DeviceMessage.BITukeuSKovIeEmvpKwLvIeMqTo(instance.buffer, start);
-        start += DeviceMessage.zhZaNvAbDIWvhNLzUHgUOaqPpgVB;
+        instance.eventData.StartPointer = (nint)DeviceSender.FromBytes(instance.buffer, start);
+        start += DeviceSender.Size;
+        instance.eventData.EndPointer = (nint)DeviceMessage.FromBytes(instance.buffer, start);
+        start += DeviceMessage.Size;
         instance.eventData.Flags = BitConverter.ToUInt32(instance.buffer, start);
         start += 4;
         // Only 4 bytes are read here: at start + 4 on 64-bit, at start on 32-bit.

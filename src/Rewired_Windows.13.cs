@@ -313,26 +313,26 @@ internal class DeviceEvent : InputEventBase
 
     public nint NativeHandle
     {
-        get { return device?.lWKilzziQsCkUJBGfPufsrWOqqx(this.deviceInfo) ?? IntPtr.Zero; }
+        get { return device?.GetHandle(this.deviceInfo) ?? IntPtr.Zero; }
     }
 
     public bool Capture(ref HidReportData a, DeviceHandle b)
     {
         this.ReportX = a.ClqZwhhYDJkaJZbcqezwAZZJFDx;
         this.ReportY = a.dasnJfAmMTSMJWSKaIqjqjvEjsO;
-        this.Handle = a.TILwNvOYAfAKyBEKVMYGemSvsUJ;
-        this.ReportLength = a.fLDZwjuUoBkVxBPryvrbTlDuvsx;
+        this.Handle = a.DeviceHandle;
+        this.ReportLength = a.DataLength;
 
-        var srcReportSize = a.fLDZwjuUoBkVxBPryvrbTlDuvsx;
+        var srcReportSize = a.DataLength;
         // A report longer than the handle accepts is rejected before any device state changes.
-        if (srcReportSize > b.zhZaNvAbDIWvhNLzUHgUOaqPpgVB)
+        if (srcReportSize > b.Size)
         {
             return false;
         }
 
         // The device is stored before the copy, so it stays set even when the copy fails.
         device = b;
-        if (!b.mJhGNFvmoUwgplAUvCfmKdGpTCm(a.VNUQZzACGesYwPWfsSBkRIBvdtlF, srcReportSize, out deviceInfo))
+        if (!b.TryGetNode(a.Data, srcReportSize, out deviceInfo))
         {
             return false;
         }
@@ -353,9 +353,9 @@ internal class DeviceEvent : InputEventBase
             {
                 var oldReport = device;
                 device = a;
-                if (oldReport.nXmInEgrWMcBOgrLdcyDEokwzla(this.deviceInfo, out var oldReportReportBuffer))
+                if (oldReport.TryGetNextAddress(this.deviceInfo, out var oldReportReportBuffer))
                 {
-                    if (a.mJhGNFvmoUwgplAUvCfmKdGpTCm(oldReportReportBuffer, this.deviceInfo.cAvYuwkScTZlzukVcBNJThXoFIA,
+                    if (a.TryGetNode(oldReportReportBuffer, this.deviceInfo.Length,
                         out this.deviceInfo))
                     {
                         return true;
@@ -372,7 +372,7 @@ internal class DeviceEvent : InputEventBase
     public void Reset()
     {
         this.device = null;
-        this.deviceInfo = DeviceHandle.DeviceInfo.ouVTPJCztmiHnaaUsvuHfAwcldZ;
+        this.deviceInfo = DeviceHandle.DeviceInfo.Empty;
     }
 }
 
@@ -389,12 +389,12 @@ internal unsafe class RawInputEvent : InputEventBase
 
     public void Capture(ref RawEventData a)
     {
-        Source = a.VfwOOIOfqmBwFuxzdxafhGxAQbK;
+        Source = a.ButtonFlags;
         this.Sequence = a.Buttons;
-        Handle = a.TILwNvOYAfAKyBEKVMYGemSvsUJ;
-        this.Status = a.qrajTULNiuiFJKeTaRpLBwXVxneH;
-        this.Kind = a.UNwWNzJpKxcatcBpQIYvinCRiAFc;
-        this.Index = a.vvMdAunJVobnOkGWsIRoAkDFJENP;
+        Handle = a.DeviceHandle;
+        this.Status = a.ExtraInformation;
+        this.Kind = a.MoveFlags;
+        this.Index = a.DeltaX;
         this.Code = a.hcyoVQElGSjBcHjZUXsGAcFjWHBR;
         this.Data = a.LagEnPjUikEXLoHzCYOPlbMbKfe;
         // Only this overload stamps the time; the snapshot overload leaves Timestamp as it is.
@@ -404,14 +404,14 @@ internal unsafe class RawInputEvent : InputEventBase
 
     public void Capture(RawInputSnapshotNative* a)
     {
-        Source = (StateFlags)a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.GWFTdolVQomrBLOlReGSBpPxDIgj.VfwOOIOfqmBwFuxzdxafhGxAQbK;
-        this.Sequence = a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.glhNtNLKmKZotOjlNmSlxTnTKUJ;
-        Handle = a->kKCGCjMeLCDdbHhbGWzLHbWdNrP.TILwNvOYAfAKyBEKVMYGemSvsUJ;
-        this.Status = a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.qrajTULNiuiFJKeTaRpLBwXVxneH;
-        this.Kind = (Rights)a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.bZljARjgxPcbWucPjJxZnCvMrJn;
-        this.Index = a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.GWFTdolVQomrBLOlReGSBpPxDIgj.vFzuiGtkEZvoqqJANmBlVPAZHkB;
-        this.Code = a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.OcGXlKpRUaijkWtlahmMtlxAGHu;
-        this.Data = a->kGsilZEjQtRDlXjFzBxaCSvtheSi.GYXaJXfBjWdDOxQxcyvmrIggehS.nVABbwvKHYKyNnVpypEQanlzHTDK;
+        Source = (StateFlags)a->Data.Mouse.Buttons.ButtonFlags;
+        this.Sequence = a->Data.Mouse.ButtonData;
+        Handle = a->Header.DeviceHandle;
+        this.Status = a->Data.Mouse.ExtraInformation;
+        this.Kind = (Rights)a->Data.Mouse.Flags;
+        this.Index = a->Data.Mouse.Buttons.LastX;
+        this.Code = a->Data.Mouse.LastY;
+        this.Data = a->Data.Mouse.WheelDelta;
         this.AssignEventId();
     }
 }
