@@ -370,7 +370,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 	private int RefreshLayoutVersion()
 	{
 		int previousVersion = _layoutVersion;
-		if (HidInputSource.OtWjPNixCUGovrYpPgckYQWPvTN(zZCCxLlCcKiBzErbFWrNFyoRZtU.HbKEsjHYIjgnERvNCKRCrcYiIcLF, out int value))
+		if (HidInputSource.TryGetDeviceCount(zZCCxLlCcKiBzErbFWrNFyoRZtU.HbKEsjHYIjgnERvNCKRCrcYiIcLF, out int value))
 		{
 			_layoutVersion = value;
 		}
