@@ -18,12 +18,12 @@ internal class HardwareInputEvent : InputEvent
 
 	public void CopyFrom(ref RawInputReport value)
 	{
-		ElementType = value.MSaGiEXNpfcmdMNxkJdldWltTsQ;
+		ElementType = value.ElementType;
 		ElementIndex = value.DNgQAUIsUEflvvWNsBXYUNFQEd;
-		Handle = value.WlHEjtgZNmjQSUzMOYZQycWOiFL;
-		Flags = value.rGeMnAEUvbGNtKUDnjsZczNcoig;
-		ElementKind = value.VgmFrvKILkJaTXWhPHFzNpOaWLJ;
-		Minimum = value.stUoYwyhMbzwkccQbGFguSXiTAV;
+		Handle = value.Handle;
+		Flags = value.Flags;
+		ElementKind = value.ElementKind;
+		Minimum = value.Minimum;
 		Maximum = value.uvkilKFKXPGJCZNDTCjUosVWKCL;
 		Resolution = value.MuiqSPaddxEAhEMbTdFLhbEYaTsE;
 		// Both overloads stamp the event with the current real time.
@@ -33,14 +33,14 @@ internal class HardwareInputEvent : InputEvent
 
 	public unsafe void CopyFrom(RawInputReportNative* value)
 	{
-		ElementType = (InputElementType)(*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.JXPEDgcuZdHtxEzfINFIqHZGkDuF.MSaGiEXNpfcmdMNxkJdldWltTsQ;
-		ElementIndex = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.dAllmBEHPFXIHoFxYjqfjbZmPYP;
-		Handle = (*value).nJYaIxNFKRHrPtFxZTqXPiWCceNH.WlHEjtgZNmjQSUzMOYZQycWOiFL;
-		Flags = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.rGeMnAEUvbGNtKUDnjsZczNcoig;
-		ElementKind = (InputElementKind)(*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.cLxXFympTEmciYJVgYBvhfbvahb;
-		Minimum = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.JXPEDgcuZdHtxEzfINFIqHZGkDuF.kUnFUKEiTEFwWMSSOjUteVEqrhN;
-		Maximum = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.HSYDTUJqZlpxScinfbdKQzhjqGmf;
-		Resolution = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.usCDEqgMQFsRzBgpbTDUsNlWOnF;
+		ElementType = (InputElementType)(*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.JXPEDgcuZdHtxEzfINFIqHZGkDuF.ElementType;
+		ElementIndex = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.ElementIndex;
+		Handle = (*value).nJYaIxNFKRHrPtFxZTqXPiWCceNH.Handle;
+		Flags = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.Flags;
+		ElementKind = (InputElementKind)(*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.ElementKind;
+		Minimum = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.JXPEDgcuZdHtxEzfINFIqHZGkDuF.Minimum;
+		Maximum = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.Maximum;
+		Resolution = (*value).bKoQXDRXDchZBjcDgOqwIidGZrI.XDIIJcUyFArmERldibkaxyFBrGk.Resolution;
 		Timestamp = Rewired.ReInput.realTime;
 		// Every copy takes a fresh event number, even when the same report is copied again.
 		AssignEventId();

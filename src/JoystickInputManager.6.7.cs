@@ -28,8 +28,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
             for (int i = 0; i < targetState.rotpCZGSBGduUBUCXspYmxDMQhF.Length; i++) {
                 targetState.rotpCZGSBGduUBUCXspYmxDMQhF[i] = RemapToRange(delta.rotpCZGSBGduUBUCXspYmxDMQhF[i]);
             }
-            for (int i = 0; i < targetState.xJadarDwckFlzFIbswdSoTzmHtfM.Length; i++) {
-                targetState.xJadarDwckFlzFIbswdSoTzmHtfM[i] = RemapToRange(delta.xJadarDwckFlzFIbswdSoTzmHtfM[i]);
+            for (int i = 0; i < targetState.povs.Length; i++) {
+                targetState.povs[i] = RemapToRange(delta.povs[i]);
             }
             // Button states are copied from the current state as they are, with no remapping,
             // because they are not range values.

@@ -10,7 +10,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		{
 			get
 			{
-				return this.hoduvyOqQcGLjqqHLunHlVsMzaC;
+				return this.activeState;
 			}
 		}
 
@@ -21,19 +21,19 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		public HardwareJoystickSource(DeviceHandle source, Rewired.Config.UpdateLoopSetting updateLoops)
 		{
 			this.InputSource = source;
-			this.wCMrVbAjSzbIMxdTneKUgodEeqfA = source.LKqJsGQjFXWFVlqeFfHTbQPrkXPf.ksrRDyoHDLfhxJBrWlfqnKEEbnBZ;
-			this.tACLErJCEYDyAEMXKkFcwpbyJKY = new Rewired.Utils.Classes.Utility.DualRingReportBuffer(JoystickInputManager.HardwareJoystickSource.LGrchKCfXXXnrVLaZQPfNpoTBkGQ, 25);
-			this.eqqqKMstnxwuGmDCiqRctkuwWbh = new Rewired.ButtonLoopSet(updateLoops, this.wCMrVbAjSzbIMxdTneKUgodEeqfA);
-			this.aWVIWIFGjeyjcyWeldeLcgAHWQC = this.tACLErJCEYDyAEMXKkFcwpbyJKY.ReadBuffer;
+			this.buttonCount = source.LKqJsGQjFXWFVlqeFfHTbQPrkXPf.ksrRDyoHDLfhxJBrWlfqnKEEbnBZ;
+			this.reportBuffer = new Rewired.Utils.Classes.Utility.DualRingReportBuffer(JoystickInputManager.HardwareJoystickSource.ReportSize, 25);
+			this.buttonLoopSet = new Rewired.ButtonLoopSet(updateLoops, this.buttonCount);
+			this.readBuffer = this.reportBuffer.ReadBuffer;
 			// One report of scratch space, shared by the input thread and MergeFrom under the
 			// lock.
-			this.fTEvPcZjpUmcLRfdNAHfhoaWjTU = new byte[JoystickInputManager.HardwareJoystickSource.LGrchKCfXXXnrVLaZQPfNpoTBkGQ];
-			this.xLimuiIezNIlbVHeJUVQyNGgTke = new ControllerState();
-			this.hoduvyOqQcGLjqqHLunHlVsMzaC = this.xLimuiIezNIlbVHeJUVQyNGgTke;
-			this.ResetState(this.xLimuiIezNIlbVHeJUVQyNGgTke);
-			this.HcJgOkJDjyAgYimjEWoFCdNPhcW = new ControllerState();
-			this.ResetState(this.HcJgOkJDjyAgYimjEWoFCdNPhcW);
-			this.qoPQZuKiPgLnhjUjZpjdqQWrbOo = new object();
+			this.scratchReport = new byte[JoystickInputManager.HardwareJoystickSource.ReportSize];
+			this.bufferedState = new ControllerState();
+			this.activeState = this.bufferedState;
+			this.ResetState(this.bufferedState);
+			this.polledState = new ControllerState();
+			this.ResetState(this.polledState);
+			this.syncRoot = new object();
 			if (InputThreadManager.CurrentInputThread != null)
 			{
 				InputThreadManager.CurrentInputThread.ThreadUpdateEvent += this.OnThreadUpdate;
@@ -42,22 +42,22 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 
 		public void UpdateInputs()
 		{
-			((Rewired.UpdateLoopDataSet<Rewired.ButtonLoopSet.ButtonData>)this.eqqqKMstnxwuGmDCiqRctkuwWbh).SetUpdateLoop(Rewired.ReInput.currentUpdateLoop);
-			this.ProcessBufferedReports(this.xLimuiIezNIlbVHeJUVQyNGgTke);
-			if (this.uQvICScEgRDvjsniFgFCJKPGaeY != null)
+			((Rewired.UpdateLoopDataSet<Rewired.ButtonLoopSet.ButtonData>)this.buttonLoopSet).SetUpdateLoop(Rewired.ReInput.currentUpdateLoop);
+			this.ProcessBufferedReports(this.bufferedState);
+			if (this.hatState != null)
 			{
-				this.uQvICScEgRDvjsniFgFCJKPGaeY.Interpolate(Rewired.ReInput.realTime);
+				this.hatState.Interpolate(Rewired.ReInput.realTime);
 			}
 		}
 
 		public void ClearButtonPresses()
 		{
-			((Rewired.UpdateLoopDataSet<Rewired.ButtonLoopSet.ButtonData>)this.eqqqKMstnxwuGmDCiqRctkuwWbh).Current.ClearWasTrueThisFrame();
+			((Rewired.UpdateLoopDataSet<Rewired.ButtonLoopSet.ButtonData>)this.buttonLoopSet).Current.ClearWasTrueThisFrame();
 		}
 
 		public void EnableProcessing()
 		{
-			this.yqNgRMZdNjjSEDnaCJmwfQzRRbop = true;
+			this.processingEnabled = true;
 		}
 
 		/// <summary>
@@ -65,7 +65,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		/// </summary>
 		public void DisableProcessing()
 		{
-			this.yqNgRMZdNjjSEDnaCJmwfQzRRbop = false;
+			this.processingEnabled = false;
 			this.ClearBuffers();
 		}
 
@@ -84,36 +84,36 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 			{
 				return;
 			}
-			if (other.wCMrVbAjSzbIMxdTneKUgodEeqfA != this.wCMrVbAjSzbIMxdTneKUgodEeqfA)
+			if (other.buttonCount != this.buttonCount)
 			{
 				return;
 			}
 			float now = Rewired.ReInput.realTime;
 			// Both locks are held so neither source's input thread can write reports during the
 			// copy.
-			lock (this.qoPQZuKiPgLnhjUjZpjdqQWrbOo)
+			lock (this.syncRoot)
 			{
-				lock (other.qoPQZuKiPgLnhjUjZpjdqQWrbOo)
+				lock (other.syncRoot)
 				{
-					this.eqqqKMstnxwuGmDCiqRctkuwWbh.Import(other.eqqqKMstnxwuGmDCiqRctkuwWbh);
+					this.buttonLoopSet.Import(other.buttonLoopSet);
 					// Round-tripping through the scratch buffer copies every field by value. The
 					// timestamp written with it is ignored by ReadState.
-					this.WriteState(other.xLimuiIezNIlbVHeJUVQyNGgTke, now, this.fTEvPcZjpUmcLRfdNAHfhoaWjTU);
-					this.ReadState(this.fTEvPcZjpUmcLRfdNAHfhoaWjTU, this.xLimuiIezNIlbVHeJUVQyNGgTke);
-					this.WriteState(other.HcJgOkJDjyAgYimjEWoFCdNPhcW, now, this.fTEvPcZjpUmcLRfdNAHfhoaWjTU);
-					this.ReadState(this.fTEvPcZjpUmcLRfdNAHfhoaWjTU, this.HcJgOkJDjyAgYimjEWoFCdNPhcW);
-					this.uQvICScEgRDvjsniFgFCJKPGaeY = HatState.CreateIfValid(other.uQvICScEgRDvjsniFgFCJKPGaeY, this.xLimuiIezNIlbVHeJUVQyNGgTke);
-					if (this.uQvICScEgRDvjsniFgFCJKPGaeY != null)
+					this.WriteState(other.bufferedState, now, this.scratchReport);
+					this.ReadState(this.scratchReport, this.bufferedState);
+					this.WriteState(other.polledState, now, this.scratchReport);
+					this.ReadState(this.scratchReport, this.polledState);
+					this.hatState = HatState.CreateIfValid(other.hatState, this.bufferedState);
+					if (this.hatState != null)
 					{
 						// With a copied hat state, ActiveState reports the hat's state instead of
 						// the buffered one.
-						this.hoduvyOqQcGLjqqHLunHlVsMzaC = this.uQvICScEgRDvjsniFgFCJKPGaeY.State;
+						this.activeState = this.hatState.State;
 					}
 					else
 					{
-						this.hoduvyOqQcGLjqqHLunHlVsMzaC = this.xLimuiIezNIlbVHeJUVQyNGgTke;
+						this.activeState = this.bufferedState;
 					}
-					this.yqNgRMZdNjjSEDnaCJmwfQzRRbop = other.yqNgRMZdNjjSEDnaCJmwfQzRRbop;
+					this.processingEnabled = other.processingEnabled;
 				}
 			}
 		}
@@ -124,8 +124,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		/// </summary>
 		public void BeginAxisEvent(int axisMin, int axisMax, int axisZero, float eventTimeout)
 		{
-			this.uQvICScEgRDvjsniFgFCJKPGaeY = new HatState(this.xLimuiIezNIlbVHeJUVQyNGgTke, axisMin, axisMax, axisZero, eventTimeout);
-			this.hoduvyOqQcGLjqqHLunHlVsMzaC = this.uQvICScEgRDvjsniFgFCJKPGaeY.State;
+			this.hatState = new HatState(this.bufferedState, axisMin, axisMax, axisZero, eventTimeout);
+			this.activeState = this.hatState.State;
 		}
 
 		/// <summary>
@@ -134,18 +134,18 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		/// </summary>
 		private void OnThreadUpdate()
 		{
-			if (!this.yqNgRMZdNjjSEDnaCJmwfQzRRbop)
+			if (!this.processingEnabled)
 			{
 				return;
 			}
 			float timestamp;
 			// Held while the shared scratch buffer is filled and written, so MergeFrom and
 			// ClearBuffers cannot interleave with a half-written report.
-			lock (this.qoPQZuKiPgLnhjUjZpjdqQWrbOo)
+			lock (this.syncRoot)
 			{
 				try
 				{
-					this.InputSource.xEEsaCxHTQTGejPRDPtflzLfmpq(this.HcJgOkJDjyAgYimjEWoFCdNPhcW);
+					this.InputSource.xEEsaCxHTQTGejPRDPtflzLfmpq(this.polledState);
 					// Stamped only after the poll succeeds; a poll that throws drops this sample
 					// and writes nothing.
 					timestamp = Rewired.ReInput.realTime;
@@ -154,8 +154,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 				{
 					return;
 				}
-				this.WriteState(this.HcJgOkJDjyAgYimjEWoFCdNPhcW, timestamp, this.fTEvPcZjpUmcLRfdNAHfhoaWjTU);
-				this.tACLErJCEYDyAEMXKkFcwpbyJKY.Write(this.fTEvPcZjpUmcLRfdNAHfhoaWjTU, JoystickInputManager.HardwareJoystickSource.LGrchKCfXXXnrVLaZQPfNpoTBkGQ);
+				this.WriteState(this.polledState, timestamp, this.scratchReport);
+				this.reportBuffer.Write(this.scratchReport, JoystickInputManager.HardwareJoystickSource.ReportSize);
 			}
 		}
 
@@ -167,42 +167,42 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		/// </summary>
 		private unsafe void ProcessBufferedReports(ControllerState target)
 		{
-			int bytesRead = this.tACLErJCEYDyAEMXKkFcwpbyJKY.StartRead();
+			int bytesRead = this.reportBuffer.StartRead();
 			// Whole reports only; with nothing buffered, target and the button data stay
 			// untouched.
-			int reportCount = bytesRead / JoystickInputManager.HardwareJoystickSource.LGrchKCfXXXnrVLaZQPfNpoTBkGQ;
+			int reportCount = bytesRead / JoystickInputManager.HardwareJoystickSource.ReportSize;
 			if (reportCount == 0)
 			{
 				return;
 			}
 			bool[] buttons = target.DNgQAUIsUEflvvWNsBXYUNFQEd;
-			while (this.tACLErJCEYDyAEMXKkFcwpbyJKY.Read() > 0)
+			while (this.reportBuffer.Read() > 0)
 			{
 				// reportCount counts down, so this is false only for the final report of the
 				// batch.
 				if (reportCount > 1)
 				{
-					for (int i = 0; i < this.wCMrVbAjSzbIMxdTneKUgodEeqfA; i++)
+					for (int i = 0; i < this.buttonCount; i++)
 					{
 						// Button bytes sit at the start of each report, one byte per button, as
 						// laid out by WriteState.
-						buttons[i] = (this.aWVIWIFGjeyjcyWeldeLcgAHWQC[i] != 0);
+						buttons[i] = (this.readBuffer[i] != 0);
 					}
 				}
 				else
 				{
-					this.ReadState(this.aWVIWIFGjeyjcyWeldeLcgAHWQC, target);
+					this.ReadState(this.readBuffer, target);
 				}
 				float timestamp;
-				fixed (byte* report = this.aWVIWIFGjeyjcyWeldeLcgAHWQC)
+				fixed (byte* report = this.readBuffer)
 				{
 					// Must equal the offset where WriteState puts the timestamp. That is
-					// QiSmycUrvkJSIbeAtfQXzSamSmG plus 136 bytes (34 ints of four bytes each).
-					timestamp = *(float*)(report + JoystickInputManager.HardwareJoystickSource.vuMImYlHRtAZvZMZptAgeoPXzGa);
+					// ButtonBlockSize plus 136 bytes (34 ints of four bytes each).
+					timestamp = *(float*)(report + JoystickInputManager.HardwareJoystickSource.TimestampOffset);
 				}
-				for (int j = 0; j < this.wCMrVbAjSzbIMxdTneKUgodEeqfA; j++)
+				for (int j = 0; j < this.buttonCount; j++)
 				{
-					this.eqqqKMstnxwuGmDCiqRctkuwWbh.SetValue(j, buttons[j], timestamp);
+					this.buttonLoopSet.SetValue(j, buttons[j], timestamp);
 				}
 				reportCount--;
 			}
@@ -218,16 +218,16 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 			fixed (byte* bytes = buffer)
 			{
 				int* cursor = (int*)bytes;
-				int[] povPair = target.xJadarDwckFlzFIbswdSoTzmHtfM;
+				int[] povPair = target.povs;
 				int[] firstPair = target.EYGWuXpoaCfzOcTYUaGtwxAUNci;
 				int[] secondPair = target.QcVTZtxeHQwaNPcTAeIfzzvMZDI;
 				int[] fourthPair = target.rotpCZGSBGduUBUCXspYmxDMQhF;
 				int[] fifthPair = target.UebXmpLoebtiDoRZzAqbiZHMohxr;
 				fixed (bool* buttons = target.DNgQAUIsUEflvvWNsBXYUNFQEd)
 				{
-					Marshal.Copy(buffer, 0, (IntPtr)((void*)buttons), JoystickInputManager.HardwareJoystickSource.QiSmycUrvkJSIbeAtfQXzSamSmG);
+					Marshal.Copy(buffer, 0, (IntPtr)((void*)buttons), JoystickInputManager.HardwareJoystickSource.ButtonBlockSize);
 				}
-				cursor = (int*)((byte*)cursor + JoystickInputManager.HardwareJoystickSource.QiSmycUrvkJSIbeAtfQXzSamSmG);
+				cursor = (int*)((byte*)cursor + JoystickInputManager.HardwareJoystickSource.ButtonBlockSize);
 				for (int i = 0; i < 2; i++)
 				{
 					firstPair[i] = *cursor;
@@ -306,8 +306,8 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 
 		/// <summary>
 		/// Encodes source as one report: the button block, then 34 four-byte ints, then a float
-		/// timestamp. That is QiSmycUrvkJSIbeAtfQXzSamSmG + 140 bytes, which buffer and the report
-		/// size LGrchKCfXXXnrVLaZQPfNpoTBkGQ must be able to hold. Adding a field here requires the
+		/// timestamp. That is ButtonBlockSize + 140 bytes, which buffer and the report
+		/// size ReportSize must be able to hold. Adding a field here requires the
 		/// same change in ReadState, ResetState and the timestamp offset.
 		/// </summary>
 		private unsafe void WriteState(ControllerState source, float timestamp, byte[] buffer)
@@ -315,16 +315,16 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 			fixed (byte* bytes = buffer)
 			{
 				int* cursor = (int*)bytes;
-				int[] povPair = source.xJadarDwckFlzFIbswdSoTzmHtfM;
+				int[] povPair = source.povs;
 				int[] firstPair = source.EYGWuXpoaCfzOcTYUaGtwxAUNci;
 				int[] secondPair = source.QcVTZtxeHQwaNPcTAeIfzzvMZDI;
 				int[] fourthPair = source.rotpCZGSBGduUBUCXspYmxDMQhF;
 				int[] fifthPair = source.UebXmpLoebtiDoRZzAqbiZHMohxr;
 				fixed (bool* buttons = source.DNgQAUIsUEflvvWNsBXYUNFQEd)
 				{
-					Marshal.Copy((IntPtr)((void*)buttons), buffer, 0, JoystickInputManager.HardwareJoystickSource.QiSmycUrvkJSIbeAtfQXzSamSmG);
+					Marshal.Copy((IntPtr)((void*)buttons), buffer, 0, JoystickInputManager.HardwareJoystickSource.ButtonBlockSize);
 				}
-				cursor = (int*)((byte*)cursor + JoystickInputManager.HardwareJoystickSource.QiSmycUrvkJSIbeAtfQXzSamSmG);
+				cursor = (int*)((byte*)cursor + JoystickInputManager.HardwareJoystickSource.ButtonBlockSize);
 				for (int i = 0; i < 2; i++)
 				{
 					*cursor = firstPair[i];
@@ -405,11 +405,11 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 
 		private void ClearBuffers()
 		{
-			lock (this.qoPQZuKiPgLnhjUjZpjdqQWrbOo)
+			lock (this.syncRoot)
 			{
-				this.tACLErJCEYDyAEMXKkFcwpbyJKY.Clear();
-				this.ResetState(this.HcJgOkJDjyAgYimjEWoFCdNPhcW);
-				this.ResetState(this.xLimuiIezNIlbVHeJUVQyNGgTke);
+				this.reportBuffer.Clear();
+				this.ResetState(this.polledState);
+				this.ResetState(this.bufferedState);
 			}
 		}
 
@@ -420,7 +420,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 				return;
 			}
 			// Restores the same layout WriteState encodes, field by field.
-			Array.Clear(target.DNgQAUIsUEflvvWNsBXYUNFQEd, 0, JoystickInputManager.HardwareJoystickSource.QiSmycUrvkJSIbeAtfQXzSamSmG);
+			Array.Clear(target.DNgQAUIsUEflvvWNsBXYUNFQEd, 0, JoystickInputManager.HardwareJoystickSource.ButtonBlockSize);
 			Array.Clear(target.EYGWuXpoaCfzOcTYUaGtwxAUNci, 0, 2);
 			target.NUCaNxgVagEzwkEgoBoJFQGAQsSC = 0;
 			target.bJZBsAuqnrWRnDuoDZBewZJpLCj = 0;
@@ -438,7 +438,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 			for (int i = 0; i < 2; i++)
 			{
 				// Unlike every other field, this pair resets to -1 rather than 0.
-				target.xJadarDwckFlzFIbswdSoTzmHtfM[i] = -1;
+				target.povs[i] = -1;
 			}
 			target.RKtDITexnLufQQCZrrWOIIUOaSQ = 0;
 			target.SreAIKZsNCoznRLfkpVEnulltvl = 0;
@@ -473,7 +473,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 		/// </summary>
 		protected virtual void Dispose3(bool disposing)
 		{
-			if (this.kjrohOVwmcSOpzkjBJPhOvUCGdhb)
+			if (this.isDisposed)
 			{
 				return;
 			}
@@ -485,7 +485,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
 			{
 				InputThreadManager.CurrentInputThread.ThreadUpdateEvent -= this.OnThreadUpdate;
 			}
-			this.kjrohOVwmcSOpzkjBJPhOvUCGdhb = true;
+			this.isDisposed = true;
 		}
 
 	}
