@@ -102,8 +102,8 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             this.directInputSource = new DirectInputSource();
             this.inputDataUpdateDelegate = new Action<int, ControllerDataUpdater>(this.UpdateControllerData);
             this.deviceIdTracker = new DirectInputJoystickManager.ConnectionCounter();
-            this.rescanLatch = new ResettableValue<bool>(true, vBxaUAgfNiFYloPdSNNYwPrXuDcS);
-            this.deviceListLatch = new ResettableValue<List<DirectInputJoystickManager.DeviceEntry>>(true, PuERTcFEoCZdETzHiVudSSapCaHn);
+            this.rescanLatch = new ResettableValue<bool>(true, DetectDeviceChanges);
+            this.deviceListLatch = new ResettableValue<List<DirectInputJoystickManager.DeviceEntry>>(true, GetDeviceEntries);
             this.StartDirectInput();
         }
         catch (Exception)
@@ -130,7 +130,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
 
         this.UpdateRescanTimer();
 
-        this.oyOtJTBKIERcIoFjjAorFByZJllj();
+        this.ProcessDeviceChanges();
 
         // Poll for axis and button changes
 
@@ -142,12 +142,12 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
     {
         if (this.deviceListLatch != null)
         {
-            this.deviceListLatch.rwPgQOmkVBNutNGxrrJwcBoslAfC();
+            this.deviceListLatch.Dispose();
         }
 
         if (this.rescanLatch != null)
         {
-            this.rescanLatch.rwPgQOmkVBNutNGxrrJwcBoslAfC();
+            this.rescanLatch.Dispose();
         }
 
         if (this.controllers != null)
@@ -249,19 +249,19 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
     {
         // While the latch is set, a rescan starts only if no timer is running and no device-list
         // build is pending.
-        if (this.rescanLatch.iLiHIMulmcEUqBjFlSzxiOEACRWE)
+        if (this.rescanLatch.IsActive)
         {
-            if (!this.rescanLatch.ufSeCglBgHeNewYgMJsFUKbpdkOFA())
+            if (!this.rescanLatch.IsComplete())
             {
                 return;
             }
 
-            if (this.rescanTimer.running || this.deviceListLatch.iLiHIMulmcEUqBjFlSzxiOEACRWE)
+            if (this.rescanTimer.running || this.deviceListLatch.IsActive)
             {
                 return;
             }
 
-            if (this.rescanLatch.kWMltIANXuiBKCZcLLyxEPZmmNUh)
+            if (this.rescanLatch.Result)
             {
                 this.devicesChanged = true;
             }
@@ -285,7 +285,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
                 return;
             }
 
-            this.rescanLatch.YEUvndaKIaaQlAHPAgeEFJWIddgyA();
+            this.rescanLatch.Begin();
         }
     }
 
@@ -305,46 +305,46 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             try
             {
                 var info = devices[i];
-                var instanceGuid = info.VLthMoWzbmAtllGRUQgQYKiHRems;
+                var instanceGuid = info.InstanceGuid;
 
                 var device = new DirectInputDevice(this.directInputSource, instanceGuid);
-                var properties = device.qiDpZUpSJfxtqATXkpFbOupCxHMP;
+                var properties = device.Properties;
 
                 // Internal Id
                 Guid deviceGuid;
 
                 if (this.deviceFilter != null)
                 {
-                    var productName = StringTools.SanitizeDeviceString(info.ofCCKvlZqbfxWqaBTHrWojNiBfWj);
-                    var productGuidString = info.dcggnrueDIgdErIkoAUjbuzAevyI.ToString();
+                    var productName = StringTools.SanitizeDeviceString(info.ProductName);
+                    var productGuidString = info.ProductGuid.ToString();
 
                     // The first eight characters of the product GUID string are read as two
                     // 4-digit hex fields. For example, "045e028e-…" gives 0x045E and 0x028E for
                     // the PidVid. A non-hex prefix throws, and the outer catch then drops the
                     // device. A device that matches the filter is skipped, not kept.
-                    if (this.deviceFilter.MatchesDevice(properties.wXPwltlCYWfSGHjuLNyRlDuUXMEEA, productName, string.Empty, new PidVid(Convert.ToUInt16(productGuidString.Substring(0, 4), 16), Convert.ToUInt16(productGuidString.Substring(4, 4), 16))))
+                    if (this.deviceFilter.MatchesDevice(properties.InterfacePath, productName, string.Empty, new PidVid(Convert.ToUInt16(productGuidString.Substring(0, 4), 16), Convert.ToUInt16(productGuidString.Substring(4, 4), 16))))
                     {
                         continue;
                     }
                 }
 
                 // Check exclusion list
-                if (DeviceNameFormatter.CvUfENWdrfxbFabaVwJEbaOUydTF(InputSource.DirectInput, (ushort)properties.ZpQFKPjkxLAMGDJdqsChCoNPZmMoA, (ushort)properties.MZlAYSCpHBAjMddGVQLpmLNEPfpo, DeviceNameFormatter.DeviceExclusionReason.DeviceImagePath))
+                if (DeviceNameFormatter.CvUfENWdrfxbFabaVwJEbaOUydTF(InputSource.DirectInput, (ushort)properties.VendorId, (ushort)properties.ProductId, DeviceNameFormatter.DeviceExclusionReason.DeviceImagePath))
                 {
                     continue;
                 }
 
                 // Make unique guids for each identical controller
-                if (!string.IsNullOrEmpty(properties.wXPwltlCYWfSGHjuLNyRlDuUXMEEA))
+                if (!string.IsNullOrEmpty(properties.InterfacePath))
                 {
                     // The GUID is a SHA-256 hash of the same string that was checked for null or
                     // empty, so it comes out identical on every scan and every run. When that
                     // string is empty, the DirectInput instance GUID is used instead.
-                    deviceGuid = MiscTools.CreateGuidHashSHA256(properties.wXPwltlCYWfSGHjuLNyRlDuUXMEEA);
+                    deviceGuid = MiscTools.CreateGuidHashSHA256(properties.InterfacePath);
                 }
                 else
                 {
-                    deviceGuid = info.VLthMoWzbmAtllGRUQgQYKiHRems;
+                    deviceGuid = info.InstanceGuid;
                 }
 
                 // Check if instance info already exists
@@ -358,7 +358,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
                             // Matching on the derived GUID lets a rescan reuse the device object
                             // that is already open, instead of the new one created above. This
                             // only works if the GUID derivation stays the same between scans.
-                            if (this.controllers[j] != null && this.controllers[j].ETrfsZKLBsthLsRqHQuGPRmgdlfS == deviceGuid)
+                            if (this.controllers[j] != null && this.controllers[j].instanceGuidValue == deviceGuid)
                             {
                                 device = this.controllers[j].EventBuffer.Host;
                                 alreadyExists = true;
@@ -369,31 +369,31 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
                 }
 
                 var controller = new DirectInputJoystickManager.JoystickController(new DirectInputJoystickManager.DeviceSource(device, this.updateLoopSetting), this.hardwareMapFactory);
-                controller.hqZGEDIBAZNYPIjPVFWqrtTolyEy = info;
-                controller.qfJYmYSsYkdofUXrzMIQoheaEfkW = info.eijQHOtZBkkDSienXxjZplJEsntC;
-                controller.ETrfsZKLBsthLsRqHQuGPRmgdlfS = deviceGuid;
-                controller.NfXTEACBELhmMchAMmFSmifDGbJXA = StringTools.SanitizeDeviceString(info.ofCCKvlZqbfxWqaBTHrWojNiBfWj);
-                controller.wWQZVizHKOkZNrmmBprnvnHPxxvk = info.dcggnrueDIgdErIkoAUjbuzAevyI;
-                controller.hEjtLffJBhlotVYPkRFcFuDjpOFU = (DirectInputJoystickManager.DeviceKind)info.XzjaZcayUjpkoBmuxFgXoSkLvkYJA;
-                var capabilities = device.UXwAUgQWAUsVAXdcTMDCsdrabVjD;
-                controller.mZDkSnNiCzFoXHvaCagLaGqAcvgpB = properties.MZlAYSCpHBAjMddGVQLpmLNEPfpo;
-                controller.sXKezZIOlIwFWbKmPJHufpRUkVZC = false;
+                controller.hardwareInfo = info;
+                controller.deviceName = info.InstanceName;
+                controller.instanceGuidValue = deviceGuid;
+                controller.fallbackName = StringTools.SanitizeDeviceString(info.ProductName);
+                controller.productGuid = info.ProductGuid;
+                controller.deviceType = (DirectInputJoystickManager.DeviceKind)info.DeviceType;
+                var capabilities = device.Capabilities;
+                controller.productId = properties.ProductId;
+                controller.isXInputDevice = false;
 
                 // If the sort-key property throws, the key falls back to 0. Such controllers then
                 // sort together ahead of keyed ones, instead of being dropped.
                 try
                 {
-                    controller.SecondarySortKey = properties.nrUPQUYanWkCVpHJYarIpWiawIji;
+                    controller.SecondarySortKey = properties.ProductVersion;
                 }
                 catch (Exception)
                 {
                     controller.SecondarySortKey = 0;
                 }
-                controller.EEzybLoRESWPZYUOosFgTHIqEUHe = capabilities.RSzXSjLBpTmLlPRIEHTOkWXBtMDR;
-                controller.UTTiyjKqYtBNKhomcUsvWDrJNwvO = capabilities.ZjfJfcfNrvgxyRgMAdVlZCNVcWno;
-                controller.ZNsFJvgDJEjBVBbZekExqruhswRuA = capabilities.iiyDdDMGsTNlcMjNuiODkiKSAItT;
-                controller.AeLiDjcWAaaekdUduLgwtfKwgiED = new DirectInputControllerExtension(info, (IDirectInputDevice)device);
-                this.ApplyDeviceMapping(controller, properties, out controller.aopPKNAivxbZasmBCBhWdSpbPLxi);
+                controller.axisCount = capabilities.AxisCount;
+                controller.buttonCount = capabilities.ButtonCount;
+                controller.hatCount = capabilities.PovCount;
+                controller.extension = new DirectInputControllerExtension(info, (IDirectInputDevice)device);
+                this.ApplyDeviceMapping(controller, properties, out controller.hardwareType);
 
 
                 // Special buttons
@@ -402,23 +402,23 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
                     var SpecialJoystickButtonString = "";
                     try
                     {
-                        SpecialJoystickButtonString = properties.QKbRmJhukNJeXCemlDeDmlTodHAHA;
+                        SpecialJoystickButtonString = properties.ProductName;
                     }
                     catch
                     {
                         // If the special-button property throws, the sanitized product name is
                         // used as the lookup string instead.
-                        SpecialJoystickButtonString = controller.NfXTEACBELhmMchAMmFSmifDGbJXA;
+                        SpecialJoystickButtonString = controller.fallbackName;
                     }
 
-                    if (DeviceDatabase.MGjUpjxFMkapBotVqaFwxgKCLwhU((ushort)properties.ZpQFKPjkxLAMGDJdqsChCoNPZmMoA, (ushort)properties.MZlAYSCpHBAjMddGVQLpmLNEPfpo, SpecialJoystickButtonString))
+                    if (DeviceDatabase.RequiresRelativeToAbsoluteAxisConversion((ushort)properties.VendorId, (ushort)properties.ProductId, SpecialJoystickButtonString))
                     {
                         int first;
                         int second;
                         int third;
-                        if (DeviceDatabase.YDzIzAYKMhTDxdmZOOOurNHVISuF((ushort)properties.ZpQFKPjkxLAMGDJdqsChCoNPZmMoA, (ushort)properties.MZlAYSCpHBAjMddGVQLpmLNEPfpo, SpecialJoystickButtonString, out first, out second, out third))
+                        if (DeviceDatabase.GetRelativeAxisRanges((ushort)properties.VendorId, (ushort)properties.ProductId, SpecialJoystickButtonString, out first, out second, out third))
                         {
-                            controller.EventBuffer.SetLatestFrame(first, second, third, DeviceDatabase.htyYzMCoXTMtzqOZxGsjKizkWfAK((ushort)properties.ZpQFKPjkxLAMGDJdqsChCoNPZmMoA, (ushort)properties.MZlAYSCpHBAjMddGVQLpmLNEPfpo, SpecialJoystickButtonString));
+                            controller.EventBuffer.SetLatestFrame(first, second, third, DeviceDatabase.GetRelativeToAbsoluteAxisEventTimeout((ushort)properties.VendorId, (ushort)properties.ProductId, SpecialJoystickButtonString));
                         }
                     }
                 }
@@ -430,28 +430,28 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
                 // Running this setup again is limited to devices that are new in this scan.
                 if (!alreadyExists)
                 {
-                    var objects = device.nIpTSPDsKprlJBxAAYnQuVAsKYWe();
+                    var objects = device.GetObjects();
                     if (objects != null)
                     {
                         for (var j = 0; j < objects.Count; j++)
                         {
-                            if ((objects[j].qVAqPXPktrSEgUoFTSzGtnGJDPwE.kUGhrpUWVDlVAczeVFSPDtlDliuN & ObjectTypeFlags.Axis) != 0)
+                            if ((objects[j].ObjectId.Flags & ObjectTypeFlags.Axis) != 0)
                             {
                                 // Every axis object sets the same device-wide range of
                                 // -65535..65535, so the result does not depend on how many axes
                                 // there are. A device with no axes keeps its default range.
-                                device.qiDpZUpSJfxtqATXkpFbOupCxHMP.zGMtdgjFeoiaWInGrRPNxpbPEAVcA = new IntRange(-65535, 65535);
+                                device.Properties.Range = new IntRange(-65535, 65535);
                             }
                         }
                     }
 
-                    device.qiDpZUpSJfxtqATXkpFbOupCxHMP.NggILGiHqhheKPXJHBVFzdWPwxsB = AxisMode.Absolute;
+                    device.Properties.AxisMode = AxisMode.Absolute;
 
                     // Non-exclusive, background cooperation needs the window handle given at
                     // construction. It lets other programs read the device and keeps input flowing
                     // while the window is unfocused.
-                    device.YeMGCLenJZQItjQrXdByHRmgwJTiA(this.windowHandle, CooperativeFlags.NonExclusive | CooperativeFlags.Background);
-                    device.SscGWfUPRcbearwrAUCRPAhTTrSe();
+                    device.SetCooperativeLevel(this.windowHandle, CooperativeFlags.NonExclusive | CooperativeFlags.Background);
+                    device.Acquire();
                 }
 
                 entries.Add(new DeviceEntry(controller, info));
@@ -481,12 +481,12 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             if (entries[i] == null) continue;
             // Entries that don't carry this flag are left out. A controller that throws while
             // being prepared is also dropped rather than aborting the update.
-            if (!entries[i].aCdNiwpkpuUUTHkPevXjDuFotUjl) continue;
+            if (!entries[i].hasData) continue;
             try
             {
-                var controller = entries[i].hhsaUBAktHnNYDlNfBqILveZkhwzB;
-                controller.iYBZgeUqkxEwPetazaIWgnNJvHsbB();
-                if (controller.NOMaVXCtZFTwibUMfJYgEYWABbNXb)
+                var controller = entries[i].Joystick;
+                controller.InitializeHardware();
+                if (controller.isBluetooth)
                 {
                     this.newlyConnectedCount++;
                 }
@@ -496,7 +496,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             {
             }
         }
-        this.deviceIdTracker.YKmOPdJlxvdDrhQlJbotgOAcHQqWA(this.newlyConnectedCount);
+        this.deviceIdTracker.SetLastState(this.newlyConnectedCount);
 
         lock (this.syncLock)
         {
@@ -519,9 +519,9 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             // This call runs in both directions: old against new, then new against old with the
             // flag flipped. Both orders are needed so that departed and arrived controllers are
             // each handled.
-            this.EaVvLUUggiHkLdpjKlqMQRHQVqfTA(previousControllers, newControllers, false);
-            this.EaVvLUUggiHkLdpjKlqMQRHQVqfTA(newControllers, previousControllers, true);
-            this.LohXbYZsYiCVvOGcEpwTLLBPfcdf(newControllers, previousControllers);
+            this.RaiseConnectionEvents(previousControllers, newControllers, false);
+            this.RaiseConnectionEvents(newControllers, previousControllers, true);
+            this.DisposeRemovedJoysticks(newControllers, previousControllers);
 
             this.controllers = newControllers;
             this.joystickCount = newControllers.Count;
@@ -537,7 +537,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             return;
         }
 
-        var productName = ProductNameCleaner.cPxEJEmQzaSuRNumYtIcRSmMZenS(properties.wXPwltlCYWfSGHjuLNyRlDuUXMEEA);
+        var productName = ProductNameCleaner.Normalize(properties.InterfacePath);
         if (string.IsNullOrEmpty(productName))
         {
             return;
@@ -547,14 +547,14 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
         {
             // The profile lookup key is lowercased with the invariant culture, so the result does
             // not depend on the user's locale.
-            DeviceProfile profile = DeviceProfileLocator.afphIxKNFrQzhXPmKClynpqZfBbgA(productName.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+            DeviceProfile profile = DeviceProfileLocator.Find(productName.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             if (profile == null)
             {
                 return;
             }
-            controller.NOMaVXCtZFTwibUMfJYgEYWABbNXb = profile.hUqaTSxBkgmSasrownfOrdcrCuHaA;
-            controller.ekKMutnBeGPYBDFrfAhepbFlEEhe = profile.dIqxaHRBCEObOVBsfEpvGhSAizdx;
-            hardwareType = DeviceNameFormatter.PgCEtIdkLkycZQjnVPXkgKHGrdIRB(profile, controller.wWQZVizHKOkZNrmmBprnvnHPxxvk, controller.NfXTEACBELhmMchAMmFSmifDGbJXA, controller.ekKMutnBeGPYBDFrfAhepbFlEEhe);
+            controller.isBluetooth = profile.IsBluetooth;
+            controller.bluetoothName = profile.BluetoothName;
+            hardwareType = DeviceNameFormatter.PgCEtIdkLkycZQjnVPXkgKHGrdIRB(profile, controller.productGuid, controller.fallbackName, controller.bluetoothName);
             profile.Dispose();
         }
         catch (Exception)
@@ -572,10 +572,10 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
                 {
                     var controller = this.controllers[i];
                     if (controller == null) continue;
-                    if (!controller.mvzmdkwfyxCLCCmSiuDRPkVGBKUr()) continue;
+                    if (!controller.TryPollHardware()) continue;
                     // When a provider is present, controllers with this flag are left for it and
                     // not polled here.
-                    if (this.Provider != null && controller.sXKezZIOlIwFWbKmPJHufpRUkVZC)
+                    if (this.Provider != null && controller.isXInputDevice)
                     {
                         continue;
                     }
@@ -596,7 +596,7 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
         {
             // When enumeration throws, an empty list is returned and the count is reset to 0. A
             // failed scan therefore looks like no devices are attached.
-            var devices = this.directInputSource.ZFAGKQEmGtkxVGijKqzChGAFGGGnd(DefaultSourceKind, DefaultAttachment);
+            var devices = this.directInputSource.GetDevices(DefaultSourceKind, DefaultAttachment);
             this.directInputDeviceCount = devices != null ? devices.Count : 0;
             return devices;
         }
@@ -627,10 +627,10 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
 
         if (previousCount > 0 && newCount > 0)
         {
-            this.hmlZBlcdYiBJlkWWXyuqhEQSWykX(newCount, newControllers, previousCount, previousControllers, DirectInputJoystickManager.DeviceIdAllocator.ExactMatch.Exact);
+            this.MatchJoysticksToDevices(newCount, newControllers, previousCount, previousControllers, DirectInputJoystickManager.DeviceIdAllocator.ExactMatch.Exact);
         }
 
-        this.RFhnYoFMFAXDvFtgaezkFAEatQYl(newCount, newControllers, DirectInputJoystickManager.DeviceIdAllocator.ExactMatch.Exact);
+        this.AssignUnmatchedJoysticks(newCount, newControllers, DirectInputJoystickManager.DeviceIdAllocator.ExactMatch.Exact);
 
         // Assign ids to new controllers
         for (var i = 0; i < newCount; i++)
@@ -640,9 +640,9 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IDevic
             // Only those controllers get a fresh id and a fresh rewiredId.
             if (controller != null && controller.inputManagerId < 0)
             {
-                controller.inputManagerId = this.sJqGqzUzRGnrgVHDQLEJxMTdzCnL(newControllers);
+                controller.inputManagerId = this.FindFreeInputManagerId(newControllers);
                 controller.rewiredId = this.nextRewiredIdProvider();
-                this.idAllocator.FutbWzDOzvMjpeiAwVancGqWelVnA(controller);
+                this.idAllocator.AddOrUpdate(controller);
             }
         }
 
