@@ -174,25 +174,25 @@ internal partial class DirectInputManager : PlatformInputManager, IValueHolder {
             if(descriptors[index] == null) continue;
             try { 
                 IControllerDescriptor descriptor = descriptors[index];
-                Guid instanceGuid = descriptor.vPDIhWbOcOVnydKVFugminsyXajc;
+                Guid instanceGuid = descriptor.InstanceGuid;
                 DeviceHandle2 handle = new DeviceHandle2(directInputSource, instanceGuid);
-                DeviceInfo info = handle.rbpMVdBICItZCZlAkLefkWgWBeek;
+                DeviceInfo info = handle.Properties;
 
                 if(deviceFilter != null) {
-                    string productGuidText = descriptor.aHpDzmEEfesgqFCpEAlGfZwjzGFBA.ToString();
+                    string productGuidText = descriptor.ProductGuid.ToString();
                     // Skip any device the filter matches. The vendor and product ids come from the
                     // first eight hex digits of the product guid text, read as two 16-bit numbers:
                     // digits 0-3 and digits 4-7. A guid text too short to parse throws, and the
                     // catch below drops the device.
-                    if(deviceFilter.Matches(info.XRUCgGAIxtAFHWCRBDijGGqHLffqB, StringTools.SanitizeDeviceString(descriptor.LyoHiItTNbHAWEEioVDjFoEZAaXf), string.Empty, new PidVid(System.Convert.ToUInt16(productGuidText.Substring(0, 4), 16), System.Convert.ToUInt16(productGuidText.Substring(4, 4), 16)))) continue;
+                    if(deviceFilter.Matches(info.InterfacePath, StringTools.SanitizeDeviceString(descriptor.ProductName), string.Empty, new PidVid(System.Convert.ToUInt16(productGuidText.Substring(0, 4), 16), System.Convert.ToUInt16(productGuidText.Substring(4, 4), 16)))) continue;
                 }
 
-                if(!DeviceMapping.ZkUbGqadqKdBuHGaLlncGhctEfbAA(InputSource.DirectInput, (ushort)info.CCNcuQcwDviZiwnWVBmzHwbLrqHo, (ushort)info.AcbROcowkMBhzwGFvFFtCXnirHsV, DeviceMapping.GtBKsDXjrQGaPcQxhvoFbvFpMwnt.VendorId | DeviceMapping.GtBKsDXjrQGaPcQxhvoFbvFpMwnt.ProductId))
+                if(!DeviceMapping.ZkUbGqadqKdBuHGaLlncGhctEfbAA(InputSource.DirectInput, (ushort)info.VendorId, (ushort)info.ProductId, DeviceMapping.GtBKsDXjrQGaPcQxhvoFbvFpMwnt.VendorId | DeviceMapping.GtBKsDXjrQGaPcQxhvoFbvFpMwnt.ProductId))
                     continue;
                 // Use a SHA-256 hash of the device path as the persistence guid when a path
                 // exists, so the same controller keeps its identity across rescans. With no path,
                 // fall back to the DirectInput instance guid.
-                Guid persistenceGuid = !string.IsNullOrEmpty(info.XRUCgGAIxtAFHWCRBDijGGqHLffqB) ? MiscTools.CreateGuidHashSHA256(info.XRUCgGAIxtAFHWCRBDijGGqHLffqB) : descriptor.vPDIhWbOcOVnydKVFugminsyXajc;
+                Guid persistenceGuid = !string.IsNullOrEmpty(info.InterfacePath) ? MiscTools.CreateGuidHashSHA256(info.InterfacePath) : descriptor.InstanceGuid;
                 bool alreadyKnown = false;
                 lock(syncLock) { 
                     if(joysticks != null) {
@@ -211,54 +211,54 @@ internal partial class DirectInputManager : PlatformInputManager, IValueHolder {
 
                 JoystickDevice device = new JoystickDevice(new ButtonSampler(handle, updateLoopSetting), hardwareMapFactory);
                 device.descriptor = descriptor;
-                device.InstanceName = descriptor.PPlkTBwKPcKdUKQGbtYMFhcmKUHW;
+                device.InstanceName = descriptor.InstanceName;
                 device.instanceGuidValue = persistenceGuid;
-                device.DefaultDeviceName = StringTools.SanitizeDeviceString(descriptor.LyoHiItTNbHAWEEioVDjFoEZAaXf);
-                device.DeviceGuid = descriptor.aHpDzmEEfesgqFCpEAlGfZwjzGFBA;
-                device.DeviceType = (HardwareMapSource)descriptor.MAnUgobOScnqECtxUOQBsHqEgGfW;
-                DeviceCapabilities2 capabilities = handle.DzBOzdmjVFxyZHKzAkzNVKOMoTLc;
-                device.ProductId = info.AcbROcowkMBhzwGFvFFtCXnirHsV;
+                device.DefaultDeviceName = StringTools.SanitizeDeviceString(descriptor.ProductName);
+                device.DeviceGuid = descriptor.ProductGuid;
+                device.DeviceType = (HardwareMapSource)descriptor.DeviceType;
+                DeviceCapabilities2 capabilities = handle.Capabilities;
+                device.ProductId = info.ProductId;
                 device.IsXInputDevice = false;
                 try {
                     // Reading the priority can throw, so any failure falls back to priority 0.
-                    device.Priority = info.infPrlbmsMbQswWOAfrmmMHKccXH;
+                    device.Priority = info.ProductVersion;
                 } catch(System.Exception ) {
                     device.Priority = 0;
                 }
-                device.HardwareAxisCount = capabilities.seKfEFiOaSnigagwkIcDnEgsGXfuB;
-                device.ButtonSourceLimit = capabilities.aeMdrXIApZCHtvZBLASGBhRnUQDK;
-                device.HardwareHatCount = capabilities.ViOQkcLosKFxdcgPFzgCAvTmkoTe;
+                device.HardwareAxisCount = capabilities.AxisCount;
+                device.ButtonSourceLimit = capabilities.ButtonCount;
+                device.HardwareHatCount = capabilities.PovCount;
                 device.extensionData = new DirectInputControllerExtension(descriptor, (DirectInputDeviceHandle)handle);
                 LoadDeviceMapping(device, info, out device.MatchTag);
 
                 try { 
                     string productName;
                     try {
-                        productName = info.LyoHiItTNbHAWEEioVDjFoEZAaXf;
+                        productName = info.ProductName;
                     } catch {
                         productName = device.DefaultDeviceName;
                     }
                     int first, second, third;
-                    if(HidDeviceQuery.XFSRDCtxhHdiVgOLDbDQdrSqGkvP((ushort)info.CCNcuQcwDviZiwnWVBmzHwbLrqHo, (ushort)info.AcbROcowkMBhzwGFvFFtCXnirHsV, productName) && HidDeviceQuery.XgZJsMRadGAzPioWrRcDDQxVfIlUA((ushort)info.CCNcuQcwDviZiwnWVBmzHwbLrqHo, (ushort)info.AcbROcowkMBhzwGFvFFtCXnirHsV, productName, out first, out second, out third)) device.DeviceState.RecordEvent(first, second, third, HidDeviceQuery.TNKVsAicybEvzUGmmZzjRDvSuMxw((ushort)info.CCNcuQcwDviZiwnWVBmzHwbLrqHo, (ushort)info.AcbROcowkMBhzwGFvFFtCXnirHsV, productName));
+                    if(HidDeviceQuery.RequiresRelativeToAbsoluteAxisConversion((ushort)info.VendorId, (ushort)info.ProductId, productName) && HidDeviceQuery.GetRelativeAxisRanges((ushort)info.VendorId, (ushort)info.ProductId, productName, out first, out second, out third)) device.DeviceState.RecordEvent(first, second, third, HidDeviceQuery.GetRelativeToAbsoluteAxisEventTimeout((ushort)info.VendorId, (ushort)info.ProductId, productName));
                 } catch(System.Exception ) { }
 
                 // Set the axis ranges, absolute mode and cooperative level before the acquire call
                 // below, because these settings are applied before the device is acquired.
                 if(!alreadyKnown) { 
-                    IList<DeviceItem> items = handle.UIrkmpnpLesABNSIlTspWcPFIuJHA();
+                    IList<DeviceItem> items = handle.GetObjects();
                     if(items != null) {
                         for(int i = 0; i < items.Count; i++) {
-                            if((items[i].MVDqkOJxRYhJvGFNlAsbGHWVnQgBA.qCQZfgEMZMNYoaMnjltxkCiOdBbeA & hYcbCebxSrfjHSKDWqINbeOhGFPUB.Axis) != 0) {
+                            if((items[i].ObjectId.Flags & hYcbCebxSrfjHSKDWqINbeOhGFPUB.Axis) != 0) {
                                 // Every axis item gets the symmetric range -65535..65535.
-                                handle.rbpMVdBICItZCZlAkLefkWgWBeek.xHUkTnEoEaRBbVezmiZRXvTPbkQF = new AxisRange2(-65535, 65535);
+                                handle.Properties.Range = new AxisRange2(-65535, 65535);
                             }
                         }
                     }
-                    handle.rbpMVdBICItZCZlAkLefkWgWBeek.KwgcmgHiFZyjWQRsHMrUybGPpkPS = ISVpRRTRDIHNtFcnrToAxQKqDgbEA.Absolute;
+                    handle.Properties.AxisMode = ISVpRRTRDIHNtFcnrToAxQKqDgbEA.Absolute;
                     // Non-exclusive and background access let other applications share the device,
                     // and input keeps arriving when the window is not in focus.
-                    handle.iVOGWPbbOBwFxwtGdAAahNIyrRRn(nativeHandle, tHHkGAZGDLEcIsKMKfLzUzGTGQXx.NonExclusive | tHHkGAZGDLEcIsKMKfLzUzGTGQXx.Background);
-                    handle.LxMUEfTVgevfTdghkudlvCipdrYM();
+                    handle.SetCooperativeLevel(nativeHandle, tHHkGAZGDLEcIsKMKfLzUzGTGQXx.NonExclusive | tHHkGAZGDLEcIsKMKfLzUzGTGQXx.Background);
+                    handle.Acquire();
                 }
                 records.Add(new ControllerRecord(device, descriptor));
             } catch(System.Exception ) { }
@@ -277,16 +277,16 @@ internal partial class DirectInputManager : PlatformInputManager, IValueHolder {
         activeDeviceCount = 0;
         // A null record list gives an empty joystick list.
         for(int count = records != null ? records.Count : 0, i = 0; i < count; i++) {
-            if(records[i] == null || !records[i].qYDpJtVnOqYEcoXkChIpUByccTIk) continue;
+            if(records[i] == null || !records[i].hasData) continue;
             try {
-                JoystickDevice device = records[i].MgnoujPxDGyiNCcItlBEWyVkRYRb;
+                JoystickDevice device = records[i].Joystick;
                 device.InitializeHardware();
                 // Counts only the devices flagged Bluetooth, not every active device.
                 if(device.IsBluetooth) activeDeviceCount++;
                 newJoysticks.Add(device);
             } catch(System.Exception ) { }
         }
-        activeCountTracker.tRdMEXZIphILQzMgPwQBgykMdWYB(activeDeviceCount);
+        activeCountTracker.SetLastState(activeDeviceCount);
         lock(syncLock) {
             List<JoystickDevice> oldJoysticks = joysticks;
             int oldCount = joystickCount;
@@ -315,13 +315,13 @@ internal partial class DirectInputManager : PlatformInputManager, IValueHolder {
         if(device == null || info == null) return;
         // The hardware-map lookup uses the normalized device path in lower case with the invariant
         // culture. An empty path leaves the mapping key empty.
-        string normalizedName = DeviceNameNormalizer.hrKGQwDyCEPrgVRZOvadalnjvacK(info.XRUCgGAIxtAFHWCRBDijGGqHLffqB);
+        string normalizedName = DeviceNameNormalizer.Normalize(info.InterfacePath);
         if(string.IsNullOrEmpty(normalizedName)) return;
         try {
-            HardwareMapEntry entry = HardwareMapRegistry.HMdtphNQOxpNYNPtABGyjBTckurT(normalizedName.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+            HardwareMapEntry entry = HardwareMapRegistry.Find(normalizedName.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             if(entry == null) return;
-            device.IsBluetooth = entry.nCvxaTMQTEpfXpHTliYIPGraymyE;
-            device.BluetoothName = entry.VsoaJjAlvgBTyBBsgCHlIHduHSkI;
+            device.IsBluetooth = entry.IsBluetooth;
+            device.BluetoothName = entry.BluetoothName;
 
             mappingKey = DeviceMapping.TreIJFabtREoIzDQRFUkElFeoWBhb(entry, device.DeviceGuid, device.DefaultDeviceName, device.BluetoothName);
             // The registry entry is disposed once the mapping key has been built. Lookup errors
