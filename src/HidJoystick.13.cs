@@ -140,15 +140,15 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         axisBuilder.Finish();
 
         // Open for reading
-        brnyHAbhUWvbOguDRdofNLBhfHl.OpenDevice();
-        if (!brnyHAbhUWvbOguDRdofNLBhfHl.mSngTxrCNbbZAEUNanaRTWuCcWGr) {
-            Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + YCYpAFQsrmezctUapIjMiJhKoyj + ") may not function.");
+        Device.OpenDevice();
+        if (!Device.IsOpen) {
+            Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + DeviceName + ") may not function.");
         }
 
         // Only this source type reads reports on its own; other types are fed through UpdateValue
         // by the caller.
         if (sourceType == JoystickSourceType.QmQAgdvTgVbCbCvWiDMtChtRCOD) {
-            inputReader = new HidInputReader(brnyHAbhUWvbOguDRdofNLBhfHl.FUylPHRDmYjLKYcWnBaYGKNwkfYC, brnyHAbhUWvbOguDRdofNLBhfHl.IgxIOYAYiFjGxbUsWSkDwAiwHHiH.rTMMtIgtXAomZWBLCusCEoDEWGW, YCYpAFQsrmezctUapIjMiJhKoyj, new HidInputReader.gCrFgqdZxKpqofrvufXrXDwIYmV(OnReportReceived));
+            inputReader = new HidInputReader(Device.DevicePath, Device.Caps.InputReportByteLength, DeviceName, new HidInputReader.gCrFgqdZxKpqofrvufXrXDwIYmV(OnReportReceived));
         }
     }
 
@@ -183,15 +183,15 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
             // reopened here; for other types a closed device is opened for this one report and
             // closed again in the finally block.
             bool canOpen = sourceType != JoystickSourceType.QmQAgdvTgVbCbCvWiDMtChtRCOD;
-            if (!brnyHAbhUWvbOguDRdofNLBhfHl.mSngTxrCNbbZAEUNanaRTWuCcWGr) {
-                if (canOpen) brnyHAbhUWvbOguDRdofNLBhfHl.OpenDevice();
-                if (!brnyHAbhUWvbOguDRdofNLBhfHl.mSngTxrCNbbZAEUNanaRTWuCcWGr) return;
+            if (!Device.IsOpen) {
+                if (canOpen) Device.OpenDevice();
+                if (!Device.IsOpen) return;
                 // Marks that this call opened the device, so the finally block closes only what it
                 // opened.
                 openRequired = true;
             }
 
-            if (NativeHid.xHXOLQlrAJVDeBrPtYfrvcBTgkFe(brnyHAbhUWvbOguDRdofNLBhfHl.OUeKYrrOwOcMHlZwPoDXsHVFcQP, ref reportDesc)) {
+            if (NativeHid.GetPreparsedData(Device.Handle, ref reportDesc)) {
                 IntPtr report = buffer;
                 // With numbered reports the first byte of the report is its report id; a
                 // zero-length report is treated as id 0. Buttons and values are only updated for
@@ -210,11 +210,11 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
             try {
                 // The descriptor is released only if it was obtained, even when decoding threw.
                 if (reportDesc != IntPtr.Zero) {
-                    NativeHid.GdnHfldzJahPmsXJVazhWZTtHlaU(reportDesc);
+                    NativeHid.FreePreparsedData(reportDesc);
                 }
             } catch { }
 
-            try { if (openRequired) brnyHAbhUWvbOguDRdofNLBhfHl.CloseDevice(); } catch { }
+            try { if (openRequired) Device.CloseDevice(); } catch { }
         }
     }
 
@@ -226,7 +226,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
 
         // Read new joystick data from the input reader
         if (sourceType == JoystickSourceType.QmQAgdvTgVbCbCvWiDMtChtRCOD && inputReader != null) {
-            inputReader.YxGlMHeWUHGWGFpjWDHeEdGKziS();
+            inputReader.Poll();
         }
     }
 
@@ -238,7 +238,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
     public override void Unacquire() { }
 
     public override bool IsAttached() {
-        return brnyHAbhUWvbOguDRdofNLBhfHl.tLztvBdppBKoCFURzLfxILdZAiJ;
+        return Device.IsConnected;
     }
 
     public void SetJoystickId(int joystickId) {
@@ -263,31 +263,31 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
 
         /** CALCULATE BUTTON COUNT */
 
-        ButtonCap[] buttonCaps = brnyHAbhUWvbOguDRdofNLBhfHl.ejCMQzWWvCtVCQQkwFCrIbkYqKkC;
+        ButtonCap[] buttonCaps = Device.ButtonCaps;
         List<ushort> buttonUsageList = new List<ushort>();
         System.Collections.Generic.List<byte> reportIdList = new System.Collections.Generic.List<byte>();
         List<CapsEntry> buttonDataList = new List<CapsEntry>();
         if (buttonCaps != null) {
             for (int capIndex = 0; capIndex < buttonCaps.Length; capIndex++) {
                 ButtonCap caps = buttonCaps[capIndex];
-                if (!HidParser.uIXEWzfsFXvbVQWIZCvSJawcawgA(caps.QSUNZmUhvlXveleqoEXuwJQOOsR)) continue;
+                if (!HidParser.uIXEWzfsFXvbVQWIZCvSJawcawgA(caps.UsagePage)) continue;
 
-                bool isValueArray = caps.ArEQnzfRJWRsJgugFsjDaPIlvmI;
+                bool isValueArray = caps.IsRange;
                 if (!isValueArray) {
                     // Not a range
-                    if (!HidParser.CyRpZzxuMtqPMzHVAvymvqHxDfD(caps.QSUNZmUhvlXveleqoEXuwJQOOsR, caps.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.MiOqXUxLFrJPwgxKciTQATvHZRp)) continue;
+                    if (!HidParser.IsButton(caps.UsagePage, caps.NotRange.Usage)) continue;
 
                     ++buttonCount;
-                    buttonUsageList.Add(caps.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.MiOqXUxLFrJPwgxKciTQATvHZRp);
+                    buttonUsageList.Add(caps.NotRange.Usage);
                     // buttonReportIds, buttonUsages and the button loop set share one index, so
                     // these lists must be appended in step.
-                    reportIdList.Add(caps.fFRHwMUjBVswVvlHxoByYjQrisc);
+                    reportIdList.Add(caps.ReportID);
 
                 } else {
                     // Range
-                    ButtonCap.BTKPBGSyeYXoHLHPglgYHZoXZkp range = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn;
-                    ushort startIndex = range.TCuzTRldpidmXnaQVQnmsyvMpGP;
-                    ushort endIndex = range.iIaZFYutwuUMDmDiYFPGajGWkDi;
+                    ButtonCap.BTKPBGSyeYXoHLHPglgYHZoXZkp range = caps.Range;
+                    ushort startIndex = range.UsageMin;
+                    ushort endIndex = range.UsageMax;
 
                     // When the end index is below the start, usageCount is zero or negative and
                     // the loop adds no buttons; a range of 5 to 8 adds four buttons with usages 5,
@@ -296,7 +296,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                     for (int usageIndex = 0; usageIndex < usageCount; usageIndex++) {
                         ++buttonCount;
                         buttonUsageList.Add((ushort)(startIndex + usageIndex));
-                        reportIdList.Add(caps.fFRHwMUjBVswVvlHxoByYjQrisc);
+                        reportIdList.Add(caps.ReportID);
                     }
                 }
 
@@ -314,7 +314,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         }
 
         // Build value elements
-        ValueCap[] valueCaps = brnyHAbhUWvbOguDRdofNLBhfHl.QmChKEsNJVIKXQFVTVnfDFTcaCOF;
+        ValueCap[] valueCaps = Device.ValueCaps;
         if (valueCaps != null) {
             List<ValueCapsEntry> valueDataList = new List<ValueCapsEntry>();
             List<HidAxisElement> axisList = new List<HidAxisElement>();
@@ -323,15 +323,15 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
 
             for (int capIndex = 0; capIndex < valueCaps.Length; capIndex++) {
                 ValueCap caps = valueCaps[capIndex];
-                if (!HidParser.MEuhiHbfzMoBhhaykvzrBHUtgbyk(caps.QSUNZmUhvlXveleqoEXuwJQOOsR)) continue;
+                if (!HidParser.MEuhiHbfzMoBhhaykvzrBHUtgbyk(caps.UsagePage)) continue;
 
-                if (caps.ArEQnzfRJWRsJgugFsjDaPIlvmI) {
+                if (caps.IsRange) {
                     // Range
-                    ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn;
+                    ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.Range;
                     // The usage span sets how many points this cap has; the data index span below
                     // decides whether each point gets its own usage or all share the first.
-                    int usageCount = range.ItTwgVlykmaSCevQRTKNXrNhIrO - range.ffHPMMRljfipSEsrJBXFmgIRLVRU + 1;
-                    int dataIndexCount = range.iIaZFYutwuUMDmDiYFPGajGWkDi - range.TCuzTRldpidmXnaQVQnmsyvMpGP + 1;
+                    int usageCount = range.DataIndexMax - range.DataIndexMin + 1;
+                    int dataIndexCount = range.UsageMax - range.UsageMin + 1;
                     // Distinct usages are used only when both spans match and cover more than one
                     // index; for example usages 0x30 to 0x32 with three data indices give 0x30,
                     // 0x31 and 0x32.
@@ -342,8 +342,8 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                     // as the group index in FindElement.
                     groupList.Add(points);
                     for (int pointIndex = 0; pointIndex < usageCount; pointIndex++) {
-                        ushort usage = hasDataIndexRange ? (ushort)(range.TCuzTRldpidmXnaQVQnmsyvMpGP + pointIndex) : range.TCuzTRldpidmXnaQVQnmsyvMpGP;
-                        int count = caps.EdUwVPbdSyuTiohLthNqzTKVbXK;
+                        ushort usage = hasDataIndexRange ? (ushort)(range.UsageMin + pointIndex) : range.UsageMin;
+                        int count = caps.ReportCount;
                         SingleValueGroup values = new SingleValueGroup(count);
                         points.Ranges[pointIndex] = values;
                         if (count > 1) {
@@ -359,8 +359,8 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                     }
                 } else {
                     // Not a range
-                    ushort usage = caps.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.MiOqXUxLFrJPwgxKciTQATvHZRp;
-                    int count = caps.EdUwVPbdSyuTiohLthNqzTKVbXK;
+                    ushort usage = caps.NotRange.Usage;
+                    int count = caps.ReportCount;
                     SingleValueGroup values = new SingleValueGroup(count);
                     groupList.Add(values);
                     if (count > 1) {
@@ -411,19 +411,19 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         // Start gathering buttons
         for (int cId = 0; cId < entries.Length; cId++) {
             ButtonCap caps = entries[cId].Caps;
-            if (caps.fFRHwMUjBVswVvlHxoByYjQrisc != reportId) continue; // not a data element for this report id
-            bool isRange = caps.ArEQnzfRJWRsJgugFsjDaPIlvmI;
+            if (caps.ReportID != reportId) continue; // not a data element for this report id
+            bool isRange = caps.IsRange;
             ushort startIndex = 0;
             ushort endIndex = 0;
             if (isRange) {
-                startIndex = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn.TCuzTRldpidmXnaQVQnmsyvMpGP;
-                endIndex = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn.iIaZFYutwuUMDmDiYFPGajGWkDi;
+                startIndex = caps.Range.UsageMin;
+                endIndex = caps.Range.UsageMax;
             }
 
             // Passed in as the buffer capacity and returned as the number of usages actually
             // written.
             uint listLength = (uint)length;
-            int retVal = NativeHid.HPnVpFNXAzsWxOGfPPsjHbCECSr(HidPInput, caps.QSUNZmUhvlXveleqoEXuwJQOOsR, caps.sOIInSpMimrMOjxsnbJrkDTOAtkD, (IntPtr)usages, ref listLength, reportDesc, report, (uint)reportLength);
+            int retVal = NativeHid.GetUsages(HidPInput, caps.UsagePage, caps.LinkCollection, (IntPtr)usages, ref listLength, reportDesc, report, (uint)reportLength);
             // A cap whose query fails leaves its buttons unset, so the release pass below reports
             // them as not pressed.
             if (retVal != HidPStatusSuccess) continue;
@@ -434,7 +434,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                     if (usage < startIndex) continue;
                     if (usage > endIndex) continue;
                 } else {
-                    if (usage != caps.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.MiOqXUxLFrJPwgxKciTQATvHZRp) continue;
+                    if (usage != caps.NotRange.Usage) continue;
                 }
                 // Linear lookup, so a usage shared by two buttons always maps to the first one.
                 int buttonIndex = Rewired.Utils.ArrayTools.IndexOf(buttonUsages, usage);
@@ -484,24 +484,24 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         for (int cId = 0; cId < entries.Length; cId++) {
             ValueCapsEntry entry = entries[cId];
             ValueCap caps = entry.Caps;
-            if (caps.fFRHwMUjBVswVvlHxoByYjQrisc != reportId) continue; // not the right report id
-            bool isRange = caps.ArEQnzfRJWRsJgugFsjDaPIlvmI;
+            if (caps.ReportID != reportId) continue; // not the right report id
+            bool isRange = caps.IsRange;
             if (isRange) {
                 // Range
-                ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn;
+                ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.Range;
                 // Number of data indices covered by this range cap; for example 4 to 6 gives 3.
-                uint count = (uint)range.iIaZFYutwuUMDmDiYFPGajGWkDi - caps.qYogyYfwpqPaBLfPeEstlqbvLOfn.TCuzTRldpidmXnaQVQnmsyvMpGP + 1;
+                uint count = (uint)range.UsageMax - caps.Range.UsageMin + 1;
                 {
-                    ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB rangeRef = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn;
-                    ushort startIndex = rangeRef.TCuzTRldpidmXnaQVQnmsyvMpGP;
+                    ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB rangeRef = caps.Range;
+                    ushort startIndex = rangeRef.UsageMin;
                     {
-                        ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB rangeRef2 = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn;
+                        ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB rangeRef2 = caps.Range;
                         // When the range spans more than one index each step uses its own usage;
                         // otherwise every step reuses the start usage.
-                        bool wasRange = rangeRef2.iIaZFYutwuUMDmDiYFPGajGWkDi > startIndex;
+                        bool wasRange = rangeRef2.UsageMax > startIndex;
                         for (int iValue = 0; iValue < count; iValue++) {
                             if (wasRange) {
-                                startIndex = (ushort)(caps.qYogyYfwpqPaBLfPeEstlqbvLOfn.TCuzTRldpidmXnaQVQnmsyvMpGP + iValue);
+                                startIndex = (ushort)(caps.Range.UsageMin + iValue);
                             }
                             // iValue is passed as the range index so the matching point in the
                             // cap's range group is updated.
@@ -511,7 +511,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                 }
             } else {
                 // Not a range, only one value
-                ProcessValueCap(localAxes, cId, entry, reportLength, caps.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.MiOqXUxLFrJPwgxKciTQATvHZRp, reportDesc, report, -1);
+                ProcessValueCap(localAxes, cId, entry, reportLength, caps.NotRange.Usage, reportDesc, report, -1);
             }
         }
 
@@ -523,22 +523,22 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
 
     private void ProcessValueCap(AList<NativeHid.NKUYNEGGDchGTUOjSrULHOiDTnm> localAxes, int index, ValueCapsEntry entry, int reportLength, ushort usage, IntPtr reportDesc, IntPtr report, int valueIndex) {
         ValueCap caps = entry.Caps;
-        ushort valueCount = caps.EdUwVPbdSyuTiohLthNqzTKVbXK;
+        ushort valueCount = caps.ReportCount;
 
         if (valueCount > 1) {
             // Value array
-            if (caps.gvlGvEDbvlGjOuyTzvCBNvhqEeJ <= 0) return; // no value bits
+            if (caps.BitSize <= 0) return; // no value bits
 
             // Size of the packed array rounded up to whole bytes; 3 values of 10 bits are 30 bits,
             // so 4 bytes.
-            int returnedBytesLength = valueCount * caps.gvlGvEDbvlGjOuyTzvCBNvhqEeJ / 8;
-            if (valueCount * caps.gvlGvEDbvlGjOuyTzvCBNvhqEeJ % 8 != 0) returnedBytesLength++;
+            int returnedBytesLength = valueCount * caps.BitSize / 8;
+            if (valueCount * caps.BitSize % 8 != 0) returnedBytesLength++;
 
             // The native buffer is freed right after processing whether or not the read succeeded.
             IntPtr returnedDataPtr = Marshal.AllocHGlobal(returnedBytesLength);
             if (TryGetUsageValueArray(caps, reportLength, reportDesc, report, usage, valueCount, returnedBytesLength, returnedDataPtr)) {
                 // Process Value Array
-                ProcessValueArray(index, caps.QSUNZmUhvlXveleqoEXuwJQOOsR, usage, valueIndex, valueCount, returnedDataPtr, returnedBytesLength, caps.gvlGvEDbvlGjOuyTzvCBNvhqEeJ);
+                ProcessValueArray(index, caps.UsagePage, usage, valueIndex, valueCount, returnedDataPtr, returnedBytesLength, caps.BitSize);
             }
             Marshal.FreeHGlobal(returnedDataPtr);
             return;
@@ -549,7 +549,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         // Single values come from the list built by GetAxisDataList, not from a new native query.
         if (TryGetCachedValue(localAxes, caps, valueIndex, out value)) {
             // Process Value
-            ProcessValue(index, caps.QSUNZmUhvlXveleqoEXuwJQOOsR, usage, value, valueIndex, 0);
+            ProcessValue(index, caps.UsagePage, usage, value, valueIndex, 0);
         }
     }
 
@@ -557,17 +557,17 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         int count = list._count;
         int dataIndex;
         if (valueIndex >= 0) {
-            ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.qYogyYfwpqPaBLfPeEstlqbvLOfn;
+            ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.Range;
             // The data index is capped at the last index of the range, so an index past the end
             // reads the range's last value.
-            dataIndex = UnityEngine.Mathf.Min(range.ffHPMMRljfipSEsrJBXFmgIRLVRU + valueIndex, (int)caps.qYogyYfwpqPaBLfPeEstlqbvLOfn.ItTwgVlykmaSCevQRTKNXrNhIrO);
+            dataIndex = UnityEngine.Mathf.Min(range.DataIndexMin + valueIndex, (int)caps.Range.DataIndexMax);
         } else {
-            dataIndex = caps.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.NFvClUYLimvEBZJyhFIUKcqupzRY;
+            dataIndex = caps.NotRange.DataIndex;
         }
         // Linear search over the report's values; the first matching data index wins.
         for (int i = 0; i < count; i++) {
-            if (list._items[i].NFvClUYLimvEBZJyhFIUKcqupzRY == dataIndex) {
-                value = list[i].ashDDniLbdKSoFztaYVJdMWmzqv;
+            if (list._items[i].DataIndex == dataIndex) {
+                value = list[i].RawValue;
                 return true; // report cached
             }
         }
@@ -576,7 +576,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
     }
 
     private bool TryGetUsageValueArray(ValueCap caps, int reportLength, IntPtr reportDesc, IntPtr report, ushort usage, int length, int returnedBytesLength, IntPtr returnedData) {
-        int error = NativeHid.JMRcyBlVORhqVlDleFqTeYHoPSH(HidPInput, caps.QSUNZmUhvlXveleqoEXuwJQOOsR, caps.sOIInSpMimrMOjxsnbJrkDTOAtkD, usage, returnedData, (ushort)returnedBytesLength, reportDesc, report, (uint)reportLength);
+        int error = NativeHid.GetUsageValueArray(HidPInput, caps.UsagePage, caps.LinkCollection, usage, returnedData, (ushort)returnedBytesLength, reportDesc, report, (uint)reportLength);
         if (error == HidPStatusSuccess) return true;
         return false;
     }
@@ -587,7 +587,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         localAxes.Clear();
 
         // Get the number of axes in this collection
-        int listLen = NativeHid.LVNpOClwHydPOoMJspdeXHsaqaX(HidPInput, reportDesc);
+        int listLen = NativeHid.MaxDataListLength(HidPInput, reportDesc);
         // Each entry in the data list takes 8 bytes, so 6 entries need a 48-byte buffer.
         int listLength = listLen * 8;
 
@@ -598,7 +598,7 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         // Get the axis value list data
         IntPtr dataPtr = nativeBuffer.Pointer;
         uint listLen32 = (uint)listLen;
-        int retVal = NativeHid.JWFdkaWiOdDeUHoDWIXcAnFROAx(HidPInput, dataPtr, ref listLen32, reportDesc, report, (uint)reportLength);
+        int retVal = NativeHid.GetData(HidPInput, dataPtr, ref listLen32, reportDesc, report, (uint)reportLength);
         if (retVal == HidPStatusSuccess && listLen32 > 0) {
             // Gather the axis value data into a managed list so it can be easily used
             NativeHid.NKUYNEGGDchGTUOjSrULHOiDTnm* dataStructs = (NativeHid.NKUYNEGGDchGTUOjSrULHOiDTnm*)dataPtr.ToPointer();
@@ -614,9 +614,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
     }
 
     private void ProcessValue(int index, ushort usagePage, ushort usage, uint value, int valueIndex, int subIndex) {
-        if (HidParser.OsybhcftgVcmOuVdFvAHUGwPmTe(usagePage, usage)) {
+        if (HidParser.IsAxis(usagePage, usage)) {
             SetAxisRawValue(index, usagePage, usage, valueIndex, subIndex, value);
-        } else if (HidParser.GeLrXqoJVObbAqEEtdDHULJmDgn(usagePage, usage)) {
+        } else if (HidParser.IsHat(usagePage, usage)) {
             SetHatRawValue(index, usagePage, usage, valueIndex, subIndex, value);
         }
     }
@@ -658,9 +658,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                 ((byte*)&value)[j] = valueBytes[j];
             }
 
-            if (HidParser.OsybhcftgVcmOuVdFvAHUGwPmTe(usagePage, usage)) {
+            if (HidParser.IsAxis(usagePage, usage)) {
                 SetAxisRawValue(index, usagePage, usage, valueIndex, i, value);
-            } else if (HidParser.GeLrXqoJVObbAqEEtdDHULJmDgn(usagePage, usage)) {
+            } else if (HidParser.IsHat(usagePage, usage)) {
                 SetHatRawValue(index, usagePage, usage, valueIndex, i, value);
             }
         }
@@ -717,38 +717,38 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
         int valueIndex) {
 
         // Elements are keyed by data index, the same index TryGetCachedValue matches against.
-        int axisHandle = isRange ? cap.qYogyYfwpqPaBLfPeEstlqbvLOfn.ffHPMMRljfipSEsrJBXFmgIRLVRU + pointIndex : cap.iKoLFJrbUjsCZZwFaOHnbeLLVxQ.NFvClUYLimvEBZJyhFIUKcqupzRY;
+        int axisHandle = isRange ? cap.Range.DataIndexMin + pointIndex : cap.NotRange.DataIndex;
 
-        if (HidParser.OsybhcftgVcmOuVdFvAHUGwPmTe(cap.QSUNZmUhvlXveleqoEXuwJQOOsR, usage)) {
-            var value = new HidAxisElement(cap.fFRHwMUjBVswVvlHxoByYjQrisc,
-                cap.QSUNZmUhvlXveleqoEXuwJQOOsR,
+        if (HidParser.IsAxis(cap.UsagePage, usage)) {
+            var value = new HidAxisElement(cap.ReportID,
+                cap.UsagePage,
                 usage,
                 axisHandle,
-                cap.gvlGvEDbvlGjOuyTzvCBNvhqEeJ,
-                cap.fvGHUZMSQTtsYUGOzdhTWmfhcBf,
-                cap.RNcDEwTrzoDcxleEpvrfvcJkRGd,
-                cap.zSyWAXXHwUIrzFLxDAQvGTnkyci,
-                cap.ZPtIasoXktFCMBbDwNxapkplWpQ,
-                cap.okSHmrOOVTIykzHvyGMlTFodcqU,
-                cap.NKtRpBcUFfpeocuXBByeuOILEqn,
+                cap.BitSize,
+                cap.LogicalMin,
+                cap.LogicalMax,
+                cap.PhysicalMin,
+                cap.PhysicalMax,
+                cap.Units,
+                cap.UnitsExp,
                 valueIndex,
-                HidParser.CyRpZzxuMtqPMzHVAvymvqHxDfD(cap.QSUNZmUhvlXveleqoEXuwJQOOsR, usage));
+                HidParser.IsButton(cap.UsagePage, usage));
             axisList.Add(value);
             // Only axes go to the builder; hats are tracked only in hatList.
             builder.AddAxis(value);
             return value;
-        } else if (HidParser.GeLrXqoJVObbAqEEtdDHULJmDgn(cap.QSUNZmUhvlXveleqoEXuwJQOOsR, usage)) {
-            var value = new HidHatElement(cap.fFRHwMUjBVswVvlHxoByYjQrisc,
-                cap.QSUNZmUhvlXveleqoEXuwJQOOsR,
+        } else if (HidParser.IsHat(cap.UsagePage, usage)) {
+            var value = new HidHatElement(cap.ReportID,
+                cap.UsagePage,
                 usage,
                 axisHandle,
-                cap.gvlGvEDbvlGjOuyTzvCBNvhqEeJ,
-                cap.fvGHUZMSQTtsYUGOzdhTWmfhcBf,
-                cap.RNcDEwTrzoDcxleEpvrfvcJkRGd,
-                cap.zSyWAXXHwUIrzFLxDAQvGTnkyci,
-                cap.ZPtIasoXktFCMBbDwNxapkplWpQ,
-                cap.okSHmrOOVTIykzHvyGMlTFodcqU,
-                cap.NKtRpBcUFfpeocuXBByeuOILEqn,
+                cap.BitSize,
+                cap.LogicalMin,
+                cap.LogicalMax,
+                cap.PhysicalMin,
+                cap.PhysicalMax,
+                cap.Units,
+                cap.UnitsExp,
                 valueIndex);
             hatList.Add(value);
             return value;
