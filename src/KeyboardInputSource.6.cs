@@ -35,7 +35,7 @@ if(!isInputAllowed) return;
 Keys o=a.Key;
 switch(o) {
 case Keys.ShiftKey: {
-a.Key=(Keys)(int)NativeMouseApi.cwuVuOAUlsWsyBAqvzJKPlPzJLy((uint)a.MakeCode,NativeStatus.XnXWmBYtNAwujXlWTaraemNsbmaF);
+a.Key=(Keys)(int)NativeMouseApi.MapVirtualKey((uint)a.MakeCode,NativeStatus.MAPVK_VSC_TO_VK_EX);
 // If the make code already tells the sides apart, no polling is needed and the event is processed
 // once.
 if(a.Key==Keys.LShiftKey||a.Key==Keys.RShiftKey) break;
@@ -72,7 +72,7 @@ ProcessRawKeyEvent(a);
 return; }
 break; }
 case Keys.ControlKey: {
-Keys mappedKey=(Keys)(int)NativeMouseApi.cwuVuOAUlsWsyBAqvzJKPlPzJLy((uint)a.MakeCode,NativeStatus.XnXWmBYtNAwujXlWTaraemNsbmaF);
+Keys mappedKey=(Keys)(int)NativeMouseApi.MapVirtualKey((uint)a.MakeCode,NativeStatus.MAPVK_VSC_TO_VK_EX);
 // Control events whose make code maps to neither Control side are dropped rather than guessed.
 if(mappedKey!=Keys.LControlKey&&mappedKey!=Keys.RControlKey) return;
 // Bit 0x2 of the scan-code flags marks the extended (right-hand) key. Without it the key is
@@ -254,7 +254,7 @@ public static int TranslateKeyCodes(RawKeyboardEvent a,KeyCode[] b) {
 Keys o=a.Key;
 int r=0;
 NativeStatus.KeyboardIdentifier layout=GetKeyboardLayoutIdentifier();
-NativeMouseApi.cwuVuOAUlsWsyBAqvzJKPlPzJLy((uint)a.Key,NativeStatus.GHufYwWKaLnahUFLkZuxtZlxmot);
+NativeMouseApi.MapVirtualKey((uint)a.Key,NativeStatus.GHufYwWKaLnahUFLkZuxtZlxmot);
 if(IsOemKey(o)) {
 KeyCode localizedKeyCode;
 if(TryGetLocalizedKeyCode(o,layout,out localizedKeyCode)) b[r++]=localizedKeyCode;
@@ -368,7 +368,7 @@ b[r++]=KeyCode.RightAlt;
 break; }
 return r; }
 private static unsafe NativeStatus.KeyboardIdentifier GetKeyboardLayoutIdentifier() {
-var keyboardLayout=NativeMouseApi.aZPjtPjcWuAiTCMkFlLFdVJVAXsG(0);
+var keyboardLayout=NativeMouseApi.GetKeyboardLayout(0);
 // The layout name is parsed again only when the layout handle changes. Otherwise the cached
 // identifier is returned.
 if(keyboardLayout==lastKeyboardLayout)
@@ -376,7 +376,7 @@ return lastKeyboardIdentifier;
 var identifier=NativeStatus.KeyboardIdentifier.United_States_English;
 const int bufferSize=128;
 byte* buffer=stackalloc byte[bufferSize];
-NativeMouseApi.HZnkYGkViSfGBRouqYpUAMhDhTTB((IntPtr)buffer);
+NativeMouseApi.GetKeyboardLayoutName((IntPtr)buffer);
 string layoutName=Marshal.PtrToStringUni((IntPtr)buffer);
 int layoutId;
 // The layout name is a hex string. Names that fail to parse, or that match no known identifier,

@@ -52,7 +52,7 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 
 		public void ReadRawReport(RawMouseReport report)
 		{
-			ModifierFlags flags = report.sinxlYPwUDfucosJTrpHTccAsCi;
+			ModifierFlags flags = report.ButtonFlags;
 			if (flags != ModifierFlags.None)
 			{
 				// Presses on the first two button bits are dropped when the cursor is over the
@@ -93,22 +93,22 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 			// DeltaY -6. In any other mode the latest report replaces the values.
 			if (WheelDirection == 0)
 			{
-				DeltaX += report.KgJzFwDDbgNrQXjjlcktzdpGIGr * 0.5f;
-				DeltaY += report.wZIlUmhkeWHYjFedSoWBidcihbzn * 0.5f * -1f;
+				DeltaX += report.X * 0.5f;
+				DeltaY += report.Y * 0.5f * -1f;
 			}
 			else
 			{
-				DeltaX = report.KgJzFwDDbgNrQXjjlcktzdpGIGr;
-				DeltaY = report.wZIlUmhkeWHYjFedSoWBidcihbzn;
+				DeltaX = report.X;
+				DeltaY = report.Y;
 			}
-			if (report.KfnFkhaersETJFqrlOaaDPqccmia == 0)
+			if (report.ButtonData == 0)
 			{
 				return;
 			}
 			// Wheel amounts below one notch still count as a full step in their direction, and
 			// larger ones are truncated to whole notches of 120. For example, 60 gives 1, 360
 			// gives 3 and -200 gives -1.
-			int wheelSteps = (Rewired.Utils.MathTools.Abs(report.KfnFkhaersETJFqrlOaaDPqccmia) < WheelDelta) ? Rewired.Utils.MathTools.Sign(report.KfnFkhaersETJFqrlOaaDPqccmia) : (report.KfnFkhaersETJFqrlOaaDPqccmia / WheelDelta);
+			int wheelSteps = (Rewired.Utils.MathTools.Abs(report.ButtonData) < WheelDelta) ? Rewired.Utils.MathTools.Sign(report.ButtonData) : (report.ButtonData / WheelDelta);
 			if ((flags & ModifierFlags.OptionBit1024) != 0)
 			{
 				VerticalWheel += wheelSteps;
@@ -231,37 +231,37 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 		/// </summary>
 		private static bool IsCursorInNonClientArea(IntPtr windowHandle)
 		{
-			IntPtr desktopHandle = NativeMouseApi.dQxohQxXAVjipfRWPkXbtGqpHCe(0u, false, 0u);
+			IntPtr desktopHandle = NativeMouseApi.OpenInputDesktop(0u, false, 0u);
 			if (desktopHandle == IntPtr.Zero)
 			{
 				return false;
 			}
 			CloseDesktop(desktopHandle);
-			if (!NativeMouseApi.gGlZdAGkKJRUegoSEiVWbIsuwhh(windowHandle, out ExtraHookInfo clientOrigin))
+			if (!NativeMouseApi.ClientToScreen(windowHandle, out ExtraHookInfo clientOrigin))
 			{
 				return false;
 			}
-			if (!NativeMouseApi.gWfsboRvePrtXZgEMctrDGHWHnSv(out ExtraHookInfo cursor))
+			if (!NativeMouseApi.GetCursorPos(out ExtraHookInfo cursor))
 			{
 				return false;
 			}
-			if (!NativeMouseApi.LMrGDeelqAcfhsNoHmvyordUHskX(windowHandle, out ScreenBounds clientBounds))
+			if (!NativeMouseApi.GetClientRect(windowHandle, out ScreenBounds clientBounds))
 			{
 				return false;
 			}
-			int clientX = cursor.KgJzFwDDbgNrQXjjlcktzdpGIGr - clientOrigin.KgJzFwDDbgNrQXjjlcktzdpGIGr;
-			int clientY = cursor.wZIlUmhkeWHYjFedSoWBidcihbzn - clientOrigin.wZIlUmhkeWHYjFedSoWBidcihbzn;
+			int clientX = cursor.X - clientOrigin.X;
+			int clientY = cursor.Y - clientOrigin.Y;
 			// These coordinates are relative to the client origin and are compared against the
 			// client extent. The edges count as client.
-			if (clientX >= 0 && clientY >= 0 && clientX <= clientBounds.ArOcEdHTPuYNZXJQqhUZCjugtZe && clientY <= clientBounds.UYtFUTFsXGivcvWVdZhrGKCgngzy)
+			if (clientX >= 0 && clientY >= 0 && clientX <= clientBounds.Right && clientY <= clientBounds.Bottom)
 			{
 				return false;
 			}
-			if (!NativeMouseApi.nDoDTdKFsSaYYubwfiQCwlHwlbZ(windowHandle, out ScreenBounds windowBounds))
+			if (!NativeMouseApi.GetWindowRect(windowHandle, out ScreenBounds windowBounds))
 			{
 				return false;
 			}
-			return cursor.KgJzFwDDbgNrQXjjlcktzdpGIGr >= windowBounds.BoBZjoMKTFDoeTDprJMkhlEEqFr && cursor.KgJzFwDDbgNrQXjjlcktzdpGIGr <= windowBounds.ArOcEdHTPuYNZXJQqhUZCjugtZe && cursor.wZIlUmhkeWHYjFedSoWBidcihbzn >= windowBounds.JVAhkIZgQNUSQIyCgtmRzKgdNtZ && cursor.wZIlUmhkeWHYjFedSoWBidcihbzn <= windowBounds.UYtFUTFsXGivcvWVdZhrGKCgngzy;
+			return cursor.X >= windowBounds.Left && cursor.X <= windowBounds.Right && cursor.Y >= windowBounds.Top && cursor.Y <= windowBounds.Bottom;
 		}
 	}
 
@@ -354,9 +354,9 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 		{
 			if (refreshEnabled)
 			{
-				NativeMouseApi.SfBrlQAhFqilkFEfhJqfHVDpAOg(112u, 0u, ref updateRate, 0u);
+				NativeMouseApi.SystemParametersInfo(112u, 0u, ref updateRate, 0u);
 			}
-			inputAllowed = (NativeMouseApi.ZJoKxRltKryMMsFfMdzWAVaqNNj(NativeStatus.xWVLHKGzQfdXwzGPLFmEnQrnyqg) > 0);
+			inputAllowed = (NativeMouseApi.GetSystemMetrics(NativeStatus.xWVLHKGzQfdXwzGPLFmEnQrnyqg) > 0);
 			if (scheduleNext)
 			{
 				nextRefreshTime = Rewired.ReInput.realTime + refreshInterval;
@@ -512,7 +512,7 @@ internal class MouseInput : IDisposable, Rewired.Interfaces.IUnifiedMouseSource
 		}
 		else
 		{
-			hookState = ((NativeMouseApi.ZJoKxRltKryMMsFfMdzWAVaqNNj(NativeStatus.JYDWXxwyPbJUjgSGVbQLkDJNHfS) == 0) ? 0 : 1);
+			hookState = ((NativeMouseApi.GetSystemMetrics(NativeStatus.JYDWXxwyPbJUjgSGVbQLkDJNHfS) == 0) ? 0 : 1);
 		}
 		// The result is positive, negative or zero depending on how the state moved. A drop (for
 		// example from 1 to 0) clears all states.
