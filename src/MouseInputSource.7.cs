@@ -87,7 +87,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         if (RawInputSource.itRxNPmIVStvmWqVAvySEaaqEsl(JoystickDeviceKind.UBQwZRoHJVqMqLtXqWonFRXEzxh, out value)) {
             optimalBufferingPreferenceDefault = value;
         } else {
-            optimalBufferingPreferenceDefault = NativeKeyboardApi.smMZoervRpLhotDtkaBMxvkKXCM(KeyboardIdentifiers.aBbHfYuYFjuGVpjUboFFVLTtLLf) == 0 ? 0 : 1;
+            optimalBufferingPreferenceDefault = NativeKeyboardApi.GetSystemMetrics(KeyboardIdentifiers.aBbHfYuYFjuGVpjUboFFVLTtLLf) == 0 ? 0 : 1;
         }
         // For example, a change from 1 to 0 returns -1.
         return optimalBufferingPreferenceDefault - old;
@@ -287,7 +287,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         }
 
         public void ApplyReport(MouseEventQueue report) {
-            MouseButtonFlags flags = report.NyScJYFZNAInIloofinroQuasnV;
+            MouseButtonFlags flags = report.ButtonFlags;
             int buttons = (int)flags;
             if (buttons != 0) {
                 // A press of either flag, while the window from the first call matches the window
@@ -324,25 +324,25 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             // A non-zero scroll direction makes the report's X and Y replace the deltas instead of
             // adding to them.
             if ((int)ScrollDirection != 0) {
-                DeltaX = report.djfamDFoYcqheKufLjnxSFxeGCG;
-                DeltaY = report.RckxHPvLHMcrDahbiyVPqYqQLdIE;
+                DeltaX = report.X;
+                DeltaY = report.Y;
             } else {
                 // Movement from a report with a zero scroll direction is accumulated at half
                 // scale, with Y negated so that up is positive. For example, raw X 10 and Y 4 add
                 // 5 to DeltaX and -2 to DeltaY.
-                DeltaX += report.djfamDFoYcqheKufLjnxSFxeGCG * 0.5f;
-                DeltaY += report.RckxHPvLHMcrDahbiyVPqYqQLdIE * 0.5f * -1f;
+                DeltaX += report.X * 0.5f;
+                DeltaY += report.Y * 0.5f * -1f;
             }
 
             // Reports with no wheel delta stop here, so wheel totals change only when the report
             // carries a delta.
-            if (report.hTKeSeKdycSlKnoRnwcmeCGcqF == 0) return;
+            if (report.ButtonData == 0) return;
             // Wheel deltas below one 120-unit notch count as a single step in their direction, and
             // larger deltas are divided by 120. For example, 40 gives 1, -360 gives -3, and 200
             // gives 1 through integer division.
-            int wheel = MathTools.Abs(report.hTKeSeKdycSlKnoRnwcmeCGcqF) < wheelDeltaUnit
-                ? MathTools.Sign(report.hTKeSeKdycSlKnoRnwcmeCGcqF)
-                : report.hTKeSeKdycSlKnoRnwcmeCGcqF / wheelDeltaUnit;
+            int wheel = MathTools.Abs(report.ButtonData) < wheelDeltaUnit
+                ? MathTools.Sign(report.ButtonData)
+                : report.ButtonData / wheelDeltaUnit;
             if ((buttons & (int)MouseButtonFlags.RKduhgCoHpmiXiUUhOPeVQLCBvv) != 0) {
                 HorizontalWheel += wheel;
             } else if ((buttons & wheelFlag) != 0) {
@@ -437,32 +437,32 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         /// suppresses a click.
         /// </summary>
         private static bool IsCursorOnWindowFrame(IntPtr handle) {
-            IntPtr inputWindow = NativeKeyboardApi.MVDrtAztDAQBJsLnaddCKIIHLTf(0u, false, 0u);
+            IntPtr inputWindow = NativeKeyboardApi.OpenInputDesktop(0u, false, 0u);
             if (inputWindow == IntPtr.Zero) return false;
 
             NativePoint origin;
-            if (!NativeKeyboardApi.HHNFahQQfDxdWltUyTISKbwMGjUb(handle, out origin)) return false;
+            if (!NativeKeyboardApi.ClientToScreen(handle, out origin)) return false;
             NativePoint cursor;
-            if (!NativeKeyboardApi.ZzTxoVBcBHzCdMlScrcrvOPmYrr(out cursor)) return false;
+            if (!NativeKeyboardApi.GetCursorPos(out cursor)) return false;
             NativeRect clientRect;
-            if (!NativeKeyboardApi.mnZiYXpdTQuQNCmyxBoyYXjehwV(handle, out clientRect)) return false;
+            if (!NativeKeyboardApi.GetClientRect(handle, out clientRect)) return false;
 
-            int dx = cursor.djfamDFoYcqheKufLjnxSFxeGCG - origin.djfamDFoYcqheKufLjnxSFxeGCG;
-            int dy = cursor.RckxHPvLHMcrDahbiyVPqYqQLdIE - origin.RckxHPvLHMcrDahbiyVPqYqQLdIE;
+            int dx = cursor.X - origin.X;
+            int dy = cursor.Y - origin.Y;
 
             // A cursor inside the client area, measured from the client origin, is not on the
             // frame.
-            if (dx >= 0 && dy >= 0 && dx <= clientRect.lLmiFIZucaDutAhAKxDTbMwEvZN && dy <= clientRect.rUXjNgsJyCnQCBMXNPuptNCSBqCb) return false;
+            if (dx >= 0 && dy >= 0 && dx <= clientRect.Right && dy <= clientRect.Bottom) return false;
 
             NativeRect windowRect;
-            if (!NativeKeyboardApi.KMhIHsOYsaBrqpVlIlgGLfdlGhK(handle, out windowRect)) return false;
+            if (!NativeKeyboardApi.GetWindowRect(handle, out windowRect)) return false;
 
             // Outside the client area but inside the window rectangle counts as the frame. Both
             // bounds are inclusive.
-            return cursor.djfamDFoYcqheKufLjnxSFxeGCG >= windowRect.gLpUHRAMgPouUSxWVMweWOFgkCI &&
-                   cursor.djfamDFoYcqheKufLjnxSFxeGCG <= windowRect.lLmiFIZucaDutAhAKxDTbMwEvZN &&
-                   cursor.RckxHPvLHMcrDahbiyVPqYqQLdIE >= windowRect.qAyFlvbLvHqjiBPCMrtThUmXplgA &&
-                   cursor.RckxHPvLHMcrDahbiyVPqYqQLdIE <= windowRect.rUXjNgsJyCnQCBMXNPuptNCSBqCb;
+            return cursor.X >= windowRect.Left &&
+                   cursor.X <= windowRect.Right &&
+                   cursor.Y >= windowRect.Top &&
+                   cursor.Y <= windowRect.Bottom;
         }
 
         private enum ButtonEdge
@@ -534,9 +534,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         /// </summary>
         private void Refresh(bool scheduleNext) {
             if (this.needsRefresh) {
-                NativeKeyboardApi.nHbuFhCXieFvOKttPrfbuzBFANJ(112u, 0u, ref clipMode, 0u);
+                NativeKeyboardApi.SystemParametersInfo(112u, 0u, ref clipMode, 0u);
             }
-            this.isActive = NativeKeyboardApi.smMZoervRpLhotDtkaBMxvkKXCM(KeyboardIdentifiers.SUdTQdADdvNQIeBRprbKCshDvgJ) > 0;
+            this.isActive = NativeKeyboardApi.GetSystemMetrics(KeyboardIdentifiers.SUdTQdADdvNQIeBRprbKCshDvgJ) > 0;
             if (scheduleNext) {
                 this.nextRefreshTime = ReInput.realTime + this.refreshInterval;
             }
