@@ -335,7 +335,7 @@ internal class MouseInputSource : System.IDisposable, IUnifiedMouseSource
         }
         private static bool IsCursorOverWindowFrame(IntPtr window )
         {
-            IntPtr handle = NativeWindowLong.DACFlvzCcTZjlcXzsCnqwhdKDuH(0u, false, 0u);
+            IntPtr handle = NativeWindowLong.OpenInputDesktop(0u, false, 0u);
             // Each failed native query returns false, so in that case the click is treated as not
             // being on the frame.
             if( handle == IntPtr.Zero )
@@ -343,35 +343,35 @@ internal class MouseInputSource : System.IDisposable, IUnifiedMouseSource
                 return false;
             }
             uloGcRHbeIAMYrAARnDUMnVZbtZ clientOrigin;
-            if( !NativeWindowLong.MpSGEfGBERHyqHhQbBfOayTJSpna(window, out clientOrigin) )
+            if( !NativeWindowLong.ClientToScreen(window, out clientOrigin) )
             {
                 return false;
             }
             uloGcRHbeIAMYrAARnDUMnVZbtZ cursor;
-            if( !NativeWindowLong.MbWYGXPoiVLZJYiEfIRvXNkvJnA(out cursor) )
+            if( !NativeWindowLong.GetCursorPos(out cursor) )
             {
                 return false;
             }
             TxbHyjXDMGLzMLRkYKIAqzSibSe clientRect;
-            if( !NativeWindowLong.xHOkgXvakKFLdDQooFXuEeAedmsk(window, out clientRect) )
+            if( !NativeWindowLong.GetClientRect(window, out clientRect) )
             {
                 return false;
             }
-            int num = cursor.qKyCeDPlxavaEGlfIWjbcmCxKzl - clientOrigin.qKyCeDPlxavaEGlfIWjbcmCxKzl;
-            int num2 = cursor.MyxSrNdUmIfqndxtxAuFwENZWrr - clientOrigin.MyxSrNdUmIfqndxtxAuFwENZWrr;
+            int num = cursor.X - clientOrigin.X;
+            int num2 = cursor.Y - clientOrigin.Y;
             // Returns false when the cursor lies inside the client area, measured relative to the
             // client origin, with edges inclusive. Only points outside it but inside the second
             // rectangle count as the frame.
-            if( num >= 0 && num2 >= 0 && num <= clientRect.oDtevMJZHoojPCMWBDoXHSPBfJgA && num2 <= clientRect.aVEifywaTGmVyToDAYZvLypZePf )
+            if( num >= 0 && num2 >= 0 && num <= clientRect.Right && num2 <= clientRect.Bottom )
             {
                 return false;
             }
             TxbHyjXDMGLzMLRkYKIAqzSibSe rectangle;
-            if( !NativeWindowLong.TByaxoIBXoDKAblnNdYAtUSqabvc(window, out rectangle) )
+            if( !NativeWindowLong.GetWindowRect(window, out rectangle) )
             {
                 return false;
             }
-            return cursor.qKyCeDPlxavaEGlfIWjbcmCxKzl >= rectangle.tDccDDORJRlbqGQlOlkeibpxcih && cursor.qKyCeDPlxavaEGlfIWjbcmCxKzl <= rectangle.oDtevMJZHoojPCMWBDoXHSPBfJgA && cursor.MyxSrNdUmIfqndxtxAuFwENZWrr >= rectangle.dzffTjEFSLnyUmPGXOSBXeBYXtTM && cursor.MyxSrNdUmIfqndxtxAuFwENZWrr <= rectangle.aVEifywaTGmVyToDAYZvLypZePf;
+            return cursor.X >= rectangle.Left && cursor.X <= rectangle.Right && cursor.Y >= rectangle.Top && cursor.Y <= rectangle.Bottom;
         }
         public MouseFrameState(MouseRefreshPolicy windowsPrefs, UpdateLoopType updateLoop )
         {
@@ -586,9 +586,9 @@ internal class MouseInputSource : System.IDisposable, IUnifiedMouseSource
             // keeps its last value, which starts at 10.
             if( tracking )
             {
-                NativeWindowLong.aNwUvfGoPaSZqMOlWCmhQQiQSPi(112u, 0u, ref this.pollLimit, 0u);
+                NativeWindowLong.SystemParametersInfo(112u, 0u, ref this.pollLimit, 0u);
             }
-            this.sampling = NativeWindowLong.nGLxlencOhQLOnnrbFvUXCFRXqd(WndProcHolder.JasvybEtErOTqqKLiKSIacOGlcs) > 0;
+            this.sampling = NativeWindowLong.GetSystemMetrics(WndProcHolder.JasvybEtErOTqqKLiKSIacOGlcs) > 0;
             if( refreshPresence )
             {
                 this.nextRefreshTime = ReInput.realTime + this.refreshInterval;
