@@ -144,18 +144,18 @@ internal partial class DirectInputManager : PlatformInputManager, IInputManagerP
         {
             descriptor = new RawInputInterop.RawDeviceRegistration
             {
-                BakXfQeXZFjrjqgilNMgbVccwXu = (uint)Marshal.SizeOf(typeof(RawInputInterop.RawDeviceRegistration)),
+                Size = (uint)Marshal.SizeOf(typeof(RawInputInterop.RawDeviceRegistration)),
                 JnudkGEeacLxezTvCnLpOAJzwvL = true,
                 MCrBbmEMQKfkrUNWMOXAANWASrGZ = true,
                 iRzbpZQSCDQOizCTPzhoGapBynX = false,
                 LHzXhKYVumFIShyUxEanItzmfkD = true,
-                zOFJIARxoOYtBUOpRIFJheiDHKm = IntPtr.Zero
+                Handle = IntPtr.Zero
             };
-            layout = RawInputInterop.RawDeviceLayout.VFHgCkhhnvkPozHCunnHAvCtHcC();
+            layout = RawInputInterop.RawDeviceLayout.Create();
             // The buffer is sized from the layout's first field, and that same size is written at
             // offset 0.
-            buffer = new NativeBuffer((int)layout.BakXfQeXZFjrjqgilNMgbVccwXu);
-            buffer.Write(layout.BakXfQeXZFjrjqgilNMgbVccwXu, 0);
+            buffer = new NativeBuffer((int)layout.Size);
+            buffer.Write(layout.Size, 0);
         }
         /// <summary>
         /// Returns true only when the read differs from the stored value, and stores it, so one
@@ -185,7 +185,7 @@ internal partial class DirectInputManager : PlatformInputManager, IInputManagerP
             // nonzero value therefore counts as a change.
             try
             {
-                int value = DeviceMappingLookup.GqXlUNtReHsCFopxSWSoifWHGkzJ(ref descriptor, buffer);
+                int value = DeviceMappingLookup.GetState(ref descriptor, buffer);
                 result = value;
             }
             catch
