@@ -28,7 +28,7 @@ internal
 				return false;
 			}
 
-			likutekSRwhCWPHEJJeIJKRqdTh =
+			SteamPipe =
 				new SteamPipeHandle(hSteamPipe1);
 
 			IntPtr hSteamClient =
@@ -38,7 +38,7 @@ internal
 				return false;
 			}
 
-			NhNGKvVLcMuvECSdEHQZhQKYozIN =
+			SteamClient =
 				new SteamClientHandle(hSteamClient);
 
 			uint hSteamUser = NativeMethods.SteamApi
@@ -51,22 +51,22 @@ internal
 			// The user value is a 32-bit handle stored in an IntPtr. It goes through int so the
 			// IntPtr(int) constructor is used. It is later read back with (uint)(int) in the
 			// controller lookup.
-			NppVcUpQWOAGfXyNnRDnLFoSxej =
+			SteamUser =
 				new SteamUserHandle(new IntPtr((int) hSteamUser));
 
 			IntPtr utilsPointer =
 				NativeMethods.SteamApi
 					.ClientGetSteamUtilsInterface(
-						NhNGKvVLcMuvECSdEHQZhQKYozIN
+						SteamClient
 							.GetHandle(),
-						(uint) likutekSRwhCWPHEJJeIJKRqdTh,
+						(uint) SteamPipe,
 						"SteamUtils009");
 			if (utilsPointer == IntPtr.Zero)
 			{
 				return false;
 			}
 
-			amzMjXXAmysIQwCrRDHhndIshcf =
+			SteamUtils =
 				new SteamUtilsHandle(
 					utilsPointer);
 
@@ -76,18 +76,18 @@ internal
 			IntPtr controllerPointer =
 				NativeMethods.SteamApi
 					.ClientGetSteamControllerInterface(
-						NhNGKvVLcMuvECSdEHQZhQKYozIN
+						SteamClient
 							.GetHandle(),
-						(uint) (int) NppVcUpQWOAGfXyNnRDnLFoSxej
+						(uint) (int) SteamUser
 							.GetHandle(),
-						(uint) likutekSRwhCWPHEJJeIJKRqdTh,
+						(uint) SteamPipe,
 						"SteamController006");
 			if (controllerPointer == IntPtr.Zero)
 			{
 				return false;
 			}
 
-			FeVBZHjvunImGIcuIsdFnYAMmIz =
+			SteamController =
 				new SteamControllerHandle(
 					controllerPointer);
 			// True only when every handle is non-zero. Callers can then use all the wrapper types
