@@ -74,7 +74,7 @@ class ByteMessageQueue : IDisposable  {
         uint crc32;
         // The ring buffer is written before a pool entry is taken, so a failed write leaves the
         // pool and queue untouched.
-        int resultDataLen = _buffer.bsTJgJGmhFLxzpTKVHMgOODvaVt(data, dataLength, dataLength, out queuedDataWriteIndex, out crc32);
+        int resultDataLen = _buffer.Write(data, dataLength, dataLength, out queuedDataWriteIndex, out crc32);
         // A partial write counts as failure. Nothing is queued and the call returns false, so the
         // caller still owns objData.
         if (resultDataLen < dataLength) return false; // failed to enqueue
@@ -211,7 +211,7 @@ class ByteMessageQueue : IDisposable  {
         }
 
         // Read dequeued variable-length data from queue
-        int dataLength = _buffer.fKzNmlZNgmHnWzjGxbfJWJfGxNd(buffer, bufferLength, entry.Length, entry.Offset);
+        int dataLength = _buffer.Read(buffer, bufferLength, entry.Length, entry.Offset);
         // A short read is also treated as lost data. The entry is already dequeued, so its object
         // goes to the lost-data delegate.
         if (dataLength != entry.Length) {
@@ -347,7 +347,7 @@ class ByteMessageQueue : IDisposable  {
         }
 
         // Read variable-length data from queue
-        int dataLength = _buffer.fKzNmlZNgmHnWzjGxbfJWJfGxNd(buffer, bufferLength, entry.Length, entry.Offset);
+        int dataLength = _buffer.Read(buffer, bufferLength, entry.Length, entry.Offset);
         // A failed read leaves the entry in the queue.
         if (dataLength != entry.Length) {
             Logger.LogError("Failure reading data from buffer!", true);
@@ -453,7 +453,7 @@ class ByteMessageQueue : IDisposable  {
     public void Clear() {
         // The buffer is reset first. Then every queued entry is returned with its object passed to
         // the lost-data delegate, since none of them will reach a caller.
-        _buffer.FEhJhfhlCRHhUIQfyWrMWAleLhSA();
+        _buffer.Clear();
 
         // This leaves the queue empty and every entry back in the pool.
         while (_queue.Count > 0) {
@@ -491,7 +491,7 @@ class ByteMessageQueue : IDisposable  {
             var entry = dequeue ? _queue.Dequeue() : _queue.Peek();
 
             // Validate entry to make sure it's still available in the queue
-            if (_buffer.iQhZATLqsfjOlcAeXBJmZZkNjTK(entry.Offset, entry.Checksum)) {
+            if (_buffer.IsValid(entry.Offset, entry.Checksum)) {
                 return entry;
             }
 
