@@ -55,9 +55,9 @@ internal class GamepadAxisSink : AxisSinkBase
 		bool assigned = false;
 		// Only axes whose first field is 1 are matched against the slot codes below; every other
 		// axis goes straight to the ordered list.
-		if (axis.nfqewyHfILeadjRvvfNedMyDLWux == 1)
+		if (axis.UsagePage == 1)
 		{
-			switch (axis.mktyhlBouucKRcpDLhdYdXHLtCdD)
+			switch (axis.Usage)
 			{
 			case 48:
 				// A duplicate of an already filled kind is not overwritten; it is appended to the
@@ -156,73 +156,73 @@ internal class GamepadAxisSink : AxisSinkBase
 			{
 				return 0;
 			}
-			return xAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return xAxis.Value;
 		case Rewired.Platforms.RawInputAxis.Y:
 			if (yAxis == null)
 			{
 				return 0;
 			}
-			return yAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return yAxis.Value;
 		case Rewired.Platforms.RawInputAxis.Z:
 			if (zAxis == null)
 			{
 				return 0;
 			}
-			return zAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return zAxis.Value;
 		case Rewired.Platforms.RawInputAxis.VX:
 			if (vxAxis == null)
 			{
 				return 0;
 			}
-			return vxAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return vxAxis.Value;
 		case Rewired.Platforms.RawInputAxis.VY:
 			if (vyAxis == null)
 			{
 				return 0;
 			}
-			return vyAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return vyAxis.Value;
 		case Rewired.Platforms.RawInputAxis.VZ:
 			if (vzAxis == null)
 			{
 				return 0;
 			}
-			return vzAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return vzAxis.Value;
 		case Rewired.Platforms.RawInputAxis.Slider0:
 			if (sliders[0] == null)
 			{
 				return 0;
 			}
-			return sliders[0].rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return sliders[0].Value;
 		case Rewired.Platforms.RawInputAxis.Slider1:
 			if (sliders[1] == null)
 			{
 				return 0;
 			}
-			return sliders[1].rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return sliders[1].Value;
 		case Rewired.Platforms.RawInputAxis.RY:
 			if (ryAxis == null)
 			{
 				return 0;
 			}
-			return ryAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return ryAxis.Value;
 		case Rewired.Platforms.RawInputAxis.RZ:
 			if (rzAxis == null)
 			{
 				return 0;
 			}
-			return rzAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return rzAxis.Value;
 		case Rewired.Platforms.RawInputAxis.RX:
 			if (rxAxis == null)
 			{
 				return 0;
 			}
-			return rxAxis.rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+			return rxAxis.Value;
 		case Rewired.Platforms.RawInputAxis.VendorDefined:
 			if (index >= 0)
 			{
 				if (otherAxes.Length > index && otherAxes[index] != null)
 				{
-					return otherAxes[index].rlRbBBJotMnWOOGlgiEbHkLUTYkc;
+					return otherAxes[index].Value;
 				}
 				return 0;
 			}
