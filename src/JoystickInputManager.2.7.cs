@@ -133,7 +133,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
     {
         try
         {
-            IList<DeviceInfo> devices = eFCCTllLvstOpejebeArfaPnJlE.GetDevices(DeviceClass.Joystick, DeviceFilter.Attached);
+            IList<DeviceInfo> devices = directInput.GetDevices(DeviceClass.Joystick, DeviceFilter.Attached);
             // deviceCount2 is kept in step with what is returned, and falls to 0 on failure, where
             // a shared empty list is given back instead of null.
             deviceCount2 = devices == null ? 0 : devices.Count;
@@ -149,7 +149,7 @@ internal partial class JoystickInputManager : PlatformInputManager, IDirectInput
 
     private void RefreshDevices()
     {
-        eFCCTllLvstOpejebeArfaPnJlE.GetDevices();
+        directInput.GetDevices();
     }
 
     /// <summary>

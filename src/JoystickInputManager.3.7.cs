@@ -54,7 +54,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IDir
     }
     
     private bool CheckDevicesChanged() {
-        var count=eFCCTllLvstOpejebeArfaPnJlE.GetDeviceCount(DeviceClass.Joystick,DeviceFilter.Attached);
+        var count=directInput.GetDeviceCount(DeviceClass.Joystick,DeviceFilter.Attached);
         // The loop body always returns on its first pass, so this acts as an if: a change in the
         // attached count is reported once, and the stored count is updated so the next call
         // compares against the new value.
