@@ -30,11 +30,11 @@ internal class RawInputAxisReader : InputAxisBase
 			return;
 		}
 		bool assigned = false;
-		// Only axes whose VfQrZFkNhsBFVqeAJfawWJPrDJJk is 1 can take a fixed slot. A later axis
+		// Only axes whose UsagePage is 1 can take a fixed slot. A later axis
 		// whose slot is already taken, or a third slider, goes to the extra list instead.
-		if (axis.VfQrZFkNhsBFVqeAJfawWJPrDJJk == 1)
+		if (axis.UsagePage == 1)
 		{
-			ushort usage = axis.MeLDyEcqVTWfdnfanPQSRAutDZEf;
+			ushort usage = axis.Usage;
 			switch (usage)
 			{
 			case 48:
