@@ -35,7 +35,7 @@ internal class HidAxisElement : HidElement
 		get
 		{
 			// If the report field is narrower than 32 bits, raw values above signThreshold are
-			// negative numbers. For example, if tupeauefiqOsooPneSGbZhUPCxs is 8, the threshold is
+			// negative numbers. For example, if BitSize is 8, the threshold is
 			// 127 and the offset is -256, so raw 200 reads as -56.
 			int num = (int)RawValue;
 			if (IsSigned && signExtend && num > signThreshold)
@@ -147,15 +147,15 @@ internal class HidAxisElement : HidElement
 
 	private void ConfigureSignExtension()
 	{
-		if (tupeauefiqOsooPneSGbZhUPCxs <= 0)
+		if (BitSize <= 0)
 		{
 			return;
 		}
-		if (tupeauefiqOsooPneSGbZhUPCxs >= 32)
+		if (BitSize >= 32)
 		{
 			return;
 		}
-		int num = 1 << tupeauefiqOsooPneSGbZhUPCxs;
+		int num = 1 << BitSize;
 		int num2 = num >> 1;
 		signThreshold = num2 - 1;
 		signOffset = num * -1;
