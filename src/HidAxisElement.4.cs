@@ -54,15 +54,15 @@ internal class HidAxisElement : HidElementBase {
 			}
 			if ((bitSize > 1 && bitSize < 32)) {
 				// For bitSize 8 this is 256, so the unsigned range becomes 0..255 with center 128.
-				int qAcqpgUhMyNXgQNmLojJjmgXQKn = ((int) 1) << bitSize;
+				int range = ((int) 1) << bitSize;
 				if (IsSigned) {
 					CenterValue = 0;
-					LogicalMin = -qAcqpgUhMyNXgQNmLojJjmgXQKn;
-					LogicalMax = (qAcqpgUhMyNXgQNmLojJjmgXQKn - 1);
+					LogicalMin = -range;
+					LogicalMax = (range - 1);
 				} else {
-					CenterValue = (qAcqpgUhMyNXgQNmLojJjmgXQKn >> 1);
+					CenterValue = (range >> 1);
 					LogicalMin = 0;
-					LogicalMax = (qAcqpgUhMyNXgQNmLojJjmgXQKn - 1);
+					LogicalMax = (range - 1);
 				}
 			} else if (IsSigned) {
 				CenterValue = 0;
