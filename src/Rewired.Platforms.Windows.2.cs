@@ -88,10 +88,10 @@ internal class DeviceNotifierHost : IDisposable {
 		Marshal.Copy(lParam, _instance._buffer, 0, _instance._buffer.Length);
 
 		int offset = 0;
-		_instance._hookData.FirstHandle = (IntPtr)NativeWindow.xLjsNjxWYKEyJwNGGtHEaTsRlWS(_instance._buffer, offset);
-		offset += NativeWindow.FJpRBIyaXkrdxrpPdxyAndJYONr;
-		_instance._hookData.SecondHandle = (IntPtr)WindowMessage.xLjsNjxWYKEyJwNGGtHEaTsRlWS(_instance._buffer, offset);
-		offset += WindowMessage.FJpRBIyaXkrdxrpPdxyAndJYONr;
+		_instance._hookData.FirstHandle = (IntPtr)NativeWindow.FromBytes(_instance._buffer, offset);
+		offset += NativeWindow.PointerSize;
+		_instance._hookData.SecondHandle = (IntPtr)WindowMessage.FromBytes(_instance._buffer, offset);
+		offset += WindowMessage.PointerSize;
 		_instance._hookData.Flags = BitConverter.ToUInt32(_instance._buffer, offset);
 		offset += 4;
 
