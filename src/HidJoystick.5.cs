@@ -63,11 +63,11 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 	}
 
 	public bool HasVibrationMotors {
-		get { return jTQDIHbhuvPsPGsjvdqxTkRHJrP != null && jTQDIHbhuvPsPGsjvdqxTkRHJrP.VibrationMotorCount > 0; }
+		get { return _driver != null && _driver.VibrationMotorCount > 0; }
 	}
 
 	public int VibrationMotorCount {
-		get { return jTQDIHbhuvPsPGsjvdqxTkRHJrP == null ? 0 : jTQDIHbhuvPsPGsjvdqxTkRHJrP.VibrationMotorCount; }
+		get { return _driver == null ? 0 : _driver.VibrationMotorCount; }
 	}
 
 	public Rewired.InputSource SourceType {
@@ -84,9 +84,9 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 
 	public HidJoystick(int joystickId, Priority joystickSourceType, System.IntPtr joystickSourceHandle, DeviceHandle hidDevice, HIDDeviceDriver driver, HidOutputReportHandler hidOutputReportHandler)
 	: base(hidDevice) {
-		jTQDIHbhuvPsPGsjvdqxTkRHJrP = driver;
+		_driver = driver;
 		outputReportHandler = hidOutputReportHandler;
-		if(jTQDIHbhuvPsPGsjvdqxTkRHJrP != null) PCDISeEKlkDEfXrDvlEnFrNZtlw = jTQDIHbhuvPsPGsjvdqxTkRHJrP.CreateControllerExtension();
+		if(_driver != null) _controllerExtension = _driver.CreateControllerExtension();
 		this.joystickId = joystickId;
 		this.joystickSourceType = joystickSourceType;
 		// Order matters: the driver and its extension are set first because InitializeElements
@@ -118,7 +118,7 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 		if(reportLength <= 0) return;
 		// The driver must parse the report before the loops below, since they copy the driver's
 		// per-element raw values that this parse has just filled.
-		jTQDIHbhuvPsPGsjvdqxTkRHJrP.ParseInputReport(reportBuffer, reportLength, timestamp);
+		_driver.ParseInputReport(reportBuffer, reportLength, timestamp);
 		UpdateButtons();
 		UpdateAxes();
 		UpdateHats();
@@ -131,7 +131,7 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 	}
 
 	public override bool IsAttached() {
-		return iIArIlfBNmfRvcIuboLuqgCOCfFa.gkYZZsxWynelfViaPeaujnukdojj;
+		return Device.IsConnected;
 	}
 
 	public void SetJoystickId(int id) {
@@ -143,36 +143,36 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 	}
 
 	private void InitializeElements() {
-		buttonCount = jTQDIHbhuvPsPGsjvdqxTkRHJrP.ButtonCount;
-		axisCount = jTQDIHbhuvPsPGsjvdqxTkRHJrP.AxisCount;
-		hatCount = jTQDIHbhuvPsPGsjvdqxTkRHJrP.HatCount;
-		accelerometerCount = jTQDIHbhuvPsPGsjvdqxTkRHJrP.AccelerometerCount;
-		gyroscopeCount = jTQDIHbhuvPsPGsjvdqxTkRHJrP.GyroscopeCount;
-		touchpadCount = jTQDIHbhuvPsPGsjvdqxTkRHJrP.TouchpadCount;
+		buttonCount = _driver.ButtonCount;
+		axisCount = _driver.AxisCount;
+		hatCount = _driver.HatCount;
+		accelerometerCount = _driver.AccelerometerCount;
+		gyroscopeCount = _driver.GyroscopeCount;
+		touchpadCount = _driver.TouchpadCount;
 		buttonLoopSet = new ButtonLoopSet(Rewired.ReInput.configVars.updateLoop, buttonCount);
 		axisElements = new HidAxisElement[axisCount];
 		hatElements = new HidHatElement[hatCount];
 		// A null driver hat gives a null element here, and the update loop would then fail on it,
 		// so the driver's arrays must have no null entries within their counts.
-		for(int i = 0; i < hatCount; i++) hatElements[i] = CreateHatElement(jTQDIHbhuvPsPGsjvdqxTkRHJrP.hats[i]);
+		for(int i = 0; i < hatCount; i++) hatElements[i] = CreateHatElement(_driver.hats[i]);
 		hatValues = new int[hatCount];
 		// Every hat starts at -1 so that a hat reads as centred or unknown until the first input
 		// report sets it.
 		ArrayTools.Fill(hatValues, -1);
 		// These arrays are shared with the driver, not copied, so sensor and touchpad data follows
 		// whatever the driver last parsed.
-		accelerometers = jTQDIHbhuvPsPGsjvdqxTkRHJrP.accelerometers;
-		gyroscopes = jTQDIHbhuvPsPGsjvdqxTkRHJrP.gyroscopes;
-		touchpads = jTQDIHbhuvPsPGsjvdqxTkRHJrP.touchpads;
+		accelerometers = _driver.accelerometers;
+		gyroscopes = _driver.gyroscopes;
+		touchpads = _driver.touchpads;
 		for(int i = 0; i < axisCount; i++) {
-			axisElements[i] = CreateAxisElement(jTQDIHbhuvPsPGsjvdqxTkRHJrP.axes[i]);
+			axisElements[i] = CreateAxisElement(_driver.axes[i]);
 			layoutBuilder.AddAxis(axisElements[i]);
 		}
 	}
 
 	private void UpdateButtons() {
 		if(buttonCount == 0) return;
-		var buttons = jTQDIHbhuvPsPGsjvdqxTkRHJrP.buttons;
+		var buttons = _driver.buttons;
 		for(int i = 0; i < buttonCount; i++) buttonLoopSet.SetValue(i, buttons[i].rawValue, buttons[i].timestamp);
 	}
 
@@ -181,7 +181,7 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 		for(int i = 0; i < hatCount; i++) {
 			// Hat values are read from the element after the raw value is set, so hatValues always
 			// holds the converted value rather than the raw one.
-			hatElements[i].RawValue = (uint) jTQDIHbhuvPsPGsjvdqxTkRHJrP.hats[i].rawValue;
+			hatElements[i].RawValue = (uint) _driver.hats[i].rawValue;
 			hatValues[i] = hatElements[i].Value;
 		}
 	}
@@ -190,7 +190,7 @@ internal class HidJoystick : GenericController, System.IDisposable, IJoystickInp
 		if(axisCount == 0) return;
 		// The raw value is cast to uint before it is stored; the element is left to apply the
 		// logical range and bit size given at creation.
-		for(int i = 0; i < axisCount; i++) axisElements[i].RawValue = (uint) jTQDIHbhuvPsPGsjvdqxTkRHJrP.axes[i].rawValue;
+		for(int i = 0; i < axisCount; i++) axisElements[i].RawValue = (uint) _driver.axes[i].rawValue;
 	}
 
 	private HidAxisElement CreateAxisElement(HIDAxis axis) {
