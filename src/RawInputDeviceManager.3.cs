@@ -46,7 +46,7 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
         RegisterNotification();
         if (isEditor) {
             editorDispatcher = new MessageDispatcher();
-            editorDispatcher.IxrIokWCNufDfmlIWLcImnUyEHQ(OnDispatcherMessage, true);
+            editorDispatcher.InstallHook(OnDispatcherMessage, true);
         }
     }
 
@@ -138,7 +138,7 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
     private void OnWindowMessage(WindowHandle window, RawDeviceInfo deviceInfo, uint message, System.IntPtr windowHandle) {
         // 537 is WM_DEVICECHANGE; its event type comes from the device info built from wParam.
         if (message == WmDeviceChange) {
-            int eventType = deviceInfo.ktRvnaRyybHhvVcerOogHRXtKzT();
+            int eventType = deviceInfo.ToInt32();
             // Ignores device-change messages meant for any window other than this manager's own.
             if (windowHandle != handle) { return; }
             // 7 is DBT_DEVNODES_CHANGED, a general notice with no device details, so it raises no
@@ -155,7 +155,7 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
             }
         } else if (message == 8u || message == 7u) {
             if (deviceChanged != null) {
-                deviceChanged(deviceInfo, MessageConverter.pStLGxTWSRMCYhesGWBDJkgkJZl(message));
+                deviceChanged(deviceInfo, MessageConverter.MapFocusMessage(message));
             }
         }
     }
@@ -165,7 +165,7 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
         // also forwards 7.
         if (message == 8u) {
             if (deviceChanged != null) {
-                deviceChanged(deviceInfo, MessageConverter.pStLGxTWSRMCYhesGWBDJkgkJZl(message));
+                deviceChanged(deviceInfo, MessageConverter.MapFocusMessage(message));
             }
         }
     }
