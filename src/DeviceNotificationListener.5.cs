@@ -80,7 +80,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
         if (useWindowsDeviceNotifications)
         {
             dispatcher = new MessageDispatcher();
-            dispatcher.hwgzTCNFgnvJPazhrCxjTvvrbWA(new Action<WindowSource, DeviceSource, uint, nint>(onDispatchedMessage), true);
+            dispatcher.InstallHook(new Action<WindowSource, DeviceSource, uint, nint>(onDispatchedMessage), true);
         }
     }
 
@@ -136,7 +136,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
     {
         if (msg == WmDeviceChange)
         {
-            int value = device.NuOweMSkBqBlXJuJGKbRgnqclrP();
+            int value = device.ToInt32();
             // Only messages addressed to this listener's own hidden window raise the arrival and
             // removal events; a WM_DEVICECHANGE carrying another handle is dropped without notice.
             if (hWnd == _hwnd)
@@ -172,7 +172,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
         {
             if (_deviceChanged != null)
             {
-                _deviceChanged(device, DeviceChangeConverter.ELmVdLSvpGekohrZxjgmiJJdBqd(msg));
+                _deviceChanged(device, DeviceChangeConverter.MapFocusMessage(msg));
             }
         }
     }
@@ -183,7 +183,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
         {
             if (_deviceChanged != null)
             {
-                _deviceChanged(device, DeviceChangeConverter.ELmVdLSvpGekohrZxjgmiJJdBqd(msg));
+                _deviceChanged(device, DeviceChangeConverter.MapFocusMessage(msg));
             }
         }
     }
