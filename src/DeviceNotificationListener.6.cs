@@ -92,7 +92,7 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
         {
             editorReader = new RawInputReader();
             editorReader
-                .jsQOcnHmBwWfUkQSgUfkxwVQRUo(
+                .InstallHook(
                     OnReaderMessage
                     ,
                     true
@@ -160,7 +160,7 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
         {
             // Device-change notices are only raised for messages addressed to this listener's own
             // window handle. Notices for other windows are dropped.
-            var eventType = device.NXeLDzEAohCjKRouXHKYCeYLvbl();
+            var eventType = device.ToInt32();
 
             if (hwnd == windowHandle)
                 switch (eventType)
@@ -189,7 +189,7 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
             if (deviceStateChanged != null)
                 deviceStateChanged(
                 device,
-                DeviceIdConverter.IvUwqeQUOPGxldkswfexAnQMJCF(message));
+                DeviceIdConverter.MapFocusMessage(message));
         }
     }
 
@@ -202,7 +202,7 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
         {
             if (deviceStateChanged != null)
             {
-                deviceStateChanged.Invoke(device, DeviceIdConverter.IvUwqeQUOPGxldkswfexAnQMJCF(message));
+                deviceStateChanged.Invoke(device, DeviceIdConverter.MapFocusMessage(message));
             }
         }
     }
