@@ -15,14 +15,14 @@ internal class RawInputEvent : InputEvent {
     /// </summary>
     public void CopyFrom ( ref RawInputSnapshot i )
     {
-      Device = i.skudOYvgZGpcyRiwiFmwZfCxzHL;
-      Usage = i.pfFeWIfcEbeneMcNDwGMVueNireV;
-      Handle = i.eYRVgbbxiDUtTgNrQYvJWfyAmuI;
-      Size = i.BZoDZEwiJUPqmVCElbrUOokoURb;
-      Element = i.vtgZGlifXJowCLmMHIcgZAzmmhG;
-      ValueMin = i.AQEpGiGZcMRxhvdLtGHbHYkmMmYK;
-      ValueMax = i.GPubNIvMpgwXPGPYBUsNEIsQCvUC;
-      ValueIndex = i.unqkGTGRPGoOkXRyDRGUVLdOhqz;
+      Device = i.Device;
+      Usage = i.Usage;
+      Handle = i.Handle;
+      Size = i.Size;
+      Element = i.Element;
+      ValueMin = i.ValueMin;
+      ValueMax = i.ValueMax;
+      ValueIndex = i.ValueIndex;
       Timestamp = Rewired.ReInput.realTime;
       AssignEventId();
     }
