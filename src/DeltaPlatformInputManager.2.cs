@@ -27,7 +27,7 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
         }
 
         // The gate call runs only when no device in the batch used an alternate name.
-        if (deviceCheckRetries == 0) refreshGate.LQnAMNCLWHpRKRRDCbmklKocjoTG();
+        if (deviceCheckRetries == 0) refreshGate.Reset();
 
         deviceCacheState.SetLastState(deviceCheckRetries);
 
@@ -63,19 +63,19 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
         // The name stays empty whenever no mapping is found or an error occurs.
         if (joystick == null || deviceInfo == null) return;
 
-		string productNameFromMapping = DeviceNameMapper.OrvcjRpflGeLQEvgZTfrHxlmgVv(deviceInfo.qplEQpIqGjAFpUXqEiodbdeMdJeQ);
+		string productNameFromMapping = DeviceNameMapper.GetFileName(deviceInfo.DevicePath);
         if (string.IsNullOrEmpty(productNameFromMapping)) return;
 
         try {
             // Set joystick properties
-            var instance = MappingCatalog.ymITBWxahpejyKBGXlJgMlRhvQu(productNameFromMapping.ToLower(System.Globalization.CultureInfo.InvariantCulture));
+            var instance = MappingCatalog.FindFirstDevice(productNameFromMapping.ToLower(System.Globalization.CultureInfo.InvariantCulture));
             if (instance == null) return;
 
-            joystick.UseAlternateName = instance.OwKFlcmjnUhvdslkquOUyRrnCsb;
-            joystick.AlternateName = instance.avZMzKkICoXeMCFizbEflZzprbn;
+            joystick.UseAlternateName = instance.IsBluetooth;
+            joystick.AlternateName = instance.BluetoothName;
 
             // Get UI name from instance
-            name = MappingReporter.krZysiEgSNcoqkSdKMYgIATlEyE(instance, joystick.MapGuid, joystick.DefaultName, joystick.AlternateName);
+            name = MappingReporter.Create(instance, joystick.MapGuid, joystick.DefaultName, joystick.AlternateName);
             
             // The mapping instance is disposed only on the success path.
             instance.Dispose();
@@ -264,7 +264,7 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
             // not reused, which keeps Rewired ids unique.
             if (oldDevice == null || ContainsRewiredId(newDevicesList, oldDevice.RewiredId)) continue; // Controller ID is already in use in this controller list. No match.
 
-            int oldInputManagerId = oldDevice.gMptgOsNpafMCdPeyNgmbeliaaze;
+            int oldInputManagerId = oldDevice.LastInputManagerId;
             // A record with a negative id carries no usable assignment, so the device is left for
             // the unique-id pass.
             if (oldInputManagerId < 0) continue; // No match
@@ -273,7 +273,7 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
             // instead and the record is updated to it so the next lookup agrees.
             if(!IsInputManagerIdFree(newDevicesList, oldInputManagerId)) { // There IS a conflicting inputManagerId. Use a new one.
                 oldInputManagerId = FindFreeInputManagerId(newDevicesList);
-                oldDevice.gMptgOsNpafMCdPeyNgmbeliaaze = oldInputManagerId;
+                oldDevice.LastInputManagerId = oldInputManagerId;
             }
             newDevice.inputManagerId = oldInputManagerId;
             newDevice.rewiredId = oldDevice.RewiredId;
@@ -286,8 +286,8 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
             ProcessPendingRefresh();
         }
         // The device list is applied only when the gate is active and its check passes.
-        if (deviceRefreshGate.TXPIqBWMwAQqzEvxaadtPQhSbXQ && deviceRefreshGate.PkMTphDNHyDIeKrATQphwQXsuhoV()) {
-            ApplyDeviceList(deviceRefreshGate.qkSnCzJlpWAGIjufZYjmtooTcEzJ);
+        if (deviceRefreshGate.IsStarted && deviceRefreshGate.TryComplete()) {
+            ApplyDeviceList(deviceRefreshGate.Result);
         }
     }
 
@@ -295,8 +295,8 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
         devicesChanged = false;
         // The pending flag is cleared even when the gate is already active, so a change during an
         // active refresh does not queue a second one.
-        if (deviceRefreshGate.TXPIqBWMwAQqzEvxaadtPQhSbXQ) return;
-        deviceRefreshGate.eLvicaZSRvMsmdhCpHkFHsmGWSp();
+        if (deviceRefreshGate.IsStarted) return;
+        deviceRefreshGate.Start();
     }
 
     void ApplyDeviceList(System.Collections.Generic.List<DeviceInfo> deviceInfos) {
@@ -311,7 +311,7 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
             for (int i = 0; i < c1; i++) {
                 // The check goes both ways: any new GUID, or any current joystick whose GUID is
                 // gone, counts as a change.
-                if (devices[i] != null && !ContainsDeviceGuid(devices[i].KgmehnNjdYDDQsjJSubwTvuhtcx)) {
+                if (devices[i] != null && !ContainsDeviceGuid(devices[i].InstanceGuid)) {
                     return true;
                 }
             }
@@ -337,7 +337,7 @@ internal partial class DeltaPlatformInputManager : Rewired.PlatformInputManager,
     bool ListContainsGuid(System.Collections.Generic.IList<DeviceDescriptor> devices, System.Guid instanceGuid) {
         int c = devices.Count;
         for (int i = 0; i < c; i++) {
-            if (devices[i] != null && devices[i].KgmehnNjdYDDQsjJSubwTvuhtcx == instanceGuid) return true;
+            if (devices[i] != null && devices[i].InstanceGuid == instanceGuid) return true;
         }
         return false;
     }
