@@ -296,7 +296,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
     private class DeviceInfo
     {
         public JoystickInputManager.JoystickController Joystick;
-        public MZjabwDcronGgiNStiDbBanqPcOg DeviceInstance;
+        public DeviceInstanceInfo DeviceInstance;
 
         /// <summary>
         /// Only entries that have both a joystick and a device instance count. GetDeviceInstances
@@ -314,20 +314,20 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
         public DeviceInfo(
             JoystickInputManager.JoystickController joystick,
-            MZjabwDcronGgiNStiDbBanqPcOg deviceInstance)
+            DeviceInstanceInfo deviceInstance)
         {
             Joystick = joystick;
             DeviceInstance = deviceInstance;
         }
-        public static List<MZjabwDcronGgiNStiDbBanqPcOg>
+        public static List<DeviceInstanceInfo>
         GetDeviceInstances(
             List<JoystickInputManager.DeviceInfo> devices)
         {
             // A null list gives an empty list rather than null, so callers can loop without
             // checking.
             if (devices == null)
-                return new List<MZjabwDcronGgiNStiDbBanqPcOg>();
-            List<MZjabwDcronGgiNStiDbBanqPcOg> result = new List<MZjabwDcronGgiNStiDbBanqPcOg>();
+                return new List<DeviceInstanceInfo>();
+            List<DeviceInstanceInfo> result = new List<DeviceInstanceInfo>();
             for (int i = 0; i < devices.Count; i++) {
                 if (devices[i].IsComplete)
                     result.Add(devices[i].DeviceInstance);
@@ -349,10 +349,10 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
 
     private class IdRecycler
     {
-        private rcGkNuSzYaKEBncyqHyKKtTHNmA.KzdTbmDVdPjdAFxQhfXUJxGcbbW
+        private NativeInterop.NativeStateHeader
         Descriptor;
 
-        private rcGkNuSzYaKEBncyqHyKKtTHNmA.ORfnSswceBLFoAdFuriZazVXcGw
+        private NativeInterop.NativeStateFactory
         BufferLayout;
 
         private Rewired.Utils.Classes.Data.NativeBuffer NativeBuffer;
@@ -363,15 +363,15 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             // The first field holds the marshalled size of the struct itself, as the native call
             // expects.
             Descriptor =
-            new rcGkNuSzYaKEBncyqHyKKtTHNmA.KzdTbmDVdPjdAFxQhfXUJxGcbbW(){dTsNOUclexwTRLgPArGIBCNXmQI = (uint)Marshal.SizeOf(typeof(rcGkNuSzYaKEBncyqHyKKtTHNmA.KzdTbmDVdPjdAFxQhfXUJxGcbbW)), bpoVHQUNUYHMYMmdbIKJGkmIKVxG = true, aZlJQyWcCmvnDySmhwgyvfRbUgu = true, QPlhXRQhednLGUfRgVOCuPCiaWfF = false, xGhTLAECiYJpwYOMKZLUaGzZBdz = true, RUJhhKJGSggXrBdtclxniZRoSfKi = IntPtr.Zero};
+            new NativeInterop.NativeStateHeader(){size = (uint)Marshal.SizeOf(typeof(NativeInterop.NativeStateHeader)), returnAuthenticated = true, returnRemembered = true, returnUnknown = false, returnConnected = true, handle = IntPtr.Zero};
             BufferLayout =
-            rcGkNuSzYaKEBncyqHyKKtTHNmA.ORfnSswceBLFoAdFuriZazVXcGw.zxFdOKHnVNXbpGANvwCRWuYbNgQb();
+            NativeInterop.NativeStateFactory.Create();
             // The buffer is sized from the layout's first field, and that same value is written at
             // offset 0 for the native call to read.
             NativeBuffer =
-            new Rewired.Utils.Classes.Data.NativeBuffer((int)BufferLayout.dTsNOUclexwTRLgPArGIBCNXmQI);
+            new Rewired.Utils.Classes.Data.NativeBuffer((int)BufferLayout.size);
             NativeBuffer
-            .Write(BufferLayout.dTsNOUclexwTRLgPArGIBCNXmQI, 0);
+            .Write(BufferLayout.size, 0);
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ internal partial class JoystickInputManager : Rewired.PlatformInputManager, IJoy
             try {
                 int value =
                 ProfileLoader
-                .kpJqmPxsGzVmrJirbbYWWOpuNBB(ref Descriptor, NativeBuffer);
+                .GetDeviceCount(ref Descriptor, NativeBuffer);
                 return
                 value;
             }
