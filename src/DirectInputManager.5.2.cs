@@ -301,7 +301,7 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
         public ButtonStateTracker(DirectDevice source, UpdateLoopSetting updateLoops)
         {
             Source = source;
-            ButtonCount = source.TlCedxEhpfsEAdNXeNIWPdJPzYC.kDDJDxaxIzEaxBOIrdluFawwLOS;
+            ButtonCount = source.Capabilities.ButtonCount;
             ButtonLoop = new ButtonLoopSet(updateLoops, ButtonCount);
             // The queue's first size is a quarter of the joystick refresh rate; at a 1000 Hz
             // refresh that is 250. 128, 32 and 2 match EventQueueCapacity, EventQueueBatchSize and
@@ -375,8 +375,8 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
                 {
                     ButtonLoop.Import(other.ButtonLoop);
                     ButtonSnapshots.CopyFrom(other.ButtonSnapshots);
-                    PrimaryButtonUpdates.ATWEcceclysYOkFYouGLbDvjBnM(other.PrimaryButtonUpdates);
-                    SecondaryButtonUpdates.ATWEcceclysYOkFYouGLbDvjBnM(other.SecondaryButtonUpdates);
+                    PrimaryButtonUpdates.CopyFrom(other.PrimaryButtonUpdates);
+                    SecondaryButtonUpdates.CopyFrom(other.SecondaryButtonUpdates);
                     InputEventQueue.ImportAll(other.InputEventQueue);
                     // The copied pending event is rebound to this tracker's own update list, not
                     // the other's.
@@ -407,7 +407,7 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
             double realTime;
             try
             {
-                Source.bequflCfgBzzGvsozLqUyrFiCbQ(PrimaryButtonUpdates);
+                Source.ReadState(PrimaryButtonUpdates);
                 realTime = ReInput.realTime;
             }
             catch
@@ -425,7 +425,7 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
                 }
                 // A report is queued only when the newly read button states differ from the last
                 // queued ones, so unchanged polls add nothing to the event queue.
-                if (!PrimaryButtonUpdates.jftnDvGnolrvnWpmPIsLCYrHWxML(SecondaryButtonUpdates))
+                if (!PrimaryButtonUpdates.ValueEquals(SecondaryButtonUpdates))
                 {
                     using (DualThreadLowLevelInputEventQueue.INewEventWrapper newEvent = InputEventQueue.T_CreateEvent())
                     {
@@ -433,7 +433,7 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
                     }
                     // Keeps the last queued states for the next comparison; it must follow the
                     // write so a failed or skipped write is retried next tick.
-                    SecondaryButtonUpdates.ATWEcceclysYOkFYouGLbDvjBnM(PrimaryButtonUpdates);
+                    SecondaryButtonUpdates.CopyFrom(PrimaryButtonUpdates);
                 }
             }
         }
@@ -463,8 +463,8 @@ internal partial class DirectInputManager : PlatformInputManager, IDirectInputPl
             ButtonSnapshots.ClearState();
             lock (SyncLock)
             {
-                PrimaryButtonUpdates.ydLIOyVUrlmOnagxfANDEhZkrPHr();
-                SecondaryButtonUpdates.ydLIOyVUrlmOnagxfANDEhZkrPHr();
+                PrimaryButtonUpdates.Reset();
+                SecondaryButtonUpdates.Reset();
                 InputEventQueue.Clear();
             }
             ButtonLoop.Clear();
