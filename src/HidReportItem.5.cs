@@ -110,52 +110,52 @@ internal class HidReportItem
 	/// </summary>
 	internal HidReportItem(HidNative.ValueCaps caps)
 	{
-		UsagePage = caps.cRnJKbtxRpdnlnSVCPjirhOUyPc;
+		UsagePage = caps.UsagePage;
 
-		ReportID = caps.JiiJPZxghZsSUjcnLWikNuKlccV;
+		ReportID = caps.ReportId;
 
-		IsAlias = caps.GhQNXcDMpXtLqDcryXJeHKnFLcB;
+		IsAlias = caps.IsAlias;
 
-		BitField = caps.pWNDJJiggPGlZJFIMohzrpAzrtS;
+		BitField = caps.BitField;
 
-		LinkCollection = caps.INbpKVQRSiyrBlSYRVYrnnTMfgP;
+		LinkCollection = caps.LinkCollection;
 
-		LinkUsage = caps.bZJIpyLRZWKlEXzMcoKdamyWrus;
+		LinkUsage = caps.LinkUsage;
 
-		LinkUsagePage = caps.SHuADSepLtHJcjCMExviDhxlhVkM;
+		LinkUsagePage = caps.LinkUsagePage;
 
 
 
-		IsRange = caps.eSzfQyGJzYqnCmUQxSyFvGChFxd;
+		IsRange = caps.IsRange;
 
-		IsStringRange = caps.MLSnZdSMNLVUiiPfQgNEXXSnxCV;
+		IsStringRange = caps.IsStringRange;
 
-		IsDesignatorRange = caps.xQqDkrRAoLohWveIUjpKkILndHB;
+		IsDesignatorRange = caps.IsDesignatorRange;
 
-		IsAbsolute = caps.CtSnbpHWSQAjqLPuBtEDABbTwOI;
+		IsAbsolute = caps.IsAbsolute;
 
-		HasNull = caps.GJbPHJPGKLZAMbqpVQVoUkQDAobH;
+		HasNull = caps.HasNull;
 
-		Reserved = caps.NmVCvAfRiCJAwzzhVtHQOcPDhfNm;
+		Reserved = caps.Reserved;
 
-		BitSize = caps.WGSpcLEjBpTJLgCjHEVFMnneyry;
+		BitSize = caps.BitSize;
 
-		ReportCount = caps.uVlRoUCywwKWniYzLKViaTOTGHn;
+		ReportCount = caps.ReportCount;
 
 		// This stores the array reference itself rather than a copy, so it shares the caps' array.
-		Reserved2 = caps.hUMEYEIjYCVwxBrEmFArNPoFFisg;
+		Reserved2 = caps.Reserved2Items;
 
-		UnitsExp = caps.jzYcROBDspNBzboIGfJwjbSRPIOI;
+		UnitsExp = caps.UnitsExp;
 
-		Units = caps.YlxIDgpqdBEyhvWXQDCvIaqlpkl;
+		Units = caps.Units;
 
-		LogicalMin = caps.XfbhNKjisPmFBWoyRtXLPgzvAwC;
+		LogicalMin = caps.LogicalMin;
 
-		LogicalMax = caps.dINvVbeMDictsKzSLydvKekqqFAf;
+		LogicalMax = caps.LogicalMax;
 
-		PhysicalMin = caps.TDZVWGoWlUHgcXofpgAvBvBwdeV;
+		PhysicalMin = caps.PhysicalMin;
 
-		PhysicalMax = caps.bhOomxBUStiOXNkrCxlgsjxpCtx;
+		PhysicalMax = caps.PhysicalMax;
 
 
 
@@ -169,14 +169,14 @@ internal class HidReportItem
 			var rg =
 				new UsageRange
 				{
-					UsageMin = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[0],
-					UsageMax = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[1],
-					StringMin = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[2],
-					StringMax = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[3],
-					DesignatorMin = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[4],
-					DesignatorMax = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[5],
-					DataIndexMin = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[6],
-					DataIndexMax = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[7]
+					UsageMin = caps.RangeData.UsageMaxUnion[0],
+					UsageMax = caps.RangeData.UsageMaxUnion[1],
+					StringMin = caps.RangeData.UsageMaxUnion[2],
+					StringMax = caps.RangeData.UsageMaxUnion[3],
+					DesignatorMin = caps.RangeData.UsageMaxUnion[4],
+					DesignatorMax = caps.RangeData.UsageMaxUnion[5],
+					DataIndexMin = caps.RangeData.UsageMaxUnion[6],
+					DataIndexMax = caps.RangeData.UsageMaxUnion[7]
 				};
 
 			Range = rg;
@@ -188,14 +188,14 @@ internal class HidReportItem
 			var nrg =
 				new IndexedUsage
 				{
-					Usage = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[0],
-					Reserved1 = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[1],
-					StringIndex = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[2],
-					Reserved2 = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[3],
-					DesignatorIndex = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[4],
-					Reserved3 = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[5],
-					DataIndex = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[6],
-					Reserved4 = caps.kZzUZwjfdjliGAEgRTcdDUYqclW.dmQrWckqColOkBkaffZqirIMQtE[7]
+					Usage = caps.RangeData.UsageMaxUnion[0],
+					Reserved1 = caps.RangeData.UsageMaxUnion[1],
+					StringIndex = caps.RangeData.UsageMaxUnion[2],
+					Reserved2 = caps.RangeData.UsageMaxUnion[3],
+					DesignatorIndex = caps.RangeData.UsageMaxUnion[4],
+					Reserved3 = caps.RangeData.UsageMaxUnion[5],
+					DataIndex = caps.RangeData.UsageMaxUnion[6],
+					Reserved4 = caps.RangeData.UsageMaxUnion[7]
 				};
 
 			NotRange = nrg;
