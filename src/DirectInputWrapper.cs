@@ -13,8 +13,8 @@ internal class DirectInputWrapper : NativeComObject
 		: base(IntPtr.Zero)
 	{
 		IntPtr intPtr;
-		ComHelper.GIQOxbEZogMrlZxBSTbHLXeFxmol(GuidResolver.ZPzPbodWHlveLNmEIIHJNNscyPPR(null), 2048, NativeTypeInfo.cgyQdLsFitpOUAhzjwiQzpxZAdkC(typeof(DirectInputWrapper)), out intPtr, null);
-		vJDfsjBteuPrxnjHlJHRatfnKKiV = intPtr;
+		ComHelper.DirectInput8Create(GuidResolver.GetModuleHandle(null), 2048, NativeTypeInfo.GetGuidFromType(typeof(DirectInputWrapper)), out intPtr, null);
+		NativePointer = intPtr;
 	}
 
 	public new static DirectInputWrapper FromPointer(IntPtr ptr)
@@ -42,10 +42,10 @@ internal class DirectInputWrapper : NativeComObject
 			// The callback is handed its collector through a tracker id passed as the native
 			// context value rather than a managed reference. The id is cast to int, so it must fit
 			// in 32 bits.
-			EnumDevicesInternal((int)deviceType, EnumFlags.aRNLiRsYolZjntwgPFwwgMAQRjUj(instance.EBDdRNDuLrYvuymEDfMnekARWabn), new IntPtr((int)wrapper.instanceId), scope);
+			EnumDevicesInternal((int)deviceType, EnumFlags.aRNLiRsYolZjntwgPFwwgMAQRjUj(instance.CallbackFunctionPointer), new IntPtr((int)wrapper.instanceId), scope);
 			// The list is read before the wrapper is disposed, because disposing releases the
 			// tracked collector.
-			return instance.mqWzecCpFmHiKdlCyzXDKIcmdLAW;
+			return instance.Devices;
 		}
 	}
 
@@ -54,8 +54,8 @@ internal class DirectInputWrapper : NativeComObject
 		using (Rewired.Utils.Classes.Utility.ObjectInstanceTracker.Wrapper<DeviceListCollector> wrapper = new Rewired.Utils.Classes.Utility.ObjectInstanceTracker.Wrapper<DeviceListCollector>(new DeviceListCollector()))
 		{
 			DeviceListCollector instance = wrapper.instance;
-			EnumDevicesInternal((int)deviceType, EnumFlags.aRNLiRsYolZjntwgPFwwgMAQRjUj(instance.EBDdRNDuLrYvuymEDfMnekARWabn), new IntPtr((int)wrapper.instanceId), scope);
-			return instance.mqWzecCpFmHiKdlCyzXDKIcmdLAW;
+			EnumDevicesInternal((int)deviceType, EnumFlags.aRNLiRsYolZjntwgPFwwgMAQRjUj(instance.CallbackFunctionPointer), new IntPtr((int)wrapper.instanceId), scope);
+			return instance.Devices;
 		}
 	}
 
@@ -81,7 +81,7 @@ internal class DirectInputWrapper : NativeComObject
 	{
 		// Any non-zero status counts as not available, including error codes as well as other
 		// success codes.
-		return QueryDeviceStatus(guid).RomFUOdkNSDOsFbQqxLsUakDHUCtA == 0;
+		return QueryDeviceStatus(guid).Code == 0;
 	}
 
 	public void ShowDefaultControlPanel()
@@ -196,29 +196,29 @@ internal class DirectInputWrapper : NativeComObject
 		fixed (void* ptr = &intPtr)
 		{
 			// A null outer object is passed as a null pointer, which means no aggregation.
-			result = ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_CreateDevice(KuTaOBTzesVrSshLNBZTezPMaWjBb, &guid, ptr, (void*)((outerUnknown == null) ? IntPtr.Zero : outerUnknown.vJDfsjBteuPrxnjHlJHRatfnKKiV)));
+			result = ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_CreateDevice(_nativePointer, &guid, ptr, (void*)((outerUnknown == null) ? IntPtr.Zero : outerUnknown.NativePointer)));
 		}
-		result.MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		result.CheckError();
 	}
 
 	internal unsafe void EnumDevicesInternal(int deviceType, EnumFlags enumCallback, IntPtr data, DeviceFilter scope)
 	{
-		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_EnumDevices(KuTaOBTzesVrSshLNBZTezPMaWjBb, deviceType, EnumFlags.ETqItpJAoqcYFohcHbVwPGcGqjcI(enumCallback), (void*)data, (int)scope)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_EnumDevices(_nativePointer, deviceType, EnumFlags.ETqItpJAoqcYFohcHbVwPGcGqjcI(enumCallback), (void*)data, (int)scope)).CheckError();
 	}
 
 	internal unsafe ComResult QueryDeviceStatus(Guid guid)
 	{
-		return ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_GetDeviceStatus(KuTaOBTzesVrSshLNBZTezPMaWjBb, &guid));
+		return ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_GetDeviceStatus(_nativePointer, &guid));
 	}
 
 	internal unsafe void OpenControlPanel(IntPtr hwndOwner, int dwFlags)
 	{
-		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_RunControlPanel(KuTaOBTzesVrSshLNBZTezPMaWjBb, (void*)hwndOwner, dwFlags)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_RunControlPanel(_nativePointer, (void*)hwndOwner, dwFlags)).CheckError();
 	}
 
 	internal unsafe void InitializeDevice(IntPtr hinst, int dwVersion)
 	{
-		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_Initialize(KuTaOBTzesVrSshLNBZTezPMaWjBb, (void*)hinst, dwVersion)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_Initialize(_nativePointer, (void*)hinst, dwVersion)).CheckError();
 	}
 
 	public unsafe Guid FindDeviceGuid(Guid guid, string ptszName)
@@ -226,7 +226,7 @@ internal class DirectInputWrapper : NativeComObject
 		// The result starts as an empty Guid and is returned only when the call succeeds, since a
 		// failure throws.
 		Guid result = default(Guid);
-		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_FindDevice(KuTaOBTzesVrSshLNBZTezPMaWjBb, &guid, ptszName, &result)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_FindDevice(_nativePointer, &guid, ptszName, &result)).CheckError();
 		return result;
 	}
 
@@ -235,11 +235,11 @@ internal class DirectInputWrapper : NativeComObject
 		// The managed action format is copied into a native-layout buffer before the call and
 		// copied back after it, because the native call may write back into the format.
 		EnumParams.EnumParamsBuffer buffer = default(EnumParams.EnumParamsBuffer);
-		actionFormat.dRpYIukLHCyvJeVLTHqlTqMesQKj(ref buffer);
-		ComResult result = ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_EnumDevicesBySemantics(KuTaOBTzesVrSshLNBZTezPMaWjBb, userName, &buffer, EnumFlags.ETqItpJAoqcYFohcHbVwPGcGqjcI(enumCallback), (void*)data, flags));
+		actionFormat.MarshalTo(ref buffer);
+		ComResult result = ComResult.caYzJHjlXaNFitHlFgnoBKCbJzrx(DirectInput8_EnumDevicesBySemantics(_nativePointer, userName, &buffer, EnumFlags.ETqItpJAoqcYFohcHbVwPGcGqjcI(enumCallback), (void*)data, flags));
 		// The buffer is copied back before the result is checked, so changes made by the native
 		// call are kept even when the call then throws.
-		actionFormat.ymnbjfRKyZuUBrZlWobVugBRHqwc(ref buffer);
-		result.MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		actionFormat.MarshalFrom(ref buffer);
+		result.CheckError();
 	}
 }

@@ -23,14 +23,14 @@ internal class NativeObjectWrapper
 	public TokenObject CreateByToken(ObjectToken w)
 	{
 		TokenObject x;
-		ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.lPbUtOKtLwaOHNDrmvjvNbjArmdQ((byte)kind, w, out x)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.lPbUtOKtLwaOHNDrmvjvNbjArmdQ((byte)kind, w, out x)).CheckError();
 		return x;
 	}
 
 	public NamedObject CreateByName(ObjectName w)
 	{
 		NamedObject x;
-		ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.ierijoTlgmudBgzeWwciDaIUMIYS((byte)kind, w, out x)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.ierijoTlgmudBgzeWwciDaIUMIYS((byte)kind, w, out x)).CheckError();
 		return x;
 	}
 
@@ -42,14 +42,14 @@ internal class NativeObjectWrapper
 	public ComResult OpenByName(ObjectName w, out OpenOptions x)
 	{
 		ComResult result = ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.AZFWfQZVrrnxyOtRXmtoCiPtyIQR((byte)kind, (int)w, out x));
-		result.MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		result.CheckError();
 		return result;
 	}
 
 	public DefaultObject CreateDefault()
 	{
 		DefaultObject w;
-		ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.olhJqJYAAHiFhfXJxTPTagNCHbLL((byte)kind, out w)).MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.olhJqJYAAHiFhfXJxTPTagNCHbLL((byte)kind, out w)).CheckError();
 		return w;
 	}
 
@@ -66,7 +66,7 @@ internal class NativeObjectWrapper
 	public ComResult OpenById(ObjectId w)
 	{
 		ComResult result = ResultChecker.ArKMWMtQamBbkMXyMwccvFPhOABD(NativeApi.KnykTQuIMKdjQUuLQNZmgvwrpDDx((byte)kind, w));
-		result.MEwDsouuEGlmADSbfivXBlOhRqEOA();
+		result.CheckError();
 		return result;
 	}
 
