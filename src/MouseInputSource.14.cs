@@ -75,15 +75,15 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
 
         public void Accumulate(MouseSnapshot snapshot)
         {
-            MouseEventFlags flags = snapshot.mxVDndacbfdNrprYWpRhQJpdoxXo;
+            MouseEventFlags flags = snapshot.Buttons;
 
             if (flags != 0)
             {
                 if ((flags & MouseEventFlags.KYqIjPHfdYAGJojATGctMbMymUk) != 0 || (flags & MouseEventFlags.wwuPLIreFrdxZLOvwjKCMhXDiWs) != 0)
                 {
-                    IntPtr window = NativeInput.gMYAbpaRHxMsmPfYrUykJOPslIU();
+                    IntPtr window = NativeInput.GetForegroundWindow();
 
-                    if (NativeInput.tpVfhKSFfRqJaONfEeklGzAIyQs() == window && IsCursorInNonClientArea(window))
+                    if (NativeInput.GetCachedActiveWindow() == window && IsCursorInNonClientArea(window))
                     {
                         // A left or right press while the cursor sits on this window's title bar
                         // or border is dropped, so dragging or resizing the window does not reach
@@ -113,38 +113,38 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
                 UpdateButton(4, buttonFlags, Button5Down, Button5Up);
             }
 
-            ButtonMask = snapshot.jvBAZZgLZQyhHnXsZYrAELWmolq;
+            ButtonMask = snapshot.RawButtons;
 
-            ModifierMask = snapshot.WppjHrWDKfyrUgxwwIpNuLgbTWC;
-            CurrentButtons = snapshot.qHzcStXledRCOOdyAbbBIBRtwqJ;
+            ModifierMask = snapshot.ButtonData;
+            CurrentButtons = snapshot.MoveFlags;
 
             if (CurrentButtons == 0)
             {
                 // Relative motion is summed across every snapshot in the loop and halved; the Y
                 // sign is flipped so that moving up gives a positive value. Two snapshots of +4
                 // and +6 counts give DeltaX 5.
-                DeltaX += snapshot.WdgYtgqowTOtDChReXIbbLejINUA * 0.5f;
+                DeltaX += snapshot.X * 0.5f;
 
-                DeltaY += snapshot.uqnQkeYRlxoLadmZJkFHjvnDodU * 0.5f * -1f;
+                DeltaY += snapshot.Y * 0.5f * -1f;
             }
             else if ((CurrentButtons & ButtonStates.VoLZNISjelftENlBKjSdZdTgoKL) == 0)
             {
                 // This branch overwrites instead of summing, so only the last snapshot of the loop
                 // survives.
-                DeltaX = snapshot.WdgYtgqowTOtDChReXIbbLejINUA;
-                DeltaY = snapshot.uqnQkeYRlxoLadmZJkFHjvnDodU;
+                DeltaX = snapshot.X;
+                DeltaY = snapshot.Y;
             }
             else
             {
                 Boolean virtualDesktop = (CurrentButtons & ButtonStates.FGNqSMUSfoTsyRaaYDkHwxGXzuX) != 0;
 
-                Int32 width = NativeInput.HgRLYNMGJSESZpVTTdZIQvxTnSE(virtualDesktop ? KeyboardLayouts.yWvBtOCxgrWFbSumazfGEXxnioEm : KeyboardLayouts.sMNGuTuaqQyUTCArdPAjgFqMRAh);
-                Int32 height = NativeInput.HgRLYNMGJSESZpVTTdZIQvxTnSE(virtualDesktop ? KeyboardLayouts.cPugiJDuDnAIJaZFraOYZSUyIXW : KeyboardLayouts.KFoHraefKJksxRZibbFXhspzKFM);
+                Int32 width = NativeInput.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.yWvBtOCxgrWFbSumazfGEXxnioEm : KeyboardLayouts.sMNGuTuaqQyUTCArdPAjgFqMRAh);
+                Int32 height = NativeInput.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.cPugiJDuDnAIJaZFraOYZSUyIXW : KeyboardLayouts.KFoHraefKJksxRZibbFXhspzKFM);
 
                 // Absolute coordinates span 0 to 65535 across the chosen screen area; on a
                 // 1920-pixel width, 32768 maps to pixel 960. Y is inverted before scaling.
-                Int32 x = (Int32)(snapshot.WdgYtgqowTOtDChReXIbbLejINUA / AbsoluteRange * width);
-                Int32 y = (Int32)((AbsoluteRange - snapshot.uqnQkeYRlxoLadmZJkFHjvnDodU) / AbsoluteRange * height);
+                Int32 x = (Int32)(snapshot.X / AbsoluteRange * width);
+                Int32 y = (Int32)((AbsoluteRange - snapshot.Y) / AbsoluteRange * height);
 
                 // The first absolute sample only sets the reference, giving a zero delta, so no
                 // jump from 0,0 is reported. ResetFrame clears the flag, so the same happens after
@@ -166,7 +166,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
                 _lastAbsoluteY = y;
             }
 
-            Int32 wheel = snapshot.SnSjHfVboXwjAYwFscAkJUvParT;
+            Int32 wheel = snapshot.WheelDelta;
 
             if (wheel == 0)
             {
@@ -337,7 +337,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         /// </summary>
         private static Boolean IsCursorInNonClientArea(IntPtr window)
         {
-            IntPtr handle = NativeInput.fyIJsUYlZaBFceEvYcEnKpHINCDj(0u, false, 0u);
+            IntPtr handle = NativeInput.OpenInputDesktop(0u, false, 0u);
 
             if (handle == IntPtr.Zero)
             {
@@ -346,26 +346,26 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
 
             PackedIntPair clientOrigin;
 
-            if (!NativeInput.mjSjKVfTBuuFlrspXnSYrfBLwwK(window, out clientOrigin))
+            if (!NativeInput.ClientToScreen(window, out clientOrigin))
             {
                 return false;
             }
 
             PackedIntPair cursor;
 
-            if (!NativeInput.wMIdfsanjaNrUYhcNJSnKLAvkZd(out cursor))
+            if (!NativeInput.GetCursorPos(out cursor))
             {
                 return false;
             }
 
             JoystickRawState clientRect;
 
-            if (!NativeInput.JSBhyOtSbFHcKUgOHRixwerfnN(window, out clientRect))
+            if (!NativeInput.GetClientRect(window, out clientRect))
             {
                 return false;
             }
 
-            Int32 clientX = cursor.WdgYtgqowTOtDChReXIbbLejINUA - clientOrigin.WdgYtgqowTOtDChReXIbbLejINUA;
+            Int32 clientX = cursor.X - clientOrigin.X;
             Int32 clientY = cursor.Y - clientOrigin.Y;
 
             // The client rectangle is relative to the client origin, so its third and fourth
@@ -379,13 +379,13 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
 
             JoystickRawState windowRect;
 
-            if (!NativeInput.pYahRNdzKNCQPtjNbdKUAmyeRiCH(window, out windowRect))
+            if (!NativeInput.GetWindowRect(window, out windowRect))
             {
                 return false;
             }
 
-            return cursor.WdgYtgqowTOtDChReXIbbLejINUA >= windowRect.FirstValue
-                && cursor.WdgYtgqowTOtDChReXIbbLejINUA <= windowRect.ThirdValue
+            return cursor.X >= windowRect.FirstValue
+                && cursor.X <= windowRect.ThirdValue
                 && cursor.Y >= windowRect.SecondValue
                 && cursor.Y <= windowRect.FourthValue;
         }
@@ -492,10 +492,10 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             {
                 // The speed is read only when _querySystemSettings is set. Nothing here sets it,
                 // so _mouseSpeed keeps its default of 10.
-                NativeInput.EOqvdGfeEBFEbQWNmFObKVAAlNDc(SpiGetMouseSpeed, 0u, ref _mouseSpeed, 0u);
+                NativeInput.SystemParametersInfo(SpiGetMouseSpeed, 0u, ref _mouseSpeed, 0u);
             }
 
-            _polling = NativeInput.HgRLYNMGJSESZpVTTdZIQvxTnSE(KeyboardLayouts.vbsHHUnBDKBDvwidOiCIzdsSNpF) > 0;
+            _polling = NativeInput.GetSystemMetrics(KeyboardLayouts.vbsHHUnBDKBDvwidOiCIzdsSNpF) > 0;
 
             if (scheduleNext)
             {
@@ -743,7 +743,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         {
             // With no count from the configured lookup, the native query only tells whether any
             // mouse exists, giving 0 or 1.
-            _mouseCount = NativeInput.HgRLYNMGJSESZpVTTdZIQvxTnSE(KeyboardLayouts.BIqvOlNBdMOvorPqYcVNkQAsrGt) == 0 ? 0 : 1;
+            _mouseCount = NativeInput.GetSystemMetrics(KeyboardLayouts.BIqvOlNBdMOvorPqYcVNkQAsrGt) == 0 ? 0 : 1;
         }
 
         return _mouseCount - previousCount;
