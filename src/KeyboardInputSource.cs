@@ -217,7 +217,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                     byte* keyboardState = stackalloc byte[keyStateBufferLength];
                     bool isDown;
                     // Get keyboard input
-                    if(NativeInput.dodmotETPRwJDRDYzkjyuJMxdKL((IntPtr)keyboardState)) {
+                    if(NativeInput.GetKeyboardState((IntPtr)keyboardState)) {
                         // When the native call returns false, nothing is dispatched and keyStates
                         // is left unchanged for this poll.
                         for(int i = 0; i < KeyboardInputSource.keyStateBufferLength; i++) {
@@ -299,8 +299,8 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                     // The native call converts MakeCode using the mapping constant shown. If that
                     // already yields a sided shift key, the report is dispatched under that key
                     // with no further work.
-                    rawInput.Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)NativeInput.WwpXnpyetcNXOqeupqrESwIjdRh(
-                        (uint)rawInput.MakeCode, KeyboardLayouts.nGKTWskDGCRNHyQsJUeerIXmIJb);
+                    rawInput.Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)NativeInput.MapVirtualKey(
+                        (uint)rawInput.MakeCode, KeyboardLayouts.MAPVK_VSC_TO_VK_EX);
                     if(rawInput.Key == Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey ||
                         rawInput.Key == Rewired.Libraries.SharpDX.Windows.Forms.Keys.RShiftKey) break;
 
@@ -309,15 +309,15 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                         shiftState == Rewired.Libraries.SharpDX.RawInput.KeyState.SystemKeyDown ||
                         shiftState == Rewired.Libraries.SharpDX.RawInput.KeyState.KeyLast;
                     // The high bit (0x8000) of the returned short marks the key as down.
-                    bool leftState = (NativeInput.haaEoXDbroQwVsTPFuqeFyXZMmn(VirtualKeys.VK_LSHIFT) & 0x8000) != 0;
-                    bool rightState = (NativeInput.haaEoXDbroQwVsTPFuqeFyXZMmn(VirtualKeys.VK_RSHIFT) & 0x8000) != 0;
+                    bool leftState = (NativeInput.GetKeyState(VirtualKeys.VK_LSHIFT) & 0x8000) != 0;
+                    bool rightState = (NativeInput.GetKeyState(VirtualKeys.VK_RSHIFT) & 0x8000) != 0;
 
                     // For a press, a report is dispatched for each side whose down bit is set. If
                     // neither side is set, nothing is dispatched. The recursive calls carry a
                     // sided key, so they pass through the default case and cannot recurse again.
                     if(isDown) {
-                        bool leftAsyncState = (NativeInput.GfOtGRILHeVtIqiMjtZyaapZzWm(VirtualKeys.VK_LSHIFT) & 0x8000) != 0;
-                        bool rightAsyncState = (NativeInput.GfOtGRILHeVtIqiMjtZyaapZzWm(VirtualKeys.VK_RSHIFT) & 0x8000) != 0;
+                        bool leftAsyncState = (NativeInput.GetAsyncKeyState(VirtualKeys.VK_LSHIFT) & 0x8000) != 0;
+                        bool rightAsyncState = (NativeInput.GetAsyncKeyState(VirtualKeys.VK_RSHIFT) & 0x8000) != 0;
                         if(leftAsyncState) {
                             rawInput.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
                             DispatchRawEvent(rawInput);
@@ -346,8 +346,8 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                     }
                     break;
                 case Rewired.Libraries.SharpDX.Windows.Forms.Keys.ControlKey:
-                    temp2 = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)NativeInput.WwpXnpyetcNXOqeupqrESwIjdRh(
-                        (uint)rawInput.MakeCode, KeyboardLayouts.nGKTWskDGCRNHyQsJUeerIXmIJb);
+                    temp2 = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)NativeInput.MapVirtualKey(
+                        (uint)rawInput.MakeCode, KeyboardLayouts.MAPVK_VSC_TO_VK_EX);
                     // A control report whose lookup gives neither sided control key is dropped
                     // without updating state.
                     if(temp2 != Rewired.Libraries.SharpDX.Windows.Forms.Keys.LControlKey &&
@@ -601,13 +601,13 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
     /// </summary>
     private static unsafe KeyboardLayouts.KeyboardIdentifier GetKeyboardIdentifier() {
         // Check if the keyboard layout changed
-        IntPtr keyboardLayout = NativeInput.MVOCUsTaCmkLhrbmPriRcZGHSrx(0);
+        IntPtr keyboardLayout = NativeInput.GetKeyboardLayout(0);
         if(keyboardLayout == KeyboardInputSource.currentKeyboardLayout) return KeyboardInputSource.currentKeyboardId;
 
         // Keyboard layout changed - get the new keyboard identifier
         var newKeyboardId = KeyboardLayouts.KeyboardIdentifier.United_States_English;
         byte* s = stackalloc byte[128];
-        NativeInput.hUmazvOxsOlXleHwwESWZYoHCvW(new IntPtr(s));
+        NativeInput.GetKeyboardLayoutName(new IntPtr(s));
         var kblStr = Marshal.PtrToStringUni(new IntPtr(s));
         int kblInt = 0;
 

@@ -22,12 +22,12 @@ internal class KeyboardReport : InputEventBase
     /// each fill counts as a new event.
     /// </summary>
     public void Update(ref KeyboardInputData data) {
-        Device = data.IBpBxdjLRgjBqNRKtJMSslqfAxW;
-        ExtraInformation = data.vGEnwCmpGtUwZqFcOpBPmhUROZl;
-        Key = data.JExOGzzBvySfHeBnsmQfnKdsgIL;
-        MakeCode = data.WIrpYSCxghOhARItRqJVJOpUSMy;
-        ScanFlags = data.FtmNhvqhHTLpnwVgyElmkHopWju;
-        State = data.TffbQPeBHZwjgMpnniDyQhBPBKYj;
+        Device = data.Device;
+        ExtraInformation = data.ExtraInformation;
+        Key = data.Key;
+        MakeCode = data.MakeCode;
+        ScanFlags = data.ScanFlags;
+        State = data.State;
         Timestamp = Rewired.ReInput.realTime;
         AssignEventId();
     }
@@ -39,12 +39,12 @@ internal class KeyboardReport : InputEventBase
     public unsafe void Update(NativeRawInput* rawInput) {
         // Device is read from the header; the remaining fields come from the keyboard part of the
         // union, so only keyboard packets give meaningful values here.
-        Device = (*rawInput).hgyZwbvTCTEetLqdwmlZJoileCAd.IBpBxdjLRgjBqNRKtJMSslqfAxW;
-        ExtraInformation = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.kImRoxswRhISAkbMtBrwKahzbJLj.vGEnwCmpGtUwZqFcOpBPmhUROZl;
-        Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)(*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.kImRoxswRhISAkbMtBrwKahzbJLj.ZkjPVRNQwpdDzXscBkzGzOFlksD;
-        MakeCode = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.kImRoxswRhISAkbMtBrwKahzbJLj.WIrpYSCxghOhARItRqJVJOpUSMy;
-        ScanFlags = (Rewired.Libraries.SharpDX.RawInput.ScanCodeFlags)(*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.kImRoxswRhISAkbMtBrwKahzbJLj.kGPhBZOKnQdtEoXTZQDVviTMiEw;
-        State = (Rewired.Libraries.SharpDX.RawInput.KeyState)(*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.kImRoxswRhISAkbMtBrwKahzbJLj.nOcqyuMvSfgbassfHJiHnHufATl;
+        Device = (*rawInput).Header.Device;
+        ExtraInformation = (*rawInput).Data.kImRoxswRhISAkbMtBrwKahzbJLj.ExtraInformation;
+        Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)(*rawInput).Data.kImRoxswRhISAkbMtBrwKahzbJLj.VirtualKey;
+        MakeCode = (*rawInput).Data.kImRoxswRhISAkbMtBrwKahzbJLj.MakeCode;
+        ScanFlags = (Rewired.Libraries.SharpDX.RawInput.ScanCodeFlags)(*rawInput).Data.kImRoxswRhISAkbMtBrwKahzbJLj.kGPhBZOKnQdtEoXTZQDVviTMiEw;
+        State = (Rewired.Libraries.SharpDX.RawInput.KeyState)(*rawInput).Data.kImRoxswRhISAkbMtBrwKahzbJLj.Message;
         AssignEventId();
     }
 

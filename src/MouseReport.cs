@@ -27,14 +27,14 @@ internal class MouseReport : InputEventBase
 	/// id.
 	/// </summary>
 	public void Update(ref MouseInputData data) {
-		this.Buttons = data.SwIgGolprtzFzezaJyrAbTaIMfH;
-		this.Flags = data.LglemSyRmIpmDLgSqpOZYdzmAeui;
-		this.Device = data.IBpBxdjLRgjBqNRKtJMSslqfAxW;
-		this.ExtraInformation = data.vGEnwCmpGtUwZqFcOpBPmhUROZl;
-		this.ButtonFlags = data.RgIBjfgrXuPlhimryzOplCsPtpQ;
-		this.DeltaX = data.ePuSkyWDSfCkQhWQMPHiIalNwbYr;
-		this.DeltaY = data.cQGlEZrLlXCghtHrouQOgrRpqKJ;
-		this.WheelDelta = data.EzUCsLCKfbSTRJyjqHGVStcbsfvF;
+		this.Buttons = data.Buttons;
+		this.Flags = data.Flags;
+		this.Device = data.Device;
+		this.ExtraInformation = data.ExtraInformation;
+		this.ButtonFlags = data.ButtonFlags;
+		this.DeltaX = data.DeltaX;
+		this.DeltaY = data.DeltaY;
+		this.WheelDelta = data.WheelDelta;
 		Timestamp = Rewired.ReInput.realTime;
 		AssignEventId();
 	}
@@ -44,16 +44,16 @@ internal class MouseReport : InputEventBase
 	/// the time from its previous fill unless the caller sets it.
 	/// </summary>
 	public unsafe void Update(NativeRawInput* rawInput) {
-		this.Buttons = (global::ButtonFlags)(*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.BCveTyAVBrUaXFkfbNUAZBzfOtj.SwIgGolprtzFzezaJyrAbTaIMfH;
-		this.Flags = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.dVZjzFuiNLdAtECnpwgvpdnJhjWd;
+		this.Buttons = (global::ButtonFlags)(*rawInput).Data.Mouse.BCveTyAVBrUaXFkfbNUAZBzfOtj.Buttons;
+		this.Flags = (*rawInput).Data.Mouse.Flags;
 		// The device handle comes from the raw input header, while every other field comes from
 		// the mouse part of the data union.
-		this.Device = (*rawInput).hgyZwbvTCTEetLqdwmlZJoileCAd.IBpBxdjLRgjBqNRKtJMSslqfAxW;
-		this.ExtraInformation = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.vGEnwCmpGtUwZqFcOpBPmhUROZl;
-		this.ButtonFlags = (MouseButtonFlags)(*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.kGPhBZOKnQdtEoXTZQDVviTMiEw;
-		this.DeltaX = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.BCveTyAVBrUaXFkfbNUAZBzfOtj.cJJBMYGJHYaroktMtuNfLTaZnTM;
-		this.DeltaY = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.HHyAHSQOZpLsmOfbSqyWhJVMnot;
-		this.WheelDelta = (*rawInput).bZMVzPjXpoYcrJZeFdUoOFGxTEH.BSdFYPOHiRtySrcrAWqkpAWqKVD.qsgUFyUjIRJxTbGpGrSKuEDvmiM;
+		this.Device = (*rawInput).Header.Device;
+		this.ExtraInformation = (*rawInput).Data.Mouse.ExtraInformation;
+		this.ButtonFlags = (MouseButtonFlags)(*rawInput).Data.Mouse.kGPhBZOKnQdtEoXTZQDVviTMiEw;
+		this.DeltaX = (*rawInput).Data.Mouse.BCveTyAVBrUaXFkfbNUAZBzfOtj.LastX;
+		this.DeltaY = (*rawInput).Data.Mouse.LastY;
+		this.WheelDelta = (*rawInput).Data.Mouse.WheelDelta;
 		AssignEventId();
 	}
 
