@@ -138,8 +138,8 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             {
                 Boolean virtualDesktop = (CurrentButtons & ButtonStates.FGNqSMUSfoTsyRaaYDkHwxGXzuX) != 0;
 
-                Int32 width = NativeInput.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.yWvBtOCxgrWFbSumazfGEXxnioEm : KeyboardLayouts.sMNGuTuaqQyUTCArdPAjgFqMRAh);
-                Int32 height = NativeInput.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.cPugiJDuDnAIJaZFraOYZSUyIXW : KeyboardLayouts.KFoHraefKJksxRZibbFXhspzKFM);
+                Int32 width = NativeInput.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.SM_CXVIRTUALSCREEN : KeyboardLayouts.SM_CXSCREEN);
+                Int32 height = NativeInput.GetSystemMetrics(virtualDesktop ? KeyboardLayouts.SM_CYVIRTUALSCREEN : KeyboardLayouts.SM_CYSCREEN);
 
                 // Absolute coordinates span 0 to 65535 across the chosen screen area; on a
                 // 1920-pixel width, 32768 maps to pixel 960. Y is inverted before scaling.
@@ -495,7 +495,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
                 NativeInput.SystemParametersInfo(SpiGetMouseSpeed, 0u, ref _mouseSpeed, 0u);
             }
 
-            _polling = NativeInput.GetSystemMetrics(KeyboardLayouts.vbsHHUnBDKBDvwidOiCIzdsSNpF) > 0;
+            _polling = NativeInput.GetSystemMetrics(KeyboardLayouts.SM_SWAPBUTTON) > 0;
 
             if (scheduleNext)
             {
@@ -743,7 +743,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         {
             // With no count from the configured lookup, the native query only tells whether any
             // mouse exists, giving 0 or 1.
-            _mouseCount = NativeInput.GetSystemMetrics(KeyboardLayouts.BIqvOlNBdMOvorPqYcVNkQAsrGt) == 0 ? 0 : 1;
+            _mouseCount = NativeInput.GetSystemMetrics(KeyboardLayouts.SM_MOUSEPRESENT) == 0 ? 0 : 1;
         }
 
         return _mouseCount - previousCount;
