@@ -26,9 +26,9 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
     private ushort[] buttonUsages;
     private RawInputAxisMap axisMap;
 
-    private readonly ICpNtPuNEZATueePgoZQJZExsAo reader;
+    private readonly HidReaderThread reader;
 
-    private readonly AList<YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL> dataList = new AList<YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL>();
+    private readonly AList<HidCapsSource.HidpData> dataList = new AList<HidCapsSource.HidpData>();
     private NativeBuffer dataBuffer = new NativeBuffer(0);
     private bool disposed;
 
@@ -68,16 +68,16 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         this.axisMap.Finish();
 
         this.hidDevice.OpenDevice();
-        if (!this.hidDevice.nTtbIwcnboRbgZNMeScwDMaORAZ) {
+        if (!this.hidDevice.IsOpen) {
             Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + this.productName + ") may not function.");
         }
 
         if (this.sourceType == InputSourceType.Hid) {
-            this.reader = new ICpNtPuNEZATueePgoZQJZExsAo(
-                this.hidDevice.MTcMFEAYSNEVkHVHjCEdVDLwycZ,
-                this.hidDevice.RhliYDZTQCGlTcprGCImpysqAKf.aUSNpPlzdHwNvDFMGCrrBMLIPMF,
+            this.reader = new HidReaderThread(
+                this.hidDevice.DevicePath,
+                this.hidDevice.Caps.InputReportByteLength,
                 this.productName,
-                new ICpNtPuNEZATueePgoZQJZExsAo.GVfxXHDkdWtrXexzbmpuOfZeQfe(this.OnDataReceived)
+                new HidReaderThread.InputReportCallback(this.OnDataReceived)
             );
         }
     }
@@ -108,15 +108,15 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             try {
                 bool isVirtual = this.sourceType != InputSourceType.Hid;
 
-                if (!this.hidDevice.nTtbIwcnboRbgZNMeScwDMaORAZ) {
+                if (!this.hidDevice.IsOpen) {
                     // Only non-HID sources are reopened on demand. A closed HID source is skipped
                     // for this update.
                     if (isVirtual) this.hidDevice.OpenDevice();
-                    if (!this.hidDevice.nTtbIwcnboRbgZNMeScwDMaORAZ) return;
+                    if (!this.hidDevice.IsOpen) return;
                     openedHere = true;
                 }
 
-                if (YNfDNDEtqnDvMsPaKkkGouxTCxfD.gIBbvTeTkKGFQYeEbnDSozZPrjU(this.hidDevice.HVyyYguOERQmnqhpLvVcbHBXXJA, ref preparsedDataPtr)) {
+                if (HidCapsSource.GetPreparsedData(this.hidDevice.Handle, ref preparsedDataPtr)) {
                     // The first byte of the buffer is treated as the report ID. A zero report
                     // length yields ID 0.
                     byte currentReportId = reportLen > 0 ? Marshal.ReadByte(buffer, 0) : (byte)0;
@@ -132,7 +132,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             try {
                 // The preparsed data is released on every path, including early returns and
                 // failures, when it was obtained.
-                if (preparsedDataPtr != IntPtr.Zero) YNfDNDEtqnDvMsPaKkkGouxTCxfD.LbdXxcgAznJnUOtAXBsSIoBjmst(preparsedDataPtr);
+                if (preparsedDataPtr != IntPtr.Zero) HidCapsSource.FreePreparsedData(preparsedDataPtr);
             } catch {
             }
             try {
@@ -147,7 +147,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         // value is read or set.
         this.buttonLoopSet.SetUpdateLoop(updateLoop);
         if (this.sourceType == InputSourceType.Hid) {
-            if (this.reader != null) this.reader.NtUyiKxjcQGEmGBgYfzZeLYIVhLD();
+            if (this.reader != null) this.reader.Poll();
         }
     }
 
@@ -166,7 +166,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
     }
 
     public override bool IsAttached() {
-        return this.hidDevice.sKdIPEeZJIwMwUJOhbpAHLvJlPIu;
+        return this.hidDevice.IsConnected;
     }
 
     public void SetJoystickId(int id) {
@@ -183,27 +183,27 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         // Buttons are flattened into parallel arrays indexed by button number: usages, report IDs
         // and pressed flags. A range capability from usage A to usage B adds B - A + 1 buttons, so
         // a range from 1 to 16 adds 16.
-        yIDbPJdBubTeSSLwxLIDhCPhGBK[] buttonCaps = this.hidDevice.nkYyoiZbJTGXoDfpixyWsYsIsXd;
+        HidButtonCaps[] buttonCaps = this.hidDevice.ButtonCaps;
         List<ushort> usageList = new List<ushort>();
         List<byte> reportIdsList = new List<byte>();
         List<CapabilityEntry> buttonDataList = new List<CapabilityEntry>();
 
         if (buttonCaps != null) {
             for (int i = 0; i < buttonCaps.Length; i++) {
-                if (!TMoZXGiSJHjWSctcVvmpluHujdW.fJLiDsaulAjmvTpFZZOzYJgolFr(buttonCaps[i].ZTIlXnLYPiVWCkhfanFBliWOCdC)) continue;
+                if (!CharacterClassifier.IsInSecondaryGroup(buttonCaps[i].UsagePage)) continue;
 
-                if (!buttonCaps[i].PUCisosjvNELvhjxTkAkFhEhUgJD) {
-                    if (!TMoZXGiSJHjWSctcVvmpluHujdW.PcNnVoySceRiuwhUCJWHaGevCEC(buttonCaps[i].ZTIlXnLYPiVWCkhfanFBliWOCdC, buttonCaps[i].nMozzQyDFyutnSyjmeDCgbsBIQT.FhSIOVsDhyGZYlfHsFYfEJdZVMyn)) continue;
+                if (!buttonCaps[i].IsRange) {
+                    if (!CharacterClassifier.MatchesSecondary(buttonCaps[i].UsagePage, buttonCaps[i].NotRange.Usage)) continue;
                     this.buttonCount++;
-                    usageList.Add(buttonCaps[i].nMozzQyDFyutnSyjmeDCgbsBIQT.FhSIOVsDhyGZYlfHsFYfEJdZVMyn);
-                    reportIdsList.Add(buttonCaps[i].uEZevZVgnAFqtbwWnMSDpDGpcllz);
+                    usageList.Add(buttonCaps[i].NotRange.Usage);
+                    reportIdsList.Add(buttonCaps[i].ReportID);
                 } else {
-                    ushort usageMin = buttonCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh;
-                    int numUsages = buttonCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.vMmfvNngIjAQvGphEWdzqrUGIvhW - usageMin + 1;
+                    ushort usageMin = buttonCaps[i].Range.UsageMin;
+                    int numUsages = buttonCaps[i].Range.UsageMax - usageMin + 1;
                     for (int j = 0; j < numUsages; j++) {
                         this.buttonCount++;
                         usageList.Add((ushort)(usageMin + j));
-                        reportIdsList.Add(buttonCaps[i].uEZevZVgnAFqtbwWnMSDpDGpcllz);
+                        reportIdsList.Add(buttonCaps[i].ReportID);
                     }
                 }
 
@@ -220,7 +220,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             this.capabilityEntries = buttonDataList.ToArray();
         }
 
-        XTcKqEJDmSplpZAVEMApliWNSjd[] valueCaps = this.hidDevice.JnMcKHbrrOMjvXlCPHvQQBVqBuR;
+        HidReportItem[] valueCaps = this.hidDevice.ValueCaps;
         if (valueCaps != null) {
             var valueDataList = new List<ValueCapabilityEntry>();
             var axisList = new List<HidAxisElement>();
@@ -231,11 +231,11 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             // after the filter. This keeps slot index i equal to the capability index i that
             // UpdateValues passes as slotIndex.
             for (int i = 0; i < valueCaps.Length; i++) {
-                if (!TMoZXGiSJHjWSctcVvmpluHujdW.NXyINYyGVBRjRbmlrHgOOFEufav(valueCaps[i].ZTIlXnLYPiVWCkhfanFBliWOCdC)) continue;
+                if (!CharacterClassifier.IsInAnyGroup(valueCaps[i].UsagePage)) continue;
 
-                if (valueCaps[i].PUCisosjvNELvhjxTkAkFhEhUgJD) {
-                    int numData = valueCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.RaFbUIGoIhpmiqvkNspoIIvlJLLT - valueCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.abRaeTUpTmEjsrQuZDzwtrSZDWK + 1;
-                    int numUsages = valueCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.vMmfvNngIjAQvGphEWdzqrUGIvhW - valueCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh + 1;
+                if (valueCaps[i].IsRange) {
+                    int numData = valueCaps[i].Range.DataIndexMax - valueCaps[i].Range.DataIndexMin + 1;
+                    int numUsages = valueCaps[i].Range.UsageMax - valueCaps[i].Range.UsageMin + 1;
                     // Usages step with the data index only when the usage range spans more than
                     // one usage and exactly matches the data range. Otherwise every data index
                     // shares the minimum usage.
@@ -246,9 +246,9 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
 
                     for (int j = 0; j < numData; j++) {
                         ushort usageValue = usageRangeMatches
-                            ? (ushort)(valueCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh + j)
-                            : valueCaps[i].zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh;
-                        int reportCount = valueCaps[i].RhAPUSgWehowOjDEfErHCoANjMRh;
+                            ? (ushort)(valueCaps[i].Range.UsageMin + j)
+                            : valueCaps[i].Range.UsageMin;
+                        int reportCount = valueCaps[i].ReportCount;
                         rangeSlot.Children[j] = new ButtonArraySlot(reportCount);
 
                         // A report count of 0 or 1 still creates the element, so the axis or hat
@@ -263,8 +263,8 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
                         }
                     }
                 } else {
-                    ushort usageValue = valueCaps[i].nMozzQyDFyutnSyjmeDCgbsBIQT.FhSIOVsDhyGZYlfHsFYfEJdZVMyn;
-                    int reportCount = valueCaps[i].RhAPUSgWehowOjDEfErHCoANjMRh;
+                    ushort usageValue = valueCaps[i].NotRange.Usage;
+                    int reportCount = valueCaps[i].ReportCount;
 
                     ButtonArraySlot arraySlot = new ButtonArraySlot(reportCount);
                     slotList.Add(arraySlot);
@@ -312,16 +312,16 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         ushort* usages = stackalloc ushort[count];
 
         for (int i = 0; i < dataList.Length; i++) {
-            yIDbPJdBubTeSSLwxLIDhCPhGBK cap = dataList[i].Capability;
-            if (cap.uEZevZVgnAFqtbwWnMSDpDGpcllz != reportId) continue; // wrong report id
+            HidButtonCaps cap = dataList[i].Capability;
+            if (cap.ReportID != reportId) continue; // wrong report id
 
-            bool isRange = cap.PUCisosjvNELvhjxTkAkFhEhUgJD;
+            bool isRange = cap.IsRange;
             ushort startUsage, endUsage;
             if (isRange) {
-                startUsage = cap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh;
-                endUsage = cap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.vMmfvNngIjAQvGphEWdzqrUGIvhW;
+                startUsage = cap.Range.UsageMin;
+                endUsage = cap.Range.UsageMax;
             } else {
-                startUsage = cap.nMozzQyDFyutnSyjmeDCgbsBIQT.FhSIOVsDhyGZYlfHsFYfEJdZVMyn;
+                startUsage = cap.NotRange.Usage;
                 endUsage = startUsage;
             }
 
@@ -330,7 +330,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             uint numberOfPressedKeys = (uint)count;
             // A failing call skips only this capability; the other capabilities of the report are
             // still read.
-            int result = YNfDNDEtqnDvMsPaKkkGouxTCxfD.GIdBCFEuQwuBiFoNVrEdMEoOBgE(0, cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, cap.xKWXvZkQGxIlgcXrlhaCzPVCsZb, (IntPtr)usages, ref numberOfPressedKeys, preparsedDataPtr, buffer, (uint)reportLen);
+            int result = HidCapsSource.GetUsages(0, cap.UsagePage, cap.LinkCollection, (IntPtr)usages, ref numberOfPressedKeys, preparsedDataPtr, buffer, (uint)reportLen);
             if (result != HidpStatusSuccess) continue;
 
             for (int u = 0; u < (int)numberOfPressedKeys; u++) {
@@ -339,7 +339,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
                     if (usage < startUsage) continue;
                     if (usage > endUsage) continue;
                 } else {
-                    if (usage != cap.nMozzQyDFyutnSyjmeDCgbsBIQT.FhSIOVsDhyGZYlfHsFYfEJdZVMyn) continue;
+                    if (usage != cap.NotRange.Usage) continue;
                 }
 
                 // A usage is mapped to the first button with that usage number. Two capabilities
@@ -364,7 +364,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
     }
 
     // Update axis and hat values from HID data
-    private void UpdateValues(AList<YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL> list, IntPtr buffer, int reportLen, IntPtr preparsedDataPtr, byte reportId, double time) {
+    private void UpdateValues(AList<HidCapsSource.HidpData> list, IntPtr buffer, int reportLen, IntPtr preparsedDataPtr, byte reportId, double time) {
         if (this.axisCount == 0 && this.hatCount == 0) return;
         ValueCapabilityEntry[] currButtonDataArray = this.valueCapabilityEntries;
         if (currButtonDataArray == null) return;
@@ -382,23 +382,23 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
 
         for (int i = 0; i < currButtonDataArray.Length; i++) {
             ValueCapabilityEntry v = currButtonDataArray[i];
-            XTcKqEJDmSplpZAVEMApliWNSjd buttonCap = v.Capability;
-            if (buttonCap.uEZevZVgnAFqtbwWnMSDpDGpcllz != reportId) continue;
+            HidReportItem buttonCap = v.Capability;
+            if (buttonCap.ReportID != reportId) continue;
 
-            if (buttonCap.PUCisosjvNELvhjxTkAkFhEhUgJD) {
+            if (buttonCap.IsRange) {
                 // The loop runs once per data index, as CreateElements builds the elements. The
                 // usage advances per index only when the usage range spans more than one usage and
                 // matches the data range.
-                uint numUsages = (uint)buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.vMmfvNngIjAQvGphEWdzqrUGIvhW - (uint)buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh + 1;
-                int numData = buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.RaFbUIGoIhpmiqvkNspoIIvlJLLT - buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.abRaeTUpTmEjsrQuZDzwtrSZDWK + 1;
-                ushort startUsage = buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh;
+                uint numUsages = (uint)buttonCap.Range.UsageMax - (uint)buttonCap.Range.UsageMin + 1;
+                int numData = buttonCap.Range.DataIndexMax - buttonCap.Range.DataIndexMin + 1;
+                ushort startUsage = buttonCap.Range.UsageMin;
                 var isRange = numUsages > 1 && numUsages == numData;
                 for (int j = 0; j < numData; ++j) {
-                    if (isRange) startUsage = (ushort)(buttonCap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.WGynPUaWZvMuzuvDFSLHlCpSBZOh + j);
+                    if (isRange) startUsage = (ushort)(buttonCap.Range.UsageMin + j);
                     this.ProcessValue(list, i, v, reportLen, startUsage, preparsedDataPtr, buffer, j);
                 }
             } else {
-                this.ProcessValue(list, i, v, reportLen, buttonCap.nMozzQyDFyutnSyjmeDCgbsBIQT.FhSIOVsDhyGZYlfHsFYfEJdZVMyn, preparsedDataPtr, buffer, -1);
+                this.ProcessValue(list, i, v, reportLen, buttonCap.NotRange.Usage, preparsedDataPtr, buffer, -1);
             }
         }
 
@@ -408,65 +408,65 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         for (int i = 0; i < this.hatCount; i++) this.valueIndices[i] = this.hatElements[i].HatAngle;
     }
 
-    private void ProcessValue(AList<YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL> list, int slotIndex, ValueCapabilityEntry currButtonData, int reportLen, ushort usage, IntPtr preparsedDataPtr, IntPtr buffer, int usageIndex) {
-        XTcKqEJDmSplpZAVEMApliWNSjd cap = currButtonData.Capability;
-        ushort reportCount = cap.RhAPUSgWehowOjDEfErHCoANjMRh;
+    private void ProcessValue(AList<HidCapsSource.HidpData> list, int slotIndex, ValueCapabilityEntry currButtonData, int reportLen, ushort usage, IntPtr preparsedDataPtr, IntPtr buffer, int usageIndex) {
+        HidReportItem cap = currButtonData.Capability;
+        ushort reportCount = cap.ReportCount;
         // A report count above 1 means several values share one usage and are read as packed bits.
         // A count of 0 or 1 is looked up in the data list.
         if (reportCount > 1) { // value array
             // A zero bit size would give a zero-byte buffer, so the array is skipped.
-            if (cap.podHPZciFwxKevwAruVcKbfqlNI <= 0) return;
+            if (cap.BitSize <= 0) return;
             // The bit total is rounded up to whole bytes. For example, 3 values of 10 bits make 30
             // bits, which is 3 bytes plus 1 for the remainder, giving 4 bytes.
-            int numBytes = (reportCount * cap.podHPZciFwxKevwAruVcKbfqlNI / 8) + ((reportCount * cap.podHPZciFwxKevwAruVcKbfqlNI) % 8 == 0 ? 0 : 1);
+            int numBytes = (reportCount * cap.BitSize / 8) + ((reportCount * cap.BitSize) % 8 == 0 ? 0 : 1);
             // The buffer is freed below on both the success and failure paths. An exception thrown
             // in between would skip the free, since nothing here guards it.
             IntPtr pUsageDataBuffer = Marshal.AllocHGlobal(numBytes);
             if (this.TryGetUsageValueArray(cap, reportLen, preparsedDataPtr, buffer, usage, reportCount, numBytes, pUsageDataBuffer)) {
-                this.ProcessValueArray(slotIndex, cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage, usageIndex, reportCount, pUsageDataBuffer, numBytes, cap.podHPZciFwxKevwAruVcKbfqlNI);
+                this.ProcessValueArray(slotIndex, cap.UsagePage, usage, usageIndex, reportCount, pUsageDataBuffer, numBytes, cap.BitSize);
             }
             Marshal.FreeHGlobal(pUsageDataBuffer);
             return;
         }
         uint value;
         if (this.TryGetDataValue(list, cap, usageIndex, out value)) {
-            this.SetElementValue(slotIndex, cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage, value, usageIndex, 0);
+            this.SetElementValue(slotIndex, cap.UsagePage, usage, value, usageIndex, 0);
         }
     }
 
     // Find the value of the capability in the data list read from the report
-    private bool TryGetDataValue(AList<YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL> list, XTcKqEJDmSplpZAVEMApliWNSjd cap, int usageIndex, out uint value) {
+    private bool TryGetDataValue(AList<HidCapsSource.HidpData> list, HidReportItem cap, int usageIndex, out uint value) {
         int count = list._count;
         int dataIndex;
         if (usageIndex >= 0) {
             // Range data indices are clamped to the range's upper bound, so an out-of-range usage
             // index maps to the last index rather than to none.
-            dataIndex = UnityEngine.Mathf.Min(cap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.abRaeTUpTmEjsrQuZDzwtrSZDWK + usageIndex, (int)cap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.RaFbUIGoIhpmiqvkNspoIIvlJLLT);
+            dataIndex = UnityEngine.Mathf.Min(cap.Range.DataIndexMin + usageIndex, (int)cap.Range.DataIndexMax);
         } else {
-            dataIndex = cap.nMozzQyDFyutnSyjmeDCgbsBIQT.YJdsVVPbKlqGtAAfbvibxjegIcSE;
+            dataIndex = cap.NotRange.DataIndex;
         }
         // This is a linear search through the data list. The first entry with a matching data
         // index wins, and a miss leaves value at 0 and reports failure.
         for (int i = 0; i < count; i++) {
-            if (list._items[i].YJdsVVPbKlqGtAAfbvibxjegIcSE != dataIndex) continue;
-            value = list[i].tKlrfyIaDwMKMwTeilVycaYgjvw;
+            if (list._items[i].DataIndex != dataIndex) continue;
+            value = list[i].RawValue;
             return true;
         }
         value = 0;
         return false;
     }
 
-    private bool TryGetUsageValueArray(XTcKqEJDmSplpZAVEMApliWNSjd cap, int reportLen, IntPtr preparsedDataPtr, IntPtr buffer, ushort usage, int reportCount, int numBytes, IntPtr pUsageDataBuffer) {
-        int result = YNfDNDEtqnDvMsPaKkkGouxTCxfD.YLVIUSoHqKspfsAkuTOqnfJulAS(0, cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, cap.xKWXvZkQGxIlgcXrlhaCzPVCsZb, usage, pUsageDataBuffer, (ushort)numBytes, preparsedDataPtr, buffer, (uint)reportLen);
+    private bool TryGetUsageValueArray(HidReportItem cap, int reportLen, IntPtr preparsedDataPtr, IntPtr buffer, ushort usage, int reportCount, int numBytes, IntPtr pUsageDataBuffer) {
+        int result = HidCapsSource.GetUsageValueArray(0, cap.UsagePage, cap.LinkCollection, usage, pUsageDataBuffer, (ushort)numBytes, preparsedDataPtr, buffer, (uint)reportLen);
         if (result == HidpStatusSuccess) return true;
         return false;
     }
 
     // Read all data entries of the report into the list
-    private static unsafe bool ReadDataList(IntPtr buffer, int reportLen, IntPtr preparsedDataPtr, AList<YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL> list, NativeBuffer nativeBuffer) {
+    private static unsafe bool ReadDataList(IntPtr buffer, int reportLen, IntPtr preparsedDataPtr, AList<HidCapsSource.HidpData> list, NativeBuffer nativeBuffer) {
         list.Clear();
 
-        int maxDataListLength = YNfDNDEtqnDvMsPaKkkGouxTCxfD.GpRTNHcxEOVfxbnJVjJWEYTqCzh(0, preparsedDataPtr);
+        int maxDataListLength = HidCapsSource.MaxDataListLength(0, preparsedDataPtr);
         int numBytes = maxDataListLength * 8;
         // Each entry takes 8 bytes, so the buffer is sized to the largest list the device can
         // report. It only grows and is reused across reports to avoid allocating on every read.
@@ -475,12 +475,12 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         // On input this is the capacity in entries; on return it is the number of entries actually
         // written.
         uint numDataEntriesAvailable = (uint)maxDataListLength;
-        int result = YNfDNDEtqnDvMsPaKkkGouxTCxfD.UAXNLjZUgyUueMLEUvvDBSBHpFg(0, pDataListBuffer, ref numDataEntriesAvailable, preparsedDataPtr, buffer, (uint)reportLen);
+        int result = HidCapsSource.GetData(0, pDataListBuffer, ref numDataEntriesAvailable, preparsedDataPtr, buffer, (uint)reportLen);
 
         // Entries are only copied when the call succeeds. On failure the list stays empty because
         // it was cleared at the start.
         if (result == HidpStatusSuccess && numDataEntriesAvailable > 0) {
-            YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL* dataArray = (YNfDNDEtqnDvMsPaKkkGouxTCxfD.UOZFOXADpbtNlBRIfmQCfHuNbOL*)pDataListBuffer;
+            HidCapsSource.HidpData* dataArray = (HidCapsSource.HidpData*)pDataListBuffer;
             for (int i = 0; i < (int)numDataEntriesAvailable; i++) list.Add(dataArray[i]);
         }
 
@@ -489,9 +489,9 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
     }
 
     private void SetElementValue(int slotIndex, ushort usagePage, ushort usage, uint value, int usageIndex, int subIndex) {
-        if (TMoZXGiSJHjWSctcVvmpluHujdW.HrwQPhekOMYoahkaNjyeLNuPaMp(usagePage, usage)) {
+        if (CharacterClassifier.MatchesAny(usagePage, usage)) {
             this.SetAxisValue(slotIndex, usagePage, usage, usageIndex, subIndex, value);
-        } else if (TMoZXGiSJHjWSctcVvmpluHujdW.PdJEVlbkfLHxepqHdfbeBpNcebq(usagePage, usage)) {
+        } else if (CharacterClassifier.IsSpecialPair(usagePage, usage)) {
             this.SetHatValue(slotIndex, usagePage, usage, usageIndex, subIndex, value);
         }
     }
@@ -543,9 +543,9 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
             // platforms this runs on.
             for (int j = 0; j < numValueBytes; j++) ((byte*)&value)[j] = valueBytes[j];
 
-            if (TMoZXGiSJHjWSctcVvmpluHujdW.HrwQPhekOMYoahkaNjyeLNuPaMp(usagePage, usage)) {
+            if (CharacterClassifier.MatchesAny(usagePage, usage)) {
                 this.SetAxisValue(slotIndex, usagePage, usage, usageIndex, i, value);
-            } else if (TMoZXGiSJHjWSctcVvmpluHujdW.PdJEVlbkfLHxepqHdfbeBpNcebq(usagePage, usage)) {
+            } else if (CharacterClassifier.IsSpecialPair(usagePage, usage)) {
                 this.SetHatValue(slotIndex, usagePage, usage, usageIndex, i, value);
             }
         }
@@ -584,19 +584,19 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
         return new RawHidJoystick(joystickId, joystickSourceType, hidDevice);
     }
 
-    private static HidControllerElement CreateElement(List<HidAxisElement> axisList, List<HidHatElement> hatList, RawInputAxisMap def, XTcKqEJDmSplpZAVEMApliWNSjd cap, ushort usage, bool isRange, int index, int subIndex) {
+    private static HidControllerElement CreateElement(List<HidAxisElement> axisList, List<HidHatElement> hatList, RawInputAxisMap def, HidReportItem cap, ushort usage, bool isRange, int index, int subIndex) {
         // A range element takes the range's first data index plus its position; a single element
         // takes the capability's own data index.
-        int dataIndex = isRange ? cap.zRiAuJxRsxkwjcGVsCjOtbjzHqw.abRaeTUpTmEjsrQuZDzwtrSZDWK + index : cap.nMozzQyDFyutnSyjmeDCgbsBIQT.YJdsVVPbKlqGtAAfbvibxjegIcSE;
+        int dataIndex = isRange ? cap.Range.DataIndexMin + index : cap.NotRange.DataIndex;
 
-        if (TMoZXGiSJHjWSctcVvmpluHujdW.HrwQPhekOMYoahkaNjyeLNuPaMp(cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage)) {
-            HidAxisElement axis = new HidAxisElement(cap.uEZevZVgnAFqtbwWnMSDpDGpcllz, cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage, dataIndex, cap.podHPZciFwxKevwAruVcKbfqlNI, cap.euEJpMNFyEzfmNVHbhLiTNxfRbi, cap.IUiXpzApBjLVVkHfpGFGHomoFOab, cap.yZiygEULtRhGLMVOLqrKBABiHjn, cap.IQpAzjtVGsMPcQgGmeVBkPlbxoP, cap.doWgjwZnxSIYImBealkEWwqjKpT, cap.URparKpwkcgfKbvjPCnLBnMeFHqw, subIndex, TMoZXGiSJHjWSctcVvmpluHujdW.PcNnVoySceRiuwhUCJWHaGevCEC(cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage));
+        if (CharacterClassifier.MatchesAny(cap.UsagePage, usage)) {
+            HidAxisElement axis = new HidAxisElement(cap.ReportID, cap.UsagePage, usage, dataIndex, cap.BitSize, cap.LogicalMin, cap.LogicalMax, cap.PhysicalMin, cap.PhysicalMax, cap.Units, cap.UnitsExp, subIndex, CharacterClassifier.MatchesSecondary(cap.UsagePage, usage));
             axisList.Add(axis);
             def.AddAxis(axis);
             return axis;
         }
-        if (TMoZXGiSJHjWSctcVvmpluHujdW.PdJEVlbkfLHxepqHdfbeBpNcebq(cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage)) {
-            HidHatElement hat = new HidHatElement(cap.uEZevZVgnAFqtbwWnMSDpDGpcllz, cap.ZTIlXnLYPiVWCkhfanFBliWOCdC, usage, dataIndex, cap.podHPZciFwxKevwAruVcKbfqlNI, cap.euEJpMNFyEzfmNVHbhLiTNxfRbi, cap.IUiXpzApBjLVVkHfpGFGHomoFOab, cap.yZiygEULtRhGLMVOLqrKBABiHjn, cap.IQpAzjtVGsMPcQgGmeVBkPlbxoP, cap.doWgjwZnxSIYImBealkEWwqjKpT, cap.URparKpwkcgfKbvjPCnLBnMeFHqw, subIndex);
+        if (CharacterClassifier.IsSpecialPair(cap.UsagePage, usage)) {
+            HidHatElement hat = new HidHatElement(cap.ReportID, cap.UsagePage, usage, dataIndex, cap.BitSize, cap.LogicalMin, cap.LogicalMax, cap.PhysicalMin, cap.PhysicalMax, cap.Units, cap.UnitsExp, subIndex);
             hatList.Add(hat);
             return hat;
         }
@@ -631,15 +631,15 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
     /// These hold the capability data per entry, in the order the elements were created.
     /// </summary>
     private class CapabilityEntry {
-        public readonly yIDbPJdBubTeSSLwxLIDhCPhGBK Capability;
-        public CapabilityEntry(yIDbPJdBubTeSSLwxLIDhCPhGBK cap) {
+        public readonly HidButtonCaps Capability;
+        public CapabilityEntry(HidButtonCaps cap) {
             this.Capability = cap;
         }
     }
 
     private class ValueCapabilityEntry {
-        public readonly XTcKqEJDmSplpZAVEMApliWNSjd Capability;
-        public ValueCapabilityEntry(XTcKqEJDmSplpZAVEMApliWNSjd cap) {
+        public readonly HidReportItem Capability;
+        public ValueCapabilityEntry(HidReportItem cap) {
             this.Capability = cap;
         }
     }
