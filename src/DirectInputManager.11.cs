@@ -214,7 +214,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
                 joystick.fallbackName = Rewired.Utils.StringTools.SanitizeDeviceString(item.NbhmlcyleGntyjKFcetdBvwsUcy);
                 joystick.baseGuid = item.uoVZMHRENESSuloWDhWPLeGcXm;
                 joystick.stateBuffer = (ConnectionKind)item.GXwUJEakjHAIinbcOjkBupsfJkU;
-                var axisRange = device.FcExaBxYAqKNxepLEXSfVqElTMm;
+                var axisRange = device.Caps;
                 joystick.productId = info.GfqvlKrnXnzpLBJOjRbvWCfZGnFc;
                 joystick.isVirtual = hasCollections;
                 // Reading the slot index can throw for some devices, so it falls back to slot 0
@@ -257,7 +257,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
                             if((buttons[k].GSWGOcSfgxhnPrKKbQwbHSKcohF.Flags & ElementFlags.Relative) != 0) {
                                 // Any relative element widens the axis range to -65535..65535 so
                                 // relative motion is not clipped to the default absolute range.
-                                device.xegueLSZzbOBgyETsFzncsehnfHY.dlZLWFPgDLIjFCqsoLGDJWByXVn = new AxisLimit(-65535, 65535);
+                                device.xegueLSZzbOBgyETsFzncsehnfHY.Range = new AxisLimit(-65535, 65535);
                             }
                         }
                     }

@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 using Rewired;
 using Rewired.Utils;
 using Rewired.Utils.Classes.Data;
-using ObjectDataCollection = Rewired.Utils.Classes.Data.AList<NativeHid.CNNveTlMJNNXAfwbwXyxjEvGzgx>;
-using ObjectData = NativeHid.CNNveTlMJNNXAfwbwXyxjEvGzgx;
+using ObjectDataCollection = Rewired.Utils.Classes.Data.AList<NativeHid.HidpData>;
+using ObjectData = NativeHid.HidpData;
 
 /// <summary>
 /// Reads one HID game controller. Buttons, axes and hats are built once from the device
@@ -127,14 +127,14 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
         InitializeElements();
         _axisMap.Finish();
 
-        mrIfrXWgunngOznaJTANeQhaJOdI.OpenDevice();
-        if(!mrIfrXWgunngOznaJTANeQhaJOdI.fPSWfoQcvOaESkPumKKjexOFLVCX) {
-            Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + DbrCNGjkGDflogHhrruyZMVZWnx + ") may not function.");
+        Device.OpenDevice();
+        if(!Device.IsOpen) {
+            Rewired.Logger.LogError("Failed to open HID device for reading. This device (" + ProductName + ") may not function.");
         }
 
         if(_sourceType == JoystickSourceType.Hid) {
-            _buttonPoller = new ButtonPoller(mrIfrXWgunngOznaJTANeQhaJOdI.GjPBLIuiQrKeWDavnfKgrkxrOcA, mrIfrXWgunngOznaJTANeQhaJOdI.FcExaBxYAqKNxepLEXSfVqElTMm.sqrFTXkPltofPVQiKBIuHtpLoZQr, DbrCNGjkGDflogHhrruyZMVZWnx,
-                new ButtonPoller.tnOBgujLjPZvFRGcmulmIeYmofJH(OnPolledReport));
+            _buttonPoller = new ButtonPoller(Device.DevicePath, Device.Caps.InputReportByteLength, ProductName,
+                new ButtonPoller.InputReportCallback(OnPolledReport));
         }
     }
 
@@ -173,17 +173,17 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                 // drops the report. A device opened here is closed again in the finally block, so
                 // the open state is not changed by this call.
                 bool isNotHid = _sourceType != JoystickSourceType.Hid;
-                if(!mrIfrXWgunngOznaJTANeQhaJOdI.fPSWfoQcvOaESkPumKKjexOFLVCX) {
+                if(!Device.IsOpen) {
                     if(isNotHid) {
-                        mrIfrXWgunngOznaJTANeQhaJOdI.OpenDevice();
+                        Device.OpenDevice();
                     }
-                    if(!mrIfrXWgunngOznaJTANeQhaJOdI.fPSWfoQcvOaESkPumKKjexOFLVCX) return;
+                    if(!Device.IsOpen) return;
                     openedDevice = true;
                 }
 
                 // Preparsed data is obtained per report and always released in the finally block,
                 // including when decoding throws.
-                if(NativeHid.iccFlLKSwuqQcdIyCxDPAKvGGbEF(mrIfrXWgunngOznaJTANeQhaJOdI.PNFSqwSBMrpTJwhHLCtnLUlOYBF, ref preparsedData)) {
+                if(NativeHid.GetPreparsedData(Device.Handle, ref preparsedData)) {
                     IntPtr report = reportPtr;
                     byte reportId = 0;
                     // The first byte of the report is taken as its report ID. It stays 0 when
@@ -199,10 +199,10 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
             } catch { }
         } finally {
             try {
-                if(preparsedData != IntPtr.Zero) NativeHid.NGKmTeYTtFGYcCYyBNTJwpjybso(preparsedData);
+                if(preparsedData != IntPtr.Zero) NativeHid.FreePreparsedData(preparsedData);
             } catch { }
             try {
-                if(openedDevice) mrIfrXWgunngOznaJTANeQhaJOdI.CloseDevice();
+                if(openedDevice) Device.CloseDevice();
             } catch { }
         }
     }
@@ -213,7 +213,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
         if(_sourceType == JoystickSourceType.Hid) {
             // The poller is driven from the update loop. Reports it collects come back through
             // OnPolledReport.
-            if(_buttonPoller != null) _buttonPoller.HMjGaObLmmVBWDQQMMnSEhgJKbUs();
+            if(_buttonPoller != null) _buttonPoller.Poll();
         }
     }
 
@@ -226,7 +226,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     public override void Unacquire() { }
 
     public override bool IsAttached() {
-        return mrIfrXWgunngOznaJTANeQhaJOdI.cGETAmSXimTSxOwrohVVlJYwDBn;
+        return Device.IsConnected;
     }
 
     public void SetJoystickId(int joystickId) {
@@ -246,18 +246,18 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     private void InitializeElements() {
         _buttonCount = 0;
 
-        ButtonCaps[] buttonCaps = mrIfrXWgunngOznaJTANeQhaJOdI.lAfiemHpXhFKItDHwkoPVUIVoDgg;
+        ButtonCaps[] buttonCaps = Device.ButtonCaps;
         List<ushort> buttonUsages = new List<ushort>();
         List<byte> buttonReportIds = new List<byte>();
         List<ButtonCapsEntry> buttonCapsEntries = new List<ButtonCapsEntry>();
 
         if(buttonCaps != null) {
             for(int i = 0; i < buttonCaps.Length; i++) {
-                if(!HidUsageHelper.nZayagSvxgUgVDPzVrNqoPQbZbs(buttonCaps[i].DrbEzbdfNAhGgSiTgzlUsFeLWbRF)) continue;
+                if(!HidUsageHelper.IsInSecondaryGroup(buttonCaps[i].UsagePage)) continue;
 
-                if(buttonCaps[i].VllumZElJhGJxzLTFGvyPkayuYA) {
-                    ushort lower = buttonCaps[i].dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX;
-                    ushort upper = buttonCaps[i].dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat;
+                if(buttonCaps[i].IsRange) {
+                    ushort lower = buttonCaps[i].Range.UsageMin;
+                    ushort upper = buttonCaps[i].Range.UsageMax;
 
                     // Computed in int from the usage bounds. An inverted range gives a count of 0
                     // or less, and then no buttons are added.
@@ -266,15 +266,15 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                     for(int y = 0; y < count; y++) {
                         _buttonCount++;
                         buttonUsages.Add((ushort)(lower + y));
-                        buttonReportIds.Add(buttonCaps[i].eWqdJRltVqdwVcomrCtGjacohUa);
+                        buttonReportIds.Add(buttonCaps[i].ReportID);
                     }
                 } else {
-                    ushort usagePage = buttonCaps[i].DrbEzbdfNAhGgSiTgzlUsFeLWbRF;
-                    if(!HidUsageHelper.HkFXgEwuAbLIoFgOHkGAcCwOuX(usagePage, buttonCaps[i].rRBjZEQeHIfiXGRVgmEXUrKYIeG.JjwSZKCdAGAuwtncmKgrnPMLMbq)) continue;
+                    ushort usagePage = buttonCaps[i].UsagePage;
+                    if(!HidUsageHelper.MatchesSecondary(usagePage, buttonCaps[i].NotRange.Usage)) continue;
 
                     _buttonCount++;
-                    buttonUsages.Add(buttonCaps[i].rRBjZEQeHIfiXGRVgmEXUrKYIeG.JjwSZKCdAGAuwtncmKgrnPMLMbq);
-                    buttonReportIds.Add(buttonCaps[i].eWqdJRltVqdwVcomrCtGjacohUa);
+                    buttonUsages.Add(buttonCaps[i].NotRange.Usage);
+                    buttonReportIds.Add(buttonCaps[i].ReportID);
                 }
                 // One entry per accepted caps, whether it is a range or a single usage.
                 // UpdateButtonValues walks these entries.
@@ -289,7 +289,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
             _buttonCapsEntries = buttonCapsEntries.ToArray();
         }
 
-        ValueCaps[] valueCaps = mrIfrXWgunngOznaJTANeQhaJOdI.NwxweJDmzoTFBNegPhXPfghxkRYR;
+        ValueCaps[] valueCaps = Device.ValueCaps;
         if(valueCaps != null) {
             List<ValueCapsEntry> valueCapsEntries = new List<ValueCapsEntry>();
             List<HidAxis> axes = new List<HidAxis>();
@@ -297,12 +297,12 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
             List<UsageGroupBase> groups = new List<UsageGroupBase>();
 
             for(int i = 0; i < valueCaps.Length; i++) {
-                if(!HidUsageHelper.HfFnOQSKPrHAplbVpxVDuIsrlmw(valueCaps[i].DrbEzbdfNAhGgSiTgzlUsFeLWbRF)) continue;
+                if(!HidUsageHelper.IsInAnyGroup(valueCaps[i].UsagePage)) continue;
 
-                if(valueCaps[i].VllumZElJhGJxzLTFGvyPkayuYA) {
-                    ValueUsageRange range = valueCaps[i].dlZLWFPgDLIjFCqsoLGDJWByXVn;
-                    int dataIndexCount = range.XIsAuAYGQRnXAzuIRfQtkGFaBnM - range.afafiJeqFIRsKSbYVwlhRtyAGGXI + 1;
-                    int usageCount = range.bTRlPXLMxTZDuzRPUzewNssTrat - range.OALXOCCGZRzyBgkjRLhKZLTVFhX + 1;
+                if(valueCaps[i].IsRange) {
+                    ValueUsageRange range = valueCaps[i].Range;
+                    int dataIndexCount = range.DataIndexMax - range.DataIndexMin + 1;
+                    int usageCount = range.UsageMax - range.UsageMin + 1;
                     // Separate usages are assigned only when the usage range and the data index
                     // range have the same length and hold more than one value. Otherwise every
                     // data index shares the first usage.
@@ -312,8 +312,8 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                     groups.Add(rangeGroup);
 
                     for(int y = 0; y < dataIndexCount; y++) {
-                        ushort usage = usagePerIndex ? (ushort)(range.OALXOCCGZRzyBgkjRLhKZLTVFhX + y) : range.OALXOCCGZRzyBgkjRLhKZLTVFhX;
-                        int reportCount = valueCaps[i].DAzKkAGgmFfTkjcmbrGEOpgCQTW;
+                        ushort usage = usagePerIndex ? (ushort)(range.UsageMin + y) : range.UsageMin;
+                        int reportCount = valueCaps[i].ReportCount;
                         rangeGroup.Groups[y] = new SingleUsageGroup(reportCount);
 
                         if(reportCount > 1) {
@@ -329,8 +329,8 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                         }
                     }
                 } else {
-                    ushort usage = valueCaps[i].rRBjZEQeHIfiXGRVgmEXUrKYIeG.JjwSZKCdAGAuwtncmKgrnPMLMbq;
-                    int reportCount = valueCaps[i].DAzKkAGgmFfTkjcmbrGEOpgCQTW;
+                    ushort usage = valueCaps[i].NotRange.Usage;
+                    int reportCount = valueCaps[i].ReportCount;
                     SingleUsageGroup group = new SingleUsageGroup(reportCount);
                     groups.Add(group);
 
@@ -384,20 +384,20 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
 
         for(int i = 0; i < entries.Length; i++) {
             ButtonCaps caps = entries[i].Caps;
-            if(caps.eWqdJRltVqdwVcomrCtGjacohUa != reportId) continue;
+            if(caps.ReportID != reportId) continue;
 
-            bool isRange = caps.VllumZElJhGJxzLTFGvyPkayuYA;
+            bool isRange = caps.IsRange;
             ushort usageMin, usageMax;
             if(isRange) {
-                usageMin = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX;
-                usageMax = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat;
+                usageMin = caps.Range.UsageMin;
+                usageMax = caps.Range.UsageMax;
             } else {
-                usageMin = caps.rRBjZEQeHIfiXGRVgmEXUrKYIeG.JjwSZKCdAGAuwtncmKgrnPMLMbq;
+                usageMin = caps.NotRange.Usage;
                 usageMax = usageMin;
             }
 
             uint usageCount = (uint)maxUsages;
-            int status = NativeHid.GSEHBWoUyIbvbXdQFJpZmGuPjRt(0, caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, caps.vttuLRAIEZEFCamZtkpDDZbTUyca, (IntPtr)usages, ref usageCount, preparsedData, report, (uint)reportLength);
+            int status = NativeHid.GetUsages(0, caps.UsagePage, caps.LinkCollection, (IntPtr)usages, ref usageCount, preparsedData, report, (uint)reportLength);
             // A failed query for one caps skips only that caps. Its buttons then read as released
             // in the loop below.
             if(status != HidpStatusSuccess) continue;
@@ -407,7 +407,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                 if(isRange) {
                     if(usage < usageMin || usage > usageMax) continue;
                 } else {
-                    if(usage != caps.rRBjZEQeHIfiXGRVgmEXUrKYIeG.JjwSZKCdAGAuwtncmKgrnPMLMbq) continue;
+                    if(usage != caps.NotRange.Usage) continue;
                 }
 
                 // Maps a usage to the first button with that usage. A usage that is not listed is
@@ -452,26 +452,26 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
         {
             ValueCapsEntry entry = entries[i];
             ValueCaps caps = entry.Caps;
-            if (caps.eWqdJRltVqdwVcomrCtGjacohUa != reportId) continue;
+            if (caps.ReportID != reportId) continue;
 
-            if (caps.VllumZElJhGJxzLTFGvyPkayuYA)
+            if (caps.IsRange)
             {
                 // One step per data index, matching the elements built at setup.
-                int count = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.XIsAuAYGQRnXAzuIRfQtkGFaBnM - caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.afafiJeqFIRsKSbYVwlhRtyAGGXI + 1;
-                ushort usage = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX;
+                int count = caps.Range.DataIndexMax - caps.Range.DataIndexMin + 1;
+                ushort usage = caps.Range.UsageMin;
                 // When the usages do not map one per data index, every step reuses the same usage
                 // and only the index y changes.
-                bool isRange = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat > usage && caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.bTRlPXLMxTZDuzRPUzewNssTrat - usage + 1 == count;
+                bool isRange = caps.Range.UsageMax > usage && caps.Range.UsageMax - usage + 1 == count;
                 for (int y = 0; y < count; y++)
                 {
-                    if (isRange) usage = (ushort)(caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.OALXOCCGZRzyBgkjRLhKZLTVFhX + y);
+                    if (isRange) usage = (ushort)(caps.Range.UsageMin + y);
 
                     Linkage_PackValues(data, i, entry, reportLength, usage, preparsedData, report, y);
                 }
             }
             else
             {
-                Linkage_PackValues(data, i, entry, reportLength, caps.rRBjZEQeHIfiXGRVgmEXUrKYIeG.JjwSZKCdAGAuwtncmKgrnPMLMbq, preparsedData, report, -1);
+                Linkage_PackValues(data, i, entry, reportLength, caps.NotRange.Usage, preparsedData, report, -1);
             }
         }
 
@@ -490,21 +490,21 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     private void Linkage_PackValues(ObjectDataCollection data, int groupIndex, ValueCapsEntry entry, int reportLength, ushort usage, IntPtr preparsedData, IntPtr report, int index)
     {
         ValueCaps linkCaps = entry.Caps;
-        ushort reportCount = linkCaps.DAzKkAGgmFfTkjcmbrGEOpgCQTW;
+        ushort reportCount = linkCaps.ReportCount;
         if (reportCount > 1)
         {
-            if (linkCaps.nOIlRJQhJSzsKlkebHsnaaTfWtFf <= 0) return;
+            if (linkCaps.BitSize <= 0) return;
 
             // The buffer size is the packed bit length rounded up to whole bytes. For example, 3
             // values of 10 bits give 30 bits: 30 / 8 = 3, the remainder adds 1, so 4 bytes.
-            int doubleWordRequiredBits = reportCount * linkCaps.nOIlRJQhJSzsKlkebHsnaaTfWtFf / 8;
-            int remainder = reportCount * linkCaps.nOIlRJQhJSzsKlkebHsnaaTfWtFf % 8 == 0 ? 0 : 1;
+            int doubleWordRequiredBits = reportCount * linkCaps.BitSize / 8;
+            int remainder = reportCount * linkCaps.BitSize % 8 == 0 ? 0 : 1;
             int dataLength = doubleWordRequiredBits + remainder;
 
             IntPtr pData = System.Runtime.InteropServices.Marshal.AllocHGlobal(dataLength);
             if (TryGetUsageValueArray(linkCaps, reportLength, preparsedData, report, usage, reportCount, dataLength, pData))
             {
-                ProcessValueArray(groupIndex, linkCaps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage, index, reportCount, pData, dataLength, linkCaps.nOIlRJQhJSzsKlkebHsnaaTfWtFf);
+                ProcessValueArray(groupIndex, linkCaps.UsagePage, usage, index, reportCount, pData, dataLength, linkCaps.BitSize);
             }
             System.Runtime.InteropServices.Marshal.FreeHGlobal(pData);
             return;
@@ -513,7 +513,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
         uint value;
         if (TryGetRawValue(data, linkCaps, index, out value))
         {
-            SetElementRawValue(groupIndex, linkCaps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage, value, index, 0);
+            SetElementRawValue(groupIndex, linkCaps.UsagePage, usage, value, index, 0);
         }
     }
 
@@ -526,18 +526,18 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
         int count = data._count;
         int dataIndex;
         if (index >= 0) {
-            ValueUsageRange range = caps.dlZLWFPgDLIjFCqsoLGDJWByXVn;
-            dataIndex = UnityEngine.Mathf.Min(range.afafiJeqFIRsKSbYVwlhRtyAGGXI + index, (int)caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.XIsAuAYGQRnXAzuIRfQtkGFaBnM);
+            ValueUsageRange range = caps.Range;
+            dataIndex = UnityEngine.Mathf.Min(range.DataIndexMin + index, (int)caps.Range.DataIndexMax);
         }
         else
         {
-            dataIndex = caps.rRBjZEQeHIfiXGRVgmEXUrKYIeG.YXEHsJtSfJTrTCPhzmWiBAwfwOT;
+            dataIndex = caps.NotRange.DataIndex;
         }
         for (int i = 0; i < count; i++)
         {
-            if (data._items[i].YXEHsJtSfJTrTCPhzmWiBAwfwOT == dataIndex)
+            if (data._items[i].DataIndex == dataIndex)
             {
-                value = data[i].fsMotoeCLSzBsmHYoGbzkAujxxzo;
+                value = data[i].RawValue;
                 return true;
             }
         }
@@ -546,7 +546,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     }
 
     private bool TryGetUsageValue(ValueCaps caps, int reportLength, IntPtr preparsedData, IntPtr report, ushort usage, out uint value) {
-        int status = NativeHid.ssWIzyEhcFJzJBcIUCYEWBdeAreb(0, caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, caps.vttuLRAIEZEFCamZtkpDDZbTUyca, usage, out value, preparsedData, report, (uint)reportLength);
+        int status = NativeHid.GetUsageValue(0, caps.UsagePage, caps.LinkCollection, usage, out value, preparsedData, report, (uint)reportLength);
         if (status == HidpStatusSuccess)
         {
             return true;
@@ -555,7 +555,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     }
 
     private bool TryGetScaledUsageValue(ValueCaps caps, int reportLength, IntPtr preparsedData, IntPtr report, ushort usage, out int value) {
-        int status = NativeHid.IdAYqfHnzNkOQtXMybjbrMoUROO(0, caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, caps.vttuLRAIEZEFCamZtkpDDZbTUyca, usage, out value, preparsedData, report, (uint)reportLength);
+        int status = NativeHid.GetScaledUsageValue(0, caps.UsagePage, caps.LinkCollection, usage, out value, preparsedData, report, (uint)reportLength);
         if (status == HidpStatusSuccess)
         {
             return true;
@@ -564,7 +564,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     }
 
     private bool TryGetUsageValueArray(ValueCaps caps, int reportLength, IntPtr preparsedData, IntPtr report, ushort usage, int reportCount, int dataLength, IntPtr data) {
-        int status = NativeHid.AcaGKnYimRoDDsMgYExqJztISNV(0, caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, caps.vttuLRAIEZEFCamZtkpDDZbTUyca, usage, data, (ushort)dataLength, preparsedData, report, (uint)reportLength);
+        int status = NativeHid.GetUsageValueArray(0, caps.UsagePage, caps.LinkCollection, usage, data, (ushort)dataLength, preparsedData, report, (uint)reportLength);
         if (status == HidpStatusSuccess)
         {
             return true;
@@ -574,7 +574,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
 
     private static unsafe bool ReadReportData(IntPtr report, int reportLength, IntPtr preparsedData, ObjectDataCollection data, NativeBuffer buffer) {
         data.Clear();
-        int maxDataCount = NativeHid.OpmBSHAsIguBRvXpBBvFcebrlNm(0, preparsedData);
+        int maxDataCount = NativeHid.MaxDataListLength(0, preparsedData);
         // Allocates 8 bytes for each possible data item. The buffer only grows and is reused
         // across reports.
         int byteCount = maxDataCount * 8;
@@ -583,7 +583,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
 
         uint count = (uint)maxDataCount;
         // count goes in as capacity and comes out as the number of items filled.
-        int status = NativeHid.ChsBpxfioWhaSUgwWvUEnxdKFoj(0, pointer, ref count, preparsedData, report, (uint)reportLength);
+        int status = NativeHid.GetData(0, pointer, ref count, preparsedData, report, (uint)reportLength);
         if (status == HidpStatusSuccess && count > 0)
         {
             ObjectData* items = (ObjectData*)pointer.ToPointer();
@@ -601,9 +601,9 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     }
 
     private void SetElementRawValue(int groupIndex, ushort usagePage, ushort usage, uint value, int index, int subIndex) {
-        if (HidUsageHelper.NLHZVnYMoyrnYdEsDiNnzEyCQps(usagePage, usage)) {
+        if (HidUsageHelper.MatchesAny(usagePage, usage)) {
             SetAxisRawValue(groupIndex, usagePage, usage, index, subIndex, value);
-        } else if (HidUsageHelper.DykBkvRnebyzEvjNnzDbtdHbpUd(usagePage, usage)) {
+        } else if (HidUsageHelper.IsSpecialPair(usagePage, usage)) {
             SetHatRawValue(groupIndex, usagePage, usage, index, subIndex, value);
         }
     }
@@ -646,9 +646,9 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                 ((byte*)&value)[y] = valueBytes[y];
             }
 
-            if (HidUsageHelper.NLHZVnYMoyrnYdEsDiNnzEyCQps(usagePage, usage)) {
+            if (HidUsageHelper.MatchesAny(usagePage, usage)) {
                 SetAxisRawValue(groupIndex, usagePage, usage, index, i, value);
-            } else if (HidUsageHelper.DykBkvRnebyzEvjNnzDbtdHbpUd(usagePage, usage)) {
+            } else if (HidUsageHelper.IsSpecialPair(usagePage, usage)) {
                 SetHatRawValue(groupIndex, usagePage, usage, index, i, value);
             }
         }
@@ -695,17 +695,17 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     /// is the minimum plus rangeIndex.
     /// </summary>
     private static HidElement CreateElement(List<HidAxis> axes, List<HatSwitchElement> hats, RawInputAxisMap axisMap, ValueCaps caps, ushort usage, bool isRange, int rangeIndex, int index) {
-        int dataIndex = isRange ? caps.dlZLWFPgDLIjFCqsoLGDJWByXVn.afafiJeqFIRsKSbYVwlhRtyAGGXI + rangeIndex : caps.rRBjZEQeHIfiXGRVgmEXUrKYIeG.YXEHsJtSfJTrTCPhzmWiBAwfwOT;
+        int dataIndex = isRange ? caps.Range.DataIndexMin + rangeIndex : caps.NotRange.DataIndex;
 
-        if (HidUsageHelper.NLHZVnYMoyrnYdEsDiNnzEyCQps(caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage)) {
-            HidAxis axis = new HidAxis(caps.eWqdJRltVqdwVcomrCtGjacohUa, caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage, dataIndex, caps.nOIlRJQhJSzsKlkebHsnaaTfWtFf, caps.qnKjYlQesLaOPJpvADlhxBeGvvI, caps.IOBpdlmNRDCgpyTXhZGBOpEtCap, caps.aJJkhQavzhFkzWNqXmfDdFlhjrs, caps.ISCUOvVUIIGJOSjcktPYQUJqssU, caps.lslbefnvfmNfkwSqkeZxwYwejIJ, caps.YSICdEXAoICwqEbFJKdEePkGSPtW, index, HidUsageHelper.HkFXgEwuAbLIoFgOHkGAcCwOuX(caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage));
+        if (HidUsageHelper.MatchesAny(caps.UsagePage, usage)) {
+            HidAxis axis = new HidAxis(caps.ReportID, caps.UsagePage, usage, dataIndex, caps.BitSize, caps.LogicalMin, caps.LogicalMax, caps.PhysicalMin, caps.PhysicalMax, caps.Units, caps.UnitsExp, index, HidUsageHelper.MatchesSecondary(caps.UsagePage, usage));
             axes.Add(axis);
             axisMap.AddAxis(axis);
             return axis;
         }
-        if (HidUsageHelper.DykBkvRnebyzEvjNnzDbtdHbpUd(caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage))
+        if (HidUsageHelper.IsSpecialPair(caps.UsagePage, usage))
         {
-            HatSwitchElement hat = new HatSwitchElement(caps.eWqdJRltVqdwVcomrCtGjacohUa, caps.DrbEzbdfNAhGgSiTgzlUsFeLWbRF, usage, dataIndex, caps.nOIlRJQhJSzsKlkebHsnaaTfWtFf, caps.qnKjYlQesLaOPJpvADlhxBeGvvI, caps.IOBpdlmNRDCgpyTXhZGBOpEtCap, caps.aJJkhQavzhFkzWNqXmfDdFlhjrs, caps.ISCUOvVUIIGJOSjcktPYQUJqssU, caps.lslbefnvfmNfkwSqkeZxwYwejIJ, caps.YSICdEXAoICwqEbFJKdEePkGSPtW, index);
+            HatSwitchElement hat = new HatSwitchElement(caps.ReportID, caps.UsagePage, usage, dataIndex, caps.BitSize, caps.LogicalMin, caps.LogicalMax, caps.PhysicalMin, caps.PhysicalMax, caps.Units, caps.UnitsExp, index);
             hats.Add(hat);
             return hat;
         }
