@@ -78,8 +78,8 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
     public override void OnDestroy() {
         // Each field is null-checked because this also runs from the constructor's catch, when
         // construction may have stopped partway.
-        if(this.deviceQueue != null) this.deviceQueue.YMReGsHTZfrFZogmTEGNhiWrbxff();
-        if(this.changeNotifier != null) this.changeNotifier.YMReGsHTZfrFZogmTEGNhiWrbxff();
+        if(this.deviceQueue != null) this.deviceQueue.Dispose();
+        if(this.changeNotifier != null) this.changeNotifier.Dispose();
         if(this.joysticks != null) {
             // Sources are reset and disposed under the same lock that UpdateControllerData uses,
             // so data is never filled from a joystick being torn down.
@@ -140,10 +140,10 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
     private void PollConnectionState() {
         // While a change check is pending, wait for it to finish; a new timer cycle starts only
         // after the device list refresh is also done.
-        if(this.changeNotifier.obdmWIvsFnAdbgRylFajcfneRJu) {
-            if(!this.changeNotifier.kAmdXognDTcAiDioEDZrdxNKxrO()) return;
-            if(this.pollTimer.running || this.deviceQueue.obdmWIvsFnAdbgRylFajcfneRJu) return;
-            if(this.changeNotifier.TyuOVacrgpgrIPVOYNeWYqDjSjV) {
+        if(this.changeNotifier.IsStarted) {
+            if(!this.changeNotifier.TryComplete()) return;
+            if(this.pollTimer.running || this.deviceQueue.IsStarted) return;
+            if(this.changeNotifier.Result) {
                 this.deviceChangePending = true;
             }
             this.pollTimer.Start();
@@ -158,7 +158,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
         }
 
         if(this.pollTimer.Update()) {
-            this.changeNotifier.RiXwlLiJhCiqvDmYyYLHgyHcWJD();
+            this.changeNotifier.Start();
         }
     }
 
@@ -170,18 +170,18 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
             if(devices[i] == null) continue;
             try {
                 var item = devices[i];
-                Guid instanceGuid = item.xSIIqiolhpCtQYQHHnOcoQhJhfH;
+                Guid instanceGuid = item.InstanceGuid;
 
                 var device = new DirectInputJoystick(this.directInput, instanceGuid);
-                var info = device.xegueLSZzbOBgyETsFzncsehnfHY;
+                var info = device.Properties;
 
                 bool hasCollections = false;
                 if(this.isInitialized) {
                     hasCollections = NameMatcher.MatchesDeviceName(
-                        info.VOXAIiZBCCsfjnkUHnKvKViosBY,
-                        Rewired.Utils.StringTools.SanitizeDeviceString(item.NbhmlcyleGntyjKFcetdBvwsUcy),
+                        info.InterfacePath,
+                        Rewired.Utils.StringTools.SanitizeDeviceString(item.ProductName),
                         string.Empty,
-                        item.uoVZMHRENESSuloWDhWPLeGcXm
+                        item.ProductGuid
                     );
                 }
                 // Devices claimed by the other controller interface are skipped here, so the same
@@ -191,7 +191,7 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
                 // The identity key is a SHA-256 hash of the device path when one is known, which
                 // lets a device be recognised again across refreshes; without a path it falls back
                 // to the instance guid.
-                Guid instanceGuid2 = !string.IsNullOrEmpty(info.VOXAIiZBCCsfjnkUHnKvKViosBY) ? Rewired.Utils.MiscTools.CreateGuidHashSHA256(info.VOXAIiZBCCsfjnkUHnKvKViosBY) : item.xSIIqiolhpCtQYQHHnOcoQhJhfH;
+                Guid instanceGuid2 = !string.IsNullOrEmpty(info.InterfacePath) ? Rewired.Utils.MiscTools.CreateGuidHashSHA256(info.InterfacePath) : item.InstanceGuid;
                 bool isExisting = false;
                 lock(this.syncLock) {
                     if(this.joysticks != null) {
@@ -209,41 +209,41 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
                 }
                 var joystick = new JoystickDevice(new HidReportDecoder(device, this.updateLoopSetting), this.getJoystickMap);
                 joystick.capabilities = item;
-                joystick.devicePath = item.NMantwxycXPAetZHxmOfRwzToyh;
+                joystick.devicePath = item.InstanceName;
                 joystick.instanceGuidValue = instanceGuid2;
-                joystick.fallbackName = Rewired.Utils.StringTools.SanitizeDeviceString(item.NbhmlcyleGntyjKFcetdBvwsUcy);
-                joystick.baseGuid = item.uoVZMHRENESSuloWDhWPLeGcXm;
-                joystick.stateBuffer = (ConnectionKind)item.GXwUJEakjHAIinbcOjkBupsfJkU;
+                joystick.fallbackName = Rewired.Utils.StringTools.SanitizeDeviceString(item.ProductName);
+                joystick.baseGuid = item.ProductGuid;
+                joystick.stateBuffer = (ConnectionKind)item.Type;
                 var axisRange = device.Caps;
-                joystick.productId = info.GfqvlKrnXnzpLBJOjRbvWCfZGnFc;
+                joystick.productId = info.ProductId;
                 joystick.isVirtual = hasCollections;
                 // Reading the slot index can throw for some devices, so it falls back to slot 0
                 // and the device is still listed.
                 try {
-                    joystick.slotIndex = info.oqyVlFuJPnXXCLhRKPFymADveGmf;
+                    joystick.slotIndex = info.JoystickId;
                 } catch(Exception) {
                     joystick.slotIndex = 0;
                 }
-                joystick.baseAxisCount = axisRange.mbRcohFNLraQSHXfIIORoKqnfdCV;
-                joystick.ButtonCount = axisRange.ghTDBbeNGibxRTCQPOqYETJgCwur;
-                joystick.HatCount = axisRange.BLJjyWCqRfSvZJFpDsBCQHrHvGw;
+                joystick.baseAxisCount = axisRange.AxeCount;
+                joystick.ButtonCount = axisRange.ButtonCount;
+                joystick.HatCount = axisRange.PovCount;
                 this.ApplyJoystickSettings(joystick, info, out joystick.serialNumber);
                 try {
                     string instanceName;
                     // If the device name cannot be read, the sanitized product name from
                     // enumeration is used for the special-device lookup.
                     try {
-                        instanceName = info.NbhmlcyleGntyjKFcetdBvwsUcy;
+                        instanceName = info.ProductName;
                     } catch {
                         instanceName = joystick.fallbackName;
                     }
                     // Devices that report relative axes but need absolute values get dead zone,
                     // fuzz, flat and an event timeout from the special-device table; any failure
                     // here is ignored so the joystick is still added.
-                    if(Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)info.IFAGAmcpaIObMHLVBJCfGXpeoOiO, (ushort)info.GfqvlKrnXnzpLBJOjRbvWCfZGnFc, instanceName)) {
+                    if(Rewired.HID.SpecialDevices.RequiresRelativeToAbsoluteAxisConversion((ushort)info.VendorId, (ushort)info.ProductId, instanceName)) {
                         int deadZone, fuzz, flat;
-                        if(Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)info.IFAGAmcpaIObMHLVBJCfGXpeoOiO, (ushort)info.GfqvlKrnXnzpLBJOjRbvWCfZGnFc, instanceName, out deadZone, out fuzz, out flat)) {
-                            joystick.Owner.SetPendingEvent(deadZone, fuzz, flat, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)info.IFAGAmcpaIObMHLVBJCfGXpeoOiO, (ushort)info.GfqvlKrnXnzpLBJOjRbvWCfZGnFc, instanceName));
+                        if(Rewired.HID.SpecialDevices.GetRelativeAxisRanges((ushort)info.VendorId, (ushort)info.ProductId, instanceName, out deadZone, out fuzz, out flat)) {
+                            joystick.Owner.SetPendingEvent(deadZone, fuzz, flat, Rewired.HID.SpecialDevices.GetRelativeToAbsoluteAxisEventTimeout((ushort)info.VendorId, (ushort)info.ProductId, instanceName));
                         }
                     }
                 } catch(Exception) { }
@@ -251,22 +251,22 @@ internal partial class DirectInputManager : Rewired.PlatformInputManager, xaDFlo
                 // Axis ranges, cooperative mode and acquisition are set only for newly found
                 // devices; a reused source keeps the state it already has.
                 if(!isExisting) {
-                    var buttons = device.OFgGFHkcpVkxzqBydGrOYJWgIgh();
+                    var buttons = device.GetObjects();
                     if(buttons != null) {
                         for(int k = 0; k < buttons.Count; k++) {
-                            if((buttons[k].GSWGOcSfgxhnPrKKbQwbHSKcohF.Flags & ElementFlags.Relative) != 0) {
+                            if((buttons[k].ObjectId.Flags & ElementFlags.Relative) != 0) {
                                 // Any relative element widens the axis range to -65535..65535 so
                                 // relative motion is not clipped to the default absolute range.
-                                device.xegueLSZzbOBgyETsFzncsehnfHY.Range = new AxisLimit(-65535, 65535);
+                                device.Properties.Range = new AxisLimit(-65535, 65535);
                             }
                         }
                     }
 
-                    device.xegueLSZzbOBgyETsFzncsehnfHY.MzhGGEhMiuCHihrhFTXOhaOdkIhs = DeviceStatus.Unspecified;
+                    device.Properties.VidPidLoadMethod = DeviceStatus.Unspecified;
                     // The window handle passed to the constructor is required here; the device is
                     // opened with both read and write access.
-                    device.cSNkvIojXanZRDPslksKzOkBpqq(this.windowHandle, ModeFlags.ReadAccess | ModeFlags.WriteAccess);
-                    device.NaXlyLKZaPLRdGVcsOEtltaQrFh();
+                    device.SetCooperativeLevel(this.windowHandle, ModeFlags.ReadAccess | ModeFlags.WriteAccess);
+                    device.Acquire();
                 }
                 ret.Add(new DeviceInfo(joystick, item));
             } catch(System.Exception) { // ignore any errors creating a joystick device
