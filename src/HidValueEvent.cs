@@ -16,11 +16,11 @@ class HidValueEvent : RawInputEvent {
     }
 
     public bool Capture(ref RawValueData data, HidDevice device) {
-        UsagePage = data.lphfOBKzeaQrXBiTOKUBONMtNgVb;
-        Usage = data.OnpaoQAGSeQRJYnsCkiKDfejmUcO;
-        Device = data.gNGQoGKJwQRIcqorheHjhBTLfyz;
-        DataLength = data.CyEvGEiTgigxralvETDKKKyQaSZ;
-        int byteCount = data.CyEvGEiTgigxralvETDKKKyQaSZ;
+        UsagePage = data.UsagePage;
+        Usage = data.Usage;
+        Device = data.Device;
+        DataLength = data.DataLength;
+        int byteCount = data.DataLength;
         // Reports longer than the device allows are rejected before anything is stored, which
         // leaves source and handle unchanged.
         if (byteCount > device.EeQOEIvzFpqmpqBFmQGphfvnXif) {
@@ -44,7 +44,7 @@ class HidValueEvent : RawInputEvent {
             // The data is read back from the old device and stored into the new one under the same
             // length. Source is switched first, so ReportHandle resolves against the new device.
             if (tmpSrc.QEnAkreZwxfOCLsxPzGwPXrKmOO(handle, out tmpBuff) &&
-                device.DgeYNknbShEzxHYwJvwDbDsLegOY(tmpBuff, handle.VkmmBTwVEipAtLCdMAxkaUKQpewe, out handle)) {
+                device.DgeYNknbShEzxHYwJvwDbDsLegOY(tmpBuff, handle.Length, out handle)) {
                 return true;
             }
         }

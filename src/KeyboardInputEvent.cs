@@ -17,27 +17,27 @@ class KeyboardInputEvent : RawInputEvent {
     /// new id.
     /// </summary>
     public unsafe void Capture(RawInputData* input) {
-        Device = (*input).NoVnPUQfjfGqbgaFetPohMLLLWnQ.gNGQoGKJwQRIcqorheHjhBTLfyz;
+        Device = (*input).Header.Device;
 
-        ExtraInformation = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.WqLGTQfZwVDSSOFedrFXIXQHNVij.NibbQhPWSJGKXFIhOgPwjIEdBIQJ;
+        ExtraInformation = (*input).Data.WqLGTQfZwVDSSOFedrFXIXQHNVij.ExtraInformation;
         // The key code is cast straight to the SharpDX Keys enum. Values with no named member
         // still pass through unchanged.
-        Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)(*input).DOfBowWSeOgOfmPrFARZNyuJJTo.WqLGTQfZwVDSSOFedrFXIXQHNVij.jOAckujiNXAHlfcEJFXnGcmEFycR;
-        MakeCode = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.WqLGTQfZwVDSSOFedrFXIXQHNVij.iKEKHvtYIXCqYgPJZAYmQCjyOHZ;
-        ScanCodeFlags = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.WqLGTQfZwVDSSOFedrFXIXQHNVij.UKoTsybBSqDdOELpHJnqiVkyXIZ;
-        State = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.WqLGTQfZwVDSSOFedrFXIXQHNVij.FkLEPVibjDpqyQHVDzlyhqRPdQEG;
+        Key = (Rewired.Libraries.SharpDX.Windows.Forms.Keys)(*input).Data.WqLGTQfZwVDSSOFedrFXIXQHNVij.VirtualKey;
+        MakeCode = (*input).Data.WqLGTQfZwVDSSOFedrFXIXQHNVij.MakeCode;
+        ScanCodeFlags = (*input).Data.WqLGTQfZwVDSSOFedrFXIXQHNVij.UKoTsybBSqDdOELpHJnqiVkyXIZ;
+        State = (*input).Data.WqLGTQfZwVDSSOFedrFXIXQHNVij.Message;
 
         AssignNextEventId();
     }
 
     public void Capture(ref RawKeyboardData data) {
-        Device = data.gNGQoGKJwQRIcqorheHjhBTLfyz;
+        Device = data.Device;
 
-        ExtraInformation = data.NibbQhPWSJGKXFIhOgPwjIEdBIQJ;
-        Key = data.rmIndOSHwEiOxRSziOOfmJjUeoy;
-        MakeCode = data.iKEKHvtYIXCqYgPJZAYmQCjyOHZ;
-        ScanCodeFlags = data.bULeSETOUrFAnPOlugQUruaBGGM;
-        State = data.xJEblsJbojzUmnbJnpQNXaevCxr;
+        ExtraInformation = data.ExtraInformation;
+        Key = data.Key;
+        MakeCode = data.MakeCode;
+        ScanCodeFlags = data.ScanCodeFlags;
+        State = data.State;
 
         // The timestamp is set before the id, so both describe the same capture.
         Timestamp = ReInput.realTime;

@@ -19,31 +19,31 @@ class MouseInputEvent : RawInputEvent {
     /// Timestamp, so the previous value stays on the event.
     /// </summary>
     public unsafe void Capture(RawInputData* input) {
-        InputType = (MouseButtonFlags)(*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.nrAmZHjiUBaPVcNpzeorCGsXxgY.mvhLXpURSBrXPReZNGECgWecMvi;
+        InputType = (MouseButtonFlags)(*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.nrAmZHjiUBaPVcNpzeorCGsXxgY.Buttons;
 
-        Flags = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.PxuVQuDuurrOvdnPdPMGmnEfMhh;
-        Device = (*input).NoVnPUQfjfGqbgaFetPohMLLLWnQ.gNGQoGKJwQRIcqorheHjhBTLfyz;
-        ExtraInformation = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.NibbQhPWSJGKXFIhOgPwjIEdBIQJ;
-        ButtonFlags = (MouseButtonFlags2)(*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.UKoTsybBSqDdOELpHJnqiVkyXIZ;
+        Flags = (*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.Flags;
+        Device = (*input).Header.Device;
+        ExtraInformation = (*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.ExtraInformation;
+        ButtonFlags = (MouseButtonFlags2)(*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.UKoTsybBSqDdOELpHJnqiVkyXIZ;
 
-        PositionX = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.nrAmZHjiUBaPVcNpzeorCGsXxgY.SegjLlrGewrkuLfwlChWWxDzTLr;
-        PositionY = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.pgHcWpbciJkngnFQGQCdcwXmqCE;
-        Wheel = (*input).DOfBowWSeOgOfmPrFARZNyuJJTo.jaMWtizGZrNcQUlJGBALFmzQqBeR.SePiwZbDjjztRGrZAbedxPqTveb;
+        PositionX = (*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.nrAmZHjiUBaPVcNpzeorCGsXxgY.LastX;
+        PositionY = (*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.LastY;
+        Wheel = (*input).Data.jaMWtizGZrNcQUlJGBALFmzQqBeR.WheelDelta;
 
         AssignNextEventId();
     }
 
     public void Capture(ref RawMouseData data) {
-        InputType = data.mvhLXpURSBrXPReZNGECgWecMvi;
+        InputType = data.Buttons;
 
         Flags = data.vrGVHfVxRyFgHuHqsgsafVOUqiHc;
-        Device = data.gNGQoGKJwQRIcqorheHjhBTLfyz;
-        ExtraInformation = data.NibbQhPWSJGKXFIhOgPwjIEdBIQJ;
-        ButtonFlags = data.bIhSlAZdyUlWfJcXiooGaVPjfrx;
+        Device = data.Device;
+        ExtraInformation = data.ExtraInformation;
+        ButtonFlags = data.ButtonFlags;
 
-        PositionX = data.AeRgFVzGlVocGfnwAbxHpxYfSvr;
-        PositionY = data.QBtEMfIiyrgSyWXtyAMffPKLmax;
-        Wheel = data.yUhQBafXYDPLDLYLgCywqJNXpxI;
+        PositionX = data.LastX;
+        PositionY = data.LastY;
+        Wheel = data.WheelDelta;
 
         // Only this overload stamps the event, using Rewired's real time.
         Timestamp = ReInput.realTime;
