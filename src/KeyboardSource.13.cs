@@ -39,7 +39,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     static KeyboardSource()
     {
         // This default layout id is returned until a real layout has been read.
-        lastKeyboardLayout = KeyboardLayoutCatalog.KeyboardLayoutId.RiOgVAEPDffJOpcJvJqpwqGOWxKd;
+        lastKeyboardLayout = KeyboardLayoutCatalog.KeyboardLayoutId.United_States_English;
         keyboardLayoutValues = (int[])Enum.GetValues(typeof(KeyboardLayoutCatalog.KeyboardLayoutId));
 
         layoutKeyMaps = new Dictionary<int, Dictionary<int, KeyCode>>
@@ -242,12 +242,12 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                                 // poll.
                                 if (!virtualKeyDown[i])
                                 {
-                                    pollEvent.OzZhMIHHklWBhYUjoeNyBwtoSSj();
+                                    pollEvent.ClearValues();
                                     pollEvent.Timestamp = ReInput.realTime;
                                     pollEvent.DeviceHandle = IntPtr.Zero;
                                     pollEvent.Key = (KeyboardKey)i;
                                     pollEvent.MakeCode = 0;
-                                    pollEvent.ScanFlags = ScanCodeFlags.WJGqQjfrdmNmLIzMPiOKGIsyoEr;
+                                    pollEvent.ScanFlags = ScanCodeFlags.Make;
                                     pollEvent.State = ResultCode.Value256;
                                     pollEvent.ExtraInformation = 0;
                                     DispatchKeyEvent(pollEvent);
@@ -259,12 +259,12 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                             // that stay up send nothing.
                             if (virtualKeyDown[i])
                             {
-                                pollEvent.OzZhMIHHklWBhYUjoeNyBwtoSSj();
+                                pollEvent.ClearValues();
                                 pollEvent.Timestamp = ReInput.realTime;
                                 pollEvent.DeviceHandle = IntPtr.Zero;
                                 pollEvent.Key = (KeyboardKey)i;
                                 pollEvent.MakeCode = 0;
-                                pollEvent.ScanFlags = ScanCodeFlags.yiLGEKECnJBLkGSZjQCOONFhdgga;
+                                pollEvent.ScanFlags = ScanCodeFlags.Break;
                                 pollEvent.State = ResultCode.Value257;
                                 pollEvent.ExtraInformation = 0;
                                 DispatchKeyEvent(pollEvent);
@@ -290,28 +290,28 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
         switch (keyEvent.Key)
         {
-            case KeyboardKey.LnkevLXlAbRypLSbzPgidNxstxV:
+            case KeyboardKey.ControlKey:
                 {
                     KeyboardKey mappedKey = (KeyboardKey)NativeKeyboardInput.MapVirtualKeyW((uint)keyEvent.MakeCode, KeyboardLayoutCatalog.MapVscToVkEx);
                     // The event is kept only when the native mapping returns one of these two
                     // keys; any other result drops it.
-                    if (mappedKey != KeyboardKey.cbJiTEbSHGPLiEgCAXbAvjlZoDD && mappedKey != KeyboardKey.YENzcdiicrwUyuOrgTjZOZbaCyt)
+                    if (mappedKey != KeyboardKey.LControlKey && mappedKey != KeyboardKey.RControlKey)
                     {
                         return;
                     }
 
                     // Bit 2 of the flags field picks the right-hand key; without it the left-hand
                     // key is used.
-                    keyEvent.Key = (((int)keyEvent.ScanFlags & 2) != 0) ? KeyboardKey.YENzcdiicrwUyuOrgTjZOZbaCyt : KeyboardKey.cbJiTEbSHGPLiEgCAXbAvjlZoDD;
+                    keyEvent.Key = (((int)keyEvent.ScanFlags & 2) != 0) ? KeyboardKey.RControlKey : KeyboardKey.LControlKey;
                     break;
                 }
-            case KeyboardKey.eyUXWqXdOKuMdSZokQNimyxbbOT:
-                keyEvent.Key = (((int)keyEvent.ScanFlags & 2) != 0) ? KeyboardKey.xBHIjTZRSHMMqUPtyWwqLRQrcui : KeyboardKey.WWLrgRQfZYIsCPqbabDwrgKkIvH;
+            case KeyboardKey.Menu:
+                keyEvent.Key = (((int)keyEvent.ScanFlags & 2) != 0) ? KeyboardKey.xBHIjTZRSHMMqUPtyWwqLRQrcui : KeyboardKey.LMenu;
                 break;
-            case KeyboardKey.nzXQMPUPMMBSWFudkRvVartCtTtO:
+            case KeyboardKey.ShiftKey:
                 {
                     keyEvent.Key = (KeyboardKey)NativeKeyboardInput.MapVirtualKeyW((uint)keyEvent.MakeCode, KeyboardLayoutCatalog.MapVscToVkEx);
-                    if (keyEvent.Key != KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA && keyEvent.Key != KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH)
+                    if (keyEvent.Key != KeyboardKey.LShiftKey && keyEvent.Key != KeyboardKey.RShiftKey)
                     {
                         bool isKeyDown;
                         switch (keyEvent.State)
@@ -339,13 +339,13 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                             bool flag4 = (NativeKeyboardInput.GetKeyState(161) & 32768) != 0;
                             if (flag3)
                             {
-                                keyEvent.Key = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
+                                keyEvent.Key = KeyboardKey.LShiftKey;
                                 DispatchKeyEvent(keyEvent);
                             }
 
                             if (flag4)
                             {
-                                keyEvent.Key = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
+                                keyEvent.Key = KeyboardKey.RShiftKey;
                                 DispatchKeyEvent(keyEvent);
                             }
 
@@ -364,17 +364,17 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                         if (flag)
                         {
-                            keyEvent.Key = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
+                            keyEvent.Key = KeyboardKey.LShiftKey;
                         }
                         else if (flag2)
                         {
-                            keyEvent.Key = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
+                            keyEvent.Key = KeyboardKey.RShiftKey;
                         }
                         else
                         {
-                            keyEvent.Key = KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA;
+                            keyEvent.Key = KeyboardKey.LShiftKey;
                             DispatchKeyEvent(keyEvent);
-                            keyEvent.Key = KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH;
+                            keyEvent.Key = KeyboardKey.RShiftKey;
                             DispatchKeyEvent(keyEvent);
                             return;
                         }
@@ -601,160 +601,160 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
         switch (key)
         {
-            case KeyboardKey.vpnBpugppfmbIkOOKBJeRnOfiPJG:
+            case KeyboardKey.None:
                 keyCodes[count++] = KeyCode.None;
                 break;
-            case KeyboardKey.exgcwUBtXbBZcxpNAPNLcBBNYUDS:
+            case KeyboardKey.A:
                 keyCodes[count++] = KeyCode.A;
                 break;
-            case KeyboardKey.rmsPrYZQQTvTSLfvpbjPAmgAtrm:
+            case KeyboardKey.B:
                 keyCodes[count++] = KeyCode.B;
                 break;
-            case KeyboardKey.onyRcjGYtgPfjELwYCkJCOwWhqIJ:
+            case KeyboardKey.C:
                 keyCodes[count++] = KeyCode.C;
                 break;
-            case KeyboardKey.greyTkrCNHLYmDUaqLXYKpyTACB:
+            case KeyboardKey.D:
                 keyCodes[count++] = KeyCode.D;
                 break;
-            case KeyboardKey.GdbboBTfxVNulgoblfYeopbIYuQ:
+            case KeyboardKey.E:
                 keyCodes[count++] = KeyCode.E;
                 break;
-            case KeyboardKey.pGaaVpMCPUSCifwMkprUJSWJktt:
+            case KeyboardKey.F:
                 keyCodes[count++] = KeyCode.F;
                 break;
-            case KeyboardKey.TyXlTYROGguWETBshkbLLwOJJvB:
+            case KeyboardKey.G:
                 keyCodes[count++] = KeyCode.G;
                 break;
-            case KeyboardKey.iHgfhlfycjqIgWVguaOgeSiQzCE:
+            case KeyboardKey.H:
                 keyCodes[count++] = KeyCode.H;
                 break;
-            case KeyboardKey.vCBHybxCmWcGldPGxdnBHIJJCfE:
+            case KeyboardKey.I:
                 keyCodes[count++] = KeyCode.I;
                 break;
-            case KeyboardKey.VytvuIBgTYVZNEBVrDxCAQJivQY:
+            case KeyboardKey.J:
                 keyCodes[count++] = KeyCode.J;
                 break;
-            case KeyboardKey.XGiGCFnaEqJyytIFeOYzmIiWmgU:
+            case KeyboardKey.K:
                 keyCodes[count++] = KeyCode.K;
                 break;
-            case KeyboardKey.ARyhUvmJhiPLvthWRSPdJrVbCzK:
+            case KeyboardKey.L:
                 keyCodes[count++] = KeyCode.L;
                 break;
-            case KeyboardKey.ZGdXlNLmgYwcGqjRzvRsczUxYhg:
+            case KeyboardKey.M:
                 keyCodes[count++] = KeyCode.M;
                 break;
-            case KeyboardKey.PboGFMinnqgswtDcDFUzecSuNmW:
+            case KeyboardKey.N:
                 keyCodes[count++] = KeyCode.N;
                 break;
-            case KeyboardKey.qIgfHedbwMoaoYklJDgwhAIQwFF:
+            case KeyboardKey.O:
                 keyCodes[count++] = KeyCode.O;
                 break;
-            case KeyboardKey.ovDXQQSCgVpgZEtqYglOSdRqWgE:
+            case KeyboardKey.P:
                 keyCodes[count++] = KeyCode.P;
                 break;
-            case KeyboardKey.wZvdEJiTEgQtjCaVBISEkYdJshP:
+            case KeyboardKey.Q:
                 keyCodes[count++] = KeyCode.Q;
                 break;
-            case KeyboardKey.niCieWTNUVEnuiYrFSNsuVKkjwi:
+            case KeyboardKey.R:
                 keyCodes[count++] = KeyCode.R;
                 break;
-            case KeyboardKey.FXdFjZoRuVDdLpESNUUEWsSVSNr:
+            case KeyboardKey.S:
                 keyCodes[count++] = KeyCode.S;
                 break;
-            case KeyboardKey.oVGcdqmWEYcTzreTUxAaqVlBCqF:
+            case KeyboardKey.T:
                 keyCodes[count++] = KeyCode.T;
                 break;
-            case KeyboardKey.viugMSiGQjeHLjLSEhzIsDlkcBx:
+            case KeyboardKey.U:
                 keyCodes[count++] = KeyCode.U;
                 break;
-            case KeyboardKey.FjzRdJHTvSDWddPTVEmuvFDzgAR:
+            case KeyboardKey.V:
                 keyCodes[count++] = KeyCode.V;
                 break;
-            case KeyboardKey.qXwMOtNdAUigTxccHvtJHjLMxWn:
+            case KeyboardKey.W:
                 keyCodes[count++] = KeyCode.W;
                 break;
-            case KeyboardKey.HcATIRoqURqBzBBnkfWWHNuJcCT:
+            case KeyboardKey.X:
                 keyCodes[count++] = KeyCode.X;
                 break;
-            case KeyboardKey.laQPKELUwvonKYJLyjqDbYhDXVu:
+            case KeyboardKey.Y:
                 keyCodes[count++] = KeyCode.Y;
                 break;
-            case KeyboardKey.xMQCMtBNjpsdgJcQLoOboYoQWcS:
+            case KeyboardKey.Z:
                 keyCodes[count++] = KeyCode.Z;
                 break;
-            case KeyboardKey.WNJVHWnaYuSXlDxkbVskrqVqdko:
+            case KeyboardKey.D0:
                 keyCodes[count++] = KeyCode.Alpha0;
                 break;
-            case KeyboardKey.PrEtdGTUwXJaLfcAnPQgjHRhDPA:
+            case KeyboardKey.D1:
                 keyCodes[count++] = KeyCode.Alpha1;
                 break;
-            case KeyboardKey.QFvsRkWkQOFJGxQdDoQixqBJBtSf:
+            case KeyboardKey.D2:
                 keyCodes[count++] = KeyCode.Alpha2;
                 break;
-            case KeyboardKey.gZDdBcKEZpqvCnIluKCfWsWSxRn:
+            case KeyboardKey.D3:
                 keyCodes[count++] = KeyCode.Alpha3;
                 break;
-            case KeyboardKey.qePfBJBUYDDKkbXQQObLucKugeN:
+            case KeyboardKey.D4:
                 keyCodes[count++] = KeyCode.Alpha4;
                 break;
-            case KeyboardKey.CcZRkLJAGRegYCCHqiCBGlMUTbMg:
+            case KeyboardKey.D5:
                 keyCodes[count++] = KeyCode.Alpha5;
                 break;
-            case KeyboardKey.bNCDMjnJcQIhqgmoeFPmaQnIdsa:
+            case KeyboardKey.D6:
                 keyCodes[count++] = KeyCode.Alpha6;
                 break;
-            case KeyboardKey.YhJpgYZrFqbQgCqNzfCvYPVaxSO:
+            case KeyboardKey.D7:
                 keyCodes[count++] = KeyCode.Alpha7;
                 break;
-            case KeyboardKey.brTFSKBPKmjMAryLuHIgNkBzlFL:
+            case KeyboardKey.D8:
                 keyCodes[count++] = KeyCode.Alpha8;
                 break;
-            case KeyboardKey.XWQztNNiLVyaNKeSjwhgEgTMEYA:
+            case KeyboardKey.D9:
                 keyCodes[count++] = KeyCode.Alpha9;
                 break;
-            case KeyboardKey.kkWUjziGKhEPPDZbiXxIZbYTdMR:
+            case KeyboardKey.NumPad0:
                 keyCodes[count++] = KeyCode.Keypad0;
                 break;
-            case KeyboardKey.qHwgICopoDemufsGepnFkUyCFsVE:
+            case KeyboardKey.NumPad1:
                 keyCodes[count++] = KeyCode.Keypad1;
                 break;
-            case KeyboardKey.vGtZhOuEpFCmpiMsMFrkoFlXdEN:
+            case KeyboardKey.NumPad2:
                 keyCodes[count++] = KeyCode.Keypad2;
                 break;
-            case KeyboardKey.NbhaRtLBhSRSouTmaGZWxGSkfRM:
+            case KeyboardKey.NumPad3:
                 keyCodes[count++] = KeyCode.Keypad3;
                 break;
-            case KeyboardKey.cikXBzqtmpfikXykVNSqfBklDEy:
+            case KeyboardKey.NumPad4:
                 keyCodes[count++] = KeyCode.Keypad4;
                 break;
-            case KeyboardKey.gSbzCGicqxnwMGejWQxrUwxozRW:
+            case KeyboardKey.NumPad5:
                 keyCodes[count++] = KeyCode.Keypad5;
                 break;
-            case KeyboardKey.djKJCStkvrXYAoRIiDqmcAJIoK:
+            case KeyboardKey.NumPad6:
                 keyCodes[count++] = KeyCode.Keypad6;
                 break;
-            case KeyboardKey.wFChXyLCGQXARlAwVaOwzkGWIPDB:
+            case KeyboardKey.NumPad7:
                 keyCodes[count++] = KeyCode.Keypad7;
                 break;
-            case KeyboardKey.wWmPtbKTEobGjTdHwEMVAnzXVKiE:
+            case KeyboardKey.NumPad8:
                 keyCodes[count++] = KeyCode.Keypad8;
                 break;
-            case KeyboardKey.WExwyIYgQeHFCpsoQToYBePOGdBf:
+            case KeyboardKey.NumPad9:
                 keyCodes[count++] = KeyCode.Keypad9;
                 break;
-            case KeyboardKey.tlpzrwjdMVjsUPyjXnkImufOYSn:
+            case KeyboardKey.Decimal:
                 keyCodes[count++] = KeyCode.KeypadPeriod;
                 break;
-            case KeyboardKey.PQXjiubatFuBoeCnBmVuYcbADsl:
+            case KeyboardKey.Divide:
                 keyCodes[count++] = KeyCode.KeypadDivide;
                 break;
-            case KeyboardKey.LkcAQzvCLxVFHvBFBjknOzIvuzK:
+            case KeyboardKey.Multiply:
                 keyCodes[count++] = KeyCode.KeypadMultiply;
                 break;
-            case KeyboardKey.jmUTtJQaBbwPgzWuVaEwnWimlcX:
+            case KeyboardKey.Subtract:
                 keyCodes[count++] = KeyCode.KeypadMinus;
                 break;
-            case KeyboardKey.WGSemiQVERAfJGvkJeEUpHdcWyHO:
+            case KeyboardKey.Add:
                 keyCodes[count++] = KeyCode.KeypadPlus;
                 break;
             case KeyboardKey.WmnNaYFXzRakiLbUsaqyGFHeEeOf:
@@ -769,118 +769,118 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 }
 
                 break;
-            case KeyboardKey.hbdSbhUplAqQbLBcUDdxOUSlfVe:
+            case KeyboardKey.Back:
                 keyCodes[count++] = KeyCode.Backspace;
                 break;
-            case KeyboardKey.XBXBnGdinrXZeYfZhymmqaOftza:
+            case KeyboardKey.Tab:
                 keyCodes[count++] = KeyCode.Tab;
                 break;
-            case KeyboardKey.PUPEkAAeUFmYHGcoFtaKsVYrBzIZ:
+            case KeyboardKey.Clear:
                 keyCodes[count++] = KeyCode.Clear;
                 break;
-            case KeyboardKey.uZIexSAqNPhjvmohUXpCFKypmevH:
+            case KeyboardKey.Pause:
                 keyCodes[count++] = KeyCode.Pause;
                 break;
-            case KeyboardKey.fxElnQvCdtmDzIKPmgxjCvOzKxL:
+            case KeyboardKey.Escape:
                 keyCodes[count++] = KeyCode.Escape;
                 break;
-            case KeyboardKey.KXFauUDmYNJtVKBsOoCwiHjIOBxg:
+            case KeyboardKey.Space:
                 keyCodes[count++] = KeyCode.Space;
                 break;
-            case KeyboardKey.mtlbrwhZkfRayLnRxNMXyIiYoon:
+            case KeyboardKey.Delete:
                 keyCodes[count++] = KeyCode.Delete;
                 break;
-            case KeyboardKey.SeANxjfGAGqVYyHaVObjNIhYQbK:
+            case KeyboardKey.Up:
                 keyCodes[count++] = KeyCode.UpArrow;
                 break;
-            case KeyboardKey.bBGiMFRJFcTrUTIztDpdcbGyWLx:
+            case KeyboardKey.Down:
                 keyCodes[count++] = KeyCode.DownArrow;
                 break;
-            case KeyboardKey.aahWKyYUynmcjyUKsqwBrNOtfYd:
+            case KeyboardKey.Right:
                 keyCodes[count++] = KeyCode.RightArrow;
                 break;
-            case KeyboardKey.BsOPHWkCUnJdjIBtVSqxriaNcK:
+            case KeyboardKey.Left:
                 keyCodes[count++] = KeyCode.LeftArrow;
                 break;
-            case KeyboardKey.AZWsDDwkpuODYQiOJBXdmlEstPA:
+            case KeyboardKey.Insert:
                 keyCodes[count++] = KeyCode.Insert;
                 break;
-            case KeyboardKey.WrLEepAMlDtrOEZNHmiRmGDeSoYG:
+            case KeyboardKey.Home:
                 keyCodes[count++] = KeyCode.Home;
                 break;
-            case KeyboardKey.hvQnMyZjexFEWSjGalBqcioKBmf:
+            case KeyboardKey.End:
                 keyCodes[count++] = KeyCode.End;
                 break;
-            case KeyboardKey.OVeKJpLAbHWrtygbANlLDWEGcIW:
+            case KeyboardKey.Prior:
                 keyCodes[count++] = KeyCode.PageUp;
                 break;
-            case KeyboardKey.UDWCOPRfheoVUfbEKQHmwEMzDZQ:
+            case KeyboardKey.Next:
                 keyCodes[count++] = KeyCode.PageDown;
                 break;
-            case KeyboardKey.dSbjNiqrhKZiOzrvwOrPrXlLWK:
+            case KeyboardKey.F1:
                 keyCodes[count++] = KeyCode.F1;
                 break;
-            case KeyboardKey.kVoeDXmGUszciDCicsWXfPcPhaI:
+            case KeyboardKey.F2:
                 keyCodes[count++] = KeyCode.F2;
                 break;
-            case KeyboardKey.sZrAYSfIWwLDKvByKxgWXmRHAAJ:
+            case KeyboardKey.F3:
                 keyCodes[count++] = KeyCode.F3;
                 break;
-            case KeyboardKey.XNzFeaoEdTiyspDjcvcRmquQBONh:
+            case KeyboardKey.F4:
                 keyCodes[count++] = KeyCode.F4;
                 break;
-            case KeyboardKey.fZNWNNFaRayuVKIfqhgGWQoaLhz:
+            case KeyboardKey.F5:
                 keyCodes[count++] = KeyCode.F5;
                 break;
-            case KeyboardKey.rjZIzmJtEtQemdWDHJmFZEDVgjn:
+            case KeyboardKey.F6:
                 keyCodes[count++] = KeyCode.F6;
                 break;
-            case KeyboardKey.GVKbXOULmOrPMWhWpBGvcwKScLJ:
+            case KeyboardKey.F7:
                 keyCodes[count++] = KeyCode.F7;
                 break;
-            case KeyboardKey.WpZTJwXwtRtLlDMSCOJZbwAvjxp:
+            case KeyboardKey.F8:
                 keyCodes[count++] = KeyCode.F8;
                 break;
-            case KeyboardKey.oocfzsZERdmgkTHAOtuLhuqNoNx:
+            case KeyboardKey.F9:
                 keyCodes[count++] = KeyCode.F9;
                 break;
-            case KeyboardKey.uFUIclOybXSaRoxYTYmIqMMLBjS:
+            case KeyboardKey.F10:
                 keyCodes[count++] = KeyCode.F10;
                 break;
-            case KeyboardKey.fwScGGTElPegqSaRCKztVNxLnKA:
+            case KeyboardKey.F11:
                 keyCodes[count++] = KeyCode.F11;
                 break;
-            case KeyboardKey.BXvlgxSXLPGfjEOeJVnRhCwbAgq:
+            case KeyboardKey.F12:
                 keyCodes[count++] = KeyCode.F12;
                 break;
-            case KeyboardKey.dTcRgYwxJYxHimjRInhUCGhUQLi:
+            case KeyboardKey.F13:
                 keyCodes[count++] = KeyCode.F13;
                 break;
-            case KeyboardKey.YmHKgBhHAhnjWEYWSDfExBJHRLI:
+            case KeyboardKey.F14:
                 keyCodes[count++] = KeyCode.F14;
                 break;
-            case KeyboardKey.xjbjdkpVLNcujMnNBWDoCFbnhQm:
+            case KeyboardKey.F15:
                 keyCodes[count++] = KeyCode.F15;
                 break;
-            case KeyboardKey.bxXZTLyVABOUxtOswvgrQTLKowm:
+            case KeyboardKey.NumLock:
                 keyCodes[count++] = KeyCode.Numlock;
                 break;
-            case KeyboardKey.IGtLNsdQXqfGcApPPPmfrmdAPzgO:
+            case KeyboardKey.Capital:
                 keyCodes[count++] = KeyCode.CapsLock;
                 break;
-            case KeyboardKey.RMuEdywHJTkoFSRxrwTxUmAdHXj:
+            case KeyboardKey.Scroll:
                 keyCodes[count++] = KeyCode.ScrollLock;
                 break;
-            case KeyboardKey.OcwKqBHJltcgamaeohPNjdylZOmH:
+            case KeyboardKey.RShiftKey:
                 keyCodes[count++] = KeyCode.RightShift;
                 break;
-            case KeyboardKey.OkfVmotRGHogQIznTSKgCqjLXeA:
+            case KeyboardKey.LShiftKey:
                 keyCodes[count++] = KeyCode.LeftShift;
                 break;
-            case KeyboardKey.YENzcdiicrwUyuOrgTjZOZbaCyt:
+            case KeyboardKey.RControlKey:
                 keyCodes[count++] = KeyCode.RightControl;
                 break;
-            case KeyboardKey.cbJiTEbSHGPLiEgCAXbAvjlZoDD:
+            case KeyboardKey.LControlKey:
                 keyCodes[count++] = KeyCode.LeftControl;
                 break;
             // This case writes two codes, which is why keyCodeBuffer holds two entries.
@@ -888,22 +888,22 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 keyCodes[count++] = KeyCode.AltGr;
                 keyCodes[count++] = KeyCode.RightAlt;
                 break;
-            case KeyboardKey.WWLrgRQfZYIsCPqbabDwrgKkIvH:
+            case KeyboardKey.LMenu:
                 keyCodes[count++] = KeyCode.LeftAlt;
                 break;
-            case KeyboardKey.takSOrdrnwinIyGbLjkoFyBZlSZN:
+            case KeyboardKey.RWin:
                 keyCodes[count++] = KeyCode.RightCommand;
                 break;
-            case KeyboardKey.TErapmNmUpfWyFiwgmRSieXozIJa:
+            case KeyboardKey.LWin:
                 keyCodes[count++] = KeyCode.LeftCommand;
                 break;
-            case KeyboardKey.PlAKMgImkQIDUvVNeYKRUCySyKz:
+            case KeyboardKey.Help:
                 keyCodes[count++] = KeyCode.Help;
                 break;
             case KeyboardKey.FWxwjxHJdKCfVbAgMwPBUMwJHxQ:
                 keyCodes[count++] = KeyCode.Print;
                 break;
-            case KeyboardKey.lxqhRBEWbVRBOmxcBclTlcDOUQA:
+            case KeyboardKey.Apps:
                 keyCodes[count++] = KeyCode.Menu;
                 break;
         }
@@ -921,7 +921,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
             return lastKeyboardLayout;
         }
 
-        KeyboardLayoutCatalog.KeyboardLayoutId layoutId = KeyboardLayoutCatalog.KeyboardLayoutId.RiOgVAEPDffJOpcJvJqpwqGOWxKd;
+        KeyboardLayoutCatalog.KeyboardLayoutId layoutId = KeyboardLayoutCatalog.KeyboardLayoutId.United_States_English;
         unsafe
         {
             byte* ptr = stackalloc byte[128];
@@ -955,7 +955,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
         }
 
         bool found = keyMap.TryGetValue((int)key, out keyCode);
-        if (!found && keyboardLayout != KeyboardLayoutCatalog.KeyboardLayoutId.RiOgVAEPDffJOpcJvJqpwqGOWxKd)
+        if (!found && keyboardLayout != KeyboardLayoutCatalog.KeyboardLayoutId.United_States_English)
         {
             keyMap = layoutKeyMaps[1033];
             found = keyMap.TryGetValue((int)key, out keyCode);

@@ -415,9 +415,9 @@ internal class MouseInputSource
                 cursorX += rawData.LastX * 0.5f;
                 cursorY += rawData.LastY * 0.5f * -1f; // invert vertical
             }
-            else if((mode & MouseMode.ACpUywOatGAskNNRLvCrnQjhJmo) != 0)
+            else if((mode & MouseMode.MoveAbsolute) != 0)
             {
-                bool xIsVirtual = ((mode & MouseMode.QqlgLgBMnHbZEWLiXUTTjKJAgbkj) != 0);
+                bool xIsVirtual = ((mode & MouseMode.VirtualDesktop) != 0);
                 var absoluteIntWidth = NativeKeyboardInput.GetSystemMetrics(xIsVirtual ? KeyboardLayoutCatalog.SM_CXVIRTUALSCREEN : KeyboardLayoutCatalog.SM_CXSCREEN);
                 var absoluteIntHeight = NativeKeyboardInput.GetSystemMetrics(xIsVirtual ? KeyboardLayoutCatalog.SM_CYVIRTUALSCREEN : KeyboardLayoutCatalog.SM_CYSCREEN);
 
@@ -523,7 +523,7 @@ internal class MouseInputSource
             LastEventId = 0;
             // A reset sets the mode back to this value, and the origin flag is cleared too, so the
             // next absolute event starts a fresh baseline.
-            mode = MouseMode.NTEnxWwgSlyLodnzVGaULTPJLus;
+            mode = MouseMode.MoveRelative;
             wheelVertical = 0.0f;
             wheelHorizontal = 0.0f;
             Array.Clear(buttonStates, 0, 5);
