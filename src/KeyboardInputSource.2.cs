@@ -242,27 +242,27 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 		// one side, using the event fields tested below, and only then mapped to key codes by the
 		// second switch.
 		switch(keyId) {
-			case KeyboardKeyId.djSrnUiOeNMZdFtxmgMYzinwUQK: {
+			case KeyboardKeyId.Shift: {
 					// The value 54 selects the second of the two shift variants; every other value
 					// gives the first.
 					if(keyEvent.MakeCode == 54) {
-						keyId = KeyboardKeyId.YenKLMdYJuAfLFRokhmGhMuoNWT;
+						keyId = KeyboardKeyId.RightShift;
 					} else {
-						keyId = KeyboardKeyId.STeuNnTNuGvftvLjNjzpUgzIdvl;
+						keyId = KeyboardKeyId.LeftShift;
 					}
 					break;
 				}
-			case KeyboardKeyId.TNhHUSzEwgzdUyIptoTdtlbjdwc: {
+			case KeyboardKeyId.Control: {
 					// Bit 2 of this flags field picks the right-hand variant; clear picks the
 					// left. The same bit separates keypad Enter from Return below.
-					keyId = (keyEvent.ScanCodeFlags & 2) != 0 ? KeyboardKeyId.IPNQhCUGdoznRkMlMecArReyHF : KeyboardKeyId.kBIVBVBbePQzRtWgIcjBdvzYdwu;
+					keyId = (keyEvent.ScanCodeFlags & 2) != 0 ? KeyboardKeyId.RightControl : KeyboardKeyId.LeftControl;
 					break;
 				}
-			case KeyboardKeyId.wlTYfvbOoLfLItrkygmhmVdaqZg: {
+			case KeyboardKeyId.Menu: {
 					if((keyEvent.ScanCodeFlags & 2) != 0) {
 						keyId = KeyboardKeyId.viMpiFnzqPJhjxJtvtrhRLbPlgZ;
 					} else {
-						keyId = KeyboardKeyId.MYOSzjiDzNNPxeeroYvUdsrtPyc;
+						keyId = KeyboardKeyId.LeftMenu;
 					}
 					break;
 				}
@@ -270,7 +270,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 
 		// The character lookup uses the untranslated key id from the event rather than the shift,
 		// control or alt variant chosen above. A hit returns one code and skips the main switch.
-		uint converted = KeyCodeConverter.MapVirtualKey((uint)keyEvent.Key, ConversionMode.XRNrBhDujpafgcVfNIxzXGHMsxV);
+		uint converted = KeyCodeConverter.MapVirtualKey((uint)keyEvent.Key, ConversionMode.MapVkToChar);
 		// The table maps each punctuation code to itself, so a converted value that equals one of
 		// these codes is reported as that code.
 		if(characterKeyCodes.ContainsKey(converted)) {
@@ -279,10 +279,10 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 		}
 
 		switch(keyId) {
-			case KeyboardKeyId.pqkCCtGXNykezFjAQdwfptSgGAcR: keyCodes[i++] = KeyCode.None; break;
-			case KeyboardKeyId.bbqrMawCBLhbWmWsASaeKnUmcCN: keyCodes[i++] = KeyCode.Backspace; break;
-			case KeyboardKeyId.TyQCMTFJRkoCZdoVvNNheYKgRoZ: keyCodes[i++] = KeyCode.Tab; break;
-			case KeyboardKeyId.FWEEDPfWgWEDiDXwCtLZeBOjGgbh: keyCodes[i++] = KeyCode.Clear; break;
+			case KeyboardKeyId.None: keyCodes[i++] = KeyCode.None; break;
+			case KeyboardKeyId.Back: keyCodes[i++] = KeyCode.Backspace; break;
+			case KeyboardKeyId.Tab: keyCodes[i++] = KeyCode.Tab; break;
+			case KeyboardKeyId.Clear: keyCodes[i++] = KeyCode.Clear; break;
 			case KeyboardKeyId.SPsMNRxxJMbpVcFEszNjULTlgtl: {
 					if((keyEvent.ScanCodeFlags & 2) != 0) {
 						keyCodes[i++] = KeyCode.KeypadEnter;
@@ -291,98 +291,98 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 					}
 					break;
 				}
-			case KeyboardKeyId.cMLfQDCYxGkkSuJvKvUHdWokyfIa: keyCodes[i++] = KeyCode.Pause; break;
-			case KeyboardKeyId.SGmOmjRppjqLZSyRTVXcidpBSwV: keyCodes[i++] = KeyCode.CapsLock; break;
-			case KeyboardKeyId.haHGrTPaFwbOCpPVoHigKVKsXOc: keyCodes[i++] = KeyCode.Escape; break;
-			case KeyboardKeyId.UMCeNPjEwOiqoCuiQCzfwXfXmKON: keyCodes[i++] = KeyCode.Space; break;
-			case KeyboardKeyId.GeUrEkpwOaPEJZoApaFoVMuJvGb: keyCodes[i++] = KeyCode.PageUp; break;
-			case KeyboardKeyId.AtZzkSfkRdhBpKlQWdilaFQuHAt: keyCodes[i++] = KeyCode.PageDown; break;
-			case KeyboardKeyId.rhNSubhFgqAFjjbfeQhlmgmLGYG: keyCodes[i++] = KeyCode.End; break;
-			case KeyboardKeyId.AvSeFwEeJKqufAkTBKNKwAHjSftP: keyCodes[i++] = KeyCode.Home; break;
-			case KeyboardKeyId.wAYtApkGMHiqUASAJoHdmbfbKjP: keyCodes[i++] = KeyCode.LeftArrow; break;
-			case KeyboardKeyId.MeFnEgLpaLcYhRowXdMgPItRTyj: keyCodes[i++] = KeyCode.UpArrow; break;
-			case KeyboardKeyId.eAozjlsgMajdEHIAsVaWbHDsaqE: keyCodes[i++] = KeyCode.RightArrow; break;
-			case KeyboardKeyId.raDJDOtrdrADhuNnnySasWwbPfC: keyCodes[i++] = KeyCode.DownArrow; break;
-			case KeyboardKeyId.DTsXIkviZRkgkIjkWGsMGOqGpavj: keyCodes[i++] = KeyCode.Print; break;
-			case KeyboardKeyId.EbBNeEGIEpLEhbDmBsoyqabncln: keyCodes[i++] = KeyCode.Insert; break;
-			case KeyboardKeyId.mGmdEfXBKmGvVigBpMzQBseBlxC: keyCodes[i++] = KeyCode.Delete; break;
-			case KeyboardKeyId.VmFxEvoOUVZLdKAXmnWKCBwBHxW: keyCodes[i++] = KeyCode.Help; break;
-			case KeyboardKeyId.GnIaLHDwDjDPWotwnyujxaadilV: keyCodes[i++] = KeyCode.Alpha0; break;
-			case KeyboardKeyId.VgBELTfqMSSReGnOpuojfjFqIOb: keyCodes[i++] = KeyCode.Alpha1; break;
-			case KeyboardKeyId.GEyWkhczaLJEzEKvHaljAtRCgobn: keyCodes[i++] = KeyCode.Alpha2; break;
-			case KeyboardKeyId.qYIWLncSditIbAutgtZoGWCXMRK: keyCodes[i++] = KeyCode.Alpha3; break;
-			case KeyboardKeyId.mCSGaAdogUNSRAmIQkvGwpOrkvw: keyCodes[i++] = KeyCode.Alpha4; break;
-			case KeyboardKeyId.QbIixOdmySjJzteTwzcQlyIRecd: keyCodes[i++] = KeyCode.Alpha5; break;
-			case KeyboardKeyId.dNPifcJKQFQiDHUyiRufabfLXvZ: keyCodes[i++] = KeyCode.Alpha6; break;
-			case KeyboardKeyId.KuQUFAzHjvsDphgbzOklOHzfkpH: keyCodes[i++] = KeyCode.Alpha7; break;
-			case KeyboardKeyId.jOOgfXxeyvqPjEENqDtzDDRywEuL: keyCodes[i++] = KeyCode.Alpha8; break;
-			case KeyboardKeyId.XkNElYjSmWpKsdWYpDppUXDPZDt: keyCodes[i++] = KeyCode.Alpha9; break;
-			case KeyboardKeyId.aNrcXBRIpqIEDHCFOdkUtFVGfVuA: keyCodes[i++] = KeyCode.A; break;
-			case KeyboardKeyId.hkzgcLtKwOwztePxnEpIQOeNunL: keyCodes[i++] = KeyCode.B; break;
-			case KeyboardKeyId.uwtNXucTRjmiEvkmWqNMOayLzhb: keyCodes[i++] = KeyCode.C; break;
-			case KeyboardKeyId.eubWybPvzUbDTqKmwlcPImyKZLg: keyCodes[i++] = KeyCode.D; break;
-			case KeyboardKeyId.UcsVEMfGPAxwGNjltenhmonVAddI: keyCodes[i++] = KeyCode.E; break;
-			case KeyboardKeyId.xstqjgkjpTeBBKqAeFSZHHGWBgS: keyCodes[i++] = KeyCode.F; break;
-			case KeyboardKeyId.RjWQnNvsEftddadRfDyKNFqOGho: keyCodes[i++] = KeyCode.G; break;
-			case KeyboardKeyId.yylGGmAQMatLTgzyqmvdgimVxHjL: keyCodes[i++] = KeyCode.H; break;
-			case KeyboardKeyId.fbEotgVpWVrzGSnUlQCCLjXUyGv: keyCodes[i++] = KeyCode.I; break;
-			case KeyboardKeyId.RMmzVRjmfFNAsfuFxtCBOPXlRXr: keyCodes[i++] = KeyCode.J; break;
-			case KeyboardKeyId.XutnoUDufjMlHOFxwbktoiaTnJf: keyCodes[i++] = KeyCode.K; break;
-			case KeyboardKeyId.YsdKQyQORbAzIWEKJdUaPvrmFhr: keyCodes[i++] = KeyCode.L; break;
-			case KeyboardKeyId.LQcqDKrOIXnKvBEXvQHrezIyNBB: keyCodes[i++] = KeyCode.M; break;
-			case KeyboardKeyId.DAvxKNYdPdtfVUSoDuPwobWnScb: keyCodes[i++] = KeyCode.N; break;
-			case KeyboardKeyId.cYneulBTOFluVnYdDJfnQCUJdGa: keyCodes[i++] = KeyCode.O; break;
-			case KeyboardKeyId.cUMWxRsSYWvnadhkQjCNWCDlffhi: keyCodes[i++] = KeyCode.P; break;
-			case KeyboardKeyId.yImAySAHgrFeKlOBJpmHwzdUtFw: keyCodes[i++] = KeyCode.Q; break;
-			case KeyboardKeyId.bSFeLHjesOdkTatlPvsphqCnDlLU: keyCodes[i++] = KeyCode.R; break;
-			case KeyboardKeyId.PJgeIGONUCtyaUOELwjDOSGURAI: keyCodes[i++] = KeyCode.S; break;
-			case KeyboardKeyId.aILFZpIFcBjqKKjFEWRzysxYPVg: keyCodes[i++] = KeyCode.T; break;
-			case KeyboardKeyId.hvtDCLQGgkxpySBEQYJJmQzdxeG: keyCodes[i++] = KeyCode.U; break;
-			case KeyboardKeyId.HaqgGQpTLJQjYUKZRlDtbhHcKZc: keyCodes[i++] = KeyCode.V; break;
-			case KeyboardKeyId.aijhfgbikTJjuSPoTfEEVuTXBPSF: keyCodes[i++] = KeyCode.W; break;
-			case KeyboardKeyId.TBFagESvkExqWymbexDXNBqEaXk: keyCodes[i++] = KeyCode.X; break;
-			case KeyboardKeyId.hNFlfBrjKmxkfhWDsJREAFhGBQDA: keyCodes[i++] = KeyCode.Y; break;
-			case KeyboardKeyId.nOTtVvlvwwdBMygGDXqawUQDPdO: keyCodes[i++] = KeyCode.Z; break;
-			case KeyboardKeyId.VFcKKvbfwyDDZTAosouHyTXzHxm: keyCodes[i++] = KeyCode.LeftCommand; break;
-			case KeyboardKeyId.lCnRjqDbNlwkxVytNHBbiuJGMDa: keyCodes[i++] = KeyCode.RightCommand; break;
-			case KeyboardKeyId.pMlIwCyTLMCppZZoBFPUjbDTRwx: keyCodes[i++] = KeyCode.Menu; break;
-			case KeyboardKeyId.yxHtUmMwJkVXocBocgcJVilMsoy: keyCodes[i++] = KeyCode.Keypad0; break;
-			case KeyboardKeyId.mtvfrZCoAWwtJZOYwDUKaWoJrtc: keyCodes[i++] = KeyCode.Keypad1; break;
-			case KeyboardKeyId.nvcauTYJRIZUSBpyUcEjyEzWovs: keyCodes[i++] = KeyCode.Keypad2; break;
-			case KeyboardKeyId.PemkJulFTPHVVJhocdiFKrQlqElp: keyCodes[i++] = KeyCode.Keypad3; break;
-			case KeyboardKeyId.ejToKMDHrveLkHceswNvxHzMsx: keyCodes[i++] = KeyCode.Keypad4; break;
-			case KeyboardKeyId.cdwIHVOCduwnXbkGMhckMBqfeFu: keyCodes[i++] = KeyCode.Keypad5; break;
-			case KeyboardKeyId.fCqhZDcEEgcbdjDAYJQzsCmQbVt: keyCodes[i++] = KeyCode.Keypad6; break;
-			case KeyboardKeyId.yCDAujlMiBIomSymRjrjzFAFIWk: keyCodes[i++] = KeyCode.Keypad7; break;
-			case KeyboardKeyId.mMfqEkmbahmFCkPRmevWpcvWWBX: keyCodes[i++] = KeyCode.Keypad8; break;
-			case KeyboardKeyId.AFwSZNmfmrRAzKLgWjNRdZBJnqmU: keyCodes[i++] = KeyCode.Keypad9; break;
-			case KeyboardKeyId.RtvbBkPabqYWiQnVZTvuKOQgeIx: keyCodes[i++] = KeyCode.KeypadMultiply; break;
-			case KeyboardKeyId.YJPZJdyVyWwewYVgNtFVHGxdBxu: keyCodes[i++] = KeyCode.KeypadPlus; break;
-			case KeyboardKeyId.zJXoxAyQAidMDUMHPRCDdGClmuu: keyCodes[i++] = KeyCode.KeypadMinus; break;
-			case KeyboardKeyId.joeErvPFkEgxnmxfFEPZaOnFcHQB: keyCodes[i++] = KeyCode.KeypadPeriod; break;
-			case KeyboardKeyId.TrQhPtHILCFWNFrbJlozARxFxWC: keyCodes[i++] = KeyCode.KeypadDivide; break;
-			case KeyboardKeyId.tLBCSeYNfoOHorvTtFsVHBweYxh: keyCodes[i++] = KeyCode.F1; break;
-			case KeyboardKeyId.uKlFBWQkSruFVeCfqLATvKFMcDr: keyCodes[i++] = KeyCode.F2; break;
-			case KeyboardKeyId.cxwltTFsttIBqSgHSGrfVWoGHOh: keyCodes[i++] = KeyCode.F3; break;
-			case KeyboardKeyId.RQmwGbOUHIhNPACrghXAyUmHPuc: keyCodes[i++] = KeyCode.F4; break;
-			case KeyboardKeyId.dCIbqKvcpxlJgxntkKaJYPkrUhO: keyCodes[i++] = KeyCode.F5; break;
-			case KeyboardKeyId.xvMtLfbtcaXSLEHPZmqCZfHQkqG: keyCodes[i++] = KeyCode.F6; break;
-			case KeyboardKeyId.MHZMXNaOCXaZhtSSpgmwcESTpee: keyCodes[i++] = KeyCode.F7; break;
-			case KeyboardKeyId.UoUvcnvIHIcMAgvESZaWbVQirqM: keyCodes[i++] = KeyCode.F8; break;
-			case KeyboardKeyId.qodEqpvNuubrPeKOIUKIjumWxvW: keyCodes[i++] = KeyCode.F9; break;
-			case KeyboardKeyId.aBwxhmpIYHHyFWnXHhNdyAMUAdQ: keyCodes[i++] = KeyCode.F10; break;
-			case KeyboardKeyId.tmVFlDfaBIjxPpLZUAAaBfdEDPt: keyCodes[i++] = KeyCode.F11; break;
-			case KeyboardKeyId.RiaOseyazWJMGjyqPkKOldsqFIF: keyCodes[i++] = KeyCode.F12; break;
-			case KeyboardKeyId.lfxoTTYKtXkALDNhMIdRYStRBeF: keyCodes[i++] = KeyCode.F13; break;
-			case KeyboardKeyId.CGMpxJFjkxmtIdIMAaXQzJMtEdJ: keyCodes[i++] = KeyCode.F14; break;
-			case KeyboardKeyId.judEqCBlGyjBFhvXuxCFCBsyoz: keyCodes[i++] = KeyCode.F15; break;
-			case KeyboardKeyId.pnAEeIGQqYFPWOOiowFibQXRTzRs: keyCodes[i++] = KeyCode.Numlock; break;
-			case KeyboardKeyId.ZzzeUlAzzKfnypcltMqoMXGyvCK: keyCodes[i++] = KeyCode.ScrollLock; break;
-			case KeyboardKeyId.STeuNnTNuGvftvLjNjzpUgzIdvl: keyCodes[i++] = KeyCode.LeftShift; break;
-			case KeyboardKeyId.YenKLMdYJuAfLFRokhmGhMuoNWT: keyCodes[i++] = KeyCode.RightShift; break;
-			case KeyboardKeyId.kBIVBVBbePQzRtWgIcjBdvzYdwu: keyCodes[i++] = KeyCode.LeftControl; break;
-			case KeyboardKeyId.IPNQhCUGdoznRkMlMecArReyHF: keyCodes[i++] = KeyCode.RightControl; break;
-			case KeyboardKeyId.MYOSzjiDzNNPxeeroYvUdsrtPyc: keyCodes[i++] = KeyCode.LeftAlt; break;
+			case KeyboardKeyId.Pause: keyCodes[i++] = KeyCode.Pause; break;
+			case KeyboardKeyId.Capital: keyCodes[i++] = KeyCode.CapsLock; break;
+			case KeyboardKeyId.Escape: keyCodes[i++] = KeyCode.Escape; break;
+			case KeyboardKeyId.Space: keyCodes[i++] = KeyCode.Space; break;
+			case KeyboardKeyId.Prior: keyCodes[i++] = KeyCode.PageUp; break;
+			case KeyboardKeyId.Next: keyCodes[i++] = KeyCode.PageDown; break;
+			case KeyboardKeyId.End: keyCodes[i++] = KeyCode.End; break;
+			case KeyboardKeyId.Home: keyCodes[i++] = KeyCode.Home; break;
+			case KeyboardKeyId.Left: keyCodes[i++] = KeyCode.LeftArrow; break;
+			case KeyboardKeyId.Up: keyCodes[i++] = KeyCode.UpArrow; break;
+			case KeyboardKeyId.Right: keyCodes[i++] = KeyCode.RightArrow; break;
+			case KeyboardKeyId.Down: keyCodes[i++] = KeyCode.DownArrow; break;
+			case KeyboardKeyId.Print: keyCodes[i++] = KeyCode.Print; break;
+			case KeyboardKeyId.Insert: keyCodes[i++] = KeyCode.Insert; break;
+			case KeyboardKeyId.Delete: keyCodes[i++] = KeyCode.Delete; break;
+			case KeyboardKeyId.Help: keyCodes[i++] = KeyCode.Help; break;
+			case KeyboardKeyId.D0: keyCodes[i++] = KeyCode.Alpha0; break;
+			case KeyboardKeyId.D1: keyCodes[i++] = KeyCode.Alpha1; break;
+			case KeyboardKeyId.D2: keyCodes[i++] = KeyCode.Alpha2; break;
+			case KeyboardKeyId.D3: keyCodes[i++] = KeyCode.Alpha3; break;
+			case KeyboardKeyId.D4: keyCodes[i++] = KeyCode.Alpha4; break;
+			case KeyboardKeyId.D5: keyCodes[i++] = KeyCode.Alpha5; break;
+			case KeyboardKeyId.D6: keyCodes[i++] = KeyCode.Alpha6; break;
+			case KeyboardKeyId.D7: keyCodes[i++] = KeyCode.Alpha7; break;
+			case KeyboardKeyId.D8: keyCodes[i++] = KeyCode.Alpha8; break;
+			case KeyboardKeyId.D9: keyCodes[i++] = KeyCode.Alpha9; break;
+			case KeyboardKeyId.A: keyCodes[i++] = KeyCode.A; break;
+			case KeyboardKeyId.B: keyCodes[i++] = KeyCode.B; break;
+			case KeyboardKeyId.C: keyCodes[i++] = KeyCode.C; break;
+			case KeyboardKeyId.D: keyCodes[i++] = KeyCode.D; break;
+			case KeyboardKeyId.E: keyCodes[i++] = KeyCode.E; break;
+			case KeyboardKeyId.F: keyCodes[i++] = KeyCode.F; break;
+			case KeyboardKeyId.G: keyCodes[i++] = KeyCode.G; break;
+			case KeyboardKeyId.H: keyCodes[i++] = KeyCode.H; break;
+			case KeyboardKeyId.I: keyCodes[i++] = KeyCode.I; break;
+			case KeyboardKeyId.J: keyCodes[i++] = KeyCode.J; break;
+			case KeyboardKeyId.K: keyCodes[i++] = KeyCode.K; break;
+			case KeyboardKeyId.L: keyCodes[i++] = KeyCode.L; break;
+			case KeyboardKeyId.M: keyCodes[i++] = KeyCode.M; break;
+			case KeyboardKeyId.N: keyCodes[i++] = KeyCode.N; break;
+			case KeyboardKeyId.O: keyCodes[i++] = KeyCode.O; break;
+			case KeyboardKeyId.P: keyCodes[i++] = KeyCode.P; break;
+			case KeyboardKeyId.Q: keyCodes[i++] = KeyCode.Q; break;
+			case KeyboardKeyId.R: keyCodes[i++] = KeyCode.R; break;
+			case KeyboardKeyId.S: keyCodes[i++] = KeyCode.S; break;
+			case KeyboardKeyId.T: keyCodes[i++] = KeyCode.T; break;
+			case KeyboardKeyId.U: keyCodes[i++] = KeyCode.U; break;
+			case KeyboardKeyId.V: keyCodes[i++] = KeyCode.V; break;
+			case KeyboardKeyId.W: keyCodes[i++] = KeyCode.W; break;
+			case KeyboardKeyId.X: keyCodes[i++] = KeyCode.X; break;
+			case KeyboardKeyId.Y: keyCodes[i++] = KeyCode.Y; break;
+			case KeyboardKeyId.Z: keyCodes[i++] = KeyCode.Z; break;
+			case KeyboardKeyId.LeftWindows: keyCodes[i++] = KeyCode.LeftCommand; break;
+			case KeyboardKeyId.RightWindows: keyCodes[i++] = KeyCode.RightCommand; break;
+			case KeyboardKeyId.Apps: keyCodes[i++] = KeyCode.Menu; break;
+			case KeyboardKeyId.NumPad0: keyCodes[i++] = KeyCode.Keypad0; break;
+			case KeyboardKeyId.NumPad1: keyCodes[i++] = KeyCode.Keypad1; break;
+			case KeyboardKeyId.NumPad2: keyCodes[i++] = KeyCode.Keypad2; break;
+			case KeyboardKeyId.NumPad3: keyCodes[i++] = KeyCode.Keypad3; break;
+			case KeyboardKeyId.NumPad4: keyCodes[i++] = KeyCode.Keypad4; break;
+			case KeyboardKeyId.NumPad5: keyCodes[i++] = KeyCode.Keypad5; break;
+			case KeyboardKeyId.NumPad6: keyCodes[i++] = KeyCode.Keypad6; break;
+			case KeyboardKeyId.NumPad7: keyCodes[i++] = KeyCode.Keypad7; break;
+			case KeyboardKeyId.NumPad8: keyCodes[i++] = KeyCode.Keypad8; break;
+			case KeyboardKeyId.NumPad9: keyCodes[i++] = KeyCode.Keypad9; break;
+			case KeyboardKeyId.Multiply: keyCodes[i++] = KeyCode.KeypadMultiply; break;
+			case KeyboardKeyId.Add: keyCodes[i++] = KeyCode.KeypadPlus; break;
+			case KeyboardKeyId.Subtract: keyCodes[i++] = KeyCode.KeypadMinus; break;
+			case KeyboardKeyId.Decimal: keyCodes[i++] = KeyCode.KeypadPeriod; break;
+			case KeyboardKeyId.Divide: keyCodes[i++] = KeyCode.KeypadDivide; break;
+			case KeyboardKeyId.F1: keyCodes[i++] = KeyCode.F1; break;
+			case KeyboardKeyId.F2: keyCodes[i++] = KeyCode.F2; break;
+			case KeyboardKeyId.F3: keyCodes[i++] = KeyCode.F3; break;
+			case KeyboardKeyId.F4: keyCodes[i++] = KeyCode.F4; break;
+			case KeyboardKeyId.F5: keyCodes[i++] = KeyCode.F5; break;
+			case KeyboardKeyId.F6: keyCodes[i++] = KeyCode.F6; break;
+			case KeyboardKeyId.F7: keyCodes[i++] = KeyCode.F7; break;
+			case KeyboardKeyId.F8: keyCodes[i++] = KeyCode.F8; break;
+			case KeyboardKeyId.F9: keyCodes[i++] = KeyCode.F9; break;
+			case KeyboardKeyId.F10: keyCodes[i++] = KeyCode.F10; break;
+			case KeyboardKeyId.F11: keyCodes[i++] = KeyCode.F11; break;
+			case KeyboardKeyId.F12: keyCodes[i++] = KeyCode.F12; break;
+			case KeyboardKeyId.F13: keyCodes[i++] = KeyCode.F13; break;
+			case KeyboardKeyId.F14: keyCodes[i++] = KeyCode.F14; break;
+			case KeyboardKeyId.F15: keyCodes[i++] = KeyCode.F15; break;
+			case KeyboardKeyId.NumLock: keyCodes[i++] = KeyCode.Numlock; break;
+			case KeyboardKeyId.Scroll: keyCodes[i++] = KeyCode.ScrollLock; break;
+			case KeyboardKeyId.LeftShift: keyCodes[i++] = KeyCode.LeftShift; break;
+			case KeyboardKeyId.RightShift: keyCodes[i++] = KeyCode.RightShift; break;
+			case KeyboardKeyId.LeftControl: keyCodes[i++] = KeyCode.LeftControl; break;
+			case KeyboardKeyId.RightControl: keyCodes[i++] = KeyCode.RightControl; break;
+			case KeyboardKeyId.LeftMenu: keyCodes[i++] = KeyCode.LeftAlt; break;
 			// This id writes two codes, so the output array must hold at least two entries. The
 			// per-buffer array is sized to 2 for this reason.
 			case KeyboardKeyId.viMpiFnzqPJhjxJtvtrhRLbPlgZ: {
@@ -390,18 +390,18 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 					keyCodes[i++] = KeyCode.RightAlt;
 					break;
 				}
-			case KeyboardKeyId.BfQkbpXnBefjskAWFZExPOMjbYD: keyCodes[i++] = KeyCode.Semicolon; break;
-			case KeyboardKeyId.VuQsciYjDzUqNiASDgrGGOdVjzhi: keyCodes[i++] = KeyCode.Equals; break;
-			case KeyboardKeyId.mbXwvZyyydqyPTaezbWlkMOzNPW: keyCodes[i++] = KeyCode.Comma; break;
-			case KeyboardKeyId.oAESSZqyTpgjJwAgOfQDKkvKdobg: keyCodes[i++] = KeyCode.Minus; break;
-			case KeyboardKeyId.PnYDDCelpyzQOQLLzCPvAczbHoNv: keyCodes[i++] = KeyCode.Period; break;
-			case KeyboardKeyId.GgpLTCniFnbtQWZhLfkWQzFwgJf: keyCodes[i++] = KeyCode.Slash; break;
-			case KeyboardKeyId.eWplejEmbbdkIQNVJEConKCZKfP: keyCodes[i++] = KeyCode.BackQuote; break;
-			case KeyboardKeyId.jHruLowbTGElEFENMCUwprStvew: keyCodes[i++] = KeyCode.LeftBracket; break;
-			case KeyboardKeyId.HbdNwguyrdaWRpUlASJKCYPztUS: keyCodes[i++] = KeyCode.Backslash; break;
-			case KeyboardKeyId.SMxJVVfbXQbAEMEHWGlUOnOmpyM: keyCodes[i++] = KeyCode.RightBracket; break;
-			case KeyboardKeyId.XBZxrdPpDItdTSpZgcTWVVaROSd: keyCodes[i++] = KeyCode.Quote; break;
-			case KeyboardKeyId.hdtdyoyETGydTzWhUNMtnRpebzn: keyCodes[i++] = KeyCode.BackQuote; break;
+			case KeyboardKeyId.Oem1: keyCodes[i++] = KeyCode.Semicolon; break;
+			case KeyboardKeyId.OemPlus: keyCodes[i++] = KeyCode.Equals; break;
+			case KeyboardKeyId.OemComma: keyCodes[i++] = KeyCode.Comma; break;
+			case KeyboardKeyId.OemMinus: keyCodes[i++] = KeyCode.Minus; break;
+			case KeyboardKeyId.OemPeriod: keyCodes[i++] = KeyCode.Period; break;
+			case KeyboardKeyId.Oem2: keyCodes[i++] = KeyCode.Slash; break;
+			case KeyboardKeyId.Oem3: keyCodes[i++] = KeyCode.BackQuote; break;
+			case KeyboardKeyId.Oem4: keyCodes[i++] = KeyCode.LeftBracket; break;
+			case KeyboardKeyId.Oem5: keyCodes[i++] = KeyCode.Backslash; break;
+			case KeyboardKeyId.Oem6: keyCodes[i++] = KeyCode.RightBracket; break;
+			case KeyboardKeyId.Oem7: keyCodes[i++] = KeyCode.Quote; break;
+			case KeyboardKeyId.Oem8: keyCodes[i++] = KeyCode.BackQuote; break;
 		}
 		// The result is the number of codes written: 0 for an unmapped id, 1 for most keys and 2
 		// for the case above.
