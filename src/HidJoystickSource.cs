@@ -37,39 +37,39 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
 
     private bool disposed;
 
-    public int OWDIKpMtjeOmKDjYsnNfcULqbNz { get { return joystickId; } }
-    public JoystickSourceType NigKXkMGajRCsZVlnKavnDOVmKj { get { return sourceType; } }
-    public IntPtr OQAlUmIwlcfPwsoVqEPBGPTqlidH { get { return sourceHandle; } }
+    public int JoystickId { get { return joystickId; } }
+    public JoystickSourceType JoystickSourceType { get { return sourceType; } }
+    public IntPtr JoystickSourceHandle { get { return sourceHandle; } }
     public bool[] vrGVHfVxRyFgHuHqsgsafVOUqiHc { get { return buttonValues.Current.effectiveValue; } }
 
-    public int[] PmHYiuGMMbupuWSMbnZCrwoyuNk { get { return hatAngles; } }
+    public int[] HatValues { get { return hatAngles; } }
 
-    public int YhcCyJlogdtgLCAHzxONLlLDeRt { get { return buttonCount; } }
-    public int RwtRaAuLBneuVieIPPInRsGkDiAG { get { return axisCount; } }
-    public int awgitaEkfzirUPUTxMKYMdooJBa { get { return hatCount; } }
+    public int ButtonCount { get { return buttonCount; } }
+    public int AxisCount { get { return axisCount; } }
+    public int HatCount { get { return hatCount; } }
 
-    public bool wSOZxkgWCKSvhCejCwQnQkQQKVD { get { return buttonCount > 0 || axisCount > 0 || hatCount > 0; } }
+    public bool HasInputs { get { return buttonCount > 0 || axisCount > 0 || hatCount > 0; } }
 
     /// <summary>
     /// Without a driver this reports no vibration support and zero motors rather than throwing.
     /// </summary>
-    public bool ZjqZHwUPgWYMmSfDRxcUIcPLFshK { get { return LatItNIqdtJAugFmlkLViLcbknig == null ? false : LatItNIqdtJAugFmlkLViLcbknig.VibrationMotorCount > 0; } }
-    public int rzfORrPMbVVqmOFQvfSdNapyver { get { return LatItNIqdtJAugFmlkLViLcbknig == null ? 0 : LatItNIqdtJAugFmlkLViLcbknig.VibrationMotorCount; } }
+    public bool HasVibrationMotor { get { return _driver == null ? false : _driver.VibrationMotorCount > 0; } }
+    public int VibrationMotorCount { get { return _driver == null ? 0 : _driver.VibrationMotorCount; } }
 
-    public InputSource FlxegQtPDpylvRBcrycXrDeEjBh { get { return InputSource.WindowsHID; } }
+    public InputSource SourceType { get { return InputSource.WindowsHID; } }
 
-    public HidOutputReportHandler sYmCUsGmWpzJOPiUoJXatpdmNLGO { get { return outputReportHandler; } }
+    public HidOutputReportHandler OutputReportHandler { get { return outputReportHandler; } }
 
-    public AxisCollectorBase PuGgIQuGHzRUBldyKAzXJRKkBQB { get { return axisCollector; } }
+    public AxisCollectorBase ElementBuilder { get { return axisCollector; } }
 
     /// <summary>
     /// A null driver skips the controller extension, but SetupElements still reads the driver's
     /// counts, so construction needs a driver in practice.
     /// </summary>
     public HidJoystickSource(int joystickId, JoystickSourceType joystickSourceType, IntPtr joystickSourceHandle, IHidDevice hidDevice, HIDDeviceDriver driver, HidOutputReportHandler hidOutputReportHandler) : base(hidDevice) {
-        this.LatItNIqdtJAugFmlkLViLcbknig = driver;
+        this._driver = driver;
         this.outputReportHandler = hidOutputReportHandler;
-        if (this.LatItNIqdtJAugFmlkLViLcbknig != null) this.noqDxuFRkaSoGvWKxxbNgLcupxDX = LatItNIqdtJAugFmlkLViLcbknig.CreateControllerExtension();
+        if (this._driver != null) this._controllerExtension = _driver.CreateControllerExtension();
 
         this.joystickId = joystickId;
         sourceType = joystickSourceType;
@@ -101,7 +101,7 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
     public void UpdateValue(IntPtr reportBuffer, int reportBufferSize, int deviceIndex, int reportType, double timeStamp) {
         if (reportBufferSize <= 0) return;
 
-        LatItNIqdtJAugFmlkLViLcbknig.ParseInputReport(reportBuffer, reportBufferSize, timeStamp);
+        _driver.ParseInputReport(reportBuffer, reportBufferSize, timeStamp);
 
         UpdateButtons();
         UpdateAxes();
@@ -112,7 +112,7 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
 
     public override void Unacquire() { }
 
-    public override bool IsAttached() { return SljYejkCxqtPAblavifWyhhbdqs.YQnkekoqfzCIKbSdFoZSnlXFDwOg; }
+    public override bool IsAttached() { return Device.IsConnected; }
 
     public void SetJoystickId(int id) {
         joystickId = id;
@@ -127,12 +127,12 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
     /// loops rely on the driver's element arrays being at least this long.
     /// </summary>
     private void SetupElements() {
-        buttonCount = LatItNIqdtJAugFmlkLViLcbknig.ButtonCount;
-        axisCount = LatItNIqdtJAugFmlkLViLcbknig.AxisCount;
-        hatCount = LatItNIqdtJAugFmlkLViLcbknig.HatCount;
-        accelerometerCount = LatItNIqdtJAugFmlkLViLcbknig.AccelerometerCount;
-        gyroscopeCount = LatItNIqdtJAugFmlkLViLcbknig.GyroscopeCount;
-        touchpadCount = LatItNIqdtJAugFmlkLViLcbknig.TouchpadCount;
+        buttonCount = _driver.ButtonCount;
+        axisCount = _driver.AxisCount;
+        hatCount = _driver.HatCount;
+        accelerometerCount = _driver.AccelerometerCount;
+        gyroscopeCount = _driver.GyroscopeCount;
+        touchpadCount = _driver.TouchpadCount;
 
         // Button state is held per update loop, so Update must select the current loop before
         // values are read.
@@ -144,26 +144,26 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
         // -1 is the value a hat keeps until the first report sets an angle.
         ArrayTools.Fill<int>(hatAngles, -1);
 
-        accelerometers = LatItNIqdtJAugFmlkLViLcbknig.accelerometers;
-        gyroscopes = LatItNIqdtJAugFmlkLViLcbknig.gyroscopes;
-        touchpads = LatItNIqdtJAugFmlkLViLcbknig.touchpads;
+        accelerometers = _driver.accelerometers;
+        gyroscopes = _driver.gyroscopes;
+        touchpads = _driver.touchpads;
 
         for(int i = 0; i < axisCount; i++) {
             // CreateAxis returns null for a null driver axis, and that null is still added to the
             // collector.
-            axisElements[i] = CreateAxis(LatItNIqdtJAugFmlkLViLcbknig.axes[i]);
+            axisElements[i] = CreateAxis(_driver.axes[i]);
             axisCollector.AddAxis(axisElements[i]);
         }
 
         for(int i = 0; i < hatCount; i++) {
-            hatElements[i] = CreateHat(LatItNIqdtJAugFmlkLViLcbknig.hats[i]);
+            hatElements[i] = CreateHat(_driver.hats[i]);
         }
     }
 
     private void UpdateButtons() {
         if (buttonCount <= 0) return;
 
-        var reportButtons = LatItNIqdtJAugFmlkLViLcbknig.buttons;
+        var reportButtons = _driver.buttons;
         for(int i = 0; i < buttonCount; i++) {
             buttonValues.SetValue(i, reportButtons[i].rawValue, reportButtons[i].timestamp);
         }
@@ -175,7 +175,7 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
         for(int i = 0; i < hatCount; i++) {
             // The driver's raw value is reinterpreted as unsigned; a negative value becomes a
             // large uint.
-            hatElements[i].RawValue = (uint)LatItNIqdtJAugFmlkLViLcbknig.hats[i].rawValue;
+            hatElements[i].RawValue = (uint)_driver.hats[i].rawValue;
             // The angle is cached so callers can read hat directions without going back to the
             // elements.
             hatAngles[i] = hatElements[i].Angle;
@@ -186,7 +186,7 @@ internal class HidJoystickSource : IJoystickSource, IDisposable, IJoystickInput,
         if (axisCount <= 0) return;
 
         for(int i = 0; i < axisCount; i++) {
-            axisElements[i].RawValue = (uint)LatItNIqdtJAugFmlkLViLcbknig.axes[i].rawValue;
+            axisElements[i].RawValue = (uint)_driver.axes[i].rawValue;
         }
     }
 
