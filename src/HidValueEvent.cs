@@ -11,7 +11,7 @@ class HidValueEvent : RawInputEvent {
 
     public IntPtr ReportHandle {
         get {
-            return source == null ? IntPtr.Zero : source.GNBcIEzcuLclQwwoRMMSxoZokLD(handle);
+            return source == null ? IntPtr.Zero : source.GetPointer(handle);
         }
     }
 
@@ -23,12 +23,12 @@ class HidValueEvent : RawInputEvent {
         int byteCount = data.DataLength;
         // Reports longer than the device allows are rejected before anything is stored, which
         // leaves source and handle unchanged.
-        if (byteCount > device.EeQOEIvzFpqmpqBFmQGphfvnXif) {
+        if (byteCount > device.Capacity) {
             return false;
         }
         source = device;
         // On failure source already points at the new device, but no id is assigned.
-        if (!device.DgeYNknbShEzxHYwJvwDbDsLegOY(data.qMVApKYKmDTUyoQBUbFNSyCVUrR, byteCount, out handle)) {
+        if (!device.TryCopy(data.Data, byteCount, out handle)) {
             return false;
         }
         // An id is consumed only after a successful capture.
@@ -43,8 +43,8 @@ class HidValueEvent : RawInputEvent {
             IntPtr tmpBuff;
             // The data is read back from the old device and stored into the new one under the same
             // length. Source is switched first, so ReportHandle resolves against the new device.
-            if (tmpSrc.QEnAkreZwxfOCLsxPzGwPXrKmOO(handle, out tmpBuff) &&
-                device.DgeYNknbShEzxHYwJvwDbDsLegOY(tmpBuff, handle.Length, out handle)) {
+            if (tmpSrc.TryGetPointer(handle, out tmpBuff) &&
+                device.TryCopy(tmpBuff, handle.Length, out handle)) {
                 return true;
             }
         }
@@ -57,6 +57,6 @@ class HidValueEvent : RawInputEvent {
 
     public void Detach() {
         source = null;
-        handle = HidDevice.ElementHandle.ZFMVWgYPFHzUpHEyCHIuiWBCUwt;
+        handle = HidDevice.ElementHandle.None;
     }
 }
