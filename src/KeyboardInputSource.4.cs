@@ -182,7 +182,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
         switch (add.Key)
         {
             case RsK.ShiftKey:
-                add.Key = (RsK)(int)NativeKeyboardApi.MapVirtualKey((uint)add.MakeCode, SystemMetric.FivAkTBqqcDZLFrwTncNyJjKoYS);
+                add.Key = (RsK)(int)NativeKeyboardApi.MapVirtualKey((uint)add.MakeCode, SystemMetric.MapVscToVkEx);
                 // A make code that already maps to a sided shift needs no further work and is
                 // stored as that side.
                 if (add.Key == RsK.LShiftKey || add.Key == RsK.RShiftKey) break;
@@ -226,7 +226,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                 }
                 break;
             case RsK.ControlKey:
-                var mappedKey = (RsK)(int)NativeKeyboardApi.MapVirtualKey((uint)add.MakeCode, SystemMetric.FivAkTBqqcDZLFrwTncNyJjKoYS);
+                var mappedKey = (RsK)(int)NativeKeyboardApi.MapVirtualKey((uint)add.MakeCode, SystemMetric.MapVscToVkEx);
                 // Control events whose make code does not map to a sided control are dropped. The
                 // E0 prefix marks the right-hand key.
                 if (mappedKey != RsK.LControlKey && mappedKey != RsK.RControlKey) return;
@@ -281,7 +281,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
         int frameCounter;
         // If the frame number cannot be read, the counter becomes 1. With a previous value of 1,
         // the delta is 0 and nothing is cleared.
-        if (WindowsInputSource.FIFAIgxDWklugHrimilllQpqOcq(FrameNumberKeys.WqLGTQfZwVDSSOFedrFXIXQHNVij, out frameCounter)) lastFrameCounter = frameCounter;
+        if (WindowsInputSource.TryGetDeviceCount(FrameNumberKeys.WqLGTQfZwVDSSOFedrFXIXQHNVij, out frameCounter)) lastFrameCounter = frameCounter;
         else lastFrameCounter = 1;
         return lastFrameCounter - previous;
     }

@@ -97,10 +97,10 @@ internal class MouseInputSource
         int count;
         // Falls back to a system metric when the device count cannot be read, which gives 0 or 1
         // mouse.
-        if(WindowsInputSource.FIFAIgxDWklugHrimilllQpqOcq(FrameNumberKeys.jaMWtizGZrNcQUlJGBALFmzQqBeR, out count)) {
+        if(WindowsInputSource.TryGetDeviceCount(FrameNumberKeys.jaMWtizGZrNcQUlJGBALFmzQqBeR, out count)) {
             deviceCount = count;
         } else {
-            deviceCount = NativeKeyboardApi.BsQFIREwhLbVsliTUigtDAUjSdVy(SystemMetric.DGlIAlpqDFaeHCssJMmetsfthjyx) == 0 ? 0 : 1;
+            deviceCount = NativeKeyboardApi.GetSystemMetrics(SystemMetric.MousePresent) == 0 ? 0 : 1;
         }
         // Returns the change in device count. A negative value means a mouse was removed, and
         // EnsureConnected then resets all state.
@@ -253,8 +253,8 @@ internal class MouseInputSource
             if(inputFlags != 0) {
                 int buttonFlags = (int)inputFlags;
                 if((inputFlags & MouseButtonFlags.GptIfRtVRVPmubtOQpNGEvhhDtz) != 0 || (inputFlags & MouseButtonFlags.iuxRfKTGbaiwyOxzlGEnMxuAXnv) != 0) {
-                    IntPtr windowHandle = NativeKeyboardApi.czVvGtIEjwvnVOUVyJzLJgKpvDZ();
-                    if(NativeKeyboardApi.fbSlhtslhIpYuXpZTLdSWsKHFXd() == windowHandle && IsCursorInNonClientArea(windowHandle)) {
+                    IntPtr windowHandle = NativeKeyboardApi.GetForegroundWindow();
+                    if(NativeKeyboardApi.GetCachedActiveWindow() == windowHandle && IsCursorInNonClientArea(windowHandle)) {
                         // Clears bit 1 and bit 4, the down flags of the first two buttons, so a
                         // press that lands on the window frame never registers; the matching up
                         // flags stay set so a held button can still be released.
@@ -291,8 +291,8 @@ internal class MouseInputSource
                 AxisY = eventData.Wheel;
             } else {
                 bool virtualDesktop = (wheelState & MouseButtonFlags2.RkMcEMBiZpmbTFGqeTTajataETdG) != 0;
-                int width = NativeKeyboardApi.BsQFIREwhLbVsliTUigtDAUjSdVy(virtualDesktop ? SystemMetric.cYmRhYPpIayCEzHerZUhHTEmaLD : SystemMetric.kcOyiDKHYZMDaTohiCbUqjTPthg);
-                int height = NativeKeyboardApi.BsQFIREwhLbVsliTUigtDAUjSdVy(virtualDesktop ? SystemMetric.werxuZbPvgJPoxMZyAljVNlhboNd : SystemMetric.ClpCBmClNOIzQYFJqSWwjnXyipD);
+                int width = NativeKeyboardApi.GetSystemMetrics(virtualDesktop ? SystemMetric.VirtualScreenWidth : SystemMetric.ScreenWidth);
+                int height = NativeKeyboardApi.GetSystemMetrics(virtualDesktop ? SystemMetric.VirtualScreenHeight : SystemMetric.ScreenHeight);
                 int absoluteX = (int)(eventData.PositionY / 65535f * width);
                 int absoluteY = (int)((65535f - eventData.Wheel) / 65535f * height);
                 // The first absolute sample only seeds the baseline, so it adds a delta of zero
@@ -410,29 +410,29 @@ internal class MouseInputSource
         /// rectangle but inside the window rectangle.
         /// </summary>
         private static bool IsCursorInNonClientArea(IntPtr windowHandle) {
-            IntPtr handle = NativeKeyboardApi.vVLteUayrlOQJtBjHdjChdeFQnWm(0u, false, 0u);
+            IntPtr handle = NativeKeyboardApi.OpenInputDesktop(0u, false, 0u);
             if(handle == IntPtr.Zero) return false;
 
             ScreenPoint clientOrigin;
-            if(!NativeKeyboardApi.khVjVKXdnnpiGugqUhGztPAKLBN(windowHandle, out clientOrigin)) return false;
+            if(!NativeKeyboardApi.ClientToScreen(windowHandle, out clientOrigin)) return false;
 
             ScreenPoint cursor;
-            if(!NativeKeyboardApi.yVHdjcITKfGLrXeKYuxCKneaVzi(out cursor)) return false;
+            if(!NativeKeyboardApi.GetCursorPos(out cursor)) return false;
 
             ScreenBounds clientBounds;
-            if(!NativeKeyboardApi.FPXFeyqARagWNJuQXpmFfpLeYOG(windowHandle, out clientBounds)) return false;
+            if(!NativeKeyboardApi.GetClientRect(windowHandle, out clientBounds)) return false;
 
-            int offsetX = cursor.GLlHhqYrSIBsuLFHtLjOvCDiEePk - clientOrigin.GLlHhqYrSIBsuLFHtLjOvCDiEePk;
-            int offsetY = cursor.gotOoauXccrREsRaMRGyvWCQLoN - clientOrigin.gotOoauXccrREsRaMRGyvWCQLoN;
+            int offsetX = cursor.X - clientOrigin.X;
+            int offsetY = cursor.Y - clientOrigin.Y;
             // Client bounds are measured from the client origin, so the cursor is turned into an
             // offset from that origin before it is compared.
-            bool isInClientArea = offsetX >= 0 && offsetY >= 0 && offsetX <= clientBounds.QImChrUniKaXfNGucBckAjCGkjS && offsetY <= clientBounds.KBBMLJzgwmSsKEhfzfyEEUwEECX;
+            bool isInClientArea = offsetX >= 0 && offsetY >= 0 && offsetX <= clientBounds.Right && offsetY <= clientBounds.Bottom;
             if(isInClientArea) return false;
 
             ScreenBounds windowBounds;
-            if(!NativeKeyboardApi.nWbnFLLNqIdZwegHuEzlxaVrYTTL(windowHandle, out windowBounds)) return false;
+            if(!NativeKeyboardApi.GetWindowRect(windowHandle, out windowBounds)) return false;
 
-            return cursor.GLlHhqYrSIBsuLFHtLjOvCDiEePk >= windowBounds.JJpiXcPfgvpwIXbJvqMNbcgynKD && cursor.GLlHhqYrSIBsuLFHtLjOvCDiEePk <= windowBounds.QImChrUniKaXfNGucBckAjCGkjS && cursor.gotOoauXccrREsRaMRGyvWCQLoN >= windowBounds.JqqkBIAhhvdyuCsaybsqbuEBPgl && cursor.gotOoauXccrREsRaMRGyvWCQLoN <= windowBounds.KBBMLJzgwmSsKEhfzfyEEUwEECX;
+            return cursor.X >= windowBounds.Left && cursor.X <= windowBounds.Right && cursor.Y >= windowBounds.Top && cursor.Y <= windowBounds.Bottom;
         }
     }
 
@@ -487,10 +487,10 @@ internal class MouseInputSource
 
         private void Refresh(bool scheduleNext) {
             if(readDeviceLimit) {
-                NativeKeyboardApi.OAlIrGNpkUiHKFmJnvbAHyvLIyQ(112u, 0u, ref deviceLimit, 0u);
+                NativeKeyboardApi.SystemParametersInfo(112u, 0u, ref deviceLimit, 0u);
             }
 
-            isMousePresent = NativeKeyboardApi.BsQFIREwhLbVsliTUigtDAUjSdVy(SystemMetric.xfiBUIBzTkQSNtzNmvdoxRDJSUl) > 0;
+            isMousePresent = NativeKeyboardApi.GetSystemMetrics(SystemMetric.SwapButton) > 0;
             if(scheduleNext) nextRefreshTime = ReInput.realTime + refreshInterval;
         }
     }
