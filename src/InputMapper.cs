@@ -15,9 +15,9 @@ internal class DeviceSnapshot : InputEvent {
 		this.DeviceHandle = data.DeviceHandle;
 		this.ExtraInformation = data.ExtraInformation;
 		this.Element = data.Phase;
-		this.Index = data.Value;
-		this.Value = data.Axis;
-		this.Range = data.Index;
+		this.WheelDelta = data.Value;
+		this.LastX = data.Axis;
+		this.LastY = data.Index;
 		// Stamped with the Rewired clock at copy time, separate from Timestamp2, which comes from
 		// the source record.
 		this.Timestamp = Rewired.ReInput.realTime;
@@ -35,9 +35,9 @@ internal class DeviceSnapshot : InputEvent {
 		this.DeviceHandle = data->Header.DeviceHandle;
 		this.ExtraInformation = data->Data.Joystick.ExtraInformation;
 		this.Element = (HardwareElement)data->Data.Joystick.Flags;
-		this.Index = data->Data.Joystick.Element.Value;
-		this.Value = data->Data.Joystick.Axis;
-		this.Range = data->Data.Joystick.Index;
+		this.WheelDelta = data->Data.Joystick.Element.Value;
+		this.LastX = data->Data.Joystick.Axis;
+		this.LastY = data->Data.Joystick.Index;
 		this.AssignEventId();
 	}
 
@@ -46,9 +46,9 @@ internal class DeviceSnapshot : InputEvent {
 	public IntPtr DeviceHandle;
 	public uint ExtraInformation;
 	public HardwareElement Element;
-	public int Index;
-	public int Value;
-	public int Range;
+	public int WheelDelta;
+	public int LastX;
+	public int LastY;
 }
 
 internal class KeyEventInfo : InputEvent {

@@ -346,19 +346,19 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             lastRawY = snapshot.ExtraInformation;
             wheelType = snapshot.Element;
             // A nonzero element means the values are absolute and replace the deltas. Otherwise
-            // they are relative, halved and added, with y negated. For example, Value 10 and Range
+            // they are relative, halved and added, with y negated. For example, LastX 10 and LastY
             // 4 add 5 to deltaX and -2 to deltaY.
             if(wheelType != default(HardwareElement)) {
-                deltaX = snapshot.Value;
-                deltaY = snapshot.Range;
+                deltaX = snapshot.LastX;
+                deltaY = snapshot.LastY;
             } else {
-                deltaX += snapshot.Value * 0.5f;
-                deltaY += snapshot.Range * 0.5f * -1f;
+                deltaX += snapshot.LastX * 0.5f;
+                deltaY += snapshot.LastY * 0.5f * -1f;
             }
 
-            if(snapshot.Index == 0) return;
+            if(snapshot.WheelDelta == 0) return;
             // Values smaller than one wheel step count as a single step in their direction
-            int wheelSteps = Rewired.Utils.MathTools.Abs(snapshot.Index) < wheelDelta ? Rewired.Utils.MathTools.Sign(snapshot.Index) : snapshot.Index / wheelDelta;
+            int wheelSteps = Rewired.Utils.MathTools.Abs(snapshot.WheelDelta) < wheelDelta ? Rewired.Utils.MathTools.Sign(snapshot.WheelDelta) : snapshot.WheelDelta / wheelDelta;
             // Packets with the Wheel flag feed horizontalWheel, which is the value written to axis
             // 2. Packets carrying flag 2048 feed verticalWheel instead.
             if((flags & DeviceKind.Wheel) != 0) {
