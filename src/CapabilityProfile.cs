@@ -6,29 +6,29 @@ internal class CapabilityProfile
 {
     #region Data
 
-    private ushort width;
-    private byte depth;
-    private bool isActive;
-    private ushort version;
-    private ushort height;
-    private ushort format;
-    private ushort flags;
+    private ushort usagePage;
+    private byte reportId;
+    private bool isAlias;
+    private ushort bitField;
+    private ushort linkCollection;
+    private ushort linkUsage;
+    private ushort linkUsagePage;
 
-    private bool isExtended;
-    private bool isLooping;
-    private bool isCompressed;
-    private bool isInterleaved;
-    private bool isSigned;
-    private byte mode;
-    private ushort quality;
-    private ushort rank;
-    private ushort[] offsets;
-    private uint checksum;
-    private uint frameSize;
-    private int originX;
-    private int originY;
-    private int sampleCount;
-    private int priority;
+    private bool isRange;
+    private bool isStringRange;
+    private bool isDesignatorRange;
+    private bool isAbsolute;
+    private bool hasNull;
+    private byte reserved;
+    private ushort bitSize;
+    private ushort reportCount;
+    private ushort[] reserved2Items;
+    private uint unitsExp;
+    private uint units;
+    private int logicalMin;
+    private int logicalMax;
+    private int physicalMin;
+    private int physicalMax;
 
     private PrimaryChannelSet primaryChannels;
     private SecondaryChannelSet secondaryChannels;
@@ -40,37 +40,37 @@ internal class CapabilityProfile
     internal CapabilityProfile(
         Devices.DeviceCapabilities caps)
     {
-        this.Width = caps.UsagePage;
-        this.Depth = caps.ReportId;
-        this.IsActive = caps.IsAlias;
-        this.Version = caps.BitField;
-        this.Height = caps.LinkCollection;
-        this.Format = caps.LinkUsage;
-        this.Flags = caps.LinkUsagePage;
+        this.UsagePage = caps.UsagePage;
+        this.ReportId = caps.ReportId;
+        this.IsAlias = caps.IsAlias;
+        this.BitField = caps.BitField;
+        this.LinkCollection = caps.LinkCollection;
+        this.LinkUsage = caps.LinkUsage;
+        this.LinkUsagePage = caps.LinkUsagePage;
         // This flag is assigned before the channel branch below reads it, so this line must stay
         // ahead of the if statement.
-        this.IsExtended = caps.IsRange;
-        this.IsLooping = caps.IsStringRange;
-        this.IsCompressed = caps.IsDesignatorRange;
-        this.IsInterleaved = caps.IsAbsolute;
-        this.IsSigned = caps.HasNull;
-        this.Mode = caps.Reserved;
-        this.Quality = caps.BitSize;
-        this.Rank = caps.ReportCount;
+        this.IsRange = caps.IsRange;
+        this.IsStringRange = caps.IsStringRange;
+        this.IsDesignatorRange = caps.IsDesignatorRange;
+        this.IsAbsolute = caps.IsAbsolute;
+        this.HasNull = caps.HasNull;
+        this.Reserved = caps.Reserved;
+        this.BitSize = caps.BitSize;
+        this.ReportCount = caps.ReportCount;
         // The array reference is stored as given. Changes made to that array after construction
         // are therefore seen through this field, and a null array is kept as null.
-        this.Offsets = caps.Reserved2Items;
-        this.Checksum = caps.UnitsExp;
-        this.FrameSize = caps.Units;
-        this.OriginX = caps.LogicalMin;
-        this.OriginY = caps.LogicalMax;
-        this.SampleCount = caps.PhysicalMin;
-        this.Priority = caps.PhysicalMax;
+        this.Reserved2Items = caps.Reserved2Items;
+        this.UnitsExp = caps.UnitsExp;
+        this.Units = caps.Units;
+        this.LogicalMin = caps.LogicalMin;
+        this.LogicalMax = caps.LogicalMax;
+        this.PhysicalMin = caps.PhysicalMin;
+        this.PhysicalMax = caps.PhysicalMax;
 
         // Only one channel set is filled. The other keeps its default value, with all eight
-        // channels at zero, so a reader must check IsExtended before choosing PrimaryChannels or
+        // channels at zero, so a reader must check IsRange before choosing PrimaryChannels or
         // SecondaryChannels.
-        if (this.IsExtended)
+        if (this.IsRange)
         {
             var descriptor = new PrimaryChannelSet();
             // The source channel array must hold at least eight entries. A shorter array throws
@@ -114,7 +114,7 @@ internal class CapabilityProfile
                     caps.RangeData.UsageMaxUnion[6];
             descriptor.Channel7 =
                     caps.RangeData.UsageMaxUnion[7];
-            // As in the extended branch, the struct is assigned only after all eight channels are
+            // As in the range branch, the struct is assigned only after all eight channels are
             // set, because later writes to the local copy would be lost.
             this.SecondaryChannels = descriptor;
         }
@@ -124,134 +124,134 @@ internal class CapabilityProfile
 
     #region Public Properties
 
-    public ushort Width
+    public ushort UsagePage
     {
-        get { return this.width; }
-        private set { this.width = value; }
+        get { return this.usagePage; }
+        private set { this.usagePage = value; }
     }
 
-    public byte Depth
+    public byte ReportId
     {
-        get { return this.depth; }
-        private set { this.depth = value; }
+        get { return this.reportId; }
+        private set { this.reportId = value; }
     }
 
     /// <summary>
     /// Several copied values have only private setters and no getter. They are written once in the
     /// constructor and cannot be read from outside the class.
     /// </summary>
-    private bool IsActive
+    private bool IsAlias
     {
-        set { this.isActive = value; }
+        set { this.isAlias = value; }
     }
 
-    private ushort Version
+    private ushort BitField
     {
-        set { this.version = value; }
+        set { this.bitField = value; }
     }
 
-    public ushort Height
+    public ushort LinkCollection
     {
-        get { return this.height; }
-        private set { this.height = value; }
+        get { return this.linkCollection; }
+        private set { this.linkCollection = value; }
     }
 
-    private ushort Format
+    private ushort LinkUsage
     {
-        set { this.format = value; }
+        set { this.linkUsage = value; }
     }
 
-    private ushort Flags
+    private ushort LinkUsagePage
     {
-        set { this.flags = value; }
+        set { this.linkUsagePage = value; }
     }
 
-    public bool IsExtended
+    public bool IsRange
     {
-        get { return this.isExtended; }
-        private set { this.isExtended = value; }
+        get { return this.isRange; }
+        private set { this.isRange = value; }
     }
 
-    private bool IsLooping
+    private bool IsStringRange
     {
-        set { this.isLooping = value; }
+        set { this.isStringRange = value; }
     }
 
-    private bool IsCompressed
+    private bool IsDesignatorRange
     {
-        set { this.isCompressed = value; }
+        set { this.isDesignatorRange = value; }
     }
 
-    private bool IsInterleaved
+    private bool IsAbsolute
     {
-        set { this.isInterleaved = value; }
+        set { this.isAbsolute = value; }
     }
 
-    private bool IsSigned
+    private bool HasNull
     {
-        set { this.isSigned = value; }
+        set { this.hasNull = value; }
     }
 
-    private byte Mode
+    private byte Reserved
     {
-        set { this.mode = value; }
+        set { this.reserved = value; }
     }
 
-    public ushort Quality
+    public ushort BitSize
     {
-        get { return this.quality; }
-        private set { this.quality = value; }
+        get { return this.bitSize; }
+        private set { this.bitSize = value; }
     }
 
-    public ushort Rank
+    public ushort ReportCount
     {
-        get { return this.rank; }
-        private set { this.rank = value; }
+        get { return this.reportCount; }
+        private set { this.reportCount = value; }
     }
 
-    private ushort[] Offsets
+    private ushort[] Reserved2Items
     {
-        set { this.offsets = value; }
+        set { this.reserved2Items = value; }
     }
 
-    public uint Checksum
+    public uint UnitsExp
     {
-        get { return this.checksum; }
-        private set { this.checksum = value; }
+        get { return this.unitsExp; }
+        private set { this.unitsExp = value; }
     }
 
-    public uint FrameSize
+    public uint Units
     {
-        get { return this.frameSize; }
-        private set { this.frameSize = value; }
+        get { return this.units; }
+        private set { this.units = value; }
     }
 
-    public int OriginX
+    public int LogicalMin
     {
-        get { return this.originX; }
-        private set { this.originX = value; }
+        get { return this.logicalMin; }
+        private set { this.logicalMin = value; }
     }
 
-    public int OriginY
+    public int LogicalMax
     {
-        get { return this.originY; }
-        private set { this.originY = value; }
+        get { return this.logicalMax; }
+        private set { this.logicalMax = value; }
     }
 
-    public int SampleCount
+    public int PhysicalMin
     {
-        get { return this.sampleCount; }
-        private set { this.sampleCount = value; }
+        get { return this.physicalMin; }
+        private set { this.physicalMin = value; }
     }
 
-    public int Priority
+    public int PhysicalMax
     {
-        get { return this.priority; }
-        private set { this.priority = value; }
+        get { return this.physicalMax; }
+        private set { this.physicalMax = value; }
     }
 
     /// <summary>
-    /// This holds meaningful data only when IsExtended is true. Otherwise every channel reads as
+    /// This holds meaningful data only when IsRange is true. Otherwise every channel reads as
     /// zero.
     /// </summary>
     public PrimaryChannelSet PrimaryChannels
@@ -261,7 +261,7 @@ internal class CapabilityProfile
     }
 
     /// <summary>
-    /// This holds meaningful data only when IsExtended is false. Otherwise every channel reads as
+    /// This holds meaningful data only when IsRange is false. Otherwise every channel reads as
     /// zero.
     /// </summary>
     public SecondaryChannelSet SecondaryChannels
@@ -275,7 +275,7 @@ internal class CapabilityProfile
     #region Nested Types
 
     /// <summary>
-    /// This is the channel layout used for extended capabilities. Channels 0, 1, 6 and 7 can be
+    /// This is the channel layout used for range capabilities. Channels 0, 1, 6 and 7 can be
     /// read. Channels 2 through 5 can only be set, since they have no getter.
     /// </summary>
     public struct PrimaryChannelSet
@@ -343,7 +343,7 @@ internal class CapabilityProfile
     }
 
     /// <summary>
-    /// This is the channel layout used when extended capabilities are absent. Only channels 0 and 6
+    /// This is the channel layout used when range capabilities are absent. Only channels 0 and 6
     /// can be read, and the rest can only be set.
     /// </summary>
     public struct SecondaryChannelSet
