@@ -364,9 +364,9 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
 					{
 						deviceInfo.rawSlot = 0;
 					}
-					deviceInfo.vendorId = settings.AxisCount;
+					deviceInfo.hardwareAxisCount = settings.AxisCount;
 					deviceInfo.ButtonCount = settings.ButtonCount;
-					deviceInfo.AxisCount = settings.PovCount;
+					deviceInfo.HatCount = settings.PovCount;
 					LoadJoystickProfile(deviceInfo, capabilities, out deviceInfo.serialNumber);
 					// Relative-to-absolute axis setup is best effort; a failure here leaves the
 					// device usable without it.

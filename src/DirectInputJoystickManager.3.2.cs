@@ -105,9 +105,9 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
         public string serialNumber;
         public int axisCount;
         public int MappedButtonCount;
-        public int vendorId;
+        public int hardwareAxisCount;
         public int ButtonCount;
-        public int AxisCount;
+        public int HatCount;
         public bool isVirtual;
         private float[] axisValues;
         private bool[] buttonStates;
@@ -191,13 +191,13 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
             // it. That is why CompareIdentity treats a hash match as weaker than an instance
             // match.
             persistentGuidHash = Rewired.Utils.MiscTools.CreateGuidHashSHA1(string.Concat(defaultName, productGuid));
-            // axisCount is set from vendorId, not from AxisCount, so the axis buffer and the
-            // FillData signature both follow vendorId. Changing either field alters the size the
-            // data object must match.
-            axisCount = vendorId;
-            // Each axis reserves 8 button slots after the real buttons. For example, 12 buttons
-            // and 4 axes give 12 + 4 * 8 = 44 mapped buttons.
-            MappedButtonCount = ButtonCount + AxisCount * 8;
+            // axisCount is set from hardwareAxisCount, not from HatCount, so the axis buffer and
+            // the FillData signature both follow hardwareAxisCount. Changing either field alters
+            // the size the data object must match.
+            axisCount = hardwareAxisCount;
+            // Each hat reserves 8 button slots after the real buttons. For example, 12 buttons
+            // and 4 hats give 12 + 4 * 8 = 44 mapped buttons.
+            MappedButtonCount = ButtonCount + HatCount * 8;
             // The hardware map must be loaded before its guid and name are read on the next lines,
             // and before Update, which dereferences hardwareMap.map.
             LoadDefaultHardwareMap();
@@ -265,13 +265,13 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
         /// <summary>
         /// Returns 2 for a definite match (same rewired id, or same instance guid once counts
         /// agree), 1 for a probable match by persistent hash, and 0 otherwise. The rewired id check
-        /// runs before the vendor and count checks, so it matches even when those differ.
+        /// runs before the count checks, so it matches even when those differ.
         /// </summary>
         public int CompareIdentity(DeviceInfo other) {
             if (other.rewiredIdValue == rewiredIdValue) return 2;
-            if (vendorId != other.vendorId) return 0;
+            if (hardwareAxisCount != other.hardwareAxisCount) return 0;
             if (ButtonCount != other.ButtonCount) return 0;
-            if (AxisCount != other.AxisCount) return 0;
+            if (HatCount != other.HatCount) return 0;
             if (other.instanceGuid == instanceGuid) return 2;
             if (other.persistentGuidHash == persistentGuidHash) return 1;
             return 0;

@@ -178,9 +178,9 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
             info.inputSource = info.inputManagerSource;
             info.deviceType = ToControlDeviceType(joystickLayout);
             info.hardwareIdentifier = BuildHardwareIdentifier();
-            info.hardwareAxisCount = vendorId;
+            info.hardwareAxisCount = hardwareAxisCount;
             info.hardwareButtonCount = ButtonCount;
-            info.hardwareHatCount = AxisCount;
+            info.hardwareHatCount = HatCount;
             info.hw_productName = defaultName;
             info.hw_deviceGuid = instanceGuid;
             info.hw_productId = hardwareIndex;

@@ -211,12 +211,12 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
 					entries[i].InstanceGuid = device.instanceGuid;
 					entries[i].TypeIdentifierGuid = device.persistentGuidHash;
 					entries[i].LastInputManagerId = device.inputManagerId;
-					// The counts are filled from the fields shown here: vendorId goes into
-					// HardwareAxisCount and AxisCount into HardwareHatCount. The new-entry path
+					// The counts are filled from the fields shown here: hardwareAxisCount goes into
+					// HardwareAxisCount and HatCount into HardwareHatCount. The new-entry path
 					// below uses the same mapping, so both paths store the same values.
-					entries[i].HardwareAxisCount = device.vendorId;
+					entries[i].HardwareAxisCount = device.hardwareAxisCount;
 					entries[i].HardwareButtonCount = device.ButtonCount;
-					entries[i].HardwareHatCount = device.AxisCount;
+					entries[i].HardwareHatCount = device.HatCount;
 					RemoveRecords(device.rewiredId, device.instanceGuid, i);
 					return;
 				}
@@ -227,9 +227,9 @@ internal partial class DirectInputJoystickManager : PlatformInputManager, IJoyst
 			entry.InstanceGuid = device.instanceGuid;
 			entry.TypeIdentifierGuid = device.persistentGuidHash;
 			entry.LastInputManagerId = device.inputManagerId;
-			entry.HardwareAxisCount = device.vendorId;
+			entry.HardwareAxisCount = device.hardwareAxisCount;
 			entry.HardwareButtonCount = device.ButtonCount;
-			entry.HardwareHatCount = device.AxisCount;
+			entry.HardwareHatCount = device.HatCount;
 			list.Add(entry);
 			// Count - 1 is the index of the entry appended just above.
 			RemoveRecords(device.rewiredId, device.instanceGuid, entries.Count - 1);

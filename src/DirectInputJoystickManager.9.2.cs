@@ -70,9 +70,9 @@ internal partial class DirectInputJoystickManager : Rewired.PlatformInputManager
             /// </summary>
             public bool Matches(DirectInputJoystickManager.DeviceInfo joystick, DirectInputJoystickManager.DeviceRegistry.MatchMode mode) {
                 if(joystick.rewiredId == RewiredId) return true; // same device id
-                if(HardwareAxisCount != joystick.vendorId) return false;
+                if(HardwareAxisCount != joystick.hardwareAxisCount) return false;
                 if(HardwareButtonCount != joystick.ButtonCount) return false;
-                if(HardwareHatCount != joystick.AxisCount) return false;
+                if(HardwareHatCount != joystick.HatCount) return false;
                 switch(mode) {
                     case DirectInputJoystickManager.DeviceRegistry.MatchMode.ByInstanceGuid:
                         return InstanceGuid == joystick.instanceGuid;
