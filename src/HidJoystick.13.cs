@@ -328,21 +328,21 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                 if (caps.IsRange) {
                     // Range
                     ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.Range;
-                    // The usage span sets how many points this cap has; the data index span below
+                    // The data index span sets how many points this cap has; the usage span below
                     // decides whether each point gets its own usage or all share the first.
-                    int usageCount = range.DataIndexMax - range.DataIndexMin + 1;
-                    int dataIndexCount = range.UsageMax - range.UsageMin + 1;
+                    int dataIndexCount = range.DataIndexMax - range.DataIndexMin + 1;
+                    int usageCount = range.UsageMax - range.UsageMin + 1;
                     // Distinct usages are used only when both spans match and cover more than one
                     // index; for example usages 0x30 to 0x32 with three data indices give 0x30,
                     // 0x31 and 0x32.
-                    bool hasDataIndexRange = dataIndexCount > 1 && dataIndexCount == usageCount;
+                    bool hasUsageRange = usageCount > 1 && usageCount == dataIndexCount;
 
-                    RangeValueGroup points = new RangeValueGroup(usageCount);
+                    RangeValueGroup points = new RangeValueGroup(dataIndexCount);
                     // Group order matches valueEntries order, because the cap index is later used
                     // as the group index in FindElement.
                     groupList.Add(points);
-                    for (int pointIndex = 0; pointIndex < usageCount; pointIndex++) {
-                        ushort usage = hasDataIndexRange ? (ushort)(range.UsageMin + pointIndex) : range.UsageMin;
+                    for (int pointIndex = 0; pointIndex < dataIndexCount; pointIndex++) {
+                        ushort usage = hasUsageRange ? (ushort)(range.UsageMin + pointIndex) : range.UsageMin;
                         int count = caps.ReportCount;
                         SingleValueGroup values = new SingleValueGroup(count);
                         points.Ranges[pointIndex] = values;
