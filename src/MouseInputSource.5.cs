@@ -265,7 +265,7 @@ internal class MouseInputSource
 
                 // With the refresh gate enabled and its flag set, raw buttons one and two feed
                 // indices 1 and 0, which swaps them; otherwise they map straight across.
-                if(refreshGate.Enabled && refreshGate.IsMousePresent) {
+                if(refreshGate.Enabled && refreshGate.ButtonsSwapped) {
                     UpdateButton(1, buttonFlags, 1, 2);
                     UpdateButton(0, buttonFlags, 4, 8);
                 } else {
@@ -449,8 +449,8 @@ internal class MouseInputSource
             }
         }
 
-        private bool isMousePresent;
-        public bool IsMousePresent { get { return isMousePresent; } }
+        private bool buttonsSwapped;
+        public bool ButtonsSwapped { get { return buttonsSwapped; } }
         
         private bool readDeviceLimit;
         public bool ReadDeviceLimit {
@@ -490,7 +490,7 @@ internal class MouseInputSource
                 NativeKeyboardApi.SystemParametersInfo(112u, 0u, ref deviceLimit, 0u);
             }
 
-            isMousePresent = NativeKeyboardApi.GetSystemMetrics(SystemMetric.SwapButton) > 0;
+            buttonsSwapped = NativeKeyboardApi.GetSystemMetrics(SystemMetric.SwapButton) > 0;
             if(scheduleNext) nextRefreshTime = ReInput.realTime + refreshInterval;
         }
     }
