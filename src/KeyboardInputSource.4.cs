@@ -21,7 +21,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
     private readonly KeyboardInputEvent pollEvent = new KeyboardInputEvent();
     private HardwareControllerMap_Game hardwareMap;
     private bool inputAllowed;
-    private int lastFrameCounter;
+    private int keyboardCount;
     private static readonly Numeric[] keyIndexByKeyCode;
     private static readonly Numeric maxKeyCodeValue;
     // STATICS
@@ -97,7 +97,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 
     public KeyboardInputSource(Rs::Config.UpdateLoopSetting updateLoopSetting)
     {
-        RefreshFrameCounter();
+        UpdateKeyboardCount();
         updateLoopData = new Rs::UpdateLoopDataSet<KeyStateSet>(updateLoopSetting);
         using (var buffer = Rs::Utils.TempListPool.GetTList<Rs::UpdateLoopType>(3)) 
         {
@@ -269,21 +269,20 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 
     public void ResetIfStale(bool a)
     {
-        var frameDelta = RefreshFrameCounter();
-        // A negative delta means the frame counter went backwards, so stored states belong to an
-        // earlier run and are cleared.
-        if (frameDelta < 0) ClearKeyStates();
+        var change = UpdateKeyboardCount();
+        // A negative delta means the keyboard count went down, so the stored states are cleared.
+        if (change < 0) ClearKeyStates();
     }
 
-    private int RefreshFrameCounter()
+    private int UpdateKeyboardCount()
     {
-        var previous = lastFrameCounter;
-        int frameCounter;
-        // If the frame number cannot be read, the counter becomes 1. With a previous value of 1,
+        var previous = keyboardCount;
+        int count;
+        // If the keyboard count cannot be read, the count becomes 1. With a previous value of 1,
         // the delta is 0 and nothing is cleared.
-        if (WindowsInputSource.TryGetDeviceCount(FrameNumberKeys.WqLGTQfZwVDSSOFedrFXIXQHNVij, out frameCounter)) lastFrameCounter = frameCounter;
-        else lastFrameCounter = 1;
-        return lastFrameCounter - previous;
+        if (WindowsInputSource.TryGetDeviceCount(FrameNumberKeys.WqLGTQfZwVDSSOFedrFXIXQHNVij, out count)) keyboardCount = count;
+        else keyboardCount = 1;
+        return keyboardCount - previous;
     }
 
     private void OnApplicationFocusChanged(bool a)
