@@ -269,14 +269,14 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                return;
             }
             // For a release, the async state shows which side is still held. If only the left side
-            // is still held, the release is sent as LShiftKey. If both are still held, the release
+            // is still held, the release is sent as RShiftKey. If both are still held, the release
             // is dropped, because no side can have been released. If neither is held, both sides
             // are released so that neither stays stuck down.
             if (leftDown) {
                if (rightDown) return;
-               keyEvent.key = Keys.LShiftKey;
-            } else if (rightDown) {
                keyEvent.key = Keys.RShiftKey;
+            } else if (rightDown) {
+               keyEvent.key = Keys.LShiftKey;
             } else {
                keyEvent.key = Keys.LShiftKey;
                ProcessRawKeyEvent(keyEvent);
