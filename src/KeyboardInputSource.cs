@@ -334,9 +334,9 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
                     // which side went up.
                     if(leftState) {
                         if(rightState) return;
-                        rawInput.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
-                    } else if(rightState) {
                         rawInput.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.RShiftKey;
+                    } else if(rightState) {
+                        rawInput.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
                     } else {
                         rawInput.Key = Rewired.Libraries.SharpDX.Windows.Forms.Keys.LShiftKey;
                         DispatchRawEvent(rawInput);
