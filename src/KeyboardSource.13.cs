@@ -364,11 +364,11 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
                         if (flag)
                         {
-                            keyEvent.Key = KeyboardKey.LShiftKey;
+                            keyEvent.Key = KeyboardKey.RShiftKey;
                         }
                         else if (flag2)
                         {
-                            keyEvent.Key = KeyboardKey.RShiftKey;
+                            keyEvent.Key = KeyboardKey.LShiftKey;
                         }
                         else
                         {
