@@ -258,12 +258,12 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
                     if (leftHeld && rightHeld) return;
 
                     // An up event while one side is still held is taken as the release of the
-                    // other side. The key is then reassigned to the side that is still held, which
-                    // is then stored as up by the code below.
+                    // other side. The key is then reassigned to that other side, which is then
+                    // stored as up by the code below.
                     if (leftHeld) {
-                        args.Key = Keys.LShiftKey;
-                    } else if (rightHeld) {
                         args.Key = Keys.RShiftKey;
+                    } else if (rightHeld) {
+                        args.Key = Keys.LShiftKey;
                     } else {
                         // If neither side is held, both sides are released so that no shift stays
                         // stuck down.
