@@ -453,6 +453,9 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
 			}
 		}
 
+		[System.Runtime.InteropServices.DllImport("user32.dll")]
+		private static extern bool CloseDesktop(IntPtr hDesktop);
+
 		private static bool IsCursorOnNonClientArea(IntPtr windowHandle)
 		{
 			// Any failed native query returns false, which keeps the press rather than dropping
@@ -462,6 +465,7 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
 			{
 				return false;
 			}
+			CloseDesktop(handle);
 			ScreenPoint clientOrigin;
 			if (!NativeKeyMapper.GetClientOrigin(windowHandle, out clientOrigin))
 			{
