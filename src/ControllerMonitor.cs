@@ -332,10 +332,12 @@ internal class ControllerMonitor : IDisposable {
         this.isInputAllowed = ReInput.IsInputAllowed(ControllerType.Joystick);
 
         // Queued states are discarded when input stops being allowed, so stale input is not
-        // applied later.
+        // applied later. Their items go back to the pool.
         if(!this.isInputAllowed) {
             using (this.syncLock.Lock()) {
-                this.incomingUpdates.Clear();
+                while (this.incomingUpdates.Count > 0) {
+                    this.incomingUpdates.Dequeue().Return();
+                }
             }
         }
     }
@@ -345,7 +347,9 @@ internal class ControllerMonitor : IDisposable {
 
         if(!this.isInputAllowed) {
             using (this.syncLock.Lock()) {
-                this.incomingUpdates.Clear();
+                while (this.incomingUpdates.Count > 0) {
+                    this.incomingUpdates.Dequeue().Return();
+                }
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Rewired.Platforms.Microsoft.WindowsGamingInput;
 using Xunit;
 
@@ -118,6 +119,28 @@ public class WgiTests
                 Frame(start, 3);
                 Assert.Equal(new[] { 0 }, Pressed(pad1));
                 Assert.Equal(0.0, pad1.Device.Vibration.LeftMotor);
+            } finally {
+                Rewired.ReInput.inputAllowed = true;
+                Rewired.ReInput.RaiseApplicationFocusChanged(true);
+            }
+        }
+    }
+
+    // readings dropped at a focus loss go back to the monitor's pool, as dispatched ones do
+    [Fact]
+    public void ReadingsDroppedAtAFocusLossGoBackToThePool()
+    {
+        StandIn.DeviceFile.Load("data/wgi-rules.txt");
+        using (WindowsInputStart start = WindowsInputStart.Start()) {
+            try {
+                Frame(start, 1);
+                object pool = typeof(ControllerMonitor).GetField("pendingUpdatePool", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(start.wgiMonitor);
+                System.Collections.ICollection free = (System.Collections.ICollection)pool.GetType().GetField("free", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pool);
+                int freeBefore = free.Count;
+                StandIn.DeviceFile.SetFrame(2);
+                Rewired.ReInput.inputAllowed = false;
+                Rewired.ReInput.RaiseApplicationFocusChanged(false);
+                Assert.Equal(freeBefore, free.Count);
             } finally {
                 Rewired.ReInput.inputAllowed = true;
                 Rewired.ReInput.RaiseApplicationFocusChanged(true);
