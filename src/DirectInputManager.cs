@@ -95,7 +95,7 @@ internal partial class DirectInputManager : PlatformInputManager, IValueHolder {
             lock(syncLock) {
                 for(int i = 0; i < joysticks.Count; i++) {
                     if(joysticks[i] != null) {
-                        joysticks[i].StartHardware();
+                        joysticks[i].ReleaseHardware();
                         joysticks[i].Dispose9();
                     }
                 }
