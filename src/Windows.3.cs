@@ -360,7 +360,7 @@ internal class CustomDriverJoystick : JoystickBase, System.IDisposable, HidJoyst
     {
         get
         {
-            return buttonCount;
+            return axisCount;
         }
     }
 
@@ -368,7 +368,7 @@ internal class CustomDriverJoystick : JoystickBase, System.IDisposable, HidJoyst
     {
         get
         {
-            return axisCount;
+            return buttonCount;
         }
     }
 
