@@ -24,7 +24,7 @@ internal abstract class RawHidController : IDisposable, IJoystickSource {
     /// </summary>
     protected readonly string SerialNumber;
     /// <summary>
-    /// Hash of the report descriptor.
+    /// Hash of the device path.
     /// </summary>
     protected readonly Guid PathGuid;
     /// <summary>
@@ -92,9 +92,8 @@ internal abstract class RawHidController : IDisposable, IJoystickSource {
         this.SerialNumber = hidDevice.ReadSerialNumber();
 
         this.ProductGuidValue = Rewired.Utils.MiscTools.CreateHIDProductGuid(VendorIdValue, ProductIdValue);
-        // Same descriptor bytes give the same GUID, so this hash matches devices by report layout
-        // rather than by path.
-        this.PathGuid = Rewired.Utils.MiscTools.CreateGuidHashSHA1(this.HidDevice.rawReportDescriptor);
+        // Each device path gives its own GUID, so two identical controllers are told apart.
+        this.PathGuid = Rewired.Utils.MiscTools.CreateGuidHashSHA1(this.HidDevice.DevicePath);
 
         // Runs after the product name fallback, so the ID is never built from an empty name.
         this.UniqueIdValue = WindowsDeviceIdHelper.GetDeviceId(hidDevice, ProductGuidValue, ProductNameValue, InstancePath);
