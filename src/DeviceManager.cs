@@ -140,12 +140,12 @@ internal class DeviceManager : IDisposable, IDeviceManager {
                         onDeviceArrivedEvent(null);
                     break;
                 case DBT_DEVICEREMOVEPENDING:
-                    if(onDeviceRemoveCompleteEvent != null)
-                        onDeviceRemoveCompleteEvent(null);
-                    break;
-                case DBT_DEVICEREMOVECOMPLETE:
                     if(onDeviceRemovePendingEvent != null)
                         onDeviceRemovePendingEvent(null);
+                    break;
+                case DBT_DEVICEREMOVECOMPLETE:
+                    if(onDeviceRemoveCompleteEvent != null)
+                        onDeviceRemoveCompleteEvent(null);
                     break;
             }
             return;
