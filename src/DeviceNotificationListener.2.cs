@@ -49,15 +49,15 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
     #region Public Properties
 
     /// <summary>
-    /// The event names do not match the handler names: remove-pending handlers go to deviceRemoved,
-    /// and remove-complete handlers go to deviceChanged.
+    /// The event names do not match the handler names: remove-pending handlers go to deviceChanged,
+    /// and remove-complete handlers go to deviceRemoved.
     /// </summary>
     public void AddArrivalHandler(Action<System.EventArgs> handler) { deviceAdded += handler; }
     public void RemoveArrivalHandler(Action<System.EventArgs> handler) { deviceAdded -= handler; }
-    public void AddRemovePendingHandler(Action<System.EventArgs> handler) { deviceRemoved += handler; }
-    public void RemoveRemovePendingHandler(Action<System.EventArgs> handler) { deviceRemoved -= handler; }
-    public void AddRemoveCompleteHandler(Action<System.EventArgs> handler) { deviceChanged += handler; }
-    public void RemoveRemoveCompleteHandler(Action<System.EventArgs> handler) { deviceChanged -= handler; }
+    public void AddRemovePendingHandler(Action<System.EventArgs> handler) { deviceChanged += handler; }
+    public void RemoveRemovePendingHandler(Action<System.EventArgs> handler) { deviceChanged -= handler; }
+    public void AddRemoveCompleteHandler(Action<System.EventArgs> handler) { deviceRemoved += handler; }
+    public void RemoveRemoveCompleteHandler(Action<System.EventArgs> handler) { deviceRemoved -= handler; }
     public event Action<RawInputDevice, DeviceChangeKind> DeviceChanged 
     { 
         add { OnWindowMessage_DeviceChange += value; } 
@@ -210,8 +210,8 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
                         if (deviceAdded != null)
                             deviceAdded(null);
                         break;
-                    // Remove-pending raises the handlers added with AddRemoveCompleteHandler, and
-                    // remove-complete below raises those added with AddRemovePendingHandler.
+                    // Remove-pending raises the handlers added with AddRemovePendingHandler, and
+                    // remove-complete below raises those added with AddRemoveCompleteHandler.
                     case DBT_DEVICEREMOVEPENDING:
                         var deviceChanged = this.deviceChanged;
                         if (deviceChanged != null)
