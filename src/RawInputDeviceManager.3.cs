@@ -145,12 +145,12 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
             // event.
             if (eventType == DevNodesChanged) { return; }
             if (eventType == DeviceArrival) {
-                if (deviceRemoved != null) {
-                    deviceRemoved(default(System.EventArgs));
-                }
-            } else if (eventType == DeviceRemoveComplete) {
                 if (deviceArrived != null) {
                     deviceArrived(default(System.EventArgs));
+                }
+            } else if (eventType == DeviceRemoveComplete) {
+                if (deviceRemoved != null) {
+                    deviceRemoved(default(System.EventArgs));
                 }
             }
         } else if (message == 8u || message == 7u) {
