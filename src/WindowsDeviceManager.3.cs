@@ -189,13 +189,13 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
                             }
                         case DBT_DEVICEREMOVEPENDING:
                             {
-                                Action<EventArgs> handler = _deviceRemoved;
+                                Action<EventArgs> handler = _devicePendingRemoval;
                                 if(handler != null) handler(null);
                                 break;
                             }
                         case DBT_DEVICEREMOVECOMPLETE:
                             {
-                                Action<EventArgs> handler = _devicePendingRemoval;
+                                Action<EventArgs> handler = _deviceRemoved;
                                 if(handler != null) handler(null);
                                 break;
                             }
