@@ -69,7 +69,7 @@ internal abstract class HidControllerBase : System.IDisposable, IInputDevice {
 	public bool IsConnected
 	{
 		get {
-			return hidDevice.IsBluetoothDevice;
+			return hidDevice.IsPresent;
 		}
 	}
 
