@@ -50,13 +50,13 @@ internal abstract class HidControllerBase : System.IDisposable, IInputDevice {
 
 	public Guid InstanceGuid {
 		get {
-			return productGuid;
+			return descriptorGuid;
 		}
 	}
 
 	public Guid ProductGuid {
 		get {
-			return descriptorGuid;
+			return productGuid;
 		}
 	}
 
