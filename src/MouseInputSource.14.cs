@@ -331,6 +331,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         /// <summary>
         /// Returns true only when the cursor is outside the client rectangle but inside the window
         /// rectangle. Any failed native call returns false, so the click is kept.
@@ -343,6 +346,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             {
                 return false;
             }
+            CloseDesktop(handle);
 
             PackedIntPair clientOrigin;
 
