@@ -469,6 +469,10 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
             // frame still reads as down once.
             if (change == ButtonChange.Pressed) buttonsPressedThisFrame[button] = true;
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorInNonClientArea(IntPtr windowHandle)
         {
             CursorPoint cursor;
@@ -476,6 +480,7 @@ internal class MouseInputSource : System.IDisposable, Rewired.Interfaces.IUnifie
             ScreenBounds clientBounds;
             IntPtr desktop = NativeMouse.OpenInputDesktop(0u, false, 0u);
             if (desktop == IntPtr.Zero) return false;
+            CloseDesktop(desktop);
             if (!NativeMouse.GetClientOrigin(windowHandle, out clientOrigin)) return false;
             if (!NativeMouse.GetCursorPos(out cursor)) return false;
             if (!NativeMouse.GetClientRect(windowHandle, out clientBounds)) return false;
