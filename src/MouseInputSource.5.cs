@@ -404,6 +404,9 @@ internal class MouseInputSource
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         /// <summary>
         /// Returns false when any native query fails, so on error clicks are kept rather than
         /// dropped. The cursor counts as on the frame only when it lies outside the client
@@ -412,6 +415,7 @@ internal class MouseInputSource
         private static bool IsCursorInNonClientArea(IntPtr windowHandle) {
             IntPtr handle = NativeKeyboardApi.OpenInputDesktop(0u, false, 0u);
             if(handle == IntPtr.Zero) return false;
+            CloseDesktop(handle);
 
             ScreenPoint clientOrigin;
             if(!NativeKeyboardApi.ClientToScreen(windowHandle, out clientOrigin)) return false;
