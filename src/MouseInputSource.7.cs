@@ -432,6 +432,9 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         /// <summary>
         /// Returns false whenever any native query fails or yields no window, so an error never
         /// suppresses a click.
@@ -439,6 +442,7 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource
         private static bool IsCursorOnWindowFrame(IntPtr handle) {
             IntPtr inputWindow = NativeKeyboardApi.OpenInputDesktop(0u, false, 0u);
             if (inputWindow == IntPtr.Zero) return false;
+            CloseDesktop(inputWindow);
 
             NativePoint origin;
             if (!NativeKeyboardApi.ClientToScreen(handle, out origin)) return false;
