@@ -442,10 +442,14 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             if(stateChange == ButtonTransition.Pressed) buttonChanged[index] = true;
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         // Returns true if the cursor is inside the window but outside its client area
         private static bool PendingIsCursorVisibleFunctionExceptionCheck(IntPtr cursorHandle) {
             var globalCursorHandle = NativeMouseApi.OpenInputDesktop(0u, false, 0u);
             if(globalCursorHandle == IntPtr.Zero) return false;
+            CloseDesktop(globalCursorHandle);
 
             ScreenPoint cursorInfo;
             if(!NativeMouseApi.GetClientOrigin(cursorHandle, out cursorInfo)) return false;
