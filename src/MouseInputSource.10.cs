@@ -333,6 +333,10 @@ internal class MouseInputSource : System.IDisposable, IUnifiedMouseSource
                 buttonPressed[thisButtonIndex] = true;
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOverWindowFrame(IntPtr window )
         {
             IntPtr handle = NativeWindowLong.OpenInputDesktop(0u, false, 0u);
@@ -342,6 +346,7 @@ internal class MouseInputSource : System.IDisposable, IUnifiedMouseSource
             {
                 return false;
             }
+            CloseDesktop(handle);
             uloGcRHbeIAMYrAARnDUMnVZbtZ clientOrigin;
             if( !NativeWindowLong.ClientToScreen(window, out clientOrigin) )
             {
