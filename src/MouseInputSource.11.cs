@@ -335,10 +335,14 @@ internal class MouseInputSource : IDisposable, IUnifiedMouseSource {
             if(phase == ButtonPhase.Pressed || (flags & downFlag) == downFlag) buttonDownUpStates[buttonIndex] = true; // Keeps a press that is released within the same frame
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsOnWindowFrame(IntPtr window) {
             IntPtr result = KeyCodeTranslator.OpenInputDesktop(0u, false, 0u);
             // Any failed query returns false, so the press is then kept rather than dropped.
             if(result == IntPtr.Zero) return false;
+            CloseDesktop(result);
             PointerSnapshot clientOrigin;
             if(!KeyCodeTranslator.ClientToScreen(window, out clientOrigin)) return false;
             PointerSnapshot cursor;
