@@ -596,12 +596,16 @@ internal class MouseInputSource
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool CloseDesktop(IntPtr hDesktop);
+
         private static bool IsCursorOverWindowFrame(IntPtr windowHandle)
         {
             const UInt32 firstArgument = 0, lastArgument = 0;
             var handle = NativeKeyboardInput.OpenInputDesktop(firstArgument, false, lastArgument);
             if(IntPtr.Zero == handle)
                 return false;
+            CloseDesktop(handle);
 
             PackedPoint origin;
             if(!NativeKeyboardInput.ClientToScreen(windowHandle, out origin))
