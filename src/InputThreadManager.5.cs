@@ -29,9 +29,9 @@ internal static class InputThreadManager
         updateThread = ThreadHelper.CreateFixedTimeStep(refreshRate, false, 0);
         updateThread.Start(true);
 
-        // The fixed-rate thread runs at 100 per second and exists only for XInput or a Unity
-        // primary input source; otherwise FixedThread stays null.
-        if (ReInput.configVars.useXInput || ReInput.configuration.windowsStandalonePrimaryInputSource == Rewired.Platforms.WindowsStandalonePrimaryInputSource.Unity)
+        // The fixed-rate thread runs at 100 per second and exists only when XInput is enabled or is
+        // the primary input source; otherwise FixedThread stays null.
+        if (ReInput.configVars.useXInput || ReInput.configuration.windowsStandalonePrimaryInputSource == Rewired.Platforms.WindowsStandalonePrimaryInputSource.XInput)
         {
             // Create the fixed-rate thread
             fixedThread = ThreadHelper.CreateFixedTimeStep(100, false, 0);
