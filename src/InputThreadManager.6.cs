@@ -24,9 +24,9 @@ internal static class InputThreadManager
     InputThreadManager.inputThread = 
     Rewired.Utils.Classes.Utility.ThreadHelper.CreateFixedTimeStep(InputThreadManager.joystickRefreshRate, false, 0);
     InputThreadManager.inputThread.Start(true);
-    // The polling thread exists only when XInput is enabled or DirectInput is the primary source;
-    // otherwise PollingThread stays null.
-    if (Rewired.ReInput.configVars.useXInput || Rewired.ReInput.configuration.windowsStandalonePrimaryInputSource == Rewired.Platforms.WindowsStandalonePrimaryInputSource.DirectInput)
+    // The polling thread exists only when XInput is enabled or is the primary source; otherwise
+    // PollingThread stays null.
+    if (Rewired.ReInput.configVars.useXInput || Rewired.ReInput.configuration.windowsStandalonePrimaryInputSource == Rewired.Platforms.WindowsStandalonePrimaryInputSource.XInput)
     {
       InputThreadManager.pollingThread = Rewired.Utils.Classes.Utility.ThreadHelper.CreateFixedTimeStep(100, false, 0);
       InputThreadManager.pollingThread.Start(true);
