@@ -206,7 +206,19 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
   /// Reads only the active loop's state. Reading also clears that loop's press flags once per
   /// absolute frame.
   /// </summary>
-  public void UpdateInputData(ControllerDataUpdater dataUpdater) => this.activeState.WriteButtonValues(dataUpdater);
+  public void UpdateInputData(ControllerDataUpdater dataUpdater)
+  {
+    object syncObject = this.syncRoot;
+    Monitor.Enter(syncObject);
+    try
+    {
+      this.activeState.WriteButtonValues(dataUpdater);
+    }
+    finally
+    {
+      Monitor.Exit(syncObject);
+    }
+  }
 
   public void Clear() => this.ClearAll();
 
