@@ -417,7 +417,7 @@ internal class KeyboardSource : System.IDisposable, IUnifiedKeyboardSource {
 	#endregion
 
 	public void UpdateInputData(Rewired.ControllerDataUpdater dataUpdater) {
-		updateLoopData.Current.WriteButtonValues((Rewired.ControllerDataUpdater)dataUpdater);
+		lock(syncRoot) updateLoopData.Current.WriteButtonValues((Rewired.ControllerDataUpdater)dataUpdater);
 	}
 
 	public void Clear() {
