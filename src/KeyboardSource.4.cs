@@ -566,7 +566,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     /// </summary>
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        updateDataSet.Current.CopyButtonValues(dataUpdater);
+        lock (syncRoot) updateDataSet.Current.CopyButtonValues(dataUpdater);
     }
 
     public void Clear()
