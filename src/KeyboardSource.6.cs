@@ -421,7 +421,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
     public Controller.Extension ControllerExtension { get { return null; } }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        allDataSet.Current.WriteButtons(dataUpdater);
+        lock(_lock) allDataSet.Current.WriteButtons(dataUpdater);
     }
 
     public void Clear() {
