@@ -127,7 +127,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        _updateLoopDataSet.Current.UpdateInputData(dataUpdater);
+        lock (_lock) _updateLoopDataSet.Current.UpdateInputData(dataUpdater);
     }
 
     public void Clear()
