@@ -359,11 +359,11 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     }
 
     /// <summary>
-    /// Not locked. It reads the state selected by the most recent SetUpdateLoop.
+    /// Locked like event dispatch. It reads the state selected by the most recent SetUpdateLoop.
     /// </summary>
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        currentLoopState.WriteButtonValues(dataUpdater);
+        lock (syncLock) currentLoopState.WriteButtonValues(dataUpdater);
     }
 
     public void Clear()
