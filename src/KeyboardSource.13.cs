@@ -522,7 +522,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        keyStates.Current.WriteButtonValues(dataUpdater);
+        lock (syncRoot) keyStates.Current.WriteButtonValues(dataUpdater);
     }
 
     public void Clear()
