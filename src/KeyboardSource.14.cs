@@ -399,7 +399,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
 
     public Rewired.Controller.Extension ControllerExtension { get { return null; } }
 
-    public void UpdateInputData(ControllerDataUpdater dataUpdater) { _updateLoopData.Current.WriteButtonValues(dataUpdater); }
+    public void UpdateInputData(ControllerDataUpdater dataUpdater) { lock(_lock) { _updateLoopData.Current.WriteButtonValues(dataUpdater); } }
 
     public void Clear() {
         Flush();
