@@ -161,7 +161,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 	public void UpdateInputData(ControllerDataUpdater dataUpdater) {
 		// This copies state only from the buffer of the loop last set by SetUpdateLoop, and it
 		// also clears that buffer's frame flags.
-		this.currentBuffer.CopyButtonValues(dataUpdater);
+		lock(this.syncLock) this.currentBuffer.CopyButtonValues(dataUpdater);
 	}
 
 	public void Clear() {
