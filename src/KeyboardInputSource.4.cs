@@ -335,7 +335,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
 
     public void UpdateInputData(Rs::ControllerDataUpdater dataUpdater)
     {
-        updateLoopData.Current.WriteButtonValues(dataUpdater);
+        lock (stateLock) updateLoopData.Current.WriteButtonValues(dataUpdater);
     }
 
     public void Clear()
