@@ -656,7 +656,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
     public Controller.Extension ControllerExtension { get { return null; } }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        _updateLoopEventSets.Current.WriteButtonValues(dataUpdater);
+        lock(_rawInputLockObj) _updateLoopEventSets.Current.WriteButtonValues(dataUpdater);
     }
 
     public void Clear() {
