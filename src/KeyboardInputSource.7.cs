@@ -396,7 +396,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
    /// </summary>
    public void UpdateInputData(ControllerDataUpdater dataUpdater) {
       // Current is the loop set last by SetUpdateLoop in PollKeyboardState.
-      updateLoopData.Current.WriteButtonValues(dataUpdater);
+      lock (_CSKeyboard) updateLoopData.Current.WriteButtonValues(dataUpdater);
    }
 
    /// <summary>
