@@ -355,7 +355,7 @@ class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource
     /// <param name="dataUpdater">Keyboard Data Updater</param>
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
-        _loopStates.Current.WriteButtonValues(dataUpdater);
+        lock (_syncRoot) _loopStates.Current.WriteButtonValues(dataUpdater);
     }
 
     /// <summary>
