@@ -213,7 +213,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource
 
 	public void UpdateInputData(ControllerDataUpdater dataUpdater)
 	{
-		_updateSets.Current.WriteButtonValues(dataUpdater);
+		lock(_lock) _updateSets.Current.WriteButtonValues(dataUpdater);
 	}
 
 	/// <summary>
