@@ -445,7 +445,7 @@ internal class KeyboardInputSource : IDisposable, IUnifiedKeyboardSource {
         }
     }
 
-    public void UpdateInputData(ControllerDataUpdater dataUpdater) { updateLoopDataSets.Current.WriteButtonValues(dataUpdater); }
+    public void UpdateInputData(ControllerDataUpdater dataUpdater) { lock(syncRoot) updateLoopDataSets.Current.WriteButtonValues(dataUpdater); }
 
     public void Clear() { ClearAll(); }
 
