@@ -582,7 +582,7 @@ internal class RawKeyboardSource : IUnifiedKeyboardSource, IGetSetEnabled, IDisp
     public Controller.Extension controllerExtension { get { return this.extension; } }
 
     public void UpdateInputData(ControllerDataUpdater dataUpdater) {
-        this.updateLoopStates.Current.CopyButtonValues(dataUpdater);
+        lock(this.keyboardStateLock) this.updateLoopStates.Current.CopyButtonValues(dataUpdater);
     }
 
     public void Clear() {
