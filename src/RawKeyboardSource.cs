@@ -430,10 +430,11 @@ internal class RawKeyboardSource : IUnifiedKeyboardSource, IGetSetEnabled, IDisp
                         data.KeyCode = key2;
                         this.ProcessEvent(data, t);
                     }
-                    // Returns after the split events so the generic key itself never reaches
-                    // keyState or the loop states. When DetermineModifierKeyState finds no change,
-                    // the generic code falls through unchanged.
-                    return;
+                    // Without scan codes, returns after the split events so the generic key itself
+                    // never reaches keyState or the loop states. With scan codes, the event goes on
+                    // to the loop states through its scan code. When DetermineModifierKeyState finds
+                    // no change, the generic code falls through unchanged.
+                    if(!this.useScanCodes) return;
                 }
             }
         }
