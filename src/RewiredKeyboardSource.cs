@@ -407,7 +407,7 @@ class RewiredKeyboardSource : IDisposable, IUnifiedKeyboardSource
     public void UpdateInputData(ControllerDataUpdater dataUpdater)
     {
         UpdateLoopData current = _updateLoopDataSet.Current;
-        current.WriteButtonValues(dataUpdater);
+        lock (_lock) current.WriteButtonValues(dataUpdater);
     }
 
     public void Clear()
