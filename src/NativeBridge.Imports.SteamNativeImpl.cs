@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 internal partial class NativeBridge
 {
@@ -199,7 +200,7 @@ internal partial class NativeBridge
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUser_TrackAppUsageEvent")]
             private static extern void SteamAPI_ISteamUser_TrackAppUsageEvent(IntPtr instance, ulong gameId, int appUsageEvent, string extraInfo);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUser_GetUserDataFolder")]
-            private static extern bool SteamAPI_ISteamUser_GetUserDataFolder(IntPtr instance, string buffer, int bufferSize);
+            private static extern bool SteamAPI_ISteamUser_GetUserDataFolder(IntPtr instance, StringBuilder buffer, int bufferSize);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUser_StartVoiceRecording")]
             private static extern void SteamAPI_ISteamUser_StartVoiceRecording(IntPtr instance);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUser_StopVoiceRecording")]
