@@ -290,7 +290,7 @@ internal partial class NativeBridge
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUtils_GetEnteredGamepadTextLength")]
             private static extern uint SteamAPI_ISteamUtils_GetEnteredGamepadTextLength(IntPtr instance);
             [DllImport("steam_api64", EntryPoint = "SteamAPI_ISteamUtils_GetEnteredGamepadTextInput")]
-            private static extern bool SteamAPI_ISteamUtils_GetEnteredGamepadTextInput(IntPtr instance, string text, uint maxText);
+            private static extern bool SteamAPI_ISteamUtils_GetEnteredGamepadTextInput(IntPtr instance, StringBuilder text, uint maxText);
             /// <summary>
             /// This is returned as a raw pointer for the same reason as GetIPCountry: the library
             /// owns the text, so copy it out and do not free it.
