@@ -1599,11 +1599,11 @@ internal partial class RawInputJoystickSource : IDisposable, IInputSource {
             return false;
         }
 
-        public ButtonCaps[] ValueCaps {
+        public ButtonCaps[] ButtonCaps {
             get { return _buttonCaps; }
         }
 
-        public ValueCaps[] ButtonCaps {
+        public ValueCaps[] ValueCaps {
             get { return _valueCaps; }
         }
 
