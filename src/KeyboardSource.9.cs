@@ -36,7 +36,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     Dictionary<uint, KeyCode> dictionary = new Dictionary<uint, KeyCode>();
     // A character-to-key table, checked before the virtual-key switch in FillKeyCodes. When the
     // mapped character of a key is found here, it decides the key code regardless of the key's
-    // virtual-key identity.
+    // virtual-key identity. Only the keypad Divide key, which also maps to a slash, skips it.
     dictionary.Add(59U, KeyCode.Semicolon);
     dictionary.Add(47U, KeyCode.Slash);
     dictionary.Add(96U, KeyCode.BackQuote);
@@ -286,7 +286,7 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
     // The character lookup uses the raw virtual key, not the left/right-resolved keyType. That is
     // harmless because modifier keys have no mapped character in the table.
     uint character = NativeKeyMapper.MapVirtualKey((uint) keyEvent.Key, FlagConstants.MapVkToChar);
-    if (KeyboardSource.charKeyCodes.ContainsKey(character))
+    if (keyType != KeyCodeType.Divide && KeyboardSource.charKeyCodes.ContainsKey(character))
     {
       keyCodes[index++] = KeyboardSource.charKeyCodes[character];
       return index;
