@@ -253,10 +253,10 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource {
 		// The character lookup uses the raw event key, not the left/right-resolved one. If the key
 		// produces one of the listed punctuation characters, that character decides the engine key
 		// code and the switch is skipped. The result therefore follows the character the key types
-		// rather than its virtual key.
+		// rather than its virtual key. The keypad Divide key also types a slash, so it skips this.
 		uint character = KeyCodeTranslator.MapVirtualKey((uint)keyEvent.Key, KeyCodeTable.VirtualKeyToChar);
 
-		if (virtualKeysToUnityKeys.ContainsKey(character)) {
+		if (virtualKey != KeyCode2.VK_DIVIDE && virtualKeysToUnityKeys.ContainsKey(character)) {
 			tempTargetBuffer[tempFillCount++] = virtualKeysToUnityKeys[character];
 			return tempFillCount;
 		}
