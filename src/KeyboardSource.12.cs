@@ -453,9 +453,10 @@ internal class KeyboardSource : IDisposable, IUnifiedKeyboardSource
                 break;
         }
         // The lookup uses the raw a.Key, not the side-resolved key. A character match returns at
-        // once, so layout punctuation overrides the fixed Oem mappings below.
+        // once, so layout punctuation overrides the fixed Oem mappings below. The keypad Divide
+        // key also maps to a slash, so it skips the lookup.
         uint character = NativeMouseMethods.MapVirtualKey((uint)a.Key, ProtocolConstants.StateUnsignedTwo);
-        if (characterToKeyCode.ContainsKey(character))
+        if (key != VirtualKey.Divide && characterToKeyCode.ContainsKey(character))
         {
             b[count++] = characterToKeyCode[character];
             return count;
