@@ -43,6 +43,7 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
     /// </summary>
     private static NativeWindow _messageWindow;
     private bool m_OnDestroy_disposed;
+    private bool holdsRegistration;
 
     #endregion
 
@@ -135,14 +136,14 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
 
         UnregisterForConnectionNotifications();
 
-        // The shared window and the pump are only released in the editor; outside the editor the
-        // static window stays alive.
+        // The shared window and the pump are only released in the editor, the window once no
+        // listener holds the registration; outside the editor the static window stays alive.
         if (isEditor)
         {
             if (rawInputMessageReceiver != null)
                 rawInputMessageReceiver.Dispose();
 
-            if (_messageWindow != null)
+            if (_messageWindow != null && !DeviceNotificationNative.IsRegistered)
             {
                 _messageWindow.Dispose();
                 _messageWindow = null;
@@ -252,13 +253,16 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
     // Begin listening to new, removed device notifications
     private void RegisterForConnectionNotifications()
     {
-        // Registration is process-wide static state: a second listener overwrites the stored
-        // notification handle.
+        // Registration is process-wide static state: a later listener shares the stored
+        // notification handle, and the last one to unregister releases it.
         DeviceNotificationNative.Register(windowHandleWarning_nonBridgedMode);
+        holdsRegistration = true;
     }
 
     private void UnregisterForConnectionNotifications()
     {
+        if (!holdsRegistration) return;
+        holdsRegistration = false;
         DeviceNotificationNative.Unregister();
     }
 
@@ -270,6 +274,9 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
         private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0;
 
         private static IntPtr notificationHandle;
+        private static int registrationCount;
+
+        public static bool IsRegistered { get { return notificationHandle != IntPtr.Zero; } }
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
@@ -279,6 +286,11 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
 
         public static void Register(IntPtr windowHandle)
         {
+            if (notificationHandle != IntPtr.Zero)
+            {
+                registrationCount++;
+                return;
+            }
             DeviceBroadcastHeader header = new DeviceBroadcastHeader()
             {
                 DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
@@ -294,14 +306,17 @@ internal class DeviceNotificationListener : IDeviceListener, IDisposable {
             // The filter buffer is only read during this call, so it can be freed right after.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
             Marshal.FreeHGlobal(buffer);
+            if (notificationHandle != IntPtr.Zero) registrationCount = 1;
         }
 
         public static void Unregister()
         {
             // Skips the call when registration never happened or returned zero because it failed.
             if (notificationHandle == IntPtr.Zero) return;
+            if (--registrationCount > 0) return;
 
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = IntPtr.Zero;
         }
 
         /// <summary>
