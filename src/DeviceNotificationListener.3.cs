@@ -141,8 +141,8 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
         {
             return;
         }
-        // Only the editor path destroys the static window and clears the field. In a player the
-        // window stays alive for the next listener to reuse.
+        // Only the editor path destroys the static window and clears the field, once no listener
+        // holds the registration. In a player the window stays alive for the next listener to reuse.
         if (this._isInEditor)
         {
             this.UnregisterNotifications();
@@ -150,7 +150,7 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             {
                 this._messagePump.Dispose();
             }
-            if (DeviceNotificationListener.s_messageWindow != null)
+            if (DeviceNotificationListener.s_messageWindow != null && !DeviceNotificationListener.NativeDeviceNotifications.IsRegistered)
             {
                 DeviceNotificationListener.s_messageWindow.Dispose();
                 DeviceNotificationListener.s_messageWindow = null;
@@ -170,10 +170,16 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
     private void RegisterNotifications()
     {
         DeviceNotificationListener.NativeDeviceNotifications.Register(this._windowHandle);
+        this._holdsRegistration = true;
     }
 
     private void UnregisterNotifications()
     {
+        if (!this._holdsRegistration)
+        {
+            return;
+        }
+        this._holdsRegistration = false;
         DeviceNotificationListener.NativeDeviceNotifications.Unregister();
     }
 
@@ -286,6 +292,8 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
 
     private bool _disposed;
 
+    private bool _holdsRegistration;
+
     private static class NativeDeviceNotifications
     {
         private static readonly Guid s_hidInterfaceGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
@@ -308,8 +316,25 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
 
         private static bool s_isRegistered;
 
+        private static int s_registrationCount;
+
+        public static bool IsRegistered
+        {
+            get
+            {
+                return NativeDeviceNotifications.s_notificationHandle != IntPtr.Zero;
+            }
+        }
+
         public static void Register(IntPtr windowHandle)
         {
+            // A later listener shares the registration already held; the last one to unregister
+            // releases it.
+            if (NativeDeviceNotifications.s_notificationHandle != IntPtr.Zero)
+            {
+                NativeDeviceNotifications.s_registrationCount++;
+                return;
+            }
             NativeDeviceNotifications.DeviceBroadcastFilter filter = new NativeDeviceNotifications.DeviceBroadcastFilter
             {
                 DeviceType = DbtDevTypDeviceInterface,
@@ -328,6 +353,10 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             // notifications arrive as WM_DEVICECHANGE messages.
             NativeDeviceNotifications.s_notificationHandle = NativeDeviceNotifications.RegisterDeviceNotification(windowHandle, buffer, DeviceNotifyWindowHandle);
             NativeDeviceNotifications.s_isRegistered = true;
+            if (NativeDeviceNotifications.s_notificationHandle != IntPtr.Zero)
+            {
+                NativeDeviceNotifications.s_registrationCount = 1;
+            }
         }
 
         public static void Unregister()
@@ -338,7 +367,12 @@ internal class DeviceNotificationListener : IDisposable, Rewired.Interfaces.IDev
             {
                 return;
             }
+            if (--NativeDeviceNotifications.s_registrationCount > 0)
+            {
+                return;
+            }
             NativeDeviceNotifications.UnregisterDeviceNotification(NativeDeviceNotifications.s_notificationHandle);
+            NativeDeviceNotifications.s_notificationHandle = IntPtr.Zero;
             NativeDeviceNotifications.s_isRegistered = false;
         }
 
