@@ -80,8 +80,22 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
         /// zero; only notificationHandle shows whether registration took effect.
         /// </summary>
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered {
+            get {
+                return notificationHandle != System.IntPtr.Zero;
+            }
+        }
 
         public static void RegisterNotification(nint windowHandle) {
+
+            // A later listener shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != System.IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
 
             DeviceBroadcastFilter filter;
             System.IntPtr intPtr;
@@ -102,19 +116,26 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
             notificationHandle = RegisterDeviceNotification(windowHandle, intPtr, 0);
 
             isRegistered = true;
+            if (notificationHandle != System.IntPtr.Zero) {
+                registrationCount = 1;
+            }
         }
 
         /// <summary>
-        /// Does nothing when no handle was obtained. The handle is not cleared afterwards, so a
-        /// second call passes the same handle to UnregisterDeviceNotification again.
+        /// Does nothing when no handle was obtained, or while another listener still shares it. The
+        /// handle is cleared afterwards, so it is not passed to UnregisterDeviceNotification again.
         /// </summary>
         public static void UnregisterNotification() {
 
             if (notificationHandle == System.IntPtr.Zero) {
                 return;
             }
+            if (--registrationCount > 0) {
+                return;
+            }
 
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = System.IntPtr.Zero;
 
             isRegistered = false;
         }
@@ -165,14 +186,15 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
         if (disposed) {
             return;
         }
-        // In the editor the shared message window is disposed and cleared. Outside the editor it
-        // is kept, and a later instance reuses it in CreateWindow.
+        // In the editor the shared message window is disposed and cleared once no listener holds
+        // the registration. Outside the editor it is kept, and a later instance reuses it in
+        // CreateWindow.
         if (isEditor) {
             UnregisterNotification();
             if (editorNotificationSource != null) {
                 editorNotificationSource.Dispose();
             }
-            if (messageWindow != null) {
+            if (messageWindow != null && !DeviceNotificationListener.NativeMethods.IsRegistered) {
                 messageWindow.Dispose();
                 messageWindow = null;
             }
@@ -189,9 +211,14 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 
     private void RegisterNotification() {
         DeviceNotificationListener.NativeMethods.RegisterNotification(windowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterNotification() {
+        if (!holdsRegistration) {
+            return;
+        }
+        holdsRegistration = false;
         DeviceNotificationListener.NativeMethods.UnregisterNotification();
     }
 
@@ -309,4 +336,6 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
     private NotificationSource editorNotificationSource;
 
     private bool disposed;
+
+    private bool holdsRegistration;
 }
