@@ -42,6 +42,8 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
 
     bool Disposed;
 
+    bool holdsRegistration;
+
     public event Action<EventArgs> DeviceArrived { add { _deviceArrived += value; } remove { _deviceArrived -= value; } }
 
     public event Action<EventArgs> DeviceRemoveComplete { add { _deviceRemoveComplete += value; } remove { _deviceRemoveComplete -= value; } }
@@ -107,9 +109,9 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
             // are aimed at a handle that is being destroyed.
             unregisterDeviceInterface();
             if (dispatcher != null) { dispatcher.Dispose(); }
-            // Setting the shared static window to null lets the next instance create a new one
-            // rather than reuse a destroyed handle.
-            if (win != null) { win.Dispose(); win = null; }
+            // The shared window is disposed once no listener holds the registration. Setting it to
+            // null lets the next instance create a new one rather than reuse a destroyed handle.
+            if (win != null && !NativeMethods.IsRegistered) { win.Dispose(); win = null; }
         }
         else
         {
@@ -123,10 +125,13 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
     void registerDeviceInterface()
     {
         NativeMethods.RegisterDeviceInterface(_hwnd);
+        holdsRegistration = true;
     }
 
     void unregisterDeviceInterface()
     {
+        if (!holdsRegistration) return;
+        holdsRegistration = false;
         NativeMethods.UnregisterDeviceInterface();
     }
 
@@ -236,6 +241,9 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
 
         static nint notificationHandle;
         static bool registered;
+        static int registrationCount;
+
+        public static bool IsRegistered { get { return notificationHandle != IntPtr.Zero; } }
 
         /// <summary>registers this window to receive DBT notifications for device interfaces.</summary>
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CallingConvention = CallingConvention.StdCall, SetLastError = true, CharSet = CharSet.Unicode)]
@@ -251,6 +259,10 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
         /// <param name="windowHandle">the window to handle DBT messages</param>
         public static void RegisterDeviceInterface(nint windowHandle)
         {
+            // A later listener shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != IntPtr.Zero) { registrationCount++; return; }
+
             DeviceBroadcastInterface filter;
             nint buffer;
 
@@ -270,15 +282,18 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, DeviceNotifyWindowHandle); // create the filter
             // The flag is set whether or not the returned handle is nonzero.
             registered = true;
+            if (notificationHandle != IntPtr.Zero) { registrationCount = 1; }
         }
 
         /// <summary>Unregisters this window to recieving DBT notifications</summary>
         public static void UnregisterDeviceInterface()
         {
-            // A zero handle means registration never succeeded, so the unregister call is skipped.
-            if (notificationHandle != IntPtr.Zero)
+            // A zero handle means registration never succeeded, so the unregister call is skipped;
+            // it is also skipped while another listener still shares the registration.
+            if (notificationHandle != IntPtr.Zero && --registrationCount <= 0)
             {
                 UnregisterDeviceNotification(notificationHandle); // unregister
+                notificationHandle = IntPtr.Zero;
                 registered = false;
             }
         }
