@@ -32,6 +32,7 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
     private static MessageWindow messageWindow;
     private RawInputReader editorReader;
     private bool disposed;
+    private bool holdsRegistration;
 
     public event System.Action<System.EventArgs> DeviceArrived
     {
@@ -123,9 +124,9 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
             if (editorReader != null)
                 editorReader.Dispose();
 
-            // The shared static window is only disposed and cleared in the editor path. Clearing
-            // it lets the next listener create a fresh one.
-            if (messageWindow != null)
+            // The shared static window is only disposed and cleared in the editor path, once no
+            // listener holds the registration. Clearing it lets the next listener create a fresh one.
+            if (messageWindow != null && !NativeDeviceNotifier.IsRegistered)
             {
                 messageWindow.Dispose();
                 messageWindow = null;
@@ -145,10 +146,14 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
     private void RegisterNotifications()
     {
         NativeDeviceNotifier.Register(windowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterNotifications()
     {
+        if (!holdsRegistration)
+            return;
+        holdsRegistration = false;
         NativeDeviceNotifier.Unregister();
     }
 
@@ -252,6 +257,9 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
         private const int DeviceNotifyWindowHandle = 0; //DEVICE_NOTIFY_WINDOW_HANDLE;
         private static IntPtr notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered => notificationHandle != IntPtr.Zero;
 
         private static readonly Guid HidInterfaceGuid =
             new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
@@ -284,6 +292,14 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
 
         public static void Register(IntPtr windowHandle)
         {
+            // A later listener shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != IntPtr.Zero)
+            {
+                registrationCount++;
+                return;
+            }
+
             var filter = new DeviceBroadcastFilter()
             {
                 DeviceType = DbtDevtypDeviceInterface,
@@ -303,6 +319,8 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
             // DEVICE_NOTIFY_WINDOW_HANDLE. isRegistered is set whatever handle comes back.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, 0);
             isRegistered = true;
+            if (notificationHandle != IntPtr.Zero)
+                registrationCount = 1;
         }
 
         public static void Unregister()
@@ -310,8 +328,11 @@ internal class DeviceNotificationListener : System.IDisposable, Rewired.Interfac
             // A zero handle means nothing was registered, so there is nothing to release.
             if (notificationHandle == IntPtr.Zero)
                 return;
+            if (--registrationCount > 0)
+                return;
 
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = IntPtr.Zero;
             isRegistered = false;
         }
     }
