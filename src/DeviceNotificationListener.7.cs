@@ -145,6 +145,8 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
 
     private bool disposed;
 
+    private bool holdsRegistration;
+
     /// <summary>
     /// The disposed flag makes repeat calls, including a later finalizer run, do nothing. The
     /// disposing argument is not read, so both paths do the same cleanup.
@@ -156,7 +158,8 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
             return;
         }
 
-        // The shared static message window is disposed and cleared only on the editor path.
+        // The shared static message window is disposed and cleared only on the editor path, once no
+        // listener holds the registration.
         if (isEditor)
         {
             UnregisterNotification();
@@ -166,7 +169,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
                 editorHookManager.Dispose();
             }
 
-            if (messageWindow != null)
+            if (messageWindow != null && !DeviceNotificationListener.NativeDeviceMethods.IsRegistered)
             {
                 messageWindow.Dispose();
                 messageWindow = null;
@@ -188,10 +191,17 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
     private void RegisterNotification()
     {
         DeviceNotificationListener.NativeDeviceMethods.RegisterNotification(windowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterNotification()
     {
+        if (!holdsRegistration)
+        {
+            return;
+        }
+
+        holdsRegistration = false;
         DeviceNotificationListener.NativeDeviceMethods.UnregisterNotification();
     }
 
@@ -388,6 +398,16 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
 
         private static bool isRegistered;
 
+        private static int registrationCount;
+
+        public static bool IsRegistered
+        {
+            get
+            {
+                return notificationHandle != System.IntPtr.Zero;
+            }
+        }
+
         /// <summary>
         /// Field order and types define the native layout passed to RegisterDeviceNotification, so
         /// do not reorder them.
@@ -407,6 +427,14 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
             System.IntPtr windowHandle
             )
         {
+            // A later listener shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != System.IntPtr.Zero)
+            {
+                registrationCount++;
+                return;
+            }
+
             DeviceBroadcastHeader header =
                 new DeviceBroadcastHeader
                 {
@@ -448,6 +476,11 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
 
             isRegistered =
                 true;
+
+            if (notificationHandle != System.IntPtr.Zero)
+            {
+                registrationCount = 1;
+            }
         }
 
         public static void UnregisterNotification()
@@ -457,9 +490,17 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager
                 return;
             }
 
+            if (--registrationCount > 0)
+            {
+                return;
+            }
+
             UnregisterDeviceNotification(
                 notificationHandle
                 );
+
+            notificationHandle =
+                System.IntPtr.Zero;
 
             isRegistered =
                 false;
