@@ -23,6 +23,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 	private static HiddenWindow _ll_win32;
 	private RawInputSink _deviceNotificationsSvc;
 	private bool _disposed = false;
+	private bool _holdsRegistration;
 
 	public event Action<EventArgs> FocusGained {
 		add { _focusGained += value; }
@@ -89,9 +90,9 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 				if(_deviceNotificationsSvc != null) {
 					_deviceNotificationsSvc.Dispose();
 				}
-				// Nulled after disposal so the next instance builds a new window instead of
-				// reusing a destroyed handle.
-				if(_ll_win32 != null) {
+				// Disposed once no listener holds the registration, and nulled after disposal so the
+				// next instance builds a new window instead of reusing a destroyed handle.
+				if(_ll_win32 != null && !NativeDeviceNotifier.IsRegistered) {
 					_ll_win32.Dispose();
 					_ll_win32 = null;
 				}
@@ -108,9 +109,12 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 
 	private void RegisterDeviceNotifications() {
 		NativeDeviceNotifier.RegisterDeviceNotifications(_win_proc_handle);
+		_holdsRegistration = true;
 	}
 
 	private void UnregisterDeviceNotifications() {
+		if(!_holdsRegistration) return;
+		_holdsRegistration = false;
 		NativeDeviceNotifier.UnregisterDeviceNotifications();
 	}
 
@@ -185,10 +189,19 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 
 		private static IntPtr registrationHandle;
 		private static bool _notifying;
+		private static int _registrationCount;
+
+		public static bool IsRegistered { get { return registrationHandle != IntPtr.Zero; } }
 
 		private static readonly Guid DeviceClassGUID_HID = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
 
 		public static void RegisterDeviceNotifications(IntPtr windowHandle) {
+			// A later listener shares the registration already held; the last one to unregister
+			// releases it.
+			if(registrationHandle != IntPtr.Zero) {
+				_registrationCount++;
+				return;
+			}
 			DeviceInterfaceFilter dbi = new DeviceInterfaceFilter() {
 				DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
 				Reserved = 0,
@@ -203,6 +216,7 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 
 			registrationHandle = RegisterDeviceNotification(windowHandle, devIntf, DEVICE_NOTIFY_WINDOW_HANDLE);
 			_notifying = true;
+			if(registrationHandle != IntPtr.Zero) _registrationCount = 1;
 		}
 
 		public static void UnregisterDeviceNotifications() {
@@ -210,7 +224,9 @@ internal class DeviceNotificationListener : IDisposable, IDeviceManager {
 			// Does nothing if no registration handle was ever obtained, so it can run on the
 			// cleanup path after a failed setup.
 			if(registrationHandle == IntPtr.Zero) return;
+			if(--_registrationCount > 0) return;
 			UnregisterDeviceNotification(registrationHandle);
+			registrationHandle = IntPtr.Zero;
 			_notifying = false;
 		}
 
