@@ -67,7 +67,7 @@ internal class DeviceNotificationListener : IDisposable
     if (_isEditor) 
     {
       if(_windowsOSHook != null) _windowsOSHook.Dispose();
-      if(_windowsDelegate != null) 
+      if(_windowsDelegate != null && !DeviceNotificationNative.IsRegistered) 
       {
         _windowsDelegate.Dispose();
         _windowsDelegate = null;
@@ -79,18 +79,22 @@ internal class DeviceNotificationListener : IDisposable
   private void StartInit() 
   {
     DeviceNotificationNative.RegisterDeviceInterface(_hWnd);
+    _holdsRegistration = true;
   }
 
   private void CleanUp() 
   {
+    if(!_holdsRegistration) return;
+    _holdsRegistration = false;
     DeviceNotificationNative.UnregisterDeviceInterface();
   }
 
   private IntPtr _hWnd;
   private RawInputReader _windowsOSHook;
   private volatile bool _isDisposed;
+  private bool _holdsRegistration;
   /// <summary>
-  /// Static, so disposing one editor-mode listener disposes the window for every listener.
+  /// Static and shared by every listener; in the editor the last listener to be disposed disposes it.
   /// </summary>
   private static MessageWindow _windowsDelegate;
   private Action<EventArgs> onDeviceConnected;
@@ -171,6 +175,9 @@ internal class DeviceNotificationListener : IDisposable
 
     private static IntPtr _handle = IntPtr.Zero;
     private static bool _isRegistered = false;
+    private static int _registrationCount;
+
+    public static bool IsRegistered { get { return _handle != IntPtr.Zero; } }
 
     /// <summary>
     /// The HID device-interface class GUID; only interface arrivals and removals of this class
@@ -180,6 +187,9 @@ internal class DeviceNotificationListener : IDisposable
 
     public static void RegisterDeviceInterface(IntPtr windowHandle) 
     {
+      // A later listener shares the registration already held; the last one to unregister
+      // releases it.
+      if(_handle != IntPtr.Zero) { _registrationCount++; return; }
       DeviceBroadcastHeader da = new DeviceBroadcastHeader();
       da.DeviceType = DeviceTypeDeviceInterface;
       da.Reserved = 0;
@@ -192,12 +202,15 @@ internal class DeviceNotificationListener : IDisposable
       Marshal.StructureToPtr(da, buffer, true);
       _handle = RegisterDeviceNotification(windowHandle, buffer, 0);
       _isRegistered = true;
+      if(_handle != IntPtr.Zero) _registrationCount = 1;
     }
     public static void UnregisterDeviceInterface() 
     {
       // Zero means registration never happened or failed, so there is nothing to unregister.
       if(_handle == IntPtr.Zero) return;
+      if(--_registrationCount > 0) return;
       UnregisterDeviceNotification(_handle);
+      _handle = IntPtr.Zero;
       _isRegistered = false;
     }
 
