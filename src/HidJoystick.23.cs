@@ -527,12 +527,12 @@ internal class HidJoystick : HidJoystickBase, System.IDisposable, IJoystickSourc
 			}
 			if (element.IsRange)
 			{
-				// Unsigned math stops the count from going negative. A range whose min equals its
-				// max yields one pass with the same usage.
-				uint usageCount = (uint)element.Range.UsageMax - (uint)element.Range.UsageMin + 1u;
+				// One pass per data index, as Initialize builds one slot per data index. Each index
+				// gets its own usage only when the usage span matches; otherwise all use UsageMin.
+				uint dataIndexCount = (uint)element.Range.DataIndexMax - (uint)element.Range.DataIndexMin + 1u;
 				ushort usage = element.Range.UsageMin;
-				bool multipleUsages = element.Range.UsageMax > usage;
-				for (int n = 0; n < usageCount; n++)
+				bool multipleUsages = element.Range.UsageMax > usage && (uint)element.Range.UsageMax - usage + 1u == dataIndexCount;
+				for (int n = 0; n < dataIndexCount; n++)
 				{
 					if (multipleUsages)
 					{
