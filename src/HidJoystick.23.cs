@@ -194,17 +194,22 @@ internal class HidJoystick : HidJoystickBase, System.IDisposable, IJoystickSourc
 			{
 				return;
 			}
-			byte reportId = 0;
-			// With a positive report length, the first byte of the buffer is taken as the report
-			// ID.
-			if (reportLength > 0)
+			// The buffer holds reportCount reports of reportLength bytes each; each is parsed in turn.
+			for (int r = 0; r < System.Math.Max(1, reportCount); r++)
 			{
-				reportId = System.Runtime.InteropServices.Marshal.ReadByte(buffer, 0);
+				nint report = buffer + r * reportLength;
+				byte reportId = 0;
+				// With a positive report length, the first byte of the report is taken as the report
+				// ID.
+				if (reportLength > 0)
+				{
+					reportId = System.Runtime.InteropServices.Marshal.ReadByte(report, 0);
+				}
+				// GetData must run before UpdateValues, which reads the item list it fills.
+				GetData(report, reportLength, preparsedData, reportItems, dataBuffer);
+				UpdateButtons(report, reportLength, preparsedData, reportId, time);
+				UpdateValues(reportItems, report, reportLength, preparsedData, reportId, time);
 			}
-			// GetData must run before UpdateValues, which reads the item list it fills.
-			GetData(buffer, reportLength, preparsedData, reportItems, dataBuffer);
-			UpdateButtons(buffer, reportLength, preparsedData, reportId, time);
-			UpdateValues(reportItems, buffer, reportLength, preparsedData, reportId, time);
 		}
 		catch
 		{
