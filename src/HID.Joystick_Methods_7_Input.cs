@@ -285,12 +285,12 @@ internal partial class HidJoystick {
             if(cap.ReportId != reportId) continue;
 
             if(cap.IsRange) {
-                // Inclusive usage span; the usage only advances when the cap covers more than one
-                // usage.
-                uint usageCount = (uint)cap.Range.UsageMax - (uint)cap.Range.UsageMin + 1u;
+                // Inclusive data index span, one read per node built for the range; the usage only
+                // advances when each data index has its own usage.
+                uint dataIndexCount = (uint)cap.Range.DataIndexMax - (uint)cap.Range.DataIndexMin + 1u;
                 ushort usage = cap.Range.UsageMin;
-                bool hasMultipleUsages = cap.Range.UsageMax > usage;
-                for(int j = 0; j < usageCount; j++) {
+                bool hasMultipleUsages = cap.Range.UsageMax > usage && (uint)cap.Range.UsageMax - usage + 1u == dataIndexCount;
+                for(int j = 0; j < dataIndexCount; j++) {
                     if(hasMultipleUsages) {
                         usage = (ushort)(cap.Range.UsageMin + j);
                     }
