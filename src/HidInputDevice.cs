@@ -583,10 +583,10 @@ internal class HidInputDevice : RawInputControllerBase, HidJoystick, IHidDeviceI
          {
             if (info.IsRange)
             {
-               uint usageCount = (uint)info.Range.UsageMax - (uint)info.Range.UsageMin + 1u;
+               uint dataIndexCount = (uint)info.Range.DataIndexMax - (uint)info.Range.DataIndexMin + 1u;
                ushort usage = info.Range.UsageMin;
-               bool hasUsageRange = info.Range.UsageMax > usage;
-               for (int j = 0; j < (long)(ulong)usageCount; j++)
+               bool hasUsageRange = info.Range.UsageMax > usage && (uint)info.Range.UsageMax - usage + 1u == dataIndexCount;
+               for (int j = 0; j < (long)(ulong)dataIndexCount; j++)
                {
                   if (hasUsageRange)
                   {
