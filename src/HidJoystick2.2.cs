@@ -471,12 +471,12 @@ internal class HidJoystick2 : JoystickBase, IJoystickDevice {
 			HidItemCaps caps = entry.Caps;
 			if(caps.ReportId != reportId) continue;
 			if(caps.IsRange) {
-				// The loop runs UsageMax-UsageMin+1 times, and i doubles as the range index.
-				// GetElement returns null when i is past the items built for this cap.
-				uint usageCount = (uint)caps.Range.UsageMax - (uint)caps.Range.UsageMin + 1u;
+				// The loop runs DataIndexMax-DataIndexMin+1 times, once per item built for this cap,
+				// and i doubles as the range index.
+				uint dataIndexCount = (uint)caps.Range.DataIndexMax - (uint)caps.Range.DataIndexMin + 1u;
 				ushort usage = caps.Range.UsageMin;
-				bool usagePerItem = caps.Range.UsageMax > usage;
-				for(int i = 0; i < usageCount; i++) {
+				bool usagePerItem = caps.Range.UsageMax > usage && (uint)caps.Range.UsageMax - usage + 1u == dataIndexCount;
+				for(int i = 0; i < dataIndexCount; i++) {
 					if(usagePerItem) {
 						usage = (ushort)(caps.Range.UsageMin + i);
 					}
