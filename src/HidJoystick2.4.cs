@@ -453,13 +453,12 @@ internal class HidJoystick2 : HidJoystickBase, IDisposable, HidJoystick3, IHidJo
             if(valueCap.ReportID != reportId) continue;
 
             if(valueCap.IsRange) {
-                // This uses the usage count, unlike CreateLayoutFromDeviceCaps, which walks the
-                // data indices. The j passed on becomes rangeIndex, which indexes the node's
-                // children.
-                uint numUsages = (uint)valueCap.Range.UsageMax - (uint)valueCap.Range.UsageMin + 1u;
+                // This walks the data indices, as CreateLayoutFromDeviceCaps does. The j passed on
+                // becomes rangeIndex, which indexes the node's children.
+                uint numDataIndices = (uint)valueCap.Range.DataIndexMax - (uint)valueCap.Range.DataIndexMin + 1u;
                 ushort usage = valueCap.Range.UsageMin;
-                bool usagePerIndex = valueCap.Range.UsageMax > usage;
-                for(int j = 0; j < numUsages; j++) {
+                bool usagePerIndex = valueCap.Range.UsageMax > usage && (uint)valueCap.Range.UsageMax - usage + 1u == numDataIndices;
+                for(int j = 0; j < numDataIndices; j++) {
                     if(usagePerIndex) {
                         usage = (ushort)(valueCap.Range.UsageMin + j);
                     }
