@@ -372,14 +372,14 @@ internal class HidJoystick2 : JoystickBase, IDisposable, HidJoystick, IUpdatable
             if (field.ReportId != reportId) continue;
 
             if (field.IsRange) {
-                // Computed in uint so a usage range cannot go negative. For example, UsageMin 0x30
-                // and UsageMax 0x32 give 3 iterations.
-                uint usageCount = (uint)field.Range.UsageMax - (uint)field.Range.UsageMin + 1u;
+                // Computed in uint so a data index range cannot go negative. For example,
+                // DataIndexMin 4 and DataIndexMax 6 give 3 iterations, one per slot built.
+                uint dataIndexCount = (uint)field.Range.DataIndexMax - (uint)field.Range.DataIndexMin + 1u;
                 ushort usage = field.Range.UsageMin;
-                // For a range with a single usage, that same usage is reused for every iteration
+                // Unless each data index has its own usage, UsageMin is reused for every iteration
                 // while usageIndex still advances.
-                bool multipleUsages = field.Range.UsageMax > usage;
-                for (int j = 0; j < usageCount; j++) {
+                bool multipleUsages = field.Range.UsageMax > usage && (uint)field.Range.UsageMax - usage + 1u == dataIndexCount;
+                for (int j = 0; j < dataIndexCount; j++) {
                     if (multipleUsages) {
                         usage = (ushort)(field.Range.UsageMin + j);
                     }
