@@ -490,15 +490,15 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
                 // Range
                 ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB range = caps.Range;
                 // Number of data indices covered by this range cap; for example 4 to 6 gives 3.
-                uint count = (uint)range.UsageMax - caps.Range.UsageMin + 1;
+                uint count = (uint)range.DataIndexMax - caps.Range.DataIndexMin + 1;
                 {
                     ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB rangeRef = caps.Range;
                     ushort startIndex = rangeRef.UsageMin;
                     {
                         ValueCap.HRPCgUAjATtjRQyMOpvtYeNipnB rangeRef2 = caps.Range;
-                        // When the range spans more than one index each step uses its own usage;
-                        // otherwise every step reuses the start usage.
-                        bool wasRange = rangeRef2.UsageMax > startIndex;
+                        // When each data index has its own usage each step uses it; otherwise
+                        // every step reuses the start usage.
+                        bool wasRange = rangeRef2.UsageMax > startIndex && (uint)rangeRef2.UsageMax - startIndex + 1 == count;
                         for (int iValue = 0; iValue < count; iValue++) {
                             if (wasRange) {
                                 startIndex = (ushort)(caps.Range.UsageMin + iValue);
