@@ -416,12 +416,12 @@ internal class HidJoystick : HidDeviceBase, IDisposable, IInputDevice, IJoystick
             if (cap.IsRange) {
                 var range = cap.Range;
                 unchecked {
-                    uint num = (uint)range.UsageMax - (uint)cap.Range.UsageMin + 1;
+                    uint num = (uint)range.DataIndexMax - (uint)cap.Range.DataIndexMin + 1;
                     var usage = cap.Range.UsageMin;
                     var usageMax = cap.Range.UsageMax;
-                    // When the range has a single usage, every offset reads UsageMin. Otherwise
-                    // the usage advances with the offset.
-                    var flag = usageMax > usage;
+                    // One offset per data index. Unless each data index has its own usage, every
+                    // offset reads UsageMin. Otherwise the usage advances with the offset.
+                    var flag = usageMax > usage && (uint)usageMax - usage + 1 == num;
                     for (var num2 = 0; num2 < num; num2 = num2 + 1) {
                         if (flag) {
                             usage = (ushort)(cap.Range.UsageMin + num2);
