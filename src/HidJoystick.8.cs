@@ -439,9 +439,9 @@ class HidJoystick : JoystickBase, IDisposable, IInputDevice, IInputDevice2
             {
                 if (elementData.IsRange)
                 {
-                    uint count = (uint)(elementData.Range.UsageMax - elementData.Range.UsageMin + 1);
+                    uint count = (uint)(elementData.Range.DataIndexMax - elementData.Range.DataIndexMin + 1);
                     ushort usage = elementData.Range.UsageMin;
-                    bool checkStorageUsages = elementData.Range.UsageMax > usage;
+                    bool checkStorageUsages = elementData.Range.UsageMax > usage && elementData.Range.UsageMax - usage + 1 == count;
                     for (int j = 0; j < count; j++)
                     {
                         if (checkStorageUsages) usage = (ushort)(elementData.Range.UsageMin + j);
