@@ -486,21 +486,20 @@ internal class HidJoystickDevice : HidControllerBase, IDisposable, IInputSource2
                     if (caps.IsRange)
                     {
                         HidValueCaps.HidValueUsageRange range = caps.Range;
-                        // Usage count from the usage range, e.g. UsageMin 0x30 to UsageMax 0x32
-                        // gives 3. It drives the loop here, while BuildElements sized the range
-                        // node by data index count; GetElement returns null for indices beyond the
-                        // node.
-                        uint usageCount = (uint)range.UsageMax - (uint)caps.Range.UsageMin + 1;
+                        // Data index count from the data index range, e.g. DataIndexMin 4 to
+                        // DataIndexMax 6 gives 3. It drives the loop here, as BuildElements sized
+                        // the range node by data index count.
+                        uint dataIndexCount = (uint)range.DataIndexMax - (uint)caps.Range.DataIndexMin + 1;
                         {
                             HidValueCaps.HidValueUsageRange firstRange = caps.Range;
                             ushort usage = firstRange.UsageMin;
                             {
                                 HidValueCaps.HidValueUsageRange lastRange = caps.Range;
-                                bool usageIsRange = lastRange.UsageMax > usage;
+                                bool usageIsRange = lastRange.UsageMax > usage && (uint)lastRange.UsageMax - usage + 1 == dataIndexCount;
                                 int rangeIndex;
-                                // When UsageMax equals UsageMin the single usage is reused for
+                                // Unless each data index has its own usage, UsageMin is reused for
                                 // every index.
-                                for (rangeIndex = 0; rangeIndex < (long)(ulong)usageCount; rangeIndex++)
+                                for (rangeIndex = 0; rangeIndex < (long)(ulong)dataIndexCount; rangeIndex++)
                                 {
                                     if (usageIsRange)
                                     {
