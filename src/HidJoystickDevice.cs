@@ -465,15 +465,15 @@ internal class HidJoystickDevice : JoystickDeviceBase, IDisposable, DirectInputJ
 
             // Process capabilities that have usage ranges
             if(cap.IsRange) {
-                // Process the capability for each usage
+                // Process the capability for each data index
                 ReportValueCaps.ValueUsageRange usagesRange = cap.Range;
-                uint rangeCount = (uint)(usagesRange.UsageMax - cap.Range.UsageMin + 1);
+                uint rangeCount = (uint)(usagesRange.DataIndexMax - cap.Range.DataIndexMin + 1);
                 ReportValueCaps.ValueUsageRange usages = cap.Range;
                 ushort usageNumber = usages.UsageMin;
                 ReportValueCaps.ValueUsageRange usages2 = cap.Range;
-                // When UsageMin equals UsageMax, every data index in the range shares one usage
-                // number. Otherwise each step j uses UsageMin + j.
-                bool isRange = usages2.UsageMax > usageNumber;
+                // Unless each data index has its own usage, every data index in the range shares
+                // one usage number. Otherwise each step j uses UsageMin + j.
+                bool isRange = usages2.UsageMax > usageNumber && usages2.UsageMax - usageNumber + 1 == rangeCount;
 
                 for(int j = 0; j < rangeCount; j++) {
                     if(isRange) usageNumber = (UInt16)(cap.Range.UsageMin + j);
