@@ -164,14 +164,19 @@ internal class HidJoystick : JoystickBase, IDisposable, IRawInputSource, IJoysti
                 // block, even on an early return.
                 if (!HidNative.GetPreparsedData(Device.FileHandle, ref preparsedData)) return;
 
-                // The first byte of a report is its report ID. Caps are matched against it, so
-                // only elements belonging to this report are touched.
-                byte reportId = reportSize > 0 ? Marshal.ReadByte(buffer, 0) : (byte)0;
-                // The order matters. GetUsages fills _usages from the whole report, and
-                // UpdateValues then looks up single values in that list.
-                GetUsages(buffer, reportSize, preparsedData, _usages, _usageBuffer);
-                UpdateButtons(buffer, reportSize, preparsedData, reportId, timestamp);
-                UpdateValues(_usages, buffer, reportSize, preparsedData, reportId, timestamp);
+                // The buffer holds reportCount reports of reportSize bytes each; each is decoded in turn.
+                for (int r = 0; r < Math.Max(1, reportCount); r++)
+                {
+                    IntPtr report = new IntPtr(buffer.ToInt64() + (long)r * reportSize);
+                    // The first byte of a report is its report ID. Caps are matched against it, so
+                    // only elements belonging to this report are touched.
+                    byte reportId = reportSize > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                    // The order matters. GetUsages fills _usages from the whole report, and
+                    // UpdateValues then looks up single values in that list.
+                    GetUsages(report, reportSize, preparsedData, _usages, _usageBuffer);
+                    UpdateButtons(report, reportSize, preparsedData, reportId, timestamp);
+                    UpdateValues(_usages, report, reportSize, preparsedData, reportId, timestamp);
+                }
             }
             catch
             {
@@ -745,8 +750,8 @@ internal class HidJoystick : JoystickBase, IDisposable, IRawInputSource, IJoysti
 
     private void OnReport(IntPtr buffer, int reportSize, int reportCount, double timestamp)
     {
-        // The buffer may hold reportCount reports back to back, but UpdateValue is given
-        // reportSize as the length, so only the first report is decoded.
+        // The buffer may hold reportCount reports back to back. UpdateValue is given reportSize
+        // as the length of each and decodes them in turn.
         UpdateValue(buffer, reportSize * reportCount, reportCount, reportSize, timestamp);
     }
 
