@@ -169,9 +169,9 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
     #region Public Methods
 
     /// <summary>
-    /// Decodes one raw report into button and value state. Does nothing once disposed or when
-    /// bufferLength is zero or negative. Only the first report in the buffer is read; reportCount
-    /// is not used here.
+    /// Decodes the raw reports into button and value state. Does nothing once disposed or when
+    /// bufferLength is zero or negative. Each of the reportCount reports in the buffer is read in
+    /// turn.
     /// </summary>
     public void UpdateValue(IntPtr buffer, int bufferLength, int reportCount, int reportLength, float timestamp) {
         if (disposed) return;
@@ -192,17 +192,19 @@ internal class HidJoystick : HidControllerBase, IDisposable, HidJoystickBase, IJ
             }
 
             if (NativeHid.GetPreparsedData(Device.Handle, ref reportDesc)) {
-                IntPtr report = buffer;
-                // With numbered reports the first byte of the report is its report id; a
-                // zero-length report is treated as id 0. Buttons and values are only updated for
-                // caps whose report id matches.
-                byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
-                // Axis data for the whole report is read once into localAxisData here;
-                // UpdateAxisValues only looks values up in that list, so this call must run before
-                // it or axes read the previous report's data.
-                GetAxisDataList(report, reportLength, reportDesc, localAxisData, nativeBuffer); // must go first
-                UpdateButtonValues(report, reportLength, reportDesc, reportId, timestamp);
-                UpdateAxisValues(localAxisData, report, reportLength, reportDesc, reportId, timestamp);
+                for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                    IntPtr report = new IntPtr(buffer.ToInt64() + (long)r * reportLength);
+                    // With numbered reports the first byte of the report is its report id; a
+                    // zero-length report is treated as id 0. Buttons and values are only updated for
+                    // caps whose report id matches.
+                    byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                    // Axis data for the whole report is read once into localAxisData here;
+                    // UpdateAxisValues only looks values up in that list, so this call must run before
+                    // it or axes read the previous report's data.
+                    GetAxisDataList(report, reportLength, reportDesc, localAxisData, nativeBuffer); // must go first
+                    UpdateButtonValues(report, reportLength, reportDesc, reportId, timestamp);
+                    UpdateAxisValues(localAxisData, report, reportLength, reportDesc, reportId, timestamp);
+                }
             }
 
         } catch {
