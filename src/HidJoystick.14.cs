@@ -107,15 +107,20 @@ internal class HidJoystick : wNYxUPDWNzFQYiwmmoVftmlBaPn, IDisposable, hGcpWDQtW
 
                 if(!HidApi.GetPreparsedData(HidDeviceHandle.Handle, ref preparsedData)) { return; }
 
-                // The first byte of a report is its report ID. When reportLength is 0 the ID is
-                // taken as 0.
-                byte reportId = reportLength > 0 ? Marshal.ReadByte(pReadData, 0) : (byte)0;
+                // The data holds reportCount reports of reportLength bytes each; each is parsed in turn.
+                for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                    nint pReport = pReadData + r * reportLength;
 
-                // The usage-value list has to be filled before UpdateValues, because single-usage
-                // values are looked up in it by data index.
-                ReadReportData(pReadData, reportLength, preparsedData, _usageList, _iocBuffer);
-                UpdateButtons(pReadData, reportLength, preparsedData, reportId, time);
-                UpdateValues(_usageList, pReadData, reportLength, preparsedData, reportId, time);
+                    // The first byte of a report is its report ID. When reportLength is 0 the ID is
+                    // taken as 0.
+                    byte reportId = reportLength > 0 ? Marshal.ReadByte(pReport, 0) : (byte)0;
+
+                    // The usage-value list has to be filled before UpdateValues, because single-usage
+                    // values are looked up in it by data index.
+                    ReadReportData(pReport, reportLength, preparsedData, _usageList, _iocBuffer);
+                    UpdateButtons(pReport, reportLength, preparsedData, reportId, time);
+                    UpdateValues(_usageList, pReport, reportLength, preparsedData, reportId, time);
+                }
 
             } catch {
             }
