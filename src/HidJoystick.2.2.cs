@@ -114,14 +114,18 @@ internal class HidJoystick : HidControllerSource, IDisposable, IHidUpdatable, IJ
             // reports.
             if(!HidNativeApi.HidD_GetPreparsedData(device.Handle, ref preparsedData)) return;
 
-            // A report of length 0 is treated as report id 0. Otherwise the first byte of the
-            // buffer is taken as the report id.
-            byte reportId = reportLength > 0 ? Marshal.ReadByte(reportBuffer, 0) : (byte)0;
-            // GetData must run before UpdateValues, which looks single values up in __dataList.
-            // UpdateButtons does not use the list.
-            GetData(reportBuffer, reportLength, preparsedData, __dataList, __dataBuffer);
-            UpdateButtons(reportBuffer, reportLength, preparsedData, reportId, timestamp);
-            UpdateValues(__dataList, reportBuffer, reportLength, preparsedData, reportId, timestamp);
+            // The buffer holds reportCount reports of reportLength bytes each; each is parsed in turn.
+            for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                IntPtr report = new IntPtr(reportBuffer.ToInt64() + (long)r * reportLength);
+                // A report of length 0 is treated as report id 0. Otherwise the first byte of the
+                // report is taken as the report id.
+                byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                // GetData must run before UpdateValues, which looks single values up in __dataList.
+                // UpdateButtons does not use the list.
+                GetData(report, reportLength, preparsedData, __dataList, __dataBuffer);
+                UpdateButtons(report, reportLength, preparsedData, reportId, timestamp);
+                UpdateValues(__dataList, report, reportLength, preparsedData, reportId, timestamp);
+            }
         }
         catch {
         }
