@@ -135,7 +135,7 @@ internal class HidJoystick : HidDeviceBase, IDisposable, IInputDevice, IJoystick
     }
 
     /// <summary>
-    /// Feeds one raw input report into the button, axis and hat states. It is called from the
+    /// Feeds the raw input reports into the button, axis and hat states. It is called from the
     /// background reader for HID sources, or directly by the caller for other sources. The call
     /// returns quietly when the object is disposed or there is no data.
     /// </summary>
@@ -160,20 +160,24 @@ internal class HidJoystick : HidDeviceBase, IDisposable, IInputDevice, IJoystick
 
             if (!HidNative.GetPreparsedData(Device2.Handle, ref preparsedData)) return;
 
-            byte reportId;
-            if (reportLength > 0) {
-                // When the report has any length, its first byte is taken as the report ID. Every
-                // cap and item below is matched against that ID.
-                reportId = Marshal.ReadByte(data, 0);
-            } else {
-                reportId = 0;
+            // The data holds reportCount reports of reportLength bytes each; each is fed in turn.
+            for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                IntPtr report = new IntPtr(data.ToInt64() + (long)r * reportLength);
+                byte reportId;
+                if (reportLength > 0) {
+                    // When the report has any length, its first byte is taken as the report ID. Every
+                    // cap and item below is matched against that ID.
+                    reportId = Marshal.ReadByte(report, 0);
+                } else {
+                    reportId = 0;
+                }
+                // This must run before UpdateValues. It refills dataList, which TryGetDataValue
+                // searches for single-count value caps, so running it later would read the previous
+                // report's data.
+                GetReportData(report, reportLength, preparsedData, dataList, dataBuffer);
+                UpdateButtons(report, reportLength, preparsedData, reportId, timestamp);
+                UpdateValues(dataList, report, reportLength, preparsedData, reportId, timestamp);
             }
-            // This must run before UpdateValues. It refills dataList, which TryGetDataValue
-            // searches for single-count value caps, so running it later would read the previous
-            // report's data.
-            GetReportData(data, reportLength, preparsedData, dataList, dataBuffer);
-            UpdateButtons(data, reportLength, preparsedData, reportId, timestamp);
-            UpdateValues(dataList, data, reportLength, preparsedData, reportId, timestamp);
         } catch {
         } finally {
             try {
