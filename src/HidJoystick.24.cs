@@ -125,9 +125,9 @@ internal class HidJoystick : HidJoystickBase, IDisposable, IJoystickSource {
     #region Polling
 
     /// <summary>
-    /// Decodes one report held in dataBuffer. Order matters: ReadData fills _dataList before
-    /// ReadValues looks values up in it. When reportLength is 0 the report ID is taken as 0, the
-    /// value for devices without report IDs.
+    /// Decodes each of the reportCount reports held in dataBuffer in turn. Order matters: ReadData
+    /// fills _dataList before ReadValues looks values up in it. When reportLength is 0 the report
+    /// ID is taken as 0, the value for devices without report IDs.
     /// </summary>
     public void UpdateValue(IntPtr dataBuffer, int dataBufferLength, int reportCount, int reportLength, float timestamp) {
         if (_isDisposed) return;
@@ -147,17 +147,19 @@ internal class HidJoystick : HidJoystickBase, IDisposable, IJoystickSource {
             // is held between reports.
             if (!HidNativeApi.HidD_GetPreparsedData(_hidDevice.fileHandle, ref preparsedData)) return;
 
-            IntPtr report = dataBuffer;
-            byte reportId;
-            if (reportLength > 0) {
-                reportId = Marshal.ReadByte(report, 0);
-            } else {
-                reportId = 0;
-            }
+            for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                IntPtr report = new IntPtr(dataBuffer.ToInt64() + (long)r * reportLength);
+                byte reportId;
+                if (reportLength > 0) {
+                    reportId = Marshal.ReadByte(report, 0);
+                } else {
+                    reportId = 0;
+                }
 
-            ReadData(report, reportLength, preparsedData, _dataList, _dataBuffer);
-            ReadButtons(report, reportLength, preparsedData, reportId, timestamp);
-            ReadValues(_dataList, report, reportLength, preparsedData, reportId, timestamp);
+                ReadData(report, reportLength, preparsedData, _dataList, _dataBuffer);
+                ReadButtons(report, reportLength, preparsedData, reportId, timestamp);
+                ReadValues(_dataList, report, reportLength, preparsedData, reportId, timestamp);
+            }
 
         } catch {
         } finally {
@@ -592,7 +594,7 @@ internal class HidJoystick : HidJoystickBase, IDisposable, IJoystickSource {
 
     /// <summary>
     /// This is the callback for HapticEffect. The whole buffer length is the report length times
-    /// the number of reports, but UpdateValue decodes only the first report.
+    /// the number of reports, and UpdateValue decodes each report in turn.
     /// </summary>
     private void Poll(IntPtr dataBuffer, int reportLength, int reportCount, float timestamp) {
         UpdateValue(dataBuffer, reportLength * reportCount, reportCount, reportLength, timestamp);
