@@ -131,13 +131,18 @@ internal class HidJoystick : HidControllerSource, IDisposable, IJoystickInput, I
 				// throws.
 				if(!HidNativeApi.GetPreparsedData(HidDeviceState.Handle, ref preparsedData)) return;
 
-				// The first byte of a report is its report ID. An empty report is treated as ID 0.
-				byte reportId = reportSize > 0 ? Marshal.ReadByte(buffer, 0) : (byte)0;
-				// Must run before ProcessValues, which looks up single values in the list filled
-				// here.
-				ReadReportData(buffer, reportSize, preparsedData, this._reportData, this._dataBuffer);
-				this.ProcessButtons(buffer, reportSize, preparsedData, reportId, timestamp);
-				this.ProcessValues(this._reportData, buffer, reportSize, preparsedData, reportId, timestamp);
+				// The buffer holds reportCount reports of reportSize bytes each; each is decoded in turn.
+				for(int r = 0; r < Math.Max(1, reportCount); r++)
+				{
+					IntPtr report = new IntPtr(buffer.ToInt64() + (long)r * reportSize);
+					// The first byte of a report is its report ID. An empty report is treated as ID 0.
+					byte reportId = reportSize > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+					// Must run before ProcessValues, which looks up single values in the list filled
+					// here.
+					ReadReportData(report, reportSize, preparsedData, this._reportData, this._dataBuffer);
+					this.ProcessButtons(report, reportSize, preparsedData, reportId, timestamp);
+					this.ProcessValues(this._reportData, report, reportSize, preparsedData, reportId, timestamp);
+				}
 			}
 			catch
 			{
