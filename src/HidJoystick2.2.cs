@@ -177,14 +177,18 @@ internal class HidJoystick2 : JoystickBase, IJoystickDevice {
 			// Preparsed data is fetched for every report and always freed in finally, even when
 			// parsing throws.
 			if(HidNative.GetPreparsedData(this.HidConnectionState.Handle, ref preparsedData)) {
-				// The first byte of a report is its report id. A zero-length report is treated as
-				// id 0.
-				byte reportId = (reportLength > 0) ? Marshal.ReadByte(reportPtr, 0) : (byte)0;
-				// ReadData must run before UpdateValues, because the single-value path of
-				// ReadValue looks values up in _valueData, which is filled here.
-				ReadData(reportPtr, reportLength, preparsedData, this._valueData, this._nativeBuffer);
-				this.UpdateButtons(reportPtr, reportLength, preparsedData, reportId, timestamp);
-				this.UpdateValues(this._valueData, reportPtr, reportLength, preparsedData, reportId, timestamp);
+				// The block holds reportCount reports of reportLength bytes each; each is parsed in turn.
+				for(int r = 0; r < Math.Max(1, reportCount); r++) {
+					IntPtr report = new IntPtr(reportPtr.ToInt64() + (long)r * reportLength);
+					// The first byte of a report is its report id. A zero-length report is treated as
+					// id 0.
+					byte reportId = (reportLength > 0) ? Marshal.ReadByte(report, 0) : (byte)0;
+					// ReadData must run before UpdateValues, because the single-value path of
+					// ReadValue looks values up in _valueData, which is filled here.
+					ReadData(report, reportLength, preparsedData, this._valueData, this._nativeBuffer);
+					this.UpdateButtons(report, reportLength, preparsedData, reportId, timestamp);
+					this.UpdateValues(this._valueData, report, reportLength, preparsedData, reportId, timestamp);
+				}
 			}
 		}
 		catch {
@@ -678,7 +682,7 @@ internal class HidJoystick2 : JoystickBase, IJoystickDevice {
 	}
 
 	/// <summary>
-	/// Only the first report in the block is parsed, because reportLength limits the parse while
+	/// Each report in the block is parsed in turn: reportLength limits each parse while
 	/// totalLength covers all reportCount reports.
 	/// </summary>
 	private void OnReportReceived(IntPtr report, int reportLength, int reportCount, double time) {
