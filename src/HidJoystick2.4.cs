@@ -111,9 +111,9 @@ internal class HidJoystick2 : HidJoystickBase, IDisposable, HidJoystick3, IHidJo
     }
 
     /// <summary>
-    /// Decodes one input report. reportId is taken from the first byte, and only elements whose
-    /// ReportID matches it are updated. Any failure inside is swallowed, so a bad report leaves the
-    /// state as it was.
+    /// Decodes each of the reportCount input reports in turn. reportId is taken from the first byte
+    /// of each, and only elements whose ReportID matches it are updated. Any failure inside is
+    /// swallowed, so a bad report leaves the state as it was.
     /// </summary>
     public void UpdateValue(IntPtr buffer, int bufferSize, int reportCount, int reportLength, float time) {
         if(_isDisposed) return;
@@ -136,17 +136,19 @@ internal class HidJoystick2 : HidJoystickBase, IDisposable, HidJoystick3, IHidJo
 
                 if(!HidpNative.HidD_GetPreparsedData(HidConnectionState.fileHandle, ref hPreparsedData)) return;
 
-                IntPtr pReport = buffer;
-                // With a zero report length the report ID defaults to 0.
-                byte reportId = reportLength > 0 ? Marshal.ReadByte(pReport, 0) : (byte)0;
+                for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                    IntPtr pReport = new IntPtr(buffer.ToInt64() + (long)r * reportLength);
+                    // With a zero report length the report ID defaults to 0.
+                    byte reportId = reportLength > 0 ? Marshal.ReadByte(pReport, 0) : (byte)0;
 
-                ReadReportData(pReport, reportLength, hPreparsedData, _reportItems, _reportDataBuffer);
+                    ReadReportData(pReport, reportLength, hPreparsedData, _reportItems, _reportDataBuffer);
 
-                // Update buttons
-                UpdateButtons(pReport, reportLength, hPreparsedData, reportId, time);
+                    // Update buttons
+                    UpdateButtons(pReport, reportLength, hPreparsedData, reportId, time);
 
-                // Update axes
-                UpdateAxes(_reportItems, pReport, reportLength, hPreparsedData, reportId, time);
+                    // Update axes
+                    UpdateAxes(_reportItems, pReport, reportLength, hPreparsedData, reportId, time);
+                }
             } catch { // Failed. Don't care yet.
             }
         } finally {
@@ -674,8 +676,8 @@ internal class HidJoystick2 : HidJoystickBase, IDisposable, HidJoystick3, IHidJo
     }
 
     private void OnReportReceived(IntPtr buffer, int reportLength, int reportCount, float time) {
-        // The total buffer size is the report length times the report count. pReport points to the
-        // start of the buffer.
+        // The total buffer size is the report length times the report count. UpdateValue's pReport
+        // steps through the buffer one report at a time.
         UpdateValue(buffer, reportLength * reportCount, reportCount, reportLength, time);
     }
 
