@@ -155,7 +155,7 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     }
 
     /// <summary>
-    /// Decodes one input report into button, axis and hat values. A disposed instance or an empty
+    /// Decodes each input report in the buffer into button, axis and hat values. A disposed instance or an empty
     /// buffer is ignored. Every failure is swallowed, so a bad report leaves earlier values in
     /// place rather than throwing into the update loop.
     /// </summary>
@@ -184,17 +184,19 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
                 // Preparsed data is obtained per report and always released in the finally block,
                 // including when decoding throws.
                 if(NativeHid.GetPreparsedData(Device.Handle, ref preparsedData)) {
-                    IntPtr report = reportPtr;
-                    byte reportId = 0;
-                    // The first byte of the report is taken as its report ID. It stays 0 when
-                    // reportLength is 0. Only elements declared for this ID are updated below.
-                    if(reportLength > 0) reportId = System.Runtime.InteropServices.Marshal.ReadByte(report, 0);
+                    for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                        IntPtr report = new IntPtr(reportPtr.ToInt64() + (long)r * reportLength);
+                        byte reportId = 0;
+                        // The first byte of the report is taken as its report ID. It stays 0 when
+                        // reportLength is 0. Only elements declared for this ID are updated below.
+                        if(reportLength > 0) reportId = System.Runtime.InteropServices.Marshal.ReadByte(report, 0);
 
-                    // Order matters here. ReadReportData fills _reportData, which
-                    // PackObjectDataIntoReportLink then searches for single values.
-                    ReadReportData(report, reportLength, preparsedData, _reportData, _dataBuffer);
-                    UpdateButtonValues(report, reportLength, preparsedData, reportId, timestamp);
-                    PackObjectDataIntoReportLink(_reportData, report, reportLength, preparsedData, reportId, timestamp);
+                        // Order matters here. ReadReportData fills _reportData, which
+                        // PackObjectDataIntoReportLink then searches for single values.
+                        ReadReportData(report, reportLength, preparsedData, _reportData, _dataBuffer);
+                        UpdateButtonValues(report, reportLength, preparsedData, reportId, timestamp);
+                        PackObjectDataIntoReportLink(_reportData, report, reportLength, preparsedData, reportId, timestamp);
+                    }
                 }
             } catch { }
         } finally {
@@ -667,8 +669,8 @@ internal class HidJoystick2 : JoystickBase, System.IDisposable, IHidReportSink, 
     }
 
     private void OnPolledReport(IntPtr report, int reportLength, int reportCount, float timestamp) {
-        // The poller passes a per-report length and a count. The total is their product, and the
-        // first report is decoded.
+        // The poller passes a per-report length and a count. The total is their product, and each
+        // report is decoded in turn.
         UpdateValue(report, reportLength * reportCount, reportCount, reportLength, timestamp);
     }
 
