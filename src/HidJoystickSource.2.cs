@@ -110,14 +110,18 @@ internal class HidJoystickSource : JoystickBase, IDisposable, IJoystickSource, I
             }
 
             if (HidApi.GetPreparsedData(Device.FileHandle, ref preparsedData)) {
-                // An empty report is treated as report ID 0. Otherwise the first byte of the
-                // report is its ID.
-                byte reportId = reportLength > 0 ? Marshal.ReadByte(data, 0) : (byte)0;
-                // ReadData must run before UpdateValues, because UpdateValues looks up single
-                // values in _dataList instead of querying the report again.
-                ReadData(data, reportLength, preparsedData, _dataList, _dataBuffer);
-                UpdateButtons(data, reportLength, preparsedData, reportId, timestamp);
-                UpdateValues(_dataList, data, reportLength, preparsedData, reportId, timestamp);
+                // The block holds reportCount reports of reportLength bytes each; each is decoded in turn.
+                for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                    IntPtr report = new IntPtr(data.ToInt64() + (long)r * reportLength);
+                    // An empty report is treated as report ID 0. Otherwise the first byte of the
+                    // report is its ID.
+                    byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                    // ReadData must run before UpdateValues, because UpdateValues looks up single
+                    // values in _dataList instead of querying the report again.
+                    ReadData(report, reportLength, preparsedData, _dataList, _dataBuffer);
+                    UpdateButtons(report, reportLength, preparsedData, reportId, timestamp);
+                    UpdateValues(_dataList, report, reportLength, preparsedData, reportId, timestamp);
+                }
             }
         }
         catch { }
@@ -629,8 +633,8 @@ internal class HidJoystickSource : JoystickBase, IDisposable, IJoystickSource, I
     }
 
     private void OnReportReceived(IntPtr data, int reportLength, int reportCount, float timestamp) {
-        // The total length is the report length times the report count. Only the first report in
-        // the block is decoded, since UpdateValue reads a single reportLength.
+        // The total length is the report length times the report count. UpdateValue decodes each
+        // report in the block in turn, reportLength bytes at a time.
         UpdateValue(data, reportLength * reportCount, reportCount, reportLength, timestamp);
     }
 
