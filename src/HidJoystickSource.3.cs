@@ -205,15 +205,17 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
             }
 
             if (HidApi.GetPreparsedData(this.Device.FileHandle, ref decodedData)) {
-                nint report = data;
-                // The first byte of a report is its report ID. An empty report is treated as ID 0.
-                byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                    nint report = data + r * reportLength;
+                    // The first byte of a report is its report ID. An empty report is treated as ID 0.
+                    byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
 
-                // The order matters: the raw state buffer must be filled before ProcessValues
-                // reads it.
-                ProcessReportManual(report, reportLength, decodedData, _rawStateBufferList, _reportBuffer);
-                ProcessButtons(report, reportLength, decodedData, reportId, timeStamp);
-                ProcessValues(_rawStateBufferList, report, reportLength, decodedData, reportId, timeStamp);
+                    // The order matters: the raw state buffer must be filled before ProcessValues
+                    // reads it.
+                    ProcessReportManual(report, reportLength, decodedData, _rawStateBufferList, _reportBuffer);
+                    ProcessButtons(report, reportLength, decodedData, reportId, timeStamp);
+                    ProcessValues(_rawStateBufferList, report, reportLength, decodedData, reportId, timeStamp);
+                }
             }
         } catch {
         } finally {
@@ -631,8 +633,8 @@ internal class HidJoystickSource : HidInputSourceBase, System.IDisposable, IHidP
     }
 
     private void OnReportReceived(nint data, int reportLength, int reportCount, double timeStamp) {
-        // The total length is the per-report length times the report count, while only the first
-        // report's length is passed on for decoding.
+        // The total length is the per-report length times the report count, and the per-report
+        // length is passed on so that each report is decoded in turn.
         this.UpdateValue(data, reportLength * reportCount, reportCount, reportLength, timeStamp);
     }
 
