@@ -117,14 +117,18 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
                 }
 
                 if (HidCapsSource.GetPreparsedData(this.hidDevice.Handle, ref preparsedDataPtr)) {
-                    // The first byte of the buffer is treated as the report ID. A zero report
-                    // length yields ID 0.
-                    byte currentReportId = reportLen > 0 ? Marshal.ReadByte(buffer, 0) : (byte)0;
-                    // The data list must be filled before UpdateValues runs, since single values
-                    // are looked up in it. Buttons are read directly from the report instead.
-                    ReadDataList(buffer, reportLen, preparsedDataPtr, this.dataList, this.dataBuffer);
-                    this.UpdateButtons(buffer, reportLen, preparsedDataPtr, currentReportId, time);
-                    this.UpdateValues(this.dataList, buffer, reportLen, preparsedDataPtr, currentReportId, time);
+                    // The buffer holds reportCount reports of reportLen bytes each; each is read in turn.
+                    for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                        IntPtr report = new IntPtr(buffer.ToInt64() + (long)r * reportLen);
+                        // The first byte of the report is treated as the report ID. A zero report
+                        // length yields ID 0.
+                        byte currentReportId = reportLen > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                        // The data list must be filled before UpdateValues runs, since single values
+                        // are looked up in it. Buttons are read directly from the report instead.
+                        ReadDataList(report, reportLen, preparsedDataPtr, this.dataList, this.dataBuffer);
+                        this.UpdateButtons(report, reportLen, preparsedDataPtr, currentReportId, time);
+                        this.UpdateValues(this.dataList, report, reportLen, preparsedDataPtr, currentReportId, time);
+                    }
                 }
             } catch { // discard all exceptions
             }
@@ -565,7 +569,7 @@ internal class RawHidJoystick : HidControllerBase, IDisposable, IInputDevice, IJ
 
     private void OnDataReceived(IntPtr buffer, int poolElementSize, int eventCount, double time) {
         // The total length is element size times event count; the element size is also used as the
-        // single report length.
+        // length of each report.
         this.UpdateValue(buffer, poolElementSize * eventCount, eventCount, poolElementSize, time);
     }
 
