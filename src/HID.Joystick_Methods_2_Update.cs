@@ -5,8 +5,8 @@ using Rewired;
 internal partial class HidJoystick {
 
     /// <summary>
-    /// Parses one input report: button usages first, then value usages, both filtered by the report
-    /// ID in the first byte.
+    /// Parses each of the reportCount input reports in turn: button usages first, then value usages,
+    /// both filtered by the report ID in the report's first byte.
     /// </summary>
     public void UpdateValue(IntPtr reportBuffer, int reportBufferLength, int reportCount, int reportLength, float time)
     {
@@ -35,21 +35,23 @@ internal partial class HidJoystick {
 
                 if(!HidNative.GetPreparsedData(HidDeviceStatus.Handle, ref preparsedData)) return;
 
-                IntPtr reportData = reportBuffer;
-                byte reportId;
-                // The first byte of a report is its report ID; with zero length, ID 0 is assumed.
-                if(reportLength > 0) {
-                    reportId = Marshal.ReadByte(reportData, 0);
-                }
-                else {
-                    reportId = 0;
-                }
+                for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                    IntPtr reportData = new IntPtr(reportBuffer.ToInt64() + (long)r * reportLength);
+                    byte reportId;
+                    // The first byte of a report is its report ID; with zero length, ID 0 is assumed.
+                    if(reportLength > 0) {
+                        reportId = Marshal.ReadByte(reportData, 0);
+                    }
+                    else {
+                        reportId = 0;
+                    }
 
-                // Fills dataList before ProcessValues, which looks up single values in it by data
-                // index.
-                GetData(reportData, reportLength, preparsedData, this.dataList, this.dataBuffer);
-                this.ProcessButtons(reportData, reportLength, preparsedData, reportId, time);
-                this.ProcessValues(this.dataList, reportData, reportLength, preparsedData, reportId, time);
+                    // Fills dataList before ProcessValues, which looks up single values in it by data
+                    // index.
+                    GetData(reportData, reportLength, preparsedData, this.dataList, this.dataBuffer);
+                    this.ProcessButtons(reportData, reportLength, preparsedData, reportId, time);
+                    this.ProcessValues(this.dataList, reportData, reportLength, preparsedData, reportId, time);
+                }
             }
             catch { }
         }
