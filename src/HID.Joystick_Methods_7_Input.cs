@@ -505,8 +505,8 @@ internal partial class HidJoystick {
 
     private void OnReportReceived(IntPtr reportData, int reportLength, int reportCount, float time)
     {
-        // The total length is the per-report length times the count, yet only the first report in
-        // the buffer gets parsed.
+        // The total length is the per-report length times the count, and UpdateValue parses each
+        // report in the buffer in turn.
         UpdateValue(reportData, reportLength * reportCount, reportCount, reportLength, time);
     }
 
