@@ -223,15 +223,19 @@ internal class HidInputDevice : RawInputControllerBase, HidJoystick, IHidDeviceI
          }
          if (NativeMethods2.HidD_GetPreparsedData(Device.Handle, ref preparsedData))
          {
-            nint buffer = report;
-            // The first byte of the report buffer is its report id. Every button, axis and hat is
-            // matched only against entries that carry this same id.
-            byte reportId = reportLength > 0 ? System.Runtime.InteropServices.Marshal.ReadByte(buffer, 0) : (byte)0;
-            // ReadData has to fill dataList before ProcessValues runs, because single-count values
-            // are looked up from that list.
-            ReadData(buffer, reportLength, preparsedData, dataList, dataBuffer);
-            ProcessButtons(buffer, reportLength, preparsedData, reportId, timestamp);
-            ProcessValues(dataList, buffer, reportLength, preparsedData, reportId, timestamp);
+            // The buffer holds reportCount reports of reportLength bytes each; each is parsed in turn.
+            for (int r = 0; r < System.Math.Max(1, reportCount); r++)
+            {
+               nint buffer = report + r * reportLength;
+               // The first byte of the report buffer is its report id. Every button, axis and hat is
+               // matched only against entries that carry this same id.
+               byte reportId = reportLength > 0 ? System.Runtime.InteropServices.Marshal.ReadByte(buffer, 0) : (byte)0;
+               // ReadData has to fill dataList before ProcessValues runs, because single-count values
+               // are looked up from that list.
+               ReadData(buffer, reportLength, preparsedData, dataList, dataBuffer);
+               ProcessButtons(buffer, reportLength, preparsedData, reportId, timestamp);
+               ProcessValues(dataList, buffer, reportLength, preparsedData, reportId, timestamp);
+            }
          }
       }
       catch
@@ -816,8 +820,8 @@ internal class HidInputDevice : RawInputControllerBase, HidJoystick, IHidDeviceI
 
    private void OnReportReceived(nint buffer, int reportLength, int reportCount, double timestamp)
    {
-      // The total length is the per-report length times the count. Only the first report in the
-      // buffer is parsed, since parsing uses reportLength and offset 0.
+      // The total length is the per-report length times the count. Each report in the buffer is
+      // parsed in turn, reportLength bytes apart.
       UploadEffect(buffer, reportLength * reportCount, reportCount, reportLength, timestamp);
    }
 
