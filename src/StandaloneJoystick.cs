@@ -111,11 +111,15 @@ internal class StandaloneJoystick : RawHidController, IDisposable, IJoystickSour
             // block. If the fetch fails, the report is dropped and nothing changes.
             if (!HidpNativeMethods.HidD_GetPreparsedData(HidDevice.Handle, ref preparsedData)) return;
 
-            // When reportLength is 0, the report ID is taken as 0. Otherwise the first byte of the
-            // report holds the ID. Only caps whose report ID matches this value are decoded.
-            byte reportId = reportLength > 0 ? Marshal.ReadByte(data, 0) : (byte)0;
-            ReadButtons(data, reportCount, reportLength, preparsedData, reportId, deltaTime);
-            ReadValues(data, reportCount, reportLength, preparsedData, reportId, deltaTime);
+            // The data holds reportCount reports of reportLength bytes each; each is decoded in turn.
+            for (int r = 0; r < Math.Max(1, reportCount); r++) {
+                IntPtr report = new IntPtr(data.ToInt64() + (long)r * reportLength);
+                // When reportLength is 0, the report ID is taken as 0. Otherwise the first byte of the
+                // report holds the ID. Only caps whose report ID matches this value are decoded.
+                byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                ReadButtons(report, reportCount, reportLength, preparsedData, reportId, deltaTime);
+                ReadValues(report, reportCount, reportLength, preparsedData, reportId, deltaTime);
+            }
         } catch {
             // prevent driver crashes from propagating
         } finally {
