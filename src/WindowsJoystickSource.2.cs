@@ -112,14 +112,18 @@ internal class WindowsJoystickSource : IJoystickSource, IDisposable, IJoystickIn
                     opened = true;
                 }
                 if(HidNative.HidD_GetPreparsedData(hidDeviceActual.deviceHandle, ref preparsedData)) {
-                    // With report IDs in use, the first byte of a report is its ID. A zero-length
-                    // report is treated as ID 0.
-                    byte reportId = reportLength > 0 ? Marshal.ReadByte(data, 0) : (byte)0;
-                    // This must run before UpdateValues, which looks up scalar values in
-                    // _usageValues by data index.
-                    GetValuesFromHardware(data, reportLength, preparsedData, _usageValues, _usageListBuffer);
-                    UpdateButtons(data, reportLength, preparsedData, reportId, time);
-                    UpdateValues(_usageValues, data, reportLength, preparsedData, reportId, time);
+                    // The data holds reportCount reports of reportLength bytes each; each is decoded in turn.
+                    for(int r = 0; r < Math.Max(1, reportCount); r++) {
+                        IntPtr report = new IntPtr(data.ToInt64() + (long)r * reportLength);
+                        // With report IDs in use, the first byte of a report is its ID. A zero-length
+                        // report is treated as ID 0.
+                        byte reportId = reportLength > 0 ? Marshal.ReadByte(report, 0) : (byte)0;
+                        // This must run before UpdateValues, which looks up scalar values in
+                        // _usageValues by data index.
+                        GetValuesFromHardware(report, reportLength, preparsedData, _usageValues, _usageListBuffer);
+                        UpdateButtons(report, reportLength, preparsedData, reportId, time);
+                        UpdateValues(_usageValues, report, reportLength, preparsedData, reportId, time);
+                    }
                 }
             } catch {
             }
