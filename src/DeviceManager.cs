@@ -51,6 +51,7 @@ internal class DeviceManager : IDisposable, IDeviceManager {
 
     private WindowMessageHook messageHook;
     private bool didDispose;
+    private bool holdsRegistration;
 
     public DeviceManager() {
         isEditor = ReInput.editorPlatform != Rewired.Platforms.EditorPlatform.None;
@@ -93,11 +94,11 @@ internal class DeviceManager : IDisposable, IDeviceManager {
 
         UnregisterForDeviceNotifications();
 
-        // The shared window is destroyed only in the editor. Outside it, the static window
-        // survives for the next instance to reuse.
+        // The shared window is destroyed only in the editor, once no instance holds the
+        // registration. Outside it, the static window survives for the next instance to reuse.
         if(isEditor) {
             if(messageHook != null) messageHook.Dispose();
-            DestroyMessageWindow();
+            if(!DeviceNotificationApi.IsRegistered) DestroyMessageWindow();
         }
 
         didDispose = true;
@@ -178,9 +179,12 @@ internal class DeviceManager : IDisposable, IDeviceManager {
     // Register for device notifications so we can respond to connections/disconnections.
     private void SetDeviceNotification() {
         DeviceNotificationApi.RegisterDeviceInterface(_windowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterForDeviceNotifications() {
+        if(!holdsRegistration) return;
+        holdsRegistration = false;
         DeviceNotificationApi.UnregisterDeviceInterface();
     }
 
@@ -195,6 +199,9 @@ internal class DeviceManager : IDisposable, IDeviceManager {
 
         private static IntPtr deviceNotificationHandle;
         private static bool isDeviceNotificationRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered { get { return deviceNotificationHandle != IntPtr.Zero; } }
 
         // Registers an application to receive notifications when devices are connected or disconnected.
         // Returns a notification handle used in UnregisterDeviceInterface() to unregister.
@@ -209,6 +216,12 @@ internal class DeviceManager : IDisposable, IDeviceManager {
         private static extern bool UnregisterDeviceNotification(IntPtr handle);
 
         public static void RegisterDeviceInterface(IntPtr hRecipient) {
+            // A later instance shares the registration already held; the last one to unregister
+            // releases it.
+            if(deviceNotificationHandle != IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
             var dbi = new DeviceInterfaceBroadcast();
 
             // Set necessary parameters to call RegisterDeviceNotification:
@@ -226,13 +239,16 @@ internal class DeviceManager : IDisposable, IDeviceManager {
 
             deviceNotificationHandle = RegisterDeviceNotification(hRecipient, devBroadcastDeviceInterfaceBuffer, DEVICE_NOTIFY_WINDOW_HANDLE);
             isDeviceNotificationRegistered = true;
+            if(deviceNotificationHandle != IntPtr.Zero) registrationCount = 1;
         }
 
         public static void UnregisterDeviceInterface() {
             // A zero handle means registration never ran or returned nothing, so there is nothing
             // to unregister.
             if(deviceNotificationHandle == IntPtr.Zero) return;
+            if(--registrationCount > 0) return;
             UnregisterDeviceNotification(deviceNotificationHandle);
+            deviceNotificationHandle = IntPtr.Zero;
             isDeviceNotificationRegistered = false;
         }
 
