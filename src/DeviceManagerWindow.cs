@@ -13,6 +13,7 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
     private static MessageWindow messageWindow;
     private MessageHook editorMessageHook;
     private bool disposed;
+    private bool holdsRegistration;
 
     public event Action<EventArgs> DeviceArrived
     {
@@ -50,12 +51,23 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
 
     /// <summary>
     /// Static state: one notification registration and one message window are shared by every
-    /// instance, so a second instance overwrites the handle recorded by the first.
+    /// instance, so a later instance shares the handle recorded by the first, and the last one to
+    /// unregister releases it.
     /// </summary>
     private static class DeviceNotificationNative
     {
         private static IntPtr notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered
+        {
+            get
+            {
+                return DeviceNotificationNative.notificationHandle != System.IntPtr.Zero;
+            }
+        }
+
         /// <summary>
         /// Interface class GUID for HID devices; only HID arrivals and removals reach the window.
         /// </summary>
@@ -86,6 +98,11 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
 
         public static void RegisterDeviceNotifications(IntPtr windowHandle)
         {
+            if (DeviceNotificationNative.notificationHandle != System.IntPtr.Zero)
+            {
+                registrationCount++;
+                return;
+            }
             DeviceBroadcastFilter filter = new DeviceBroadcastFilter
             {
                 DeviceType = 5,
@@ -100,6 +117,10 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
             // created before this runs.
             DeviceNotificationNative.notificationHandle = DeviceNotificationNative.RegisterDeviceNotification(windowHandle, buffer, 0);
             isRegistered = true;
+            if (DeviceNotificationNative.notificationHandle != System.IntPtr.Zero)
+            {
+                registrationCount = 1;
+            }
         }
 
         public static void UnregisterDeviceNotifications()
@@ -110,7 +131,12 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
             {
                 return;
             }
+            if (--registrationCount > 0)
+            {
+                return;
+            }
             DeviceNotificationNative.UnregisterDeviceNotification(DeviceNotificationNative.notificationHandle);
+            DeviceNotificationNative.notificationHandle = System.IntPtr.Zero;
             isRegistered = false;
         }
     }
@@ -181,9 +207,9 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
         {
             UnregisterDeviceNotifications();
             if (editorMessageHook != null) editorMessageHook.Dispose();
-            // Only editor mode destroys the shared window and clears it, so the next instance
-            // creates a fresh one; at runtime it is kept and reused.
-            if (messageWindow != null)
+            // Only editor mode destroys the shared window and clears it, once no instance holds the
+            // registration, so the next instance creates a fresh one; at runtime it is kept and reused.
+            if (messageWindow != null && !DeviceNotificationNative.IsRegistered)
             {
                 messageWindow.Dispose();
                 messageWindow = null;
@@ -200,10 +226,16 @@ internal class DeviceManagerWindow : IDisposable, IDeviceManager
     private void RegisterDeviceNotifications()
     {
         DeviceNotificationNative.RegisterDeviceNotifications(windowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterDeviceNotifications()
     {
+        if (!holdsRegistration)
+        {
+            return;
+        }
+        holdsRegistration = false;
         DeviceNotificationNative.UnregisterDeviceNotifications();
     }
 
