@@ -7,6 +7,7 @@ internal class DeviceNotificationWindow : IDisposable {
 	IntPtr handle;
 	static HiddenMessageWindow messageWindow;
 	private bool disposed;
+	private bool holdsRegistration;
 	private readonly bool isEditor;
 	MessageListener editorMessageListener;
 	MessageListener messageListener;
@@ -60,13 +61,13 @@ internal class DeviceNotificationWindow : IDisposable {
 	{
 		if(disposed)
 			return;
-		// Only the editor path destroys the shared static window; outside the editor it stays
-		// alive for reuse.
+		// Only the editor path destroys the shared static window, once no instance holds the
+		// registration; outside the editor it stays alive for reuse.
 		if(isEditor)
 		{
 			UnregisterNotification();
 			if(editorMessageListener != null) editorMessageListener.Dispose();
-			if(messageWindow != null)
+			if(messageWindow != null && !DeviceNotificationNative.IsRegistered)
 			{
 				messageWindow.Dispose();
 				messageWindow = null;
@@ -83,9 +84,13 @@ internal class DeviceNotificationWindow : IDisposable {
 	void RegisterNotification()
 	{
 		DeviceNotificationNative.RegisterWith(handle);
+		holdsRegistration = true;
 	}
 	void UnregisterNotification()
 	{
+		if(!holdsRegistration)
+			return;
+		holdsRegistration = false;
 		DeviceNotificationNative.Unregister();
 	}
 	void OnMessage(WindowMessageSource source, InputDevice device, uint message, IntPtr hWnd)
@@ -161,8 +166,17 @@ internal class DeviceNotificationWindow : IDisposable {
 		static IntPtr notificationHandle;
 		private static readonly Guid hidInterfaceGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
 		static bool registered;
+		static int registrationCount;
+		public static bool IsRegistered { get { return notificationHandle != IntPtr.Zero; } }
 		public static void RegisterWith(IntPtr hWnd)
 		{
+			// A later instance shares the registration already held; the last one to unregister
+			// releases it.
+			if(notificationHandle != IntPtr.Zero)
+			{
+				registrationCount++;
+				return;
+			}
 			DeviceInterfaceBroadcast filter = default(DeviceInterfaceBroadcast);
 			// Device type 5 asks for device-interface notifications, filtered to the class GUID
 			// below.
@@ -177,6 +191,8 @@ internal class DeviceNotificationWindow : IDisposable {
 			Marshal.StructureToPtr(filter, buffer, true);
 			notificationHandle = RegisterDeviceNotification(hWnd, buffer, 0);
 			registered = true;
+			if(notificationHandle != IntPtr.Zero)
+				registrationCount = 1;
 		}
 		public static void Unregister()
 		{
@@ -184,7 +200,10 @@ internal class DeviceNotificationWindow : IDisposable {
 			// returns zero and also lands here.
 			if(notificationHandle == IntPtr.Zero)
 				return;
+			if(--registrationCount > 0)
+				return;
 			UnregisterDeviceNotification(notificationHandle);
+			notificationHandle = IntPtr.Zero;
 			registered = false;
 		}
 		[DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
