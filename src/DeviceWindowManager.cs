@@ -60,6 +60,7 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
     private static NativeWindow messageWindow;
     private DeviceNotifier editorNotifier;
     private bool disposed;
+    private bool holdsRegistration;
 
     public DeviceWindowManager() {
         isInEditor = Rewired.ReInput.editorPlatform != Rewired.Platforms.EditorPlatform.None;
@@ -105,9 +106,9 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
             if (editorNotifier != null) {
                 editorNotifier.Dispose();
             }
-            // The shared window is torn down only in the editor; outside it, the window stays for
-            // reuse by later instances.
-            if (messageWindow != null) {
+            // The shared window is torn down only in the editor, once no instance holds the
+            // registration; outside it, the window stays for reuse by later instances.
+            if (messageWindow != null && !DeviceWindowManager.NativeMethods.IsRegistered) {
                 messageWindow.Dispose();
                 messageWindow = null;
             }
@@ -124,12 +125,17 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
     /// </summary>
     private void RegisterDeviceNotification() {
         DeviceWindowManager.NativeMethods.RegisterDeviceHandle(windowHandle);
+        holdsRegistration = true;
     }
 
     /// <summary>
     /// Stops receiving device notifications.
     /// </summary>
     private void UnregisterDeviceNotification() {
+        if (!holdsRegistration) {
+            return;
+        }
+        holdsRegistration = false;
         DeviceWindowManager.NativeMethods.UnregisterDeviceHandle();
     }
 
@@ -223,6 +229,11 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
 
         private static IntPtr notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered {
+            get { return notificationHandle != IntPtr.Zero; }
+        }
 
         /// <summary>
         /// Interface class GUID for HID devices, so only HID arrivals and removals are reported.
@@ -230,6 +241,12 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
         private static readonly Guid HidDeviceInterface = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
 
         public static void RegisterDeviceHandle(IntPtr windowHandle) {
+            // A later instance shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
             DeviceBroadcastFilter usbNotificationFilter;
             usbNotificationFilter.DataSize = 0;
             usbNotificationFilter.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
@@ -247,16 +264,21 @@ internal class DeviceWindowManager : IDisposable, Rewired.Interfaces.IDeviceMana
             // zero handle.
             notificationHandle = RegisterDeviceNotification(windowHandle, obj, DEVICE_NOTIFY_WINDOW_HANDLE);
             isRegistered = true;
+            if (notificationHandle != IntPtr.Zero) {
+                registrationCount = 1;
+            }
         }
 
         /// <summary>
         /// Disables device notification.
         /// </summary>
         public static void UnregisterDeviceHandle() {
-            // Nothing to release when registration never produced a handle.
-            if (notificationHandle == IntPtr.Zero) {
+            // Nothing to release when registration never produced a handle, or while another
+            // instance still shares it.
+            if (notificationHandle == IntPtr.Zero || --registrationCount > 0) {
             } else {
                 UnregisterDeviceNotification(notificationHandle);
+                notificationHandle = IntPtr.Zero;
                 isRegistered = false;
             }
         }
