@@ -50,6 +50,7 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
     private RawInputHandler dn_listener;
     private RawInputHandler rawInputHandler;
     private bool disposed;
+    private bool holdsRegistration;
     private readonly bool isEditor;
 
     #region Init
@@ -167,12 +168,12 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
     private void Dispose(bool disposing) {
         // Dispose runs at most once, whether called directly or from the finalizer.
         if(disposed) return;
-        // In the editor the shared static window is destroyed and cleared, so the next instance
-        // creates a fresh one.
+        // In the editor the shared static window is destroyed and cleared once no instance holds
+        // the registration, so the next instance creates a fresh one.
         if(isEditor) {
             StopListeningDeviceNotifications();
             if(rawInputHandler != null) rawInputHandler.Dispose();
-            if(wnd_listener != null) {
+            if(wnd_listener != null && !DeviceNotificationNative.IsRegistered) {
                 wnd_listener.Dispose();
                 wnd_listener = null;
             }
@@ -196,9 +197,12 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
     /// </summary>
     void StartListeningDeviceNotifications() {
         DeviceNotificationNative.StartDeviceNotifications(wnd_windowHandle);
+        holdsRegistration = true;
     }
 
     void StopListeningDeviceNotifications() {
+        if(!holdsRegistration) return;
+        holdsRegistration = false;
         DeviceNotificationNative.StopDeviceNotifications();
     }
 
@@ -228,6 +232,10 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
 
         static bool notificationsRegistered = false;
 
+        static int registrationCount;
+
+        public static bool IsRegistered { get { return dn_deviceNotificationHandle != IntPtr.Zero; } }
+
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct DeviceInterfaceFilter
         {
@@ -239,6 +247,13 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
         }
 
         public static void StartDeviceNotifications(IntPtr windowHandle) {
+
+            // A later instance shares the registration already held; the last one to unregister
+            // releases it.
+            if(dn_deviceNotificationHandle != IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
 
             var notificationFilter = new DeviceInterfaceFilter {
                 DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
@@ -258,6 +273,7 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
 
             dn_deviceNotificationHandle = RegisterDeviceNotification(windowHandle, nfPtr, DEVICE_NOTIFY_WINDOW_HANDLE);
             notificationsRegistered = true;
+            if(dn_deviceNotificationHandle != IntPtr.Zero) registrationCount = 1;
         }
 
         public static void StopDeviceNotifications() {
@@ -267,9 +283,13 @@ internal class DeviceWindowMonitor: IDeviceManager, IDisposable
             if(dn_deviceNotificationHandle == IntPtr.Zero) {
                 return;
             }
+            if(--registrationCount > 0) {
+                return;
+            }
 
             // Unregister Notifications
             UnregisterDeviceNotification(dn_deviceNotificationHandle);
+            dn_deviceNotificationHandle = IntPtr.Zero;
             notificationsRegistered = false;
         }
     }
