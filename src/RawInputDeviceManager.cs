@@ -14,6 +14,7 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
     private const int MessageMask = 0xFF;
 
     private bool disposed;
+    private bool holdsRegistration;
     private readonly bool isEditor;
 
     private System.Action<System.EventArgs> deviceArrived;
@@ -81,7 +82,8 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
                 messageWorker.Dispose();
             }
 
-            if (messageWindow != null)
+            // The shared window is disposed once no instance holds the registration.
+            if (messageWindow != null && !DeviceNotificationRegistrar.IsRegistered)
             {
                 messageWindow.Dispose();
                 // Clearing the static field lets the next instance create a fresh window instead
@@ -133,6 +135,7 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
     private void RegisterNotification()
     {
         DeviceNotificationRegistrar.RegisterNotification(windowHandle);
+        holdsRegistration = true;
     }
 
     /// <summary>
@@ -140,6 +143,11 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
     /// </summary>
     private void UnregisterNotification()
     {
+        if (!holdsRegistration)
+        {
+            return;
+        }
+        holdsRegistration = false;
         DeviceNotificationRegistrar.UnregisterNotification();
     }
 
@@ -298,11 +306,20 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
         private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0x00000000;  // window handle
 
         /// <summary>
-        /// This handle is shared by every instance. A second registration overwrites it, so
-        /// unregistering releases only the latest one.
+        /// This handle is shared by every instance. A later registration shares it, and the last
+        /// one to unregister releases it.
         /// </summary>
         private static nint notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered
+        {
+            get
+            {
+                return notificationHandle != System.IntPtr.Zero;
+            }
+        }
         #endregion
 
         // http://msdn.microsoft.com/en-us/library/windows/desktop/aa363244(v=vs.85).aspx
@@ -317,6 +334,12 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
         // Static Methods
         public static void RegisterNotification(nint windowHandle)
         {
+            if (notificationHandle != System.IntPtr.Zero)
+            {
+                registrationCount++;
+                return;
+            }
+
             DeviceInterfaceHeader header;
             System.IntPtr buffer;
             DeviceInterfaceHeader filter;
@@ -343,6 +366,10 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
 
             isRegistered = true;
+            if (notificationHandle != System.IntPtr.Zero)
+            {
+                registrationCount = 1;
+            }
         }
 
         public static void UnregisterNotification()
@@ -353,8 +380,13 @@ internal class RawInputDeviceManager : System.IDisposable, IDeviceManager
             {
                 return;
             }
+            if (--registrationCount > 0)
+            {
+                return;
+            }
 
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = System.IntPtr.Zero;
 
             isRegistered = false;
         }
