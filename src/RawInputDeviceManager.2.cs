@@ -71,6 +71,8 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
 
     private bool disposed;
 
+    private bool holdsRegistration;
+
     #region Public Properties
 
     public IntPtr WindowHandle {
@@ -126,8 +128,8 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
     }
 
     /// <summary>
-    /// Runs at most once. The shared message window is disposed only in the editor; in a player it
-    /// stays alive for the next instance to reuse.
+    /// Runs at most once. The shared message window is disposed only in the editor, once no
+    /// instance holds the registration; in a player it stays alive for the next instance to reuse.
     /// </summary>
     private void Dispose(bool disposing) {
         if (this.disposed) {
@@ -138,7 +140,7 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
             if (this.keyboardHook != null) {
                 this.keyboardHook.Dispose();
             }
-            if (messageWindow != null) {
+            if (messageWindow != null && !RawInputDeviceManager.NativeDeviceMethods.IsRegistered) {
                 messageWindow.Dispose();
                 messageWindow = null;
             }
@@ -153,9 +155,14 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
 
     private void RegisterDevice() {
         RawInputDeviceManager.NativeDeviceMethods.RegisterDevice(windowHandle);
+        this.holdsRegistration = true;
     }
 
     private void UnregisterDevice() {
+        if (!this.holdsRegistration) {
+            return;
+        }
+        this.holdsRegistration = false;
         RawInputDeviceManager.NativeDeviceMethods.UnregisterDevice();
     }
 
@@ -241,6 +248,14 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
 
         private static bool isRegistered;
 
+        private static int registrationCount;
+
+        public static bool IsRegistered {
+            get {
+                return notificationHandle != IntPtr.Zero;
+            }
+        }
+
         #region types
 
         /// <summary>
@@ -270,6 +285,12 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
         private static extern bool UnregisterDeviceNotification(IntPtr handle);
 
         public static void RegisterDevice(IntPtr windowHandle) {
+            // A later manager shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
             DeviceBroadcastFilter filter = new DeviceBroadcastFilter() {
                 DeviceType = 5,
                 Reserved = 0,
@@ -285,13 +306,18 @@ internal class RawInputDeviceManager : IDisposable, IDeviceManager {
             // handle, which UnregisterDevice then skips.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, 0);
             isRegistered = true;
+            if (notificationHandle != IntPtr.Zero) {
+                registrationCount = 1;
+            }
         }
 
         public static void UnregisterDevice() {
             // With no stored handle there is nothing to unregister, so the registered flag stays
             // as it was.
             if (NativeDeviceMethods.notificationHandle == IntPtr.Zero) return;
+            if (--NativeDeviceMethods.registrationCount > 0) return;
             UnregisterDeviceNotification(NativeDeviceMethods.notificationHandle);
+            NativeDeviceMethods.notificationHandle = IntPtr.Zero;
             NativeDeviceMethods.isRegistered = false;
         }
 
