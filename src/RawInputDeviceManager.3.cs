@@ -22,6 +22,7 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
     private MessageDispatcher editorDispatcher;
 
     private bool disposed = false;
+    private bool holdsRegistration;
 
     public RawInputDeviceManager() {
         // Editor detection is fixed at construction and decides both whether an editor dispatcher
@@ -65,9 +66,9 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
         if (isEditor) {
             UnregisterNotification();
             if (editorDispatcher != null) { editorDispatcher.Dispose(); }
-            // Only the editor path releases the shared static window and clears the field, so the
-            // next instance creates a fresh window.
-            if (messageWindow != null) {
+            // Only the editor path releases the shared static window and clears the field, once no
+            // instance holds the registration, so the next instance creates a fresh window.
+            if (messageWindow != null && !DeviceNotificationNative.IsRegistered) {
                 messageWindow.Dispose();
                 messageWindow = null;
             }
@@ -80,9 +81,12 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
 
     private void RegisterNotification() {
         DeviceNotificationNative.RegisterNotification(handle);
+        holdsRegistration = true;
     }
 
     private void UnregisterNotification() {
+        if (!holdsRegistration) { return; }
+        holdsRegistration = false;
         DeviceNotificationNative.UnregisterNotification();
     }
 
@@ -100,8 +104,14 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
 
         private static nint notificationHandle;
         private static bool registered;
+        private static int registrationCount;
+
+        public static bool IsRegistered { get { return notificationHandle != System.IntPtr.Zero; } }
 
         public static void RegisterNotification(nint windowHandle) {
+            // A later manager shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != System.IntPtr.Zero) { registrationCount++; return; }
             DeviceBroadcastInterface filter = new DeviceBroadcastInterface();
             filter.DeviceType = DeviceTypeInterface;
             filter.Reserved = 0;
@@ -116,13 +126,16 @@ internal class RawInputDeviceManager : System.IDisposable, Rewired.Interfaces.ID
             // messages.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, 0);
             registered = true;
+            if (notificationHandle != System.IntPtr.Zero) { registrationCount = 1; }
         }
 
         public static void UnregisterNotification() {
             // Returns early when no registration handle was ever obtained, so unregistering before
             // registering does nothing.
             if (notificationHandle == System.IntPtr.Zero) { return; }
+            if (--registrationCount > 0) { return; }
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = System.IntPtr.Zero;
             registered = false;
         }
 
