@@ -42,6 +42,8 @@ internal class RawInputListener : IDisposable, IDeviceManager
 
     private bool _disposed;
 
+    private bool _holdsRegistration;
+
     public event Action<EventArgs> DeviceArrived
     {
         add
@@ -146,8 +148,8 @@ internal class RawInputListener : IDisposable, IDeviceManager
         }
 
         // Only the editor branch disposes the shared message window and clears the static
-        // reference, so a later instance will create a fresh one. Outside the editor the window
-        // stays alive for reuse.
+        // reference, once no listener holds the registration, so a later instance will create a
+        // fresh one. Outside the editor the window stays alive for reuse.
         if (_isEditor)
         {
             UnregisterWindowForDevices();
@@ -156,7 +158,7 @@ internal class RawInputListener : IDisposable, IDeviceManager
                 _editorHookListener.Dispose();
             }
 
-            if (_messageWindow != null)
+            if (_messageWindow != null && !NativeDeviceNotification.IsRegistered)
             {
                 _messageWindow.Dispose();
                 _messageWindow = null;
@@ -178,10 +180,17 @@ internal class RawInputListener : IDisposable, IDeviceManager
     private void RegisterWindowForDevices()
     {
         NativeDeviceNotification.RegisterWindowForDevices(_windowHandle);
+        _holdsRegistration = true;
     }
 
     private void UnregisterWindowForDevices()
     {
+        if (!_holdsRegistration)
+        {
+            return;
+        }
+
+        _holdsRegistration = false;
         NativeDeviceNotification.UnregisterWindowForDevices();
     }
 
@@ -324,6 +333,10 @@ internal class RawInputListener : IDisposable, IDeviceManager
 
         private static bool _registered;
 
+        private static int _registrationCount;
+
+        public static bool IsRegistered => _notificationHandle != IntPtr.Zero;
+
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
 
@@ -332,6 +345,14 @@ internal class RawInputListener : IDisposable, IDeviceManager
 
         public static void RegisterWindowForDevices(IntPtr windowHandle)
         {
+            // A later listener shares the registration already held; the last one to unregister
+            // releases it.
+            if (_notificationHandle != IntPtr.Zero)
+            {
+                _registrationCount++;
+                return;
+            }
+
             DeviceInterfaceBroadcast broadcast = new DeviceInterfaceBroadcast
             {
                 DeviceType = DbtDevTypDeviceInterface,
@@ -358,6 +379,10 @@ internal class RawInputListener : IDisposable, IDeviceManager
             }
 
             _registered = true;
+            if (_notificationHandle != IntPtr.Zero)
+            {
+                _registrationCount = 1;
+            }
         }
 
         public static void UnregisterWindowForDevices()
@@ -369,7 +394,13 @@ internal class RawInputListener : IDisposable, IDeviceManager
                 return;
             }
 
+            if (--_registrationCount > 0)
+            {
+                return;
+            }
+
             UnregisterDeviceNotification(_notificationHandle);
+            _notificationHandle = IntPtr.Zero;
             _registered = false;
         }
     }
