@@ -18,6 +18,13 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
         private const int DeviceNotifyWindowHandle = 0;
         private static IntPtr notificationHandle;
         private static bool isRegistered = false;
+        private static int registrationCount;
+        
+        public static bool IsRegistered {
+            get {
+                return DeviceNotificationNative.notificationHandle != IntPtr.Zero;
+            }
+        }
         
         /// <summary>
         /// This layout follows DEV_BROADCAST_DEVICEINTERFACE: size, device type, reserved, class
@@ -32,6 +39,12 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
         }
         
         public static void RegisterNotification(IntPtr windowHandle) {
+            // A later manager shares the registration already held; the last one to unregister
+            // releases it.
+            if(DeviceNotificationNative.notificationHandle != IntPtr.Zero) {
+                DeviceNotificationNative.registrationCount++;
+                return;
+            }
             global::WindowsDeviceManager.DeviceNotificationNative.DeviceBroadcastInterface filter = new global::WindowsDeviceManager.DeviceNotificationNative.DeviceBroadcastInterface();
             filter.DeviceType = DeviceNotificationNative.DbtDevTypDeviceInterface;
             // The reserved field must be zero, and this constant is 0.
@@ -46,12 +59,15 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
             // handle. Notices then arrive as window messages handled by WindowProc.
             DeviceNotificationNative.notificationHandle = DeviceNotificationNative.RegisterDeviceNotification(windowHandle, buffer, DeviceNotificationNative.DeviceNotifyWindowHandle);
             DeviceNotificationNative.isRegistered = true;
+            if(DeviceNotificationNative.notificationHandle != IntPtr.Zero) DeviceNotificationNative.registrationCount = 1;
         }
         
         public static void UnregisterNotification() {
             // Does nothing if registration never ran or returned a zero handle.
             if(notificationHandle == IntPtr.Zero) return;
+            if(--DeviceNotificationNative.registrationCount > 0) return;
             DeviceNotificationNative.UnregisterDeviceNotification(notificationHandle);
+            DeviceNotificationNative.notificationHandle = IntPtr.Zero;
             DeviceNotificationNative.isRegistered = false;
         }
         
@@ -194,6 +210,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
     }
     
     private bool disposed = false;
+    private bool holdsRegistration = false;
     
     /// <summary>
     /// The disposed flag makes cleanup run once, no matter how many calls come from Dispose,
@@ -205,9 +222,10 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
             this.UnregisterNotifications();
             if(this.rawMessageRouter != null) this.rawMessageRouter.Dispose();
             // The message window is static and shared by all instances. In the editor it is
-            // destroyed and set to null, so the next instance creates a fresh one. Outside the
-            // editor it is kept for later instances to reuse.
-            if(WindowsDeviceManager.messageWindow != null) {
+            // destroyed once no instance holds the registration, and set to null, so the next
+            // instance creates a fresh one. Outside the editor it is kept for later instances to
+            // reuse.
+            if(WindowsDeviceManager.messageWindow != null && !global::WindowsDeviceManager.DeviceNotificationNative.IsRegistered) {
                 WindowsDeviceManager.messageWindow.Dispose();
                 WindowsDeviceManager.messageWindow = null;
             }
@@ -220,9 +238,12 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
     
     private void RegisterNotifications() {
         global::WindowsDeviceManager.DeviceNotificationNative.RegisterNotification(this.windowHandle);
+        this.holdsRegistration = true;
     }
     
     private void UnregisterNotifications() {
+        if(!this.holdsRegistration) return;
+        this.holdsRegistration = false;
         global::WindowsDeviceManager.DeviceNotificationNative.UnregisterNotification();
     }
     
