@@ -25,6 +25,7 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
     private static HiddenWindow messageWindow;
     private WindowMessageHook editorMessageHook;
     private bool disposed;
+    private bool holdsRegistration;
 
     public event Action<EventArgs> DeviceConnected
     {
@@ -142,9 +143,10 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
             {
                 editorMessageHook.Dispose();
             }
-            // Only the editor destroys and nulls the static window, so the next instance creates a
-            // fresh one. Outside the editor the window outlives this instance and is reused.
-            if (messageWindow != null)
+            // Only the editor destroys and nulls the static window, once no instance holds the
+            // registration, so the next instance creates a fresh one. Outside the editor the window
+            // outlives this instance and is reused.
+            if (messageWindow != null && !DeviceNotificationNative.IsRegistered)
             {
                 messageWindow.Dispose();
                 messageWindow = null;
@@ -164,10 +166,16 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
     private void RegisterNotification()
     {
         DeviceNotificationNative.RegisterNotification(messageWindowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterNotification()
     {
+        if (!holdsRegistration)
+        {
+            return;
+        }
+        holdsRegistration = false;
         DeviceNotificationNative.UnregisterNotification();
     }
 
@@ -281,6 +289,15 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
         private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0;
         private static IntPtr notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered
+        {
+            get
+            {
+                return notificationHandle != IntPtr.Zero;
+            }
+        }
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
@@ -290,6 +307,13 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
 
         public static void RegisterNotification(IntPtr windowHandle)
         {
+            // A later manager shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != IntPtr.Zero)
+            {
+                registrationCount++;
+                return;
+            }
             NotificationFilter filter = default(NotificationFilter);
             filter.deviceType = 5;
             filter.reserved = 0;
@@ -305,14 +329,24 @@ internal class WindowsDeviceManager : IDisposable, IDeviceManager
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, 0);
             // Set even when the returned handle is zero.
             isRegistered = true;
+            if (notificationHandle != IntPtr.Zero)
+            {
+                registrationCount = 1;
+            }
         }
 
         public static void UnregisterNotification()
         {
             // A zero handle means registration never succeeded, so there is nothing to unregister.
+            // While another manager still shares the registration, it is kept.
             if (notificationHandle != IntPtr.Zero)
             {
+                if (--registrationCount > 0)
+                {
+                    return;
+                }
                 UnregisterDeviceNotification(notificationHandle);
+                notificationHandle = IntPtr.Zero;
             }
             isRegistered = false;
         }
