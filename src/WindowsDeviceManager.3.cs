@@ -42,6 +42,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
     private RawInputListener _rawInputListener;
     private RawInputListener _hidPnPWatcher;
     private bool _disposed;
+    private bool _holdsRegistration;
     private readonly bool _isEditor;
 
     public IntPtr WindowHandle { get { return _winMsgWindowHandle; } }
@@ -108,7 +109,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
             UnhookNotifications();
             if(_hidPnPWatcher != null) _hidPnPWatcher.Dispose();
 
-            if(winMsgWindow != null)
+            if(winMsgWindow != null && !DeviceNotificationApi.IsRegistered)
             {
                 winMsgWindow.Dispose();
                 winMsgWindow = null;
@@ -154,6 +155,8 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
 
     private void UnhookNotifications()
     {
+        if(!_holdsRegistration) return;
+        _holdsRegistration = false;
         DeviceNotificationApi.UnregisterNotification();
     }
 
@@ -164,6 +167,7 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
     {
         // Register to HID PNP notifications
         DeviceNotificationApi.RegisterNotification(_winMsgWindowHandle);
+        _holdsRegistration = true;
     }
 
     // Windows Message Notification
@@ -239,6 +243,9 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
 
         private static IntPtr g_HandleHidNotificationHandle;
         private static bool _registered;
+        private static int _registrationCount;
+
+        public static bool IsRegistered { get { return g_HandleHidNotificationHandle != IntPtr.Zero; } }
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr notificationFilter, int flags);
@@ -248,6 +255,13 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
 
         public static void RegisterNotification(IntPtr hWnd)
         {
+            // A later manager shares the registration already held; the last one to unregister
+            // releases it.
+            if(g_HandleHidNotificationHandle != IntPtr.Zero)
+            {
+                _registrationCount++;
+                return;
+            }
             DeviceBroadcastHeader notify = new DeviceBroadcastHeader {
                 DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
                 Reserved = 0,
@@ -263,13 +277,16 @@ internal class WindowsDeviceManager : IDisposable, Rewired.Interfaces.IDeviceMan
             // what UnregisterNotification later releases.
             g_HandleHidNotificationHandle = RegisterDeviceNotification(hWnd, hNotify, DEVICE_NOTIFY_WINDOW_HANDLE);
             _registered = true;
+            if(g_HandleHidNotificationHandle != IntPtr.Zero) _registrationCount = 1;
         }
 
         public static void UnregisterNotification()
         {
             // If registration never ran or returned a zero handle, there is nothing to unregister.
             if(g_HandleHidNotificationHandle == IntPtr.Zero) return;
+            if(--_registrationCount > 0) return;
             UnregisterDeviceNotification(g_HandleHidNotificationHandle);
+            g_HandleHidNotificationHandle = IntPtr.Zero;
             _registered = false;
         }
 
