@@ -30,6 +30,7 @@ internal class DeviceNotifier : IDisposable, IDeviceManager {
     private static MessageWindow _wdmMessageWindow;
     private MessageHook _messageHook;
     private bool _isDisposed;
+    private bool _holdsRegistration;
 
     #endregion
 
@@ -98,10 +99,10 @@ internal class DeviceNotifier : IDisposable, IDeviceManager {
         if(_isEditorAndStandalone) {
             UnregisterWDMMonitor();
             if(_messageHook != null) _messageHook.Dispose();
-            if(_wdmMessageWindow != null) {
+            if(_wdmMessageWindow != null && !NotificationRegistry.IsRegistered) {
                 _wdmMessageWindow.Dispose();
-                // Clearing the static field makes the next notifier create a fresh window instead
-                // of reusing a disposed one.
+                // Disposed once no notifier holds the registration. Clearing the static field makes
+                // the next notifier create a fresh window instead of reusing a disposed one.
                 _wdmMessageWindow = null;
             }
         } else {
@@ -127,9 +128,12 @@ internal class DeviceNotifier : IDisposable, IDeviceManager {
 
     private void RegisterWDMMonitor() {
         NotificationRegistry.RegisterNotification(_wdmWindowHandle);
+        _holdsRegistration = true;
     }
 
     private void UnregisterWDMMonitor() {
+        if(!_holdsRegistration) return;
+        _holdsRegistration = false;
         NotificationRegistry.UnregisterNotification();
     }
 
@@ -203,6 +207,9 @@ internal class DeviceNotifier : IDisposable, IDeviceManager {
 
         private static IntPtr _deviceChangeNotificationHandle = IntPtr.Zero;
         private static bool _isRegistered = false;
+        private static int _registrationCount;
+
+        public static bool IsRegistered { get { return _deviceChangeNotificationHandle != IntPtr.Zero; } }
 
         private static readonly Guid GuidClassHidHydra = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
 
@@ -225,6 +232,12 @@ internal class DeviceNotifier : IDisposable, IDeviceManager {
         #region Methods
 
         public static void RegisterNotification(IntPtr windowHandle) {
+            // A later notifier shares the registration already held; the last one to unregister
+            // releases it.
+            if(_deviceChangeNotificationHandle != IntPtr.Zero) {
+                _registrationCount++;
+                return;
+            }
             var devBroadcastDeviceInterface = new DeviceBroadcastHeader();
             var devBroadcastDeviceInterfaceBuffer = IntPtr.Zero;
 
@@ -243,12 +256,15 @@ internal class DeviceNotifier : IDisposable, IDeviceManager {
             // Register for Device Change Notification
             _deviceChangeNotificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, DEVICE_NOTIFY_WINDOW_HANDLE);
             _isRegistered = true;
+            if(_deviceChangeNotificationHandle != IntPtr.Zero) _registrationCount = 1;
         }
 
         public static void UnregisterNotification() {
             // Returns without doing anything if no notification handle was ever obtained.
             if(_deviceChangeNotificationHandle == IntPtr.Zero) return;
+            if(--_registrationCount > 0) return;
             UnregisterDeviceNotification(_deviceChangeNotificationHandle);
+            _deviceChangeNotificationHandle = IntPtr.Zero;
             _isRegistered = false;
         }
 
