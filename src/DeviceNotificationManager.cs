@@ -29,6 +29,10 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 
 		private static bool registered;
 
+		private static int registrationCount;
+
+		public static bool IsRegistered => notificationHandle != IntPtr.Zero;
+
 		/// <summary>
 		/// Device-interface class GUID; only interfaces of this class raise arrival and removal
 		/// notifications.
@@ -43,6 +47,13 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 
 		public static void RegisterWindow(IntPtr windowHandle)
 		{
+			// A later instance shares the registration already held; the last one to unregister
+			// releases it.
+			if (notificationHandle != IntPtr.Zero)
+			{
+				registrationCount++;
+				return;
+			}
 			DeviceBroadcastFilter filter = new DeviceBroadcastFilter
 			{
 				DeviceType = 5,
@@ -59,15 +70,21 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 			// WM_DEVICECHANGE messages to this window's procedure.
 			notificationHandle = RegisterDeviceNotification(windowHandle, filterPtr, 0);
 			registered = true;
+			if (notificationHandle != IntPtr.Zero)
+			{
+				registrationCount = 1;
+			}
 		}
 
 		public static void UnregisterWindow()
 		{
 			// With no handle from a successful registration, there is nothing to unregister and
-			// the registered flag stays as it was.
-			if (!(notificationHandle == IntPtr.Zero))
+			// the registered flag stays as it was; while another instance still shares the
+			// registration it is kept too.
+			if (!(notificationHandle == IntPtr.Zero) && --registrationCount <= 0)
 			{
 				UnregisterDeviceNotification(notificationHandle);
+				notificationHandle = IntPtr.Zero;
 				registered = false;
 			}
 		}
@@ -94,6 +111,8 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 	private Action<DeviceMessageSource, NotificationKind> deviceChanged;
 
 	private bool disposed;
+
+	private bool holdsRegistration;
 
 	private readonly bool isEditor;
 
@@ -219,9 +238,9 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 				{
 					editorHook.Dispose();
 				}
-				// Only the editor path destroys the shared window, so a later instance can create
-				// it again.
-				if (hiddenWindow != null)
+				// Only the editor path destroys the shared window, once no instance holds the
+				// registration, so a later instance can create it again.
+				if (hiddenWindow != null && !DeviceNotificationNative.IsRegistered)
 				{
 					hiddenWindow.Dispose();
 					hiddenWindow = null;
@@ -235,10 +254,16 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 	private void RegisterNotifications()
 	{
 		DeviceNotificationNative.RegisterWindow(windowHandle);
+		holdsRegistration = true;
 	}
 
 	private void UnregisterNotifications()
 	{
+		if (!holdsRegistration)
+		{
+			return;
+		}
+		holdsRegistration = false;
 		DeviceNotificationNative.UnregisterWindow();
 	}
 
