@@ -29,6 +29,7 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 
     private HiddenMessageWindow _notifyDeviceListeners;
     private bool _disposed;
+    private bool _holdsRegistration;
 
     /// <summary>
     /// Constructor
@@ -110,7 +111,7 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
         {
             UnregisterDeviceNotification();
             if (_notifyDeviceListeners != null) _notifyDeviceListeners.Dispose();
-            if (_messageWindow != null)
+            if (_messageWindow != null && !NativeDeviceNotifications.IsRegistered)
             {
                 _messageWindow.Dispose();
                 // release static
@@ -128,10 +129,13 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
     private void RegisterDeviceNotification()
     {
         NativeDeviceNotifications.RegisterDeviceNotification(_windowHandle);
+        _holdsRegistration = true;
     }
 
     private void UnregisterDeviceNotification()
     {
+        if (!_holdsRegistration) return;
+        _holdsRegistration = false;
         NativeDeviceNotifications.UnregisterDeviceNotification();
     }
 
@@ -224,6 +228,9 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 
         private static IntPtr _deviceNotificationHandle;
         private static bool _deviceNotificationRegistered;
+        private static int _registrationCount;
+
+        public static bool IsRegistered { get { return _deviceNotificationHandle != IntPtr.Zero; } }
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr NativeRegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
@@ -236,6 +243,13 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
         /// </summary>
         public static void RegisterDeviceNotification(IntPtr window)
         {
+            // A later instance shares the registration already held; the last one to unregister
+            // releases it.
+            if (_deviceNotificationHandle != IntPtr.Zero)
+            {
+                _registrationCount++;
+                return;
+            }
             // Register for Human Interface Devices (gamepads, joysticks)
             var filter = new DeviceBroadcastFilter
             {
@@ -253,6 +267,7 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
             // Notices are therefore sent to that window as WM_DEVICECHANGE.
             _deviceNotificationHandle = NativeRegisterDeviceNotification(window, pData, DEVICE_NOTIFY_WINDOW_HANDLE);
             _deviceNotificationRegistered = true;
+            if (_deviceNotificationHandle != IntPtr.Zero) _registrationCount = 1;
         }
 
         /// <summary>
@@ -262,7 +277,9 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
         {
             // If no registration handle was ever obtained, there is nothing to unregister.
             if (_deviceNotificationHandle == IntPtr.Zero) return;
+            if (--_registrationCount > 0) return;
             NativeUnregisterDeviceNotification(_deviceNotificationHandle);
+            _deviceNotificationHandle = IntPtr.Zero;
             _deviceNotificationRegistered = false;
         }
 
