@@ -19,6 +19,7 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
   private static MessageWindow messageWindow;
   private DeviceNotifierHost notifierHost;
   private bool isDisposed;
+  private bool holdsRegistration;
 
   public event System.Action<EventArgs> DeviceArrived
   {
@@ -102,14 +103,15 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
     // Both Dispose() and the finalizer route here, so a second call must do nothing.
     if (this.isDisposed)
       return;
-    // In the editor, the static window is disposed and nulled so the next instance creates a fresh
-    // one. Outside the editor it is left alive and reused by later instances.
+    // In the editor, the static window is disposed and nulled, once no instance holds the
+    // registration, so the next instance creates a fresh one. Outside the editor it is left alive
+    // and reused by later instances.
     if (this.isEditor)
     {
       this.UnregisterDeviceNotifications();
       if (this.notifierHost != null)
         this.notifierHost.Dispose();
-      if (DeviceNotificationManager.messageWindow != null)
+      if (DeviceNotificationManager.messageWindow != null && !DeviceNotificationManager.NotificationNativeMethods.IsRegistered)
       {
         DeviceNotificationManager.messageWindow.Dispose();
         DeviceNotificationManager.messageWindow = (MessageWindow) null;
@@ -124,9 +126,19 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
     this.isDisposed = true;
   }
 
-  private void RegisterDeviceNotifications() => DeviceNotificationManager.NotificationNativeMethods.RegisterDeviceNotifications(this.windowHandle);
+  private void RegisterDeviceNotifications()
+  {
+    DeviceNotificationManager.NotificationNativeMethods.RegisterDeviceNotifications(this.windowHandle);
+    this.holdsRegistration = true;
+  }
 
-  private void UnregisterDeviceNotifications() => DeviceNotificationManager.NotificationNativeMethods.UnregisterDeviceNotifications();
+  private void UnregisterDeviceNotifications()
+  {
+    if (!this.holdsRegistration)
+      return;
+    this.holdsRegistration = false;
+    DeviceNotificationManager.NotificationNativeMethods.UnregisterDeviceNotifications();
+  }
 
   private void OnWindowMessage(
     NativeWindow window,
@@ -211,7 +223,10 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
     private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0;
     private static IntPtr notificationHandle;
     private static bool isRegistered;
+    private static int registrationCount;
     private static readonly Guid HidInterfaceGuid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
+
+    public static bool IsRegistered => DeviceNotificationManager.NotificationNativeMethods.notificationHandle != IntPtr.Zero;
 
     [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     private static extern IntPtr RegisterDeviceNotification(IntPtr recipient, IntPtr notificationFilter, int flags);
@@ -221,6 +236,13 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
 
     public static void RegisterDeviceNotifications(IntPtr windowHandle)
     {
+      // A later instance shares the registration already held; the last one to unregister
+      // releases it.
+      if (DeviceNotificationManager.NotificationNativeMethods.notificationHandle != IntPtr.Zero)
+      {
+        ++DeviceNotificationManager.NotificationNativeMethods.registrationCount;
+        return;
+      }
       DeviceNotificationManager.NotificationNativeMethods.DeviceBroadcastHeader devBroadcastDeviceInterface = new DeviceNotificationManager.NotificationNativeMethods.DeviceBroadcastHeader()
       {
         Reserved = 0,
@@ -237,6 +259,8 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
       // WM_DEVICECHANGE messages.
       DeviceNotificationManager.NotificationNativeMethods.notificationHandle = DeviceNotificationManager.NotificationNativeMethods.RegisterDeviceNotification(windowHandle, num, 0);
       DeviceNotificationManager.NotificationNativeMethods.isRegistered = true;
+      if (DeviceNotificationManager.NotificationNativeMethods.notificationHandle != IntPtr.Zero)
+        DeviceNotificationManager.NotificationNativeMethods.registrationCount = 1;
     }
 
     public static void UnregisterDeviceNotifications()
@@ -244,7 +268,10 @@ internal class DeviceNotificationManager : IDisposable, IDeviceManager
       // A zero handle means no registration is held, so there is nothing to release.
       if (DeviceNotificationManager.NotificationNativeMethods.notificationHandle == IntPtr.Zero)
         return;
+      if (--DeviceNotificationManager.NotificationNativeMethods.registrationCount > 0)
+        return;
       DeviceNotificationManager.NotificationNativeMethods.UnregisterDeviceNotification(DeviceNotificationManager.NotificationNativeMethods.notificationHandle);
+      DeviceNotificationManager.NotificationNativeMethods.notificationHandle = IntPtr.Zero;
       DeviceNotificationManager.NotificationNativeMethods.isRegistered = false;
     }
 
