@@ -79,6 +79,7 @@ internal class WindowsDeviceNotifier : IDisposable, Rewired.Interfaces.IDeviceMa
     }
 
     private bool disposed;
+    private bool holdsRegistration;
     private void Dispose(bool disposing) {
         // This guard makes repeated calls from Dispose, OnDestroy and the finalizer harmless.
         if(disposed) return;
@@ -86,10 +87,10 @@ internal class WindowsDeviceNotifier : IDisposable, Rewired.Interfaces.IDeviceMa
         if(isEditorPlatform) {
             UnregisterForDeviceNotifications();
             if(editorRawInput != null) editorRawInput.Dispose();
-            if(messageWindow != null) {
+            if(messageWindow != null && !WindowsDeviceNotifier.DeviceNotificationNative.IsRegistered) {
                 messageWindow.Dispose();
-                // The field is cleared so that a later instance creates a new window instead of
-                // reusing a disposed one.
+                // Disposed once no instance holds the registration. The field is cleared so that
+                // a later instance creates a new window instead of reusing a disposed one.
                 messageWindow = null;
             }
         } else {
@@ -108,12 +109,15 @@ internal class WindowsDeviceNotifier : IDisposable, Rewired.Interfaces.IDeviceMa
     /// </summary>
     private void RegisterForDeviceNotifications() {
         WindowsDeviceNotifier.DeviceNotificationNative.Register(WindowHandle);
+        holdsRegistration = true;
     }
 
     /// <summary>
     /// Unregister for device notification
     /// </summary>
     private void UnregisterForDeviceNotifications() {
+        if(!holdsRegistration) return;
+        holdsRegistration = false;
         WindowsDeviceNotifier.DeviceNotificationNative.Unregister();
     }
 
@@ -191,6 +195,9 @@ internal class WindowsDeviceNotifier : IDisposable, Rewired.Interfaces.IDeviceMa
         /// </summary>
         private static IntPtr notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
+
+        public static bool IsRegistered { get { return notificationHandle != IntPtr.Zero; } }
 
         [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr p0, IntPtr p1, int p2);
@@ -198,6 +205,12 @@ internal class WindowsDeviceNotifier : IDisposable, Rewired.Interfaces.IDeviceMa
         private static extern bool UnregisterDeviceNotification(IntPtr p0);
 
         public static void Register(IntPtr windowHandle) {
+            // A later instance shares the registration already held; the last one to unregister
+            // releases it.
+            if(notificationHandle != IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
             var filter = new DeviceInterfaceBroadcast();
             filter.DeviceType = DbtDevTypDeviceInterface;
             filter.Reserved = 0;
@@ -211,12 +224,15 @@ internal class WindowsDeviceNotifier : IDisposable, Rewired.Interfaces.IDeviceMa
             // The final argument, 0, tells the system that the first argument is a window handle.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, DeviceNotifyWindowHandle);
             isRegistered = true;
+            if(notificationHandle != IntPtr.Zero) registrationCount = 1;
         }
 
         public static void Unregister() {
             // A zero handle means no registration exists to release, so nothing is called.
             if(notificationHandle == IntPtr.Zero) return;
+            if(--registrationCount > 0) return;
             UnregisterDeviceNotification(notificationHandle);
+            notificationHandle = IntPtr.Zero;
             isRegistered = false;
         }
 
