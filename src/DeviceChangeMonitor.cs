@@ -11,6 +11,15 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 	{
 		private static IntPtr notificationHandle;
 		private static bool isRegistered;
+		private static int registrationCount;
+
+		public static bool IsRegistered
+		{
+			get
+			{
+				return notificationHandle != IntPtr.Zero;
+			}
+		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 		private struct DeviceInterfaceFilter
@@ -32,6 +41,13 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 
 		public static void RegisterHandle(IntPtr windowHandle)
 		{
+			// A later monitor shares the registration already held; the last one to unregister
+			// releases it.
+			if (notificationHandle != IntPtr.Zero)
+			{
+				registrationCount++;
+				return;
+			}
 			DeviceInterfaceFilter filter = default(DeviceInterfaceFilter);
 			// Device type 5 asks for device-interface notices; the class GUID below narrows them
 			// to HID devices only.
@@ -48,6 +64,10 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 			// must already exist.
 			notificationHandle = RegisterDeviceNotification(windowHandle, filterPtr, 0);
 			isRegistered = true;
+			if (notificationHandle != IntPtr.Zero)
+			{
+				registrationCount = 1;
+			}
 		}
 
 		public static void UnregisterHandle()
@@ -58,7 +78,12 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 			{
 				return;
 			}
+			if (--registrationCount > 0)
+			{
+				return;
+			}
 			UnregisterDeviceNotification(notificationHandle);
+			notificationHandle = IntPtr.Zero;
 			isRegistered = false;
 		}
 	}
@@ -78,6 +103,7 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 	private static MessageWindow messageWindow;
 	private HookManager hookManager;
 	private bool disposed;
+	private bool holdsRegistration;
 
 	public event Action<EventArgs> DeviceArrived
 	{
@@ -183,11 +209,11 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 			{
 				hookManager.Dispose();
 			}
-			if (messageWindow != null)
+			if (messageWindow != null && !DeviceChangeMonitor.DeviceNotificationNative.IsRegistered)
 			{
 				messageWindow.Dispose();
-				// The message window is static and shared; clearing it lets a later monitor create
-				// a fresh one.
+				// The message window is static and shared, so it is disposed once no monitor holds
+				// the registration; clearing it lets a later monitor create a fresh one.
 				messageWindow = null;
 			}
 		}
@@ -205,10 +231,16 @@ internal class DeviceChangeMonitor : IDisposable, Rewired.Interfaces.IDeviceMana
 	private void RegisterNotification()
 	{
 		DeviceChangeMonitor.DeviceNotificationNative.RegisterHandle(windowHandle);
+		holdsRegistration = true;
 	}
 
 	private void UnregisterNotification()
 	{
+		if (!holdsRegistration)
+		{
+			return;
+		}
+		holdsRegistration = false;
 		DeviceChangeMonitor.DeviceNotificationNative.UnregisterHandle();
 	}
 
