@@ -138,13 +138,14 @@ internal class DeviceNotifier : IDisposable {
         if(_disposed)
             return;
 
-        // The message window is destroyed only in the editor; in a player it stays alive, and a
-        // later notifier reuses it.
+        // The message window is destroyed only in the editor, once no notifier holds the
+        // registration; in a player it stays alive, and a later notifier reuses it.
         if(isEditor) {
             RemoveDevNotification();
             if(hook != null)
                 hook.Dispose();
-            DestroyMessageWindow();
+            if(!NativeMethods.IsRegistered)
+                DestroyMessageWindow();
         } else {
             RemoveDevNotification();
         }
@@ -295,6 +296,8 @@ internal class DeviceNotifier : IDisposable {
         /// </summary>
         private static IntPtr hDeviceNotification;
         private static int registrationCount;
+
+        public static bool IsRegistered { get { return hDeviceNotification != IntPtr.Zero; } }
 
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", SetLastError = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr p0, IntPtr p1, Int32 nFlags);
