@@ -21,6 +21,7 @@ internal class DeviceNotifier :
 
         private static System.IntPtr notificationHandle;
         private static bool isRegistered;
+        private static int registrationCount;
 
         #endregion
 
@@ -70,11 +71,21 @@ internal class DeviceNotifier :
             get { return new System.Guid("4D1E55B2-F16F-11CF-88CB-001111000030"); }
         }
 
+        public static bool IsRegistered {
+            get { return notificationHandle != System.IntPtr.Zero; }
+        }
+
         #endregion
 
         #region Static Methods
 
         public static void RegisterWithSystem(System.IntPtr windowHandle) {
+            // A later notifier shares the registration already held; the last one to unregister
+            // releases it.
+            if (notificationHandle != System.IntPtr.Zero) {
+                registrationCount++;
+                return;
+            }
             var filter = new DeviceNotifier.NotificationRegistrar.DeviceBroadcastInterface() {
                 DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
                 Reserved = DEVICE_NOTIFY_WINDOW_HANDLE,
@@ -92,12 +103,14 @@ internal class DeviceNotifier :
             // the same flag value is passed to say the recipient is a window.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
             isRegistered = true;
+            if (notificationHandle != System.IntPtr.Zero) registrationCount = 1;
         }
 
         public static void UnregisterFromSystem() {
             // A zero handle means registration never happened or failed, so there is nothing to
             // release.
             if (notificationHandle == System.IntPtr.Zero) return;
+            if (--registrationCount > 0) return;
             UnregisterDeviceNotification(notificationHandle);
             notificationHandle = System.IntPtr.Zero;
             isRegistered = false;
@@ -173,6 +186,7 @@ internal class DeviceNotifier :
     private DeviceWatcher rawInputWatcher;
 
     private bool disposed;
+    private bool holdsRegistration;
 
     #endregion
 
@@ -244,9 +258,9 @@ internal class DeviceNotifier :
                 rawInputWatcher.Dispose();
             }
 
-            // The shared window is destroyed and cleared only on the editor path, so the next
-            // notifier creates a fresh one.
-            if (messageWindow != null) {
+            // The shared window is destroyed and cleared only on the editor path, once no notifier
+            // holds the registration, so the next notifier creates a fresh one.
+            if (messageWindow != null && !NotificationRegistrar.IsRegistered) {
                 messageWindow.Dispose();
                 messageWindow = null;
             }
@@ -263,9 +277,12 @@ internal class DeviceNotifier :
 
     private void RegisterNotifications() {
         NotificationRegistrar.RegisterWithSystem(windowHandle);
+        holdsRegistration = true;
     }
 
     private void UnregisterNotifications() {
+        if (!holdsRegistration) return;
+        holdsRegistration = false;
         NotificationRegistrar.UnregisterFromSystem();
     }
 
