@@ -264,6 +264,9 @@ internal class DeviceManager : IDisposable, IDeviceManager
 
         public static void RegisterDeviceNotification(IntPtr hWnd)
         {
+            // The shared window is registered once; a later instance keeps that registration, so
+            // each notice arrives once.
+            if (_deviceNotificationHandle != IntPtr.Zero) return;
             DeviceBroadcastFilter devBroadcastDeviceInterface = new DeviceBroadcastFilter();
             devBroadcastDeviceInterface.DeviceType = DBT_DEVTYP_DEVICEINTERFACE;
             devBroadcastDeviceInterface.Reserved = 0;
@@ -288,6 +291,7 @@ internal class DeviceManager : IDisposable, IDeviceManager
             if (_deviceNotificationHandle == IntPtr.Zero) return;
 
             UnregisterDeviceNotification(_deviceNotificationHandle);
+            _deviceNotificationHandle = IntPtr.Zero;
             registered = false;
         }
 
