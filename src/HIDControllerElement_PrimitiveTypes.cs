@@ -79,8 +79,8 @@ class HidAxisElement : HidElement {
 				LogicalMax = 65535;
 			}
 		} else {
-			// Resting value is half the logical span. For 0..255 that is 127.
-			ResetRawValue = (LogicalMax - LogicalMin) / 2;
+			// Resting value is the midpoint of the logical range. For 0..255 that is 127.
+			ResetRawValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
 		}
 
 		NullValue = 0;
@@ -89,9 +89,8 @@ class HidAxisElement : HidElement {
 
 		if(IsSigned) {
 			ProcessThresholds();
-			// This uses the constructor arguments, not the derived range. For -128..127 it gives
-			// 0, the centre of a signed axis.
-			ResetRawValue = logicalMax + 1 + logicalMin;
+			// Replaces any reset value set above: a signed axis rests at the sign-extended value 0.
+			ResetRawValue = 0;
 		}
 		
 		// Axis buttons rest at 0 and map onto 0..PhysicalMax, so only one direction is reported.
