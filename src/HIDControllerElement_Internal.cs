@@ -55,10 +55,10 @@ using Rewired.Utils;
             this.ReportIndex = reportIndex;
             IsSigned = logicalMin < 0 || logicalMax < 0;
 
-            // A range needs at least two steps to have a centre, and the neutral value is half the
-            // span, e.g. 0..255 gives 127.
+            // A range needs at least two steps to have a centre, and the neutral value is its
+            // midpoint, e.g. 0..255 gives 127.
             if(logicalMin <= logicalMax && logicalMax - logicalMin >= 2) {
-                NeutralValue = (LogicalMax - LogicalMin) / 2;
+                NeutralValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
             }
             else {
                 // The logical range was not usable, so derive it from the bit size
@@ -101,9 +101,8 @@ using Rewired.Utils;
 
             if(IsSigned) {
                 bitSigned();
-                // This uses the constructor arguments, not the derived fields, e.g. -128..127
-                // gives neutral 0.
-                NeutralValue = logicalMax + 1 + logicalMin;
+                // Replaces any neutral set above: a signed axis rests at the sign-extended value 0.
+                NeutralValue = 0;
             }
 
             // If the element is treated like axis buttons, the lower bound and the neutral value are 0
