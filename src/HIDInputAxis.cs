@@ -118,18 +118,16 @@ internal class HidAxisElement : HidElement {
                     LogicalMax = 65535;
                 }
             } else {
-                // Half the span, not the midpoint, so it matches the center only when LogicalMin
-                // is 0.
-                DefaultValue = (LogicalMax - LogicalMin) / 2;
+                // The midpoint of the range. For 0..255 it gives 127.
+                DefaultValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
             }
             NullValue = 0;
             RelativeMin = -65535;
             RelativeMax = 65535;
             if (IsSigned) {
                 InitSignedConversion();
-                // Replaces any default set above and uses the constructor arguments, not the
-                // rebuilt limits. With -128..127 it gives 0.
-                DefaultValue = logicalMax + 1 + logicalMin;
+                // Replaces any default set above: a signed axis rests at the sign-extended value 0.
+                DefaultValue = 0;
             }
             // Axis buttons rest at zero and map onto 0..RelativeMax only.
             if (isAxisButton) {
