@@ -110,9 +110,8 @@ internal class HidAxisElement : HidInputElement {
                 }
             }
         } else {
-            // This is half the span, not the midpoint, so it matches the centre only when
-            // LogicalMinimum is 0.
-            NeutralValue = (LogicalMaximum - LogicalMinimum) / 2; // zero is the middle of the range
+            // The midpoint of the range. For 0..255 it gives 127.
+            NeutralValue = LogicalMinimum + (LogicalMaximum - LogicalMinimum) / 2;
         }
 
         ZeroValue = 0;
@@ -121,9 +120,8 @@ internal class HidAxisElement : HidInputElement {
 
         if(IsSigned) {
             PostProcessSignedLogical();
-            // Uses the constructor arguments, not the adjusted fields. Example: -128..127 gives
-            // neutral 0.
-            NeutralValue = logicalMax + 1 + logicalMin;
+            // Replaces any neutral set above: a signed axis rests at the sign-extended value 0.
+            NeutralValue = 0;
         }
         // Axis buttons map 0..max onto 0..CalibrationMax with neutral at 0.
         if(isAxisButton) { 
