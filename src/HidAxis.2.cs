@@ -70,8 +70,8 @@ internal class HidAxis : HidElement2 {
                 }
             }
         } else {
-            // Half the span, not offset by LogicalMin.
-            CenterValue = (LogicalMax - LogicalMin) / 2;
+            // The midpoint of the range, offset by LogicalMin.
+            CenterValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
         }
         NullValue = 0;
         // Every axis outputs on a fixed ±65535 scale, whatever the descriptor's physical range.
@@ -79,9 +79,8 @@ internal class HidAxis : HidElement2 {
         PhysicalMax = 65535;
         if (IsSigned) {
             InitSignConversion();
-            // Uses the constructor arguments, not the replaced range, and overrides the center set
-            // above.
-            CenterValue = logicalMax + 1 + logicalMin;
+            // Replaces any center set above: a signed axis rests at the sign-extended value 0.
+            CenterValue = 0;
         }
         // Button-like axes only report 0..65535 and rest at 0.
         if (isAxisButton) {
