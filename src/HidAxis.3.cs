@@ -71,16 +71,15 @@ internal class HidAxis : HidElement {
                 }
             }
         } else {
-            NeutralValue = (this.LogicalMax - this.LogicalMin) / 2;
+            NeutralValue = this.LogicalMin + (this.LogicalMax - this.LogicalMin) / 2;
         }
         this.NullOutput = 0;
         this.ScaledMin = -65535;
         this.ScaledMax = ushort.MaxValue;
         if (this.IsSigned) {
             CorrectRawMinMax();
-            // This uses the constructor arguments, not the corrected limits. Example: -128..127
-            // gives neutral 0.
-            NeutralValue = logicalMax + 1 + logicalMin;
+            // Replaces any neutral set above: a signed axis rests at the sign-extended value 0.
+            NeutralValue = 0;
         }
         // Axis buttons rest at zero and scale only onto 0..65535.
         if (isAxisButton) {
