@@ -92,16 +92,15 @@ using Rewired.Utils;
 					LogicalMax = 65535;
 				}
 			} else {
-				CenterValue = (LogicalMax - LogicalMin) / 2;
+				CenterValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
 			}
 			NeutralValue = 0;
 			OutputMin = -65535;
 			OutputMax = 65535;
 			if (IsSigned) {
 				InitializeSignWrap();
-				// Signed axes get their center from the declared, not replaced, limits: -128..127
-				// gives -128 + 127 + 1 = 0.
-				CenterValue = logicalMax + 1 + logicalMin;
+				// Replaces any center set above: a signed axis rests at the sign-extended value 0.
+				CenterValue = 0;
 			}
 			if (isAxisButton) {
 				LogicalMin = 0;
