@@ -74,17 +74,16 @@ internal class HidAxisElement : HidElementBase {
 				LogicalMax = ushort.MaxValue;
 			}
 		} else {
-			// Half the range width, not the midpoint: for 10..20 this gives 5.
-			CenterValue = (LogicalMax - LogicalMin) / 2;
+			// The midpoint of the range: for 10..20 this gives 15.
+			CenterValue = LogicalMin + (LogicalMax - LogicalMin) / 2;
 		}
 		NullValue = 0;
 		DeltaMin = ((int) (ushort.MaxValue)) * -1;
 		DeltaMax = ushort.MaxValue;
 		if (IsSigned) {
 			InitSignConversion();
-			// Uses the constructor arguments, not the adjusted fields; for -128..127 the center is
-			// 0.
-			CenterValue = (logicalMax + 1 + logicalMin);
+			// Replaces any center set above: a signed axis rests at the sign-extended value 0.
+			CenterValue = 0;
 		}
 		// Axis buttons rest at 0 and map only onto the positive half, 0..65535.
 		if (isAxisButton) {
