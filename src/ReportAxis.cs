@@ -101,9 +101,8 @@ internal class ReportAxis : ReportElement
         }
         else
         {
-            // This is half the span, not the midpoint between the two ends. It only equals the
-            // midpoint when LogicalMin is 0; with a range of 10 to 20 it is 5.
-            NeutralValue = (LogicalMax - LogicalMin) / 2;	// Use middle of range!
+            // The midpoint between the two ends: with a range of 10 to 20 it is 15.
+            NeutralValue = LogicalMin + (LogicalMax - LogicalMin) / 2;	// Use middle of range!
         }
         NeutralOutput = 0;
         OutputMin = -65535;
@@ -111,9 +110,8 @@ internal class ReportAxis : ReportElement
         if (IsSigned)
         {
             SetupSignExtension();
-            // This replaces any neutral value chosen above. It uses the constructor arguments, not
-            // the adjusted fields, so a range of -127 to 127 gives a neutral value of 1.
-            NeutralValue = logicalMax + 1 + logicalMin;
+            // Replaces any neutral set above: a signed axis rests at the sign-extended value 0.
+            NeutralValue = 0;
         }
 
         // An axis button reports only positive output, from 0 to 65535, and it rests at 0.
