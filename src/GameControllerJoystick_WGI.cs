@@ -101,9 +101,8 @@ internal class HidAxisControl : HidElementBase {
             // However the data is read in as simple binary, eg 16-bit signed int of -1 will be read in as 65535
             // So use the bit size to determine where the sign boundary is so that negative values can be restored
             SetupSignedData();
-            // Puts the centre midway between the declared limits. For -32768..32767 this gives 0,
-            // and for -128..127 it also gives 0.
-            this.CenterValue = logicalMax + 1 + logicalMin; // overflow will wrap it around back into negative
+            // Replaces any centre set above: a signed axis rests at the sign-extended value 0.
+            this.CenterValue = 0;
         }
 
         // Axis buttons rest at 0 and scale only upward, so 0..LogicalMax maps to 0..65535 and then
