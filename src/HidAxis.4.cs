@@ -106,9 +106,8 @@ internal class HidAxis : HidElementBase {
       if
       ( IsSigned )
       {
-        // This overrides every rest value chosen above and uses the constructor arguments, not the
-        // adjusted bounds; -128..127 gives 0.
-        InitializeWrap(); ResetValue = logicalMax + 1 + logicalMin;
+        // Replaces any rest value set above: a signed axis rests at the sign-extended value 0.
+        InitializeWrap(); ResetValue = 0;
       }
       if
       ( isAxisButton )
