@@ -142,9 +142,8 @@ internal class HidAxisElement :
 
         if(this.IsSigned) {
             this.CacheSignConversion();
-            // This uses the constructor arguments, not the inferred fields. For -128..127 it gives
-            // 0.
-            this.CenterValue = (logicalMax + 1 + logicalMin);
+            // Replaces any center set above: a signed axis rests at the sign-extended value 0.
+            this.CenterValue = 0;
         }
 
         // Axis buttons rest at raw 0 and scale onto 0..65535 instead of a symmetric range.
