@@ -113,9 +113,8 @@ internal class HidAxisElement : HidElement
 		if (IsSigned)
 		{
 			ConfigureSignExtension();
-			// This uses the constructor arguments, not the adjusted LogicalMin/LogicalMax, and
-			// replaces any neutral set above.
-			NeutralValue = logicalMax + 1 + logicalMin;
+			// Replaces any neutral set above: a signed axis rests at the sign-extended value 0.
+			NeutralValue = 0;
 		}
 		// Axis buttons rest at 0 and scale onto 0..65535 only.
 		if (isAxisButton)
