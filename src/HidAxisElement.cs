@@ -90,8 +90,8 @@ internal class HidAxisElement : HidElement {
         PhysicalMax = 65535;
         if (IsSigned) {
             InitSignedConversion();
-            // Uses the descriptor values, not the adjusted ones: for -128..127 this gives 0.
-            Center = logicalMax + 1 + logicalMin;
+            // Replaces any center set above: a signed axis rests at the sign-extended value 0.
+            Center = 0;
         }
         // Axis buttons rest at 0 and map only onto the positive half, 0..65535.
         if (isAxisButton) {
