@@ -129,9 +129,8 @@ internal class HidAxisItem : HidItemBase
         if (IsSigned)
         {
             EnableSignExtension();
-            // This uses the constructor arguments, not the derived bounds. For example, -128..127
-            // gives 0 and -127..127 gives 1.
-            NeutralValue = logicalMax + 1 + logicalMin;
+            // Replaces any neutral set above: a signed axis rests at the sign-extended value 0.
+            NeutralValue = 0;
         }
 
         // An axis button maps 0..LogicalMax onto 0..65535 and rests at 0.
