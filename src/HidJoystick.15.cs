@@ -363,9 +363,8 @@ internal class HidAxisElement : HidElement {
 
         if (isSigned) {
             InitializeSignExtension();
-            // For signed axes this replaces any center set above. With logical range -128..127 it
-            // gives 127 + 1 - 128 = 0.
-            LogicalCenter = logicalMax + 1 + logicalMin;
+            // Replaces any center set above: a signed axis rests at the sign-extended value 0.
+            LogicalCenter = 0;
         }
 
         // Axis buttons rest at their minimum and only travel one way, so both ends start at 0 and
