@@ -77,9 +77,8 @@ internal class HidScaledAxis : HidElementBase {
 
         if (IsSigned) {
             SetupSignedWrap();
-            // Uses the constructor arguments, not the adjusted fields; for -128..127 this gives
-            // center 0.
-            Center = logicalMax + 1 + logicalMin;
+            // Replaces any center set above: a signed axis rests at the sign-extended value 0.
+            Center = 0;
         }
 
         // Button-like axes map only onto 0..65535 with rest at zero.
