@@ -87,8 +87,8 @@ internal class HidValueItem : HidControllerElement {
 
         if (IsSigned) {
             InitSignExtension();
-            // Signed center uses the original descriptor bounds: -128..127 gives 0.
-            CenterValue = logicalMax + 1 + logicalMin;
+            // Replaces any center set above: a signed axis rests at the sign-extended value 0.
+            CenterValue = 0;
         }
 
         // Axis buttons rest at 0 and map onto 0..65535 only.
